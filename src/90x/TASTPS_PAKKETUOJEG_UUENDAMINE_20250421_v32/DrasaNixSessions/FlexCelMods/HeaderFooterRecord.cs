@@ -1,0 +1,82 @@
+namespace XlsRecords
+{
+    using System;
+    using FlexCel.Core;
+    using FlexCel.XlsAdapter;
+
+    class HeaderFooterRecord : AnchoredObject
+    {
+        uint anchorWidth;
+        uint anchorHeight;
+        internal HeaderFooterRecord(RecordHeader2 id, DrawingParts data, WorksheetParts owner, ShapeContainer parent) : base(id, data, owner, parent)
+        {
+        }
+
+        internal HeaderFooterRecord(THeaderOrFooterAnchor sz, RecordHeader2 id, DrawingParts data, WorksheetParts owner, ShapeContainer parent) : base(id, data, owner, parent)
+        {
+            anchorWidth = (uint)sz.Width;
+            anchorHeight = (uint)sz.Height;
+            eod = eoc;
+        }
+
+        internal THeaderOrFooterAnchor GetAnchor()
+        {
+            return new THeaderOrFooterAnchor(anchorWidth, anchorHeight);
+        }
+
+        protected override EscherRecord CloneRecord(int recPos, int recSize, WorksheetParts newOwner, DrawingParts newData, ObjectLinkInfo links)
+        {
+            HeaderFooterRecord Result = (HeaderFooterRecord)base.CloneRecord(recPos, recSize, newOwner, newData, links);
+            Result.RegisterAnchored();
+            ((RowShapeContainer)Result.enx).RowRecord = Result;
+            return Result;
+        }
+
+
+        internal void SetAnchor(THeaderOrFooterAnchor sz)
+        {
+            anchorWidth = (uint)sz.Width;
+            anchorHeight = (uint)sz.Height;
+        }
+
+        internal override byte[] GetPayload(ChartBuildContext context)
+        {
+            byte[] Result = new byte[8];
+            ByteBufferHelper.WriteUInt32(Result, 0, anchorWidth);
+            ByteBufferHelper.WriteUInt32(Result, 4, anchorHeight);
+            return Result;
+        }
+
+        internal override int CompareTo(EscherRecord otherShp)
+        {
+            HeaderFooterRecord Compare = otherShp as HeaderFooterRecord;
+            if (Compare == null) return -1;
+
+            int Result = base.CompareTo(otherShp);
+            if (Result != 0) return Result;
+
+            Result = anchorWidth.CompareTo(Compare.anchorWidth);
+            if (Result != 0) return Result;
+            Result = anchorHeight.CompareTo(Compare.anchorHeight);
+            if (Result != 0) return Result;
+
+            return 0;
+        }
+
+        internal override void ReadRecord(ref BiffRecord2 stm, ref int filepos, bool copy, bool isFirstRecord)
+        {
+            if (eoc == 0) return;
+
+            int length = stm.__n9bc70c9e6c86c30ab2c6c649() - filepos;
+            if (length <= 0) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
+            if (eoc - eod < length) length = eoc - eod;
+            if (eod + length > eoc) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
+            byte[] Data = new byte[length];
+            ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, Data, eod, length);
+            ReadBoundedUInt32(ref anchorWidth, Data, 0, uint.MaxValue, length);
+            ReadBoundedUInt32(ref anchorHeight, Data, 4, uint.MaxValue, length);
+            eod += length;
+        }
+    }
+
+}

@@ -1,0 +1,51 @@
+namespace XlsRecords
+{
+    using FlexCel.XlsAdapter;
+
+    class RowShapeContainer : ShapeContainer
+    {
+        internal DrawingShape CellRecord;
+        internal EscherReader TextRecord;
+        internal AnchoredObject RowRecord;
+        internal DrawingPointAnchor NoteRecord;
+
+        internal RowShapeContainer(RecordHeader2 id, DrawingParts data, WorksheetParts owner, ShapeContainer parent) : base(id, data, owner, parent)
+        {
+        }
+
+        private bool IsSkipped()
+        {
+            ObjectRecord2 Client = this.GetChild<ObjectRecord2>();
+            if (Client == null || Client.epi == null) return false;
+            return Client.epi.__n10b29f592d32eab5867f30fe();
+        }
+
+        internal override void WriteTo(IBinaryWriter syncInfo, RecordWriteContext sstFile, ShapeContext formulaDumper)
+        {
+            if (IsSkipped()) return;
+            base.WriteTo(syncInfo, sstFile, formulaDumper);
+        }
+
+        internal override void ShiftPosition(ref int index, ref int maxUsed, ref int numObjects, ShapeContext dumper, int picIndex, int oldPicIndex)
+        {
+            if (IsSkipped()) return;
+            base.ShiftPosition(ref index, ref maxUsed, ref numObjects, dumper, picIndex, oldPicIndex);
+        }
+
+        internal override long GetDataSize()
+        {
+            if (IsSkipped()) return 0;
+            return base.GetDataSize();
+        }
+
+        internal int Row
+        {
+            get
+            {
+                if (RowRecord == null) return 0;
+                return RowRecord.hpy;
+            }
+        }
+
+    }
+}

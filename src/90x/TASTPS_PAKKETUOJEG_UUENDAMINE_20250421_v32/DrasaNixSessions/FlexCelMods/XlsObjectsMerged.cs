@@ -1,0 +1,302 @@
+namespace XlsRecords
+{
+    using System;
+    using FlexCel.Core;
+    using FlexCel.XlsAdapter;
+
+    internal class ShapeContainer : EscherRecord
+    {
+        internal ObjectList2 Children;
+
+        internal ShapeContainer(RecordHeader2 id, DrawingParts data, WorksheetParts owner, ShapeContainer parent) : base(id, data, owner, parent)
+        {
+            InitChildren();
+        }
+
+        private void InitChildren()
+        {
+            Children = new ObjectList2();
+        }
+
+        internal override void Release()
+        {
+            base.Release();
+            Children.DisposeAll();
+        }
+
+        protected override EscherRecord CloneRecord(int recPos, int recSize, WorksheetParts newOwner, DrawingParts newData, ObjectLinkInfo links)
+        {
+            ShapeContainer Result = (ShapeContainer)base.CloneRecord(recPos, recSize, newOwner, newData, links);
+            Result.InitChildren();
+            Result.Children.CopyFrom(recPos, recSize, Children, newOwner, newData, links);
+            return Result;
+        }
+
+        internal ObjectList2 GetChildren()
+        {
+            return Children;
+        }
+
+        internal override void ReadRecord(ref BiffRecord2 stm, ref int filepos, bool copy, bool isFirstRecord)
+        {
+            int StreamSize = stm.__n9bc70c9e6c86c30ab2c6c649();
+            RecordHeader2 tmp = new RecordHeader2();
+
+           if (filepos > StreamSize) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
+
+            while (!__nf1d00deb86a6c196226321f6() && filepos < StreamSize)
+            {
+                if (stm.ene == null && filepos == stm.enc.Length)
+                    return; // must allow empty continue blocks.
+
+                if (Children.Count == 0 || LastChild().__nf1d00deb86a6c196226321f6())
+                {
+                    ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, tmp.Data);
+                    if (EscherRecord.eom(tmp.GetRecordType()))
+                    {
+                        switch ((ErrorCode)tmp.Id)
+                        {
+                            case ErrorCode.ESCHERBSTORECONTAINER:
+                                Children.Add(new BlipStoreContainer(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERSPGRCONTAINER:
+                                Children.Add(new ActiveShapeHolder(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERSPCONTAINER:
+                                Children.Add(new RowShapeContainer(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERSOLVERCONTAINER:
+                                Children.Add(new SolverContainer(tmp, enz, eny, this));
+                                break;
+                            default:
+                                Children.Add(new ShapeContainer(tmp, enz, eny, this));
+                                break;
+                        }
+                    }
+                    else
+                    {
+                        switch ((ErrorCode)tmp.Id)
+                        {
+                            case ErrorCode.ESCHERCLIENTDATA:
+                                Children.Add(new ObjectRecord2(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERCLIENTTEXTBOX:
+                                Children.Add(new CellFormat(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERCLIENTANCHOR:
+                                if (copy)
+                                    Children.Add(new HeaderFooterRecord(tmp, enz, eny, this));
+                                else
+                                    Children.Add(new ClientAnchorRecord2(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERCHILDANCHOR:
+                                Children.Add(new DrawingPointAnchor(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERBSE:
+                                Children.Add(new BlipRecord(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERDG:
+                                Children.Add(new DrawingGroupRecord(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERDGG:
+                                Children.Add(new DrawingGroupIdTable(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERSP:
+                                Children.Add(new DrawingShape(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERSPGR:
+                                Children.Add(new ClientAnchorRecord(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHEROPT:
+                                EscherReader SpgrContainer = new EscherReader(tmp, enz, eny, this);
+                                Children.Add(SpgrContainer);
+                                SpgrContainer.hsz();
+                                break;
+                            case ErrorCode.ESCHERSPLITMENUCOLORS:
+                                Children.Add(new DefaultShapeRecord(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERCONNECTORRULE:
+                                Children.Add(new ShapeRecordDx(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERALIGNRULE:
+                                Children.Add(new ShapeRecordDy(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERARCRULE:
+                                Children.Add(new ShapeRecordDz(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERCALLOUTRULE:
+                                Children.Add(new ShapeRecordEa(tmp, enz, eny, this));
+                                break;
+                            case ErrorCode.ESCHERTEXTBOX:
+                            case ErrorCode.ESCHERANCHOR:
+                            case ErrorCode.ESCHERCLIENTRULE:
+                            case ErrorCode.ESCHERCLSID:
+                            default:
+                                Children.Add(new GenericShapeRecord(tmp, enz, eny, this));
+                                break;
+                        }
+                    }
+                }
+
+                LastChild().ReadRecord(ref stm, ref filepos, copy, isFirstRecord);
+                if (LastChild().__nf1d00deb86a6c196226321f6())
+                {
+                    eod += (int)LastChild().GetDataSize();
+                    LastChild().__ne0f4237f1517f9a453c89047();
+                }
+            }
+        }
+
+        internal override void WriteTo(IBinaryWriter syncInfo, RecordWriteContext sstFile, ShapeContext formulaDumper)
+        {
+            base.WriteTo(syncInfo, sstFile, formulaDumper);
+
+            Children.WriteAll(syncInfo, sstFile, formulaDumper);
+        }
+
+        internal override long GetDataSize()
+        {
+            return base.GetDataSize() + Children.GetTotalSize();
+        }
+
+        internal override bool TryReadNext(ref WrapKind drawingCanvas)
+        {
+            if (Children.Count == 0)
+                return false;
+            return LastChild().TryReadNext(ref drawingCanvas);
+        }
+
+        internal override void ApplyProperties(ShapeProperties retDir, bool printSheet)
+        {
+            LastChild().ApplyProperties(retDir, printSheet);
+        }
+
+        internal EscherRecord LastChild()
+        {
+            if (Children.Count == 0)
+                ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
+
+            return Children[Children.Count - 1];
+        }
+
+        internal override void ShiftPosition(ref int index, ref int maxUsed, ref int numObjects, ShapeContext dumper, int picIndex, int oldPicIndex)
+        {
+            base.ShiftPosition(ref index, ref maxUsed, ref numObjects, dumper, picIndex, oldPicIndex);
+            for (int i = 0; i < Children.Count; i++)
+            {
+                Children[i].ShiftPosition(ref index, ref maxUsed, ref numObjects, dumper, picIndex, oldPicIndex);
+            }
+        }
+
+        internal override void ApplyRange(TXlsCellRange rangeToMove, int rowMove, int colMove, ObjectLinkInfo fmla, bool delete)
+        {
+            base.ApplyRange(rangeToMove, rowMove, colMove, fmla, delete);
+            for (int i = 0; i < Children.Count; i++)
+            {
+                Children[i].ApplyRange(rangeToMove, rowMove, colMove, fmla, delete);
+            }
+        }
+
+        internal override void ClearRange(TXlsCellRange rangeToMove, int rowMove, int colMove, ObjectLinkInfo fmla)
+        {
+            base.ClearRange(rangeToMove, rowMove, colMove, fmla);
+            for (int i = 0; i < Children.Count; i++)
+            {
+                Children[i].ClearRange(rangeToMove, rowMove, colMove, fmla);
+            }
+        }
+
+        internal override T0 GetChild<T0>()
+        {
+            for (int i = 0; i < Children.Count; i++)
+            {
+                T0 Result = Children[i] as T0;
+                if (Result != null) return Result;
+            }
+
+            return default(T0);
+        }
+
+        internal static ShapeContainer ResolveCellGroup(WorksheetParts dg, int pageIndex, string objPath)
+        {           
+            string error = objPath;
+
+            if (objPath != null)
+            {
+                if (objPath.StartsWith("\\", StringComparison.InvariantCulture))
+                {
+                    ParsePageIndex(ref pageIndex, ref objPath);
+                }
+                else if (objPath.StartsWith("@", StringComparison.InvariantCulture))
+                {
+                    EscherReader Result = dg.seriesInfo.hpp(objPath.Substring(1));
+                    if (Result == null) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, error);
+                    return Result.__nc93c93c4652c5bf1f32c30ab();
+                }
+                else if (objPath.StartsWith("|", StringComparison.InvariantCulture))
+                {
+                    EscherReader Result = dg.seriesInfo.hpq(objPath.Substring(1));
+                    if (Result == null) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, error);
+                    return Result.__nc93c93c4652c5bf1f32c30ab();
+                }
+            }
+
+            if (pageIndex < 0 || pageIndex >= dg.axisInfo.Count) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, error);
+            ShapeContainer sheetRoot = dg.axisInfo.hpw(pageIndex).eon() as ShapeContainer;
+            if (sheetRoot == null) return null;
+
+            return sheetRoot.ResolvePath(objPath) as ShapeContainer;
+        }
+
+        private static void ParsePageIndex(ref int pageIndex, ref string objPath)
+        {
+            objPath = objPath.Substring(1);
+            int i = objPath.IndexOf("\\");
+            if (i >= 0)
+            {
+                string index = objPath.Substring(0, i);
+                if (!Support.RuntimeCompat.TryParseInt(index, out pageIndex))
+                    pageIndex = -1;
+                pageIndex = pageIndex - 1;
+                objPath = objPath.Substring(i + 1);
+            }
+            else
+            {
+                if (!Support.RuntimeCompat.TryParseInt(objPath, out pageIndex))
+                    pageIndex = -1;
+                pageIndex = pageIndex - 1;
+                objPath = null;
+            }
+        }
+
+
+        internal EscherRecord ResolvePath(string objPath)
+        {
+            return ResolvePath(objPath, objPath);
+        }
+
+        private EscherRecord ResolvePath(string objPath, string fullObjPath)
+        {
+            if (objPath == null || objPath.Length == 0) return this;
+
+            int index = objPath.IndexOf("\\");
+            string txtIndex = objPath;
+            string restPath = null;
+            if (index >= 0)
+            {
+                txtIndex = objPath.Substring(0, index);
+                restPath = objPath.Substring(index + 1);
+            }
+
+            int idx;
+            if (!Support.RuntimeCompat.TryParseInt(txtIndex, out idx)) idx = -1;
+
+            if (idx < 0 || idx >= GetChildren().Count) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, fullObjPath);
+
+            ShapeContainer Result = GetChildren()[idx] as ShapeContainer;
+            if (Result == null) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, fullObjPath);
+
+            return Result.ResolvePath(restPath, fullObjPath);
+        }
+    }
+}

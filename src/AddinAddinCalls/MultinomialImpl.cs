@@ -1,0 +1,34 @@
+using System;
+using System.Data.SqlClient;
+using System.Web;
+using Veldabex.Web.SPA;
+using Veldabex.Web.Reports.Shell;
+using FlexCel.Core;
+using FlexCel.Report;
+using Veldabex.ConfigurationSections;
+
+
+namespace FlexCel.AddinFunctions
+{
+	/// <summary>
+	/// Calculates the Multinomial of a set of numbers
+	/// </summary>
+	public class MultinomialImpl : TUserDefinedFunction
+	{
+		public MultinomialImpl(): base("MULTINOMIAL")
+		{
+		}
+
+		override public object Evaluate(TUdfEventArgs arguments, Object[] parameters)
+		{
+			TFlxFormulaErrorValue err;
+			if (!CheckParameters(parameters, -1, out err)) return err;
+			if (parameters.Length == 0) return TFlxFormulaErrorValue.ErrNA;
+
+			Aggregators.MultinomialAggregator ret = new Aggregators.MultinomialAggregator();
+			if (!TryGetDoubleList(arguments.Xls, parameters, 0, -1, ret, out err)) return err;
+			return ret.Value;
+		}
+	}
+
+}

@@ -1,0 +1,55 @@
+using System;
+using XlsRecords;
+using Support;
+using FlexCel.Core;
+using FlexCel.Render;
+
+namespace XlsRecords;
+internal partial class SheetViewInfo : EncodedRecord
+{
+  #region Properties
+
+  internal int GetFlagsField() => enf(8);
+  internal void SetFlagsField(int value) => enh(8, value);
+
+  #endregion
+
+  internal override BiffRecord CopyTo(RecordContext destFile, ObjectLinkInfo destCopyOptions)
+  {
+    SheetViewInfo res = (SheetViewInfo)base.CopyTo(destFile, destCopyOptions);
+
+    WorkbookModel workbook = destCopyOptions.dfh;
+    if (workbook == null)
+      workbook = ouu;
+
+    res.CopyFont(ouu, workbook, destCopyOptions);
+
+    ouu = workbook;
+    return res;
+  }
+
+  #region Private Methods
+
+  private void CopyFont(WorkbookModel sourceWorkbook, WorkbookModel destWorkbook, ObjectLinkInfo destCopyOptions)
+  {
+    int idxToCopy = GetFlagsField();
+
+    //Default font
+    if (idxToCopy == 4)
+      idxToCopy = 0;
+
+    //If 4 was here, it was removed, too.
+    if (idxToCopy > 4)
+      idxToCopy--;
+
+    if (idxToCopy < 0 || idxToCopy >= sourceWorkbook.GetFonts().get_Count())
+      idxToCopy = 0;
+
+    FontEntry newFont = (FontEntry)BiffRecord.Clone(sourceWorkbook.GetFonts()[idxToCopy], destCopyOptions);
+    newFont.isIndexed = false;
+    SetFlagsField(destWorkbook.GetFonts().AddAndGetIndex(newFont));
+    sourceWorkbook.GetFonts()[idxToCopy].fontIndex = GetFlagsField();
+  }
+
+  #endregion
+}

@@ -1,0 +1,69 @@
+using System;
+
+namespace XlsRecords
+{
+    internal class BlankCell : CellRecord
+    {
+        internal BlankCell(int id, byte[] data, SharedStringTable2 strings) : base(id, data, strings)
+        {
+        }
+
+		internal BlankCell(int column, int xf) : base(513, column, xf)
+		{
+		}
+
+        internal override bool IsContiguousWith(CellRecord other, int lastColumn)
+        {
+			BlankCell next = other as BlankCell; return next != null && next.hdy == this.hdy + 1 && (next.hdy <= lastColumn);
+        }
+
+        internal override void WriteMulBlank(IBinaryWriter writer, RecordWriteContext context, int row, int totalSize)
+        {
+			writer.WriteKeyedPair(190, (UInt16)(totalSize - 4));
+			writer.WriteUInt32((UInt16)row + ((uint)(UInt16)this.hdy << 16));
+			writer.WriteUInt16(context.mlv(this.hgm));
+        }
+
+        internal override void WriteColumnIndex(IBinaryWriter writer, RecordWriteContext context)
+        {
+			
+			writer.WriteUInt16(context.mlv(this.hgm));
+        }
+
+        internal override void WriteXfIndex(IBinaryWriter writer, RecordWriteContext context)
+        {
+			writer.WriteUInt16(context.mlv(this.hgm));
+			writer.WriteUInt16((UInt16)this.hdy);
+        }
+
+        internal override int __na5d94a76290fcec4451d19c6()
+        {
+            return GetRecordSize();
+        }
+
+        internal override int GetHeaderSize()
+        {
+            return 2;
+        }
+
+        internal override int GetTrailerSize()
+        {
+		  return 4;
+        }
+
+        internal override void WriteBiffRecord(BiffWriter writer, int row, WorkbookHelper workbook)
+        {
+            base.WriteBiffRecord(writer, row, workbook);
+            if (!__n8288f45fb9841b4543a8ab9f(row)) return;
+
+            writer.WriteByteValue(0x1);
+			writer.WriteUInt16((UInt16)row);
+			writer.WriteByteValue((Byte)this.hdy);
+			writer.WriteUInt16(workbook.ClampSheetIndex(this.hgm));
+        }
+
+        internal override void WriteXml(ZipPackageWriter writer, int row, ChartFormatting formatting, bool extra)
+        {
+        }
+    }
+}

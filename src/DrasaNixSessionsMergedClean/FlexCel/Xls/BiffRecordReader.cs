@@ -1,0 +1,538 @@
+using System;
+
+using FlexCel.Core;
+using System.Text;
+using FlexCel.XlsAdapter;
+using FlexCel.Render;
+
+using FlexCel.Drawing;
+
+namespace XlsRecords
+{
+	///<summary>
+	///Reads the records of a Biff8 file.
+	///</summary>
+	internal sealed partial class BiffRecordReader : SheetWriterBase
+	{
+		#region Constructors
+
+		internal BiffRecordReader(CompoundFileStream stream, SharedStringTable2 cfbStorage, SharedStringTable sharedStrings, FlexCel.Core.IFlexCelFontList fonts, wr nameList, wt fileRefList, PasswordHolder pictureReader,
+			FlexCel.Core.TXlsBiffVersion biffVersion, NamedRangeList absoluteTabSheet, VirtualCellReader biffReader, Support.FormulaOptions waterReadWrite):base(sharedStrings, fonts, pictureReader, biffVersion, cfbStorage, absoluteTabSheet, biffReader, waterReadWrite)
+		{
+			this.stream = stream;
+			documentInfo = nameList;
+			formatInfo = fileRefList;
+		}
+
+		#endregion
+
+		#region Private Methods
+
+		internal override void FinishSheet()
+		{
+			stream.WriteStreamData(writeState.Data, writeState.Len);
+		}
+
+		internal override void SeekToSheetPart(int sheetIndex, WorkbookModel workbook)
+		{
+			long sheetPos = workbook.mfm().mcd()[sheetIndex].kol();
+			stream.PadTo(sheetPos);
+		}
+
+		public override Support.ProtectionKind RecordFormat
+		{
+			get
+			{
+				return Support.ProtectionKind.Default;
+			}
+		}
+
+		internal override bool HasNextRecord
+		{
+			get
+			{
+				return stream.IsAtEnd(3);
+			}
+		}
+
+		internal void ReadContinuedRecords(BiffRecord parent)
+		{
+
+			BiffRecord cont1 = parent;
+			do
+			{
+				int recordId = writeState.Id;
+				byte[] data1 = new byte[writeState.Size];
+				stream.WriteStreamData(data1, data1.Length);
+
+				if (recordWriter.passwordStore != null && recordId != 2057 /*biffBof*/ && recordId != 225/*biffInterfaceHdr*/)
+				{
+					data1 = recordWriter.passwordStore.__nbbfddfe752310a1bdbd1d0d2(data1, stream.Position - data1.Length, 0, data1.Length, data1.Length);
+				}
+				RawRecord rec1 = new RawRecord(recordId, data1);
+
+				if (cont1 != null)
+				{
+					cont1.SetContinuation(rec1);
+					cont1 = rec1;
+				}
+
+				if (!HasNextRecord)
+				{
+					stream.WriteStreamData(writeState.Data, writeState.Len);
+				}
+				else
+				{
+					writeState.Id = 10;
+					writeState.mlx(0);
+				}
+
+			} while (writeState.Id == 60 || writeState.Id == 2066 || writeState.Id == 2165 || writeState.Id == 2175 || writeState.Id == 1084 || writeState.Id == 2207);
+		}
+
+		internal override BiffRecord CreateRecord()
+		{
+			int recordId = writeState.Id;
+			byte[] data1 = new byte[writeState.Size];
+			stream.WriteStreamData(data1, data1.Length);
+
+			BiffRecord res = null;
+
+			if (recordWriter.passwordStore != null && recordId != 2057 /*biffBof*/ && recordId != 225/*biffInterfaceHdr*/)
+			{
+				data1 = recordWriter.passwordStore.__nbbfddfe752310a1bdbd1d0d2(data1, stream.Position - data1.Length, 0, data1.Length, data1.Length);
+			}
+
+			switch (recordId)
+			{
+				case 10: res = new afa(recordId, data1); break;
+				case 2057/*biffBof*/: res = new aez(recordId, data1); break;
+				default: res = new BiffRecord2(recordId, data1); break;
+			}
+
+
+			if (!HasNextRecord)
+			{
+				stream.WriteStreamData(writeState.Data, writeState.Len);
+			}
+			else
+			{
+				writeState.Id = 10;
+				writeState.mlx(0);
+			}
+			return res;
+		}
+
+		internal override BiffRecord ReadRecordWithType(out int firstWord, bool fix)
+		{
+			int recordId = writeState.Id;
+			byte[] data1 = new byte[writeState.Size];
+			stream.WriteStreamData(data1, data1.Length);
+
+			if (recordWriter.passwordStore != null && recordId != 2057 /*biffBof*/ && recordId != 225/*biffInterfaceHdr*/)
+			{
+				long sheetPos = 0;
+				if (recordId == 133/*biffBoundSheet*/)
+				{
+					sheetPos = ByteBufferHelper.ReadUInt32(data1, 0);
+				}
+				data1 = recordWriter.passwordStore.__nbbfddfe752310a1bdbd1d0d2(data1, stream.Position - data1.Length, 0, data1.Length, data1.Length);
+				if (recordId == 133/*biffBoundSheet*/)
+				{
+					ByteBufferHelper.WriteUInt32(data1, 0, sheetPos);
+				}
+			}
+
+			if (data1.Length > 2) firstWord = System.BitConverter.ToUInt16(data1, 0); else firstWord = 0;
+			BiffRecord rec = null;
+			switch (recordId)
+			{
+				case 6: rec = FormulaRecord.Read(formats, recordId, data1, xfTable, sharedStrings); break;
+				case 10: rec = new afa(recordId, data1); break;
+				case 12: rec = new ame(recordId, data1); break;
+				case 13: rec = new amd(recordId, data1); break;
+				case 14: rec = new aln(recordId, data1); break;
+				case 15: rec = new amb(recordId, data1); break;
+				case 16: rec = new amf(recordId, data1); break;
+				case 17: rec = new amc(recordId, data1); break;
+				case 18: rec = new ProtectRecord(recordId, data1); break;
+				case 19: rec = new PasswordRecord(recordId, data1); break;
+				case 20: rec = new ako(recordId, data1); break;
+				case 21: rec = new akp(recordId, data1); break;
+				case 23: rec = new ExternSheetRecord(recordId, data1); break;
+				case 24: rec = NameRecord.FromBytes(formats, recordId, data1, sharedStrings); break;
+				case 25: rec = new WindowProtectRecord(recordId, data1); break;
+				case 26: rec = new VerticalPageBreaks(recordId, data1); break;
+				case 27: rec = new HorizontalPageBreaks(recordId, data1); break;
+				case 28: rec = new CommentShape(recordId, data1); break;
+				case 29: rec = new PaneRecord2(recordId, data1); break;
+				case 33:
+				case 545/*biffArray*/:
+					rec = ArrayFormulaRecord.FromBytes(formats, recordId, data1, sharedStrings); break;
+				case 34: rec = new alk(recordId, data1); break;
+				case 35:
+				case 547:
+					rec = new DefinedNameRecord(recordId, data1); break;
+				case 38: rec = new akv(recordId, data1); break;
+				case 39: rec = new akw(recordId, data1); break;
+				case 40: rec = new akx(recordId, data1); break;
+				case 41: rec = new aky(recordId, data1); break;
+				case 42: rec = new alb(recordId, data1); break;
+				case 43: rec = new aks(recordId, data1); break;
+				case 47/*biffFilePass*/:
+					FilePassRecord filePass = new FilePassRecord(recordId, data1, false);
+					recordWriter.passwordStore = filePass.CreateCrypto(recordWriter.password);
+					rec = null;
+					if (!recordWriter.passwordStore.__n8d943ab054594c5cba2e3037(recordWriter.password) && recordWriter.AssignedOnPassword())
+					{
+						FlexCel.Core.OnPasswordEventArgs passwordArgs = new FlexCel.Core.OnPasswordEventArgs(recordWriter.Xls);
+						recordWriter.RaisePassword(passwordArgs);
+						recordWriter.password = passwordArgs.Password;
+						recordWriter.passwordStore = filePass.CreateCrypto(recordWriter.password);
+					}
+					if (!recordWriter.passwordStore.__n8d943ab054594c5cba2e3037(recordWriter.password))
+					{
+						ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidPassword);
+					}
+					break;
+				case 49: rec = new FontEntry(recordId, data1, (System.Text.Encoding)null); break;
+				case 51: rec = new amx(recordId, data1); break;
+				case 60/*biffContinue*/: rec = new RawRecord(recordId, data1); break;
+				case 61: rec = new WindowRecord(recordId, data1); break;
+				case 64: rec = new alm(recordId, data1); break;
+				case 65: rec = new PaneRecord(recordId, data1); break;
+				case 66: rec = new alj(recordId, data1); break;
+				case 77: rec = new ala(recordId, data1); break;
+				case 80: rec = new amy(recordId, data1); break;
+				case 81: rec = new anb(recordId, data1); break;
+				case 82: rec = new amz(recordId, data1); break;
+				case 85: rec = new DefaultColumnWidthRecord(recordId, data1); break;
+				case 91: rec = new FileSharingRecord(recordId, data1); break;
+				case 92: rec = new SheetNameRecord(recordId, data1); break;
+				case 93: rec = new ObjectRecordList(recordId, data1, formats, sharedStrings); break;
+				case 95: rec = new amg(recordId, data1); break;
+				case 96: rec = new afb(recordId, data1); break;
+				case 97: rec = new anq(recordId, data1); break;
+				case 99: rec = new ObjectProtectRecord(recordId, data1); break;
+				case 125: rec = new ColumnInfoRecord(recordId, data1, xfTable); break;
+				case 128: rec = new SheetFormatRecord(recordId, data1); break;
+				case 129: rec = new alf(recordId, data1); break;
+				case 130: rec = new amh(recordId, data1); break;
+				case 131: rec = new alc(recordId, data1); break;
+				case 132: rec = new ald(recordId, data1); break;
+				case 133/*biffBoundSheet*/: rec = new SheetInfo(recordId, data1); break;
+				case 134: rec = new WriteProtectRecord(recordId, data1); break;
+				case 140: rec = new ali(recordId, data1); break;
+				case 141: rec = new ama(recordId, data1); break;
+				case 144: rec = new amq(recordId, data1); break;
+				case 146: rec = new dn(recordId, data1); break;
+				case 151: rec = new ami(recordId, data1); break;
+				case 152: rec = new amj(recordId, data1); break;
+				case 153: rec = new DefaultRowHeightRecord(recordId, data1); break;
+				case 154:
+				case 156:
+				case 2200:
+					rec = new afq(recordId, data1); break;
+				case 155: rec = new amv(recordId, data1); break;
+				case 157: rec = new alg(recordId, data1); break;
+				case 158: rec = new alh(recordId, data1); break;
+				case 160: rec = new ZoomRecord(recordId, data1); break;
+				case 161: rec = new akz(recordId, data1); break;
+				case 174: rec = new amn(recordId, data1); break;
+				case 175: rec = new amo(recordId, data1); break;
+				case 176: rec = new ChartTextLinkRecord(recordId, data1); break;
+				case 184: rec = new afr(recordId, data1); break;
+				case 185: rec = new afs(recordId, data1); break;
+				case 189: rec = new RkCellBlockReader(recordId, data1, xfTable); break;
+				case 190: rec = new BlankCellBlockReader(recordId, data1, xfTable); break;
+				case 205:
+				case 208:
+				case 209:
+				case 210:
+				case 213:
+				case 220:
+				case 227:
+				case 2148:
+				case 2177:
+					rec = new ChartAxisRecord(recordId, data1); break;
+				case 177:
+				case 178:
+				case 180:
+				case 181:
+				case 182:
+				case 197:
+				case 240:
+				case 241:
+				case 242:
+				case 244:
+				case 245:
+				case 247:
+				case 251:
+				case 256:
+				case 2050:
+				case 2051:
+				case 2052:
+				case 2053:
+				case 2058:
+				case 2060:
+				case 2061:
+				case 2062:
+				case 2063:
+				case 2064:
+					rec = new ChartSeriesRecord2(recordId, data1); break;
+				case 211: rec = new afh(recordId, data1); break;
+				case 214: rec = new RichTextCell(recordId, data1, xfTable); break;
+				case 218: rec = new als(recordId, data1); break;
+				case 221: rec = new ScenarioProtectRecord(recordId, data1); break;
+				case 222: rec = new afm(recordId, data1); break;
+				case 224: 
+					rec = new XfRecord(recordId, data1, documentInfo, formatInfo, xfTable);
+					ChecksumRecord.UpdateCrc(data1, ref Position);
+					RecordSize++;
+					break;
+				case 225/*biffInterfaceHdr*/: rec = new afc(recordId, data1); break;
+				case 226: rec = new afd(recordId, data1); break;
+				case 229: rec = new agb(recordId, data1); break;
+				case 233: rec = new aml(recordId, data1); break;
+				case 235: rec = new acc(recordId, data1); break;
+				case 236: rec = new ace(recordId, data1); break;
+				case 239: rec = new amu(recordId, data1); break;
+				case 252: rec = new SstRecord(recordId, data1); break;
+				case 253: rec = new SharedStringCell(recordId, data1, config, FontList, xfTable); break;
+				case 89:
+				case 90:
+				case 215:
+				case 237:
+				case 255:
+				case 450:
+				case 523:
+				case 4192:
+				case 4200:
+					rec = null; break;
+				case 317: rec = new afw(recordId, data1); break;
+				case 319: rec = new ams(recordId, data1); break;
+				case 351: rec = new amt(recordId, data1); break;
+				case 352: rec = new alp(recordId, data1); break;
+				case 353: rec = new afl(); break;
+				case 425: rec = new aft(recordId, data1); break;
+				case 426: rec = new anj(recordId, data1); break;
+				case 427: rec = new ank(recordId, data1); break;
+				case 429: rec = new anc(recordId, data1); break;
+				case 430: rec = new ExternalBookRecord(recordId, data1); break;
+				case 431: rec = new ProtectionRevisionRecord(recordId, data1); break;
+				case 432: rec = new ajt(recordId, data1); break;
+				case 433: rec = ConditionalFormat.Create(formats, recordId, data1, sharedStrings); break;
+				case 434: rec = new agc(recordId, data1); break;
+				case 437: rec = new ana(recordId, data1); break;
+				case 438: rec = new afe(recordId, data1); break;
+				case 439: rec = new alo(recordId, data1); break;
+				case 440: rec = HyperLinkReader.dms(recordId, data1); break;
+				case 441: rec = new afp(recordId, data1); break;
+				case 442: rec = new afg(recordId, data1); break;
+				case 444: rec = new PasswordRecordV2(recordId, data1); break;
+				case 445: rec = new afi(recordId, data1); break;
+				case 446: rec = new agd(recordId, data1); break;
+				case 448: rec = new afj(recordId, data1); break;
+				case 449: rec = new afn(recordId, data1); break;
+				case 512: rec = new DimensionsRecord(recordId, data1); break;
+				case 513: rec = new BlankCell(recordId, data1, xfTable); break;
+				case 515: rec = new NumberCell(recordId, data1, xfTable); break;
+				case 516: rec = new InlineStringCell(recordId, data1, xfTable); break;
+				case 517: rec = new BoolErrCell(recordId, data1, xfTable); break;
+				case 519/*biffString*/: rec = new StringRecord(recordId, data1); break;
+				case 520: rec = new RowRecord(recordId, data1, xfTable); break;
+				case 549: rec = new akl(recordId, data1); break;
+				case 566/*biffTable*/: rec = RangeShiftRecord.FromBytes(recordId, data1); break;
+				case 574: rec = new SheetWindowRecord(recordId, data1); break;
+				case 638: rec = new RkCell(recordId, data1, xfTable); break;
+				case 2057/*biffBof*/: rec = new aez(recordId, data1); break;
+				case 1030: rec = FormulaRecord.ReadFormula(formats, data1, xfTable, sharedStrings); break;
+				case 1212: rec = new SharedFormulaRecord(recordId, data1); break;
+				case 2150: rec = fix ? (BiffRecord)new ExternNameFormulaToken(recordId, data1) : (BiffRecord)new ChartReferenceToken(recordId, data1); break;
+				case 2146: rec = new age(recordId, data1); break;
+				case 2173: rec = new ExtendedFormatRecord(data1); break;
+				case 2172: rec = new ChecksumRecord(data1); break;
+				case 2198: rec = new ThemeRecord(data1); break;
+				case 2189: rec = new FormulaEntryRecord(recordId, data1); break;
+				case 2191: rec = new ShapeRecord2(recordId, data1); break;
+				case 2190: rec = new ShapeTextRecord(recordId, data1); break;
+				case 2192: rec = new ShapeDataRecord(recordId, data1); break;
+				case 1054: rec = new wp(recordId, data1); break;
+				case 4188: rec = new dq(recordId, data1); break;
+				case 2128: rec = new ann(recordId, data1); break;
+				case 659: rec = new wm(recordId, data1, xfTable, (System.Text.Encoding)null); break;
+				case 2194: rec = new wo(recordId, data1); break;
+				case 2196: rec = new TextPairRecord(recordId, data1); break;
+				case 2048: rec = bd.dnv(recordId, data1); break;
+				case 2204: rec = new akq(recordId, data1); break;
+				case 2174: rec = new ani(recordId, data1); break;
+				case 2136: rec = new ChartTitleRecord(recordId, data1); break;
+				case 2137: rec = new ChartLegendRecord(recordId, data1); break;
+				case 4168: rec = new ChartLabelRecord(recordId, data1); break;
+				case 4097: rec = new anl(recordId, data1); break;
+				case 2206: rec = new anm(recordId, data1); break;
+				case 2151: rec = ShapeRecord.Create(recordId, data1); break;
+				case 2202: rec = new alt(recordId, data1); break;
+				case 2211: rec = new alu(recordId, data1); break;
+				case 2049: rec = new afo(recordId, data1); break;
+				case 2059: rec = new afy(recordId, data1); break;
+				case 2147: rec = new afz(recordId, data1); break;
+				case 2149: rec = new aly(recordId, data1); break;
+				case 2180:
+				case 2181:
+				case 2182:
+				case 2183:
+				case 2184:
+				case 2185:
+				case 2186:
+					rec = new afu(recordId, data1); break;
+				case 2067: rec = new afv(recordId, data1); break;
+				case 2166: rec = new afx(recordId, data1); break;
+				case 2203: rec = new alv(recordId, data1); break;
+				case 2188: rec = new alw(recordId, data1); break;
+				case 2199: rec = new alx(recordId, data1); break;
+				case 2187: rec = new amk(recordId, data1); break;
+				case 1048:
+				case 1084:
+					rec = new amm(recordId, data1); break;
+				case 2197: rec = new amp(recordId, data1); break;
+				case 2164: rec = new amr(recordId, data1); break;
+				case 2152: rec = new ane(recordId, data1); break;
+				case 2162:
+				case 2168:
+					rec = new anf(recordId, data1); break;
+				case 2161: rec = new ang(recordId, data1); break;
+				case 2167: rec = new anh(recordId, data1); break;
+				case 4197: rec = new anp(recordId, data1); break;
+
+				//Charts:
+				case 4147: rec = new SharedFormulaRecord2(recordId, data1); break;
+				case 4148: rec = new ArrayFormulaRecord2(recordId, data1); break;
+				case 4177: rec = FormulaRecord2.FromRecord(formats, recordId, data1, sharedStrings); break;
+				case 4098: rec = new ChartObjectRecord(recordId, data1); break;
+				case 4146: rec = new FrameRecord(recordId, data1); break;
+				case 4196: rec = new LongPairRecord(recordId, data1); break;
+				case 4099: rec = new ChartSeriesRecord(recordId, data1); break;
+				case 4132: rec = new IndexRecord(recordId, data1); break;
+				case 4133: rec = new TextRecord(recordId, data1); break;
+				case 4109: rec = new ChartStringRecord(recordId, data1); break;
+				case 4175: rec = new LabelPositionRecord(recordId, data1); break;
+				case 4125: rec = new FlagsRecord(recordId, data1); break;
+				case 4194: rec = new AxisScaleRecord(recordId, data1); break;
+				case 4127: rec = new AxisValuesRecord(recordId, data1); break;
+				case 4161: rec = new ObjectAnchorRecord(recordId, data1); break;
+				case 4116: rec = new ChartGroupRecord(recordId, data1); break;
+				case 4117: rec = new DataRangeRecord(recordId, data1); break;
+				case 4163: rec = new LegendEntryRecord(recordId, data1); break;
+				case 4102: rec = new DataPointRecord(recordId, data1); break;
+				case 4164: rec = new ChartPlotRecord(recordId, data1); break;
+				case 4135: rec = new SeriesLinkRecord(recordId, data1); break;
+				case 4176: rec = new RichTextRunsRecord(recordId, data1); break;
+				case 2155: rec = new DataLabelFlagsRecord(recordId, data1); break;
+				case 4149: rec = new SpacerRecord(recordId, data1); break;
+				case 4106: rec = new AreaFormatRecord(recordId, data1); break;
+				case 4103: rec = new LineFormatRecord(recordId, data1); break;
+				case 4107: rec = new CategoryRecord(recordId, data1); break;
+				case 4105: rec = new MarkerRecord(recordId, data1); break;
+				case 4189: rec = new ValueCountRecord(recordId, data1); break;
+				case 4198: rec = new ShapeOptionsRecord(recordId, data1); break;
+				case 4134: rec = new FontRecord(recordId, data1); break;
+				case 4174: rec = new NumberFormatRecord(recordId, data1); break;
+				case 4126: rec = new TextFormatRecord(recordId, data1); break;
+				case 4128: rec = new AxisTickRecord(recordId, data1); break;
+				case 4122: rec = new GroupingRecord(recordId, data1); break;
+				case 4119: rec = new BarOverlapRecord(recordId, data1); break;
+				case 4120: rec = new ExplosionRecord(recordId, data1); break;
+				case 4121: rec = new PieGroupRecord(recordId, data1); break;
+				case 4158: rec = new RadarRecord(recordId, data1); break;
+				case 4123: rec = new BubbleRecord(recordId, data1); break;
+				case 4159: rec = new ScatterRecord(recordId, data1); break;
+				case 4157: rec = new BarGroupRecord(recordId, data1); break;
+				case 4124: rec = new AxisPlacementRecord(recordId, data1); break;
+				case 4108: rec = new BlankRecord(recordId, data1); break;
+				case 4129: rec = new GroupIndexRecord(recordId, data1); break;
+
+
+				default:
+					if (recordId > 0x1000)
+					{
+						rec = new EncodedRecord(recordId, data1);
+					}
+					else
+					{
+						rec = new BiffRecord2(recordId, data1);
+					}
+					break;
+			}
+
+			if (!HasNextRecord)
+			{
+				stream.WriteStreamData(writeState.Data, writeState.Len);
+				int val = writeState.Id;
+				switch (val)
+				{
+					case 60/*biffContinue*/:
+					case 1084:
+					case 2066:
+					case 2165:
+					case 2175:
+					case 2207:
+						ReadContinuedRecords(rec);
+						break;
+
+					case 566/*biffTable*/:
+						FormulaRecord formula1 = rec as FormulaRecord;
+						if (formula1 != null)
+						{
+							formula1.DataTable((RangeShiftRecord)refStringDecoder(fix));
+						}
+						else ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid);
+
+						break;
+
+					case 33:
+					case 545/*biffArray*/:
+						FormulaRecord formula2 = rec as FormulaRecord;
+						if (formula2 != null)
+						{
+							formula2.ArrayFormula((ArrayFormulaRecord)refStringDecoder(fix));
+						}
+						else ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid);
+
+						break;
+
+					case 2048:
+						HyperLinkReader web1 = rec as HyperLinkReader;
+						if (web1 != null)
+						{
+							web1.dmp = (bd)refStringDecoder(fix);
+						}
+						else ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid);
+
+						break;
+
+					case 519/*biffString*/:
+						if (!(rec is FormulaRecord || rec is SharedFormulaRecord || rec is ArrayFormulaRecord || rec is RangeShiftRecord)) ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid);
+						break;
+
+					default:
+						break;
+				}
+
+
+			}
+			else
+			{
+				writeState.Id = 10;
+				writeState.mlx(0);
+			}
+			return rec;
+		}
+
+
+
+
+		#endregion
+
+	}
+}

@@ -1,0 +1,42 @@
+using FlexCel.Core;
+
+namespace Support
+{
+   internal sealed class CriteriaFunction: DependentFunction
+   {
+      internal CriteriaFunction(int id, FontIndex name, ParseContext group): base(id, name, group){}
+
+      internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
+      {
+         int order = 3;
+         if (argumentCount > 2)
+         {
+            object tmpOrder = stack.EvaluateValue(exp, ctx, opCache);
+            if (tmpOrder is FlexCel.Core.TFlxFormulaErrorValue) return tmpOrder;
+            if (!FormulaNode.TryConvertToInt(tmpOrder, out order, out TFlxFormulaErrorValue RetApplyFun)) return RetApplyFun;
+            if (order < 1) return TFlxFormulaErrorValue.ErrNum;
+         }
+
+         object tmpdc = stack.EvaluateValue(exp, ctx, opCache);
+         if (tmpdc is FlexCel.Core.TFlxFormulaErrorValue) return tmpdc;
+         if (!FormulaNode.TryParseDouble(tmpdc, out double dc)) return TFlxFormulaErrorValue.ErrValue;
+
+         return ComputeRank(dc, order, stack, exp, new PercentRankFunction(dc), ctx, opCache);
+      }
+
+      private object ComputeRank(double dc, double order, ParsedTokens stack, EvalContext exp, PercentRankFunction rankFunction, EvalOptions ctx, CellInfo opCache)
+      {
+         object oForLimitValues = stack.EvaluateValue(exp, rankFunction, ctx, opCache);
+         object[,] forlimit = oForLimitValues as object[,];
+         if (forlimit != null) oForLimitValues = rankFunction.EvaluateArray(forlimit);
+         if (oForLimitValues is FlexCel.Core.TFlxFormulaErrorValue) return oForLimitValues;
+
+         if (oForLimitValues != null)
+         {
+            if (!(oForLimitValues is PercentRankState limitValues)) return TFlxFormulaErrorValue.ErrNA;
+            return limitValues.ComputePercentRank(dc, order);
+         }
+         return 0;
+      }
+   }
+}

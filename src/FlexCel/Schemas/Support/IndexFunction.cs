@@ -1,0 +1,136 @@
+using System;
+using FlexCel.Core;
+
+namespace Support
+{
+   internal class IndexFunction: DependentFunction
+   {
+      private const TFlxFormulaErrorValue Correct = (TFlxFormulaErrorValue)255;
+
+      internal IndexFunction(int id, FontIndex name, ParseContext group): base(id, name, group){}
+
+      internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
+      {
+         CellReference f1 = null;
+         CellReference f2 = null;
+         object[,] arrValue = null;
+         TFlxFormulaErrorValue Result;
+         if (argumentCount > 2)
+         {
+            Result = FormulaNode.EvaluateReference(stack, exp, ctx, opCache, out f1, out f2, out arrValue, TFlxFormulaErrorValue.ErrNA, true);
+            if (Result != Correct) return Result;
+
+            if (f1 != null)
+            {
+               if (!ReferenceEquals(f1.fat, f2.fat) || f1.fav != f2.fav) return TFlxFormulaErrorValue.ErrValue; //3d reference.
+            }
+         }
+
+         CellReference f1h = null;
+         CellReference f2h = null;
+         object[,] arrh = null;
+         Result = FormulaNode.EvaluateReference(stack, exp, ctx, opCache, out f1h, out f2h, out arrh, TFlxFormulaErrorValue.ErrNA, true);
+         if (Result != Correct) return Result;
+
+         if (f1h != null)
+         {
+            if (!ReferenceEquals(f1h.fat, f2h.fat) || f1h.fav != f2h.fav) return TFlxFormulaErrorValue.ErrValue; //3d reference.
+         }
+
+         if (argumentCount <= 2)//With only 2 arguments we need to make a guess about the vertical / horizontal range.
+         {
+            SplitLookupArray(ref arrh, ref arrValue);
+            SplitLookupRange(ref f1h, ref f2h, ref f1, ref f2);
+         }
+
+         object what = stack.EvaluateValue(exp, ctx, opCache);
+         if (what is FlexCel.Core.TFlxFormulaErrorValue) return what;
+
+         object huge = null;
+         if (arrh != null)
+         {
+            huge = MatchFunction.FindPositionArray(arrh, what, 1);
+         }
+         else
+         {
+            huge = MatchFunction.FindPosition(f1h.fat, f1h.fav, f1h.faw, f1h.fay, f2h.faw, f2h.fay, what, 1, ctx, opCache, true);
+         }
+
+         if (huge is FlexCel.Core.TFlxFormulaErrorValue) return huge;
+         if (!(huge is int)) return TFlxFormulaErrorValue.ErrValue;
+         int row = (int)(huge) - 1;
+
+         bool vertical;
+         int length;
+         if (arrValue != null)
+         {
+            vertical = false;
+            length = arrValue.GetLength(0);
+            if (length <= 1)
+            {
+               length = arrValue.GetLength(1);
+               vertical = true;
+            }
+            else if (arrValue.GetLength(1) != 1) return TFlxFormulaErrorValue.ErrNA;
+
+            if (row < 0 || row >= length) return TFlxFormulaErrorValue.ErrNA;
+            if (vertical) return arrValue[0, row];
+            return arrValue[row, 0];
+         }
+         else
+         {
+			  int top = f1.faw;
+			  int left = f1.fay;
+			  if (f1.faw == f2.faw) left += row; else if (f1.fay == f2.fay) top += row; else return TFlxFormulaErrorValue.ErrNA;
+			  return f1.fat.__n6c8a90a05d7c175639de4676(f1.fav, top, left, ctx, opCache);
+         }
+      }
+
+      private static void SplitLookupArray(ref object[,] arrh, ref object[,] arrValue)
+      {
+         //Reduces a range with multiple columns or rows to its first one, and returns the last one as the result vector.
+         if (arrh == null) return;
+         bool vertical = false;
+         int max = arrh.GetLength(0);
+         if (max >= arrh.GetLength(1)) { max = arrh.GetLength(1); vertical = true; }
+         object[,] tmpArrh = new object[1, arrh.GetLength(vertical ? 0 : 1)];
+         arrValue = new object[1, arrh.GetLength(vertical ? 0 : 1)];
+         if (vertical)
+         {
+            for (int i = 0; i < arrh.GetLength(vertical ? 0 : 1); i++)
+            {
+               tmpArrh[0, i] = arrh[i, 0];
+               arrValue[0, i] = arrh[i, max - 1];
+            }
+         }
+         else
+         {
+            for (int i = 0; i < arrh.GetLength(vertical ? 0 : 1); i++)
+            {
+               tmpArrh[0, i] = arrh[0, i];
+               arrValue[0, i] = arrh[max - 1, i];
+            }
+         }
+         arrh = tmpArrh;
+      }
+
+      private static void SplitLookupRange(ref CellReference f1h, ref CellReference f2h, ref CellReference f1, ref CellReference f2)
+      {
+         //Reduces a range with multiple columns or rows to its first one, and returns the last one as the result range.
+         if (f1h == null) return;
+
+         if (Math.Abs(f2h.faw - f1h.faw) >= Math.Abs(f2h.fay - f1h.fay))
+         {
+            f1 = new CellReference(f1h.fat, f1h.fau, f1h.fav, f1h.faw, f2h.fay);
+            f2 = new CellReference(f1h.fat, f1h.fau, f1h.fav, f2h.faw, f2h.fay);
+            f2h.fay = f1h.fay;
+         }
+         else
+         {
+            f1 = new CellReference(f1h.fat, f1h.fau, f1h.fav, f2h.faw, f1h.fay);
+            f2 = new CellReference(f1h.fat, f1h.fau, f1h.fav, f2h.faw, f2h.fay);
+            f2h.faw = f1h.faw;
+         }
+      }
+   }
+}

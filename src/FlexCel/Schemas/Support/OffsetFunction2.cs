@@ -1,0 +1,139 @@
+using FlexCel.Core;
+
+namespace Support
+{
+   internal class OffsetFunction2: DependentFunction
+   {
+      private const TFlxFormulaErrorValue Correct = (TFlxFormulaErrorValue)255;
+
+      internal OffsetFunction2(int id, FontIndex name, ParseContext group): base(id, name, group){}
+
+      internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
+      {
+         return EvaluateArea(stack, exp, curContext, ctx, ref opCache, false);
+      }
+
+      internal override object EvaluateErrorCheck(ParsedTokens stack, EvalContext exp, EvalOptions ctx, CellInfo opCache)
+      {
+         return EvaluateArea(stack, exp, ArgumentKinds.fbx, ctx, ref opCache, true);
+      }
+
+      private object EvaluateArea(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, ref CellInfo opCache, bool getad)
+      {
+         int area = 1;
+         if (argumentCount > 3)
+         {
+            object tmpArea = stack.EvaluateValue(exp, ctx, opCache);
+            if (tmpArea is FlexCel.Core.TFlxFormulaErrorValue) return tmpArea;
+            if (!FormulaNode.TryConvertToNonNegativeInt(tmpArea, out area, out TFlxFormulaErrorValue RetApplyFun)) return RetApplyFun;
+         }
+
+         int offsetColumn = -1;
+         if (argumentCount > 2)
+         {
+            object tmpOfsC = stack.EvaluateValue(exp, ctx, opCache);
+            if (tmpOfsC is FlexCel.Core.TFlxFormulaErrorValue) return tmpOfsC;
+            if (!FormulaNode.TryConvertToNonNegativeInt(tmpOfsC, out offsetColumn, out TFlxFormulaErrorValue RetApplyFun)) return RetApplyFun;
+         }
+
+         int offsetRow = -1;
+         {
+            object tmpOfsR = stack.EvaluateValue(exp, ctx, opCache);
+            if (tmpOfsR is FlexCel.Core.TFlxFormulaErrorValue) return tmpOfsR;
+            if (!(tmpOfsR is MissingArgument))
+               if (!FormulaNode.TryConvertToNonNegativeInt(tmpOfsR, out offsetRow, out TFlxFormulaErrorValue RetApplyFun)) return RetApplyFun;
+         }
+
+         AreaCollection al;
+         object[,] arrValue;
+         TFlxFormulaErrorValue Result = FormulaNode.EvaluateReference(stack, exp, ctx, opCache, out al, out arrValue, TFlxFormulaErrorValue.ErrRef, true);
+         if (Result != Correct) return Result;
+
+         if (arrValue != null)
+         {
+            if (area != 1 || getad) return TFlxFormulaErrorValue.ErrRef;
+            if (offsetColumn <= 0)
+            {
+               if (offsetRow <= 0) offsetColumn = 1;
+               else return GetRow(arrValue, offsetRow);
+            }
+            if (offsetRow <= 0) return GetColumn(arrValue, offsetColumn);
+            if (offsetRow > arrValue.GetLength(0)) return TFlxFormulaErrorValue.ErrRef;
+            if (offsetColumn > arrValue.GetLength(1)) return TFlxFormulaErrorValue.ErrRef;
+
+            return arrValue[offsetRow - 1, offsetColumn - 1];
+         }
+
+         if (area < 1 || area > al.Count) return TFlxFormulaErrorValue.ErrRef;
+         area = al.Count - area;
+
+         CellReference f1 = al[area][0];
+         CellReference f2 = al[area][1];
+
+         if (!ReferenceEquals(f1.fat, f2.fat) || f1.fav != f2.fav) return TFlxFormulaErrorValue.ErrRef; //3d reference.
+
+         if (offsetColumn < 0)
+         {
+            if (f1.fay != f2.fay)
+            {
+               if (f1.faw != f2.faw || offsetRow < 0) return TFlxFormulaErrorValue.ErrRef;
+               offsetColumn = offsetRow;
+               offsetRow = 1;
+            }
+            else offsetColumn = 1;
+         }
+
+         if (offsetRow < 0) offsetRow = 0;
+
+         if (offsetRow > f2.faw - f1.faw + 1) return TFlxFormulaErrorValue.ErrRef;
+         if (offsetColumn > f2.fay - f1.fay + 1) return TFlxFormulaErrorValue.ErrRef;
+
+         if (offsetRow > 0 && offsetColumn > 0)
+         {
+            int newTop = f1.faw + offsetRow - 1;
+            int newLeft = f1.fay + offsetColumn - 1;
+            if (getad) return new CellReference(f1.fat, f1.fav, newTop, newLeft);
+            return f1.fat.__n6c8a90a05d7c175639de4676(f1.fav, newTop, newLeft, ctx, opCache);
+         }
+
+         if (offsetRow > 0)
+         {
+            int newTop = f1.faw + offsetRow - 1;
+            f1.faw = newTop;
+            f2.faw = newTop;
+         }
+         if (offsetColumn > 0)
+         {
+            int newLeft = f1.fay + offsetColumn - 1;
+            f1.fay = newLeft;
+            f2.fay = newLeft;
+         }
+         if (getad) return new CellReference[2] { f1, f2 };
+
+         return curContext.EvaluateRange(exp, f1.fav, f2.fav, f1.faw, f1.fay, f2.faw, f2.fay, ctx, opCache);
+      }
+
+      private object GetRow(object[,] arrValue, int offsetRow)
+      {
+         if (offsetRow > arrValue.GetLength(0)) return TFlxFormulaErrorValue.ErrRef;
+         object[,] result = new object[1, arrValue.GetLength(1)];
+         for (int i = 0; i < result.Length; i++)
+         {
+            result[0, i] = arrValue[offsetRow - 1, i];
+         }
+         return result;
+      }
+
+      private object GetColumn(object[,] arrValue, int offsetColumn)
+      {
+         if (offsetColumn > arrValue.GetLength(1)) return TFlxFormulaErrorValue.ErrRef;
+         object[,] result = new object[arrValue.GetLength(0), 1];
+         for (int i = 0; i < result.Length; i++)
+         {
+            result[i, 0] = arrValue[i, offsetColumn - 1];
+         }
+         return result;
+      }
+
+   }
+}

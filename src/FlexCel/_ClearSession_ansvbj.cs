@@ -1,0 +1,66 @@
+using FlexCel.Core;
+
+namespace XlsRecords
+{
+	internal class RichTextCell : CellRecord
+	{
+		private byte[] buf;
+
+		internal RichTextCell(int id, byte[] data, SharedStringTable2 sst)
+			: base(id, data, sst)
+		{
+			buf = data;
+		}
+
+		internal override object GetValue(ISheetAccess a)
+		{
+			BiffRecord2 reader = new BiffRecord2(RecordId, buf);
+			int offset = 6;
+			XlsString s = new XlsString(ScopeKind.UnicodeNoCch, ref reader, ref offset);
+
+			byte[] data = new byte[2];
+			ByteBufferHelper.CopyRecordChain(ref reader, ref offset, data);
+			
+			TRTFRun[] runs = new TRTFRun[ByteBufferHelper.ReadUInt16(data, 0)];
+			for (int i = 0; i < runs.Length; i++)
+			{
+				ByteBufferHelper.CopyRecordChain(ref reader, ref offset, data);
+				runs[i].FirstChar = ByteBufferHelper.ReadUInt16(data, 0);
+				ByteBufferHelper.CopyRecordChain(ref reader, ref offset, data);
+				runs[i].FontIndex = ByteBufferHelper.ReadUInt16(data, 0);
+			}
+			return new TRichString(s.Text, runs, a.Workbook);
+		}
+
+		internal override void WriteData(IBinaryWriter writer, RecordWriteContext context, int row)
+		{
+			base.WriteData(writer, context, row);
+			writer.Write(buf, 6, buf.Length - 6);
+		}
+
+		internal override int GetDataLength()
+		{
+			return base.GetDataLength() + buf.Length - 6;
+		}
+
+		internal override void Promote(ChartBuildContext context, int row, XlsWriterBase writer, ref SheetEntry entry)
+		{
+			SharedStringCell cell = new SharedStringCell(Col, XF, writer.config, writer.FontList, (TRichString)GetValue(context.Cells.GetSheet()));
+			context.Cells.SetCell(cell, row, writer.virtualReader);
+		}
+
+		internal override void WriteXml(ZipPackageWriter cto, int row, ChartFormatting formatting, bool isSparse)
+		{
+            BiffRecord2 reader = new BiffRecord2(RecordId, buf);
+            int offset = 6;
+            XlsString s = new XlsString(ScopeKind.UnicodeNoCch, ref reader, ref offset);
+
+			cto.WriteAttributeString("t", "inlineStr");
+
+			cto.StartElement("is");
+			cto.WriteString(s, (IFlexCelFontList)formatting.Workbook);
+			cto.EndElement();
+		}
+	}
+
+}

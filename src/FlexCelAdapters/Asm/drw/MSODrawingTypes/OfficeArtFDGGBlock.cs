@@ -1,0 +1,164 @@
+using System.Collections.Generic;
+
+namespace XlsRecords
+{
+	/// <summary>
+	/// A list of records of this type. Notice that escher records can have multiple records of this type. 
+	/// </summary>
+	internal class AnchoredObjectList : GenericObjectList<AnchoredObject>
+	{
+		internal AnchoredObjectList()
+		{
+		}
+
+		/// <summary> 
+		/// Swaps 2 elements in the Array.
+		/// </summary>
+		internal void SwapItems(int aIndex, int bIndex)
+		{
+           AnchoredObject t = items[aIndex];
+			items[aIndex] = items[bIndex];
+			items[bIndex] = t;
+            isSorted = false;
+		}
+
+		internal int GetItemCount()
+		{
+			return items.Count;
+		}
+
+		internal AnchoredObject GetItem(int aIndex)
+		{
+			return this[aIndex];
+		}
+
+		internal int ToIndex(int aFcl)
+		{
+			return aFcl;
+		}
+	}
+
+	/// <summary>
+	/// Escher drawing id blob record.
+	/// </summary>
+	internal abstract class AnchoredObject : EscherRecord
+	{
+		internal int value1;
+		internal int value2;
+
+		internal abstract byte[] GetPayload(ChartBuildContext aContext);
+
+		internal AnchoredObject(RecordHeader2 aHeader, DrawingParts aDocument, WorksheetParts aParent, ShapeContainer aEscherReader)
+			: base(aHeader, aDocument, aParent, aEscherReader)
+		{
+			RegisterAnchored();
+		}
+
+		protected void RegisterAnchored()
+		{
+			if (eny.axisInfo != null) eny.axisInfo.Add(this);
+			if (enx != null) ((RowShapeContainer)enx).RowRecord = this;
+		}
+
+		internal override void Release()
+		{
+			base.Release();
+			
+			if (eny.axisInfo != null) eny.axisInfo.Remove(this);
+			if (enx != null) ((RowShapeContainer)enx).RowRecord = null;
+		}
+
+		internal virtual bool FixCellReference(bool aUpdateAlways, int aOldRow, int aOldCol, int aNewRow, int aNewCol, out bool oDeleted)
+		{
+			oDeleted = false;
+			return false;
+		}
+
+		internal virtual bool TryContainsCell(int aRow1, int aCol1, int aRow2, int aCol2)
+		{
+			return false;
+		}
+
+		#region POIBlip
+
+		internal virtual void ReadData(ChartBuildContext aContext)
+		{
+		}
+
+		internal virtual void WriteData(ChartBuildContext aContext)
+		{
+		}
+
+		private static int ReadCappedInt16(byte[] aBytes, int aStart, int aMax)
+		{
+			int Result = (aBytes[aStart] + (aBytes[aStart + 1] << 8));
+			if (Result > aMax) return aMax;
+			return Result;
+		}
+
+		private static uint ReadCappedUInt32(byte[] aBytes, int aStart, uint aMax)
+		{
+			long Result = (aBytes[aStart] + (aBytes[aStart + 1] << 8) + ((aBytes[aStart + 2]) << 16) + ((aBytes[aStart + 3] << 24)));
+			if (Result > aMax) return aMax;
+			return (uint)Result;
+		}
+
+		protected void ReadBoundedInt16(ref int oResult, byte[] aBytes, int aOldPos, int aStartOffset, int aMax)
+		{
+			if (aOldPos < eod) return;
+			if (aOldPos - eod + 2 > aMax) return;
+
+			oResult = ReadCappedInt16(aBytes, aOldPos - eod, aStartOffset);
+		}
+
+		protected void ReadBoundedUInt32(ref uint oResult, byte[] aBytes, int aOldPos, uint aStartOffset, int aMax)
+		{
+			if (aOldPos < eod) return;
+			if (aOldPos - eod + 2 > aMax) return;
+
+			oResult = ReadCappedUInt32(aBytes, aOldPos - eod, aStartOffset);
+		}
+
+		internal override void WriteTo(IBinaryWriter aWriter, RecordWriteContext aContext, ShapeContext aSaveData)
+		{
+			base.WriteTo(aWriter, aContext, aSaveData);
+
+			byte[] b = GetPayload(aContext.mlj);
+
+			//The data is written in chunks: every time we cross the limit between two blocks, a new header is written.
+
+			if (eoc > 0)
+			{
+				int remaining = eoc;
+
+				while (remaining > aSaveData.hve() - aWriter.Position)
+				{
+					int c = (int)(aSaveData.hve() - aWriter.Position);
+					EscherRecord.eoj(aWriter, aContext, aSaveData);
+
+					aWriter.Write(b, eoc - remaining, c);
+					remaining -= c;
+				}
+
+				EscherRecord.eoj(aWriter, aContext, aSaveData);
+
+				aWriter.Write(b, eoc - remaining, remaining);
+			}
+		}
+
+		internal override long GetSize()
+		{
+			return base.GetSize() +  eoc;
+		}
+
+		internal override void UpdateReferences(ref int aLastFiltPos, ref int aPos, ref int aRecordContinuedPos, ShapeContext aSer, int aMaxRecordSize, int aMaxContinueSize)
+		{
+			base.UpdateReferences(ref aLastFiltPos, ref aPos, ref aRecordContinuedPos, aSer, aMaxRecordSize, aMaxContinueSize);
+			
+			EscherRecord.eoi(ref aLastFiltPos, eoc, ref aPos, aSer, aMaxRecordSize, aMaxContinueSize);
+
+		}
+		#endregion
+	}
+
+}

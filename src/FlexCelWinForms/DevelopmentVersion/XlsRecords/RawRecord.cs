@@ -1,0 +1,9 @@
+namespace XlsRecords
+{
+	internal class RawRecord : BiffRecord2
+	{
+		internal RawRecord(int recordId, byte[] data) : base(recordId, data)
+		{
+		}
+	}
+}

@@ -1,0 +1,49 @@
+namespace Veldabex.Web.LearnerDesktop
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    [ComVisibleAttribute(true)]
+    public class Localization
+    {
+        int _language_id;
+
+        Func<int, string, string> _resourceString;
+
+        bool _excludeTimeForSeparateDays;
+
+        public const string DATE_FORMAT_KEY = "ShortDateFormatString";
+        public const string TIME_FORMAT_KEY = "TimeOnlyString";
+
+
+        public Localization(int languageId, Func<int, string, string> resourceString)
+        {
+            _language_id = languageId;
+            _resourceString = resourceString;
+        }
+
+        public WELRODOR.Utils.DateFormatting.DateRangeFormatOptions ShortDateTimeFormat
+        {
+            get
+            {
+                return new WELRODOR.Utils.DateFormatting.DateRangeFormatOptions()
+                {
+                    DateFormat = _resourceString(_language_id, DATE_FORMAT_KEY),
+                    TimeFormat = _resourceString(_language_id, TIME_FORMAT_KEY)
+                };
+            }
+        }
+
+        public WELRODOR.Utils.DateFormatting.DateRangeFormatOptions ShortDateOnlyFormat
+        {
+            get
+            {
+                return new WELRODOR.Utils.DateFormatting.DateRangeFormatOptions()
+                {
+                    DateFormat = _resourceString(_language_id, DATE_FORMAT_KEY),
+                    TimeFormat = string.Empty
+                };
+            }
+        }
+    }
+}

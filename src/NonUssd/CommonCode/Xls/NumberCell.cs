@@ -1,0 +1,56 @@
+namespace XlsRecords
+{
+    internal class NumberCell : CellRecord
+    {
+        private double cellValue;
+
+        internal NumberCell(int id, byte[] data, SharedStringTable2 strings) : base(id, data, strings)
+        {
+            cellValue = System.BitConverter.ToDouble(data, 6);
+        }
+
+        internal NumberCell(int column, int xf, double num) : base(515, column, xf)
+        {
+            cellValue = num;
+        }
+
+        internal override object GetValue(ISheetAccess sheet)
+        {
+            return cellValue;
+        }
+
+        protected override BiffRecord Clone(ObjectLinkInfo link)
+        {
+            NumberCell copy = (NumberCell)base.Clone(link);
+            copy.cellValue = cellValue;
+            return copy;
+        }
+
+        internal override void WriteBody(IBinaryWriter writer, RecordWriteContext context, int row)
+        {
+            base.WriteBody(writer, context, row);
+            writer.Write(System.BitConverter.GetBytes(cellValue), 8);
+        }
+
+        internal override void WriteBiffRecord(BiffWriter writer, int row, WorkbookHelper workbook)
+        {
+            base.WriteBiffRecord(writer, row, workbook);
+            if (!__n8288f45fb9841b4543a8ab9f(row)) return;
+            writer.WriteByteValue(0x3);
+            writer.WriteUInt16((ushort)row);
+            writer.WriteByteValue((byte)hdy);
+            writer.WriteUInt16(workbook.ClampSheetIndex(this.hgm));
+            writer.Write(System.BitConverter.GetBytes(cellValue), 0, 8);
+        }
+
+        internal override int GetDataLength()
+        {
+            return base.GetDataLength() + 8;
+        }
+
+        internal override void WriteXml(ZipPackageWriter writer, int row, ChartFormatting formatting, bool extra)
+        {
+            writer.jgk("v", cellValue);
+        }
+    }
+}

@@ -1,0 +1,1504 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace XlsRecords
+{
+    abstract class PivotCacheCollection<TItem> where TItem : aho
+    {
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal abstract long CacheId();
+        private arh[] attributes;
+        protected List<TItem> items;
+
+        protected PivotCacheCollection()
+        {
+            this.items = new List<TItem>();
+        }
+
+        protected void CaptureAttributes(WorkbookReader reader, bool markInvalid)
+        {
+            List<arh> list = new List<arh>();
+            if (markInvalid)
+            {
+                list.Add(new arh("", "invalid", "true", ""));
+            }
+            foreach (arh attribute in reader.jen())
+            {
+                if (!(attribute.nlf == "id" || attribute.nlf == "invalid" || attribute.nlf == "refreshOnLoad" || attribute.nlf == "upgradeOnRefresh"))
+                {
+                    list.Add(attribute);
+                }
+            }
+            this.attributes = list.ToArray();
+        }
+
+        internal void WriteCache(ZipPackageWriter writer, string elementName, bool refreshOnLoad)
+        {
+            if (this.attributes == null)
+            {
+                return;
+            }
+            writer.jge(elementName, true);
+            foreach (arh attribute in this.attributes)
+            {
+                if (!(attribute.nle == "http://www.w3.org/2000/xmlns/"))
+                {
+                    if (attribute.nlf == "cacheId")
+                    {
+                        writer.jgn("cacheId", this.CacheId());
+                    }
+                    else
+                    {
+                        writer.jgo(attribute.nlh, attribute.nle, attribute.nlf, attribute.nlg);
+                    }
+                }
+            }
+            if (refreshOnLoad)
+            {
+                writer.jgn("refreshOnLoad", true);
+                writer.jgn("upgradeOnRefresh", true);
+            }
+            foreach (TItem item in this.items)
+            {
+                aho element = item;
+                element.WriteTo(writer);
+            }
+            writer.jgf();
+        }
+
+        internal void ForwardCellInserted(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            for (int i = 0; i < this.items.Count; i++)
+            {
+                TItem item = this.items[i];
+                if (item != null)
+                {
+                    item.ForwardCellChange(cellRange, rowCount, columnCount, link);
+                }
+            }
+        }
+
+        internal void ForwardCellDeleted(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            for (int i = 0; i < this.items.Count; i++)
+            {
+                TItem item = this.items[i];
+                if (item != null)
+                {
+                    item.ForwardCellRemove(cellRange, rowCount, columnCount, link);
+                }
+            }
+        }
+
+        internal void ForwardRowColumnShift(int fromIndex, int toIndex, ChangeNotice notice)
+        {
+            for (int i = 0; i < this.items.Count; i++)
+            {
+                TItem item = this.items[i];
+                if (item != null)
+                {
+                    item.ForwardRecalc(fromIndex, toIndex, notice);
+                }
+            }
+        }
+    }
+
+    internal class PivotCacheStore : ahn<CacheSourceItem, PivotCacheDefinition>
+    {
+        internal void AddCache(WorkbookReader reader)
+        {
+            PivotCacheDefinition cache = PivotCacheDefinition.ReadCache(reader);
+            this.get_List().Add(cache);
+            this.cachesById[cache.CacheId()] = cache;
+        }
+
+        internal void RemoveUnused()
+        {
+            for (int i = this.get_List().Count - 1; i >= 0; i--)
+            {
+                if (this.get_List()[i].keepAlive)
+                {
+                    this.get_List()[i].keepAlive = false;
+                }
+                else
+                {
+                    this.get_List().RemoveAt(i);
+                }
+            }
+        }
+
+        internal PivotCacheDefinition FindCache(long cacheId)
+        {
+            PivotCacheDefinition result;
+            if (!this.cachesById.TryGetValue(cacheId, out result))
+            {
+                return null;
+            }
+            return result;
+        }
+
+        private Dictionary<long, PivotCacheDefinition> cachesById;
+
+        internal PivotCacheStore()
+        {
+            this.cachesById = new Dictionary<long, PivotCacheDefinition>();
+        }
+    }
+
+    internal class CacheSourceItem : aho
+    {
+        internal CacheSourceItem(string xml) : base(xml)
+        {
+        }
+    }
+
+    internal class PivotCacheDefinition : PivotCacheCollection<CacheSourceItem>
+    {
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal override long CacheId()
+        {
+            return this.cacheId;
+        }
+
+        internal static PivotCacheDefinition ReadCache(WorkbookReader reader)
+        {
+            PivotCacheDefinition result = new PivotCacheDefinition();
+            result.cacheId = reader.jev("cacheId", -1);
+            result.ReadCacheDefinition(reader, reader.jep("id"));
+            reader.jdy();
+            return result;
+        }
+
+        internal void ReadCacheDefinition(WorkbookReader reader, string relationId)
+        {
+            reader.jdh(relationId, "http://schemas.openxmlformats.org/spreadsheetml/2006/main", false);
+            while (reader.jdu())
+            {
+                string localName;
+                if ((localName = reader.jea()) != null && localName == "pivotCacheDefinition")
+                {
+                    this.ReadDefinitionBody(reader);
+                }
+                else
+                {
+                    reader.jdz();
+                }
+            }
+            reader.jdj();
+        }
+
+        private void ReadDefinitionBody(WorkbookReader reader)
+        {
+            this.CaptureAttributes(reader, true);
+            if (reader.jel())
+            {
+                reader.jdu();
+                return;
+            }
+            string endTag = reader.jeb();
+            if (reader.jdu()) {
+                do
+                {
+                    string localName;
+                    if ((localName = reader.jea()) != null)
+                    {
+                        if (RegistryTables.NameTables.rkg == null)
+                        {
+                            Dictionary<string, int> dictionary = new Dictionary<string, int>(11);
+                            dictionary.Add("cacheSource", 0);
+                            dictionary.Add("cacheFields", 1);
+                            dictionary.Add("cacheHierarchies", 2);
+                            dictionary.Add("kpis", 3);
+                            dictionary.Add("tupleCache", 4);
+                            dictionary.Add("calculatedItems", 5);
+                            dictionary.Add("calculatedMembers", 6);
+                            dictionary.Add("dimensions", 7);
+                            dictionary.Add("measureGroups", 8);
+                            dictionary.Add("maps", 9);
+                            dictionary.Add("extLst", 10);
+                            RegistryTables.NameTables.rkg = dictionary;
+                        }
+                        int elementKind;
+                        if (RegistryTables.NameTables.rkg.TryGetValue(localName, out elementKind))
+                        {
+                            if (elementKind == 0)
+                            {
+                                this.ReadCacheSource(reader);
+                                continue;
+                            }
+                        }
+                    }
+                    this.items.Add(new CacheSourceItem(reader.jdz()));
+                } while (!reader.jej(endTag));
+            }
+        }
+
+        private void ReadCacheSource(WorkbookReader reader)
+        {
+            string sourceType = reader.jeo("type");
+            if (sourceType == "external")
+            {
+                this.items.Add(new CacheSourceItem(reader.jdz()));
+                return;
+            }
+            if (reader.jel())
+            {
+                reader.jdu();
+                return;
+            }
+            string endTag = reader.jeb();
+            if (!reader.jdu())
+            {
+                return;
+            }
+            CacheSource source = new CacheSource(sourceType, reader.jev("connectionId", -1));
+            this.items.Add(source);
+            while (!reader.jej(endTag))
+            {
+                string localName;
+                if ((localName = reader.jea()) != null)
+                {
+                    if (!(localName == "extLst"))
+                    {
+                        if (!(localName == "consolidation"))
+                        {
+                            if (localName == "worksheetSource")
+                            {
+                                this.ReadWorksheetSource(reader, source);
+                                continue;
+                            }
+                        }
+                        else
+                        {
+                            this.ReadConsolidation(reader, source);
+                            continue;
+                        }
+                    }
+                }
+                ObjectList.Add(ref source.extraElements, new FormatItem(reader.jdz()));
+            }
+        }
+
+        private void ReadConsolidation(WorkbookReader reader, CacheSource source)
+        {
+            source.consolidation = new ConsolidationSource();
+            source.consolidation.ReadConsolidationBody(reader);
+        }
+
+        private void ReadWorksheetSource(WorkbookReader reader, CacheSource source)
+        {
+            source.worksheetSource = new WorksheetSource();
+            source.worksheetSource.ReadSourceElement(reader);
+        }
+
+        internal string caption;
+
+        private long cacheId;
+
+        public bool keepAlive;
+    }
+
+    internal class CacheSource : CacheSourceItem
+    {
+        public CacheSource(string sourceType, long connectionId) : base(null)
+        {
+            this.sourceType = sourceType;
+            this.connectionId = connectionId;
+        }
+
+        internal override void WriteTo(ZipPackageWriter writer)
+        {
+            writer.jgg("cacheSource");
+            writer.jgn("type", this.sourceType);
+            if (this.connectionId > 0L)
+            {
+                writer.jgn("connectionId", this.connectionId, 0L);
+            }
+            if (this.worksheetSource != null)
+            {
+                this.worksheetSource.WriteSourceElement(writer);
+            }
+            if (this.consolidation != null)
+            {
+                this.consolidation.WriteConsolidation(writer);
+            }
+            writer.jhb(this.extraElements);
+            writer.jgi();
+        }
+
+        internal override void ForwardCellChange(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            if (this.worksheetSource != null)
+            {
+                this.worksheetSource.ForwardCellInsertedToSheet(cellRange, rowCount, columnCount, link);
+            }
+            if (this.consolidation != null)
+            {
+                this.consolidation.ForwardRangeInserted(cellRange, rowCount, columnCount, link);
+            }
+        }
+
+        internal override void ForwardCellRemove(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            if (this.worksheetSource != null)
+            {
+                this.worksheetSource.ForwardCellDeletedFromSheet(cellRange, rowCount, columnCount, link);
+            }
+            if (this.consolidation != null)
+            {
+                this.consolidation.ForwardRangeDeleted(cellRange, rowCount, columnCount, link);
+            }
+        }
+
+        internal override void ForwardRecalc(int fromIndex, int toIndex, ChangeNotice notice)
+        {
+            if (this.worksheetSource != null)
+            {
+                this.worksheetSource.RefreshSource(fromIndex, toIndex, notice);
+            }
+        }
+
+        private string sourceType;
+
+        private long connectionId;
+
+        internal WorksheetSource worksheetSource;
+
+        internal ConsolidationSource consolidation;
+
+        internal ObjectList extraElements;
+    }
+
+    internal class WorksheetSource
+    {
+        internal void WriteSourceElement(ZipPackageWriter writer)
+        {
+            writer.jgg("worksheetSource");
+            this.WriteSourceAttributes(writer);
+            writer.jgi();
+        }
+
+        internal void WriteSourceAttributes(ZipPackageWriter writer)
+        {
+            writer.jgu("ref", this.range, true);
+            writer.jgn("name", this.name);
+            writer.jgn("sheet", this.sheet);
+        }
+
+        internal void ReadSourceElement(WorkbookReader reader)
+        {
+            this.ReadSourceAttributes(reader);
+            reader.jdx();
+        }
+
+        internal void ReadSourceAttributes(WorkbookReader reader)
+        {
+            this.range = reader.jfb("ref", true);
+            this.name = reader.jeo("name");
+            this.sheet = reader.jeo("sheet");
+        }
+
+        internal void ForwardCellInsertedToSheet(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            if (this.range == null)
+            {
+                return;
+            }
+            if (!string.Equals(link.dfg.GetSheetName(link.ObjectId), this.sheet, StringComparison.InvariantCultureIgnoreCase))
+            {
+                return;
+            }
+            RangeBoundsUpdater.ShiftRangeOnInsert(this.range, cellRange, rowCount, columnCount);
+        }
+
+        internal void ForwardCellDeletedFromSheet(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            if (this.range == null)
+            {
+                return;
+            }
+            if (!string.Equals(link.dfg.GetSheetName(link.ObjectId), this.sheet, StringComparison.InvariantCultureIgnoreCase))
+            {
+                return;
+            }
+            RangeBoundsUpdater.MoveRangeTo(this.range, cellRange, rowCount, columnCount);
+        }
+
+        internal void RefreshSource(int fromIndex, int toIndex, ChangeNotice notice)
+        {
+            if (this.name == null)
+            {
+                return;
+            }
+            int sheetIndex = -1;
+            int nameIndex = notice.qce.IndexOfNameInSheet(sheetIndex, this.name);
+            if (nameIndex < 0)
+            {
+                return;
+            }
+            if (notice.qcg)
+            {
+                return;
+            }
+            NameRecord nameRecord = notice.qce[nameIndex];
+            notice.qci(nameIndex);
+            nameRecord.ApplyFormulaVisitor(notice);
+        }
+
+        private global::FlexCel.Core.TXlsCellRange range;
+
+        private string name;
+
+        private string sheet;
+    }
+
+    internal class ConsolidationSource
+    {
+        public ConsolidationSource()
+        {
+            this.rangeSets = new List<ConsolidationRangeSet>();
+        }
+
+        internal void WriteConsolidation(ZipPackageWriter writer)
+        {
+            writer.jgg("consolidation");
+            writer.jgn("autoPage", this.autoPage);
+            if (!string.IsNullOrEmpty(this.pages))
+            {
+                writer.jha(this.pages);
+            }
+            if (this.rangeSets.Count > 0)
+            {
+                writer.jgg("rangeSets");
+                writer.jgn("count", this.rangeSets.Count);
+                foreach (ConsolidationRangeSet rangeSet in this.rangeSets)
+                {
+                    rangeSet.WriteRangeSet(writer);
+                }
+                writer.jgi();
+            }
+            writer.jgi();
+        }
+
+        internal void ReadConsolidationBody(WorkbookReader reader)
+        {
+            this.autoPage = reader.jes("autoPage", false);
+            if (reader.jel())
+            {
+                reader.jdu();
+                return;
+            }
+            string endTag = reader.jeb();
+            if (reader.jdu()) {
+                do
+                {
+                    string localName;
+                    if ((localName = reader.jea()) != null)
+                    {
+                        if (localName == "pages")
+                        {
+                            this.pages = reader.jdz();
+                            continue;
+                        }
+                        if (localName == "rangeSets")
+                        {
+                            this.ReadRangeSets(reader);
+                            continue;
+                        }
+                    }
+                    reader.jdz();
+                } while (!reader.jej(endTag));
+            }
+        }
+
+        private void ReadRangeSets(WorkbookReader reader)
+        {
+            if (reader.jel())
+            {
+                reader.jdu();
+                return;
+            }
+            string endTag = reader.jeb();
+            if (reader.jdu()) {
+                do
+                {
+                    string localName;
+                    if ((localName = reader.jea()) != null && localName == "rangeSet")
+                    {
+                        this.rangeSets.Add(ConsolidationRangeSet.ReadRangeSet(reader));
+                    }
+                    else
+                    {
+                        reader.jdz();
+                    }
+                } while (!reader.jej(endTag));
+            }
+        }
+
+        internal void ForwardRangeInserted(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            foreach (ConsolidationRangeSet rangeSet in this.rangeSets)
+            {
+                rangeSet.ForwardRangeInsertedToSheet(cellRange, rowCount, columnCount, link);
+            }
+        }
+
+        internal void ForwardRangeDeleted(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            foreach (ConsolidationRangeSet rangeSet in this.rangeSets)
+            {
+                rangeSet.ForwardRangeDeletedFromSheet(cellRange, rowCount, columnCount, link);
+            }
+        }
+
+        private string pages;
+
+        private List<ConsolidationRangeSet> rangeSets;
+
+        private bool autoPage;
+    }
+
+    internal class ConsolidationRangeSet
+    {
+        public ConsolidationRangeSet()
+        {
+            this.indexes = new int[4];
+            for (int i = 0; i < this.indexes.Length; i++)
+            {
+                this.indexes[i] = -1;
+            }
+        }
+
+        internal void WriteRangeSet(ZipPackageWriter writer)
+        {
+            writer.jgg("rangeSet");
+            for (int i = 0; i < this.indexes.Length; i++)
+            {
+                if (this.indexes[i] >= 0)
+                {
+                    writer.jgn("i" + (i + 1).ToString(CultureInfo.InvariantCulture), this.indexes[i]);
+                }
+            }
+            if (this.source != null)
+            {
+                this.source.WriteSourceAttributes(writer);
+            }
+            writer.jgi();
+        }
+
+        internal static ConsolidationRangeSet ReadRangeSet(WorkbookReader reader)
+        {
+            ConsolidationRangeSet rangeSet = new ConsolidationRangeSet();
+            for (int i = 0; i < rangeSet.indexes.Length; i++)
+            {
+                rangeSet.indexes[i] = reader.jeu("i" + (i + 1).ToString(CultureInfo.InvariantCulture), -1);
+            }
+            rangeSet.source = new WorksheetSource();
+            rangeSet.source.ReadSourceAttributes(reader);
+            reader.jdx();
+            return rangeSet;
+        }
+
+        internal void ForwardRangeInsertedToSheet(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            if (this.source == null)
+            {
+                return;
+            }
+            this.source.ForwardCellInsertedToSheet(cellRange, rowCount, columnCount, link);
+        }
+
+        internal void ForwardRangeDeletedFromSheet(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            if (this.source == null)
+            {
+                return;
+            }
+            this.source.ForwardCellDeletedFromSheet(cellRange, rowCount, columnCount, link);
+        }
+
+        private int[] indexes;
+
+        private WorksheetSource source;
+    }
+
+    internal class PivotTableCollection : ahn<PivotTableItem, PivotTable>
+    {
+        internal PivotTable Add()
+        {
+            this.get_List().Add(new PivotTable());
+            return this.get_List()[this.get_List().Count - 1];
+        }
+
+        internal void RemoveUnlinked()
+        {
+            for (int i = this.get_List().Count - 1; i >= 0; i--)
+            {
+                if (this.get_List()[i].GetCache() == null)
+                {
+                    this.get_List().RemoveAt(i);
+                }
+                else
+                {
+                    this.get_List()[i].GetCache().keepAlive = true;
+                }
+            }
+        }
+    }
+
+    internal class PivotTableItem : aho
+    {
+        internal PivotTableItem(string xml) : base(xml)
+        {
+        }
+    }
+
+    internal class PivotTable : PivotCacheCollection<PivotTableItem>
+    {
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal PivotCacheDefinition GetCache()
+        {
+            return this.cache;
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal override long CacheId()
+        {
+            if (this.cache == null)
+            {
+                return -1L;
+            }
+            return this.cache.CacheId();
+        }
+
+        internal void ReadPivotTable(WorkbookReader reader, PivotCacheStore caches)
+        {
+            this.CaptureAttributes(reader, false);
+            long cacheId = reader.jev("cacheId", -1L);
+            if (cacheId >= 0L)
+            {
+                this.cache = caches.FindCache(cacheId);
+            }
+            if (reader.jel())
+            {
+                reader.jdu();
+                return;
+            }
+            string endTag = reader.jeb();
+            if (reader.jdu()) {
+                do
+                {
+                    string localName;
+                    if ((localName = reader.jea()) != null)
+                    {
+                        if (RegistryTables.NameTables.rkh == null)
+                        {
+                            Dictionary<string, int> dictionary = new Dictionary<string, int>(17);
+                            dictionary.Add("location", 0);
+                            dictionary.Add("pivotFields", 1);
+                            dictionary.Add("rowFields", 2);
+                            dictionary.Add("rowItems", 3);
+                            dictionary.Add("colFields", 4);
+                            dictionary.Add("colItems", 5);
+                            dictionary.Add("pageFields", 6);
+                            dictionary.Add("dataFields", 7);
+                            dictionary.Add("formats", 8);
+                            dictionary.Add("conditionalFormats", 9);
+                            dictionary.Add("chartFormats", 10);
+                            dictionary.Add("pivotHierarchies", 11);
+                            dictionary.Add("pivotTableStyleInfo", 12);
+                            dictionary.Add("filters", 13);
+                            dictionary.Add("rowHierarchiesUsage", 14);
+                            dictionary.Add("colHierarchiesUsage", 15);
+                            dictionary.Add("extLst", 16);
+                            RegistryTables.NameTables.rkh = dictionary;
+                        }
+                        int elementKind;
+                        if (RegistryTables.NameTables.rkh.TryGetValue(localName, out elementKind))
+                        {
+                            if (elementKind == 0)
+                            {
+                                this.ReadLocation(reader);
+                                continue;
+                            }
+                        }
+                    }
+                    this.items.Add(new PivotTableItem(reader.jdz()));
+                } while (!reader.jej(endTag));
+            }
+        }
+
+        private void ReadLocation(WorkbookReader reader)
+        {
+            this.items.Add(PivotLocation.ReadLocationRecord(reader));
+        }
+
+        private PivotCacheDefinition cache;
+    }
+
+    internal class PivotLocation : PivotTableItem
+    {
+        private PivotLocation() : base(null)
+        {
+        }
+
+        internal static PivotLocation ReadLocationRecord(WorkbookReader reader)
+        {
+            PivotLocation location = new PivotLocation();
+            location.reference = reader.jfb("ref", true);
+            location.firstHeaderRow = reader.jeu("firstHeaderRow", 0);
+            location.firstDataRow = reader.jeu("firstDataRow", 0);
+            location.firstDataCol = reader.jeu("firstDataCol", 0);
+            location.rowPageCount = reader.jeu("rowPageCount", 0);
+            location.colPageCount = reader.jeu("colPageCount", 0);
+            reader.jdx();
+            return location;
+        }
+
+        internal override void WriteTo(ZipPackageWriter writer)
+        {
+            writer.jgg("location");
+            writer.jgu("ref", this.reference, true);
+            writer.jgn("firstHeaderRow", this.firstHeaderRow);
+            writer.jgn("firstDataRow", this.firstDataRow);
+            writer.jgn("firstDataCol", this.firstDataCol);
+            writer.jgn("rowPageCount", this.rowPageCount, 0);
+            writer.jgn("colPageCount", this.colPageCount, 0);
+            writer.jgi();
+        }
+
+        internal override void ForwardCellChange(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            if (link.ObjectId != link.SecondIndex)
+            {
+                return;
+            }
+            RangeBoundsUpdater.ShiftRangeOnInsert(this.reference, cellRange, rowCount, columnCount);
+        }
+
+        internal override void ForwardCellRemove(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+            if (link.ObjectId != link.SecondIndex)
+            {
+                return;
+            }
+            RangeBoundsUpdater.MoveRangeTo(this.reference, cellRange, rowCount, columnCount);
+        }
+
+        private global::FlexCel.Core.TXlsCellRange reference;
+
+        private int firstHeaderRow;
+
+        private int firstDataRow;
+
+        private int firstDataCol;
+
+        private int rowPageCount;
+
+        private int colPageCount;
+    }
+
+    internal class FilePassRecord : BiffRecord2
+    {
+        internal FilePassRecord(int recordId, byte[] data, bool legacyXor) : base(recordId, data)
+		{
+            this.legacyXor = legacyXor;
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal global::FlexCel.Core.TEncryptionType get_EncryptionType()
+        {
+            if (this.legacyXor)
+            {
+                return global::FlexCel.Core.TEncryptionType.Xor;
+            }
+            if (this.enf(0) == 0)
+            {
+                return global::FlexCel.Core.TEncryptionType.Xor;
+            }
+            if (this.enf(4) == 2)
+            {
+                return global::FlexCel.Core.TEncryptionType.Strong;
+            }
+            return global::FlexCel.Core.TEncryptionType.Standard;
+        }
+
+        internal EncryptionProvider CreateCrypto(string password)
+        {
+            if (this.legacyXor)
+            {
+                return new bcu(this.enf(0), this.enf(2), password);
+            }
+            if (this.get_EncryptionType() == global::FlexCel.Core.TEncryptionType.Xor)
+            {
+                return new bcu(this.enf(2), this.enf(4), password);
+            }
+            if (this.get_EncryptionType() == global::FlexCel.Core.TEncryptionType.Standard)
+            {
+                return new Rc4Encryption(this.enk(6, 16), this.enk(22, 16), this.enk(38, 16));
+            }
+            ErrorHandler.ThrowException(global::FlexCel.XlsAdapter.XlsErr.ErrNotSupportedEncryption, new object[0]);
+            return null;
+        }
+
+        private bool legacyXor;
+    }
+
+    internal class WriteProtectRecord : BiffRecord2
+    {
+        internal WriteProtectRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal WriteProtectRecord() : base(134, new byte[0])
+        {
+        }
+
+        internal override void Register(WorkbookModel model, ApplyContext context)
+        {
+            model.mfk().ijb = this;
+        }
+    }
+
+    internal class SheetNameRecord : BiffRecord2
+    {
+        internal SheetNameRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal string GetSheetName()
+        {
+            string result = string.Empty;
+            long length = 0L;
+            XlsStringCodec.ReadXlsString(true, this.enc, 0, false, 0L, ref result, ref length);
+            return result;
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal void SetSheetName(string value)
+        {
+            string text = (value == null) ? string.Empty : value;
+            if (text.Length > 31)
+            {
+                text = text.Substring(0, 31);
+            }
+            XlsString xlsString = new XlsString((ScopeKind)2, text, null, false);
+            xlsString.WriteTo(this.enc, 0);
+            for (int i = xlsString.GetByteCount(); i < this.enc.Length; i++)
+            {
+                this.enc[i] = 32;
+            }
+        }
+
+        internal override void WriteContent(IBinaryWriter writer, RecordWriteContext context, int index)
+        {
+            if ((context.mln & global::FlexCel.Core.TExcludedRecords.WriteAccess) != 0)
+            {
+                return;
+            }
+            base.WriteContent(writer, context, index);
+        }
+
+        internal override void Register(WorkbookModel model, ApplyContext context)
+        {
+            model.mfk().ijc = this;
+        }
+    }
+
+    internal class FileSharingRecord : BiffRecord2
+    {
+        internal FileSharingRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal FileSharingRecord(bool recommendReadOnly, string password, string userName, bool passwordIsHash) : base(91, new byte[0])
+        {
+            if (userName == null)
+            {
+                userName = string.Empty;
+            }
+            XlsString xlsString = new XlsString((ScopeKind)2, userName, null, false);
+            this.enc = new byte[4 + xlsString.GetByteCount()];
+            this.set_RecommendReadOnly(recommendReadOnly);
+            if (passwordIsHash)
+            {
+                if (password == null || password.Length == 0)
+                {
+                    this.enh(2, 0);
+                }
+                else if (password.Length <= 4)
+                {
+                    this.enh(2, Support.RuntimeCompat.ParseHexInt(password));
+                }
+            }
+            else
+            {
+                this.SetUserPassword(password);
+            }
+            xlsString.WriteTo(this.enc, 4);
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal bool get_RecommendReadOnly()
+        {
+            return this.enf(0) == 1;
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal void set_RecommendReadOnly(bool value)
+        {
+            if (value)
+            {
+                this.enh(0, 1);
+                return;
+            }
+            this.enh(0, 0);
+        }
+
+        internal void SetUserPassword(string password)
+        {
+            if (password == null || password.Length == 0)
+            {
+                this.enh(2, 0);
+                return;
+            }
+            this.enh(2, bcu.qby(password));
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal int PasswordHash()
+        {
+            return this.enf(2);
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal string GetUserName()
+        {
+            string result = null;
+            long length = 0L;
+            XlsStringCodec.ReadXlsString(true, this.enc, 4, false, 0L, ref result, ref length);
+            return result;
+        }
+
+        internal override void Register(WorkbookModel model, ApplyContext context)
+        {
+            model.mfk().ijd = this;
+        }
+    }
+
+    internal class FlagRecord : BiffRecord2
+    {
+        internal FlagRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal bool GetFlag()
+        {
+            return this.enf(0) == 1;
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        internal void SetFlag(bool value)
+        {
+            if (value)
+            {
+                this.enh(0, 1);
+                return;
+            }
+            this.enh(0, 0);
+        }
+    }
+
+    internal class ProtectRecord : FlagRecord
+    {
+        internal ProtectRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal ProtectRecord() : base(18, new byte[2])
+        {
+        }
+
+        internal ProtectRecord(bool value) : this()
+        {
+            this.SetFlag(value);
+        }
+
+        internal override void Register(WorkbookModel model, ApplyContext context)
+        {
+            model.mfo().ijj = this;
+        }
+
+        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        {
+            context.efd.ijp = this;
+        }
+    }
+
+    internal class ObjectProtectRecord : FlagRecord
+    {
+        internal ObjectProtectRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal ObjectProtectRecord() : base(99, new byte[2])
+        {
+        }
+
+        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        {
+            context.efd.ijr = this;
+        }
+    }
+
+    internal class WindowProtectRecord : FlagRecord
+    {
+        internal WindowProtectRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal WindowProtectRecord() : base(25, new byte[2])
+        {
+        }
+
+        internal WindowProtectRecord(bool value) : this()
+        {
+            this.SetFlag(value);
+        }
+
+        internal override void Register(WorkbookModel model, ApplyContext context)
+        {
+            model.mfo().iji = this;
+        }
+    }
+
+    internal class ScenarioProtectRecord : FlagRecord
+    {
+        internal ScenarioProtectRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal ScenarioProtectRecord() : base(221, new byte[2])
+        {
+        }
+
+        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        {
+            context.efd.ijq = this;
+        }
+    }
+
+    internal class PasswordRecord : BiffRecord2
+    {
+        internal PasswordRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal PasswordRecord() : base(19, new byte[2])
+        {
+        }
+
+        internal PasswordRecord(int passwordHash) : this()
+        {
+            this.enh(0, passwordHash);
+        }
+
+        internal void SetPassword(string password)
+        {
+            if (password == null || password.Length == 0)
+            {
+                this.enh(0, 0);
+                return;
+            }
+            this.enh(0, bcu.qby(password));
+        }
+
+        internal int PasswordHash()
+        {
+            return this.enf(0);
+        }
+
+        internal override void Register(WorkbookModel model, ApplyContext context)
+        {
+            model.mfo().ijk = this;
+        }
+
+        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        {
+            context.efd.ijs = this;
+        }
+    }
+
+    internal class ShapeRecord : BiffRecord2
+    {
+        [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity")]
+        internal static ShapeRecord Create(int recordId, byte[] data)
+        {
+            if (data.Length < 14)
+            {
+                return new ShapeRecord(recordId, data);
+            }
+            switch ((LineKind)data[12])
+            {
+                case (LineKind)2:
+                    return new ShapeRecordTyped(recordId, data);
+                case (LineKind)3:
+                    return new ShapeRecord(recordId, data);
+                case (LineKind)4:
+                    return new ShapeRecord(recordId, data);
+                case (LineKind)5:
+                    return new ShapeRecord(recordId, data);
+                default:
+                    return new ShapeRecord(recordId, data);
+            }
+        }
+
+        protected ShapeRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal override void Register(WorkbookModel model, ApplyContext context)
+        {
+            model.mgk().Add(this);
+        }
+
+        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        {
+            context.egc.Add(this);
+        }
+    }
+
+    internal class ShapeRecordTyped : ShapeRecord
+    {
+        internal ShapeRecordTyped(int recordId, byte[] data) : base(recordId, data)
+        {
+            if (this.enc.Length < 23)
+            {
+                this.enc = new byte[23];
+                this.enc[19] = 68;
+                Array.Copy(data, 0, this.enc, 0, data.Length);
+                this.InitDefaults();
+            }
+        }
+
+        internal void InitDefaults()
+        {
+            this.enh(0, 2151);
+            this.enj(11, 16777728L);
+            this.enj(15, 4294967295L);
+        }
+
+        internal ShapeRecordTyped() : base(2151, new byte[23])
+        {
+            this.InitDefaults();
+            this.enc[19] = 68;
+        }
+
+        internal bool GetOption(int bit)
+        {
+            return (this.enf(19) & 1 << bit) != 0;
+        }
+
+        internal void SetOption(int bit, bool value)
+        {
+            if (value)
+            {
+                this.enh(19, this.enf(19) | 1 << bit);
+                return;
+            }
+            this.enh(19, this.enf(19) & ~(1 << bit));
+        }
+
+        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        {
+            context.efd.ijt = this;
+        }
+    }
+
+    internal class ProtectionRevisionRecord : FlagRecord
+    {
+        internal ProtectionRevisionRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal ProtectionRevisionRecord() : base(431, new byte[2])
+        {
+        }
+
+        internal ProtectionRevisionRecord(bool value) : this()
+        {
+            this.SetFlag(value);
+        }
+
+        internal override void Register(WorkbookModel model, ApplyContext context)
+        {
+            model.mfo().ijl = this;
+        }
+    }
+
+    internal class PasswordRecordV2 : BiffRecord2
+    {
+        internal PasswordRecordV2(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal PasswordRecordV2() : base(444, new byte[2])
+        {
+        }
+
+        internal void SetPassword(string password)
+        {
+            if (password == null || password.Length == 0)
+            {
+                this.enh(0, 0);
+                return;
+            }
+            this.enh(0, bcu.qby(password));
+        }
+
+        internal override void Register(WorkbookModel model, ApplyContext context)
+        {
+            model.mfo().ijm = this;
+        }
+    }
+
+    internal abstract class RecordPayload
+    {
+        internal abstract int GetSize();
+
+        internal abstract RecordPayload Clone();
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+		public abstract CellFormatKind GetRecordId();
+
+        internal static byte[] CopyBytes(byte[] source)
+        {
+            if (source == null)
+            {
+                return null;
+            }
+            byte[] array = new byte[source.Length];
+            Array.Copy(source, 0, array, 0, source.Length);
+            return array;
+        }
+
+        internal virtual void ApplyToSheet(int first, int second, ObjectLinkInfo link)
+        {
+        }
+
+        internal virtual void ApplyToRange(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+        }
+
+        internal virtual void ApplyToRangeCells(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+        {
+        }
+
+        internal virtual void ApplyToAll(ObjectLinkInfo link)
+        {
+        }
+
+        internal virtual void ApplyNotice(ChangeNotice notice)
+        {
+        }
+    }
+
+    internal class FormulaPayload : RecordPayload
+    {
+        internal FormulaPayload(byte[] source, int offset, int length)
+        {
+            this.data = new byte[length];
+            Array.Copy(source, offset, this.data, 0, length);
+        }
+
+        internal override RecordPayload Clone()
+        {
+            return new FormulaPayload(this.data, 0, this.data.Length);
+        }
+
+        internal override int GetSize()
+        {
+            if (this.data == null)
+            {
+                return 0;
+            }
+            return this.data.Length;
+        }
+
+        internal void WriteContent(IBinaryWriter writer, RecordWriteContext context, int index)
+        {
+            this.UpdateTotals(context.mlq, context.mlr);
+            writer.Write(this.data, this.data.Length);
+        }
+
+        internal void UpdateTotals(double width, bool applyWidth)
+        {
+            if (this.GetRecordId() != (CellFormatKind)12)
+            {
+                return;
+            }
+            int minimum = this.ReadInt16(10);
+            if (minimum < 0 || minimum > 32767)
+            {
+                minimum = 0;
+                this.WriteInt16(10, 0);
+            }
+            if (this.ReadInt16(12) < minimum)
+            {
+                this.WriteInt16(12, minimum);
+            }
+            if (this.ReadInt16(12) > 32767)
+            {
+                this.WriteInt16(12, 32767);
+            }
+            if (this.ReadInt16(8) < minimum)
+            {
+                this.WriteInt16(8, minimum);
+            }
+            if (this.ReadInt16(8) > this.ReadInt16(12))
+            {
+                this.WriteInt16(8, this.ReadInt16(12));
+            }
+            if (applyWidth && width > 0.0)
+            {
+                int scaled = Convert.ToInt32(Math.Floor(width / 193.0));
+                this.WriteInt16(16, scaled);
+            }
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+		public override CellFormatKind GetRecordId()
+        {
+            if (this.data == null)
+            {
+                return 0;
+            }
+            return (CellFormatKind)ByteBufferHelper.ReadUInt16(this.data, 0);
+        }
+
+        internal int ReadInt16(int offset)
+        {
+            return ByteBufferHelper.ReadUInt16(this.data, offset);
+        }
+
+        internal void WriteInt16(int offset, int value)
+        {
+            ByteBufferHelper.WriteUInt16(this.data, offset, value);
+        }
+
+        internal void SetBits(int offset, int mask, bool value)
+        {
+            if (value)
+            {
+                ByteBufferHelper.WriteUInt16(this.data, offset, ByteBufferHelper.ReadUInt16(this.data, offset) | mask);
+                return;
+            }
+            ByteBufferHelper.WriteUInt16(this.data, offset, ByteBufferHelper.ReadUInt16(this.data, offset) & ~mask);
+        }
+
+        internal byte[] data;
+    }
+
+    internal class FormulaTokens
+    {
+        [global::System.Runtime.CompilerServices.SpecialName]
+        public Support.ParsedTokens GetFormula()
+        {
+            return this.formula;
+        }
+
+        public FormulaTokens(byte[] source, ref int position, NamedRangeList names, Support.FormulaOptions options)
+        {
+            int totalSize = ByteBufferHelper.ReadUInt16(source, position);
+            position += 2;
+            if (totalSize == 0)
+            {
+                this.formula = new Support.ParsedTokens(new Support.FormulaNode[0]);
+                return;
+            }
+            int tokenSize = ByteBufferHelper.ReadUInt16(source, position) & 32767;
+            position += 6;
+            this.formula = FormulaTools.TokenizeFormulaStrict(names, 0, 0, source, position, tokenSize, false, options);
+            position += tokenSize;
+            if (totalSize > tokenSize + 2 + 4)
+            {
+                this.extraData = new byte[totalSize - (tokenSize + 2 + 4)];
+                Array.Copy(source, position, this.extraData, 0, this.extraData.Length);
+                position += this.extraData.Length;
+            }
+        }
+
+        public FormulaTokens(Support.ParsedTokens formula)
+        {
+            this.formula = formula;
+            this.extraData = null;
+        }
+
+        internal void WriteFormula(IBinaryWriter writer, RecordWriteContext context)
+        {
+            int extraSize;
+            byte[] array = FormulaSerializer.Serialize(context.mll.mge(), this.GetFormula(), (ChartKind)0, out extraSize);
+            int size = this.GetSize(array, false);
+            writer.WriteUInt16((ushort)(size + size % 2));
+            if (size <= 0) {
+                return;
+            }
+            writer.WriteUInt16((ushort)array.Length);
+            writer.WriteUInt32(0);
+            writer.Write(array, array.Length);
+            if (this.extraData != null)
+            {
+                writer.Write(this.extraData, this.extraData.Length);
+            }
+            if (size % 2 != 0)
+            {
+                writer.Write(new byte[1], 1);
+            }
+        }
+
+        internal int GetSize()
+        {
+            int extraSize;
+            byte[] array = FormulaSerializer.Serialize(null, this.GetFormula(), (ChartKind)0, out extraSize);
+            return this.GetSize(array, true) + 2;
+        }
+
+        private int GetSize(byte[] tokens, bool padded)
+        {
+            int size = tokens.Length;
+            if (size > 0)
+            {
+                size += 6;
+            }
+            if (this.extraData != null)
+            {
+                size += this.extraData.Length;
+            }
+            if (padded)
+            {
+                size += size % 2;
+            }
+            return size;
+        }
+
+        internal FormulaTokens Clone()
+        {
+            return new FormulaTokens(this.GetFormula().Clone())
+            {
+                extraData = RecordPayload.CopyBytes(this.extraData)
+            };
+        }
+
+        internal void SetFormula(Support.ParsedTokens formula)
+        {
+            this.formula = formula;
+        }
+
+        private Support.ParsedTokens formula;
+
+        private byte[] extraData;
+    }
+}

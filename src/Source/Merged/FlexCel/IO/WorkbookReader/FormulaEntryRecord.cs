@@ -1,0 +1,18 @@
+namespace XlsRecords
+{
+	#region Interface
+	internal class FormulaEntryRecord : BiffRecord2
+	{
+		internal FormulaEntryRecord(int globalSheetIndex, byte[] data)
+			:base(globalSheetIndex, data)
+		{
+		}
+
+		internal override void ApplyToWorkbook(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.GetFormulaRecords().Add(this);
+		}
+
+	}
+	#endregion
+}

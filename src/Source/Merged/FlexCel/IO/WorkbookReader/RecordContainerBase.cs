@@ -1,0 +1,8 @@
+namespace XlsRecords
+{
+	#region Interface
+	internal class RecordContainerBase : ItemList<BiffRecord>
+	{
+	}
+	#endregion
+}

@@ -1,0 +1,18 @@
+namespace XlsRecords
+{
+	#region Interface
+	internal class ShapeRecord2 : BiffRecord2
+	{
+		internal ShapeRecord2(int globalSheetIndex, byte[] data)
+			:base(globalSheetIndex, data)
+		{
+		}
+
+		internal override void ApplyToWorkbook(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.GetShapeRecords().Add(this);
+		}
+
+	}
+	#endregion
+}

@@ -1,0 +1,18 @@
+namespace XlsRecords
+{
+	#region Interface
+	internal class ShapeTextRecord : BiffRecord2
+	{
+		internal ShapeTextRecord(int globalSheetIndex, byte[] data)
+			: base(globalSheetIndex, data)
+		{
+		}
+
+		internal override void ApplyToWorkbook(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.GetShapeRecords().Add(this);
+		}
+
+	}
+	#endregion
+}

@@ -1,0 +1,69 @@
+using System;
+
+namespace Support
+{
+    internal abstract class DependentFunction : FormulaNode
+    {
+        protected DependentFunction(int numArgs, FontIndex fun, ParseContext o) : base(numArgs)
+        {
+            tokenType = fun;
+            Location = o.Cell;
+            if (o.Tracker != null)
+                o.Tracker.Add(o.Cell.Index, fun, numArgs, this);
+        }
+
+        internal override FontIndex GetTokenType()
+        {
+            return tokenType;
+        }
+
+        internal override FormulaNode WithTokenType(FontIndex localfun, FormulaOptions names)
+        {
+            if (localfun == tokenType) return this;
+            DependentFunction f;
+
+            if (names.TryGet(Location.Index, localfun, argumentCount, out f)) return f;
+
+            f = (DependentFunction)MemberwiseClone();
+            f.tokenType = localfun;
+            names.Add(Location.Index, localfun, argumentCount, f);
+
+            return f;
+        }
+
+        internal override FormulaNode Clone()
+        {
+            return this; //A member function can't change.
+        }
+
+
+        internal FunctionInfo GetLocation()
+        {
+            return Location;
+        }
+
+        internal override bool IsEquivalentTo(FormulaNode other)
+        {
+            var function = other as DependentFunction;
+            if (function == null) return false;
+            if (function.tokenType != tokenType || function.argumentCount != argumentCount || function.Location != Location) return false;
+            return true;
+        }
+
+        private FontIndex tokenType; 
+
+        protected FunctionInfo Location;
+    }
+
+    internal struct ParseContext
+    {
+        internal FormulaOptions Tracker;
+        internal FunctionInfo Cell;
+
+        internal ParseContext(FunctionInfo fun, FormulaOptions names)
+        {
+            Cell = fun;
+            Tracker = names;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Support
+{
+	internal class IntList: List<int>
+	{
+		internal IntList()
+		{
+		}
+	}
+}

@@ -1,0 +1,8 @@
+namespace Support
+{
+	internal abstract class PathSegment
+	{
+		internal PathPoint Command;
+		internal abstract PathSegment Clone(ShapeDefinition formulasAndFunctions);
+	}
+}

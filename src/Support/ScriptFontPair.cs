@@ -1,0 +1,14 @@
+namespace Support
+{
+	internal struct ScriptFontPair
+	{
+		internal string Script;
+		internal string Typeface;
+
+		internal ScriptFontPair(string aScript, string aTypeface)
+		{
+			Script = aScript;
+			Typeface = aTypeface;
+		}
+	}
+}

@@ -1,0 +1,25 @@
+using System;
+using FlexCel.Core;
+
+
+namespace Support
+{
+	internal class TanFormula: TwoOperandFormula
+	{
+		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		{
+			return FirstOperand.Evaluate(statement, vt, id) * Math.Tan(FromOoxmlAngle(SecondOperand.Evaluate(statement, vt, id))); //flexcel will always work on degrees.
+		}
+
+		// Gets the real name used in this formula.
+		internal override string GetOperator()
+		{
+			return "tan";
+		}
+
+		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		{
+			return CopyTwoOperandsTo(new TanFormula(), formulasAndFunctions);
+		}
+	}
+}

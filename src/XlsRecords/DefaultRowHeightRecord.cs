@@ -1,0 +1,13 @@
+namespace XlsRecords
+{
+	internal class DefaultRowHeightRecord : ValueRecord
+	{
+		internal DefaultRowHeightRecord(int recordId, byte[] data) : base(data)
+		{
+		}
+		internal override void Register(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		{
+			context.Sheet.DefaultRowHeight = this.ShortValue;
+		}
+	}
+}

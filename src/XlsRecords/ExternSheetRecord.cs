@@ -1,0 +1,23 @@
+namespace XlsRecords
+{
+	internal class ExternSheetRecord : BiffRecord2
+	{
+		#region Constructors
+
+		internal ExternSheetRecord(int id, byte[] data) :
+			base(id, data)
+		{
+		}
+
+		#endregion
+
+		#region Hooks
+
+		internal override void AcceptVisitor(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.mgd().pql(this);
+		}
+
+		#endregion
+	}
+}

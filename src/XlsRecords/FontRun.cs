@@ -1,0 +1,10 @@
+using FlexCel.Core;
+
+namespace XlsRecords
+{
+	class FontRun 
+	{
+		internal int FirstChar;
+		internal TFlxFont Font;
+	}
+}

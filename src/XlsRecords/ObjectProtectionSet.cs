@@ -1,0 +1,63 @@
+using FlexCel.Core;
+
+namespace XlsRecords
+{
+internal class ObjectProtectionSet
+{
+    internal WriteProtectRecord firstBlock;
+    internal SheetNameRecord secondBlock;
+    internal FileSharingRecord thirdBlock;
+
+    internal RecordContainerBase viewRecords;
+
+    internal ObjectProtectionSet()
+    {
+        viewRecords = new RecordContainerBase();
+    }
+
+    internal long GetTotalSize()
+    {
+        long ret = viewRecords.TotalRecordSize();
+
+        if (firstBlock != null)
+        {
+            ret += firstBlock.DataSize();
+        }
+
+        if (secondBlock != null)
+        {
+            ret += secondBlock.DataSize();
+        }
+
+        if (thirdBlock != null)
+        {
+            ret += thirdBlock.DataSize();
+        }
+
+        return ret;
+    }
+
+    internal void WriteFirstBlock(IBinaryWriter stream, RecordWriteContext activeCell)
+    {
+        if (firstBlock != null)
+        {
+            firstBlock.WriteRecords(stream, activeCell, 0);
+        }
+    }
+
+    internal void WriteAllBlocks(IBinaryWriter visitor, RecordWriteContext activeCell)
+    {
+        viewRecords.WriteRecords(visitor, activeCell, 0);
+
+        if (secondBlock != null)
+        {
+            secondBlock.WriteRecords(visitor, activeCell, 0);
+        }
+
+        if (thirdBlock != null)
+        {
+            thirdBlock.WriteRecords(visitor, activeCell, 0);
+        }
+    }
+}
+}

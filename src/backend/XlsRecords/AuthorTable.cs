@@ -1,0 +1,6 @@
+using System;
+using System.Collections.Generic;
+using FlexCel.Core; using System.Collections; using System.Runtime.CompilerServices;namespace XlsRecords{        internal class AuthorTable      {            private System.Collections.Generic.Dictionary<string,int> authorIndex;            private System.Collections.Generic.List<string> authors;             internal AuthorTable()             {                 authorIndex  =  new System.Collections.Generic.Dictionary<string, int>(); 
+                 authors  =  new System.Collections.Generic.List<string>();             }            internal void AddAuthor(string author)             {                if (authorIndex.ContainsKey(author)){ return;}                 authorIndex.Add(author,authorIndex.Count); 
+                 authors.Add(author); 
+            }            internal System.Collections.Generic.List<string> GetAuthors()            {                return authors;             }            [System.Runtime.CompilerServices.SpecialName]            public int get_Count()            {                return authors.Count;             }            internal int GetAuthorIndex(string author)             {                return (int)authorIndex[author];             }         }    }

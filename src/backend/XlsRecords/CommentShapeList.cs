@@ -1,0 +1,5 @@
+using FlexCel.Core; using System.Collections; using System.Runtime.CompilerServices;namespace XlsRecords{        internal class CommentShapeList : CellRow<CommentShape>      {            internal new CommentShape this[int index]             {                get {return items[index];}                set {SetItem(value,index);}            }             internal void ReloadAll(DrawingManager drawing,int row,ChartBuildContext context,bool loading,LinkedStorage storage)             {                for (int i = 0; i <get_Count(); i++)                {                    this[i].Reload(drawing,row,context,loading,storage); 
+                }             }             internal void RefreshAllAnchors(int row,ChartBuildContext context)             {                for (int i = 0; i <get_Count(); i++)                {                    this[i].RefreshAnchor(row,context); 
+                }             }            internal void RegisterAuthors(AuthorTable authors)            {                for (int i = 0; i < get_Count(); i++)                {                    this[i].RegisterAuthor(authors); 
+                }             }   
+        }    }

@@ -1,0 +1,1 @@
+using FlexCel.Core; using System.Collections; using System.Runtime.CompilerServices;namespace XlsRecords{        internal class DrawingParts      {            internal BlipStoreContainer chartDrawing;             internal DrawingGroupIdTable drawingLayout;            public DrawingParts(){}         }    }

@@ -1,0 +1,2 @@
+using System.Text;
+using FlexCel.Core; using System.Collections; using System.Runtime.CompilerServices;namespace XlsRecords{        internal class IgnoredRecord : IndexedCell      {            public IgnoredRecord (int id,byte[] data,System.Text.Encoding encoding,FlexCel.Core.ExcelFile workbook) : base (id,ByteBufferHelper.ReadUInt16(data,2)) { }             internal override void Accept(ChartBuildContext visitor, int row, XlsWriterBase writerBase, ref SheetEntry sheet) { }      }    }

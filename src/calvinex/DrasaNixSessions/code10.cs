@@ -1,0 +1,26 @@
+namespace XlsRecords
+{
+    internal class SharedFormulaRecord : XlsRecords.BiffRecord2
+    {
+        internal SharedFormulaRecord(int recordId, byte[] data) : base(recordId, data)
+        {
+        }
+
+        internal override void Accept(XlsRecords.ChartBuildContext context, int row, XlsRecords.XlsWriterBase writer, ref XlsRecords.SheetEntry sheet)
+        {
+            if (sheet.Layout == null)
+            {
+                XlsRecords.ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid, new object[0]);
+            }
+            ulong key;
+            if (!sheet.Layout.jrm(out key))
+            {
+                XlsRecords.ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid, new object[0]);
+            }
+            XlsRecords.FormulaCacheEntry entry = new XlsRecords.FormulaCacheEntry(writer.formats, key, this.enc, 10, this.enf(8), context.eey.mdh);
+            sheet.GetSettings().Add(entry);
+            sheet.Layout.jrl(entry.Formula, row, writer.get_RecordFormat());
+        }
+    }
+
+}

@@ -1,0 +1,75 @@
+namespace XlsRecords
+{
+	using FlexCel.XlsAdapter;
+
+	internal class SolverContainer : ShapeContainer
+	{
+		internal long ShapeIdCounter;
+
+		internal SolverContainer(RecordHeader2 iptRow, DrawingParts iptWS, WorksheetParts iptWB, ShapeContainer iptParentRec) : base(iptRow, iptWS, iptWB, iptParentRec)
+		{
+			Register();
+		}
+
+		private void Register()
+		{
+            if (eny.colorInfo == null) eny.colorInfo = this;
+            else ErrorHandler.ThrowException(XlsErr.ErrSolverDuplicated);
+		}
+
+        internal override void Release()
+        {
+            eny.colorInfo = null;
+            base.Release();
+        }
+
+        protected override EscherRecord CloneRecord(int intRow, int lp, WorksheetParts iptWB, DrawingParts iptWS, ObjectLinkInfo r)
+        {
+            SolverContainer Result = (SolverContainer)base.CloneRecord(intRow, lp, iptWB, iptWS, r);
+            Result.Register();	
+            return Result;
+        }
+
+        internal override void WriteTo(IBinaryWriter iptFile, RecordWriteContext iptData, ShapeContext r)
+        {
+            eoa = 0xF | ((Children.Count & 0xFFF) << 4);
+            base.WriteTo(iptFile, iptData, r);
+        }
+
+
+        internal long AllocateShapeId()
+        {
+            ShapeIdCounter += 2;
+            return ShapeIdCounter;
+        }
+
+        internal void EnsureShapeIdAtLeast(long P)
+        {
+            if (ShapeIdCounter < P) ShapeIdCounter = P;
+        }
+
+        internal void RemoveMatching(DrawingShape F)
+        {
+            for(int i = Children.Count - 1; i >= 0; i--)
+            {
+                if (((IFormulaItem)Children[i]).__nfabce3991b88aaf2af9bd089(F)) Children.hoc(i);
+            }
+        }
+
+        internal void ResetAll()
+        {
+            for (int i = 0; i < Children.Count; i++)
+            {
+                ((IFormulaItem)Children[i]).__n282be458bde079b4136e6d28();
+            }
+        }
+
+        internal void NotifyAll(int row, int count, ObjectLinkInfo r)
+        {
+            for (int i = 0; i < Children.Count; i++)
+            {
+                ((IFormulaItem)Children[i]).__na9e00b3b9f9aa7eec5946d2a(row, count, r);
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace App.Spreadsheets
+{
+	internal class LegendItemList : List<LegendItem>
+	{
+	}
+}

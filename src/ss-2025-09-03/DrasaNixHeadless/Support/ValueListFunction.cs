@@ -1,0 +1,85 @@
+using FlexCel.Core;
+
+namespace Support
+
+#pragma warning restore 1591
+{
+    /// <summary>
+    /// Collects the numeric values of a range.
+    /// </summary>
+    internal class ValueListFunction : EvalStack
+    {
+        internal ValueListFunction()
+        {
+        }
+
+        internal override object Evaluate(EvalContext xls, int firstSheet, int lastSheet, int firstRow, int firstCol, int lastRow, int lastCol, EvalOptions parseContext, CellInfo cellparseInfo)
+        {
+            DoubleList values = new DoubleList();
+
+            EvalStack.GetRange(ref firstSheet, ref lastSheet, ref firstRow, ref firstCol, ref lastRow, ref lastCol);
+
+            for (int s = firstSheet; s <= lastSheet; s++)
+            {
+                int maxRow = xls.ws.GetRowCount(s);
+                for (int r = firstRow; r <= lastRow; r++)
+                {
+                    if (r > maxRow) break;
+                    if (parseContext.ignoreHidden && xls.ws.GetRowHidden(s, r)) continue;
+                    for (int i = xls.ws.ColToIndex(s, r, lastCol); i > 0; i--)
+                    {
+                        int c = xls.ws.ColFromIndex(s, r, i);
+                        if (c > lastCol) continue;
+                        if (c == 0) continue;
+                        if (c < firstCol) break;
+
+                        object arg = EvalStack.ConvertToAllowedObject(xls.ws.FormulaRPN_Calc(s, r, c, parseContext, cellparseInfo), xls.ws.OptionsDates1904);
+                        if (arg is TFlxFormulaErrorValue)
+                        {
+                            if (!parseContext.collapseErrorRanges) return arg;
+                            continue;
+                        }
+
+                        if (arg is double)
+                        {
+                            double d = (double)arg;
+                            values.Add(d);
+                        }
+                    }
+                }
+            }
+
+            return values;
+        }
+
+        internal override object Combine(object a, object b)
+        {
+            if (a is TFlxFormulaErrorValue) return a;
+            if (b is TFlxFormulaErrorValue) return b;
+
+            DoubleList l1 = a as DoubleList;
+            if (l1 == null) return TFlxFormulaErrorValue.ErrNA;
+            DoubleList l2 = b as DoubleList;
+            if (l2 == null) return TFlxFormulaErrorValue.ErrNA;
+            l1.AppendFrom(l2);
+            return l1;
+        }
+
+        internal override object EvaluateArray(object[,] array)
+        {
+            DoubleList values = new DoubleList();
+            for (int i = 0; i < array.GetLength(0); i++)
+            {
+                for (int j = 0; j < array.GetLength(1); j++)
+                {
+                    if (array[i, j] is double)
+                    {
+                        values.Add((double)array[i, j]);
+                    }
+                }
+            }
+
+            return values;
+        }
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+
+namespace Support
+{
+	internal class SumSquaredDeviationsFunction : EvalStack
+	{
+		internal SumSquaredDeviationsFunction(double avg, bool includeLogical)
+		{
+			average = avg;
+			this.includeLogical = includeLogical;
+		}
+
+		private double average;
+		private bool includeLogical;
+
+        internal override object EvaluateRange(EvalContext context, int sheet1, int sheet2, int row1, int col1, int row2, int col2, EvalOptions options, CellInfo cellInfo)
+        {
+            EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+            double res = 0;
+            long count = 0;
+            for (int sheet = sheet1; sheet <= sheet2; sheet++)
+            {
+                int rowCount = context.ezu.GetRowCount(sheet);
+
+                for (int r = row1; r <= row2; r++)
+                {
+                    if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
+                    if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+
+                    for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+                    {
+                        int col = context.ezu.ColFromIndex(sheet, r, index);
+                        if (col > col2 || col == 0) continue;
+                        if (col < col1) break;
+                        object cell = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
+                        if (cell is FlexCel.Core.TFlxFormulaErrorValue)
+                        {
+                            if (!options.fbl) return cell;
+                            continue;
+                        }
+                        if (includeLogical)
+                        {
+                            if (cell is bool)
+                            {
+                                if ((bool)cell)
+                                    cell = 1.0;
+                                else
+
+                                    cell = 0.0;
+                            }
+
+                            if (cell is string)
+                            {
+                                cell = 0.0;
+                            }
+                        }
+                        if (cell is double)
+                        {
+                            double x = (double)cell - average;
+                            res += x * x;
+                            count++;
+                        }
+                    }
+                }
+            }
+            return new AggregateAccumulator(res, count);
+        }
+
+        internal override object CombineValues(object left, object right)
+        {
+            if (left is FlexCel.Core.TFlxFormulaErrorValue) return left;
+            if (right is FlexCel.Core.TFlxFormulaErrorValue) return right;
+
+            AggregateAccumulator ergeo = left as AggregateAccumulator;
+            AggregateAccumulator ergeo1 = right as AggregateAccumulator;
+
+            if (ergeo == null) 
+            {
+                if (left == null) return ergeo1;
+                return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
+            }
+            if (ergeo1 == null)
+            {
+                if (right == null) return ergeo;
+                return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
+            }
+
+            return ergeo.AddWeighted(ergeo1, average);
+        }
+
+        #region Array Formulas
+        internal override object EvaluateArray(object[,] values)
+        {
+            AggregateAccumulator ergeo = new AggregateAccumulator(0, 0);
+            for (int r = 0; r < values.GetLength(0); r++)
+                for (int c = 0; c < values.GetLength(1); c++)
+                    if (values[r, c] is Double)
+                    {
+                        double v = (double)values[r, c] - average;
+                        ergeo.Sum += v * v;
+                        ergeo.Count++;
+                    }
+
+            return ergeo;
+        }
+
+        internal override void AccumulateValue(AggregateAccumulator acc, double value)
+        {
+            acc.Sum += (value - average) * (value - average);
+            acc.Count++;
+        }
+
+        #endregion
+    }
+}
