@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Xml;
+using Veldabex.BizObjects.Configuration;
+using Veldabex.BizObjects.Exceptions;
+using Veldabex.BizObjects.Resources;
+using Veldabex.Core.Enums;
+using Veldabex.DataAccess;
+using WELRODOR.Utils;
+
+namespace Veldabex.BizObjects
+{
+    /// <summary>
+    /// A mandator (tenant): its row of tblMandators and its settings and texts, read from its configuration folder
+    /// (ConfigAccessor.ConfigurationBasePath + name: Settings.config, Resources.&lt;languageId&gt;.config).
+    /// The mandator with the empty id is the default mandator of the configuration (appSetting DefaultMandator).
+    /// </summary>
+    [ComVisible(true)]
+    public class Mandator
+    {
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(Mandator));
+
+        private readonly Dictionary<string, string> _settings;
+        private IResourceBundles _resourceBundles;
+        private RoleFunctionGrid _roleFunctionGrid;
+        private VeldabexSettings _veldabexSettings;
+
+        /// <summary>the empty default mandator</summary>
+        public Mandator()
+        {
+            Id = Guid.Empty;
+            Name = DefaultMandator;
+            _settings = ReadSettingsFile(Path.Combine(ConfigurationFolder, "Settings.config"));
+        }
+
+        public Mandator(Guid id)
+        {
+            Id = id;
+            DataRow row = ReadMandatorRow(id);
+            if (row == null)
+            {
+                throw new ArgumentException(string.Format("mandator '{0}' does not exist", id));
+            }
+            Name = row["name"].ToString();
+            Host = row.Table.Columns.Contains("host") ? row["host"] as string : null;
+            _settings = ReadSettingsFile(Path.Combine(ConfigurationFolder, "Settings.config"));
+        }
+
+        /// <summary>the row of sp_GetMandator</summary>
+        private static DataRow ReadMandatorRow(Guid id)
+        {
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                DataSet dataSet;
+                int retCode = dbAccess.GetDataSetRows(out dataSet, "sp_GetMandator", new List<SqlParameter> { new SqlParameter("@mandator_id", id) });
+                if (retCode != 0)
+                    throw new DatabaseException("Can't get the mandant information", "sp_GetMandator", retCode);
+                return dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0 ? dataSet.Tables[0].Rows[0] : null;
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+        }
+
+        public Guid Id { get; }
+        public string Name { get; }
+        public string Host { get; }
+        public bool IsDefault => Id == Guid.Empty;
+
+        /// <summary>name of the default mandator of the configuration</summary>
+        public string DefaultMandator => ConfigAccessor.GetValue("DefaultMandator", "default");
+
+        private string ConfigurationFolder => Path.Combine(ConfigAccessor.ConfigurationBasePath, Name);
+
+        #region settings
+
+        /// <returns>the mandator's setting, null when it has none</returns>
+        public string GetSetting(string key)
+        {
+            string value;
+            return key != null && _settings.TryGetValue(key, out value) ? value : null;
+        }
+
+        public VeldabexSettings VeldabexSettings => _veldabexSettings ?? (_veldabexSettings = new VeldabexSettings(GetSetting));
+
+        public int DefaultLanguageId => CommonHelper.GetInt(GetSetting("DefaultLanguageId")) ?? (ResourceBundles.UserLanguages.Length > 0 ? ResourceBundles.UserLanguages[0] : 1031);
+        public int FallbackLanguage => CommonHelper.GetInt(GetSetting("FallbackLanguage")) ?? DefaultLanguageId;
+        public int? AdminToolLanguage => CommonHelper.GetInt(GetSetting("AdminToolLanguage"));
+        public int TasContentDefaultLanguageId => CommonHelper.GetInt(GetSetting("TasContentDefaultLanguageId")) ?? DefaultLanguageId;
+        public bool TasContentMultilingual => CommonHelper.GetBool(GetSetting("TasContentMultilingual"), false);
+        public bool TasDefaultQuestionLocked => CommonHelper.GetBool(GetSetting("TasDefaultQuestionLocked"), false);
+        public bool TasOnly => CommonHelper.GetBool(GetSetting("TasOnly"), false);
+        public bool NoTas => CommonHelper.GetBool(GetSetting("NoTas"), false);
+        public int MaximumPollExecutions => CommonHelper.GetInt(GetSetting("MaximumPollExecutions")) ?? int.MaxValue;
+        public bool TestsystemTestergebnisLinkFalscheAntworten => CommonHelper.GetBool(GetSetting("TestsystemTestergebnisLinkFalscheAntworten"), false);
+        public string BaseExternalUrl => GetSetting("BaseExternalUrl");
+        public string BaseVeldabexUrl => GetSetting("BaseVeldabexUrl");
+        public string ProtocolAfterLogin => GetSetting("ProtocolAfterLogin") ?? "http";
+        public bool IgnoreLinkHost => CommonHelper.GetBool(GetSetting("IgnoreLinkHost"), false);
+        public string LogoutRedirectLink => GetSetting("LogoutRedirectLink");
+        public int PlattformManagerSecurityId => CommonHelper.GetInt(GetSetting("PlattformManagerSecurityId")) ?? 100;
+        public int PasswordMinimumLength => CommonHelper.GetInt(GetSetting("PasswordMinimumLength")) ?? 0;
+        public string PasswordRequiredChars => GetSetting("PasswordRequiredChars") ?? "";
+        public int PasswordExpiryDays => CommonHelper.GetInt(GetSetting("PasswordExpiryDays")) ?? 0;
+        public bool TrainingsMultiMandator => CommonHelper.GetBool(GetSetting("TrainingsMultiMandator"), false);
+        public bool FeatureCreditPoints => CommonHelper.GetBool(GetSetting("FeatureCreditPoints"), false);
+        public bool ExcludePassedTests => CommonHelper.GetBool(GetSetting("ExcludePassedTests"), false);
+        public bool RemoveTimeFromDatesInEducationHistory => CommonHelper.GetBool(GetSetting("RemoveTimeFromDatesInEducationHistory"), false);
+        public int DeleteStatusPhysicalAfterDays => CommonHelper.GetInt(GetSetting("DeleteStatusPhysicalAfterDays")) ?? 0;
+        public int LearnerDesktopRemindAppointmentBefore => CommonHelper.GetInt(GetSetting("LearnerDesktopRemindAppointmentBefore")) ?? 1;
+        public int AdminToolEducationCardMode => CommonHelper.GetInt(GetSetting("AdminToolEducationCardMode")) ?? 0;
+        public Guid DefaultOrganisationUnit => CommonHelper.GetGuidNullable(GetSetting("DefaultOrganisationUnit")) ?? Guid.Empty;
+
+        /// <summary>a function is active unless the setting Function.&lt;name&gt;.Active says false</summary>
+        public bool IsFunctionActiveForMandator(Function function)
+        {
+            return CommonHelper.GetBool(GetSetting("Function." + function + ".Active"), true);
+        }
+
+        /// <summary>reads the &lt;add key="..." value="..."/&gt; entries of a configuration file; none when it is missing</summary>
+        internal static Dictionary<string, string> ReadSettingsFile(string fileName)
+        {
+            var settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            if (!File.Exists(fileName))
+            {
+                return settings;
+            }
+            var document = new XmlDocument();
+            document.Load(fileName);
+            foreach (XmlElement add in document.GetElementsByTagName("add"))
+            {
+                settings[add.GetAttribute("key")] = add.GetAttribute("value");
+            }
+            return settings;
+        }
+
+        #endregion
+
+        #region texts
+
+        public IResourceBundles ResourceBundles => _resourceBundles ?? (_resourceBundles = new ResourceBundles(ConfigurationFolder));
+
+        public bool HasLanguage(int languageId) => ResourceBundles.HasLanguage(languageId);
+
+        /// <returns>the text of the key in the language, else in the default language, else the key itself</returns>
+        public string ResourceString(int languageId, string key)
+        {
+            return ResourceBundles.GetString(languageId, key) ?? ResourceBundles.GetString(DefaultLanguageId, key) ?? key;
+        }
+
+        #endregion
+
+        #region rights
+
+        /// <summary>the rights of the roles on the functions (sp_GetRoleFunctionGrid)</summary>
+        public RoleFunctionGrid RoleFunctionGrid
+        {
+            get
+            {
+                if (_roleFunctionGrid == null)
+                {
+                    DbAccess dbAccess = new DbAccess();
+                    try
+                    {
+                        DataSet dataSet;
+                        int retCode = dbAccess.GetDataSetRows(out dataSet, "sp_GetRoleFunctionGrid", new List<SqlParameter> { new SqlParameter("@mandator_id", Id) });
+                        if (retCode != 0)
+                            throw new DatabaseException("sp_GetRoleFunctionGrid", retCode);
+                        _roleFunctionGrid = new RoleFunctionGrid(dataSet);
+                    }
+                    finally
+                    {
+                        dbAccess.CloseConnection();
+                    }
+                }
+                return _roleFunctionGrid;
+            }
+        }
+
+        #endregion
+    }
+}
