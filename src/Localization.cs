@@ -1,4 +1,4 @@
-namespace Veldabex.Web.LearnerDesktop
+namespace Veldabex.Web.UI
 {
     using System;
     using System.Runtime.InteropServices;
@@ -14,6 +14,7 @@ namespace Veldabex.Web.LearnerDesktop
 
         public const string DATE_FORMAT_KEY = "ShortDateFormatString";
         public const string TIME_FORMAT_KEY = "TimeOnlyString";
+        public const string LONG_DATE_NO_WEEK_FORMAT_KEY = "LongDateNoWeekFormatString";
 
 
         public Localization(int languageId, Func<int, string, string> resourceString)
@@ -41,6 +42,30 @@ namespace Veldabex.Web.LearnerDesktop
                 return new WELRODOR.Utils.DateFormatting.DateRangeFormatOptions()
                 {
                     DateFormat = _resourceString(_language_id, DATE_FORMAT_KEY),
+                    TimeFormat = string.Empty
+                };
+            }
+        }
+
+        public WELRODOR.Utils.DateFormatting.DateRangeFormatOptions LongDateTimeNoWeekFormat
+        {
+            get
+            {
+                return new WELRODOR.Utils.DateFormatting.DateRangeFormatOptions()
+                {
+                    DateFormat = _resourceString(_language_id, LONG_DATE_NO_WEEK_FORMAT_KEY),
+                    TimeFormat = _resourceString(_language_id, TIME_FORMAT_KEY)
+                };
+            }
+        }
+
+        public WELRODOR.Utils.DateFormatting.DateRangeFormatOptions LongDateOnlyNoWeekFormat
+        {
+            get
+            {
+                return new WELRODOR.Utils.DateFormatting.DateRangeFormatOptions()
+                {
+                    DateFormat = _resourceString(_language_id, LONG_DATE_NO_WEEK_FORMAT_KEY),
                     TimeFormat = string.Empty
                 };
             }

@@ -28,6 +28,7 @@ namespace Veldabex.BizObjects
         private IResourceBundles _resourceBundles;
         private RoleFunctionGrid _roleFunctionGrid;
         private VeldabexSettings _veldabexSettings;
+        private MenuManager _menuManager;
 
         /// <summary>the empty default mandator</summary>
         public Mandator()
@@ -115,6 +116,19 @@ namespace Veldabex.BizObjects
         public int DeleteStatusPhysicalAfterDays => CommonHelper.GetInt(GetSetting("DeleteStatusPhysicalAfterDays")) ?? 0;
         public int LearnerDesktopRemindAppointmentBefore => CommonHelper.GetInt(GetSetting("LearnerDesktopRemindAppointmentBefore")) ?? 1;
         public int AdminToolEducationCardMode => CommonHelper.GetInt(GetSetting("AdminToolEducationCardMode")) ?? 0;
+        public bool AutomaticallyCreateUnknownUsers => CommonHelper.GetBool(GetSetting("AutomaticallyCreateUnknownUsers"), false);
+        public bool SelectMandatorFromDomain => CommonHelper.GetBool(GetSetting("SelectMandatorFromDomain"), false);
+        public bool MobileAppAccessAllowed => CommonHelper.GetBool(GetSetting("MobileAppAccessAllowed"), false);
+
+        /// <summary>the menu entries of the mandator (settings Menu.&lt;id&gt;.Room)</summary>
+        public MenuManager MenuManager => _menuManager ?? (_menuManager = new MenuManager(GetSetting));
+
+        /// <summary>a room is excluded for the roles of its setting Room.&lt;codekey&gt;.ExcludedRoles (comma separated security ids)</summary>
+        public bool RoomIsExcluded(string codekey, int securityId)
+        {
+            return CommonHelper.GetSettingIntList("Room." + codekey + ".ExcludedRoles", new List<int>(), GetSetting).Contains(securityId);
+        }
+
         public Guid DefaultOrganisationUnit => CommonHelper.GetGuidNullable(GetSetting("DefaultOrganisationUnit")) ?? Guid.Empty;
 
         /// <summary>a function is active unless the setting Function.&lt;name&gt;.Active says false</summary>

@@ -7,3 +7,4 @@ namespace Veldabex.BizObjects.Ssp.ContentElements { }
 namespace Veldabex.BizObjects.Webinar { }
 namespace Veldabex.DataAccess.Migration { }
 namespace Veldabex.Utilities { }
+namespace Veldabex.BizObjects.Common { }

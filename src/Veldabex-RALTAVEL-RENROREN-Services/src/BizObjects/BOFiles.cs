@@ -3,7 +3,6 @@ using System.Data;
 using System.IO;
 using System.Data.SqlClient;
 using Veldabex.DataAccess;
-using Veldabex.Localization;
 using System.Web;
 using Veldabex.BizObjects.Common;
 using System.Collections.Generic;
