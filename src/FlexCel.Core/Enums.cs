@@ -1,0 +1,246 @@
+using System;
+
+namespace FlexCel.Core
+{
+	/// <summary>
+	/// Formula token kinds (the BIFF8 ptg ids). The readable names and the ptg names are the same tokens.
+	/// </summary>
+	public enum FontIndex
+	{
+		ptgExp = 0x01, Exp = 0x01, Expression = 0x01,
+		ptgTbl = 0x02, Tbl = 0x02, Table = 0x02,
+		ptgAdd = 0x03, Add = 0x03,
+		ptgSub = 0x04, Sub = 0x04,
+		ptgMul = 0x05, Mul = 0x05,
+		ptgDiv = 0x06, Div = 0x06,
+		ptgPower = 0x07, Power = 0x07,
+		ptgConcat = 0x08, Concat = 0x08,
+		ptgLT = 0x09, Lt = 0x09, Less = 0x09,
+		ptgLE = 0x0A, Le = 0x0A, LessEqual = 0x0A,
+		ptgEQ = 0x0B, Eq = 0x0B, Equal = 0x0B,
+		ptgGE = 0x0C, Ge = 0x0C, GreaterEqual = 0x0C,
+		ptgGT = 0x0D, Gt = 0x0D, Greater = 0x0D,
+		ptgNE = 0x0E, Ne = 0x0E, NotEqual = 0x0E,
+		ptgIsect = 0x0F, Isect = 0x0F,
+		ptgUnion = 0x10, Union = 0x10,
+		ptgRange = 0x11, Range = 0x11,
+		ptgUPlus = 0x12, Uplus = 0x12, UnaryPlus = 0x12,
+		ptgUMinus = 0x13, Uminus = 0x13, UnaryMinus = 0x13,
+		ptgPercent = 0x14, Percent = 0x14, UnaryPercent = 0x14,
+		ptgParen = 0x15, Paren = 0x15,
+		ptgMissArg = 0x16, MissArg = 0x16, MissingArgument = 0x16,
+		ptgStr = 0x17, Str = 0x17,
+		ptgAttr = 0x19, Attr = 0x19, Attribute = 0x19,
+		ptgSheet = 0x1A,
+		ptgEndSheet = 0x1B,
+		ptgErr = 0x1C, Err = 0x1C,
+		ptgBool = 0x1D, Bool = 0x1D,
+		ptgInt = 0x1E, Int = 0x1E,
+		ptgNum = 0x1F, Num = 0x1F,
+		ptgArray = 0x20, Array = 0x20,
+		ptgFunc = 0x21, Func = 0x21,
+		ptgFuncVar = 0x22, FuncVar = 0x22,
+		ptgName = 0x23, Name = 0x23,
+		ptgRef = 0x24, Ref = 0x24, RefA = 0x24,
+		ptgArea = 0x25, Area = 0x25, AreaA = 0x25,
+		ptgMemArea = 0x26, MemArea = 0x26,
+		ptgMemErr = 0x27, MemErr = 0x27,
+		ptgMemNoMem = 0x28, MemNoMem = 0x28,
+		ptgMemFunc = 0x29, MemFunc = 0x29,
+		ptgRefErr = 0x2A, RefErr = 0x2A,
+		ptgAreaErr = 0x2B, AreaErr = 0x2B,
+		ptgRefN = 0x2C, RefN = 0x2C, RefR1C1 = 0x2C,
+		ptgAreaN = 0x2D, AreaN = 0x2D, AreaR1C1 = 0x2D,
+		ptgMemAreaN = 0x2E, MemAreaN = 0x2E,
+		ptgMemNoMemN = 0x2F, MemNoMemN = 0x2F,
+		ptgNameX = 0x39, NameX = 0x39,
+		ptgRef3d = 0x3A, Ref3d = 0x3A, Ref3D = 0x3A,
+		ptgArea3d = 0x3B, Area3d = 0x3B, Area3D = 0x3B,
+		ptgRefErr3d = 0x3C, RefErr3d = 0x3C,
+		ptgAreaErr3d = 0x3D, AreaErr3d = 0x3D,
+
+		//Tokens that don't exist in the file, only in memory.
+		RefRelative = 0x100,
+		AreaRelative = 0x101,
+		Ref3DN = 0x102,
+		Area3DN = 0x103,
+		ExpRef = 0x104,
+		TableRef = 0x105,
+		ptgCustom = 0x106, Custom = 0x106
+	}
+
+	/// <summary>
+	/// Error values a formula can return (the BIFF8 error codes).
+	/// </summary>
+	public enum TFlxFormulaErrorValue
+	{
+		ErrNull = 0x00,
+		ErrDiv0 = 0x07,
+		ErrValue = 0x0F,
+		ErrRef = 0x17,
+		ErrName = 0x1D,
+		ErrNum = 0x24,
+		ErrNA = 0x2A,
+		fecignore = 0xFF
+	}
+
+	/// <summary>
+	/// Kinds of the sub records inside an OBJ record (ft ids).
+	/// </summary>
+	public enum CellFormatKind
+	{
+		terminator = 0x00,
+		pictFmla_XL5 = 0x04,
+		frame_XL5 = 0x06,
+		button_XL5 = 0x07,
+		chk_XL5 = 0x08,
+		picture_XL5 = 0x09,
+		optbutton_XL5 = 0x0A,
+		editObj_XL5 = 0x0B, ftRbo = 0x0B,
+		labelObj_XL5 = 0x0C,
+		txO_XL5 = 0x0D,
+		drawingObj_XL5 = 0x0E,
+		listbox_XL5 = 0x0F,
+		spinbutton_XL5 = 0x10,
+		scrollbar_XL5 = 0x11,
+		radiobutton_xl5 = 0x12,
+		combobox_xl5 = 0x13,
+		groupObj_XL5 = 0x14,
+		cmo_GLsName = 0x15
+	}
+
+	[Flags]
+	public enum TFlxFontStyles
+	{
+		None = 0,
+		Bold = 1,
+		Italic = 2,
+		StrikeOut = 4,
+		Superscript = 8,
+		Subscript = 16,
+		Outline = 32,
+		Condense = 128,
+		Extend = 256
+	}
+
+	public enum TFlxUnderline
+	{
+		None = 0,
+		Single = 1,
+		Double = 2,
+		SingleAccounting = 3,
+		DoubleAccounting = 4
+	}
+
+	public enum THFlxAlignment
+	{
+		general = 0,
+		left = 1,
+		center = 2,
+		right = 3,
+		fill = 4,
+		justify = 5,
+		center_across_selection = 6,
+		distributed = 7
+	}
+
+	public enum TVFlxAlignment
+	{
+		top = 0,
+		center = 1,
+		bottom = 2,
+		justify = 3,
+		distributed = 4
+	}
+
+	public enum TFlxBorderStyle
+	{
+		None = 0,
+		Thin = 1,
+		Medium = 2
+	}
+
+	public enum TFlxPatternStyle
+	{
+		Automatic = 0,
+		None = 1,
+		Solid = 2,
+		Gradient = 20
+	}
+
+	public enum TXlsImgType
+	{
+		Emf = 0,
+		Wmf = 1,
+		Jpeg = 2,
+		Png = 3,
+		Bmp = 4,
+		Unknown = 5
+	}
+
+	public enum TFileFormats
+	{
+		Xls = 0,
+		Xlsx = 1
+	}
+
+	public enum TXlsBiffVersion
+	{
+		Excel97 = 0,
+		Excel2003 = 1,
+		Excel2007 = 2
+	}
+
+	public enum TFlxInsertMode
+	{
+		ShiftRangeDown = 0,
+		ShiftRangeRight = 1,
+		NoneDown = 2
+	}
+
+	public enum TXlsSheetVisible
+	{
+		Visible = 0,
+		Hidden = 1,
+		VeryHidden = 2
+	}
+
+	public enum TSortOrder
+	{
+		Ascending = 0,
+		Descending = 1
+	}
+
+	public enum TRangeCopyMode
+	{
+		None = 0,
+		Formats = 1,
+		OnlyFormulas = 2,
+		OnlyFormulasAndNoObjects = 3
+	}
+
+	public enum TUnsupportedFormulaErrorType
+	{
+		FormulaTooComplex = 0,
+		MissingFunction = 1,
+		FunctionalityNotImplemented = 2,
+		CircularReference = 3,
+		ExternalReference = 4
+	}
+
+	public enum TFlxAnchorType
+	{
+		MoveAndResize = 0,
+		MoveAndDontResize = 1,
+		DontMoveAndDontResize = 2
+	}
+}
+
+namespace FlexCel.Core
+{
+	public enum TExcelVersion
+	{
+		v97_2003 = 0,
+		v2007 = 1
+	}
+}

@@ -1,0 +1,446 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using FlexCel.Core;
+using XlsRecords;
+
+namespace FlexCel.XlsAdapter
+{
+	/// <summary>
+	/// A workbook in memory, read from and saved to xls/xlsx files.
+	/// </summary>
+	public class XlsFile : ExcelFile
+	{
+		private class TCell
+		{
+			internal object Value;
+			internal int XF;
+		}
+
+		private class TSheet
+		{
+			internal string Name;
+			internal SortedDictionary<int, SortedDictionary<int, TCell>> Rows = new SortedDictionary<int, SortedDictionary<int, TCell>>();
+			internal List<TXlsCellRange> MergedCells = new List<TXlsCellRange>();
+			internal Dictionary<int, int> ColWidths = new Dictionary<int, int>();
+			internal Dictionary<int, int> RowHeights = new Dictionary<int, int>();
+		}
+
+		internal const int DefaultColWidth = 2340;
+		internal const int DefaultRowHeight = 255;
+
+		private List<TSheet> FSheets = new List<TSheet>();
+		private int FActiveSheet;
+		private string FActiveFileName;
+		private bool FDates1904;
+
+		public XlsFile()
+		{
+		}
+
+		public XlsFile(bool aAllowOverwritingFiles) : this()
+		{
+			AllowOverwritingFiles = aAllowOverwritingFiles;
+		}
+
+		public XlsFile(string aFileName) : this()
+		{
+			Open(aFileName);
+		}
+
+		public bool AllowOverwritingFiles { get; set; }
+
+		private TSheet Sheet(int sheet)
+		{
+			if (sheet < 1 || sheet > FSheets.Count) FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, sheet);
+			return FSheets[sheet - 1];
+		}
+
+		private TSheet Active { get { return Sheet(FActiveSheet); } }
+
+		#region Sheets
+		public override int ActiveSheet
+		{
+			get { return FActiveSheet; }
+			set { Sheet(value); FActiveSheet = value; }
+		}
+
+		public override int SheetCount { get { return FSheets.Count; } }
+
+		public override string SheetName
+		{
+			get { return Active.Name; }
+			set { Active.Name = value; }
+		}
+
+		public override string GetSheetName(int sheetIndex)
+		{
+			return Sheet(sheetIndex).Name;
+		}
+
+		public override int GetSheetIndex(string sheetName, bool throwIfNotFound)
+		{
+			for (int i = 0; i < FSheets.Count; i++)
+			{
+				if (string.Equals(FSheets[i].Name, sheetName, StringComparison.CurrentCultureIgnoreCase)) return i + 1;
+			}
+			if (throwIfNotFound) FlxMessages.ThrowException(FlxErr.ErrSheetNameNotFound, sheetName);
+			return -1;
+		}
+		#endregion
+
+		#region Files
+		public override void NewFile(int aSheetCount)
+		{
+			FSheets.Clear();
+			for (int i = 1; i <= aSheetCount; i++) FSheets.Add(NewSheet(i));
+			FActiveSheet = 1;
+			FActiveFileName = null;
+		}
+
+		private TSheet NewSheet(int index)
+		{
+			TSheet Result = new TSheet();
+			Result.Name = "Sheet" + index.ToString();
+			return Result;
+		}
+
+		public override void Open(string fileName)
+		{
+			using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			{
+				Open(fs);
+			}
+			FActiveFileName = fileName;
+		}
+
+		public override void Open(Stream aStream)
+		{
+			ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+		}
+
+		public override void Save(string fileName)
+		{
+			using (FileStream fs = new FileStream(fileName, AllowOverwritingFiles ? FileMode.Create : FileMode.CreateNew))
+			{
+				Save(fs, Path.GetExtension(fileName).ToLowerInvariant() == ".xls" ? TFileFormats.Xls : TFileFormats.Xlsx);
+			}
+			FActiveFileName = fileName;
+		}
+
+		public override void Save(Stream aStream, TFileFormats fileFormat)
+		{
+			ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+		}
+
+		public override string ActiveFileName
+		{
+			get { return FActiveFileName; }
+			set { FActiveFileName = value; }
+		}
+
+		public override bool OptionsDates1904
+		{
+			get { return FDates1904; }
+			set { FDates1904 = value; }
+		}
+		#endregion
+
+		#region Cells
+		public override int GetRowCount(int sheet)
+		{
+			SortedDictionary<int, SortedDictionary<int, TCell>> rows = Sheet(sheet).Rows;
+			int Result = 0;
+			foreach (int r in rows.Keys) Result = r;
+			return Result;
+		}
+
+		public override int GetColCount(int sheet, bool includeFormats)
+		{
+			int Result = 0;
+			foreach (SortedDictionary<int, TCell> row in Sheet(sheet).Rows.Values)
+			{
+				foreach (KeyValuePair<int, TCell> c in row)
+				{
+					if (c.Key > Result && (includeFormats || c.Value.Value != null)) Result = c.Key;
+				}
+			}
+			return Result;
+		}
+
+		private SortedDictionary<int, TCell> Row(int sheet, int row)
+		{
+			SortedDictionary<int, TCell> Result;
+			Sheet(sheet).Rows.TryGetValue(row, out Result);
+			return Result;
+		}
+
+		public override int ColCountInRow(int row)
+		{
+			SortedDictionary<int, TCell> r = Row(FActiveSheet, row);
+			return r == null ? 0 : r.Count;
+		}
+
+		public override int ColFromIndex(int sheet, int row, int index)
+		{
+			SortedDictionary<int, TCell> r = Row(sheet, row);
+			if (r == null || index < 1 || index > r.Count) return 0;
+			int i = 0;
+			foreach (int col in r.Keys) if (++i == index) return col;
+			return 0;
+		}
+
+		public override int ColToIndex(int sheet, int row, int col)
+		{
+			SortedDictionary<int, TCell> r = Row(sheet, row);
+			if (r == null) return 1;
+			int i = 1;
+			foreach (int c in r.Keys)
+			{
+				if (c >= col) return i;
+				i++;
+			}
+			return i;
+		}
+
+		protected override object GetCellValueAndXF(int sheet, int row, int col, ref int XF)
+		{
+			SortedDictionary<int, TCell> r = Row(sheet, row);
+			TCell cell;
+			if (r == null || !r.TryGetValue(col, out cell))
+			{
+				XF = -1;
+				return null;
+			}
+			XF = cell.XF;
+			return cell.Value;
+		}
+
+		private TCell Cell(int sheet, int row, int col)
+		{
+			if (row < 1 || row > FlxConsts.Max_Rows + 1) FlxMessages.ThrowException(FlxErr.ErrInvalidRow, row);
+			if (col < 1 || col > FlxConsts.Max_Columns + 1) FlxMessages.ThrowException(FlxErr.ErrInvalidColumn, col);
+			SortedDictionary<int, SortedDictionary<int, TCell>> rows = Sheet(sheet).Rows;
+			SortedDictionary<int, TCell> r;
+			if (!rows.TryGetValue(row, out r))
+			{
+				r = new SortedDictionary<int, TCell>();
+				rows.Add(row, r);
+			}
+			TCell Result;
+			if (!r.TryGetValue(col, out Result))
+			{
+				Result = new TCell();
+				r.Add(col, Result);
+			}
+			return Result;
+		}
+
+		public override void SetCellValue(int sheet, int row, int col, object value, int XF)
+		{
+			TCell cell = Cell(sheet, row, col);
+			cell.Value = value;
+			if (XF >= 0) cell.XF = XF;
+		}
+
+		public override int GetCellFormat(int row, int col)
+		{
+			int XF = -1;
+			GetCellValueAndXF(FActiveSheet, row, col, ref XF);
+			return XF < 0 ? 0 : XF;
+		}
+
+		public override void SetCellFormat(int row, int col, int XF)
+		{
+			Cell(FActiveSheet, row, col).XF = XF;
+		}
+
+		public override void SetCellFormat(int row1, int col1, int row2, int col2, int XF)
+		{
+			for (int r = row1; r <= row2; r++)
+				for (int c = col1; c <= col2; c++) SetCellFormat(r, c, XF);
+		}
+		#endregion
+
+		#region Merged cells, sizes
+		public override void MergeCells(int firstRow, int firstCol, int lastRow, int lastCol)
+		{
+			TXlsCellRange range = new TXlsCellRange(firstRow, firstCol, lastRow, lastCol);
+			List<TXlsCellRange> merged = Active.MergedCells;
+			for (int i = merged.Count - 1; i >= 0; i--)
+			{
+				TXlsCellRange m = merged[i];
+				if (m.Top <= lastRow && m.Bottom >= firstRow && m.Left <= lastCol && m.Right >= firstCol)
+				{
+					//the new range takes in the ranges it touches.
+					range = new TXlsCellRange(Math.Min(range.Top, m.Top), Math.Min(range.Left, m.Left), Math.Max(range.Bottom, m.Bottom), Math.Max(range.Right, m.Right));
+					merged.RemoveAt(i);
+				}
+			}
+			if (!range.IsOneCell) merged.Add(range);
+		}
+
+		public override TXlsCellRange CellMergedBounds(int row, int col)
+		{
+			foreach (TXlsCellRange m in Active.MergedCells)
+			{
+				if (m.HasRow(row) && m.HasCol(col)) return (TXlsCellRange)m.Clone();
+			}
+			return new TXlsCellRange(row, col, row, col);
+		}
+
+		public override int GetColWidth(int col, bool hiddenIsZero)
+		{
+			int w;
+			return Active.ColWidths.TryGetValue(col, out w) ? w : DefaultColWidth;
+		}
+
+		public override void SetColWidth(int col, int width)
+		{
+			Active.ColWidths[col] = width;
+		}
+
+		public override int GetRowHeight(int row, bool hiddenIsZero)
+		{
+			int h;
+			return Active.RowHeights.TryGetValue(row, out h) ? h : DefaultRowHeight;
+		}
+
+		public override void SetRowHeight(int row, int height)
+		{
+			Active.RowHeights[row] = height;
+		}
+
+		public override bool GetRowHidden(int row)
+		{
+			return GetRowHeight(row, false) == 0;
+		}
+
+		public override bool GetColHidden(int col)
+		{
+			return GetColWidth(col, false) == 0;
+		}
+
+		public override int GetDefaultRowHeight()
+		{
+			return DefaultRowHeight;
+		}
+		#endregion
+
+		#region Ranges
+		private void Shift(TSheet sheet, Func<int, int, bool> inside, int rowShift, int colShift)
+		{
+			List<KeyValuePair<int, KeyValuePair<int, TCell>>> moved = new List<KeyValuePair<int, KeyValuePair<int, TCell>>>();
+			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
+				foreach (KeyValuePair<int, TCell> c in r.Value)
+					if (inside(r.Key, c.Key)) moved.Add(new KeyValuePair<int, KeyValuePair<int, TCell>>(r.Key, c));
+			foreach (KeyValuePair<int, KeyValuePair<int, TCell>> m in moved) sheet.Rows[m.Key].Remove(m.Value.Key);
+			foreach (KeyValuePair<int, KeyValuePair<int, TCell>> m in moved)
+			{
+				int nr = m.Key + rowShift, nc = m.Value.Key + colShift;
+				if (nr < 1 || nc < 1) continue;
+				TCell c = Cell(FSheets.IndexOf(sheet) + 1, nr, nc);
+				c.Value = m.Value.Value.Value;
+				c.XF = m.Value.Value.XF;
+			}
+		}
+
+		public override void InsertAndCopyRange(TXlsCellRange sourceRange, int destRow, int destCol, int destCount, TFlxInsertMode insertMode)
+		{
+			TSheet sheet = Active;
+			if (insertMode == TFlxInsertMode.ShiftRangeDown)
+			{
+				int rows = sourceRange.RowCount * destCount;
+				Shift(sheet, (r, c) => r >= destRow && c >= sourceRange.Left && c <= sourceRange.Right, rows, 0);
+			}
+			else if (insertMode == TFlxInsertMode.ShiftRangeRight)
+			{
+				int cols = sourceRange.ColCount * destCount;
+				Shift(sheet, (r, c) => c >= destCol && r >= sourceRange.Top && r <= sourceRange.Bottom, 0, cols);
+			}
+			for (int k = 0; k < destCount; k++)
+			{
+				int dr = insertMode == TFlxInsertMode.ShiftRangeRight ? destRow : destRow + k * sourceRange.RowCount;
+				int dc = insertMode == TFlxInsertMode.ShiftRangeRight ? destCol + k * sourceRange.ColCount : destCol;
+				int srcTop = sourceRange.Top, srcLeft = sourceRange.Left;
+				if (insertMode == TFlxInsertMode.ShiftRangeDown && srcTop >= destRow) srcTop += sourceRange.RowCount * destCount;
+				if (insertMode == TFlxInsertMode.ShiftRangeRight && srcLeft >= destCol) srcLeft += sourceRange.ColCount * destCount;
+				for (int r = 0; r < sourceRange.RowCount; r++)
+					for (int c = 0; c < sourceRange.ColCount; c++)
+					{
+						int XF = -1;
+						object v = GetCellValueAndXF(FActiveSheet, srcTop + r, srcLeft + c, ref XF);
+						if (v == null && XF < 0) continue;
+						SetCellValue(FActiveSheet, dr + r, dc + c, v, XF);
+					}
+			}
+		}
+
+		public override void DeleteRange(TXlsCellRange cellRange, TFlxInsertMode insertMode)
+		{
+			TSheet sheet = Active;
+			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
+			{
+				if (!cellRange.HasRow(r.Key)) continue;
+				List<int> cols = new List<int>();
+				foreach (int c in r.Value.Keys) if (cellRange.HasCol(c)) cols.Add(c);
+				foreach (int c in cols) r.Value.Remove(c);
+			}
+			if (insertMode == TFlxInsertMode.ShiftRangeDown)
+				Shift(sheet, (r, c) => r > cellRange.Bottom && cellRange.HasCol(c), -cellRange.RowCount, 0);
+			else if (insertMode == TFlxInsertMode.ShiftRangeRight)
+				Shift(sheet, (r, c) => c > cellRange.Right && cellRange.HasRow(r), 0, -cellRange.ColCount);
+		}
+
+		public override void MoveRange(TXlsCellRange cellRange, int newRow, int newCol, TFlxInsertMode insertMode)
+		{
+			TSheet sheet = Active;
+			TXlsCellRange dest = cellRange.Offset(newRow, newCol);
+			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
+			{
+				if (!dest.HasRow(r.Key)) continue;
+				List<int> cols = new List<int>();
+				foreach (int c in r.Value.Keys) if (dest.HasCol(c) && !(cellRange.HasRow(r.Key) && cellRange.HasCol(c))) cols.Add(c);
+				foreach (int c in cols) r.Value.Remove(c);
+			}
+			Shift(sheet, (r, c) => cellRange.HasRow(r) && cellRange.HasCol(c), newRow - cellRange.Top, newCol - cellRange.Left);
+		}
+
+		public override void ClearSheet()
+		{
+			TSheet sheet = Active;
+			sheet.Rows.Clear();
+			sheet.MergedCells.Clear();
+			sheet.ColWidths.Clear();
+			sheet.RowHeights.Clear();
+		}
+
+		/// <summary>
+		/// Inserts sheetCount sheets before insertBefore, copies of copyFrom, or empty when copyFrom is 0.
+		/// </summary>
+		public override void InsertAndCopySheets(int copyFrom, int insertBefore, int sheetCount)
+		{
+			if (insertBefore < 1 || insertBefore > FSheets.Count + 1) FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, insertBefore);
+			TSheet source = copyFrom > 0 ? Sheet(copyFrom) : null;
+			for (int i = 0; i < sheetCount; i++)
+			{
+				TSheet s = NewSheet(FSheets.Count + 1);
+				if (source != null)
+				{
+					foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in source.Rows)
+					{
+						SortedDictionary<int, TCell> nr = new SortedDictionary<int, TCell>();
+						foreach (KeyValuePair<int, TCell> c in r.Value) nr.Add(c.Key, new TCell { Value = c.Value.Value, XF = c.Value.XF });
+						s.Rows.Add(r.Key, nr);
+					}
+					foreach (TXlsCellRange m in source.MergedCells) s.MergedCells.Add((TXlsCellRange)m.Clone());
+					foreach (KeyValuePair<int, int> w in source.ColWidths) s.ColWidths.Add(w.Key, w.Value);
+					foreach (KeyValuePair<int, int> h in source.RowHeights) s.RowHeights.Add(h.Key, h.Value);
+				}
+				FSheets.Insert(insertBefore - 1 + i, s);
+			}
+			if (FActiveSheet >= insertBefore) FActiveSheet += sheetCount;
+		}
+		#endregion
+	}
+}
