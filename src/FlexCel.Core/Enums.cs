@@ -238,6 +238,12 @@ namespace FlexCel.Core
 
 namespace FlexCel.Core
 {
+	public enum TReferenceStyle
+	{
+		A1 = 0,
+		R1C1 = 1
+	}
+
 	public enum TExcelVersion
 	{
 		v97_2003 = 0,

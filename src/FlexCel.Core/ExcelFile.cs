@@ -41,6 +41,21 @@ namespace FlexCel.Core
 		public abstract void Save(Stream aStream, TFileFormats fileFormat);
 		public abstract string ActiveFileName { get; set; }
 		public abstract bool OptionsDates1904 { get; set; }
+		/// <summary>How formulas are written and read: A1 or R1C1.</summary>
+		public TReferenceStyle FormulaReferenceStyle { get; set; }
+		/// <summary>When true, cells read from a file go to the OnVirtualCell events instead of the workbook.</summary>
+		public bool VirtualMode { get; set; }
+		/// <summary>The cached value of a document property read from the file, null when it isn't there.</summary>
+		public abstract object GetStandardProperty(TPropertyId PropertyId);
+		/// <summary>The format of cells with no format.</summary>
+		public int DefaultFormatId { get { return 0; } }
+		#endregion
+
+		#region Printing
+		public abstract bool PrintLandscape { get; set; }
+		public abstract bool PrintToFit { get; set; }
+		public abstract int PrintNumberOfHorizontalPages { get; set; }
+		public abstract int PrintNumberOfVerticalPages { get; set; }
 		#endregion
 
 		#region Cells
@@ -103,6 +118,13 @@ namespace FlexCel.Core
 		public abstract bool GetRowHidden(int row);
 		public abstract bool GetColHidden(int col);
 		public abstract int GetDefaultRowHeight();
+
+		public void AutofitCol(int col) { AutofitCol(col, col, false, 1f); }
+		public void AutofitCol(int col, bool ignoreStrings, float adjustment) { AutofitCol(col, col, ignoreStrings, adjustment); }
+		/// <summary>Sets the width of the columns to fit their text. adjustment multiplies the width found.</summary>
+		public abstract void AutofitCol(int col1, int col2, bool ignoreStrings, float adjustment);
+		/// <summary>Sets the height of the row to fit its text. adjustment multiplies the height found.</summary>
+		public abstract void AutofitRow(int row, bool autofitNotAutofittingRows, float adjustment);
 		#endregion
 
 		#region Ranges

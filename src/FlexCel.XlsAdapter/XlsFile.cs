@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using FlexCel.Core;
 using XlsRecords;
@@ -33,6 +34,7 @@ namespace FlexCel.XlsAdapter
 		private int FActiveSheet;
 		private string FActiveFileName;
 		private bool FDates1904;
+		private Dictionary<TPropertyId, object> FProperties = new Dictionary<TPropertyId, object>();
 
 		public XlsFile()
 		{
@@ -144,6 +146,17 @@ namespace FlexCel.XlsAdapter
 			get { return FDates1904; }
 			set { FDates1904 = value; }
 		}
+
+		public override object GetStandardProperty(TPropertyId PropertyId)
+		{
+			object Result;
+			return FProperties.TryGetValue(PropertyId, out Result) ? Result : null;
+		}
+
+		public override bool PrintLandscape { get; set; }
+		public override bool PrintToFit { get; set; }
+		public override int PrintNumberOfHorizontalPages { get; set; }
+		public override int PrintNumberOfVerticalPages { get; set; }
 		#endregion
 
 		#region Cells
@@ -324,6 +337,48 @@ namespace FlexCel.XlsAdapter
 		public override int GetDefaultRowHeight()
 		{
 			return DefaultRowHeight;
+		}
+
+		/// <summary>
+		/// Measures the text of the cells with the default font (Arial 10). Widths are in 1/256 of the width of "0".
+		/// </summary>
+		public override void AutofitCol(int col1, int col2, bool ignoreStrings, float adjustment)
+		{
+			using (Bitmap bmp = new Bitmap(1, 1))
+			using (Graphics g = Graphics.FromImage(bmp))
+			using (Font font = new Font("Arial", 10f))
+			{
+				float zero = g.MeasureString("0", font, int.MaxValue, StringFormat.GenericTypographic).Width;
+				for (int col = col1; col <= col2; col++)
+				{
+					float max = 0;
+					foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in Active.Rows)
+					{
+						TCell cell;
+						if (!r.Value.TryGetValue(col, out cell) || cell.Value == null) continue;
+						if (ignoreStrings && cell.Value is string) continue;
+						if (!CellMergedBounds(r.Key, col).IsOneCell) continue;
+						foreach (string line in Convert.ToString(cell.Value).Split('\n'))
+						{
+							max = Math.Max(max, g.MeasureString(line, font, int.MaxValue, StringFormat.GenericTypographic).Width);
+						}
+					}
+					if (max > 0) SetColWidth(col, (int)Math.Round((max / zero + 0.75) * 256 * adjustment));
+				}
+			}
+		}
+
+		public override void AutofitRow(int row, bool autofitNotAutofittingRows, float adjustment)
+		{
+			SortedDictionary<int, TCell> r = Row(FActiveSheet, row);
+			if (r == null) return;
+			int lines = 1;
+			foreach (TCell cell in r.Values)
+			{
+				if (cell.Value == null) continue;
+				lines = Math.Max(lines, Convert.ToString(cell.Value).Split('\n').Length);
+			}
+			SetRowHeight(row, (int)Math.Round(lines * DefaultRowHeight * adjustment));
 		}
 		#endregion
 

@@ -1,0 +1,102 @@
+using System;
+using FlexCel.Core;
+using FlexCel.XlsAdapter;
+using Xunit;
+
+namespace Program.Tests.Part1;
+
+public class XlsFileTests
+{
+    [Fact]
+    public void NewFileKeepsValuesFormatsMergedCellsAndWidths()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(2);
+        xls.ActiveSheet = 2;
+        xls.SheetName = "Data";
+        xls.SetCellValue(1, 1, "Name");
+        xls.SetCellValue(2, 1, 42.5, 3);
+        xls.SetCellValue(3, 2, true);
+        xls.MergeCells(1, 1, 1, 3);
+        xls.SetColWidth(2, 5000);
+
+        Assert.Equal(2, xls.GetSheetIndex("data"));
+        Assert.Equal("Sheet1", xls.GetSheetName(1));
+        Assert.Equal(42.5, xls.GetCellValue(2, 1));
+        Assert.Equal(3, xls.GetCellFormat(2, 1));
+        Assert.Equal(true, xls.GetCellValue(3, 2));
+        Assert.Equal(3, xls.RowCount);
+        Assert.Equal(2, xls.ColCount);
+        Assert.Equal(new TXlsCellRange(1, 1, 1, 3), xls.CellMergedBounds(1, 2));
+        Assert.Equal(5000, xls.GetColWidth(2));
+        Assert.Null(xls.GetCellValue(9, 9));
+    }
+
+    [Fact]
+    public void InsertAndDeleteRangeShiftTheCellsBelow()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "a");
+        xls.SetCellValue(2, 1, "b");
+        xls.InsertAndCopyRange(new TXlsCellRange(1, 1, 1, 1), 2, 1, 1, TFlxInsertMode.ShiftRangeDown);
+        Assert.Equal("a", xls.GetCellValue(2, 1));
+        Assert.Equal("b", xls.GetCellValue(3, 1));
+
+        xls.DeleteRange(new TXlsCellRange(1, 1, 2, 1), TFlxInsertMode.ShiftRangeDown);
+        Assert.Equal("b", xls.GetCellValue(1, 1));
+        Assert.Null(xls.GetCellValue(3, 1));
+    }
+
+    [Fact]
+    public void InsertAndCopySheetsCopiesTheSourceSheet()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, 7);
+        xls.InsertAndCopySheets(1, 2, 1);
+        xls.InsertAndCopySheets(0, 1, 1);
+        Assert.Equal(3, xls.SheetCount);
+        Assert.Equal(2, xls.ActiveSheet);
+        xls.ActiveSheet = 3;
+        Assert.Equal(7, xls.GetCellValue(1, 1));
+        xls.ActiveSheet = 1;
+        Assert.Null(xls.GetCellValue(1, 1));
+    }
+
+    [Fact]
+    public void AutofitMakesLongTextColumnsWider()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "x");
+        xls.SetCellValue(1, 2, "a much longer text than the other");
+        xls.AutofitCol(1, 2, false, 1f);
+        Assert.True(xls.GetColWidth(2) > 3 * xls.GetColWidth(1));
+    }
+
+    [Fact]
+    public void WrongSheetOrCellGivesFlexCelErrors()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        Assert.Equal(-1, xls.GetSheetIndex("nope", false));
+        FlexCelException e = Assert.Throws<FlexCelException>(() => xls.GetSheetIndex("nope"));
+        Assert.Contains("nope", e.Message);
+        Assert.Throws<FlexCelException>(() => xls.ActiveSheet = 2);
+        Assert.Throws<FlexCelException>(() => xls.SetCellValue(0, 1, "x"));
+    }
+}
+
+public class ColorTests
+{
+    [Fact]
+    public void Biff8IndexesMapToThePalette()
+    {
+        TExcelColor c = TExcelColor.FromBiff8ColorIndex(10);
+        Assert.Equal(TColorType.Indexed, c.ColorType);
+        Assert.Equal(System.Drawing.Color.Red.ToArgb(), c.ToColor(null).ToArgb());
+        Assert.Equal(TColorType.Automatic, TExcelColor.FromBiff8ColorIndex(64).ColorType);
+        Assert.Equal(TExcelColor.FromArgb(1, 2, 3), TExcelColor.FromArgb(255, 1, 2, 3));
+    }
+}
