@@ -88,13 +88,13 @@ namespace Formatting
 						rangeList.Append(HexCode(unicodeToIndex[firstIndex]));
 					else
 					{
-						rangeList.Append(PdfEncoder.GetString(TPdfToken.OpenArray));
+						rangeList.Append(PdfNames.GetString(TPdfToken.OpenArray));
 						for (int j = firstIndex; j <= last; j++)
 						{
 							rangeList.Append(HexCode(unicodeToIndex[j]));
 						}
 
-                        rangeList.Append(PdfEncoder.GetString(TPdfToken.CloseArray));
+                        rangeList.Append(PdfNames.GetString(TPdfToken.CloseArray));
 					}
 					rangeList.Append("\n");
 					rangeCount++;
@@ -116,10 +116,10 @@ namespace Formatting
 			string result = string.Empty;
 
 			if (singleCount > 0)
-				result += singleCount.ToString(CultureInfo.InvariantCulture) + " " + PdfEncoder.GetString(TPdfToken.beginbfchar) + "\n" + singleList.ToString() + PdfEncoder.GetString(TPdfToken.endbfchar) + "\n";
+				result += singleCount.ToString(CultureInfo.InvariantCulture) + " " + PdfNames.GetString(TPdfToken.beginbfchar) + "\n" + singleList.ToString() + PdfNames.GetString(TPdfToken.endbfchar) + "\n";
 			
             if (rangeCount > 0)
-                result += rangeCount.ToString(CultureInfo.InvariantCulture) + " " + PdfEncoder.GetString(TPdfToken.beginbfrange) + "\n" + rangeList.ToString() + PdfEncoder.GetString(TPdfToken.endbfrange) + "\n";
+                result += rangeCount.ToString(CultureInfo.InvariantCulture) + " " + PdfNames.GetString(TPdfToken.beginbfrange) + "\n" + rangeList.ToString() + PdfNames.GetString(TPdfToken.endbfrange) + "\n";
 
 			return result;
 		}
