@@ -26,45 +26,45 @@ namespace Formatting
 
 		public void WritePatternColor(PdfWriter2 aStream)
 		{
-			PdfOperators.etu(aStream, PdfNames.GetString(TPdfToken.PatternName) + " " + PdfNames.GetString(TPdfToken.Commandcs) + " " + PdfNames.GetString(TPdfToken.PatternPrefix) + hwk.ToString(CultureInfo.InvariantCulture) + " " + PdfNames.GetString(TPdfToken.Commandscn));
+			PdfOperators.WriteLine(aStream, PdfNames.GetString(TPdfToken.PatternName) + " " + PdfNames.GetString(TPdfToken.Commandcs) + " " + PdfNames.GetString(TPdfToken.PatternPrefix) + ResourceId.ToString(CultureInfo.InvariantCulture) + " " + PdfNames.GetString(TPdfToken.Commandscn));
 		}
 
 		public void WritePatternObject(PdfWriter2 aStream, PdfDrawContext aRDic)
 		{
 			byte[] buf = GetPatternContent();
-			aRDic.lgh(hwl, aStream);
+			aRDic.SetObjectOffset(ObjectNumber, aStream);
 
-			ObjectMarkers.pyg(aStream, hwl);
-			PdfSaveState.etw(aStream);
-			PdfSaveState.ety(aStream, TPdfToken.TypeName, PdfNames.GetString(TPdfToken.PatternName));
-			PdfSaveState.ety(aStream, TPdfToken.PatternTypeName, Convert.ToString(1));
-			PdfSaveState.ety(aStream, TPdfToken.PaintTypeName, Convert.ToString(1));
-			PdfSaveState.ety(aStream, TPdfToken.TilingTypeName, Convert.ToString(2));
+			ObjectMarkers.BeginObject(aStream, ObjectNumber);
+			PdfSaveState.BeginDictionary(aStream);
+			PdfSaveState.WriteEntry(aStream, TPdfToken.TypeName, PdfNames.GetString(TPdfToken.PatternName));
+			PdfSaveState.WriteEntry(aStream, TPdfToken.PatternTypeName, Convert.ToString(1));
+			PdfSaveState.WriteEntry(aStream, TPdfToken.PaintTypeName, Convert.ToString(1));
+			PdfSaveState.WriteEntry(aStream, TPdfToken.TilingTypeName, Convert.ToString(2));
 
-			PdfSaveState.ety(aStream, TPdfToken.BBoxName, string.Format(CultureInfo.InvariantCulture, "[0 0 {0} {1}]", width, height));
+			PdfSaveState.WriteEntry(aStream, TPdfToken.BBoxName, string.Format(CultureInfo.InvariantCulture, "[0 0 {0} {1}]", width, height));
 
-			PdfSaveState.ety(aStream, TPdfToken.XStepName, PdfFormat.FormatNumber(width));
-			PdfSaveState.ety(aStream, TPdfToken.YStepName, PdfFormat.FormatNumber(height));
+			PdfSaveState.WriteEntry(aStream, TPdfToken.XStepName, PdfFormat.FormatNumber(width));
+			PdfSaveState.WriteEntry(aStream, TPdfToken.YStepName, PdfFormat.FormatNumber(height));
 
-			PdfSaveState.ety(aStream, TPdfToken.MatrixName, PdfFormat.ToString(matrix, true));
-			PdfSaveState.ety(aStream, TPdfToken.LengthName, buf.Length);
-			PdfOperators.etu(aStream, PdfNames.GetString(TPdfToken.ResourcesName));
-			PdfSaveState.etw(aStream);
-			PdfOperators.etu(aStream, PdfNames.GetString(TPdfToken.XObjectName));
-			PdfSaveState.etw(aStream);
+			PdfSaveState.WriteEntry(aStream, TPdfToken.MatrixName, PdfFormat.ToString(matrix, true));
+			PdfSaveState.WriteEntry(aStream, TPdfToken.LengthName, buf.Length);
+			PdfOperators.WriteLine(aStream, PdfNames.GetString(TPdfToken.ResourcesName));
+			PdfSaveState.BeginDictionary(aStream);
+			PdfOperators.WriteLine(aStream, PdfNames.GetString(TPdfToken.XObjectName));
+			PdfSaveState.BeginDictionary(aStream);
 
-			image.iwu(aStream, aRDic);
-			PdfSaveState.etx(aStream);
-			PdfSaveState.etx(aStream);
-			PdfSaveState.etx(aStream);
-			StreamMarkers.pyd(aStream);
+			image.WriteReference(aStream, aRDic);
+			PdfSaveState.EndDictionary(aStream);
+			PdfSaveState.EndDictionary(aStream);
+			PdfSaveState.EndDictionary(aStream);
+			StreamMarkers.BeginStream(aStream);
 
 			aStream.Write(buf);
 
-			StreamMarkers.pyf(aStream);
-			ObjectMarkers.pyh(aStream);
+			StreamMarkers.EndStream(aStream);
+			ObjectMarkers.EndObject(aStream);
 
-			image.iww(aStream, aRDic);
+			image.WriteObject(aStream, aRDic);
 		}
 
 
