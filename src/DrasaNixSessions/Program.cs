@@ -16,6 +16,7 @@ using Veldabex.BizObjects.Ssp;
 using Veldabex.BizObjects.Ssp.ContentElements;
 using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.DataLayers;
+using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.BizObjects.Webinar;
 using Veldabex.Core;

@@ -43,7 +43,7 @@ using System.Data.Common;
 
 namespace Veldabex.BizObjects.Tas.DataLayers
 {
-	public class DataLayerDb : DataLayer
+	public partial class DataLayerDb : DataLayer
 	{
         static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.ToString());
         

@@ -38,9 +38,8 @@ using static Veldabex.BizObjects.ReportCenter.ActionMessageGenerator;
 
 namespace Veldabex.BizObjects.Tas.DataLayers
 {
-    public class DataLayerDb : DataLayer
+    public partial class DataLayerDb : DataLayer
     {
-        private static readonly ILog log = LogManager.GetLogger(typeof(DataLayerDb));
 
         public List<TileData> GetUserLearningRecommendations(int userId, int languageId, string urlRoot, Uri requestUrl, Mandator mandator, Func<string, string> resourceString)
         {
