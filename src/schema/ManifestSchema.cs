@@ -1,5 +1,6 @@
 namespace Veldabex.Ims.ContentPackaging.Welrodor {
     using System.Xml.Serialization;
+    using Veldabex.Ims.ContentPackaging.V1P0;
     
     /// <remarks/>
     [System.Xml.Serialization.XmlTypeAttribute()]

@@ -49,7 +49,7 @@ namespace Export.ParticipantList
                 exportFileName = exportFileName + Path.GetExtension(excelExporter.FileName);
             }
             excelExporter.FileName = exportFileName;
-            var loadSpec = excelExporter.LoadData(dataSetToExport, excelExporter.DataStream);
+            excelExporter.LoadData(dataSetToExport, excelExporter.DataStream);
             return excelExporter;
         }
 
@@ -65,7 +65,7 @@ namespace Export.ParticipantList
                 exportFileName = exportFileName + Path.GetExtension(excelExporter.FileName);
             }
             excelExporter.FileName = exportFileName;
-            var loadSpec = excelExporter.LoadData(dataSetToExport, excelExporter.DataStream);
+            excelExporter.LoadData(dataSetToExport, excelExporter.DataStream);
             return excelExporter;
         }
 
