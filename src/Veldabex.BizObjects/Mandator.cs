@@ -123,7 +123,7 @@ namespace Veldabex.BizObjects
         /// <summary>the menu entries of the mandator (settings Menu.&lt;id&gt;.Room)</summary>
         public MenuManager MenuManager => _menuManager ?? (_menuManager = new MenuManager(GetSetting));
 
-        /// <summary>a room is excluded for the roles of its setting Room.&lt;codekey&gt;.ExcludedRoles (comma separated security ids)</summary>
+        /// <summary>a room is excluded for the roles of its setting Room.&lt;codekey&gt;.ExcludedRoles (security ids, e.g. "90;100-102")</summary>
         public bool RoomIsExcluded(string codekey, int securityId)
         {
             return CommonHelper.GetSettingIntList("Room." + codekey + ".ExcludedRoles", new List<int>(), GetSetting).Contains(securityId);

@@ -10,6 +10,7 @@ namespace Veldabex.BizObjects {
     static Rijndael _rijndael = Rijndael.Create();
     static string _key = "<ENCRYPTION_KEY>";
     static byte[] _IV = {1, 2, 3, 4, 5, 6, 7, 8, 9, 16, 17, 18, 19, 20, 21, 22};
+    static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1"); // one char a byte, also where the default encoding is UTF-8 (Mono)
 
     #region Private
     /// <summary>
@@ -21,8 +22,8 @@ namespace Veldabex.BizObjects {
     /// <returns>The crypted string</returns>
     static string Crypt(string cryptString, bool encrypt, string key) {
       byte[] cryptData = null;
-      byte[] inData = Encoding.Default.GetBytes(cryptString);
-      byte[] keyData = Encoding.Default.GetBytes(key);
+      byte[] inData = Latin1.GetBytes(cryptString);
+      byte[] keyData = Latin1.GetBytes(key);
 
       ICryptoTransform trans;
       if (encrypt)
@@ -31,7 +32,7 @@ namespace Veldabex.BizObjects {
         trans = _rijndael.CreateDecryptor(keyData, _IV);
 
       cryptData = trans.TransformFinalBlock(inData, 0, inData.Length);
-      return Encoding.Default.GetString(cryptData);
+      return Latin1.GetString(cryptData);
     }
 
     /// <summary>
@@ -57,7 +58,7 @@ namespace Veldabex.BizObjects {
         return null;
       if (encryptString.Length == 0)
         return "";
-      return Convert.ToBase64String(Encoding.Default.GetBytes(Crypt(encryptString, true, key)));
+      return Convert.ToBase64String(Latin1.GetBytes(Crypt(encryptString, true, key)));
     }
 
     /// <summary>
@@ -81,7 +82,7 @@ namespace Veldabex.BizObjects {
       if (decryptString.Length == 0)
         return "";
 
-      return Crypt(Encoding.Default.GetString(Convert.FromBase64String(decryptString)), false, key);
+      return Crypt(Latin1.GetString(Convert.FromBase64String(decryptString)), false, key);
     }
 
     /// <summary>

@@ -1,0 +1,52 @@
+using System.Data;
+using Veldabex.BizObjects;
+using Xunit;
+
+namespace Program.Tests.Part4;
+
+public class AuthorizationTests
+{
+    [Fact]
+    public void CryptorDecryptsWhatItEncryptsAndVerifiesOneWayPasswords()
+    {
+        string crypted = Cryptor.Encrypt("Server=db;Password=geheim äöü");
+        Assert.NotEqual("Server=db;Password=geheim äöü", crypted);
+        Assert.Equal("Server=db;Password=geheim äöü", Cryptor.Decrypt(crypted));
+        Assert.Equal("", Cryptor.Encrypt(""));
+        Assert.Null(Cryptor.Decrypt(null));
+
+        string hash = Cryptor.OneWayEncription("s3cret!");
+        Assert.True(Cryptor.VerifyPassword(hash, "s3cret!"));
+        Assert.False(Cryptor.VerifyPassword(hash, "S3cret!"));
+        Assert.False(Cryptor.VerifyPassword(null, "s3cret!"));
+        Assert.NotEqual(hash, Cryptor.OneWayEncription("s3cret!"));
+    }
+
+    [Fact]
+    public void RoleFunctionGridGivesTheRightOfARoleOnAFunction()
+    {
+        var table = new DataTable();
+        foreach (string column in new[] { "description", "shortcut", "id", "r90", "r10" })
+            table.Columns.Add(column);
+        table.Rows.Add("", "", "", "90", "10");
+        table.Rows.Add("", "", "", "ADMIN", "LEARNER");
+        table.Rows.Add("All items", "FcnIsAuthorizedForAllItems", "7", "1", "0");
+        var dataSet = new DataSet();
+        dataSet.Tables.Add(table);
+
+        var grid = new RoleFunctionGrid(dataSet);
+        Assert.True(grid.GetRightByRoleIDAndFunctionShortcut(90, "FcnIsAuthorizedForAllItems"));
+        Assert.False(grid.GetRightByRoleIDAndFunctionShortcut(10, "FcnIsAuthorizedForAllItems"));
+        Assert.False(grid.GetRightByRoleIDAndFunctionShortcut(90, "FcnUnknown"));
+        Assert.Equal(90, grid.m_rRoleShortcutToID["ADMIN"]);
+    }
+
+    [Fact]
+    public void PasswordCheckerAppliesTheMandatorsPasswordRules()
+    {
+        var checker = new Veldabex.BizObjects.User.PasswordChecker(new Veldabex.BizObjects.User.PasswordSettings(8, 0, "a1"));
+        Assert.Equal(Veldabex.Core.Enums.PasswordCheck.PASSWORD_TOO_SHORT, checker.CheckPassword("ab1", null));
+        Assert.Equal(Veldabex.Core.Enums.PasswordCheck.PASSWORD_REQUIRED_CHARS_MISSING, checker.CheckPassword("abcdefgh", null));
+        Assert.Equal(Veldabex.Core.Enums.PasswordCheck.PASSWORD_ACCEPTED, checker.CheckPassword("abcdefg1", null));
+    }
+}
