@@ -168,6 +168,12 @@ namespace Veldabex.BizObjects
             return ResourceBundles.GetString(languageId, key) ?? ResourceBundles.GetString(DefaultLanguageId, key) ?? key;
         }
 
+        /// <returns>the text of the key in the mandator's default language</returns>
+        public string ResourceString(string key)
+        {
+            return ResourceString(DefaultLanguageId, key);
+        }
+
         #endregion
 
         #region rights

@@ -66,4 +66,13 @@ public class MandatorSettingsTests
         Assert.Equal("Missing.Key", mandator.ResourceString(1031, "Missing.Key"));
         Assert.True(mandator.IsFunctionActiveForMandator(Function.FcnIsAuthorizedForAllTGs));
     }
+
+    [Fact]
+    public void LogDeletionIsSkippedWhenTheMandatorKeepsLogsForever()
+    {
+        Mandator mandator = DefaultMandatorWith("<add key='Jobs.Deletion.Logs.All.TimeFrame' value='0'/>", "");
+
+        Assert.Empty(BOLogDataMaintenance.DeleteLoginData(mandator));
+        Assert.Empty(BOLogDataMaintenance.DeleteActionLogData(mandator));
+    }
 }
