@@ -8,3 +8,7 @@ namespace Veldabex.BizObjects.Webinar { }
 namespace Veldabex.DataAccess.Migration { }
 namespace Veldabex.Utilities { }
 namespace Veldabex.BizObjects.Common { }
+namespace Veldabex.Core.DAL { }
+namespace Veldabex.Core.Extensions { }
+namespace Veldabex.BizObjects.Mail.ContextData { }
+namespace Veldabex.BizObjects.Constants { }

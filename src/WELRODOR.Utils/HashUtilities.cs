@@ -22,7 +22,7 @@ namespace WELRODOR.Utils
             }
         }
 
-        public static int HashString(this string value)
+        public static int HashString(string value)
         {
             return string.IsNullOrEmpty(value) ? 0 : value.GetHashCode();
         }

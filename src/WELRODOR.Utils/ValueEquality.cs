@@ -9,7 +9,7 @@ namespace WELRODOR.Utils
     [ComVisible(true)]
     public static class ValueEquality
     {
-        public static bool AreStringsEqual(this string x, string y)
+        public static bool AreStringsEqual(string x, string y)
         {
             if (string.IsNullOrEmpty(x) && string.IsNullOrEmpty(y))
             {
@@ -20,13 +20,13 @@ namespace WELRODOR.Utils
 
         public static bool AreObjectsEqual(object x, object y) => Equals(x, y);
 
-        public static bool AreNullableIntsEqual(this int? x, int? y) => x == y;
+        public static bool AreNullableIntsEqual(int? x, int? y) => x == y;
 
-        public static bool AreNullableGuidsEqual(this Guid? x, Guid? y) => x == y;
+        public static bool AreNullableGuidsEqual(Guid? x, Guid? y) => x == y;
 
-        public static bool AreNullableDateTimesEqual(this DateTime? x, DateTime? y) => x == y;
+        public static bool AreNullableDateTimesEqual(DateTime? x, DateTime? y) => x == y;
 
-        public static bool AreNullableTimeSpansEqual(this TimeSpan? x, TimeSpan? y) => x == y;
+        public static bool AreNullableTimeSpansEqual(TimeSpan? x, TimeSpan? y) => x == y;
 
         /// <param name="orderMatters">false: the lists hold the same elements in any order</param>
         public static bool AreListsEqual<T>(IEnumerable<T> x, IEnumerable<T> y, bool orderMatters)
@@ -80,5 +80,18 @@ namespace WELRODOR.Utils
             }
             return true;
         }
+    }
+
+    /// <summary>the comparisons of ValueEquality as extension methods (x.AreStringsEqual(y))</summary>
+    [ComVisible(true)]
+    public static class ValueEqualityExtensions
+    {
+        public static bool AreStringsEqual(this string x, string y) => ValueEquality.AreStringsEqual(x, y);
+
+        public static bool AreNullableGuidsEqual(this Guid? x, Guid? y) => ValueEquality.AreNullableGuidsEqual(x, y);
+
+        public static bool AreNullableDateTimesEqual(this DateTime? x, DateTime? y) => ValueEquality.AreNullableDateTimesEqual(x, y);
+
+        public static int HashString(this string value) => HashUtilities.HashString(value);
     }
 }
