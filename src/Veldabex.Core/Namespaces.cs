@@ -12,3 +12,5 @@ namespace Veldabex.Core.DAL { }
 namespace Veldabex.Core.Extensions { }
 namespace Veldabex.BizObjects.Mail.ContextData { }
 namespace Veldabex.BizObjects.Constants { }
+namespace Veldabex.Common { }
+namespace Veldabex.Generic.Resources { }
