@@ -250,3 +250,186 @@ namespace FlexCel.Core
 		v2007 = 1
 	}
 }
+
+namespace FlexCel.Core
+{
+	/// <summary>Transformations of a drawing colour (DrawingML order).</summary>
+	public enum TColorTransformType
+	{
+		Tint = 0,
+		Shade = 1,
+		Complement = 2,
+		Inverse = 3,
+		Gray = 4,
+		Alpha = 5,
+		AlphaOff = 6,
+		AlphaMod = 7,
+		Hue = 8,
+		HueOff = 9,
+		HueMod = 10,
+		Sat = 11,
+		SatOff = 12,
+		SatMod = 13,
+		Lum = 14,
+		LumOff = 15,
+		LumMod = 16,
+		Red = 17,
+		RedOff = 18,
+		RedMod = 19,
+		Green = 20,
+		GreenOff = 21,
+		GreenMod = 22,
+		Blue = 23,
+		BlueOff = 24,
+		BlueMod = 25,
+		Gamma = 26,
+		InvGamma = 27
+	}
+
+	public enum THeaderAndFooterKind
+	{
+		Default = 0,
+		FirstPage = 1,
+		EvenPages = 2
+	}
+
+	public enum TTextRotation
+	{
+		Normal = 0,
+		Rotated90Degrees = 1,
+		RotatedMinus90Degrees = 2,
+		Vertical = 3
+	}
+
+	public enum TBlipCompression
+	{
+		Email = 0,
+		Screen = 1,
+		Print = 2,
+		HqPrint = 3,
+		None = 4
+	}
+
+	public enum TPathShadeType
+	{
+		Shape = 0,
+		Circle = 1,
+		Rect = 2
+	}
+
+	public enum TFlipMode
+	{
+		None = 0,
+		X = 1,
+		Y = 2,
+		XY = 3
+	}
+
+	/// <summary>Index of a fill or line style in the theme format scheme.</summary>
+	public enum TFormattingType
+	{
+		Subtle = 0,
+		Moderate = 1,
+		Intense = 2
+	}
+
+	public enum TDrawingPattern
+	{
+		pct5 = 0,
+		pct10 = 1,
+		pct20 = 2,
+		pct25 = 3,
+		pct50 = 4
+	}
+
+	public enum TDrawingRectAlign
+	{
+		TopLeft = 0,
+		Top = 1,
+		TopRight = 2,
+		Left = 3,
+		Center = 4,
+		Right = 5,
+		BottomLeft = 6,
+		Bottom = 7,
+		BottomRight = 8
+	}
+
+	public enum TFontCharSet
+	{
+		Default = 1
+	}
+
+	public enum TPitchFamily
+	{
+		DEFAULT_PITCH__UNKNOWN_FONT_FAMILY = 0
+	}
+
+	/// <summary>Units of a drawing coordinate.</summary>
+	public enum RowKind
+	{
+		Emu = 0,
+		Points = 1,
+		Pi = 2,
+		Pc = 3,
+		Cm = 4,
+		Mm = 5,
+		Inches = 6
+	}
+
+	public enum TEncryptionType
+	{
+		Xor = 0,
+		Standard = 1,
+		Strong = 2
+	}
+
+	public enum TEncryptionAlgorithm
+	{
+		AES_128 = 0,
+		AES_192 = 1,
+		AES_256 = 2
+	}
+
+	public enum TCellType
+	{
+		Unknown = 0,
+		Empty = 1,
+		Number = 2,
+		DateTime = 3,
+		String = 4,
+		Bool = 5,
+		Error = 6,
+		Formula = 7
+	}
+
+	public delegate void LoadLinkedFileEventHandler(object sender, LoadLinkedFileEventArgs e);
+
+	/// <summary>
+	/// Receives the values of a range one by one, for a user defined function.
+	/// </summary>
+	public interface IUserDefinedFunctionAggregator
+	{
+		/// <summary>Adds a value; false and an error when the value can't be used.</summary>
+		bool Process(double value, out TFlxFormulaErrorValue err);
+	}
+}
+
+namespace XlsRecords
+{
+	/// <summary>Colour of a directory entry in the red-black tree of a compound file.</summary>
+	internal enum HorizontalKind
+	{
+		Red = 0,
+		Black = 1
+	}
+
+	/// <summary>Type of a directory entry of a compound file.</summary>
+	internal enum ObjectKind
+	{
+		Empty = 0,
+		Storage = 1,
+		Stream = 2,
+		Root = 5
+	}
+}

@@ -263,12 +263,13 @@ namespace FlexCel.Core
 	/// <summary>
 	/// A color of a drawing or of the theme: rgb, a system color or a theme color.
 	/// </summary>
-	public struct TDrawingColor
+	public struct TDrawingColor : IComparable
 	{
 		private TDrawingColorType fColorType;
 		private Color fRGB;
 		private TSystemColor fSystem;
 		private TThemeColor fTheme;
+		private TColorTransform[] fTransforms;
 
 		public TDrawingColorType ColorType { get { return fColorType; } }
 
@@ -302,9 +303,32 @@ namespace FlexCel.Core
 		}
 
 		/// <summary>
+		/// The color with the transformations added after the ones it has.
+		/// </summary>
+		public static TDrawingColor AddTransform(TDrawingColor aColor, TColorTransform[] transforms)
+		{
+			TDrawingColor Result = aColor;
+			int n = aColor.fTransforms == null ? 0 : aColor.fTransforms.Length;
+			Result.fTransforms = new TColorTransform[n + transforms.Length];
+			if (n > 0) Array.Copy(aColor.fTransforms, Result.fTransforms, n);
+			Array.Copy(transforms, 0, Result.fTransforms, n, transforms.Length);
+			return Result;
+		}
+
+		/// <summary>
 		/// The rgb color. Theme colors are taken from the standard Office theme.
 		/// </summary>
 		public Color ToColor(IFlexCelPalette palette)
+		{
+			Color Result = BaseColor();
+			if (fTransforms != null)
+			{
+				foreach (TColorTransform t in fTransforms) Result = t.Transform(Result);
+			}
+			return Result;
+		}
+
+		private Color BaseColor()
 		{
 			switch (fColorType)
 			{
@@ -331,8 +355,25 @@ namespace FlexCel.Core
 		public override bool Equals(object obj)
 		{
 			if (!(obj is TDrawingColor)) return false;
+			return CompareTo(obj) == 0;
+		}
+
+		public int CompareTo(object obj)
+		{
+			if (!(obj is TDrawingColor)) return -1;
 			TDrawingColor o = (TDrawingColor)obj;
-			return o.fColorType == fColorType && o.fRGB.ToArgb() == fRGB.ToArgb() && o.fSystem == fSystem && o.fTheme == fTheme;
+			int r = fColorType.CompareTo(o.fColorType); if (r != 0) return r;
+			r = fRGB.ToArgb().CompareTo(o.fRGB.ToArgb()); if (r != 0) return r;
+			r = fSystem.CompareTo(o.fSystem); if (r != 0) return r;
+			r = fTheme.CompareTo(o.fTheme); if (r != 0) return r;
+			int n = fTransforms == null ? 0 : fTransforms.Length, on = o.fTransforms == null ? 0 : o.fTransforms.Length;
+			r = n.CompareTo(on); if (r != 0) return r;
+			for (int i = 0; i < n; i++)
+			{
+				r = fTransforms[i].ColorTransformType.CompareTo(o.fTransforms[i].ColorTransformType); if (r != 0) return r;
+				r = fTransforms[i].Value.CompareTo(o.fTransforms[i].Value); if (r != 0) return r;
+			}
+			return 0;
 		}
 
 		public override int GetHashCode()
