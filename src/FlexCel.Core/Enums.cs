@@ -433,3 +433,80 @@ namespace XlsRecords
 		Root = 5
 	}
 }
+
+namespace FlexCel.Core
+{
+	/// <summary>What a formula or a function argument returns: a value, a reference or an array.</summary>
+	public enum TFmReturnType
+	{
+		Value = 0,
+		Ref = 1,
+		Array = 2
+	}
+
+	public enum TCheckboxState
+	{
+		Unchecked = 0,
+		Checked = 1,
+		Indeterminate = 2
+	}
+
+	public enum TListBoxSelectionType
+	{
+		Single = 0,
+		Multi = 1,
+		Extend = 2
+	}
+
+	public enum TChartType
+	{
+		Unknown = 0,
+		Area = 1,
+		Bar = 2,
+		Line = 3,
+		Pie = 4,
+		Scatter = 5
+	}
+}
+
+namespace FlexCel.Core
+{
+	/// <summary>The built-in names of Excel; the name of such a range is the char of its value.</summary>
+	public enum InternalNameRange
+	{
+		Consolidate_Area = 0,
+		Auto_Open = 1,
+		Auto_Close = 2,
+		Extract = 3,
+		Database = 4,
+		Criteria = 5,
+		Print_Area = 6,
+		Print_Titles = 7,
+		Recorder = 8,
+		Data_Form = 9,
+		Auto_Activate = 10,
+		Auto_Deactivate = 11,
+		Sheet_Title = 12,
+		Filter_DataBase = 13
+	}
+
+	/// <summary>Category of a function name (fnGrp of the NAME record).</summary>
+	public enum TFunctionGroup
+	{
+		None = 0,
+		Financial = 1,
+		DateAndTime = 2,
+		MathAndTrig = 3,
+		Statistical = 4,
+		LookupAndReference = 5,
+		Database = 6,
+		Text = 7,
+		Logical = 8,
+		Information = 9,
+		Commands = 10,
+		Customizing = 11,
+		MacroControl = 12,
+		DDEExternal = 13,
+		UserDefined = 14
+	}
+}
