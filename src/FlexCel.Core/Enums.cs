@@ -510,3 +510,77 @@ namespace FlexCel.Core
 		UserDefined = 14
 	}
 }
+
+namespace FlexCel.Core
+{
+	public enum THyperLinkType
+	{
+		URL = 0,
+		Local = 1,
+		UNC = 2,
+		CurrentWorkbook = 3
+	}
+
+	public enum THtmlVersion
+	{
+		Html_32 = 0,
+		Html_401 = 1,
+		XHTML_10 = 2,
+		Html_5 = 3
+	}
+
+	public enum THtmlStyle
+	{
+		Simple = 0,
+		Css = 1,
+		Inline = 2
+	}
+
+	/// <summary>Kind of data a validation allows (valType of the DV record).</summary>
+	public enum TDataValidationDataType
+	{
+		AnyValue = 0,
+		WholeNumber = 1,
+		Decimal = 2,
+		List = 3,
+		Date = 4,
+		Time = 5,
+		TextLength = 6,
+		Custom = 7
+	}
+
+	/// <summary>Comparison of a data validation (typOperator of the DV record).</summary>
+	public enum TDataValidationConditionType
+	{
+		Between = 0,
+		NotBetween = 1,
+		EqualTo = 2,
+		NotEqualTo = 3,
+		GreaterThan = 4,
+		LessThan = 5,
+		GreaterThanOrEqualTo = 6,
+		LessThanOrEqualTo = 7
+	}
+
+	public enum TDataValidationIcon
+	{
+		Stop = 0,
+		Warning = 1,
+		Information = 2
+	}
+
+	public enum TDataValidationImeMode
+	{
+		NoControl = 0,
+		On = 1,
+		Off = 2,
+		Disabled = 3,
+		Hiragana = 4,
+		FullKatakana = 5,
+		HalfKatakana = 6,
+		FullAlpha = 7,
+		HalfAlpha = 8,
+		FullHangul = 9,
+		HalfHangul = 10
+	}
+}

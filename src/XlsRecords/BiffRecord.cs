@@ -1,0 +1,67 @@
+using System;
+
+namespace XlsRecords
+{
+	/// <summary>
+	/// A record of a BIFF8 stream.
+	/// </summary>
+	internal abstract class BiffRecord
+	{
+		/// <summary>Hangs a CONTINUE record on this one.</summary>
+		internal virtual void SetContinuation(BiffRecord2 aContinuation)
+		{
+		}
+	}
+
+	/// <summary>
+	/// A BIFF8 record with its id and its data, and the CONTINUE records that follow it.
+	/// </summary>
+	internal class BiffRecord2 : BiffRecord
+	{
+		internal int Id;
+		/// <summary>The data of the record, without the header.</summary>
+		internal byte[] enc;
+		/// <summary>The CONTINUE record after this one, or null.</summary>
+		internal BiffRecord2 ene;
+
+		internal BiffRecord2(int aId, byte[] aData)
+		{
+			Id = aId;
+			enc = aData;
+		}
+
+		internal byte[] Data { get { return enc; } }
+		internal BiffRecord2 NextRecord { get { return ene; } }
+
+		internal int enl()
+		{
+			return enc == null ? 0 : enc.Length;
+		}
+
+		internal int RecordLength()
+		{
+			return enl();
+		}
+
+		internal override void SetContinuation(BiffRecord2 aContinuation)
+		{
+			ene = aContinuation;
+		}
+
+		internal int GetWord(int pos)
+		{
+			return enc[pos] | (enc[pos + 1] << 8);
+		}
+
+		internal void SetWord(int pos, int value)
+		{
+			enc[pos] = (byte)value;
+			enc[pos + 1] = (byte)(value >> 8);
+		}
+
+		internal long GetCardinal(int pos)
+		{
+			return (uint)(enc[pos] | (enc[pos + 1] << 8) | (enc[pos + 2] << 16) | (enc[pos + 3] << 24));
+		}
+	}
+}
