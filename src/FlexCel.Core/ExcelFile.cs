@@ -7,7 +7,7 @@ namespace FlexCel.Core
 	/// A workbook: its sheets, cells and formats. XlsFile implements it over the xls/xlsx files.
 	/// Rows and columns are 1 based, sheets too.
 	/// </summary>
-	public abstract class ExcelFile
+	public abstract partial class ExcelFile
 	{
 		#region Sheets
 		public abstract int ActiveSheet { get; set; }

@@ -10,7 +10,7 @@ namespace FlexCel.XlsAdapter
 	/// <summary>
 	/// A workbook in memory, read from and saved to xls/xlsx files.
 	/// </summary>
-	public class XlsFile : ExcelFile
+	public partial class XlsFile : ExcelFile
 	{
 		private class TCell
 		{
@@ -98,7 +98,11 @@ namespace FlexCel.XlsAdapter
 			for (int i = 1; i <= aSheetCount; i++) FSheets.Add(NewSheet(i));
 			FActiveSheet = 1;
 			FActiveFileName = null;
+			ResetFormats();
 		}
+
+		/// <summary>Cell formats, fonts and styles back to those of a new file (XlsFile.Formats.cs).</summary>
+		partial void ResetFormats();
 
 		private TSheet NewSheet(int index)
 		{

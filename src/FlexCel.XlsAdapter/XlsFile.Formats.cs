@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using FlexCel.Core;
+
+namespace FlexCel.XlsAdapter
+{
+	public partial class XlsFile
+	{
+		private List<TFlxFormat> FFormats = NewFormatList();
+		private List<TFlxFont> FFonts = new List<TFlxFont>();
+		private Dictionary<string, TFlxFormat> FStyles = new Dictionary<string, TFlxFormat>(StringComparer.InvariantCultureIgnoreCase);
+
+		private static List<TFlxFormat> NewFormatList()
+		{
+			List<TFlxFormat> Result = new List<TFlxFormat>();
+			Result.Add(TFlxFormat.CreateStandard2007());
+			return Result;
+		}
+
+		partial void ResetFormats()
+		{
+			FFormats = NewFormatList();
+			FFonts.Clear();
+			FFonts.Add((TFlxFont)FFormats[0].Font.Clone());
+			FStyles.Clear();
+			TFlxFormat normal = (TFlxFormat)FFormats[0].Clone();
+			normal.IsStyle = true;
+			FStyles.Add("Normal", normal);
+		}
+
+		public override TFlxFormat GetFormat(int XF)
+		{
+			if (XF < 0 || XF >= FFormats.Count) FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, XF);
+			return (TFlxFormat)FFormats[XF].Clone();
+		}
+
+		public override int AddFormat(TFlxFormat format)
+		{
+			for (int i = 0; i < FFormats.Count; i++)
+			{
+				if (SameFormat(FFormats[i], format)) return i;
+			}
+			FFormats.Add((TFlxFormat)format.Clone());
+			AddFont(format.Font);
+			return FFormats.Count - 1;
+		}
+
+		private static bool SameFormat(TFlxFormat a, TFlxFormat b)
+		{
+			return a.Font.Equals(b.Font) && a.Borders.Equals(b.Borders) && a.FillPattern.Equals(b.FillPattern)
+				&& a.Format == b.Format && a.HAlignment == b.HAlignment && a.VAlignment == b.VAlignment
+				&& a.Locked == b.Locked && a.Hidden == b.Hidden && a.WrapText == b.WrapText && a.ShrinkToFit == b.ShrinkToFit
+				&& a.Rotation == b.Rotation && a.Indent == b.Indent && a.IsStyle == b.IsStyle && a.ParentStyle == b.ParentStyle
+				&& a.Lotus123Prefix == b.Lotus123Prefix;
+		}
+
+		public override int FormatCount { get { return FFormats.Count; } }
+
+		public override int GetCellVisibleFormat(int sheet, int row, int col)
+		{
+			int XF = -1;
+			GetCellValueAndXF(sheet, row, col, ref XF);
+			return XF < 0 ? DefaultFormatId : XF;
+		}
+
+		public override void SetStyle(string name, TFlxFormat format)
+		{
+			TFlxFormat style = (TFlxFormat)format.Clone();
+			style.IsStyle = true;
+			style.ParentStyle = null;
+			FStyles[name] = style;
+		}
+
+		public override TFlxFormat GetStyle(string name, bool convertToCellFormat)
+		{
+			TFlxFormat style;
+			if (!FStyles.TryGetValue(name, out style)) FlxMessages.ThrowException(FlxErr.ErrFormatNotDefined, name);
+			TFlxFormat Result = (TFlxFormat)style.Clone();
+			if (convertToCellFormat)
+			{
+				Result.IsStyle = false;
+				Result.ParentStyle = name;
+			}
+			return Result;
+		}
+
+		public override TFlxFont GetFont(int fontIndex)
+		{
+			if (fontIndex < 0 || fontIndex >= FFonts.Count) FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, fontIndex);
+			return (TFlxFont)FFonts[fontIndex].Clone();
+		}
+
+		public override int AddFont(TFlxFont font)
+		{
+			for (int i = 0; i < FFonts.Count; i++)
+			{
+				if (FFonts[i].Equals(font)) return i;
+			}
+			FFonts.Add((TFlxFont)font.Clone());
+			return FFonts.Count - 1;
+		}
+
+		public override int FontCount { get { return FFonts.Count; } }
+	}
+}
