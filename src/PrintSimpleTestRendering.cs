@@ -5,15 +5,9 @@ using System.Text;
 using System.IO;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Tas.Categories;
-using Veldabex.BizObjects.Tas.Documents;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Questions;
-using Veldabex.BizObjects.Tas.Sketches;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.Contents;
-using Veldabex.BizObjects.Tas.Tools;
-using Veldabex.BizObjects.Tas.Arguments;
-using Veldabex.BizObjects.Tas.Papers;
 
 namespace Veldabex.BizObjects.Tas
 {

@@ -18,7 +18,8 @@ namespace Veldabex.BizObjects.Tas.Questions
 			Append,
 			Replace,
 			Skip,
-			ByTimestamp
+			ByTimestamp,
+			Create
 		}
 		/// <summary>
 		/// Only needed for import
@@ -69,6 +70,7 @@ namespace Veldabex.BizObjects.Tas.Questions
 		protected const int XMLATTR_VELDABEX_FILEVERSION_VALUE = 2;
 		protected const String XMLELEM_SYNC_NAME = "Synchronisation";
 		protected const String XMLELEM_TASKS_NAME = "Tasks";
+		protected const String XMLATTR_ID_NAME = "id";
 		protected const String XMLATTR_TASK_ID_NAME = "id";
 		protected const String XMLATTR_TASK_CREATIONID_NAME = "creation_id";
 		protected const String XMLATTR_TASK_SYNCTYPE_NAME = "sync_type";

@@ -19,7 +19,7 @@ namespace Veldabex.BizObjects.Tas
             qpm.LayoutHeight = "600px";
             // Paragraph with English translation (German first)
             var ger = Veldabex.BizObjects.Tas.Questions.MultilingualText.New("Ordnen Sie die Fraktionen den Ministern zu!", 1031);
-            ger.AddText("Map the political fractions to the ministers!", 1031);
+            ger.AddText("Map the political fractions to the ministers!", 1033);
             qpm.AddMultilingualText(ger);
 
             // Set absolute layout for paragraph so it doesn't interfere with answer grid

@@ -3,17 +3,9 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Xml;
 using System.IO;
-using ABCpdf;
-using Veldabex.BizObjects.Tas.Applications;
-using Veldabex.BizObjects.Tas.Assessors;
-using Veldabex.BizObjects.Tas.Candidates;
 using Veldabex.BizObjects.Tas.Categories;
-using Veldabex.BizObjects.Tas.Competences;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.BizObjects.Tas.Profiles;
 using Veldabex.BizObjects.Tas.Questions;
-using Veldabex.BizObjects.Tas.SuitabilityMatrix;
-using Veldabex.BizObjects.Tas.Tasks;
 
 
 namespace Veldabex.BizObjects.Tas.Questions

@@ -97,14 +97,24 @@ namespace Veldabex.BizObjects.Tas.Tests
       public enum TestResultCalulcationMode
       {
          Summary,
-         BySubjectGroup
+         BySubjectGroup,
+         ByTopic,
+         ByQuestion,
+         SimpleSum = Summary
       }
       public enum TestSessionMode
       {
          Exercise,
          Exam,
          Poll,
-         Feedback
+         Feedback,
+         Test,
+         Training = Exercise,
+         TrainingLevel1 = Poll
+      }
+      public enum TestSessionCreatedReason
+      {
+         CurrentBehaviour
       }
       [Serializable]
       public enum TestSessionState
@@ -116,6 +126,7 @@ namespace Veldabex.BizObjects.Tas.Tests
          UserFinishedPart,
          FinishAnnounced,
          GroupTestEnd,
+         TestGroupWait,
          Unknown = 100,
       }
       private bool _printerOnly = false;
@@ -823,7 +834,7 @@ namespace Veldabex.BizObjects.Tas.Tests
       /// </summary>
       /// <param name="dl">data layer used to look up a stored pass result, may be null</param>
       /// <returns>true if the test has been passed</returns>
-      public virtual bool Passed(DataLayer dl)
+      public virtual bool Passed(DataLayer dl = null)
       {
          if (dl != null)
          {

@@ -154,6 +154,13 @@ namespace Veldabex.BizObjects
             return ResourceBundles.GetString(languageId, key) ?? ResourceBundles.GetString(DefaultLanguageId, key) ?? key;
         }
 
+        /// <returns>the text of the key followed by the label separator of the language (LabelSeparatorChar, else ':')</returns>
+        public string ResourceStringWithSeparator(int languageId, string key)
+        {
+            string separator = ResourceBundles.GetString(languageId, "LabelSeparatorChar");
+            return ResourceString(languageId, key) + (string.IsNullOrEmpty(separator) ? ":" : separator);
+        }
+
         #endregion
 
         #region rights

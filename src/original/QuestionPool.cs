@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.BizObjects.Tas.Events;
 using Veldabex.BizObjects.Tas.Questions;
 using System.Linq;
 

@@ -28,6 +28,7 @@ namespace Veldabex.BizObjects.Tas
         }
 
         private static IAppUser _appUser;
+        private static readonly Mandator Mandator = new Mandator();
 
         public static void RenderToWriter(Question q, LanguagePrefs langPrefs, RenderOptions options, TextWriter w, string idPrefix, IAppUser appUser)
         {

@@ -4,9 +4,7 @@ using System.IO;
 
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.BizObjects.Tas.Resolutions;
 
-using WELRODOR.BizFramework;
 using WELRODOR.Utils;
 
 #endregion
@@ -71,7 +69,7 @@ namespace Veldabex.BizObjects.Tas
         {
             ParagraphTable tableOuter;
 
-            ParagraphNormal par;
+            ColumnParagraph par;
             TableRow trow;
             RowColumn col;
 

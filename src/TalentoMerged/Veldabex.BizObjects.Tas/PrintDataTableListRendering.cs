@@ -5,17 +5,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Data;
-using Veldabex.AspGridView;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.Utils;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.BizObjects.Tas.Resolutions;
-using WELRODOR.BizFramework.Types;
-using WELRODOR.BizFramework;
 using WELRODOR.Utils;
-using WELRODOR.Utils.Types;
 using Veldabex.BizObjects.Tas.Rendering;
-using Telerik.Windows.Documents.Flow.Model;
 
 #endregion
 

@@ -5,7 +5,6 @@ using System.Xml;
 using System.Xml.Schema;
 
 using Veldabex.Core;
-using Veldabex.BizObjects.Tas.Merging;
 using Veldabex.BizObjects.Tas.DataLayers;
 
 namespace Veldabex.BizObjects.Tas.Tests

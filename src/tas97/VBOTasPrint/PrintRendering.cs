@@ -812,7 +812,7 @@ namespace Veldabex.BizObjects.Tas
         }
       }
 
-      public ParagraphTable AddTable(string width, string border, string cellpadding, string cellspacing)
+      public ParagraphTable AddTable(string width = null, string border = null, string cellpadding = null, string cellspacing = null)
       {
         _table = new ParagraphTable(this.Document, this, width, border, cellpadding, cellspacing);
 
@@ -1074,7 +1074,7 @@ namespace Veldabex.BizObjects.Tas
         }
       }
 
-      public RowColumn AddColumn(string align, string width)
+      public RowColumn AddColumn(string align, string width = null)
       {
         RowColumn col = new RowColumn(this.Document, this, align, width);
         _columns.Add(col);
@@ -1327,7 +1327,7 @@ namespace Veldabex.BizObjects.Tas
       }
     }
 
-    protected void RenderLayoutableElements(List<LayoutableElement> layoutableElements, string addText, IParagraphContainer col, int languageId, string cssClass)
+    protected void RenderLayoutableElements(List<LayoutableElement> layoutableElements, string addText, IParagraphContainer col, int languageId, string cssClass = null)
     {
       foreach (LayoutableElement element in layoutableElements)
       {

@@ -19,6 +19,7 @@ namespace Veldabex.BizObjects.Tas.Questions
         public const String TRANSLATE_INDICATOR = "[=AUTOTRANSLATE=]";
 
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(MultilingualText));
+        private static readonly Mandator Mandator = new Mandator();
 
         private System.Collections.Generic.Dictionary<int, System.String> _texts = new System.Collections.Generic.Dictionary<int, System.String>();
 
@@ -438,7 +439,7 @@ namespace Veldabex.BizObjects.Tas.Questions
                                 line = HtmlStringTools.StripHTML(line, stripType);
                                 if (line != "")
                                 {
-                                    text.Append(SurveyEngine.LayoutableElement.DEFAULT_SEPARATOR);
+                                    text.Append(LayoutableElement.DEFAULT_SEPARATOR);
                                     text.Append(line);
                                 }
                                 break;

@@ -17,6 +17,7 @@ namespace Veldabex.BizObjects.Tas.Questions
         private const String XML_ATT_LANGUAGEID = "language_id";
         private const String XML_ATT_ID = "id";
         public const String TRANSLATE_INDICATOR = "[=AUTOTRANSLATE=]";
+        private static readonly Mandator Mandator = new Mandator();
 
         private System.Collections.Generic.Dictionary<int, System.String> _texts = new System.Collections.Generic.Dictionary<int, System.String>();
 

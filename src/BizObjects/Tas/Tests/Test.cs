@@ -27,7 +27,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
         public enum MixQuestionsMode { NoMixing, MixQuestions, OrderQuestions }
 
         [Serializable]
-        public enum EnumPrintResultDetails { none, MonitoringAndLearnerDesktop, MonitoringOnly }
+        public enum EnumPrintResultDetails { none, MonitoringAndLearnerDesktop, MonitoringOnly, NoOutput = none }
 
         #region Model Properties
         private bool _isReadFromCache;

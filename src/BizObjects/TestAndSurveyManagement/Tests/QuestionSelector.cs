@@ -9,7 +9,6 @@ namespace Veldabex.BizObjects.Tas
     using WELRODOR.Utils;
     using Veldabex.BizObjects.Tas.DataLayers;
     using Veldabex.BizObjects.Tas.Questions;
-    using Veldabex.BizObjects.Tas.TestSessions;
     using static Veldabex.BizObjects.Tas.Tests.Test;
 
     #endregion

@@ -9,34 +9,13 @@ namespace Veldabex.BizObjects.Tas
 
     using WELRODOR.Utils;
     using Veldabex.Core;
-    using Veldabex.Web.UI.ViewModel.EventArgsTypes;
     using Veldabex.BizObjects.Tas.Questions;
     using Veldabex.BizObjects.Tas.Tests;
-    using Veldabex.BizObjects.Tas.SubjectGroups;
-    using Veldabex.BizObjects.Tas.TestSessions;
-    using Veldabex.BizObjects.Tas.Questions.RandomizeValues;
-    using Veldabex.BizObjects.Tas.Questions.Reporting;
-    using Veldabex.BizObjects.Tas.Questions.Feedback;
-    using Veldabex.BizObjects.Tas.Answers;
-    using Veldabex.BizObjects.MetaItemGroups;
-    using Veldabex.BizObjects.DataObjects;
     using log4net;
-    using WELRODOR.Utils.DataObjects;
-    using WELRODOR.DataEngineLibrary.Exceptions;
-    using static Tests.Test;
-    using Veldabex.BizObjects.Tas.Elements;
-    using WELRODOR.Utils.Server;
     using System.Linq;
-    using WELRODOR.Utils.BinaryExtensions;
-    using WELRODOR.DataEngineLibrary;
     using System.IO;
-    using WELRODOR.Xml;
-    using Veldabex.BizObjects.Tas.Questions.GlossaryNotes;
-    using Veldabex.BizObjects.Tas.Questions.Reporting.Solution;
-    using Veldabex.BizObjects.Tas.Questions.CognitiveQuestions;
     using System.Net.Mime;
     using System.Security.Cryptography;
-    using Org.BouncyCastle.Utilities;
     #endregion
 
     /// <summary>

@@ -7,11 +7,9 @@ using System.Xml;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Authorization;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.BizObjects.Tas.TestAreas;
 using Veldabex.Core.Enums;
 using Veldabex.Core.LanguageResource;
 using Veldabex.Export;
-using Veldabex.WisLog;
 
 namespace Veldabex.BizObjects.Tas.Tests
 {

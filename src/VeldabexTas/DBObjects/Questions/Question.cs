@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using Veldabex.BizObjects.Tas.Users;
 using Veldabex.Core.DTO.TasPlayer;
 using Veldabex.Core.Interfaces;
 using WELRODOR.Utils;
@@ -1592,7 +1591,8 @@ namespace Veldabex.BizObjects.Tas.Questions
         {
             Easy = 0,
             Middle = 1,
-            Hard = 2
+            Hard = 2,
+            Medium = Middle
         }
 
         [Serializable]

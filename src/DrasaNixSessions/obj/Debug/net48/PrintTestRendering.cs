@@ -158,7 +158,7 @@ public class PrintTestRendering : PrintRendering
         global::Veldabex.BizObjects.Tas.Tests.TestSession testSession = null;
         try
         {
-            testSession = global::Veldabex.BizObjects.Tas.Tests.TestSession.New(t, DataLayer, mustBeSaved: false);
+            testSession = global::Veldabex.BizObjects.Tas.Tests.TestSession.New(t, DataLayer, false);
             if (Mode == 3)
             {
                 testSession = this.testSession;

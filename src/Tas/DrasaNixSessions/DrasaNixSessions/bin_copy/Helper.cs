@@ -1,6 +1,6 @@
 namespace Veldabex.BizObjects.Tas
 {
-    public class Helper
+    public partial class Helper
     {
         public static string PATH = @"e:\";
         public static string BINPATH = @".\binaries\";

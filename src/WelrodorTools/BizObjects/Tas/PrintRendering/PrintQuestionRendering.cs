@@ -1,4 +1,3 @@
-using ABCpdf;
 using System;
 using System.Data;
 using System.IO;

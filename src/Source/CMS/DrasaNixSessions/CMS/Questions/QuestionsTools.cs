@@ -5,7 +5,6 @@ using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.Core.Logging;
-using VWebResources;
 using Permissions = Veldabex.BizObjects.Tas.Permissions.Permissions;
 
 namespace Veldabex.BizObjects.Tas.Questions
@@ -151,7 +150,7 @@ namespace Veldabex.BizObjects.Tas.Questions
                 if (specialCategoryDeletedQuestions != null)
                 {
                     //find the category containing the question
-                    QuestionCategory tmp = specialCategoryDeletedQuestions.ContainsQuestionId(q.Id, recursive: true);
+                    QuestionCategory tmp = specialCategoryDeletedQuestions.ContainsQuestionId(q.Id, searchRecursive: true);
 
                     if (tmp != null)
                     {
@@ -188,7 +187,7 @@ namespace Veldabex.BizObjects.Tas.Questions
                 if (specialCategoryImportQuestions != null)
                 {
                     //find the category containing the question
-                    QuestionCategory tmp = specialCategoryImportQuestions.ContainsQuestionId(q.Id, recursive: true);
+                    QuestionCategory tmp = specialCategoryImportQuestions.ContainsQuestionId(q.Id, searchRecursive: true);
 
                     if (tmp != null)
                     {
@@ -239,7 +238,7 @@ namespace Veldabex.BizObjects.Tas.Questions
                     if (specialCategory != null)
                     {
                         //find the category containing the question
-                        QuestionCategory tmp = specialCategory.ContainsQuestionId(q.Id, recursive: true);
+                        QuestionCategory tmp = specialCategory.ContainsQuestionId(q.Id, searchRecursive: true);
 
                         if (tmp != null)
                         {

@@ -2,14 +2,9 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using Veldabex.BizObjects.Tas.Categories;
-using Veldabex.BizObjects.Tas.Caching;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.BizObjects.Tas.Licenses;
 using Veldabex.BizObjects.Tas.Questions;
-using Veldabex.BizObjects.Tas.Scorm;
-using Veldabex.BizObjects.Tas.Scorm.ImportExport;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.Scorm.Tracking;
 
 namespace Veldabex.BizObjects.Tas
 {

@@ -1,14 +1,8 @@
 using System.Text;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Tas.Categories;
-using Veldabex.BizObjects.Tas.Caching;
-using Veldabex.BizObjects.Tas.Cache;
-using Veldabex.BizObjects.Tas.Licenses;
 using Veldabex.BizObjects.Tas.Questions;
-using Veldabex.BizObjects.Tas.Sessions;
-using Veldabex.BizObjects.Tas.Texts;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.Scorm.Player;
 
 namespace Veldabex.BizObjects.Tas
 {

@@ -1,0 +1,10 @@
+namespace Veldabex.BizObjects.Tas.Categories
+{
+    public enum QuestionCategoryTypes
+    {
+        Basic,
+        Seminar,
+        Topic,
+        LearningTarget
+    }
+}
