@@ -467,7 +467,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             return "";
         }
 
-        public static QuestionType GetTypeFromName(string name, AppUser appUser)
+        public static QuestionType GetTypeFromName(string name, IAppUser appUser)
         {
             if (name == appUser.ResourceString("AdminQuestionTypeSelection.SingleChoice"))
                 return QuestionType.SingleChoice;
@@ -534,7 +534,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             return strReturn;
         }
 
-        public List<object> GetQuestionAnswerParts(AppUser user, bool correctionView, int mixAnswerpartSeed)
+        public List<object> GetQuestionAnswerParts(IAppUser user, bool correctionView, int mixAnswerpartSeed)
         {
             int nLanguageId = user.LanguageId;
             var questionParts = new List<object>();
