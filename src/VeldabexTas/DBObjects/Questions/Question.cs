@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using Veldabex.BizObjects.Tas.Users;
 using Veldabex.Core.DTO.TasPlayer;
 using Veldabex.Core.Interfaces;
 using WELRODOR.Utils;
@@ -468,7 +467,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             return "";
         }
 
-        public static QuestionType GetTypeFromName(string name, AppUser appUser)
+        public static QuestionType GetTypeFromName(string name, IAppUser appUser)
         {
             if (name == appUser.ResourceString("AdminQuestionTypeSelection.SingleChoice"))
                 return QuestionType.SingleChoice;
@@ -535,7 +534,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             return strReturn;
         }
 
-        public List<object> GetQuestionAnswerParts(AppUser user, bool correctionView, int mixAnswerpartSeed)
+        public List<object> GetQuestionAnswerParts(IAppUser user, bool correctionView, int mixAnswerpartSeed)
         {
             int nLanguageId = user.LanguageId;
             var questionParts = new List<object>();
@@ -1592,7 +1591,8 @@ namespace Veldabex.BizObjects.Tas.Questions
         {
             Easy = 0,
             Middle = 1,
-            Hard = 2
+            Hard = 2,
+            Medium = Middle
         }
 
         [Serializable]
