@@ -238,36 +238,36 @@ namespace Formatting
 
             if (this.gradientSource == GradientSource.Linear)
             {
-                PdfSaveState.WriteKeyValue(writer, TPdfToken.ShadingTypeName, "2");
+                PdfSaveState.WriteEntry(writer, TPdfToken.ShadingTypeName, "2");
             }
             else
             {
-                PdfSaveState.WriteKeyValue(writer, TPdfToken.ShadingTypeName, "3");
+                PdfSaveState.WriteEntry(writer, TPdfToken.ShadingTypeName, "3");
             }
 
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.ColorSpaceName, PdfNames.GetString(TPdfToken.DeviceRGBName));
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.ExtendName, PdfNames.GetString(TPdfToken.OpenArray) + "true true" + PdfNames.GetString(TPdfToken.CloseArray));
+            PdfSaveState.WriteEntry(writer, TPdfToken.ColorSpaceName, PdfNames.GetString(TPdfToken.DeviceRGBName));
+            PdfSaveState.WriteEntry(writer, TPdfToken.ExtendName, PdfNames.GetString(TPdfToken.OpenArray) + "true true" + PdfNames.GetString(TPdfToken.CloseArray));
             if (this.gradientSource == GradientSource.Linear)
             {
-                PdfSaveState.WriteKeyValue(writer, TPdfToken.CoordsName, this.GetAxialCoords());
+                PdfSaveState.WriteEntry(writer, TPdfToken.CoordsName, this.GetAxialCoords());
             }
             else
             {
-                PdfSaveState.WriteKeyValue(writer, TPdfToken.CoordsName, this.GetRadialCoords());
+                PdfSaveState.WriteEntry(writer, TPdfToken.CoordsName, this.GetRadialCoords());
             }
 
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.FunctionName, ObjectMarkers.GetReference(this.function.GetObjectNumber(writer, context)));
+            PdfSaveState.WriteEntry(writer, TPdfToken.FunctionName, ObjectMarkers.GetReference(this.function.GetObjectNumber(writer, context)));
             PdfSaveState.EndDictionary(writer);
         }
 
         public void WritePattern(PdfWriter2 writer, PdfDrawContext context)
         {
-            context.RecordObjectOffset(this.ObjectNumber, writer);
+            context.SetObjectOffset(this.ObjectNumber, writer);
             ObjectMarkers.BeginObject(writer, this.ObjectNumber);
             PdfSaveState.BeginDictionary(writer);
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.TypeName, PdfNames.GetString(TPdfToken.PatternName));
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.PatternTypeName, "2");
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.MatrixName, this.matrix);
+            PdfSaveState.WriteEntry(writer, TPdfToken.TypeName, PdfNames.GetString(TPdfToken.PatternName));
+            PdfSaveState.WriteEntry(writer, TPdfToken.PatternTypeName, "2");
+            PdfSaveState.WriteEntry(writer, TPdfToken.MatrixName, this.matrix);
             this.WriteShading(writer, context);
             PdfSaveState.EndDictionary(writer);
             ObjectMarkers.EndObject(writer);
@@ -456,18 +456,18 @@ namespace Formatting
 
         public void WriteFunction(PdfWriter2 writer, PdfDrawContext context, bool compress)
         {
-            context.RecordObjectOffset(this.GetObjectNumber(writer, context), writer);
+            context.SetObjectOffset(this.GetObjectNumber(writer, context), writer);
             ObjectMarkers.BeginObject(writer, this.objectNumber);
             PdfSaveState.BeginDictionary(writer);
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.FunctionTypeName, this.FunctionType);
+            PdfSaveState.WriteEntry(writer, TPdfToken.FunctionTypeName, this.FunctionType);
             if (this.Domain != null)
             {
-                PdfSaveState.WriteKeyValue(writer, TPdfToken.DomainName, PdfFormat.ToString(this.Domain, true));
+                PdfSaveState.WriteEntry(writer, TPdfToken.DomainName, PdfFormat.ToString(this.Domain, true));
             }
 
             if (this.Range != null)
             {
-                PdfSaveState.WriteKeyValue(writer, TPdfToken.RangeName, PdfFormat.ToString(this.Range, true));
+                PdfSaveState.WriteEntry(writer, TPdfToken.RangeName, PdfFormat.ToString(this.Range, true));
             }
 
             this.WriteFunctionSpecific(writer, context, compress);
@@ -559,14 +559,14 @@ namespace Formatting
 
         protected override void WriteFunctionSpecific(PdfWriter2 writer, PdfDrawContext context, bool compress)
         {
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.LengthName, this.GetSampleData(compress).Length.ToString(CultureInfo.InvariantCulture));
+            PdfSaveState.WriteEntry(writer, TPdfToken.LengthName, this.GetSampleData(compress).Length.ToString(CultureInfo.InvariantCulture));
             if (this.UseCompressedData(compress))
             {
                 StreamMarkers.WriteFilter(writer);
             }
 
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.SizeName, PdfFormat.ToString(this.size, true));
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.BitsPerSampleName, 8);
+            PdfSaveState.WriteEntry(writer, TPdfToken.SizeName, PdfFormat.ToString(this.size, true));
+            PdfSaveState.WriteEntry(writer, TPdfToken.BitsPerSampleName, 8);
         }
 
         protected override void WriteStreamData(PdfWriter2 writer, PdfDrawContext context, bool compress)
@@ -628,9 +628,9 @@ namespace Formatting
 
         protected override void WriteFunctionSpecific(PdfWriter2 writer, PdfDrawContext context, bool compress)
         {
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.C0Name, PdfFormat.ToString(this.c0, true));
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.C1Name, PdfFormat.ToString(this.c1, true));
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.NName, PdfFormat.FormatReal(this.exponent));
+            PdfSaveState.WriteEntry(writer, TPdfToken.C0Name, PdfFormat.ToString(this.c0, true));
+            PdfSaveState.WriteEntry(writer, TPdfToken.C1Name, PdfFormat.ToString(this.c1, true));
+            PdfSaveState.WriteEntry(writer, TPdfToken.NName, PdfFormat.FormatReal(this.exponent));
         }
     }
 
@@ -694,9 +694,9 @@ namespace Formatting
 
         protected override void WriteFunctionSpecific(PdfWriter2 writer, PdfDrawContext context, bool compress)
         {
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.FunctionsName, PdfNames.GetString(TPdfToken.OpenArray) + this.GetFunctionReferences(writer, context) + PdfNames.GetString(TPdfToken.CloseArray));
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.BoundsName, PdfFormat.ToString(this.bounds, true));
-            PdfSaveState.WriteKeyValue(writer, TPdfToken.EncodeName, PdfFormat.ToString(this.encode, true));
+            PdfSaveState.WriteEntry(writer, TPdfToken.FunctionsName, PdfNames.GetString(TPdfToken.OpenArray) + this.GetFunctionReferences(writer, context) + PdfNames.GetString(TPdfToken.CloseArray));
+            PdfSaveState.WriteEntry(writer, TPdfToken.BoundsName, PdfFormat.ToString(this.bounds, true));
+            PdfSaveState.WriteEntry(writer, TPdfToken.EncodeName, PdfFormat.ToString(this.encode, true));
         }
 
         private string GetFunctionReferences(PdfWriter2 writer, PdfDrawContext context)
@@ -1082,7 +1082,7 @@ namespace Formatting
 
             this.written = true;
             int lengthObjectNumber = context.NewObjectNumber(writer);
-            context.RecordObjectOffset(this.objectNumber, writer);
+            context.SetObjectOffset(this.objectNumber, writer);
             ObjectMarkers.BeginObject(writer, this.objectNumber);
             byte[] fontData = this.FontSource.GetSubsetData(this.GlyphMap);
 
@@ -1103,7 +1103,7 @@ namespace Formatting
             long endPosition = writer.Position;
             StreamMarkers.EndStream(writer);
             ObjectMarkers.EndObject(writer);
-            context.RecordObjectOffset(lengthObjectNumber, writer);
+            context.SetObjectOffset(lengthObjectNumber, writer);
             ObjectMarkers.BeginObject(writer, lengthObjectNumber);
             PdfOperators.WriteLine(writer, (endPosition - startPosition).ToString(CultureInfo.InvariantCulture));
             ObjectMarkers.EndObject(writer);

@@ -56,8 +56,8 @@ namespace Formatting
 	/// </summary>
 	internal enum GradientSource
 	{
-		/// <summary>Along a line (shading type 2).</summary>
-		Axial,
+		/// <summary>Along a line (axial shading, type 2).</summary>
+		Linear,
 		/// <summary>From a center outwards (shading type 3).</summary>
 		Radial
 	}

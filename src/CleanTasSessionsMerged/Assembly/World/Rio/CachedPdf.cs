@@ -131,10 +131,10 @@ namespace Formatting
 				cbA.Positions[0] = 0;
 				cbA.Colors[1] = ColorFactory.FromArgb(cb.Colors[lastColor].A, cb.Colors[lastColor].A, cb.Colors[lastColor].A);
 				cbA.Positions[1] = 1;
-				GradientShading alphaShader = resources.GetOrAddGradient(GradientSource.Axial, cbA, bounds, bounds.Location, relativeClipBounds, softmask);
+				GradientShading alphaShader = resources.GetOrAddGradient(GradientSource.Linear, cbA, bounds, bounds.Location, relativeClipBounds, softmask);
 				WriteAlphaCommand(stream, 255, TPdfToken.CommandSetAlphaBrush, alphaShader.GetFillCommand(), PdfFormat.FormatRectangleCorners(bounds, true));
 			}
-			resources.AddGradientFill(stream, GradientSource.Axial, cb, bounds, bounds.Location, relativeClipBounds, softmask);
+			resources.AddGradientFill(stream, GradientSource.Linear, cb, bounds, bounds.Location, relativeClipBounds, softmask);
 		}
 
 		internal void WritePathGradientBrush(PdfWriter2 stream, System.Drawing.Drawing2D.PathGradientBrush bPath, RectangleF bounds, RectangleF relativeClipBounds, PointF relativeCenter, string softmask)
