@@ -74,4 +74,17 @@ namespace FlexCel.Pdf
 		/// <summary>No icon.</summary>
 		NoIcon
 	}
+
+	/// <summary>
+	/// What can be changed in a signed PDF without breaking the signature.
+	/// </summary>
+	public enum TPdfAllowedChanges
+	{
+		/// <summary>No change.</summary>
+		None,
+		/// <summary>Filling forms, page templates and signing.</summary>
+		FillingForms_PageTemplates_Signing,
+		/// <summary>Filling forms, page templates, signing and annotations.</summary>
+		FillingForms_PageTemplates_Signing_Annotations
+	}
 }
