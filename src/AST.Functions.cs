@@ -14,8 +14,8 @@ namespace Support
 		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo)
 		{
 			object reference = EvaluateErrorCheck(tokens, context, options, cellInfo);
-			CellReference first = null;
-			CellReference last = null;
+			global::CellReference first = null;
+			global::CellReference last = null;
 			FlexCel.Core.TFlxFormulaErrorValue error = FormulaNode.ExtractReferencePair(reference, out first, out last, FlexCel.Core.TFlxFormulaErrorValue.ErrRef);
 			if (error != (FlexCel.Core.TFlxFormulaErrorValue)255)
 			{
@@ -158,14 +158,14 @@ namespace Support
 					targetContext.Workbook = workbook;
 				}
 
-				CellReference first = new CellReference(targetContext.Workbook, sheet1, row1, col1);
+				global::CellReference first = new global::CellReference(targetContext.Workbook, sheet1, row1, col1);
 				if (sheet1 == sheet2 && row1 == row2 && col1 == col2)
 				{
 					return first;
 				}
 
-				CellReference last = new CellReference(targetContext.Workbook, sheet2, row2, col2);
-				return new CellReference[]
+				global::CellReference last = new global::CellReference(targetContext.Workbook, sheet2, row2, col2);
+				return new global::CellReference[]
 				{ first, last };
 			}
 			catch (Exception)
@@ -206,8 +206,8 @@ namespace Support
 				return rows;
 			}
 
-			CellReference first = null;
-			CellReference last = null;
+			global::CellReference first = null;
+			global::CellReference last = null;
 			object[,] values = null;
 			{
 				FlexCel.Core.TFlxFormulaErrorValue error = FormulaNode.EvaluateReference(tokens, context, options, cellInfo, out first, out last, out values, false);
@@ -261,8 +261,8 @@ namespace Support
 				return cols;
 			}
 
-			CellReference first = null;
-			CellReference last = null;
+			global::CellReference first = null;
+			global::CellReference last = null;
 			object[,] values = null;
 			{
 				FlexCel.Core.TFlxFormulaErrorValue error = FormulaNode.EvaluateReference(tokens, context, options, cellInfo, out first, out last, out values, false);
@@ -323,8 +323,8 @@ namespace Support
 
 		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo)
 		{
-			CellReference first = null;
-			CellReference last = null;
+			global::CellReference first = null;
+			global::CellReference last = null;
 			object[,] values = null;
 			{
 				FlexCel.Core.TFlxFormulaErrorValue error = FormulaNode.EvaluateReference(tokens, context, options, cellInfo, out first, out last, out values, true);
@@ -362,8 +362,8 @@ namespace Support
 
 		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo)
 		{
-			CellReference first = null;
-			CellReference last = null;
+			global::CellReference first = null;
+			global::CellReference last = null;
 			object[,] values = null;
 			{
 				FlexCel.Core.TFlxFormulaErrorValue error = FormulaNode.EvaluateReference(tokens, context, options, cellInfo, out first, out last, out values, true);
@@ -401,8 +401,8 @@ namespace Support
 
 		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo)
 		{
-			CellReference first = null;
-			CellReference last = null;
+			global::CellReference first = null;
+			global::CellReference last = null;
 			object[,] values = null;
 			{
 				FlexCel.Core.TFlxFormulaErrorValue error = FormulaNode.EvaluateReference(tokens, context, options, cellInfo, out first, out last, out values, FlexCel.Core.TFlxFormulaErrorValue.ErrValue, true);

@@ -1,11 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.Web;
-using Veldabex.Web.SPA;
-using Veldabex.Web.Reports.Shell;
 using FlexCel.Core;
-using FlexCel.Report;
-using Veldabex.ConfigurationSections;
 
 
 namespace FlexCel.AddinFunctions

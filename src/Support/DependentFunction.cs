@@ -1,3 +1,4 @@
+using FlexCel.Core;
 using System;
 
 namespace Support
@@ -64,6 +65,37 @@ namespace Support
         {
             Cell = fun;
             Tracker = names;
+            InArray = false;
+            ArrayLevel = 0;
+            InFunction = false;
+            IsArray = false;
+        }
+
+        //The parser's state: is the formula an array formula, how deep are we in it, are we reading function arguments.
+        internal bool InArray;
+        internal int ArrayLevel;
+        internal bool InFunction;
+        internal bool IsArray;
+
+        internal ParseContext(bool inArray, int arrayLevel, bool inFunction)
+        {
+            Cell = null;
+            Tracker = null;
+            InArray = inArray;
+            ArrayLevel = arrayLevel;
+            InFunction = inFunction;
+            IsArray = false;
+        }
+
+        internal ParseContext Nested(bool inFunction)
+        {
+            return new ParseContext(InArray, ArrayLevel + 1, inFunction);
+        }
+
+        internal ParseContext ForArgument()
+        {
+            if (!IsArray) return this;
+            return new ParseContext(true, Math.Max(ArrayLevel, 1), InFunction);
         }
     }
 }

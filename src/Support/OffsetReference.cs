@@ -82,7 +82,7 @@ namespace Support
         {
             ArgumentIndex = value;
         }
-        internal override void CalcReferenceLocations()
+        internal override void MarkAsDeleted()
         {
             if (IsErrorReference())
             {
@@ -222,7 +222,7 @@ namespace Support
         {
             SecondArgumentIndex = value;
         }
-        internal override void CalcReferenceLocations()
+        internal override void MarkAsDeleted()
         {
             if (IsErrorReference())
             {

@@ -1,3 +1,4 @@
+using FlexCel.Core;
 namespace Support
 {
 	internal sealed class OrderedStatisticFunction : AggregateFunctionBase
@@ -41,8 +42,8 @@ namespace Support
 			tokens.SetPosition(position);
 			EvalOptions aggregateOptions = options.Clone();
 			aggregateOptions.IgnoreSubtotals = option <= 3;
-			aggregateOptions.IgnoreHiddenRows = option == 1 || option == 3 || option == 5 || option == 7;
-			aggregateOptions.IgnoreErrors = option == 2 || option == 3 || option == 6 || option == 7;
+			aggregateOptions.ignoreHidden = option == 1 || option == 3 || option == 5 || option == 7;
+			aggregateOptions.collapseErrorRanges = option == 2 || option == 3 || option == 6 || option == 7;
 			if (functionNumber > 19)
 			{
 				return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
@@ -178,8 +179,8 @@ namespace Support
 			}
 			else
 			{
-				CellReference first = areas[0][0];
-				CellReference last = first;
+				global::CellReference first = areas[0][0];
+				global::CellReference last = first;
 				if (areas[0].Length > 1)
 				{
 					last = areas[0][1];
@@ -211,7 +212,7 @@ namespace Support
 							{
 								for (int j = 0; j < values.GetLength(1); j++)
 								{
-									object item = FormulaNode.ConvertToAllowedObject(first.DataSource.GetCellValue(first.SheetIndex, i + firstRow, j + firstCol, options, cell));
+									object item = FormulaNode.ConvertToAllowedObject(first.DataSource.EvaluateCell(first.SheetIndex, i + firstRow, j + firstCol, options, cell));
 									if (item is FlexCel.Core.TFlxFormulaErrorValue)
 									{
 										result = item;
@@ -261,7 +262,7 @@ namespace Support
 								int l = 0;
 								while (l < values.GetLength(1))
 								{
-									object rawItem = first.DataSource.GetCellValue(first.SheetIndex, sourceRow, sourceCol, options, cell);
+									object rawItem = first.DataSource.EvaluateCell(first.SheetIndex, sourceRow, sourceCol, options, cell);
 									object item = FormulaNode.ConvertToAllowedObject(rawItem);
 									if (item is FlexCel.Core.TFlxFormulaErrorValue)
 									{

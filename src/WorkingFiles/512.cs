@@ -77,7 +77,7 @@ namespace Support
 			DependentFunction Err;
 			if (cellReference.TryCreateFunction(value.Index, tokId, formulaVersion, out Err)) return Err;
 
-			ParseContext cr;
+			ParseContext cr = new ParseContext();
 			cr.Cell = value;
 			cr.Tracker = cellReference;
 			Err = FindToken(tokId, cr, formulaVersion);

@@ -4,7 +4,6 @@ using System.Web;
 using FlexCel.Core;
 using FlexCel.Render;
 using FlexCel.Pdf;
-using FlexCel.Core.Geometry;
 
 namespace Support{
 abstract class RangeAggregateFunction2 : DependentFunction {
@@ -12,13 +11,13 @@ abstract class RangeAggregateFunction2 : DependentFunction {
 	protected RangeAggregateFunction2(FontIndex tokenType, ParseContext parseContext):base(3,tokenType,parseContext){}
 	internal object EvaluateRange(ParsedTokens tokens, CriteriaRule rule, EvalContext context, EvalOptions options, CellInfo cell) {
 		object criteriaValue=tokens.EvaluateTop(context,options,cell); if (criteriaValue is FlexCel.Core.TFlxFormulaErrorValue) {return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;}
-		CellReference criteriaStart=null, criteriaEnd=null;
+		global::CellReference criteriaStart=null, criteriaEnd=null;
 		FlexCel.Core.TFlxFormulaErrorValue error=FormulaNode.ExtractReferencePair(criteriaValue, out criteriaStart,out criteriaEnd,FlexCel.Core.TFlxFormulaErrorValue.ErrValue); if (error!=((FlexCel.Core.TFlxFormulaErrorValue)255)) {return error;}
 		if (!object.ReferenceEquals(criteriaStart.File,criteriaEnd.File)||criteriaStart.Sheet!=criteriaEnd.Sheet) {return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;}
 		if (criteriaStart.Row>=criteriaEnd.Row) {return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;}
 		object field=tokens.EvaluateValue(context,(EvalStack)EvaluatorHelpers.ValueOnly,options,cell); if (field is FlexCel.Core.TFlxFormulaErrorValue) {return field;}
 		object databaseValue=tokens.EvaluateTop(context,options,cell); if (databaseValue is FlexCel.Core.TFlxFormulaErrorValue) {return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;}
-		CellReference databaseStart=null,databaseEnd=null;
+		global::CellReference databaseStart=null,databaseEnd=null;
 		error=FormulaNode.ExtractReferencePair(databaseValue, out databaseStart,out databaseEnd,FlexCel.Core.TFlxFormulaErrorValue.ErrValue); if (error!=((FlexCel.Core.TFlxFormulaErrorValue)255)) {return error;}
 		if (!object.ReferenceEquals(databaseStart.File,databaseEnd.File)||databaseStart.Sheet!=databaseEnd.Sheet) {return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;}
 		if (databaseStart.Row>=databaseEnd.Row) {return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;}
@@ -38,7 +37,7 @@ abstract class RangeAggregateFunction2 : DependentFunction {
 		BuildCriteria(context.Workbook, rule, criteriaStart, criteriaEnd, headers, options, cell, databaseStart.Row);
 		return AggregateMatches(context.Workbook, rule, databaseStart, databaseEnd, databaseStart.Col+fieldIndex-1, options, cell);
 	}
-	static CaseInsensitiveCounts BuildHeaderIndex(FlexCel.Core.ExcelFile workbook, CellReference start, CellReference end, EvalOptions options, CellInfo cell) {
+	static CaseInsensitiveCounts BuildHeaderIndex(FlexCel.Core.ExcelFile workbook, global::CellReference start, global::CellReference end, EvalOptions options, CellInfo cell) {
 		CaseInsensitiveCounts headers=new CaseInsensitiveCounts();
 		for (int col=start.Col; col<=end.Col; col++) {
 			object header=FormulaNode.ConvertToAllowedObject(start.File.GetEvaluatedCellValue(start.Sheet,start.Row,col,options,cell));
@@ -48,7 +47,7 @@ abstract class RangeAggregateFunction2 : DependentFunction {
 		}
 		return headers;
 	}
-	static int[] MapCriteriaColumns(FlexCel.Core.ExcelFile workbook, CellReference start, CellReference end, CaseInsensitiveCounts headers, EvalOptions options, CellInfo cell) {
+	static int[] MapCriteriaColumns(FlexCel.Core.ExcelFile workbook, global::CellReference start, global::CellReference end, CaseInsensitiveCounts headers, EvalOptions options, CellInfo cell) {
 		int[] columnMap=new int[end.Col-start.Col+1];
 		for (int col=start.Col; col<=end.Col; col++) {
 			object header=FormulaNode.ConvertToAllowedObject(start.File.GetEvaluatedCellValue(start.Sheet,start.Row,col,options,cell));
@@ -59,7 +58,7 @@ abstract class RangeAggregateFunction2 : DependentFunction {
 		}
 		return columnMap;
 	}
-	static void BuildCriteria(FlexCel.Core.ExcelFile workbook, CriteriaRule rule, CellReference start, CellReference end, CaseInsensitiveCounts headers, EvalOptions options, CellInfo cell, int headerRow) {
+	static void BuildCriteria(FlexCel.Core.ExcelFile workbook, CriteriaRule rule, global::CellReference start, global::CellReference end, CaseInsensitiveCounts headers, EvalOptions options, CellInfo cell, int headerRow) {
 		int[] columnMap=MapCriteriaColumns(workbook,start,end,headers,options,cell);
 		rule.criteria=new CriteriaMatcher[end.Row-start.Row][];
 		for (int row=start.Row+1; row<=end.Row; row++) {
@@ -104,7 +103,7 @@ abstract class RangeAggregateFunction2 : DependentFunction {
 		}
 		return false;
 	}
-	object AggregateMatches(FlexCel.Core.ExcelFile workbook, CriteriaRule rule, CellReference start, CellReference end, int column, EvalOptions options, CellInfo cell) {
+	object AggregateMatches(FlexCel.Core.ExcelFile workbook, CriteriaRule rule, global::CellReference start, global::CellReference end, int column, EvalOptions options, CellInfo cell) {
 		for (int row=start.Row+1; row<=end.Row; row++) {
 			if (MatchesAny(start.File,options,cell,rule,start.Sheet,row)) {
 				object value=FormulaNode.ConvertToAllowedObject(start.File.GetEvaluatedCellValue(start.Sheet,row,column,options,cell));

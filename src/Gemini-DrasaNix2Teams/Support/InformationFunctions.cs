@@ -158,7 +158,7 @@ namespace Support
         internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             object reference = tokens.EvaluateTop(context, options, cell);
-            CellReference[] range = reference as CellReference[];
+            global::CellReference[] range = reference as global::CellReference[];
             if (range != null)
             {
                 if (range[0].Workbook != range[1].Workbook || range[0].Sheet != range[1].Sheet)
@@ -166,7 +166,7 @@ namespace Support
                     return false;
                 }
             }
-            return reference is CellReference || range != null;
+            return reference is global::CellReference || range != null;
         }
     }
 
@@ -249,8 +249,8 @@ namespace Support
                 return TFlxFormulaErrorValue.ErrNA;
             }
 
-            CellReference first = null;
-            CellReference last = null;
+            global::CellReference first = null;
+            global::CellReference last = null;
             object[,] array = null;
             TFlxFormulaErrorValue error = FormulaNode.EvaluateReference(tokens, context, options, cell, out first, out last, out array, false);
             if (error != NoError)
@@ -309,7 +309,7 @@ namespace Support
             }
         }
 
-        private static object GetAddress(EvalContext context, CellReference reference)
+        private static object GetAddress(EvalContext context, global::CellReference reference)
         {
             string sheetPrefix = string.Empty;
             if (context.Workbook != reference.Workbook && reference.WorkbookName != null)
@@ -349,7 +349,7 @@ namespace Support
             return "v";
         }
 
-        private static object GetPrefix(CellReference reference)
+        private static object GetPrefix(global::CellReference reference)
         {
             int formatIndex = -1;
             object value = reference.Workbook.GetCellValue(reference.Sheet, reference.Row, reference.Col, ref formatIndex);

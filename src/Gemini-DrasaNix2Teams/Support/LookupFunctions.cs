@@ -23,7 +23,7 @@ namespace Support
             return EvaluateElementwise(tokens, context, options, cell, argumentCount, ref values, kinds, true);
         }
 
-        protected override object CalcElements(EvalContext context, object[] values)
+        protected override object CalcArguments(EvalContext context, object[] values)
         {
             int choice = (int)values[0];
             if (choice <= 0 || choice > argumentCount - 1)
@@ -135,8 +135,8 @@ namespace Support
                 height = Math.Abs(height);
             }
 
-            CellReference first = null;
-            CellReference last = null;
+            global::CellReference first = null;
+            global::CellReference last = null;
             object[,] array = null;
             TFlxFormulaErrorValue referenceError = FormulaNode.EvaluateReference(tokens, context, options, cell, out first, out last, out array, false);
             if (referenceError != NoError)
@@ -249,12 +249,12 @@ namespace Support
 
             if (firstWorkbook == lastWorkbook && firstSheet == lastSheet && firstRow == lastRow && firstCol == lastCol)
             {
-                return new CellReference(firstWorkbook, firstSheet, firstRow, firstCol);
+                return new global::CellReference(firstWorkbook, firstSheet, firstRow, firstCol);
             }
 
-            CellReference[] range = new CellReference[2];
-            range[0] = new CellReference(firstWorkbook, firstSheet, firstRow, firstCol);
-            range[1] = new CellReference(lastWorkbook, lastSheet, lastRow, lastCol);
+            global::CellReference[] range = new global::CellReference[2];
+            range[0] = new global::CellReference(firstWorkbook, firstSheet, firstRow, firstCol);
+            range[1] = new global::CellReference(lastWorkbook, lastSheet, lastRow, lastCol);
             return range;
         }
     }
@@ -304,8 +304,8 @@ namespace Support
                 return error;
             }
 
-            CellReference first = null;
-            CellReference last = null;
+            global::CellReference first = null;
+            global::CellReference last = null;
             object[,] table = null;
             TFlxFormulaErrorValue referenceError = FormulaNode.EvaluateReference(tokens, context, options, cell, out first, out last, out table, TFlxFormulaErrorValue.ErrValue, true);
             if (referenceError != NoError)

@@ -1,3 +1,4 @@
+using FlexCel.Core;
 namespace Support {
     using System;
     

@@ -11,7 +11,7 @@ namespace Support {
         
         internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell) {
             int position = tokens.GetPosition();
-            AggregateAccumulator totals = PairedArrayStatistics.SumArguments(base.argumentCount, tokens, context, CountAKind.fcd, options, cell, false);
+            AggregateAccumulator totals = PairedArrayStatistics.SumArguments(base.argumentCount, tokens, context, CountAKind.Numbers, options, cell, false);
             if (totals.IsDirty) {
                 return totals.Error;
             }

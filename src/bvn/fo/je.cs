@@ -9,7 +9,7 @@ namespace Support {
         }
         
         internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell) {
-            object binsValue = tokens.EvaluateValue(context, EvaluatorHelpers.fby, options, cell);
+            object binsValue = tokens.EvaluateValue(context, EvaluatorHelpers.ArrayResult, options, cell);
             object[,] bins = binsValue as object[,];
             if (bins == null) {
                 bins = new object[1, 1];

@@ -1,3 +1,4 @@
+using FlexCel.Core;
 namespace Support {
     internal abstract class DepreciationBase : DependentFunction {
         

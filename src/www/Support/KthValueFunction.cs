@@ -22,25 +22,25 @@ namespace Support
             double[] values = new double[rank];
             int found = 0;
 
-            EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+            EvalStack.GetRange(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
             for (int sheet = sheet1; sheet <= sheet2; sheet++)
             {
-                int rowCount = context.ezu.GetRowCount(sheet);
+                int rowCount = context.Workbook.GetRowCount(sheet);
 
                 for (int r = row1; r <= row2; r++)
                 {
                   if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
-                  if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+                  if (options.ignoreHidden && context.Workbook.GetRowHidden(sheet, r)) continue;
   
-                  for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+                  for (int index = context.Workbook.ColToIndex(sheet, r, col2); index > 0; index--)
                   {
-                      int col = context.ezu.ColFromIndex(sheet, r, index);
+                      int col = context.Workbook.ColFromIndex(sheet, r, index);
                       if (col > col2 || col == 0) continue;
                       if (col < col1) break;
-                      object cell = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
+                      object cell = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(sheet, r, col, options, cellInfo), context.Workbook.OptionsDates1904);
                       if (cell is FlexCel.Core.TFlxFormulaErrorValue)
                       {
-                          if (!options.fbl) return cell;
+                          if (!options.collapseErrorRanges) return cell;
                           continue;
                       }
                       if (cell is Double)

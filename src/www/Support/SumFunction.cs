@@ -8,26 +8,26 @@ namespace Support
 
         internal override object EvaluateRange(EvalContext context, int sheet1, int sheet2, int row1, int col1, int row2, int col2, EvalOptions options, CellInfo cellInfo)
         {
-            EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+            EvalStack.GetRange(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
             double res = 0;
             for (int sheet = sheet1; sheet <= sheet2; sheet++)
             {
-                int rowCount = context.ezu.GetRowCount(sheet);
+                int rowCount = context.Workbook.GetRowCount(sheet);
 
                 for (int r = row1; r <= row2; r++)
                 {
                   if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
-                  if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+                  if (options.ignoreHidden && context.Workbook.GetRowHidden(sheet, r)) continue;
   
-                  for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+                  for (int index = context.Workbook.ColToIndex(sheet, r, col2); index > 0; index--)
                   {
-                      int col = context.ezu.ColFromIndex(sheet, r, index);
+                      int col = context.Workbook.ColFromIndex(sheet, r, index);
                       if (col > col2 || col == 0) continue;
                       if (col < col1) break;
-                      object cell = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
+                      object cell = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(sheet, r, col, options, cellInfo), context.Workbook.OptionsDates1904);
                       if (cell is FlexCel.Core.TFlxFormulaErrorValue)
                       {
-                          if (!options.fbl) return cell;
+                          if (!options.collapseErrorRanges) return cell;
                           continue;
                       }
                       if (cell is Double)
@@ -76,27 +76,27 @@ namespace Support
 
         internal override object EvaluateRange(EvalContext context, int sheet1, int sheet2, int row1, int col1, int row2, int col2, EvalOptions options, CellInfo cellInfo)
         {
-            EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+            EvalStack.GetRange(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
             double product = 0;
             long count = 0;
             for (int sheet = sheet1; sheet <= sheet2; sheet++)
             {
-                int rowCount = context.ezu.GetRowCount(sheet);
+                int rowCount = context.Workbook.GetRowCount(sheet);
 
                 for (int r = row1; r <= row2; r++)
                 {
                   if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
-                  if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+                  if (options.ignoreHidden && context.Workbook.GetRowHidden(sheet, r)) continue;
   
-                  for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+                  for (int index = context.Workbook.ColToIndex(sheet, r, col2); index > 0; index--)
                   {
-                      int col = context.ezu.ColFromIndex(sheet, r, index);
+                      int col = context.Workbook.ColFromIndex(sheet, r, index);
                       if (col > col2 || col == 0) continue;
                       if (col < col1) break;
-                      object cell = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
+                      object cell = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(sheet, r, col, options, cellInfo), context.Workbook.OptionsDates1904);
                       if (cell is FlexCel.Core.TFlxFormulaErrorValue)
                       {
-                          if (!options.fbl) return cell;
+                          if (!options.collapseErrorRanges) return cell;
                           continue;
                       }
                       if (cell is Double)
@@ -196,27 +196,27 @@ namespace Support
 
         internal override object EvaluateRange(EvalContext context, int sheet1, int sheet2, int row1, int col1, int row2, int col2, EvalOptions options, CellInfo cellInfo)
         {
-            EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+            EvalStack.GetRange(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
             double sum = 0;
             long count = 0;
             for (int sheet = sheet1; sheet <= sheet2; sheet++)
             {
-                int rowCount = context.ezu.GetRowCount(sheet);
+                int rowCount = context.Workbook.GetRowCount(sheet);
 
                 for (int r = row1; r <= row2; r++)
                 {
                   if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
-                  if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+                  if (options.ignoreHidden && context.Workbook.GetRowHidden(sheet, r)) continue;
   
-                  for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+                  for (int index = context.Workbook.ColToIndex(sheet, r, col2); index > 0; index--)
                   {
-                      int col = context.ezu.ColFromIndex(sheet, r, index);
+                      int col = context.Workbook.ColFromIndex(sheet, r, index);
                       if (col > col2 || col == 0) continue;
                       if (col < col1) break;
-                      object cell = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
+                      object cell = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(sheet, r, col, options, cellInfo), context.Workbook.OptionsDates1904);
                       if (cell is FlexCel.Core.TFlxFormulaErrorValue)
                       {
-                          if (!options.fbl) return cell;
+                          if (!options.collapseErrorRanges) return cell;
                           continue;
                       }
                       if (cell is Double)
@@ -298,26 +298,26 @@ namespace Support
 
         internal override object EvaluateRange(EvalContext context, int sheet1, int sheet2, int row1, int col1, int row2, int col2, EvalOptions options, CellInfo cellInfo)
         {
-            EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+            EvalStack.GetRange(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
             double res = 0;
             for (int sheet = sheet1; sheet <= sheet2; sheet++)
             {
-                int rowCount = context.ezu.GetRowCount(sheet);
+                int rowCount = context.Workbook.GetRowCount(sheet);
 
                 for (int r = row1; r <= row2; r++)
                 {
                   if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
-                  if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+                  if (options.ignoreHidden && context.Workbook.GetRowHidden(sheet, r)) continue;
   
-                  for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+                  for (int index = context.Workbook.ColToIndex(sheet, r, col2); index > 0; index--)
                   {
-                      int col = context.ezu.ColFromIndex(sheet, r, index);
+                      int col = context.Workbook.ColFromIndex(sheet, r, index);
                       if (col > col2 || col == 0) continue;
                       if (col < col1) break;
-                      object cell = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
+                      object cell = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(sheet, r, col, options, cellInfo), context.Workbook.OptionsDates1904);
                       if (cell is FlexCel.Core.TFlxFormulaErrorValue)
                       {
-                          if (!options.fbl) return cell;
+                          if (!options.collapseErrorRanges) return cell;
                           continue;
                       }
                       if (cell is Double)
@@ -367,26 +367,26 @@ namespace Support
 
         internal override object EvaluateRange(EvalContext context, int sheet1, int sheet2, int row1, int col1, int row2, int col2, EvalOptions options, CellInfo cellInfo)
         {
-            EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+            EvalStack.GetRange(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
             object res = null;
             for (int sheet = sheet1; sheet <= sheet2; sheet++)
             {
-                int rowCount = context.ezu.GetRowCount(sheet);
+                int rowCount = context.Workbook.GetRowCount(sheet);
 
                 for (int r = row1; r <= row2; r++)
                 {
                   if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
-                  if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+                  if (options.ignoreHidden && context.Workbook.GetRowHidden(sheet, r)) continue;
   
-                  for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+                  for (int index = context.Workbook.ColToIndex(sheet, r, col2); index > 0; index--)
                   {
-                      int col = context.ezu.ColFromIndex(sheet, r, index);
+                      int col = context.Workbook.ColFromIndex(sheet, r, index);
                       if (col > col2 || col == 0) continue;
                       if (col < col1) break;
-                      object cell = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
+                      object cell = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(sheet, r, col, options, cellInfo), context.Workbook.OptionsDates1904);
                       if (cell is FlexCel.Core.TFlxFormulaErrorValue)
                       {
-                          if (!options.fbl) return cell;
+                          if (!options.collapseErrorRanges) return cell;
                           continue;
                       }
                       if (cell is double)
@@ -451,26 +451,26 @@ namespace Support
         internal static readonly CountNumbersFunction Instance = new CountNumbersFunction();
         internal override object EvaluateRange(EvalContext context, int sheet1, int sheet2, int row1, int col1, int row2, int col2, EvalOptions options, CellInfo cellInfo)
         {
-            EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+            EvalStack.GetRange(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
             long count = 0;
             for (int sheet = sheet1; sheet <= sheet2; sheet++)
             {
-                int rowCount = context.ezu.GetRowCount(sheet);
+                int rowCount = context.Workbook.GetRowCount(sheet);
 
                 for (int r = row1; r <= row2; r++)
                 {
                     if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
-                    if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+                    if (options.ignoreHidden && context.Workbook.GetRowHidden(sheet, r)) continue;
 
-                    for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+                    for (int index = context.Workbook.ColToIndex(sheet, r, col2); index > 0; index--)
                     {
-                        int col = context.ezu.ColFromIndex(sheet, r, index);
+                        int col = context.Workbook.ColFromIndex(sheet, r, index);
                         if (col > col2 || col == 0) continue;
                         if (col < col1) break;
-                        object cell = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
-                        if (cell is FlexCel.Core.TFlxFormulaErrorValue && options.fbl) continue;
+                        object cell = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(sheet, r, col, options, cellInfo), context.Workbook.OptionsDates1904);
+                        if (cell is FlexCel.Core.TFlxFormulaErrorValue && options.collapseErrorRanges) continue;
 
-                        if (options.fbn) return FlexCel.Core.TFlxFormulaErrorValue.ErrNA;
+                        if (options.onlyOneRowOrCol) return FlexCel.Core.TFlxFormulaErrorValue.ErrNA;
                         if (cell is Double) count++;
                     }
                 }
@@ -530,30 +530,30 @@ namespace Support
 
 		internal override object EvaluateRange(EvalContext context, int sheet1, int sheet2, int row1, int col1, int row2, int col2, EvalOptions options, CellInfo cellInfo)
 		{
-			EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+			EvalStack.GetRange(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
 
 			long count = 0;
 			long total = 0;
 
 			for (int sheet = sheet1; sheet <= sheet2; sheet++)
 			{
-				int rowCount = context.ezu.GetRowCount(sheet);
+				int rowCount = context.Workbook.GetRowCount(sheet);
 
 				for (int r = row1; r <= row2; r++)
 				{
 					if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
-					if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+					if (options.ignoreHidden && context.Workbook.GetRowHidden(sheet, r)) continue;
 
-					for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+					for (int index = context.Workbook.ColToIndex(sheet, r, col2); index > 0; index--)
 					{
-						int col = context.ezu.ColFromIndex(sheet, r, index);
+						int col = context.Workbook.ColFromIndex(sheet, r, index);
 						if (col > col2 || col == 0) continue;
 						if (col < col1) break;
 						total++;
-						object cell = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
-						if (cell is FlexCel.Core.TFlxFormulaErrorValue && options.fbl) continue;
+						object cell = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(sheet, r, col, options, cellInfo), context.Workbook.OptionsDates1904);
+						if (cell is FlexCel.Core.TFlxFormulaErrorValue && options.collapseErrorRanges) continue;
 
-						if (options.fbn) return FlexCel.Core.TFlxFormulaErrorValue.ErrNA;
+						if (options.onlyOneRowOrCol) return FlexCel.Core.TFlxFormulaErrorValue.ErrNA;
 						if ((countBlanks ? cell == null : cell != null) || (countBlanks && cell is string && ((string)cell).Length == 0)) count++;
 					}
 				}
@@ -613,26 +613,26 @@ namespace Support
 
 		internal override object EvaluateRange(EvalContext context, int sheet1, int sheet2, int row1, int col1, int row2, int col2, EvalOptions options, CellInfo cellInfo)
 		{
-			EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+			EvalStack.GetRange(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
 			object res = null;
 
 			for (int sheet = sheet1; sheet <= sheet2; sheet++)
 			{
-				int rowCount = context.ezu.GetRowCount(sheet);
+				int rowCount = context.Workbook.GetRowCount(sheet);
 				for (int r = row1; r <= row2; r++)
 				{
                   if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
-                  if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+                  if (options.ignoreHidden && context.Workbook.GetRowHidden(sheet, r)) continue;
   
-                  for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+                  for (int index = context.Workbook.ColToIndex(sheet, r, col2); index > 0; index--)
                   {
-					  int col = context.ezu.ColFromIndex(sheet, r, index);
+					  int col = context.Workbook.ColFromIndex(sheet, r, index);
 					  if (col > col2 || col == 0) continue;
 					  if (col < col1) break;
-					  object val = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
+					  object val = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(sheet, r, col, options, cellInfo), context.Workbook.OptionsDates1904);
                       if (val is FlexCel.Core.TFlxFormulaErrorValue)
                       {
-                          if (!options.fbl) return val;
+                          if (!options.collapseErrorRanges) return val;
                           continue;
                       }
                       if (val is bool && includeLogical)
@@ -697,26 +697,26 @@ namespace Support
 
 		internal override object EvaluateRange(EvalContext context, int sheet1, int sheet2, int row1, int col1, int row2, int col2, EvalOptions options, CellInfo cellInfo)
 		{
-			EvalStack.fbw(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
+			EvalStack.GetRange(ref sheet1, ref sheet2, ref row1, ref col1, ref row2, ref col2);
 			object res = null;
 
 			for (int sheet = sheet1; sheet <= sheet2; sheet++)
 			{
-				int rowCount = context.ezu.GetRowCount(sheet);
+				int rowCount = context.Workbook.GetRowCount(sheet);
 				for (int r = row1; r <= row2; r++)
 				{
                   if (r > rowCount) break;	// this would prevent rows that don't exist from expanding row count.
-                  if (options.fbk && context.ezu.GetRowHidden(sheet, r)) continue;
+                  if (options.ignoreHidden && context.Workbook.GetRowHidden(sheet, r)) continue;
   
-                  for (int index = context.ezu.ColToIndex(sheet, r, col2); index > 0; index--)
+                  for (int index = context.Workbook.ColToIndex(sheet, r, col2); index > 0; index--)
                   {
-					  int col = context.ezu.ColFromIndex(sheet, r, index);
+					  int col = context.Workbook.ColFromIndex(sheet, r, index);
 					  if (col > col2 || col == 0) continue;
 					  if (col < col1) break;
-					  object val = EvalStack.ConvertToAllowedObject(context.ezu.__n6c8a90a05d7c175639de4676(sheet, r, col, options, cellInfo), context.ezu.OptionsDates1904);
+					  object val = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(sheet, r, col, options, cellInfo), context.Workbook.OptionsDates1904);
                       if (val is FlexCel.Core.TFlxFormulaErrorValue)
                       {
-                          if(!options.fbl) return val;
+                          if(!options.collapseErrorRanges) return val;
                           continue;
                       }
                       if (val is bool && includeLogical)

@@ -17,7 +17,7 @@ namespace Support
 		private bool relativeReferences;
 		private string externalSheetName;
 		private bool hasError;
-		private ContextInfo context;
+		private FormulaOptions context;
 
 		public FormulaParser(ExcelFile excelFile, int editingSheet, bool allowCircularReferences, string formula, bool throwOnError)
 			: base(excelFile, allowCircularReferences, formula, TFmReturnType.Value, false, editingSheet)
@@ -348,7 +348,7 @@ namespace Support
 			AppendToken(context.CreateWhitespaceToken(kind, data, false));
 		}
 
-		protected override void PushMissingArgumentToken()
+		protected override void PushParentheses()
 		{
 			AddToken(MissingArgumentToken.Instance);
 		}
@@ -394,7 +394,7 @@ namespace Support
 
 		protected override void PushFunctionCall(FunctionInfo functionData, byte externalFunction)
 		{
-			FontIndex ptg = functionData.get_MinArgCount() == functionData.get_MaxArgCount() && !functionData.needsXlfnPrefix ? AdjustTokenClass(FontIndex.Func, functionData.GetReturnType()) : AdjustTokenClass(FontIndex.FuncVar, functionData.GetReturnType());
+			FontIndex ptg = functionData.MinArgCount == functionData.MaxArgCount && !functionData.needsXlfnPrefix ? AdjustTokenClass(FontIndex.Func, functionData.GetReturnType()) : AdjustTokenClass(FontIndex.FuncVar, functionData.GetReturnType());
 			FormulaNode prf = TokenList.CreateToken(ptg, functionData, externalFunction, context);
 
 			AddToken(prf);
@@ -409,7 +409,7 @@ namespace Support
 
 		private void AppendToken(FormulaNode pv)
 		{
-			if (pv.GetTokenType() != FontIndex.Paren && pv.GetTokenType() != FontIndex.Attr) lastTokenIndex = Tokens.get_Count();
+			if (pv.GetTokenType() != FontIndex.Paren && pv.GetTokenType() != FontIndex.Attr) lastTokenIndex = Tokens.Count;
 			Tokens.Add(pv);
 		}
 

@@ -160,11 +160,11 @@ namespace Support
 			return null;
 		}
 
-		private static object AccumulateAreas(ExcelFile xls, CellReference[] areas, double rate, ref double acum, ref double ptype, ref long count, EvalOptions cp, CellInfo l, SortOrder npvMode)
+		private static object AccumulateAreas(ExcelFile xls, global::CellReference[] areas, double rate, ref double acum, ref double ptype, ref long count, EvalOptions cp, CellInfo l, SortOrder npvMode)
 		{
 			if (areas.Length < 1 || areas.Length > 2) return TFlxFormulaErrorValue.ErrValue;
-			CellReference area1 = areas[0];
-			CellReference area2 = area1;
+			global::CellReference area1 = areas[0];
+			global::CellReference area2 = area1;
 			if (areas.Length > 1) area2 = areas[1];
 			if (area1 == null || area2 == null) return TFlxFormulaErrorValue.ErrNA;
 			if (!ReferenceEquals(area1.Workbook, area2.Workbook) || area1.Sheet != area2.Sheet) return TFlxFormulaErrorValue.ErrRef;
@@ -177,7 +177,7 @@ namespace Support
 			for (int row = minRow; row <= maxRow; row++)
 				for (int col = minCol; col <= maxCol; col++)
 				{
-					object value = FormulaNode.ConvertToAllowedObject(area1.Workbook.GetCellValueForFormula(area1.Sheet, row, col, cp, l));
+					object value = FormulaNode.ConvertToAllowedObject(area1.Workbook.EvaluateCell(area1.Sheet, row, col, cp, l));
 					if (value is TFlxFormulaErrorValue) return value;
 					if (value is double) AddCashFlow((double)value, rate, ref acum, ref ptype, ref count, npvMode);
 				}
@@ -361,11 +361,11 @@ namespace Support
             return null;
         }
 
-        private static object CollectAreaValues(ExcelFile xls, CellReference[] areas, DoubleList acum, EvalOptions cp, CellInfo l)
+        private static object CollectAreaValues(ExcelFile xls, global::CellReference[] areas, DoubleList acum, EvalOptions cp, CellInfo l)
         {
             if (areas.Length < 1 || areas.Length > 2) return TFlxFormulaErrorValue.ErrValue;
-            CellReference area1 = areas[0];
-            CellReference area2 = area1;
+            global::CellReference area1 = areas[0];
+            global::CellReference area2 = area1;
             if (areas.Length > 1) area2 = areas[1];
             if (area1 == null || area2 == null) return TFlxFormulaErrorValue.ErrNA;
             if (!ReferenceEquals(area1.Workbook, area2.Workbook) || area1.Sheet != area2.Sheet) return TFlxFormulaErrorValue.ErrRef;
@@ -378,7 +378,7 @@ namespace Support
             for (int row = minRow; row <= maxRow; row++)
                 for (int col = minCol; col <= maxCol; col++)
                 {
-                    object value = FormulaNode.ConvertToAllowedObject(area1.Workbook.GetCellValueForFormula(area1.Sheet, row, col, cp, l));
+                    object value = FormulaNode.ConvertToAllowedObject(area1.Workbook.EvaluateCell(area1.Sheet, row, col, cp, l));
                     if (value is TFlxFormulaErrorValue) return value;
                     if (value is double) acum.Add((double)value);
                 }

@@ -41,7 +41,7 @@ namespace Support
 
 		internal override bool Evaluate(ExcelFile excelFile, EvalOptions cp, CellInfo l, int sheet, int row)
 		{
-			object a = TExcelTypes.ConvertToAllowedObject(excelFile.GetCellValueForFormula(sheet, row, column, cp, l), excelFile.OptionsDates1904);
+			object a = TExcelTypes.ConvertToAllowedObject(excelFile.EvaluateCell(sheet, row, column, cp, l), excelFile.OptionsDates1904);
 			return Test(a);
 		}
 

@@ -13,7 +13,7 @@ namespace Support
 		  return EvaluateElementwise(stack, exp, ctx, opCache, argumentCount, ref parameters, sameContexts, false);
       }
 
-      protected override object __na9082da7e619ada443e1cede(EvalContext parsedExpression, object[] parameters)
+      protected override object CalcArguments(EvalContext parsedExpression, object[] parameters)
       {
          return FormatAddress(parsedExpression, (int)(parameters[0]), (int)(parameters[1]), (int)(parameters[2]), (bool)(parameters[3]), (string)(parameters[4]));
       }

@@ -22,13 +22,13 @@ namespace Support
          //Discover the input values
          stack.SetPosition(pos);
          EvalOptions grouping = ctx.Clone();
-         grouping.fbm = true;
-         grouping.fbk = false;
+         grouping.IgnoreSubtotals = true;
+         grouping.ignoreHidden = false;
          
          if (val > 100) //Values above 100 also ignore hidden rows.
          {
             val -= 100;
-            grouping.fbk = true;
+            grouping.ignoreHidden = true;
          }
 
          if (val > 11) return TFlxFormulaErrorValue.ErrValue;

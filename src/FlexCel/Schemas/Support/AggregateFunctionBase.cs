@@ -13,7 +13,7 @@ namespace Support
          switch (cond)
          {
             case 1:
-               o = EvaluateMeanOrCount(stack, exp, CountAKind.fcd, er, opCache, false);
+               o = EvaluateMeanOrCount(stack, exp, CountAKind.Numbers, er, opCache, false);
                RemoveRemainingArguments(stack);
                return o;
 
@@ -114,7 +114,7 @@ namespace Support
                return o;
 
             default:
-               exp.fah(TUnsupportedFormulaErrorType.FunctionalityNotImplemented, Location.Name);
+               exp.AddUnsupported(TUnsupportedFormulaErrorType.FunctionalityNotImplemented, Location.Name);
                return TFlxFormulaErrorValue.ErrValue;
          }
       }
@@ -127,7 +127,7 @@ namespace Support
 		 }
       }
 
-      internal override void __neee5971f3ba380866b501d61(double value, ref double maxmin, bool primera, EvalStack kind)
+      internal override void CalcOneParam(double value, ref double maxmin, bool primera, EvalStack kind)
       {
          if (ReferenceEquals(kind, MaximumFunction.Instance))
          {

@@ -34,11 +34,11 @@ namespace Support
          int pos = 1;
          for (int i = 0; i < al.Count; i++)
          {
-            CellReference[] f = al[i];
+            global::CellReference[] f = al[i];
             if (f.Length == 2)
             {
-               if (!ReferenceEquals(f[0].fat, f[1].fat)) return TFlxFormulaErrorValue.ErrRef; //3d reference.
-               CountMatchingCells(f[0].fat, f[0].fav, f[1].fav, f[0].faw, f[0].fay, f[1].faw, f[1].fay, value, k, ctx, opCache, ref found, ref pos);
+               if (!ReferenceEquals(f[0].Workbook, f[1].Workbook)) return TFlxFormulaErrorValue.ErrRef; //3d reference.
+               CountMatchingCells(f[0].Workbook, f[0].Sheet, f[1].Sheet, f[0].Row, f[0].Col, f[1].Row, f[1].Col, value, k, ctx, opCache, ref found, ref pos);
             }
          }
          if (found) return pos;
@@ -61,7 +61,7 @@ namespace Support
                   if (c_i > c2 || c_i == 0) continue;
                   if (c_i < c1) break;
 
-                  object o1 = FormulaNode.ConvertToAllowedObject(sheet.__n6c8a90a05d7c175639de4676(i, r, c_i, ctx, opCache));
+                  object o1 = FormulaNode.ConvertToAllowedObject(sheet.EvaluateCell(i, r, c_i, ctx, opCache));
                   if (!(o1 is double)) continue;
 
                   double d1 = (double)(o1);

@@ -11,8 +11,8 @@ namespace Support
 
       internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
       {
-         CellReference f1 = null;
-         CellReference f2 = null;
+         global::CellReference f1 = null;
+         global::CellReference f2 = null;
          object[,] arrValue = null;
          TFlxFormulaErrorValue Result;
          if (argumentCount > 2)
@@ -22,19 +22,19 @@ namespace Support
 
             if (f1 != null)
             {
-               if (!ReferenceEquals(f1.fat, f2.fat) || f1.fav != f2.fav) return TFlxFormulaErrorValue.ErrValue; //3d reference.
+               if (!ReferenceEquals(f1.Workbook, f2.Workbook) || f1.Sheet != f2.Sheet) return TFlxFormulaErrorValue.ErrValue; //3d reference.
             }
          }
 
-         CellReference f1h = null;
-         CellReference f2h = null;
+         global::CellReference f1h = null;
+         global::CellReference f2h = null;
          object[,] arrh = null;
          Result = FormulaNode.EvaluateReference(stack, exp, ctx, opCache, out f1h, out f2h, out arrh, TFlxFormulaErrorValue.ErrNA, true);
          if (Result != Correct) return Result;
 
          if (f1h != null)
          {
-            if (!ReferenceEquals(f1h.fat, f2h.fat) || f1h.fav != f2h.fav) return TFlxFormulaErrorValue.ErrValue; //3d reference.
+            if (!ReferenceEquals(f1h.Workbook, f2h.Workbook) || f1h.Sheet != f2h.Sheet) return TFlxFormulaErrorValue.ErrValue; //3d reference.
          }
 
          if (argumentCount <= 2)//With only 2 arguments we need to make a guess about the vertical / horizontal range.
@@ -53,7 +53,7 @@ namespace Support
          }
          else
          {
-            huge = MatchFunction.FindPosition(f1h.fat, f1h.fav, f1h.faw, f1h.fay, f2h.faw, f2h.fay, what, 1, ctx, opCache, true);
+            huge = MatchFunction.FindPosition(f1h.Workbook, f1h.Sheet, f1h.Row, f1h.Col, f2h.Row, f2h.Col, what, 1, ctx, opCache, true);
          }
 
          if (huge is FlexCel.Core.TFlxFormulaErrorValue) return huge;
@@ -79,10 +79,10 @@ namespace Support
          }
          else
          {
-			  int top = f1.faw;
-			  int left = f1.fay;
-			  if (f1.faw == f2.faw) left += row; else if (f1.fay == f2.fay) top += row; else return TFlxFormulaErrorValue.ErrNA;
-			  return f1.fat.__n6c8a90a05d7c175639de4676(f1.fav, top, left, ctx, opCache);
+			  int top = f1.Row;
+			  int left = f1.Col;
+			  if (f1.Row == f2.Row) left += row; else if (f1.Col == f2.Col) top += row; else return TFlxFormulaErrorValue.ErrNA;
+			  return f1.Workbook.EvaluateCell(f1.Sheet, top, left, ctx, opCache);
          }
       }
 
@@ -114,22 +114,22 @@ namespace Support
          arrh = tmpArrh;
       }
 
-      private static void SplitLookupRange(ref CellReference f1h, ref CellReference f2h, ref CellReference f1, ref CellReference f2)
+      private static void SplitLookupRange(ref global::CellReference f1h, ref global::CellReference f2h, ref global::CellReference f1, ref global::CellReference f2)
       {
          //Reduces a range with multiple columns or rows to its first one, and returns the last one as the result range.
          if (f1h == null) return;
 
-         if (Math.Abs(f2h.faw - f1h.faw) >= Math.Abs(f2h.fay - f1h.fay))
+         if (Math.Abs(f2h.Row - f1h.Row) >= Math.Abs(f2h.Col - f1h.Col))
          {
-            f1 = new CellReference(f1h.fat, f1h.fau, f1h.fav, f1h.faw, f2h.fay);
-            f2 = new CellReference(f1h.fat, f1h.fau, f1h.fav, f2h.faw, f2h.fay);
-            f2h.fay = f1h.fay;
+            f1 = new global::CellReference(f1h.Workbook, f1h.WorkbookName, f1h.Sheet, f1h.Row, f2h.Col);
+            f2 = new global::CellReference(f1h.Workbook, f1h.WorkbookName, f1h.Sheet, f2h.Row, f2h.Col);
+            f2h.Col = f1h.Col;
          }
          else
          {
-            f1 = new CellReference(f1h.fat, f1h.fau, f1h.fav, f2h.faw, f1h.fay);
-            f2 = new CellReference(f1h.fat, f1h.fau, f1h.fav, f2h.faw, f2h.fay);
-            f2h.faw = f1h.faw;
+            f1 = new global::CellReference(f1h.Workbook, f1h.WorkbookName, f1h.Sheet, f2h.Row, f1h.Col);
+            f2 = new global::CellReference(f1h.Workbook, f1h.WorkbookName, f1h.Sheet, f2h.Row, f2h.Col);
+            f2h.Row = f1h.Row;
          }
       }
    }

@@ -34,15 +34,15 @@ namespace Support
             }
          }
 
-         CellReference f1 = null;
-         CellReference f2 = null;
+         global::CellReference f1 = null;
+         global::CellReference f2 = null;
          object[,] arrValue = null;
          TFlxFormulaErrorValue Result = FormulaNode.EvaluateReference(stack, exp, ctx, opCache, out f1, out f2, out arrValue, TFlxFormulaErrorValue.ErrNA, true);
          if (Result != Correct) return Result;
 
          if (f1 != null)
          {
-            if (!ReferenceEquals(f1.fat, f2.fat) || f1.fav != f2.fav) return TFlxFormulaErrorValue.ErrRef; //3d reference.
+            if (!ReferenceEquals(f1.Workbook, f2.Workbook) || f1.Sheet != f2.Sheet) return TFlxFormulaErrorValue.ErrRef; //3d reference.
          }
 
          object what = stack.EvaluateValue(exp, ctx, opCache);
@@ -88,7 +88,7 @@ namespace Support
                      if (tmpHuge is FlexCel.Core.TFlxFormulaErrorValue) {result[r,c] = tmpHuge; continue;}
                      if (!FormulaNode.TryConvertToInt(tmpHuge, out huge, out TFlxFormulaErrorValue RetApplyFun)) {result[r,c] = RetApplyFun; continue; }
 
-                     result[r, c] = FormulaNode.ConvertToAllowedObject(FindPosition(f1.fat, f1.fav, f1.faw, f1.fay, f2.faw, f2.fay, foundValue, huge, ctx, opCache, false));
+                     result[r, c] = FormulaNode.ConvertToAllowedObject(FindPosition(f1.Workbook, f1.Sheet, f1.Row, f1.Col, f2.Row, f2.Col, foundValue, huge, ctx, opCache, false));
                   }
                }
             }
@@ -99,7 +99,7 @@ namespace Support
          {
             return FindPositionArray(arrValue, what, huge);
          }
-         return FindPosition(f1.fat, f1.fav, f1.faw, f1.fay, f2.faw, f2.fay, what, huge, ctx, opCache, false);
+         return FindPosition(f1.Workbook, f1.Sheet, f1.Row, f1.Col, f2.Row, f2.Col, what, huge, ctx, opCache, false);
       }
 
 
@@ -123,7 +123,7 @@ namespace Support
          int retVal = 0;
          for (int i = begin; i <= end; i++)
          {
-            object o1 = vertical ? xls.__n6c8a90a05d7c175639de4676(indexSheet, i, c1, ctx, opCache) : xls.__n6c8a90a05d7c175639de4676(indexSheet, r1, i, ctx, opCache); if (o1 == null) continue;
+            object o1 = vertical ? xls.EvaluateCell(indexSheet, i, c1, ctx, opCache) : xls.EvaluateCell(indexSheet, r1, i, ctx, opCache); if (o1 == null) continue;
             object c = FormulaNode.CompareValuesOptionalCase(o1, value, tipo == 0);
             if (c is int)
             {
@@ -139,7 +139,7 @@ namespace Support
          }
          if (retVal > 0 && tipo != 0)
          {
-            object o1 = vertical ? xls.__n6c8a90a05d7c175639de4676(indexSheet, r1 + retVal - 1, c1, ctx, opCache) : xls.__n6c8a90a05d7c175639de4676(indexSheet, r1, c1 + retVal - 1, ctx, opCache);
+            object o1 = vertical ? xls.EvaluateCell(indexSheet, r1 + retVal - 1, c1, ctx, opCache) : xls.EvaluateCell(indexSheet, r1, c1 + retVal - 1, ctx, opCache);
             bool match = FormulaNode.AreSameType(o1, value);
             if (match) return retVal;
          }

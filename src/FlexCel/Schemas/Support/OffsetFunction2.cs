@@ -15,7 +15,7 @@ namespace Support
 
       internal override object EvaluateErrorCheck(ParsedTokens stack, EvalContext exp, EvalOptions ctx, CellInfo opCache)
       {
-         return EvaluateArea(stack, exp, ArgumentKinds.fbx, ctx, ref opCache, true);
+         return EvaluateArea(stack, exp, ArgumentKinds.Reference, ctx, ref opCache, true);
       }
 
       private object EvaluateArea(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, ref CellInfo opCache, bool getad)
@@ -67,16 +67,16 @@ namespace Support
          if (area < 1 || area > al.Count) return TFlxFormulaErrorValue.ErrRef;
          area = al.Count - area;
 
-         CellReference f1 = al[area][0];
-         CellReference f2 = al[area][1];
+         global::CellReference f1 = al[area][0];
+         global::CellReference f2 = al[area][1];
 
-         if (!ReferenceEquals(f1.fat, f2.fat) || f1.fav != f2.fav) return TFlxFormulaErrorValue.ErrRef; //3d reference.
+         if (!ReferenceEquals(f1.Workbook, f2.Workbook) || f1.Sheet != f2.Sheet) return TFlxFormulaErrorValue.ErrRef; //3d reference.
 
          if (offsetColumn < 0)
          {
-            if (f1.fay != f2.fay)
+            if (f1.Col != f2.Col)
             {
-               if (f1.faw != f2.faw || offsetRow < 0) return TFlxFormulaErrorValue.ErrRef;
+               if (f1.Row != f2.Row || offsetRow < 0) return TFlxFormulaErrorValue.ErrRef;
                offsetColumn = offsetRow;
                offsetRow = 1;
             }
@@ -85,32 +85,32 @@ namespace Support
 
          if (offsetRow < 0) offsetRow = 0;
 
-         if (offsetRow > f2.faw - f1.faw + 1) return TFlxFormulaErrorValue.ErrRef;
-         if (offsetColumn > f2.fay - f1.fay + 1) return TFlxFormulaErrorValue.ErrRef;
+         if (offsetRow > f2.Row - f1.Row + 1) return TFlxFormulaErrorValue.ErrRef;
+         if (offsetColumn > f2.Col - f1.Col + 1) return TFlxFormulaErrorValue.ErrRef;
 
          if (offsetRow > 0 && offsetColumn > 0)
          {
-            int newTop = f1.faw + offsetRow - 1;
-            int newLeft = f1.fay + offsetColumn - 1;
-            if (getad) return new CellReference(f1.fat, f1.fav, newTop, newLeft);
-            return f1.fat.__n6c8a90a05d7c175639de4676(f1.fav, newTop, newLeft, ctx, opCache);
+            int newTop = f1.Row + offsetRow - 1;
+            int newLeft = f1.Col + offsetColumn - 1;
+            if (getad) return new global::CellReference(f1.Workbook, f1.Sheet, newTop, newLeft);
+            return f1.Workbook.EvaluateCell(f1.Sheet, newTop, newLeft, ctx, opCache);
          }
 
          if (offsetRow > 0)
          {
-            int newTop = f1.faw + offsetRow - 1;
-            f1.faw = newTop;
-            f2.faw = newTop;
+            int newTop = f1.Row + offsetRow - 1;
+            f1.Row = newTop;
+            f2.Row = newTop;
          }
          if (offsetColumn > 0)
          {
-            int newLeft = f1.fay + offsetColumn - 1;
-            f1.fay = newLeft;
-            f2.fay = newLeft;
+            int newLeft = f1.Col + offsetColumn - 1;
+            f1.Col = newLeft;
+            f2.Col = newLeft;
          }
-         if (getad) return new CellReference[2] { f1, f2 };
+         if (getad) return new global::CellReference[2] { f1, f2 };
 
-         return curContext.EvaluateRange(exp, f1.fav, f2.fav, f1.faw, f1.fay, f2.faw, f2.fay, ctx, opCache);
+         return curContext.EvaluateRange(exp, f1.Sheet, f2.Sheet, f1.Row, f1.Col, f2.Row, f2.Col, ctx, opCache);
       }
 
       private object GetRow(object[,] arrValue, int offsetRow)

@@ -10,7 +10,7 @@ namespace Support
       private static object GetResult(ExcelFile xls, int sheet, int c1, int c2, int row, EvalOptions ctx, CellInfo opCache, int index)
       {
          if (c1 + row - 1 > c2) return TFlxFormulaErrorValue.ErrRef;
-         return xls.__n6c8a90a05d7c175639de4676(sheet, index, c1 + row - 1, ctx, opCache);
+         return xls.EvaluateCell(sheet, index, c1 + row - 1, ctx, opCache);
       }
 
       private static object GetResult(object[,] lookup_array, int retcol, int row)
@@ -27,7 +27,7 @@ namespace Support
          int lastRow = Math.Min(r2, xls.GetRowCount(sheet));
          for (int i = r1; i <= lastRow; i++)
          {
-            object o1 = xls.__n6c8a90a05d7c175639de4676(sheet, i, c1, ctx, opCache);
+            object o1 = xls.EvaluateCell(sheet, i, c1, ctx, opCache);
             object c = FormulaNode.CompareValues(o1, value);
             if (c is int)
             {
@@ -71,7 +71,7 @@ namespace Support
          while (bottom < top)
          {
             int mid = (bottom + top) / 2; 
-            object o1 = xls.__n6c8a90a05d7c175639de4676(indexSheet, r1 + mid, c1, ctx, opCache);
+            object o1 = xls.EvaluateCell(indexSheet, r1 + mid, c1, ctx, opCache);
             object c = o1 == null ? null : FormulaNode.CompareValues(o1, lookup_value);
             if (!(c is int))
             {
@@ -91,7 +91,7 @@ namespace Support
          }
          bottom--;
          found = bottom >= 0;
-         if (found && FormulaNode.AreSameType(xls.__n6c8a90a05d7c175639de4676(indexSheet, r1 + bottom, c1, ctx, opCache), lookup_value)) return GetResult(xls, indexSheet, c1, c2, lrow_step, ctx, opCache, r1 + bottom);
+         if (found && FormulaNode.AreSameType(xls.EvaluateCell(indexSheet, r1 + bottom, c1, ctx, opCache), lookup_value)) return GetResult(xls, indexSheet, c1, c2, lrow_step, ctx, opCache, r1 + bottom);
          return TFlxFormulaErrorValue.ErrNA;
       }
 

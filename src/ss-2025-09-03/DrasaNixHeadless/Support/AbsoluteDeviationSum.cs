@@ -21,7 +21,7 @@ namespace Support
             this.convertBoolToDouble = convertBoolToDouble;
         }
 
-        internal override object Evaluate(EvalContext xls, int firstSheet, int lastSheet, int firstRow, int firstCol, int lastRow, int lastCol, EvalOptions parseContext, CellInfo cellparseInfo)
+        internal override object EvaluateRange(EvalContext xls, int firstSheet, int lastSheet, int firstRow, int firstCol, int lastRow, int lastCol, EvalOptions parseContext, CellInfo cellparseInfo)
         {
             EvalStack.GetRange(ref firstSheet, ref lastSheet, ref firstRow, ref firstCol, ref lastRow, ref lastCol);
 
@@ -30,19 +30,19 @@ namespace Support
 
             for (int s = firstSheet; s <= lastSheet; s++)
             {
-                int maxRow = xls.ws.GetRowCount(s);
+                int maxRow = xls.Workbook.GetRowCount(s);
                 for (int r = firstRow; r <= lastRow; r++)
                 {
                     if (r > maxRow) break;
-                    if (parseContext.ignoreHidden && xls.ws.GetRowHidden(s, r)) continue;
-                    for (int i = xls.ws.ColToIndex(s, r, lastCol); i > 0; i--)
+                    if (parseContext.ignoreHidden && xls.Workbook.GetRowHidden(s, r)) continue;
+                    for (int i = xls.Workbook.ColToIndex(s, r, lastCol); i > 0; i--)
                     {
-                        int c = xls.ws.ColFromIndex(s, r, i);
+                        int c = xls.Workbook.ColFromIndex(s, r, i);
                         if (c > lastCol) continue;
                         if (c == 0) continue;
                         if (c < firstCol) break;
 
-                        object arg = EvalStack.ConvertToAllowedObject(xls.ws.FormulaRPN_Calc(s, r, c, parseContext, cellparseInfo), xls.ws.OptionsDates1904);
+                        object arg = EvalStack.ConvertToAllowedObject(xls.Workbook.EvaluateCell(s, r, c, parseContext, cellparseInfo), xls.Workbook.OptionsDates1904);
                         if (arg is TFlxFormulaErrorValue)
                         {
                             if (!parseContext.collapseErrorRanges) return arg;
@@ -68,7 +68,7 @@ namespace Support
             return new AggregateAccumulator(sum, cByCart);
         }
 
-        internal override object Combine(object a, object b)
+        internal override object CombineValues(object a, object b)
         {
             if (a is TFlxFormulaErrorValue) return a;
             if (b is TFlxFormulaErrorValue) return b;
@@ -111,7 +111,7 @@ namespace Support
             return pd;
         }
 
-        internal override void Accumulate(AggregateAccumulator partialData, double d)
+        internal override void AccumulateValue(AggregateAccumulator partialData, double d)
         {
             partialData.Sum += Math.Abs(d - this.average);
             partialData.Count++;

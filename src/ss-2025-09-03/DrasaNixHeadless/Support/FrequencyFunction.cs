@@ -76,7 +76,7 @@ namespace Support
             return values;
         }
 
-        internal override object Evaluate(EvalContext xls, int firstSheet, int lastSheet, int firstRow, int firstCol, int lastRow, int lastCol, EvalOptions parseContext, CellInfo cellparseInfo)
+        internal override object EvaluateRange(EvalContext xls, int firstSheet, int lastSheet, int firstRow, int firstCol, int lastRow, int lastCol, EvalOptions parseContext, CellInfo cellparseInfo)
         {
             double[] buckets = new double[this.histogram.Count + 1];
 
@@ -84,19 +84,19 @@ namespace Support
 
             for (int s = firstSheet; s <= lastSheet; s++)
             {
-                int maxRow = xls.ws.GetRowCount(s);
+                int maxRow = xls.Workbook.GetRowCount(s);
                 for (int r = firstRow; r <= lastRow; r++)
                 {
                     if (r > maxRow) break;
-                    if (parseContext.ignoreHidden && xls.ws.GetRowHidden(s, r)) continue;
-                    for (int i = xls.ws.ColToIndex(s, r, lastCol); i > 0; i--)
+                    if (parseContext.ignoreHidden && xls.Workbook.GetRowHidden(s, r)) continue;
+                    for (int i = xls.Workbook.ColToIndex(s, r, lastCol); i > 0; i--)
                     {
-                        int c = xls.ws.ColFromIndex(s, r, i);
+                        int c = xls.Workbook.ColFromIndex(s, r, i);
                         if (c > lastCol) continue;
                         if (c == 0) continue;
                         if (c < firstCol) break;
 
-                        object arg = xls.ws.FormulaRPN_Calc(s, r, c, parseContext, cellparseInfo);
+                        object arg = xls.Workbook.EvaluateCell(s, r, c, parseContext, cellparseInfo);
                         if (arg is TFlxFormulaErrorValue)
                         {
                             if (!parseContext.collapseErrorRanges) return arg;
@@ -134,7 +134,7 @@ namespace Support
             return data;
         }
 
-        internal override object Combine(object a, object b)
+        internal override object CombineValues(object a, object b)
         {
             return TFlxFormulaErrorValue.ErrNA;
         }

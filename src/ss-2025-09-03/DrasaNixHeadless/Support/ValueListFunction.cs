@@ -13,7 +13,7 @@ namespace Support
         {
         }
 
-        internal override object Evaluate(EvalContext xls, int firstSheet, int lastSheet, int firstRow, int firstCol, int lastRow, int lastCol, EvalOptions parseContext, CellInfo cellparseInfo)
+        internal override object EvaluateRange(EvalContext xls, int firstSheet, int lastSheet, int firstRow, int firstCol, int lastRow, int lastCol, EvalOptions parseContext, CellInfo cellparseInfo)
         {
             DoubleList values = new DoubleList();
 
@@ -21,19 +21,19 @@ namespace Support
 
             for (int s = firstSheet; s <= lastSheet; s++)
             {
-                int maxRow = xls.ws.GetRowCount(s);
+                int maxRow = xls.Workbook.GetRowCount(s);
                 for (int r = firstRow; r <= lastRow; r++)
                 {
                     if (r > maxRow) break;
-                    if (parseContext.ignoreHidden && xls.ws.GetRowHidden(s, r)) continue;
-                    for (int i = xls.ws.ColToIndex(s, r, lastCol); i > 0; i--)
+                    if (parseContext.ignoreHidden && xls.Workbook.GetRowHidden(s, r)) continue;
+                    for (int i = xls.Workbook.ColToIndex(s, r, lastCol); i > 0; i--)
                     {
-                        int c = xls.ws.ColFromIndex(s, r, i);
+                        int c = xls.Workbook.ColFromIndex(s, r, i);
                         if (c > lastCol) continue;
                         if (c == 0) continue;
                         if (c < firstCol) break;
 
-                        object arg = EvalStack.ConvertToAllowedObject(xls.ws.FormulaRPN_Calc(s, r, c, parseContext, cellparseInfo), xls.ws.OptionsDates1904);
+                        object arg = EvalStack.ConvertToAllowedObject(xls.Workbook.EvaluateCell(s, r, c, parseContext, cellparseInfo), xls.Workbook.OptionsDates1904);
                         if (arg is TFlxFormulaErrorValue)
                         {
                             if (!parseContext.collapseErrorRanges) return arg;
@@ -52,7 +52,7 @@ namespace Support
             return values;
         }
 
-        internal override object Combine(object a, object b)
+        internal override object CombineValues(object a, object b)
         {
             if (a is TFlxFormulaErrorValue) return a;
             if (b is TFlxFormulaErrorValue) return b;

@@ -17,8 +17,8 @@ internal sealed class SumProductFunction : DependentFunction
 
 	internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 	{
-		CellReference firstStart = null;
-		CellReference firstEnd = null;
+		global::CellReference firstStart = null;
+		global::CellReference firstEnd = null;
 		object[,] firstArray;
 		TFlxFormulaErrorValue error = FormulaNode.EvaluateReference(tokens, context, options, cell, out firstStart, out firstEnd, out firstArray, TFlxFormulaErrorValue.ErrValue, true);
 		if (error != NoError)
@@ -49,8 +49,8 @@ internal sealed class SumProductFunction : DependentFunction
 			firstRows = firstArray.GetLength(0);
 			firstCols = firstArray.GetLength(1);
 		}
-		CellReference secondStart = null;
-		CellReference secondEnd = null;
+		global::CellReference secondStart = null;
+		global::CellReference secondEnd = null;
 		object[,] secondArray;
 		error = FormulaNode.EvaluateReference(tokens, context, options, cell, out secondStart, out secondEnd, out secondArray, TFlxFormulaErrorValue.ErrValue, true);
 		if (error != NoError)

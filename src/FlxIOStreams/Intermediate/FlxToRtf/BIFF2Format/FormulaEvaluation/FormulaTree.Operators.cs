@@ -283,7 +283,7 @@ namespace Support
             return EvaluateElementwise(stack, sheetInfo, messages, eef, 2, ref vals, new ShapeKind[] { ShapeKind.Text, ShapeKind.Text }, false);
         }
 
-        protected override object ComputeElement(EvalContext sheetInfo, object[] vals)
+        protected override object CalcArguments(EvalContext sheetInfo, object[] vals)
         {
             return ValueConverter.ToString(vals[0]) + ValueConverter.ToString(vals[1]);
         }

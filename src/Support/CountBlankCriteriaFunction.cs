@@ -1,0 +1,20 @@
+using System;
+using FlexCel.Core;
+
+namespace Support
+{
+	/// <summary>
+	/// COUNTIF(range, criteria): how many cells of range meet the criteria.
+	/// </summary>
+	internal sealed class CountBlankCriteriaFunction : DependentFunction
+	{
+		internal CountBlankCriteriaFunction(FontIndex fun, ParseContext n) : base(2, fun, n)
+		{
+		}
+
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		{
+			return CriteriaArea.Aggregate(ptgs, pi, sheet, arguments, false, true, false);
+		}
+	}
+}

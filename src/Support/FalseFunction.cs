@@ -1,0 +1,20 @@
+using System;
+using FlexCel.Core;
+
+namespace Support
+{
+	/// <summary>
+	/// FALSE().
+	/// </summary>
+	internal sealed class FalseFunction : DependentFunction
+	{
+		internal FalseFunction(FontIndex fun, ParseContext n) : base(0, fun, n)
+		{
+		}
+
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		{
+			return false;
+		}
+	}
+}

@@ -1,0 +1,130 @@
+using System;
+
+namespace Support
+{
+	/// <summary>
+	/// The class of a formula token: reference, value or array.
+	/// </summary>
+	internal enum TFmReturnType
+	{
+		Ref,
+		Value,
+		Array
+	}
+
+	/// <summary>
+	/// Operators of a formula, as the parser pushes them.
+	/// </summary>
+	internal enum TOperator
+	{
+		Nop,
+		Neg,
+		UPlus,
+		Percent,
+		Power,
+		Mul,
+		Div,
+		Add,
+		Sub,
+		Concat,
+		LT,
+		LE,
+		EQ,
+		GE,
+		GT,
+		NE
+	}
+
+	/// <summary>
+	/// File formats and modes used when references are built, moved or wrapped.
+	/// </summary>
+	internal enum ProtectionKind
+	{
+		None,
+		Default,
+		Biff7,
+		Xls,
+		Xlsx,
+		Excel2007,
+		Wrap,
+		Cell,
+		RelativeReference,
+		Shared
+	}
+
+	/// <summary>
+	/// Where whitespace stands in a formula (the kind of a ptgAttrSpace).
+	/// </summary>
+	internal enum CellAlignmentKind
+	{
+		SpaceBeforeExpression = 0,
+		NewLineBeforeExpression = 1,
+		SpaceBeforeOpenParen = 2,
+		NewLineBeforeOpenParen = 3,
+		SpaceBeforeCloseParen = 4,
+		NewLineBeforeCloseParen = 5
+	}
+
+	/// <summary>
+	/// Comparison of a criteria ("&lt;5", "=a", ...).
+	/// </summary>
+	internal enum DataKind
+	{
+		Equal,
+		Distinct,
+		LessThan,
+		LessOrEqual,
+		GreaterThan,
+		GreaterOrEqual
+	}
+
+	/// <summary>
+	/// Where a user defined function is defined.
+	/// </summary>
+	internal enum TUserDefinedFunctionLocation
+	{
+		Internal,
+		External
+	}
+
+	/// <summary>
+	/// A rectangle of cells: Left/Right are the first and last rows, Top/Bottom the first and last columns.
+	/// </summary>
+	internal struct CellBounds
+	{
+		internal int Left;
+		internal int Right;
+		internal int Top;
+		internal int Bottom;
+	}
+}
+
+namespace Support
+{
+	/// <summary>
+	/// Which cash flows a net present value adds up.
+	/// </summary>
+	internal enum SortOrder
+	{
+		Npv,
+		NpvNoZeros,
+		NpvNoPositiveNumbers
+	}
+}
+
+namespace Support
+{
+	/// <summary>
+	/// What a function argument must be converted to before the function is computed.
+	/// </summary>
+	internal enum ShapeKind
+	{
+		Any,
+		Value,
+		Number,
+		Integer,
+		Boolean,
+		Text,
+		String
+	}
+}

@@ -1,0 +1,23 @@
+using System;
+using FlexCel.Core;
+
+namespace Support
+{
+	/// <summary>
+	/// HARMEAN: the number of values divided by the sum of their reciprocals.
+	/// </summary>
+	internal sealed class HarmonicMean : DependentFunction
+	{
+		internal HarmonicMean(int numArgs, FontIndex fun, ParseContext n) : base(numArgs, fun, n)
+		{
+		}
+
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		{
+			AggregateAccumulator reciprocals = PairedArrayStatistics.SumArguments(argumentCount, ptgs, pi, HarmonicMeanFunction.Instance, sheet, arguments, false);
+			if (reciprocals.IsDirty) return reciprocals.Error;
+			if (reciprocals.Count == 0 || reciprocals.Sum <= 0 || double.IsInfinity(reciprocals.Sum)) return TFlxFormulaErrorValue.ErrNum;
+			return reciprocals.Count / reciprocals.Sum;
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using System;
+using FlexCel.Core;
+
+namespace Support
+{
+	/// <summary>
+	/// MAX: the biggest number of its arguments, 0 when there are none.
+	/// </summary>
+	internal sealed class MaxFunction : AggregateFunctionBase
+	{
+		internal MaxFunction(int numArgs, FontIndex fun, ParseContext n) : base(numArgs, fun, n, 0, false, false)
+		{
+		}
+
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		{
+			return base.Evaluate(ptgs, pi, MaximumFunction.Instance, sheet, arguments);
+		}
+	}
+}

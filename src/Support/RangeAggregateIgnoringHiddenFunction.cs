@@ -1,0 +1,20 @@
+using System;
+using FlexCel.Core;
+
+namespace Support
+{
+	/// <summary>
+	/// COUNTA: how many values that are not empty there are in the arguments.
+	/// </summary>
+	internal sealed class RangeAggregateIgnoringHiddenFunction : AggregateFunction
+	{
+		internal RangeAggregateIgnoringHiddenFunction(int numArgs, FontIndex fun, ParseContext n) : base(numArgs, fun, n, 0, true, false)
+		{
+		}
+
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		{
+			return EvaluateMeanOrCount(ptgs, pi, CountCellsFunction.Instance, sheet, arguments, true);
+		}
+	}
+}

@@ -1,0 +1,22 @@
+using System;
+using FlexCel.Core;
+
+namespace Support
+{
+	/// <summary>
+	/// SUMSQ: adds the squares of its arguments.
+	/// </summary>
+	internal sealed class SumOfSquaresFunction : DependentFunction
+	{
+		internal SumOfSquaresFunction(int numArgs, FontIndex fun, ParseContext n) : base(numArgs, fun, n)
+		{
+		}
+
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		{
+			AggregateAccumulator squares = PairedArrayStatistics.SumArguments(argumentCount, ptgs, pi, new SumSquaredDeviationsFunction(0, false), sheet, arguments, false);
+			if (squares.IsDirty) return squares.Error;
+			return squares.Sum;
+		}
+	}
+}

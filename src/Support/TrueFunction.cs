@@ -1,0 +1,20 @@
+using System;
+using FlexCel.Core;
+
+namespace Support
+{
+	/// <summary>
+	/// TRUE().
+	/// </summary>
+	internal sealed class TrueFunction : DependentFunction
+	{
+		internal TrueFunction(FontIndex fun, ParseContext n) : base(0, fun, n)
+		{
+		}
+
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		{
+			return true;
+		}
+	}
+}
