@@ -1,4 +1,4 @@
-namespace Veldabex.Web.LearnerDesktop
+namespace Veldabex.Web.UI
 {
     using System;
     using System.Runtime.InteropServices;
