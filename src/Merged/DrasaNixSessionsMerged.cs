@@ -12,10 +12,9 @@ using FlexCel.Report;
 using FlexCel.Render;
 using FlexCel.XlsAdapter;
 using Veldabex.BizObjects;
-using Helper;
 using WELRODOR.Data;
 using Veldabex.ConfigurationSections;
-using Veldabex.BizObjects.BOReports;
+using static Veldabex.BizObjects.BOReports;
 
 
 namespace Veldabex.Export

@@ -8,12 +8,11 @@ using System.Web.UI.WebControls;
 using System.Text;
 
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.BOReports;
+using static Veldabex.BizObjects.BOReports;
 using WELRODOR.Data;
 using WELRODOR.Utils;
 using System.Text.RegularExpressions;
 using Veldabex.ConfigurationSections;
-using Veldabex.TAS.UserInterface.WebForms.UserControls;
 
 namespace Veldabex.Export
 { 

@@ -7,7 +7,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 
 
-using Veldabex.TAS.UserInterface.WebForms.UserControls;
 using Veldabex.BizObjects;
 using Veldabex.ConfigurationSections;
 using WELRODOR.Utils;
@@ -18,8 +17,8 @@ using System.Net.Mime;
 using Veldabex;
 using Veldabex.BizObjects.Model;
 using Veldabex.BizObjects.Model.PrintModels;
-using Veldabex.BizObjects.BOPrintTemplates;
-using Veldabex.BizObjects.BOFiles;
+using static Veldabex.BizObjects.BOPrintTemplates;
+using static Veldabex.BizObjects.BOFiles;
 
 namespace Veldabex.Export   
 {

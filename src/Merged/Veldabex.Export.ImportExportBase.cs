@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.BOReports;
+using static Veldabex.BizObjects.BOReports;
 using System.Net.Mime;
 using System.IO;
 using log4net;

@@ -4,7 +4,7 @@ using System.Text;
 using System.IO;
 using System.Web;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.BOReports;
+using static Veldabex.BizObjects.BOReports;
 using FlexCel.XlsAdapter;
 using System.Data.OleDb;
 using FlexCel.Core;

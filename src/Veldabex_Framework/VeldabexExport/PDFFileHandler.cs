@@ -7,7 +7,7 @@ using System.Web.UI;
 using Veldabex.ConfigurationSections;
 using Veldabex.BizObjects;
 using BO = Veldabex.BizObjects;
-using Veldabex.BizObjects.BOReports;
+using static Veldabex.BizObjects.BOReports;
 using log4net;
 
 namespace Veldabex.Export
