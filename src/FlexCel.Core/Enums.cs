@@ -404,15 +404,6 @@ namespace FlexCel.Core
 	}
 
 	public delegate void LoadLinkedFileEventHandler(object sender, LoadLinkedFileEventArgs e);
-
-	/// <summary>
-	/// Receives the values of a range one by one, for a user defined function.
-	/// </summary>
-	public interface IUserDefinedFunctionAggregator
-	{
-		/// <summary>Adds a value; false and an error when the value can't be used.</summary>
-		bool Process(double value, out TFlxFormulaErrorValue err);
-	}
 }
 
 namespace XlsRecords
