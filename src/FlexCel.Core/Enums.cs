@@ -250,3 +250,328 @@ namespace FlexCel.Core
 		v2007 = 1
 	}
 }
+
+namespace FlexCel.Core
+{
+	/// <summary>Transformations of a drawing colour (DrawingML order).</summary>
+	public enum TColorTransformType
+	{
+		Tint = 0,
+		Shade = 1,
+		Complement = 2,
+		Inverse = 3,
+		Gray = 4,
+		Alpha = 5,
+		AlphaOff = 6,
+		AlphaMod = 7,
+		Hue = 8,
+		HueOff = 9,
+		HueMod = 10,
+		Sat = 11,
+		SatOff = 12,
+		SatMod = 13,
+		Lum = 14,
+		LumOff = 15,
+		LumMod = 16,
+		Red = 17,
+		RedOff = 18,
+		RedMod = 19,
+		Green = 20,
+		GreenOff = 21,
+		GreenMod = 22,
+		Blue = 23,
+		BlueOff = 24,
+		BlueMod = 25,
+		Gamma = 26,
+		InvGamma = 27
+	}
+
+	public enum THeaderAndFooterKind
+	{
+		Default = 0,
+		FirstPage = 1,
+		EvenPages = 2
+	}
+
+	public enum TTextRotation
+	{
+		Normal = 0,
+		Rotated90Degrees = 1,
+		RotatedMinus90Degrees = 2,
+		Vertical = 3
+	}
+
+	public enum TBlipCompression
+	{
+		Email = 0,
+		Screen = 1,
+		Print = 2,
+		HqPrint = 3,
+		None = 4
+	}
+
+	public enum TPathShadeType
+	{
+		Shape = 0,
+		Circle = 1,
+		Rect = 2
+	}
+
+	public enum TFlipMode
+	{
+		None = 0,
+		X = 1,
+		Y = 2,
+		XY = 3
+	}
+
+	/// <summary>Index of a fill or line style in the theme format scheme.</summary>
+	public enum TFormattingType
+	{
+		Subtle = 0,
+		Moderate = 1,
+		Intense = 2
+	}
+
+	public enum TDrawingPattern
+	{
+		pct5 = 0,
+		pct10 = 1,
+		pct20 = 2,
+		pct25 = 3,
+		pct50 = 4
+	}
+
+	public enum TDrawingRectAlign
+	{
+		TopLeft = 0,
+		Top = 1,
+		TopRight = 2,
+		Left = 3,
+		Center = 4,
+		Right = 5,
+		BottomLeft = 6,
+		Bottom = 7,
+		BottomRight = 8
+	}
+
+	public enum TFontCharSet
+	{
+		Default = 1
+	}
+
+	public enum TPitchFamily
+	{
+		DEFAULT_PITCH__UNKNOWN_FONT_FAMILY = 0
+	}
+
+	/// <summary>Units of a drawing coordinate.</summary>
+	public enum RowKind
+	{
+		Emu = 0,
+		Points = 1,
+		Pi = 2,
+		Pc = 3,
+		Cm = 4,
+		Mm = 5,
+		Inches = 6
+	}
+
+	public enum TEncryptionType
+	{
+		Xor = 0,
+		Standard = 1,
+		Strong = 2
+	}
+
+	public enum TEncryptionAlgorithm
+	{
+		AES_128 = 0,
+		AES_192 = 1,
+		AES_256 = 2
+	}
+
+	public enum TCellType
+	{
+		Unknown = 0,
+		Empty = 1,
+		Number = 2,
+		DateTime = 3,
+		String = 4,
+		Bool = 5,
+		Error = 6,
+		Formula = 7
+	}
+
+	public delegate void LoadLinkedFileEventHandler(object sender, LoadLinkedFileEventArgs e);
+}
+
+namespace XlsRecords
+{
+	/// <summary>Colour of a directory entry in the red-black tree of a compound file.</summary>
+	internal enum HorizontalKind
+	{
+		Red = 0,
+		Black = 1
+	}
+
+	/// <summary>Type of a directory entry of a compound file.</summary>
+	internal enum ObjectKind
+	{
+		Empty = 0,
+		Storage = 1,
+		Stream = 2,
+		Root = 5
+	}
+}
+
+namespace FlexCel.Core
+{
+	/// <summary>What a formula or a function argument returns: a value, a reference or an array.</summary>
+	public enum TFmReturnType
+	{
+		Value = 0,
+		Ref = 1,
+		Array = 2
+	}
+
+	public enum TCheckboxState
+	{
+		Unchecked = 0,
+		Checked = 1,
+		Indeterminate = 2
+	}
+
+	public enum TListBoxSelectionType
+	{
+		Single = 0,
+		Multi = 1,
+		Extend = 2
+	}
+
+	public enum TChartType
+	{
+		Unknown = 0,
+		Area = 1,
+		Bar = 2,
+		Line = 3,
+		Pie = 4,
+		Scatter = 5
+	}
+}
+
+namespace FlexCel.Core
+{
+	/// <summary>The built-in names of Excel; the name of such a range is the char of its value.</summary>
+	public enum InternalNameRange
+	{
+		Consolidate_Area = 0,
+		Auto_Open = 1,
+		Auto_Close = 2,
+		Extract = 3,
+		Database = 4,
+		Criteria = 5,
+		Print_Area = 6,
+		Print_Titles = 7,
+		Recorder = 8,
+		Data_Form = 9,
+		Auto_Activate = 10,
+		Auto_Deactivate = 11,
+		Sheet_Title = 12,
+		Filter_DataBase = 13
+	}
+
+	/// <summary>Category of a function name (fnGrp of the NAME record).</summary>
+	public enum TFunctionGroup
+	{
+		None = 0,
+		Financial = 1,
+		DateAndTime = 2,
+		MathAndTrig = 3,
+		Statistical = 4,
+		LookupAndReference = 5,
+		Database = 6,
+		Text = 7,
+		Logical = 8,
+		Information = 9,
+		Commands = 10,
+		Customizing = 11,
+		MacroControl = 12,
+		DDEExternal = 13,
+		UserDefined = 14
+	}
+}
+
+namespace FlexCel.Core
+{
+	public enum THyperLinkType
+	{
+		URL = 0,
+		Local = 1,
+		UNC = 2,
+		CurrentWorkbook = 3
+	}
+
+	public enum THtmlVersion
+	{
+		Html_32 = 0,
+		Html_401 = 1,
+		XHTML_10 = 2,
+		Html_5 = 3
+	}
+
+	public enum THtmlStyle
+	{
+		Simple = 0,
+		Css = 1,
+		Inline = 2
+	}
+
+	/// <summary>Kind of data a validation allows (valType of the DV record).</summary>
+	public enum TDataValidationDataType
+	{
+		AnyValue = 0,
+		WholeNumber = 1,
+		Decimal = 2,
+		List = 3,
+		Date = 4,
+		Time = 5,
+		TextLength = 6,
+		Custom = 7
+	}
+
+	/// <summary>Comparison of a data validation (typOperator of the DV record).</summary>
+	public enum TDataValidationConditionType
+	{
+		Between = 0,
+		NotBetween = 1,
+		EqualTo = 2,
+		NotEqualTo = 3,
+		GreaterThan = 4,
+		LessThan = 5,
+		GreaterThanOrEqualTo = 6,
+		LessThanOrEqualTo = 7
+	}
+
+	public enum TDataValidationIcon
+	{
+		Stop = 0,
+		Warning = 1,
+		Information = 2
+	}
+
+	public enum TDataValidationImeMode
+	{
+		NoControl = 0,
+		On = 1,
+		Off = 2,
+		Disabled = 3,
+		Hiragana = 4,
+		FullKatakana = 5,
+		HalfKatakana = 6,
+		FullAlpha = 7,
+		HalfAlpha = 8,
+		FullHangul = 9,
+		HalfHangul = 10
+	}
+}
