@@ -14,3 +14,4 @@ namespace Veldabex.BizObjects.Mail.ContextData { }
 namespace Veldabex.BizObjects.Constants { }
 namespace Veldabex.Common { }
 namespace Veldabex.Generic.Resources { }
+namespace Veldabex.BizObjects.Model { }

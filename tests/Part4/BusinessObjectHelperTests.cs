@@ -59,4 +59,17 @@ public class BusinessObjectHelperTests
         Assert.Equal(25, new QueryResult<ItemsMapping>(set, 25).TotalRecords);
 
     }
+
+    [Fact]
+    public void JobsCompareByTheirDisplayedValues()
+    {
+        var job = new Veldabex.BizObjects.Model.AdminTool.JobModel { Name = "Cleanup", Description = null, RepeatTime = TimeSpan.FromHours(2), RepeatType = BOJobs.RepeatType.EveryDaySpecificTime };
+        var same = new Veldabex.BizObjects.Model.AdminTool.JobModel { Name = "Cleanup", Description = "", RepeatTime = TimeSpan.FromHours(2), RepeatType = BOJobs.RepeatType.EveryDaySpecificTime };
+        var later = new Veldabex.BizObjects.Model.AdminTool.JobModel { Name = "Cleanup", RepeatTime = TimeSpan.FromHours(3), RepeatType = BOJobs.RepeatType.EveryDaySpecificTime };
+
+        Assert.True(BOJobs.ViewComparer.Equals(job, same));
+        Assert.Equal(BOJobs.ViewComparer.GetHashCode(job), BOJobs.ViewComparer.GetHashCode(same));
+        Assert.False(BOJobs.ViewComparer.Equals(job, later));
+        Assert.False(BOJobs.ViewComparer.Equals(job, null));
+    }
 }
