@@ -1,0 +1,21 @@
+using System.Runtime.InteropServices;
+
+namespace Veldabex.Core.Enums
+{
+    /// <summary>which managers of a user get the reminders of a recertification</summary>
+    [ComVisible(true)]
+    public enum ManagerReCertNotificationRecipient
+    {
+        None = 0,
+        DirectManager = 1,
+        AllManagers = 2
+    }
+
+    /// <summary>the notifications a user gets about his items</summary>
+    [ComVisible(true)]
+    public enum UserNotificationType
+    {
+        CalendarYearlyBeginNotification = 1,
+        CalendarYearlyExpireNotification = 2
+    }
+}
