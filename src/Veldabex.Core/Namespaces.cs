@@ -15,3 +15,9 @@ namespace Veldabex.BizObjects.Constants { }
 namespace Veldabex.Common { }
 namespace Veldabex.Generic.Resources { }
 namespace Veldabex.BizObjects.Model { }
+namespace Veldabex.Core.Output { }
+namespace Veldabex.Utils { }
+namespace WELRODOR.Utils.Reflections { }
+namespace Veldabex.BLL { }
+namespace Veldabex.BizObjects.Model.Common.IO { }
+namespace Veldabex.Configuration { }
