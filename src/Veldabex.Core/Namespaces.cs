@@ -21,4 +21,4 @@ namespace WELRODOR.Utils.Reflections { }
 namespace Veldabex.BLL { }
 namespace Veldabex.BizObjects.Model.Common.IO { }
 namespace Veldabex.Configuration { }
-namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement { }
+namespace Veldabex.Resources { }

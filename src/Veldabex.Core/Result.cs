@@ -20,9 +20,9 @@ namespace Veldabex.Core
 
         public static Result<T> Ok<T>(T value) => new Result<T>(value, true, null);
 
-        public static Result Fail(string error) => new Result(false, error);
+        public static Result Fail(string error, params object[] args) => new Result(false, args.Length == 0 ? error : string.Format(error, args));
 
-        public static Result<T> Fail<T>(string error) => new Result<T>(default(T), false, error);
+        public static Result<T> Fail<T>(string error, params object[] args) => new Result<T>(default(T), false, args.Length == 0 ? error : string.Format(error, args));
     }
 
     [ComVisible(true)]
