@@ -22,3 +22,4 @@ namespace Veldabex.BLL { }
 namespace Veldabex.BizObjects.Model.Common.IO { }
 namespace Veldabex.Configuration { }
 namespace Veldabex.Resources { }
+namespace Veldabex.BizObjects.Mail.MailPresentation { }
