@@ -584,3 +584,95 @@ namespace FlexCel.Core
 		HalfHangul = 10
 	}
 }
+
+namespace FlexCel.Core
+{
+	public enum TFillStyleType
+	{
+		NoFill = 0,
+		Solid = 1,
+		Gradient = 2,
+		Blip = 3,
+		Pattern = 4,
+		Group = 5
+	}
+
+	public enum TLineCap
+	{
+		Round = 0,
+		Square = 1,
+		Flat = 2
+	}
+
+	public enum TLineJoin
+	{
+		Round = 0,
+		Bevel = 1,
+		Miter = 2
+	}
+
+	public enum TPenAlignment
+	{
+		Center = 0,
+		Inset = 1
+	}
+
+	public enum TCompoundLineType
+	{
+		Single = 0,
+		Double = 1,
+		ThickThin = 2,
+		ThinThick = 3,
+		Triple = 4
+	}
+
+	public enum TLineDashing
+	{
+		Solid = 0,
+		Dot = 1,
+		Dash = 2,
+		LargeDash = 3,
+		DashDot = 4,
+		LargeDashDot = 5,
+		LargeDashDotDot = 6,
+		SystemDash = 7,
+		SystemDot = 8,
+		SystemDashDot = 9,
+		SystemDashDotDot = 10
+	}
+
+	public enum TArrowStyle
+	{
+		None = 0,
+		Triangle = 1,
+		Stealth = 2,
+		Diamond = 3,
+		Oval = 4,
+		Open = 5
+	}
+
+	public enum TArrowLen
+	{
+		Short = 0,
+		Medium = 1,
+		Long = 2
+	}
+
+	public enum TArrowWidth
+	{
+		Narrow = 0,
+		Medium = 1,
+		Wide = 2
+	}
+
+	/// <summary>
+	/// The effect styles of a theme.
+	/// </summary>
+	public class TEffectStyleList
+	{
+		internal TEffectStyleList Clone()
+		{
+			return (TEffectStyleList)MemberwiseClone();
+		}
+	}
+}
