@@ -13,12 +13,12 @@ namespace XlsRecords
         internal NodeRecord(byte[] h)
         {
             Data = h;
-            ChainPointer = Link;
+            ChainPointer = Link();
         }
 
         internal void Save(Stream s)
         {
-            Link = ChainPointer;
+            Link(ChainPointer);
             Support.ImageStreamUtil.Write(s, Data, 0, Data.Length);
         }
 
@@ -117,37 +117,19 @@ namespace XlsRecords
             pb[67 + cbOfs] = (byte)bgColor;
         }
 
-        internal ObjectKind Kind
-        {
-            get { return GetKind(Data, 0); }
-        }
+        internal ObjectKind Kind() { return GetKind(Data, 0); }
 
-        internal long DataSize
-        {
-            get { return GetDataSize(Data, 0); }
-            set { SetDataSize(Data, 0, value); }
-        }
+        internal long DataSize() { return GetDataSize(Data, 0); }
+        internal void DataSize(long value) { SetDataSize(Data, 0, value); }
 
-        internal long Link
-        {
-            get { return GetLink(Data, 0); }
-            set { SetLink(Data, 0, value); }
-        }
+        internal long Link() { return GetLink(Data, 0); }
+        internal void Link(long value) { SetLink(Data, 0, value); }
 
-        internal int FirstIndex
-        {
-            set { SetFirstIndex(Data, 0, value); }
-        }
+        internal void FirstIndex(int value) { SetFirstIndex(Data, 0, value); }
 
-        internal int SecondIndex
-        {
-            set { SetSecondIndex(Data, 0, value); }
-        }
+        internal void SecondIndex(int value) { SetSecondIndex(Data, 0, value); }
 
-        internal int ThirdIndex
-        {
-            get { return GetThirdIndex(Data, 0); }
-            set { SetThirdIndex(Data, 0, value); }
-        }
+        internal int ThirdIndex() { return GetThirdIndex(Data, 0); }
+        internal void ThirdIndex(int value) { SetThirdIndex(Data, 0, value); }
     }
 }

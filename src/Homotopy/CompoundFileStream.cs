@@ -398,7 +398,7 @@ namespace XlsRecords
 		public void Write(byte[] buffer, int count)
 		{
 			if (compressingData != null && compressingData.passwordStore != null)
-				buffer = compressingData.passwordStore.Xor(buffer, Position, 0, buffer.Length, compressingData.passwordLength);
+				buffer = compressingData.passwordStore.Decrypt(buffer, Position, 0, buffer.Length, compressingData.passwordLength);
 
 			WriteRaw(buffer, count);
 		}
@@ -445,7 +445,7 @@ namespace XlsRecords
 			if (!isExport) ErrorHandler.ThrowException(XlsErr.ErrReadOnlyStream, new object[] { string.Empty });
 
 			if (compressingData != null && compressingData.passwordStore != null)
-				buffer = compressingData.passwordStore.Xor(buffer, Position, offset, count, compressingData.passwordLength);
+				buffer = compressingData.passwordStore.Decrypt(buffer, Position, offset, count, compressingData.passwordLength);
 
 			ImageStreamUtil.Write(csvStream, buffer, offset, count);
 			currStream.ChainPointer += count;
@@ -459,7 +459,7 @@ namespace XlsRecords
 		public void WriteUInt16(ushort sh)
 		{
 			if (disposed) throw new ObjectDisposedException(className);
-			if (compressingData != null && compressingData.passwordStore != null) sh = compressingData.passwordStore.Xor(sh, Position, compressingData.passwordLength);
+			if (compressingData != null && compressingData.passwordStore != null) sh = compressingData.passwordStore.Decrypt(sh, Position, compressingData.passwordLength);
 			if (currStream == null) return;
 			if (!isExport) ErrorHandler.ThrowException(XlsErr.ErrReadOnlyStream, new object[] { string.Empty });            
 			csvStream.WriteByte((byte)(sh));
@@ -476,7 +476,7 @@ namespace XlsRecords
 		public void WriteUInt32(uint u)
 		{
 			if (disposed) throw new ObjectDisposedException(className);
-			if (compressingData != null && compressingData.passwordStore != null) u = compressingData.passwordStore.Xor(u, Position, compressingData.passwordLength);
+			if (compressingData != null && compressingData.passwordStore != null) u = compressingData.passwordStore.Decrypt(u, Position, compressingData.passwordLength);
 			if (currStream == null) return;
 			if (!isExport) ErrorHandler.ThrowException(XlsErr.ErrReadOnlyStream, new object[] { string.Empty });  
 			csvStream.WriteByte((byte)(u));
