@@ -344,15 +344,15 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>
-		/// Measures the text of the cells with the default font (Arial 10). Widths are in 1/256 of the width of "0".
+		/// Measures the text of the cells with the Normal font. Widths are in 1/256 of the width of "0".
 		/// </summary>
 		public override void AutofitCol(int col1, int col2, bool ignoreStrings, float adjustment)
 		{
+			float colMult = ExcelMetrics.ColMult(this);
 			using (Bitmap bmp = new Bitmap(1, 1))
 			using (Graphics g = Graphics.FromImage(bmp))
-			using (Font font = new Font("Arial", 10f))
+			using (Font font = new Font(ExcelMetrics.NormalFontName, ExcelMetrics.NormalFontSize))
 			{
-				float zero = g.MeasureString("0", font, int.MaxValue, StringFormat.GenericTypographic).Width;
 				for (int col = col1; col <= col2; col++)
 				{
 					float max = 0;
@@ -367,7 +367,7 @@ namespace FlexCel.XlsAdapter
 							max = Math.Max(max, g.MeasureString(line, font, int.MaxValue, StringFormat.GenericTypographic).Width);
 						}
 					}
-					if (max > 0) SetColWidth(col, (int)Math.Round((max / zero + 0.75) * 256 * adjustment));
+					if (max > 0) SetColWidth(col, (int)Math.Round((max + 5) * colMult * adjustment));
 				}
 			}
 		}

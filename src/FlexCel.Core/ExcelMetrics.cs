@@ -1,0 +1,32 @@
+using System;
+using System.Drawing;
+
+namespace FlexCel.Core
+{
+	/// <summary>
+	/// Conversions between Excel units (column widths in 1/256 of the width of "0", row heights in 1/20 pt) and pixels at 96 dpi.
+	/// </summary>
+	public static class ExcelMetrics
+	{
+		/// <summary>Font of the Normal style of a new workbook.</summary>
+		internal const string NormalFontName = "Calibri";
+		internal const float NormalFontSize = 11f;
+
+		/// <summary>Width in pixels of the digit "0" in the Normal font.</summary>
+		internal static float DigitWidth()
+		{
+			using (Bitmap bmp = new Bitmap(1, 1))
+			using (Graphics g = Graphics.FromImage(bmp))
+			using (Font font = new Font(NormalFontName, NormalFontSize))
+			{
+				return g.MeasureString("0", font, int.MaxValue, StringFormat.GenericTypographic).Width;
+			}
+		}
+
+		/// <summary>Column width units for one pixel.</summary>
+		public static float ColMult(ExcelFile Workbook)
+		{
+			return 256f / DigitWidth();
+		}
+	}
+}
