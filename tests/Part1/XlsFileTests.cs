@@ -100,3 +100,23 @@ public class ColorTests
         Assert.Equal(TExcelColor.FromArgb(1, 2, 3), TExcelColor.FromArgb(255, 1, 2, 3));
     }
 }
+
+public class DrawingColorTests
+{
+    [Fact]
+    public void TransformsApplyInOrderAndThemeColorsComeFromTheOfficeTheme()
+    {
+        TDrawingColor accent = TDrawingColor.FromTheme(TThemeColor.Accent1);
+        Assert.Equal(System.Drawing.Color.FromArgb(0x4F, 0x81, 0xBD).ToArgb(), accent.ToColor(null).ToArgb());
+
+        TDrawingColor shaded = TDrawingColor.AddTransform(System.Drawing.Color.White, new[] { new TColorTransform(TColorTransformType.Shade, 0.5) });
+        System.Drawing.Color c = shaded.ToColor(null);
+        Assert.Equal(c.R, c.G);
+        Assert.InRange(c.R, 150, 200); // half the linear intensity of white is about 188 in sRGB
+
+        TDrawingColor twice = TDrawingColor.AddTransform(shaded, new[] { new TColorTransform(TColorTransformType.Shade, 0.5) });
+        Assert.NotEqual(shaded, twice);
+        Assert.True(twice.ToColor(null).R < c.R);
+        Assert.Equal(0, TDrawingColor.AddTransform(System.Drawing.Color.White, new[] { new TColorTransform(TColorTransformType.Inverse, 0) }).ToColor(null).R);
+    }
+}
