@@ -216,7 +216,8 @@ namespace FlexCel.Core
 		None = 0,
 		Formats = 1,
 		OnlyFormulas = 2,
-		OnlyFormulasAndNoObjects = 3
+		OnlyFormulasAndNoObjects = 3,
+		All = 4
 	}
 
 	public enum TUnsupportedFormulaErrorType

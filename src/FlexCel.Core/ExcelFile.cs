@@ -128,7 +128,13 @@ namespace FlexCel.Core
 		#endregion
 
 		#region Ranges
-		public abstract void InsertAndCopyRange(TXlsCellRange sourceRange, int destRow, int destCol, int destCount, TFlxInsertMode insertMode);
+		public void InsertAndCopyRange(TXlsCellRange sourceRange, int destRow, int destCol, int destCount, TFlxInsertMode insertMode)
+		{
+			InsertAndCopyRange(sourceRange, destRow, destCol, destCount, insertMode, TRangeCopyMode.All);
+		}
+
+		/// <summary>Inserts destCount copies of sourceRange at destRow, destCol; copyMode None only inserts empty cells.</summary>
+		public abstract void InsertAndCopyRange(TXlsCellRange sourceRange, int destRow, int destCol, int destCount, TFlxInsertMode insertMode, TRangeCopyMode copyMode);
 		public abstract void DeleteRange(TXlsCellRange cellRange, TFlxInsertMode insertMode);
 		public abstract void MoveRange(TXlsCellRange cellRange, int newRow, int newCol, TFlxInsertMode insertMode);
 		public abstract void ClearSheet();

@@ -53,6 +53,14 @@ namespace FlexCel.Core
 		}
 
 		/// <summary>
+		/// The range with rows and columns swapped.
+		/// </summary>
+		public TXlsCellRange Transpose()
+		{
+			return new TXlsCellRange(fLeft, fTop, fRight, fBottom);
+		}
+
+		/// <summary>
 		/// The whole sheet.
 		/// </summary>
 		public static TXlsCellRange FullRange()

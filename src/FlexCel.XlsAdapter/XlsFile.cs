@@ -404,7 +404,7 @@ namespace FlexCel.XlsAdapter
 			}
 		}
 
-		public override void InsertAndCopyRange(TXlsCellRange sourceRange, int destRow, int destCol, int destCount, TFlxInsertMode insertMode)
+		public override void InsertAndCopyRange(TXlsCellRange sourceRange, int destRow, int destCol, int destCount, TFlxInsertMode insertMode, TRangeCopyMode copyMode)
 		{
 			TSheet sheet = Active;
 			if (insertMode == TFlxInsertMode.ShiftRangeDown)
@@ -417,6 +417,7 @@ namespace FlexCel.XlsAdapter
 				int cols = sourceRange.ColCount * destCount;
 				Shift(sheet, (r, c) => c >= destCol && r >= sourceRange.Top && r <= sourceRange.Bottom, 0, cols);
 			}
+			if (copyMode == TRangeCopyMode.None) return;
 			for (int k = 0; k < destCount; k++)
 			{
 				int dr = insertMode == TFlxInsertMode.ShiftRangeRight ? destRow : destRow + k * sourceRange.RowCount;
@@ -430,7 +431,8 @@ namespace FlexCel.XlsAdapter
 						int XF = -1;
 						object v = GetCellValueAndXF(FActiveSheet, srcTop + r, srcLeft + c, ref XF);
 						if (v == null && XF < 0) continue;
-						SetCellValue(FActiveSheet, dr + r, dc + c, v, XF);
+						if (copyMode == TRangeCopyMode.Formats) SetCellFormat(dr + r, dc + c, XF < 0 ? DefaultFormatId : XF);
+						else SetCellValue(FActiveSheet, dr + r, dc + c, v, XF);
 					}
 			}
 		}
