@@ -168,7 +168,7 @@ namespace FlexCel.XlsAdapter
 		{
 			SortedDictionary<int, SortedDictionary<int, TCell>> rows = Sheet(sheet).Rows;
 			int Result = 0;
-			foreach (int r in rows.Keys) Result = r;
+			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in rows) if (r.Value.Count > 0) Result = r.Key;
 			return Result;
 		}
 

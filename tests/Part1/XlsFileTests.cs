@@ -46,6 +46,7 @@ public class XlsFileTests
         xls.DeleteRange(new TXlsCellRange(1, 1, 2, 1), TFlxInsertMode.ShiftRangeDown);
         Assert.Equal("b", xls.GetCellValue(1, 1));
         Assert.Null(xls.GetCellValue(3, 1));
+        Assert.Equal(1, xls.RowCount);
 
         xls.InsertAndCopyRange(new TXlsCellRange(1, 1, 1, 1), 1, 1, 1, TFlxInsertMode.ShiftRangeDown, TRangeCopyMode.None);
         Assert.Null(xls.GetCellValue(1, 1));
