@@ -168,7 +168,7 @@ namespace FlexCel.XlsAdapter
 		{
 			SortedDictionary<int, SortedDictionary<int, TCell>> rows = Sheet(sheet).Rows;
 			int Result = 0;
-			foreach (int r in rows.Keys) Result = r;
+			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in rows) if (r.Value.Count > 0) Result = r.Key;
 			return Result;
 		}
 
@@ -344,15 +344,15 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>
-		/// Measures the text of the cells with the default font (Arial 10). Widths are in 1/256 of the width of "0".
+		/// Measures the text of the cells with the Normal font. Widths are in 1/256 of the width of "0".
 		/// </summary>
 		public override void AutofitCol(int col1, int col2, bool ignoreStrings, float adjustment)
 		{
+			float colMult = ExcelMetrics.ColMult(this);
 			using (Bitmap bmp = new Bitmap(1, 1))
 			using (Graphics g = Graphics.FromImage(bmp))
-			using (Font font = new Font("Arial", 10f))
+			using (Font font = new Font(ExcelMetrics.NormalFontName, ExcelMetrics.NormalFontSize))
 			{
-				float zero = g.MeasureString("0", font, int.MaxValue, StringFormat.GenericTypographic).Width;
 				for (int col = col1; col <= col2; col++)
 				{
 					float max = 0;
@@ -367,7 +367,7 @@ namespace FlexCel.XlsAdapter
 							max = Math.Max(max, g.MeasureString(line, font, int.MaxValue, StringFormat.GenericTypographic).Width);
 						}
 					}
-					if (max > 0) SetColWidth(col, (int)Math.Round((max / zero + 0.75) * 256 * adjustment));
+					if (max > 0) SetColWidth(col, (int)Math.Round((max + 5) * colMult * adjustment));
 				}
 			}
 		}
@@ -404,7 +404,7 @@ namespace FlexCel.XlsAdapter
 			}
 		}
 
-		public override void InsertAndCopyRange(TXlsCellRange sourceRange, int destRow, int destCol, int destCount, TFlxInsertMode insertMode)
+		public override void InsertAndCopyRange(TXlsCellRange sourceRange, int destRow, int destCol, int destCount, TFlxInsertMode insertMode, TRangeCopyMode copyMode)
 		{
 			TSheet sheet = Active;
 			if (insertMode == TFlxInsertMode.ShiftRangeDown)
@@ -417,6 +417,7 @@ namespace FlexCel.XlsAdapter
 				int cols = sourceRange.ColCount * destCount;
 				Shift(sheet, (r, c) => c >= destCol && r >= sourceRange.Top && r <= sourceRange.Bottom, 0, cols);
 			}
+			if (copyMode == TRangeCopyMode.None) return;
 			for (int k = 0; k < destCount; k++)
 			{
 				int dr = insertMode == TFlxInsertMode.ShiftRangeRight ? destRow : destRow + k * sourceRange.RowCount;
@@ -430,7 +431,8 @@ namespace FlexCel.XlsAdapter
 						int XF = -1;
 						object v = GetCellValueAndXF(FActiveSheet, srcTop + r, srcLeft + c, ref XF);
 						if (v == null && XF < 0) continue;
-						SetCellValue(FActiveSheet, dr + r, dc + c, v, XF);
+						if (copyMode == TRangeCopyMode.Formats) SetCellFormat(dr + r, dc + c, XF < 0 ? DefaultFormatId : XF);
+						else SetCellValue(FActiveSheet, dr + r, dc + c, v, XF);
 					}
 			}
 		}

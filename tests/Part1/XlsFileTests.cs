@@ -46,6 +46,11 @@ public class XlsFileTests
         xls.DeleteRange(new TXlsCellRange(1, 1, 2, 1), TFlxInsertMode.ShiftRangeDown);
         Assert.Equal("b", xls.GetCellValue(1, 1));
         Assert.Null(xls.GetCellValue(3, 1));
+        Assert.Equal(1, xls.RowCount);
+
+        xls.InsertAndCopyRange(new TXlsCellRange(1, 1, 1, 1), 1, 1, 1, TFlxInsertMode.ShiftRangeDown, TRangeCopyMode.None);
+        Assert.Null(xls.GetCellValue(1, 1));
+        Assert.Equal("b", xls.GetCellValue(2, 1));
     }
 
     [Fact]
@@ -98,5 +103,25 @@ public class ColorTests
         Assert.Equal(System.Drawing.Color.Red.ToArgb(), c.ToColor(null).ToArgb());
         Assert.Equal(TColorType.Automatic, TExcelColor.FromBiff8ColorIndex(64).ColorType);
         Assert.Equal(TExcelColor.FromArgb(1, 2, 3), TExcelColor.FromArgb(255, 1, 2, 3));
+    }
+}
+
+public class DrawingColorTests
+{
+    [Fact]
+    public void TransformsApplyInOrderAndThemeColorsComeFromTheOfficeTheme()
+    {
+        TDrawingColor accent = TDrawingColor.FromTheme(TThemeColor.Accent1);
+        Assert.Equal(System.Drawing.Color.FromArgb(0x4F, 0x81, 0xBD).ToArgb(), accent.ToColor(null).ToArgb());
+
+        TDrawingColor shaded = TDrawingColor.AddTransform(System.Drawing.Color.White, new[] { new TColorTransform(TColorTransformType.Shade, 0.5) });
+        System.Drawing.Color c = shaded.ToColor(null);
+        Assert.Equal(c.R, c.G);
+        Assert.InRange(c.R, 150, 200); // half the linear intensity of white is about 188 in sRGB
+
+        TDrawingColor twice = TDrawingColor.AddTransform(shaded, new[] { new TColorTransform(TColorTransformType.Shade, 0.5) });
+        Assert.NotEqual(shaded, twice);
+        Assert.True(twice.ToColor(null).R < c.R);
+        Assert.Equal(0, TDrawingColor.AddTransform(System.Drawing.Color.White, new[] { new TColorTransform(TColorTransformType.Inverse, 0) }).ToColor(null).R);
     }
 }
