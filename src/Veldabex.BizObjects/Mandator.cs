@@ -96,6 +96,7 @@ namespace Veldabex.BizObjects
         public int TasContentDefaultLanguageId => CommonHelper.GetInt(GetSetting("TasContentDefaultLanguageId")) ?? DefaultLanguageId;
         public bool TasContentMultilingual => CommonHelper.GetBool(GetSetting("TasContentMultilingual"), false);
         public bool TasDefaultQuestionLocked => CommonHelper.GetBool(GetSetting("TasDefaultQuestionLocked"), false);
+        public bool AllQuestionManagementRightsByDefault => CommonHelper.GetBool(GetSetting("AllQuestionManagementRightsByDefault"), false);
         public bool TasOnly => CommonHelper.GetBool(GetSetting("TasOnly"), false);
         public bool NoTas => CommonHelper.GetBool(GetSetting("NoTas"), false);
         public int MaximumPollExecutions => CommonHelper.GetInt(GetSetting("MaximumPollExecutions")) ?? int.MaxValue;

@@ -11,11 +11,11 @@ namespace Program.Tests.Part5;
 
 public class QuestionTests
 {
-    internal static string Xml(IXmlSerializable o)
+    internal static string Xml(IXmlSerializable o, SerializeOptions options = null)
     {
         var sb = new StringBuilder();
         using (var w = XmlWriter.Create(sb, new XmlWriterSettings { OmitXmlDeclaration = true }))
-            o.ToXml(w, SerializeOptions.Default);
+            o.ToXml(w, options ?? SerializeOptions.Default);
         return sb.ToString();
     }
 

@@ -1,3 +1,4 @@
+using ABCpdf;
 using System;
 using System.Data;
 using System.IO;

@@ -4,7 +4,6 @@ using System.Globalization;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.Core.Logging;
 using Permissions = Veldabex.BizObjects.Tas.Permissions.Permissions;
 
 namespace Veldabex.BizObjects.Tas.Questions
