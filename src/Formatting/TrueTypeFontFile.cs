@@ -165,8 +165,7 @@ namespace Formatting
 
 		internal string GetFamilyName()
 		{
-			string result = ReadName(16);
-			return result ?? ReadName(1);
+			return ReadName(1);
 		}
 
 		internal bool IsBold { get { return (macStyle & 1) != 0 || weightClass >= 600; } }
