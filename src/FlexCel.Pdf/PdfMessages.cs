@@ -19,7 +19,9 @@ namespace FlexCel.Pdf
 		/// <summary>The image is not a valid PNG.</summary>
 		ErrInvalidPngImage,
 		/// <summary>The font file is not a TrueType font.</summary>
-		ErrInvalidFont
+		ErrInvalidFont,
+		/// <summary>The signature is larger than the room kept for it.</summary>
+		ErrSignatureTooLarge
 	}
 
 	/// <summary>
@@ -51,6 +53,7 @@ namespace FlexCel.Pdf
 				case PdfErr.ErrCachedPageInexisting: return "Page {0} doesn't exist. There are {1} pages.";
 				case PdfErr.ErrInvalidPngImage: return "The image is not a valid PNG image.";
 				case PdfErr.ErrInvalidFont: return "The font file \"{0}\" is not a valid TrueType font.";
+				case PdfErr.ErrSignatureTooLarge: return "The signature ({0} bytes) is larger than the room kept for it.";
 			}
 			return err.ToString();
 		}
