@@ -1,0 +1,119 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using FlexCel.Pdf;
+using FlexCel.Render;
+using FlexCel.XlsAdapter;
+using Xunit;
+
+namespace Program.Tests.Part3;
+
+public class PdfExportTests
+{
+    private static string Latin1(byte[] data) => Encoding.GetEncoding(28591).GetString(data);
+
+    // The text of every FlateDecode stream of the file.
+    private static string Inflated(byte[] pdf)
+    {
+        var sb = new StringBuilder();
+        string s = Latin1(pdf);
+        foreach (Match m in Regex.Matches(s, @"/FlateDecode[^>]*>>\s*stream\n"))
+        {
+            int start = m.Index + m.Length;
+            int end = s.IndexOf("\nendstream", start, StringComparison.Ordinal);
+            using (var z = new DeflateStream(new MemoryStream(pdf, start + 2, end - start - 2), CompressionMode.Decompress))
+            using (var r = new StreamReader(z, Encoding.GetEncoding(28591)))
+                sb.Append(r.ReadToEnd());
+        }
+        return sb.ToString();
+    }
+
+    private static string Hex(string s) => string.Concat(Encoding.ASCII.GetBytes(s).Select(b => b.ToString("X2")));
+
+    [Fact]
+    public void WorkbookExportsToPdfWithItsCellTextAndEmbeddedFont()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "Hello");
+        xls.SetCellValue(2, 2, 42.5);
+        byte[] pdf;
+        using (var ms = new MemoryStream())
+        {
+            using (var export = new FlexCelPdfExport(xls, true)) export.Export(ms);
+            pdf = ms.ToArray();
+        }
+        string text = Latin1(pdf);
+        Assert.StartsWith("%PDF-", text);
+        Assert.EndsWith("%%EOF\n", text);
+        Assert.Contains("/FontFile2", text);
+        string contents = Inflated(pdf);
+        Assert.Contains("<" + Hex("Hello") + "> Tj", contents);
+        Assert.Contains("<" + Hex("42.5") + "> Tj", contents);
+
+        // every object the cross reference table points at starts there.
+        int xref = int.Parse(Regex.Match(text, @"startxref\n(\d+)").Groups[1].Value);
+        var offsets = Regex.Matches(text.Substring(xref), @"(\d{10}) 00000 n").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToList();
+        Assert.NotEmpty(offsets);
+        for (int i = 0; i < offsets.Count; i++) Assert.StartsWith((i + 1) + " 0 obj", text.Substring(offsets[i]));
+    }
+
+    [Fact]
+    public void ASheetWiderThanThePageGoesOnMorePages()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        for (int c = 1; c <= 30; c++) xls.SetCellValue(1, c, "c" + c);
+        using (var ms = new MemoryStream())
+        {
+            var export = new FlexCelPdfExport { Workbook = xls };
+            export.BeginExport(ms);
+            export.ExportAllVisibleSheets(false, null);
+            export.EndExport();
+            Assert.Matches(@"/Count [2-9]", Latin1(ms.ToArray()));
+        }
+    }
+
+    private class HashSigner : TPdfSigner
+    {
+        private readonly MemoryStream data = new MemoryStream();
+        public override void Write(byte[] buffer, int offset, int count) => data.Write(buffer, offset, count);
+        public override byte[] GetSignature() { using (var sha = SHA256.Create()) return sha.ComputeHash(data.ToArray()); }
+        public override int EstimateLength() => 32;
+    }
+
+    private class HashSignerFactory : TPdfSignerFactory
+    {
+        public override TPdfSigner CreateSigner() => new HashSigner();
+    }
+
+    [Fact]
+    public void SignatureCoversTheFileButItsContents()
+    {
+        byte[] pdf;
+        using (var ms = new MemoryStream())
+        {
+            var writer = new PdfWriter();
+            writer.Sign(new TPdfSignature(new HashSignerFactory(), "Signature1", "approved", null, null));
+            writer.BeginDoc(ms);
+            writer.NewPage(595, 842);
+            using (var font = new Font("Arial", 10)) writer.DrawString("signed", font, Brushes.Black, 50, 50);
+            writer.EndDoc();
+            pdf = ms.ToArray();
+        }
+        string text = Latin1(pdf);
+        var range = Regex.Match(text, @"/ByteRange \[0 (\d+) (\d+) (\d+)\s*\]");
+        int len1 = int.Parse(range.Groups[1].Value), start2 = int.Parse(range.Groups[2].Value), len2 = int.Parse(range.Groups[3].Value);
+        Assert.Equal(pdf.Length, start2 + len2);
+        byte[] signed = pdf.Take(len1).Concat(pdf.Skip(start2).Take(len2)).ToArray();
+        string expected;
+        using (var sha = SHA256.Create()) expected = string.Concat(sha.ComputeHash(signed).Select(b => b.ToString("X2")));
+        Assert.StartsWith("<" + expected, text.Substring(len1));
+        Assert.Contains("/SigFlags 3", text);
+    }
+}
