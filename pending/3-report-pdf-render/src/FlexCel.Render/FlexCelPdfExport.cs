@@ -23,6 +23,7 @@ namespace FlexCel.Render
 		private bool allowOverwritingFiles;
 		private PdfWriter pdf;
 		private readonly FlexCelPdfExportProgress progress = new FlexCelPdfExportProgress();
+		private readonly Dictionary<string, Font> fonts = new Dictionary<string, Font>();
 
 		public FlexCelPdfExport() : this(null, false)
 		{
@@ -108,23 +109,20 @@ namespace FlexCel.Render
 			List<int> colBreaks = Breaks(colCount, width - 2 * MarginX, false);
 			List<int> rowBreaks = Breaks(rowCount, height - 2 * MarginY, true);
 			progress.SetTotalPage(progress.TotalPage + (colBreaks.Count - 1) * (rowBreaks.Count - 1));
-			using (Font font = new Font("Arial", 10f))
+			for (int c = 0; c < colBreaks.Count - 1; c++)
 			{
-				for (int c = 0; c < colBreaks.Count - 1; c++)
+				for (int r = 0; r < rowBreaks.Count - 1; r++)
 				{
-					for (int r = 0; r < rowBreaks.Count - 1; r++)
-					{
-						pdf.NewPage(width, height);
-						progress.SetPage(pdf.PageCount);
-						DrawPage(font, rowBreaks[r], rowBreaks[r + 1] - 1, colBreaks[c], colBreaks[c + 1] - 1, width);
-					}
+					pdf.NewPage(width, height);
+					progress.SetPage(pdf.PageCount);
+					DrawPage(rowBreaks[r], rowBreaks[r + 1] - 1, colBreaks[c], colBreaks[c + 1] - 1, width);
 				}
 			}
 		}
 
 		private float ColWidth(int col)
 		{
-			return workbook.GetColWidth(col, true) * 7f / 256f * 0.75f;
+			return workbook.GetColWidth(col, true) / ExcelMetrics.ColMult(workbook) * 0.75f;
 		}
 
 		private float RowHeight(int row)
@@ -164,47 +162,163 @@ namespace FlexCel.Render
 			return Convert.ToString(value, CultureInfo.CurrentCulture);
 		}
 
-		private void DrawPage(Font font, int row1, int row2, int col1, int col2, float pageWidth)
+		private void DrawPage(int row1, int row2, int col1, int col2, float pageWidth)
 		{
 			float[] left = new float[col2 - col1 + 2];
 			left[0] = MarginX;
 			for (int c = col1; c <= col2; c++) left[c - col1 + 1] = left[c - col1] + ColWidth(c);
-			float top = MarginY;
-			for (int r = row1; r <= row2; r++)
-			{
-				float rowHeight = RowHeight(r);
-				for (int c = col1; c <= col2; c++)
-				{
-					TXlsCellRange merged = workbook.CellMergedBounds(r, c);
-					if (merged.Top != r || merged.Left != c) continue;
-					bool isNumber;
-					string text = CellText(workbook.GetCellValue(r, c), out isNumber);
-					if (text.Length == 0) continue;
+			float[] top = new float[row2 - row1 + 2];
+			top[0] = MarginY;
+			for (int r = row1; r <= row2; r++) top[r - row1 + 1] = top[r - row1] + RowHeight(r);
 
-					float x = left[c - col1];
-					float right = left[Math.Min(merged.Right, col2) - col1 + 1];
-					float bottom = top;
-					for (int mr = r; mr <= Math.Min(merged.Bottom, row2); mr++) bottom += RowHeight(mr);
-					if (merged.Right == c && !isNumber)
+			//fills first, then the texts, then the borders over them.
+			for (int pass = 0; pass < 3; pass++)
+			{
+				for (int r = row1; r <= row2; r++)
+				{
+					for (int c = col1; c <= col2; c++)
 					{
-						//text runs into the empty cells at its right, as Excel prints it.
-						int next = c + 1;
-						while (next <= col2 && workbook.GetCellValue(r, next) == null) next++;
-						right = left[next - col1];
+						TXlsCellRange merged = workbook.CellMergedBounds(r, c);
+						if (merged.Top != r || merged.Left != c) continue;
+						RectangleF cell = RectangleF.FromLTRB(left[c - col1], top[r - row1], left[Math.Min(merged.Right, col2) - col1 + 1], top[Math.Min(merged.Bottom, row2) - row1 + 1]);
+						TFlxFormat fmt = workbook.GetFormat(workbook.GetCellVisibleFormat(r, c));
+						if (pass == 0) DrawFill(fmt, cell);
+						else if (pass == 1) DrawText(fmt, r, c, merged, cell, left, col1, col2, pageWidth);
+						else DrawBorders(fmt, cell);
 					}
-					SizeF size = pdf.MeasureString(text, font);
-					float textX = isNumber ? left[Math.Min(merged.Right, col2) - col1 + 1] - CellPadding - size.Width : x + CellPadding;
-					pdf.SaveState();
-					pdf.IntersectClip(RectangleF.FromLTRB(x, top, Math.Min(right, pageWidth - MarginX / 2), bottom));
-					pdf.DrawString(text, font, Brushes.Black, textX, bottom - CellPadding);
-					pdf.RestoreState();
 				}
-				top += rowHeight;
+			}
+		}
+
+		private Color ToColor(TExcelColor color, Color automatic)
+		{
+			return color.ToColor(workbook as IFlexCelPalette, automatic);
+		}
+
+		private void DrawFill(TFlxFormat fmt, RectangleF cell)
+		{
+			TFlxFillPattern fill = fmt.FillPattern;
+			if (fill.Pattern == TFlxPatternStyle.None || fill.Pattern == TFlxPatternStyle.Automatic) return;
+			using (Brush brush = new SolidBrush(ToColor(fill.FgColor, Color.White)))
+			{
+				pdf.DrawAndFillRectangle(null, brush, cell.X, cell.Y, cell.Width, cell.Height);
+			}
+		}
+
+		private void DrawBorders(TFlxFormat fmt, RectangleF cell)
+		{
+			TFlxBorders b = fmt.Borders;
+			if (b == null) return;
+			DrawBorder(b.Top, cell.Left, cell.Top, cell.Right, cell.Top);
+			DrawBorder(b.Bottom, cell.Left, cell.Bottom, cell.Right, cell.Bottom);
+			DrawBorder(b.Left, cell.Left, cell.Top, cell.Left, cell.Bottom);
+			DrawBorder(b.Right, cell.Right, cell.Top, cell.Right, cell.Bottom);
+		}
+
+		private void DrawBorder(TFlxOneBorder border, float x1, float y1, float x2, float y2)
+		{
+			if (border.Style == TFlxBorderStyle.None) return;
+			float width = border.Style == TFlxBorderStyle.Medium ? 1.5f : 0.75f;
+			using (Pen pen = new Pen(ToColor(border.Color, Color.Black), width))
+			{
+				pdf.DrawLine(pen, x1, y1, x2, y2);
+			}
+		}
+
+		private Font GetFont(TFlxFont f)
+		{
+			FontStyle style = FontStyle.Regular;
+			if ((f.Style & TFlxFontStyles.Bold) != 0) style |= FontStyle.Bold;
+			if ((f.Style & TFlxFontStyles.Italic) != 0) style |= FontStyle.Italic;
+			if ((f.Style & TFlxFontStyles.StrikeOut) != 0) style |= FontStyle.Strikeout;
+			if (f.Underline != TFlxUnderline.None) style |= FontStyle.Underline;
+			string key = f.Name + "|" + f.Size20 + "|" + (int)style;
+			Font result;
+			if (!fonts.TryGetValue(key, out result))
+			{
+				result = new Font(f.Name, Math.Max(f.Size20, 20) / 20f, style);
+				fonts.Add(key, result);
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The lines of a text that wraps in width, breaking at spaces and at line ends.
+		/// </summary>
+		private List<string> WrapLines(string text, Font font, float width)
+		{
+			List<string> result = new List<string>();
+			foreach (string paragraph in text.Replace("\r\n", "\n").Split('\n'))
+			{
+				string line = string.Empty;
+				foreach (string word in paragraph.Split(' '))
+				{
+					string candidate = line.Length == 0 ? word : line + " " + word;
+					if (line.Length > 0 && pdf.MeasureString(candidate, font).Width > width)
+					{
+						result.Add(line);
+						line = word;
+					}
+					else line = candidate;
+				}
+				result.Add(line);
+			}
+			return result;
+		}
+
+		private void DrawText(TFlxFormat fmt, int r, int c, TXlsCellRange merged, RectangleF cell, float[] left, int col1, int col2, float pageWidth)
+		{
+			bool isNumber;
+			string text = CellText(workbook.GetCellValue(r, c), out isNumber);
+			if (text.Length == 0) return;
+			Font font = GetFont(fmt.Font);
+			THFlxAlignment h = fmt.HAlignment;
+			if (h == THFlxAlignment.general) h = isNumber ? THFlxAlignment.right : THFlxAlignment.left;
+
+			float clipRight = cell.Right;
+			List<string> lines;
+			if (fmt.WrapText) lines = WrapLines(text, font, cell.Width - 2 * CellPadding);
+			else
+			{
+				lines = new List<string>();
+				lines.Add(text);
+				if (merged.Right == c && h == THFlxAlignment.left)
+				{
+					//text runs into the empty cells at its right, as Excel prints it.
+					int next = c + 1;
+					while (next <= col2 && workbook.GetCellValue(r, next) == null) next++;
+					clipRight = left[next - col1];
+				}
+			}
+
+			float lineHeight = pdf.MeasureString("Ag", font).Height;
+			float textHeight = lineHeight * lines.Count;
+			float y;
+			if (fmt.VAlignment == TVFlxAlignment.top) y = cell.Top + CellPadding + lineHeight;
+			else if (fmt.VAlignment == TVFlxAlignment.center) y = cell.Top + (cell.Height - textHeight) / 2 + lineHeight;
+			else y = cell.Bottom - CellPadding - textHeight + lineHeight;
+
+			using (Brush brush = new SolidBrush(ToColor(fmt.Font.Color, Color.Black)))
+			{
+				pdf.SaveState();
+				pdf.IntersectClip(RectangleF.FromLTRB(cell.Left, cell.Top, Math.Min(clipRight, pageWidth - MarginX / 2), cell.Bottom));
+				foreach (string line in lines)
+				{
+					float w = pdf.MeasureString(line, font).Width;
+					float x = h == THFlxAlignment.right ? cell.Right - CellPadding - w
+						: h == THFlxAlignment.center ? cell.Left + (cell.Width - w) / 2
+						: cell.Left + CellPadding + fmt.Indent * 9f;
+					pdf.DrawString(line, font, brush, x, y);
+					y += lineHeight;
+				}
+				pdf.RestoreState();
 			}
 		}
 
 		public void Dispose()
 		{
+			foreach (Font f in fonts.Values) f.Dispose();
+			fonts.Clear();
 			if (pdf != null) pdf.Dispose();
 			pdf = null;
 			GC.SuppressFinalize(this);

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using FlexCel.Core;
 using FlexCel.Pdf;
 using FlexCel.Render;
 using FlexCel.XlsAdapter;
@@ -40,7 +41,12 @@ public class PdfExportTests
     {
         var xls = new XlsFile();
         xls.NewFile(1);
-        xls.SetCellValue(1, 1, "Hello");
+        TFlxFormat fmt = (TFlxFormat)xls.GetDefaultFormat.Clone();
+        var borders = new TFlxBorders();
+        borders.SetAllBorders(TFlxBorderStyle.Medium, TExcelColor.FromArgb(0, 0, 255));
+        fmt.Borders = borders;
+        fmt.FillPattern = new TFlxFillPattern { Pattern = TFlxPatternStyle.Solid, FgColor = TExcelColor.FromArgb(255, 255, 0) };
+        xls.SetCellValue(1, 1, "Hello", xls.AddFormat(fmt));
         xls.SetCellValue(2, 2, 42.5);
         byte[] pdf;
         using (var ms = new MemoryStream())
@@ -55,6 +61,8 @@ public class PdfExportTests
         string contents = Inflated(pdf);
         Assert.Contains("<" + Hex("Hello") + "> Tj", contents);
         Assert.Contains("<" + Hex("42.5") + "> Tj", contents);
+        Assert.Contains("1 1 0 rg", contents);      // the yellow fill
+        Assert.Contains("0 0 1 RG 1.5 w", contents); // the medium blue borders
 
         // every object the cross reference table points at starts there.
         int xref = int.Parse(Regex.Match(text, @"startxref\n(\d+)").Groups[1].Value);
