@@ -202,10 +202,12 @@ namespace FlexCel.Pdf
 			}
 			HatchBrush hatch = brush as HatchBrush;
 			if (hatch != null) { pageTree.WriteHatchBrush(content, hatch); return; }
+			//patterns live in the default space of the page, which runs bottom up.
+			string flip = "[1 0 0 -1 0 " + PdfFormat.FormatNumber(pageHeight) + "]";
 			LinearGradientBrush linear = brush as LinearGradientBrush;
-			if (linear != null) { pageTree.WriteLinearGradientBrush(content, linear, bounds, bounds, null); return; }
+			if (linear != null) { pageTree.WriteLinearGradientBrush(content, linear, bounds, bounds, flip); return; }
 			PathGradientBrush path = brush as PathGradientBrush;
-			if (path != null) { pageTree.WritePathGradientBrush(content, path, bounds, bounds, path.CenterPoint, null); return; }
+			if (path != null) { pageTree.WritePathGradientBrush(content, path, bounds, bounds, path.CenterPoint, flip); return; }
 			TextureBrush texture = brush as TextureBrush;
 			if (texture != null) pageTree.WriteTextureBrush(content, texture, new float[] { 1, 0, 0, -1, bounds.Left, pageHeight - bounds.Top });
 		}
