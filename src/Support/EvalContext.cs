@@ -144,6 +144,15 @@ namespace Support
 	}
 
 	/// <summary>
+	/// The state of a running calculation, for user defined functions that read cells.
+	/// </summary>
+	internal class ReadContext
+	{
+		internal EvalOptions Options;
+		internal CellInfo State;
+	}
+
+	/// <summary>
 	/// A list of ranges, each one its first and last corner, as "A1:B2,C5" evaluates to.
 	/// </summary>
 	internal class AreaCollection

@@ -115,7 +115,7 @@ namespace Support
 namespace Support
 {
 	/// <summary>
-	/// What a function argument must be converted to before the function is computed.
+	/// What a function argument must be converted to before the function is computed. Value is an index (CHOOSE), converted as Integer.
 	/// </summary>
 	internal enum ShapeKind
 	{

@@ -177,6 +177,7 @@ namespace Support
 						return d;
 					}
 				case ShapeKind.Integer:
+				case ShapeKind.Value:
 					{
 						int i;
 						TFlxFormulaErrorValue err;
@@ -194,9 +195,6 @@ namespace Support
 				case ShapeKind.String:
 					if (value is TFlxFormulaErrorValue) return value;
 					return ValueConverter.ToString(value);
-				case ShapeKind.Value:
-					if (value == null) return 0.0;
-					return value;
 				default:
 					return value;
 			}
