@@ -121,6 +121,9 @@ namespace Veldabex.BizObjects
         public bool SelectMandatorFromDomain => CommonHelper.GetBool(GetSetting("SelectMandatorFromDomain"), false);
         public bool MobileAppAccessAllowed => CommonHelper.GetBool(GetSetting("MobileAppAccessAllowed"), false);
 
+        /// <summary>the user the mandator's scripts and jobs run as (setting ScriptUser, a logon name)</summary>
+        public AppUser ScriptUser => AppUser.Get(GetSetting("ScriptUser") ?? "script", Id, "Script");
+
         /// <summary>the menu entries of the mandator (settings Menu.&lt;id&gt;.Room)</summary>
         public MenuManager MenuManager => _menuManager ?? (_menuManager = new MenuManager(GetSetting));
 
