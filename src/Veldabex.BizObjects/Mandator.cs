@@ -41,7 +41,7 @@ namespace Veldabex.BizObjects
         public Mandator(Guid id)
         {
             Id = id;
-            DataRow row = ReadMandatorRow(id);
+            DataRow row = BOMandator.MandantInfo(id);
             if (row == null)
             {
                 throw new ArgumentException(string.Format("mandator '{0}' does not exist", id));
@@ -49,24 +49,6 @@ namespace Veldabex.BizObjects
             Name = row["name"].ToString();
             Host = row.Table.Columns.Contains("host") ? row["host"] as string : null;
             _settings = ReadSettingsFile(Path.Combine(ConfigurationFolder, "Settings.config"));
-        }
-
-        /// <summary>the row of sp_GetMandator</summary>
-        private static DataRow ReadMandatorRow(Guid id)
-        {
-            DbAccess dbAccess = new DbAccess();
-            try
-            {
-                DataSet dataSet;
-                int retCode = dbAccess.GetDataSetRows(out dataSet, "sp_GetMandator", new List<SqlParameter> { new SqlParameter("@mandator_id", id) });
-                if (retCode != 0)
-                    throw new DatabaseException("Can't get the mandant information", "sp_GetMandator", retCode);
-                return dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0 ? dataSet.Tables[0].Rows[0] : null;
-            }
-            finally
-            {
-                dbAccess.CloseConnection();
-            }
         }
 
         public Guid Id { get; }
