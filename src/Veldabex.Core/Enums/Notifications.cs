@@ -19,3 +19,12 @@ namespace Veldabex.Core.Enums
         CalendarYearlyExpireNotification = 2
     }
 }
+
+namespace Veldabex.Core.Enums
+{
+    /// <summary>how a user was added to or removed from a target group (passed to the stored procedures as number)</summary>
+    [System.Runtime.InteropServices.ComVisible(true)]
+    public enum TgAssignmentType
+    {
+    }
+}
