@@ -667,7 +667,7 @@ namespace Veldabex.BizObjects
         if (0 != ret)
           throw new DatabaseException("Error reading messages ", "sp_SearchDataExchangeFile", ret);
 
-        maxRecordsInDatabase = CommonHelper.GetInt(p.Value.ToString());
+        maxRecordsInDatabase = CommonHelper.GetInt(p.Value.ToString(), 0);
 
         if (order_expression == "")
           return do_return.Tables[0];

@@ -10,7 +10,6 @@ namespace Veldabex.Utilities { }
 namespace Veldabex.BizObjects.Common { }
 namespace Veldabex.Core.DAL { }
 namespace Veldabex.Core.Extensions { }
-namespace Veldabex.BizObjects.Mail.ContextData { }
 namespace Veldabex.BizObjects.Constants { }
 namespace Veldabex.Common { }
 namespace Veldabex.Generic.Resources { }
