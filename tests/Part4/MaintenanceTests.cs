@@ -37,6 +37,7 @@ public class MaintenanceTests
     {
         public Exception Failure;
         public List<string> Calls = new List<string>();
+        public VoluntaryOverrideTrigger TriggerForVoluntaryOverride(int userId, Guid itemId) => VoluntaryOverrideTrigger.None;
         public void ExpireItem(int userId, Guid itemId) { Calls.Add("expire"); if (Failure != null) throw Failure; }
         public bool DoesScormSessionExist(int userId, Guid itemId, out List<string> themesWithSessions) { themesWithSessions = null; return false; }
         public bool LockUserItem(int userId, params Guid[] itemIds) { Calls.Add("lock"); return true; }

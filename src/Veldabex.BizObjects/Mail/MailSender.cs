@@ -15,6 +15,7 @@ namespace Veldabex.BizObjects.Mail
         public string LastName { get; set; }
         public string Email { get; set; }
         public int LanguageId { get; set; }
+        public Guid MandatorId { get; set; }
     }
 
     [ComVisible(true)]
@@ -117,6 +118,16 @@ namespace Veldabex.BizObjects.Mail
     public class DataExchangeMailFactory
     {
         public IMailSender GetMailSender(string codekey, DataExchangeContext context)
+        {
+            return new TemplateMailSender(codekey, context, BOMandator.GetMandator(context.MandatorId).ResourceString, context.User);
+        }
+    }
+
+    /// <summary>the mails about corrections of a user's status</summary>
+    [ComVisible(true)]
+    public class CorrectionMailFactory
+    {
+        public IMailSender GetMailSender(string codekey, CorrectionContext context)
         {
             return new TemplateMailSender(codekey, context, BOMandator.GetMandator(context.MandatorId).ResourceString, context.User);
         }

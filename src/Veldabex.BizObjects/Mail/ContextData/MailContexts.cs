@@ -233,3 +233,42 @@ namespace Veldabex.BizObjects.Mail.ContextData
         public EntryStamp Stamp { get; }
     }
 }
+
+namespace Veldabex.BizObjects.Mail.ContextData
+{
+    /// <summary>a correction an administrator made to a user's status on an item</summary>
+    [System.Runtime.InteropServices.ComVisible(true)]
+    public class ItemCorrection : MailContextPart
+    {
+        public ItemCorrection(string actionType, string title, string itemType, string reason, string correctedBy, System.DateTime date)
+        {
+            ActionType = actionType;
+            Title = title;
+            ItemType = itemType;
+            Reason = reason;
+            CorrectedBy = correctedBy;
+            Date = date;
+        }
+
+        public string ActionType { get; }
+        public string Title { get; }
+        public string ItemType { get; }
+        public string Reason { get; }
+        public string CorrectedBy { get; }
+        public System.DateTime Date { get; }
+    }
+
+    [System.Runtime.InteropServices.ComVisible(true)]
+    public class CorrectionContext : MailContext
+    {
+        public CorrectionContext(ItemCorrection correction, AffectedUser user)
+            : base(user.MandatorId ?? System.Guid.Empty)
+        {
+            Correction = correction;
+            User = user;
+        }
+
+        public ItemCorrection Correction { get; }
+        public AffectedUser User { get; }
+    }
+}
