@@ -1,5 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
 using System.Runtime.InteropServices;
+using Dapper;
+using Veldabex.BizObjects.TrainingActions;
+using Veldabex.BizObjects.WaitingListAdvancement;
+using Veldabex.Core;
+using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects
 {
@@ -44,5 +53,65 @@ namespace Veldabex.BizObjects
             }
             return result;
         }
+
+        #region wait list
+
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(BOTraining));
+
+        public static Result<TrainingActionContextData> GetTrainingDataForActionContext(Guid trainingId)
+        {
+            return Query("sp_GetTrainingDataForActionContext", new { training_id = trainingId }, rows => rows.Read<TrainingActionContextData>().FirstOrDefault());
+        }
+
+        /// <summary>the users on the wait list of the training (of the organisation unit sub tree, when given)</summary>
+        public static Result<List<TrainingUsersOnWaitList>> GetUsersOnWaitlist(Guid trainingId, Guid? fromOUsubTree)
+        {
+            return Query("sp_GetUsersOnTrainingWaitList", new { training_id = trainingId, organisationUnit_id = fromOUsubTree }, rows => rows.Read<TrainingUsersOnWaitList>().ToList());
+        }
+
+        /// <summary>the users as a booking of the training would find them (the organisation unit they would be booked for)</summary>
+        public static Result<List<TrainingActionUserStatus>> GetUsersForTrainingForValidation(Guid trainingId, List<int> userIds, bool multiMandator)
+        {
+            return Query("sp_GetUsersForTrainingForValidation", new
+            {
+                training_id = trainingId,
+                user_ids = DbUtil.ConvertToDataTable(userIds, "value").AsTableValuedParameter("dbo.typeIntList"),
+                multimandator = multiMandator
+            }, rows => rows.Read<TrainingActionUserStatus>().ToList());
+        }
+
+        /// <summary>the user's statuses of trainings that have not begun yet</summary>
+        public static Result<List<UserTrainingStatus>> GetUserTrainingStatusesInTheFuture(int userId)
+        {
+            return Query("sp_GetUserTrainingStatusesInTheFuture", new { user_id = userId }, rows => rows.Read<UserTrainingStatus>().ToList());
+        }
+
+        /// <summary>the wait list statuses of the users</summary>
+        public static Result<List<UserTrainingStatus>> GetUsersTrainingWaitList(List<int> userIds)
+        {
+            return Query("sp_GetUsersTrainingWaitList", new { user_ids = DbUtil.ConvertToDataTable(userIds, "value").AsTableValuedParameter("dbo.typeIntList") }, rows => rows.Read<UserTrainingStatus>().ToList());
+        }
+
+        private static Result<T> Query<T>(string storedProcedure, object parameters, Func<SqlMapper.GridReader, T> read)
+        {
+            try
+            {
+                using (var connection = Database.CreateConnection())
+                {
+                    connection.Open();
+                    using (var rows = connection.QueryMultiple(storedProcedure, parameters, commandTimeout: Database.CommandTimeout, commandType: CommandType.StoredProcedure))
+                    {
+                        return Result.Ok(read(rows));
+                    }
+                }
+            }
+            catch (SqlException ex)
+            {
+                log.Error(storedProcedure + " failed", ex);
+                return Result.Fail<T>("SqlException occurred calling {0}", storedProcedure);
+            }
+        }
+
+        #endregion
     }
 }

@@ -22,3 +22,4 @@ namespace Veldabex.BizObjects.Model.Common.IO { }
 namespace Veldabex.Configuration { }
 namespace Veldabex.Resources { }
 namespace Veldabex.BizObjects.Mail.MailPresentation { }
+namespace Veldabex.BizObjects.Deletion.Database { }

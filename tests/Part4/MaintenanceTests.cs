@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.Deletion.Database;
+using Veldabex.BizObjects.Deletion;
 using Veldabex.BizObjects.Deletion.EntryActions;
 using Veldabex.BizObjects.Deletion.Interfaces;
 using Veldabex.BizObjects.StatusDeletion.Interfaces;

@@ -75,4 +75,12 @@ public class MandatorSettingsTests
         Assert.Empty(BOLogDataMaintenance.DeleteLoginData(mandator));
         Assert.Empty(BOLogDataMaintenance.DeleteActionLogData(mandator));
     }
+
+    [Fact]
+    public void ResignedUsersStayWhenTheMandatorKeepsThemForever()
+    {
+        Mandator mandator = DefaultMandatorWith("<add key='Jobs.Deletion.Users.Retired.TimeFrame' value='0'/>", "");
+
+        Assert.Empty(BOResignedUsersMaintenance.DeleteResignedUsers(mandator));
+    }
 }

@@ -6,7 +6,7 @@ using log4net;
 using Veldabex.BizObjects.Deletion.Interfaces;
 using Veldabex.Core;
 
-namespace Veldabex.BizObjects.Deletion.Database
+namespace Veldabex.BizObjects.Deletion
 {
     /// <summary>runs the commands of a deletion in one transaction: all or nothing</summary>
     [ComVisible(true)]
