@@ -17,6 +17,10 @@ public class DatabaseTests
         Database.FetchDatabaseVersion();
         Assert.Null(Database.DBVersion);
         Assert.Contains("SqlException", Database.FailureReason);
+        using (var dbAccess = new DbAccess())
+        {
+            Assert.Throws<System.Data.SqlClient.SqlException>(() => dbAccess.Execute("sp_GetMandator", new System.Collections.Generic.List<System.Data.SqlClient.SqlParameter>()));
+        }
         Database.SetSqlConnectionStringForTesting("");
     }
 }
