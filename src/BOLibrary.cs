@@ -287,7 +287,7 @@ namespace Veldabex.BizObjects
                 if (itemFound && dbEntry.Authorization != null)
                 {
                     Right? right = ItemOuAuthorizationChecker.GetUserRight(currentUser, dbEntry.Authorization);
-                    if (right.Value < Right.Read)
+                    if (right.Value < Right.read)
                     {
                         continue;
                     }
@@ -797,7 +797,7 @@ namespace Veldabex.BizObjects
                         appUser.UserId, appUser.LogonName, appUser.Surname, appUser.Lastname,
                         directoryName,
                         libraryType);
-                    appUser.LogAction(libraryType == LibraryType.Library ? EnumAction.DeleteLibrary : EnumAction.DeleteDocument, logText);
+                    appUser.LogAction(libraryType == LibraryType.Library ? EnumAction.ActDeleteLibrary : EnumAction.ActDeleteDocument, logText);
                 }
                 catch (Exception e)
                 {
@@ -932,10 +932,10 @@ namespace Veldabex.BizObjects
                     this.ImportedDate = (DateTime)row["created"];
                 }
                 int ownerId = row.Table.Columns.Contains("owner_id") && !row.IsNull("owner_id")
-                    ? CommonHelper.GetInt(row["owner_id"])
+                    ? CommonHelper.GetInt(row["owner_id"], 0)
                     : 0;
                 int rightGlobal = row.Table.Columns.Contains("right_global") && !row.IsNull("right_global")
-                    ? CommonHelper.GetInt(row["right_global"])
+                    ? CommonHelper.GetInt(row["right_global"], 0)
                     : 0;
 
                 this.FolderName = row["folderName"].ToString();
