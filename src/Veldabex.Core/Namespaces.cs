@@ -23,3 +23,16 @@ namespace Veldabex.Configuration { }
 namespace Veldabex.Resources { }
 namespace Veldabex.BizObjects.Mail.MailPresentation { }
 namespace Veldabex.BizObjects.Deletion.Database { }
+namespace Veldabex.SmallUtil { }
+namespace Veldabex.BizObjects.Settings { }
+namespace Veldabex.Utils.String { }
+namespace Veldabex.XSD.Tas.Tests { }
+namespace Veldabex.Core.Tas.Enums { }
+namespace Veldabex.Apps.ApplicationSettings.Tas { }
+namespace Veldabex.Apps.Web.UI.Shared { }
+namespace Veldabex.DataAccess.StoreProcedures { }
+namespace Veldabex.DataAccess.StoredProcedures.Enums.Tas { }
+namespace Veldabex.DataAccess.StoredProcedures.SourceData { }
+namespace WELRODOR.Utils.ServiceReference { }
+namespace Veldabex.BizObjects.RetryPolicy { }
+namespace WELRODOR.Reports.Materialize.ValueObjects { }
