@@ -117,6 +117,49 @@ namespace Veldabex.BizObjects
 
         public Guid DefaultOrganisationUnit => CommonHelper.GetGuidNullable(GetSetting("DefaultOrganisationUnit")) ?? Guid.Empty;
 
+        /// <summary>a learning type of the mandator: its reference id and the key exports and imports name it by</summary>
+        public class LearningType
+        {
+            public int? ReferenceId { get; set; }
+            public string ExportKey { get; set; }
+        }
+
+        /// <summary>the learning types by name, from the settings LearningType.&lt;name&gt;.ReferenceId and .ExportKey</summary>
+        public Dictionary<string, LearningType> LearningTypeMapping
+        {
+            get
+            {
+                var mapping = new Dictionary<string, LearningType>();
+                foreach (string key in _settings.Keys)
+                {
+                    string[] parts = key.Split('.');
+                    if (parts.Length == 3 && parts[0] == "LearningType" && !mapping.ContainsKey(parts[1]))
+                    {
+                        string prefix = "LearningType." + parts[1] + ".";
+                        mapping[parts[1]] = new LearningType { ReferenceId = CommonHelper.GetInt(GetSetting(prefix + "ReferenceId")), ExportKey = GetSetting(prefix + "ExportKey") ?? parts[1] };
+                    }
+                }
+                return mapping;
+            }
+        }
+
+        /// <summary>the learning contents by their value, from the settings LearningContent.&lt;content&gt; = value</summary>
+        public Dictionary<string, string> ReverseLearningContentMapping
+        {
+            get
+            {
+                var mapping = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (KeyValuePair<string, string> setting in _settings)
+                {
+                    if (setting.Key.StartsWith("LearningContent.", StringComparison.OrdinalIgnoreCase))
+                    {
+                        mapping[setting.Value] = setting.Key.Substring("LearningContent.".Length);
+                    }
+                }
+                return mapping;
+            }
+        }
+
         /// <summary>a function is active unless the setting Function.&lt;name&gt;.Active says false</summary>
         public bool IsFunctionActiveForMandator(Function function)
         {

@@ -68,6 +68,17 @@ public class MandatorSettingsTests
     }
 
     [Fact]
+    public void LearningTypesAndContentsMapFromTheSettings()
+    {
+        Mandator mandator = DefaultMandatorWith("<add key='LearningType.Seminar.ReferenceId' value='3'/><add key='LearningType.Seminar.ExportKey' value='sem'/>" +
+            "<add key='LearningContent.Technology' value='T1'/>", "");
+
+        Assert.Equal(3, mandator.LearningTypeMapping["Seminar"].ReferenceId);
+        Assert.Equal("sem", mandator.LearningTypeMapping["Seminar"].ExportKey);
+        Assert.Equal("Technology", mandator.ReverseLearningContentMapping["t1"]);
+    }
+
+    [Fact]
     public void LogDeletionIsSkippedWhenTheMandatorKeepsLogsForever()
     {
         Mandator mandator = DefaultMandatorWith("<add key='Jobs.Deletion.Logs.All.TimeFrame' value='0'/>", "");
