@@ -12,3 +12,14 @@ namespace Veldabex.Core.DAL { }
 namespace Veldabex.Core.Extensions { }
 namespace Veldabex.BizObjects.Mail.ContextData { }
 namespace Veldabex.BizObjects.Constants { }
+namespace Veldabex.Common { }
+namespace Veldabex.Generic.Resources { }
+namespace Veldabex.BizObjects.Model { }
+namespace Veldabex.Core.Output { }
+namespace Veldabex.Utils { }
+namespace WELRODOR.Utils.Reflections { }
+namespace Veldabex.BLL { }
+namespace Veldabex.BizObjects.Model.Common.IO { }
+namespace Veldabex.Configuration { }
+namespace Veldabex.Resources { }
+namespace Veldabex.BizObjects.Mail.MailPresentation { }
