@@ -7,8 +7,11 @@ namespace FlexCel.Core
 	/// A workbook: its sheets, cells and formats. XlsFile implements it over the xls/xlsx files.
 	/// Rows and columns are 1 based, sheets too.
 	/// </summary>
-	public abstract partial class ExcelFile
+	public abstract partial class ExcelFile : IFlexCelPalette, IFlexCelFontList
 	{
+		/// <summary>Color of the palette entry index (1 to 56).</summary>
+		public abstract System.Drawing.Color GetColorPalette(int index);
+
 		#region Sheets
 		public abstract int ActiveSheet { get; set; }
 		public abstract int SheetCount { get; }
