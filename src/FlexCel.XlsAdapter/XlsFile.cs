@@ -52,6 +52,12 @@ namespace FlexCel.XlsAdapter
 
 		public bool AllowOverwritingFiles { get; set; }
 
+		public override Color GetColorPalette(int index)
+		{
+			if (index < 1 || index > TExcelColor.DefaultPalette.Length) FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, index);
+			return Color.FromArgb(0xFF, Color.FromArgb(TExcelColor.DefaultPalette[index - 1]));
+		}
+
 		private TSheet Sheet(int sheet)
 		{
 			if (sheet < 1 || sheet > FSheets.Count) FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, sheet);
