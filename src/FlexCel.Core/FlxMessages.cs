@@ -29,7 +29,11 @@ namespace FlexCel.Core
 			{
 				char c = name[i];
 				if (c == '_') { sb.Append(' '); continue; }
-				if (i > 0 && char.IsUpper(c) && name[i - 1] != '_') { sb.Append(' '); c = char.ToLowerInvariant(c); }
+				if (i > 0 && char.IsUpper(c) && char.IsLower(name[i - 1]))
+				{
+					sb.Append(' ');
+					if (i + 1 < name.Length && char.IsLower(name[i + 1])) c = char.ToLowerInvariant(c);
+				}
 				sb.Append(c);
 			}
 			if (args != null && args.Length > 0)

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using FlexCel.XlsAdapter;
 using Support;
+using Formatting;
 using SysInt = System.Int32;
 
 namespace XlsRecords
@@ -244,7 +245,7 @@ namespace XlsRecords
 
 			if (isExport) ErrorHandler.ThrowException(XlsErr.ErrReadOnlyStream, new object[] { name });
 
-			if (name.StartsWith('\0'.ToString()))
+			if (name.StartsWith('\0'.ToString(), StringComparison.Ordinal))
 				currStream = OpenEntry(name);
 			else
 				currStream = FindEntry(name);
