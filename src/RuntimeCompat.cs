@@ -31,4 +31,10 @@ internal static class RuntimeCompat
 	{
 		return Enum.GetName(enumType, value);
 	}
+
+	/// <summary>An OLE currency value (an integer of 1/10000 units) as a decimal.</summary>
+	internal static decimal ToDecimalFromCurrency(long value)
+	{
+		return decimal.FromOACurrency(value);
+	}
 }
