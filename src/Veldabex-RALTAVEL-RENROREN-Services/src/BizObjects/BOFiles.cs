@@ -73,6 +73,7 @@ namespace Veldabex.BizObjects
             ItemImage = 15,
             ActionLog = 16,
             ExternalItemCertificate = 17,
+            XML_Format = 18,
         }
 
 
