@@ -2,6 +2,7 @@ using Veldabex.BizObjects.Tas.Tests;
 using System;
 using System.Data;
 using System.Linq;
+using Veldabex.BizObjects.Tas.Organisations.Mandators;
 using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects.Tas.DataLayers
