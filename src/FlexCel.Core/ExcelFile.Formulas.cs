@@ -323,6 +323,24 @@ namespace FlexCel.Core
 			return GetNameTokens(nameIndex, out externalName, out isFunction, out isInvalid);
 		}
 
+		/// <summary>
+		/// The defined name with a range. Names here are the ones formulas created (functions, unknown names), which have no range.
+		/// </summary>
+		internal TXlsNamedRange GetNamedRange(string name, int refersToSheetIndex, int localSheetIndex)
+		{
+			return null;
+		}
+
+		/// <summary>
+		/// The what-if table (TABLE()) the cell is in. A workbook made in memory has none.
+		/// </summary>
+		internal TXlsCellRange GetWhatIfTable(int sheet, int row, int col, out TCellAddress rowInputCell, out TCellAddress colInputCell)
+		{
+			rowInputCell = null;
+			colInputCell = null;
+			return null;
+		}
+
 		internal object EvaluateNamedRange(int nameIndex, int sheetIndex, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			string externalName;

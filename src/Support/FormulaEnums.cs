@@ -3,16 +3,6 @@ using System;
 namespace Support
 {
 	/// <summary>
-	/// The class of a formula token: reference, value or array.
-	/// </summary>
-	internal enum TFmReturnType
-	{
-		Ref,
-		Value,
-		Array
-	}
-
-	/// <summary>
 	/// Operators of a formula, as the parser pushes them.
 	/// </summary>
 	internal enum TOperator
