@@ -3,6 +3,7 @@ using System.IO;
 using FlexCel.Core;
 using Support;
 using Formatting;
+using ImageStreamUtil = Formatting.ImageStreamUtil;
 
 namespace FlexCel.Pdf
 {
