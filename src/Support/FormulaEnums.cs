@@ -118,3 +118,15 @@ namespace Support
 		String
 	}
 }
+
+namespace Support
+{
+	/// <summary>
+	/// How the size of an anchored object is kept: absolute position and size, or as Excel 2007 objects do.
+	/// </summary>
+	internal enum FormulaKind
+	{
+		AbsoluteXY,
+		Object2007
+	}
+}
