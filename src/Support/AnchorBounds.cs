@@ -23,7 +23,6 @@ namespace Support
 			bottom = aBottom;
 		}
 
-		internal TFlxAnchorType AnchorType { get { return anchorType; } }
 		internal long GetLeft() { return left; }
 		internal long GetTop() { return top; }
 		internal long GetRight() { return right; }
