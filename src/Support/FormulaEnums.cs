@@ -3,16 +3,6 @@ using System;
 namespace Support
 {
 	/// <summary>
-	/// The class of a formula token: reference, value or array.
-	/// </summary>
-	internal enum TFmReturnType
-	{
-		Ref,
-		Value,
-		Array
-	}
-
-	/// <summary>
 	/// Operators of a formula, as the parser pushes them.
 	/// </summary>
 	internal enum TOperator
@@ -126,5 +116,17 @@ namespace Support
 		Boolean,
 		Text,
 		String
+	}
+}
+
+namespace Support
+{
+	/// <summary>
+	/// How the size of an anchored object is kept: absolute position and size, or as Excel 2007 objects do.
+	/// </summary>
+	internal enum FormulaKind
+	{
+		AbsoluteXY,
+		Object2007
 	}
 }
