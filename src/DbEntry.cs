@@ -19,7 +19,7 @@ namespace XlsRecords
         internal void Save(Stream s)
         {
             Link(ChainPointer);
-            Formatting.ImageStreamUtil.Write(s, Data, 0, Data.Length);
+            Support.ImageStreamUtil.Write(s, Data, 0, Data.Length);
         }
 
         internal static int GetNameLength(byte[] pb, int cbOfs)

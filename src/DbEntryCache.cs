@@ -31,7 +31,7 @@ namespace XlsRecords
 
             hlk.Seek(hlj.hiz(iIndex), SeekOrigin.Begin);
             hli = -1L; // Block reading errors in i/o functions
-            Formatting.ImageStreamUtil.ReadBytes(hlk, hlg, 0, hlg.Length, false);
+            Support.ImageStreamUtil.ReadBytes(hlk, hlg, 0, hlg.Length, false);
             hli = iIndex;
         }
 
@@ -40,7 +40,7 @@ namespace XlsRecords
             if (hlh == false) return;
 
             hlk.Seek(hlj.hiz(hli), SeekOrigin.Begin);
-            Formatting.ImageStreamUtil.Write(hlk, hlg, 0, hlg.Length);
+            Support.ImageStreamUtil.Write(hlk, hlg, 0, hlg.Length);
             hlh = false;
         }
 

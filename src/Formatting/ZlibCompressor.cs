@@ -69,28 +69,5 @@ namespace Formatting
 			}
 			return total;
 		}
-
-		/// <summary>
-		/// Reads count bytes; when the stream ends before, allowEof keeps what was read, else it is an error.
-		/// </summary>
-		internal static void ReadBytes(Stream s, byte[] buffer, int offset, int count, bool allowEof)
-		{
-			if (ReadAllBytes(s, buffer, offset, count) < count && !allowEof) throw new EndOfStreamException();
-		}
-
-		internal static void Write(Stream s, byte[] buffer, int offset, int count)
-		{
-			s.Write(buffer, offset, count);
-		}
-
-		internal static void WriteUInt32(Stream s, uint value)
-		{
-			s.Write(BitConverter.GetBytes(value), 0, 4);
-		}
-
-		internal static void WriteByte(Stream s, byte value)
-		{
-			s.WriteByte(value);
-		}
 	}
 }

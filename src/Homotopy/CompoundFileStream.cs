@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using FlexCel.XlsAdapter;
 using Support;
-using Formatting;
 using SysInt = System.Int32;
 
 namespace XlsRecords
