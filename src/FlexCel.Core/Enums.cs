@@ -668,3 +668,45 @@ namespace FlexCel.Core
 		}
 	}
 }
+
+namespace FlexCel.Core
+{
+	/// <summary>The six places of a page header or footer.</summary>
+	public enum THeaderAndFooterPos
+	{
+		HeaderLeft = 0,
+		HeaderCenter = 1,
+		HeaderRight = 2,
+		FooterLeft = 3,
+		FooterCenter = 4,
+		FooterRight = 5
+	}
+
+	/// <summary>A cell position as a dictionary key.</summary>
+	internal struct CellKey : IEquatable<CellKey>
+	{
+		internal readonly int Row;
+		internal readonly int Col;
+
+		internal CellKey(int aRow, int aCol)
+		{
+			Row = aRow;
+			Col = aCol;
+		}
+
+		public bool Equals(CellKey other)
+		{
+			return Row == other.Row && Col == other.Col;
+		}
+
+		public override bool Equals(object obj)
+		{
+			return obj is CellKey && Equals((CellKey)obj);
+		}
+
+		public override int GetHashCode()
+		{
+			return Row * 16411 + Col;
+		}
+	}
+}
