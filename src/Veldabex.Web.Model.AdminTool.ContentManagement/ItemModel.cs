@@ -111,6 +111,19 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
             _changed = true;
         }
 
+        /// <summary>
+        /// Prepares the model for a page: loads it from the database when asked and keeps a copy to detect changes.
+        /// </summary>
+        public void InitPageData(AppUser currentUser, bool loadFromDatabase)
+        {
+            if (loadFromDatabase)
+                LoadDataFromDatabase(currentUser);
+            _originalModel = (this as ICloneable)?.Clone() as ItemModel;
+            if (_originalModel != null)
+                _originalModel.Id = Id;
+            _changed = false;
+        }
+
         protected virtual void LoadDataFromDatabase(AppUser currentUser)
         {
             _changed = false;
