@@ -1,0 +1,158 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Text;
+using App.Spreadsheets;
+using FlexCel.Core;
+
+namespace FlexCel.Render
+{
+	/// <summary>
+	/// Exports a sheet of a workbook to an HTML table, with a CSS class for each cell format, merged cells as
+	/// spanning cells, and column widths and row heights as the sheet has them.
+	/// </summary>
+	public class FlexCelHtmlExport
+	{
+		private ExcelFile workbook;
+		private bool allowOverwritingFiles;
+		private readonly TGeneratedFiles generatedFiles = new TGeneratedFiles();
+		private IHtmlFontEvent htmlFont;
+
+		public FlexCelHtmlExport() : this(null, false)
+		{
+		}
+
+		public FlexCelHtmlExport(ExcelFile aWorkbook, bool aAllowOverwritingFiles)
+		{
+			workbook = aWorkbook;
+			allowOverwritingFiles = aAllowOverwritingFiles;
+		}
+
+		/// <summary>The workbook to export.</summary>
+		public ExcelFile Workbook { get { return workbook; } set { workbook = value; } }
+
+		/// <summary>Whether Export(fileName) may replace existing files.</summary>
+		public bool AllowOverwritingFiles { get { return allowOverwritingFiles; } set { allowOverwritingFiles = value; } }
+
+		/// <summary>Changes the font family the CSS gives each font.</summary>
+		public IHtmlFontEvent HtmlFont { get { return htmlFont; } set { htmlFont = value; } }
+
+		/// <summary>The files the last Export(fileName) wrote.</summary>
+		public TGeneratedFiles GeneratedFiles { get { return generatedFiles; } }
+
+		/// <summary>
+		/// Writes the active sheet to an HTML file.
+		/// </summary>
+		public void Export(string fileName)
+		{
+			generatedFiles.Clear();
+			using (FileStream fs = new FileStream(fileName, allowOverwritingFiles ? FileMode.Create : FileMode.CreateNew))
+			using (StreamWriter html = new StreamWriter(fs, new UTF8Encoding(false)))
+			{
+				Export(html, null);
+			}
+			generatedFiles.Add(fileName, FileKind.html);
+		}
+
+		/// <summary>
+		/// Writes the active sheet as an HTML page. With a css that has a writer, the classes go there and the page links
+		/// its url; else they go in the page.
+		/// </summary>
+		public void Export(TextWriter html, TCssInformation css)
+		{
+			RenderContext context = new RenderContext(css, null, htmlFont);
+			context.MergedRanges = new MergedRangeMap();
+			int rowCount = workbook.RowCount;
+			int colCount = workbook.ColCount;
+			TFlxFormat[,] formats = new TFlxFormat[rowCount + 1, colCount + 1];
+			for (int r = 1; r <= rowCount; r++)
+			{
+				for (int c = 1; c <= colCount; c++)
+				{
+					TXlsCellRange merged = workbook.CellMergedBounds(r, c);
+					if (merged.Top == r && merged.Left == c) context.MergedRanges.Add(merged.Top, merged.Left, merged.Bottom, merged.Right);
+					formats[r, c] = context.HtmlOptions.GetCellVisibleFormatDef(workbook, r, c, false);
+					context.Styles.Add(workbook, context.FontHandler, formats[r, c]);
+				}
+			}
+
+			html.WriteLine("<!DOCTYPE html>");
+			html.WriteLine("<html>");
+			html.WriteLine("<head>");
+			html.WriteLine("<meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\">");
+			html.WriteLine("<title>" + WebUtility.HtmlEncode(workbook.SheetName) + "</title>");
+			if (context.CssInfo.Data != null)
+			{
+				WriteClasses(context.CssInfo.Data, context.Styles);
+				html.WriteLine("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + WebUtility.HtmlEncode(context.CssInfo.Url) + "\">");
+			}
+			else
+			{
+				html.WriteLine("<style type=\"text/css\">");
+				html.WriteLine("table {border-collapse:collapse; table-layout:fixed}");
+				WriteClasses(html, context.Styles);
+				html.WriteLine("</style>");
+			}
+			html.WriteLine("</head>");
+			html.WriteLine("<body>");
+			html.WriteLine("<table>");
+			for (int c = 1; c <= colCount; c++)
+			{
+				html.WriteLine("<col style=\"width:" + Points(workbook.GetColWidth(c, true) / ExcelMetrics.ColMult(workbook) * 0.75f) + "\">");
+			}
+			for (int r = 1; r <= rowCount; r++)
+			{
+				html.WriteLine("<tr style=\"height:" + Points(workbook.GetRowHeight(r, true) / 20f) + "\">");
+				for (int c = 1; c <= colCount; c++)
+				{
+					TXlsCellRange merged = context.MergedRanges.GetRange(r, c);
+					if (merged.Top != r || merged.Left != c) continue;
+					StringBuilder td = new StringBuilder("<td class=\"flx");
+					td.Append(context.Styles[formats[r, c]].ClassIndex.ToString(CultureInfo.InvariantCulture)).Append('"');
+					if (merged.RowCount > 1) td.Append(" rowspan=\"").Append(merged.RowCount.ToString(CultureInfo.InvariantCulture)).Append('"');
+					if (merged.ColCount > 1) td.Append(" colspan=\"").Append(merged.ColCount.ToString(CultureInfo.InvariantCulture)).Append('"');
+					td.Append('>');
+					td.Append(CellHtml(workbook.GetCellValue(r, c), formats[r, c]));
+					td.Append("</td>");
+					html.WriteLine(td.ToString());
+				}
+				html.WriteLine("</tr>");
+			}
+			html.WriteLine("</table>");
+			html.WriteLine("</body>");
+			html.WriteLine("</html>");
+		}
+
+		private static string Points(float value)
+		{
+			return value.ToString("0.##", CultureInfo.InvariantCulture) + "pt";
+		}
+
+		private static void WriteClasses(TextWriter css, StyleCache styles)
+		{
+			foreach (string cssText in styles.GetClassNames())
+			{
+				css.WriteLine(".flx" + styles.GetClassIndex(cssText).ToString(CultureInfo.InvariantCulture) + " {");
+				css.Write(cssText);
+			}
+		}
+
+		/// <summary>
+		/// The text of a value, encoded for HTML. Numbers and dates of a cell with General alignment align right.
+		/// </summary>
+		private static string CellHtml(object value, TFlxFormat format)
+		{
+			if (value == null) return "&nbsp;";
+			string text;
+			bool isNumber = value is double || value is int || value is DateTime;
+			if (value is double) text = ((double)value).ToString("G10", CultureInfo.CurrentCulture);
+			else if (value is DateTime) text = ((DateTime)value).ToString("d", CultureInfo.CurrentCulture);
+			else if (value is bool) text = (bool)value ? "TRUE" : "FALSE";
+			else text = Convert.ToString(value, CultureInfo.CurrentCulture);
+			string encoded = WebUtility.HtmlEncode(text).Replace("\r\n", "<br>").Replace("\n", "<br>");
+			if (isNumber && format.HAlignment == THFlxAlignment.general) return "<div style=\"text-align:right\">" + encoded + "</div>";
+			return encoded;
+		}
+	}
+}

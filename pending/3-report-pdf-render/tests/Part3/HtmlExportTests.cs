@@ -1,0 +1,49 @@
+using System.IO;
+using System.Text.RegularExpressions;
+using FlexCel.Core;
+using FlexCel.Render;
+using FlexCel.XlsAdapter;
+using Xunit;
+
+namespace Program.Tests.Part3;
+
+public class HtmlExportTests
+{
+    [Fact]
+    public void SheetExportsToAnHtmlTableWithCssOfItsFormatsAndMergedCells()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        TFlxFormat fmt = (TFlxFormat)xls.GetDefaultFormat.Clone();
+        fmt.FillPattern = new TFlxFillPattern { Pattern = TFlxPatternStyle.Solid, FgColor = TExcelColor.FromArgb(255, 255, 0) };
+        fmt.Font.Style = TFlxFontStyles.Bold;
+        xls.SetCellValue(1, 1, "Name <b>", xls.AddFormat(fmt));
+        xls.MergeCells(1, 1, 1, 2);
+        xls.SetCellValue(2, 1, "x");
+        xls.SetCellValue(2, 2, 7.0);
+
+        var html = new StringWriter();
+        new FlexCelHtmlExport(xls, true).Export(html, null);
+        string s = html.ToString();
+
+        string cls = Regex.Match(s, @"\.(flx\d+) \{\s*background-color:#FFFF00;").Groups[1].Value;
+        Assert.NotEqual("", cls);
+        Assert.Contains("<td class=\"" + cls + "\" colspan=\"2\">Name &lt;b&gt;</td>", s);
+        Assert.Matches(@"<td class=""flx\d+""><div style=""text-align:right"">7</div></td>", s);
+        Assert.Equal(2, Regex.Matches(s, "<tr ").Count);
+    }
+
+    [Fact]
+    public void CssGoesToItsOwnWriterWhenGiven()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "a");
+        var css = new StringWriter();
+        var html = new StringWriter();
+        new FlexCelHtmlExport(xls, true).Export(html, new TCssInformation(css, "book.css"));
+        Assert.Contains("<link rel=\"stylesheet\" type=\"text/css\" href=\"book.css\">", html.ToString());
+        Assert.DoesNotContain("<style", html.ToString());
+        Assert.Contains(".flx0 {", css.ToString());
+    }
+}
