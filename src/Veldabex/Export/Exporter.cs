@@ -815,7 +815,7 @@ namespace Veldabex.Export
             }
 
             // we iterate the class-names in reverse order, hopefully it fits to corresponding CSS priority
-            foreach (string s in cssClass.Split(' ').Reverse())
+            foreach (string s in Enumerable.Reverse(cssClass.Split(' ')))
             {
                 if (_styleFormatMappings.ContainsKey(s))
                 {

@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Text;
+using System.Web;
+using System.Web.Hosting;
+using Veldabex.Export;
+using Xunit;
+
+namespace Program.Tests.Part7;
+
+public class FileHandlerTests
+{
+    class Request : SimpleWorkerRequest
+    {
+        public readonly Dictionary<string, string> Headers = new Dictionary<string, string>();
+        public Request(TextWriter body) : base("/", Path.GetTempPath(), "export.aspx", "", body) { }
+        public override void SendKnownResponseHeader(int index, string value) { Headers[GetKnownResponseHeaderName(index)] = value; }
+        public override void SendUnknownResponseHeader(string name, string value) { Headers[name] = value; }
+    }
+
+    static DataTable Scores()
+    {
+        var table = new DataTable("Scores");
+        table.Columns.Add("Name");
+        table.Columns.Add("Score", typeof(int));
+        table.Rows.Add("Anna \"Ann\" Berg", 90);
+        table.Rows.Add("Ben", 75);
+        return table;
+    }
+
+    [Fact]
+    public void CsvHandlerWritesTheTableInTheGivenEncodingAndRendersItAsAttachment()
+    {
+        IFileHandler handler = FileHandlerFactory.GetObject(Helper.ExportFormat.CSV, Scores(), Encoding.Unicode);
+
+        string csv = Encoding.Unicode.GetString(handler.DataStream.ToArray());
+        string nl = System.Environment.NewLine;
+        Assert.Equal("\uFEFF\"Name\";\"Score\"" + nl + "\"Anna \"\"Ann\"\" Berg\";\"90\"" + nl + "\"Ben\";\"75\"" + nl, csv);
+
+        var body = new StringWriter();
+        var request = new Request(body);
+        handler.FileName = "scores.csv";
+        handler.RenderStreamToResponse(new HttpContext(request));
+        Assert.Equal("text/csv", request.Headers["Content-Type"]);
+        Assert.StartsWith("attachment; filename=\"scores.csv\"; size=" + handler.DataStream.Length, request.Headers["Content-Disposition"]);
+        Assert.Contains("\"Ben\";\"75\"", body.ToString());
+    }
+
+    [Fact]
+    public void PdfHandlerRendersTheTableAsPdfThroughAbcPdf()
+    {
+        IFileHandler handler = FileHandlerFactory.GetObject(Helper.ExportFormat.PDF, Scores(), Encoding.UTF8);
+        var request = new Request(new StringWriter());
+        handler.RenderStreamToResponse(new HttpContext(request));
+
+        string pdf = Encoding.GetEncoding(1252).GetString(handler.DataStream.ToArray());
+        Assert.StartsWith("%PDF-1.4", pdf);
+        Assert.Contains("/BaseFont /Courier", pdf);
+        Assert.Contains("(Name            | Score) Tj", pdf);
+        Assert.Contains("(Anna \"Ann\" Berg | 90   ) Tj", pdf);
+        Assert.EndsWith("%%EOF\n", pdf);
+        Assert.Equal("application/pdf", request.Headers["Content-Type"]);
+    }
+}
