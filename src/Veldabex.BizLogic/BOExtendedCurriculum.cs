@@ -13,6 +13,7 @@ using Veldabex.Web.ViewModel.DTO.React;
 using static Veldabex.BizObjects.BOTraining;
 using Veldabex.Web.ViewModel.DTO.React.Enums;
 using Veldabex.Core;
+using DateFormatting = WELRODOR.Utils.DateFormatting;
 
 namespace Veldabex.BizObjects
 {

@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Dapper;
+using Veldabex.BizObjects.Exceptions;
 using Veldabex.BizObjects.TrainingActions;
 using Veldabex.BizObjects.WaitingListAdvancement;
 using Veldabex.Core;
@@ -41,6 +42,10 @@ namespace Veldabex.BizObjects
         /// <summary>the overnight stay a participant books with a training (column overnightOption)</summary>
         public enum OvernightOption
         {
+            None = 0,
+            NightBefore = 1,
+            EventNights = 2,
+            NightBeforeAndEventNights = 3
         }
 
         /// <returns>the status of its name ("S30_BOOKED") or code ("30")</returns>
@@ -52,6 +57,43 @@ namespace Veldabex.BizObjects
                 throw new ArgumentException(string.Format("'{0}' is no booking status", status));
             }
             return result;
+        }
+
+        /// <summary>the training events of the training title the user may see (of the module, when given; sp_GetTrainingsForTrainingTitle)</summary>
+        public static DataTable GetTrainingsForTrainingTitle(Guid mandatorId, bool includeExpired, Guid trainingTitleId, int userId, bool onlyBookable, Guid moduleId)
+        {
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@mandator_id", mandatorId),
+                new SqlParameter("@includeExpired", includeExpired),
+                new SqlParameter("@trainingTitle_id", trainingTitleId),
+                new SqlParameter("@user_id", userId),
+                new SqlParameter("@onlyBookable", onlyBookable),
+                moduleId == Guid.Empty ? new SqlParameter("@module_id", SqlDbType.UniqueIdentifier) : new SqlParameter("@module_id", moduleId)
+            };
+            using (var dbAccess = new DbAccess())
+            {
+                int result = dbAccess.GetDataSetRows(out DataSet ds, "sp_GetTrainingsForTrainingTitle", parameters);
+                if (result != 0)
+                {
+                    throw new DatabaseException("sp_GetTrainingsForTrainingTitle", result);
+                }
+                return ds.Tables[0];
+            }
+        }
+
+        /// <returns>the option, of those offered, the booked overnight stay matches: a stay beginning before the event's first day
+        /// is the night before (and the event's nights too when it lasts into the event); none without a required stay</returns>
+        public static OvernightOption? GetOvernightOptionValue(DateTime? overnightStartDate, DateTime? overnightEndDate, bool? overnightRequired, DateTime startDate, DateTime endDate, List<OvernightOption> overnightOptions)
+        {
+            OvernightOption option;
+            if (!overnightStartDate.HasValue || !overnightEndDate.HasValue || overnightRequired != true)
+                option = OvernightOption.None;
+            else if (overnightStartDate.Value.Date < startDate.Date)
+                option = overnightEndDate.Value.Date > startDate.Date ? OvernightOption.NightBeforeAndEventNights : OvernightOption.NightBefore;
+            else
+                option = OvernightOption.EventNights;
+            return overnightOptions == null || overnightOptions.Contains(option) ? option : (OvernightOption?)null;
         }
 
         #region wait list

@@ -14,6 +14,7 @@ namespace Veldabex.BizObjects.Constants { }
 namespace Veldabex.Common { }
 namespace Veldabex.Generic.Resources { }
 namespace Veldabex.BizObjects.Model { }
+namespace Veldabex.BizObjects.Training { }
 namespace Veldabex.Core.Output { }
 namespace Veldabex.Utils { }
 namespace WELRODOR.Utils.Reflections { }

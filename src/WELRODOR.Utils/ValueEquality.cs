@@ -29,7 +29,7 @@ namespace WELRODOR.Utils
         public static bool AreNullableTimeSpansEqual(TimeSpan? x, TimeSpan? y) => x == y;
 
         /// <param name="orderMatters">false: the lists hold the same elements in any order</param>
-        public static bool AreListsEqual<T>(IEnumerable<T> x, IEnumerable<T> y, bool orderMatters)
+        public static bool AreListsEqual<T>(IEnumerable<T> x, IEnumerable<T> y, bool orderMatters = false)
         {
             return AreListsEqual(x, y, EqualityComparer<T>.Default, orderMatters);
         }
