@@ -15,6 +15,7 @@ namespace Veldabex.Common { }
 namespace Veldabex.Generic.Resources { }
 namespace Veldabex.BizObjects.Model { }
 namespace Veldabex.BizObjects.Training { }
+namespace Veldabex.Core.Localization { }
 namespace Veldabex.Core.Output { }
 namespace Veldabex.Utils { }
 namespace WELRODOR.Utils.Reflections { }

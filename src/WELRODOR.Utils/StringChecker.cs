@@ -25,5 +25,11 @@ namespace WELRODOR.Utils
         {
             return HttpUtility.UrlEncode(text);
         }
+
+        /// <returns>true when the text holds the value, in any case</returns>
+        public static bool ContainsCI(this string text, string value)
+        {
+            return text != null && text.IndexOf(value, System.StringComparison.CurrentCultureIgnoreCase) >= 0;
+        }
     }
 }
