@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml;
 using Veldabex.BizObjects.Configuration;
 using Veldabex.BizObjects.Exceptions;
+using Veldabex.BizObjects.Model.Exchangers;
 using Veldabex.BizObjects.Resources;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
@@ -29,6 +31,7 @@ namespace Veldabex.BizObjects
         private RoleFunctionGrid _roleFunctionGrid;
         private VeldabexSettings _veldabexSettings;
         private MenuManager _menuManager;
+        private ExchangeManager _exchangeManager;
 
         /// <summary>the empty default mandator</summary>
         public Mandator()
@@ -94,6 +97,32 @@ namespace Veldabex.BizObjects
         public int PasswordExpiryDays => CommonHelper.GetInt(GetSetting("PasswordExpiryDays")) ?? 0;
         public bool TrainingsMultiMandator => CommonHelper.GetBool(GetSetting("TrainingsMultiMandator"), false);
         public bool FeatureCreditPoints => CommonHelper.GetBool(GetSetting("FeatureCreditPoints"), false);
+        public ExchangeManager ExchangeManager => _exchangeManager ?? (_exchangeManager = new ExchangeManager(_settings));
+
+        /// <summary>the item types the mandator offers (setting AvailableItemTypes, names as "Test;Document"); when it has none all
+        /// but All and UnknownScorable (the items the exchangers create)</summary>
+        public IEnumerable<ItemType> AvailableItemTypes => ItemTypes(GetSetting("AvailableItemTypes"));
+
+        /// <summary>the item types external items of the mandator may be of (setting AvailableExternalItemTypes); all when it has none</summary>
+        public IEnumerable<ItemType> AvailableExternalItemTypes => ItemTypes(GetSetting("AvailableExternalItemTypes"));
+
+        private static IEnumerable<ItemType> ItemTypes(string setting)
+        {
+            if (string.IsNullOrWhiteSpace(setting))
+            {
+                return ((ItemType[])Enum.GetValues(typeof(ItemType))).Where(t => t != ItemType.All && t != ItemType.UnknownScorable);
+            }
+            var itemTypes = new List<ItemType>();
+            foreach (string name in setting.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                ItemType itemType;
+                if (Enum.TryParse(name.Trim(), true, out itemType))
+                {
+                    itemTypes.Add(itemType);
+                }
+            }
+            return itemTypes;
+        }
         public bool ExcludePassedTests => CommonHelper.GetBool(GetSetting("ExcludePassedTests"), false);
         public bool RemoveTimeFromDatesInEducationHistory => CommonHelper.GetBool(GetSetting("RemoveTimeFromDatesInEducationHistory"), false);
         public int DeleteStatusPhysicalAfterDays => CommonHelper.GetInt(GetSetting("DeleteStatusPhysicalAfterDays")) ?? 0;
