@@ -88,7 +88,7 @@ namespace Veldabex.BizObjects
         public bool TestsystemTestergebnisLinkFalscheAntworten => CommonHelper.GetBool(GetSetting("TestsystemTestergebnisLinkFalscheAntworten"), false);
         public string BaseExternalUrl => GetSetting("BaseExternalUrl");
         public string BaseVeldabexUrl => GetSetting("BaseVeldabexUrl");
-        public string ProtocolAfterLogin => GetSetting("ProtocolAfterLogin") ?? "http";
+        public string ProtocolAfterLogin => GetSetting("ProtocolAfterLogin");
         public bool IgnoreLinkHost => CommonHelper.GetBool(GetSetting("IgnoreLinkHost"), false);
         public string LogoutRedirectLink => GetSetting("LogoutRedirectLink");
         public int PlattformManagerSecurityId => CommonHelper.GetInt(GetSetting("PlattformManagerSecurityId")) ?? 100;

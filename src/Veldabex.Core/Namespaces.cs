@@ -16,6 +16,9 @@ namespace Veldabex.Generic.Resources { }
 namespace Veldabex.BizObjects.Model { }
 namespace Veldabex.BizObjects.Training { }
 namespace Veldabex.Core.Localization { }
+namespace Veldabex.BizObjects.Extensions { }
+namespace WELRODOR.Extensions { }
+namespace Veldabex.Util { }
 namespace Veldabex.Core.Output { }
 namespace Veldabex.Utils { }
 namespace WELRODOR.Utils.Reflections { }

@@ -53,11 +53,11 @@ namespace Veldabex.DataAccess
             }
         }
 
-        /// <returns>the return value of the stored procedure, the result sets in dataSet</returns>
-        public int GetDataSetRows(out DataSet dataSet, string storedProcedure, List<SqlParameter> parameters)
+        /// <returns>the return value of the stored procedure (0 for a text command), the result sets in dataSet</returns>
+        public int GetDataSetRows(out DataSet dataSet, string storedProcedure, List<SqlParameter> parameters, CommandType commandType = CommandType.StoredProcedure)
         {
             dataSet = new DataSet();
-            using (SqlCommand cmd = CreateCommand(storedProcedure, parameters))
+            using (SqlCommand cmd = CreateCommand(storedProcedure, parameters, SqlDbType.Int, commandType))
             using (SqlDataAdapter adapter = new SqlDataAdapter(cmd))
             {
                 adapter.Fill(dataSet);
@@ -150,14 +150,14 @@ namespace Veldabex.DataAccess
             }
         }
 
-        private SqlCommand CreateCommand(string storedProcedure, List<SqlParameter> parameters, SqlDbType returnType = SqlDbType.Int)
+        private SqlCommand CreateCommand(string storedProcedure, List<SqlParameter> parameters, SqlDbType returnType = SqlDbType.Int, CommandType commandType = CommandType.StoredProcedure)
         {
             if (_connection.State != ConnectionState.Open)
             {
                 _connection.Open();
             }
             SqlCommand cmd = new SqlCommand(storedProcedure, _connection, _transaction);
-            cmd.CommandType = CommandType.StoredProcedure;
+            cmd.CommandType = commandType;
             cmd.CommandTimeout = CommandTimeout;
             if (parameters != null)
             {

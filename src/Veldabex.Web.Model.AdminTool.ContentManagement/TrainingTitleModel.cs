@@ -17,7 +17,7 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
         public int? DurationMinutes { get; set; }
         public string Trainers { get; set; }
         public int? MaxEventDurationDays { get; set; }
-        public string CalendarColor { get; set; }
+        public System.Drawing.Color CalendarColor { get; set; }
         public Guid? FeedbackId { get; set; }
         public Guid InvitationMailTemplateId { get; set; }
         public Guid? ProtocolTypeId { get; set; }

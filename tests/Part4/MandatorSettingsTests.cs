@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Program.Tests.Part4;
 
+[Collection("DefaultMandator")]
 public class MandatorSettingsTests
 {
     // The default mandator reads <ConfigurationBasePath>default/Settings.config and Resources.<languageId>.config.

@@ -24,6 +24,7 @@ using Veldabex.DataAccess;
 using Veldabex.Util;
 using Veldabex.Web.UI;
 using Veldabex.Web.UI.ViewModel.DTO.React;
+using DateFormatting = WELRODOR.Utils.DateFormatting;
 
 namespace Veldabex.BizObjects
 {

@@ -1093,6 +1093,11 @@ namespace Veldabex.BizObjects
                 withTime ? localization.ShortDateTimeFormat : localization.ShortDateOnlyFormat);
         }
 
+        public string GetDateTimeNoWeekLongString(DateTime? date)
+        {
+            return GetDateTimeNoWeekLongString(date, false);
+        }
+
         public string GetDateTimeNoWeekLongString(DateTime? date, bool withTime)
         {
             if (date == null)
