@@ -18,6 +18,9 @@ namespace FlexCel.Core
 		public TFlxFormat GetCellVisibleFormatDef(int row, int col) { return GetFormat(GetCellVisibleFormat(row, col)); }
 		public TFlxFormat GetCellVisibleFormatDef(int sheet, int row, int col) { return GetFormat(GetCellVisibleFormat(sheet, row, col)); }
 
+		/// <summary>The format changed by the conditional formats that apply to the cell, or null when none applies.</summary>
+		public abstract TFlxFormat ConditionallyModifyFormat(TFlxFormat format, int row, int col);
+
 		public abstract void SetStyle(string name, TFlxFormat format);
 		/// <summary>A copy of the named style; convertToCellFormat gives a cell format whose parent is the style.</summary>
 		public abstract TFlxFormat GetStyle(string name, bool convertToCellFormat);

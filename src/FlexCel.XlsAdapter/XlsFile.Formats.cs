@@ -63,6 +63,12 @@ namespace FlexCel.XlsAdapter
 			return XF < 0 ? DefaultFormatId : XF;
 		}
 
+		/// <summary>The workbook in memory keeps no conditional formats, so none applies.</summary>
+		public override TFlxFormat ConditionallyModifyFormat(TFlxFormat format, int row, int col)
+		{
+			return null;
+		}
+
 		public override void SetStyle(string name, TFlxFormat format)
 		{
 			TFlxFormat style = (TFlxFormat)format.Clone();
