@@ -710,3 +710,16 @@ namespace FlexCel.Core
 		}
 	}
 }
+
+namespace FlexCel.Core
+{
+	/// <summary>Which problems in a file are errors; the others are skipped and reported to FlexCelTrace.</summary>
+	[Flags]
+	public enum TExcelFileErrorActions
+	{
+		None = 0,
+		ErrorOnFormulaConstantTooLong = 1,
+		ErrorOnTooManyPageBreaks = 2,
+		All = ErrorOnFormulaConstantTooLong | ErrorOnTooManyPageBreaks
+	}
+}

@@ -50,6 +50,10 @@ namespace FlexCel.Core
 		public bool VirtualMode { get; set; }
 		/// <summary>The cached value of a document property read from the file, null when it isn't there.</summary>
 		public abstract object GetStandardProperty(TPropertyId PropertyId);
+		/// <summary>When true, damaged parts of a file are skipped (and reported to FlexCelTrace) instead of stopping the read.</summary>
+		public bool RecoveryMode { get; set; }
+		/// <summary>Which problems are errors.</summary>
+		public TExcelFileErrorActions ErrorActions { get; set; } = TExcelFileErrorActions.All;
 		/// <summary>The format of cells with no format.</summary>
 		public int DefaultFormatId { get { return 0; } }
 		#endregion
