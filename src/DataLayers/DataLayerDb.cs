@@ -250,7 +250,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 					}
 					else if (version < 0)
 					{
-						Veldabex.BizObjects.Authorization.Authorization.SetInitialAuthorizationValues(test, Veldabex.BizObjects.Tas.DataLayers.AppUser.Get(current_user_id, false));
+						Veldabex.BizObjects.Authorization.Authorization.SetInitialAuthorizationValues(test, AppUser.Get(current_user_id, false));
 					}
 					test.IsLinkGenerated = (bool?)dr["isLinkGenerated"] ?? false;
 					test.IsInfoLinkGenerated = (bool?)dr["isInfoLinkGenerated"] ?? false;
@@ -294,7 +294,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
 			if (options.Equals(SerializeOptions.Default))
 			{
-				DataLayerCache.Instance.UpdateTest(test, options, version == -1);
+				DataLayerCache.Instance.UpdateTest(test, options, version == -1, false);
 			}
 
 			return test;

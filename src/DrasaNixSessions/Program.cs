@@ -26,6 +26,7 @@ using Veldabex.DataAccess.Migration;
 using Veldabex.Export;
 using Veldabex.Export.Helpers;
 using Veldabex.Utilities;
+using Module = Veldabex.BizObjects.Module.Module;
 
 namespace DrasaNixSessions
 {

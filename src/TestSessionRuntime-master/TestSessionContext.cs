@@ -494,8 +494,8 @@ namespace Veldabex.BizObjects.Tas.TestExecution
                     else if (TestMode == TestSession.TestSessionMode.Feedback && TrainingId != Guid.Empty)
                     {
                         BOTraining.Record tr = BOTraining.Select(AppUser.MandantId, TrainingId);
-                        var trt = BOTraining.SelectTitle(Veldabex.WELRODOR.Utils.CommonHelper.GetGuid(tr["trainingTitle_id"].ToString()));
-                        Guid testId = Veldabex.WELRODOR.Utils.CommonHelper.GetGuid(trt["test_id"].ToString());
+                        var trt = BOTraining.SelectTitle(WELRODOR.Utils.CommonHelper.GetGuid(tr["trainingTitle_id"].ToString()));
+                        Guid testId = WELRODOR.Utils.CommonHelper.GetGuid(trt["test_id"].ToString());
                         return TestId == testId;
                     }
                 }

@@ -8,5 +8,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
     public interface IDataTable
     {
         DataTable Table { get; }
+
+        bool HasRows { get; }
     }
 }

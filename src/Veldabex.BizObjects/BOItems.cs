@@ -132,5 +132,49 @@ namespace Veldabex.BizObjects
         }
 
         #endregion
+
+        /// <summary>the target groups excluded from the item's recertification</summary>
+        public static List<int> GetRecertificationExcludedTargetGroups(Guid itemId)
+        {
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                DataSet ds = dbAccess.GetDataSetRows("sp_GetRecertificationExcludedTargetGroups", new List<SqlParameter> { new SqlParameter("@item_id", itemId) });
+                return ds.Tables[0].Rows.Cast<DataRow>().Select(row => (int)row["targetGroup_id"]).ToList();
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+        }
+
+        /// <returns>the mandator the item belongs to, null for an unknown item</returns>
+        public static Guid? GetItemMandatorId(Guid itemId)
+        {
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                object mandatorId = dbAccess.ExecuteScalar("sp_GetItemMandatorId", new List<SqlParameter> { new SqlParameter("@item_id", itemId) });
+                return mandatorId == null || mandatorId == DBNull.Value ? (Guid?)null : (Guid)mandatorId;
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+        }
+
+        /// <returns>true if the wbt or document is connected to the user and not blocked for him</returns>
+        public static bool IsWbtOrDocumentConnectedAndNotBlockedForUser(int userId, Guid itemId)
+        {
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                return dbAccess.ExecuteNullableResult("fn_IsWbtOrDocumentConnectedAndNotBlockedForUser", new List<SqlParameter> { new SqlParameter("@user_id", userId), new SqlParameter("@item_id", itemId) }) == 1;
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+        }
     }
 }

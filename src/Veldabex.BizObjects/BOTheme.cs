@@ -59,6 +59,70 @@ namespace Veldabex.BizObjects
                 dbAccess.CloseConnection();
             }
         }
+
+        /// <returns>the theme (wbt) as seen by the user, null if there is none</returns>
+        public static DataRow SelectByID(string themeId, int userId)
+        {
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                DataSet ds;
+                int retCode = dbAccess.GetDataSetRows(out ds, "sp_GetTheme", new List<SqlParameter>
+                {
+                    new SqlParameter("@theme_id", new Guid(themeId)),
+                    new SqlParameter("@user_id", userId)
+                });
+                if (retCode != 0)
+                    throw new DatabaseException("sp_GetTheme", retCode);
+                return ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+        }
+
+        /// <returns>the entries (scos) of the theme in their order</returns>
+        public static DataTable SelectStructure(Guid themeId, bool onlyScos)
+        {
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                DataSet ds;
+                int retCode = dbAccess.GetDataSetRows(out ds, "sp_GetThemeStructure", new List<SqlParameter>
+                {
+                    new SqlParameter("@theme_id", themeId),
+                    new SqlParameter("@onlyScos", onlyScos)
+                });
+                if (retCode != 0)
+                    throw new DatabaseException("sp_GetThemeStructure", retCode);
+                return ds.Tables[0];
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+        }
+
+        /// <returns>the path of the theme's entry as the user sees it, empty if the entry is gone</returns>
+        public static string GetEntryDisplayPath(Guid themeId, string scoId, int userId)
+        {
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                object path = dbAccess.ExecuteScalar("sp_GetThemeEntryDisplayPath", new List<SqlParameter>
+                {
+                    new SqlParameter("@theme_id", themeId),
+                    new SqlParameter("@sco_id", scoId),
+                    new SqlParameter("@user_id", userId)
+                });
+                return path == null || path == DBNull.Value ? string.Empty : path.ToString();
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+        }
     }
 
     /// <summary>the sessions that keep a user's run through a theme alive</summary>

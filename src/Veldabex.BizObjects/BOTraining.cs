@@ -34,6 +34,49 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>how a participant takes part in a hybrid training (column hybridParticipation)</summary>
+        /// <summary>a training as the database gives it</summary>
+        public class Record
+        {
+            private readonly DataRow _row;
+
+            public Record(DataRow row)
+            {
+                _row = row;
+            }
+
+            public object this[string column]
+            {
+                get { return _row[column]; }
+            }
+        }
+
+        /// <returns>the training of the mandator, null if there is none</returns>
+        public static Record Select(Guid mandatorId, Guid trainingId)
+        {
+            DataRow row = SelectRow("sp_GetTraining", new SqlParameter("@mandator_id", mandatorId), new SqlParameter("@training_id", trainingId));
+            return row != null ? new Record(row) : null;
+        }
+
+        /// <returns>the training title, null if there is none</returns>
+        public static DataRow SelectTitle(Guid trainingTitleId)
+        {
+            return SelectRow("sp_GetTrainingTitle", new SqlParameter("@trainingTitle_id", trainingTitleId));
+        }
+
+        private static DataRow SelectRow(string storedProcedure, params SqlParameter[] parameters)
+        {
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                DataSet ds = dbAccess.GetDataSetRows(storedProcedure, parameters.ToList());
+                return ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+        }
+
         public enum HybridParticipation
         {
         }

@@ -56,6 +56,9 @@ namespace Veldabex.BizObjects
         public string Host { get; }
         public bool IsDefault => Id == Guid.Empty;
 
+        /// <summary>the default mandator of the configuration</summary>
+        public Mandator Default => BOMandator.DefaultMandator;
+
         /// <summary>name of the default mandator of the configuration</summary>
         public string DefaultMandator => ConfigAccessor.GetValue("DefaultMandator", "default");
 
@@ -89,6 +92,20 @@ namespace Veldabex.BizObjects
         public bool IgnoreLinkHost => CommonHelper.GetBool(GetSetting("IgnoreLinkHost"), false);
         public string LogoutRedirectLink => GetSetting("LogoutRedirectLink");
         public int PlattformManagerSecurityId => CommonHelper.GetInt(GetSetting("PlattformManagerSecurityId")) ?? 100;
+        /// <summary>question numbers kept free (setting ReservedRanges, "from-to;from-to")</summary>
+        public List<IntRange> ReservedRanges
+        {
+            get
+            {
+                List<IntRange> ranges = new List<IntRange>();
+                foreach (string range in (GetSetting("ReservedRanges") ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string[] bounds = range.Split('-');
+                    ranges.Add(new IntRange(bounds[0].Trim(), bounds[bounds.Length - 1].Trim()));
+                }
+                return ranges;
+            }
+        }
         public int PasswordMinimumLength => CommonHelper.GetInt(GetSetting("PasswordMinimumLength")) ?? 0;
         public string PasswordRequiredChars => GetSetting("PasswordRequiredChars") ?? "";
         public int PasswordExpiryDays => CommonHelper.GetInt(GetSetting("PasswordExpiryDays")) ?? 0;

@@ -11,7 +11,7 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
     /// The common properties of the items of the content management (tests, trainings, documents ...).
     /// </summary>
     [Serializable]
-    public abstract class ItemModel
+    public abstract class ItemModel : Veldabex.BizObjects.Authorization.IAuthorized
     {
         protected static readonly ILog log = LogManager.GetLogger(typeof(ItemModel));
 
@@ -42,6 +42,8 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
         public bool CanRescoreAfterExpiration { get; set; }
         public bool IsVisibleInEducationCard { get; set; }
         public Veldabex.BizObjects.Authorization.Authorization Authorization { get; set; } = Veldabex.BizObjects.Authorization.Authorization.DefaultAuthorization;
+        public virtual Right OrgUnitRightDefaultValue => Right.read;
+        public virtual Right GlobalRightDefaultValue => Right.none;
         public string CancellationPolicy { get; set; }
         public int? ContactId { get; set; }
         public ContactInformation ContactInformation { get; set; } = new ContactInformation();
@@ -109,6 +111,15 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
         public void ChangeDetected()
         {
             _changed = true;
+        }
+
+        /// <summary>prepares the item for its page, loading its data from the database</summary>
+        public void InitPageData(AppUser currentUser, bool loadFromDatabase)
+        {
+            if (loadFromDatabase)
+            {
+                LoadDataFromDatabase(currentUser);
+            }
         }
 
         protected virtual void LoadDataFromDatabase(AppUser currentUser)

@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 
+using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects.Tas.DataLayers

@@ -14,7 +14,7 @@ using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.DataAccess;
 using Category=Veldabex.BizObjects.Tas.Categories.QuestionCategory;
-using Mandator=Veldabex.BizObjects.Tas.Program.Mandator;
+using Mandator=Veldabex.BizObjects.Mandator;
 using QuestionCategoryType=Veldabex.BizObjects.Tas.Categories.QuestionCategoryTypes;
 
 namespace Veldabex.BizObjects.Tas.DataLayers
@@ -295,7 +295,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
             {
                 newQuestionNumber = DbAccess.Execute("sp_GetTasNextFreeQuestionNumber", parameters);
 
-                foreach (IntRange range in Veldabex.BizObjects.Tas.BOMandator.GetMandator(mandator_id).ReservedRanges)
+                foreach (IntRange range in BOMandator.GetMandator(mandator_id).ReservedRanges)
                 {
                     if (newQuestionNumber >= range.Left && newQuestionNumber <= range.Right)
                         newQuestionNumber = range.Right + 1;                    
