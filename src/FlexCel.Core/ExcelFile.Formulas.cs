@@ -192,6 +192,23 @@ namespace FlexCel.Core
 			return externSheets.Count - 1;
 		}
 
+		/// <summary>
+		/// The index of the sheet list for the sheet (1 based) of this workbook, adding it when it isn't there.
+		/// </summary>
+		internal int AddSheet(int sheet)
+		{
+			for (int i = 0; i < externSheets.Count; i++)
+			{
+				ExternSheet e = externSheets[i];
+				if (e.File == null && e.FirstSheet == sheet - 1 && e.LastSheet == sheet - 1) return i;
+			}
+			ExternSheet added = new ExternSheet();
+			added.FirstSheet = sheet - 1;
+			added.LastSheet = sheet - 1;
+			externSheets.Add(added);
+			return externSheets.Count - 1;
+		}
+
 		internal void GetXlsTokenReferenceParts(int externSheet, out int firstSheet, out int lastSheet, out bool isExternal, out string externalFile)
 		{
 			ExternSheet e = externSheets[externSheet];
@@ -208,6 +225,7 @@ namespace FlexCel.Core
 		internal ExcelFile GetExternalFile(string fileName) { return GetExternalWorkbook(fileName); }
 		internal ExcelFile GetLinkedFile(string fileName) { return GetExternalWorkbook(fileName); }
 		internal ExcelFile GetLinkedWorkbook(string fileName) { return GetExternalWorkbook(fileName); }
+		internal ExcelFile GetOrAddExternalWorkbook(string fileName) { return GetExternalWorkbook(fileName); }
 		#endregion
 
 		#region Names

@@ -105,7 +105,7 @@ namespace Support
 namespace Support
 {
 	/// <summary>
-	/// What a function argument must be converted to before the function is computed. Value is an index (CHOOSE), converted as Integer.
+	/// What a function argument must be converted to before the function is computed. Number and Value (ADDRESS, CHOOSE) are whole numbers too.
 	/// </summary>
 	internal enum ShapeKind
 	{

@@ -170,12 +170,6 @@ namespace Support
 			switch (kind)
 			{
 				case ShapeKind.Number:
-					{
-						if (value is TFlxFormulaErrorValue) return value;
-						double d;
-						if (!TryConvertToDouble(value, out d)) return TFlxFormulaErrorValue.ErrValue;
-						return d;
-					}
 				case ShapeKind.Integer:
 				case ShapeKind.Value:
 					{

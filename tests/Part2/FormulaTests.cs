@@ -47,6 +47,7 @@ public class FormulaTests
     [InlineData("=VLOOKUP(3,A1:B5,2,FALSE)", "odd")]
     [InlineData("=INDEX(B1:B5,MATCH(4,A1:A5,0))", "even")]
     [InlineData("=LOOKUP(4,A1:A5,B1:B5)", "even")]
+    [InlineData("=SUM(INDIRECT(ADDRESS(1,1)&\":A3\"))", 6.0)]
     [InlineData("=STDEV(A1:A5)+MEDIAN(A1:A5)", 4.58113883008419)]
     [InlineData("=NPV(0.1,100,100)", 173.553719008264)]
     [InlineData("=RATE(10,-100,800)", 0.0427749780351114)]
