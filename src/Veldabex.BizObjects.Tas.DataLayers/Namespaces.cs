@@ -37,3 +37,6 @@ namespace WELRODOR.BizComponents.Tas { }
 namespace RenleLix.BusinessObjects { }
 namespace Persistence.Contracts { }
 namespace Veldabex.BizObjects.Tas.Program { }
+namespace Veldabex.BizObjects.Tas.Orders { }
+namespace Veldabex.BizObjects.Tas.Trainings { }
+namespace WELRODOR.Data { }

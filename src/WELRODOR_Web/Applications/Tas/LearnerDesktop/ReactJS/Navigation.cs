@@ -36,7 +36,7 @@ namespace Veldabex.BizObjects.Tas.ReactRendering
         /// </summary>
         public string StartTestText(TestSessionContext context)
 	    {
-	       if (context.State.StateType == TestSessionState.EState.ReadyToStart)
+	       if (context.State.StateType == TestSessionState.EState.Preparing)
 	       {
                 switch (context.TestInfo.Mode)
                 {
