@@ -24,9 +24,21 @@ namespace FlexCel.Core
 		}
 
 		/// <summary>Column width units for one pixel.</summary>
-		public static float ColMult(ExcelFile Workbook)
+		public static float ColMult(IRowColSize Workbook)
 		{
 			return 256f / DigitWidth();
+		}
+
+		/// <summary>Row height units (1/20 pt) for one pixel at 100 dpi, the resolution FlexCel draws with.</summary>
+		public static float RowMultDisplay(IRowColSize Workbook)
+		{
+			return FlxConsts.RowMult * 72f / 100f;
+		}
+
+		/// <summary>Column width units for one pixel at 100 dpi.</summary>
+		public static float ColMultDisplay(IRowColSize Workbook)
+		{
+			return ColMult(Workbook) * 96f / 100f;
 		}
 	}
 }

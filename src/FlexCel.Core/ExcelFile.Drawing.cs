@@ -1,0 +1,17 @@
+namespace FlexCel.Core
+{
+	/// <summary>
+	/// The sizes anchors of images and comments are measured with.
+	/// </summary>
+	public abstract partial class ExcelFile : IRowColSize
+	{
+		int IRowColSize.DefaultRowHeight { get { return GetDefaultRowHeight(); } }
+		int IRowColSize.DefaultColWidth { get { return GetDefaultColWidth(); } }
+
+		/// <summary>Width of the columns of the active sheet that have none set, in 1/256 of the width of "0".</summary>
+		public abstract int GetDefaultColWidth();
+
+		/// <summary>True when the row of the active sheet has neither cells nor a height of its own.</summary>
+		public abstract bool IsEmptyRow(int row);
+	}
+}
