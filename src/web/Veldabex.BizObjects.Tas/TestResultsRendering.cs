@@ -842,7 +842,7 @@ namespace Veldabex.BizObjects.Tas
             {
                 if (trainingId != Guid.Empty)
                 {
-                    DataRow trainingRow = BOTraining.Select(user.MandantId, trainingId);
+                    var trainingRow = BOTraining.Select(user.MandantId, trainingId);
                     msg = msg.Replace("[seminar title]", System.Security.SecurityElement.Escape(trainingRow["title"].ToString()));
                     msg = msg.Replace("[seminar startDate]", Convert.ToDateTime(trainingRow["startDate"]).ToString("d", user.CultureInfo.DateTimeFormat));
                     msg = msg.Replace("[seminar endDate]", Convert.ToDateTime(trainingRow["endDate"]).ToString("d", user.CultureInfo.DateTimeFormat));
