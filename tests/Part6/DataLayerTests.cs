@@ -59,4 +59,17 @@ public class DataLayerTests
         disabled.UpdateQuestion(q, SerializeOptions.Default, true, false);
         Assert.Null(disabled.GetQuestion(q.Id, -1, SerializeOptions.Default));
     }
+
+    [Fact]
+    public void DataLayerDbServesACachedSessionWithoutTheDatabaseAndAsksTheDatabaseOtherwise()
+    {
+        TestSession ts = TestSession.New();
+        ts.Id = Guid.NewGuid();
+        ts.UserId = 4711;
+        DataLayerCache.Instance.UpdateTestSession(ts, SerializeOptions.NoQuestions);
+        DataLayerDb dl = new DataLayerDb();
+        Assert.Same(ts, dl.GetTestSession(ts.Id, SerializeOptions.NoQuestions));
+        Assert.ThrowsAny<Exception>(() => dl.GetTestSession(ts.Id, SerializeOptions.Default));
+        DataLayerCache.Instance.RemoveTestSession(ts.Id);
+    }
 }
