@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Data;
 
 using WELRODOR.Utils;
-using WELRODOR.Exceptions;
 
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;

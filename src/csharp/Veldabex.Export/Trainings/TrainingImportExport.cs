@@ -5,7 +5,6 @@ using System.Xml.Schema;
 using System.Data;
 
 using WELRODOR.Utils;
-using WELRODOR.Exceptions;
 
 using Veldabex.BizObjects;
 using Veldabex.Core.DTO;
