@@ -49,6 +49,8 @@ namespace Veldabex.BizObjects
             {
                 get { return _row[column]; }
             }
+
+            public static implicit operator DataRow(Record record) => record?._row;
         }
 
         /// <returns>the training of the mandator, null if there is none</returns>
@@ -120,6 +122,58 @@ namespace Veldabex.BizObjects
                 if (result != 0)
                 {
                     throw new DatabaseException("sp_GetTrainingsForTrainingTitle", result);
+                }
+                return ds.Tables[0];
+            }
+        }
+
+        /// <summary>the participants of the trainings (filtered by training, event, title, trainer, department and period; sp_GetTrainingActiveParticipants)</summary>
+        public static DataTable GetActiveParticipants(int userId, Guid? trainingId, Guid trainingEventId, Guid trainingTitleId, Guid trainerId, string department, DateTime? fromDate, DateTime? toDate,
+            string searchPattern, bool includeCancelled, int? targetGroupId, bool onlyActiveUsers, bool onlyParticipated)
+        {
+            var parameters = TrainingFilter(trainingId, trainingEventId, trainingTitleId, trainerId, department, fromDate, toDate);
+            parameters.Add(new SqlParameter("@user_id", userId));
+            parameters.Add(new SqlParameter("@searchPattern", SqlDbType.NVarChar) { Value = (object)searchPattern ?? DBNull.Value });
+            parameters.Add(new SqlParameter("@includeCancelled", includeCancelled));
+            parameters.Add(new SqlParameter("@targetGroup_id", SqlDbType.Int) { Value = (object)targetGroupId ?? DBNull.Value });
+            parameters.Add(new SqlParameter("@onlyActiveUsers", onlyActiveUsers));
+            parameters.Add(new SqlParameter("@onlyParticipated", onlyParticipated));
+            return SelectTable("sp_GetTrainingActiveParticipants", parameters);
+        }
+
+        /// <summary>the feedback test sessions of the trainings (test_id, user_id; sp_GetTrainingFeedbackSessions)</summary>
+        public static DataTable GetFeedbackSessions(Guid? trainingId, Guid trainingEventId, Guid trainingTitleId, Guid trainerId, string department, DateTime? fromDate, DateTime? toDate)
+        {
+            return SelectTable("sp_GetTrainingFeedbackSessions", TrainingFilter(trainingId, trainingEventId, trainingTitleId, trainerId, department, fromDate, toDate));
+        }
+
+        private static List<SqlParameter> TrainingFilter(Guid? trainingId, Guid trainingEventId, Guid trainingTitleId, Guid trainerId, string department, DateTime? fromDate, DateTime? toDate)
+        {
+            return new List<SqlParameter>
+            {
+                GuidParam("@training_id", trainingId ?? Guid.Empty),
+                GuidParam("@trainingEvent_id", trainingEventId),
+                GuidParam("@trainingTitle_id", trainingTitleId),
+                GuidParam("@trainer_id", trainerId),
+                new SqlParameter("@department", SqlDbType.NVarChar) { Value = string.IsNullOrEmpty(department) ? DBNull.Value : (object)department },
+                new SqlParameter("@fromDate", SqlDbType.DateTime) { Value = (object)fromDate ?? DBNull.Value },
+                new SqlParameter("@toDate", SqlDbType.DateTime) { Value = (object)toDate ?? DBNull.Value }
+            };
+        }
+
+        private static SqlParameter GuidParam(string name, Guid id)
+        {
+            return id == Guid.Empty ? new SqlParameter(name, SqlDbType.UniqueIdentifier) { Value = DBNull.Value } : new SqlParameter(name, id);
+        }
+
+        private static DataTable SelectTable(string storedProcedure, List<SqlParameter> parameters)
+        {
+            using (var dbAccess = new DbAccess())
+            {
+                int result = dbAccess.GetDataSetRows(out DataSet ds, storedProcedure, parameters);
+                if (result != 0)
+                {
+                    throw new DatabaseException(storedProcedure, result);
                 }
                 return ds.Tables[0];
             }

@@ -34,7 +34,42 @@ namespace Veldabex.BizObjects
             personal = 2
         }
 
+        /// <summary>order of the user lists (sp_GetUsers)</summary>
+        public enum SortSpec
+        {
+            CodeNameAsc = 0
+        }
+
         #region select
+
+        /// <returns>a page of the users of the mandator the current user may see, by name pattern and role; maxRecordsInDatabase gets their count</returns>
+        public static DataTable GetUsers(Guid mandatorId, AppUser currentUser, SortSpec sortOrder, int cursorPos, int recordsPerPage, string searchPattern,
+            string department, int? roleId, int? targetGroupId, ref int maxRecordsInDatabase, Guid? moduleId)
+        {
+            var maxRecordsInDatabaseParam = new SqlParameter("@maxRecordsInDatabase", maxRecordsInDatabase) { Direction = ParameterDirection.InputOutput };
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@mandator_id", mandatorId),
+                new SqlParameter("@current_user_id", currentUser.UserId),
+                new SqlParameter("@sortOrder", (int)sortOrder),
+                new SqlParameter("@cursorPos", cursorPos),
+                new SqlParameter("@recordsPerPage", recordsPerPage),
+                new SqlParameter("@searchPattern", searchPattern),
+                new SqlParameter("@department", SqlDbType.NVarChar) { Value = (object)department ?? DBNull.Value },
+                new SqlParameter("@role_id", SqlDbType.Int) { Value = (object)roleId ?? DBNull.Value },
+                new SqlParameter("@targetGroup_id", SqlDbType.Int) { Value = (object)targetGroupId ?? DBNull.Value },
+                new SqlParameter("@module_id", SqlDbType.UniqueIdentifier) { Value = (object)moduleId ?? DBNull.Value },
+                maxRecordsInDatabaseParam
+            };
+            using (var dbAccess = new DbAccess())
+            {
+                int retCode = dbAccess.GetDataSetRows(out DataSet ds, "sp_GetUsers", parameters);
+                if (retCode != 0)
+                    throw new DatabaseException("sp_GetUsers", retCode);
+                maxRecordsInDatabase = maxRecordsInDatabaseParam.Value.GetInt(0);
+                return ds.Tables[0];
+            }
+        }
 
         public static DataRow Select(string logonName, Guid mandatorId)
         {

@@ -9,7 +9,7 @@ namespace Veldabex.BizObjects.Linker
     public static class LinkBuilder
     {
         /// <returns>the URL with the parameter added to its query</returns>
-        public static string AddQueryParam(string url, string name, object value)
+        public static string AddQueryParam(this string url, string name, object value)
         {
             string parameter = HttpUtility.UrlEncode(name) + "=" + HttpUtility.UrlEncode(Convert.ToString(value));
             int fragment = url.IndexOf('#');

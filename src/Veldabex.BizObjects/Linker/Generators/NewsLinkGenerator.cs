@@ -1,11 +1,12 @@
 using System;
 using System.Runtime.InteropServices;
+using Veldabex.BizObjects.Linker.Domain.Interfaces;
 
 namespace Veldabex.BizObjects.Linker.Generators
 {
     /// <summary>the link to a news item: the start page of the platform (the mandator's link base, see BOLinks) with the news id</summary>
     [ComVisible(true)]
-    public class NewsLinkGenerator
+    public class NewsLinkGenerator : ILinkGenerator
     {
         private readonly LinkSpecification _specification;
         private readonly Mandator _mandator;

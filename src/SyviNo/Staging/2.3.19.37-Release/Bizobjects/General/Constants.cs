@@ -923,6 +923,7 @@ namespace Veldabex.BizObjects
         ActEditAdminTargetGroupAssignmentOptions = 320,
         ActActivateSelfRegistrationByUser = 321,
         ActSetEduOfferModuleAssignmentMode = 322,
+        BizLogicAction = 323,
     }
 
     [System.Runtime.InteropServices.ComVisible(true)]
