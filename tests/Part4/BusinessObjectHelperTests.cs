@@ -72,4 +72,14 @@ public class BusinessObjectHelperTests
         Assert.False(BOJobs.ViewComparer.Equals(job, later));
         Assert.False(BOJobs.ViewComparer.Equals(job, null));
     }
+
+    [Fact]
+    public void QualificationsAreGreenWhenReachedYellowWhileTheirPeriodRunsRedAfterIt()
+    {
+        DateTime twoYearsAgo = DateTime.Today.AddYears(-2);
+        Assert.Equal(1, BOQualifications.CalculateUserQualificationStatus(twoYearsAgo, 1, 900, 900, null));
+        Assert.Equal(2, BOQualifications.CalculateUserQualificationStatus(twoYearsAgo, 3, 100, 900, null));
+        Assert.Equal(3, BOQualifications.CalculateUserQualificationStatus(twoYearsAgo, 2, 100, 900, null));
+        Assert.Equal(0, BOQualifications.CalculateUserQualificationStatus(DateTime.Today.AddDays(1), 1, 0, 900, null));
+    }
 }

@@ -37,6 +37,7 @@ public class MandatorSettingsTests
             "<add key='Jobs.Deletion.Logs.All.TimeFrame' value='24'/><add key='Jobs.Deletion.Logs.Login.TimeFrame' value='6'/>" +
             "<add key='AdminTool.DefaultValues.ItemAuthorization.Global.Test' value='read'/>" +
             "<add key='General.AuthPageLanguageId' value='1033'/>" +
+            "<add key='Features.Trainings.MailSettings.ParticipantListExportFormat' value='EXCEL_PDF'/>" +
             "<add key='AdminTool.DefaultValues.MailTemplates.MailHeaderSensitivity' value='Private'/>" +
             "<add key='LearnerDesktop.UI.LearnerProfile.Tabs.MySettings.Visible' value='false'/>", "");
         VeldabexSettings settings = mandator.VeldabexSettings;
@@ -48,6 +49,7 @@ public class MandatorSettingsTests
         Assert.Equal(Right.write, settings.AdminTool.DefaultValues.ItemAuthorization.GetOrgUnitValue(ItemType.Forum));
         Assert.Equal(2, settings.AdminTool.DefaultValues.RatingReminderWeeks);
         Assert.Equal(1033, settings.General.AuthPageLanguageId);
+        Assert.Equal(ExportFormat.EXCEL_PDF, settings.Features.Trainings.MailSettings.GetParticipantListExportFormat());
         Assert.True(settings.General.ClientRequirements.DoRedirectToSupportedBrowser);
         Assert.Equal(MessageHeader.MessageSensitivityLevel.Private, settings.AdminTool.DefaultValues.MailTemplates.GetMailHeaderSensitivity());
         Assert.False(settings.LearnerProfile.ItemTypeTabs(LearnerProfileSettings.Tabs.MySettings).Visible);

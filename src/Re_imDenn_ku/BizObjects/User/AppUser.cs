@@ -227,7 +227,7 @@ namespace Veldabex.BizObjects
         }
 
         public static Guid LogAction(Guid mandatorId, int userId, EnumAction action, string description, int executionTimeMs,
-            Guid? effectedObjectId)
+            Guid? effectedObjectId = null)
         {
             return LogAction(mandatorId, userId, action, description, executionTimeMs, effectedObjectId, null, null, null);
         }
