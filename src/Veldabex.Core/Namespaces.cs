@@ -41,3 +41,13 @@ namespace Veldabex.DataAccess.StoredProcedures.SourceData { }
 namespace WELRODOR.Utils.ServiceReference { }
 namespace Veldabex.BizObjects.RetryPolicy { }
 namespace WELRODOR.Reports.Materialize.ValueObjects { }
+namespace Veldabex.Core.Lti { }
+namespace Veldabex.Core.MessageBus { }
+namespace Veldabex.MessageBus.EventData.Tas { }
+namespace WELRODOR.Utils.CsvDao { }
+namespace BizObjects.ConvenienceLibrary.Core { }
+namespace Veldabex.Core.Properties { }
+namespace Veldabex.BizObjects.DataObjects { }
+namespace WELRODOR.Utils.DataObjects { }
+namespace Veldabex.Core.LanguageResource { }
+namespace Veldabex.BizObjects.BOLearning { }
