@@ -128,7 +128,11 @@ namespace FlexCel.XlsAdapter
 
 		public override void Open(Stream aStream)
 		{
-			ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+			long start = aStream.Position;
+			bool isZip = aStream.ReadByte() == 'P' && aStream.ReadByte() == 'K';
+			aStream.Position = start;
+			if (!isZip) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+			OpenXlsx(aStream);
 		}
 
 		public override void Save(string fileName)
@@ -142,7 +146,8 @@ namespace FlexCel.XlsAdapter
 
 		public override void Save(Stream aStream, TFileFormats fileFormat)
 		{
-			ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+			if (fileFormat != TFileFormats.Xlsx) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+			SaveXlsx(aStream);
 		}
 
 		public override string ActiveFileName

@@ -120,7 +120,7 @@ namespace Support
 		private void AddRelations(string filePath, RelationshipList relations)
 		{
 			if (relations.Count == 0) return;
-			Stream s = zipFile.Add(PackageUris.GetRoot(filePath));
+			Stream s = zipFile.Add(PackageUris.GetZipPath(PackageUris.GetRoot(filePath)));
 			AddRelations(s, relations);
 		}
 

@@ -1,0 +1,522 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Xml;
+using FlexCel.Core;
+using Support;
+
+namespace FlexCel.XlsAdapter
+{
+	/// <summary>
+	/// Reads and writes the workbook as xlsx, through the OPC package reader and writer (Support.PackageReader/PackageWriter).
+	/// </summary>
+	public partial class XlsFile
+	{
+		private const string MainNs = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+		private const string RelNs = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+		private const string RelWorksheet = RelNs + "/worksheet";
+		private const string RelStyles = RelNs + "/styles";
+		private const string RelSharedStrings = RelNs + "/sharedStrings";
+		private const string MimeMain = "application/vnd.openxmlformats-officedocument.spreadsheetml.";
+
+		/// <summary>The number formats Excel knows by id without writing them.</summary>
+		private static readonly string[] BuiltInNumFmts = {
+			"", "0", "0.00", "#,##0", "#,##0.00", null, null, null, null, "0%", "0.00%", "0.00E+00", "# ?/?", "# ??/??",
+			"m/d/yyyy", "d-mmm-yy", "d-mmm", "mmm-yy", "h:mm AM/PM", "h:mm:ss AM/PM", "h:mm", "h:mm:ss", "m/d/yyyy h:mm",
+			null, null, null, null, null, null, null, null, null, null, null, null, null, null,
+			"#,##0 ;(#,##0)", "#,##0 ;[Red](#,##0)", "#,##0.00;(#,##0.00)", "#,##0.00;[Red](#,##0.00)", null, null, null, null,
+			"mm:ss", "[h]:mm:ss", "mmss.0", "##0.0E+0", "@" };
+
+		private static XmlWriter CreateXml(PackageWriter pw, string part, string mime)
+		{
+			XmlWriterSettings settings = new XmlWriterSettings();
+			settings.CloseOutput = false;
+			settings.Encoding = new UTF8Encoding(false);
+			XmlWriter Result = XmlWriter.Create(pw.CreatePart(part, MimeMain + mime).GetStream(), settings);
+			Result.WriteStartDocument(true);
+			return Result;
+		}
+
+		private void SaveXlsx(Stream aStream)
+		{
+			using (PackageWriter pw = new PackageWriter(aStream))
+			{
+				pw.AddRelationship("/", "xl/workbook.xml", SheetVisibility.Internal, RelNs + "/officeDocument", "rId1");
+				using (XmlWriter xw = CreateXml(pw, "/xl/workbook.xml", "sheet.main+xml"))
+				{
+					xw.WriteStartElement("workbook", MainNs);
+					xw.WriteAttributeString("xmlns", "r", null, RelNs);
+					if (FDates1904)
+					{
+						xw.WriteStartElement("workbookPr");
+						xw.WriteAttributeString("date1904", "1");
+						xw.WriteEndElement();
+					}
+					xw.WriteStartElement("sheets");
+					for (int i = 0; i < FSheets.Count; i++)
+					{
+						xw.WriteStartElement("sheet");
+						xw.WriteAttributeString("name", FSheets[i].Name);
+						xw.WriteAttributeString("sheetId", Str(i + 1));
+						xw.WriteAttributeString("id", RelNs, "rId" + Str(i + 1));
+						xw.WriteEndElement();
+					}
+					xw.WriteEndDocument();
+				}
+				for (int i = 0; i < FSheets.Count; i++)
+				{
+					string part = "/xl/worksheets/sheet" + Str(i + 1) + ".xml";
+					pw.AddRelationship("/xl/workbook.xml", "worksheets/sheet" + Str(i + 1) + ".xml", SheetVisibility.Internal, RelWorksheet, "rId" + Str(i + 1));
+					using (XmlWriter xw = CreateXml(pw, part, "worksheet+xml")) WriteSheetXml(xw, FSheets[i]);
+				}
+				pw.AddRelationship("/xl/workbook.xml", "styles.xml", SheetVisibility.Internal, RelStyles, "rId" + Str(FSheets.Count + 1));
+				using (XmlWriter xw = CreateXml(pw, "/xl/styles.xml", "styles+xml")) WriteStylesXml(xw);
+			}
+		}
+
+		private static string Str(int i)
+		{
+			return i.ToString(CultureInfo.InvariantCulture);
+		}
+
+		private void WriteSheetXml(XmlWriter xw, TSheet sheet)
+		{
+			xw.WriteStartElement("worksheet", MainNs);
+			if (sheet.ColWidths.Count > 0)
+			{
+				xw.WriteStartElement("cols");
+				foreach (int col in new SortedSet<int>(sheet.ColWidths.Keys))
+				{
+					xw.WriteStartElement("col");
+					xw.WriteAttributeString("min", Str(col));
+					xw.WriteAttributeString("max", Str(col));
+					xw.WriteAttributeString("width", (sheet.ColWidths[col] / 256.0).ToString(CultureInfo.InvariantCulture));
+					if (sheet.ColWidths[col] == 0) xw.WriteAttributeString("hidden", "1");
+					xw.WriteAttributeString("customWidth", "1");
+					xw.WriteEndElement();
+				}
+				xw.WriteEndElement();
+			}
+			xw.WriteStartElement("sheetData");
+			SortedSet<int> rows = new SortedSet<int>(sheet.Rows.Keys);
+			rows.UnionWith(sheet.RowHeights.Keys);
+			foreach (int row in rows)
+			{
+				xw.WriteStartElement("row");
+				xw.WriteAttributeString("r", Str(row));
+				int h;
+				if (sheet.RowHeights.TryGetValue(row, out h))
+				{
+					xw.WriteAttributeString("ht", (h / 20.0).ToString(CultureInfo.InvariantCulture));
+					if (h == 0) xw.WriteAttributeString("hidden", "1");
+					xw.WriteAttributeString("customHeight", "1");
+				}
+				SortedDictionary<int, TCell> cells;
+				if (sheet.Rows.TryGetValue(row, out cells))
+					foreach (KeyValuePair<int, TCell> c in cells) WriteCellXml(xw, row, c.Key, c.Value);
+				xw.WriteEndElement();
+			}
+			xw.WriteEndElement();
+			if (sheet.MergedCells.Count > 0)
+			{
+				xw.WriteStartElement("mergeCells");
+				foreach (TXlsCellRange m in sheet.MergedCells)
+				{
+					xw.WriteStartElement("mergeCell");
+					xw.WriteAttributeString("ref", CellRef(m.Top, m.Left) + ":" + CellRef(m.Bottom, m.Right));
+					xw.WriteEndElement();
+				}
+				xw.WriteEndElement();
+			}
+			xw.WriteEndDocument();
+		}
+
+		private static string CellRef(int row, int col)
+		{
+			string letters = string.Empty;
+			for (int c = col; c > 0; c = (c - 1) / 26) letters = (char)('A' + (c - 1) % 26) + letters;
+			return letters + Str(row);
+		}
+
+		private void WriteCellXml(XmlWriter xw, int row, int col, TCell cell)
+		{
+			xw.WriteStartElement("c");
+			xw.WriteAttributeString("r", CellRef(row, col));
+			if (cell.XF > 0) xw.WriteAttributeString("s", Str(cell.XF));
+			object v = cell.Value;
+			if (v is DateTime) v = ((DateTime)v).ToOADate() - (FDates1904 ? 1462 : 0);
+			if (v is string)
+			{
+				xw.WriteAttributeString("t", "inlineStr");
+				xw.WriteStartElement("is");
+				xw.WriteStartElement("t");
+				xw.WriteAttributeString("xml", "space", null, "preserve");
+				xw.WriteString((string)v);
+				xw.WriteEndElement();
+				xw.WriteEndElement();
+			}
+			else if (v is bool)
+			{
+				xw.WriteAttributeString("t", "b");
+				xw.WriteElementString("v", (bool)v ? "1" : "0");
+			}
+			else if (v is TFlxFormulaErrorValue)
+			{
+				xw.WriteAttributeString("t", "e");
+				xw.WriteElementString("v", TFormulaMessages.ErrString((TFlxFormulaErrorValue)v));
+			}
+			else if (v != null)
+			{
+				xw.WriteElementString("v", Convert.ToDouble(v, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture));
+			}
+			xw.WriteEndElement();
+		}
+
+		private void WriteStylesXml(XmlWriter xw)
+		{
+			List<string> customFormats = new List<string>();
+			List<TFlxFont> fonts = new List<TFlxFont>();
+			int[] numFmtIds = new int[FFormats.Count];
+			int[] fontIds = new int[FFormats.Count];
+			for (int i = 0; i < FFormats.Count; i++)
+			{
+				string fmt = FFormats[i].Format ?? string.Empty;
+				numFmtIds[i] = Array.IndexOf(BuiltInNumFmts, fmt);
+				if (numFmtIds[i] < 0)
+				{
+					if (!customFormats.Contains(fmt)) customFormats.Add(fmt);
+					numFmtIds[i] = 164 + customFormats.IndexOf(fmt);
+				}
+				fontIds[i] = fonts.FindIndex(f => f.Equals(FFormats[i].Font));
+				if (fontIds[i] < 0)
+				{
+					fonts.Add(FFormats[i].Font);
+					fontIds[i] = fonts.Count - 1;
+				}
+			}
+
+			xw.WriteStartElement("styleSheet", MainNs);
+			if (customFormats.Count > 0)
+			{
+				xw.WriteStartElement("numFmts");
+				xw.WriteAttributeString("count", Str(customFormats.Count));
+				for (int i = 0; i < customFormats.Count; i++)
+				{
+					xw.WriteStartElement("numFmt");
+					xw.WriteAttributeString("numFmtId", Str(164 + i));
+					xw.WriteAttributeString("formatCode", customFormats[i]);
+					xw.WriteEndElement();
+				}
+				xw.WriteEndElement();
+			}
+			xw.WriteStartElement("fonts");
+			xw.WriteAttributeString("count", Str(fonts.Count));
+			foreach (TFlxFont f in fonts) WriteFontXml(xw, f);
+			xw.WriteEndElement();
+			xw.WriteRaw("<fills count=\"2\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill></fills>"
+				+ "<borders count=\"1\"><border><left/><right/><top/><bottom/><diagonal/></border></borders>"
+				+ "<cellStyleXfs count=\"1\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/></cellStyleXfs>");
+			xw.WriteStartElement("cellXfs");
+			xw.WriteAttributeString("count", Str(FFormats.Count));
+			for (int i = 0; i < FFormats.Count; i++)
+			{
+				TFlxFormat fmt = FFormats[i];
+				xw.WriteStartElement("xf");
+				xw.WriteAttributeString("numFmtId", Str(numFmtIds[i]));
+				xw.WriteAttributeString("fontId", Str(fontIds[i]));
+				xw.WriteAttributeString("fillId", "0");
+				xw.WriteAttributeString("borderId", "0");
+				xw.WriteAttributeString("xfId", "0");
+				if (numFmtIds[i] > 0) xw.WriteAttributeString("applyNumberFormat", "1");
+				if (fontIds[i] > 0) xw.WriteAttributeString("applyFont", "1");
+				if (fmt.HAlignment != THFlxAlignment.general || fmt.VAlignment != TVFlxAlignment.bottom || fmt.WrapText)
+				{
+					xw.WriteAttributeString("applyAlignment", "1");
+					xw.WriteStartElement("alignment");
+					if (fmt.HAlignment != THFlxAlignment.general) xw.WriteAttributeString("horizontal", XmlName(fmt.HAlignment.ToString()));
+					if (fmt.VAlignment != TVFlxAlignment.bottom) xw.WriteAttributeString("vertical", XmlName(fmt.VAlignment.ToString()));
+					if (fmt.WrapText) xw.WriteAttributeString("wrapText", "1");
+					xw.WriteEndElement();
+				}
+				xw.WriteEndElement();
+			}
+			xw.WriteEndElement();
+			xw.WriteRaw("<cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles>");
+			xw.WriteEndDocument();
+		}
+
+		/// <summary>"center_across_selection" -> "centerContinuous" and the like: the xlsx names of the alignment enums.</summary>
+		private static string XmlName(string enumName)
+		{
+			if (enumName == "center_across_selection") return "centerContinuous";
+			return enumName;
+		}
+
+		private static void WriteFontXml(XmlWriter xw, TFlxFont f)
+		{
+			xw.WriteStartElement("font");
+			if ((f.Style & TFlxFontStyles.Bold) != 0) xw.WriteElementString("b", null);
+			if ((f.Style & TFlxFontStyles.Italic) != 0) xw.WriteElementString("i", null);
+			if ((f.Style & TFlxFontStyles.StrikeOut) != 0) xw.WriteElementString("strike", null);
+			if (f.Underline != TFlxUnderline.None)
+			{
+				xw.WriteStartElement("u");
+				if (f.Underline == TFlxUnderline.Double) xw.WriteAttributeString("val", "double");
+				xw.WriteEndElement();
+			}
+			xw.WriteStartElement("sz");
+			xw.WriteAttributeString("val", (f.Size20 / 20.0).ToString(CultureInfo.InvariantCulture));
+			xw.WriteEndElement();
+			if (f.Color.ColorType == TColorType.RGB)
+			{
+				xw.WriteStartElement("color");
+				xw.WriteAttributeString("rgb", "FF" + (f.Color.RGB & 0xFFFFFF).ToString("X6", CultureInfo.InvariantCulture));
+				xw.WriteEndElement();
+			}
+			else if (f.Color.ColorType == TColorType.Theme)
+			{
+				xw.WriteStartElement("color");
+				xw.WriteAttributeString("theme", Str((int)f.Color.Theme));
+				xw.WriteEndElement();
+			}
+			xw.WriteStartElement("name");
+			xw.WriteAttributeString("val", f.Name);
+			xw.WriteEndElement();
+			xw.WriteEndElement();
+		}
+
+		#region Read
+		private static XmlReader OpenXml(PackageReader pr, string part)
+		{
+			XmlReaderSettings settings = new XmlReaderSettings();
+			settings.IgnoreWhitespace = true;
+			settings.DtdProcessing = DtdProcessing.Prohibit;
+			return XmlReader.Create(pr.GetPart(part).GetStream(), settings);
+		}
+
+		private void OpenXlsx(Stream aStream)
+		{
+			using (PackageReader pr = new PackageReader(aStream))
+			{
+				string wbPart = pr.GetRootTargetOfType(RelNs + "/officeDocument");
+				if (wbPart == null) FlxMessages.ThrowException(FlxErr.ErrInvalidXlsxFile);
+				List<string> sst = new List<string>();
+				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelSharedStrings))
+					using (XmlReader xr = OpenXml(pr, PackageUris.Combine(wbPart, r.FontName))) ReadSharedStrings(xr, sst);
+				NewFile(0);
+				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelStyles))
+					using (XmlReader xr = OpenXml(pr, PackageUris.Combine(wbPart, r.FontName))) ReadStyles(xr);
+
+				using (XmlReader xr = OpenXml(pr, wbPart))
+				{
+					while (xr.Read())
+					{
+						if (xr.NodeType != XmlNodeType.Element) continue;
+						if (xr.LocalName == "workbookPr") FDates1904 = XmlBool(xr.GetAttribute("date1904"));
+						if (xr.LocalName != "sheet") continue;
+						TSheet sheet = NewSheet(FSheets.Count + 1);
+						sheet.Name = xr.GetAttribute("name");
+						FSheets.Add(sheet);
+						string target = pr.GetRelationship(wbPart, xr.GetAttribute("id", RelNs)).FontName;
+						using (XmlReader sr = OpenXml(pr, PackageUris.Combine(wbPart, target))) ReadSheetXml(sr, sheet, sst);
+					}
+				}
+				FActiveSheet = FSheets.Count > 0 ? 1 : 0;
+			}
+		}
+
+		private static bool XmlBool(string v)
+		{
+			return v == "1" || v == "true";
+		}
+
+		private static double XmlDouble(string v)
+		{
+			return Convert.ToDouble(v, CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>The text of the t elements inside the current element (a si, or an is), rich text runs joined.</summary>
+		private static string ReadText(XmlReader xr)
+		{
+			StringBuilder Result = new StringBuilder();
+			if (xr.IsEmptyElement) return string.Empty;
+			int depth = xr.Depth;
+			xr.Read();
+			while (xr.Depth > depth)
+			{
+				if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "t") Result.Append(xr.ReadElementContentAsString());
+				else if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "rPh") xr.Skip();
+				else xr.Read();
+			}
+			return Result.ToString();
+		}
+
+		private static void ReadSharedStrings(XmlReader xr, List<string> sst)
+		{
+			while (xr.Read())
+				if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "si") sst.Add(ReadText(xr));
+		}
+
+		private void ReadStyles(XmlReader xr)
+		{
+			Dictionary<int, string> numFmts = new Dictionary<int, string>();
+			List<TFlxFont> fonts = new List<TFlxFont>();
+			List<TFlxFormat> formats = new List<TFlxFormat>();
+			string section = null;
+			TFlxFormat xf = null;
+			while (xr.Read())
+			{
+				if (xr.NodeType != XmlNodeType.Element) continue;
+				switch (xr.LocalName)
+				{
+					case "fonts": case "cellXfs": case "cellStyleXfs": case "dxfs":
+						section = xr.LocalName;
+						break;
+					case "numFmt":
+						numFmts[Convert.ToInt32(xr.GetAttribute("numFmtId"), CultureInfo.InvariantCulture)] = xr.GetAttribute("formatCode");
+						break;
+					case "font":
+						if (section == "fonts") fonts.Add(ReadFontXml(xr));
+						break;
+					case "xf":
+						if (section != "cellXfs") break;
+						xf = TFlxFormat.CreateStandard2007();
+						int numFmtId = Convert.ToInt32(xr.GetAttribute("numFmtId") ?? "0", CultureInfo.InvariantCulture);
+						string fmt;
+						if (numFmts.TryGetValue(numFmtId, out fmt)) xf.Format = fmt;
+						else if (numFmtId < BuiltInNumFmts.Length && BuiltInNumFmts[numFmtId] != null) xf.Format = BuiltInNumFmts[numFmtId];
+						int fontId = Convert.ToInt32(xr.GetAttribute("fontId") ?? "0", CultureInfo.InvariantCulture);
+						if (fontId < fonts.Count) xf.Font = (TFlxFont)fonts[fontId].Clone();
+						formats.Add(xf);
+						break;
+					case "alignment":
+						if (section != "cellXfs" || xf == null) break;
+						string h = xr.GetAttribute("horizontal");
+						if (h != null) xf.HAlignment = h == "centerContinuous" ? THFlxAlignment.center_across_selection : (THFlxAlignment)Enum.Parse(typeof(THFlxAlignment), h);
+						string v = xr.GetAttribute("vertical");
+						if (v != null) xf.VAlignment = (TVFlxAlignment)Enum.Parse(typeof(TVFlxAlignment), v);
+						xf.WrapText = XmlBool(xr.GetAttribute("wrapText"));
+						break;
+				}
+			}
+			if (formats.Count == 0) return;
+			FFormats = formats;
+			FFonts.Clear();
+			foreach (TFlxFormat f in formats) AddFont(f.Font);
+		}
+
+		private static TFlxFont ReadFontXml(XmlReader xr)
+		{
+			TFlxFont Result = (TFlxFont)TFlxFormat.CreateStandard2007().Font.Clone();
+			Result.Color = TExcelColor.Automatic;
+			if (xr.IsEmptyElement) return Result;
+			int depth = xr.Depth;
+			while (xr.Read() && xr.Depth > depth)
+			{
+				if (xr.NodeType != XmlNodeType.Element) continue;
+				string val = xr.GetAttribute("val");
+				switch (xr.LocalName)
+				{
+					case "b": if (val == null || XmlBool(val)) Result.Style |= TFlxFontStyles.Bold; break;
+					case "i": if (val == null || XmlBool(val)) Result.Style |= TFlxFontStyles.Italic; break;
+					case "strike": if (val == null || XmlBool(val)) Result.Style |= TFlxFontStyles.StrikeOut; break;
+					case "u": Result.Underline = val == "double" ? TFlxUnderline.Double : val == "none" ? TFlxUnderline.None : TFlxUnderline.Single; break;
+					case "sz": Result.Size20 = (int)Math.Round(XmlDouble(val) * 20); break;
+					case "name": Result.Name = val; break;
+					case "color":
+						string rgb = xr.GetAttribute("rgb");
+						string theme = xr.GetAttribute("theme");
+						if (rgb != null) Result.Color = TExcelColor.FromArgb(0xFF, Convert.ToInt32(rgb.Substring(rgb.Length - 6, 2), 16), Convert.ToInt32(rgb.Substring(rgb.Length - 4, 2), 16), Convert.ToInt32(rgb.Substring(rgb.Length - 2, 2), 16));
+						else if (theme != null) Result.Color = TExcelColor.FromTheme((TThemeColor)Convert.ToInt32(theme, CultureInfo.InvariantCulture));
+						break;
+				}
+			}
+			return Result;
+		}
+
+		private void ReadSheetXml(XmlReader xr, TSheet sheet, List<string> sst)
+		{
+			int row = 0, col = 0;
+			while (xr.Read())
+			{
+				if (xr.NodeType != XmlNodeType.Element) continue;
+				switch (xr.LocalName)
+				{
+					case "col":
+						string width = xr.GetAttribute("width");
+						if (width == null || !XmlBool(xr.GetAttribute("customWidth")) && !XmlBool(xr.GetAttribute("hidden"))) break;
+						int w = XmlBool(xr.GetAttribute("hidden")) ? 0 : (int)Math.Round(XmlDouble(width) * 256);
+						int max = Convert.ToInt32(xr.GetAttribute("max"), CultureInfo.InvariantCulture);
+						for (int c = Convert.ToInt32(xr.GetAttribute("min"), CultureInfo.InvariantCulture); c <= Math.Min(max, FlxConsts.Max_Columns + 1); c++) sheet.ColWidths[c] = w;
+						break;
+					case "row":
+						string r = xr.GetAttribute("r");
+						row = r == null ? row + 1 : Convert.ToInt32(r, CultureInfo.InvariantCulture);
+						col = 0;
+						if (XmlBool(xr.GetAttribute("hidden"))) sheet.RowHeights[row] = 0;
+						else if (XmlBool(xr.GetAttribute("customHeight")) && xr.GetAttribute("ht") != null) sheet.RowHeights[row] = (int)Math.Round(XmlDouble(xr.GetAttribute("ht")) * 20);
+						break;
+					case "c":
+						string cr = xr.GetAttribute("r");
+						int cellRow = row;
+						if (cr != null) ParseCellRef(cr, out cellRow, out col);
+						else col++;
+						ReadCellXml(xr, FSheets.IndexOf(sheet) + 1, cellRow, col, sst);
+						break;
+					case "mergeCell":
+						string[] refs = xr.GetAttribute("ref").Split(':');
+						int r1, c1, r2, c2;
+						ParseCellRef(refs[0], out r1, out c1);
+						ParseCellRef(refs[refs.Length - 1], out r2, out c2);
+						sheet.MergedCells.Add(new TXlsCellRange(r1, c1, r2, c2));
+						break;
+				}
+			}
+		}
+
+		private static void ParseCellRef(string cellRef, out int row, out int col)
+		{
+			col = 0;
+			int i = 0;
+			for (; i < cellRef.Length && char.IsLetter(cellRef[i]); i++) col = col * 26 + char.ToUpperInvariant(cellRef[i]) - 'A' + 1;
+			row = Convert.ToInt32(cellRef.Substring(i), CultureInfo.InvariantCulture);
+		}
+
+		private void ReadCellXml(XmlReader xr, int sheet, int row, int col, List<string> sst)
+		{
+			string t = xr.GetAttribute("t");
+			int XF = Convert.ToInt32(xr.GetAttribute("s") ?? "0", CultureInfo.InvariantCulture);
+			string v = null, inline = null;
+			if (!xr.IsEmptyElement)
+			{
+				int depth = xr.Depth;
+				xr.Read();
+				while (xr.Depth > depth)
+				{
+					if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "v") v = xr.ReadElementContentAsString();
+					else if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "f") xr.Skip();
+					else
+					{
+						if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "is") inline = ReadText(xr);
+						xr.Read();
+					}
+				}
+			}
+			object value = null;
+			switch (t)
+			{
+				case "s": value = sst[Convert.ToInt32(v, CultureInfo.InvariantCulture)]; break;
+				case "inlineStr": value = inline ?? string.Empty; break;
+				case "str": value = v ?? string.Empty; break;
+				case "b": value = XmlBool(v); break;
+				case "e": value = TFormulaMessages.StringToErrorValue(v, true); break;
+				case "d": value = DateTime.Parse(v, CultureInfo.InvariantCulture); break;
+				default: if (!string.IsNullOrEmpty(v)) value = XmlDouble(v); break;
+			}
+			SetCellValue(sheet, row, col, value, XF);
+		}
+		#endregion
+	}
+}

@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using FlexCel.Core;
+using FlexCel.XlsAdapter;
+using Xunit;
+
+namespace Program.Tests.Part1;
+
+public class XlsxFileTests
+{
+    [Fact]
+    public void SavedXlsxReadsBackValuesFormatsMergedCellsAndWidths()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(2);
+        xls.ActiveSheet = 2;
+        xls.SheetName = "Data & more";
+        TFlxFormat fmt = xls.GetDefaultFormat;
+        fmt.Format = "0.000";
+        fmt.Font.Style = TFlxFontStyles.Bold;
+        fmt.HAlignment = THFlxAlignment.center;
+        int XF = xls.AddFormat(fmt);
+        xls.SetCellValue(1, 1, "<Name>");
+        xls.SetCellValue(2, 1, 42.5, XF);
+        xls.SetCellValue(3, 2, true);
+        xls.SetCellValue(4, 28, new DateTime(2020, 2, 29));
+        xls.MergeCells(1, 1, 1, 3);
+        xls.SetColWidth(2, 5000);
+        xls.SetRowHeight(3, 600);
+
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        try
+        {
+            xls.Save(file);
+            XlsFile back = new XlsFile(file);
+            Assert.Equal(2, back.SheetCount);
+            Assert.Equal("Sheet1", back.GetSheetName(1));
+            back.ActiveSheet = 2;
+            Assert.Equal("Data & more", back.SheetName);
+            Assert.Equal("<Name>", back.GetCellValue(1, 1));
+            Assert.Equal(42.5, back.GetCellValue(2, 1));
+            TFlxFormat f = back.GetFormat(back.GetCellFormat(2, 1));
+            Assert.Equal("0.000", f.Format);
+            Assert.Equal(TFlxFontStyles.Bold, f.Font.Style);
+            Assert.Equal(THFlxAlignment.center, f.HAlignment);
+            Assert.Equal(true, back.GetCellValue(3, 2));
+            Assert.Equal(new DateTime(2020, 2, 29).ToOADate(), back.GetCellValue(4, 28));
+            Assert.Equal(new TXlsCellRange(1, 1, 1, 3), back.CellMergedBounds(1, 3));
+            Assert.Equal(5000, back.GetColWidth(2));
+            Assert.Equal(600, back.GetRowHeight(3));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    /// <summary>The layout Excel writes: shared strings (one with rich text runs), styles with built-in and custom number formats, a formula with its cached result, an error.</summary>
+    [Fact]
+    public void OpensAnXlsxInExcelsLayout()
+    {
+        const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        const string rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        MemoryStream ms = new MemoryStream();
+        using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        {
+            void Add(string name, string xml)
+            {
+                using (StreamWriter w = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false))) w.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>\r\n" + xml);
+            }
+            Add("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/></Types>");
+            Add("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + rel + "/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>");
+            Add("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId3\" Type=\"" + rel + "/styles\" Target=\"styles.xml\"/><Relationship Id=\"rId4\" Type=\"" + rel + "/sharedStrings\" Target=\"sharedStrings.xml\"/><Relationship Id=\"rId2\" Type=\"" + rel + "/worksheet\" Target=\"worksheets/sheet2.xml\"/><Relationship Id=\"rId1\" Type=\"" + rel + "/worksheet\" Target=\"/xl/worksheets/sheet1.xml\"/></Relationships>");
+            Add("xl/workbook.xml", "<workbook xmlns=\"" + main + "\" xmlns:r=\"" + rel + "\"><workbookPr defaultThemeVersion=\"124226\"/><bookViews><workbookView xWindow=\"0\"/></bookViews><sheets><sheet name=\"Totals\" sheetId=\"5\" r:id=\"rId2\"/><sheet name=\"Raw\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
+            Add("xl/sharedStrings.xml", "<sst xmlns=\"" + main + "\" count=\"2\" uniqueCount=\"2\"><si><t>Total</t></si><si><r><rPr><b/></rPr><t xml:space=\"preserve\">Big </t></r><r><t>Sum</t></r><rPh sb=\"0\" eb=\"1\"><t>x</t></rPh></si></sst>");
+            Add("xl/styles.xml", "<styleSheet xmlns=\"" + main + "\"><numFmts count=\"1\"><numFmt numFmtId=\"165\" formatCode=\"#,##0.0 &quot;kg&quot;\"/></numFmts><fonts count=\"2\"><font><sz val=\"11\"/><color theme=\"1\"/><name val=\"Calibri\"/></font><font><i/><sz val=\"14\"/><color rgb=\"FFFF0000\"/><name val=\"Arial\"/></font></fonts><cellXfs count=\"3\"><xf numFmtId=\"0\" fontId=\"0\"/><xf numFmtId=\"14\" fontId=\"0\" applyNumberFormat=\"1\"/><xf numFmtId=\"165\" fontId=\"1\"><alignment horizontal=\"right\" wrapText=\"1\"/></xf></cellXfs></styleSheet>");
+            Add("xl/worksheets/sheet2.xml", "<worksheet xmlns=\"" + main + "\"><dimension ref=\"A1:C3\"/><sheetViews><sheetView workbookViewId=\"0\"/></sheetViews><cols><col min=\"2\" max=\"3\" width=\"20.5\" customWidth=\"1\"/><col min=\"4\" max=\"4\" width=\"9\"/></cols><sheetData>"
+                + "<row r=\"1\" spans=\"1:3\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" s=\"2\"><v>1234.5</v></c><c r=\"C1\" t=\"s\"><v>1</v></c></row>"
+                + "<row r=\"3\" ht=\"30\" customHeight=\"1\"><c r=\"A3\" s=\"1\"><v>43890</v></c><c r=\"B3\"><f>B1*2</f><v>2469</v></c><c r=\"C3\" t=\"e\"><v>#DIV/0!</v></c><c r=\"D3\" t=\"str\"><f>\"a\"&amp;\"b\"</f><v>ab</v></c></row>"
+                + "</sheetData><mergeCells count=\"1\"><mergeCell ref=\"A1:A2\"/></mergeCells><pageMargins left=\"0.7\" right=\"0.7\" top=\"0.75\" bottom=\"0.75\" header=\"0.3\" footer=\"0.3\"/></worksheet>");
+            Add("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"" + main + "\"><sheetData/></worksheet>");
+        }
+
+        ms.Position = 0;
+        XlsFile xls = new XlsFile();
+        xls.Open(ms);
+        Assert.Equal(2, xls.SheetCount);
+        Assert.Equal("Totals", xls.GetSheetName(1));
+        Assert.Equal("Raw", xls.GetSheetName(2));
+        xls.ActiveSheet = 1;
+        Assert.Equal("Total", xls.GetCellValue(1, 1));
+        Assert.Equal("Big Sum", xls.GetCellValue(1, 3));
+        Assert.Equal(1234.5, xls.GetCellValue(1, 2));
+        TFlxFormat kg = xls.GetFormat(xls.GetCellFormat(1, 2));
+        Assert.Equal("#,##0.0 \"kg\"", kg.Format);
+        Assert.Equal("Arial", kg.Font.Name);
+        Assert.Equal(280, kg.Font.Size20);
+        Assert.Equal(TFlxFontStyles.Italic, kg.Font.Style);
+        Assert.Equal(THFlxAlignment.right, kg.HAlignment);
+        Assert.True(kg.WrapText);
+        Assert.Equal("m/d/yyyy", xls.GetFormat(xls.GetCellFormat(3, 1)).Format);
+        Assert.Equal(43890.0, xls.GetCellValue(3, 1));
+        Assert.Equal(2469.0, xls.GetCellValue(3, 2));
+        Assert.Equal(TFlxFormulaErrorValue.ErrDiv0, xls.GetCellValue(3, 3));
+        Assert.Equal("ab", xls.GetCellValue(3, 4));
+        Assert.Equal(new TXlsCellRange(1, 1, 2, 1), xls.CellMergedBounds(2, 1));
+        Assert.Equal(5248, xls.GetColWidth(3));
+        Assert.Equal(xls.GetDefaultColWidth(), xls.GetColWidth(4));
+        Assert.Equal(600, xls.GetRowHeight(3));
+        xls.ActiveSheet = 2;
+        Assert.Equal(0, xls.RowCount);
+    }
+}
