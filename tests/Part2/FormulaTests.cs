@@ -1,5 +1,3 @@
-// Runs once the formula engine is in the build: it waits for part 1's types (see README, part 2). Define FORMULA_ENGINE then, or drop the #if.
-#if FORMULA_ENGINE
 using System;
 using FlexCel.Core;
 using FlexCel.XlsAdapter;
@@ -87,4 +85,3 @@ public class FormulaTests
         Assert.Equal(TFlxFormulaErrorValue.ErrNA, xls.RecalcCell(1, 1, 7, true));
     }
 }
-#endif
