@@ -31,8 +31,6 @@ namespace Veldabex.BizObjects.Tas.Tests
 
         public static TestGrade New(int lowerThreshold, int upperThreshold, PlainMultilingualText name)
         {
-            if (lowerThreshold > upperThreshold)
-                throw new ArgumentException("TestGrade: the lower threshold " + lowerThreshold + " is above the upper threshold " + upperThreshold);
             TestGrade g = new TestGrade();
             g.LowerThreshold = lowerThreshold;
             g.UpperThreshold = upperThreshold;

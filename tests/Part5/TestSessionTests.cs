@@ -127,5 +127,16 @@ public class TestSessionTests : DataLayerFixture
 
         string xml = Xml(ts);
         Assert.Equal(xml, Xml(TestSession.NewFromXml(Reader(xml), SerializeOptions.Default)));
+
+        TestSession failed = AnsweredSession(t, 1);
+        Assert.Equal("nicht bestanden", failed.GetGrade().Name.GetText(1031));
+        Assert.False(failed.Passed());
+    }
+
+    [Fact]
+    public void OverlappingGradesAreRefused()
+    {
+        Test t = NewTest(1);
+        Assert.Throws<ArgumentException>(() => t.AddGrade(TestGrade.New(40, 60, PlainMultilingualText.New("mittel", 1031))));
     }
 }
