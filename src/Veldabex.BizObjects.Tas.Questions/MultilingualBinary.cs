@@ -52,10 +52,6 @@ namespace Veldabex.BizObjects.Tas.Questions
 
         public void AddBinary(Binary binary, int language_id)
         {
-            if (binary == null)
-                throw new ArgumentException("MultilingualBinary.AddBinary: can't add null values");
-            if (language_id < 0)
-                throw new ArgumentException("MultilingualBinary: can't add binary, language_id musn't be less than 0.");
             _binaries[language_id] = binary;
         }
 
