@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -30,6 +31,38 @@ namespace Veldabex.BizObjects
                 {
                     throw new DatabaseException("sp_UpdateLibraryTargetGroups", result);
                 }
+            }
+        }
+
+        /// <returns>the target group (sp_GetTargetGroup), null when there is none</returns>
+        public static DataRow SelectByID(string targetGroupId)
+        {
+            DataTable table = Select("sp_GetTargetGroup", new List<SqlParameter> { new SqlParameter("@targetGroup_id", int.Parse(targetGroupId)) });
+            return table.Rows.Count > 0 ? table.Rows[0] : null;
+        }
+
+        /// <returns>the target groups of the mandator through which the user has the test (sp_GetTargetGroupsByTest)</returns>
+        public static DataTable SelectByTestID(Guid testId, Guid mandatorId, int userId)
+        {
+            return Select("sp_GetTargetGroupsByTest", new List<SqlParameter>
+            {
+                new SqlParameter("@test_id", testId),
+                new SqlParameter("@mandator_id", mandatorId),
+                new SqlParameter("@user_id", userId)
+            });
+        }
+
+        private static DataTable Select(string storedProcedure, List<SqlParameter> parameters)
+        {
+            using (var dbAccess = new DbAccess())
+            {
+                DataSet dataSet;
+                int result = dbAccess.GetDataSetRows(out dataSet, storedProcedure, parameters);
+                if (result != 0)
+                {
+                    throw new DatabaseException(storedProcedure, result);
+                }
+                return dataSet.Tables.Count > 0 ? dataSet.Tables[0] : new DataTable();
             }
         }
     }
