@@ -6,6 +6,8 @@ using Xunit;
 
 namespace Program.Tests.Part3;
 
+// GDI+ under Mono is not safe to use from parallel tests.
+[Collection("System.Drawing")]
 public class PdfPngTests
 {
     [Fact]

@@ -14,6 +14,8 @@ using Xunit;
 
 namespace Program.Tests.Part3;
 
+// GDI+ under Mono is not safe to use from parallel tests.
+[Collection("System.Drawing")]
 public class PdfExportTests
 {
     private static string Latin1(byte[] data) => Encoding.GetEncoding(28591).GetString(data);
