@@ -668,3 +668,58 @@ namespace FlexCel.Core
 		}
 	}
 }
+
+namespace FlexCel.Core
+{
+	/// <summary>The six places of a page header or footer.</summary>
+	public enum THeaderAndFooterPos
+	{
+		HeaderLeft = 0,
+		HeaderCenter = 1,
+		HeaderRight = 2,
+		FooterLeft = 3,
+		FooterCenter = 4,
+		FooterRight = 5
+	}
+
+	/// <summary>A cell position as a dictionary key.</summary>
+	internal struct CellKey : IEquatable<CellKey>
+	{
+		internal readonly int Row;
+		internal readonly int Col;
+
+		internal CellKey(int aRow, int aCol)
+		{
+			Row = aRow;
+			Col = aCol;
+		}
+
+		public bool Equals(CellKey other)
+		{
+			return Row == other.Row && Col == other.Col;
+		}
+
+		public override bool Equals(object obj)
+		{
+			return obj is CellKey && Equals((CellKey)obj);
+		}
+
+		public override int GetHashCode()
+		{
+			return Row * 16411 + Col;
+		}
+	}
+}
+
+namespace FlexCel.Core
+{
+	/// <summary>Which problems in a file are errors; the others are skipped and reported to FlexCelTrace.</summary>
+	[Flags]
+	public enum TExcelFileErrorActions
+	{
+		None = 0,
+		ErrorOnFormulaConstantTooLong = 1,
+		ErrorOnTooManyPageBreaks = 2,
+		All = ErrorOnFormulaConstantTooLong | ErrorOnTooManyPageBreaks
+	}
+}
