@@ -21,12 +21,12 @@ namespace App.Spreadsheets {
 			measureGraphics = Graphics.FromImage(measureBitmap);
 			measureGraphics.PageUnit = GraphicsUnit.Point;
 			measurer = new GraphicsStateScope(measureGraphics);
-			measurer.Begin();
+			measurer.BeginDrawing();
 		}
 
 		public void Dispose()
 		{
-			measurer.End();
+			measurer.EndDrawing();
 			this.measureGraphics.Dispose();
 			this.measureBitmap.Dispose();
 			this.fontCache.Dispose();
