@@ -98,18 +98,18 @@ namespace App.Spreadsheets
                 
                 if (last + first < instr.Value.Length && instr.Value[first + last] == '\n') 
                 {
-                    inlines[inlines.Count - 1].SoftBreak = false;
+                    inlines[inlines.Count - 1].IsLifted = false;
 
 					if (first + last < instr.Value.Length - 1)
 						first++;
                 }
-                if (last + first >= instr.Value.Length) inlines[inlines.Count - 1].SoftBreak = false;
+                if (last + first >= instr.Value.Length) inlines[inlines.Count - 1].IsLifted = false;
 
                 first = first + last;
 
 
                 float d = 0;
-                TRichString rs = inlines[inlines.Count - 1].Text;
+                TRichString rs = inlines[inlines.Count - 1].TextStr;
 
                 SizeF wholeString = MeasureRichText(g, fontCache, zoom, baseFont, rs, out d);
                 if (wholeString.Height == 0)
@@ -126,8 +126,8 @@ namespace App.Spreadsheets
                     trimmedString = MeasureRichText(g, fontCache, zoom, baseFont, rs.RightTrim(), out trimmedDescent);
 
                 }
-                inlines[inlines.Count - 1].Width = trimmedString.Width;
-                inlines[inlines.Count-1].Height = wholeString.Height;
+                inlines[inlines.Count - 1].TextWidth = trimmedString.Width;
+                inlines[inlines.Count-1].TextHeight = wholeString.Height;
 
                 inlineDescent.Add(d);
 

@@ -486,7 +486,7 @@ namespace App.Spreadsheets
 						{
 							TFlxFont tf = s.GetFont(s.RTFRun(k).FontIndex);
 							FontStyleMetrics styleInfo = new FontStyleMetrics(tf.Style);
-							Font font2 = fontCache.GetFont(tf, scale * styleInfo.Scale);
+							Font font2 = fontCache.GetFont(tf, scale * styleInfo.SizeMultiplier);
 							using (Brush runBrush = new SolidBrush(GetColor(xls, tf.Color)))
 							{
 								int firstChar = s.RTFRun(k).FirstChar;
@@ -504,7 +504,7 @@ namespace App.Spreadsheets
 
 						TFlxFont lastFont = s.GetFont(s.RTFRun(s.RTFRunCount - 1).FontIndex);
 						FontStyleMetrics lastStyleInfo = new FontStyleMetrics(lastFont.Style);
-						Font lastFont2 = fontCache.GetFont(lastFont, scale * lastStyleInfo.Scale);
+						Font lastFont2 = fontCache.GetFont(lastFont, scale * lastStyleInfo.SizeMultiplier);
 						using (Brush lastBrush = new SolidBrush(GetColor(xls, lastFont.Color)))
 						{
 							int lastFirstChar = s.RTFRun(s.RTFRunCount - 1).FirstChar;

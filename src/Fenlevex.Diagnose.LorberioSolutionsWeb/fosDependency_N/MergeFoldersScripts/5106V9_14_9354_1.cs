@@ -80,7 +80,7 @@ namespace App.Spreadsheets
 			}
 			for (int j = 0; j < lineX.Length; j++)
 			{
-				lineX[j] = MirrorX(primaryAxis, secondaryAxis, lineX[j], lines[j].imh * widthFactor - lines[j].imi * offsetFactor);
+				lineX[j] = MirrorX(primaryAxis, secondaryAxis, lineX[j], lines[j].TextWidth * widthFactor - lines[j].TextHeight * offsetFactor);
 			}
 			bounds.X = MirrorX(primaryAxis, secondaryAxis, bounds.X, bounds.Width);
 		}

@@ -236,7 +236,7 @@ namespace App.Spreadsheets
 							{
 								topMargin = 0f;
 							}
-							DrawMarker(legendBounds.X + charSize.Width / 2f + columnWidth * column, legendBounds.Y + topMargin + rowHeight * row + (lines[0].imi - charSize.Width) / 2f, charSize.Width, items[i].SeriesIndex);
+							DrawMarker(legendBounds.X + charSize.Width / 2f + columnWidth * column, legendBounds.Y + topMargin + rowHeight * row + (lines[0].TextHeight - charSize.Width) / 2f, charSize.Width, items[i].SeriesIndex);
 							TLegendEntryOptions entryOptions = null;
 							if (isPieLegend)
 							{
@@ -252,14 +252,14 @@ namespace App.Spreadsheets
 								float lineBottom = 0f;
 								for (int j = 0; j < lines.Count; j++)
 								{
-									lineBottom += lines[j].imi;
+									lineBottom += lines[j].TextHeight;
 									bool clipped = lineBottom > rowHeight;
 									if (clipped)
 									{
 										Graphics.SaveState();
 										Graphics.__ne6d1d050180cc704e5a242a5(RectangleF.FromLTRB(legendBounds.X + column * columnWidth, legendBounds.Y + row * rowHeight, legendBounds.X + (column + 1) * columnWidth, legendBounds.Y + (row + 1) * rowHeight));
 									}
-									Graphics.DrawString(Support.ValueConverter.ToString(lines[j].ime), entryFont, textBrush, legendBounds.X + markerSpace + columnWidth * column, legendBounds.Y + topMargin + lineBottom + rowHeight * row);
+									Graphics.DrawString(Support.ValueConverter.ToString(lines[j].TextStr), entryFont, textBrush, legendBounds.X + markerSpace + columnWidth * column, legendBounds.Y + topMargin + lineBottom + rowHeight * row);
 									if (clipped)
 									{
 										Graphics.RestoreState();
