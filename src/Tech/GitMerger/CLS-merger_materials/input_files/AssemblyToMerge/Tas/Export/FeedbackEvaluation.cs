@@ -10,7 +10,7 @@ using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.Export.Helper;
+using static Veldabex.Export.Helper;
 
 namespace Veldabex.BizObjects.Tas.Export
 {
