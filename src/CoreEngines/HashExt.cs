@@ -16,7 +16,7 @@ namespace Support
             return hashCode;
         }
 
-        internal static int HashObjects(object[] array)
+        internal static int HashObjects(params object[] array)
         {
             int[] intArray = new int[array.Length];
 

@@ -305,7 +305,7 @@ namespace FlexCel.Core
 		/// <summary>
 		/// The color with the transformations added after the ones it has.
 		/// </summary>
-		public static TDrawingColor AddTransform(TDrawingColor aColor, TColorTransform[] transforms)
+		public static TDrawingColor AddTransform(TDrawingColor aColor, params TColorTransform[] transforms)
 		{
 			TDrawingColor Result = aColor;
 			int n = aColor.fTransforms == null ? 0 : aColor.fTransforms.Length;
@@ -313,6 +313,26 @@ namespace FlexCel.Core
 			if (n > 0) Array.Copy(aColor.fTransforms, Result.fTransforms, n);
 			Array.Copy(transforms, 0, Result.fTransforms, n, transforms.Length);
 			return Result;
+		}
+
+		/// <summary>
+		/// The color with basicColor in place of the placeholder theme color (TThemeColor.None) theme styles are defined with,
+		/// keeping this color's transformations.
+		/// </summary>
+		public TDrawingColor WithBase(TDrawingColor basicColor)
+		{
+			if (fColorType != TDrawingColorType.Theme || fTheme != TThemeColor.None) return this;
+			return fTransforms == null ? basicColor : AddTransform(basicColor, fTransforms);
+		}
+
+		public static bool operator ==(TDrawingColor c1, TDrawingColor c2)
+		{
+			return c1.Equals(c2);
+		}
+
+		public static bool operator !=(TDrawingColor c1, TDrawingColor c2)
+		{
+			return !c1.Equals(c2);
 		}
 
 		/// <summary>

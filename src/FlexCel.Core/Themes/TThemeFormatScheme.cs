@@ -368,7 +368,7 @@ namespace FlexCel.Core
 
 		internal override TFillStyle ResolveWithColor(TDrawingColor basicColor)
 		{
-			return new TSolidFill(fColor.keb(basicColor));
+			return new TSolidFill(fColor.WithBase(basicColor));
 		}
 
 		public override bool Equals(object obj)
