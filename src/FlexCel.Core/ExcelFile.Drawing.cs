@@ -13,5 +13,7 @@ namespace FlexCel.Core
 
 		/// <summary>True when the row of the active sheet has neither cells nor a height of its own.</summary>
 		public abstract bool IsEmptyRow(int row);
+
+		public abstract TTheme GetThemeNoClone();
 	}
 }

@@ -53,6 +53,9 @@ namespace FlexCel.Core
 	{
 		/// <summary>Color of the palette entry (1 based, 1..56).</summary>
 		Color GetColorPalette(int index);
+
+		/// <summary>The theme of the workbook, not a copy: don't modify it.</summary>
+		TTheme GetThemeNoClone();
 	}
 
 	/// <summary>

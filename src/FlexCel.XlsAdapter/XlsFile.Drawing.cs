@@ -1,7 +1,16 @@
+using FlexCel.Core;
+
 namespace FlexCel.XlsAdapter
 {
 	public partial class XlsFile
 	{
+		private TTheme FTheme = new TTheme();
+
+		public override TTheme GetThemeNoClone()
+		{
+			return FTheme;
+		}
+
 		public override int GetDefaultColWidth()
 		{
 			return DefaultColWidth;

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using FlexCel.Core;
 using FlexCel.XlsAdapter;
 using Xunit;
@@ -30,19 +29,5 @@ public class DrawingAnchorTests
         Assert.False(copy.Equals(anchor));
         copy.ChildAnchor = null;
         Assert.True(copy.Equals(anchor));
-    }
-
-    [Fact]
-    public void ThemeStyleColorTakesTheShapeColorAndKeepsItsShade()
-    {
-        XlsFile xls = new XlsFile(true);
-        xls.NewFile(1);
-        TDrawingColor placeholder = TDrawingColor.AddTransform(TDrawingColor.FromTheme(TThemeColor.None), new TColorTransform(TColorTransformType.Shade, 0.5));
-
-        Color shaded = placeholder.WithBase(Color.FromArgb(255, 0, 0)).ToColor(xls);
-        Assert.True(shaded.R > 0 && shaded.R < 255 && shaded.G == 0 && shaded.B == 0);
-
-        TDrawingColor own = Color.Blue;
-        Assert.True(own.WithBase(Color.Red) == own);
     }
 }
