@@ -37,4 +37,10 @@ internal static class RuntimeCompat
 	{
 		return decimal.FromOACurrency(value);
 	}
+
+	/// <summary>The line end of text files written here.</summary>
+	internal static string GetNewLine()
+	{
+		return Environment.NewLine;
+	}
 }

@@ -146,10 +146,14 @@ namespace FlexCel.XlsAdapter
 			xw.WriteAttributeString("r", CellRef(row, col));
 			if (cell.XF > 0) xw.WriteAttributeString("s", Str(cell.XF));
 			object v = cell.Value;
-			if (v is DateTime) v = ((DateTime)v).ToOADate() - (FDates1904 ? 1462 : 0);
-			if (v is string)
+			TFormula fmla = v as TFormula;
+			if (fmla != null) v = fmla.Result;
+			if (v is DateTime) v = FlxDateTime.ToOADate((DateTime)v, FDates1904);
+			string t = v is string ? (fmla != null ? "str" : "inlineStr") : v is bool ? "b" : v is TFlxFormulaErrorValue ? "e" : null;
+			if (t != null) xw.WriteAttributeString("t", t);
+			if (fmla != null) xw.WriteElementString("f", fmla.Text.Substring(1));
+			if (v is string && fmla == null)
 			{
-				xw.WriteAttributeString("t", "inlineStr");
 				xw.WriteStartElement("is");
 				xw.WriteStartElement("t");
 				xw.WriteAttributeString("xml", "space", null, "preserve");
@@ -157,20 +161,10 @@ namespace FlexCel.XlsAdapter
 				xw.WriteEndElement();
 				xw.WriteEndElement();
 			}
-			else if (v is bool)
-			{
-				xw.WriteAttributeString("t", "b");
-				xw.WriteElementString("v", (bool)v ? "1" : "0");
-			}
-			else if (v is TFlxFormulaErrorValue)
-			{
-				xw.WriteAttributeString("t", "e");
-				xw.WriteElementString("v", TFormulaMessages.ErrString((TFlxFormulaErrorValue)v));
-			}
-			else if (v != null)
-			{
-				xw.WriteElementString("v", Convert.ToDouble(v, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture));
-			}
+			else if (v is string) xw.WriteElementString("v", (string)v);
+			else if (v is bool) xw.WriteElementString("v", (bool)v ? "1" : "0");
+			else if (v is TFlxFormulaErrorValue) xw.WriteElementString("v", TFormulaMessages.ErrString((TFlxFormulaErrorValue)v));
+			else if (v != null) xw.WriteElementString("v", Convert.ToDouble(v, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture));
 			xw.WriteEndElement();
 		}
 
@@ -488,7 +482,7 @@ namespace FlexCel.XlsAdapter
 		{
 			string t = xr.GetAttribute("t");
 			int XF = Convert.ToInt32(xr.GetAttribute("s") ?? "0", CultureInfo.InvariantCulture);
-			string v = null, inline = null;
+			string v = null, inline = null, f = null;
 			if (!xr.IsEmptyElement)
 			{
 				int depth = xr.Depth;
@@ -496,7 +490,7 @@ namespace FlexCel.XlsAdapter
 				while (xr.Depth > depth)
 				{
 					if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "v") v = xr.ReadElementContentAsString();
-					else if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "f") xr.Skip();
+					else if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "f") f = xr.ReadElementContentAsString();
 					else
 					{
 						if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "is") inline = ReadText(xr);
@@ -515,6 +509,7 @@ namespace FlexCel.XlsAdapter
 				case "d": value = DateTime.Parse(v, CultureInfo.InvariantCulture); break;
 				default: if (!string.IsNullOrEmpty(v)) value = XmlDouble(v); break;
 			}
+			if (!string.IsNullOrEmpty(f)) value = new TFormula("=" + f, value);
 			SetCellValue(sheet, row, col, value, XF);
 		}
 		#endregion

@@ -102,9 +102,11 @@ public class XlsxFileTests
         Assert.True(kg.WrapText);
         Assert.Equal("m/d/yyyy", xls.GetFormat(xls.GetCellFormat(3, 1)).Format);
         Assert.Equal(43890.0, xls.GetCellValue(3, 1));
-        Assert.Equal(2469.0, xls.GetCellValue(3, 2));
+        TFormula sum = (TFormula)xls.GetCellValue(3, 2);
+        Assert.Equal("=B1*2", sum.Text);
+        Assert.Equal(2469.0, sum.Result);
         Assert.Equal(TFlxFormulaErrorValue.ErrDiv0, xls.GetCellValue(3, 3));
-        Assert.Equal("ab", xls.GetCellValue(3, 4));
+        Assert.Equal("ab", ((TFormula)xls.GetCellValue(3, 4)).Result);
         Assert.Equal(new TXlsCellRange(1, 1, 2, 1), xls.CellMergedBounds(2, 1));
         Assert.Equal(5248, xls.GetColWidth(3));
         Assert.Equal(xls.GetDefaultColWidth(), xls.GetColWidth(4));

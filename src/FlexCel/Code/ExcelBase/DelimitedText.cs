@@ -136,7 +136,7 @@ namespace XlsRecords
 
                     writer.Write(s);
 
-                    if (c < range.Right) writer.Write(fieldSeparator); else writer.Write(Support.RuntimeCompat.GetNewLine());
+                    if (c < range.Right) writer.Write(fieldSeparator); else writer.Write(RuntimeCompat.GetNewLine());
                 }
             }
         }

@@ -213,7 +213,7 @@ namespace XlsRecords
                 if (formatted && extra.Length > 0) writer.Write(extra);
 
                 extra = string.Empty;
-                writer.Write(Support.RuntimeCompat.GetNewLine());
+                writer.Write(RuntimeCompat.GetNewLine());
             }
         }
 
