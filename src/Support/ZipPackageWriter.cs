@@ -16,10 +16,10 @@ namespace Support
 		{
 		}
 
-		/// <summary>Starts a zip file in stream; leaveOpen keeps the stream open after Dispose.</summary>
-		internal void Create(Stream stream, bool leaveOpen)
+		/// <summary>Starts a zip file in stream; closeStream closes the stream on Dispose, else it stays open for the caller.</summary>
+		internal void Create(Stream stream, bool closeStream)
 		{
-			archive = new ZipArchive(stream, ZipArchiveMode.Create, leaveOpen);
+			archive = new ZipArchive(stream, ZipArchiveMode.Create, !closeStream);
 		}
 
 		/// <summary>Adds a part and returns the stream its data is written to. The part before it is closed.</summary>

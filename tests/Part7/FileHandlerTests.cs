@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
+using FlexCel.XlsAdapter;
 using Veldabex.Export;
 using Xunit;
 
@@ -61,5 +62,42 @@ public class FileHandlerTests
         Assert.Contains("(Anna \"Ann\" Berg | 90   ) Tj", pdf);
         Assert.EndsWith("%%EOF\n", pdf);
         Assert.Equal("application/pdf", request.Headers["Content-Type"]);
+    }
+
+    [Fact]
+    public void ExcelHandlerWritesAWorkbookWithTheTableValues()
+    {
+        IFileHandler handler = FileHandlerFactory.GetObject(Helper.ExportFormat.EXCEL, Scores(), Encoding.UTF8);
+        Assert.EndsWith(".xlsx", handler.FileName);
+
+        var xls = new XlsFile();
+        xls.Open(new MemoryStream(handler.DataStream.ToArray()));
+        Assert.Equal("Sheet1", xls.SheetName);
+        Assert.Equal("Name", xls.GetCellValue(1, 1));
+        Assert.Equal("Anna \"Ann\" Berg", xls.GetCellValue(2, 1));
+        Assert.Equal(75.0, System.Convert.ToDouble(xls.GetCellValue(3, 2)));
+        Assert.Equal("0", xls.GetFormat(xls.GetCellFormat(3, 2)).Format);
+    }
+
+    [Fact]
+    public void ExcelExporterWritesEachTableOnItsOwnSheet()
+    {
+        var dates = new DataTable("Dates");
+        dates.Columns.Add("Day", typeof(System.DateTime));
+        dates.Rows.Add(new System.DateTime(2024, 3, 1));
+        var set = new DataSet();
+        set.Tables.Add(Scores());
+        set.Tables.Add(dates);
+
+        var exporter = new ExcelExporter(null, null);
+        exporter.WriteDataTables(set, 0);
+
+        var xls = new XlsFile();
+        xls.Open(new MemoryStream(exporter._xlsStream.ToArray()));
+        Assert.Equal(2, xls.SheetCount);
+        xls.ActiveSheet = 2;
+        Assert.Equal("Sheet2", xls.SheetName);
+        Assert.Equal("Day", xls.GetCellValue(1, 1));
+        Assert.Equal("dd.MM.yyyy", xls.GetFormat(xls.GetCellFormat(2, 1)).Format);
     }
 }
