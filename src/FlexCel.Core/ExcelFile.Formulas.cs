@@ -113,6 +113,7 @@ namespace FlexCel.Core
 		internal void ReportUnsupportedFormula(TUnsupportedFormulaErrorType errorType, string name)
 		{
 			unsupportedFormulas.Add(errorType + ": " + name);
+			if (unsupportedList != null) unsupportedList.Add(new TUnsupportedFormula(errorType, recalcCell, name, ActiveFileName));
 		}
 
 		/// <summary>
@@ -141,6 +142,7 @@ namespace FlexCel.Core
 			internal int FirstSheet;
 			internal int LastSheet;
 			internal string File;
+			internal string[] ExternalSheets;
 		}
 
 		private readonly List<ExternSheet> externSheets = new List<ExternSheet>();
@@ -188,6 +190,7 @@ namespace FlexCel.Core
 			added.FirstSheet = first;
 			added.LastSheet = last;
 			added.File = file == null && first < 0 ? name : file;
+			if (file != null) added.ExternalSheets = name.Split(TFormulaMessages.TokenChar(TFormulaToken.fmRangeSep));
 			externSheets.Add(added);
 			return externSheets.Count - 1;
 		}
@@ -216,12 +219,24 @@ namespace FlexCel.Core
 			lastSheet = e.LastSheet;
 			externalFile = e.File;
 			isExternal = e.File != null;
+			ExcelFile ext = e.ExternalSheets == null ? null : GetExternalWorkbook(e.File);
+			if (ext != null)
+			{
+				firstSheet = ext.GetSheetIndex(e.ExternalSheets[0], false) - 1;
+				lastSheet = ext.GetSheetIndex(e.ExternalSheets[e.ExternalSheets.Length - 1], false) - 1;
+			}
 		}
 
 		/// <summary>
-		/// Other workbooks formulas point to. None is linked to a workbook made in memory, so these return null.
+		/// Other workbooks formulas point to: the ones of the Workspace, or null when there is none.
 		/// </summary>
-		internal ExcelFile GetExternalWorkbook(string fileName) { return null; }
+		internal ExcelFile GetExternalWorkbook(string fileName)
+		{
+			if (Workspace == null) return null;
+			ExcelFile Result = Workspace[fileName];
+			if (Result == null && recalcContext) Result = Workspace.FetchLinkedFile(fileName);
+			return Result;
+		}
 		internal ExcelFile GetExternalFile(string fileName) { return GetExternalWorkbook(fileName); }
 		internal ExcelFile GetLinkedFile(string fileName) { return GetExternalWorkbook(fileName); }
 		internal ExcelFile GetLinkedWorkbook(string fileName) { return GetExternalWorkbook(fileName); }

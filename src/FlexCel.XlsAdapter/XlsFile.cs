@@ -478,6 +478,12 @@ namespace FlexCel.XlsAdapter
 			Shift(sheet, (r, c) => cellRange.HasRow(r) && cellRange.HasCol(c), newRow - cellRange.Top, newCol - cellRange.Left);
 		}
 
+		/// <summary>Sorts the rows (or columns) of range by the values of the keys columns (rows), all of the range's first 8 when keys is null.</summary>
+		public void Sort(TXlsCellRange range, bool byRows, int[] keys, TSortOrder[] sortOrder, System.Collections.IComparer comparer)
+		{
+			RangeSorter.Sort(this, range, byRows, keys, sortOrder, comparer);
+		}
+
 		public override void ClearSheet()
 		{
 			TSheet sheet = Active;

@@ -1,0 +1,70 @@
+using System;
+using FlexCel.Core;
+using FlexCel.XlsAdapter;
+using Xunit;
+
+namespace Program.Tests.Part1;
+
+public class RecalcAndSortTests
+{
+    private class Twice : TUserDefinedFunction
+    {
+        public Twice() : base("TWICE") { }
+
+        public override object Evaluate(TUdfEventArgs arguments, object[] parameters)
+        {
+            TFlxFormulaErrorValue err;
+            if (!CheckParameters(parameters, 1, out err)) return err;
+            return Convert.ToDouble(parameters[0]) * 2;
+        }
+    }
+
+    [Fact]
+    public void WorkspaceRecalculatesLinkedWorkbooksAndUserDefinedFunctions()
+    {
+        XlsFile prices = new XlsFile(true);
+        prices.NewFile(1);
+        prices.SheetName = "Prices";
+        prices.SetCellValue(1, 1, 21.0);
+        XlsFile order = new XlsFile(true);
+        order.NewFile(1);
+        order.AddUserDefinedFunction(new Twice());
+        order.SetCellValue(1, 1, new TFormula("=[prices.xlsx]Prices!A1*2"));
+        order.SetCellValue(2, 1, new TFormula("=TWICE(A1)+1"));
+        order.SetCellValue(3, 1, new TFormula("=[missing.xlsx]Sheet1!A1"));
+
+        TWorkspace work = new TWorkspace();
+        work.Add("order.xlsx", order);
+        work.Add("prices.xlsx", prices);
+        work.LoadLinkedFile += (sender, e) => { if (e.FileName == "late.xlsx") { XlsFile late = new XlsFile(true); late.NewFile(1); late.SetCellValue(1, 1, 5.0); e.Xls = late; } };
+        order.SetCellValue(4, 1, new TFormula("=[late.xlsx]Sheet1!A1"));
+        TUnsupportedFormulaList unsupported = work.RecalcAndVerify();
+
+        Assert.Equal(42.0, ((TFormula)order.GetCellValue(1, 1)).Result);
+        Assert.Equal(85.0, ((TFormula)order.GetCellValue(2, 1)).Result);
+        Assert.Equal(5.0, ((TFormula)order.GetCellValue(4, 1)).Result);
+        Assert.Equal(TFlxFormulaErrorValue.ErrNA, ((TFormula)order.GetCellValue(3, 1)).Result);
+        Assert.Equal(1, unsupported.Count);
+        Assert.Equal(3, work.Count);
+        Assert.Throws<FlexCelException>(() => work.Add("order.xlsx", new XlsFile()));
+    }
+
+    [Fact]
+    public void SortsRowsByKeysAndOrder()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        object[,] data = { { "b", 2.0 }, { "a", 2.0 }, { "c", 1.0 }, { null, 3.0 } };
+        for (int r = 0; r < 4; r++)
+            for (int c = 0; c < 2; c++) xls.SetCellValue(r + 1, c + 1, data[r, c]);
+
+        xls.Sort(new TXlsCellRange(1, 1, 4, 2), true, new int[] { 2, 1 }, new TSortOrder[] { TSortOrder.Descending, TSortOrder.Ascending }, null);
+        Assert.Equal(new object[] { null, "a", "b", "c" }, new object[] { xls.GetCellValue(1, 1), xls.GetCellValue(2, 1), xls.GetCellValue(3, 1), xls.GetCellValue(4, 1) });
+        Assert.Equal(3.0, xls.GetCellValue(1, 2));
+        Assert.Null(xls.GetCellValue(5, 1));
+
+        xls.Sort(new TXlsCellRange(1, 1, 4, 2), true, null, null, null);
+        Assert.Equal("a", xls.GetCellValue(1, 1));
+        Assert.Null(xls.GetCellValue(4, 1));
+    }
+}
