@@ -21,6 +21,21 @@ namespace FlexCel.XlsAdapter
 		private const string RelSharedStrings = RelNs + "/sharedStrings";
 		private const string MimeMain = "application/vnd.openxmlformats-officedocument.spreadsheetml.";
 
+		private const string RelCoreProperties = "http://schemas.openxmlformats.org/package/2006/relationships/metadata/core-properties";
+		private const string RelExtendedProperties = RelNs + "/extended-properties";
+		private const string CorePropertiesNs = "http://schemas.openxmlformats.org/package/2006/metadata/core-properties";
+		private const string DcNs = "http://purl.org/dc/elements/1.1/";
+		private const string DcTermsNs = "http://purl.org/dc/terms/";
+
+		/// <summary>The elements of docProps/core.xml and app.xml, with their namespace, and the summary property each holds.</summary>
+		private static readonly object[][] PropertyElements = {
+			new object[] { "title", DcNs, TPropertyId.Title }, new object[] { "subject", DcNs, TPropertyId.Subject },
+			new object[] { "creator", DcNs, TPropertyId.Author }, new object[] { "keywords", CorePropertiesNs, TPropertyId.Keywords },
+			new object[] { "description", DcNs, TPropertyId.Comments }, new object[] { "lastModifiedBy", CorePropertiesNs, TPropertyId.LastSavedBy },
+			new object[] { "revision", CorePropertiesNs, TPropertyId.RevisionNumber }, new object[] { "lastPrinted", CorePropertiesNs, TPropertyId.LastPrinted },
+			new object[] { "created", DcTermsNs, TPropertyId.CreateTimeDate }, new object[] { "modified", DcTermsNs, TPropertyId.LastSavedTimeDate },
+			new object[] { "Application", null, TPropertyId.NameOfCreatingApplication }, new object[] { "Template", null, TPropertyId.Template } };
+
 		/// <summary>The number formats Excel knows by id without writing them.</summary>
 		private static readonly string[] BuiltInNumFmts = {
 			"", "0", "0.00", "#,##0", "#,##0.00", null, null, null, null, "0%", "0.00%", "0.00E+00", "# ?/?", "# ??/??",
@@ -73,6 +88,13 @@ namespace FlexCel.XlsAdapter
 				}
 				pw.AddRelationship("/xl/workbook.xml", "styles.xml", SheetVisibility.Internal, RelStyles, "rId" + Str(FSheets.Count + 1));
 				using (XmlWriter xw = CreateXml(pw, "/xl/styles.xml", "styles+xml")) WriteStylesXml(xw);
+				if (FProperties.Count > 0)
+				{
+					pw.AddRelationship("/", "docProps/core.xml", SheetVisibility.Internal, RelCoreProperties, "rId2");
+					XmlWriterSettings settings = new XmlWriterSettings();
+					settings.CloseOutput = false;
+					using (XmlWriter xw = XmlWriter.Create(pw.CreatePart("/docProps/core.xml", "application/vnd.openxmlformats-package.core-properties+xml").GetStream(), settings)) WritePropertiesXml(xw);
+				}
 			}
 		}
 
@@ -281,6 +303,43 @@ namespace FlexCel.XlsAdapter
 			xw.WriteEndElement();
 		}
 
+		private void WritePropertiesXml(XmlWriter xw)
+		{
+			xw.WriteStartElement("cp", "coreProperties", CorePropertiesNs);
+			foreach (object[] p in PropertyElements)
+			{
+				object v;
+				if (p[1] == null || !FProperties.TryGetValue((TPropertyId)p[2], out v) || v == null) continue;
+				xw.WriteStartElement((string)p[0], (string)p[1]);
+				if (v is DateTime)
+				{
+					if ((string)p[1] == DcTermsNs) xw.WriteAttributeString("xsi", "type", "http://www.w3.org/2001/XMLSchema-instance", "dcterms:W3CDTF");
+					xw.WriteString(((DateTime)v).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
+				}
+				else xw.WriteString(Convert.ToString(v, CultureInfo.InvariantCulture));
+				xw.WriteEndElement();
+			}
+			xw.WriteEndElement();
+		}
+
+		private void ReadPropertiesXml(XmlReader xr)
+		{
+			xr.Read();
+			while (!xr.EOF)
+			{
+				object[] p = xr.NodeType == XmlNodeType.Element && xr.Depth == 1 ? Array.Find(PropertyElements, e => (string)e[0] == xr.LocalName) : null;
+				if (p == null) xr.Read();
+				else
+				{
+					string text = xr.ReadElementContentAsString();
+					DateTime date;
+					if (((TPropertyId)p[2] == TPropertyId.CreateTimeDate || (TPropertyId)p[2] == TPropertyId.LastSavedTimeDate || (TPropertyId)p[2] == TPropertyId.LastPrinted)
+						&& DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out date)) FProperties[(TPropertyId)p[2]] = date;
+					else FProperties[(TPropertyId)p[2]] = text;
+				}
+			}
+		}
+
 		#region Read
 		private static XmlReader OpenXml(PackageReader pr, string part)
 		{
@@ -318,6 +377,13 @@ namespace FlexCel.XlsAdapter
 					}
 				}
 				FActiveSheet = FSheets.Count > 0 ? 1 : 0;
+				FProperties.Clear();
+				foreach (string relType in new string[] { RelCoreProperties, RelExtendedProperties })
+				{
+					string part = pr.GetRootTargetOfType(relType);
+					if (part != null && pr.PartExists(part))
+						using (XmlReader xr = OpenXml(pr, part)) ReadPropertiesXml(xr);
+				}
 			}
 		}
 

@@ -71,7 +71,9 @@ public class XlsxFileTests
                 using (StreamWriter w = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false))) w.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>\r\n" + xml);
             }
             Add("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/></Types>");
-            Add("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + rel + "/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>");
+            Add("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + rel + "/officeDocument\" Target=\"xl/workbook.xml\"/><Relationship Id=\"rId2\" Type=\"http://schemas.openxmlformats.org/package/2006/relationships/metadata/core-properties\" Target=\"docProps/core.xml\"/><Relationship Id=\"rId3\" Type=\"" + rel + "/extended-properties\" Target=\"docProps/app.xml\"/></Relationships>");
+            Add("docProps/core.xml", "<cp:coreProperties xmlns:cp=\"http://schemas.openxmlformats.org/package/2006/metadata/core-properties\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\" xmlns:dcterms=\"http://purl.org/dc/terms/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><dc:title>Q3 orders</dc:title><dc:creator>Ann</dc:creator><cp:lastModifiedBy>Bob</cp:lastModifiedBy><dcterms:created xsi:type=\"dcterms:W3CDTF\">2020-02-29T10:30:00Z</dcterms:created></cp:coreProperties>");
+            Add("docProps/app.xml", "<Properties xmlns=\"http://schemas.openxmlformats.org/officeDocument/2006/extended-properties\"><Application>Microsoft Excel</Application><TitlesOfParts><vector size=\"1\" baseType=\"lpstr\"><lpstr>Totals</lpstr></vector></TitlesOfParts></Properties>");
             Add("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId3\" Type=\"" + rel + "/styles\" Target=\"styles.xml\"/><Relationship Id=\"rId4\" Type=\"" + rel + "/sharedStrings\" Target=\"sharedStrings.xml\"/><Relationship Id=\"rId2\" Type=\"" + rel + "/worksheet\" Target=\"worksheets/sheet2.xml\"/><Relationship Id=\"rId1\" Type=\"" + rel + "/worksheet\" Target=\"/xl/worksheets/sheet1.xml\"/></Relationships>");
             Add("xl/workbook.xml", "<workbook xmlns=\"" + main + "\" xmlns:r=\"" + rel + "\"><workbookPr defaultThemeVersion=\"124226\"/><bookViews><workbookView xWindow=\"0\"/></bookViews><sheets><sheet name=\"Totals\" sheetId=\"5\" r:id=\"rId2\"/><sheet name=\"Raw\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
             Add("xl/sharedStrings.xml", "<sst xmlns=\"" + main + "\" count=\"2\" uniqueCount=\"2\"><si><t>Total</t></si><si><r><rPr><b/></rPr><t xml:space=\"preserve\">Big </t></r><r><t>Sum</t></r><rPh sb=\"0\" eb=\"1\"><t>x</t></rPh></si></sst>");
@@ -113,5 +115,19 @@ public class XlsxFileTests
         Assert.Equal(600, xls.GetRowHeight(3));
         xls.ActiveSheet = 2;
         Assert.Equal(0, xls.RowCount);
+        Assert.Equal("Microsoft Excel", xls.GetStandardProperty(TPropertyId.NameOfCreatingApplication));
+        Assert.Equal("Bob", xls.GetStandardProperty(TPropertyId.LastSavedBy));
+
+        MemoryStream saved = new MemoryStream();
+        xls.Save(saved, TFileFormats.Xlsx);
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(saved.ToArray()));
+        Assert.Equal("Q3 orders", back.GetStandardProperty(TPropertyId.Title));
+        Assert.Equal("Ann", back.GetStandardProperty(TPropertyId.Author));
+        Assert.Equal(new DateTime(2020, 2, 29, 10, 30, 0, DateTimeKind.Utc), back.GetStandardProperty(TPropertyId.CreateTimeDate));
+        Assert.Null(back.GetStandardProperty(TPropertyId.Subject));
+        back.ActiveSheet = 1;
+        Assert.Equal("=B1*2", ((TFormula)back.GetCellValue(3, 2)).Text);
+        Assert.Equal("Big Sum", back.GetCellValue(1, 3));
     }
 }
