@@ -3,6 +3,7 @@ using System.Data;
 using System.IO;
 using System.Xml;
 using Veldabex.BizObjects.Tas;
+using Veldabex.BizObjects.Tas.Tests;
 using Xunit;
 
 namespace Program.Tests.Part5;
@@ -28,5 +29,31 @@ public class PrintTests : DataLayerFixture
         Assert.Contains("Auswertung", w.ToString());
         Assert.Contains("Schulz", w.ToString());
         Assert.Contains("17", w.ToString());
+    }
+
+    [Fact]
+    public void PrintRenderingWritesTheTestAsPages()
+    {
+        Test t = NewTest(3);
+        var print = new PrintTestRendering(_dataLayer) { AppUser = new RenderingTests.Learner(), Mode = 0 };
+        var w = new StringWriter();
+        print.RenderTestToWriter(t, w, PrintOptions.AdminToolView, null);
+        string xml = w.ToString();
+        Assert.Contains("Prüfung", xml);
+        Assert.Contains("Antwort 1", xml);
+    }
+
+    [Fact]
+    public void ResultsRenderingShowsTheScoreOfTheSession()
+    {
+        Test t = NewTest(3);
+        _dataLayer.SaveTest(t, SerializeOptions.Default, null);
+        TestSession ts = AnsweredSession(t, 2);
+        ts.State = TestSession.TestSessionState.Finished;
+        var w = new StringWriter();
+        new TestResultsRendering(_dataLayer).RenderResults(ts, w, PrintOptions.AdminToolView, new RenderingTests.Learner(), true, false, false, false, false);
+        string html = w.ToString();
+        Assert.Contains("Prüfung", html);
+        Assert.Contains("50", html);
     }
 }
