@@ -361,6 +361,11 @@ namespace FlexCel.Core
 		/// </summary>
 		internal TXlsNamedRange GetNamedRange(string name, int refersToSheetIndex, int localSheetIndex)
 		{
+			for (int i = 1; i <= NamedRangeCount; i++)
+			{
+				TXlsNamedRange n = GetNamedRange(i);
+				if (string.Equals(n.Name, name, System.StringComparison.CurrentCultureIgnoreCase) && n.NameSheetIndex == localSheetIndex && (refersToSheetIndex < 0 || n.SheetIndex == refersToSheetIndex)) return n;
+			}
 			return null;
 		}
 

@@ -49,6 +49,19 @@ namespace FlexCel.Report
 			return null;
 		}
 
+		/// <summary>Lookup with the key columns given by name, separated by commas.</summary>
+		public object Lookup(int resultColumn, string keyColumns, object[] keyValues)
+		{
+			string[] names = keyColumns.Split(',');
+			int[] columns = new int[names.Length];
+			for (int i = 0; i < names.Length; i++)
+			{
+				columns[i] = GetColumn(names[i].Trim());
+				if (columns[i] < 0) FlexCel.Core.FlxMessages.ThrowException(FlexCel.Core.FlxErr.ErrColumNotFound, names[i], TableName);
+			}
+			return Lookup(resultColumn, columns, keyValues);
+		}
+
 		private static bool ValuesEqual(object a, object b)
 		{
 			if (a == null || a == DBNull.Value) return b == null || b == DBNull.Value;

@@ -53,6 +53,15 @@ namespace Support
 		internal int Col { get { return CellCol; } }
 		internal bool ArrayEvaluation { get { return IsArrayFormula; } }
 
+		//The cell a report tag formula is evaluated for, and the values of the report cell it stands in.
+		internal int ezw { get { return CellRow; } set { CellRow = value; } }
+		internal int ezx { get { return CellCol; } set { CellCol = value; } }
+		internal int faa { get { return RowOffset; } set { RowOffset = value; } }
+		internal int fab { get { return ColOffset; } set { ColOffset = value; } }
+		internal ExcelFile ezu { get { return Workbook; } }
+		internal App.Reporting.Values.CellContext fae;
+		internal int faf;
+
 		//Relative references (shared formulas, conditional formats) are resolved against the cell and moved by the offset.
 		internal int DestinationRow { get { return CellRow; } }
 		internal int DestinationCol { get { return CellCol; } }

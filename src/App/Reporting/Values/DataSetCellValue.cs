@@ -79,7 +79,7 @@ namespace App.Reporting.Values
                 if (target == null || target.GetRecordSource() == null)
                 {
                     DataSetSource source = report.GetDataSource(dataSetName, tagText);
-                    target = new ReportSection(source.CreateRecordSource(section, report.ExtraRelations, report.TableRelations), section, new TXlsCellRange(1, 1, 1, 1), dataSetName, WindowOption.Dynamic, false, dataSetName, false);
+                    target = new ReportSection(source.CreateCursor(section, report.Relations, report.ExtraRelations), section, new TXlsCellRange(1, 1, 1, 1), dataSetName, WindowOption.Dynamic, false, dataSetName, false);
                     section.GetChildren().Add(target);
                 }
                 return new DataSetCellValue(tagText, next, target, -1, sectionIndex, TValueType.DataSet);
@@ -89,7 +89,7 @@ namespace App.Reporting.Values
                 if (createMissing)
                 {
                     DataSetSource source = report.GetDataSource(dataSetName, tagText);
-                    target = new ReportSection(source.CreateRecordSource(section, report.ExtraRelations, report.TableRelations), section, new TXlsCellRange(1, 1, 1, 1), dataSetName, WindowOption.Dynamic, false, dataSetName, false);
+                    target = new ReportSection(source.CreateCursor(section, report.Relations, report.ExtraRelations), section, new TXlsCellRange(1, 1, 1, 1), dataSetName, WindowOption.Dynamic, false, dataSetName, false);
                     section.GetChildren().Add(target);
                 }
             }

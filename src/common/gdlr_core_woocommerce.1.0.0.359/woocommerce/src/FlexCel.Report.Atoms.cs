@@ -244,11 +244,11 @@ namespace App.Reporting.Values
 					if (a < 0) nameOfFirstValue = upVal; else nameOfFirstValue = upVal.Substring(0, a);
 
                     VariableDictionary parsedValues = null;
-                    if (report != null) parsedValues = report.variables;
+                    if (report != null) parsedValues = report.Variables;
                     ParameterValueDictionary parameterValues = null;
-                    if (report != null) parameterValues = report.parameterValues;
+                    if (report != null) parameterValues = report.ParameterValues;
                     UserFunctionDictionary userFunctions = null;
-                    if (report != null) userFunctions = report.userFunctions;
+                    if (report != null) userFunctions = report.UserFunctions;
 
 
                     if (context.Variables != null && context.Variables.ContainsKey(nameOfFirstValue)) return true;

@@ -91,7 +91,7 @@ namespace FlexCel.Report
             foreach (CellValueBase val in values) 
             {
                 output.Value = null;
-                val.Evaluate(row, col, deltaRow, deltaCol, output);
+                val.Calculate(row, col, deltaRow, deltaCol, output);
                 if (output.Value != null)
                 {
                     resCount++;

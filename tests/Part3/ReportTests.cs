@@ -1,0 +1,75 @@
+using System.Data;
+using FlexCel.Core;
+using FlexCel.Report;
+using FlexCel.XlsAdapter;
+using Xunit;
+
+namespace Program.Tests.Part3;
+
+public class ReportTests
+{
+    private static FlexCelReport NewReport()
+    {
+        var items = new DataTable("Items");
+        items.Columns.Add("Name", typeof(string));
+        items.Columns.Add("Qty", typeof(double));
+        items.Rows.Add("a", 1.0);
+        items.Rows.Add("b", 3.0);
+        items.Rows.Add("c", 5.0);
+        var report = new FlexCelReport();
+        report.AddTable("Items", items);
+        report.SetValue("Title", "Hello");
+        return report;
+    }
+
+    [Fact]
+    public void TemplateBandRepeatsPerRecordAndTagsAreFilled()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "Report <#Title>");
+        xls.SetCellValue(2, 1, "<#merge range(A2:C2)>merged");
+        xls.SetCellValue(3, 1, "<#Items.Name>");
+        xls.SetCellValue(3, 2, "<#Items.Qty>");
+        xls.SetCellValue(3, 3, "<#evaluate(<#Items.Qty>*2)>");
+        xls.SetCellValue(3, 4, "<#if(<#Items.Qty> > 2;big;small)>");
+        xls.SetCellValue(5, 1, "Total: <#aggregate(sum;Items.Qty)>");
+        xls.SetCellValue(6, 1, "<#hpagebreak>");
+        xls.SetCellValue(7, 1, "<#delete row>");
+        xls.SetCellValue(7, 2, "gone");
+        xls.SetCellValue(8, 1, "after");
+        xls.SetNamedRange(new TXlsNamedRange("__Items__", 0, 1, 3, 1, 3, 4, 0));
+
+        NewReport().Run(xls);
+
+        Assert.Equal("Report Hello", xls.GetCellValue(1, 1));
+        Assert.Equal("merged", xls.GetCellValue(2, 1));
+        Assert.Equal(3, xls.CellMergedBounds(2, 1).Right);
+        Assert.Equal(new object[] { "a", "b", "c" }, new[] { xls.GetCellValue(3, 1), xls.GetCellValue(4, 1), xls.GetCellValue(5, 1) });
+        Assert.Equal(5.0, xls.GetCellValue(5, 2));
+        Assert.Equal(10.0, xls.GetCellValue(5, 3));
+        Assert.Equal(new object[] { "small", "big", "big" }, new[] { xls.GetCellValue(3, 4), xls.GetCellValue(4, 4), xls.GetCellValue(5, 4) });
+        Assert.Equal("Total: 9", xls.GetCellValue(7, 1));
+        Assert.True(xls.HasHPageBreak(8));
+        Assert.Equal("after", xls.GetCellValue(9, 1));
+        Assert.Null(xls.GetCellValue(9, 2));
+    }
+
+    [Fact]
+    public void EmptyBandIsRemovedAndUnknownTagGivesTheReportError()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "<#Items.Name>");
+        xls.SetCellValue(2, 1, "end");
+        xls.SetNamedRange(new TXlsNamedRange("__Items__", 0, 1, 1, 1, 1, 1, 0));
+        var report = new FlexCelReport();
+        report.AddTable("Items", new DataTable("Items") { Columns = { "Name" } });
+        report.Run(xls);
+        Assert.Equal("end", xls.GetCellValue(1, 1));
+
+        xls.SetCellValue(1, 1, "<#NoSuchValue>");
+        var e = Assert.Throws<FlexCelException>(() => NewReport().Run(xls));
+        Assert.Contains("NoSuchValue", e.Message);
+    }
+}
