@@ -54,6 +54,18 @@ namespace FlexCel.Core
 		public bool RecoveryMode { get; set; }
 		/// <summary>Which problems are errors.</summary>
 		public TExcelFileErrorActions ErrorActions { get; set; } = TExcelFileErrorActions.All;
+		private TProtection protection;
+
+		/// <summary>The passwords of the workbook: OpenPassword (or the OnPasswordEvent) opens encrypted files.</summary>
+		public TProtection Protection
+		{
+			get
+			{
+				if (protection == null) protection = new TProtection(this);
+				return protection;
+			}
+		}
+
 		/// <summary>The format of cells with no format.</summary>
 		public int DefaultFormatId { get { return 0; } }
 		#endregion

@@ -131,8 +131,20 @@ namespace FlexCel.XlsAdapter
 			long start = aStream.Position;
 			bool isZip = aStream.ReadByte() == 'P' && aStream.ReadByte() == 'K';
 			aStream.Position = start;
-			if (!isZip) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
-			OpenXlsx(aStream);
+			if (isZip)
+			{
+				OpenXlsx(aStream);
+				return;
+			}
+			if (!EncryptionInfoReader.IsEncryptedPackage(aStream)) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+			aStream.Position = start;
+			using (Stream decrypted = EncryptionInfoReader.OpenEncrypted(aStream, new PasswordHolder(Protection)))
+			using (MemoryStream package = new MemoryStream())
+			{
+				decrypted.CopyTo(package);
+				package.Position = 0;
+				OpenXlsx(package);
+			}
 		}
 
 		public override void Save(string fileName)
