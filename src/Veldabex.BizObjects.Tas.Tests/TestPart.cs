@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
+using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects.Tas.Tests
 {
@@ -270,6 +271,18 @@ namespace Veldabex.BizObjects.Tas.Tests
         public object Clone()
         {
             return new TestPart(this);
+        }
+
+        public override bool Equals(object obj)
+        {
+            TestPart o = obj as TestPart;
+            return o != null && TimeLimit == o.TimeLimit && HasPause == o.HasPause && PauseTimeLimit == o.PauseTimeLimit
+                && PauseIsSkipable == o.PauseIsSkipable && ValueEquality.AreListsEqual(QuestionBlocks, o.QuestionBlocks, true);
+        }
+
+        public override int GetHashCode()
+        {
+            return HashUtilities.CombineHashCodes(TimeLimit.GetValueOrDefault(), HasPause, PauseTimeLimit.GetValueOrDefault(), PauseIsSkipable, HashUtilities.HashEnumerableValues(QuestionBlocks));
         }
     }
 }

@@ -139,4 +139,15 @@ public class TestSessionTests : DataLayerFixture
         Test t = NewTest(1);
         Assert.Throws<ArgumentException>(() => t.AddGrade(TestGrade.New(40, 60, PlainMultilingualText.New("mittel", 1031))));
     }
+
+    [Fact]
+    public void ViewComparerSeesAChangedGradeButNotAnEqualCopy()
+    {
+        Test t = NewTest(3);
+        Test copy = (Test)t.CloneSynchronized();
+        copy.Id = t.Id;
+        Assert.True(Veldabex.BizObjects.Tas.Comparers.TestComparer.ViewComparer.Equals(t, copy));
+        copy.Grades[1].LowerThreshold = 60;
+        Assert.False(Veldabex.BizObjects.Tas.Comparers.TestComparer.ViewComparer.Equals(t, copy));
+    }
 }
