@@ -12,6 +12,7 @@ namespace Veldabex.BizObjects.Tas
     using Veldabex.BizObjects.Tas.Questions;
     using Veldabex.BizObjects.Tas.Tests;
     using log4net;
+    using static Tests.Test;
     using System.Linq;
     using System.IO;
     using System.Net.Mime;
