@@ -5,6 +5,7 @@ using System.Text;
 using System.IO;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Tas.Categories;
+using Veldabex.BizObjects.Tas.Documents;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Tests;

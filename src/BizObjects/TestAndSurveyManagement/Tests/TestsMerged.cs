@@ -11,7 +11,10 @@ namespace Veldabex.BizObjects.Tas
     using Veldabex.Core;
     using Veldabex.BizObjects.Tas.Questions;
     using Veldabex.BizObjects.Tas.Tests;
+    using Veldabex.BizObjects.Tas.Answers;
+    using Veldabex.BizObjects.DataObjects;
     using log4net;
+    using WELRODOR.Utils.DataObjects;
     using static Tests.Test;
     using System.Linq;
     using System.IO;

@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using Veldabex.BizObjects.Tas.Users;
 using Veldabex.Core.DTO.TasPlayer;
 using Veldabex.Core.Interfaces;
 using WELRODOR.Utils;

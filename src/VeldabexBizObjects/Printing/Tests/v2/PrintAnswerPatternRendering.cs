@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.Categories;
+using Veldabex.BizObjects.Tas.Users;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.DataLayers;
