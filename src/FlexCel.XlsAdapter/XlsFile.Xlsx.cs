@@ -21,6 +21,21 @@ namespace FlexCel.XlsAdapter
 		private const string RelSharedStrings = RelNs + "/sharedStrings";
 		private const string MimeMain = "application/vnd.openxmlformats-officedocument.spreadsheetml.";
 
+		private const string RelCoreProperties = "http://schemas.openxmlformats.org/package/2006/relationships/metadata/core-properties";
+		private const string RelExtendedProperties = RelNs + "/extended-properties";
+		private const string CorePropertiesNs = "http://schemas.openxmlformats.org/package/2006/metadata/core-properties";
+		private const string DcNs = "http://purl.org/dc/elements/1.1/";
+		private const string DcTermsNs = "http://purl.org/dc/terms/";
+
+		/// <summary>The elements of docProps/core.xml and app.xml, with their namespace, and the summary property each holds.</summary>
+		private static readonly object[][] PropertyElements = {
+			new object[] { "title", DcNs, TPropertyId.Title }, new object[] { "subject", DcNs, TPropertyId.Subject },
+			new object[] { "creator", DcNs, TPropertyId.Author }, new object[] { "keywords", CorePropertiesNs, TPropertyId.Keywords },
+			new object[] { "description", DcNs, TPropertyId.Comments }, new object[] { "lastModifiedBy", CorePropertiesNs, TPropertyId.LastSavedBy },
+			new object[] { "revision", CorePropertiesNs, TPropertyId.RevisionNumber }, new object[] { "lastPrinted", CorePropertiesNs, TPropertyId.LastPrinted },
+			new object[] { "created", DcTermsNs, TPropertyId.CreateTimeDate }, new object[] { "modified", DcTermsNs, TPropertyId.LastSavedTimeDate },
+			new object[] { "Application", null, TPropertyId.NameOfCreatingApplication }, new object[] { "Template", null, TPropertyId.Template } };
+
 		/// <summary>The number formats Excel knows by id without writing them.</summary>
 		private static readonly string[] BuiltInNumFmts = {
 			"", "0", "0.00", "#,##0", "#,##0.00", null, null, null, null, "0%", "0.00%", "0.00E+00", "# ?/?", "# ??/??",
@@ -73,6 +88,13 @@ namespace FlexCel.XlsAdapter
 				}
 				pw.AddRelationship("/xl/workbook.xml", "styles.xml", SheetVisibility.Internal, RelStyles, "rId" + Str(FSheets.Count + 1));
 				using (XmlWriter xw = CreateXml(pw, "/xl/styles.xml", "styles+xml")) WriteStylesXml(xw);
+				if (FProperties.Count > 0)
+				{
+					pw.AddRelationship("/", "docProps/core.xml", SheetVisibility.Internal, RelCoreProperties, "rId2");
+					XmlWriterSettings settings = new XmlWriterSettings();
+					settings.CloseOutput = false;
+					using (XmlWriter xw = XmlWriter.Create(pw.CreatePart("/docProps/core.xml", "application/vnd.openxmlformats-package.core-properties+xml").GetStream(), settings)) WritePropertiesXml(xw);
+				}
 			}
 		}
 
@@ -146,10 +168,14 @@ namespace FlexCel.XlsAdapter
 			xw.WriteAttributeString("r", CellRef(row, col));
 			if (cell.XF > 0) xw.WriteAttributeString("s", Str(cell.XF));
 			object v = cell.Value;
-			if (v is DateTime) v = ((DateTime)v).ToOADate() - (FDates1904 ? 1462 : 0);
-			if (v is string)
+			TFormula fmla = v as TFormula;
+			if (fmla != null) v = fmla.Result;
+			if (v is DateTime) v = FlxDateTime.ToOADate((DateTime)v, FDates1904);
+			string t = v is string ? (fmla != null ? "str" : "inlineStr") : v is bool ? "b" : v is TFlxFormulaErrorValue ? "e" : null;
+			if (t != null) xw.WriteAttributeString("t", t);
+			if (fmla != null) xw.WriteElementString("f", fmla.Text.Substring(1));
+			if (v is string && fmla == null)
 			{
-				xw.WriteAttributeString("t", "inlineStr");
 				xw.WriteStartElement("is");
 				xw.WriteStartElement("t");
 				xw.WriteAttributeString("xml", "space", null, "preserve");
@@ -157,20 +183,10 @@ namespace FlexCel.XlsAdapter
 				xw.WriteEndElement();
 				xw.WriteEndElement();
 			}
-			else if (v is bool)
-			{
-				xw.WriteAttributeString("t", "b");
-				xw.WriteElementString("v", (bool)v ? "1" : "0");
-			}
-			else if (v is TFlxFormulaErrorValue)
-			{
-				xw.WriteAttributeString("t", "e");
-				xw.WriteElementString("v", TFormulaMessages.ErrString((TFlxFormulaErrorValue)v));
-			}
-			else if (v != null)
-			{
-				xw.WriteElementString("v", Convert.ToDouble(v, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture));
-			}
+			else if (v is string) xw.WriteElementString("v", (string)v);
+			else if (v is bool) xw.WriteElementString("v", (bool)v ? "1" : "0");
+			else if (v is TFlxFormulaErrorValue) xw.WriteElementString("v", TFormulaMessages.ErrString((TFlxFormulaErrorValue)v));
+			else if (v != null) xw.WriteElementString("v", Convert.ToDouble(v, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture));
 			xw.WriteEndElement();
 		}
 
@@ -287,6 +303,43 @@ namespace FlexCel.XlsAdapter
 			xw.WriteEndElement();
 		}
 
+		private void WritePropertiesXml(XmlWriter xw)
+		{
+			xw.WriteStartElement("cp", "coreProperties", CorePropertiesNs);
+			foreach (object[] p in PropertyElements)
+			{
+				object v;
+				if (p[1] == null || !FProperties.TryGetValue((TPropertyId)p[2], out v) || v == null) continue;
+				xw.WriteStartElement((string)p[0], (string)p[1]);
+				if (v is DateTime)
+				{
+					if ((string)p[1] == DcTermsNs) xw.WriteAttributeString("xsi", "type", "http://www.w3.org/2001/XMLSchema-instance", "dcterms:W3CDTF");
+					xw.WriteString(((DateTime)v).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
+				}
+				else xw.WriteString(Convert.ToString(v, CultureInfo.InvariantCulture));
+				xw.WriteEndElement();
+			}
+			xw.WriteEndElement();
+		}
+
+		private void ReadPropertiesXml(XmlReader xr)
+		{
+			xr.Read();
+			while (!xr.EOF)
+			{
+				object[] p = xr.NodeType == XmlNodeType.Element && xr.Depth == 1 ? Array.Find(PropertyElements, e => (string)e[0] == xr.LocalName) : null;
+				if (p == null) xr.Read();
+				else
+				{
+					string text = xr.ReadElementContentAsString();
+					DateTime date;
+					if (((TPropertyId)p[2] == TPropertyId.CreateTimeDate || (TPropertyId)p[2] == TPropertyId.LastSavedTimeDate || (TPropertyId)p[2] == TPropertyId.LastPrinted)
+						&& DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out date)) FProperties[(TPropertyId)p[2]] = date;
+					else FProperties[(TPropertyId)p[2]] = text;
+				}
+			}
+		}
+
 		#region Read
 		private static XmlReader OpenXml(PackageReader pr, string part)
 		{
@@ -324,6 +377,13 @@ namespace FlexCel.XlsAdapter
 					}
 				}
 				FActiveSheet = FSheets.Count > 0 ? 1 : 0;
+				FProperties.Clear();
+				foreach (string relType in new string[] { RelCoreProperties, RelExtendedProperties })
+				{
+					string part = pr.GetRootTargetOfType(relType);
+					if (part != null && pr.PartExists(part))
+						using (XmlReader xr = OpenXml(pr, part)) ReadPropertiesXml(xr);
+				}
 			}
 		}
 
@@ -488,7 +548,7 @@ namespace FlexCel.XlsAdapter
 		{
 			string t = xr.GetAttribute("t");
 			int XF = Convert.ToInt32(xr.GetAttribute("s") ?? "0", CultureInfo.InvariantCulture);
-			string v = null, inline = null;
+			string v = null, inline = null, f = null;
 			if (!xr.IsEmptyElement)
 			{
 				int depth = xr.Depth;
@@ -496,7 +556,7 @@ namespace FlexCel.XlsAdapter
 				while (xr.Depth > depth)
 				{
 					if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "v") v = xr.ReadElementContentAsString();
-					else if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "f") xr.Skip();
+					else if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "f") f = xr.ReadElementContentAsString();
 					else
 					{
 						if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "is") inline = ReadText(xr);
@@ -515,6 +575,7 @@ namespace FlexCel.XlsAdapter
 				case "d": value = DateTime.Parse(v, CultureInfo.InvariantCulture); break;
 				default: if (!string.IsNullOrEmpty(v)) value = XmlDouble(v); break;
 			}
+			if (!string.IsNullOrEmpty(f)) value = new TFormula("=" + f, value);
 			SetCellValue(sheet, row, col, value, XF);
 		}
 		#endregion
