@@ -141,13 +141,12 @@ public class TestSessionTests : DataLayerFixture
     }
 
     [Fact]
-    public void ViewComparerSeesAChangedGradeButNotAnEqualCopy()
+    public void TestSeesItsChangesSinceThePageWasPrepared()
     {
         Test t = NewTest(3);
-        Test copy = (Test)t.CloneSynchronized();
-        copy.Id = t.Id;
-        Assert.True(Veldabex.BizObjects.Tas.Comparers.TestComparer.ViewComparer.Equals(t, copy));
-        copy.Grades[1].LowerThreshold = 60;
-        Assert.False(Veldabex.BizObjects.Tas.Comparers.TestComparer.ViewComparer.Equals(t, copy));
+        t.InitPageData(null, false);
+        Assert.False(t.HasChanged);
+        t.Grades[1].LowerThreshold = 60;
+        Assert.True(t.HasChanged);
     }
 }
