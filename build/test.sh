@@ -6,7 +6,7 @@ dotnet build tests/Program.Tests.csproj -nologo -v q -clp:ErrorsOnly
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 mkdir -p tests/bin
 set +e
-mono "$runner" tests/bin/Debug/net48/Program.Tests.dll -noshadow -xml tests/bin/results.xml "$@"
+mono "$runner" tests/bin/Debug/net48/Program.Tests.dll -noshadow -parallel none -xml tests/bin/results.xml "$@"
 rc=$?
 set -e
 python3 - <<'PY'
