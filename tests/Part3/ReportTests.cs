@@ -1,4 +1,5 @@
 using System.Data;
+using System.Linq;
 using FlexCel.Core;
 using FlexCel.Report;
 using FlexCel.XlsAdapter;
@@ -71,5 +72,42 @@ public class ReportTests
         xls.SetCellValue(1, 1, "<#NoSuchValue>");
         var e = Assert.Throws<FlexCelException>(() => NewReport().Run(xls));
         Assert.Contains("NoSuchValue", e.Message);
+    }
+
+    private class Twice : TFlexCelUserFunction
+    {
+        public override object Evaluate(object[] parameters) { return System.Convert.ToDouble(parameters[0]) * 2; }
+    }
+
+    [Fact]
+    public void DetailBandRepeatsPerMasterRecordThroughTheDataSetRelation()
+    {
+        var ds = new DataSet();
+        var master = ds.Tables.Add("Orders");
+        master.Columns.Add("Id", typeof(int));
+        master.Rows.Add(1);
+        master.Rows.Add(2);
+        var detail = ds.Tables.Add("Lines");
+        detail.Columns.Add("OrderId", typeof(int));
+        detail.Columns.Add("Item", typeof(string));
+        detail.Rows.Add(1, "x");
+        detail.Rows.Add(2, "y");
+        detail.Rows.Add(2, "z");
+        ds.Relations.Add(master.Columns[0], detail.Columns[0]);
+
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "Order <#Orders.Id>");
+        xls.SetCellValue(2, 1, "<#Lines.Item> <#twice(<#Lines.OrderId>)> <#lookup(Lines;Item;z;OrderId)>");
+        xls.SetCellValue(3, 1, "<#list(Lines.Item;,)>");
+        xls.SetNamedRange(new TXlsNamedRange("__Orders__", 0, 1, 1, 1, 3, 1, 0));
+        xls.SetNamedRange(new TXlsNamedRange("__Lines__", 0, 1, 2, 1, 2, 1, 0));
+        var report = new FlexCelReport();
+        report.AddTable(ds);
+        report.SetUserFunction("twice", new Twice());
+        report.Run(xls);
+
+        Assert.Equal(new object[] { "Order 1", "x 2 2", "x", "Order 2", "y 4 2", "z 4 2", "y,z" },
+            new[] { 1, 2, 3, 4, 5, 6, 7 }.Select(r => xls.GetCellValue(r, 1)).ToArray());
     }
 }
