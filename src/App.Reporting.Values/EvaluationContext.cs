@@ -158,6 +158,9 @@ namespace App.Reporting.Values
 	internal abstract class DeleteRegion
 	{
 		internal abstract void Delete(ExcelFile workbook);
+
+		/// <summary>Row or column deleted; the report deletes the last ones first.</summary>
+		internal virtual int Position { get { return 0; } }
 	}
 
 	internal class RowDeleteAction : DeleteRegion
@@ -172,6 +175,8 @@ namespace App.Reporting.Values
 			Left = left;
 			Width = right;
 		}
+
+		internal override int Position { get { return Row; } }
 
 		internal override void Delete(ExcelFile workbook)
 		{
@@ -191,6 +196,8 @@ namespace App.Reporting.Values
 			Top = top;
 			Height = bottom;
 		}
+
+		internal override int Position { get { return Col; } }
 
 		internal override void Delete(ExcelFile workbook)
 		{

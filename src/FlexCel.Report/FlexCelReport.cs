@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using FlexCel.Core;
 using App.Reporting.Values;
 
@@ -170,7 +171,7 @@ namespace FlexCel.Report
 
 			st.Includes.Sort(delegate(IncludeRegion a, IncludeRegion b) { return b.Row.CompareTo(a.Row); });
 			foreach (IncludeRegion inc in st.Includes) inc.Template.Run(workbook, inc);
-			for (int i = st.Deletes.Count - 1; i >= 0; i--) st.Deletes[i].Delete(workbook);
+			foreach (DeleteRegion d in st.Deletes.OrderByDescending(d => d.Position)) d.Delete(workbook);
 			if (st.Autofit.Kind == GridKind.All)
 			{
 				for (int r = 1; r <= workbook.RowCount; r++) workbook.AutofitRow(r, false, st.Autofit.Adjustment);

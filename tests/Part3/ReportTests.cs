@@ -28,30 +28,30 @@ public class ReportTests
     {
         var xls = new XlsFile();
         xls.NewFile(1);
-        xls.SetCellValue(1, 1, "Report <#Title>");
+        xls.SetCellValue(1, 1, "Report <#Title><#hpagebreak>");
         xls.SetCellValue(2, 1, "<#merge range(A2:C2)>merged");
         xls.SetCellValue(3, 1, "<#Items.Name>");
         xls.SetCellValue(3, 2, "<#Items.Qty>");
         xls.SetCellValue(3, 3, "<#evaluate(<#Items.Qty>*2)>");
         xls.SetCellValue(3, 4, "<#if(<#Items.Qty> > 2;big;small)>");
+        xls.SetCellValue(4, 1, "<#if(<#Items.Qty> = 3;<#delete row>;)>");
+        xls.SetCellValue(4, 2, "<#Items.Name>");
         xls.SetCellValue(5, 1, "Total: <#aggregate(sum;Items.Qty)>");
-        xls.SetCellValue(6, 1, "<#hpagebreak>");
-        xls.SetCellValue(7, 1, "<#delete row>");
-        xls.SetCellValue(7, 2, "gone");
-        xls.SetCellValue(8, 1, "after");
-        xls.SetNamedRange(new TXlsNamedRange("__Items__", 0, 1, 3, 1, 3, 4, 0));
+        xls.SetCellValue(6, 1, "<#delete row>");
+        xls.SetCellValue(6, 2, "gone");
+        xls.SetCellValue(7, 1, "after");
+        xls.SetNamedRange(new TXlsNamedRange("__Items__", 0, 1, 3, 1, 4, 4, 0));
 
         NewReport().Run(xls);
 
         Assert.Equal("Report Hello", xls.GetCellValue(1, 1));
+        Assert.True(xls.HasHPageBreak(1));
         Assert.Equal("merged", xls.GetCellValue(2, 1));
         Assert.Equal(3, xls.CellMergedBounds(2, 1).Right);
-        Assert.Equal(new object[] { "a", "b", "c" }, new[] { xls.GetCellValue(3, 1), xls.GetCellValue(4, 1), xls.GetCellValue(5, 1) });
-        Assert.Equal(5.0, xls.GetCellValue(5, 2));
-        Assert.Equal(10.0, xls.GetCellValue(5, 3));
-        Assert.Equal(new object[] { "small", "big", "big" }, new[] { xls.GetCellValue(3, 4), xls.GetCellValue(4, 4), xls.GetCellValue(5, 4) });
-        Assert.Equal("Total: 9", xls.GetCellValue(7, 1));
-        Assert.True(xls.HasHPageBreak(8));
+        Assert.Equal(new object[] { "a", 1.0, 2.0, "small", "a" }, new[] { xls.GetCellValue(3, 1), xls.GetCellValue(3, 2), xls.GetCellValue(3, 3), xls.GetCellValue(3, 4), xls.GetCellValue(4, 2) });
+        Assert.Equal(new object[] { "b", 6.0, "big" }, new[] { xls.GetCellValue(5, 1), xls.GetCellValue(5, 3), xls.GetCellValue(5, 4) });
+        Assert.Equal(new object[] { "c", 10.0, "c" }, new[] { xls.GetCellValue(6, 1), xls.GetCellValue(6, 3), xls.GetCellValue(7, 2) });
+        Assert.Equal("Total: 9", xls.GetCellValue(8, 1));
         Assert.Equal("after", xls.GetCellValue(9, 1));
         Assert.Null(xls.GetCellValue(9, 2));
     }
