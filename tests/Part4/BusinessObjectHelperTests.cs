@@ -3,6 +3,7 @@ using System.Data;
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.DRO;
 using Veldabex.BizObjects.Linker;
+using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.DataAccess;
 using Xunit;
 
@@ -81,5 +82,38 @@ public class BusinessObjectHelperTests
         Assert.Equal(2, BOQualifications.CalculateUserQualificationStatus(twoYearsAgo, 3, 100, 900, null));
         Assert.Equal(3, BOQualifications.CalculateUserQualificationStatus(twoYearsAgo, 2, 100, 900, null));
         Assert.Equal(0, BOQualifications.CalculateUserQualificationStatus(DateTime.Today.AddDays(1), 1, 0, 900, null));
+    }
+
+    [Fact]
+    public void AssignmentRulesReadTheirQueryTreeFromTheirDataSetAndCopyIt()
+    {
+        var ds = new DataSet();
+        DataTable rule = ds.Tables.Add("rule"), queries = ds.Tables.Add("query"), conditions = ds.Tables.Add("condition");
+        rule.Columns.AddRange(new[] { new DataColumn("id"), new DataColumn("title"), new DataColumn("targetGroup_id", typeof(int)) });
+        queries.Columns.AddRange(new[] { new DataColumn("id"), new DataColumn("parent_id"), new DataColumn("operator") });
+        conditions.Columns.AddRange(new[] { new DataColumn("query_id"), new DataColumn("fieldName"), new DataColumn("fieldType", typeof(int)), new DataColumn("operator"), new DataColumn("value") });
+        Guid id = Guid.NewGuid();
+        rule.Rows.Add(id.ToString(), "Sales", 7);
+        queries.Rows.Add("2", "1", "AND");
+        queries.Rows.Add("1", null, "OR");
+        conditions.Rows.Add("2", "department", (int)FieldType.Text, "=", "Sales");
+
+        var model = new AssignmentRuleModel();
+        model.LoadRuleFromDataSet(ds, null);
+
+        Assert.Equal(id, model.Id);
+        Assert.Equal(7, model.TargetGroupId);
+        Assert.Equal("OR", model.RootQuery.Operator);
+        Assert.Equal("department", Assert.Single(Assert.Single(model.RootQuery.Children).Conditions).FieldName);
+        var copy = (AssignmentRuleModel)model.Clone();
+        copy.RootQuery.Children.Clear();
+        Assert.Single(model.RootQuery.Children);
+        model.Update(copy);
+        Assert.True(model.HasChanged);
+        Assert.Empty(model.RootQuery.Children);
+
+        var empty = new AssignmentRuleModel();
+        empty.LoadRuleFromDataSet(new DataSet(), null);
+        Assert.Null(empty.Id);
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.Configuration;
 using Veldabex.BizObjects.Mail;
+using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core.Enums;
 using Xunit;
 
@@ -38,6 +39,7 @@ public class MandatorSettingsTests
             "<add key='AdminTool.DefaultValues.ItemAuthorization.Global.Test' value='read'/>" +
             "<add key='General.AuthPageLanguageId' value='1033'/>" +
             "<add key='Features.Trainings.MailSettings.ParticipantListExportFormat' value='EXCEL_PDF'/>" +
+            "<add key='TargetGroupAssignmentRule.Field.entryDate.Type' value='Date'/>" +
             "<add key='AdminTool.DefaultValues.MailTemplates.MailHeaderSensitivity' value='Private'/>" +
             "<add key='LearnerDesktop.UI.LearnerProfile.Tabs.MySettings.Visible' value='false'/>", "");
         VeldabexSettings settings = mandator.VeldabexSettings;
@@ -50,6 +52,9 @@ public class MandatorSettingsTests
         Assert.Equal(2, settings.AdminTool.DefaultValues.RatingReminderWeeks);
         Assert.Equal(1033, settings.General.AuthPageLanguageId);
         Assert.Equal(ExportFormat.EXCEL_PDF, settings.Features.Trainings.MailSettings.GetParticipantListExportFormat());
+        Assert.Equal(FieldType.Date, AssignmentRuleModel.GetFieldType(mandator, "entryDate"));
+        Assert.Equal(FieldType.Text, AssignmentRuleModel.GetFieldType(mandator, "LastName"));
+        Assert.Equal(FieldType.Unknown, AssignmentRuleModel.GetFieldType(mandator, "shoeSize"));
         Assert.True(settings.General.ClientRequirements.DoRedirectToSupportedBrowser);
         Assert.Equal(MessageHeader.MessageSensitivityLevel.Private, settings.AdminTool.DefaultValues.MailTemplates.GetMailHeaderSensitivity());
         Assert.False(settings.LearnerProfile.ItemTypeTabs(LearnerProfileSettings.Tabs.MySettings).Visible);
