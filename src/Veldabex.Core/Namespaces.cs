@@ -34,7 +34,6 @@ namespace Veldabex.Utils.String { }
 namespace Veldabex.XSD.Tas.Tests { }
 namespace Veldabex.Core.Tas.Enums { }
 namespace Veldabex.Apps.ApplicationSettings.Tas { }
-namespace Veldabex.Apps.Web.UI.Shared { }
 namespace Veldabex.DataAccess.StoreProcedures { }
 namespace Veldabex.DataAccess.StoredProcedures.Enums.Tas { }
 namespace Veldabex.DataAccess.StoredProcedures.SourceData { }
