@@ -279,6 +279,7 @@ namespace FlexCel.XlsAdapter
 		public override void SetCellValue(int sheet, int row, int col, object value, int XF)
 		{
 			TCell cell = Cell(sheet, row, col);
+			if (!(value is TFormula) && !(value is TRichString)) value = TExcelTypes.ConvertToAllowedObject(value, FDates1904);
 			cell.Value = value;
 			if (XF >= 0) cell.XF = XF;
 		}

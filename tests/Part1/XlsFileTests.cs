@@ -64,7 +64,7 @@ public class XlsFileTests
         Assert.Equal(3, xls.SheetCount);
         Assert.Equal(2, xls.ActiveSheet);
         xls.ActiveSheet = 3;
-        Assert.Equal(7, xls.GetCellValue(1, 1));
+        Assert.Equal(7.0, xls.GetCellValue(1, 1));
         xls.ActiveSheet = 1;
         Assert.Null(xls.GetCellValue(1, 1));
     }
