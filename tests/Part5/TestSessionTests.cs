@@ -139,4 +139,14 @@ public class TestSessionTests : DataLayerFixture
         Test t = NewTest(1);
         Assert.Throws<ArgumentException>(() => t.AddGrade(TestGrade.New(40, 60, PlainMultilingualText.New("mittel", 1031))));
     }
+
+    [Fact]
+    public void TestSeesItsChangesSinceThePageWasPrepared()
+    {
+        Test t = NewTest(3);
+        t.InitPageData(null, false);
+        Assert.False(t.HasChanged);
+        t.Grades[1].LowerThreshold = 60;
+        Assert.True(t.HasChanged);
+    }
 }
