@@ -260,7 +260,7 @@ namespace FlexCel.Core
 		{
 			public int GetCount() { return Count; }
 			public string GetNameAt(int i) { return this[i].Name; }
-			public int GetItemAt(int i) { return this[i].SheetIndex; }
+			public int GetItemAt(int i) { return this[i].SheetIndex - 1; }
 		}
 
 		private readonly FormulaNameList formulaNames = new FormulaNameList();
@@ -293,6 +293,33 @@ namespace FlexCel.Core
 			n.ExternSheet = externSheet;
 			formulaNames.Add(n);
 			return formulaNames.Count - 1;
+		}
+
+		/// <summary>
+		/// Defines a name (replacing the one with the same name and sheet): its formula is RangeFormula, or else the cells of the range on SheetIndex.
+		/// </summary>
+		public void SetNamedRange(TXlsNamedRange rangeData)
+		{
+			string formula = rangeData.RangeFormula;
+			if (formula == null)
+			{
+				string sheet = GetSheetName(rangeData.SheetIndex);
+				formula = TFormulaMessages.TokenString(TFormulaToken.fmStartFormula) + new TCellAddress(sheet, rangeData.Top, rangeData.Left, true, true).CellRef
+					+ TFormulaMessages.TokenString(TFormulaToken.fmRangeSep) + new TCellAddress(rangeData.Bottom, rangeData.Right, true, true).CellRef;
+			}
+			int index = AddName(rangeData.Name, rangeData.NameSheetIndex, false, -1);
+			formulaNames[index].Formula = formula;
+		}
+
+		/// <summary>
+		/// The names defined with SetNamedRange: name, sheet (0 for the workbook) and formula, for the writers.
+		/// </summary>
+		internal System.Collections.Generic.IEnumerable<Tuple<string, int, string>> GetDefinedNames()
+		{
+			foreach (FormulaName n in formulaNames)
+			{
+				if (n.Formula != null && !n.IsFunction) yield return Tuple.Create(n.Name, n.SheetIndex, n.Formula);
+			}
 		}
 
 		/// <summary>

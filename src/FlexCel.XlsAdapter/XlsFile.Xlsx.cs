@@ -78,6 +78,8 @@ namespace FlexCel.XlsAdapter
 						xw.WriteAttributeString("id", RelNs, "rId" + Str(i + 1));
 						xw.WriteEndElement();
 					}
+					xw.WriteEndElement();
+					WriteDefinedNamesXml(xw);
 					xw.WriteEndDocument();
 				}
 				for (int i = 0; i < FSheets.Count; i++)
@@ -96,6 +98,23 @@ namespace FlexCel.XlsAdapter
 					using (XmlWriter xw = XmlWriter.Create(pw.CreatePart("/docProps/core.xml", "application/vnd.openxmlformats-package.core-properties+xml").GetStream(), settings)) WritePropertiesXml(xw);
 				}
 			}
+		}
+
+		/// <summary>definedNames of workbook.xml; built-in names ("\x06" Print_Area...) as "_xlnm.Print_Area".</summary>
+		private void WriteDefinedNamesXml(XmlWriter xw)
+		{
+			bool any = false;
+			foreach (Tuple<string, int, string> n in GetDefinedNames())
+			{
+				if (!any) xw.WriteStartElement("definedNames");
+				any = true;
+				xw.WriteStartElement("definedName");
+				xw.WriteAttributeString("name", TXlsNamedRange.ToBuiltInNameText(n.Item1));
+				if (n.Item2 > 0) xw.WriteAttributeString("localSheetId", Str(n.Item2 - 1));
+				xw.WriteString(n.Item3.Substring(1));
+				xw.WriteEndElement();
+			}
+			if (any) xw.WriteEndElement();
 		}
 
 		private static string Str(int i)
@@ -362,12 +381,20 @@ namespace FlexCel.XlsAdapter
 				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelStyles))
 					using (XmlReader xr = OpenXml(pr, PackageUris.Combine(wbPart, r.FontName))) ReadStyles(xr);
 
+				List<string[]> definedNames = new List<string[]>();
 				using (XmlReader xr = OpenXml(pr, wbPart))
 				{
 					while (xr.Read())
 					{
 						if (xr.NodeType != XmlNodeType.Element) continue;
 						if (xr.LocalName == "workbookPr") FDates1904 = XmlBool(xr.GetAttribute("date1904"));
+						if (xr.LocalName == "definedName")
+						{
+							string[] name = { xr.GetAttribute("name"), xr.GetAttribute("localSheetId"), null };
+							xr.Read();
+							name[2] = xr.Value;
+							definedNames.Add(name);
+						}
 						if (xr.LocalName != "sheet") continue;
 						TSheet sheet = NewSheet(FSheets.Count + 1);
 						sheet.Name = xr.GetAttribute("name");
@@ -377,6 +404,11 @@ namespace FlexCel.XlsAdapter
 					}
 				}
 				FActiveSheet = FSheets.Count > 0 ? 1 : 0;
+				foreach (string[] n in definedNames)
+				{
+					bool builtIn;
+					SetNamedRange(new TXlsNamedRange(TXlsNamedRange.ConvertBuiltInName(n[0], out builtIn), n[1] == null ? 0 : Convert.ToInt32(n[1], CultureInfo.InvariantCulture) + 1, 0, "=" + n[2]));
+				}
 				FProperties.Clear();
 				foreach (string relType in new string[] { RelCoreProperties, RelExtendedProperties })
 				{

@@ -29,6 +29,8 @@ public class XlsxFileTests
         xls.MergeCells(1, 1, 1, 3);
         xls.SetColWidth(2, 5000);
         xls.SetRowHeight(3, 600);
+        xls.SetNamedRange(new TXlsNamedRange(TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), 2, 2, 1, 1, 3, 2, 32));
+        xls.SetNamedRange(new TXlsNamedRange("Price", 0, 2, 2, 1, 2, 1, 0));
 
         string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
         try
@@ -50,6 +52,8 @@ public class XlsxFileTests
             Assert.Equal(new TXlsCellRange(1, 1, 1, 3), back.CellMergedBounds(1, 3));
             Assert.Equal(5000, back.GetColWidth(2));
             Assert.Equal(600, back.GetRowHeight(3));
+            back.SetCellValue(5, 1, new TFormula("=Price*2"));
+            Assert.Equal(85.0, back.RecalcCell(2, 5, 1, true));
         }
         finally
         {
