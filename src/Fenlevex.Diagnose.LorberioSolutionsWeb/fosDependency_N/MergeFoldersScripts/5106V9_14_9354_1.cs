@@ -104,7 +104,7 @@ namespace App.Spreadsheets
 		{
 			if (image != null)
 			{
-				Surface.DrawImage(image, new System.Drawing.RectangleF(MirrorX(primaryAxis, secondaryAxis, x, width), MirrorY(primaryAxis, secondaryAxis, y, height), width, height), new System.Drawing.RectangleF(0f, 0f, image.Width, image.Height), -1L, 0, 65536, 0, Support.ColorFactory.Empty, null);
+				Surface.DrawImage(image, new System.Drawing.RectangleF(MirrorX(primaryAxis, secondaryAxis, x, width), MirrorY(primaryAxis, secondaryAxis, y, height), width, height), new System.Drawing.RectangleF(0f, 0f, image.Width, image.Height), -1L, 0, 65536, 0, FlexCel.Core.ColorFactory.Empty, null);
 			}
 		}
 

@@ -56,7 +56,7 @@ namespace App.Spreadsheets
 
 		internal TRichString FormatLabelText(AxisSettings axis, TDataLabel label, int seriesIndex, int pointIndex, double percent)
 		{
-			Color color = Support.ColorFactory.Empty;
+			Color color = ColorFactory.Empty;
 			switch (label.LabelOptions.DataType)
 			{
 			case TLabelDataValue.Manual:
@@ -365,9 +365,9 @@ namespace App.Spreadsheets
 
 		private void DrawLabelFrame(RectangleF bounds, TDataLabel label)
 		{
-			using (Brush brush = ChartStyleHelper.myu(Workbook, bounds, label.Frame, Support.ColorFactory.Empty))
+			using (Brush brush = ChartStyleHelper.myu(Workbook, bounds, label.Frame, ColorFactory.Empty))
 			{
-				using (Pen pen = ChartStyleHelper.myz(Workbook, label.Frame, Support.ColorFactory.Empty))
+				using (Pen pen = ChartStyleHelper.myz(Workbook, label.Frame, ColorFactory.Empty))
 				{
 					Graphics.DrawAndFillRectangle(pen, brush, bounds.X, bounds.Y, bounds.Width, bounds.Height);
 				}
