@@ -65,6 +65,15 @@ namespace FlexCel.Render
 			context.MergedRanges = new MergedRangeMap();
 			int rowCount = workbook.RowCount;
 			int colCount = workbook.ColCount;
+			for (int r = workbook.RowCount; r >= 1; r--)
+			{
+				for (int c = workbook.ColCount; c >= 1; c--)
+				{
+					TXlsCellRange merged = workbook.CellMergedBounds(r, c);
+					rowCount = Math.Max(rowCount, merged.Bottom);
+					colCount = Math.Max(colCount, merged.Right);
+				}
+			}
 			TFlxFormat[,] formats = new TFlxFormat[rowCount + 1, colCount + 1];
 			for (int r = 1; r <= rowCount; r++)
 			{

@@ -36,6 +36,25 @@ public class HtmlExportTests
     }
 
     [Fact]
+    public void AMergedRangePastTheUsedCellsWidensTheTable()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "a");
+        xls.SetCellValue(1, 2, "b");
+        xls.MergeCells(2, 1, 3, 3);
+        xls.SetCellValue(2, 1, "merged");
+
+        var html = new StringWriter();
+        new FlexCelHtmlExport(xls, true).Export(html, null);
+        string s = html.ToString();
+
+        Assert.Contains("rowspan=\"2\" colspan=\"3\">merged</td>", s);
+        Assert.Equal(3, Regex.Matches(s, "<col ").Count);
+        Assert.Equal(3, Regex.Matches(s, "<tr ").Count);
+    }
+
+    [Fact]
     public void CssGoesToItsOwnWriterWhenGiven()
     {
         var xls = new XlsFile();
