@@ -119,7 +119,7 @@ namespace Veldabex.BizObjects.Tas.ReactRendering
 
             // If they're passed or not, and may be if they have training certificate link in the text
 
-            if (ts.Mode < Test.TestMode.Poll)
+            if (ts.Mode < TestSession.TestSessionMode.Poll)
             {
                 converted = converted.Replace("[percentage]", ts.GetScoringPercentage().ToString() + "%");
                 string passedResult = "";
