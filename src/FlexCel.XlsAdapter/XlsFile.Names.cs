@@ -1,36 +1,40 @@
+using System;
 using System.Collections.Generic;
 using FlexCel.Core;
 
 namespace FlexCel.XlsAdapter
 {
 	/// <summary>
-	/// Defined names with a range, kept in memory (the report reads its bands from them).
+	/// The defined names that refer to a range of cells (the report reads its bands from them).
 	/// </summary>
 	public partial class XlsFile
 	{
-		private readonly List<TXlsNamedRange> FNamedRanges = new List<TXlsNamedRange>();
-
-		public override int NamedRangeCount { get { return FNamedRanges.Count; } }
+		public override int NamedRangeCount { get { return DefinedRanges().Count; } }
 
 		public override TXlsNamedRange GetNamedRange(int index)
 		{
-			if (index < 1 || index > FNamedRanges.Count) return base.GetNamedRange(index);
-			return FNamedRanges[index - 1];
+			List<TXlsNamedRange> ranges = DefinedRanges();
+			if (index < 1 || index > ranges.Count) return base.GetNamedRange(index);
+			return ranges[index - 1];
 		}
 
-		/// <summary>Adds the name, or replaces the one of the same name and sheet; gives its index (1 based).</summary>
-		public int SetNamedRange(TXlsNamedRange rangeData)
+		/// <summary>Names whose formula is a cell or a range of one sheet ("=Sheet1!$A$1:$B$2").</summary>
+		private List<TXlsNamedRange> DefinedRanges()
 		{
-			for (int i = 0; i < FNamedRanges.Count; i++)
+			List<TXlsNamedRange> result = new List<TXlsNamedRange>();
+			foreach (Tuple<string, int, string> n in GetDefinedNames())
 			{
-				if (FNamedRanges[i].NameSheetIndex == rangeData.NameSheetIndex && string.Equals(FNamedRanges[i].Name, rangeData.Name, System.StringComparison.CurrentCultureIgnoreCase))
-				{
-					FNamedRanges[i] = rangeData;
-					return i + 1;
-				}
+				string f = n.Item3.TrimStart(TFormulaMessages.TokenChar(TFormulaToken.fmStartFormula));
+				int bang = f.LastIndexOf(TFormulaMessages.TokenChar(TFormulaToken.fmExternalRef));
+				if (bang < 0) continue;
+				int sheet = GetSheetIndex(f.Substring(0, bang).Trim('\''), false);
+				string[] cells = f.Substring(bang + 1).Split(TFormulaMessages.TokenChar(TFormulaToken.fmRangeSep));
+				if (sheet < 1 || cells.Length > 2) continue;
+				TCellAddress first = new TCellAddress(cells[0]);
+				TCellAddress last = new TCellAddress(cells[cells.Length - 1]);
+				result.Add(new TXlsNamedRange(n.Item1, n.Item2, sheet, first.Row, first.Col, last.Row, last.Col, 0, n.Item3));
 			}
-			FNamedRanges.Add(rangeData);
-			return FNamedRanges.Count;
+			return result;
 		}
 	}
 }
