@@ -110,4 +110,26 @@ public class ReportTests
         Assert.Equal(new object[] { "Order 1", "x 2 2", "x", "Order 2", "y 4 2", "z 4 2", "y,z" },
             new[] { 1, 2, 3, 4, 5, 6, 7 }.Select(r => xls.GetCellValue(r, 1)).ToArray());
     }
+
+    [Fact]
+    public void IncludeRunsTheIncludedTemplateAndInsertsItsNamedRange()
+    {
+        var sub = new XlsFile();
+        sub.NewFile(1);
+        sub.SetCellValue(1, 1, "<#Title> inc");
+        sub.SetCellValue(2, 1, "second");
+        sub.SetNamedRange(new TXlsNamedRange("Block", 0, 1, 1, 1, 2, 1, 0));
+        var data = new System.IO.MemoryStream();
+        sub.Save(data, TFileFormats.Xlsx);
+
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "<#include(sub.xlsx;Block;FullUp)>");
+        xls.SetCellValue(2, 1, "below");
+        var report = NewReport();
+        report.GetInclude += (sender, e) => e.IncludeData = data.ToArray();
+        report.Run(xls);
+
+        Assert.Equal(new object[] { "Hello inc", "second", "below" }, new[] { 1, 2, 3 }.Select(r => xls.GetCellValue(r, 1)).ToArray());
+    }
 }
