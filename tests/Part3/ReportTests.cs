@@ -68,10 +68,21 @@ public class ReportTests
         report.AddTable("Items", new DataTable("Items") { Columns = { "Name" } });
         report.Run(xls);
         Assert.Equal("end", xls.GetCellValue(1, 1));
+    }
 
-        xls.SetCellValue(1, 1, "<#NoSuchValue>");
+    [Theory]
+    [InlineData("<#NoSuchValue>", "NoSuchValue")]
+    [InlineData("<#Items.NoColumn>", "NoColumn")]
+    [InlineData("<#if(1>0;a)>", "if(1>0;a)")]
+    [InlineData("<#Title(\"x)>", "\"x")]
+    public void TagErrorsGiveTheReportErrorNamingTheTag(string cell, string named)
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, cell);
+        xls.SetNamedRange(new TXlsNamedRange("__Items__", 0, 1, 1, 1, 1, 1, 0));
         var e = Assert.Throws<FlexCelException>(() => NewReport().Run(xls));
-        Assert.Contains("NoSuchValue", e.Message);
+        Assert.Contains(named, e.Message);
     }
 
     private class Twice : TFlexCelUserFunction
