@@ -16,7 +16,6 @@ namespace App.Reporting.Values
 		private readonly byte[] data;
 		private readonly string rangeName;
 		private readonly WindowOption kind;
-		private readonly ReportSection section;
 		private readonly int level;
 		private readonly Dictionary<string, DataSetSource> sources;
 		private readonly bool isStatic;
@@ -24,11 +23,9 @@ namespace App.Reporting.Values
 
 		internal IncludedTemplate(byte[] includeData, string aRangeName, WindowOption aKind, ReportSection aSection, string parameters, int aLevel, Dictionary<string, DataSetSource> dataSources, string fileName, bool aStatic, FlexCelReport aReport)
 		{
-			if (aLevel > 16) FlxMessages.ThrowException(FlxErr.ErrRecursiveTableDeclaration, fileName);
 			data = includeData;
 			rangeName = aRangeName.Trim();
 			kind = aKind;
-			section = aSection;
 			level = aLevel;
 			sources = dataSources;
 			isStatic = aStatic;

@@ -52,11 +52,6 @@ namespace FlexCel.Core
 			return Breaks(hPageBreaks).Contains(row);
 		}
 
-		public bool HasVPageBreak(int col)
-		{
-			return Breaks(vPageBreaks).Contains(col);
-		}
-
 		private SortedSet<int> Breaks(Dictionary<int, SortedSet<int>> all)
 		{
 			SortedSet<int> result;

@@ -165,8 +165,9 @@ namespace FlexCel.Report
 			SheetState st = new SheetState();
 			using (ReportSection root = new ReportSection(null, null, null, new TXlsCellRange(1, 1, FlxConsts.Max_Rows + 1, FlxConsts.Max_Columns + 1), string.Empty, WindowOption.Unknown, false, string.Empty, false))
 			{
-				FillBands(workbook, root, 1, workbook.RowCount, bands, st);
-				FillCells(workbook, root, 1, workbook.RowCount, st);
+				List<Band> filled = new List<Band>();
+				FillBands(workbook, root, 1, workbook.RowCount, bands, st, filled);
+				FillCells(workbook, root, 1, workbook.RowCount, st, filled);
 			}
 
 			st.Includes.Sort(delegate(IncludeRegion a, IncludeRegion b) { return b.Row.CompareTo(a.Row); });
@@ -182,8 +183,8 @@ namespace FlexCel.Report
 			workbook.ColsToAutofit.Clear();
 		}
 
-		/// <summary>Repeats each band in [top, bottom] once per record, bottom band first; gives the rows added.</summary>
-		private int FillBands(ExcelFile workbook, ReportSection section, int top, int bottom, List<Band> bands, SheetState st)
+		/// <summary>Repeats each band in [top, bottom] once per record, bottom band first; gives the rows added, and the rows filled in filled.</summary>
+		private int FillBands(ExcelFile workbook, ReportSection section, int top, int bottom, List<Band> bands, SheetState st, List<Band> filled)
 		{
 			List<Band> outer = new List<Band>();
 			foreach (Band b in bands)
@@ -209,13 +210,12 @@ namespace FlexCel.Report
 
 				int height = band.Bottom - band.Top + 1;
 				int count = cursor.GetRecordCount();
+				int bandAdded = (count - 1) * height;
 				if (count == 0)
 				{
 					workbook.DeleteRange(rows, TFlxInsertMode.ShiftRangeDown);
-					added -= height;
-					continue;
 				}
-				if (count > 1) workbook.InsertAndCopyRange(rows, band.Bottom + 1, 1, count - 1, TFlxInsertMode.ShiftRangeDown);
+				else if (count > 1) workbook.InsertAndCopyRange(rows, band.Bottom + 1, 1, count - 1, TFlxInsertMode.ShiftRangeDown);
 
 				for (int i = count - 1; i >= 0; i--)
 				{
@@ -231,19 +231,31 @@ namespace FlexCel.Report
 						moved.Bottom = b.Bottom + i * height;
 						nested.Add(moved);
 					}
-					int grown = FillBands(workbook, bandSection, first, first + height - 1, nested, st);
-					FillCells(workbook, bandSection, first, first + height - 1 + grown, st);
-					added += grown;
+					List<Band> nestedFilled = new List<Band>();
+					int grown = FillBands(workbook, bandSection, first, first + height - 1, nested, st, nestedFilled);
+					FillCells(workbook, bandSection, first, first + height - 1 + grown, st, nestedFilled);
+					bandAdded += grown;
 				}
-				added += (count - 1) * height;
+
+				foreach (Band f in filled)
+				{
+					f.Top += bandAdded;
+					f.Bottom += bandAdded;
+				}
+				Band done = new Band();
+				done.Top = band.Top;
+				done.Bottom = band.Bottom + bandAdded;
+				filled.Add(done);
+				added += bandAdded;
 			}
 			return added;
 		}
 
-		private void FillCells(ExcelFile workbook, ReportSection section, int top, int bottom, SheetState st)
+		private void FillCells(ExcelFile workbook, ReportSection section, int top, int bottom, SheetState st, List<Band> filled)
 		{
 			for (int row = top; row <= bottom; row++)
 			{
+				if (filled.Exists(f => f.Top <= row && row <= f.Bottom)) continue;
 				for (int index = workbook.ColCountInRow(row); index >= 1; index--)
 				{
 					int col = workbook.ColFromIndex(row, index);

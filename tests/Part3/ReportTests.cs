@@ -16,7 +16,7 @@ public class ReportTests
         items.Columns.Add("Qty", typeof(double));
         items.Rows.Add("a", 1.0);
         items.Rows.Add("b", 3.0);
-        items.Rows.Add("c", 5.0);
+        items.Rows.Add("<#c>", 5.0);
         var report = new FlexCelReport();
         report.AddTable("Items", items);
         report.SetValue("Title", "Hello");
@@ -50,7 +50,7 @@ public class ReportTests
         Assert.Equal(3, xls.CellMergedBounds(2, 1).Right);
         Assert.Equal(new object[] { "a", 1.0, 2.0, "small", "a" }, new[] { xls.GetCellValue(3, 1), xls.GetCellValue(3, 2), xls.GetCellValue(3, 3), xls.GetCellValue(3, 4), xls.GetCellValue(4, 2) });
         Assert.Equal(new object[] { "b", 6.0, "big" }, new[] { xls.GetCellValue(5, 1), xls.GetCellValue(5, 3), xls.GetCellValue(5, 4) });
-        Assert.Equal(new object[] { "c", 10.0, "c" }, new[] { xls.GetCellValue(6, 1), xls.GetCellValue(6, 3), xls.GetCellValue(7, 2) });
+        Assert.Equal(new object[] { "<#c>", 10.0, "<#c>" }, new[] { xls.GetCellValue(6, 1), xls.GetCellValue(6, 3), xls.GetCellValue(7, 2) });
         Assert.Equal("Total: 9", xls.GetCellValue(8, 1));
         Assert.Equal("after", xls.GetCellValue(9, 1));
         Assert.Null(xls.GetCellValue(9, 2));
