@@ -11,7 +11,7 @@ namespace FlexCel.Report
 	/// Fills a template workbook: the &lt;#...&gt; tags of its cells are replaced by the values they name, and the rows of
 	/// each range named "__Table__" are repeated once for each record of the table.
 	/// </summary>
-	public class FlexCelReport : IDisposable
+	public class FlexCelReport
 	{
 		private const string BandMark = "__";
 
@@ -278,11 +278,6 @@ namespace FlexCel.Report
 					}
 				}
 			}
-		}
-
-		public void Dispose()
-		{
-			GC.SuppressFinalize(this);
 		}
 	}
 }
