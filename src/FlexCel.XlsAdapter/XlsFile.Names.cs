@@ -18,9 +18,10 @@ namespace FlexCel.XlsAdapter
 			return FNamedRanges[index - 1];
 		}
 
-		/// <summary>Adds the name, or replaces the one of the same name and sheet; gives its index (1 based).</summary>
-		public int SetNamedRange(TXlsNamedRange rangeData)
+		/// <summary>Adds the name, or replaces the one of the same name and sheet; gives its index (1 based). Formulas see it through ExcelFile.SetNamedRange.</summary>
+		public new int SetNamedRange(TXlsNamedRange rangeData)
 		{
+			base.SetNamedRange(rangeData);
 			for (int i = 0; i < FNamedRanges.Count; i++)
 			{
 				if (FNamedRanges[i].NameSheetIndex == rangeData.NameSheetIndex && string.Equals(FNamedRanges[i].Name, rangeData.Name, System.StringComparison.CurrentCultureIgnoreCase))
