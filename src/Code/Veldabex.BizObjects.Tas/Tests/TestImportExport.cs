@@ -371,7 +371,7 @@ namespace Veldabex.BizObjects.Tas.Tests
                 if (row == null && _user.Mandator.TrainingsMultiMandator)
                 {
                     row = BOCertificates.Select(sourceId);
-                    if (row != null && !CommonHelper.GetBool(row["isGlobal"]))
+                    if (row != null && !CommonHelper.GetBool(row["isGlobal"], false))
                     {
                         row = null;
                     }
@@ -646,7 +646,7 @@ namespace Veldabex.BizObjects.Tas.Tests
 
         public bool CanExport(AppUser currentUser, Test t)
         {
-            return (ItemOuAuthorizationChecker.GetUserRight(currentUser, t.Authorization) >= Right.READ);
+            return (ItemOuAuthorizationChecker.GetUserRight(currentUser, t.Authorization) >= Right.read);
         }
 
         protected override void WriteXML(XmlWriter writer, string[] itemsToExport)
