@@ -312,6 +312,15 @@ namespace FlexCel.Core
 		}
 
 		/// <summary>
+		/// Forgets the names and sheet lists of the formulas of the workbook before, when a new one is created or opened.
+		/// </summary>
+		internal void ClearFormulaNames()
+		{
+			formulaNames.Clear();
+			externSheets.Clear();
+		}
+
+		/// <summary>
 		/// The names defined with SetNamedRange: name, sheet (0 for the workbook) and formula, for the writers.
 		/// </summary>
 		internal System.Collections.Generic.IEnumerable<Tuple<string, int, string>> GetDefinedNames()

@@ -104,6 +104,8 @@ namespace FlexCel.XlsAdapter
 			for (int i = 1; i <= aSheetCount; i++) FSheets.Add(NewSheet(i));
 			FActiveSheet = 1;
 			FActiveFileName = null;
+			FProperties.Clear();
+			ClearFormulaNames();
 			ResetFormats();
 		}
 
