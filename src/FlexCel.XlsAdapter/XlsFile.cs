@@ -138,8 +138,13 @@ namespace FlexCel.XlsAdapter
 				OpenXlsx(aStream);
 				return;
 			}
-			if (!EncryptionInfoReader.IsEncryptedPackage(aStream)) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+			bool encrypted = EncryptionInfoReader.IsEncryptedPackage(aStream);
 			aStream.Position = start;
+			if (!encrypted)
+			{
+				OpenXls(aStream);
+				return;
+			}
 			using (Stream decrypted = EncryptionInfoReader.OpenEncrypted(aStream, new PasswordHolder(Protection)))
 			using (MemoryStream package = new MemoryStream())
 			{

@@ -46,7 +46,7 @@ public class EncryptedFileTests
         w.Write(Aes(key, hash));
 
         byte[] data = Concat(BitConverter.GetBytes((long)package.Length), Aes(key, package));
-        return CompoundFile(info.ToArray(), data);
+        return CompoundFileBuilder.Build(new[] { Tuple.Create("EncryptionInfo", info.ToArray()), Tuple.Create("EncryptedPackage", data) });
     }
 
     private static byte[] Concat(byte[] a, byte[] b)
@@ -55,35 +55,6 @@ public class EncryptedFileTests
         a.CopyTo(r, 0);
         b.CopyTo(r, a.Length);
         return r;
-    }
-
-    /// <summary>Sector 0 FAT, 1 directory, 2 mini FAT, then the mini stream with both streams in it.</summary>
-    private static byte[] CompoundFile(byte[] info, byte[] package)
-    {
-        int infoMini = (info.Length + 63) / 64, packageMini = (package.Length + 63) / 64;
-        int miniSectors = ((infoMini + packageMini) * 64 + 511) / 512;
-        Assert.True(package.Length < 4096 && infoMini + packageMini <= 128);
-        byte[] file = new byte[512 * (4 + miniSectors)];
-        BinaryWriter w = new BinaryWriter(new MemoryStream(file));
-        w.Write(0xE11AB1A1E011CFD0UL); w.Write(new byte[16]); w.Write((ushort)0x3E); w.Write((ushort)3); w.Write((ushort)0xFFFE); w.Write((ushort)9); w.Write((ushort)6);
-        w.Write(new byte[6]); w.Write(0); w.Write(1); w.Write(1); w.Write(0); w.Write(4096); w.Write(2); w.Write(1); w.Write(-2); w.Write(0); w.Write(0);
-        for (int i = 1; i < 109; i++) w.Write(-1);
-        w.Write(-3); w.Write(-2); w.Write(-2);
-        for (int i = 0; i < 128 - 3; i++) w.Write(i < miniSectors ? (i == miniSectors - 1 ? -2 : 4 + i) : -1);
-        Entry(w, "Root Entry", 5, -1, 1, 3, miniSectors * 512);
-        Entry(w, "EncryptionInfo", 2, 2, -1, 0, info.Length);
-        Entry(w, "EncryptedPackage", 2, -1, -1, infoMini, package.Length);
-        Entry(w, "", 0, -1, -1, 0, 0);
-        for (int i = 0; i < 128; i++) w.Write(i < infoMini + packageMini ? (i == infoMini - 1 || i == infoMini + packageMini - 1 ? -2 : i + 1) : -1);
-        w.Write(info); w.Write(new byte[infoMini * 64 - info.Length]); w.Write(package);
-        return file;
-    }
-
-    private static void Entry(BinaryWriter w, string name, byte type, int right, int child, int start, int size)
-    {
-        byte[] n = Encoding.Unicode.GetBytes(name);
-        w.Write(n); w.Write(new byte[64 - n.Length]); w.Write((ushort)(name.Length == 0 ? 0 : n.Length + 2)); w.Write(type); w.Write((byte)1);
-        w.Write(-1); w.Write(right); w.Write(child); w.Write(new byte[36]); w.Write(start); w.Write(size); w.Write(0);
     }
 
     [Fact]

@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using FlexCel.Core;
+using FlexCel.XlsAdapter;
+using Xunit;
+
+namespace Program.Tests.Part1;
+
+/// <summary>An .xls as Excel writes it: BIFF8 records in the Workbook stream of a compound file.</summary>
+public class XlsFileBiffTests
+{
+    private static void Rec(BinaryWriter w, int id, params object[] parts)
+    {
+        MemoryStream body = new MemoryStream();
+        BinaryWriter b = new BinaryWriter(body);
+        foreach (object p in parts)
+        {
+            if (p is int) b.Write((ushort)(int)p);
+            else if (p is uint) b.Write((uint)p);
+            else if (p is double) b.Write((double)p);
+            else if (p is byte) b.Write((byte)p);
+            else b.Write((byte[])p);
+        }
+        w.Write((ushort)id); w.Write((ushort)body.Length); w.Write(body.ToArray());
+    }
+
+    private static byte[] Str(string s, bool wide, bool longLength)
+    {
+        byte[] chars = wide ? Encoding.Unicode.GetBytes(s) : Encoding.GetEncoding(28591).GetBytes(s);
+        byte[] r = new byte[(longLength ? 3 : 2) + chars.Length];
+        if (longLength) BitConverter.GetBytes((ushort)s.Length).CopyTo(r, 0); else r[0] = (byte)s.Length;
+        r[longLength ? 2 : 1] = (byte)(wide ? 1 : 0);
+        chars.CopyTo(r, r.Length - chars.Length);
+        return r;
+    }
+
+    private static byte[] Font(string name, int height, int weight, int grbit)
+    {
+        MemoryStream m = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(m);
+        w.Write((ushort)height); w.Write((ushort)grbit); w.Write((ushort)0x7FFF); w.Write((ushort)weight); w.Write((ushort)0); w.Write(new byte[4]); w.Write(Str(name, false, false));
+        return m.ToArray();
+    }
+
+    private static byte[] Xf(int font, int fmt, int flags, int align)
+    {
+        byte[] r = new byte[20];
+        BitConverter.GetBytes((ushort)font).CopyTo(r, 0); BitConverter.GetBytes((ushort)fmt).CopyTo(r, 2); BitConverter.GetBytes((ushort)flags).CopyTo(r, 4); r[6] = (byte)align;
+        return r;
+    }
+
+    [Fact]
+    public void OpensAnXlsWithSheetsValuesFormatsMergedCellsAndSizes()
+    {
+        MemoryStream ms = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(ms);
+        Rec(w, 0x809, 0x600, 5, 0x1234, 1997, new byte[8]);
+        Rec(w, 0x22, 0);
+        for (int i = 0; i < 4; i++) Rec(w, 0x31, Font("Arial", 200, 400, 0));
+        Rec(w, 0x31, Font("Verdana", 240, 700, 2));
+        Rec(w, 0x41E, 164, Str("0.000;[Red]-0.000", false, true));
+        for (int i = 0; i < 15; i++) Rec(w, 0xE0, Xf(0, 0, 0xFFF5, 0x20));
+        Rec(w, 0xE0, Xf(0, 0, 1, 0x20));
+        Rec(w, 0xE0, Xf(5, 164, 1, 0x2A));
+        Rec(w, 0xE0, Xf(0, 14, 1, 0x20));
+        long[] sheetPos = new long[2];
+        long[] boundSheet = new long[2];
+        for (int i = 0; i < 2; i++)
+        {
+            boundSheet[i] = ms.Position + 4;
+            Rec(w, 0x85, 0u, (byte)0, (byte)0, Str(i == 0 ? "Données" : "Empty", i == 0, false));
+        }
+        //the shared strings, the second one going on in a CONTINUE record with its chars as UTF-16 there.
+        byte[] sst1 = Str("Total", false, true);
+        Rec(w, 0xFC, 3u, 3u, sst1, 3, (byte)0, Encoding.ASCII.GetBytes("ab"));
+        Rec(w, 0x3C, (byte)1, Encoding.Unicode.GetBytes("ç"), Str("x", false, true));
+        Rec(w, 0x0A);
+        for (int i = 0; i < 2; i++)
+        {
+            sheetPos[i] = ms.Position;
+            Rec(w, 0x809, 0x600, 0x10, 0x1234, 1997, new byte[8]);
+            if (i == 0)
+            {
+                Rec(w, 0x7D, 1, 2, 5000, 15, 0, 0);
+                Rec(w, 0x208, 2, 0, 3, 600, 0, 0, 0x140u, 0);
+                Rec(w, 0xFD, 0, 0, 15, 1u);
+                Rec(w, 0x203, 1, 0, 16, 1234.5);
+                Rec(w, 0x27E, 1, 1, 17, (uint)(43890 << 2 | 2));
+                Rec(w, 0xBD, 2, 0, 15, 0x3FF00000u | 0, 15, (uint)(12345 << 2 | 3), 1);
+                Rec(w, 0x205, 3, 0, 15, (byte)1, (byte)0);
+                Rec(w, 0x205, 3, 1, 15, (byte)7, (byte)1);
+                Rec(w, 0x06, 3, 2, 15, (byte)0, (byte)0, (byte)0, (byte)0, (byte)0, (byte)0, 0xFFFF, 0, 0u, 3, new byte[] { 0x17, 0, 0 });
+                Rec(w, 0x207, Str("from formula", false, true));
+                Rec(w, 0x06, 4, 0, 15, 42.0, 0, 0u, 1, new byte[] { 0x1E });
+                Rec(w, 0xE5, 1, 0, 1, 0, 0);
+            }
+            Rec(w, 0x0A);
+        }
+        byte[] stream = ms.ToArray();
+        for (int i = 0; i < 2; i++) BitConverter.GetBytes((uint)sheetPos[i]).CopyTo(stream, boundSheet[i]);
+
+        XlsFile xls = new XlsFile();
+        xls.Open(new MemoryStream(CompoundFileBuilder.Build(new[] { Tuple.Create("Workbook", stream) })));
+        Assert.Equal(2, xls.SheetCount);
+        Assert.Equal("Données", xls.GetSheetName(1));
+        Assert.Equal("Empty", xls.GetSheetName(2));
+        Assert.Equal("abç", xls.GetCellValue(1, 1));
+        Assert.Equal(1234.5, xls.GetCellValue(2, 1));
+        TFlxFormat f = xls.GetFormat(xls.GetCellFormat(2, 1));
+        Assert.Equal("0.000;[Red]-0.000", f.Format);
+        Assert.Equal("Verdana", f.Font.Name);
+        Assert.Equal(TFlxFontStyles.Bold | TFlxFontStyles.Italic, f.Font.Style);
+        Assert.Equal(THFlxAlignment.center, f.HAlignment);
+        Assert.True(f.WrapText);
+        Assert.Equal(43890.0, xls.GetCellValue(2, 2));
+        Assert.Equal("m/d/yyyy", xls.GetFormat(xls.GetCellFormat(2, 2)).Format);
+        Assert.Equal(1.0, xls.GetCellValue(3, 1));
+        Assert.Equal(123.45, xls.GetCellValue(3, 2));
+        Assert.Equal(true, xls.GetCellValue(4, 1));
+        Assert.Equal(TFlxFormulaErrorValue.ErrDiv0, xls.GetCellValue(4, 2));
+        Assert.Equal("from formula", xls.GetCellValue(4, 3));
+        Assert.Equal(42.0, xls.GetCellValue(5, 1));
+        Assert.Equal(new TXlsCellRange(1, 1, 2, 1), xls.CellMergedBounds(2, 1));
+        Assert.Equal(5000, xls.GetColWidth(3));
+        Assert.Equal(600, xls.GetRowHeight(3));
+        xls.ActiveSheet = 2;
+        Assert.Equal(0, xls.RowCount);
+    }
+}
