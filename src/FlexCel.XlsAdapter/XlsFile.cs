@@ -105,6 +105,8 @@ namespace FlexCel.XlsAdapter
 			FActiveSheet = 1;
 			FActiveFileName = null;
 			FNamedRanges.Clear();
+			FProperties.Clear();
+			ClearFormulaNames();
 			ResetFormats();
 		}
 
@@ -137,8 +139,13 @@ namespace FlexCel.XlsAdapter
 				OpenXlsx(aStream);
 				return;
 			}
-			if (!EncryptionInfoReader.IsEncryptedPackage(aStream)) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+			bool encrypted = EncryptionInfoReader.IsEncryptedPackage(aStream);
 			aStream.Position = start;
+			if (!encrypted)
+			{
+				OpenXls(aStream);
+				return;
+			}
 			using (Stream decrypted = EncryptionInfoReader.OpenEncrypted(aStream, new PasswordHolder(Protection)))
 			using (MemoryStream package = new MemoryStream())
 			{
