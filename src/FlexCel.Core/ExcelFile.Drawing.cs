@@ -15,5 +15,11 @@ namespace FlexCel.Core
 		public abstract bool IsEmptyRow(int row);
 
 		public abstract TTheme GetThemeNoClone();
+
+		/// <summary>Number of shapes, images and charts in the active sheet.</summary>
+		public abstract int ObjectCount { get; }
+
+		/// <summary>The shape at objectIndex (1-based) in the active sheet, with its anchor.</summary>
+		public abstract TShapeProperties GetObjectProperties(int objectIndex, bool GetShapeOptions);
 	}
 }

@@ -224,6 +224,7 @@ namespace FlexCel.Core
 		Undefined = -1,
 		Chart = 5,
 		Button = 7,
+		Picture = 8,
 		CheckBox = 11,
 		OptionButton = 12,
 		Spinner = 16,

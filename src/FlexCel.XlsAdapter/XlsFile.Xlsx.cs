@@ -374,6 +374,7 @@ namespace FlexCel.XlsAdapter
 						FSheets.Add(sheet);
 						string target = pr.GetRelationship(wbPart, xr.GetAttribute("id", RelNs)).FontName;
 						using (XmlReader sr = OpenXml(pr, PackageUris.Combine(wbPart, target))) ReadSheetXml(sr, sheet, sst);
+						ReadDrawings(pr, PackageUris.Combine(wbPart, target), sheet);
 					}
 				}
 				FActiveSheet = FSheets.Count > 0 ? 1 : 0;

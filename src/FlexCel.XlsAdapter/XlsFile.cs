@@ -25,6 +25,7 @@ namespace FlexCel.XlsAdapter
 			internal List<TXlsCellRange> MergedCells = new List<TXlsCellRange>();
 			internal Dictionary<int, int> ColWidths = new Dictionary<int, int>();
 			internal Dictionary<int, int> RowHeights = new Dictionary<int, int>();
+			internal List<TShapeProperties> Objects = new List<TShapeProperties>();
 		}
 
 		internal const int DefaultColWidth = 2340;

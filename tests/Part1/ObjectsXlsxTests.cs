@@ -1,0 +1,56 @@
+using System.IO;
+using System.IO.Compression;
+using FlexCel.Core;
+using FlexCel.XlsAdapter;
+using Xunit;
+
+namespace Program.Tests.Part1;
+
+public class ObjectsXlsxTests
+{
+    [Fact]
+    public void OpenXlsxReadsTheAnchoredPicturesAndChartsOfTheSheet()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.SetColWidth(2, 2560);
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xlsx);
+
+        string xdr = "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing";
+        string anchor = "<xdr:twoCellAnchor editAs=\"{0}\"><xdr:from><xdr:col>1</xdr:col><xdr:colOff>{1}</xdr:colOff><xdr:row>2</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:from>"
+            + "<xdr:to><xdr:col>3</xdr:col><xdr:colOff>0</xdr:colOff><xdr:row>6</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:to>{2}<xdr:clientData{3}/></xdr:twoCellAnchor>";
+        long halfCol = (long)System.Math.Round(2560 / ExcelMetrics.ColMult(xls) / 2 * 9525);
+        string pic = string.Format(anchor, "oneCell", halfCol, "<xdr:pic><xdr:nvPicPr><xdr:cNvPr id=\"2\" name=\"Logo\"/></xdr:nvPicPr></xdr:pic>", "");
+        string chart = string.Format(anchor, "absolute", 0, "<xdr:graphicFrame><xdr:nvGraphicFramePr><xdr:cNvPr id=\"3\" name=\"Sales\" hidden=\"1\"/></xdr:nvGraphicFramePr><a:graphic><a:graphicData><c:chart/></a:graphicData></a:graphic></xdr:graphicFrame>", " fPrintsWithSheet=\"0\"");
+        using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Update, true))
+        {
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("xl/drawings/drawing1.xml").Open()))
+                w.Write("<xdr:wsDr xmlns:xdr=\"" + xdr + "\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:c=\"http://schemas.openxmlformats.org/drawingml/2006/chart\">" + pic + chart + "</xdr:wsDr>");
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("xl/worksheets/_rels/sheet1.xml.rels").Open()))
+                w.Write("<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/drawing\" Target=\"../drawings/drawing1.xml\"/></Relationships>");
+        }
+
+        ms.Position = 0;
+        XlsFile read = new XlsFile(true);
+        read.Open(ms);
+        Assert.Equal(2, read.ObjectCount);
+        TShapeProperties p = read.GetObjectProperties(1, true);
+        Assert.Equal("Logo", p.ShapeName);
+        Assert.Equal(TObjectType.Picture, p.ObjectType);
+        Assert.True(p.Visible && p.Print);
+        Assert.Equal(TFlxAnchorType.MoveAndDontResize, p.Anchor.AnchorType);
+        Assert.Equal(3, p.Anchor.Row1);
+        Assert.Equal(2, p.Anchor.Col1);
+        Assert.Equal(512, p.Anchor.Dx1, 1.0);
+        Assert.Equal(7, p.Anchor.Row2);
+        Assert.Equal(4, p.Anchor.Col2);
+
+        TShapeProperties c = read.GetObjectProperties(2, true);
+        Assert.Equal(TObjectType.Chart, c.ObjectType);
+        Assert.False(c.Visible);
+        Assert.False(c.Print);
+        Assert.Equal(TFlxAnchorType.DontMoveAndDontResize, c.Anchor.AnchorType);
+        Assert.Throws<FlexCelException>(() => read.GetObjectProperties(3, true));
+    }
+}
