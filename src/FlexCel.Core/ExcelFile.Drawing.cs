@@ -16,6 +16,9 @@ namespace FlexCel.Core
 
 		public abstract TTheme GetThemeNoClone();
 
+		/// <summary>Space between the lines of texts drawn in shapes and charts, in lines (1 is single spacing).</summary>
+		public double Linespacing { get; set; } = 1;
+
 		/// <summary>Number of shapes, images and charts in the active sheet.</summary>
 		public abstract int ObjectCount { get; }
 
