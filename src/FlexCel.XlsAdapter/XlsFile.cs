@@ -105,6 +105,7 @@ namespace FlexCel.XlsAdapter
 			for (int i = 1; i <= aSheetCount; i++) FSheets.Add(NewSheet(i));
 			FActiveSheet = 1;
 			FActiveFileName = null;
+			FNamedRanges.Clear();
 			ResetFormats();
 		}
 
@@ -280,6 +281,7 @@ namespace FlexCel.XlsAdapter
 		public override void SetCellValue(int sheet, int row, int col, object value, int XF)
 		{
 			TCell cell = Cell(sheet, row, col);
+			if (!(value is TFormula) && !(value is TRichString)) value = TExcelTypes.ConvertToAllowedObject(value, FDates1904);
 			cell.Value = value;
 			if (XF >= 0) cell.XF = XF;
 		}
