@@ -15,5 +15,14 @@ namespace FlexCel.Core
 		public abstract bool IsEmptyRow(int row);
 
 		public abstract TTheme GetThemeNoClone();
+
+		/// <summary>Space between the lines of texts drawn in shapes and charts, in lines (1 is single spacing).</summary>
+		public double Linespacing { get; set; } = 1;
+
+		/// <summary>Number of shapes, images and charts in the active sheet.</summary>
+		public abstract int ObjectCount { get; }
+
+		/// <summary>The shape at objectIndex (1-based) in the active sheet, with its anchor.</summary>
+		public abstract TShapeProperties GetObjectProperties(int objectIndex, bool GetShapeOptions);
 	}
 }

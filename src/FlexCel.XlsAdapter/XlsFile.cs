@@ -25,6 +25,7 @@ namespace FlexCel.XlsAdapter
 			internal List<TXlsCellRange> MergedCells = new List<TXlsCellRange>();
 			internal Dictionary<int, int> ColWidths = new Dictionary<int, int>();
 			internal Dictionary<int, int> RowHeights = new Dictionary<int, int>();
+			internal List<TShapeProperties> Objects = new List<TShapeProperties>();
 		}
 
 		internal const int DefaultColWidth = 2340;
@@ -104,6 +105,8 @@ namespace FlexCel.XlsAdapter
 			for (int i = 1; i <= aSheetCount; i++) FSheets.Add(NewSheet(i));
 			FActiveSheet = 1;
 			FActiveFileName = null;
+			FProperties.Clear();
+			ClearFormulaNames();
 			ResetFormats();
 		}
 
@@ -136,8 +139,13 @@ namespace FlexCel.XlsAdapter
 				OpenXlsx(aStream);
 				return;
 			}
-			if (!EncryptionInfoReader.IsEncryptedPackage(aStream)) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+			bool encrypted = EncryptionInfoReader.IsEncryptedPackage(aStream);
 			aStream.Position = start;
+			if (!encrypted)
+			{
+				OpenXls(aStream);
+				return;
+			}
 			using (Stream decrypted = EncryptionInfoReader.OpenEncrypted(aStream, new PasswordHolder(Protection)))
 			using (MemoryStream package = new MemoryStream())
 			{
