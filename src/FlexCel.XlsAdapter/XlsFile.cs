@@ -165,8 +165,8 @@ namespace FlexCel.XlsAdapter
 
 		public override void Save(Stream aStream, TFileFormats fileFormat)
 		{
-			if (fileFormat != TFileFormats.Xlsx) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
-			SaveXlsx(aStream);
+			if (fileFormat == TFileFormats.Xls) SaveXls(aStream);
+			else SaveXlsx(aStream);
 		}
 
 		public override string ActiveFileName

@@ -128,4 +128,49 @@ public class XlsFileBiffTests
         xls.ActiveSheet = 2;
         Assert.Equal(0, xls.RowCount);
     }
+
+    [Fact]
+    public void SavedXlsReadsBack()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(2);
+        xls.ActiveSheet = 2;
+        xls.SheetName = "Ünïcode";
+        TFlxFormat fmt = xls.GetDefaultFormat;
+        fmt.Format = "#,##0.00 \"kg\"";
+        fmt.Font.Name = "Arial";
+        fmt.Font.Style = TFlxFontStyles.Italic;
+        fmt.HAlignment = THFlxAlignment.right;
+        int XF = xls.AddFormat(fmt);
+        xls.SetCellValue(1, 1, "text €");
+        xls.SetCellValue(2, 1, 1234.5, XF);
+        xls.SetCellValue(2, 2, false);
+        xls.SetCellValue(3, 3, TFlxFormulaErrorValue.ErrNA);
+        xls.SetCellValue(4, 1, new TFormula("=A2*2", 2469.0));
+        xls.MergeCells(1, 1, 1, 2);
+        xls.SetColWidth(3, 4000);
+        xls.SetRowHeight(2, 500);
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(ms.ToArray()));
+        Assert.Equal(2, back.SheetCount);
+        back.ActiveSheet = 2;
+        Assert.Equal("Ünïcode", back.SheetName);
+        Assert.Equal("text €", back.GetCellValue(1, 1));
+        Assert.Equal(1234.5, back.GetCellValue(2, 1));
+        TFlxFormat f = back.GetFormat(back.GetCellFormat(2, 1));
+        Assert.Equal("#,##0.00 \"kg\"", f.Format);
+        Assert.Equal("Arial", f.Font.Name);
+        Assert.Equal(TFlxFontStyles.Italic, f.Font.Style);
+        Assert.Equal(THFlxAlignment.right, f.HAlignment);
+        Assert.Equal("Calibri", back.GetFormat(back.GetCellFormat(1, 1)).Font.Name);
+        Assert.Equal(false, back.GetCellValue(2, 2));
+        Assert.Equal(TFlxFormulaErrorValue.ErrNA, back.GetCellValue(3, 3));
+        Assert.Equal(2469.0, back.GetCellValue(4, 1));
+        Assert.Equal(new TXlsCellRange(1, 1, 1, 2), back.CellMergedBounds(1, 2));
+        Assert.Equal(4000, back.GetColWidth(3));
+        Assert.Equal(500, back.GetRowHeight(2));
+    }
 }
