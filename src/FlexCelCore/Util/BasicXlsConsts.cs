@@ -1,5 +1,5 @@
 using FlexCel.Core;
-using FlexCel.XlsAdapter.Cfb;
+using FlexCel.XlsAdapter;
 
 namespace XlsRecords
 {
