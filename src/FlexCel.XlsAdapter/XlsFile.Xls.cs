@@ -130,8 +130,18 @@ namespace FlexCel.XlsAdapter
 				if (!cfb.OpenStream("Workbook", true)) cfb.OpenStream("Book");
 				rd.Data = new byte[cfb.Length];
 				cfb.WriteStreamData(rd.Data, rd.Data.Length);
+				NewFile(0);
+				if (cfb.OpenStream("\u0005SummaryInformation", true))
+				{
+					PropertySetReader summary = new PropertySetReader();
+					summary.Read(cfb);
+					foreach (TPropertyId id in Enum.GetValues(typeof(TPropertyId)))
+					{
+						object v = summary.GetValue((uint)id);
+						if (v != null && id != TPropertyId.None) FProperties[id] = v;
+					}
+				}
 			}
-			NewFile(0);
 			List<TFlxFont> fonts = new List<TFlxFont>();
 			Dictionary<int, string> numFmts = new Dictionary<int, string>();
 			List<TFlxFormat> formats = new List<TFlxFormat>();

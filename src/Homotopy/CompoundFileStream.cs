@@ -563,7 +563,8 @@ namespace XlsRecords
 		internal void PadTo(long position)
 		{
 			if (Position > position) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid, new object[0]);
-			if (position > Position) Write(new byte[position - Position], (int)(position-Position));			 
+			if (!isExport) Position = position;
+			else if (position > Position) Write(new byte[position - Position], (int)(position-Position));			 
 		}
 
 		#endregion

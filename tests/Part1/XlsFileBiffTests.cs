@@ -51,6 +51,31 @@ public class XlsFileBiffTests
         return r;
     }
 
+    /// <summary>The \u0005SummaryInformation property set: code page, title, author and creation time.</summary>
+    private static byte[] SummaryInformation(string title, string author, DateTime created)
+    {
+        MemoryStream props = new MemoryStream();
+        BinaryWriter p = new BinaryWriter(props);
+        List<int> offsets = new List<int>();
+        offsets.Add(40); p.Write(2); p.Write((ushort)1252); p.Write((ushort)0);
+        foreach (string text in new[] { title, author })
+        {
+            offsets.Add(40 + (int)props.Length);
+            byte[] chars = Encoding.ASCII.GetBytes(text + "\0");
+            p.Write(0x1E); p.Write(chars.Length); p.Write(chars); p.Write(new byte[(4 - chars.Length % 4) % 4]);
+        }
+        offsets.Add(40 + (int)props.Length); p.Write(0x40); p.Write(created.ToFileTime());
+        MemoryStream ms = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(ms);
+        w.Write((ushort)0xFFFE); w.Write((ushort)0); w.Write(0x20006); w.Write(new byte[16]); w.Write(1);
+        w.Write(new Guid("F29F85E0-4FF9-1068-AB91-08002B27B3D9").ToByteArray()); w.Write(48);
+        w.Write(40 + (int)props.Length); w.Write(4);
+        int[] ids = { 1, 2, 4, 12 };
+        for (int i = 0; i < 4; i++) { w.Write(ids[i]); w.Write(offsets[i]); }
+        w.Write(props.ToArray());
+        return ms.ToArray();
+    }
+
     [Fact]
     public void OpensAnXlsWithSheetsValuesFormatsMergedCellsAndSizes()
     {
@@ -102,7 +127,11 @@ public class XlsFileBiffTests
         for (int i = 0; i < 2; i++) BitConverter.GetBytes((uint)sheetPos[i]).CopyTo(stream, boundSheet[i]);
 
         XlsFile xls = new XlsFile();
-        xls.Open(new MemoryStream(CompoundFileBuilder.Build(new[] { Tuple.Create("Workbook", stream) })));
+        DateTime created = new DateTime(2019, 5, 4, 3, 2, 1);
+        xls.Open(new MemoryStream(CompoundFileBuilder.Build(new[] { Tuple.Create("Workbook", stream), Tuple.Create("\u0005SummaryInformation", SummaryInformation("Budget", "Ann", created)) })));
+        Assert.Equal("Budget", xls.GetStandardProperty(TPropertyId.Title));
+        Assert.Equal("Ann", xls.GetStandardProperty(TPropertyId.Author));
+        Assert.Equal(created, xls.GetStandardProperty(TPropertyId.CreateTimeDate));
         Assert.Equal(2, xls.SheetCount);
         Assert.Equal("Données", xls.GetSheetName(1));
         Assert.Equal("Empty", xls.GetSheetName(2));
