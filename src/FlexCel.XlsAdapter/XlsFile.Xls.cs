@@ -152,7 +152,7 @@ namespace FlexCel.XlsAdapter
 			{
 				switch (rd.Id)
 				{
-					case 0x2F: ErrorHandler.ThrowException(XlsErr.ErrNotSupportedEncryption); break;
+					case 0x2F: DecryptXls(rd); break;
 					case 0x22: FDates1904 = rd.Word(0) == 1; break;
 					case 0x31:
 						TFlxFont font = (TFlxFont)TFlxFormat.CreateStandard2007().Font.Clone();
@@ -203,6 +203,47 @@ namespace FlexCel.XlsAdapter
 				ReadXlsSheet(rd, i + 1, sst);
 			}
 			FActiveSheet = FSheets.Count > 0 ? 1 : 0;
+		}
+
+		/// <summary>
+		/// FILEPASS: checks the password (Protection.OpenPassword, or the one OnPasswordEvent gives) and decrypts the records after it.
+		/// Only RC4 (not CryptoAPI) encryption is read.
+		/// </summary>
+		private void DecryptXls(TBiffStream rd)
+		{
+			if (rd.Word(0) != 1 || rd.Word(2) != 1) ErrorHandler.ThrowException(XlsErr.ErrNotSupportedEncryption);
+			byte[] salt = new byte[16], verifier = new byte[16], verifierHash = new byte[16];
+			Array.Copy(rd.Data, rd.Start + 6, salt, 0, 16);
+			Array.Copy(rd.Data, rd.Start + 22, verifier, 0, 16);
+			Array.Copy(rd.Data, rd.Start + 38, verifierHash, 0, 16);
+			Rc4Encryption rc4 = new Rc4Encryption(salt, verifier, verifierHash);
+			PasswordHolder password = new PasswordHolder(Protection);
+			if (password.AssignedOnPassword())
+			{
+				OnPasswordEventArgs args = new OnPasswordEventArgs(this);
+				password.RaisePassword(args);
+				password.password = args.Password;
+			}
+			if (!rc4.ValidatePassword(password.password ?? string.Empty)) ErrorHandler.ThrowException(XlsErr.ErrInvalidPassword);
+			Rc4Records(rd.Data, rd.Pos, rc4);
+		}
+
+		/// <summary>
+		/// Encrypts or decrypts (RC4 does both) the bodies of the records from start on, as Excel does: BOF, FILEPASS and INTERFACEHDR stay
+		/// as they are, and so do the sheet positions of BOUNDSHEET records.
+		/// </summary>
+		private static void Rc4Records(byte[] data, int start, EncryptionProvider rc4)
+		{
+			TBiffStream rd = new TBiffStream();
+			rd.Data = data;
+			rd.Pos = start;
+			while (rd.Next())
+			{
+				if (rd.Id == 0x809 || rd.Id == 0x2F || rd.Id == 0xE1 || rd.Length == 0) continue;
+				byte[] converted = rc4.Decrypt(rd.Body(), rd.Start, 0, rd.Length, 0);
+				int keep = rd.Id == 0x85 ? 4 : 0;
+				Array.Copy(converted, keep, data, rd.Start + keep, rd.Length - keep);
+			}
 		}
 
 		private void ReadXlsSheet(TBiffStream rd, int sheetIndex, List<string> sst)
@@ -293,6 +334,8 @@ namespace FlexCel.XlsAdapter
 			BinaryWriter b = Body(out body);
 			b.Write((ushort)0x600); b.Write((ushort)5); b.Write((ushort)0x0DBB); b.Write((ushort)0x07CC); b.Write(0); b.Write(6);
 			WriteRecord(w, 0x809, body);
+			Rc4Encryption rc4 = string.IsNullOrEmpty(Protection.OpenPassword) ? null : new Rc4Encryption(Protection.OpenPassword, false);
+			if (rc4 != null) w.Write(rc4.BuildHeader(), rc4.GetHeaderSize());
 			b = Body(out body); b.Write((ushort)1200); WriteRecord(w, 0x42, body);
 			b = Body(out body); b.Write(new ushort[] { 0, 0, 0x3000, 0x2000, 0x38, 0, 0, 1, 0x258 }.SelectMany(BitConverter.GetBytes).ToArray()); WriteRecord(w, 0x3D, body);
 			b = Body(out body); b.Write((ushort)(FDates1904 ? 1 : 0)); WriteRecord(w, 0x22, body);
@@ -356,6 +399,7 @@ namespace FlexCel.XlsAdapter
 			}
 			byte[] data = w.ToByteArray();
 			for (int i = 0; i < FSheets.Count; i++) BitConverter.GetBytes((uint)sheetPos[i]).CopyTo(data, boundSheets[i]);
+			if (rc4 != null) Rc4Records(data, 0, rc4);
 			if (data.Length < 4096) Array.Resize(ref data, 4096);
 			WriteCompoundFile(aStream, "Workbook", data);
 		}

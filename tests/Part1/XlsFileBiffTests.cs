@@ -202,4 +202,27 @@ public class XlsFileBiffTests
         Assert.Equal(4000, back.GetColWidth(3));
         Assert.Equal(500, back.GetRowHeight(2));
     }
+
+    [Fact]
+    public void EncryptedXlsOpensWithItsPasswordOnly()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        for (int r = 1; r <= 300; r++) xls.SetCellValue(r, 1, "row " + r);
+        xls.Protection.OpenPassword = "s3cret";
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+        Encoding latin1 = Encoding.GetEncoding(28591);
+        Assert.DoesNotContain(latin1.GetString(Encoding.Unicode.GetBytes("row 250")), latin1.GetString(ms.ToArray()));
+
+        XlsFile back = new XlsFile();
+        back.Protection.OnPasswordEvent += (sender, e) => e.Password = "s3cret";
+        back.Open(new MemoryStream(ms.ToArray()));
+        Assert.Equal("row 250", back.GetCellValue(250, 1));
+        Assert.Equal("Sheet1", back.SheetName);
+
+        XlsFile wrong = new XlsFile();
+        wrong.Protection.OpenPassword = "secret";
+        Assert.Equal("Invalid password", Assert.Throws<FlexCelException>(() => wrong.Open(new MemoryStream(ms.ToArray()))).Message);
+    }
 }
