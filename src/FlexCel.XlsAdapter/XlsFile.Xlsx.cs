@@ -189,6 +189,7 @@ namespace FlexCel.XlsAdapter
 			object v = cell.Value;
 			TFormula fmla = v as TFormula;
 			if (fmla != null) v = fmla.Result;
+			if (v is TRichString) v = v.ToString();
 			if (v is DateTime) v = FlxDateTime.ToOADate((DateTime)v, FDates1904);
 			string t = v is string ? (fmla != null ? "str" : "inlineStr") : v is bool ? "b" : v is TFlxFormulaErrorValue ? "e" : null;
 			if (t != null) xw.WriteAttributeString("t", t);

@@ -22,7 +22,7 @@ public class XlsxFileTests
         fmt.Font.Style = TFlxFontStyles.Bold;
         fmt.HAlignment = THFlxAlignment.center;
         int XF = xls.AddFormat(fmt);
-        xls.SetCellValue(1, 1, "<Name>");
+        xls.SetCellValue(1, 1, new TRichString("<Name>"));
         xls.SetCellValue(2, 1, 42.5, XF);
         xls.SetCellValue(3, 2, true);
         xls.SetCellValue(4, 28, new DateTime(2020, 2, 29));
