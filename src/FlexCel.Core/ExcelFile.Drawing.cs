@@ -24,5 +24,24 @@ namespace FlexCel.Core
 
 		/// <summary>The shape at objectIndex (1-based) in the active sheet, with its anchor.</summary>
 		public abstract TShapeProperties GetObjectProperties(int objectIndex, bool GetShapeOptions);
+
+		/// <summary>The chart at objectIndex of the active sheet, null when the object holds none.</summary>
+		public abstract ExcelChart GetChart(int objectIndex, string objectPath);
+
+		/// <summary>State of a checkbox: the value of its linked cell, or its own when it has no link.</summary>
+		public abstract TCheckboxState GetCheckboxState(int objectIndex, string objectPath);
+
+		public abstract bool GetRadioButtonState(int objectIndex, string objectPath);
+
+		/// <summary>Selected item (1-based, 0 for none) of a list or combo box: the value of its linked cell, or its own.</summary>
+		public abstract int GetObjectSelection(int objectIndex, string objectPath);
+
+		/// <summary>The cells a list or combo box takes its items from, null when it has none.</summary>
+		public abstract TCellAddressRange GetObjectInputRange(int objectIndex, string objectPath);
+
+		public abstract TSpinProperties GetObjectSpinProperties(int objectIndex, string objectPath);
+
+		/// <summary>Value of a spinner or scroll bar: the value of its linked cell, or its own.</summary>
+		public abstract int GetObjectSpinValue(int objectIndex, string objectPath);
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Xml;
 using FlexCel.Core;
@@ -7,7 +8,7 @@ using Support;
 namespace FlexCel.XlsAdapter
 {
 	/// <summary>
-	/// Shapes, images and charts of the sheets, as read from the drawings of an xlsx file.
+	/// Shapes, images, charts and form controls of the sheets, as read from the drawings and ctrlProps parts of an xlsx file.
 	/// </summary>
 	public partial class XlsFile
 	{
@@ -27,6 +28,7 @@ namespace FlexCel.XlsAdapter
 		{
 			foreach (TextRun r in pr.GetRelationshipsOfType(sheetPart, RelDrawing))
 				using (XmlReader xr = OpenXml(pr, PackageUris.Combine(sheetPart, r.FontName))) ReadDrawingXml(xr, sheet);
+			ReadControls(pr, sheetPart, sheet);
 		}
 
 		/// <summary>Reads the cell anchored objects (twoCellAnchor) of a drawing part; offsets in EMUs become the 1/1024 of a column and 1/255 of a row of TClientAnchor.</summary>
@@ -94,6 +96,130 @@ namespace FlexCel.XlsAdapter
 			if (!sheet.RowHeights.TryGetValue(row, out h)) h = DefaultRowHeight;
 			if (h <= 0) return 0;
 			return (int)Math.Min(255, Math.Round(emus / (double)EmusPerPoint * 20 / h * 255));
+		}
+
+		private const string RelCtrlProp = RelNs + "/ctrlProp";
+
+		private class TControlData
+		{
+			internal TCheckboxState Checked;
+			internal string Link;
+			internal string InputRange;
+			internal int Sel;
+			internal int Val;
+			internal TSpinProperties Spin;
+		}
+
+		private Dictionary<TShapeProperties, TControlData> FControls = new Dictionary<TShapeProperties, TControlData>();
+
+		/// <summary>Reads the controls of the sheet (&lt;control name r:id&gt;) and gives each to the drawing object of the same name.</summary>
+		private void ReadControls(PackageReader pr, string sheetPart, TSheet sheet)
+		{
+			if (pr.GetRelationshipsOfType(sheetPart, RelCtrlProp).Length == 0) return;
+			List<string[]> controls = new List<string[]>();
+			using (XmlReader xr = OpenXml(pr, sheetPart))
+				while (xr.Read())
+					if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "control")
+						controls.Add(new string[] { xr.GetAttribute("name"), xr.GetAttribute("id", RelNs) });
+			foreach (string[] control in controls)
+			{
+				TShapeProperties shape = sheet.Objects.Find(o => o.ShapeName == control[0]);
+				if (shape == null || control[1] == null) continue;
+				using (XmlReader xr = OpenXml(pr, PackageUris.Combine(sheetPart, pr.GetRelationship(sheetPart, control[1]).FontName)))
+				{
+					while (xr.Read() && !(xr.NodeType == XmlNodeType.Element && xr.LocalName == "formControlPr")) { }
+					if (xr.EOF) continue;
+					TControlData c = new TControlData();
+					string st = xr.GetAttribute("checked");
+					c.Checked = st == "Checked" ? TCheckboxState.Checked : st == "Mixed" ? TCheckboxState.Indeterminate : TCheckboxState.Unchecked;
+					c.Link = xr.GetAttribute("fmlaLink");
+					c.InputRange = xr.GetAttribute("fmlaRange");
+					c.Sel = XmlInt(xr.GetAttribute("sel"), 0);
+					c.Val = XmlInt(xr.GetAttribute("val"), 0);
+					c.Spin = new TSpinProperties(XmlInt(xr.GetAttribute("min"), 0), XmlInt(xr.GetAttribute("max"), 100), XmlInt(xr.GetAttribute("inc"), 1), XmlInt(xr.GetAttribute("page"), 10), XmlInt(xr.GetAttribute("dx"), 16));
+					switch (xr.GetAttribute("objectType"))
+					{
+						case "CheckBox": shape.ObjectType = TObjectType.CheckBox; break;
+						case "Radio": shape.ObjectType = TObjectType.OptionButton; break;
+						case "List": shape.ObjectType = TObjectType.ListBox; break;
+						case "Drop": shape.ObjectType = TObjectType.ComboBox; break;
+						case "Spin": shape.ObjectType = TObjectType.Spinner; break;
+						case "Scroll": shape.ObjectType = TObjectType.ScrollBar; break;
+					}
+					FControls[shape] = c;
+				}
+			}
+		}
+
+		private static int XmlInt(string v, int defaultValue)
+		{
+			return v == null ? defaultValue : Convert.ToInt32(v, CultureInfo.InvariantCulture);
+		}
+
+		private TControlData Control(int objectIndex)
+		{
+			TControlData Result;
+			return FControls.TryGetValue(GetObjectProperties(objectIndex, false), out Result) ? Result : new TControlData();
+		}
+
+		/// <summary>Value of the cell a control is linked to, null when it has no link.</summary>
+		private object LinkedValue(TControlData c)
+		{
+			if (string.IsNullOrEmpty(c.Link)) return null;
+			TCellAddress a = new TCellAddress(c.Link);
+			int sheet = string.IsNullOrEmpty(a.Sheet) ? ActiveSheet : GetSheetIndex(a.Sheet, true);
+			int XF = -1;
+			return GetCellValue(sheet, a.Row, a.Col, ref XF);
+		}
+
+		public override ExcelChart GetChart(int objectIndex, string objectPath)
+		{
+			GetObjectProperties(objectIndex, false);
+			return null; // the chart parts of an xlsx are not read.
+		}
+
+		public override TCheckboxState GetCheckboxState(int objectIndex, string objectPath)
+		{
+			TControlData c = Control(objectIndex);
+			object v = LinkedValue(c);
+			if (v is bool) return (bool)v ? TCheckboxState.Checked : TCheckboxState.Unchecked;
+			if (v is TFlxFormulaErrorValue) return TCheckboxState.Indeterminate;
+			return c.Checked;
+		}
+
+		public override bool GetRadioButtonState(int objectIndex, string objectPath)
+		{
+			return Control(objectIndex).Checked == TCheckboxState.Checked;
+		}
+
+		public override int GetObjectSelection(int objectIndex, string objectPath)
+		{
+			TControlData c = Control(objectIndex);
+			object v = LinkedValue(c);
+			return v is double ? (int)(double)v : c.Sel;
+		}
+
+		public override TCellAddressRange GetObjectInputRange(int objectIndex, string objectPath)
+		{
+			string r = Control(objectIndex).InputRange;
+			if (string.IsNullOrEmpty(r)) return null;
+			string[] refs = r.Split(':');
+			TCellAddress first = new TCellAddress(refs[0]);
+			TCellAddress last = new TCellAddress(refs[refs.Length - 1]);
+			if (string.IsNullOrEmpty(last.Sheet)) last.Sheet = first.Sheet;
+			return new TCellAddressRange(first, last);
+		}
+
+		public override TSpinProperties GetObjectSpinProperties(int objectIndex, string objectPath)
+		{
+			return Control(objectIndex).Spin ?? new TSpinProperties(0, 100, 1, 10);
+		}
+
+		public override int GetObjectSpinValue(int objectIndex, string objectPath)
+		{
+			TControlData c = Control(objectIndex);
+			object v = LinkedValue(c);
+			return v is double ? (int)(double)v : c.Val;
 		}
 	}
 }

@@ -53,4 +53,60 @@ public class ObjectsXlsxTests
         Assert.Equal(TFlxAnchorType.DontMoveAndDontResize, c.Anchor.AnchorType);
         Assert.Throws<FlexCelException>(() => read.GetObjectProperties(3, true));
     }
+
+    [Fact]
+    public void FormControlsGiveTheValueOfTheirLinkedCellOrTheirOwn()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, true);
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xlsx);
+
+        string[] names = { "Check Box 1", "Spinner 2", "List Box 3" };
+        string[] props = { "objectType=\"CheckBox\" fmlaLink=\"$A$1\"", "objectType=\"Spin\" min=\"5\" max=\"50\" inc=\"5\" val=\"15\"", "objectType=\"List\" fmlaRange=\"Sheet1!$B$1:$B$4\" sel=\"2\"" };
+        string drawing = "", controls = "", rels = "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/drawing\" Target=\"../drawings/drawing1.xml\"/>";
+        using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Update, true))
+        {
+            for (int i = 0; i < names.Length; i++)
+            {
+                drawing += "<xdr:twoCellAnchor><xdr:from><xdr:col>3</xdr:col><xdr:colOff>0</xdr:colOff><xdr:row>" + i + "</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:from><xdr:to><xdr:col>4</xdr:col><xdr:colOff>0</xdr:colOff><xdr:row>" + (i + 1)
+                    + "</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:to><xdr:sp><xdr:nvSpPr><xdr:cNvPr id=\"" + (1025 + i) + "\" name=\"" + names[i] + "\"/></xdr:nvSpPr></xdr:sp><xdr:clientData/></xdr:twoCellAnchor>";
+                controls += "<control shapeId=\"" + (1025 + i) + "\" r:id=\"rId" + (i + 2) + "\" name=\"" + names[i] + "\"/>";
+                rels += "<Relationship Id=\"rId" + (i + 2) + "\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/ctrlProp\" Target=\"../ctrlProps/ctrlProp" + i + ".xml\"/>";
+                using (StreamWriter w = new StreamWriter(zip.CreateEntry("xl/ctrlProps/ctrlProp" + i + ".xml").Open()))
+                    w.Write("<formControlPr xmlns=\"http://schemas.microsoft.com/office/spreadsheetml/2009/9/main\" " + props[i] + "/>");
+            }
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("xl/drawings/drawing1.xml").Open()))
+                w.Write("<xdr:wsDr xmlns:xdr=\"http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing\">" + drawing + "</xdr:wsDr>");
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("xl/worksheets/_rels/sheet1.xml.rels").Open()))
+                w.Write("<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" + rels + "</Relationships>");
+            ZipArchiveEntry sheet = zip.GetEntry("xl/worksheets/sheet1.xml");
+            string xml;
+            using (StreamReader r = new StreamReader(sheet.Open())) xml = r.ReadToEnd();
+            sheet.Delete();
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
+                w.Write(xml.Replace("</worksheet>", "<controls xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">" + controls + "</controls></worksheet>"));
+        }
+
+        ms.Position = 0;
+        XlsFile read = new XlsFile(true);
+        read.Open(ms);
+        Assert.Equal(TObjectType.CheckBox, read.GetObjectProperties(1, true).ObjectType);
+        Assert.Equal(TCheckboxState.Checked, read.GetCheckboxState(1, null));
+        read.SetCellValue(1, 1, false);
+        Assert.Equal(TCheckboxState.Unchecked, read.GetCheckboxState(1, null));
+
+        Assert.Equal(15, read.GetObjectSpinValue(2, null));
+        TSpinProperties sp = read.GetObjectSpinProperties(2, null);
+        Assert.Equal(5, sp.Min);
+        Assert.Equal(50, sp.Max);
+
+        Assert.Equal(2, read.GetObjectSelection(3, null));
+        TCellAddressRange input = read.GetObjectInputRange(3, null);
+        Assert.Equal(1, input.TopLeft.Row);
+        Assert.Equal(4, input.BottomRight.Row);
+        Assert.Equal(2, input.BottomRight.Col);
+        Assert.Null(read.GetObjectInputRange(1, null));
+    }
 }
