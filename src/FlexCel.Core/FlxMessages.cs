@@ -16,6 +16,12 @@ namespace FlexCel.Core
 	/// <summary>
 	/// Messages of the FlexCel errors.
 	/// </summary>
+	/// <summary>Texts FlexCel writes into what it draws.</summary>
+	public enum FlxMessage
+	{
+		TxtSeries
+	}
+
 	public static class FlxMessages
 	{
 		/// <summary>
@@ -47,6 +53,12 @@ namespace FlexCel.Core
 		public static string GetString(FlxErr err, params object[] args)
 		{
 			return MessageFromName(err.ToString(), args);
+		}
+
+		/// <summary>Text shown in a file, named after it with the prefix Txt.</summary>
+		public static string GetString(FlxMessage msg)
+		{
+			return MessageFromName(msg.ToString().Substring(3), null);
 		}
 
 		public static void ThrowException(FlxErr err, params object[] args)
