@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using FlexCel.Core;
 using App.Reporting.Values;
 
@@ -10,7 +11,7 @@ namespace FlexCel.Report
 	/// Fills a template workbook: the &lt;#...&gt; tags of its cells are replaced by the values they name, and the rows of
 	/// each range named "__Table__" are repeated once for each record of the table.
 	/// </summary>
-	public class FlexCelReport : IDisposable
+	public class FlexCelReport
 	{
 		private const string BandMark = "__";
 
@@ -164,13 +165,14 @@ namespace FlexCel.Report
 			SheetState st = new SheetState();
 			using (ReportSection root = new ReportSection(null, null, null, new TXlsCellRange(1, 1, FlxConsts.Max_Rows + 1, FlxConsts.Max_Columns + 1), string.Empty, WindowOption.Unknown, false, string.Empty, false))
 			{
-				FillBands(workbook, root, 1, workbook.RowCount, bands, st);
-				FillCells(workbook, root, 1, workbook.RowCount, st);
+				List<Band> filled = new List<Band>();
+				FillBands(workbook, root, 1, workbook.RowCount, bands, st, filled);
+				FillCells(workbook, root, 1, workbook.RowCount, st, filled);
 			}
 
 			st.Includes.Sort(delegate(IncludeRegion a, IncludeRegion b) { return b.Row.CompareTo(a.Row); });
 			foreach (IncludeRegion inc in st.Includes) inc.Template.Run(workbook, inc);
-			for (int i = st.Deletes.Count - 1; i >= 0; i--) st.Deletes[i].Delete(workbook);
+			foreach (DeleteRegion d in st.Deletes.OrderByDescending(d => d.Position)) d.Delete(workbook);
 			if (st.Autofit.Kind == GridKind.All)
 			{
 				for (int r = 1; r <= workbook.RowCount; r++) workbook.AutofitRow(r, false, st.Autofit.Adjustment);
@@ -181,8 +183,8 @@ namespace FlexCel.Report
 			workbook.ColsToAutofit.Clear();
 		}
 
-		/// <summary>Repeats each band in [top, bottom] once per record, bottom band first; gives the rows added.</summary>
-		private int FillBands(ExcelFile workbook, ReportSection section, int top, int bottom, List<Band> bands, SheetState st)
+		/// <summary>Repeats each band in [top, bottom] once per record, bottom band first; gives the rows added, and the rows filled in filled.</summary>
+		private int FillBands(ExcelFile workbook, ReportSection section, int top, int bottom, List<Band> bands, SheetState st, List<Band> filled)
 		{
 			List<Band> outer = new List<Band>();
 			foreach (Band b in bands)
@@ -208,13 +210,12 @@ namespace FlexCel.Report
 
 				int height = band.Bottom - band.Top + 1;
 				int count = cursor.GetRecordCount();
+				int bandAdded = (count - 1) * height;
 				if (count == 0)
 				{
 					workbook.DeleteRange(rows, TFlxInsertMode.ShiftRangeDown);
-					added -= height;
-					continue;
 				}
-				if (count > 1) workbook.InsertAndCopyRange(rows, band.Bottom + 1, 1, count - 1, TFlxInsertMode.ShiftRangeDown);
+				else if (count > 1) workbook.InsertAndCopyRange(rows, band.Bottom + 1, 1, count - 1, TFlxInsertMode.ShiftRangeDown);
 
 				for (int i = count - 1; i >= 0; i--)
 				{
@@ -230,19 +231,31 @@ namespace FlexCel.Report
 						moved.Bottom = b.Bottom + i * height;
 						nested.Add(moved);
 					}
-					int grown = FillBands(workbook, bandSection, first, first + height - 1, nested, st);
-					FillCells(workbook, bandSection, first, first + height - 1 + grown, st);
-					added += grown;
+					List<Band> nestedFilled = new List<Band>();
+					int grown = FillBands(workbook, bandSection, first, first + height - 1, nested, st, nestedFilled);
+					FillCells(workbook, bandSection, first, first + height - 1 + grown, st, nestedFilled);
+					bandAdded += grown;
 				}
-				added += (count - 1) * height;
+
+				foreach (Band f in filled)
+				{
+					f.Top += bandAdded;
+					f.Bottom += bandAdded;
+				}
+				Band done = new Band();
+				done.Top = band.Top;
+				done.Bottom = band.Bottom + bandAdded;
+				filled.Add(done);
+				added += bandAdded;
 			}
 			return added;
 		}
 
-		private void FillCells(ExcelFile workbook, ReportSection section, int top, int bottom, SheetState st)
+		private void FillCells(ExcelFile workbook, ReportSection section, int top, int bottom, SheetState st, List<Band> filled)
 		{
 			for (int row = top; row <= bottom; row++)
 			{
+				if (filled.Exists(f => f.Top <= row && row <= f.Bottom)) continue;
 				for (int index = workbook.ColCountInRow(row); index >= 1; index--)
 				{
 					int col = workbook.ColFromIndex(row, index);
@@ -265,11 +278,6 @@ namespace FlexCel.Report
 					}
 				}
 			}
-		}
-
-		public void Dispose()
-		{
-			GC.SuppressFinalize(this);
 		}
 	}
 }

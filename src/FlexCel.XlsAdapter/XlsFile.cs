@@ -105,7 +105,8 @@ namespace FlexCel.XlsAdapter
 			for (int i = 1; i <= aSheetCount; i++) FSheets.Add(NewSheet(i));
 			FActiveSheet = 1;
 			FActiveFileName = null;
-			FNamedRanges.Clear();
+			FProperties.Clear();
+			ClearFormulaNames();
 			ResetFormats();
 		}
 
@@ -138,8 +139,13 @@ namespace FlexCel.XlsAdapter
 				OpenXlsx(aStream);
 				return;
 			}
-			if (!EncryptionInfoReader.IsEncryptedPackage(aStream)) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
+			bool encrypted = EncryptionInfoReader.IsEncryptedPackage(aStream);
 			aStream.Position = start;
+			if (!encrypted)
+			{
+				OpenXls(aStream);
+				return;
+			}
 			using (Stream decrypted = EncryptionInfoReader.OpenEncrypted(aStream, new PasswordHolder(Protection)))
 			using (MemoryStream package = new MemoryStream())
 			{
@@ -160,8 +166,8 @@ namespace FlexCel.XlsAdapter
 
 		public override void Save(Stream aStream, TFileFormats fileFormat)
 		{
-			if (fileFormat != TFileFormats.Xlsx) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
-			SaveXlsx(aStream);
+			if (fileFormat == TFileFormats.Xls) SaveXls(aStream);
+			else SaveXlsx(aStream);
 		}
 
 		public override string ActiveFileName
