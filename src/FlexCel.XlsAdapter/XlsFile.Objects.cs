@@ -24,6 +24,15 @@ namespace FlexCel.XlsAdapter
 			return Active.Objects[objectIndex - 1];
 		}
 
+		/// <summary>A copy of the object for a copied sheet, with its control data.</summary>
+		private TShapeProperties CopyObject(TShapeProperties o)
+		{
+			TShapeProperties Result = o.Clone();
+			TControlData c;
+			if (FControls.TryGetValue(o, out c)) FControls[Result] = c;
+			return Result;
+		}
+
 		private void ReadDrawings(PackageReader pr, string sheetPart, TSheet sheet)
 		{
 			foreach (TextRun r in pr.GetRelationshipsOfType(sheetPart, RelDrawing))

@@ -535,6 +535,7 @@ namespace FlexCel.XlsAdapter
 					foreach (TXlsCellRange m in source.MergedCells) s.MergedCells.Add((TXlsCellRange)m.Clone());
 					foreach (KeyValuePair<int, int> w in source.ColWidths) s.ColWidths.Add(w.Key, w.Value);
 					foreach (KeyValuePair<int, int> h in source.RowHeights) s.RowHeights.Add(h.Key, h.Value);
+					foreach (TShapeProperties o in source.Objects) s.Objects.Add(CopyObject(o));
 				}
 				FSheets.Insert(insertBefore - 1 + i, s);
 			}

@@ -108,5 +108,10 @@ public class ObjectsXlsxTests
         Assert.Equal(4, input.BottomRight.Row);
         Assert.Equal(2, input.BottomRight.Col);
         Assert.Null(read.GetObjectInputRange(1, null));
+
+        read.InsertAndCopySheets(1, 2, 1);
+        read.ActiveSheet = 2;
+        Assert.Equal(3, read.ObjectCount);
+        Assert.Equal(15, read.GetObjectSpinValue(2, null));
     }
 }
