@@ -40,7 +40,7 @@ namespace XlsRecords
 
         internal override void Release()
         {
-            Drawings.drawingLayout.RemoveDrawing(GetDrawingId());
+            Drawings.drawingLayout.RemoveId(GetDrawingId());
             base.Release();
             this.SheetParts.drawingInfo = null;
         }
@@ -53,7 +53,7 @@ namespace XlsRecords
             int drawingId;
             long shapeId;
 
-            result.Drawings.drawingLayout.GetNextIds(out drawingId, out shapeId);
+            result.Drawings.drawingLayout.AllocateId(out drawingId, out shapeId);
             result.Instance = drawingId << 4;
             ByteBufferHelper.WriteUInt32(result.Data, 4, shapeId + 1);
 
@@ -75,7 +75,7 @@ namespace XlsRecords
         internal void ReleaseImageReference()
         {
             ByteBufferHelper.AddLongAt(Data, 0, -1);
-            this.Drawings.drawingLayout.ReleaseImage(GetDrawingId());
+            this.Drawings.drawingLayout.DecrementImageRefs(GetDrawingId());
         }
 
         #endregion

@@ -27,15 +27,15 @@ namespace XlsRecords
 			eod = 16;
 		}
 
-        internal override void Detach()
+        internal override void Release()
         {
-            base.Detach();
+            base.Release();
             enz.drawingLayout = null;
 		}
 
-        protected override EscherRecord CreateCopy(int intRow, int lp, WorksheetParts iptWB, DrawingParts iptWS, ObjectLinkInfo r)
+        protected override EscherRecord CloneRecord(int intRow, int lp, WorksheetParts iptWB, DrawingParts iptWS, ObjectLinkInfo r)
         {
-            DrawingGroupIdTable Result = (DrawingGroupIdTable)base.CreateCopy(intRow, lp, iptWB, iptWS, r);
+            DrawingGroupIdTable Result = (DrawingGroupIdTable)base.CloneRecord(intRow, lp, iptWB, iptWS, r);
             Result.Register();
             return Result;
         }

@@ -83,9 +83,9 @@ namespace XlsRecords
 				eny.seriesInfo.RemoveById(ShapeId);
 		}
 
-		protected override EscherRecord CloneWithNewId(int anExtraCol, int anExtraRow, WorksheetParts anOldRowCol, DrawingParts aNewRowCol, ObjectLinkInfo aFormulaRecalc)
+		protected override EscherRecord CloneRecord(int anExtraCol, int anExtraRow, WorksheetParts anOldRowCol, DrawingParts aNewRowCol, ObjectLinkInfo aFormulaRecalc)
 		{
-			DrawingShape r = (DrawingShape)base.CloneWithNewId(anExtraCol, anExtraRow, anOldRowCol, aNewRowCol, aFormulaRecalc);
+			DrawingShape r = (DrawingShape)base.CloneRecord(anExtraCol, anExtraRow, anOldRowCol, aNewRowCol, aFormulaRecalc);
 			r.RegisterShape();
 			r.ShapeId = r.eny.drawingInfo.nwx();
 

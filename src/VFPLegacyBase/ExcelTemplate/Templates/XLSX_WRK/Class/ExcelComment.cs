@@ -168,9 +168,9 @@ namespace XlsRecords
             }
         }
 
-        internal override bool ApplyState(ref WrapKind state)
+        internal override bool TryReadNext(ref WrapKind state)
         {
-            bool retVal = base.ApplyState(ref state);
+            bool retVal = base.TryReadNext(ref state);
             state = WrapKind.Wrapped;
             return retVal;
         }
