@@ -16,7 +16,7 @@ namespace XlsRecords
 	{
 		#region Constructors
 
-		internal BiffRecordReader(CompoundFileStream stream, SharedStringTable2 cfbStorage, SharedStringTable sharedStrings, FlexCel.Core.IFlexCelFontList fonts, wr nameList, wt fileRefList, PasswordHolder pictureReader,
+		internal BiffRecordReader(CompoundFileStream stream, SharedStringTable2 cfbStorage, SharedStringTable sharedStrings, FlexCel.Core.IFlexCelFontList fonts, BorderList nameList, FillPatternList fileRefList, PasswordHolder pictureReader,
 			FlexCel.Core.TXlsBiffVersion biffVersion, NamedRangeList absoluteTabSheet, VirtualCellReader biffReader, Support.FormulaOptions waterReadWrite):base(sharedStrings, fonts, pictureReader, biffVersion, cfbStorage, absoluteTabSheet, biffReader, waterReadWrite)
 		{
 			this.stream = stream;

@@ -7,7 +7,7 @@ using FlexCel.Render;
 namespace XlsRecords;
 internal partial struct RecordWriteContext
 {
-  internal RecordWriteContext(IFlexCelPalette aPalette, wr aBord, WorkbookModel abook, TXlsBiffVersion aVersion, TExcelFileErrorActions errorActions)
+  internal RecordWriteContext(IFlexCelPalette aPalette, BorderList aBord, WorkbookModel abook, TXlsBiffVersion aVersion, TExcelFileErrorActions errorActions)
   {
     mli = aPalette;
     mlk = aBord;
@@ -23,7 +23,7 @@ internal partial struct RecordWriteContext
     mlj = null;
   }
 
-  internal RecordWriteContext(IFlexCelPalette aPalette, wr aBord, WorkbookModel abook, TXlsBiffVersion aVersion, 
+  internal RecordWriteContext(IFlexCelPalette aPalette, BorderList aBord, WorkbookModel abook, TXlsBiffVersion aVersion, 
     TExcelFileErrorActions errorActions, TExcludedRecords exRecords, bool copyDataValidation)
     : this(aPalette, aBord, abook, aVersion, errorActions)
   {

@@ -274,12 +274,12 @@ namespace XlsRecords
 
 					cfrmt = sourceWorkbookGlobals.GetFormats().GetFormat(actualIFmt);
 				ve.SetFormatIndex(destinationWorkbookGlobals.GetFormats().AddFormat(cfrmt));
-				ve.RemapIndexes(destinationWorkbookGlobals.Borders, sourceWorkbookGlobals.Borders, destinationWorkbookGlobals.GetFills(), sourceWorkbookGlobals.GetFills());
+				ve.RemapIndexes(destinationWorkbookGlobals.get_Borders(), sourceWorkbookGlobals.get_Borders(), destinationWorkbookGlobals.FillPatterns(), sourceWorkbookGlobals.FillPatterns());
 				this.Add(ve);
 			}        
 		}
 
-		internal bool[] GetUsedFlags(int colorCount, FontList fonts, BorderList borders, FillList fills)
+		internal bool[] GetUsedFlags(int colorCount, FontList fonts, BorderList borders, FillPatternList fills)
 		{
 			bool[] colors = new bool[colorCount];
 
@@ -297,7 +297,7 @@ namespace XlsRecords
 
             for (int i = 0, count = this.Count; i < count; i++)
             {
-                this[i].CollectUsedColors(colorList, ctx.GetFonts(), ctx.Borders, ctx.GetFills(), colorDict, palette);
+                this[i].CollectUsedColors(colorList, ctx.GetFonts(), ctx.get_Borders(), ctx.FillPatterns(), colorDict, palette);
             }
 			System.Collections.Generic.IEnumerator<int> colors = colorDict.GetEnumerator();
 			for (int i = 3; i < colorCount; i++)

@@ -41,8 +41,8 @@ internal partial class WorkbookModel : cm
         mdu = new RecordContainerBase();
         mdv = new RecordContainerBase();
         mdw = new RecordContainerBase();
-        mdx = new wr();
-        mdy = new wt();
+        mdx = new BorderList();
+        mdy = new FillPatternList();
         mdz = new RecordContainerBase();
         mea = null;
 
@@ -201,12 +201,12 @@ internal partial class WorkbookModel : cm
       return mdw;
     }
 
-    internal wr get_Borders()
+    internal BorderList get_Borders()
     {
       return mdx;
     }
 
-    internal wt GetPatterns()
+    internal FillPatternList FillPatterns()
     {
       return mdy;
     }
@@ -863,13 +863,13 @@ internal partial class WorkbookModel : cm
     internal TFlxFormat GetRowFormat(int xf)
     {
       if (xf < 0 || xf >= GetStyleFormats().get_Count()) xf = 0;
-      return GetStyleFormats()[xf].ToFormat(GetStyles(), GetFonts(), GetFormatTable(), get_Borders(), GetPatterns());
+      return GetStyleFormats()[xf].ToFormat(GetStyles(), GetFonts(), GetFormatTable(), get_Borders(), FillPatterns());
     }
 
     internal TFlxFormat GetCellFormat(int xf)
     {
       if (xf < 0 || xf >= GetCellFormats().get_Count()) xf = 0;
-      return GetCellFormats()[xf].ToFormat(GetStyles(), GetFonts(), GetFormatTable(), get_Borders(), GetPatterns());
+      return GetCellFormats()[xf].ToFormat(GetStyles(), GetFonts(), GetFormatTable(), get_Borders(), FillPatterns());
     }
 
     internal void QueueRecord(FormatItem record)
