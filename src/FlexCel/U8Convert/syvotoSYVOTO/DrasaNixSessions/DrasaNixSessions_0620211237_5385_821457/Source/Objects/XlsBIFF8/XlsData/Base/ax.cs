@@ -477,7 +477,7 @@ namespace XlsRecords
                 Add(new XfRecord(TFlxFormat.CreateStandard2007(), true, ctx, true));
 		}
 
-		internal void EnsureNormalStyle(StyleList sourceStyles, WorkbookModel destctx)
+		internal void EnsureNormalStyle(StyleNameList sourceStyles, WorkbookModel destctx)
 		{
 			string sts = BuiltInStyleNames.GetName(0, 0);
 			if (!destctx.GetStyles().HasStyle(sts))

@@ -20,11 +20,11 @@ internal partial class WorkbookModel : cm
         mcy = new RecordContainerBase();
         mcz = new ChartSeriesGroup();
         mda = new FontList();
-        mdb = wq.gnz();
+        mdb = FormatList.gnz();
         mdc = new CellFormatList();
         mdd = new CellFormatList();
         mde = new NoteHolder();
-        mdf = new wn();
+        mdf = new StyleNameList();
         mdg = new EntryHolder();
         mdi = new RecordContainerBase();
         mdj = new PivotCacheStore();
@@ -92,7 +92,7 @@ internal partial class WorkbookModel : cm
       return mda;            
     }
 
-    internal wq GetFormatTable()
+    internal FormatList GetFormatTable()
     {
       return mdb;
     }
@@ -112,7 +112,7 @@ internal partial class WorkbookModel : cm
       return mde;
     }
 
-    internal wn GetStyles()
+    internal StyleNameList GetStyles()
     {
       return mdf;
     }
