@@ -831,7 +831,7 @@ namespace XlsRecords
 			if (Globals == null) return;
 			for (int i = sheetIndex; i < Globals.get_Count(); i++)
 			{
-				var sn = Globals[i].get_SheetName();
+				var sn = Globals[i].SheetName;
 				SheetIndexMap[sn] += delta;
 			}
 		}
