@@ -258,7 +258,7 @@ internal partial class WorkbookModel : cm
         string sanitizedNewSheetName = SheetNameTable.SanitizeSheetName(name);
 
         mcx.get_SheetNames().RenameSheet(mcx.mcd().GetSheetName(sheet), sanitizedNewSheetName);
-        mcx.mcd().qdh(sheet, sanitizedNewSheetName);
+        mcx.mcd().SetSheetName(sheet, sanitizedNewSheetName);
     }
 
     internal void SetFirstSheetVisible(int sheet)
@@ -273,12 +273,12 @@ internal partial class WorkbookModel : cm
 
     internal TXlsSheetVisible GetSheetVisibility(int sheet)
     {
-        return mcx.mcd().qdi(sheet);
+        return mcx.mcd().GetSheetVisibility(sheet);
     }
 
     internal void SetSheetVisibility(int sheet, TXlsSheetVisible value)
     {
-        mcx.mcd().qdj(sheet, value);
+        mcx.mcd().SetSheetVisibility(sheet, value);
     }
 
     internal int get_SheetCount()
@@ -288,7 +288,7 @@ internal partial class WorkbookModel : cm
 
     internal int GetSheetOptionFlags(int sheet)
     {
-        return mcx.mcd()[sheet].get_OptionFlags();
+        return mcx.mcd()[sheet].OptionFlags;
     }
 
     internal void SetSheetOptions(int sheet, long value)
