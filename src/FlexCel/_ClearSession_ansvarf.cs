@@ -24,7 +24,7 @@ namespace XlsRecords
 		#endregion
 
 		#region Internal Methods
-		internal override void Process(WorkbookModel workbook, ApplyContext context)
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
 			context.Globals.config.Load(this);
 		}

@@ -855,7 +855,7 @@ namespace XlsRecords
         {
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfk().ijb = this;
         }
@@ -901,7 +901,7 @@ namespace XlsRecords
             base.WriteContent(writer, context, index);
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfk().ijc = this;
         }
@@ -982,7 +982,7 @@ namespace XlsRecords
             return result;
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfk().ijd = this;
         }
@@ -1027,7 +1027,7 @@ namespace XlsRecords
             this.SetFlag(value);
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfo().ijj = this;
         }
@@ -1069,7 +1069,7 @@ namespace XlsRecords
             this.SetFlag(value);
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfo().iji = this;
         }
@@ -1121,7 +1121,7 @@ namespace XlsRecords
             return this.enf(0);
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfo().ijk = this;
         }
@@ -1160,7 +1160,7 @@ namespace XlsRecords
         {
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mgk().Add(this);
         }
@@ -1233,7 +1233,7 @@ namespace XlsRecords
             this.SetFlag(value);
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfo().ijl = this;
         }
@@ -1259,7 +1259,7 @@ namespace XlsRecords
             this.enh(0, bcu.qby(password));
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfo().ijm = this;
         }

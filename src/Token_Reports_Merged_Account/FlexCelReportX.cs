@@ -1083,7 +1083,7 @@ namespace XlsRecords {
             writer.WriteUInt16((ushort)tint);
         }
 
-        internal override void RegisterRecord( WorkbookModel model, ApplyContext context ) {
+        internal override void AddTo( WorkbookModel model, ApplyContext context ) {
             model.Charts().Add( this );
         }
         internal void AddExtensionData( FormatItem item ) {

@@ -13,7 +13,7 @@ namespace XlsRecords
 
 		#region Hooks
 
-		internal override void AcceptVisitor(WorkbookModel workbook, ApplyContext context)
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
 			workbook.mgd().pql(this);
 		}

@@ -433,7 +433,7 @@ namespace XlsRecords
 
 		#region Hooks
 
-		internal override void AcceptVisitor(WorkbookModel workbook, ApplyContext context)
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
 			workbook.mgd().pqk(this);
 		}

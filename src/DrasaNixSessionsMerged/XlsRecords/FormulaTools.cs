@@ -842,7 +842,7 @@ namespace XlsRecords
             : base(sheet, fmla)
         { }
 
-        internal override void WriteRecord(WorkbookModel workbook, ApplyContext context)
+        internal override void AddTo(WorkbookModel workbook, ApplyContext context)
         {
             workbook.mgg().iyj(context.mja, this, false);
         }

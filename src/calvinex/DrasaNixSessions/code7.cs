@@ -571,7 +571,7 @@ namespace XlsRecords
             return new XlsRecords.NameRecord(this.RecordId, this.Formula.Clone(), this.get_OptionFlags(), this.get_Name(), this.ShortcutKey, this.SheetIndex, this.MenuText, this.Description, this.HelpTopic, this.StatusText, this.Comment);
         }
 
-        internal override void Register(XlsRecords.WorkbookModel model, XlsRecords.ApplyContext context)
+        internal override void AddTo(XlsRecords.WorkbookModel model, XlsRecords.ApplyContext context)
         {
             model.mge().Add(this);
         }

@@ -44,7 +44,7 @@ namespace XlsRecords
 
 		#region Methods
 
-		internal override void ApplyToWorkbook(WorkbookModel workbook, ApplyContext context)
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
 			workbook.GetChartRecords().Add(this); 
 		}
@@ -63,7 +63,7 @@ namespace XlsRecords
 
 		#region Methods
 
-		internal override void ApplyToWorkbook(WorkbookModel workbook, ApplyContext context)
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
 			workbook.GetChartRecords().Add(this); 
 		}

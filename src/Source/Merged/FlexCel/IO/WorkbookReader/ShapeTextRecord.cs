@@ -8,7 +8,7 @@ namespace XlsRecords
 		{
 		}
 
-		internal override void ApplyToWorkbook(WorkbookModel workbook, ApplyContext context)
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
 			workbook.GetShapeRecords().Add(this);
 		}

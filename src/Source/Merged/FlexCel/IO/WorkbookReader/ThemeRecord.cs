@@ -214,7 +214,7 @@ namespace XlsRecords
 		#endregion
 
 		#region Methods
-		internal override void ApplyToWorkbook(WorkbookModel workbook, ApplyContext context)
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
 			workbook.Theme = this;
 		}

@@ -522,7 +522,7 @@ namespace XlsRecords
 				return entry;
 			}
 
-			internal override void RegisterRecord(WorkbookModel ct, ApplyContext ctx)
+			internal override void AddTo(WorkbookModel ct, ApplyContext ctx)
 			{
 				ctx.ExtendedFormats.Add(this);
             }
@@ -587,7 +587,7 @@ namespace XlsRecords
 				return table;
 			}
 
-			internal override void RegisterRecord(WorkbookModel ct, ApplyContext ctx)
+			internal override void AddTo(WorkbookModel ct, ApplyContext ctx)
 			{
 				ctx.XfChecksum = checksum;
                 ctx.XfChecksumCount = xfCount;
@@ -1021,7 +1021,7 @@ namespace XlsRecords
 				stream.WriteShortString(Name);
 			}
             
-			internal override void RegisterRecord(WorkbookModel ct, ApplyContext ctx)
+			internal override void AddTo(WorkbookModel ct, ApplyContext ctx)
 			{
 				ct.GetFonts().Add(this);
 			}
