@@ -32,7 +32,7 @@ namespace XlsRecords
 			return base.GetDataLength() + buf.Length - 6;
 		}
 
-		internal override void Promote(ChartBuildContext context, int row, XlsWriterBase writer, ref SheetEntry entry)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase writer, ref SheetEntry entry)
 		{
 			SharedStringCell cell = new SharedStringCell(Col, XF, writer.config, writer.FontList, GetValue(context.Cells.GetSheet()));
 			context.Cells.SetCell(cell, row, writer.virtualReader);

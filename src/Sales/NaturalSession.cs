@@ -1032,7 +1032,7 @@ namespace XlsRecords
             model.mfo().ijj = this;
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efd.ijp = this;
         }
@@ -1048,7 +1048,7 @@ namespace XlsRecords
         {
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efd.ijr = this;
         }
@@ -1085,7 +1085,7 @@ namespace XlsRecords
         {
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efd.ijq = this;
         }
@@ -1126,7 +1126,7 @@ namespace XlsRecords
             model.mfo().ijk = this;
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efd.ijs = this;
         }
@@ -1165,7 +1165,7 @@ namespace XlsRecords
             model.mgk().Add(this);
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.egc.Add(this);
         }
@@ -1212,7 +1212,7 @@ namespace XlsRecords
             this.enh(19, this.enf(19) & ~(1 << bit));
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efd.ijt = this;
         }

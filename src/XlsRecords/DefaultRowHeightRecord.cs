@@ -5,7 +5,7 @@ namespace XlsRecords
 		internal DefaultRowHeightRecord(int recordId, byte[] data) : base(data)
 		{
 		}
-		internal override void Register(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
 			context.Sheet.DefaultRowHeight = this.ShortValue;
 		}

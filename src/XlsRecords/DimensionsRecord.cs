@@ -21,7 +21,7 @@ namespace XlsRecords
 		{
 			return this.GetWord(10);
 		}
-		internal override void Register(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
 			context.Dimensions = this;
 		}

@@ -856,7 +856,7 @@ namespace XlsRecords
             : base(sheet, fmla)
         { }
 
-        internal override void WriteChartRecord(ChartBuildContext context, int dataSize, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int dataSize, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efk.iza(writer, context.eey, this, context.get_SheetType() == TSheetType.Chart);
         }

@@ -291,7 +291,7 @@ namespace XlsRecords
 		{
 			return base.GetDataSize() + 12;
 		}
-		internal override void Register(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
 			if (reader.virtualReader != null)
 			{

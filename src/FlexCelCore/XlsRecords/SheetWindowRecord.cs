@@ -56,7 +56,7 @@ namespace XlsRecords
 			result.SetViewBits(false);
 			return result;
 		}
-		internal override void Register(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
 			context.CurrentSheet.Window = this;
 			this.isChartSheet = (context is ChartContextState);

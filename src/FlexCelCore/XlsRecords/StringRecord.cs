@@ -35,7 +35,7 @@ namespace XlsRecords
 			XlsString xlsString = new XlsString(ScopeKind.TwoByte, ref record, ref position);
 			return xlsString.Text;
 		}
-		internal override void Register(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
 			if (entry.Layout == null)
 			{

@@ -38,7 +38,7 @@ namespace XlsRecords
 			this.SetWord(0, clamped);
 			this.SetWord(2, 100);
 		}
-		internal override void Register(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
 			context.CurrentSheet.Zoom = this;
 		}

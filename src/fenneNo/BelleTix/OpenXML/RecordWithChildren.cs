@@ -809,7 +809,7 @@ namespace XlsRecords
 		{
 
 		}
-		internal override void ApplyTo(ChartBuildContext xls, int nsheet, XlsWriterBase fxg, ref SheetEntry mover)
+		internal override void Accept(ChartBuildContext xls, int nsheet, XlsWriterBase fxg, ref SheetEntry mover)
 		{
 			ChartContextState r = xls as ChartContextState;
 			if (r == null) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);

@@ -14,7 +14,7 @@ namespace XlsRecords
 		#endregion
 
 		#region BIFF methods
-		internal override void AddToChart(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
+		internal override void Accept(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
 		{
 			fc.Chart.TextRecords.Add(this);
 		}
@@ -81,7 +81,7 @@ namespace XlsRecords
 		#endregion
 		#region Methods
 
-		internal override void AddToChart(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
+		internal override void Accept(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
 		{
 			var cc = fc as ChartContextState;
 			if (cc != null)
@@ -90,7 +90,7 @@ namespace XlsRecords
 				return;
 			}
 
-			base.AddToChart(fc, row, defXFmask, ref sci);
+			base.Accept(fc, row, defXFmask, ref sci);
 		}
 		#endregion
 	}
@@ -105,7 +105,7 @@ namespace XlsRecords
 		#endregion
 
 		#region Methods
-		internal override void AddToChart(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
+		internal override void Accept(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
 		{
 			var cc = fc as ChartContextState;
 			if (cc != null)
@@ -114,7 +114,7 @@ namespace XlsRecords
 				return;
 			}
 
-			base.AddToChart(fc, row, defXFmask, ref sci);
+			base.Accept(fc, row, defXFmask, ref sci);
 		}
 		#endregion
 	}
@@ -129,7 +129,7 @@ namespace XlsRecords
 		#endregion
 
 		#region Methods
-		internal override void AddToChart(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
+		internal override void Accept(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
 		{
 			var cc = fc as ChartContextState;
 			if (cc != null)
@@ -138,7 +138,7 @@ namespace XlsRecords
 				return;
 			}
 
-			base.AddToChart(fc, row, defXFmask, ref sci);
+			base.Accept(fc, row, defXFmask, ref sci);
 		}
 		#endregion
 	}
