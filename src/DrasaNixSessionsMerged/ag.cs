@@ -106,7 +106,7 @@ namespace XlsRecords
 			writer.WriteByteValue((byte)ActivePane);
 		}
 
-		internal override void WriteContent(IBinaryWriter writer, RecordWriteContext context, int index)
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int index)
 		{
 			IndexLimits.CheckRowIndex(TopRow);
 			IndexLimits.CheckColIndex(LeftColumn);

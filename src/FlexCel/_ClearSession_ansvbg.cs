@@ -96,9 +96,9 @@ namespace XlsRecords
             }
         }
 
-        internal override void WriteData(IBinaryWriter writer, RecordWriteContext context, int row)
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
         {
-            base.WriteData(writer, context, row);
+            base.WriteTo(writer, context, row);
             writer.WriteUInt32(sharedString.Index);
         }
 

@@ -21,9 +21,9 @@ namespace XlsRecords
 			return s.Text;
 		}
 
-		internal override void WriteData(IBinaryWriter writer, RecordWriteContext context, int row)
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
-			base.WriteData(writer, context, row);
+			base.WriteTo(writer, context, row);
 			writer.Write(buf, 6, buf.Length - 6);
 		}
 

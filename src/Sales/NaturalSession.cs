@@ -892,13 +892,13 @@ namespace XlsRecords
             }
         }
 
-        internal override void WriteContent(IBinaryWriter writer, RecordWriteContext context, int index)
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int index)
         {
             if ((context.mln & global::FlexCel.Core.TExcludedRecords.WriteAccess) != 0)
             {
                 return;
             }
-            base.WriteContent(writer, context, index);
+            base.WriteTo(writer, context, index);
         }
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)

@@ -618,7 +618,7 @@ namespace XlsRecords {
         internal override int GetRecordId() {
             return recordId;
         }
-        internal override void WriteUnsupported( IBinaryWriter writer, RecordWriteContext context, int offset ) {
+        internal override void WriteTo( IBinaryWriter writer, RecordWriteContext context, int offset ) {
             FlexCel.Core.FlxMessages.ThrowException( FlexCel.Core.FlxErr.ErrInternal, new object[ 0 ] );
         }
         internal void WriteRecord( IBinaryWriter writer, RecordWriteContext context, int offset, int[] styleMap, ref uint crc ) {

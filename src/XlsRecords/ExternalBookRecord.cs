@@ -446,9 +446,9 @@ namespace XlsRecords
 			return result;
 		}
 
-		internal override void WriteRecord(IBinaryWriter writer, RecordWriteContext context, int position)
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int position)
 		{
-			base.WriteRecord(writer, context, position);
+			base.WriteTo(writer, context, position);
 			ExternalNames.WriteRecords(writer, context, position);
 		}
 

@@ -506,7 +506,7 @@ namespace XlsRecords
             writer.Write(buffer, buffer.Length);
         }
 
-        internal override void WriteContent(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
+        internal override void WriteTo(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
         {
             writer.WriteKeyedPair((ushort)this.RecordId, (ushort)this.get_FormulaBlockSize());
             writer.WriteUInt16((ushort)this.optionFlags);

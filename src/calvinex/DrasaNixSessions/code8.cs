@@ -215,7 +215,7 @@ namespace XlsRecords
             return (this.get_BodySize() + 4);
         }
 
-        internal override void WriteContent(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
+        internal override void WriteTo(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
         {
             writer.WriteKeyedPair((ushort)this.recordId, (ushort)this.get_BodySize());
             writer.WriteInt16((short)this.FirstRow);

@@ -107,7 +107,7 @@ namespace XlsRecords
             sheet.Layout.jqt(this);
         }
 
-        internal override void WriteContent(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
+        internal override void WriteTo(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
         {
             FlexCel.Core.FlxMessages.ThrowException(FlexCel.Core.FlxErr.ErrInternal, new object[0]);
         }

@@ -214,7 +214,7 @@ namespace XlsRecords {
                 }
             }
             if (Comments != null) {
-                Comments.WriteContent(writer, context, 0);
+                Comments.WriteTo(writer, context, 0);
             }
             Protection.WriteSelections(writer, context, this);
         }

@@ -59,9 +59,9 @@ namespace XlsRecords
             return copy;
         }
 
-        internal override void WriteBody(IBinaryWriter writer, RecordWriteContext context, int row)
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
         {
-            base.WriteBody(writer, context, row);
+            base.WriteTo(writer, context, row);
 
             byte[] data = new byte[2];
             data[0] = BoolOrErrorCode;

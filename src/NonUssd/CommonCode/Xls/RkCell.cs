@@ -85,9 +85,9 @@ namespace XlsRecords
             return copy;
         }
 
-        internal override void WriteBody(IBinaryWriter writer, RecordWriteContext context, int row)
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
         {
-            base.WriteBody(writer, context, row);
+            base.WriteTo(writer, context, row);
             writer.WriteUInt32(RkValue);
         }
 

@@ -124,7 +124,7 @@ namespace XlsRecords
 			return (len - 1) / (2041 + 6170) + 1;
 		}
 
-		internal override void WriteRecord(IBinaryWriter xbw, RecordWriteContext context, int row)
+		internal override void WriteTo(IBinaryWriter xbw, RecordWriteContext context, int row)
 		{
 			if (RawData == null) return;
 

@@ -182,7 +182,7 @@ namespace XlsRecords
 				{
 					T0 ce = items[i];
 					if (ce != null)
-						ce.WriteUnsupported(stream, ctx, extraCount);
+						ce.WriteTo(stream, ctx, extraCount);
 				}
 			}
 
@@ -599,7 +599,7 @@ namespace XlsRecords
                 return null;
 			}
 
-			internal override void WriteUnsupported(IBinaryWriter stream, RecordWriteContext ctx, int count)
+			internal override void WriteTo(IBinaryWriter stream, RecordWriteContext ctx, int count)
 			{
 				FlxMessages.ThrowException(FlxErr.ErrInternal);
 			}
@@ -989,7 +989,7 @@ namespace XlsRecords
 			}
 
 
-			internal override void WriteUnsupported(IBinaryWriter stream, RecordWriteContext ctx, int count)
+			internal override void WriteTo(IBinaryWriter stream, RecordWriteContext ctx, int count)
 			{
 				byte[] data = GetData(ctx.Palette);
 				stream.WriteKeyedPair((ushort)Id, (ushort)data.Length);
