@@ -95,9 +95,9 @@ namespace XlsRecords
 			}
 		}
 
-		internal override void WriteRecord(BiffWriter writer, int index, WorkbookHelper helper)
+		internal override void WriteBiff(BiffWriter writer, int index, WorkbookHelper helper)
 		{
-			base.WriteRecord(writer, index, helper);
+			base.WriteBiff(writer, index, helper);
 			writer.WriteByteValue(0x41);
 			writer.WriteUInt16((ushort)SplitColumn);
 			writer.WriteUInt16((ushort)SplitRow);

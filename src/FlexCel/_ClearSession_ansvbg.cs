@@ -172,7 +172,7 @@ namespace XlsRecords
             writer.WriteUnicodeString(text);
         }
 
-        internal override void WriteTo(BiffWriter writer, int row, WorkbookHelper helper)
+        internal override void WriteBiff(BiffWriter writer, int row, WorkbookHelper helper)
         {
             base.WriteFormats(writer, row, helper);
             if (!CanWrite(row))

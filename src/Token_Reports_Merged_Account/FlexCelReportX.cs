@@ -560,7 +560,7 @@ namespace XlsRecords {
             format.WrapText = wrapText;
             return format;
         }
-        internal override void WriteData( BiffWriter writer, int offset, WorkbookHelper helper ) {
+        internal override void WriteBiff( BiffWriter writer, int offset, WorkbookHelper helper ) {
             base.WriteData( writer, offset, helper );
             writer.WriteByteValue( 224 );
             int font = fontIndex;

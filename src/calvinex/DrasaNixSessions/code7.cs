@@ -201,9 +201,9 @@ namespace XlsRecords
             return copy;
         }
 
-        internal override void WriteRecord(XlsRecords.BiffWriter writer, int position, XlsRecords.WorkbookHelper helper)
+        internal override void WriteBiff(XlsRecords.BiffWriter writer, int position, XlsRecords.WorkbookHelper helper)
         {
-            base.WriteRecord(writer, position, helper);
+            base.WriteBiff(writer, position, helper);
             XlsRecords.RecordCipher encoder = new XlsRecords.RecordCipher();
             int formulaLength;
             if (encoder.lur(XlsRecords.FormulaSerializer.Serialize(helper.ozf.mge(), this.Formula, XlsRecords.ChartKind.Stream, out formulaLength), 0, helper.ozf.mgd()) == null)

@@ -236,7 +236,7 @@ namespace XlsRecords {
         internal void WriteSheetCore(BiffWriter writer, WorkbookHelper helper) {
             SheetOptions.WriteBiff(writer, 0, helper);
             if (Comments != null) {
-                Comments.WriteRecord(writer, 0, helper);
+                Comments.WriteBiff(writer, 0, helper);
             }
         }
 

@@ -69,9 +69,9 @@ namespace XlsRecords
             writer.Write(data, 2);
         }
 
-        internal override void WriteBiffRecord(BiffWriter writer, int row, WorkbookHelper workbook)
+        internal override void WriteBiff(BiffWriter writer, int row, WorkbookHelper workbook)
         {
-            base.WriteBiffRecord(writer, row, workbook);
+            base.WriteBiff(writer, row, workbook);
 
             writer.WriteByteValue(0x5);
             writer.WriteUInt16((UInt16)row);

@@ -32,9 +32,9 @@ namespace XlsRecords
             writer.Write(System.BitConverter.GetBytes(cellValue), 8);
         }
 
-        internal override void WriteBiffRecord(BiffWriter writer, int row, WorkbookHelper workbook)
+        internal override void WriteBiff(BiffWriter writer, int row, WorkbookHelper workbook)
         {
-            base.WriteBiffRecord(writer, row, workbook);
+            base.WriteBiff(writer, row, workbook);
             if (!__n8288f45fb9841b4543a8ab9f(row)) return;
             writer.WriteByteValue(0x3);
             writer.WriteUInt16((ushort)row);

@@ -91,9 +91,9 @@ namespace XlsRecords
             writer.WriteUInt32(RkValue);
         }
 
-        internal override void WriteBiffRecord(BiffWriter writer, int row, WorkbookHelper workbook)
+        internal override void WriteBiff(BiffWriter writer, int row, WorkbookHelper workbook)
         {
-            base.WriteBiffRecord(writer, row, workbook);
+            base.WriteBiff(writer, row, workbook);
             if (!__n8288f45fb9841b4543a8ab9f(row)) return;
 
             writer.WriteByteValue(0x3);

@@ -194,7 +194,7 @@ namespace XlsRecords
 				{
 					T0 ce = items[i];
 					if (ce != null)
-						ce.WriteData(stream, count, ctx);
+						ce.WriteBiff(stream, count, ctx);
 				}
 			}
 		}
@@ -1009,7 +1009,7 @@ namespace XlsRecords
 				return FontDataView.HeaderSize() + name.GetByteCount();
 			}
 
-			internal override void WriteData(BiffWriter stream, int count, WorkbookHelper ctx)
+			internal override void WriteBiff(BiffWriter stream, int count, WorkbookHelper ctx)
 			{
 				base.WriteData (stream, count, ctx);
 				stream.WriteByteValue(0x31);

@@ -731,7 +731,7 @@ internal partial class WorkbookModel : cm
       recordWriter.mjd(mfa);
       GetRecordBlock9().WriteRecords(writer, context, 0);
       GetRecordBlock10().WriteRecords(writer, context, 0);
-      mfb.WriteRecord(writer, context, 0);
+      mfb.WriteTo(writer, context, 0);
       recordWriter.mjd(mfc);
       recordWriter.mjd(mfd);
       recordWriter.mjd(mfe);
