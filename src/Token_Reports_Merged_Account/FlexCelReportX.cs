@@ -170,7 +170,7 @@ namespace XlsRecords {
                 hidden = parent.hidden;
             }
         }
-        protected override BiffRecord Clone2( ObjectLinkInfo links ) {
+        protected override BiffRecord Clone( ObjectLinkInfo links ) {
             XfRecord result = ( XfRecord )MemberwiseClone();
             result.Initialize( recordId );
             if( linkedStyle != null ) {

@@ -438,9 +438,9 @@ namespace XlsRecords
 			workbook.mgd().pqk(this);
 		}
 
-		protected override BiffRecord CopyRecord(ObjectLinkInfo info)
+		protected override BiffRecord Clone(ObjectLinkInfo info)
 		{
-			ExternalBookRecord result = (ExternalBookRecord)base.CopyRecord(info);
+			ExternalBookRecord result = (ExternalBookRecord)base.Clone(info);
 			result.ExternalNames = new DefinedNameCollection();
 			result.ExternalNames.__n174fdedc8a8f32dfc69b4a9d(ExternalNames, info);
 			return result;

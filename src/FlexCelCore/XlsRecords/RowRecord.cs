@@ -238,9 +238,9 @@ namespace XlsRecords
 				this.LastColumn = (ushort)savedLast;
 			}
 		}
-		protected override BiffRecord CloneCell(ObjectLinkInfo linkInfo)
+		protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
 		{
-			return (RowRecord)base.CloneCell(linkInfo);
+			return (RowRecord)base.Clone(linkInfo);
 		}
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{

@@ -50,7 +50,7 @@ namespace XlsRecords
 		{
 			return this.RecordId;
 		}
-		protected override BiffRecord Duplicate(ObjectLinkInfo linkInfo)
+		protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
 		{
 			SheetWindowRecord result = this.MemberwiseClone() as SheetWindowRecord;
 			result.SetViewBits(false);

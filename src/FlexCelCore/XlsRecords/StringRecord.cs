@@ -16,7 +16,7 @@ namespace XlsRecords
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
 		}
-		protected override BiffRecord Duplicate(ObjectLinkInfo linkInfo)
+		protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
 		{
 			return null;
 		}

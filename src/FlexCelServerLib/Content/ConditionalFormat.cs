@@ -414,7 +414,7 @@ return l;
 }
 internal override int GetRecordSize(){return GetDataSize()+4;}
 
-protected override BiffRecord CloneCore(ObjectLinkInfo tse)
+protected override BiffRecord Clone(ObjectLinkInfo tse)
 {
 ConditionalFormat nb=(ConditionalFormat) this.MemberwiseClone();
 if (formula1 !=null) nb.formula1= formula1.Clone();

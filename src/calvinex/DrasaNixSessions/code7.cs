@@ -566,7 +566,7 @@ namespace XlsRecords
             }
         }
 
-        protected override XlsRecords.BiffRecord CloneDeep(XlsRecords.ObjectLinkInfo link)
+        protected override XlsRecords.BiffRecord Clone(XlsRecords.ObjectLinkInfo link)
         {
             return new XlsRecords.NameRecord(this.RecordId, this.Formula.Clone(), this.get_OptionFlags(), this.get_Name(), this.ShortcutKey, this.SheetIndex, this.MenuText, this.Description, this.HelpTopic, this.StatusText, this.Comment);
         }

@@ -201,7 +201,7 @@ namespace XlsRecords
             return ((this.Options & 4) != 0);
         }
 
-        protected override XlsRecords.BiffRecord CloneShallow(XlsRecords.ObjectLinkInfo link)
+        protected override XlsRecords.BiffRecord Clone(XlsRecords.ObjectLinkInfo link)
         {
             return (XlsRecords.RangeShiftRecord)this.MemberwiseClone();
         }

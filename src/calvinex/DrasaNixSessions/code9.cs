@@ -131,7 +131,7 @@ namespace XlsRecords
             XlsRecords.FormulaTools.WriteFormula(context.mll.mge(), writer, XlsRecords.ChartKind.Normal, this.Formula, true);
         }
 
-        protected override XlsRecords.BiffRecord CloneWithFormula(XlsRecords.ObjectLinkInfo link)
+        protected override XlsRecords.BiffRecord Clone(XlsRecords.ObjectLinkInfo link)
         {
             XlsRecords.ArrayFormulaRecord copy = (XlsRecords.ArrayFormulaRecord)this.MemberwiseClone();
             copy.Formula = this.Formula.Clone();

@@ -66,7 +66,7 @@ namespace XlsRecords
 
 
 
-        protected override BiffRecord CloneCell(ObjectLinkInfo cs)
+        protected override BiffRecord Clone(ObjectLinkInfo cs)
         {
             IndexedCell cxz = (IndexedCell)this.MemberwiseClone();
             return cxz;

@@ -44,15 +44,15 @@ namespace XlsRecords
 			}
 		}
 
-		protected override BiffRecord CreateInstance(ObjectLinkInfo cloneOptions)
+		protected override BiffRecord Clone(ObjectLinkInfo cloneOptions)
 		{
 			if (childRecords != null) ErrorHandler.ThrowException(XlsErr.ErrInternal);
-			return base.CreateInstance(cloneOptions);
+			return base.Clone(cloneOptions);
 		}
 
 		internal virtual BiffRecord CopyTo(RecordContext sc, ObjectLinkInfo cloneOptions)
 		{
-			RecordWithChildren ret = (RecordWithChildren)base.CreateInstance(cloneOptions);
+			RecordWithChildren ret = (RecordWithChildren)base.Clone(cloneOptions);
 			if (childRecords != null)
 			{
 				ret.childRecords = new ChildRecordList(sc);

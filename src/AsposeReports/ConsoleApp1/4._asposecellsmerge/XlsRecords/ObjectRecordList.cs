@@ -217,7 +217,7 @@ namespace XlsRecords
 			Continuation = c;
 		}
 
-		protected override BiffRecord CloneRecords(ObjectLinkInfo aFile)
+		protected override BiffRecord Clone(ObjectLinkInfo aFile)
 		{
 			ObjectRecordList ret = new ObjectRecordList();
 			ret.fRecords = new List<RecordPayload>();

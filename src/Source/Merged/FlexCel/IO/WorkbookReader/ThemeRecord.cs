@@ -109,7 +109,7 @@ namespace XlsRecords
 			RawData = newData;
 		}
 
-		protected override BiffRecord CreateCopy(ObjectLinkInfo cloneOptions)
+		protected override BiffRecord Clone(ObjectLinkInfo cloneOptions)
 		{
 			return new ThemeRecord(this.Theme, this.RawData, this.FillStyles, this.LineStyles, this.EffectStyles, this.BackgroundFillStyles, this.MajorFonts, this.MinorFonts);
 		}

@@ -593,7 +593,7 @@ namespace XlsRecords
                 ctx.XfChecksumCount = xfCount;
 			}
 
-			protected override BiffRecord Clone2(ObjectLinkInfo a)
+			protected override BiffRecord Clone(ObjectLinkInfo a)
 			{
 				FlxMessages.ThrowException(FlxErr.ErrInternal);
                 return null;
@@ -924,7 +924,7 @@ namespace XlsRecords
 			}
 
 
-			protected override BiffRecord Clone2(ObjectLinkInfo a)
+			protected override BiffRecord Clone(ObjectLinkInfo a)
 			{
 				FontEntry obj = (FontEntry)this.MemberwiseClone();
 				obj.SetId(Id);
