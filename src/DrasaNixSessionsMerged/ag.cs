@@ -36,7 +36,7 @@ namespace XlsRecords
 			ActivePane = ByteBufferHelper.ReadUInt16(data, 8);
 		}
 
-		internal override int get_RecordCode()
+		internal override int GetRecordId()
 		{
 			return RecordCode;
 		}

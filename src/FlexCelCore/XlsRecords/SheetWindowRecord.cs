@@ -46,7 +46,7 @@ namespace XlsRecords
 			}
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		internal override int get_RecordId()
+		internal override int GetRecordId()
 		{
 			return this.RecordId;
 		}

@@ -125,7 +125,7 @@ namespace XlsRecords
             return new XlsRecords.NameRecord(0x18, tokens, options, nameText, null, -1, null, null, null, null, null);
         }
 
-        internal override int get_RecordId()
+        internal override int GetRecordId()
         {
             return RecordId;
         }
@@ -424,7 +424,7 @@ namespace XlsRecords
             return XlsRecords.FormulaTools.HasRefsToSheets(this.Formula, sheets);
         }
 
-        internal override int get_RecordSize()
+        internal override int GetRecordSize()
         {
             return (this.get_FormulaBlockSize() + 4) + this.GetCommentRecordSize();
         }

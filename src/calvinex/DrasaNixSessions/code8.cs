@@ -48,7 +48,7 @@ namespace XlsRecords
             return new XlsRecords.RangeShiftRecord(id, data);
         }
 
-        internal override int get_RecordId()
+        internal override int GetRecordId()
         {
             return this.recordId;
         }
@@ -206,18 +206,18 @@ namespace XlsRecords
             return (XlsRecords.RangeShiftRecord)this.MemberwiseClone();
         }
 
-        internal override int get_BodySize()
+        internal override int GetDataSize()
         {
             return 0x10;
         }
-        internal override int get_RecordSize()
+        internal override int GetRecordSize()
         {
-            return (this.get_BodySize() + 4);
+            return (this.GetDataSize() + 4);
         }
 
         internal override void WriteTo(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
         {
-            writer.WriteKeyedPair((ushort)this.recordId, (ushort)this.get_BodySize());
+            writer.WriteKeyedPair((ushort)this.recordId, (ushort)this.GetDataSize());
             writer.WriteInt16((short)this.FirstRow);
             writer.WriteInt16((short)this.LastRow);
             writer.WriteByte((byte)this.FirstCol);

@@ -44,7 +44,7 @@ namespace XlsRecords
             this.Flags = (ushort)flags;
         }
 
-        internal override int get_RecordId()
+        internal override int GetRecordId()
         {
             return this.Index;
         }
@@ -114,7 +114,7 @@ namespace XlsRecords
 
         internal void WriteArrayRecord(XlsRecords.IBinaryWriter writer, int row, int col, XlsRecords.RecordWriteContext context)
         {
-            writer.WriteKeyedPair(this.Index, (ushort)this.get_BodySize());
+            writer.WriteKeyedPair(this.Index, (ushort)this.GetDataSize());
             writer.WriteUInt16((ushort)row);
             writer.WriteUInt16((ushort)((row + this.get_RowCount()) - 1));
             writer.WriteUInt16((ushort)(col + (((col + this.get_ColCount()) - 1) << 8)));
@@ -192,15 +192,15 @@ namespace XlsRecords
             return this.CachedValues;
         }
 
-        internal override int get_BodySize()
+        internal override int GetDataSize()
         {
             int size = 14 + XlsRecords.FormulaTools.GetFormulaSize(this.Formula, XlsRecords.ChartKind.Normal);
             return size;
         }
 
-        internal override int get_RecordSize()
+        internal override int GetRecordSize()
         {
-            int size = (this.get_BodySize() + 4);
+            int size = (this.GetDataSize() + 4);
             return size;
         }
     }
