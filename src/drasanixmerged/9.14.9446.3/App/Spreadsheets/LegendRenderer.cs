@@ -155,7 +155,7 @@ namespace App.Spreadsheets
 			}
 			for (int i = 0; i < items.Count; i++)
 			{
-				SizeF textSize = Graphics.__n6ed32ed1d4f42f53ed4d9198(items[i].Text, font);
+				SizeF textSize = Graphics.MeasureString(items[i].Text, font);
 				if (textSize.Width + markerSpace > 0f)
 				{
 					int columns = (int)(legendBounds.Width / (textSize.Width + markerSpace));
@@ -257,7 +257,7 @@ namespace App.Spreadsheets
 									if (clipped)
 									{
 										Graphics.SaveState();
-										Graphics.__ne6d1d050180cc704e5a242a5(RectangleF.FromLTRB(legendBounds.X + column * columnWidth, legendBounds.Y + row * rowHeight, legendBounds.X + (column + 1) * columnWidth, legendBounds.Y + (row + 1) * rowHeight));
+										Graphics.SetClip(RectangleF.FromLTRB(legendBounds.X + column * columnWidth, legendBounds.Y + row * rowHeight, legendBounds.X + (column + 1) * columnWidth, legendBounds.Y + (row + 1) * rowHeight));
 									}
 									Graphics.DrawString(Support.ValueConverter.ToString(lines[j].TextStr), entryFont, textBrush, legendBounds.X + markerSpace + columnWidth * column, legendBounds.Y + topMargin + lineBottom + rowHeight * row);
 									if (clipped)
