@@ -1,0 +1,185 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using FlexCel.Core;
+
+namespace App.Spreadsheets
+{
+	/// <summary>
+	/// The shapes of the automatic markers of line charts, in the order Excel gives them to the series.
+	/// </summary>
+	internal enum MarkerType
+	{
+		Diamond,
+		Square,
+		Triangle,
+		X,
+		Star,
+		Circle,
+		Plus
+	}
+
+	/// <summary>
+	/// Pens, brushes, number formats and markers of the parts of a chart. Automatic colors are Excel's chart colors of
+	/// the workbook palette: fills from entry 17, lines from entry 25, one entry a series.
+	/// </summary>
+	internal static class ChartStyleHelper
+	{
+		private static Color AutoFillColor(ExcelFile xls, int seriesNumber)
+		{
+			return xls.GetColorPalette((16 + Math.Max(seriesNumber, 0)) % 56 + 1);
+		}
+
+		private static Color AutoLineColor(ExcelFile xls, int seriesNumber)
+		{
+			return xls.GetColorPalette((24 + Math.Max(seriesNumber, 0)) % 56 + 1);
+		}
+
+		private static Pen CreatePen(ChartLineOptions line, Color color)
+		{
+			if (line != null && line.Style == TChartLineStyle.None) return null;
+			float width = 0;
+			if (line != null)
+			{
+				switch (line.LineWeight)
+				{
+					case TChartLineWeight.Narrow: width = 0.75f; break;
+					case TChartLineWeight.Medium: width = 1.5f; break;
+					case TChartLineWeight.Wide: width = 2.25f; break;
+				}
+			}
+			Pen result = new Pen(color, width);
+			if (line != null)
+			{
+				switch (line.Style)
+				{
+					case TChartLineStyle.Dash: result.DashStyle = DashStyle.Dash; break;
+					case TChartLineStyle.Dot: result.DashStyle = DashStyle.Dot; break;
+					case TChartLineStyle.DashDot: result.DashStyle = DashStyle.DashDot; break;
+					case TChartLineStyle.DashDotDot: result.DashStyle = DashStyle.DashDotDot; break;
+				}
+			}
+			return result;
+		}
+
+		private static Brush CreateBrush(ChartFillOptions fill, Color automatic)
+		{
+			if (fill == null || fill.Pattern == TChartPatternStyle.Automatic) return automatic.IsEmpty ? null : new SolidBrush(automatic);
+			if (fill.Pattern == TChartPatternStyle.None) return null;
+			if (fill.Pattern == TChartPatternStyle.Solid) return new SolidBrush(fill.FgColor);
+			return new HatchBrush(HatchStyle.Percent50, fill.FgColor, fill.BgColor);
+		}
+
+		private static T First<T>(T a, T b, T c) where T : class
+		{
+			return a ?? b ?? c;
+		}
+
+		/// <summary>Brush of a series (or of a point of it), as the point, the series and the chart group set it.</summary>
+		internal static Brush myt(ExcelFile xls, RectangleF bounds, TChartOptions options, ChartSeriesOptions groupOptions, ChartSeriesOptions seriesOptions, ChartSeriesOptions pointOptions, int seriesNumber)
+		{
+			ChartFillOptions fill = First(pointOptions == null ? null : pointOptions.FillOptions, seriesOptions == null ? null : seriesOptions.FillOptions, groupOptions == null ? null : groupOptions.FillOptions);
+			return CreateBrush(fill, AutoFillColor(xls, seriesNumber));
+		}
+
+		/// <summary>Pen of a series: its line, or the border of its box when drawn as a marker.</summary>
+		internal static Pen myx(ExcelFile xls, TChartOptions options, ChartSeriesOptions groupOptions, ChartSeriesOptions seriesOptions, ChartSeriesOptions pointOptions, int seriesNumber, bool forMarker)
+		{
+			ChartLineOptions line = First(pointOptions == null ? null : pointOptions.LineOptions, seriesOptions == null ? null : seriesOptions.LineOptions, groupOptions == null ? null : groupOptions.LineOptions);
+			if (line != null && !line.LineColor.IsEmpty) return CreatePen(line, line.LineColor);
+			if (forMarker) return CreatePen(line, Color.Black);
+			return CreatePen(line ?? new ChartLineOptions(Color.Empty, TChartLineStyle.Solid, TChartLineWeight.Medium), AutoLineColor(xls, seriesNumber));
+		}
+
+		/// <summary>Brush of a frame; automatic gives defaultColor (none when it is empty).</summary>
+		internal static Brush myu(ExcelFile xls, RectangleF bounds, TChartFrameOptions frame, Color defaultColor)
+		{
+			return CreateBrush(frame == null ? null : frame.FillOptions, defaultColor);
+		}
+
+		/// <summary>Pen of a frame; automatic gives defaultColor (none when it is empty).</summary>
+		internal static Pen myz(ExcelFile xls, TChartFrameOptions frame, Color defaultColor)
+		{
+			ChartLineOptions line = frame == null ? null : frame.LineOptions;
+			Color color = line == null || line.LineColor.IsEmpty ? defaultColor : line.LineColor;
+			if (color.IsEmpty) return null;
+			return CreatePen(line, color);
+		}
+
+		/// <summary>Pen of a line, or of defaultLine when it has none; black hairline when neither is set.</summary>
+		internal static Pen myv(ExcelFile xls, ChartLineOptions line, ChartLineOptions defaultLine)
+		{
+			line = line ?? defaultLine;
+			return CreatePen(line, line == null || line.LineColor.IsEmpty ? Color.Black : line.LineColor);
+		}
+
+		/// <summary>The number format of a label: its own, else the one of its source cell, else the axis one.</summary>
+		internal static string mzi(string labelFormat, string sourceFormat, AxisSettings axis)
+		{
+			if (!string.IsNullOrEmpty(labelFormat)) return labelFormat;
+			if (!string.IsNullOrEmpty(sourceFormat)) return sourceFormat;
+			if (axis != null && !string.IsNullOrEmpty(axis.Format)) return axis.Format;
+			return string.Empty;
+		}
+
+		/// <summary>The category of a point of a series with no categories: the axis value, else its number (1, 2, ...).</summary>
+		internal static void mzx(ExcelFile xls, AxisSettings axis, int pointIndex, double step, out Color color, out string categoryText)
+		{
+			color = ColorFactory.Empty;
+			object value = axis != null && axis.Values != null && pointIndex >= 0 && pointIndex < axis.Values.Length ? axis.Values[pointIndex] : (object)(pointIndex * step + 1);
+			categoryText = TFlxNumberFormat.FormatValue(value, axis == null ? null : axis.Format, ref color, xls).ToString();
+		}
+
+		/// <summary>The automatic marker of a series: its shape and colors by series number.</summary>
+		internal static void nbd(ExcelFile xls, ChartSeries series, ChartSeriesOptions groupOptions, out Pen markerPen, out Brush markerBrush, out float markerSize, out MarkerType markerType, out LegendMarker marker, float fontScale)
+		{
+			Color color = AutoLineColor(xls, series.SeriesNumber);
+			markerPen = new Pen(color, 0);
+			markerBrush = new SolidBrush(color);
+			markerSize = 5f * fontScale;
+			markerType = (MarkerType)(Math.Max(series.SeriesNumber, 0) % 7);
+			marker = null;
+		}
+
+		/// <summary>Draws a marker of size20 (points * 20) centered at center: the marker's picture, else its shape.</summary>
+		internal static void nba(MirrorGraphics g, TPointF center, float size20, LegendMarker marker, MarkerType markerType, Pen pen, Brush brush, AxisSettings primaryAxis, AxisSettings secondaryAxis)
+		{
+			float h = size20 / 40f;
+			float x = center.X;
+			float y = center.Y;
+			if (marker != null && marker.Image != null)
+			{
+				g.DrawImage(primaryAxis, secondaryAxis, marker.Image, x - marker.MarkerWidth / 2, y - marker.MarkerHeight / 2, marker.MarkerWidth, marker.MarkerHeight);
+				return;
+			}
+			switch (markerType)
+			{
+				case MarkerType.Square:
+					g.DrawAndFillRectangle(primaryAxis, secondaryAxis, pen, brush, x - h, y - h, 2 * h, 2 * h);
+					break;
+				case MarkerType.Diamond:
+					g.DrawAndFillPolygon(primaryAxis, secondaryAxis, pen, brush, new TPointF[] { new TPointF(x, y - h), new TPointF(x + h, y), new TPointF(x, y + h), new TPointF(x - h, y), new TPointF(x, y - h) });
+					break;
+				case MarkerType.Triangle:
+					g.DrawAndFillPolygon(primaryAxis, secondaryAxis, pen, brush, new TPointF[] { new TPointF(x, y - h), new TPointF(x + h, y + h), new TPointF(x - h, y + h), new TPointF(x, y - h) });
+					break;
+				case MarkerType.Circle:
+					g.DrawAndFillBeziers(primaryAxis, secondaryAxis, pen, brush, ArcApproximator.CreateArcBezierPoints(x, y, h, h, 0, 0, Math.PI * 2));
+					break;
+				case MarkerType.Plus:
+					g.DrawLine(primaryAxis, secondaryAxis, pen, x - h, y, x + h, y);
+					g.DrawLine(primaryAxis, secondaryAxis, pen, x, y - h, x, y + h);
+					break;
+				case MarkerType.Star:
+					g.DrawLine(primaryAxis, secondaryAxis, pen, x, y - h, x, y + h);
+					g.DrawLine(primaryAxis, secondaryAxis, pen, x - h, y - h, x + h, y + h);
+					g.DrawLine(primaryAxis, secondaryAxis, pen, x - h, y + h, x + h, y - h);
+					break;
+				default:
+					g.DrawLine(primaryAxis, secondaryAxis, pen, x - h, y - h, x + h, y + h);
+					g.DrawLine(primaryAxis, secondaryAxis, pen, x - h, y + h, x + h, y - h);
+					break;
+			}
+		}
+	}
+}
