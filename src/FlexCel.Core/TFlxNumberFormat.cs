@@ -243,7 +243,7 @@ namespace FlexCel.Core
 			int point = tokens.FindIndex(t => t.Kind == TTokenKind.DecimalPoint);
 			int exp = tokens.FindIndex(t => t.Kind == TTokenKind.Exponent);
 			int intEnd = point >= 0 ? point : exp >= 0 ? exp : tokens.Count;
-			int lastIntDigit = tokens.FindLastIndex(intEnd - 1, intEnd, t => t.Kind == TTokenKind.Digit);
+			int lastIntDigit = intEnd == 0 ? -1 : tokens.FindLastIndex(intEnd - 1, intEnd, t => t.Kind == TTokenKind.Digit);
 			int firstDigit = tokens.FindIndex(t => t.Kind == TTokenKind.Digit);
 			bool grouping = false;
 			int scale = 0;
@@ -335,7 +335,7 @@ namespace FlexCel.Core
 			for (int i = 0; i < tokens.Count; i++)
 			{
 				if (outTokens[i] != null) Result.Append(outTokens[i]);
-				else if (tokens[i].Kind == TTokenKind.DecimalPoint) Result.Append(nfi.NumberDecimalSeparator);
+				else if (tokens[i].Kind == TTokenKind.DecimalPoint) Result.Append((lastIntDigit < 0 ? intDigits : string.Empty) + nfi.NumberDecimalSeparator);
 				else if (tokens[i].Kind == TTokenKind.Literal || tokens[i].Kind == TTokenKind.Percent) Result.Append(tokens[i].Text);
 				else if (tokens[i].Kind == TTokenKind.General) Result.Append(FormatGeneral(d));
 			}
@@ -351,7 +351,7 @@ namespace FlexCel.Core
 			bool hasWhole = tokens.FindIndex(0, numStart, t => t.Kind == TTokenKind.Digit) >= 0;
 			StringBuilder denFormat = new StringBuilder();
 			int denEnd = slash + 1;
-			while (denEnd < tokens.Count && (tokens[denEnd].Kind == TTokenKind.Digit || (tokens[denEnd].Kind == TTokenKind.Literal && char.IsDigit(tokens[denEnd].Text[0]))))
+			while (denEnd < tokens.Count && (tokens[denEnd].Kind == TTokenKind.Digit || (tokens[denEnd].Kind == TTokenKind.Literal && tokens[denEnd].Text.Length > 0 && char.IsDigit(tokens[denEnd].Text[0]))))
 				denFormat.Append(tokens[denEnd++].Text);
 
 			double whole = hasWhole ? Math.Floor(d) : 0;

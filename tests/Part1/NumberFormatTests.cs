@@ -31,6 +31,7 @@ public class NumberFormatTests
             Assert.Equal("12.5%", Fmt(0.125, "0.0%"));
             Assert.Equal("1.23E+05", Fmt(123456.0, "0.00E+00"));
             Assert.Equal("1.5", Fmt(1.5, "0.0#"));
+            Assert.Equal("12.50", Fmt(12.5, ".00"));
             Assert.Equal("1,235K", Fmt(1234567.0, "#,##0,\"K\""));
             Assert.Equal("123-45-6789", Fmt(123456789.0, "000-00-0000"));
             Assert.Equal("1 1/4", Fmt(1.25, "# ?/?"));
