@@ -214,10 +214,21 @@ namespace FlexCel.XlsAdapter
 		{
 			List<string> customFormats = new List<string>();
 			List<TFlxFont> fonts = new List<TFlxFont>();
+			List<string> fills = new List<string>(new string[] { "<fill><patternFill patternType=\"none\"/></fill>", "<fill><patternFill patternType=\"gray125\"/></fill>" });
+			List<string> borders = new List<string>(new string[] { BorderXml(new TFlxBorders()) });
 			int[] numFmtIds = new int[FFormats.Count];
 			int[] fontIds = new int[FFormats.Count];
+			int[] fillIds = new int[FFormats.Count];
+			int[] borderIds = new int[FFormats.Count];
 			for (int i = 0; i < FFormats.Count; i++)
 			{
+				string fill = FFormats[i].FillPattern.Pattern == TFlxPatternStyle.Solid
+					? "<fill><patternFill patternType=\"solid\">" + ColorXml("fgColor", FFormats[i].FillPattern.FgColor) + ColorXml("bgColor", FFormats[i].FillPattern.BgColor) + "</patternFill></fill>" : fills[0];
+				if (!fills.Contains(fill)) fills.Add(fill);
+				fillIds[i] = fills.IndexOf(fill);
+				string border = BorderXml(FFormats[i].Borders);
+				if (!borders.Contains(border)) borders.Add(border);
+				borderIds[i] = borders.IndexOf(border);
 				string fmt = FFormats[i].Format ?? string.Empty;
 				numFmtIds[i] = Array.IndexOf(BuiltInNumFmts, fmt);
 				if (numFmtIds[i] < 0)
@@ -251,9 +262,8 @@ namespace FlexCel.XlsAdapter
 			xw.WriteAttributeString("count", Str(fonts.Count));
 			foreach (TFlxFont f in fonts) WriteFontXml(xw, f);
 			xw.WriteEndElement();
-			xw.WriteRaw("<fills count=\"2\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill></fills>"
-				+ "<borders count=\"1\"><border><left/><right/><top/><bottom/><diagonal/></border></borders>"
-				+ "<cellStyleXfs count=\"1\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/></cellStyleXfs>");
+			xw.WriteRaw("<fills count=\"" + Str(fills.Count) + "\">" + string.Concat(fills.ToArray()) + "</fills><borders count=\"" + Str(borders.Count) + "\">"
+				+ string.Concat(borders.ToArray()) + "</borders><cellStyleXfs count=\"1\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/></cellStyleXfs>");
 			xw.WriteStartElement("cellXfs");
 			xw.WriteAttributeString("count", Str(FFormats.Count));
 			for (int i = 0; i < FFormats.Count; i++)
@@ -262,11 +272,13 @@ namespace FlexCel.XlsAdapter
 				xw.WriteStartElement("xf");
 				xw.WriteAttributeString("numFmtId", Str(numFmtIds[i]));
 				xw.WriteAttributeString("fontId", Str(fontIds[i]));
-				xw.WriteAttributeString("fillId", "0");
-				xw.WriteAttributeString("borderId", "0");
+				xw.WriteAttributeString("fillId", Str(fillIds[i]));
+				xw.WriteAttributeString("borderId", Str(borderIds[i]));
 				xw.WriteAttributeString("xfId", "0");
 				if (numFmtIds[i] > 0) xw.WriteAttributeString("applyNumberFormat", "1");
 				if (fontIds[i] > 0) xw.WriteAttributeString("applyFont", "1");
+				if (fillIds[i] > 0) xw.WriteAttributeString("applyFill", "1");
+				if (borderIds[i] > 0) xw.WriteAttributeString("applyBorder", "1");
 				if (fmt.HAlignment != THFlxAlignment.general || fmt.VAlignment != TVFlxAlignment.bottom || fmt.WrapText)
 				{
 					xw.WriteAttributeString("applyAlignment", "1");
@@ -281,6 +293,38 @@ namespace FlexCel.XlsAdapter
 			xw.WriteEndElement();
 			xw.WriteRaw("<cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles>");
 			xw.WriteEndDocument();
+		}
+
+		private static string ColorXml(string element, TExcelColor c)
+		{
+			if (c.ColorType == TColorType.RGB) return "<" + element + " rgb=\"FF" + (c.RGB & 0xFFFFFF).ToString("X6", CultureInfo.InvariantCulture) + "\"/>";
+			if (c.ColorType == TColorType.Theme) return "<" + element + " theme=\"" + Str((int)c.Theme) + "\"/>";
+			if (c.ColorType == TColorType.Indexed) return "<" + element + " indexed=\"" + Str(c.Index + 7) + "\"/>";
+			return string.Empty;
+		}
+
+		private static string BorderXml(TFlxBorders b)
+		{
+			StringBuilder Result = new StringBuilder("<border>");
+			string[] names = { "left", "right", "top", "bottom", "diagonal" };
+			TFlxOneBorder[] sides = { b.Left, b.Right, b.Top, b.Bottom, b.Diagonal };
+			for (int i = 0; i < sides.Length; i++)
+			{
+				if (sides[i].Style == TFlxBorderStyle.None) Result.Append("<" + names[i] + "/>");
+				else Result.Append("<" + names[i] + " style=\"" + sides[i].Style.ToString().ToLowerInvariant() + "\">" + ColorXml("color", sides[i].Color) + "</" + names[i] + ">");
+			}
+			return Result.Append("</border>").ToString();
+		}
+
+		private static TExcelColor ReadColor(XmlReader xr)
+		{
+			string rgb = xr.GetAttribute("rgb");
+			string theme = xr.GetAttribute("theme");
+			string indexed = xr.GetAttribute("indexed");
+			if (rgb != null) return TExcelColor.FromArgb(0xFF, Convert.ToInt32(rgb.Substring(rgb.Length - 6, 2), 16), Convert.ToInt32(rgb.Substring(rgb.Length - 4, 2), 16), Convert.ToInt32(rgb.Substring(rgb.Length - 2, 2), 16));
+			if (theme != null) return TExcelColor.FromTheme((TThemeColor)Convert.ToInt32(theme, CultureInfo.InvariantCulture));
+			if (indexed != null && Convert.ToInt32(indexed, CultureInfo.InvariantCulture) >= 8 && Convert.ToInt32(indexed, CultureInfo.InvariantCulture) < 64) return TExcelColor.FromBiff8ColorIndex(Convert.ToInt32(indexed, CultureInfo.InvariantCulture));
+			return TExcelColor.Automatic;
 		}
 
 		/// <summary>"center_across_selection" -> "centerContinuous" and the like: the xlsx names of the alignment enums.</summary>
@@ -458,15 +502,43 @@ namespace FlexCel.XlsAdapter
 			Dictionary<int, string> numFmts = new Dictionary<int, string>();
 			List<TFlxFont> fonts = new List<TFlxFont>();
 			List<TFlxFormat> formats = new List<TFlxFormat>();
-			string section = null;
+			List<TFlxFillPattern> fills = new List<TFlxFillPattern>();
+			List<TFlxBorders> borders = new List<TFlxBorders>();
+			string section = null, side = null;
 			TFlxFormat xf = null;
 			while (xr.Read())
 			{
 				if (xr.NodeType != XmlNodeType.Element) continue;
 				switch (xr.LocalName)
 				{
-					case "fonts": case "cellXfs": case "cellStyleXfs": case "dxfs":
+					case "fonts": case "fills": case "borders": case "cellXfs": case "cellStyleXfs": case "dxfs":
 						section = xr.LocalName;
+						break;
+					case "patternFill":
+						if (section != "fills") break;
+						TFlxFillPattern fill = TFlxFormat.CreateStandard2007().FillPattern;
+						fill.Pattern = xr.GetAttribute("patternType") == "none" || xr.GetAttribute("patternType") == null ? TFlxPatternStyle.None : TFlxPatternStyle.Solid;
+						fills.Add(fill);
+						break;
+					case "fgColor": case "bgColor":
+						if (section != "fills" || fills.Count == 0) break;
+						TFlxFillPattern last = fills[fills.Count - 1];
+						if (xr.LocalName == "fgColor") last.FgColor = ReadColor(xr); else last.BgColor = ReadColor(xr);
+						fills[fills.Count - 1] = last;
+						break;
+					case "border":
+						if (section == "borders") borders.Add(new TFlxBorders());
+						break;
+					case "left": case "right": case "top": case "bottom": case "diagonal":
+						if (section != "borders" || borders.Count == 0) break;
+						side = xr.LocalName;
+						string style = xr.GetAttribute("style");
+						SetBorder(borders[borders.Count - 1], side, new TFlxOneBorder(style == null ? TFlxBorderStyle.None : style == "thin" || style == "hair" ? TFlxBorderStyle.Thin : TFlxBorderStyle.Medium, TExcelColor.Automatic));
+						break;
+					case "color":
+						if (section != "borders" || borders.Count == 0 || side == null) break;
+						TFlxOneBorder one = GetBorder(borders[borders.Count - 1], side);
+						SetBorder(borders[borders.Count - 1], side, new TFlxOneBorder(one.Style, ReadColor(xr)));
 						break;
 					case "numFmt":
 						numFmts[Convert.ToInt32(xr.GetAttribute("numFmtId"), CultureInfo.InvariantCulture)] = xr.GetAttribute("formatCode");
@@ -483,6 +555,10 @@ namespace FlexCel.XlsAdapter
 						else if (numFmtId < BuiltInNumFmts.Length && BuiltInNumFmts[numFmtId] != null) xf.Format = BuiltInNumFmts[numFmtId];
 						int fontId = Convert.ToInt32(xr.GetAttribute("fontId") ?? "0", CultureInfo.InvariantCulture);
 						if (fontId < fonts.Count) xf.Font = (TFlxFont)fonts[fontId].Clone();
+						int fillId = Convert.ToInt32(xr.GetAttribute("fillId") ?? "0", CultureInfo.InvariantCulture);
+						if (fillId < fills.Count) xf.FillPattern = fills[fillId];
+						int borderId = Convert.ToInt32(xr.GetAttribute("borderId") ?? "0", CultureInfo.InvariantCulture);
+						if (borderId < borders.Count) xf.Borders = (TFlxBorders)borders[borderId].Clone();
 						formats.Add(xf);
 						break;
 					case "alignment":
@@ -499,6 +575,30 @@ namespace FlexCel.XlsAdapter
 			FFormats = formats;
 			FFonts.Clear();
 			foreach (TFlxFormat f in formats) AddFont(f.Font);
+		}
+
+		private static TFlxOneBorder GetBorder(TFlxBorders b, string side)
+		{
+			switch (side)
+			{
+				case "left": return b.Left;
+				case "right": return b.Right;
+				case "top": return b.Top;
+				case "bottom": return b.Bottom;
+				default: return b.Diagonal;
+			}
+		}
+
+		private static void SetBorder(TFlxBorders b, string side, TFlxOneBorder value)
+		{
+			switch (side)
+			{
+				case "left": b.Left = value; break;
+				case "right": b.Right = value; break;
+				case "top": b.Top = value; break;
+				case "bottom": b.Bottom = value; break;
+				default: b.Diagonal = value; break;
+			}
 		}
 
 		private static TFlxFont ReadFontXml(XmlReader xr)
@@ -519,12 +619,7 @@ namespace FlexCel.XlsAdapter
 					case "u": Result.Underline = val == "double" ? TFlxUnderline.Double : val == "none" ? TFlxUnderline.None : TFlxUnderline.Single; break;
 					case "sz": Result.Size20 = (int)Math.Round(XmlDouble(val) * 20); break;
 					case "name": Result.Name = val; break;
-					case "color":
-						string rgb = xr.GetAttribute("rgb");
-						string theme = xr.GetAttribute("theme");
-						if (rgb != null) Result.Color = TExcelColor.FromArgb(0xFF, Convert.ToInt32(rgb.Substring(rgb.Length - 6, 2), 16), Convert.ToInt32(rgb.Substring(rgb.Length - 4, 2), 16), Convert.ToInt32(rgb.Substring(rgb.Length - 2, 2), 16));
-						else if (theme != null) Result.Color = TExcelColor.FromTheme((TThemeColor)Convert.ToInt32(theme, CultureInfo.InvariantCulture));
-						break;
+					case "color": Result.Color = ReadColor(xr); break;
 				}
 			}
 			return Result;

@@ -21,6 +21,10 @@ public class XlsxFileTests
         fmt.Format = "0.000";
         fmt.Font.Style = TFlxFontStyles.Bold;
         fmt.HAlignment = THFlxAlignment.center;
+        fmt.FillPattern.Pattern = TFlxPatternStyle.Solid;
+        fmt.FillPattern.FgColor = System.Drawing.Color.SkyBlue;
+        fmt.Borders.SetAllBorders(TFlxBorderStyle.Thin, System.Drawing.Color.Black);
+        fmt.Borders.Bottom = new TFlxOneBorder(TFlxBorderStyle.Medium, System.Drawing.Color.Red);
         int XF = xls.AddFormat(fmt);
         xls.SetCellValue(1, 1, new TRichString("<Name>"));
         xls.SetCellValue(2, 1, 42.5, XF);
@@ -47,6 +51,12 @@ public class XlsxFileTests
             Assert.Equal("0.000", f.Format);
             Assert.Equal(TFlxFontStyles.Bold, f.Font.Style);
             Assert.Equal(THFlxAlignment.center, f.HAlignment);
+            Assert.Equal(TFlxPatternStyle.Solid, f.FillPattern.Pattern);
+            Assert.Equal(System.Drawing.Color.SkyBlue.ToArgb() & 0xFFFFFF, f.FillPattern.FgColor.RGB & 0xFFFFFF);
+            Assert.Equal(TFlxBorderStyle.Thin, f.Borders.Left.Style);
+            Assert.Equal(TFlxBorderStyle.Medium, f.Borders.Bottom.Style);
+            Assert.Equal(0xFF0000, f.Borders.Bottom.Color.RGB & 0xFFFFFF);
+            Assert.Equal(TFlxPatternStyle.None, back.GetFormat(back.GetCellFormat(1, 1)).FillPattern.Pattern);
             Assert.Equal(true, back.GetCellValue(3, 2));
             Assert.Equal(new DateTime(2020, 2, 29).ToOADate(), back.GetCellValue(4, 28));
             Assert.Equal(new TXlsCellRange(1, 1, 1, 3), back.CellMergedBounds(1, 3));
