@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Xml;
 using FlexCel.Core;
 using Support;
@@ -16,6 +17,9 @@ namespace FlexCel.XlsAdapter
 		private const long EmusPerPixel = 9525;
 		private const long EmusPerPoint = 12700;
 
+		/// <summary>Data and file extension of the pictures.</summary>
+		private Dictionary<TShapeProperties, object[]> FImages = new Dictionary<TShapeProperties, object[]>();
+
 		public override int ObjectCount { get { return Active.Objects.Count; } }
 
 		public override TShapeProperties GetObjectProperties(int objectIndex, bool GetShapeOptions)
@@ -30,18 +34,23 @@ namespace FlexCel.XlsAdapter
 			TShapeProperties Result = o.Clone();
 			TControlData c;
 			if (FControls.TryGetValue(o, out c)) FControls[Result] = c;
+			object[] image;
+			if (FImages.TryGetValue(o, out image)) FImages[Result] = image;
 			return Result;
 		}
 
 		private void ReadDrawings(PackageReader pr, string sheetPart, TSheet sheet)
 		{
 			foreach (TextRun r in pr.GetRelationshipsOfType(sheetPart, RelDrawing))
-				using (XmlReader xr = OpenXml(pr, PackageUris.Combine(sheetPart, r.FontName))) ReadDrawingXml(xr, sheet);
+			{
+				string drawingPart = PackageUris.Combine(sheetPart, r.FontName);
+				using (XmlReader xr = OpenXml(pr, drawingPart)) ReadDrawingXml(xr, sheet, pr, drawingPart);
+			}
 			ReadControls(pr, sheetPart, sheet);
 		}
 
 		/// <summary>Reads the cell anchored objects (twoCellAnchor) of a drawing part; offsets in EMUs become the 1/1024 of a column and 1/255 of a row of TClientAnchor.</summary>
-		private void ReadDrawingXml(XmlReader xr, TSheet sheet)
+		private void ReadDrawingXml(XmlReader xr, TSheet sheet, PackageReader pr, string drawingPart)
 		{
 			TShapeProperties shape = null;
 			int[] pos = new int[8]; // col, colOff, row, rowOff of "from", then of "to".
@@ -73,6 +82,17 @@ namespace FlexCel.XlsAdapter
 					case "rowOff": pos[side + 3] = ReadInt(xr); break;
 					case "pic": if (shape != null && shape.ShapeName == null) shape.ObjectType = TObjectType.Picture; break;
 					case "chart": if (shape != null) shape.ObjectType = TObjectType.Chart; break;
+					case "blip":
+						string embed = xr.GetAttribute("embed", RelNs);
+						if (shape == null || embed == null) break;
+						string media = PackageUris.Combine(drawingPart, pr.GetRelationship(drawingPart, embed).FontName);
+						using (Stream data = pr.GetPart(media).GetStream())
+						using (MemoryStream ms = new MemoryStream())
+						{
+							data.CopyTo(ms);
+							FImages[shape] = new object[] { ms.ToArray(), Path.GetExtension(media).ToLowerInvariant() };
+						}
+						break;
 					case "cNvPr":
 						if (shape == null || shape.ShapeName != null) break;
 						shape.ShapeName = xr.GetAttribute("name");
@@ -83,6 +103,104 @@ namespace FlexCel.XlsAdapter
 						break;
 				}
 			}
+		}
+
+		private bool HasPictures(TSheet sheet)
+		{
+			return sheet.Objects.Exists(o => FImages.ContainsKey(o));
+		}
+
+		/// <summary>The &lt;drawing&gt; of a sheet with pictures, at the end of the sheet part.</summary>
+		private void WriteDrawingRef(XmlWriter xw, TSheet sheet)
+		{
+			if (!HasPictures(sheet)) return;
+			xw.WriteStartElement("drawing");
+			xw.WriteAttributeString("r", "id", RelNs, "rIdDrawing1");
+			xw.WriteEndElement();
+		}
+
+		/// <summary>Writes the pictures of the sheet as a drawing part with its images.</summary>
+		private void WriteDrawings(PackageWriter pw, string sheetPart, TSheet sheet, int sheetNumber)
+		{
+			if (!HasPictures(sheet)) return;
+			const string XdrNs = "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing";
+			const string ANs = "http://schemas.openxmlformats.org/drawingml/2006/main";
+			string drawingPart = "/xl/drawings/drawing" + Str(sheetNumber) + ".xml";
+			Dictionary<string, object[]> images = new Dictionary<string, object[]>();
+			pw.AddRelationship(sheetPart, "../drawings/drawing" + Str(sheetNumber) + ".xml", SheetVisibility.Internal, RelDrawing, "rIdDrawing1");
+			XmlWriterSettings settings = new XmlWriterSettings();
+			settings.CloseOutput = false;
+			settings.Encoding = new System.Text.UTF8Encoding(false);
+			using (XmlWriter xw = XmlWriter.Create(pw.CreatePart(drawingPart, "application/vnd.openxmlformats-officedocument.drawing+xml").GetStream(), settings))
+			{
+				xw.WriteStartDocument(true);
+				xw.WriteStartElement("xdr", "wsDr", XdrNs);
+				xw.WriteAttributeString("xmlns", "a", null, ANs);
+				xw.WriteAttributeString("xmlns", "r", null, RelNs);
+				int n = 0;
+				foreach (TShapeProperties o in sheet.Objects)
+				{
+					object[] image;
+					if (!FImages.TryGetValue(o, out image) || o.Anchor == null) continue;
+					n++;
+					string media = "image" + Str(sheetNumber) + "_" + Str(n) + (string)image[1];
+					pw.AddRelationship(drawingPart, "../media/" + media, SheetVisibility.Internal, RelNs + "/image", "rId" + Str(n));
+					images.Add(media, image);
+
+					TClientAnchor a = o.Anchor;
+					xw.WriteStartElement("twoCellAnchor", XdrNs);
+					if (a.AnchorType != TFlxAnchorType.MoveAndResize) xw.WriteAttributeString("editAs", a.AnchorType == TFlxAnchorType.MoveAndDontResize ? "oneCell" : "absolute");
+					WriteAnchorSide(xw, XdrNs, "from", sheet, a.Row1, a.Dy1, a.Col1, a.Dx1);
+					WriteAnchorSide(xw, XdrNs, "to", sheet, a.Row2, a.Dy2, a.Col2, a.Dx2);
+					xw.WriteStartElement("pic", XdrNs);
+					xw.WriteStartElement("nvPicPr", XdrNs);
+					xw.WriteStartElement("cNvPr", XdrNs);
+					xw.WriteAttributeString("id", Str(n + 1));
+					xw.WriteAttributeString("name", o.ShapeName ?? "Picture " + Str(n));
+					if (!o.Visible) xw.WriteAttributeString("hidden", "1");
+					xw.WriteEndElement();
+					xw.WriteElementString("cNvPicPr", XdrNs, string.Empty);
+					xw.WriteEndElement();
+					xw.WriteStartElement("blipFill", XdrNs);
+					xw.WriteStartElement("blip", ANs);
+					xw.WriteAttributeString("embed", RelNs, "rId" + Str(n));
+					xw.WriteEndElement();
+					xw.WriteStartElement("stretch", ANs);
+					xw.WriteElementString("fillRect", ANs, string.Empty);
+					xw.WriteEndElement();
+					xw.WriteEndElement();
+					xw.WriteStartElement("spPr", XdrNs);
+					xw.WriteStartElement("prstGeom", ANs);
+					xw.WriteAttributeString("prst", "rect");
+					xw.WriteElementString("avLst", ANs, string.Empty);
+					xw.WriteEndElement();
+					xw.WriteEndElement();
+					xw.WriteEndElement();
+					xw.WriteStartElement("clientData", XdrNs);
+					if (!o.Print) xw.WriteAttributeString("fPrintsWithSheet", "0");
+					xw.WriteEndElement();
+					xw.WriteEndElement();
+				}
+				xw.WriteEndDocument();
+			}
+			foreach (KeyValuePair<string, object[]> image in images) // after the drawing: the package has one part open at a time, and closes it
+			{
+				byte[] data = (byte[])image.Value[0];
+				pw.CreatePart("/xl/media/" + image.Key, "image/" + ((string)image.Value[1]).Substring(1).Replace("jpg", "jpeg")).GetStream().Write(data, 0, data.Length);
+			}
+		}
+
+		private void WriteAnchorSide(XmlWriter xw, string xdrNs, string side, TSheet sheet, int row, int dy, int col, int dx)
+		{
+			int w, h;
+			if (!sheet.ColWidths.TryGetValue(col, out w)) w = DefaultColWidth;
+			if (!sheet.RowHeights.TryGetValue(row, out h)) h = DefaultRowHeight;
+			xw.WriteStartElement(side, xdrNs);
+			xw.WriteElementString("col", xdrNs, Str(col - 1));
+			xw.WriteElementString("colOff", xdrNs, ((long)Math.Round(dx / 1024.0 * (w / ExcelMetrics.ColMult(this)) * EmusPerPixel)).ToString(CultureInfo.InvariantCulture));
+			xw.WriteElementString("row", xdrNs, Str(row - 1));
+			xw.WriteElementString("rowOff", xdrNs, ((long)Math.Round(dy / 255.0 * h / 20.0 * EmusPerPoint)).ToString(CultureInfo.InvariantCulture));
+			xw.WriteEndElement();
 		}
 
 		private static int ReadInt(XmlReader xr)

@@ -87,6 +87,7 @@ namespace FlexCel.XlsAdapter
 					string part = "/xl/worksheets/sheet" + Str(i + 1) + ".xml";
 					pw.AddRelationship("/xl/workbook.xml", "worksheets/sheet" + Str(i + 1) + ".xml", SheetVisibility.Internal, RelWorksheet, "rId" + Str(i + 1));
 					using (XmlWriter xw = CreateXml(pw, part, "worksheet+xml")) WriteSheetXml(xw, FSheets[i]);
+					WriteDrawings(pw, part, FSheets[i], i + 1);
 				}
 				pw.AddRelationship("/xl/workbook.xml", "styles.xml", SheetVisibility.Internal, RelStyles, "rId" + Str(FSheets.Count + 1));
 				using (XmlWriter xw = CreateXml(pw, "/xl/styles.xml", "styles+xml")) WriteStylesXml(xw);
@@ -171,6 +172,7 @@ namespace FlexCel.XlsAdapter
 				}
 				xw.WriteEndElement();
 			}
+			WriteDrawingRef(xw, sheet);
 			xw.WriteEndDocument();
 		}
 

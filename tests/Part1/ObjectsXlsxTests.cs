@@ -21,7 +21,7 @@ public class ObjectsXlsxTests
         string anchor = "<xdr:twoCellAnchor editAs=\"{0}\"><xdr:from><xdr:col>1</xdr:col><xdr:colOff>{1}</xdr:colOff><xdr:row>2</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:from>"
             + "<xdr:to><xdr:col>3</xdr:col><xdr:colOff>0</xdr:colOff><xdr:row>6</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:to>{2}<xdr:clientData{3}/></xdr:twoCellAnchor>";
         long halfCol = (long)System.Math.Round(2560 / ExcelMetrics.ColMult(xls) / 2 * 9525);
-        string pic = string.Format(anchor, "oneCell", halfCol, "<xdr:pic><xdr:nvPicPr><xdr:cNvPr id=\"2\" name=\"Logo\"/></xdr:nvPicPr></xdr:pic>", "");
+        string pic = string.Format(anchor, "oneCell", halfCol, "<xdr:pic><xdr:nvPicPr><xdr:cNvPr id=\"2\" name=\"Logo\"/></xdr:nvPicPr><xdr:blipFill><a:blip xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\" r:embed=\"rId1\"/></xdr:blipFill></xdr:pic>", "");
         string chart = string.Format(anchor, "absolute", 0, "<xdr:graphicFrame><xdr:nvGraphicFramePr><xdr:cNvPr id=\"3\" name=\"Sales\" hidden=\"1\"/></xdr:nvGraphicFramePr><a:graphic><a:graphicData><c:chart/></a:graphicData></a:graphic></xdr:graphicFrame>", " fPrintsWithSheet=\"0\"");
         using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Update, true))
         {
@@ -29,6 +29,15 @@ public class ObjectsXlsxTests
                 w.Write("<xdr:wsDr xmlns:xdr=\"" + xdr + "\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:c=\"http://schemas.openxmlformats.org/drawingml/2006/chart\">" + pic + chart + "</xdr:wsDr>");
             using (StreamWriter w = new StreamWriter(zip.CreateEntry("xl/worksheets/_rels/sheet1.xml.rels").Open()))
                 w.Write("<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/drawing\" Target=\"../drawings/drawing1.xml\"/></Relationships>");
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("xl/drawings/_rels/drawing1.xml.rels").Open()))
+                w.Write("<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/image\" Target=\"../media/logo.png\"/></Relationships>");
+            using (Stream w = zip.CreateEntry("xl/media/logo.png").Open()) w.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 }, 0, 7);
+            ZipArchiveEntry types = zip.GetEntry("[Content_Types].xml");
+            string xml;
+            using (StreamReader r = new StreamReader(types.Open())) xml = r.ReadToEnd();
+            types.Delete();
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("[Content_Types].xml").Open()))
+                w.Write(xml.Replace("</Types>", "<Default Extension=\"png\" ContentType=\"image/png\"/></Types>"));
         }
 
         ms.Position = 0;
@@ -52,6 +61,21 @@ public class ObjectsXlsxTests
         Assert.False(c.Print);
         Assert.Equal(TFlxAnchorType.DontMoveAndDontResize, c.Anchor.AnchorType);
         Assert.Throws<FlexCelException>(() => read.GetObjectProperties(3, true));
+
+        MemoryStream saved = new MemoryStream(); // the picture is saved with its image; the chart part is not kept
+        read.Save(saved, TFileFormats.Xlsx);
+        using (ZipArchive zip = new ZipArchive(new MemoryStream(saved.ToArray())))
+        using (Stream image = zip.GetEntry("xl/media/image1_1.png").Open())
+            Assert.Equal(7, image.Read(new byte[20], 0, 20));
+        saved.Position = 0;
+        XlsFile again = new XlsFile(true);
+        again.Open(saved);
+        Assert.Equal(1, again.ObjectCount);
+        TShapeProperties q = again.GetObjectProperties(1, true);
+        Assert.Equal("Logo", q.ShapeName);
+        Assert.Equal(TFlxAnchorType.MoveAndDontResize, q.Anchor.AnchorType);
+        Assert.Equal(p.Anchor.Dx1, q.Anchor.Dx1, 1.0);
+        Assert.Equal(p.Anchor.Row2, q.Anchor.Row2);
     }
 
     [Fact]
