@@ -90,7 +90,7 @@ public class TrainerFeedbackReportGenerator
             }
             if (_parameters.IsAggregate)
             {
-                feedbackEval.RenderTestAgregated(t, feedbackSessions, questionResults, dataLayer: _dataLayer, betterPrintFormat: false);
+                feedbackEval.RenderTestAgregated(t, feedbackSessions, questionResults, dl: _dataLayer, hideValueAnswers: false);
             }
             else
             {

@@ -29,7 +29,7 @@ using Veldabex.Web.ViewModel.DTO.React;
 using Veldabex.Web.ViewModel.DTO.React.Enums;
 using WELRODOR.Reports.Materialize.ValueObjects;
 using WELRODOR.Utils;
-using WELRODOR.Utils.Arguments;
+using static WELRODOR.Utils.Arguments;
 using WELRODOR.Utils.CsvDao;
 using WELRODOR.Utils.ServiceReference;
 using Veldabex.Web.UI.ViewModel.DTO.React.VO;

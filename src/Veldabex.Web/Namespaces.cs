@@ -1,0 +1,3 @@
+// Namespaces the files import (using) that hold no type the build needs yet.
+namespace Veldabex.Web.ResourceGetter { }
+namespace Veldabex.Web.UI.ViewModels { }
