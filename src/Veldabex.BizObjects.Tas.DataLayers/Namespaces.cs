@@ -40,3 +40,4 @@ namespace Veldabex.BizObjects.Tas.Program { }
 namespace Veldabex.BizObjects.Tas.Orders { }
 namespace Veldabex.BizObjects.Tas.Trainings { }
 namespace WELRODOR.Data { }
+namespace Veldabex.BizObjects.Tas.SubjectGroups { }

@@ -50,4 +50,3 @@ namespace Veldabex.BizObjects.DataObjects { }
 namespace WELRODOR.Utils.DataObjects { }
 namespace Veldabex.Core.LanguageResource { }
 namespace Veldabex.BizObjects.BOLearning { }
-namespace Veldabex.BizObjects.ViewModelManager { }
