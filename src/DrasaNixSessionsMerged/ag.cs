@@ -1100,7 +1100,7 @@ namespace XlsRecords
 		internal abstract BiffRecord CreateRecord();
 		internal abstract void FinishSheet();
 
-		public abstract ProtectionKind get_RecordFormat();
+		public abstract ProtectionKind RecordFormat { get; }
 
 		protected XlsWriterBase(SharedStringTable aConfig, IFlexCelFontList aFontList, PasswordHolder aRecordWriter, TXlsBiffVersion aBiffVersion, SharedStringTable2 aXfTable, NamedRangeList aFormats, VirtualCellReader aVirtualReader, FormulaOptions aSharedStrings)
 		{
@@ -1124,7 +1124,8 @@ namespace XlsRecords
 
 	internal abstract class SheetWriterBase: XlsWriterBase
 	{
-		internal abstract bool get_HasNextRecord();
+		internal abstract bool HasNextRecord { get; }
+		internal abstract void SeekToSheetPart(int sheetIndex, WorkbookModel workbook);
 
 		protected SheetWriterBase(SharedStringTable aConfig, IFlexCelFontList aFontList, PasswordHolder aRecordWriter, TXlsBiffVersion aBiffVersion, SharedStringTable2 aXfTable, NamedRangeList aFormats, VirtualCellReader aVirtualReader, FormulaOptions aSharedStrings)
 			: base(aConfig, aFontList, aRecordWriter, aBiffVersion, aXfTable, aFormats, aVirtualReader, aSharedStrings)

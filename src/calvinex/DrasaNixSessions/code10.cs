@@ -19,7 +19,7 @@ namespace XlsRecords
             }
             XlsRecords.FormulaCacheEntry entry = new XlsRecords.FormulaCacheEntry(writer.formats, key, this.enc, 10, this.enf(8), context.eey.mdh);
             sheet.GetSettings().Add(entry);
-            sheet.Layout.jrl(entry.Formula, row, writer.get_RecordFormat());
+            sheet.Layout.jrl(entry.Formula, row, writer.RecordFormat);
         }
     }
 

@@ -123,7 +123,7 @@ namespace XlsRecords
 			return res;
 		}
 
-		internal override BiffRecord ReadRecordWithType(out int firstWord, bool fix)
+		internal override BiffRecord AddFormat(out int firstWord, bool fix)
 		{
 			int recordId = writeState.Id;
 			byte[] data1 = new byte[writeState.Size];

@@ -39,7 +39,7 @@ namespace XlsRecords
 			_xfBase = xfBase;
 		}
 
-		internal override void SeekRecordOffset(int sheetIndex, WorkbookModel workbook)
+		internal override void SeekToSheetPart(int sheetIndex, WorkbookModel workbook)
 		{
 			long offset = workbook.GetGlobals().GetBoundSheets()[sheetIndex].GetStreamPosition();
 			_stream.Seek(offset, SeekOrigin.Begin);
@@ -109,7 +109,7 @@ namespace XlsRecords
 			return null;
 		}
 
-		internal override BiffRecord ReadNextRecord(out int firstWord, bool keepRaw)
+		internal override BiffRecord AddFormat(out int firstWord, bool keepRaw)
 		{
 			int recordId = writeState.Id;
 			byte[] data = new byte[writeState.Size];

@@ -541,7 +541,7 @@ internal partial class WorkbookModel : cm
       do
       {
         recId = biffReader.writeState.get_Id();
-        defRec = biffReader.ktj(true);
+        defRec = biffReader.AddFormat(true);
         if (defRec != null) defRec.AddTo(this, idx);
 
       }
