@@ -736,7 +736,7 @@ namespace XlsRecords
 		}
 
 
-		protected override BiffRecord CloneValue(BiffRecord value, ObjectLinkInfo cloneOptions)
+		protected override BiffRecord CloneItem(BiffRecord value, ObjectLinkInfo cloneOptions)
 		{
 			RecordWithChildren myValue = value as RecordWithChildren;
 			if (myValue != null) return myValue.CopyTo(context, cloneOptions);

@@ -53,7 +53,7 @@ internal class ColumnBreakList:PageBreakCollection<VerticalPageBreak>
             items.Insert(idx, new VerticalPageBreak(col, 0, FlxConsts.Max_Rows, false, collapsed));
     }
 
-    public override void AddColumnBreak(int col, int minRow, int maxRow, bool collapsed)
+    public override void AddBreak(int col, int minRow, int maxRow, bool collapsed)
     {
         items.Add(new VerticalPageBreak(col, minRow, maxRow, false, collapsed));
     }

@@ -53,7 +53,7 @@ internal class RowBreakList:PageBreakCollection<HorizontalPageBreak>
             items.Insert(idx, new HorizontalPageBreak(row, 0, FlxConsts.Max_Columns, false, collapsed));
     }
 
-    public override void AddRowBreak(int row, int minCol, int maxCol, bool collapsed)
+    public override void AddBreak(int row, int minCol, int maxCol, bool collapsed)
     {
         items.Add(new HorizontalPageBreak(row, minCol, maxCol, false, collapsed));
     }
