@@ -8,7 +8,7 @@ namespace XlsRecords
 	internal abstract class BiffRecord
 	{
 		/// <summary>Hangs a CONTINUE record on this one.</summary>
-		internal virtual void SetContinuation(BiffRecord2 aContinuation)
+		internal virtual void SetContinuation(RawRecord aContinuation)
 		{
 		}
 	}
@@ -43,7 +43,7 @@ namespace XlsRecords
 			return enl();
 		}
 
-		internal override void SetContinuation(BiffRecord2 aContinuation)
+		internal override void SetContinuation(RawRecord aContinuation)
 		{
 			ene = aContinuation;
 		}

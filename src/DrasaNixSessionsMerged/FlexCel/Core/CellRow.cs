@@ -34,7 +34,7 @@ namespace XlsRecords
             if (value != null) OnItemAdded(value, index);
         }
 
-        internal override void DeleteAt(int index)
+        internal override void RemoveAt(int index)
 		{
             T0 item = this[index];
 			if (item != null)  

@@ -187,7 +187,7 @@ namespace XlsRecords
                         }
                         else
                         {
-                            vcellNew.DeleteAt(k);
+                            vcellNew.RemoveAt(k);
                         }
                     }
                 }
@@ -216,7 +216,7 @@ namespace XlsRecords
                         }
                         else
                         {
-                            vcellNew.DeleteAt(k);
+                            vcellNew.RemoveAt(k);
                         }
                     }
                 }
@@ -390,7 +390,7 @@ namespace XlsRecords
                         T1 ls = this[i];
                         for (int j = ls.Count - 1; j >= 0; j--)
                         {
-                            if (range.HasCol(ls[j].Column)) ls.DeleteAt(j);
+                            if (range.HasCol(ls[j].Column)) ls.RemoveAt(j);
                         }
                     }
                 }
@@ -406,7 +406,7 @@ namespace XlsRecords
                     ls.Find(range.Left, ref idx);
                     for (int j = idx; j < ls.Count;)
                     {
-                        if (range.HasCol(ls[j].Column)) ls.DeleteAt(j);
+                        if (range.HasCol(ls[j].Column)) ls.RemoveAt(j);
                         else
                         {
                             if (j > idx) break;
@@ -437,7 +437,7 @@ namespace XlsRecords
                 T1 ls = this[i];
                 for (int j = ls.Count - 1; j >= 0; j--)
                 {
-                    if (range.HasCol(ls[j].Column)) ls.DeleteAt(j);
+                    if (range.HasCol(ls[j].Column)) ls.RemoveAt(j);
                 }
             }
         }
@@ -454,7 +454,7 @@ namespace XlsRecords
                     if (range.HasCol(ls[j].Column))
                     {
                         T0 pitem = ls[j];
-                        if (pitem is BlankCell) ls.DeleteAt(j);
+                        if (pitem is BlankCell) ls.RemoveAt(j);
                         else
                         {
                             CellRecord record = pitem as CellRecord;
@@ -528,7 +528,7 @@ namespace XlsRecords
                             if (destRange.HasCol(ls2[i].Column))
                             {
                                 bool curRange = (range.HasCol(ls2[i].Column)) && (range.HasRow(first + offset));
-                                if (!curRange) ls2.DeleteAt(i);
+                                if (!curRange) ls2.RemoveAt(i);
                             }
                         }
 

@@ -56,7 +56,7 @@ namespace XlsRecords
 
 		#region Copying & Exchanging
 
-		internal override void SetContinueChain(RawRecord value)
+		internal override void SetContinuation(RawRecord value)
 		{
 			continueChain = value;
 		}
