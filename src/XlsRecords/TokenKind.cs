@@ -1,0 +1,58 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// Record ids of the BIFF8 workbook, sheet and chart records.
+	/// </summary>
+	internal enum TokenKind
+	{
+		Formula = 0x0006,
+		Eof = 0x000A,
+		Header = 0x0014,
+		Footer = 0x0015,
+		Name = 0x0018,
+		Selection = 0x001D,
+		FilePass = 0x002F,
+		Font = 0x0031,
+		Window1 = 0x003D,
+		Pane = 0x0041,
+		CodePage = 0x0042,
+		DefColWidth = 0x0055,
+		ColInfo = 0x007D,
+		BoundSheet = 0x0085,
+		Country = 0x008C,
+		Xf = 0x00E0,
+		MsoDrawingGroup = 0x00EB,
+		Blank = 0x0201,
+		Number = 0x0203,
+		Label = 0x0204,
+		BoolErr = 0x0205,
+		String = 0x0207,
+		Row = 0x0208,
+		DefaultRowHeight = 0x0225,
+		Window2 = 0x023E,
+		Format = 0x041E,
+		Bof = 0x0809,
+		HFPicture = 0x0866,
+		DATALABEXTCONTENTS = 0x086B,
+		LINEFORMAT = 0x1007,
+		AREAFORMAT = 0x100A,
+		Tick = 0x101E,
+		ValueRange = 0x101F,
+		CategoryRange = 0x1020,
+		AxisLine = 0x1021,
+		Text = 0x1025,
+		FONTX = 0x1026,
+		FontX = 0x1026,
+		OBJECTLINK = 0x1027,
+		FRAME = 0x1032,
+		Frame = 0x1032,
+		Begin = 0x1033,
+		End = 0x1034,
+		NumberFormat = 0x104E,
+		ALRUNS = 0x1050,
+		AI = 0x1051,
+		FontBasis = 0x1060,
+		AxisExtension = 0x1062,
+		GELFRAME = 0x1066
+	}
+}
