@@ -21,11 +21,11 @@ namespace XlsRecords
 		private byte[] _pendingHeader;
 		private long _streamLength;
 		private long _streamPosition;
-		private FontRecordList _fontList;
-		private StyleRecordList _styleList;
+		private BorderList _fontList;
+		private FillPatternList _styleList;
 		private int _xfBase;
 
-		internal BiffRecordReader2(Stream stream, ReadContext context, PasswordHolder passwordHolder, SharedStringTable sst, IFlexCelFontList fontList, FontRecordList fonts, StyleRecordList styles, ExcelFile excelFile, SharedStringTable2 strings, int xfBase, NamedRangeList names, VirtualCellReader cellReader)
+		internal BiffRecordReader2(Stream stream, ReadContext context, PasswordHolder passwordHolder, SharedStringTable sst, IFlexCelFontList fontList, BorderList fonts, FillPatternList styles, ExcelFile excelFile, SharedStringTable2 strings, int xfBase, NamedRangeList names, VirtualCellReader cellReader)
 			: base(sst, fontList, passwordHolder, excelFile.XlsBiffVersion, strings, names, cellReader, excelFile.GetWriterSettings())
 		{
 			_stream = stream;
