@@ -193,6 +193,88 @@ namespace Veldabex.BizObjects
             return overnightOptions == null || overnightOptions.Contains(option) ? option : (OvernightOption?)null;
         }
 
+        /// <summary>creates the training (sp_CreateTraining) and saves its item</summary>
+        /// <remarks>only mandatorId, item, location, startDate, endDate, state and currentUserId are named by the call's arguments; the names
+        /// (and types) of the others, which the call passes as empty strings, null, true, false or 0, are not given by the code: they are taken
+        /// from the training columns and stored procedure parameters used elsewhere</remarks>
+        /// <returns>the id of the new training</returns>
+        public static Guid CreateTraining(string mandatorId, Veldabex.Core.DTO.Item item, string location, string courseUnits, string trainerInfo, Guid? trainingTitleId,
+            DateTime? startDate, DateTime? endDate, int? maximumParticipants, Guid? hotelId, int? overnightOption, string expectations, bool inheritEducationTime,
+            bool isPublished, DateTime? availableFrom, DateTime? availableTo, decimal? costs, string cancellationPolicy, int state, int releasedSeatCount,
+            string requirements, Guid? contactId, bool isPermissionRequired, bool isCancelled, string infoUrl, int currentUserId, bool showInAppointmentsCalendar,
+            bool isRateable, string calendarColor, string organizerTitle, int? ratingReminderWeeks, int? deleteAfterYears, Guid? firstReminderVariantTemplateId,
+            Guid? secondReminderVariantTemplateId, Guid? beginReminderVariantTemplateId, Guid? expirationReminderVariantTemplateId, int? notificationStartWeeks,
+            int? notificationEndWeeks, int? repeatNotificationInWeeks, int? availableFromWeeks, int? availableToWeeks, bool notificationEnabled,
+            Guid? managerFirstReminderNotificationVariantId, Guid? managerSecondReminderNotificationVariantId, string managerFirstReminderNotificationRecipients,
+            bool availabilityNotificationEnabled, bool isRestrictedByTargetGroup, bool isAvailableForEduCatalog, int? targetGroupId)
+        {
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@mandator_id", new Guid(mandatorId)),
+                new SqlParameter("@location", (object)location ?? DBNull.Value),
+                new SqlParameter("@courseUnits", (object)courseUnits ?? DBNull.Value),
+                new SqlParameter("@trainerInfo", (object)trainerInfo ?? DBNull.Value),
+                new SqlParameter("@trainingTitle_id", (object)trainingTitleId ?? DBNull.Value),
+                new SqlParameter("@startDate", (object)startDate ?? DBNull.Value),
+                new SqlParameter("@endDate", (object)endDate ?? DBNull.Value),
+                new SqlParameter("@maximumParticipants", (object)maximumParticipants ?? DBNull.Value),
+                new SqlParameter("@hotel_id", (object)hotelId ?? DBNull.Value),
+                new SqlParameter("@overnightOption", (object)overnightOption ?? DBNull.Value),
+                new SqlParameter("@expectations", (object)expectations ?? DBNull.Value),
+                new SqlParameter("@inheritEducationTime", inheritEducationTime),
+                new SqlParameter("@isPublished", isPublished),
+                new SqlParameter("@availableFrom", (object)availableFrom ?? DBNull.Value),
+                new SqlParameter("@availableTo", (object)availableTo ?? DBNull.Value),
+                new SqlParameter("@costs", (object)costs ?? DBNull.Value),
+                new SqlParameter("@cancellationPolicy", (object)cancellationPolicy ?? DBNull.Value),
+                new SqlParameter("@state", state),
+                new SqlParameter("@releasedSeatCount", releasedSeatCount),
+                new SqlParameter("@requirements", (object)requirements ?? DBNull.Value),
+                new SqlParameter("@contact_id", (object)contactId ?? DBNull.Value),
+                new SqlParameter("@isPermissionRequired", isPermissionRequired),
+                new SqlParameter("@isCancelled", isCancelled),
+                new SqlParameter("@infoUrl", (object)infoUrl ?? DBNull.Value),
+                new SqlParameter("@current_user_id", currentUserId),
+                new SqlParameter("@showInAppointmentsCalendar", showInAppointmentsCalendar),
+                new SqlParameter("@isRateable", isRateable),
+                new SqlParameter("@calendarColor", (object)calendarColor ?? DBNull.Value),
+                new SqlParameter("@organizerTitle", (object)organizerTitle ?? DBNull.Value),
+                new SqlParameter("@ratingReminderWeeks", (object)ratingReminderWeeks ?? DBNull.Value),
+                new SqlParameter("@deleteAfterYears", (object)deleteAfterYears ?? DBNull.Value),
+                new SqlParameter("@firstReminderVariantTemplate_id", (object)firstReminderVariantTemplateId ?? DBNull.Value),
+                new SqlParameter("@secondReminderVariantTemplate_id", (object)secondReminderVariantTemplateId ?? DBNull.Value),
+                new SqlParameter("@beginReminderVariantTemplate_id", (object)beginReminderVariantTemplateId ?? DBNull.Value),
+                new SqlParameter("@expirationReminderVariantTemplate_id", (object)expirationReminderVariantTemplateId ?? DBNull.Value),
+                new SqlParameter("@notificationStartWeeks", (object)notificationStartWeeks ?? DBNull.Value),
+                new SqlParameter("@notificationEndWeeks", (object)notificationEndWeeks ?? DBNull.Value),
+                new SqlParameter("@repeatNotificationInWeeks", (object)repeatNotificationInWeeks ?? DBNull.Value),
+                new SqlParameter("@availableFromWeeks", (object)availableFromWeeks ?? DBNull.Value),
+                new SqlParameter("@availableToWeeks", (object)availableToWeeks ?? DBNull.Value),
+                new SqlParameter("@notificationEnabled", notificationEnabled),
+                new SqlParameter("@managerFirstReminderNotificationVariant_id", (object)managerFirstReminderNotificationVariantId ?? DBNull.Value),
+                new SqlParameter("@managerSecondReminderNotificationVariant_id", (object)managerSecondReminderNotificationVariantId ?? DBNull.Value),
+                new SqlParameter("@managerFirstReminderNotificationRecipients", (object)managerFirstReminderNotificationRecipients ?? DBNull.Value),
+                new SqlParameter("@availabilityNotificationEnabled", availabilityNotificationEnabled),
+                new SqlParameter("@isRestrictedByTargetGroup", isRestrictedByTargetGroup),
+                new SqlParameter("@isAvailableForEduCatalog", isAvailableForEduCatalog),
+                new SqlParameter("@targetGroup_id", (object)targetGroupId ?? DBNull.Value),
+            };
+            SqlParameter trainingId = new SqlParameter("@training_id", SqlDbType.UniqueIdentifier) { Direction = ParameterDirection.Output };
+            parameters.Add(trainingId);
+            using (var dbAccess = new DbAccess())
+            {
+                int result = dbAccess.Execute("sp_CreateTraining", parameters);
+                if (result != 0)
+                {
+                    throw new DatabaseException("sp_CreateTraining", result);
+                }
+            }
+            Guid id = (Guid)trainingId.Value;
+            item.Id = id;
+            BOItems.SaveItem(currentUserId, new Guid(mandatorId), id, item);
+            return id;
+        }
+
         #region wait list
 
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(BOTraining));

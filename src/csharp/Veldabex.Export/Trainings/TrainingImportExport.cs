@@ -110,7 +110,7 @@ namespace Veldabex.Export.Trainings
                 Item item = new Item
                 {
                     Title = title,
-                    ItemTypeId = (int)Tools.ItemTypeId.Seminar
+                    ItemTypeId = (int)Veldabex.Core.Enums.ItemType.Training
                     , LanguageId = 1031
                     , Description = description
                     , EducationTime = 0
