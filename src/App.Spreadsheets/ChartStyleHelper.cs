@@ -181,5 +181,12 @@ namespace App.Spreadsheets
 					break;
 			}
 		}
+
+		/// <summary>The chart area: its background and frame, white with a black border as Excel's default chart area.</summary>
+		internal static void DrawChart(ExcelChart chart, GraphicsContext g, ExcelFile xls, Support.FontCache fonts, TShapeProperties shape, RectangleF r, RenderState shadow, TClippingStyle clippingStyle, float hmul)
+		{
+			if (shadow.Mode == RenderPhase.Hidden) return;
+			g.DrawAndFillRectangle(Pens.Black, shadow.Mode == RenderPhase.Shadow ? Brushes.Gray : Brushes.White, r.X, r.Y, r.Width, r.Height);
+		}
 	}
 }

@@ -61,5 +61,32 @@ namespace App.Spreadsheets
 					break;
 			}
 		}
+
+		/// <summary>
+		/// Draws the lines of a text inside textRect with the cell-style alignment, in the font and color given.
+		/// </summary>
+		internal static void DrawText(ExcelFile xls, GraphicsContext g, Support.FontCache fonts, float hmul, bool drawFormulas, TextStyle style, int row, int col,
+			ref System.Drawing.RectangleF textRect, ref System.Drawing.RectangleF bounds, object format, bool clip, bool multiLine, int indent, bool wrap, bool vertical,
+			THFlxAlignment ha, TVFlxAlignment va, float angle, bool wordArt, TFlxFont font, ref System.Drawing.Color color, ref FontStyleMetrics fs,
+			ref HorizontalAlign align, CalcMode vAlign, int spacing, TRichString text, bool isNumber, bool firstPass, int textIndent, object links)
+		{
+			if (text == null || text.Value == null || text.Value.Length == 0) return;
+			string[] lines = text.Value.Replace("\r", string.Empty).Split('\n');
+			using (System.Drawing.Font f = new System.Drawing.Font(font.Name, font.Size20 / 20f * hmul))
+			using (System.Drawing.Brush brush = new System.Drawing.SolidBrush(color))
+			{
+				float lineHeight = g.MeasureString("Mg", f).Height;
+				float y = textRect.Top;
+				if (va == TVFlxAlignment.center) y += (textRect.Height - lineHeight * lines.Length) / 2;
+				else if (va == TVFlxAlignment.bottom) y = textRect.Bottom - lineHeight * lines.Length;
+				foreach (string line in lines)
+				{
+					float w = g.MeasureString(line, f).Width;
+					float x = ha == THFlxAlignment.center ? textRect.Left + (textRect.Width - w) / 2 : ha == THFlxAlignment.right ? textRect.Right - w : textRect.Left;
+					y += lineHeight;
+					g.DrawString(line, f, brush, x, y);
+				}
+			}
+		}
 	}
 }

@@ -26,6 +26,21 @@ namespace FlexCel.Core
 		public abstract TShapeProperties GetObjectProperties(int objectIndex, bool GetShapeOptions);
 
 		/// <summary>The chart at objectIndex of the active sheet, null when the object holds none.</summary>
+		/// <summary>
+		/// Renders an object (shape, picture, control or chart) to an image at the given resolution, with shapeProperties as its properties.
+		/// origin is where its top left corner lies from the one of its anchor, in points.
+		/// </summary>
+		public System.Drawing.Image RenderObject(int objectIndex, float dpi, TShapeProperties shapeProperties, System.Drawing.Drawing2D.SmoothingMode smoothingMode,
+			System.Drawing.Drawing2D.InterpolationMode interpolationMode, bool antiAliased, bool returnImage, System.Drawing.Color backgroundColor,
+			out System.Drawing.PointF origin, out System.Drawing.RectangleF imageSizeInPoints, out System.Drawing.Size imageSizeInPixels)
+		{
+			return App.Spreadsheets.ShapeRenderer.RenderObject(this, dpi, smoothingMode, antiAliased, interpolationMode, objectIndex, shapeProperties, returnImage, backgroundColor,
+				out origin, out imageSizeInPoints, out imageSizeInPixels);
+		}
+
+		/// <summary>Data of the picture of an object, null when it has none.</summary>
+		public abstract byte[] GetImage(int objectIndex, string objectPath);
+
 		public abstract ExcelChart GetChart(int objectIndex, string objectPath);
 
 		/// <summary>State of a checkbox: the value of its linked cell, or its own when it has no link.</summary>

@@ -28,6 +28,12 @@ namespace FlexCel.XlsAdapter
 			return Active.Objects[objectIndex - 1];
 		}
 
+		public override byte[] GetImage(int objectIndex, string objectPath)
+		{
+			object[] image;
+			return FImages.TryGetValue(GetObjectProperties(objectIndex, false), out image) ? (byte[])image[0] : null;
+		}
+
 		/// <summary>A copy of the object for a copied sheet, with its control data.</summary>
 		private TShapeProperties CopyObject(TShapeProperties o)
 		{
