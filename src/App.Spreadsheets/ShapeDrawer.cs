@@ -241,7 +241,7 @@ namespace App.Spreadsheets
 			using (MemoryStream ms = new MemoryStream(data))
 			using (Image img = Image.FromStream(ms))
 			{
-				g.DrawImage(img, r, new RectangleF(0, 0, img.Width, img.Height), -1, 0, 0, 0, shadow.Mode == RenderPhase.Shadow ? Color.Gray : Color.Empty, ms);
+				g.DrawImage(img, r, new RectangleF(0, 0, img.Width, img.Height), -1, 0, 0x10000, 0x10000, shadow.Mode == RenderPhase.Shadow ? Color.Gray : Color.Empty, ms);
 			}
 		}
 

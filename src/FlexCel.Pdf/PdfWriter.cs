@@ -12,7 +12,7 @@ namespace FlexCel.Pdf
 	/// Writes a PDF document page by page. Coordinates are points from the top left corner of the page; text is
 	/// placed by the bottom of its line.
 	/// </summary>
-	public class PdfWriter : IDisposable
+	public class PdfWriter : IDisposable, App.Spreadsheets.GraphicsContext
 	{
 		private Stream output;
 		private MemoryStream signedData;
@@ -335,6 +335,66 @@ namespace FlexCel.Pdf
 		public void Comment(float x, float y, float width, float height, string text, TPdfCommentProperties commentProperties)
 		{
 			pageTree.Comment(x, pageHeight - y, width, height, text, commentProperties);
+		}
+		#endregion
+
+		#region GraphicsContext (the shape renderer draws objects on the page through it)
+		private readonly Matrix transform = new Matrix();
+		private readonly System.Collections.Generic.Stack<float[]> savedTransforms = new System.Collections.Generic.Stack<float[]>();
+
+		void App.Spreadsheets.GraphicsContext.BeginDrawing() { }
+		void App.Spreadsheets.GraphicsContext.EndDrawing() { }
+
+		void App.Spreadsheets.GraphicsContext.SaveTransform()
+		{
+			savedTransforms.Push(transform.Elements);
+			SaveState();
+		}
+
+		void App.Spreadsheets.GraphicsContext.RestoreTransform()
+		{
+			RestoreState();
+			float[] m = savedTransforms.Pop();
+			transform.Reset();
+			transform.Multiply(new Matrix(m[0], m[1], m[2], m[3], m[4], m[5]));
+		}
+
+		void App.Spreadsheets.GraphicsContext.Rotate(float x, float y, float angle)
+		{
+			Rotate(x, y, angle);
+			transform.RotateAt(-angle, new PointF(x, y));
+		}
+
+		FlexCel.Core.TPointF App.Spreadsheets.GraphicsContext.Transform(FlexCel.Core.TPointF point)
+		{
+			PointF[] p = { new PointF(point.X, point.Y) };
+			transform.TransformPoints(p);
+			return new FlexCel.Core.TPointF(p[0].X, p[0].Y);
+		}
+
+		void App.Spreadsheets.GraphicsContext.SetClip(RectangleF rect) { IntersectClip(rect); }
+
+		SizeF App.Spreadsheets.GraphicsContext.MeasureString(string text, Font font, FlexCel.Core.TPointF position) { return MeasureString(text, font); }
+
+		void App.Spreadsheets.GraphicsContext.DrawLines(Pen pen, FlexCel.Core.TPointF[] points) { DrawPath(pen, null, ToPoints(points), false, false); }
+		void App.Spreadsheets.GraphicsContext.DrawRectangle(Pen pen, float x, float y, float width, float height) { DrawAndFillRectangle(pen, null, x, y, width, height); }
+		void App.Spreadsheets.GraphicsContext.FillRectangle(Brush brush, float x, float y, float width, float height) { DrawAndFillRectangle(null, brush, x, y, width, height); }
+		void App.Spreadsheets.GraphicsContext.DrawAndFillBeziers(Pen pen, Brush brush, FlexCel.Core.TPointF[] points) { DrawPath(pen, brush, ToPoints(points), true, true); }
+		void App.Spreadsheets.GraphicsContext.DrawAndFillPolygon(Pen pen, Brush brush, FlexCel.Core.TPointF[] points) { DrawPath(pen, brush, ToPoints(points), false, true); }
+
+		void App.Spreadsheets.GraphicsContext.DrawImage(Image image, RectangleF destRect, RectangleF srcRect, long transparentColor, int brightness, int contrast, int gamma, Color shadowColor, Stream imageData)
+		{
+			if (shadowColor != Color.Empty) { using (Brush b = new SolidBrush(shadowColor)) DrawAndFillRectangle(null, b, destRect.X, destRect.Y, destRect.Width, destRect.Height); }
+			else DrawImage(image, destRect);
+		}
+
+		void App.Spreadsheets.GraphicsContext.AddHyperLink(float x, float y, float width, float height, string url) { Hyperlink(x, y, width, height, url); }
+
+		private static PointF[] ToPoints(FlexCel.Core.TPointF[] points)
+		{
+			PointF[] Result = new PointF[points.Length];
+			for (int i = 0; i < points.Length; i++) Result[i] = new PointF(points[i].X, points[i].Y);
+			return Result;
 		}
 		#endregion
 

@@ -188,6 +188,21 @@ namespace FlexCel.Render
 					}
 				}
 			}
+
+			//pictures and shapes over the cells.
+			Support.ShapePropertiesList shapes = new Support.ShapePropertiesList();
+			for (int i = 1; i <= workbook.ObjectCount; i++)
+			{
+				TShapeProperties shape = workbook.GetObjectProperties(i, true);
+				shape.ZOrder = i;
+				shapes.Add(shape);
+			}
+			if (shapes.Count == 0) return;
+			using (Support.FontCache fontCache = new Support.FontCache())
+			{
+				App.Spreadsheets.ShapeRenderer renderer = new App.Spreadsheets.ShapeRenderer(workbook, pdf, fontCache, 1, App.Spreadsheets.THidePrintObjects.None, false, new App.Spreadsheets.TextStyle(workbook, 1));
+				renderer.DrawObjects(shapes, new TXlsCellRange(row1, col1, row2, col2), new RectangleF(MarginX, MarginY, left[left.Length - 1] - MarginX, top[top.Length - 1] - MarginY), false);
+			}
 		}
 
 		private Color ToColor(TExcelColor color, Color automatic)

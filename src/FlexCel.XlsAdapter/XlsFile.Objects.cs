@@ -77,6 +77,7 @@ namespace FlexCel.XlsAdapter
 				{
 					case "twoCellAnchor":
 						shape = new TShapeProperties();
+						shape.ShapeOptions = new TShapeOptionList();
 						string editAs = xr.GetAttribute("editAs");
 						at = editAs == "absolute" ? TFlxAnchorType.DontMoveAndDontResize : editAs == "oneCell" ? TFlxAnchorType.MoveAndDontResize : TFlxAnchorType.MoveAndResize;
 						break;
@@ -86,7 +87,7 @@ namespace FlexCel.XlsAdapter
 					case "colOff": pos[side + 1] = ReadInt(xr); break;
 					case "row": pos[side + 2] = ReadInt(xr); break;
 					case "rowOff": pos[side + 3] = ReadInt(xr); break;
-					case "pic": if (shape != null && shape.ShapeName == null) shape.ObjectType = TObjectType.Picture; break;
+					case "pic": if (shape != null && shape.ShapeName == null) { shape.ObjectType = TObjectType.Picture; shape.ShapeType = TShapeType.PictureFrame; } break;
 					case "chart": if (shape != null) shape.ObjectType = TObjectType.Chart; break;
 					case "blip":
 						string embed = xr.GetAttribute("embed", RelNs);
