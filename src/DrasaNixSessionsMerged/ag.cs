@@ -36,7 +36,7 @@ namespace XlsRecords
 			ActivePane = ByteBufferHelper.ReadUInt16(data, 8);
 		}
 
-		internal override int get_RecordCode()
+		internal override int GetRecordId()
 		{
 			return RecordCode;
 		}
@@ -95,9 +95,9 @@ namespace XlsRecords
 			}
 		}
 
-		internal override void WriteRecord(BiffWriter writer, int index, WorkbookHelper helper)
+		internal override void WriteBiff(BiffWriter writer, int index, WorkbookHelper helper)
 		{
-			base.WriteRecord(writer, index, helper);
+			base.WriteBiff(writer, index, helper);
 			writer.WriteByteValue(0x41);
 			writer.WriteUInt16((ushort)SplitColumn);
 			writer.WriteUInt16((ushort)SplitRow);
@@ -106,7 +106,7 @@ namespace XlsRecords
 			writer.WriteByteValue((byte)ActivePane);
 		}
 
-		internal override void WriteContent(IBinaryWriter writer, RecordWriteContext context, int index)
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int index)
 		{
 			IndexLimits.CheckRowIndex(TopRow);
 			IndexLimits.CheckColIndex(LeftColumn);
@@ -831,7 +831,7 @@ namespace XlsRecords
 			if (Globals == null) return;
 			for (int i = sheetIndex; i < Globals.get_Count(); i++)
 			{
-				var sn = Globals[i].get_SheetName();
+				var sn = Globals[i].SheetName;
 				SheetIndexMap[sn] += delta;
 			}
 		}
@@ -1100,7 +1100,7 @@ namespace XlsRecords
 		internal abstract BiffRecord CreateRecord();
 		internal abstract void FinishSheet();
 
-		public abstract ProtectionKind get_RecordFormat();
+		public abstract ProtectionKind RecordFormat { get; }
 
 		protected XlsWriterBase(SharedStringTable aConfig, IFlexCelFontList aFontList, PasswordHolder aRecordWriter, TXlsBiffVersion aBiffVersion, SharedStringTable2 aXfTable, NamedRangeList aFormats, VirtualCellReader aVirtualReader, FormulaOptions aSharedStrings)
 		{
@@ -1124,7 +1124,8 @@ namespace XlsRecords
 
 	internal abstract class SheetWriterBase: XlsWriterBase
 	{
-		internal abstract bool get_HasNextRecord();
+		internal abstract bool HasNextRecord { get; }
+		internal abstract void SeekToSheetPart(int sheetIndex, WorkbookModel workbook);
 
 		protected SheetWriterBase(SharedStringTable aConfig, IFlexCelFontList aFontList, PasswordHolder aRecordWriter, TXlsBiffVersion aBiffVersion, SharedStringTable2 aXfTable, NamedRangeList aFormats, VirtualCellReader aVirtualReader, FormulaOptions aSharedStrings)
 			: base(aConfig, aFontList, aRecordWriter, aBiffVersion, aXfTable, aFormats, aVirtualReader, aSharedStrings)

@@ -96,9 +96,9 @@ namespace XlsRecords
             }
         }
 
-        internal override void WriteData(IBinaryWriter writer, RecordWriteContext context, int row)
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
         {
-            base.WriteData(writer, context, row);
+            base.WriteTo(writer, context, row);
             writer.WriteUInt32(sharedString.Index);
         }
 
@@ -172,7 +172,7 @@ namespace XlsRecords
             writer.WriteUnicodeString(text);
         }
 
-        internal override void WriteTo(BiffWriter writer, int row, WorkbookHelper helper)
+        internal override void WriteBiff(BiffWriter writer, int row, WorkbookHelper helper)
         {
             base.WriteFormats(writer, row, helper);
             if (!CanWrite(row))

@@ -21,9 +21,9 @@ namespace XlsRecords
 			return s.Text;
 		}
 
-		internal override void WriteData(IBinaryWriter writer, RecordWriteContext context, int row)
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
-			base.WriteData(writer, context, row);
+			base.WriteTo(writer, context, row);
 			writer.Write(buf, 6, buf.Length - 6);
 		}
 
@@ -32,7 +32,7 @@ namespace XlsRecords
 			return base.GetDataLength() + buf.Length - 6;
 		}
 
-		internal override void Promote(ChartBuildContext context, int row, XlsWriterBase writer, ref SheetEntry entry)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase writer, ref SheetEntry entry)
 		{
 			SharedStringCell cell = new SharedStringCell(Col, XF, writer.config, writer.FontList, GetValue(context.Cells.GetSheet()));
 			context.Cells.SetCell(cell, row, writer.virtualReader);

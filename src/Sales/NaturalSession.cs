@@ -855,7 +855,7 @@ namespace XlsRecords
         {
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfk().ijb = this;
         }
@@ -892,16 +892,16 @@ namespace XlsRecords
             }
         }
 
-        internal override void WriteContent(IBinaryWriter writer, RecordWriteContext context, int index)
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int index)
         {
             if ((context.mln & global::FlexCel.Core.TExcludedRecords.WriteAccess) != 0)
             {
                 return;
             }
-            base.WriteContent(writer, context, index);
+            base.WriteTo(writer, context, index);
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfk().ijc = this;
         }
@@ -982,7 +982,7 @@ namespace XlsRecords
             return result;
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfk().ijd = this;
         }
@@ -1027,12 +1027,12 @@ namespace XlsRecords
             this.SetFlag(value);
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfo().ijj = this;
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efd.ijp = this;
         }
@@ -1048,7 +1048,7 @@ namespace XlsRecords
         {
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efd.ijr = this;
         }
@@ -1069,7 +1069,7 @@ namespace XlsRecords
             this.SetFlag(value);
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfo().iji = this;
         }
@@ -1085,7 +1085,7 @@ namespace XlsRecords
         {
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efd.ijq = this;
         }
@@ -1121,12 +1121,12 @@ namespace XlsRecords
             return this.enf(0);
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfo().ijk = this;
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efd.ijs = this;
         }
@@ -1160,12 +1160,12 @@ namespace XlsRecords
         {
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mgk().Add(this);
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.egc.Add(this);
         }
@@ -1212,7 +1212,7 @@ namespace XlsRecords
             this.enh(19, this.enf(19) & ~(1 << bit));
         }
 
-        internal override void __n5110bc423aee63c29833b682(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.efd.ijt = this;
         }
@@ -1233,7 +1233,7 @@ namespace XlsRecords
             this.SetFlag(value);
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfo().ijl = this;
         }
@@ -1259,7 +1259,7 @@ namespace XlsRecords
             this.enh(0, bcu.qby(password));
         }
 
-        internal override void Register(WorkbookModel model, ApplyContext context)
+        internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
             model.mfo().ijm = this;
         }

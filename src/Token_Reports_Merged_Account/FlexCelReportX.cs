@@ -170,7 +170,7 @@ namespace XlsRecords {
                 hidden = parent.hidden;
             }
         }
-        protected override BiffRecord Clone2( ObjectLinkInfo links ) {
+        protected override BiffRecord Clone( ObjectLinkInfo links ) {
             XfRecord result = ( XfRecord )MemberwiseClone();
             result.Initialize( recordId );
             if( linkedStyle != null ) {
@@ -560,7 +560,7 @@ namespace XlsRecords {
             format.WrapText = wrapText;
             return format;
         }
-        internal override void WriteData( BiffWriter writer, int offset, WorkbookHelper helper ) {
+        internal override void WriteBiff( BiffWriter writer, int offset, WorkbookHelper helper ) {
             base.WriteData( writer, offset, helper );
             writer.WriteByteValue( 224 );
             int font = fontIndex;
@@ -618,7 +618,7 @@ namespace XlsRecords {
         internal override int GetRecordId() {
             return recordId;
         }
-        internal override void WriteUnsupported( IBinaryWriter writer, RecordWriteContext context, int offset ) {
+        internal override void WriteTo( IBinaryWriter writer, RecordWriteContext context, int offset ) {
             FlexCel.Core.FlxMessages.ThrowException( FlexCel.Core.FlxErr.ErrInternal, new object[ 0 ] );
         }
         internal void WriteRecord( IBinaryWriter writer, RecordWriteContext context, int offset, int[] styleMap, ref uint crc ) {
@@ -1083,7 +1083,7 @@ namespace XlsRecords {
             writer.WriteUInt16((ushort)tint);
         }
 
-        internal override void RegisterRecord( WorkbookModel model, ApplyContext context ) {
+        internal override void AddTo( WorkbookModel model, ApplyContext context ) {
             model.Charts().Add( this );
         }
         internal void AddExtensionData( FormatItem item ) {

@@ -433,22 +433,22 @@ namespace XlsRecords
 
 		#region Hooks
 
-		internal override void AcceptVisitor(WorkbookModel workbook, ApplyContext context)
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
 			workbook.mgd().pqk(this);
 		}
 
-		protected override BiffRecord CopyRecord(ObjectLinkInfo info)
+		protected override BiffRecord Clone(ObjectLinkInfo info)
 		{
-			ExternalBookRecord result = (ExternalBookRecord)base.CopyRecord(info);
+			ExternalBookRecord result = (ExternalBookRecord)base.Clone(info);
 			result.ExternalNames = new DefinedNameCollection();
 			result.ExternalNames.__n174fdedc8a8f32dfc69b4a9d(ExternalNames, info);
 			return result;
 		}
 
-		internal override void WriteRecord(IBinaryWriter writer, RecordWriteContext context, int position)
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int position)
 		{
-			base.WriteRecord(writer, context, position);
+			base.WriteTo(writer, context, position);
 			ExternalNames.WriteRecords(writer, context, position);
 		}
 

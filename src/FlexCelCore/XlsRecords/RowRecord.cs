@@ -238,9 +238,9 @@ namespace XlsRecords
 				this.LastColumn = (ushort)savedLast;
 			}
 		}
-		protected override BiffRecord CloneCell(ObjectLinkInfo linkInfo)
+		protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
 		{
-			return (RowRecord)base.CloneCell(linkInfo);
+			return (RowRecord)base.Clone(linkInfo);
 		}
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
@@ -291,7 +291,7 @@ namespace XlsRecords
 		{
 			return base.GetDataSize() + 12;
 		}
-		internal override void Register(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
 			if (reader.virtualReader != null)
 			{

@@ -46,17 +46,17 @@ namespace XlsRecords
 			}
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		internal override int get_RecordId()
+		internal override int GetRecordId()
 		{
 			return this.RecordId;
 		}
-		protected override BiffRecord Duplicate(ObjectLinkInfo linkInfo)
+		protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
 		{
 			SheetWindowRecord result = this.MemberwiseClone() as SheetWindowRecord;
 			result.SetViewBits(false);
 			return result;
 		}
-		internal override void Register(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
 			context.CurrentSheet.Window = this;
 			this.isChartSheet = (context is ChartContextState);

@@ -125,7 +125,7 @@ namespace XlsRecords
             return new XlsRecords.NameRecord(0x18, tokens, options, nameText, null, -1, null, null, null, null, null);
         }
 
-        internal override int get_RecordId()
+        internal override int GetRecordId()
         {
             return RecordId;
         }
@@ -201,9 +201,9 @@ namespace XlsRecords
             return copy;
         }
 
-        internal override void WriteRecord(XlsRecords.BiffWriter writer, int position, XlsRecords.WorkbookHelper helper)
+        internal override void WriteBiff(XlsRecords.BiffWriter writer, int position, XlsRecords.WorkbookHelper helper)
         {
-            base.WriteRecord(writer, position, helper);
+            base.WriteBiff(writer, position, helper);
             XlsRecords.RecordCipher encoder = new XlsRecords.RecordCipher();
             int formulaLength;
             if (encoder.lur(XlsRecords.FormulaSerializer.Serialize(helper.ozf.mge(), this.Formula, XlsRecords.ChartKind.Stream, out formulaLength), 0, helper.ozf.mgd()) == null)
@@ -424,7 +424,7 @@ namespace XlsRecords
             return XlsRecords.FormulaTools.HasRefsToSheets(this.Formula, sheets);
         }
 
-        internal override int get_RecordSize()
+        internal override int GetRecordSize()
         {
             return (this.get_FormulaBlockSize() + 4) + this.GetCommentRecordSize();
         }
@@ -506,7 +506,7 @@ namespace XlsRecords
             writer.Write(buffer, buffer.Length);
         }
 
-        internal override void WriteContent(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
+        internal override void WriteTo(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
         {
             writer.WriteKeyedPair((ushort)this.RecordId, (ushort)this.get_FormulaBlockSize());
             writer.WriteUInt16((ushort)this.optionFlags);
@@ -566,12 +566,12 @@ namespace XlsRecords
             }
         }
 
-        protected override XlsRecords.BiffRecord CloneDeep(XlsRecords.ObjectLinkInfo link)
+        protected override XlsRecords.BiffRecord Clone(XlsRecords.ObjectLinkInfo link)
         {
             return new XlsRecords.NameRecord(this.RecordId, this.Formula.Clone(), this.get_OptionFlags(), this.get_Name(), this.ShortcutKey, this.SheetIndex, this.MenuText, this.Description, this.HelpTopic, this.StatusText, this.Comment);
         }
 
-        internal override void Register(XlsRecords.WorkbookModel model, XlsRecords.ApplyContext context)
+        internal override void AddTo(XlsRecords.WorkbookModel model, XlsRecords.ApplyContext context)
         {
             model.mge().Add(this);
         }

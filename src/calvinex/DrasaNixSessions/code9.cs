@@ -44,7 +44,7 @@ namespace XlsRecords
             this.Flags = (ushort)flags;
         }
 
-        internal override int get_RecordId()
+        internal override int GetRecordId()
         {
             return this.Index;
         }
@@ -107,14 +107,14 @@ namespace XlsRecords
             sheet.Layout.jqt(this);
         }
 
-        internal override void WriteContent(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
+        internal override void WriteTo(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
         {
             FlexCel.Core.FlxMessages.ThrowException(FlexCel.Core.FlxErr.ErrInternal, new object[0]);
         }
 
         internal void WriteArrayRecord(XlsRecords.IBinaryWriter writer, int row, int col, XlsRecords.RecordWriteContext context)
         {
-            writer.WriteKeyedPair(this.Index, (ushort)this.get_BodySize());
+            writer.WriteKeyedPair(this.Index, (ushort)this.GetDataSize());
             writer.WriteUInt16((ushort)row);
             writer.WriteUInt16((ushort)((row + this.get_RowCount()) - 1));
             writer.WriteUInt16((ushort)(col + (((col + this.get_ColCount()) - 1) << 8)));
@@ -131,7 +131,7 @@ namespace XlsRecords
             XlsRecords.FormulaTools.WriteFormula(context.mll.mge(), writer, XlsRecords.ChartKind.Normal, this.Formula, true);
         }
 
-        protected override XlsRecords.BiffRecord CloneWithFormula(XlsRecords.ObjectLinkInfo link)
+        protected override XlsRecords.BiffRecord Clone(XlsRecords.ObjectLinkInfo link)
         {
             XlsRecords.ArrayFormulaRecord copy = (XlsRecords.ArrayFormulaRecord)this.MemberwiseClone();
             copy.Formula = this.Formula.Clone();
@@ -192,15 +192,15 @@ namespace XlsRecords
             return this.CachedValues;
         }
 
-        internal override int get_BodySize()
+        internal override int GetDataSize()
         {
             int size = 14 + XlsRecords.FormulaTools.GetFormulaSize(this.Formula, XlsRecords.ChartKind.Normal);
             return size;
         }
 
-        internal override int get_RecordSize()
+        internal override int GetRecordSize()
         {
-            int size = (this.get_BodySize() + 4);
+            int size = (this.GetDataSize() + 4);
             return size;
         }
     }

@@ -44,15 +44,15 @@ namespace XlsRecords
 			}
 		}
 
-		protected override BiffRecord CreateInstance(ObjectLinkInfo cloneOptions)
+		protected override BiffRecord Clone(ObjectLinkInfo cloneOptions)
 		{
 			if (childRecords != null) ErrorHandler.ThrowException(XlsErr.ErrInternal);
-			return base.CreateInstance(cloneOptions);
+			return base.Clone(cloneOptions);
 		}
 
 		internal virtual BiffRecord CopyTo(RecordContext sc, ObjectLinkInfo cloneOptions)
 		{
-			RecordWithChildren ret = (RecordWithChildren)base.CreateInstance(cloneOptions);
+			RecordWithChildren ret = (RecordWithChildren)base.Clone(cloneOptions);
 			if (childRecords != null)
 			{
 				ret.childRecords = new ChildRecordList(sc);
@@ -736,7 +736,7 @@ namespace XlsRecords
 		}
 
 
-		protected override BiffRecord CloneValue(BiffRecord value, ObjectLinkInfo cloneOptions)
+		protected override BiffRecord CloneItem(BiffRecord value, ObjectLinkInfo cloneOptions)
 		{
 			RecordWithChildren myValue = value as RecordWithChildren;
 			if (myValue != null) return myValue.CopyTo(context, cloneOptions);
@@ -809,7 +809,7 @@ namespace XlsRecords
 		{
 
 		}
-		internal override void ApplyTo(ChartBuildContext xls, int nsheet, XlsWriterBase fxg, ref SheetEntry mover)
+		internal override void Accept(ChartBuildContext xls, int nsheet, XlsWriterBase fxg, ref SheetEntry mover)
 		{
 			ChartContextState r = xls as ChartContextState;
 			if (r == null) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);

@@ -56,7 +56,7 @@ namespace XlsRecords
 
 		#region Copying & Exchanging
 
-		internal override void SetContinueChain(RawRecord value)
+		internal override void SetContinuation(RawRecord value)
 		{
 			continueChain = value;
 		}
@@ -109,7 +109,7 @@ namespace XlsRecords
 			RawData = newData;
 		}
 
-		protected override BiffRecord CreateCopy(ObjectLinkInfo cloneOptions)
+		protected override BiffRecord Clone(ObjectLinkInfo cloneOptions)
 		{
 			return new ThemeRecord(this.Theme, this.RawData, this.FillStyles, this.LineStyles, this.EffectStyles, this.BackgroundFillStyles, this.MajorFonts, this.MinorFonts);
 		}
@@ -124,7 +124,7 @@ namespace XlsRecords
 			return (len - 1) / (2041 + 6170) + 1;
 		}
 
-		internal override void WriteRecord(IBinaryWriter xbw, RecordWriteContext context, int row)
+		internal override void WriteTo(IBinaryWriter xbw, RecordWriteContext context, int row)
 		{
 			if (RawData == null) return;
 
@@ -214,7 +214,7 @@ namespace XlsRecords
 		#endregion
 
 		#region Methods
-		internal override void ApplyToWorkbook(WorkbookModel workbook, ApplyContext context)
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
 			workbook.Theme = this;
 		}

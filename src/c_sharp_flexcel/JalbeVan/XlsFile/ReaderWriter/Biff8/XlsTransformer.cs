@@ -21,11 +21,11 @@ namespace XlsRecords
 		private byte[] _pendingHeader;
 		private long _streamLength;
 		private long _streamPosition;
-		private FontRecordList _fontList;
-		private StyleRecordList _styleList;
+		private BorderList _fontList;
+		private FillPatternList _styleList;
 		private int _xfBase;
 
-		internal BiffRecordReader2(Stream stream, ReadContext context, PasswordHolder passwordHolder, SharedStringTable sst, IFlexCelFontList fontList, FontRecordList fonts, StyleRecordList styles, ExcelFile excelFile, SharedStringTable2 strings, int xfBase, NamedRangeList names, VirtualCellReader cellReader)
+		internal BiffRecordReader2(Stream stream, ReadContext context, PasswordHolder passwordHolder, SharedStringTable sst, IFlexCelFontList fontList, BorderList fonts, FillPatternList styles, ExcelFile excelFile, SharedStringTable2 strings, int xfBase, NamedRangeList names, VirtualCellReader cellReader)
 			: base(sst, fontList, passwordHolder, excelFile.XlsBiffVersion, strings, names, cellReader, excelFile.GetWriterSettings())
 		{
 			_stream = stream;
@@ -39,7 +39,7 @@ namespace XlsRecords
 			_xfBase = xfBase;
 		}
 
-		internal override void SeekRecordOffset(int sheetIndex, WorkbookModel workbook)
+		internal override void SeekToSheetPart(int sheetIndex, WorkbookModel workbook)
 		{
 			long offset = workbook.GetGlobals().GetBoundSheets()[sheetIndex].GetStreamPosition();
 			_stream.Seek(offset, SeekOrigin.Begin);
@@ -109,7 +109,7 @@ namespace XlsRecords
 			return null;
 		}
 
-		internal override BiffRecord ReadNextRecord(out int firstWord, bool keepRaw)
+		internal override BiffRecord AddFormat(out int firstWord, bool keepRaw)
 		{
 			int recordId = writeState.Id;
 			byte[] data = new byte[writeState.Size];

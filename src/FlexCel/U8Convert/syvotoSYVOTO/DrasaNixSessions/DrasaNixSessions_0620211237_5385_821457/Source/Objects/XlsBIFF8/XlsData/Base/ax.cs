@@ -182,7 +182,7 @@ namespace XlsRecords
 				{
 					T0 ce = items[i];
 					if (ce != null)
-						ce.WriteUnsupported(stream, ctx, extraCount);
+						ce.WriteTo(stream, ctx, extraCount);
 				}
 			}
 
@@ -194,7 +194,7 @@ namespace XlsRecords
 				{
 					T0 ce = items[i];
 					if (ce != null)
-						ce.WriteData(stream, count, ctx);
+						ce.WriteBiff(stream, count, ctx);
 				}
 			}
 		}
@@ -522,7 +522,7 @@ namespace XlsRecords
 				return entry;
 			}
 
-			internal override void RegisterRecord(WorkbookModel ct, ApplyContext ctx)
+			internal override void AddTo(WorkbookModel ct, ApplyContext ctx)
 			{
 				ctx.ExtendedFormats.Add(this);
             }
@@ -587,19 +587,19 @@ namespace XlsRecords
 				return table;
 			}
 
-			internal override void RegisterRecord(WorkbookModel ct, ApplyContext ctx)
+			internal override void AddTo(WorkbookModel ct, ApplyContext ctx)
 			{
 				ctx.XfChecksum = checksum;
                 ctx.XfChecksumCount = xfCount;
 			}
 
-			protected override BiffRecord Clone2(ObjectLinkInfo a)
+			protected override BiffRecord Clone(ObjectLinkInfo a)
 			{
 				FlxMessages.ThrowException(FlxErr.ErrInternal);
                 return null;
 			}
 
-			internal override void WriteUnsupported(IBinaryWriter stream, RecordWriteContext ctx, int count)
+			internal override void WriteTo(IBinaryWriter stream, RecordWriteContext ctx, int count)
 			{
 				FlxMessages.ThrowException(FlxErr.ErrInternal);
 			}
@@ -924,7 +924,7 @@ namespace XlsRecords
 			}
 
 
-			protected override BiffRecord Clone2(ObjectLinkInfo a)
+			protected override BiffRecord Clone(ObjectLinkInfo a)
 			{
 				FontEntry obj = (FontEntry)this.MemberwiseClone();
 				obj.SetId(Id);
@@ -989,7 +989,7 @@ namespace XlsRecords
 			}
 
 
-			internal override void WriteUnsupported(IBinaryWriter stream, RecordWriteContext ctx, int count)
+			internal override void WriteTo(IBinaryWriter stream, RecordWriteContext ctx, int count)
 			{
 				byte[] data = GetData(ctx.Palette);
 				stream.WriteKeyedPair((ushort)Id, (ushort)data.Length);
@@ -1009,7 +1009,7 @@ namespace XlsRecords
 				return FontDataView.HeaderSize() + name.GetByteCount();
 			}
 
-			internal override void WriteData(BiffWriter stream, int count, WorkbookHelper ctx)
+			internal override void WriteBiff(BiffWriter stream, int count, WorkbookHelper ctx)
 			{
 				base.WriteData (stream, count, ctx);
 				stream.WriteByteValue(0x31);
@@ -1021,7 +1021,7 @@ namespace XlsRecords
 				stream.WriteShortString(Name);
 			}
             
-			internal override void RegisterRecord(WorkbookModel ct, ApplyContext ctx)
+			internal override void AddTo(WorkbookModel ct, ApplyContext ctx)
 			{
 				ct.GetFonts().Add(this);
 			}
