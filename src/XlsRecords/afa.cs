@@ -1,0 +1,16 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// EOF record: closes the records of the globals or of a sheet. It has no data.
+	/// </summary>
+	internal class afa : BiffRecord2
+	{
+		internal afa(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+
+		internal afa() : base((int)TokenKind.Eof, new byte[0])
+		{
+		}
+	}
+}
