@@ -1,0 +1,47 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// The bounds of what the tokens of a formula refer to, gathered while they are adjusted to an inserted or
+	/// deleted range, so the next insert or delete that falls outside them can leave the formula as it is.
+	/// </summary>
+	internal class TokenCache
+	{
+		/// <summary>Last row referenced; -2 when the formula has references that must always be adjusted.</summary>
+		internal int jvt;
+		internal int LastCol;
+		internal int FirstSheet;
+		internal int LastSheet;
+
+		internal TokenCache()
+		{
+			Clear();
+		}
+
+		internal void Clear()
+		{
+			jvt = -1;
+			LastCol = -1;
+			FirstSheet = int.MaxValue;
+			LastSheet = -1;
+		}
+
+		/// <summary>Adds the sheets of a 3D reference.</summary>
+		internal void jvz(IndexPair sheets)
+		{
+			if (sheets.First < FirstSheet) FirstSheet = sheets.First;
+			if (sheets.Last > LastSheet) LastSheet = sheets.Last;
+		}
+
+		/// <summary>Adds a referenced row.</summary>
+		internal void jwa(int row)
+		{
+			if (jvt >= -1 && row > jvt) jvt = row;
+		}
+
+		/// <summary>Adds a referenced column.</summary>
+		internal void jwb(int col)
+		{
+			if (col > LastCol) LastCol = col;
+		}
+	}
+}
