@@ -220,6 +220,12 @@ namespace FlexCel.Core
 
 		public abstract int SeriesCount { get; }
 
+		/// <summary>A series with the values the chart last read, 1-based.</summary>
+		public abstract ChartSeries GetSeries(int index);
+
+		/// <summary>The chart groups (bar, line, pie ...) of the chart, in their z-order.</summary>
+		public abstract TChartOptions[] GetChartOptions();
+
 		/// <summary>Shapes drawn over the chart.</summary>
 		public abstract int ObjectCount { get; }
 

@@ -20,6 +20,9 @@ namespace FlexCel.XlsAdapter
 		/// <summary>Data and file extension of the pictures.</summary>
 		private Dictionary<TShapeProperties, object[]> FImages = new Dictionary<TShapeProperties, object[]>();
 
+		/// <summary>The charts of the graphic frames, with their chart part as read.</summary>
+		private Dictionary<TShapeProperties, XlsChart> FCharts = new Dictionary<TShapeProperties, XlsChart>();
+
 		public override int ObjectCount { get { return Active.Objects.Count; } }
 
 		public override TShapeProperties GetObjectProperties(int objectIndex, bool GetShapeOptions)
@@ -42,6 +45,8 @@ namespace FlexCel.XlsAdapter
 			if (FControls.TryGetValue(o, out c)) FControls[Result] = c;
 			object[] image;
 			if (FImages.TryGetValue(o, out image)) FImages[Result] = image;
+			XlsChart chart;
+			if (FCharts.TryGetValue(o, out chart)) FCharts[Result] = chart;
 			return Result;
 		}
 
@@ -88,7 +93,18 @@ namespace FlexCel.XlsAdapter
 					case "row": pos[side + 2] = ReadInt(xr); break;
 					case "rowOff": pos[side + 3] = ReadInt(xr); break;
 					case "pic": if (shape != null && shape.ShapeName == null) { shape.ObjectType = TObjectType.Picture; shape.ShapeType = TShapeType.PictureFrame; } break;
-					case "chart": if (shape != null) shape.ObjectType = TObjectType.Chart; break;
+					case "chart":
+						if (shape == null) break;
+						shape.ObjectType = TObjectType.Chart;
+						string chartId = xr.GetAttribute("id", RelNs);
+						if (chartId == null) break;
+						using (Stream data = pr.GetPart(PackageUris.Combine(drawingPart, pr.GetRelationship(drawingPart, chartId).FontName)).GetStream())
+						using (MemoryStream ms = new MemoryStream())
+						{
+							data.CopyTo(ms);
+							FCharts[shape] = new XlsChart(ms.ToArray());
+						}
+						break;
 					case "blip":
 						string embed = xr.GetAttribute("embed", RelNs);
 						if (shape == null || embed == null) break;
@@ -114,7 +130,7 @@ namespace FlexCel.XlsAdapter
 
 		private bool HasPictures(TSheet sheet)
 		{
-			return sheet.Objects.Exists(o => FImages.ContainsKey(o));
+			return sheet.Objects.Exists(o => FImages.ContainsKey(o) || FCharts.ContainsKey(o));
 		}
 
 		/// <summary>The &lt;drawing&gt; of a sheet with pictures, at the end of the sheet part.</summary>
@@ -134,6 +150,7 @@ namespace FlexCel.XlsAdapter
 			const string ANs = "http://schemas.openxmlformats.org/drawingml/2006/main";
 			string drawingPart = "/xl/drawings/drawing" + Str(sheetNumber) + ".xml";
 			Dictionary<string, object[]> images = new Dictionary<string, object[]>();
+			Dictionary<string, XlsChart> charts = new Dictionary<string, XlsChart>();
 			pw.AddRelationship(sheetPart, "../drawings/drawing" + Str(sheetNumber) + ".xml", SheetVisibility.Internal, RelDrawing, "rIdDrawing1");
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.CloseOutput = false;
@@ -148,6 +165,16 @@ namespace FlexCel.XlsAdapter
 				foreach (TShapeProperties o in sheet.Objects)
 				{
 					object[] image;
+					XlsChart chart;
+					if (FCharts.TryGetValue(o, out chart) && o.Anchor != null)
+					{
+						n++;
+						string chartPart = "chart" + Str(sheetNumber) + "_" + Str(n) + ".xml";
+						pw.AddRelationship(drawingPart, "../charts/" + chartPart, SheetVisibility.Internal, RelNs + "/chart", "rId" + Str(n));
+						charts.Add(chartPart, chart);
+						WriteChartFrame(xw, XdrNs, ANs, sheet, o, n);
+						continue;
+					}
 					if (!FImages.TryGetValue(o, out image) || o.Anchor == null) continue;
 					n++;
 					string media = "image" + Str(sheetNumber) + "_" + Str(n) + (string)image[1];
@@ -195,6 +222,46 @@ namespace FlexCel.XlsAdapter
 				byte[] data = (byte[])image.Value[0];
 				pw.CreatePart("/xl/media/" + image.Key, "image/" + ((string)image.Value[1]).Substring(1).Replace("jpg", "jpeg")).GetStream().Write(data, 0, data.Length);
 			}
+			foreach (KeyValuePair<string, XlsChart> chart in charts)
+				pw.CreatePart("/xl/charts/" + chart.Key, "application/vnd.openxmlformats-officedocument.drawingml.chart+xml").GetStream().Write(chart.Value.Data, 0, chart.Value.Data.Length);
+		}
+
+		/// <summary>The graphic frame of a chart in a drawing part, pointing at its chart part by rId&lt;n&gt;.</summary>
+		private void WriteChartFrame(XmlWriter xw, string xdrNs, string aNs, TSheet sheet, TShapeProperties o, int n)
+		{
+			const string CNs = "http://schemas.openxmlformats.org/drawingml/2006/chart";
+			TClientAnchor a = o.Anchor;
+			xw.WriteStartElement("twoCellAnchor", xdrNs);
+			if (a.AnchorType != TFlxAnchorType.MoveAndResize) xw.WriteAttributeString("editAs", a.AnchorType == TFlxAnchorType.MoveAndDontResize ? "oneCell" : "absolute");
+			WriteAnchorSide(xw, xdrNs, "from", sheet, a.Row1, a.Dy1, a.Col1, a.Dx1);
+			WriteAnchorSide(xw, xdrNs, "to", sheet, a.Row2, a.Dy2, a.Col2, a.Dx2);
+			xw.WriteStartElement("graphicFrame", xdrNs);
+			xw.WriteAttributeString("macro", string.Empty);
+			xw.WriteStartElement("nvGraphicFramePr", xdrNs);
+			xw.WriteStartElement("cNvPr", xdrNs);
+			xw.WriteAttributeString("id", Str(n + 1));
+			xw.WriteAttributeString("name", o.ShapeName ?? "Chart " + Str(n));
+			if (!o.Visible) xw.WriteAttributeString("hidden", "1");
+			xw.WriteEndElement();
+			xw.WriteElementString("cNvGraphicFramePr", xdrNs, string.Empty);
+			xw.WriteEndElement();
+			xw.WriteStartElement("xfrm", xdrNs);
+			xw.WriteStartElement("off", aNs); xw.WriteAttributeString("x", "0"); xw.WriteAttributeString("y", "0"); xw.WriteEndElement();
+			xw.WriteStartElement("ext", aNs); xw.WriteAttributeString("cx", "0"); xw.WriteAttributeString("cy", "0"); xw.WriteEndElement();
+			xw.WriteEndElement();
+			xw.WriteStartElement("graphic", aNs);
+			xw.WriteStartElement("graphicData", aNs);
+			xw.WriteAttributeString("uri", CNs);
+			xw.WriteStartElement("c", "chart", CNs);
+			xw.WriteAttributeString("id", RelNs, "rId" + Str(n));
+			xw.WriteEndElement();
+			xw.WriteEndElement();
+			xw.WriteEndElement();
+			xw.WriteEndElement();
+			xw.WriteStartElement("clientData", xdrNs);
+			if (!o.Print) xw.WriteAttributeString("fPrintsWithSheet", "0");
+			xw.WriteEndElement();
+			xw.WriteEndElement();
 		}
 
 		private void WriteAnchorSide(XmlWriter xw, string xdrNs, string side, TSheet sheet, int row, int dy, int col, int dx)
@@ -308,8 +375,8 @@ namespace FlexCel.XlsAdapter
 
 		public override ExcelChart GetChart(int objectIndex, string objectPath)
 		{
-			GetObjectProperties(objectIndex, false);
-			return null; // the chart parts of an xlsx are not read.
+			XlsChart Result;
+			return FCharts.TryGetValue(GetObjectProperties(objectIndex, false), out Result) ? Result : null;
 		}
 
 		public override TCheckboxState GetCheckboxState(int objectIndex, string objectPath)

@@ -62,7 +62,7 @@ public class ObjectsXlsxTests
         Assert.Equal(TFlxAnchorType.DontMoveAndDontResize, c.Anchor.AnchorType);
         Assert.Throws<FlexCelException>(() => read.GetObjectProperties(3, true));
 
-        MemoryStream saved = new MemoryStream(); // the picture is saved with its image; the chart part is not kept
+        MemoryStream saved = new MemoryStream(); // the picture is saved with its image; the chart, with no chart part, is not
         read.Save(saved, TFileFormats.Xlsx);
         using (ZipArchive zip = new ZipArchive(new MemoryStream(saved.ToArray())))
         using (Stream image = zip.GetEntry("xl/media/image1_1.png").Open())

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Xml;
+using FlexCel.Core;
+
+namespace FlexCel.XlsAdapter
+{
+	/// <summary>
+	/// A chart of an xlsx file: the c:chartSpace part as read (it is written back so), with its chart groups, series and legend.
+	/// </summary>
+	internal class XlsChart : ExcelChart
+	{
+		internal readonly byte[] Data;
+		private List<TChartOptions> FOptions = new List<TChartOptions>();
+		private List<ChartSeries> FSeries = new List<ChartSeries>();
+		private TChartLegend FLegend;
+		private TFlxChartFont FFont = new TFlxChartFont();
+
+		internal XlsChart(byte[] data)
+		{
+			Data = data;
+			FFont.Font = new TFlxFont();
+			FFont.Font.Name = "Calibri";
+			FFont.Font.Size20 = 200;
+			XmlReaderSettings settings = new XmlReaderSettings();
+			settings.DtdProcessing = DtdProcessing.Prohibit;
+			using (XmlReader xr = XmlReader.Create(new MemoryStream(data), settings)) Read(xr);
+		}
+
+		/// <summary>Reads the chart groups (barChart, lineChart, ...) and their series with the values cached in the part.</summary>
+		private void Read(XmlReader xr)
+		{
+			ChartSeries s = null;
+			string where = null, barDir = null, grouping = null;
+			List<object> values = null;
+			int zOrder = 0;
+			while (xr.Read())
+			{
+				if (xr.NodeType == XmlNodeType.EndElement)
+				{
+					switch (xr.LocalName)
+					{
+						case "barChart": FOptions.Add(new TBarChartOptions(0, false, zOrder++, 0, 150, barDir == "bar", Stacked(grouping), false, null, null, null, null)); break;
+						case "lineChart": FOptions.Add(new TLineChartOptions(0, false, zOrder++, Stacked(grouping), false, null, null, null, null)); break;
+						case "areaChart": FOptions.Add(new TAreaChartOptions(0, false, zOrder++, Stacked(grouping), false, null, null, null, null)); break;
+						case "pieChart": FOptions.Add(new TPieChartOptions(0, true, zOrder++, 0, 0, false, false, null, null, null, null)); break;
+						case "scatterChart": FOptions.Add(new TScatterChartOptions(0, false, zOrder++, null, null, 100, TBubbleSizeType.BubbleArea, false, false, false, null)); break;
+						case "ser": s = null; break;
+						case "tx": case "cat": case "val": case "xVal": case "yVal":
+							if (s == null || values == null) break;
+							if (xr.LocalName == "tx") s.TitleValue = values.Count > 0 ? values[0] : null;
+							else if (xr.LocalName == "cat" || xr.LocalName == "xVal") s.CategoriesValues = values.ToArray();
+							else s.DataValues = values.ToArray();
+							where = null; values = null;
+							break;
+					}
+					continue;
+				}
+				if (xr.NodeType != XmlNodeType.Element) continue;
+				switch (xr.LocalName)
+				{
+					case "barChart": case "lineChart": case "areaChart": case "pieChart": case "scatterChart": barDir = null; grouping = null; break;
+					case "barDir": if (s == null) barDir = xr.GetAttribute("val"); break;
+					case "grouping": if (s == null) grouping = xr.GetAttribute("val"); break;
+					case "ser":
+						s = new ChartSeries();
+						s.SeriesIndex = FSeries.Count;
+						s.SeriesNumber = FSeries.Count;
+						s.ChartOptionsIndex = FOptions.Count;
+						FSeries.Add(s);
+						break;
+					case "tx": case "cat": case "val": case "xVal": case "yVal":
+						if (s != null && !xr.IsEmptyElement) { where = xr.LocalName; values = new List<object>(); }
+						break;
+					case "f":
+						if (s == null || where == null) break;
+						string f = "=" + xr.ReadString();
+						if (where == "tx") s.TitleDefinition = f; else if (where == "cat" || where == "xVal") s.CategoriesDefinition = f; else s.DataDefinition = f;
+						break;
+					case "numCache": case "strCache": if (values != null) values.Clear(); break;
+					case "v":
+						if (values == null) break;
+						string v = xr.ReadString();
+						double d;
+						if (where != "tx" && where != "cat" && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) values.Add(d); else values.Add(v);
+						break;
+					case "legend": FLegend = new TChartLegend(0, 0, 0, 0, TChartLegendPos.Right, null, null); break;
+					case "legendPos":
+						if (FLegend == null) break;
+						switch (xr.GetAttribute("val"))
+						{
+							case "b": FLegend.Placement = TChartLegendPos.Bottom; break;
+							case "t": FLegend.Placement = TChartLegendPos.Top; break;
+							case "l": FLegend.Placement = TChartLegendPos.Left; break;
+							case "tr": FLegend.Placement = TChartLegendPos.Corner; break;
+						}
+						break;
+				}
+			}
+		}
+
+		private static TStackedMode Stacked(string grouping)
+		{
+			return grouping == "stacked" ? TStackedMode.Stacked : grouping == "percentStacked" ? TStackedMode.Stacked100 : TStackedMode.None;
+		}
+
+		public override TFlxChartFont DefaultFont { get { return FFont; } }
+
+		public override TFlxChartFont DefaultLabelFont { get { return FFont; } }
+
+		public override TChartLegend GetChartLegend()
+		{
+			return FLegend;
+		}
+
+		public override int SeriesCount { get { return FSeries.Count; } }
+
+		public override ChartSeries GetSeries(int index)
+		{
+			if (index < 1 || index > FSeries.Count) FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, index, FSeries.Count);
+			return FSeries[index - 1];
+		}
+
+		public override TChartOptions[] GetChartOptions()
+		{
+			return FOptions.ToArray();
+		}
+
+		public override int ObjectCount { get { return 0; } }
+
+		public override TShapeProperties GetObjectProperties(int objectIndex, bool getShapeOptions)
+		{
+			FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, objectIndex, 0);
+			return null;
+		}
+	}
+}
