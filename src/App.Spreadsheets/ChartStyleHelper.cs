@@ -182,11 +182,64 @@ namespace App.Spreadsheets
 			}
 		}
 
-		/// <summary>The chart area: its background and frame, white with a black border as Excel's default chart area.</summary>
+		/// <summary>The chart area: its background and frame, white with a black border as Excel's default chart area; then the legend and the series of the bar groups.</summary>
 		internal static void DrawChart(ExcelChart chart, GraphicsContext g, ExcelFile xls, Support.FontCache fonts, TShapeProperties shape, RectangleF r, RenderState shadow, TClippingStyle clippingStyle, float hmul)
 		{
 			if (shadow.Mode == RenderPhase.Hidden) return;
 			g.DrawAndFillRectangle(Pens.Black, shadow.Mode == RenderPhase.Shadow ? Brushes.Gray : Brushes.White, r.X, r.Y, r.Width, r.Height);
+			TChartOptions[] options = chart.GetChartOptions();
+			if (shadow.Mode == RenderPhase.Shadow || options.Length == 0) return;
+			ChartSeries[] series = new ChartSeries[chart.SeriesCount];
+			for (int i = 0; i < series.Length; i++) series[i] = chart.GetSeries(i + 1);
+			LegendRenderer legend = new LegendRenderer(xls, g, chart, r, r, series, fonts, hmul, options);
+			legend.CalculateBounds();
+			legend.Draw();
+
+			TChartLegend l = chart.GetChartLegend();
+			RectangleF plot = RectangleF.Inflate(r, -r.Width / 10f, -r.Height / 10f);
+			if (l != null && l.Placement == TChartLegendPos.Right) plot.Width -= r.Width * l.Width / 4000f;
+			if (l != null && l.Placement == TChartLegendPos.Bottom) plot.Height -= r.Height * l.Height / 4000f;
+			for (int k = 0; k < options.Length; k++)
+			{
+				TBarChartOptions bar = options[k] as TBarChartOptions;
+				if (bar != null) DrawBars(xls, g, plot, bar, series, k);
+			}
+		}
+
+		/// <summary>The series of a bar group as columns (bars when horizontal) from 0 to their values, side by side or stacked.</summary>
+		private static void DrawBars(ExcelFile xls, GraphicsContext g, RectangleF plot, TBarChartOptions bar, ChartSeries[] series, int optionsIndex)
+		{
+			ChartSeries[] group = Array.FindAll(series, s => s.ChartOptionsIndex == optionsIndex && s.DataValues != null);
+			if (group.Length == 0) return;
+			bool stacked = bar.StackedMode != TStackedMode.None;
+			int points = 0;
+			foreach (ChartSeries s in group) points = Math.Max(points, s.DataValues.Length);
+			double[] sums = new double[points];
+			double max = 0;
+			foreach (ChartSeries s in group)
+				for (int j = 0; j < s.DataValues.Length; j++)
+				{
+					double v = s.DataValues[j] is double ? Math.Max(0, (double)s.DataValues[j]) : 0;
+					sums[j] = stacked ? sums[j] + v : Math.Max(sums[j], v);
+					max = Math.Max(max, sums[j]);
+				}
+			if (max <= 0 || points == 0) return;
+			float slot = (bar.Horizontal ? plot.Height : plot.Width) / points;
+			float length = bar.Horizontal ? plot.Width : plot.Height;
+			float thickness = slot / (1 + bar.CategoriesGap / 100f) / (stacked ? 1 : group.Length);
+			double[] bases = new double[points];
+			for (int i = 0; i < group.Length; i++)
+				for (int j = 0; j < group[i].DataValues.Length; j++)
+				{
+					double v = group[i].DataValues[j] is double ? Math.Max(0, (double)group[i].DataValues[j]) : 0;
+					float from = (float)(bases[j] / max * length), size = (float)(v / max * length);
+					float across = slot * j + (slot - thickness * (stacked ? 1 : group.Length)) / 2f + (stacked ? 0 : thickness * i);
+					if (stacked) bases[j] += v;
+					RectangleF box = bar.Horizontal ? new RectangleF(plot.Left + from, plot.Top + across, size, thickness) : new RectangleF(plot.Left + across, plot.Bottom - from - size, thickness, size);
+					using (Pen pen = myx(xls, bar, bar.SeriesOptions, group[i].Options[-1], group[i].Options[j], group[i].SeriesNumber, true))
+					using (Brush brush = myt(xls, box, bar, bar.SeriesOptions, group[i].Options[-1], group[i].Options[j], group[i].SeriesNumber))
+						g.DrawAndFillRectangle(pen, brush, box.X, box.Y, box.Width, box.Height);
+				}
 		}
 	}
 }

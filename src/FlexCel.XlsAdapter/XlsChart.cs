@@ -34,6 +34,7 @@ namespace FlexCel.XlsAdapter
 		{
 			ChartSeries s = null;
 			string where = null, barDir = null, grouping = null;
+			int gap = 150;
 			List<object> values = null;
 			int zOrder = 0;
 			while (xr.Read())
@@ -42,7 +43,7 @@ namespace FlexCel.XlsAdapter
 				{
 					switch (xr.LocalName)
 					{
-						case "barChart": FOptions.Add(new TBarChartOptions(0, false, zOrder++, 0, 150, barDir == "bar", Stacked(grouping), false, null, null, null, null)); break;
+						case "barChart": FOptions.Add(new TBarChartOptions(0, false, zOrder++, 0, gap, barDir == "bar", Stacked(grouping), false, null, null, null, null)); break;
 						case "lineChart": FOptions.Add(new TLineChartOptions(0, false, zOrder++, Stacked(grouping), false, null, null, null, null)); break;
 						case "areaChart": FOptions.Add(new TAreaChartOptions(0, false, zOrder++, Stacked(grouping), false, null, null, null, null)); break;
 						case "pieChart": FOptions.Add(new TPieChartOptions(0, true, zOrder++, 0, 0, false, false, null, null, null, null)); break;
@@ -61,8 +62,9 @@ namespace FlexCel.XlsAdapter
 				if (xr.NodeType != XmlNodeType.Element) continue;
 				switch (xr.LocalName)
 				{
-					case "barChart": case "lineChart": case "areaChart": case "pieChart": case "scatterChart": barDir = null; grouping = null; break;
+					case "barChart": case "lineChart": case "areaChart": case "pieChart": case "scatterChart": barDir = null; grouping = null; gap = 150; break;
 					case "barDir": if (s == null) barDir = xr.GetAttribute("val"); break;
+					case "gapWidth": gap = Convert.ToInt32(xr.GetAttribute("val"), CultureInfo.InvariantCulture); break;
 					case "grouping": if (s == null) grouping = xr.GetAttribute("val"); break;
 					case "ser":
 						s = new ChartSeries();
@@ -86,15 +88,15 @@ namespace FlexCel.XlsAdapter
 						double d;
 						if (where != "tx" && where != "cat" && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) values.Add(d); else values.Add(v);
 						break;
-					case "legend": FLegend = new TChartLegend(0, 0, 0, 0, TChartLegendPos.Right, null, null); break;
-					case "legendPos":
+					case "legend": FLegend = new TChartLegend(3450, 1600, 500, 800, TChartLegendPos.Right, null, null); break;
+					case "legendPos": // the automatic places of Excel's legend, in 1/4000 of the chart
 						if (FLegend == null) break;
 						switch (xr.GetAttribute("val"))
 						{
-							case "b": FLegend.Placement = TChartLegendPos.Bottom; break;
-							case "t": FLegend.Placement = TChartLegendPos.Top; break;
-							case "l": FLegend.Placement = TChartLegendPos.Left; break;
-							case "tr": FLegend.Placement = TChartLegendPos.Corner; break;
+							case "b": FLegend = new TChartLegend(1400, 3650, 1200, 300, TChartLegendPos.Bottom, null, null); break;
+							case "t": FLegend = new TChartLegend(1400, 50, 1200, 300, TChartLegendPos.Top, null, null); break;
+							case "l": FLegend = new TChartLegend(50, 1600, 500, 800, TChartLegendPos.Left, null, null); break;
+							case "tr": FLegend = new TChartLegend(3450, 50, 500, 800, TChartLegendPos.Corner, null, null); break;
 						}
 						break;
 				}

@@ -96,6 +96,7 @@ namespace FlexCel.XlsAdapter
 					case "chart":
 						if (shape == null) break;
 						shape.ObjectType = TObjectType.Chart;
+						shape.ShapeType = TShapeType.HostControl; // as the Escher shape of a chart in an xls
 						string chartId = xr.GetAttribute("id", RelNs);
 						if (chartId == null) break;
 						using (Stream data = pr.GetPart(PackageUris.Combine(drawingPart, pr.GetRelationship(drawingPart, chartId).FontName)).GetStream())
