@@ -12,12 +12,10 @@ namespace Veldabex.BizObjects.Configuration
         }
 
         public AdminToolSettings AdminTool => new AdminToolSettings(_settingReader);
-        public ApiSettings Api => new ApiSettings(_settingReader);
         public AuthenticationSettings Authentications => new AuthenticationSettings(_settingReader);
         public FeaturesSettings Features => new FeaturesSettings(_settingReader);
         public GeneralSettings General => new GeneralSettings(_settingReader);
         public JobsSettings Jobs => new JobsSettings(_settingReader);
-        public MailTemplateSettings MailTemplates => new MailTemplateSettings(_settingReader);
         public LearnerDesktopSettings LearnerDesktop => new LearnerDesktopSettings(_settingReader);
         public LearnerProfileSettings LearnerProfile => new LearnerProfileSettings(LearnerProfileSettings.Tabs.All, _settingReader);
     }
