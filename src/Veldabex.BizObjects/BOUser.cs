@@ -114,7 +114,7 @@ namespace Veldabex.BizObjects
             return user == null || (Guid)user["mandator_id"] != mandatorId ? null : FullUserNameCreator.Create(user["Vorname"].ToString(), user["Nachname"].ToString(), user["descUserCn"].ToString());
         }
 
-        private static DataRow FirstRow(string storedProcedure, List<SqlParameter> parameters)
+        internal static DataRow FirstRow(string storedProcedure, List<SqlParameter> parameters)
         {
             DbAccess dbAccess = new DbAccess();
             try

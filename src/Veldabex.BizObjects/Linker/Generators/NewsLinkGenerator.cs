@@ -12,20 +12,22 @@ namespace Veldabex.BizObjects.Linker.Generators
         private readonly Mandator _mandator;
         private readonly Uri _requestUri;
         private readonly string _rootUrl;
+        private readonly string _idParameter;
 
-        public NewsLinkGenerator(LinkSpecification specification, Mandator mandator, int userId, Uri requestUri, string rootUrl)
+        public NewsLinkGenerator(LinkSpecification specification, Mandator mandator, int userId, Uri requestUri, string rootUrl, string idParameter = "news_id")
         {
             _specification = specification;
             _mandator = mandator;
             _requestUri = requestUri;
             _rootUrl = rootUrl;
+            _idParameter = idParameter;
         }
 
         public string GenerateLink()
         {
             string requestDirectory = _requestUri.AbsolutePath.Substring(0, _requestUri.AbsolutePath.LastIndexOf('/') + 1);
             string link = BOLinks.GetLinkBaseUrl(_mandator, requestDirectory, _rootUrl) + "default.aspx";
-            link = LinkBuilder.AddQueryParam(link, "news_id", _specification.LinkedObjectId);
+            link = LinkBuilder.AddQueryParam(link, _idParameter, _specification.LinkedObjectId);
             link = LinkBuilder.AddQueryParam(link, "mandator_id", _mandator.Id);
             return _specification.LinkType == ItemLinkType.Info ? LinkBuilder.AddQueryParam(link, "infoMode", 1) : link;
         }

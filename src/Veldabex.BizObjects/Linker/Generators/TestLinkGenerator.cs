@@ -6,28 +6,11 @@ namespace Veldabex.BizObjects.Linker.Generators
 {
     /// <summary>the link to a test: the start page of the platform (the mandator's link base, see BOLinks) with the test id</summary>
     [ComVisible(true)]
-    public class TestLinkGenerator : ILinkGenerator
+    public class TestLinkGenerator : NewsLinkGenerator
     {
-        private readonly LinkSpecification _specification;
-        private readonly Mandator _mandator;
-        private readonly Uri _requestUri;
-        private readonly string _rootUrl;
-
         public TestLinkGenerator(LinkSpecification specification, Mandator mandator, int userId, Uri requestUri, string rootUrl)
+            : base(specification, mandator, userId, requestUri, rootUrl, "test_id")
         {
-            _specification = specification;
-            _mandator = mandator;
-            _requestUri = requestUri;
-            _rootUrl = rootUrl;
-        }
-
-        public string GenerateLink()
-        {
-            string requestDirectory = _requestUri.AbsolutePath.Substring(0, _requestUri.AbsolutePath.LastIndexOf('/') + 1);
-            string link = BOLinks.GetLinkBaseUrl(_mandator, requestDirectory, _rootUrl) + "default.aspx";
-            link = LinkBuilder.AddQueryParam(link, "test_id", _specification.LinkedObjectId);
-            link = LinkBuilder.AddQueryParam(link, "mandator_id", _mandator.Id);
-            return _specification.LinkType == ItemLinkType.Info ? LinkBuilder.AddQueryParam(link, "infoMode", 1) : link;
         }
     }
 }
