@@ -10,8 +10,6 @@ namespace WELRODOR.Utils
     {
         private readonly Stopwatch _watch = Stopwatch.StartNew();
 
-        public long ElapsedMilliseconds => _watch.ElapsedMilliseconds;
-
         /// <returns>the message with the milliseconds taken</returns>
         public string EndTick(string message)
         {

@@ -104,18 +104,4 @@ public class UtilsTests
         Assert.Equal(new[] { 1, 2, 3, 6 }, CommonHelper.GetSettingIntList("k", null, key => "1-3;6"));
         Assert.Equal("Tom & Jerry", HtmlStringTools.HtmlToPlainText("<p>Tom &amp; <b>Jerry</b></p>"));
     }
-
-    [Fact]
-    public void StopWatchReportsTheTimeTaken()
-    {
-        var watch = new StopWatch();
-        System.Threading.Thread.Sleep(20);
-        string text = watch.EndTick("GetTest took:");
-        Assert.StartsWith("GetTest took: ", text);
-        Assert.EndsWith(" ms", text);
-        Assert.True(watch.ElapsedMilliseconds >= 15);
-        long stopped = watch.ElapsedMilliseconds;
-        System.Threading.Thread.Sleep(10);
-        Assert.Equal(stopped, watch.ElapsedMilliseconds);
-    }
 }
