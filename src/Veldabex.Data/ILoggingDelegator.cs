@@ -6,10 +6,7 @@ namespace Veldabex.Data
     [ComVisible(true)]
     public enum Severity
     {
-        Debug,
         Info,
-        Warn,
-        Error,
         Fatal
     }
 
