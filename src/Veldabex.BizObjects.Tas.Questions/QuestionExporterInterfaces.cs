@@ -15,6 +15,5 @@ namespace Veldabex.BizObjects.Tas.Questions
     /// </summary>
     public interface IQuestionExporterFactory
     {
-        IQuestionExporterExternal GetExporter(Question question);
     }
 }

@@ -5,6 +5,5 @@ namespace Veldabex.Export
   // A file handler whose stream can be uploaded as a temporary file
   public interface IUploadableFileHandler : IFileHandler
   {
-    Guid GetFileID(Guid mandator_id, int user_id);
   }
 }

@@ -1,6 +1,5 @@
 // Stand-in for Microsoft.Owin.Security (not served by NuGet): only the members the authenticators call.
 using System;
-using System.Collections.Generic;
 using System.Security.Claims;
 
 namespace Microsoft.Owin.Security
@@ -38,9 +37,6 @@ namespace Microsoft.Owin.Security
     public class AuthenticationManager : IAuthenticationManager
     {
         public AuthenticationResponseGrant AuthenticationResponseGrant { get; private set; }
-        public IList<string> SignedOutTypes { get; } = new List<string>();
-        public AuthenticationProperties ChallengeProperties { get; private set; }
-        public IList<string> ChallengedTypes { get; } = new List<string>();
 
         public void SignIn(AuthenticationProperties properties, params ClaimsIdentity[] identities)
         {
@@ -49,20 +45,11 @@ namespace Microsoft.Owin.Security
 
         public void SignOut(params string[] authenticationTypes)
         {
-            foreach (string type in authenticationTypes)
-            {
-                SignedOutTypes.Add(type);
-            }
             AuthenticationResponseGrant = null;
         }
 
         public void Challenge(AuthenticationProperties properties, params string[] authenticationTypes)
         {
-            ChallengeProperties = properties;
-            foreach (string type in authenticationTypes)
-            {
-                ChallengedTypes.Add(type);
-            }
         }
     }
 }
