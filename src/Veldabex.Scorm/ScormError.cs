@@ -7,16 +7,8 @@ namespace Veldabex.Scorm
 	/// </summary>
 	public class ScormError : Exception
 	{
-		private int _iCode = 0;
-
 		private ScormError(int iCode, string strMessage) : base(strMessage)
 		{
-			_iCode = iCode;
-		}
-
-		public int Code
-		{
-			get { return _iCode; }
 		}
 
 		internal static ScormError MakeException(int iCode)

@@ -27,11 +27,6 @@ namespace Veldabex.Scorm
 			get { return _oData; }
 		}
 
-		internal ScormVariable Variable
-		{
-			get { return _oVar; }
-		}
-
 		// Nome completo richiesto dallo SCO, con gli eventuali parametri
 		internal string Name
 		{
