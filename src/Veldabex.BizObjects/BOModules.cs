@@ -13,8 +13,6 @@ namespace Veldabex.BizObjects
     [ComVisible(true)]
     public class BOModules
     {
-        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(BOModules));
-
         public static BOModules Instance { get; } = new BOModules();
 
         /// <returns>the module, null when there is none with the id</returns>

@@ -24,8 +24,6 @@ namespace Veldabex.BizObjects
     [ComVisible(true)]
     public class Mandator
     {
-        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(Mandator));
-
         private readonly Dictionary<string, string> _settings;
         private IResourceBundles _resourceBundles;
         private RoleFunctionGrid _roleFunctionGrid;
