@@ -21,7 +21,7 @@ namespace Veldabex.BizObjects
         /// <returns>the education times of the user in the period towards the qualification</returns>
         public static DataTable GetUsersCreditPoints(int userId, DateTime? start, DateTime? end, Guid qualificationId, bool includeExternal, ExportFilterEnum filter)
         {
-            return Select("sp_GetUsersCreditPoints", new List<SqlParameter>
+            return BOTraining.SelectTable("sp_GetUsersCreditPoints", new List<SqlParameter>
             {
                 new SqlParameter("@user_id", userId),
                 new SqlParameter("@startDate", SqlDbType.DateTime) { Value = (object)start ?? DBNull.Value },
@@ -35,22 +35,11 @@ namespace Veldabex.BizObjects
         /// <returns>the exports and acknowledgements of the education time (columns created, acknowledgementDate)</returns>
         public static DataTable GetScoreExportInfo(Guid educationTimeId, Guid qualificationId)
         {
-            return Select("sp_GetScoreExportInfo", new List<SqlParameter>
+            return BOTraining.SelectTable("sp_GetScoreExportInfo", new List<SqlParameter>
             {
                 new SqlParameter("@educationTime_id", educationTimeId),
                 new SqlParameter("@qualification_id", qualificationId)
             });
-        }
-
-        private static DataTable Select(string storedProcedure, List<SqlParameter> parameters)
-        {
-            using (var dbAccess = new DbAccess())
-            {
-                int retCode = dbAccess.GetDataSetRows(out DataSet ds, storedProcedure, parameters);
-                if (retCode != 0)
-                    throw new DatabaseException(storedProcedure, retCode);
-                return ds.Tables[0];
-            }
         }
     }
 }

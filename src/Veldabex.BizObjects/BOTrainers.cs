@@ -15,7 +15,7 @@ namespace Veldabex.BizObjects
         /// <returns>the trainers of the mandator with the name</returns>
         public static DataTable GetTrainerByName(Guid mandatorId, string firstName, string lastName)
         {
-            return Select("sp_GetTrainerByName", new List<SqlParameter>
+            return BOTraining.SelectTable("sp_GetTrainerByName", new List<SqlParameter>
             {
                 new SqlParameter("@mandator_id", mandatorId),
                 new SqlParameter("@firstName", firstName),
@@ -26,21 +26,8 @@ namespace Veldabex.BizObjects
         /// <returns>the trainer (or the user who is the trainer), null if there is none</returns>
         public static DataRow GetTrainerOrUser(Guid trainerId)
         {
-            DataTable trainers = Select("sp_GetTrainerOrUser", new List<SqlParameter> { new SqlParameter("@trainer_id", trainerId) });
+            DataTable trainers = BOTraining.SelectTable("sp_GetTrainerOrUser", new List<SqlParameter> { new SqlParameter("@trainer_id", trainerId) });
             return trainers.Rows.Count > 0 ? trainers.Rows[0] : null;
-        }
-
-        private static DataTable Select(string storedProcedure, List<SqlParameter> parameters)
-        {
-            using (var dbAccess = new DbAccess())
-            {
-                int result = dbAccess.GetDataSetRows(out DataSet ds, storedProcedure, parameters);
-                if (result != 0)
-                {
-                    throw new DatabaseException(storedProcedure, result);
-                }
-                return ds.Tables[0];
-            }
         }
     }
 }

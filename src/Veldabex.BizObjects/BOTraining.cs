@@ -166,7 +166,7 @@ namespace Veldabex.BizObjects
             return id == Guid.Empty ? new SqlParameter(name, SqlDbType.UniqueIdentifier) { Value = DBNull.Value } : new SqlParameter(name, id);
         }
 
-        private static DataTable SelectTable(string storedProcedure, List<SqlParameter> parameters)
+        internal static DataTable SelectTable(string storedProcedure, List<SqlParameter> parameters)
         {
             using (var dbAccess = new DbAccess())
             {
