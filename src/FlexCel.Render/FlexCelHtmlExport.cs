@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -10,7 +12,8 @@ namespace FlexCel.Render
 {
 	/// <summary>
 	/// Exports a sheet of a workbook to an HTML table, with a CSS class for each cell format, merged cells as
-	/// spanning cells, and column widths and row heights as the sheet has them.
+	/// spanning cells, and column widths and row heights as the sheet has them. Export(fileName) writes the pictures,
+	/// shapes and charts of the sheet as PNG files beside the page, each shown at its anchor cell.
 	/// </summary>
 	public class FlexCelHtmlExport
 	{
@@ -50,7 +53,7 @@ namespace FlexCel.Render
 			using (FileStream fs = new FileStream(fileName, allowOverwritingFiles ? FileMode.Create : FileMode.CreateNew))
 			using (StreamWriter html = new StreamWriter(fs, new UTF8Encoding(false)))
 			{
-				Export(html, null);
+				Export(html, null, fileName);
 			}
 			generatedFiles.Add(fileName, FileKind.html);
 		}
@@ -61,7 +64,13 @@ namespace FlexCel.Render
 		/// </summary>
 		public void Export(TextWriter html, TCssInformation css)
 		{
+			Export(html, css, null);
+		}
+
+		private void Export(TextWriter html, TCssInformation css, string htmlFileName)
+		{
 			RenderContext context = new RenderContext(css, null, htmlFont);
+			if (htmlFileName != null) SaveImages(context, htmlFileName);
 			context.MergedRanges = new MergedRangeMap();
 			int rowCount = workbook.RowCount;
 			int colCount = workbook.ColCount;
@@ -122,6 +131,8 @@ namespace FlexCel.Render
 					if (merged.RowCount > 1) td.Append(" rowspan=\"").Append(merged.RowCount.ToString(CultureInfo.InvariantCulture)).Append('"');
 					if (merged.ColCount > 1) td.Append(" colspan=\"").Append(merged.ColCount.ToString(CultureInfo.InvariantCulture)).Append('"');
 					td.Append('>');
+					ImageInfo[,][] images;
+					if (context.Images.TryGetRegion(r, c, merged.RowCount, merged.ColCount, out images)) td.Append(ImagesHtml(images));
 					td.Append(CellHtml(workbook.GetCellValue(r, c), formats[r, c]));
 					td.Append("</td>");
 					html.WriteLine(td.ToString());
@@ -131,6 +142,45 @@ namespace FlexCel.Render
 			html.WriteLine("</table>");
 			html.WriteLine("</body>");
 			html.WriteLine("</html>");
+		}
+
+		/// <summary>
+		/// Renders each object of the sheet to a PNG file named after the HTML file, the sheet and its index, and
+		/// indexes it at its anchor cell.
+		/// </summary>
+		private void SaveImages(RenderContext context, string htmlFileName)
+		{
+			string stem = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(htmlFileName)), Path.GetFileNameWithoutExtension(htmlFileName) + "_" + workbook.SheetName + "_");
+			for (int i = 1; i <= workbook.ObjectCount; i++)
+			{
+				TShapeProperties shape = workbook.GetObjectProperties(i, true);
+				PointF offset; RectangleF clientRect; Size size;
+				using (Image img = workbook.RenderObject(i, 96, shape, SmoothingMode.AntiAlias, InterpolationMode.HighQualityBicubic, true, true, Color.Transparent, out offset, out clientRect, out size))
+				{
+					if (img == null) continue;
+					string file = stem + i.ToString(CultureInfo.InvariantCulture) + ".png";
+					new ImageFileSaver(img, THtmlImageFormat.Png).Save(true, allowOverwritingFiles, file);
+					generatedFiles.Add(file, FileKind.image);
+					context.Images.Add(shape.Anchor.Row1, shape.Anchor.Col1, new ImageInfo(shape.Anchor.Row1, shape.Anchor.Col1, size.Width, size.Height, Path.GetFileName(file),
+						true, 96, size, offset, clientRect, shape.ShapeName, null, 0, THtmlImageFormat.Png, null));
+				}
+			}
+		}
+
+		private static string ImagesHtml(ImageInfo[,][] images)
+		{
+			StringBuilder result = new StringBuilder("<div style=\"position:relative\">");
+			foreach (ImageInfo[] cellImages in images)
+			{
+				if (cellImages == null) continue;
+				foreach (ImageInfo img in cellImages)
+				{
+					result.Append("<img src=\"").Append(Uri.EscapeDataString(img.FileName)).Append("\" alt=\"").Append(WebUtility.HtmlEncode(img.AltText))
+						.Append("\" style=\"position:absolute; left:").Append(Points(img.Offset.X)).Append("; top:").Append(Points(img.Offset.Y))
+						.Append("; width:").Append(Points(img.ClipRect.Width)).Append("; height:").Append(Points(img.ClipRect.Height)).Append("\">");
+				}
+			}
+			return result.Append("</div>").ToString();
 		}
 
 		private static string Points(float value)

@@ -1,3 +1,5 @@
+using System;
+using System.Drawing;
 using System.IO;
 using System.Text.RegularExpressions;
 using FlexCel.Core;
@@ -66,5 +68,25 @@ public class HtmlExportTests
         Assert.Contains("<link rel=\"stylesheet\" type=\"text/css\" href=\"book.css\">", html.ToString());
         Assert.DoesNotContain("<style", html.ToString());
         Assert.Contains(".flx0 {", css.ToString());
+    }
+
+    [Fact]
+    public void APictureIsWrittenBesideTheHtmlAndShownAtItsAnchorCell()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            var export = new FlexCelHtmlExport(RenderShapeTests.WorkbookWithARedPicture(), false);
+            export.Export(Path.Combine(dir, "book.html"));
+            string s = File.ReadAllText(Path.Combine(dir, "book.html"));
+
+            string src = Regex.Match(s, @"<tr [^>]*>\s*<td[^>]*>&nbsp;</td>\s*<td[^>]*><div style=""position:relative""><img src=""([^""]+)""").Groups[1].Value;
+            Assert.Equal(3, Regex.Matches(s.Substring(0, s.IndexOf("<img ")), "<tr ").Count); // in B3
+            Assert.Equal(new[] { Path.Combine(dir, src) }, export.GeneratedFiles.GetImageFiles());
+            using (var img = new Bitmap(Path.Combine(dir, src)))
+                Assert.Equal(Color.Red.ToArgb(), img.GetPixel(img.Width / 2, img.Height / 2).ToArgb());
+        }
+        finally { Directory.Delete(dir, true); }
     }
 }

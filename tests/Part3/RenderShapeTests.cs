@@ -43,6 +43,20 @@ public class RenderShapeTests
     [Fact]
     public void APictureOfAnXlsxSheetRendersToAnImageAndOnThePdfPage()
     {
+        XlsFile read = WorkbookWithARedPicture();
+
+        PointF offset; RectangleF clientRect; Size size;
+        using (var img = (Bitmap)read.RenderObject(1, 96, read.GetObjectProperties(1, true), SmoothingMode.None, InterpolationMode.NearestNeighbor, false, true, Color.Blue, out offset, out clientRect, out size))
+            Assert.Equal(Color.Red.ToArgb(), img.GetPixel(img.Width / 2, img.Height / 2).ToArgb());
+
+        var pdf = new MemoryStream();
+        using (var export = new FlexCelPdfExport(read, true)) export.Export(pdf);
+        Assert.Contains("/Image", Encoding.ASCII.GetString(pdf.ToArray())); // the picture is on the page
+    }
+
+    // An xlsx with a red 8x8 PNG anchored over B3:C8, read back.
+    internal static XlsFile WorkbookWithARedPicture()
+    {
         var xls = new XlsFile(true);
         xls.NewFile(1);
         xls.SetCellValue(10, 5, "Logo above");
@@ -70,14 +84,7 @@ public class RenderShapeTests
         ms.Position = 0;
         var read = new XlsFile(true);
         read.Open(ms);
-
-        PointF offset; RectangleF clientRect; Size size;
-        using (var img = (Bitmap)read.RenderObject(1, 96, read.GetObjectProperties(1, true), SmoothingMode.None, InterpolationMode.NearestNeighbor, false, true, Color.Blue, out offset, out clientRect, out size))
-            Assert.Equal(Color.Red.ToArgb(), img.GetPixel(img.Width / 2, img.Height / 2).ToArgb());
-
-        var pdf = new MemoryStream();
-        using (var export = new FlexCelPdfExport(read, true)) export.Export(pdf);
-        Assert.Contains("/Image", Encoding.ASCII.GetString(pdf.ToArray())); // the picture is on the page
+        return read;
     }
 
     private static void Write(ZipArchive zip, string name, string text)
