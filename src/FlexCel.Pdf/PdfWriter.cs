@@ -43,14 +43,8 @@ namespace FlexCel.Pdf
 
 		/// <summary>Deflate the page contents and the embedded fonts.</summary>
 		public bool Compress { get { return compress; } set { compress = value; } }
-		/// <summary>Which fonts are embedded.</summary>
-		public TFontEmbed FontEmbedding { get { return fontEmbed; } set { fontEmbed = value; } }
 		/// <summary>Whether embedded fonts carry only the used characters.</summary>
 		public TFontSubset FontSubset { get { return fontSubset; } set { fontSubset = value; } }
-		/// <summary>Which fonts are replaced by the standard PDF fonts.</summary>
-		public TFontMapping FontMapping { get { return fontMapping; } set { fontMapping = value; } }
-		/// <summary>Fonts, separated by ";", for the characters the font of a text doesn't have.</summary>
-		public string FallbackFonts { get { return fallbackFonts; } set { fallbackFonts = value; } }
 		/// <summary>Title, author and the other document properties.</summary>
 		public TPdfProperties Properties { get { return properties; } set { properties = value; } }
 

@@ -48,8 +48,6 @@ namespace FlexCel.Pdf
 		private readonly int bitDepth;
 		private readonly int colorType;
 		private readonly int compressionMethod;
-		private readonly int filterMethod;
-		private readonly int interlaceMethod;
 
 		internal TPngInformation(PngDecodeState info)
 		{
@@ -58,8 +56,6 @@ namespace FlexCel.Pdf
 			bitDepth = info.bit_depth;
 			colorType = info.colorType;
 			compressionMethod = info.compression;
-			filterMethod = info.filter;
-			interlaceMethod = info.interlace;
 		}
 
 		/// <summary>Width of the image in pixels.</summary>
@@ -72,9 +68,5 @@ namespace FlexCel.Pdf
 		public int ColorType { get { return colorType; } }
 		/// <summary>Compression method.</summary>
 		public int CompressionMethod { get { return compressionMethod; } }
-		/// <summary>Filter method.</summary>
-		public int FilterMethod { get { return filterMethod; } }
-		/// <summary>Interlace method.</summary>
-		public int InterlaceMethod { get { return interlaceMethod; } }
 	}
 }

@@ -96,8 +96,6 @@ namespace FlexCel.Report
 			tableData = aTableData;
 		}
 
-		public VirtualDataTable TableData { get { return tableData; } }
-
 		public abstract int RowCount { get; }
 
 		public abstract object GetValue(int row, int column);

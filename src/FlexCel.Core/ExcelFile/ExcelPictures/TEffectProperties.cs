@@ -14,9 +14,6 @@ namespace FlexCel.Core
 			fEffectXml = aEffectXml;
 		}
 
-		/// <summary>The a:effectLst or a:effectDag element.</summary>
-		public string EffectXml { get { return fEffectXml; } }
-
 		public TEffectProperties Clone()
 		{
 			return new TEffectProperties(fEffectXml);
