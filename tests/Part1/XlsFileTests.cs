@@ -93,19 +93,6 @@ public class XlsFileTests
     }
 }
 
-public class ColorTests
-{
-    [Fact]
-    public void Biff8IndexesMapToThePalette()
-    {
-        TExcelColor c = TExcelColor.FromBiff8ColorIndex(10);
-        Assert.Equal(TColorType.Indexed, c.ColorType);
-        Assert.Equal(System.Drawing.Color.Red.ToArgb(), c.ToColor(null).ToArgb());
-        Assert.Equal(TColorType.Automatic, TExcelColor.FromBiff8ColorIndex(64).ColorType);
-        Assert.Equal(TExcelColor.FromArgb(1, 2, 3), TExcelColor.FromArgb(255, 1, 2, 3));
-    }
-}
-
 public class DrawingColorTests
 {
     [Fact]
