@@ -37,7 +37,7 @@ namespace App.Spreadsheets
 			return Result;
 		}
 
-		private static RectangleF DrawPolygon(GraphicsContext g, ExcelFile xls, TShapeProperties shape, RectangleF r, RenderState shadow, float scale, params float[] unit)
+		internal static RectangleF DrawPolygon(GraphicsContext g, ExcelFile xls, TShapeProperties shape, RectangleF r, RenderState shadow, float scale, params float[] unit)
 		{
 			if (shadow.Mode == RenderPhase.Hidden) return r;
 			using (Pen pen = CreateLinePen(shape, xls, shadow, false))

@@ -117,6 +117,9 @@ namespace FlexCel.XlsAdapter
 							FImages[shape] = new object[] { ms.ToArray(), Path.GetExtension(media).ToLowerInvariant() };
 						}
 						break;
+					case "custGeom":
+						if (shape != null && !xr.IsEmptyElement) shape.SetExtensionData(CustomGeometryReader.Read(xr));
+						break;
 					case "cNvPr":
 						if (shape == null || shape.ShapeName != null) break;
 						shape.ShapeName = xr.GetAttribute("name");

@@ -303,6 +303,7 @@ namespace Support
 	internal class CubicBezierCommand : PathCommand
 	{
 		internal Guide Control1X, Control1Y, Control2X, Control2Y;
+		internal PathPoint EndPoint;
 
 		internal CubicBezierCommand()
 		{
@@ -334,6 +335,7 @@ namespace Support
 			if (this.Control1Y != null)result.Control1Y = Control1Y.Clone(cloneOf);
 			if (this.Control2X != null)result.Control2X = Control2X.Clone(cloneOf);
 			if (this.Control2Y != null)result.Control2Y = Control2Y.Clone(cloneOf);
+			result.EndPoint = EndPoint.Clone(cloneOf);
 
 			return result;
 		}
