@@ -182,7 +182,7 @@ namespace App.Spreadsheets
 			}
 		}
 
-		/// <summary>The chart area: its background and frame, white with a black border as Excel's default chart area; then the legend and the series of the bar groups.</summary>
+		/// <summary>The chart area: its background and frame, white with a black border as Excel's default chart area; then the legend, the series of the bar groups and their data labels.</summary>
 		internal static void DrawChart(ExcelChart chart, GraphicsContext g, ExcelFile xls, Support.FontCache fonts, TShapeProperties shape, RectangleF r, RenderState shadow, TClippingStyle clippingStyle, float hmul)
 		{
 			if (shadow.Mode == RenderPhase.Hidden) return;
@@ -199,15 +199,39 @@ namespace App.Spreadsheets
 			RectangleF plot = RectangleF.Inflate(r, -r.Width / 10f, -r.Height / 10f);
 			if (l != null && l.Placement == TChartLegendPos.Right) plot.Width -= r.Width * l.Width / 4000f;
 			if (l != null && l.Placement == TChartLegendPos.Bottom) plot.Height -= r.Height * l.Height / 4000f;
+			LabelMap labels = new LabelMap(new TDataLabel[0], options);
 			for (int k = 0; k < options.Length; k++)
 			{
 				TBarChartOptions bar = options[k] as TBarChartOptions;
-				if (bar != null) DrawBars(xls, g, plot, bar, series, k);
+				if (bar != null) DrawBars(xls, g, plot, bar, series, k, labels);
 			}
+			new DataLabelRenderer(xls, g, chart, plot, r, fonts, hmul, options, series, new MirrorGraphics(g, plot, r)).DrawLabels(new TDataLabel[0], labels, null, null);
+		}
+
+		/// <summary>Places the label of a point of a series, from the series' (or its group's) label, at anchor: centered above a column, right of a bar.</summary>
+		private static void PlaceLabel(LabelMap labels, ChartSeries series, int pointIndex, RectangleF plot, RectangleF box, bool horizontal)
+		{
+			LabelCollection points = labels.GetLabelSeries(series.SeriesIndex, series.ChartOptionsIndex);
+			if (points == null || points[pointIndex] != null || points[-1] == null) return;
+			LabelPlacement placement = (LabelPlacement)points[-1].Clone();
+			placement.DataLabel.DataPointIndex = pointIndex;
+			if (horizontal)
+			{
+				placement.Position = new RectangleF(box.Right, (box.Top + box.Bottom) / 2f, DataLabelRenderer.GetMaxLabelWidth(plot), 0);
+				placement.VerticalAnchor = LabelVerticalAnchor.DA_MIDDLE;
+			}
+			else
+			{
+				placement.Position = new RectangleF((box.Left + box.Right) / 2f, box.Top, 0, 0);
+				placement.HorizontalAnchor = LabelHorizontalAnchor.DA_CENTER;
+				placement.VerticalAnchor = LabelVerticalAnchor.DA_BOTTOM;
+			}
+			placement.AnchorPoint = new TPointF(placement.Position.X, placement.Position.Y);
+			points.Add(pointIndex, placement);
 		}
 
 		/// <summary>The series of a bar group as columns (bars when horizontal) from 0 to their values, side by side or stacked.</summary>
-		private static void DrawBars(ExcelFile xls, GraphicsContext g, RectangleF plot, TBarChartOptions bar, ChartSeries[] series, int optionsIndex)
+		private static void DrawBars(ExcelFile xls, GraphicsContext g, RectangleF plot, TBarChartOptions bar, ChartSeries[] series, int optionsIndex, LabelMap labels)
 		{
 			ChartSeries[] group = Array.FindAll(series, s => s.ChartOptionsIndex == optionsIndex && s.DataValues != null);
 			if (group.Length == 0) return;
@@ -239,6 +263,7 @@ namespace App.Spreadsheets
 					using (Pen pen = myx(xls, bar, bar.SeriesOptions, group[i].Options[-1], group[i].Options[j], group[i].SeriesNumber, true))
 					using (Brush brush = myt(xls, box, bar, bar.SeriesOptions, group[i].Options[-1], group[i].Options[j], group[i].SeriesNumber))
 						g.DrawAndFillRectangle(pen, brush, box.X, box.Y, box.Width, box.Height);
+					PlaceLabel(labels, group[i], j, plot, box, bar.Horizontal);
 				}
 		}
 	}

@@ -37,10 +37,13 @@ namespace FlexCel.XlsAdapter
 			int gap = 150;
 			List<object> values = null;
 			int zOrder = 0;
+			TDataLabel label = null;
+			bool inLabels = false;
 			while (xr.Read())
 			{
 				if (xr.NodeType == XmlNodeType.EndElement)
 				{
+					int groups = FOptions.Count;
 					switch (xr.LocalName)
 					{
 						case "barChart": FOptions.Add(new TBarChartOptions(0, false, zOrder++, 0, gap, barDir == "bar", Stacked(grouping), false, null, null, null, null)); break;
@@ -49,6 +52,7 @@ namespace FlexCel.XlsAdapter
 						case "pieChart": FOptions.Add(new TPieChartOptions(0, true, zOrder++, 0, 0, false, false, null, null, null, null)); break;
 						case "scatterChart": FOptions.Add(new TScatterChartOptions(0, false, zOrder++, null, null, 100, TBubbleSizeType.BubbleArea, false, false, false, null)); break;
 						case "ser": s = null; break;
+						case "dLbls": inLabels = false; break;
 						case "tx": case "cat": case "val": case "xVal": case "yVal":
 							if (s == null || values == null) break;
 							if (xr.LocalName == "tx") s.TitleValue = values.Count > 0 ? values[0] : null;
@@ -57,12 +61,31 @@ namespace FlexCel.XlsAdapter
 							where = null; values = null;
 							break;
 					}
+					if (FOptions.Count > groups) { FOptions[groups].DefaultLabel = label; label = null; }
 					continue;
 				}
 				if (xr.NodeType != XmlNodeType.Element) continue;
 				switch (xr.LocalName)
 				{
-					case "barChart": case "lineChart": case "areaChart": case "pieChart": case "scatterChart": barDir = null; grouping = null; gap = 150; break;
+					case "barChart": case "lineChart": case "areaChart": case "pieChart": case "scatterChart": barDir = null; grouping = null; gap = 150; label = null; break;
+					case "dLbls": // the data labels of the whole group (those of a series are not read)
+						if (s != null || xr.IsEmptyElement) break;
+						label = new TDataLabel();
+						label.LinkedTo = TLinkOption.DataLabel;
+						label.LabelOptions = new TDataLabelOptions();
+						label.LabelOptions.DataType = TLabelDataValue.SeriesInfo;
+						inLabels = true;
+						break;
+					case "showVal": case "showCatName": case "showSerName": case "showPercent": case "delete":
+						if (!inLabels) break;
+						bool on = xr.GetAttribute("val") != "0" && xr.GetAttribute("val") != "false";
+						if (xr.LocalName == "showVal") label.LabelOptions.ShowValues = on;
+						else if (xr.LocalName == "showCatName") label.LabelOptions.ShowCategories = on;
+						else if (xr.LocalName == "showSerName") label.LabelOptions.ShowSeriesName = on;
+						else if (xr.LocalName == "showPercent") label.LabelOptions.ShowPercents = on;
+						else label.LabelOptions.Deleted = on;
+						break;
+					case "numFmt": if (inLabels) label.NumberFormat = xr.GetAttribute("formatCode"); break;
 					case "barDir": if (s == null) barDir = xr.GetAttribute("val"); break;
 					case "gapWidth": gap = Convert.ToInt32(xr.GetAttribute("val"), CultureInfo.InvariantCulture); break;
 					case "grouping": if (s == null) grouping = xr.GetAttribute("val"); break;
