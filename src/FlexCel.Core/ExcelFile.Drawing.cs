@@ -41,6 +41,12 @@ namespace FlexCel.Core
 		/// <summary>Data of the picture of an object, null when it has none.</summary>
 		public abstract byte[] GetImage(int objectIndex, string objectPath);
 
+		/// <summary>Replaces the data of the picture at objectIndex of the active sheet.</summary>
+		public abstract void SetImage(int objectIndex, byte[] data);
+
+		/// <summary>Removes the object at objectIndex from the active sheet.</summary>
+		public abstract void DeleteObject(int objectIndex);
+
 		public abstract ExcelChart GetChart(int objectIndex, string objectPath);
 
 		/// <summary>State of a checkbox: the value of its linked cell, or its own when it has no link.</summary>

@@ -264,19 +264,38 @@ namespace FlexCel.Report
 					if (!(value is string) && !(value is TRichString)) continue;
 					if (value.ToString().IndexOf(ReportTag.StrOpen, StringComparison.Ordinal) < 0) continue;
 
-					using (TOneCellValue cellValue = ReportTagParser.GetCellValue(value, workbook, new ReportContext(new TextDictionary(), null), -1, section, this))
-					{
-						EvaluationContext result = new EvaluationContext(workbook);
-						result.Context = new CellContext();
-						result.DeleteRanges = st.Deletes;
-						result.IncludeRegions = st.Includes;
-						result.AutofitSettings = st.Autofit;
-						cellValue.Evaluate(row - 1, col - 1, 0, 0, result);
-						FormatEntry format = result.CellFormat ?? result.ImageCaptionCachedValue ?? result.ImageStartCachedValue;
-						if (format != null && format.Enabled) xf = format.FormatIndex;
-						workbook.SetCellValue(workbook.ActiveSheet, row, col, result.Value, xf);
-					}
+					EvaluationContext result = Evaluate(workbook, section, value, row, col, st);
+					FormatEntry format = result.CellFormat ?? result.ImageCaptionCachedValue ?? result.ImageStartCachedValue;
+					if (format != null && format.Enabled) xf = format.FormatIndex;
+					workbook.SetCellValue(workbook.ActiveSheet, row, col, result.Value, xf);
 				}
+			}
+
+			// A picture whose name is a tag gets the image its value holds, evaluated at its top left cell.
+			for (int i = workbook.ObjectCount; i >= 1; i--)
+			{
+				TShapeProperties shape = workbook.GetObjectProperties(i, false);
+				if (shape.Anchor == null || shape.ShapeName == null || shape.Anchor.Row1 < top || shape.Anchor.Row1 > bottom) continue;
+				if (filled.Exists(f => f.Top <= shape.Anchor.Row1 && shape.Anchor.Row1 <= f.Bottom)) continue;
+				if (shape.ShapeName.IndexOf(ReportTag.StrOpen, StringComparison.Ordinal) < 0) continue;
+				EvaluationContext result = Evaluate(workbook, section, shape.ShapeName, shape.Anchor.Row1, shape.Anchor.Col1, st);
+				byte[] data = result.Value as byte[];
+				if (result.DeleteImage || data == null || data.Length == 0) workbook.DeleteObject(i);
+				else workbook.SetImage(i, data);
+			}
+		}
+
+		private EvaluationContext Evaluate(ExcelFile workbook, ReportSection section, object value, int row, int col, SheetState st)
+		{
+			using (TOneCellValue cellValue = ReportTagParser.GetCellValue(value, workbook, new ReportContext(new TextDictionary(), null), -1, section, this))
+			{
+				EvaluationContext result = new EvaluationContext(workbook);
+				result.Context = new CellContext();
+				result.DeleteRanges = st.Deletes;
+				result.IncludeRegions = st.Includes;
+				result.AutofitSettings = st.Autofit;
+				cellValue.Evaluate(row - 1, col - 1, 0, 0, result);
+				return result;
 			}
 		}
 	}

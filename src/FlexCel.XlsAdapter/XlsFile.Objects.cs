@@ -37,6 +37,57 @@ namespace FlexCel.XlsAdapter
 			return FImages.TryGetValue(GetObjectProperties(objectIndex, false), out image) ? (byte[])image[0] : null;
 		}
 
+		public override void SetImage(int objectIndex, byte[] data)
+		{
+			TShapeProperties o = GetObjectProperties(objectIndex, false);
+			object[] image;
+			string ext = data.Length > 3 && data[0] == 0x89 && data[1] == 'P' ? ".png" : data.Length > 2 && data[0] == 0xFF && data[1] == 0xD8 ? ".jpg" : FImages.TryGetValue(o, out image) ? (string)image[1] : ".png";
+			FImages[o] = new object[] { data, ext };
+		}
+
+		public override void DeleteObject(int objectIndex)
+		{
+			GetObjectProperties(objectIndex, false);
+			RemoveObject(Active, objectIndex - 1);
+		}
+
+		/// <summary>Moves the objects anchored from row on or below by rowShift rows; when rowShift is below 0, removes those in the rows it takes away.</summary>
+		private void ShiftObjects(TSheet sheet, int row, int rowShift)
+		{
+			for (int i = sheet.Objects.Count - 1; i >= 0; i--)
+			{
+				TClientAnchor a = sheet.Objects[i].Anchor;
+				if (a == null || a.Row1 < row) continue;
+				if (rowShift < 0 && a.Row1 < row - rowShift) { RemoveObject(sheet, i); continue; }
+				a.Row2 += rowShift;
+				a.Row1 += rowShift;
+			}
+		}
+
+		private void RemoveObject(TSheet sheet, int i)
+		{
+			TShapeProperties o = sheet.Objects[i];
+			sheet.Objects.RemoveAt(i);
+			FImages.Remove(o);
+			FCharts.Remove(o);
+			FControls.Remove(o);
+		}
+
+		/// <summary>Copies the objects anchored inside rows [top, bottom] count times, each copy right below the one before, from destRow on.</summary>
+		private void CopyObjects(TSheet sheet, int top, int bottom, int destRow, int count)
+		{
+			List<TShapeProperties> source = sheet.Objects.FindAll(o => o.Anchor != null && o.Anchor.Row1 >= top && o.Anchor.Row2 <= bottom);
+			for (int k = 0; k < count; k++)
+				foreach (TShapeProperties o in source)
+				{
+					TShapeProperties c = CopyObject(o);
+					int offset = destRow + k * (bottom - top + 1) - top;
+					c.Anchor.Row2 += offset;
+					c.Anchor.Row1 += offset;
+					sheet.Objects.Add(c);
+				}
+		}
+
 		/// <summary>A copy of the object for a copied sheet, with its control data.</summary>
 		private TShapeProperties CopyObject(TShapeProperties o)
 		{

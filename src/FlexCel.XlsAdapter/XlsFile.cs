@@ -443,6 +443,7 @@ namespace FlexCel.XlsAdapter
 			{
 				int rows = sourceRange.RowCount * destCount;
 				Shift(sheet, (r, c) => r >= destRow && c >= sourceRange.Left && c <= sourceRange.Right, rows, 0);
+				ShiftObjects(sheet, destRow, rows);
 			}
 			else if (insertMode == TFlxInsertMode.ShiftRangeRight)
 			{
@@ -450,6 +451,11 @@ namespace FlexCel.XlsAdapter
 				Shift(sheet, (r, c) => c >= destCol && r >= sourceRange.Top && r <= sourceRange.Bottom, 0, cols);
 			}
 			if (copyMode == TRangeCopyMode.None) return;
+			if (insertMode == TFlxInsertMode.ShiftRangeDown && copyMode == TRangeCopyMode.All)
+			{
+				int top = sourceRange.Top >= destRow ? sourceRange.Top + sourceRange.RowCount * destCount : sourceRange.Top;
+				CopyObjects(sheet, top, top + sourceRange.RowCount - 1, destRow, destCount);
+			}
 			for (int k = 0; k < destCount; k++)
 			{
 				int dr = insertMode == TFlxInsertMode.ShiftRangeRight ? destRow : destRow + k * sourceRange.RowCount;
@@ -480,7 +486,10 @@ namespace FlexCel.XlsAdapter
 				foreach (int c in cols) r.Value.Remove(c);
 			}
 			if (insertMode == TFlxInsertMode.ShiftRangeDown)
+			{
 				Shift(sheet, (r, c) => r > cellRange.Bottom && cellRange.HasCol(c), -cellRange.RowCount, 0);
+				ShiftObjects(sheet, cellRange.Top, -cellRange.RowCount);
+			}
 			else if (insertMode == TFlxInsertMode.ShiftRangeRight)
 				Shift(sheet, (r, c) => c > cellRange.Right && cellRange.HasRow(r), 0, -cellRange.ColCount);
 		}

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Program.Tests.Part3;
 
+[Collection("System.Drawing")]
 public class ReportTests
 {
     private static FlexCelReport NewReport()
@@ -142,5 +143,33 @@ public class ReportTests
         report.Run(xls);
 
         Assert.Equal(new object[] { "Hello inc", "second", "below" }, new[] { 1, 2, 3 }.Select(r => xls.GetCellValue(r, 1)).ToArray());
+    }
+
+    [Fact]
+    public void APictureNamedByATagGetsTheImageOfEachRecordAndIsCopiedWithTheBand()
+    {
+        var xls = RenderShapeTests.WorkbookWithARedPicture(); // picture "Logo" over B3:D9
+        xls.GetObjectProperties(1, false).ShapeName = "<#Items.Img>";
+        xls.SetCellValue(3, 1, "<#Items.Name>");
+        xls.SetNamedRange(new TXlsNamedRange("__Items__", 0, 1, 3, 1, 9, 4, 0));
+        var items = new DataTable("Items");
+        items.Columns.Add("Name", typeof(string));
+        items.Columns.Add("Img", typeof(byte[]));
+        items.Rows.Add("a", new byte[] { 0x89, (byte)'P', 1 });
+        items.Rows.Add("b", null);
+        items.Rows.Add("c", new byte[] { 0x89, (byte)'P', 3 });
+        var report = new FlexCelReport();
+        report.AddTable("Items", items);
+        report.Run(xls);
+
+        var ms = new System.IO.MemoryStream();
+        xls.Save(ms, TFileFormats.Xlsx);
+        ms.Position = 0;
+        var read = new XlsFile(true);
+        read.Open(ms);
+        var pictures = Enumerable.Range(1, read.ObjectCount).OrderBy(i => read.GetObjectProperties(i, false).Anchor.Row1).ToArray();
+        Assert.Equal(new[] { 3, 17 }, pictures.Select(i => read.GetObjectProperties(i, false).Anchor.Row1));
+        Assert.Equal(new byte[] { 1, 3 }, pictures.Select(i => read.GetImage(i, null)[2]));
+        Assert.Equal("Logo above", read.GetCellValue(24, 5));
     }
 }
