@@ -1,0 +1,10 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// The formula mode of the workbook's options record.
+	/// </summary>
+	internal enum ValidationKind
+	{
+		StandardFormulas = 0
+	}
+}
