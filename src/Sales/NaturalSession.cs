@@ -8,7 +8,7 @@ namespace XlsRecords
     {
         [global::System.Runtime.CompilerServices.SpecialName]
         internal abstract long CacheId();
-        private arh[] attributes;
+        private XmlAttributeData[] attributes;
         protected List<TItem> items;
 
         protected PivotCacheCollection()
@@ -18,14 +18,14 @@ namespace XlsRecords
 
         protected void CaptureAttributes(WorkbookReader reader, bool markInvalid)
         {
-            List<arh> list = new List<arh>();
+            List<XmlAttributeData> list = new List<XmlAttributeData>();
             if (markInvalid)
             {
-                list.Add(new arh("", "invalid", "true", ""));
+                list.Add(new XmlAttributeData("", "invalid", "true", ""));
             }
-            foreach (arh attribute in reader.jen())
+            foreach (XmlAttributeData attribute in reader.jen())
             {
-                if (!(attribute.nlf == "id" || attribute.nlf == "invalid" || attribute.nlf == "refreshOnLoad" || attribute.nlf == "upgradeOnRefresh"))
+                if (!(attribute.Name == "id" || attribute.Name == "invalid" || attribute.Name == "refreshOnLoad" || attribute.Name == "upgradeOnRefresh"))
                 {
                     list.Add(attribute);
                 }
@@ -40,17 +40,17 @@ namespace XlsRecords
                 return;
             }
             writer.jge(elementName, true);
-            foreach (arh attribute in this.attributes)
+            foreach (XmlAttributeData attribute in this.attributes)
             {
-                if (!(attribute.nle == "http://www.w3.org/2000/xmlns/"))
+                if (!(attribute.NamespaceUri == "http://www.w3.org/2000/xmlns/"))
                 {
-                    if (attribute.nlf == "cacheId")
+                    if (attribute.Name == "cacheId")
                     {
                         writer.jgn("cacheId", this.CacheId());
                     }
                     else
                     {
-                        writer.jgo(attribute.nlh, attribute.nle, attribute.nlf, attribute.nlg);
+                        writer.jgo(attribute.Prefix, attribute.NamespaceUri, attribute.Name, attribute.Value);
                     }
                 }
             }

@@ -9,5 +9,13 @@ namespace XlsRecords
 		internal string NamespaceUri;
 		internal string Prefix;
 		internal string Value;
+
+		internal XmlAttributeData(string namespaceUri, string name, string value, string prefix)
+		{
+			NamespaceUri = namespaceUri;
+			Name = name;
+			Value = value;
+			Prefix = prefix;
+		}
 	}
 }
