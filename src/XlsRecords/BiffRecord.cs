@@ -1,4 +1,5 @@
 using System;
+using FlexCel.Core;
 
 namespace XlsRecords
 {
@@ -10,6 +11,37 @@ namespace XlsRecords
 		/// <summary>Hangs a CONTINUE record on this one.</summary>
 		internal virtual void SetContinuation(RawRecord aContinuation)
 		{
+		}
+
+		/// <summary>A record that keeps only its values has no id nor data of its own to write.</summary>
+		internal virtual int GetRecordId()
+		{
+			FlxMessages.ThrowException(FlxErr.ErrInternal);
+			return -1;
+		}
+
+		/// <summary>Size of the record's data, without the header.</summary>
+		internal virtual int GetDataSize()
+		{
+			FlxMessages.ThrowException(FlxErr.ErrInternal);
+			return -1;
+		}
+
+		/// <summary>Size of the record as written: header (id and length) and data.</summary>
+		internal virtual int GetRecordSize()
+		{
+			return GetDataSize() + 4;
+		}
+
+		internal virtual int GetTotalSize()
+		{
+			return GetRecordSize();
+		}
+
+		/// <summary>The cell format of the record, or -1 for a record that has none.</summary>
+		internal virtual int GetXfIndex()
+		{
+			return -1;
 		}
 	}
 
@@ -46,6 +78,22 @@ namespace XlsRecords
 		internal override void SetContinuation(RawRecord aContinuation)
 		{
 			ene = aContinuation;
+		}
+
+		internal override int GetRecordId()
+		{
+			return Id;
+		}
+
+		internal override int GetDataSize()
+		{
+			return enl();
+		}
+
+		/// <summary>Header and data of this record and of the CONTINUE records after it.</summary>
+		internal override int GetRecordSize()
+		{
+			return base.GetRecordSize() + (ene == null ? 0 : ene.GetRecordSize());
 		}
 
 		internal int GetWord(int pos)
