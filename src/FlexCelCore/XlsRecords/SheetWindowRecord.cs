@@ -240,7 +240,7 @@ namespace XlsRecords
 				writer.WriteUInt16(0);
 			}
 		}
-		internal override int GetSize()
+		internal override int GetRecordSize()
 		{
 			return this.GetDataSize() + 4;
 		}

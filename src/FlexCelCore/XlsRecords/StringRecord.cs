@@ -20,7 +20,7 @@ namespace XlsRecords
 		{
 			return null;
 		}
-		internal override int GetSize()
+		internal override int GetRecordSize()
 		{
 			return 0;
 		}

@@ -224,7 +224,7 @@ namespace XlsRecords {
             if (skipSelection) {
                 selectionSize = 0;
             }
-            return SheetOptions.GetSize() + selectionSize + (Comments != null ? Comments.GetRecordSize() : 0) + (int)Protection.CountAllCells(this);
+            return SheetOptions.GetRecordSize() + selectionSize + (Comments != null ? Comments.GetRecordSize() : 0) + (int)Protection.CountAllCells(this);
         }
 
         internal void EnsureSheetOptions(FlexCel.Core.TSheetType sheetType) {

@@ -205,7 +205,7 @@ namespace XlsRecords
 
 		#region Record Properties
 
-		internal override int GetRecordType()
+		internal override int GetRecordId()
 		{
 			return 0x0896;
 		}
