@@ -33,4 +33,7 @@ internal class CellReference
 	internal string SheetName { get { return WorkbookName; } }
 	internal int SheetIndex { get { return Sheet; } }
 	internal int Column { get { return Col; } }
+	internal int Sheet1 { get { return Sheet; } }
+	internal int Row1 { get { return Row; } }
+	internal int Col1 { get { return Col; } }
 }

@@ -38,6 +38,34 @@ internal static class RuntimeCompat
 		return decimal.FromOACurrency(value);
 	}
 
+	/// <summary>Reads an integer written without culture. False when the text isn't one.</summary>
+	internal static bool TryParseInt(string text, out int result)
+	{
+		return Int32.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out result);
+	}
+
+	internal static bool TryParseLong(string text, out long result)
+	{
+		return Int64.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out result);
+	}
+
+	/// <summary>Reads an integer written in hexadecimal without culture.</summary>
+	internal static int ParseHexInt(string text)
+	{
+		return Int32.Parse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+	}
+
+	/// <summary>A buffer of the size given with the MD5 hash of data written at offset.</summary>
+	internal static byte[] ComputeHashAt(byte[] data, int size, int offset)
+	{
+		byte[] result = new byte[size];
+		using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+		{
+			md5.ComputeHash(data).CopyTo(result, offset);
+		}
+		return result;
+	}
+
 	/// <summary>The line end of text files written here.</summary>
 	internal static string GetNewLine()
 	{

@@ -335,6 +335,7 @@ namespace XlsRecords
 		internal int AdaptedColWidth;
 		internal bool AdaptiveWidth;
 		internal bool UseFullWidth;
+		internal WorkbookModel Workbook;
 
 		internal ColumnFormatCollection(WorkbookModel aWorkbook, bool adaptiveWidth)
 		{
@@ -496,7 +497,7 @@ namespace XlsRecords
 			writer.WriteUInt16((ushort)firstCol);
 			writer.WriteUInt16((ushort)lastCol);
 			writer.WriteUInt16((ushort)this[firstCol].get_Width());
-			writer.WriteUInt16(context.GetXfIndex(this[firstCol].XfIndex));
+			writer.WriteUInt16(context.GetBiffXfIndex(this[firstCol].XfIndex));
 			writer.WriteUInt16((ushort)this[firstCol].Options);
 			writer.WriteUInt16(0);
 		}
@@ -829,7 +830,7 @@ namespace XlsRecords
 		private void ShiftIndexes(SheetNameList Globals, int sheetIndex, int delta)
 		{
 			if (Globals == null) return;
-			for (int i = sheetIndex; i < Globals.get_Count(); i++)
+			for (int i = sheetIndex; i < Globals.Count; i++)
 			{
 				var sn = Globals[i].SheetName;
 				SheetIndexMap[sn] += delta;
@@ -921,6 +922,11 @@ namespace XlsRecords
 		public WorkbookModel get_FormatContext()
 		{
 			return sheetHost.GetWorkbookModel();
+		}
+
+		public WorkbookModel GetGlobals()
+		{
+			return get_FormatContext();
 		}
 
 		public void AddFormula(int row, int col, FormulaRecord Item)

@@ -126,9 +126,23 @@ namespace FlexCel.Core
 		public ChartLineOptions LineOptions;
 		public TShapeOptionList ExtraOptions;
 
+		public ChartSeriesPieOptions PieOptions;
+		public ChartSeriesMarkerOptions MarkerOptions;
+		public ChartSeriesMiscOptions MiscOptions;
+
 		public ChartSeriesOptions(int aPointNumber)
 		{
 			PointNumber = aPointNumber;
+		}
+
+		public ChartSeriesOptions(int aPointNumber, ChartSeriesFillOptions aFillOptions, ChartSeriesLineOptions aLineOptions, ChartSeriesPieOptions aPieOptions, ChartSeriesMarkerOptions aMarkerOptions, ChartSeriesMiscOptions aMiscOptions)
+			: this(aPointNumber)
+		{
+			FillOptions = aFillOptions;
+			LineOptions = aLineOptions;
+			PieOptions = aPieOptions;
+			MarkerOptions = aMarkerOptions;
+			MiscOptions = aMiscOptions;
 		}
 
 		public object Clone()
@@ -137,7 +151,101 @@ namespace FlexCel.Core
 			if (FillOptions != null) Result.FillOptions = (ChartFillOptions)FillOptions.Clone();
 			if (LineOptions != null) Result.LineOptions = (ChartLineOptions)LineOptions.Clone();
 			if (ExtraOptions != null) Result.ExtraOptions = (TShapeOptionList)ExtraOptions.Clone();
+			if (PieOptions != null) Result.PieOptions = (ChartSeriesPieOptions)PieOptions.Clone();
+			if (MarkerOptions != null) Result.MarkerOptions = (ChartSeriesMarkerOptions)MarkerOptions.Clone();
+			if (MiscOptions != null) Result.MiscOptions = (ChartSeriesMiscOptions)MiscOptions.Clone();
 			return Result;
+		}
+	}
+
+	/// <summary>The line of a series; AutomaticColor draws it with the color of the series.</summary>
+	public class ChartSeriesLineOptions : ChartLineOptions
+	{
+		public bool AutomaticColor;
+
+		public ChartSeriesLineOptions(Color aLineColor, TChartLineStyle aStyle, TChartLineWeight aLineWeight, bool aAutomaticColor)
+			: base(aLineColor, aStyle, aLineWeight)
+		{
+			AutomaticColor = aAutomaticColor;
+		}
+	}
+
+	/// <summary>The fill of a series; InvertIfNegative swaps the colors of negative values.</summary>
+	public class ChartSeriesFillOptions : ChartFillOptions
+	{
+		public bool AutomaticColors;
+		public bool InvertIfNegative;
+
+		public ChartSeriesFillOptions(Color aFgColor, Color aBgColor, TChartPatternStyle aPattern, bool aAutomaticColors, bool aInvertIfNegative)
+			: base(aFgColor, aBgColor, aPattern)
+		{
+			AutomaticColors = aAutomaticColors;
+			InvertIfNegative = aInvertIfNegative;
+		}
+	}
+
+	/// <summary>How far a pie slice is moved out of the pie, in percent of the radius.</summary>
+	public class ChartSeriesPieOptions : System.ICloneable
+	{
+		public int SliceDistance;
+
+		public ChartSeriesPieOptions(int aSliceDistance)
+		{
+			SliceDistance = aSliceDistance;
+		}
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
+	}
+
+	/// <summary>The marker shapes of the BIFF marker format record.</summary>
+	public enum TChartMarkerType { None = 0, Square = 1, Diamond = 2, Triangle = 3, X = 4, Star = 5, DowJones = 6, StandardDeviation = 7, Circle = 8, PlusSign = 9 }
+
+	public class ChartSeriesMarkerOptions : System.ICloneable
+	{
+		public Color FgColor;
+		public Color BgColor;
+		public TChartMarkerType MarkerType;
+		public bool AutomaticColors;
+		public bool NoBackground;
+		public bool NoForeground;
+		public int MarkerSize;
+
+		public ChartSeriesMarkerOptions(Color aFgColor, Color aBgColor, TChartMarkerType aMarkerType, bool aAutomaticColors, bool aNoBackground, bool aNoForeground, int aMarkerSize)
+		{
+			FgColor = aFgColor;
+			BgColor = aBgColor;
+			MarkerType = aMarkerType;
+			AutomaticColors = aAutomaticColors;
+			NoBackground = aNoBackground;
+			NoForeground = aNoForeground;
+			MarkerSize = aMarkerSize;
+		}
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
+	}
+
+	public class ChartSeriesMiscOptions : System.ICloneable
+	{
+		public bool SmoothedLine;
+		public bool Bubbles3D;
+		public bool HasShadow;
+
+		public ChartSeriesMiscOptions(bool aSmoothedLine, bool aBubbles3D, bool aHasShadow)
+		{
+			SmoothedLine = aSmoothedLine;
+			Bubbles3D = aBubbles3D;
+			HasShadow = aHasShadow;
+		}
+
+		public object Clone()
+		{
+			return MemberwiseClone();
 		}
 	}
 
@@ -175,6 +283,11 @@ namespace FlexCel.Core
 			get { ChartSeriesOptions Result; return FList.TryGetValue(pointNumber, out Result) ? Result : null; }
 			set { FList[pointNumber] = value; }
 		}
+
+		public void Add(ChartSeriesOptions options)
+		{
+			FList[options.PointNumber] = options;
+		}
 	}
 
 	/// <summary>Legend entries of a series, by point number. A point with none set gives null.</summary>
@@ -186,6 +299,11 @@ namespace FlexCel.Core
 		{
 			get { TLegendEntryOptions Result; return FList.TryGetValue(pointNumber, out Result) ? Result : null; }
 			set { FList[pointNumber] = value; }
+		}
+
+		public void Add(int pointNumber, TLegendEntryOptions options)
+		{
+			FList[pointNumber] = options;
 		}
 	}
 

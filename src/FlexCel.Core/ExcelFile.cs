@@ -9,6 +9,9 @@ namespace FlexCel.Core
 	/// </summary>
 	public abstract partial class ExcelFile : IFlexCelPalette, IFlexCelFontList
 	{
+		/// <summary>The Excel version the records of an xls file are read and written for.</summary>
+		public TXlsBiffVersion XlsBiffVersion { get; set; } = TXlsBiffVersion.Excel2007;
+
 		/// <summary>Color of the palette entry index (1 to 56).</summary>
 		public abstract System.Drawing.Color GetColorPalette(int index);
 

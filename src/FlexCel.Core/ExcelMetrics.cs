@@ -23,6 +23,20 @@ namespace FlexCel.Core
 			}
 		}
 
+		/// <summary>Column width (1/256 of a "0") of a default width given in characters: the characters and 8 pixels of padding.</summary>
+		internal static int DefColWidthAdapt(int chars)
+		{
+			float digit = DigitWidth();
+			return (int)((chars * digit + 8) * 256 / digit);
+		}
+
+		/// <summary>The default width in characters of a column width, the other way round.</summary>
+		internal static int StdWidthFromAdapted(int width)
+		{
+			float digit = DigitWidth();
+			return (int)Math.Round((width * digit / 256 - 8) / digit);
+		}
+
 		/// <summary>Column width units for one pixel.</summary>
 		public static float ColMult(IRowColSize Workbook)
 		{

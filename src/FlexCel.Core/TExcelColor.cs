@@ -185,6 +185,21 @@ namespace FlexCel.Core
 			return best;
 		}
 
+		internal int GetBiff8ColorIndexNoCache(IFlexCelPalette palette, Support.BorderStyle automatic)
+		{
+			return GetBiff8ColorIndex(palette, (int)automatic);
+		}
+
+		/// <summary>
+		/// Index of this color for BIFF8; a color that is still the one a record read keeps the index it was read with.
+		/// </summary>
+		internal int GetBiff8ColorIndex(IFlexCelPalette palette, Support.BorderStyle automatic, ref Support.ColorCache cache)
+		{
+			if (cache.ExtendedColor.Equals(this) && cache.RawIndex >= 8 && cache.RawIndex < 64
+				&& FromBiff8ColorIndex(cache.RawIndex).ToColor(palette).ToArgb() == cache.Argb) return cache.RawIndex;
+			return GetBiff8ColorIndex(palette, (int)automatic);
+		}
+
 		/// <summary>
 		/// The same color in the destination palette: indexed colors keep their rgb value.
 		/// </summary>

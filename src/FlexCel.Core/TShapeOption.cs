@@ -25,6 +25,7 @@ namespace FlexCel.Core
 		shadowOriginX = 0x0210,
 		shadowOriginY = 0x0211,
 		fshadowObscured = 0x023F,
+		wzName = 0x0380,
 		pihlShape = 0x0382,
 		wzEquationXML = 0x038C
 	}

@@ -53,6 +53,14 @@ namespace FlexCel.Core
 		}
 
 		/// <summary>
+		/// The range copies of this one land in when they are inserted at (destRow, destCol), whatever the cells there shift to.
+		/// </summary>
+		internal TXlsCellRange GetMovedRange(int destRow, int destCol, TFlxInsertMode insertMode)
+		{
+			return Offset(destRow, destCol);
+		}
+
+		/// <summary>
 		/// The range with rows and columns swapped.
 		/// </summary>
 		public TXlsCellRange Transpose()

@@ -37,7 +37,7 @@ namespace FlexCel.XlsAdapter
 			new object[] { "Application", null, TPropertyId.NameOfCreatingApplication }, new object[] { "Template", null, TPropertyId.Template } };
 
 		/// <summary>The number formats Excel knows by id without writing them.</summary>
-		private static readonly string[] BuiltInNumFmts = {
+		internal static readonly string[] BuiltInNumFmts = {
 			"", "0", "0.00", "#,##0", "#,##0.00", null, null, null, null, "0%", "0.00%", "0.00E+00", "# ?/?", "# ??/??",
 			"m/d/yyyy", "d-mmm-yy", "d-mmm", "mmm-yy", "h:mm AM/PM", "h:mm:ss AM/PM", "h:mm", "h:mm:ss", "m/d/yyyy h:mm",
 			null, null, null, null, null, null, null, null, null, null, null, null, null, null,

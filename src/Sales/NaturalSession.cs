@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using FlexCel.Core;
 
 namespace XlsRecords
 {
@@ -930,7 +931,7 @@ namespace XlsRecords
                 }
                 else if (password.Length <= 4)
                 {
-                    this.enh(2, Support.RuntimeCompat.ParseHexInt(password));
+                    this.enh(2, RuntimeCompat.ParseHexInt(password));
                 }
             }
             else
@@ -1274,6 +1275,8 @@ namespace XlsRecords
         [global::System.Runtime.CompilerServices.SpecialName]
 		public abstract CellFormatKind GetRecordId();
 
+        internal abstract void WriteTo(IBinaryWriter writer, RecordWriteContext context, int position);
+
         internal static byte[] CopyBytes(byte[] source)
         {
             if (source == null)
@@ -1326,6 +1329,11 @@ namespace XlsRecords
                 return 0;
             }
             return this.data.Length;
+        }
+
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int position)
+        {
+            WriteContent(writer, context, position);
         }
 
         internal void WriteContent(IBinaryWriter writer, RecordWriteContext context, int index)

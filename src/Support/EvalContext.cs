@@ -111,6 +111,8 @@ namespace Support
 		internal bool IgnoreSubtotals;
 		internal bool onlyOneRowOrCol;
 		internal bool Aborted;
+		//A formula met itself while it calculated: a circular reference.
+		internal bool fbv;
 
 		internal int WhatIfSheet;
 		internal int WhatIfRow;

@@ -16,6 +16,7 @@ namespace Support
 		protected const TFlxFormulaErrorValue NoError = (TFlxFormulaErrorValue)255;
 
 		internal int argumentCount;
+		internal int ArgumentCount { get { return argumentCount; } }
 
 		protected FormulaNode(int numArgs)
 		{
@@ -57,6 +58,14 @@ namespace Support
 			int t = (int)token;
 			if ((t & 0x60) == 0) return token;
 			return (FontIndex)((t & ~0x60) | 0x20);
+		}
+
+		/// <summary>
+		/// The token whatever its class (ptgRef for ptgRefV and ptgRefA).
+		/// </summary>
+		internal FontIndex GetTokenClass()
+		{
+			return ToValueClass(GetTokenType());
 		}
 		#endregion
 

@@ -10,6 +10,13 @@ internal class AxisRecordGroup
     internal PasswordRecord formatRecord;
     internal ShapeRecordTyped legendRecord;
 
+    // the names the records hand themselves to the sheet protection with
+    internal ProtectRecord ijp { get { return titleRecord; } set { titleRecord = value; } }
+    internal ScenarioProtectRecord ijq { get { return seriesRecord; } set { seriesRecord = value; } }
+    internal ObjectProtectRecord ijr { get { return gridRecord; } set { gridRecord = value; } }
+    internal PasswordRecord ijs { get { return formatRecord; } set { formatRecord = value; } }
+    internal ShapeRecordTyped ijt { get { return legendRecord; } set { legendRecord = value; } }
+
     internal static AxisRecordGroup Clone(AxisRecordGroup old, ObjectLinkInfo book)
     {
         AxisRecordGroup result = new AxisRecordGroup();
@@ -31,22 +38,22 @@ internal class AxisRecordGroup
 
         if (titleRecord != null)
         {
-            ret += titleRecord.DataSize();
+            ret += titleRecord.GetRecordSize();
         }
 
         if (seriesRecord != null)
         {
-            ret += seriesRecord.DataSize();
+            ret += seriesRecord.GetRecordSize();
         }
 
         if (gridRecord != null)
         {
-            ret += gridRecord.DataSize();
+            ret += gridRecord.GetRecordSize();
         }
 
         if (formatRecord != null)
         {
-            ret += formatRecord.DataSize();
+            ret += formatRecord.GetRecordSize();
         }
 
         return ret;
@@ -58,12 +65,12 @@ internal class AxisRecordGroup
 
         if (titleRecord != null)
         {
-            ret += titleRecord.DataSize();
+            ret += titleRecord.GetRecordSize();
         }
 
         if (formatRecord != null)
         {
-            ret += formatRecord.DataSize();
+            ret += formatRecord.GetRecordSize();
         }
 
         return ret;
@@ -75,7 +82,7 @@ internal class AxisRecordGroup
 
         if (legendRecord != null)
         {
-            ret += legendRecord.DataSize();
+            ret += legendRecord.GetRecordSize();
         }
 
         return ret;
@@ -86,22 +93,22 @@ internal class AxisRecordGroup
     {
         if (titleRecord != null)
         {
-            titleRecord.WriteRecords(stream, activeCell, 0);
+            titleRecord.WriteTo(stream, activeCell, 0);
         }
 
         if (seriesRecord != null)
         {
-            seriesRecord.WriteRecords(stream, activeCell, 0);
+            seriesRecord.WriteTo(stream, activeCell, 0);
         }
 
         if (gridRecord != null)
         {
-            gridRecord.WriteRecords(stream, activeCell, 0);
+            gridRecord.WriteTo(stream, activeCell, 0);
         }
 
         if (formatRecord != null)
         {
-            formatRecord.WriteRecords(stream, activeCell, 0);
+            formatRecord.WriteTo(stream, activeCell, 0);
         }
     }
 
@@ -109,12 +116,12 @@ internal class AxisRecordGroup
     {
         if (titleRecord != null)
         {
-            titleRecord.WriteRecords(stream, activeCell, 0);
+            titleRecord.WriteTo(stream, activeCell, 0);
         }
 
         if (formatRecord != null)
         {
-            formatRecord.WriteRecords(stream, activeCell, 0);
+            formatRecord.WriteTo(stream, activeCell, 0);
         }
     }
 
@@ -122,7 +129,7 @@ internal class AxisRecordGroup
     {
         if (legendRecord != null)
         {
-            legendRecord.WriteRecords(stream, activeCell, 0);
+            legendRecord.WriteTo(stream, activeCell, 0);
         }
     }
 

@@ -43,6 +43,40 @@ namespace XlsRecords
 		{
 			return -1;
 		}
+
+		/// <summary>Hands a record of the globals to the workbook; one the workbook has no place for is kept with the other records before EOF.</summary>
+		internal virtual void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.GetRecordBlock11().Add(this);
+		}
+
+		/// <summary>Hands the loaded record to the sheet it belongs to; a record the sheet does not keep is skipped.</summary>
+		internal virtual void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		{
+		}
+
+		/// <summary>A copy of the record, or null for no record.</summary>
+		internal static BiffRecord Clone(BiffRecord record, ObjectLinkInfo linkInfo)
+		{
+			if (record == null) return null;
+			return record.Clone(linkInfo);
+		}
+
+		protected virtual BiffRecord Clone(ObjectLinkInfo linkInfo)
+		{
+			return (BiffRecord)MemberwiseClone();
+		}
+
+		/// <summary>Writes the record to a BIFF8 stream.</summary>
+		internal virtual void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
+		{
+			FlxMessages.ThrowException(FlxErr.ErrInternal);
+		}
+
+		/// <summary>Writes the record to a pxl stream; a record with nothing to say there writes nothing.</summary>
+		internal virtual void WriteBiff(BiffWriter writer, int row, WorkbookHelper helper)
+		{
+		}
 	}
 
 	/// <summary>
@@ -96,6 +130,21 @@ namespace XlsRecords
 			return base.GetRecordSize() + (ene == null ? 0 : ene.GetRecordSize());
 		}
 
+		protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
+		{
+			BiffRecord2 result = (BiffRecord2)base.Clone(linkInfo);
+			if (enc != null) result.enc = (byte[])enc.Clone();
+			result.ene = (BiffRecord2)BiffRecord.Clone(ene, linkInfo);
+			return result;
+		}
+
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
+		{
+			writer.WriteKeyedPair((ushort)Id, (ushort)enl());
+			if (enc != null) writer.Write(enc, enl());
+			if (ene != null) ene.WriteTo(writer, context, row);
+		}
+
 		internal int GetWord(int pos)
 		{
 			return enc[pos] | (enc[pos + 1] << 8);
@@ -110,6 +159,34 @@ namespace XlsRecords
 		internal long GetCardinal(int pos)
 		{
 			return (uint)(enc[pos] | (enc[pos + 1] << 8) | (enc[pos + 2] << 16) | (enc[pos + 3] << 24));
+		}
+
+		internal int enf(int pos)
+		{
+			return GetWord(pos);
+		}
+
+		internal void enh(int pos, int value)
+		{
+			SetWord(pos, value);
+		}
+
+		internal long eni(int pos)
+		{
+			return GetCardinal(pos);
+		}
+
+		internal void enj(int pos, long value)
+		{
+			ByteBufferHelper.WriteUInt32(enc, pos, (uint)value);
+		}
+
+		/// <summary>A copy of count bytes of the data from pos.</summary>
+		internal byte[] enk(int pos, int count)
+		{
+			byte[] result = new byte[count];
+			Array.Copy(enc, pos, result, 0, count);
+			return result;
 		}
 	}
 }

@@ -10,33 +10,40 @@ internal class ChartSeriesGroup
     internal ProtectionRevisionRecord layoutRecord;
     internal PasswordRecordV2 shapeRecord;
 
+    // the names the records hand themselves to the workbook protection with
+    internal WindowProtectRecord iji { get { return seriesRecord; } set { seriesRecord = value; } }
+    internal ProtectRecord ijj { get { return titleRecord; } set { titleRecord = value; } }
+    internal PasswordRecord ijk { get { return formatRecord; } set { formatRecord = value; } }
+    internal ProtectionRevisionRecord ijl { get { return layoutRecord; } set { layoutRecord = value; } }
+    internal PasswordRecordV2 ijm { get { return shapeRecord; } set { shapeRecord = value; } }
+
     internal int GetSize()
     {
         int ret = 0;
 
         if (seriesRecord != null)
         {
-            ret += seriesRecord.DataSize();
+            ret += seriesRecord.GetRecordSize();
         }
 
         if (titleRecord != null)
         {
-            ret += titleRecord.DataSize();
+            ret += titleRecord.GetRecordSize();
         }
 
         if (formatRecord != null)
         {
-            ret += formatRecord.DataSize();
+            ret += formatRecord.GetRecordSize();
         }
 
         if (layoutRecord != null)
         {
-            ret += layoutRecord.DataSize();
+            ret += layoutRecord.GetRecordSize();
         }
 
         if (shapeRecord != null)
         {
-            ret += shapeRecord.DataSize();
+            ret += shapeRecord.GetRecordSize();
         }
 
 
@@ -48,27 +55,27 @@ internal class ChartSeriesGroup
     {
         if (seriesRecord != null)
         {
-            seriesRecord.WriteRecords(stream, activeCell, 0);
+            seriesRecord.WriteTo(stream, activeCell, 0);
         }
 
         if (titleRecord != null)
         {
-            titleRecord.WriteRecords(stream, activeCell, 0);
+            titleRecord.WriteTo(stream, activeCell, 0);
         }
 
         if (formatRecord != null)
         {
-            formatRecord.WriteRecords(stream, activeCell, 0);
+            formatRecord.WriteTo(stream, activeCell, 0);
         }
 
         if (layoutRecord != null)
         {
-            layoutRecord.WriteRecords(stream, activeCell, 0);
+            layoutRecord.WriteTo(stream, activeCell, 0);
         }
 
         if (shapeRecord != null)
         {
-            shapeRecord.WriteRecords(stream, activeCell, 0);
+            shapeRecord.WriteTo(stream, activeCell, 0);
         }
 
 

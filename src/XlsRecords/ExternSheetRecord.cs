@@ -15,7 +15,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.mgd().pql(this);
+			workbook.mgd().AddXtiEntry(this);
 		}
 
 		#endregion

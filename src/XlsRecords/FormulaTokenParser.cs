@@ -5,6 +5,7 @@ using Support;
 
 namespace XlsRecords
 {
+	using CellReference = Support.CellReference;
 	/// <summary>
 	/// Class to parse Excel 95/97 formulas.
 	/// </summary>
@@ -494,7 +495,7 @@ namespace XlsRecords
 			if (nameToken == null) return;
 			if (nameToken.NameIndex <= 0 || nameToken.NameIndex > xls.Count) return;
 
-			string name = xls[nameToken.NameIndex - 1].Name;
+			string name = xls[nameToken.NameIndex - 1].get_Name();
 			if (name.StartsWith("_xlfn.", StringComparison.InvariantCultureIgnoreCase))
 			{
 				FunctionInfo newFunc = FunctionDataSource.GetData(name.Substring("_xlfn.".Length));
@@ -628,7 +629,7 @@ namespace XlsRecords
 			}
 			if ((data[pos] & 0x40) == 0x40)
 			{
-				AddToken(result, formulaOptions.ixj((CellAlignmentKind)data[pos + 1], data[pos + 2], (data[pos] & 1) == 1));
+				AddToken(result, formulaOptions.CreateWhitespaceToken((CellAlignmentKind)data[pos + 1], data[pos + 2], (data[pos] & 1) == 1));
 				return true;
 			}
 			if ((data[pos] & 1) == 1)

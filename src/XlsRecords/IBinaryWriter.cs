@@ -19,5 +19,7 @@ namespace XlsRecords
 		void WriteRaw(byte[] buffer, int count);
 		void WriteRaw(byte[] buffer, int offset, int count);
 		PasswordHolder GetEncryption();
+		long Position { get; }
+		string FileName { get; }
 	}
 }

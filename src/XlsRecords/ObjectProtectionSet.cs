@@ -21,17 +21,17 @@ internal class ObjectProtectionSet
 
         if (firstBlock != null)
         {
-            ret += firstBlock.DataSize();
+            ret += firstBlock.GetRecordSize();
         }
 
         if (secondBlock != null)
         {
-            ret += secondBlock.DataSize();
+            ret += secondBlock.GetRecordSize();
         }
 
         if (thirdBlock != null)
         {
-            ret += thirdBlock.DataSize();
+            ret += thirdBlock.GetRecordSize();
         }
 
         return ret;
@@ -41,7 +41,7 @@ internal class ObjectProtectionSet
     {
         if (firstBlock != null)
         {
-            firstBlock.WriteRecords(stream, activeCell, 0);
+            firstBlock.WriteTo(stream, activeCell, 0);
         }
     }
 
@@ -51,12 +51,12 @@ internal class ObjectProtectionSet
 
         if (secondBlock != null)
         {
-            secondBlock.WriteRecords(visitor, activeCell, 0);
+            secondBlock.WriteTo(visitor, activeCell, 0);
         }
 
         if (thirdBlock != null)
         {
-            thirdBlock.WriteRecords(visitor, activeCell, 0);
+            thirdBlock.WriteTo(visitor, activeCell, 0);
         }
     }
 }

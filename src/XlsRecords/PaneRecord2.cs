@@ -37,7 +37,7 @@ internal class PaneRecord2: BiffRecord2
     {
         if (sheet.Worksheet != null)
         {
-            sheet.Worksheet.Selections.LoadPane(this);
+            sheet.Worksheet.Protection.LoadPane(this);
             return;
         }
 

@@ -34,7 +34,7 @@ internal class PaneSet
     internal bool IsPaneVisible(int cellPane, SheetBlock sheet)
     {
         if (PaneCol[cellPane] == null || sheet == null) return false;
-        return !sheet.SheetOptions.ExportSelectedPaneOnly() || (cellPane == (int)sheet.Comments.SelectedPane());
+        return !sheet.SheetOptions.get_FrozenPanes() || (cellPane == sheet.Comments.ActivePane);
     }
 
     internal void LoadPane(PaneRecord2 data)

@@ -21,6 +21,12 @@ namespace XlsRecords
 			SheetName = name;
 		}
 
+		/// <summary>Where the sheet's BOF record is in the workbook stream.</summary>
+		internal long GetStreamPosition()
+		{
+			return GetCardinal(0);
+		}
+
 		internal int OptionFlags
 		{
 			get { return GetWord(4); }

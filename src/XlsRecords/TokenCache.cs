@@ -43,5 +43,17 @@ namespace XlsRecords
 		{
 			if (col > LastCol) LastCol = col;
 		}
+
+		/// <summary>
+		/// True when inserting rowCount rows and colCount columns at range can't move what the formula refers to:
+		/// all the rows (columns) it refers to are before the inserted ones.
+		/// </summary>
+		internal bool IsUnchanged(FlexCel.Core.TXlsCellRange range, ObjectLinkInfo links, int rowCount, int colCount)
+		{
+			if (jvt < -1) return false;
+			if (rowCount != 0 && jvt >= range.Top) return false;
+			if (colCount != 0 && LastCol >= range.Left) return false;
+			return true;
+		}
 	}
 }

@@ -12,5 +12,10 @@ namespace XlsRecords
 		internal afa() : base((int)TokenKind.Eof, new byte[0])
 		{
 		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.eew(this);
+		}
 	}
 }

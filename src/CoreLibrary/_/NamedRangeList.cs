@@ -7,6 +7,7 @@ namespace XlsRecords
 	internal partial class NamedRangeList : ItemList<NameRecord>, IIndexedItems
 	{
 		private const int BuiltInNameOption = 32;
+		private WorkbookModel sheetContext;
 
 		public NamedRangeList(WorkbookModel globals) :base()
 		{
@@ -48,15 +49,15 @@ namespace XlsRecords
             for (int i = 0; i < oldFormatsCount; i++)
             {
                 if (sheetIndex >= 0 && IsNameForSheet(sheetIndex, ifmtFilePos, i)
-                    && ( updateFilter || ifmtFilePos.GetPrimaryRange()[i].Name != FlexCel.Core.TXlsNamedRange.GetInternalName(FlexCel.Core.InternalNameRange.Filter_DataBase) 
+                    && ( updateFilter || ifmtFilePos.GetPrimaryRange()[i].get_Name() != FlexCel.Core.TXlsNamedRange.GetInternalName(FlexCel.Core.InternalNameRange.Filter_DataBase) 
                   ))
                 {
                     for (int j = 0; j < blockSize; j++)
                     {
                         ifmtFilePos.ObjectId = blockPosition + j;
                         NameRecord nfmt = (BiffRecord.Clone(ifmtFilePos.GetPrimaryRange()[i], ifmtFilePos) as NameRecord).ApplyFormulaContext(ifmtFilePos);
-                        if (!ExistsNameInSheet(ifmtFilePos.SecondIndex, nfmt.Name)) Add(nfmt);
-                        ApplyOptionFlags(ifmtFilePos.GetPrimaryRange()[i].OptionFlags, ifmtFilePos.Workbook);
+                        if (!ExistsNameInSheet(ifmtFilePos.SecondIndex, nfmt.get_Name())) Add(nfmt);
+                        ApplyOptionFlags(ifmtFilePos.GetPrimaryRange()[i].get_OptionFlags(), ifmtFilePos.Workbook);
                     }
                 }
             }
@@ -65,7 +66,7 @@ namespace XlsRecords
 
 		private bool IsNameForSheet(int sheetIndex, ObjectLinkInfo ifmtFilePos, int i)
 		{
-			return (ifmtFilePos.GetPrimaryRange()[i].SheetIndex == sheetIndex || ifmtFilePos.GetPrimaryRange()[i].SheetIndex == -1 && ifmtFilePos.GetPrimaryRange()[i].MapSingleRefIndex(ifmtFilePos.GetPrimaryFormula()) == (int)ifmtFilePos.FirstIndex && !ExistsNameInSheet(ifmtFilePos.SecondIndex, ifmtFilePos.GetPrimaryRange()[i].Name));
+			return (ifmtFilePos.GetPrimaryRange()[i].SheetIndex == sheetIndex || ifmtFilePos.GetPrimaryRange()[i].SheetIndex == -1 && ifmtFilePos.GetPrimaryRange()[i].MapSingleRefIndex(ifmtFilePos.GetPrimaryFormula()) == (int)ifmtFilePos.FirstIndex && !ExistsNameInSheet(ifmtFilePos.SecondIndex, ifmtFilePos.GetPrimaryRange()[i].get_Name()));
 		}
 
 		private bool ExistsGlobalNameExcept(int index, string name)
@@ -73,7 +74,7 @@ namespace XlsRecords
 			for (int i = Count - 1; i >= 0; i--)	
 			{
 				if (i == index) continue;
-				if (this[i].SheetIndex == -1 && string.Equals(this[i].Name, name, StringComparison.InvariantCultureIgnoreCase)) return true;
+				if (this[i].SheetIndex == -1 && string.Equals(this[i].get_Name(), name, StringComparison.InvariantCultureIgnoreCase)) return true;
 			}
 			return false;
 		}
@@ -82,27 +83,27 @@ namespace XlsRecords
 		{
 			for (int i = Count - 1; i >= 0; i--)	
 			{
-				if (this[i].SheetIndex == sheetIndex && string.Equals(this[i].Name, name, StringComparison.InvariantCultureIgnoreCase)) return true;
+				if (this[i].SheetIndex == sheetIndex && string.Equals(this[i].get_Name(), name, StringComparison.InvariantCultureIgnoreCase)) return true;
 			}
 			return false;
 		}
 
 		internal NameRecord FindNameInSheet(int sheetIndex, string name)
 		{
-			for (int i = Count - 1; i >= 0; i--) if (this[i].SheetIndex == sheetIndex && string.Equals(this[i].Name, name, StringComparison.InvariantCultureIgnoreCase)) return this[i] ;
+			for (int i = Count - 1; i >= 0; i--) if (this[i].SheetIndex == sheetIndex && string.Equals(this[i].get_Name(), name, StringComparison.InvariantCultureIgnoreCase)) return this[i] ;
 			return null;
 		}
 		
 		internal int IndexOfNameInSheet(int sheetIndex, string name)
 		{
-			for (int i = Count - 1; i >= 0; i--) if (this[i].SheetIndex == sheetIndex && string.Equals(this[i].Name, name, StringComparison.InvariantCultureIgnoreCase)) return i;
+			for (int i = Count - 1; i >= 0; i--) if (this[i].SheetIndex == sheetIndex && string.Equals(this[i].get_Name(), name, StringComparison.InvariantCultureIgnoreCase)) return i;
 			return -1;
 		}
 
 		private void MakeUniqueGlobalName(int i)
 		{
 			int num = 0;
-			string currName = this[i].Name;
+			string currName = this[i].get_Name();
 			string name = currName;
 			while (ExistsGlobalNameExcept(i, name))
 			{
@@ -110,7 +111,7 @@ namespace XlsRecords
 				++num;
 			}
 			if (num == 0) return;
-			this[i].Name = name;
+			this[i].set_Name(name);
 		}
 
 		private void DuplicateNameAt(int i)
@@ -172,7 +173,7 @@ namespace XlsRecords
 			for (int i = 0; i < count; i++)
 			{
 				int sheetIndex = this[i].SheetIndex;
-				if (sheetIndex == range.NameSheetIndex && string.Equals(this[i].Name, range.Name, StringComparison.CurrentCultureIgnoreCase))
+				if (sheetIndex == range.NameSheetIndex && string.Equals(this[i].get_Name(), range.Name, StringComparison.CurrentCultureIgnoreCase))
 				{
 					this[i] = new NameRecord(range, xls, globals);
 					return i;
@@ -194,7 +195,7 @@ namespace XlsRecords
 			for (int i = 0; i < count; i++)
 			{
 				int sheetIndex = this[i].SheetIndex;
-				if (sheetIndex == name.SheetIndex && string.Equals(this[i].Name, name.Name, StringComparison.CurrentCultureIgnoreCase))
+				if (sheetIndex == name.SheetIndex && string.Equals(this[i].get_Name(), name.get_Name(), StringComparison.CurrentCultureIgnoreCase))
 				{
 					index = i;
 					return false;
@@ -245,9 +246,9 @@ namespace XlsRecords
         internal void RemoveUnusedNames(SheetHost sheet)
         {
             ChangeNotice deletedNames = sheet.PrepareNameDeletion(-1, 0);
-            for (int i = deletedNames.Count - 1; i >= 0; i--)
+            for (int i = deletedNames.get_Count() - 1; i >= 0; i--)
             {
-                if (!deletedNames.IsReferenced(i) && !this[i].HasFormula && CanRemoveAt(i))
+                if (!deletedNames.IsReferenced(i) && !this[i].get_HasFormula() && CanRemoveAt(i))
                 {
                     items.RemoveAt(i);
                     deletedNames.MarkDeleted(i);
@@ -268,7 +269,7 @@ namespace XlsRecords
 
 		public string GetNameAt(int i)
 		{
-			return this[i].Name;
+			return this[i].get_Name();
 		}
 
 		public int GetItemAt(int i)
@@ -284,8 +285,8 @@ namespace XlsRecords
             for (int i = 0; i < Count; i++)
             {
                 NameRecord range = this[i];
-                if (!range.IsProcedure) continue;
-                if (String.Equals(range.Name, name, StringComparison.InvariantCultureIgnoreCase))
+                if (!range.get_IsProcedure()) continue;
+                if (String.Equals(range.get_Name(), name, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return i;
                 }
@@ -303,7 +304,7 @@ namespace XlsRecords
             {
                 NameRecord rg = this[i];
                 if (rg.Comment != null) continue;
-                if (String.Equals(rg.Name, namedRange.Name, StringComparison.InvariantCultureIgnoreCase))
+                if (String.Equals(rg.get_Name(), namedRange.Name, StringComparison.InvariantCultureIgnoreCase))
                 {
                     rg.Comment = namedRange.Text;
                     return;

@@ -8,40 +8,31 @@ namespace XlsRecords
 		{
 			this.data = new byte[4];
 		}
-		[System.Runtime.CompilerServices.SpecialName]
-		internal byte[] get_Data()
+		internal byte[] Data
 		{
-			return this.data;
+			get { return this.data; }
 		}
-		[System.Runtime.CompilerServices.SpecialName]
-		internal int get_Id()
+		internal int Id
 		{
-			return (int)(this.data[0] + (this.data[1] << 8));
+			get { return (int)(this.data[0] + (this.data[1] << 8)); }
+			set { ByteBufferHelper.WriteUInt16(this.data, 0, value); }
 		}
-		[System.Runtime.CompilerServices.SpecialName]
-		internal void set_Id(int value)
+		internal long Size
 		{
-			ByteBufferHelper.WriteUInt16(this.data, 0, value);
-		}
-		[System.Runtime.CompilerServices.SpecialName]
-		internal long get_Size()
-		{
-			int size = (int)(this.data[2] + (this.data[3] << 8));
-			if (size > 8233)
+			get
 			{
-				ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid, new object[0]);
+				int size = (int)(this.data[2] + (this.data[3] << 8));
+				if (size > 8233)
+				{
+					ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid, new object[0]);
+				}
+				return (long)size;
 			}
-			return (long)size;
+			set { ByteBufferHelper.WriteUInt16(this.data, 2, (int)value); }
 		}
-		[System.Runtime.CompilerServices.SpecialName]
-		internal void set_Size(long value)
+		internal int Len
 		{
-			ByteBufferHelper.WriteUInt16(this.data, 2, (int)value);
-		}
-		[System.Runtime.CompilerServices.SpecialName]
-		internal int get_Len()
-		{
-			return this.data.Length;
+			get { return this.data.Length; }
 		}
 	}
 }

@@ -7,6 +7,7 @@ using FlexCel.XlsAdapter;
 
 namespace XlsRecords
 {
+    using CellReference = Support.CellReference;
     internal static class FormulaTools
     {
         public static ParsedTokens TokenizeFormula(NamedRangeList workbook, int xti, int parsedExpressionIndex, byte[] buff, int offset, int length, bool compressContinue, FormulaOptions sourceFile, out bool hasSharedFormula, out bool hasTable)
@@ -90,9 +91,9 @@ namespace XlsRecords
                 DependentFunction dependent = t as DependentFunction;
                 if (dependent != null)
                 {
-                    if (dependent.GetLocation().jkc)
+                    if (dependent.GetLocation().needsXlfnPrefix)
                     {
-                        int index = notice.qce.IndexOfNameInSheet(-1, dependent.GetLocation().jkh());
+                        int index = notice.qce.IndexOfNameInSheet(-1, dependent.GetLocation().GetXlfnName());
                         if (index >= 0) notice.qci(index);
                     }
                     continue;
@@ -282,7 +283,7 @@ namespace XlsRecords
                 {
                     if (throwOnDelInsideRange && offset >= 0 && lowerIndex >= offset && lowerIndex < offset - fullOffset)
                     {
-                        exp.__n2eb9826cc62deeb91aaf22ff();
+                        exp.MarkAsDeleted();
                     }
 
 
@@ -382,7 +383,7 @@ namespace XlsRecords
 
         private bool FindLocalName(int externalBookIndex, NamedReferenceBase expr, NameRecord def)
         {
-            for (int i = linkInfo.GetSecondaryRange().get_Count() - 1; i >= 0; i--)
+            for (int i = linkInfo.GetSecondaryRange().Count - 1; i >= 0; i--)
             {
                 NameRecord ddef = linkInfo.GetSecondaryRange()[i];
                 if (ddef.SheetIndex == externalBookIndex && string.Equals(ddef.get_Name(), def.get_Name(), StringComparison.CurrentCultureIgnoreCase))
@@ -412,7 +413,7 @@ namespace XlsRecords
 
                         if (def.SheetIndex < 0)
                         {
-                            if (def.get_IsProcedure() || def.Formula.get_Count() == 0) externalDefIndex = def.SheetIndex;
+                            if (def.get_IsProcedure() || def.Formula.Count == 0) externalDefIndex = def.SheetIndex;
                         }
 
                         NameRecord def2 = NameRecord.CreateNamed(def.get_Name(), externalDefIndex);
@@ -681,7 +682,7 @@ namespace XlsRecords
                 bool sourceCell = dirtyRange.HasRow(sourceTop) && dirtyRange.HasCol(sourceLeft);
                 if (!sourceSheet && copyAreaInNewPos.HasRow(row) && copyAreaInNewPos.HasCol(col))
                 {
-                    expr.__n2eb9826cc62deeb91aaf22ff();
+                    expr.MarkAsDeleted();
                 }
                 else
                 {
@@ -720,7 +721,7 @@ namespace XlsRecords
                 bool sourceCell = dirtyRange.HasRow(sourceTop) && dirtyRange.HasCol(sourceLeft);
                 if (!sourceSheet && copyAreaInNewPos.HasRow(fromRow) && copyAreaInNewPos.HasCol(fromCol) && copyAreaInNewPos.HasRow(toRow) && copyAreaInNewPos.HasCol(toCol))
                 {
-                    expr.__n2eb9826cc62deeb91aaf22ff();
+                    expr.MarkAsDeleted();
                 }
                 else
                 {
@@ -785,12 +786,12 @@ namespace XlsRecords
         internal static void ShiftRangeOnInsert(TXlsCellRange areaToExpand, TXlsCellRange newArea, int moveRow, int moveCol)
         {
 
-            ExpandStart(ref areaToExpand.Top, newArea.Top, FlxConsts.Max_Rows, newArea.RowCount, moveRow, XlsErr.ErrTooManyRows);
-            ExpandEnd(ref areaToExpand.Bottom, newArea.Bottom, FlxConsts.Max_Rows, newArea.RowCount, moveRow);
+            { int v = areaToExpand.Top; ExpandStart(ref v, newArea.Top, FlxConsts.Max_Rows, newArea.RowCount, moveRow, XlsErr.ErrTooManyRows); areaToExpand.Top = v; }
+            { int v = areaToExpand.Bottom; ExpandEnd(ref v, newArea.Bottom, FlxConsts.Max_Rows, newArea.RowCount, moveRow); areaToExpand.Bottom = v; }
 
 
-            ExpandStart(ref areaToExpand.Left, newArea.Left, FlxConsts.Max_Columns, newArea.ColCount, moveCol, XlsErr.ErrTooManyColumns);
-            ExpandEnd(ref areaToExpand.Right, newArea.Right, FlxConsts.Max_Columns, newArea.ColCount, moveCol);
+            { int v = areaToExpand.Left; ExpandStart(ref v, newArea.Left, FlxConsts.Max_Columns, newArea.ColCount, moveCol, XlsErr.ErrTooManyColumns); areaToExpand.Left = v; }
+            { int v = areaToExpand.Right; ExpandEnd(ref v, newArea.Right, FlxConsts.Max_Columns, newArea.ColCount, moveCol); areaToExpand.Right = v; }
 
         }
 
@@ -821,11 +822,11 @@ namespace XlsRecords
             int moveRow = newAreaTop - exprRange.Top;
             int moveCol = newAreLeft - exprRange.Left;
 
-            MoveBound(ref exprRange.Top, moveRow, FlxConsts.Max_Rows, XlsErr.ErrTooManyRows);
-            MoveBound(ref exprRange.Bottom, moveRow, FlxConsts.Max_Rows, XlsErr.ErrTooManyRows);
+            { int v = exprRange.Top; MoveBound(ref v, moveRow, FlxConsts.Max_Rows, XlsErr.ErrTooManyRows); exprRange.Top = v; }
+            { int v = exprRange.Bottom; MoveBound(ref v, moveRow, FlxConsts.Max_Rows, XlsErr.ErrTooManyRows); exprRange.Bottom = v; }
 
-            MoveBound(ref exprRange.Left, moveCol, FlxConsts.Max_Columns, XlsErr.ErrTooManyColumns);
-            MoveBound(ref exprRange.Right, moveCol, FlxConsts.Max_Columns, XlsErr.ErrTooManyColumns);
+            { int v = exprRange.Left; MoveBound(ref v, moveCol, FlxConsts.Max_Columns, XlsErr.ErrTooManyColumns); exprRange.Left = v; }
+            { int v = exprRange.Right; MoveBound(ref v, moveCol, FlxConsts.Max_Columns, XlsErr.ErrTooManyColumns); exprRange.Right = v; }
 
         }
 
@@ -850,7 +851,7 @@ namespace XlsRecords
 
     }
 
-    internal class ChartReferenceToken : SheetRecordBase
+    internal class ChartReferenceToken : BiffRecord2
     {
         internal ChartReferenceToken(int sheet, byte[] fmla)
             : base(sheet, fmla)

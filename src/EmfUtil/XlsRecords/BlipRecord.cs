@@ -29,7 +29,7 @@ namespace XlsRecords
             ByteBufferHelper.AddLongAt(Data, 24, -1);
             if (UsageCount() == 0 && Drawings.chartDrawing != null)
             {
-                Drawings.chartDrawing.GetChildren().Remove(this);
+                Drawings.chartDrawing.GetChildren().RemoveAndDispose(this);
             }
         }
 
@@ -113,19 +113,19 @@ namespace XlsRecords
         {
             switch ((DateKind)pic[0])
             {
-                case DateKind.BlipPicturePEMT:
+                case DateKind.imgEnhMetaFile:
                     return TXlsImgType.Emf;
 
-                case DateKind.BlipPicturePWMT:
+                case DateKind.imgWindowsMetaFile:
                     return TXlsImgType.Wmf;
 
-                case DateKind.BlipPictureJPEG:
+                case DateKind.imgJPEG:
                     return TXlsImgType.Jpeg;
 
-                case DateKind.BlipPicturePNG:
+                case DateKind.imgPNG:
                     return TXlsImgType.Png;
 
-                case DateKind.BlipPictureDIB:
+                case DateKind.imgDIB:
                     return TXlsImgType.Bmp;
 
                 default:

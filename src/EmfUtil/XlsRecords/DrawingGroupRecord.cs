@@ -63,6 +63,11 @@ namespace XlsRecords
 
         #region Properties
 
+        internal int GetDrawingId()
+        {
+            return Instance >> 4;
+        }
+
         internal long AddImageReference()
         {
             ByteBufferHelper.AddLongAt(Data, 0, 1);

@@ -120,7 +120,7 @@ namespace XlsRecords
 	internal class ShapeFill
 	{
 		internal string Kind;
-		internal int Transparency;
+		internal int FormatId;
 		internal ObjectList Color;
 
 		internal ShapeFill Clone()

@@ -28,7 +28,7 @@ namespace XlsRecords
 
 			RowRecord bi = new RowRecord(xf, customFormat, (int)(h * 20), customHeight, collapsed, hidden, outlineLevel, ph, tt, tb);
 			if (containerRow == null)
-				context.CellData.ApplyRowInfo(nextRow, bi);
+				context.CellData.AddRow(nextRow, bi);
 			
 			int col = -1;
 
@@ -51,8 +51,8 @@ namespace XlsRecords
 					case "c":
 						CellRangePair ranges;
 						CellRecord xb = ReadCell(xls, rd, sheet, nextRow, ref col, sharedStrings, xls, sharedFormulas, out ranges, date1904);
-						context.CellData.AddCell(xb, nextRow, anyNonContiguousCell, containerRow);
-						if (hasContainer && containerRow.ShouldSkipSheet)
+						context.CellData.SetCell(xb, nextRow, containerRow);
+						if (hasContainer && containerRow.get_ShouldSkipSheet())
 							return;
 
 						if (ranges.First != null)
@@ -100,7 +100,7 @@ namespace XlsRecords
 					if (i == range.Top && j == range.Left) continue;
 
 					FormulaRecord bf = new FormulaRecord((int)f.FormatIndex, i, j, null, f.XF, f.GetTokensCopy(), null, null, (int)f.Flags, false, 0, f.ShouldAssign);
-					xlsx.CellData.AddCell(bf, i, rows);
+					xlsx.CellData.SetCell(bf, i, rows);
 				}
 		}
 
@@ -139,7 +139,7 @@ namespace XlsRecords
 						sf = ReadFormula(SourceWorkbook, sourceSheet, rowIndex, col, xf, rd, sharedFormulas, out ranges);
 						break;
 					case "is":
-						rt = LabelData.ReadRichString(rd, fontList);
+						rt = LabelData.Create(rd, fontList);
 						break;
 					case "v":
 						v = rd.ReadElementText();
@@ -171,7 +171,7 @@ namespace XlsRecords
 						return new BoolErrCell(col, xf, ValueConverter.ParseBoolean(v));
 
 					case "e":
-						return new BoolErrCell(col, xf, (TFlxFormulaErrorValue)TFormulaMessages.StringToErrorCode(v, true));
+						return new BoolErrCell(col, xf, (TFlxFormulaErrorValue)TFormulaMessages.StringToErrorValue(v, true));
 
 					case "inlineStr":
 						if (rt == null) rt = new TRichString();
@@ -216,7 +216,7 @@ namespace XlsRecords
 					formula.Value = ValueConverter.ParseBoolean(v);
 					return;
 				case "e":
-					formula.Value = (TFlxFormulaErrorValue)TFormulaMessages.StringToErrorCode(v, true);
+					formula.Value = (TFlxFormulaErrorValue)TFormulaMessages.StringToErrorValue(v, true);
 					return;
 				case "inlineStr":
 				case "s":
@@ -440,7 +440,7 @@ namespace XlsRecords
 			wr.WriteAttribute("r", row + 1);
 			RowRecord ri = sheet.GetCells()[row].RowInfo;
 
-			int size = ri.XF;
+			int size = ri.get_XF();
 			if (size != 0) wr.WriteAttribute("s", size);
 			wr.WriteAttribute("customFormat", ri.HasXf(), false);
 			int pts;
@@ -459,7 +459,7 @@ namespace XlsRecords
 			wr.WriteAttribute("thickTop", ri.ExtraAscentFlag, false);
 			wr.WriteAttribute("thickBot", ri.ExtraDescentFlag, false);
 
-			if (row < sheet.GetCells().Count)
+			if (row < sheet.GetCells().get_Count())
 				WriteCellsFromRow(wr, row, sheet.GetCells()[row], sheet.GetCells(), onlyValuesAndFormatting);
 
 			wr.WriteAttachments(ri.Attachments);

@@ -10,6 +10,13 @@ namespace XlsRecords
         internal int FirstIndex;
         internal ChartBuildContext SecondLink;
         internal int SecondIndex;
+        internal WorkbookModel dfg;
+        internal WorkbookModel dfh;
+        internal WorkbookModel SourceXtraInfo { get { return dfg; } }
+        internal WorkbookModel sourceFormatList { get { return dfg; } }
+        internal WorkbookModel DestinationXtraInfo { get { return dfh; } }
+        internal WorkbookModel destFormatList { get { return dfh; } }
+        internal WorkbookModel Workbook { get { return dfh; } }
 
         internal ObjectLinkInfo(int rowIndexRelativeTo, int rowIndex, int colIndexIRelativeTo,
             WorkbookModel pointerToNodeI, WorkbookModel pointerToNodeJ, ChartBuildContext rToI, ChartBuildContext cToJ, bool allNamesAreAllocated)

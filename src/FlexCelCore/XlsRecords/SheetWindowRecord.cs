@@ -230,7 +230,7 @@ namespace XlsRecords
 			writer.WriteUInt16((ushort)this.optionBits);
 			writer.WriteUInt16((ushort)this.TopRow);
 			writer.WriteUInt16((ushort)this.LeftColumn);
-			writer.WriteUInt16((ushort)this.gridColor.ToIndex(context.Workbook, Support.BorderStyle.GridLine));
+			writer.WriteUInt16((ushort)this.gridColor.GetBiff8ColorIndexNoCache(context.Palette, Support.BorderStyle.GridLine));
 			writer.WriteUInt16(0);
 			if (this.DataLength == 18)
 			{

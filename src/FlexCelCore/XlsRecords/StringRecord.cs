@@ -10,8 +10,27 @@ namespace XlsRecords
 		internal StringRecord(string text) : base(519, null)
 		{
 			XlsString xlsString = new XlsString(ScopeKind.TwoByte, text, null, false);
-			this.Data = new byte[xlsString.GetByteCount()];
+			this.enc = new byte[xlsString.GetByteCount()];
 			xlsString.WriteTo(this.Data, 0, true);
+		}
+		/// <summary>Writes a record whose data is a string (HEADER, FOOTER); an empty string writes a record with no data.</summary>
+		internal static void Write(IBinaryWriter writer, TokenKind recordId, string text)
+		{
+			if (string.IsNullOrEmpty(text))
+			{
+				writer.WriteKeyedPair((ushort)recordId, 0);
+				return;
+			}
+			XlsString xlsString = new XlsString(ScopeKind.TwoByte, text, null, false);
+			byte[] data = new byte[xlsString.GetByteCount()];
+			xlsString.WriteTo(data, 0, true);
+			writer.WriteKeyedPair((ushort)recordId, (ushort)data.Length);
+			writer.Write(data, data.Length);
+		}
+		internal static int GetSize(string text)
+		{
+			if (string.IsNullOrEmpty(text)) return 4;
+			return 4 + new XlsString(ScopeKind.TwoByte, text, null, false).GetByteCount();
 		}
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{

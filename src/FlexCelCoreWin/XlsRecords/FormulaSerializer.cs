@@ -7,6 +7,7 @@ using Support;
 
 namespace XlsRecords
 {
+    using CellReference = Support.CellReference;
     /// <summary>
     /// Converts a list of parsed formula tokens into the binary representation used in xls files.
     /// </summary>
@@ -108,7 +109,7 @@ namespace XlsRecords
 
             for (int i = 0; i < Names.Count; i++)
             {
-                if (string.Equals(FunctionName, Names[i].Name, StringComparison.CurrentCultureIgnoreCase) && Names[i].IsAddInFunction())
+                if (string.Equals(FunctionName, Names[i].get_Name(), StringComparison.CurrentCultureIgnoreCase) && Names[i].IsAddInFunction())
                 {
                     return i + 1;
                 }

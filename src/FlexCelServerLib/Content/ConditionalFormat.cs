@@ -11,7 +11,7 @@ byte[]rawFormatData=null;
 ConditionalFormat(int id){recordId=id;}
 ConditionalFormat(NamedRangeList names,int id,byte[]data,Support.FormulaOptions options):this(id){Load(names,data,options);}
 internal static ConditionalFormat Create(NamedRangeList names,int id,byte[]data,Support.FormulaOptions options){return new ConditionalFormat(names,id,data,options);}
-internal override int GetPriority(){return recordId;}
+internal override int GetRecordId(){return recordId;}
 #region Sharing Code
 static long GetApplyFlags(TConditionalFormatDefStandard fmt){if (!fmt.HasFormat) return 0;
 long r=1023;

@@ -41,7 +41,7 @@ namespace XlsRecords
 
         internal void RenumberBlips()
         {
-            for (int i = 0; i < this.Children.get_Count(); i++)
+            for (int i = 0; i < this.Children.Count; i++)
             {
                 ((BlipRecord)(Children[i])).blipIndex = (i + 1); //position 0 is not in bstore.
             }
@@ -55,7 +55,7 @@ namespace XlsRecords
         #region Properties
         public int get_Count()
         {
-            return this.Children.get_Count();
+            return this.Children.Count;
         }
         #endregion
     }

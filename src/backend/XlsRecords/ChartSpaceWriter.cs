@@ -40,7 +40,7 @@ using FlexCel.Core; using System.Collections; using System.Runtime.CompilerServi
                  writer.WriteObjectList(colors.Gradient);                 writer.WriteEndElement();             }             
             private void WritePivotSource(ShapeFill fill)            {                if (fill == null)return;                 writer.WriteStartElement("pivotSource"); 
                  writer.WriteTextElement("name",fill.Kind,false);
-                 writer.WriteStartElement("");  writer.WriteAttribute("val",fill.FormatId,0);  writer.WriteEndElement();
+                 writer.WriteStartElement("fmtId");  writer.WriteAttribute("val",fill.FormatId,0);  writer.WriteEndElement();
                  writer.WriteObjectList(fill.Color);                 writer.WriteEndElement();             }             
             private void WriteProtection(ShapeFlags flags)            {                if (flags == null)return;                 writer.WriteStartElement("protection"); 
                  writer.WriteBoolElement("chartObject",flags.IsLocked,true); 

@@ -271,6 +271,11 @@ namespace XlsRecords
             return ((this.get_OptionFlags() & 8) != 0);
         }
 
+        internal bool IsAddInFunction()
+        {
+            return ((this.get_OptionFlags() & 0x0E) == 0x0E);
+        }
+
         internal Support.ParsedTokens get_Formula()
         {
             return this.Formula;
@@ -283,7 +288,7 @@ namespace XlsRecords
 
         internal bool get_HasFormula()
         {
-            return (this.Formula.get_Count() > 0);
+            return (this.Formula.Count > 0);
         }
 
         internal XlsRecords.NameRecord Duplicate()
@@ -307,7 +312,7 @@ namespace XlsRecords
 
         internal int get_SingleRowStart()
         {
-            if (this.Formula.get_Count() != 1)
+            if (this.Formula.Count != 1)
             {
                 return -1;
             }
@@ -329,7 +334,7 @@ namespace XlsRecords
 
         internal int get_SingleRowEnd()
         {
-            if (this.Formula.get_Count() != 1)
+            if (this.Formula.Count != 1)
             {
                 return -1;
             }
@@ -352,7 +357,7 @@ namespace XlsRecords
 
         internal int get_SingleColStart()
         {
-            if (this.Formula.get_Count() != 1)
+            if (this.Formula.Count != 1)
             {
                 return -1;
             }
@@ -375,7 +380,7 @@ namespace XlsRecords
 
         internal int get_SingleColEnd()
         {
-            if (this.Formula.get_Count() != 1)
+            if (this.Formula.Count != 1)
             {
                 return -1;
             }
@@ -398,7 +403,7 @@ namespace XlsRecords
 
         internal int MapSingleRefIndex(XlsRecords.ExternSheetTable sheets)
         {
-            if (this.Formula.get_Count() != 1)
+            if (this.Formula.Count != 1)
             {
                 return -1;
             }
@@ -426,10 +431,10 @@ namespace XlsRecords
 
         internal override int GetRecordSize()
         {
-            return (this.get_FormulaBlockSize() + 4) + this.GetCommentRecordSize();
+            return (this.GetDataSize() + 4) + this.GetCommentRecordSize();
         }
 
-        internal override int get_FormulaBlockSize()
+        internal override int GetDataSize()
         {
             int size = (((((14 + XlsRecords.FormulaTools.GetFormulaSize(this.Formula, XlsRecords.ChartKind.Stream)) + this.GetOneByteStringSize(this.name)) + this.GetOneByteStringSize(this.MenuText)) + this.GetOneByteStringSize(this.Description)) + this.GetOneByteStringSize(this.HelpTopic)) + this.GetOneByteStringSize(this.StatusText);
             return size;
@@ -508,7 +513,7 @@ namespace XlsRecords
 
         internal override void WriteTo(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)
         {
-            writer.WriteKeyedPair((ushort)this.RecordId, (ushort)this.get_FormulaBlockSize());
+            writer.WriteKeyedPair((ushort)this.RecordId, (ushort)this.GetDataSize());
             writer.WriteUInt16((ushort)this.optionFlags);
 
             if (this.get_NameLength() > 255)

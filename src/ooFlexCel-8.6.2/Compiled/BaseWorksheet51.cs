@@ -31,6 +31,8 @@ namespace XlsRecords {
         public BackgroundRecord Background;
         public WatermarkRecord Watermark;
         public FlexCel.Core.TProtectedRangeList ProtectedRanges;
+        public RowBreakList RowBreaks;
+        public ColumnBreakList ColumnBreaks;
 
         internal PageSetupBlock() {
             FitToPage = true;
@@ -190,6 +192,10 @@ namespace XlsRecords {
         public SheetBlock() {
             Protection = new PaneSet();
         }
+
+        internal SheetWindowRecord Window { get { return SheetOptions; } set { SheetOptions = value; } }
+        internal ZoomRecord Zoom { get { return PageBreaks; } set { PageBreaks = value; } }
+        internal PaneRecord Pane { get { return Comments; } set { Comments = value; } }
 
         public SheetBlock Clone(ObjectLinkInfo linkInfo) {
             SheetBlock result = new SheetBlock();
@@ -461,6 +467,8 @@ namespace XlsRecords {
         internal PaneSet Protection;
         internal HeaderFooterBlock PrintSettings;
         internal SeriesData Layout;
+        internal RowBreakList RowBreaks;
+        internal ColumnBreakList ColumnBreaks;
 
         public Worksheet(SheetIdRecord id) {
             Id = id;
@@ -522,6 +530,7 @@ namespace XlsRecords {
     }
 
     internal partial class ChartGroup {
+        internal WorkbookModel Workbook;
         internal ChildRecordList Children;
         private ChartObjectRecord chartObject;
         private DrawingObject attachment;
@@ -564,6 +573,10 @@ namespace XlsRecords {
             }
         }
 
+        internal void FixSharedReferences(XlsWriterBase reader, ChartObjectRecord chartRecord) {
+            ReadRecords(reader, chartRecord);
+        }
+
         internal void ReadRecords(XlsWriterBase reader, ChartObjectRecord chartRecord) {
             int level = 0;
             Children.Add(chartRecord);
@@ -575,7 +588,7 @@ namespace XlsRecords {
             do {
                 recordId = reader.writeState.Id;
                 int recordSize;
-                BiffRecord record = reader.ReadRecord(out recordSize, false);
+                BiffRecord record = reader.AddFormat(out recordSize, false);
                 switch ((TokenKind)recordId) {
                     case TokenKind.Begin:
                         EncodedRecord parent = current[current.Count - 1] as EncodedRecord;
@@ -741,14 +754,14 @@ namespace XlsRecords {
                                 if (child == null) {
                                     continue;
                                 }
-                                switch ((TokenKind)child.RecordId) {
+                                switch ((TokenKind)child.Id) {
                                     case TokenKind.FontX:
                                         FontRecord fontRecord = (FontRecord)child;
                                         font = fontRecord.GetFont(Workbook, fontScale);
                                         break;
                                     case TokenKind.NumberFormat:
                                         NumberFormatRecord formatRecord = (NumberFormatRecord)child;
-                                        int formatIndex = formatRecord.NumberFormatIndex();
+                                        int formatIndex = formatRecord.NumberFormatIndex;
                                         numberFormat = Workbook.NumberFormats().GetFormat(formatIndex);
                                         break;
                                     case TokenKind.AxisExtension:
@@ -761,30 +774,30 @@ namespace XlsRecords {
                                         TextFormatRecord tick = (TextFormatRecord)child;
                                         tickOptions.BackgroundMode = (FlexCel.Core.TBackgroundMode)tick.BackgroundMode;
                                         long labelColor = tick.LabelColor;
-                                        tickOptions.LabelColor = Support.ColorFactory.FromArgb((int)(labelColor & 0xFFL), (int)((labelColor & 0xFF00L) >> 8), (int)((labelColor & 0xFF0000L) >> 16));
+                                        tickOptions.LabelColor = ColorFactory.FromArgb((int)(labelColor & 0xFFL), (int)((labelColor & 0xFF00L) >> 8), (int)((labelColor & 0xFF0000L) >> 16));
                                         tickOptions.LabelPosition = (FlexCel.Core.TAxisLabelPosition)tick.LabelPosition;
-                                        tickOptions.MajorTickType = (FlexCel.Core.TTickType)tick.HorizontalAlign();
-                                        tickOptions.MinorTickType = (FlexCel.Core.TTickType)tick.VerticalAlign();
+                                        tickOptions.MajorTickType = (FlexCel.Core.TTickType)tick.HorizontalAlign;
+                                        tickOptions.MinorTickType = (FlexCel.Core.TTickType)tick.VerticalAlign;
                                         tickOptions.Rotation = tick.Rotation;
                                         break;
                                     case TokenKind.CategoryRange:
                                         AxisTickRecord range = (AxisTickRecord)child;
-                                        tickMarks = range.MajorTickMarks();
+                                        tickMarks = range.MajorTickMarks;
                                         rangeOptions.LabelFrequency = range.LabelFrequency;
                                         rangeOptions.TickFrequency = range.TickFrequency;
-                                        rangeOptions.ValueAxisBetweenCategories = (range.MinorTickMarks() & 1) != 0;
-                                        rangeOptions.ValueAxisAtMaxCategory = (range.MinorTickMarks() & 2) != 0;
-                                        rangeOptions.ReverseCategories = (range.MinorTickMarks() & 4) != 0;
+                                        rangeOptions.ValueAxisBetweenCategories = (range.MinorTickMarks & 1) != 0;
+                                        rangeOptions.ValueAxisAtMaxCategory = (range.MinorTickMarks & 2) != 0;
+                                        rangeOptions.ReverseCategories = (range.MinorTickMarks & 4) != 0;
                                         break;
                                     case TokenKind.AxisLine:
                                         if (z + 1 < axisRecord.ChildRecords.Count) {
                                             LineFormatRecord lineFormat = axisRecord.ChildRecords[z + 1] as LineFormatRecord;
                                             if (lineFormat != null) {
                                                 GroupIndexRecord lineKind = (GroupIndexRecord)child;
-                                                switch (lineKind.GroupIndex()) {
+                                                switch (lineKind.GroupIndex) {
                                                     case 0:
                                                         lineOptions.MainAxis = lineFormat.BuildLineOptions();
-                                                        lineOptions.DoNotDrawLabelsIfNotDrawingAxis = (lineFormat.LineFlags() & 4) == 0;
+                                                        lineOptions.DoNotDrawLabelsIfNotDrawingAxis = (lineFormat.LineFlags & 4) == 0;
                                                         break;
                                                     case 1:
                                                         lineOptions.MajorGridLines = lineFormat.BuildLineOptions();
@@ -801,10 +814,10 @@ namespace XlsRecords {
                                         break;
                                 }
                             }
-                            switch ((FlexCel.Core.TAxisType)axisRecord.Flags()) {
+                            switch ((FlexCel.Core.TAxisType)axisRecord.Flags) {
                                 case FlexCel.Core.TAxisType.Category:
                                     if (scale != null) {
-                                        categoryAxis = new FlexCel.Core.TCategoryAxis(scale.Min, scale.Max, scale.MajorValue, scale.MajorTickType(), scale.MinorValue, scale.MinorTickType(), scale.CrossType(), tickMarks, (FlexCel.Core.TCategoryAxisOptions)scale.AxisOptions, font, numberFormat, lineOptions, tickOptions, rangeOptions, (FlexCel.Core.TDataLabel)null);
+                                        categoryAxis = new FlexCel.Core.TCategoryAxis(scale.Min, scale.Max, scale.MajorValue, scale.MajorTickType, scale.MinorValue, scale.MinorTickType, scale.CrossType, tickMarks, (FlexCel.Core.TCategoryAxisOptions)scale.AxisOptions, font, numberFormat, lineOptions, tickOptions, rangeOptions, (FlexCel.Core.TDataLabel)null);
                                     } else if (values != null) {
                                         categoryAxis = new FlexCel.Core.TValueAxis(values.Min, values.Max, values.Major, values.Minor, values.CrossValue, (FlexCel.Core.TValueAxisOptions)values.AxisOptions, font, numberFormat, lineOptions, tickOptions, rangeOptions, (FlexCel.Core.TDataLabel)null);
                                     }
@@ -844,11 +857,11 @@ namespace XlsRecords {
                     ChartGroupRecord group = groups[groupIndex];
                     DataRangeRecord legendRecord = group.FindChild<DataRangeRecord>();
                     if (legendRecord != null) {
-                        FlexCel.Core.TChartLegend legend = new FlexCel.Core.TChartLegend(legendRecord.Left(), legendRecord.Top(), legendRecord.Right(), legendRecord.Bottom(), (FlexCel.Core.TChartLegendPos)legendRecord.LayoutFlags(), null, null);
+                        FlexCel.Core.TChartLegend legend = new FlexCel.Core.TChartLegend(legendRecord.Left, legendRecord.Top, legendRecord.Right, legendRecord.Bottom, (FlexCel.Core.TChartLegendPos)legendRecord.LayoutFlags, null, null);
                         for (int i = 0; i < legendRecord.ChildRecords.Count; i++) {
                             EncodedRecord child = legendRecord.ChildRecords[i] as EncodedRecord;
                             if (child != null) {
-                                switch ((TokenKind)child.RecordId) {
+                                switch ((TokenKind)child.Id) {
                                     case TokenKind.Text:
                                         TextRecord text = (TextRecord)child;
                                         legend.TextOptions = text.GetLabelFont(Workbook, fontScale);
@@ -898,7 +911,7 @@ namespace XlsRecords {
         }
 
         internal void WriteSeriesGroup(IBinaryWriter writer, RecordWriteContext context) {
-            CellStore.WriteRange(writer, context, DataRange);
+            CellStore.WriteRangeRef(writer, context, DataRange);
             for (int i = 0; i < entries.Count; i++) {
                 entries[i].WriteTo(writer, context, 0);
             }
@@ -952,8 +965,8 @@ namespace XlsRecords {
         }
 
         public int DefaultColWidth {
-            get { return context.ColumnFormats.DefaultWidth; }
-            set { context.ColumnFormats.DefaultWidth = value; }
+            get { return context.ColumnFormats.get_DefaultWidth(); }
+            set { context.ColumnFormats.set_DefaultWidth(value); }
         }
 
         public int DefaultRowHeight {
@@ -974,8 +987,8 @@ namespace XlsRecords {
         }
 
         public bool ShowFormulaText {
-            get { return context.Sheet.SheetOptions.ShowFormulaText; }
-            set { context.Sheet.SheetOptions.ShowFormulaText = value; }
+            get { return context.Sheet.SheetOptions.get_ShowFormulaText(); }
+            set { context.Sheet.SheetOptions.set_ShowFormulaText(value); }
         }
 
         public TFlxFont GetDefaultFont {

@@ -95,7 +95,7 @@ namespace XlsRecords
             writer.WriteUInt32((ushort)row + (((uint)(ushort)Column) << 16));
         }
 
-        internal override bool CanUseShortRecord(int col)
+        internal virtual bool CanUseShortRecord(int col)
         {
             return col <= 16383 && Column <= 255;
         }

@@ -87,7 +87,7 @@ namespace XlsRecords
             for (int i = 0; i < source.Count; i++)
             {
                 T1 newRow = CreateRow();
-                newRow.AssignFrom(source[i], fcs);
+                newRow.CopyFrom(source[i], fcs);
                 Rows.Add(newRow);
             }
 

@@ -14,6 +14,10 @@ namespace XlsRecords
 	///</summary>
 	internal sealed partial class BiffRecordReader : SheetWriterBase
 	{
+		private CompoundFileStream stream;
+		private BorderList documentInfo;
+		private FillPatternList formatInfo;
+
 		#region Constructors
 
 		internal BiffRecordReader(CompoundFileStream stream, SharedStringTable2 cfbStorage, SharedStringTable sharedStrings, FlexCel.Core.IFlexCelFontList fonts, BorderList nameList, FillPatternList fileRefList, PasswordHolder pictureReader,
@@ -35,7 +39,7 @@ namespace XlsRecords
 
 		internal override void SeekToSheetPart(int sheetIndex, WorkbookModel workbook)
 		{
-			long sheetPos = workbook.mfm().mcd()[sheetIndex].kol();
+			long sheetPos = workbook.mfm().mcd()[sheetIndex].GetStreamPosition();
 			stream.PadTo(sheetPos);
 		}
 
@@ -67,7 +71,7 @@ namespace XlsRecords
 
 				if (recordWriter.passwordStore != null && recordId != 2057 /*biffBof*/ && recordId != 225/*biffInterfaceHdr*/)
 				{
-					data1 = recordWriter.passwordStore.__nbbfddfe752310a1bdbd1d0d2(data1, stream.Position - data1.Length, 0, data1.Length, data1.Length);
+					data1 = recordWriter.passwordStore.Decrypt(data1, stream.Position - data1.Length, 0, data1.Length, data1.Length);
 				}
 				RawRecord rec1 = new RawRecord(recordId, data1);
 
@@ -84,7 +88,7 @@ namespace XlsRecords
 				else
 				{
 					writeState.Id = 10;
-					writeState.mlx(0);
+					writeState.Size = 0;
 				}
 
 			} while (writeState.Id == 60 || writeState.Id == 2066 || writeState.Id == 2165 || writeState.Id == 2175 || writeState.Id == 1084 || writeState.Id == 2207);
@@ -100,7 +104,7 @@ namespace XlsRecords
 
 			if (recordWriter.passwordStore != null && recordId != 2057 /*biffBof*/ && recordId != 225/*biffInterfaceHdr*/)
 			{
-				data1 = recordWriter.passwordStore.__nbbfddfe752310a1bdbd1d0d2(data1, stream.Position - data1.Length, 0, data1.Length, data1.Length);
+				data1 = recordWriter.passwordStore.Decrypt(data1, stream.Position - data1.Length, 0, data1.Length, data1.Length);
 			}
 
 			switch (recordId)
@@ -118,7 +122,7 @@ namespace XlsRecords
 			else
 			{
 				writeState.Id = 10;
-				writeState.mlx(0);
+				writeState.Size = 0;
 			}
 			return res;
 		}
@@ -136,7 +140,7 @@ namespace XlsRecords
 				{
 					sheetPos = ByteBufferHelper.ReadUInt32(data1, 0);
 				}
-				data1 = recordWriter.passwordStore.__nbbfddfe752310a1bdbd1d0d2(data1, stream.Position - data1.Length, 0, data1.Length, data1.Length);
+				data1 = recordWriter.passwordStore.Decrypt(data1, stream.Position - data1.Length, 0, data1.Length, data1.Length);
 				if (recordId == 133/*biffBoundSheet*/)
 				{
 					ByteBufferHelper.WriteUInt32(data1, 0, sheetPos);
@@ -158,7 +162,7 @@ namespace XlsRecords
 				case 18: rec = new ProtectRecord(recordId, data1); break;
 				case 19: rec = new PasswordRecord(recordId, data1); break;
 				case 20: rec = new ako(recordId, data1); break;
-				case 21: rec = new akp(recordId, data1); break;
+				case 21: rec = new FooterRecord(recordId, data1); break;
 				case 23: rec = new ExternSheetRecord(recordId, data1); break;
 				case 24: rec = NameRecord.FromBytes(formats, recordId, data1, sharedStrings); break;
 				case 25: rec = new WindowProtectRecord(recordId, data1); break;
@@ -183,14 +187,14 @@ namespace XlsRecords
 					FilePassRecord filePass = new FilePassRecord(recordId, data1, false);
 					recordWriter.passwordStore = filePass.CreateCrypto(recordWriter.password);
 					rec = null;
-					if (!recordWriter.passwordStore.__n8d943ab054594c5cba2e3037(recordWriter.password) && recordWriter.AssignedOnPassword())
+					if (!recordWriter.passwordStore.ValidatePassword(recordWriter.password) && recordWriter.AssignedOnPassword())
 					{
 						FlexCel.Core.OnPasswordEventArgs passwordArgs = new FlexCel.Core.OnPasswordEventArgs(recordWriter.Xls);
 						recordWriter.RaisePassword(passwordArgs);
 						recordWriter.password = passwordArgs.Password;
 						recordWriter.passwordStore = filePass.CreateCrypto(recordWriter.password);
 					}
-					if (!recordWriter.passwordStore.__n8d943ab054594c5cba2e3037(recordWriter.password))
+					if (!recordWriter.passwordStore.ValidatePassword(recordWriter.password))
 					{
 						ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidPassword);
 					}
@@ -201,7 +205,7 @@ namespace XlsRecords
 				case 61: rec = new WindowRecord(recordId, data1); break;
 				case 64: rec = new alm(recordId, data1); break;
 				case 65: rec = new PaneRecord(recordId, data1); break;
-				case 66: rec = new alj(recordId, data1); break;
+				case 66: rec = new CodePageRecord(recordId, data1); break;
 				case 77: rec = new ala(recordId, data1); break;
 				case 80: rec = new amy(recordId, data1); break;
 				case 81: rec = new anb(recordId, data1); break;
@@ -222,7 +226,7 @@ namespace XlsRecords
 				case 132: rec = new ald(recordId, data1); break;
 				case 133/*biffBoundSheet*/: rec = new SheetInfo(recordId, data1); break;
 				case 134: rec = new WriteProtectRecord(recordId, data1); break;
-				case 140: rec = new ali(recordId, data1); break;
+				case 140: rec = new CountryRecord(recordId, data1); break;
 				case 141: rec = new ama(recordId, data1); break;
 				case 144: rec = new amq(recordId, data1); break;
 				case 146: rec = new dn(recordId, data1); break;
@@ -237,7 +241,7 @@ namespace XlsRecords
 				case 157: rec = new alg(recordId, data1); break;
 				case 158: rec = new alh(recordId, data1); break;
 				case 160: rec = new ZoomRecord(recordId, data1); break;
-				case 161: rec = new akz(recordId, data1); break;
+				case 161: rec = new PageSetupRecord(recordId, data1); break;
 				case 174: rec = new amn(recordId, data1); break;
 				case 175: rec = new amo(recordId, data1); break;
 				case 176: rec = new ChartTextLinkRecord(recordId, data1); break;
@@ -293,7 +297,7 @@ namespace XlsRecords
 				case 225/*biffInterfaceHdr*/: rec = new afc(recordId, data1); break;
 				case 226: rec = new afd(recordId, data1); break;
 				case 229: rec = new agb(recordId, data1); break;
-				case 233: rec = new aml(recordId, data1); break;
+				case 233: rec = new BackgroundRecord(recordId, data1); break;
 				case 235: rec = new acc(recordId, data1); break;
 				case 236: rec = new ace(recordId, data1); break;
 				case 239: rec = new amu(recordId, data1); break;
@@ -315,7 +319,7 @@ namespace XlsRecords
 				case 352: rec = new alp(recordId, data1); break;
 				case 353: rec = new afl(); break;
 				case 425: rec = new aft(recordId, data1); break;
-				case 426: rec = new anj(recordId, data1); break;
+				case 426: rec = new SheetIdRecord(recordId, data1); break;
 				case 427: rec = new ank(recordId, data1); break;
 				case 429: rec = new anc(recordId, data1); break;
 				case 430: rec = new ExternalBookRecord(recordId, data1); break;
@@ -326,7 +330,7 @@ namespace XlsRecords
 				case 437: rec = new ana(recordId, data1); break;
 				case 438: rec = new afe(recordId, data1); break;
 				case 439: rec = new alo(recordId, data1); break;
-				case 440: rec = HyperLinkReader.dms(recordId, data1); break;
+				case 440: rec = HyperLinkReader.Read(recordId, data1); break;
 				case 441: rec = new afp(recordId, data1); break;
 				case 442: rec = new afg(recordId, data1); break;
 				case 444: rec = new PasswordRecordV2(recordId, data1); break;
@@ -357,7 +361,7 @@ namespace XlsRecords
 				case 2191: rec = new ShapeRecord2(recordId, data1); break;
 				case 2190: rec = new ShapeTextRecord(recordId, data1); break;
 				case 2192: rec = new ShapeDataRecord(recordId, data1); break;
-				case 1054: rec = new wp(recordId, data1); break;
+				case 1054: rec = new FormatRecord(recordId, data1); break;
 				case 4188: rec = new dq(recordId, data1); break;
 				case 2128: rec = new ann(recordId, data1); break;
 				case 659: rec = new wm(recordId, data1, xfTable, (System.Text.Encoding)null); break;
@@ -484,7 +488,7 @@ namespace XlsRecords
 						FormulaRecord formula1 = rec as FormulaRecord;
 						if (formula1 != null)
 						{
-							formula1.DataTable((RangeShiftRecord)refStringDecoder(fix));
+							formula1.DataTable((RangeShiftRecord)AddFormat(fix));
 						}
 						else ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid);
 
@@ -495,7 +499,7 @@ namespace XlsRecords
 						FormulaRecord formula2 = rec as FormulaRecord;
 						if (formula2 != null)
 						{
-							formula2.ArrayFormula((ArrayFormulaRecord)refStringDecoder(fix));
+							formula2.ArrayFormula((ArrayFormulaRecord)AddFormat(fix));
 						}
 						else ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid);
 
@@ -505,7 +509,7 @@ namespace XlsRecords
 						HyperLinkReader web1 = rec as HyperLinkReader;
 						if (web1 != null)
 						{
-							web1.dmp = (bd)refStringDecoder(fix);
+							web1.dmp = (bd)AddFormat(fix);
 						}
 						else ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid);
 
@@ -524,7 +528,7 @@ namespace XlsRecords
 			else
 			{
 				writeState.Id = 10;
-				writeState.mlx(0);
+				writeState.Size = 0;
 			}
 			return rec;
 		}

@@ -14,7 +14,7 @@ namespace XlsRecords
 		}
 		private void Init()
 		{
-			this.Ranges = new MergedCellList(513, 4 + CellRangeAddress.get_Length(), true, true);
+			this.Ranges = new MergedCellList(513, 4 + CellRangeAddress.Length, true, true);
 			this.bounds = new CellRangeAddress();
 			this.formats = new ConditionalFormatCollection();
 		}
@@ -32,12 +32,12 @@ namespace XlsRecords
 		}
 		internal void RecalculateBounds()
 		{
-			if (this.Ranges.get_Count() <= 0)
+			if (this.Ranges.Count <= 0)
 			{
 				return;
 			}
 			this.bounds = (CellRangeAddress)this.Ranges[0].Clone();
-			for (int i = this.Ranges.get_Count() - 1; i >= 0; i--)
+			for (int i = this.Ranges.Count - 1; i >= 0; i--)
 			{
 				CellRangeAddress range = this.Ranges[i];
 				if (range.FirstCol < this.bounds.FirstCol)
@@ -69,14 +69,14 @@ namespace XlsRecords
 				this.Ranges.Clear();
 			}
 		}
-		internal override void ReadFrom(XlsWriterBase reader, RecordInput record)
+		internal override void ReadRecord(XlsWriterBase reader, BiffRecord2 record)
 		{
 			this.Clear();
 			BiffRecord2 currentRecord = record;
 			int formatCount = ByteBufferHelper.ReadUInt16(record.Data, 0);
 			this.recalcFlags = ByteBufferHelper.ReadUInt16(record.Data, 2);
 			int position = 4;
-			byte[] rangeBytes = new byte[CellRangeAddress.get_Length()];
+			byte[] rangeBytes = new byte[CellRangeAddress.Length];
 			ByteBufferHelper.CopyRecordChain(ref currentRecord, ref position, rangeBytes);
 			this.bounds.ReadFromBytes(rangeBytes, true);
 			this.Ranges.ReadRecord(record, position);
@@ -91,25 +91,25 @@ namespace XlsRecords
 				this.formats.Add((ConditionalFormat)nextRecord);
 			}
 		}
-		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context)
+		internal override void WriteRecords(IBinaryWriter writer, RecordWriteContext context)
 		{
-			if (this.Ranges.get_Count() == 0)
+			if (this.Ranges.Count == 0)
 			{
 				return;
 			}
-			int blockCount = this.Ranges.GetBlockCount(this.Ranges.get_Count());
+			int blockCount = this.Ranges.GetBlockCount(this.Ranges.Count);
 			for (int i = 0; i < blockCount; i++)
 			{
-				writer.WriteKeyedPair(432, (ushort)this.Ranges.GetBlockRecordSize(i, this.Ranges.get_Count()));
-				int count = this.formats.get_Count();
+				writer.WriteKeyedPair(432, (ushort)this.Ranges.GetBlockRecordSize(i, this.Ranges.Count));
+				int count = this.formats.Count;
 				writer.WriteUInt16((ushort)count);
 				writer.WriteUInt16((ushort)this.recalcFlags);
-				writer.Write(this.bounds.ToBytes(true), CellRangeAddress.get_Length());
+				writer.Write(this.bounds.ToBytes(true), CellRangeAddress.Length);
 				this.Ranges.WriteBlock(writer, context, i);
 				this.formats.WriteRecords(writer, context, 0);
 			}
 		}
-		internal override void WriteToRange(IBinaryWriter writer, RecordWriteContext context, TXlsCellRange range)
+		internal override void WriteRangeRecords(IBinaryWriter writer, RecordWriteContext context, TXlsCellRange range)
 		{
 			int rangeCount = this.Ranges.CountIntersecting(range);
 			if (rangeCount == 0)
@@ -120,34 +120,34 @@ namespace XlsRecords
 			for (int i = 0; i < blockCount; i++)
 			{
 				writer.WriteKeyedPair(432, (ushort)this.Ranges.GetBlockRecordSize(i, rangeCount));
-				int count = this.formats.get_Count();
+				int count = this.formats.Count;
 				writer.WriteUInt16((ushort)count);
 				writer.WriteUInt16((ushort)this.recalcFlags);
-				writer.Write(this.bounds.ToBytes(true), CellRangeAddress.get_Length());
+				writer.Write(this.bounds.ToBytes(true), CellRangeAddress.Length);
 				this.Ranges.WriteBlockRange(writer, context, i, rangeCount, range);
 				this.formats.WriteRecords(writer, context, 0);
 			}
 		}
-		internal override long GetSize()
+		internal override long GetRecordSize()
 		{
-			if (this.Ranges.get_Count() == 0)
+			if (this.Ranges.Count == 0)
 			{
 				return 0L;
 			}
-			return this.Ranges.GetRecordSize(this.Ranges.get_Count()) + this.formats.TotalRecordSize() * (long)this.Ranges.GetBlockCount(this.Ranges.get_Count());
+			return this.Ranges.GetRecordSize(this.Ranges.Count) + this.formats.TotalRecordSize() * (long)this.Ranges.GetBlockCount(this.Ranges.Count);
 		}
-		internal override long GetSizeInRange(TXlsCellRange range)
+		internal override long GetRangeSize(TXlsCellRange range)
 		{
 			int rangeCount = this.Ranges.CountIntersecting(range);
-			if (this.Ranges.get_Count() == 0)
+			if (this.Ranges.Count == 0)
 			{
 				return 0L;
 			}
 			return this.Ranges.GetRecordSize(rangeCount) + this.formats.TotalRecordSize() * (long)this.Ranges.GetBlockCount(rangeCount);
 		}
-		internal override void ShiftInsert(TXlsCellRange range, int rowCount, int colCount, ObjectLinkInfo linkInfo)
+		internal override void ShiftRange(TXlsCellRange range, int rowCount, int colCount, ObjectLinkInfo linkInfo)
 		{
-			base.ShiftInsert(range, rowCount, colCount, linkInfo);
+			base.ShiftRange(range, rowCount, colCount, linkInfo);
 			this.formats.ShiftCells(range, this.bounds.FirstRow, this.bounds.FirstCol, rowCount, colCount, linkInfo);
 			this.RecalculateBounds();
 			this.AfterRangeChanged();
@@ -182,7 +182,7 @@ namespace XlsRecords
 		}
 		internal void AddRulesToRows(ChartFormatting rows)
 		{
-			for (int i = this.Ranges.get_Count() - 1; i >= 0; i--)
+			for (int i = this.Ranges.Count - 1; i >= 0; i--)
 			{
 				CellRangeAddress range = this.Ranges[i];
 				for (int lastRow = System.Math.Min(range.LastRow, rows.get_Count()), row = range.FirstRow; row <= lastRow; row++)

@@ -341,7 +341,7 @@ namespace XlsRecords
             if (IsLocalBook(bookIndex))
             {
                 if (nameIndex < 0 || nameIndex >= workbook.mge().Count) ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidNamedRange, nameIndex, "NameIndex", 0, workbook.mge().Count - 1);
-                String name = workbook.mge()[nameIndex].Name;
+                String name = workbook.mge()[nameIndex].get_Name();
                 if (builtInText) name = TXlsNamedRange.ToBuiltInNameText(name);
                 return name;
             }
@@ -368,7 +368,7 @@ namespace XlsRecords
             if (IsLocalBook(bookIndex))
             {
                 if (nameIndex < 0 || nameIndex >= workbook.mge().Count) ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidNamedRange, nameIndex, "NameIndex", 0, workbook.mge().Count - 1);
-                int sheetIdx = workbook.mge()[nameIndex].jst;
+                int sheetIdx = workbook.mge()[nameIndex].SheetIndex;
                 if (sheetIdx < 0) return String.Empty;
                 return workbook.GetSheetName(sheetIdx);
             }

@@ -36,13 +36,13 @@ namespace XlsRecords
 				ByteBufferHelper.WriteUInt32(properties, 24, 0);
 				ByteBufferHelper.WriteUInt32(properties, 28, 0);
 				RecordHeader2 id = new RecordHeader2();
-				id.Id = 0xF007;		//container
+				id.set_Id(0xF007);		//container
 				id.SetRecordType(2 + ((int)ImageTypeMapper.GetImageFormatCode(imageType) << 4));
 				id.SetSize(ByteBufferHelper.ReadUInt32(properties, 20) + properties.Length);		//size of container.
 
 				BlipRecord photo = new BlipRecord(id, shape, drawing, shape.chartDrawing);
 				RecordHeader2 idBlib = new RecordHeader2();
-				idBlib.Id = ImageTypeMapper.GetImageRecordId(imageType);
+				idBlib.set_Id(ImageTypeMapper.GetImageRecordId(imageType));
 				idBlib.SetRecordType((int)ImageTypeMapper.GetDefaultImageSize(imageType) << 4);
 				idBlib.SetSize(ms.Length);
 

@@ -908,7 +908,7 @@ namespace XlsRecords
             }
         }
 
-        internal override void ReadRecord(XlsWriterBase workbook, RecordInput record)
+        internal override void ReadRecord(XlsWriterBase workbook, BiffRecord2 record)
         {
             this.Clear();
             this.hig.ReadRecord(record, 0);

@@ -52,7 +52,7 @@ namespace XlsRecords
         {
             for(int i = Children.Count - 1; i >= 0; i--)
             {
-                if (((IFormulaItem)Children[i]).__nfabce3991b88aaf2af9bd089(F)) Children.hoc(i);
+                if (((IFormulaItem)Children[i]).__nfabce3991b88aaf2af9bd089(F)) Children.RemoveAtAndDispose(i);
             }
         }
 

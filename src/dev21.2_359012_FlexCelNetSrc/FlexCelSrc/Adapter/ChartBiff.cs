@@ -40,7 +40,7 @@ namespace XlsRecords
 
 			WorkbookModel sourceFormats = sci.sourceFormatList; WorkbookModel destFormats = sci.destFormatList;
 
-			RecordWithChildren.AdjustRecordRanges(2, 4, sourceFormats, destFormats, mData, ref Result.mData);
+			RecordWithChildren.AdjustRecordRanges(2, 4, sourceFormats, destFormats, mData, ref Result.enc);
 
 			return Result;
 		}
@@ -69,7 +69,7 @@ namespace XlsRecords
 			{
 				EncodedRecord subrec = r[i] as EncodedRecord; if (subrec == null) continue;
 
-				switch (subrec.ID)
+				switch (subrec.Id)
 				{
 					case (int)TokenKind.LINEFORMAT:
 						LineFormatRecord lf = subrec as LineFormatRecord;
@@ -206,7 +206,7 @@ namespace XlsRecords
 			{
 				EncodedRecord subrec = ChildRecords[i] as EncodedRecord; if (subrec == null) continue;
 
-				switch (subrec.ID)
+				switch (subrec.Id)
 				{
 					case (int)TokenKind.FONTX:
 						FontRecord fontx = subrec as FontRecord;
@@ -234,7 +234,7 @@ namespace XlsRecords
 			{
 				RecordWithChildren subrec = ChildRecords[i] as RecordWithChildren; if (subrec == null) continue;
 
-				switch (subrec.ID)
+				switch (subrec.Id)
 				{
 					case (int)TokenKind.FRAME:
 						FrameRecord frame = subrec as FrameRecord;
@@ -256,13 +256,13 @@ namespace XlsRecords
 						}
 						if ((ai.xfIndex & 1) != 0)
 						{
-							Result.NumberFormat = workbook.WorkbookGlobals.Workbook.NumberFormats.GetFormat(ai.formatIndex);
+							Result.NumberFormat = workbook.InternalWorkbook().NumberFormats().GetFormat(ai.formatIndex);
 						}
 						break;
 
 					case (int)TokenKind.FONTX:
 						FontRecord tx = subrec as FontRecord;
-						Result.TextOptions.Font = tx.GetFont(workbook.WorkbookGlobals.Workbook, themeFactor);
+						Result.TextOptions.Font = tx.GetFont(workbook.InternalWorkbook(), themeFactor);
 						break;
 
 					case (int)TokenKind.OBJECTLINK:
@@ -402,9 +402,9 @@ namespace XlsRecords
 		internal TFlxChartFont GetFont(WorkbookModel workbookModel, double themeFactor)
 		{
 			int fontIndex = FontIndex;
-			if (fontIndex < 0 || fontIndex > workbookModel.Fonts.Count) fontIndex = 0;
+			if (fontIndex < 0 || fontIndex > workbookModel.Fonts().Count) fontIndex = 0;
 			TFlxChartFont Result = new TFlxChartFont();
-			Result.Font = workbookModel.Fonts.GetFont(fontIndex);
+			Result.Font = workbookModel.Fonts().GetFont(fontIndex);
 			Result.Scale = 1;
 			return Result;
 		}
@@ -444,8 +444,8 @@ namespace XlsRecords
 			WorkbookModel SourceFormats = sci.sourceFormatList; WorkbookModel DestFormats = sci.destFormatList;
 			if (!ReferenceEquals(SourceFormats, DestFormats) && SourceFormats != null && DestFormats != null)
 			{
-				string format = SourceFormats.NumberFormats.GetFormat(GetWord(0));
-				Result.SetWord(0, DestFormats.NumberFormats.AddFormat(format));
+				string format = SourceFormats.NumberFormats().GetFormat(GetWord(0));
+				Result.SetWord(0, DestFormats.NumberFormats().AddFormat(format));
 			}
 			return Result;
 		}

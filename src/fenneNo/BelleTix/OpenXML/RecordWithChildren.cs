@@ -98,7 +98,7 @@ namespace XlsRecords
 
 		internal static Color FromBgr(int value)
 		{
-			return Support.ColorFactory.FromArgb(value & 0xff, (value >> 8) & 0xff, (value >> 16) & 0xff);
+			return ColorFactory.FromArgb(value & 0xff, (value >> 8) & 0xff, (value >> 16) & 0xff);
 		}
 
 
@@ -119,8 +119,14 @@ namespace XlsRecords
 		internal EncodedRecord(int id, byte[] buff)
 			: base(id)
 		{
-			this.Data = buff;
+			this.enc = buff;
 		}
+
+		/// <summary>The data of the record, as the chart records read it, with its signed 32 and 16 bit values.</summary>
+		internal byte[] mData { get { return enc; } }
+		internal int GetLong(int pos) { return BitConverter.ToInt32(enc, pos); }
+		internal short GetShort(int pos) { return BitConverter.ToInt16(enc, pos); }
+		internal int GetUInt16(int pos) { return GetWord(pos); }
 	}
 
 	internal class SharedFormulaRecord2 : EncodedRecord
@@ -185,7 +191,7 @@ namespace XlsRecords
 		{
 			if (childRecords != null)
 				for (int i = childRecords.Count - 1; i >= 0; i--)
-					if (childRecords[i] is ChartStringRecord) childRecords.Remove(i);
+					if (childRecords[i] is ChartStringRecord) childRecords.RemoveAt(i);
 
 			if (textValue == null)
 			{
@@ -263,7 +269,7 @@ namespace XlsRecords
 		{
 			try
 			{
-				if (preCalcDependentCells != null && rowDiff == 0 && colDiff == 0 && preCalcDependentCells.AllCellsInCols(affectedCells, cloneOptions, row, col))
+				if (preCalcDependentCells != null && rowDiff == 0 && colDiff == 0 && preCalcDependentCells.IsUnchanged(affectedCells, cloneOptions, row, col))
 					return; //was precalculated
 
 				if (preCalcDependentCells == null) preCalcDependentCells = new TokenCache();
@@ -336,19 +342,19 @@ namespace XlsRecords
 
 		static string[] GetValuesFormat(FlexCel.Core.ExcelFile xls, object obj)
 		{
-			Support.CellAddress3D r = obj as Support.CellAddress3D;
+			global::CellReference r = obj as global::CellReference;
 			if (r != null)
 			{
 				return new string[] { xls.GetCellVisibleFormatDef(r.Sheet1, r.Row1, r.Col1).Format };
 			}
 
-			Support.CellAddress3D[] ra = obj as Support.CellAddress3D[];
+			global::CellReference[] ra = obj as global::CellReference[];
 			if (ra != null && ra.Length == 2)
 			{
 				return GetValuesFormat(xls, ra);
 			}
 
-			Support.CellAddressRangeList rl = obj as Support.CellAddressRangeList;
+			Support.AreaCollection rl = obj as Support.AreaCollection;
 			if (rl != null)
 			{
 				List<string> ret = new List<string>();
@@ -370,7 +376,7 @@ namespace XlsRecords
 
 		}
 
-		private static string[] GetValuesFormat(FlexCel.Core.ExcelFile xls, Support.CellAddress3D[] ra)
+		private static string[] GetValuesFormat(FlexCel.Core.ExcelFile xls, global::CellReference[] ra)
 		{
 			int minR = Math.Min(ra[0].Row1, ra[1].Row1);
 			int maxR = Math.Max(ra[0].Row1, ra[1].Row1);
@@ -409,7 +415,7 @@ namespace XlsRecords
 			string s = value as string;
 			if (s != null) return s;
 
-			Color formatColor = Support.ColorFactory.Empty; //ignored
+			Color formatColor = ColorFactory.Empty; //ignored
 			int nfValu = (i * numItems) + j;
 			string format = formats != null && nfValu < formats.Length? formats[nfValu] : string.Empty;
 			return Support.ValueConverter.ToString(TFlxNumberFormat.FormatValue(value, format, ref formatColor, xls));
@@ -436,7 +442,7 @@ namespace XlsRecords
 						if (fmla.Count == 0) return null;
 
 						Support.EvalContext cpos = new Support.EvalContext(xls, sheetIndex, 0, 0, 0, 0, 0, 0, true);
-						object ret = FormulaRecord.Evaluate(Support.EvalStacks.Shared, fmla, cpos, false);
+						object ret = FormulaRecord.Evaluate(Support.EvalStack.DefaultExpression, fmla, cpos, false);
 						object[,] multiRet = ret as object[,];
 						if (refIsText || IsMultidimensionalLink(multiRet))
 						{

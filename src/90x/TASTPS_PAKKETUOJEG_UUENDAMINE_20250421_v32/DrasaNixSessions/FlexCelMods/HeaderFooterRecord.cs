@@ -67,7 +67,7 @@ namespace XlsRecords
         {
             if (eoc == 0) return;
 
-            int length = stm.__n9bc70c9e6c86c30ab2c6c649() - filepos;
+            int length = stm.enl() - filepos;
             if (length <= 0) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
             if (eoc - eod < length) length = eoc - eod;
             if (eod + length > eoc) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);

@@ -43,7 +43,7 @@ namespace XlsRecords
             get
             {
                 if (RowRecord == null) return 0;
-                return RowRecord.hpy;
+                return RowRecord.FirstRow;
             }
         }
 

@@ -39,7 +39,7 @@ namespace XlsRecords
 
         internal override void ReadRecord(ref BiffRecord2 stm, ref int filepos, bool copy, bool isFirstRecord)
         {
-            int StreamSize = stm.__n9bc70c9e6c86c30ab2c6c649();
+            int StreamSize = stm.enl();
             RecordHeader2 tmp = new RecordHeader2();
 
            if (filepos > StreamSize) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
@@ -51,10 +51,10 @@ namespace XlsRecords
 
                 if (Children.Count == 0 || LastChild().__nf1d00deb86a6c196226321f6())
                 {
-                    ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, tmp.Data);
+                    ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, tmp.get_Data());
                     if (EscherRecord.eom(tmp.GetRecordType()))
                     {
-                        switch ((ErrorCode)tmp.Id)
+                        switch ((ErrorCode)tmp.get_Id())
                         {
                             case ErrorCode.ESCHERBSTORECONTAINER:
                                 Children.Add(new BlipStoreContainer(tmp, enz, eny, this));
@@ -75,7 +75,7 @@ namespace XlsRecords
                     }
                     else
                     {
-                        switch ((ErrorCode)tmp.Id)
+                        switch ((ErrorCode)tmp.get_Id())
                         {
                             case ErrorCode.ESCHERCLIENTDATA:
                                 Children.Add(new ObjectRecord2(tmp, enz, eny, this));
@@ -229,20 +229,20 @@ namespace XlsRecords
                 }
                 else if (objPath.StartsWith("@", StringComparison.InvariantCulture))
                 {
-                    EscherReader Result = dg.seriesInfo.hpp(objPath.Substring(1));
+                    EscherReader Result = dg.seriesInfo.GetByName(objPath.Substring(1));
                     if (Result == null) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, error);
                     return Result.__nc93c93c4652c5bf1f32c30ab();
                 }
                 else if (objPath.StartsWith("|", StringComparison.InvariantCulture))
                 {
-                    EscherReader Result = dg.seriesInfo.hpq(objPath.Substring(1));
+                    EscherReader Result = dg.seriesInfo.GetById(objPath.Substring(1));
                     if (Result == null) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, error);
                     return Result.__nc93c93c4652c5bf1f32c30ab();
                 }
             }
 
             if (pageIndex < 0 || pageIndex >= dg.axisInfo.Count) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, error);
-            ShapeContainer sheetRoot = dg.axisInfo.hpw(pageIndex).eon() as ShapeContainer;
+            ShapeContainer sheetRoot = dg.axisInfo.GetItem(pageIndex).eon() as ShapeContainer;
             if (sheetRoot == null) return null;
 
             return sheetRoot.ResolvePath(objPath) as ShapeContainer;
@@ -255,14 +255,14 @@ namespace XlsRecords
             if (i >= 0)
             {
                 string index = objPath.Substring(0, i);
-                if (!Support.RuntimeCompat.TryParseInt(index, out pageIndex))
+                if (!RuntimeCompat.TryParseInt(index, out pageIndex))
                     pageIndex = -1;
                 pageIndex = pageIndex - 1;
                 objPath = objPath.Substring(i + 1);
             }
             else
             {
-                if (!Support.RuntimeCompat.TryParseInt(objPath, out pageIndex))
+                if (!RuntimeCompat.TryParseInt(objPath, out pageIndex))
                     pageIndex = -1;
                 pageIndex = pageIndex - 1;
                 objPath = null;
@@ -289,7 +289,7 @@ namespace XlsRecords
             }
 
             int idx;
-            if (!Support.RuntimeCompat.TryParseInt(txtIndex, out idx)) idx = -1;
+            if (!RuntimeCompat.TryParseInt(txtIndex, out idx)) idx = -1;
 
             if (idx < 0 || idx >= GetChildren().Count) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, fullObjPath);
 

@@ -189,7 +189,7 @@ namespace XlsRecords
 				return null;
 			}
 
-			CellReference oFmCtl = a as CellReference;
+			Support.CellReference oFmCtl = a as Support.CellReference;
 			if (oFmCtl != null)
 			{
 				return new TCellAddressRange(new TCellAddress(oFmCtl.row + 1, oFmCtl.column + 1, oFmCtl.rowRelative, oFmCtl.columnRelative), new TCellAddress(oFmCtl.row + 1, oFmCtl.column + 1, oFmCtl.rowRelative, oFmCtl.columnRelative));

@@ -137,21 +137,21 @@ namespace XlsRecords
 
 		internal override void WriteTo(IBinaryWriter stream, RecordWriteContext h, int position)
 		{
-			stream.WriteKeyedPair(93, (ushort)GetRecordsSize());
-			long p1 =stream.get_Position();
+			stream.WriteKeyedPair(93, (ushort)GetDataSize());
+			long p1 =stream.Position;
 
 			foreach (RecordPayload rec in fRecords)
 			{
-				rec.WriteTo(stream, h, (int)(stream.get_Position() - p1));
+				rec.WriteTo(stream, h, (int)(stream.Position - p1));
 			}
 		}
 
-		internal override int GetSize()
+		internal override int GetRecordSize()
 		{
-			return GetRecordsSize() + 4;
+			return GetDataSize() + 4;
 		}
 
-		internal override int GetRecordsSize()
+		internal override int GetDataSize()
 		{
 			int ret = 0;
 			foreach (RecordPayload rec in fRecords)
@@ -206,7 +206,7 @@ namespace XlsRecords
 
 		#region Cloning Interface (BiffRecordPattern implementation)
 
-		internal override int GetListRecordId()
+		internal override int GetRecordId()
 		{
 			return 93;
 		}

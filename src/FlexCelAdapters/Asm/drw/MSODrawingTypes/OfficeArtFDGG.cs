@@ -68,9 +68,9 @@ namespace XlsRecords
 
 			int i = -1;
 
-			if (eny.drawingInfo != null) eny.drawingInfo.nwy();
+			if (eny.drawingInfo != null) eny.drawingInfo.ReleaseImageReference();
 
-			if (eny.colorInfo != null) eny.colorInfo.nxl(this);
+			if (eny.colorInfo != null) eny.colorInfo.RemoveMatching(this);
 
 			if (eny.legendInfo != null && eny.legendInfo.Find(ShapeId, ref i))
 			{
@@ -87,7 +87,7 @@ namespace XlsRecords
 		{
 			DrawingShape r = (DrawingShape)base.CloneRecord(anExtraCol, anExtraRow, anOldRowCol, aNewRowCol, aFormulaRecalc);
 			r.RegisterShape();
-			r.ShapeId = r.eny.drawingInfo.nwx();
+			r.ShapeId = r.eny.drawingInfo.AddImageReference();
 
 			return r;
 		}	

@@ -43,8 +43,8 @@ namespace XlsRecords
 	/// </summary>
 	internal abstract class AnchoredObject : EscherRecord
 	{
-		internal int value1;
-		internal int value2;
+		internal int FirstRow;
+		internal int FirstCol;
 
 		internal abstract byte[] GetPayload(ChartBuildContext aContext);
 
@@ -146,14 +146,14 @@ namespace XlsRecords
 			}
 		}
 
-		internal override long GetSize()
+		internal override long GetDataSize()
 		{
-			return base.GetSize() +  eoc;
+			return base.GetDataSize() +  eoc;
 		}
 
-		internal override void UpdateReferences(ref int aLastFiltPos, ref int aPos, ref int aRecordContinuedPos, ShapeContext aSer, int aMaxRecordSize, int aMaxContinueSize)
+		internal override void ShiftPosition(ref int aLastFiltPos, ref int aPos, ref int aRecordContinuedPos, ShapeContext aSer, int aMaxRecordSize, int aMaxContinueSize)
 		{
-			base.UpdateReferences(ref aLastFiltPos, ref aPos, ref aRecordContinuedPos, aSer, aMaxRecordSize, aMaxContinueSize);
+			base.ShiftPosition(ref aLastFiltPos, ref aPos, ref aRecordContinuedPos, aSer, aMaxRecordSize, aMaxContinueSize);
 			
 			EscherRecord.eoi(ref aLastFiltPos, eoc, ref aPos, aSer, aMaxRecordSize, aMaxContinueSize);
 

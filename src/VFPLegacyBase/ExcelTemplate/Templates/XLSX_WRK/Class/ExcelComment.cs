@@ -19,34 +19,34 @@ namespace XlsRecords
         internal CellFormat(DrawingParts HAlign, WorksheetParts VAlign, ShapeContainer Rotation)
             : base(new RecordHeader2(0, 0xF00D, 0L), HAlign, VAlign, Rotation)
         {
-            ID_ = 0;
+            DataPosition = 0;
         }
 
         internal TRichString GetValue()
         {
-            return ((XfRecord)comment).String();
+            return ((afe)comment).String();
         }
 
         internal void SetValue(TRichString val)
         {
-            ((XfRecord)comment).SetString(val);
+            ((afe)comment).SetString(val);
         }
 
         internal bool LockText
         {
             get
             {
-                return (((XfRecord)comment).OptionFlags & 0x200) != 0;
+                return (((afe)comment).OptionFlags & 0x200) != 0;
             }
             set
             {
                 if (value)
                 {
-                    ((XfRecord)comment).OptionFlags |= 0x200;
+                    ((afe)comment).OptionFlags |= 0x200;
                 }
                 else
                 {
-                    ((XfRecord)comment).OptionFlags &= ~0x200;
+                    ((afe)comment).OptionFlags &= ~0x200;
                 }
             }
         }
@@ -55,7 +55,7 @@ namespace XlsRecords
         {
             get
             {
-                switch ((((XfRecord)comment).OptionFlags >> 1) & 0x07)
+                switch ((((afe)comment).OptionFlags >> 1) & 0x07)
                 {
                     case 2:
                         return FlexCel.Core.THFlxAlignment.center;
@@ -70,23 +70,23 @@ namespace XlsRecords
             }
             set
             {
-                ((XfRecord)comment).OptionFlags &= ~(0x07 << 1);
+                ((afe)comment).OptionFlags &= ~(0x07 << 1);
                 switch (value)
                 {
                     case FlexCel.Core.THFlxAlignment.center:
-                        ((XfRecord)comment).OptionFlags |= 0x02 << 1;
+                        ((afe)comment).OptionFlags |= 0x02 << 1;
                         break;
                     case FlexCel.Core.THFlxAlignment.right:
-                        ((XfRecord)comment).OptionFlags |= 0x03 << 1;
+                        ((afe)comment).OptionFlags |= 0x03 << 1;
                         break;
                     case FlexCel.Core.THFlxAlignment.justify:
-                        ((XfRecord)comment).OptionFlags |= 0x04 << 1;
+                        ((afe)comment).OptionFlags |= 0x04 << 1;
                         break;
                     case FlexCel.Core.THFlxAlignment.distributed:
-                        ((XfRecord)comment).OptionFlags |= 0x07 << 1;
+                        ((afe)comment).OptionFlags |= 0x07 << 1;
                         break;
                     default:
-                        ((XfRecord)comment).OptionFlags |= 0x01 << 1;
+                        ((afe)comment).OptionFlags |= 0x01 << 1;
                         break;
                 }
             }
@@ -96,7 +96,7 @@ namespace XlsRecords
         {
             get
             {
-                switch ((((XfRecord)comment).OptionFlags >> 4) & 0x07)
+                switch ((((afe)comment).OptionFlags >> 4) & 0x07)
                 {
                     case 2:
                         return FlexCel.Core.TVFlxAlignment.center;
@@ -111,23 +111,23 @@ namespace XlsRecords
             }
             set
             {
-                ((XfRecord)comment).OptionFlags &= ~(0x07 << 4);
+                ((afe)comment).OptionFlags &= ~(0x07 << 4);
                 switch (value)
                 {
                     case FlexCel.Core.TVFlxAlignment.center:
-                        ((XfRecord)comment).OptionFlags |= 0x02 << 4;
+                        ((afe)comment).OptionFlags |= 0x02 << 4;
                         break;
                     case FlexCel.Core.TVFlxAlignment.bottom:
-                        ((XfRecord)comment).OptionFlags |= 0x03 << 4;
+                        ((afe)comment).OptionFlags |= 0x03 << 4;
                         break;
                     case FlexCel.Core.TVFlxAlignment.justify:
-                        ((XfRecord)comment).OptionFlags |= 0x04 << 4;
+                        ((afe)comment).OptionFlags |= 0x04 << 4;
                         break;
                     case FlexCel.Core.TVFlxAlignment.distributed:
-                        ((XfRecord)comment).OptionFlags |= 0x07 << 4;
+                        ((afe)comment).OptionFlags |= 0x07 << 4;
                         break;
                     default:
-                        ((XfRecord)comment).OptionFlags |= 0x01 << 4;
+                        ((afe)comment).OptionFlags |= 0x01 << 4;
                         break;
                 }
             }
@@ -137,7 +137,7 @@ namespace XlsRecords
         {
             get
             {
-                switch (((XfRecord)comment).Rotation)
+                switch (((afe)comment).Rotation)
                 {
                     case 1:
                         return FlexCel.Core.TTextRotation.Vertical;
@@ -153,16 +153,16 @@ namespace XlsRecords
                 switch (value)
                 {
                     case FlexCel.Core.TTextRotation.Normal:
-                        ((XfRecord)comment).Rotation = 0;
+                        ((afe)comment).Rotation = 0;
                         break;
                     case FlexCel.Core.TTextRotation.Rotated90Degrees:
-                        ((XfRecord)comment).Rotation = 2;
+                        ((afe)comment).Rotation = 2;
                         break;
                     case FlexCel.Core.TTextRotation.RotatedMinus90Degrees:
-                        ((XfRecord)comment).Rotation = 3;
+                        ((afe)comment).Rotation = 3;
                         break;
                     case FlexCel.Core.TTextRotation.Vertical:
-                        ((XfRecord)comment).Rotation = 1;
+                        ((afe)comment).Rotation = 1;
                         break;
                 }
             }

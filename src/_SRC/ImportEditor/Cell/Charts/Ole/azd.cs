@@ -41,9 +41,9 @@ namespace XlsRecords
             ret.childRecords.Add(new ArrayFormulaRecord2(0x1034, new Byte[0]));
 
             string[] formats;
-            Object[] xValues = cat.GetValues(cat.resultType, xls, sheetIndex, ret.get_ChildRecords(), false, out formats);
+            Object[] xValues = cat.GetValues(cat.resultType, xls, sheetIndex, ret.ChildRecords, false, out formats);
 
-            Object[] yValues = data.GetValues(data.resultType, xls, sheetIndex, ret.get_ChildRecords(), false, out formats);
+            Object[] yValues = data.GetValues(data.resultType, xls, sheetIndex, ret.ChildRecords, false, out formats);
 
             bool numeric = xValues != null;
             if (xValues != null)
@@ -103,9 +103,9 @@ namespace XlsRecords
         internal static TChartPlotArea GetPlotArea(ObjectAnchorRecord record)
         {
             int index = record.IndexOfChild<SpacerRecord>();
-            if (index < 0 || index >= record.get_ChildRecords().Count -1)
+            if (index < 0 || index >= record.ChildRecords.Count -1)
                 return null;
-            FrameRecord l = record.get_ChildRecords()[index + 1] as FrameRecord;
+            FrameRecord l = record.ChildRecords[index + 1] as FrameRecord;
             if (l == null)
                 return null;
 
@@ -119,14 +119,14 @@ namespace XlsRecords
 
             ChartSeriesOptions options = new ChartSeriesOptions(record.PointNumber, null, null, null, null, null);
 
-            if (record.get_ChildRecords() == null)
+            if (record.ChildRecords == null)
                 return options;
 
-            for (int i = 0; i < record.get_ChildRecords().Count; i++)
+            for (int i = 0; i < record.ChildRecords.Count; i++)
             {
-                EncodedRecord b = record.get_ChildRecords()[i] as EncodedRecord;
+                EncodedRecord b = record.ChildRecords[i] as EncodedRecord;
                 if (b == null) continue;
-                switch (b.SRecordID)
+                switch (b.Id)
                 {
                     case 0x1008:
                         continue;
@@ -167,7 +167,7 @@ namespace XlsRecords
                         {
                             //Don't read more than one extrarecord, even if two are provided.
                             ShapeOptionsRecord ctle = b as ShapeOptionsRecord;
-                            options.ExtraOptions = ctle.BuildShapeOptions(record.get_ChildRecords(), i + 1);
+                            options.ExtraOptions = ctle.BuildShapeOptions(record.ChildRecords, i + 1);
                         }
                         continue;
 
@@ -189,7 +189,7 @@ namespace XlsRecords
                 RecordWithChildren b = childRecords[i] as RecordWithChildren;
                 if (b == null) continue;
 
-                switch (b.SRecordID)
+                switch (b.Id)
                 {
                     default:
                         continue;
@@ -234,7 +234,7 @@ namespace XlsRecords
                                 for (int l = 0; l < val.Length; l++)
                                 {
                                     if (l > 0) sb.Append(" ");
-                                    Color c = Support.ColorFactory.Empty;
+                                    Color c = ColorFactory.Empty;
                                     string format = formats == null || l >= formats.Length ? String.Empty : formats[l];
                                     sb.Append(TFlxNumberFormat.FormatValue(val[l], format, ref c, xls));
                                 }
@@ -270,7 +270,7 @@ namespace XlsRecords
 
                 LegendEntryRecord entry = b as LegendEntryRecord;
                 if (readChartOptions)
-                    ret.LegendOptions.Add(entry.EntryIndex, entry.BuildLegendEntry(xls.Workbook.Model, majVersion));
+                    ret.LegendOptions.Add(entry.EntryIndex, entry.BuildLegendEntry(xls.InternalWorkbook(), majVersion));
             }
 
             return ret;
@@ -291,7 +291,7 @@ namespace XlsRecords
                 RecordWithChildren b = childRecords[i] as RecordWithChildren;
                 if (b == null) continue;
 
-                switch (b.SRecordID)
+                switch (b.Id)
                 {
                     case 0x1045: //Chart object index
                         ByteBufferHelper.WriteUInt16(b.Data, 0, series.ChartOptionsIndex);

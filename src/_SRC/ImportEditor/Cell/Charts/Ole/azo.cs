@@ -6,21 +6,24 @@ namespace XlsRecords
 {
     internal partial class WorkbookHelper
     {
+        internal WorkbookModel Model;
+        internal WorkbookModel ozf { get { return Model; } }
+
         #region Workbook Flat palette
-        internal FlexCel.Core.IFlexCelPalette Palette
+        internal FlexCel.Core.IFlexCelPalette Palette()
         {
-            get { return WorkbookPalette == null? null: WorkbookPalette.Workbook; }
+            return Model == null? null: Model.get_Workbook();
         }
         #endregion
 
         internal WorkbookHelper(WorkbookModel workbook)
         {
-            this.WorkbookPalette = workbook;
+            this.Model = workbook;
         }
 
         internal ushort ClampSheetIndex(int index)
         {
-            if (index < 0 || index > WorkbookPalette.CellStyleList.Count) index = 0;
+            if (index < 0 || index > Model.GetCellFormats().Count) index = 0;
             return (ushort)index;
         }
     }

@@ -26,7 +26,7 @@ namespace XlsRecords
 		private int _xfBase;
 
 		internal BiffRecordReader2(Stream stream, ReadContext context, PasswordHolder passwordHolder, SharedStringTable sst, IFlexCelFontList fontList, BorderList fonts, FillPatternList styles, ExcelFile excelFile, SharedStringTable2 strings, int xfBase, NamedRangeList names, VirtualCellReader cellReader)
-			: base(sst, fontList, passwordHolder, excelFile.XlsBiffVersion, strings, names, cellReader, excelFile.GetWriterSettings())
+			: base(sst, fontList, passwordHolder, excelFile.XlsBiffVersion, strings, names, cellReader, excelFile.GetContextInfo())
 		{
 			_stream = stream;
 			_context = context;
@@ -94,7 +94,7 @@ namespace XlsRecords
 				writeState.Data[1] = 0;
 			}
 
-			writeState.SetLength(GetRecordSize((KeyCode)writeState.Id, _biffVersion));
+			writeState.Size = GetRecordSize((KeyCode)writeState.Id, _biffVersion);
 			writeState.Id = (int)ToRecordCode((KeyCode)writeState.Id);
 		}
 
@@ -141,7 +141,7 @@ namespace XlsRecords
 			switch (recordId)
 			{
 				case 2057:
-					result = new BofRecord(2057, ConvertBof(data));
+					result = new aez(2057, ConvertBof(data));
 					if (_biffVersion == SheetKind.None)
 					{
 						switch (ByteBufferHelper.ReadUInt16(data, 0))
@@ -161,7 +161,7 @@ namespace XlsRecords
 					break;
 
 				case 10:
-					result = new EofRecord(10, ConvertEof(data));
+					result = new afa(10, ConvertEof(data));
 					break;
 
 				case 6:
@@ -279,7 +279,7 @@ namespace XlsRecords
 			else
 			{
 				writeState.Id = 10;
-				writeState.SetLength(0L);
+				writeState.Size = 0L;
 			}
 
 			return result;

@@ -7,10 +7,14 @@ using FlexCel.Render;
 namespace XlsRecords;
 internal partial class SheetViewInfo : EncodedRecord
 {
+  internal WorkbookModel Workbook;
+
+  internal SheetViewInfo(int id, byte[] data) : base(id, data) { }
+
   #region Properties
 
-  internal int GetFlagsField() => enf(8);
-  internal void SetFlagsField(int value) => enh(8, value);
+  internal int GetFlagsField() => GetWord(8);
+  internal void SetFlagsField(int value) => SetWord(8, value);
 
   #endregion
 
@@ -20,11 +24,11 @@ internal partial class SheetViewInfo : EncodedRecord
 
     WorkbookModel workbook = destCopyOptions.dfh;
     if (workbook == null)
-      workbook = ouu;
+      workbook = Workbook;
 
-    res.CopyFont(ouu, workbook, destCopyOptions);
+    res.CopyFont(Workbook, workbook, destCopyOptions);
 
-    ouu = workbook;
+    Workbook = workbook;
     return res;
   }
 
@@ -42,7 +46,7 @@ internal partial class SheetViewInfo : EncodedRecord
     if (idxToCopy > 4)
       idxToCopy--;
 
-    if (idxToCopy < 0 || idxToCopy >= sourceWorkbook.GetFonts().get_Count())
+    if (idxToCopy < 0 || idxToCopy >= sourceWorkbook.GetFonts().Count)
       idxToCopy = 0;
 
     FontEntry newFont = (FontEntry)BiffRecord.Clone(sourceWorkbook.GetFonts()[idxToCopy], destCopyOptions);

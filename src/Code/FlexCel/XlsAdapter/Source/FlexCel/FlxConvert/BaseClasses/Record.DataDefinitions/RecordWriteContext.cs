@@ -41,6 +41,6 @@ internal partial struct RecordWriteContext
     if (xFormatItem < 0) return 0;
     if (xFormatItem == 0) return 0xF;
 
-    return (ushort)(xFormatItem + mll.GetStyleFormats().get_Count() + mlt[0]);
+    return (ushort)(xFormatItem + mll.GetStyleFormats().Count + mlt[0]);
   }
 }

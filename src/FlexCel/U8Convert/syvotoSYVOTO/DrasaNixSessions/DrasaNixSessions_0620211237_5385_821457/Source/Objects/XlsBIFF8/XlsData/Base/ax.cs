@@ -145,10 +145,8 @@ namespace XlsRecords
 				}
 			}
 
-			internal virtual long TotalRecordSize
+			internal virtual long TotalRecordSize()
 			{
-				get
-				{
 					int tmp = 0;
 					for (int i = Count - 1; i >= 0; i--)
 					{
@@ -157,13 +155,10 @@ namespace XlsRecords
 							tmp += ce.GetRecordSize();
 					}
 					return tmp;
-				}
 			}
 
-			internal virtual long TotalDataSize
+			internal virtual long TotalDataSize()
 			{
-				get
-				{
 					int tmp = 0;
 					for (int i = Count - 1; i >= 0; i--)
 					{
@@ -172,7 +167,6 @@ namespace XlsRecords
 							tmp += ce.GetDataSize();
 					}
 					return tmp;
-				}
 			}
 
 			public virtual void WriteRecords(IBinaryWriter stream, RecordWriteContext ctx, int extraCount)
@@ -387,23 +381,20 @@ namespace XlsRecords
             }
 		}
 
-        internal override long TotalRecordSize
+        internal override long TotalRecordSize()
 		{
-			get
-			{
 				FlxMessages.ThrowException(FlxErr.ErrInternal);
                 return 0;
-			}
 		}
 
         internal long GetBaseSize()
 		{
-            return base.TotalRecordSize;
+            return base.TotalRecordSize();
 		}
 
 		internal long CalculateSize (WorkbookModel ctx, CellFormatList cellStylesWs)
 		{
-            long mem = base.TotalRecordSize + cellStylesWs.GetBaseSize();
+            long mem = base.TotalRecordSize() + cellStylesWs.GetBaseSize();
 
             for (int i = 1; i < 15; i++)
             {
@@ -497,7 +488,7 @@ namespace XlsRecords
 			{
 				get
 				{
-                    return datatoInt32(14);
+                    return GetWord(14);
 				}
 			}
 
@@ -505,18 +496,18 @@ namespace XlsRecords
 			{
 				get
 				{
-                    return datatoInt32(18);
+                    return GetWord(18);
 				}
 			}
 
 			public RecordData ReadEntry(ref int pos)
 			{
 				RecordData entry = new RecordData();
-				entry.Kind = (RecordKind) datatoInt32(pos);
+				entry.Kind = (RecordKind) GetWord(pos);
 				pos += 2;
-				entry.Data = new byte[datatoInt32(pos) - 4]; 
+				entry.Data = new byte[GetWord(pos) - 4]; 
 				pos += 2;
-                Array.Copy(data, pos, entry.Data, 0, entry.Data.Length);
+                Array.Copy(Data, pos, entry.Data, 0, entry.Data.Length);
 				pos += entry.Data.Length;
 
 				return entry;
@@ -1011,7 +1002,7 @@ namespace XlsRecords
 
 			internal override void WriteBiff(BiffWriter stream, int count, WorkbookHelper ctx)
 			{
-				base.WriteData (stream, count, ctx);
+				base.WriteBiff(stream, count, ctx);
 				stream.WriteByteValue(0x31);
 				byte[] data = GetData(ctx.Palette());
 

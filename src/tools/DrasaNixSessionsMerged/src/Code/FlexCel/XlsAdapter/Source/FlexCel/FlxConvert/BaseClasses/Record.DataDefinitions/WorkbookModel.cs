@@ -216,7 +216,7 @@ internal partial class WorkbookModel : cm
       return mdz;
     }
 
-    internal TTheme get_Theme()
+    internal TTheme GetTheme()
     {
       return mfb.Theme;
     }
@@ -283,7 +283,7 @@ internal partial class WorkbookModel : cm
 
     internal int get_SheetCount()
     {
-        return mcx.mcd().get_Count();
+        return mcx.mcd().Count;
     }
 
     internal int GetSheetOptionFlags(int sheet)
@@ -540,7 +540,7 @@ internal partial class WorkbookModel : cm
       int recId;
       do
       {
-        recId = biffReader.writeState.get_Id();
+        recId = biffReader.writeState.Id;
         defRec = biffReader.AddFormat(true);
         if (defRec != null) defRec.AddTo(this, idx);
 
@@ -550,9 +550,9 @@ internal partial class WorkbookModel : cm
       
       mfb.LoadTheme();
 
-      if (idx.mix == biffReader.RecordSize && idx.miy == biffReader.Position && idx.miz.Count > 0 && biffReader.BiffVersion != TXlsBiffVersion.Excel2003)
+      if (idx.XfChecksumCount == biffReader.RecordSize && idx.XfChecksum == biffReader.Position && idx.ExtendedFormats.Count > 0 && biffReader.BiffVersion != TXlsBiffVersion.Excel2003)
       {
-        Charts().ApplyRecords(idx.miz, this);
+        Charts().ApplyRecords(idx.ExtendedFormats, this);
       }
 
       EnsureDefaultSections();
@@ -830,7 +830,7 @@ internal partial class WorkbookModel : cm
       mdt = source.mdt;
       mdo = source.mdo;
       mcx = source.mcx;
-      GetCellFormats().AppendFrom(source.GetCellFormats(), GetFonts().get_Count() - 1, this, source);
+      GetCellFormats().AppendFrom(source.GetCellFormats(), GetFonts().Count - 1, this, source);
       mda.ReplaceWith(source.GetFonts());
       mdp = source.mdp;
       mel = source.mel;
@@ -847,7 +847,7 @@ internal partial class WorkbookModel : cm
       }
 
       int styleIndex = GetStyles().GetStyle(name);
-      if (styleIndex >= 0 && styleIndex < GetStyleFormats().get_Count())
+      if (styleIndex >= 0 && styleIndex < GetStyleFormats().Count)
       {
         XfRecord styleXf = new XfRecord(format, styleIndex == 0, this, false);
         GetStyleFormats()[styleIndex] = styleXf;
@@ -857,18 +857,18 @@ internal partial class WorkbookModel : cm
 
       XfRecord newXf = new XfRecord(format, false, this, false);
       GetStyleFormats().Add(newXf);
-      return GetStyleFormats().get_Count() - 1;
+      return GetStyleFormats().Count - 1;
     }
 
     internal TFlxFormat GetRowFormat(int xf)
     {
-      if (xf < 0 || xf >= GetStyleFormats().get_Count()) xf = 0;
+      if (xf < 0 || xf >= GetStyleFormats().Count) xf = 0;
       return GetStyleFormats()[xf].ToFormat(GetStyles(), GetFonts(), GetFormatTable(), get_Borders(), FillPatterns());
     }
 
     internal TFlxFormat GetCellFormat(int xf)
     {
-      if (xf < 0 || xf >= GetCellFormats().get_Count()) xf = 0;
+      if (xf < 0 || xf >= GetCellFormats().Count) xf = 0;
       return GetCellFormats()[xf].ToFormat(GetStyles(), GetFonts(), GetFormatTable(), get_Borders(), FillPatterns());
     }
 

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace XlsRecords
+{
+	/// <summary>
+	/// Sorts the cells of a row by column.
+	/// </summary>
+	internal class CellOrderComparer<T> : IComparer<T> where T : IndexedCell
+	{
+		public int Compare(T x, T y)
+		{
+			return x.Column.CompareTo(y.Column);
+		}
+	}
+}

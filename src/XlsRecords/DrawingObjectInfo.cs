@@ -1,0 +1,81 @@
+using System;
+using FlexCel.Core;
+using Support;
+
+namespace XlsRecords
+{
+	/// <summary>
+	/// The OBJ record of a shape, kept as the client data of its Escher shape.
+	/// </summary>
+	internal class DrawingObjectInfo : ShapeProperties
+	{
+		internal ObjectRecordList Obj;
+
+		internal DrawingObjectInfo(ObjectRecordList aObj)
+		{
+			Obj = aObj;
+		}
+
+		internal DrawingObjectInfo Clone(ObjectLinkInfo links)
+		{
+			return new DrawingObjectInfo((ObjectRecordList)BiffRecord.Clone(Obj, links));
+		}
+
+		internal TObjectType GetObjectType()
+		{
+			return Obj.GetObjectType();
+		}
+
+		internal TObjectType lox()
+		{
+			return GetObjectType();
+		}
+
+		/// <summary>Takes the formula of the given kind from another object.</summary>
+		internal void lqj(CellFormatKind kind, DrawingObjectInfo source)
+		{
+			if (source == null) return;
+			ObjectRecord rec = source.Obj.GetObjectRecord(kind);
+			if (rec != null) Obj.SetFormula(kind, rec.GetParsedFormula().Clone());
+		}
+
+		/// <summary>The cell linked to the checkbox or option button, or null.</summary>
+		internal TCellAddress lpy(ExcelFile xls)
+		{
+			ObjectRecord rec = Obj.GetObjectRecord(CellFormatKind.groupObj_XL5);
+			if (rec == null) return null;
+			return rec.GetTopLeftAddress(xls);
+		}
+
+		internal void lpi(TCheckboxState state)
+		{
+			Obj.SetCheckboxState(state);
+		}
+
+		/// <summary>Links the checkbox or option button to a cell, or unlinks it when linkedCell is null.</summary>
+		internal void lqe(ExcelFile xls, TCellAddress linkedCell, ParsedTokens formula)
+		{
+			if (linkedCell == null || formula == null)
+			{
+				Obj.RemoveRecord(CellFormatKind.groupObj_XL5);
+				return;
+			}
+			Obj.SetFormula(CellFormatKind.groupObj_XL5, formula);
+		}
+
+		public bool __n10b29f592d32eab5867f30fe()
+		{
+			return Obj.GetRawRecord(CellFormatKind.cmo_GLsName) == null;
+		}
+
+		public void __nf796e952159d479d44839300(ObjectLinkInfo links)
+		{
+			Obj.ApplyToFormatRecords(links);
+		}
+
+		public void __n83a4c74fc40b2df11980046d(ChangeNotice notice)
+		{
+			Obj.NotifyRecords(notice);
+		}
+	}
+}

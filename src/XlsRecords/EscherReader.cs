@@ -1,0 +1,111 @@
+using System;
+using FlexCel.Core;
+
+namespace XlsRecords
+{
+	/// <summary>
+	/// The properties of a shape (OPT record): 6 bytes for each property and the data of the complex ones after them.
+	/// </summary>
+	internal class EscherReader : GenericShapeRecord
+	{
+		private TShapeOptionList shapeOptions;
+
+		internal EscherReader(RecordHeader2 id, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer parent)
+			: base(id, drawings, sheetParts, parent)
+		{
+		}
+
+		internal bool EndParse { get { return __nf1d00deb86a6c196226321f6(); } }
+
+		internal void ProcessRecord(ref BiffRecord2 stm, ref int filepos, bool copy, bool isFirstRecord)
+		{
+			ReadRecord(ref stm, ref filepos, copy, isFirstRecord);
+		}
+
+		internal void FinishParse()
+		{
+			shapeOptions = new TShapeOptionList();
+			int count = eoa >> 4;
+			int complexPos = count * 6;
+			for (int i = 0; i < count && i * 6 + 6 <= eoq.Length; i++)
+			{
+				int pid = ByteBufferHelper.ReadUInt16(eoq, i * 6);
+				long op = ByteBufferHelper.ReadUInt32(eoq, i * 6 + 2);
+				TShapeOption key = (TShapeOption)(pid & 0x3FFF);
+				if ((pid & 0x8000) == 0)
+				{
+					shapeOptions.Add(key, op);
+					continue;
+				}
+
+				int len = (int)Math.Min(op, Math.Max(0, eoq.Length - complexPos));
+				byte[] value = new byte[len];
+				Array.Copy(eoq, complexPos, value, 0, len);
+				complexPos += len;
+				shapeOptions.Add(key, value);
+			}
+		}
+
+		internal TShapeOptionList ShapeOptions
+		{
+			get
+			{
+				if (shapeOptions == null) FinishParse();
+				return shapeOptions;
+			}
+		}
+
+		internal string ShapeName
+		{
+			get
+			{
+				return ShapeOptions.AsUnicodeString(TShapeOption.wzName, null);
+			}
+		}
+
+		/// <summary>Id of the shape these properties are for, or -1 if the shape has none yet.</summary>
+		internal long ShapeId()
+		{
+			DrawingShape sp = enx == null ? null : enx.GetChild<DrawingShape>();
+			if (sp == null) return -1;
+			return sp.ShapeId;
+		}
+
+		internal int Row
+		{
+			get
+			{
+				RowShapeContainer c = enx as RowShapeContainer;
+				if (c == null) return 0;
+				return c.Row;
+			}
+		}
+
+		/// <summary>Adds the shape to the index of shapes of the sheet.</summary>
+		internal void hsz()
+		{
+			if (eny != null && eny.seriesInfo != null) eny.seriesInfo.AddById(this);
+		}
+
+		internal override void __ne0f4237f1517f9a453c89047()
+		{
+			FinishParse();
+			if (eny != null && eny.seriesInfo != null) eny.seriesInfo.AddByName(this);
+		}
+
+		protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
+		{
+			EscherReader Result = (EscherReader)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
+			Result.shapeOptions = null;
+			Result.hsz();
+			Result.__ne0f4237f1517f9a453c89047();
+			return Result;
+		}
+
+		internal override void Release()
+		{
+			base.Release();
+			if (eny != null && eny.seriesInfo != null) eny.seriesInfo.RemoveByName(this);
+		}
+	}
+}

@@ -1,0 +1,135 @@
+using System;
+using FlexCel.Core;
+using FlexCel.XlsAdapter;
+
+namespace XlsRecords
+{
+	/// <summary>
+	/// The client data of a shape: an empty Escher record followed in the file by the OBJ record of the shape.
+	/// </summary>
+	internal class ObjectRecord2 : FormatBase
+	{
+		internal ObjectRecord2(RecordHeader2 id, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer parent)
+			: base(id, drawings, sheetParts, parent)
+		{
+		}
+
+		internal ShapeProperties epi { get { return comment; } set { comment = value; } }
+		internal ShapeProperties ObjectData { get { return comment; } }
+
+		private FormulaPayload RadioData()
+		{
+			DrawingObjectInfo obj = comment as DrawingObjectInfo;
+			if (obj == null) return null;
+			return obj.Obj.GetRawRecord(CellFormatKind.ftRbo);
+		}
+
+		/// <summary>Object id of the OBJ record.</summary>
+		internal int epm()
+		{
+			DrawingObjectInfo obj = comment as DrawingObjectInfo;
+			if (obj == null) return -1;
+			return obj.Obj.GetObjectId();
+		}
+
+		internal int GetObjectId()
+		{
+			return epm();
+		}
+
+		/// <summary>True if this option button is the first of its group.</summary>
+		internal bool epn()
+		{
+			FormulaPayload rbo = RadioData();
+			return rbo != null && rbo.ReadInt16(6) != 0;
+		}
+
+		internal void epo(bool value)
+		{
+			FormulaPayload rbo = RadioData();
+			if (rbo != null) rbo.WriteInt16(6, value ? 1 : 0);
+		}
+
+		/// <summary>Object id of the next option button in the group, 0 for none.</summary>
+		internal int epp()
+		{
+			FormulaPayload rbo = RadioData();
+			if (rbo == null) return 0;
+			return rbo.ReadInt16(4);
+		}
+
+		internal void epq(int value)
+		{
+			FormulaPayload rbo = RadioData();
+			if (rbo != null) rbo.WriteInt16(4, value);
+		}
+
+		/// <summary>The shape container this client data belongs to.</summary>
+		internal ShapeContainer GetShapeRecord()
+		{
+			return enx;
+		}
+
+		/// <summary>The container that holds the shape.</summary>
+		internal new ShapeContainer GetContainer()
+		{
+			if (enx == null) return null;
+			return enx.GetContainer();
+		}
+
+		internal override void ApplyProperties(ShapeProperties clientData, bool copied)
+		{
+			comment = clientData;
+			if (eny == null || !(comment is DrawingObjectInfo)) return;
+			if (eny.plotInfo != null) eny.plotInfo.Add(this);
+			if (eny.gridInfo != null) eny.gridInfo.Add(this, copied);
+		}
+
+		internal override void Release()
+		{
+			base.Release();
+			if (eny == null || !(comment is DrawingObjectInfo)) return;
+			if (eny.plotInfo != null) eny.plotInfo.Remove(this);
+			if (eny.gridInfo != null) eny.gridInfo.Remove(this);
+		}
+
+		protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
+		{
+			ObjectRecord2 Result = (ObjectRecord2)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
+			DrawingObjectInfo obj = comment as DrawingObjectInfo;
+			Result.comment = null;
+			if (obj != null) Result.ApplyProperties(obj.Clone(links), true);
+			return Result;
+		}
+
+		/// <summary>The OBJ record follows the client data in a record of its own.</summary>
+		internal override void ShiftPosition(ref int recordPos, ref int streamPos, ref int clientRecords, ShapeContext breaks, int maxRecordSize, int maxContinueSize)
+		{
+			base.ShiftPosition(ref recordPos, ref streamPos, ref clientRecords, breaks, maxRecordSize, maxContinueSize);
+			breaks.Add(recordPos, false);
+			recordPos = 0;
+			clientRecords++;
+		}
+
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
+		{
+			base.WriteTo(writer, context, breaks);
+			DrawingObjectInfo obj = comment as DrawingObjectInfo;
+			if (obj != null) obj.Obj.WriteTo(writer, context, 0);
+		}
+
+		/// <summary>
+		/// Copies the shape this client data belongs to in the same drawing, moved by the given rows and columns.
+		/// </summary>
+		internal ObjectRecord2 CloneAt(int rowOffset, int colOffset, ObjectLinkInfo links)
+		{
+			ShapeContainer shape = GetShapeRecord();
+			ShapeContainer holder = GetContainer();
+			if (shape == null || holder == null) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
+
+			ShapeContainer copy = (ShapeContainer)EscherRecord.Clone(shape, rowOffset, colOffset, eny, enz, links);
+			holder.GetChildren().Add(copy);
+			return copy.GetChild<ObjectRecord2>();
+		}
+	}
+}

@@ -1,0 +1,15 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// RIGHTMARGIN record: the right page margin, in inches.
+	/// </summary>
+	internal class RightMarginRecord : MarginRecord
+	{
+		private const int RecordId = 0x0027;
+
+		internal static void Write(IBinaryWriter writer, double margin)
+		{
+			Write(writer, RecordId, margin);
+		}
+	}
+}

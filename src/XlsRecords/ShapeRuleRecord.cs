@@ -1,0 +1,58 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// A rule of the solver container, with the ids of the shapes it names at fixed places of its data.
+	/// </summary>
+	internal abstract class ShapeRuleRecord : GenericShapeRecord, IFormulaItem
+	{
+		private readonly int[] shapeIdOffsets;
+		private DrawingShape[] shapes;
+
+		protected ShapeRuleRecord(RecordHeader2 id, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer parent, params int[] aShapeIdOffsets)
+			: base(id, drawings, sheetParts, parent)
+		{
+			shapeIdOffsets = aShapeIdOffsets;
+		}
+
+		private long ShapeIdAt(int offset)
+		{
+			if (offset + 4 > eoq.Length) return -1;
+			return ByteBufferHelper.ReadUInt32(eoq, offset);
+		}
+
+		public bool __nfabce3991b88aaf2af9bd089(DrawingShape shape)
+		{
+			foreach (int offset in shapeIdOffsets)
+			{
+				if (ShapeIdAt(offset) == shape.ShapeId) return true;
+			}
+			return false;
+		}
+
+		public void __n282be458bde079b4136e6d28()
+		{
+			shapes = new DrawingShape[shapeIdOffsets.Length];
+			ShapeList list = eny == null ? null : eny.legendInfo;
+			if (list == null) return;
+			for (int k = 0; k < shapeIdOffsets.Length; k++)
+			{
+				int index = -1;
+				if (list.Find(ShapeIdAt(shapeIdOffsets[k]), ref index)) shapes[k] = list[index];
+			}
+		}
+
+		public void __na9e00b3b9f9aa7eec5946d2a(int row, int count, ObjectLinkInfo links)
+		{
+			if (shapes == null) __n282be458bde079b4136e6d28();
+			LinkedStorage storage = GetStorage(links);
+			if (storage == null) return;
+			for (int k = 0; k < shapeIdOffsets.Length; k++)
+			{
+				DrawingShape copy = storage.Find(shapes[k]) as DrawingShape;
+				if (copy == null) continue;
+				shapes[k] = copy;
+				ByteBufferHelper.WriteUInt32(eoq, shapeIdOffsets[k], copy.ShapeId);
+			}
+		}
+	}
+}

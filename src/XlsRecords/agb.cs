@@ -1,0 +1,12 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// MERGECELLS record: the merged cell ranges of a sheet.
+	/// </summary>
+	internal class agb : BiffRecord2
+	{
+		internal agb(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// Workbook state nothing reads yet.
+	/// </summary>
+	internal class ajp
+	{
+	}
+}

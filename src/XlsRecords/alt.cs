@@ -1,0 +1,31 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// Number of the first printed page.
+	/// </summary>
+	internal class alt : akr
+	{
+		internal alt(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+
+		internal alt() : base(2202, 0)
+		{
+		}
+
+		internal int mti()
+		{
+			return GetWord(0);
+		}
+
+		internal void mtj(int value)
+		{
+			SetWord(0, value);
+		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.mev = this;
+		}
+	}
+}

@@ -1,0 +1,31 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// Print the gridlines.
+	/// </summary>
+	internal class alu : akr
+	{
+		internal alu(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+
+		internal alu() : base(2211, 0)
+		{
+		}
+
+		internal bool mtk()
+		{
+			return GetFlag();
+		}
+
+		internal void mtl(bool value)
+		{
+			SetFlag(value);
+		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.mew = this;
+		}
+	}
+}

@@ -1,0 +1,31 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// Print the row and column headings.
+	/// </summary>
+	internal class alv : akr
+	{
+		internal alv(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+
+		internal alv() : base(2203, 0)
+		{
+		}
+
+		internal bool mtm()
+		{
+			return GetFlag();
+		}
+
+		internal void mtn(bool value)
+		{
+			SetFlag(value);
+		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.mfc = this;
+		}
+	}
+}

@@ -1,0 +1,31 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// Fit the printout to pages (no automatic page breaks when off).
+	/// </summary>
+	internal class alw : akr
+	{
+		internal alw(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+
+		internal alw() : base(2188, 0)
+		{
+		}
+
+		internal bool mto()
+		{
+			return GetFlag();
+		}
+
+		internal void mtp(bool value)
+		{
+			SetFlag(value);
+		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.mfd = this;
+		}
+	}
+}

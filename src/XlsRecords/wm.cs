@@ -1,0 +1,19 @@
+using System.Text;
+
+namespace XlsRecords
+{
+	/// <summary>
+	/// STYLE record: a cell style of the workbook and the cell format it names.
+	/// </summary>
+	internal class wm : BiffRecord2
+	{
+		private SharedStringTable2 xfMap;
+		private Encoding defaultEncoding;
+
+		internal wm(int aId, byte[] aData, SharedStringTable2 aXfMap, Encoding aDefaultEncoding) : base(aId, aData)
+		{
+			xfMap = aXfMap;
+			defaultEncoding = aDefaultEncoding;
+		}
+	}
+}
