@@ -27,8 +27,8 @@ namespace FlexCel.Core
 		ptgUPlus = 0x12, Uplus = 0x12, UnaryPlus = 0x12,
 		ptgUMinus = 0x13, Uminus = 0x13, UnaryMinus = 0x13,
 		ptgPercent = 0x14, Percent = 0x14, UnaryPercent = 0x14,
-		ptgParen = 0x15, Paren = 0x15,
-		ptgMissArg = 0x16, MissArg = 0x16, MissingArgument = 0x16,
+		ptgParen = 0x15, Paren = 0x15, MissingArgument = 0x15, //the parentheses token (MissingArgumentToken)
+		ptgMissArg = 0x16, MissArg = 0x16,
 		ptgStr = 0x17, Str = 0x17,
 		ptgAttr = 0x19, Attr = 0x19, Attribute = 0x19,
 		ptgSheet = 0x1A,
@@ -157,7 +157,9 @@ namespace FlexCel.Core
 	{
 		None = 0,
 		Thin = 1,
-		Medium = 2
+		Medium = 2,
+		Thick = 5,
+		Double = 6
 	}
 
 	public enum TFlxPatternStyle

@@ -16,6 +16,12 @@ namespace FlexCel.Core
 
 		public abstract TTheme GetThemeNoClone();
 
+		/// <summary>The rgb color the theme gives to a theme color.</summary>
+		public TDrawingColor GetColorTheme(TThemeColor themeColor)
+		{
+			return TDrawingColor.FromRgb(TDrawingColor.FromTheme(themeColor).ToColor(this));
+		}
+
 		/// <summary>Space between the lines of texts drawn in shapes and charts, in lines (1 is single spacing).</summary>
 		public double Linespacing { get; set; } = 1;
 

@@ -14,6 +14,21 @@ namespace FlexCel.Core
 		private TUnsupportedFormulaList unsupportedList;
 		private TCellAddress recalcCell;
 
+		/// <summary>True when formulas that refer to themselves are calculated by iterations.</summary>
+		public bool OptionsRecalcCircularReferences { get; set; }
+
+		/// <summary>The most iterations a calculation of circular references makes.</summary>
+		public int OptionsRecalcMaxIterations { get; set; } = 100;
+
+		/// <summary>The iterations stop once no value changes more than this.</summary>
+		public double OptionsRecalcMaxChange { get; set; } = 0.001;
+
+		/// <summary>The cell being calculated: what its formula can't calculate is reported at it.</summary>
+		internal void SetRecalcCell(TCellAddress cell)
+		{
+			recalcCell = cell;
+		}
+
 		/// <summary>Every recalculation here calculates all the formulas, so there are no cells to mark as changed.</summary>
 		internal void ForceGlobalRecalc()
 		{

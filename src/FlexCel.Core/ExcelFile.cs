@@ -53,6 +53,12 @@ namespace FlexCel.Core
 		public bool VirtualMode { get; set; }
 		/// <summary>The cached value of a document property read from the file, null when it isn't there.</summary>
 		public abstract object GetStandardProperty(TPropertyId PropertyId);
+		/// <summary>True when the file is saved under a name whose format holds no macros (xlsx, xltx): its VBA project is left out.</summary>
+		internal bool IsMacroFreeFormat()
+		{
+			string ext = Path.GetExtension(ActiveFileName ?? string.Empty);
+			return string.Equals(ext, ".xlsx", StringComparison.OrdinalIgnoreCase) || string.Equals(ext, ".xltx", StringComparison.OrdinalIgnoreCase);
+		}
 		/// <summary>When true, damaged parts of a file are skipped (and reported to FlexCelTrace) instead of stopping the read.</summary>
 		public bool RecoveryMode { get; set; }
 		/// <summary>Which problems are errors.</summary>

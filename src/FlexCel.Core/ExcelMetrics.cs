@@ -23,6 +23,27 @@ namespace FlexCel.Core
 			}
 		}
 
+		/// <summary>Height in 1/20 pt of a row of text in the font: its ascent and descent rounded up to whole
+		/// pixels at 96 dpi, and 2 pixels of padding.</summary>
+		internal static int GetFontLineHeight(TFlxFont font)
+		{
+			FontFamily family;
+			try
+			{
+				family = new FontFamily(font.Name);
+			}
+			catch (ArgumentException)
+			{
+				family = FontFamily.GenericSansSerif;
+			}
+			using (family)
+			{
+				float cell = family.GetCellAscent(FontStyle.Regular) + family.GetCellDescent(FontStyle.Regular);
+				float pixels = font.Size20 / 20f * 96f / 72f * cell / family.GetEmHeight(FontStyle.Regular);
+				return ((int)Math.Ceiling(pixels) + 2) * 15;
+			}
+		}
+
 		/// <summary>Column width (1/256 of a "0") of a default width given in characters: the characters and 8 pixels of padding.</summary>
 		internal static int DefColWidthAdapt(int chars)
 		{

@@ -190,6 +190,11 @@ namespace FlexCel.Core
 			return GetBiff8ColorIndex(palette, (int)automatic);
 		}
 
+		internal int ToColorIndex(IFlexCelPalette palette, Support.BorderStyle automatic)
+		{
+			return GetBiff8ColorIndex(palette, (int)automatic);
+		}
+
 		/// <summary>
 		/// Index of this color for BIFF8; a color that is still the one a record read keeps the index it was read with.
 		/// </summary>
@@ -198,6 +203,46 @@ namespace FlexCel.Core
 			if (cache.ExtendedColor.Equals(this) && cache.RawIndex >= 8 && cache.RawIndex < 64
 				&& FromBiff8ColorIndex(cache.RawIndex).ToColor(palette).ToArgb() == cache.Argb) return cache.RawIndex;
 			return GetBiff8ColorIndex(palette, (int)automatic);
+		}
+
+		internal int GetCachedPaletteIndex(IFlexCelPalette palette, Support.BorderStyle automatic, ref Support.ColorCache cache)
+		{
+			return GetBiff8ColorIndex(palette, automatic, ref cache);
+		}
+
+		internal byte GetPaletteIndex(IFlexCelPalette palette, Support.BorderStyle automatic)
+		{
+			return (byte)GetBiff8ColorIndex(palette, (int)automatic);
+		}
+
+		/// <summary>The BIFF8 index (8 to 63) of an indexed color.</summary>
+		internal int GetRawIndex()
+		{
+			return fIndex + 7;
+		}
+
+		/// <summary>
+		/// A color stored as a FullColorExt: type (0 auto, 1 indexed, 2 rgba, 3 theme) at 0, tint as a short at 2, value at 4.
+		/// </summary>
+		internal static TExcelColor FromExtendedBytes(byte[] data)
+		{
+			return FromExtendedBytes(data, 0, 2, 4, true);
+		}
+
+		/// <summary>
+		/// A color stored as type (2 bytes) and value (4 bytes), with a tint stored as a short (from -32767 to 32767) or as a double.
+		/// </summary>
+		internal static TExcelColor FromExtendedBytes(byte[] data, int typePos, int tintPos, int valuePos, bool shortTint)
+		{
+			double tint = shortTint ? BitConverter.ToInt16(data, tintPos) / 32767.0 : BitConverter.ToDouble(data, tintPos);
+			long value = BitConverter.ToUInt32(data, valuePos);
+			switch (BitConverter.ToUInt16(data, typePos))
+			{
+				case 1: return FromBiff8ColorIndex(value);
+				case 2: return FromArgb(data[valuePos], data[valuePos + 1], data[valuePos + 2]);
+				case 3: return FromTheme((TThemeColor)value, tint);
+			}
+			return Automatic;
 		}
 
 		/// <summary>

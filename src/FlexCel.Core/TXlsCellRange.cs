@@ -61,6 +61,15 @@ namespace FlexCel.Core
 		}
 
 		/// <summary>
+		/// The cells count copies of this range take when they are inserted at it: its rows times rowCount, or its columns times colCount when the cells shift right.
+		/// </summary>
+		internal TXlsCellRange imk(int rowCount, int colCount, TFlxInsertMode insertMode)
+		{
+			if (insertMode == TFlxInsertMode.ShiftRangeRight) return new TXlsCellRange(fTop, fLeft, fBottom, fLeft + ColCount * colCount - 1);
+			return new TXlsCellRange(fTop, fLeft, fTop + RowCount * rowCount - 1, fRight);
+		}
+
+		/// <summary>
 		/// The range with rows and columns swapped.
 		/// </summary>
 		public TXlsCellRange Transpose()

@@ -41,6 +41,19 @@ namespace FlexCel.XlsAdapter
 		{
 		}
 
+		private WorkbookModel FWorkbookModel;
+
+		/// <summary>The BIFF8 globals of the file (fonts, formats, styles, names), made with their defaults when first asked for.</summary>
+		internal WorkbookModel InternalWorkbook()
+		{
+			if (FWorkbookModel == null)
+			{
+				FWorkbookModel = new WorkbookModel(this);
+				FWorkbookModel.EnsureDefaultSections();
+			}
+			return FWorkbookModel;
+		}
+
 		public XlsFile(bool aAllowOverwritingFiles) : this()
 		{
 			AllowOverwritingFiles = aAllowOverwritingFiles;

@@ -6,6 +6,7 @@ namespace Support
 	internal enum BorderStyle
 	{
 		Foreground = 0x40,
+		Border = 0x40,
 		Background = 0x41,
 		GridLine = 0x40,
 		Font = 0x7FFF

@@ -3,26 +3,26 @@ using System;
 namespace Support
 {
 	/// <summary>
-	/// Operators of a formula, as the parser pushes them.
+	/// Operators of a formula, as the parser pushes them. Each has the value of its BIFF8 token (ptgAdd...).
 	/// </summary>
 	internal enum TOperator
 	{
-		Nop,
-		Neg,
-		UPlus,
-		Percent,
-		Power,
-		Mul,
-		Div,
-		Add,
-		Sub,
-		Concat,
-		LT,
-		LE,
-		EQ,
-		GE,
-		GT,
-		NE
+		Nop = 0,
+		Neg = 0x13,
+		UPlus = 0x12,
+		Percent = 0x14,
+		Power = 0x07,
+		Mul = 0x05,
+		Div = 0x06,
+		Add = 0x03,
+		Sub = 0x04,
+		Concat = 0x08,
+		LT = 0x09,
+		LE = 0x0A,
+		EQ = 0x0B,
+		GE = 0x0C,
+		GT = 0x0D,
+		NE = 0x0E
 	}
 
 	/// <summary>

@@ -51,7 +51,7 @@ namespace XlsRecords {
             Initialize( 224 );
             if( isDefault ) {
                 fontIndex = 0;
-                if( model.Fonts().get_Count() == 0 ) {
+                if( model.Fonts().Count == 0 ) {
                     model.Fonts().Add( new FontEntry( format.Font ) );
                 } else {
                     model.Fonts()[ 0 ] = new FontEntry( format.Font );
@@ -64,7 +64,7 @@ namespace XlsRecords {
                 parentStyleIndex = 4095;
             } else {
                 parentStyleIndex = model.StyleNames().GetStyle( format.NotNullParentStyle );
-                if( parentStyleIndex < 0 || parentStyleIndex >= model.StyleXfs().get_Count() ) {
+                if( parentStyleIndex < 0 || parentStyleIndex >= model.StyleXfs().Count ) {
                     parentStyleIndex = 0;
                     if( createMissingStyle ) {
                         parentStyleIndex = CreateBuiltInStyle( format.NotNullParentStyle, model );
@@ -311,7 +311,7 @@ namespace XlsRecords {
             if( result >= 4 ) {
                 result--;
             }
-            if( result < 0 || result >= fonts.get_Count() ) {
+            if( result < 0 || result >= fonts.Count ) {
                 result = 0;
             }
             return result;
@@ -359,7 +359,7 @@ namespace XlsRecords {
                     }
                 }
             }
-            MarkColor( usedColors, fonts[ AdjustFontIndex( fonts ) ].get_Color(), flags, palette );
+            MarkColor( usedColors, fonts[ AdjustFontIndex( fonts ) ].Color, flags, palette );
         }
         public byte[] BuildXfBytes( RecordWriteContext context, int[] styleMap )
         {
@@ -561,7 +561,7 @@ namespace XlsRecords {
             return format;
         }
         internal override void WriteBiff( BiffWriter writer, int offset, WorkbookHelper helper ) {
-            base.WriteData( writer, offset, helper );
+            base.WriteBiff( writer, offset, helper );
             writer.WriteByteValue( 224 );
             int font = fontIndex;
             if( font > 4 ) {
@@ -737,7 +737,7 @@ namespace XlsRecords {
             int position = 20;
             FlexCel.Core.TFlxBorders borders = ( FlexCel.Core.TFlxBorders )model.get_Borders()[ borderIndex ].Clone();
             FlexCel.Core.TFlxFillPattern pattern = model.FillPatterns()[ fillIndex ];
-            for( int i = 0; i < extendedFormat.get_Count(); i++ ) {
+            for( int i = 0; i < extendedFormat.Count; i++ ) {
                 RecordData entry = extendedFormat.ReadEntry( ref position );
                 RecordKind kind = entry.Kind;
                 switch( kind ) {
@@ -771,7 +771,7 @@ namespace XlsRecords {
                     continue;
                 case RecordKind.TextColor:
                     FontEntry font = model.Fonts()[ AdjustFontIndex( model.Fonts() ) ];
-                    font.SetColor( model.Fonts(), ReadExtendedColor( font.get_Color(), entry, model, ref font.paletteState ) );
+                    font.SetColor( model.Fonts(), ReadExtendedColor( font.Color, entry, model, ref font.paletteState ) );
                     continue;
                 case RecordKind.FontScheme:
                     FlexCel.Core.TFontScheme scheme = FlexCel.Core.TFontScheme.None;
@@ -850,10 +850,10 @@ namespace XlsRecords {
             if( NeedsExtendedColor( model.get_Borders()[ borderIndex ].Diagonal.Color, model.get_Workbook() ) ) {
                 return true;
             }
-            if( NeedsExtendedColor( model.Fonts()[ AdjustFontIndex( model.Fonts() ) ].get_Color(), model.get_Workbook() ) ) {
+            if( NeedsExtendedColor( model.Fonts()[ AdjustFontIndex( model.Fonts() ) ].Color, model.get_Workbook() ) ) {
                 return true;
             }
-            if( ( int )model.Fonts()[ AdjustFontIndex( model.Fonts() ) ].get_Scheme() != 0 ) {
+            if( ( int )model.Fonts()[ AdjustFontIndex( model.Fonts() ) ].Scheme != 0 ) {
                 return true;
             }
             if( indent > 15 ) {
@@ -890,8 +890,8 @@ namespace XlsRecords {
             CountExtendedColor(model.get_Borders()[borderIndex].Left.Color, model.get_Workbook(), ref size, ref count);
             CountExtendedColor(model.get_Borders()[borderIndex].Right.Color, model.get_Workbook(), ref size, ref count);
             CountExtendedColor(model.get_Borders()[borderIndex].Diagonal.Color, model.get_Workbook(), ref size, ref count);
-            CountExtendedColor(model.Fonts()[AdjustFontIndex(model.Fonts())].get_Color(), model.get_Workbook(), ref size, ref count);
-            if (model.Fonts()[AdjustFontIndex(model.Fonts())].get_Scheme() != FlexCel.Core.TFontScheme.None)
+            CountExtendedColor(model.Fonts()[AdjustFontIndex(model.Fonts())].Color, model.get_Workbook(), ref size, ref count);
+            if (model.Fonts()[AdjustFontIndex(model.Fonts())].Scheme != FlexCel.Core.TFontScheme.None)
             {
                 ++count;
                 size += 5;
@@ -934,8 +934,8 @@ namespace XlsRecords {
             WriteExtendedColor( writer, RecordKind.LeftBorderColor, model.get_Borders()[ borderIndex ].Left.Color, model.get_Workbook() );
             WriteExtendedColor( writer, RecordKind.RightBorderColor, model.get_Borders()[ borderIndex ].Right.Color, model.get_Workbook() );
             WriteExtendedColor( writer, RecordKind.DiagonalBorderColor, model.get_Borders()[ borderIndex ].Diagonal.Color, model.get_Workbook() );
-            WriteExtendedColor( writer, RecordKind.TextColor, model.Fonts()[ AdjustFontIndex( model.Fonts() ) ].get_Color(), model.get_Workbook() );
-            WriteFontScheme( writer, model.Fonts()[ AdjustFontIndex( model.Fonts() ) ].get_Scheme() );
+            WriteExtendedColor( writer, RecordKind.TextColor, model.Fonts()[ AdjustFontIndex( model.Fonts() ) ].Color, model.get_Workbook() );
+            WriteFontScheme( writer, model.Fonts()[ AdjustFontIndex( model.Fonts() ) ].Scheme );
             WriteIndent( writer );
         }
 

@@ -7,6 +7,10 @@ namespace XlsRecords
 	{
 		private const int RecordId = 0x0029;
 
+		internal BottomMarginRecord(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+
 		internal static void Write(IBinaryWriter writer, double margin)
 		{
 			Write(writer, RecordId, margin);

@@ -9,6 +9,8 @@ namespace XlsRecords
 	{
 		public int Compare(T x, T y)
 		{
+			if (x == null) return y == null ? 0 : -1;
+			if (y == null) return 1;
 			return x.Column.CompareTo(y.Column);
 		}
 	}

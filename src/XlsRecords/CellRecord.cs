@@ -1,4 +1,3 @@
-using System;
 using FlexCel.Core;
 
 namespace XlsRecords

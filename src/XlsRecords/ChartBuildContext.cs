@@ -1,4 +1,3 @@
-using System;
 using FlexCel.Core;
 
 namespace XlsRecords
@@ -126,15 +125,32 @@ namespace XlsRecords
 
 		internal void WriteData(IBinaryWriter writer, RecordWriteContext context)
 		{
+			Columns.WriteColumnsInRange(writer, context, null);
 			if (Dimensions != null) Dimensions.WriteTo(writer, context, 0);
-			Window.WriteSheet(writer, context, false);
-			efk.iyl(writer, context);
+			CellStore.RowList rows = Cells.Rows();
+			for (int r = 0; r < rows.Count; r++)
+			{
+				if (rows.HasRow(r)) rows[r].WriteTo(writer, context, r);
+			}
 			Cells.WriteRange(writer, context, null);
 			Comments.WriteRange(writer, context, null);
+			Window.EnsureSheetOptions(get_SheetType());
+			Window.WriteSheet(writer, context, false);
+			efk.iyl(writer, context);
 		}
 
+		/// <summary>Writes the sheet to a pxl stream.</summary>
 		internal void Paint(BiffWriter writer, WorkbookHelper helper)
 		{
+			Columns.WriteColumnFormats(writer, helper);
+			CellStore.RowList rows = Cells.Rows();
+			for (int r = 0; r < Cells.Count; r++)
+			{
+				if (rows.HasRow(r)) rows[r].WriteBiff(writer, r, helper);
+				CellRow<CellRecord> cells = Cells[r];
+				for (int c = 0; c < cells.Count; c++) cells[c].WriteBiff(writer, r, helper);
+			}
+			Window.EnsureSheetOptions(get_SheetType());
 			Window.WriteSheetCore(writer, helper);
 		}
 
@@ -184,6 +200,7 @@ namespace XlsRecords
 		{
 			TextRecords = new RecordContainerBase();
 			Extension = new ChartGroup(workbook);
+			Chart = this;
 		}
 
 		internal override TSheetType get_SheetType()

@@ -3,9 +3,13 @@ namespace XlsRecords
 	/// <summary>
 	/// USERSVIEWEND record: ends the custom view of a sheet; its word is always 1.
 	/// </summary>
-	internal static class EndBlockRecord
+	internal class EndBlockRecord : BiffRecord2
 	{
 		private const int RecordId = 0x01AB;
+
+		internal EndBlockRecord(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
 
 		internal static void Write(IBinaryWriter writer)
 		{

@@ -252,13 +252,13 @@ namespace XlsRecords
 			}
 			catch (Exception ex)
 			{
-				if (!workbook.Workbook.RecoveryMode)
+				if (!workbook.get_Workbook().RecoveryMode)
 				{
 					throw;
 				}
 				if (FlexCelTrace.qau())
 				{
-					FlexCelTrace.Write(new TRecoveryInvalidNameError(ErrorHandler.GetString(XlsErr.RecoveryInvalidName, new object[0]), workbook.Workbook.ActiveFileName, index + 1, ex.Message));
+					FlexCelTrace.Write(new TRecoveryInvalidNameError(ErrorHandler.GetString(XlsErr.RecoveryInvalidName, new object[0]), workbook.get_Workbook().ActiveFileName, index + 1, ex.Message));
 				}
 				return "INVALID";
 			}

@@ -10,6 +10,10 @@ namespace XlsRecords
 		private const int DefaultOptions = 0x04C1;
 		private const int FitToPageOption = 0x0100;
 
+		internal FitToPageRecord(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+
 		internal static void Write(IBinaryWriter writer, bool fitToPage)
 		{
 			writer.WriteKeyedPair(RecordId, 2);

@@ -64,11 +64,7 @@ namespace XlsRecords
 
 			result = FirstCustomFormat;
 			while (formats.ContainsKey(result)) result++;
-			XlsString text = new XlsString(ScopeKind.String16Bit, format, null, false);
-			byte[] data = new byte[2 + text.GetByteCount()];
-			ByteBufferHelper.WriteUInt16(data, 0, (ushort)result);
-			text.WriteTo(data, 2);
-			Add(new BiffRecord2(1054, data));
+			Add(new FormatRecord(format, result));
 			return result;
 		}
 

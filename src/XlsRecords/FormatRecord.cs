@@ -19,5 +19,10 @@ namespace XlsRecords
 			SetWord(0, formatIndex);
 			text.WriteTo(enc, 2, true);
 		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.GetFormatTable().Add(this);
+		}
 	}
 }

@@ -4,12 +4,17 @@ using FlexCel.Core;
 namespace XlsRecords
 {
 	/// <summary>
-	/// HEADERFOOTER record: the even page and first page headers and footers of a sheet view and their options.
+	/// HEADERFOOTER record: the even page and first page headers and footers of a sheet view and their options;
+	/// each text that is not empty follows as a string with its own length.
 	/// </summary>
-	internal static class HeaderFooterExRecord
+	internal class HeaderFooterExRecord : BiffRecord2
 	{
 		private const int RecordId = 0x089C;
 		private const int FixedSize = 12 + 16 + 2 + 4 * 2;
+
+		internal HeaderFooterExRecord(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
 
 		internal static void Write(IBinaryWriter writer, Guid sheetId, THeaderAndFooter headerFooter)
 		{
@@ -31,9 +36,10 @@ namespace XlsRecords
 			foreach (string text in texts)
 			{
 				if (text.Length == 0) continue;
-				writer.WriteByte(1);
-				byte[] chars = System.Text.Encoding.Unicode.GetBytes(text);
-				writer.Write(chars, chars.Length);
+				XlsString xlsString = new XlsString(ScopeKind.TwoByte, text, null, false);
+				byte[] data = new byte[xlsString.GetByteCount()];
+				xlsString.WriteTo(data, 0, true);
+				writer.Write(data, data.Length);
 			}
 		}
 
@@ -52,7 +58,7 @@ namespace XlsRecords
 			int result = FixedSize;
 			foreach (string text in texts)
 			{
-				if (text.Length > 0) result += 1 + 2 * text.Length;
+				if (text.Length > 0) result += new XlsString(ScopeKind.TwoByte, text, null, false).GetByteCount();
 			}
 			return result;
 		}

@@ -10,6 +10,11 @@ internal class ObjectProtectionSet
 
     internal RecordContainerBase viewRecords;
 
+    // the names the records hand themselves to the workbook with
+    internal WriteProtectRecord ijb { get { return firstBlock; } set { firstBlock = value; } }
+    internal SheetNameRecord ijc { get { return secondBlock; } set { secondBlock = value; } }
+    internal FileSharingRecord ijd { get { return thirdBlock; } set { thirdBlock = value; } }
+
     internal ObjectProtectionSet()
     {
         viewRecords = new RecordContainerBase();

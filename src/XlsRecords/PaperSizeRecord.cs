@@ -1,11 +1,15 @@
 namespace XlsRecords
 {
 	/// <summary>
-	/// PRINTSIZE record: the size a sheet view prints at. A size that is not set is not written.
+	/// PRINTSIZE record of a custom view: how a chart is sized on the printed page. A size that is not set is not written.
 	/// </summary>
-	internal static class PaperSizeRecord
+	internal class PaperSizeRecord : BiffRecord2
 	{
 		private const int RecordId = 0x0033;
+
+		internal PaperSizeRecord(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
 
 		internal static void Write(IBinaryWriter writer, ShapeType size)
 		{

@@ -1,7 +1,7 @@
 namespace XlsRecords
 {
 	/// <summary>
-	/// The printer settings a sheet view prints with.
+	/// PLS record: the printer settings (a DEVMODE) of a sheet or of a custom view.
 	/// </summary>
 	internal class PrintAreaRecord : BiffRecord2
 	{

@@ -7,6 +7,10 @@ namespace XlsRecords
 	{
 		private const int RecordId = 0x002B;
 
+		internal PrintGridlinesRecord(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+
 		internal static void Write(IBinaryWriter writer, bool value)
 		{
 			Write(writer, RecordId, value);

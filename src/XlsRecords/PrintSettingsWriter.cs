@@ -39,8 +39,8 @@ namespace XlsRecords
 			writer.WriteStartElement("headerFooter");
 			writer.WriteAttribute("alignWithMargins", hf.AlignMargins, true);
 			writer.WriteAttribute("differentOddEven", hf.DiffEvenPages, false);
-			writer.WriteAttribute("differentFirst", settings.DifferentFirstPage, false);
-			writer.WriteAttribute("scaleWithDoc", settings.ScaleWithDoc, true);
+			writer.WriteAttribute("differentFirst", hf.DiffFirstPage, false);
+			writer.WriteAttribute("scaleWithDoc", hf.ScaleWithDoc, true);
 			WriteText("oddHeader", hf.DefaultHeader);
 			WriteText("oddFooter", hf.DefaultFooter);
 			WriteText("evenHeader", hf.EvenHeader);

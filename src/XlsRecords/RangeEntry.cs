@@ -1,20 +1,23 @@
 namespace XlsRecords
 {
 	/// <summary>
-	/// An entry of a series group: its kind (byte 0) and the indexes of the series it holds (count at 1, then one word each).
+	/// An entry of a series group: a SERIESLIST record (the count of the series, then the index of each one) and
+	/// the kind of the entry in its group.
 	/// </summary>
 	internal class RangeEntry : BiffRecord2
 	{
 		private const int SeriesListRecordId = 0x1016;
 
-		internal RangeEntry(TextAlignment alignment) : base(SeriesListRecordId, new byte[3])
+		private readonly TextAlignment alignment;
+
+		internal RangeEntry(TextAlignment alignment) : base(SeriesListRecordId, new byte[2])
 		{
-			Data[0] = (byte)alignment;
+			this.alignment = alignment;
 		}
 
 		internal TextAlignment Alignment
 		{
-			get { return (TextAlignment)Data[0]; }
+			get { return alignment; }
 		}
 
 		/// <summary>
@@ -22,22 +25,19 @@ namespace XlsRecords
 		/// </summary>
 		internal void DeleteSeries(int seriesIndex)
 		{
-			int count = GetWord(1);
+			int count = GetWord(0);
 			System.Collections.Generic.List<int> series = new System.Collections.Generic.List<int>(count);
 			for (int i = 0; i < count; i++)
 			{
-				int index = GetWord(3 + i * 2);
+				int index = GetWord(2 + i * 2);
 				if (index == seriesIndex) continue;
 				series.Add(index > seriesIndex ? index - 1 : index);
 			}
-			if (series.Count == count) return;
-			byte[] newData = new byte[3 + series.Count * 2];
-			newData[0] = Data[0];
-			enc = newData;
-			SetWord(1, series.Count);
+			enc = new byte[2 + series.Count * 2];
+			SetWord(0, series.Count);
 			for (int i = 0; i < series.Count; i++)
 			{
-				SetWord(3 + i * 2, series[i]);
+				SetWord(2 + i * 2, series[i]);
 			}
 		}
 	}

@@ -1,7 +1,7 @@
 namespace XlsRecords
 {
 	/// <summary>
-	/// The page layout view options of a sheet window, written after the window settings.
+	/// PLV record: the page layout view options of a sheet window, written after the window settings.
 	/// </summary>
 	internal class SelectionRecord : BiffRecord2
 	{

@@ -25,13 +25,13 @@ namespace XlsRecords
 		internal SharedString(ref BiffRecord2 record, ref int position)
 		{
 			data = new XlsString(ScopeKind.String16Bit, ref record, ref position);
-			order = createdCount++;
+			order = System.Threading.Interlocked.Increment(ref createdCount);
 		}
 
 		internal SharedString(string text, TRTFRun[] runs, bool forceUnicode)
 		{
 			data = new XlsString(ScopeKind.String16Bit, text, runs, forceUnicode);
-			order = createdCount++;
+			order = System.Threading.Interlocked.Increment(ref createdCount);
 		}
 
 		internal string Text

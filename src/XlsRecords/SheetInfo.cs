@@ -6,6 +6,8 @@ namespace XlsRecords
 	internal class SheetInfo : BiffRecord2
 	{
 		internal string SheetName;
+		/// <summary>The name the VBA code knows the sheet by.</summary>
+		internal string kog;
 
 		internal SheetInfo(int aId, byte[] aData) : base(aId, aData)
 		{
@@ -30,6 +32,31 @@ namespace XlsRecords
 		internal int OptionFlags
 		{
 			get { return GetWord(4); }
+		}
+
+		internal override int GetDataSize()
+		{
+			return 6 + new XlsString(ScopeKind.String8Bit, SheetName, null, false).GetByteCount();
+		}
+
+		/// <summary>Writes the record with the sheet's name as it is now.</summary>
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
+		{
+			byte[] data = new byte[GetDataSize()];
+			System.Array.Copy(enc, data, 6);
+			new XlsString(ScopeKind.String8Bit, SheetName, null, false).WriteTo(data, 6);
+			writer.WriteKeyedPair((ushort)Id, (ushort)data.Length);
+			writer.Write(data, data.Length);
+		}
+
+		internal void kok(long value)
+		{
+			SetWord(4, (int)value);
+		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.GetSheetStore().mce(this);
 		}
 
 		internal byte GetOptionByte()

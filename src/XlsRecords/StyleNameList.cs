@@ -57,6 +57,15 @@ namespace XlsRecords
 				this[i].SetWord(0, (this[i].GetWord(0) & ~0xFFF) | (xf & 0xFFF));
 				return;
 			}
+			for (byte id = 0; BuiltInStyleNames.GetName(id, 0) != null; id++)
+			{
+				for (int level = 0; level < 7; level++)
+				{
+					if (!string.Equals(BuiltInStyleNames.GetName(id, level), name, System.StringComparison.OrdinalIgnoreCase)) continue;
+					Add(new BiffRecord2(659, new byte[] { (byte)xf, (byte)(((xf >> 8) & 0xF) | 0x80), id, (byte)(id == 1 || id == 2 ? level : 0xFF) }));
+					return;
+				}
+			}
 			XlsString text = new XlsString(ScopeKind.String16Bit, name, null, false);
 			byte[] data = new byte[2 + text.GetByteCount()];
 			ByteBufferHelper.WriteUInt16(data, 0, (ushort)(xf & 0xFFF));

@@ -13,7 +13,7 @@ namespace XlsRecords
 		private const string ThemeRelationship = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/theme";
 
 		private WorkbookReader reader;
-		private ExcelFile workbook;
+		internal readonly ExcelFile Workbook;
 		private string themePart;
 		private string sourcePart;
 
@@ -24,7 +24,7 @@ namespace XlsRecords
 		internal ThemeParser(WorkbookReader aReader, ExcelFile aWorkbook, string aThemePart, string aSourcePart)
 		{
 			reader = aReader;
-			workbook = aWorkbook;
+			Workbook = aWorkbook;
 			themePart = aThemePart;
 			sourcePart = aSourcePart;
 		}

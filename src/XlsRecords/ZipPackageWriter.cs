@@ -42,6 +42,12 @@ namespace XlsRecords
 			depth = 0;
 		}
 
+		/// <summary>A relationship of sourcePart ("/" for the package) to target, relative to it.</summary>
+		internal void AddRelationship(string sourcePart, string target, string type, string id)
+		{
+			package.AddRelationship(sourcePart, target, SheetVisibility.Internal, type, id);
+		}
+
 		private void ClosePart()
 		{
 			if (xml == null) return;

@@ -13,6 +13,12 @@ namespace XlsRecords
 		{
 		}
 
+		/// <summary>The TXO of a new comment: text at the left and top, locked, and no text yet.</summary>
+		internal afe() : base(438, new byte[18])
+		{
+			OptionFlags = 0x212;
+		}
+
 		/// <summary>Alignment (bits 1-3 and 4-6) and lock text (bit 9) of the text.</summary>
 		internal int OptionFlags
 		{

@@ -8,5 +8,10 @@ namespace XlsRecords
 		internal afw(int aId, byte[] aData) : base(aId, aData)
 		{
 		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			for (int i = 0; i + 1 < enl(); i += 2) workbook.GetSheetStore().mcm((uint)GetWord(i));
+		}
 	}
 }

@@ -52,6 +52,11 @@ namespace XlsRecords
 			return ((value << 1) | (value >> 14)) & 0x7FFF;
 		}
 
+		private static int RotateLeft16(int value)
+		{
+			return ((value << 1) | (value >> 15)) & 0xFFFF;
+		}
+
 		private static int GetKey(byte[] pass)
 		{
 			if (pass.Length == 0) return 0;
@@ -63,11 +68,11 @@ namespace XlsRecords
 				int c = pass[i] & 0x7F;
 				for (int bit = 0; bit < 8; bit++)
 				{
-					keyBase = RotateLeft15(keyBase);
+					keyBase = RotateLeft16(keyBase);
 					if ((keyBase & 1) != 0) keyBase ^= 0x1020;
 					if ((c & 1) != 0) result ^= keyBase;
 					c >>= 1;
-					keyEnd = RotateLeft15(keyEnd);
+					keyEnd = RotateLeft16(keyEnd);
 					if ((keyEnd & 1) != 0) keyEnd ^= 0x1020;
 				}
 			}

@@ -15,6 +15,11 @@ namespace XlsRecords
 		{
 		}
 
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.mes = this;
+		}
+
 		internal static dn CreateStandard()
 		{
 			int[] colors = TExcelColor.DefaultPalette;

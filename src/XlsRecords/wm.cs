@@ -15,5 +15,10 @@ namespace XlsRecords
 			xfMap = aXfMap;
 			defaultEncoding = aDefaultEncoding;
 		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.GetStyles().Add(this);
+		}
 	}
 }

@@ -8,6 +8,8 @@ namespace XlsRecords
 	{
 		private const int BuiltInNameOption = 32;
 		private WorkbookModel sheetContext;
+		/// <summary>The workbook the names belong to.</summary>
+		internal WorkbookModel qcl { get { return sheetContext; } }
 
 		public NamedRangeList(WorkbookModel globals) :base()
 		{

@@ -13,6 +13,23 @@ namespace FlexCel.Core
 		}
 
 		public TThemeElements Elements { get { return fElements; } }
+
+		/// <summary>Version of the theme as an xls file keeps it (THEME record).</summary>
+		internal int ThemeVersion;
+
+		/// <summary>True when the fonts and styles are Office's defaults: such a theme is not written.</summary>
+		internal bool IsStandard
+		{
+			get { return fElements.FontScheme.IsStandard && fElements.FormatScheme.IsStandard; }
+		}
+
+		internal TTheme Clone()
+		{
+			TTheme result = new TTheme();
+			result.fElements = fElements.Clone();
+			result.ThemeVersion = ThemeVersion;
+			return result;
+		}
 	}
 
 	/// <summary>
@@ -31,5 +48,13 @@ namespace FlexCel.Core
 
 		public TThemeFontScheme FontScheme { get { return fFontScheme; } }
 		public TThemeFormatScheme FormatScheme { get { return fFormatScheme; } }
+
+		internal TThemeElements Clone()
+		{
+			TThemeElements result = new TThemeElements();
+			result.fFontScheme = fFontScheme.Clone();
+			result.fFormatScheme = fFormatScheme.Clone();
+			return result;
+		}
 	}
 }

@@ -273,7 +273,7 @@ namespace XlsRecords
 
         internal bool IsAddInFunction()
         {
-            return ((this.get_OptionFlags() & 0x0E) == 0x0E);
+            return ((this.get_OptionFlags() & 0x0A) == 0x0A);
         }
 
         internal Support.ParsedTokens get_Formula()

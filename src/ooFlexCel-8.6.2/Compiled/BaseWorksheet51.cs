@@ -616,7 +616,7 @@ namespace XlsRecords {
                             fontIndex--;
                         }
                         if (fontIndex > 0 && fontIndex < Workbook.Fonts().Count) {
-                            Workbook.Fonts()[fontIndex].IsDirty = false;
+                            Workbook.Fonts()[fontIndex].isIndexed = false;
                         }
                         viewInfo.Workbook = Workbook;
                         current.Add(record);
@@ -728,7 +728,7 @@ namespace XlsRecords {
                 for (int childIndex = 0; childIndex < anchor.ChildRecords.Count; childIndex++) {
                     TextRecord text = anchor.ChildRecords[childIndex] as TextRecord;
                     if (text != null) {
-                        int sheetIndex = xls.InternalWorkbook().Charts().IndexOf(chartContext);
+                        int sheetIndex = xls.ActiveSheet - 1;
                         if (sheetIndex >= 0) {
                             FlexCel.Core.TDataLabel label = text.BuildDataLabel(xls, formatting, sheetIndex, true, true, fontScale);
                             if (label.LinkedTo == FlexCel.Core.TLinkOption.XAxisTitle) {
@@ -993,7 +993,7 @@ namespace XlsRecords {
 
         public TFlxFont GetDefaultFont {
             get {
-                int fontIndex = context.Workbook.CellFormats()[0].FontIndex();
+                int fontIndex = context.Workbook.CellFormats()[0].GetFontIndex();
                 return context.Workbook.Fonts().GetFont(fontIndex);
             }
         }

@@ -177,12 +177,12 @@ namespace XlsRecords
 				case 35:
 				case 547:
 					rec = new DefinedNameRecord(recordId, data1); break;
-				case 38: rec = new akv(recordId, data1); break;
-				case 39: rec = new akw(recordId, data1); break;
-				case 40: rec = new akx(recordId, data1); break;
-				case 41: rec = new aky(recordId, data1); break;
-				case 42: rec = new alb(recordId, data1); break;
-				case 43: rec = new aks(recordId, data1); break;
+				case 38: rec = new LeftMarginRecord(recordId, data1); break;
+				case 39: rec = new RightMarginRecord(recordId, data1); break;
+				case 40: rec = new TopMarginRecord(recordId, data1); break;
+				case 41: rec = new BottomMarginRecord(recordId, data1); break;
+				case 42: rec = new PrintHeadingsRecord(recordId, data1); break;
+				case 43: rec = new PrintGridlinesRecord(recordId, data1); break;
 				case 47/*biffFilePass*/:
 					FilePassRecord filePass = new FilePassRecord(recordId, data1, false);
 					recordWriter.passwordStore = filePass.CreateCrypto(recordWriter.password);
@@ -200,13 +200,13 @@ namespace XlsRecords
 					}
 					break;
 				case 49: rec = new FontEntry(recordId, data1, (System.Text.Encoding)null); break;
-				case 51: rec = new amx(recordId, data1); break;
+				case 51: rec = new PaperSizeRecord(recordId, data1); break;
 				case 60/*biffContinue*/: rec = new RawRecord(recordId, data1); break;
 				case 61: rec = new WindowRecord(recordId, data1); break;
 				case 64: rec = new alm(recordId, data1); break;
 				case 65: rec = new PaneRecord(recordId, data1); break;
 				case 66: rec = new CodePageRecord(recordId, data1); break;
-				case 77: rec = new ala(recordId, data1); break;
+				case 77: rec = new PrintAreaRecord(recordId, data1); break;
 				case 80: rec = new amy(recordId, data1); break;
 				case 81: rec = new anb(recordId, data1); break;
 				case 82: rec = new amz(recordId, data1); break;
@@ -220,10 +220,10 @@ namespace XlsRecords
 				case 99: rec = new ObjectProtectRecord(recordId, data1); break;
 				case 125: rec = new ColumnInfoRecord(recordId, data1, xfTable); break;
 				case 128: rec = new SheetFormatRecord(recordId, data1); break;
-				case 129: rec = new alf(recordId, data1); break;
+				case 129: rec = new FitToPageRecord(recordId, data1); break;
 				case 130: rec = new amh(recordId, data1); break;
-				case 131: rec = new alc(recordId, data1); break;
-				case 132: rec = new ald(recordId, data1); break;
+				case 131: rec = new ScaleWithDocRecord(recordId, data1); break;
+				case 132: rec = new DifferentFirstPageRecord(recordId, data1); break;
 				case 133/*biffBoundSheet*/: rec = new SheetInfo(recordId, data1); break;
 				case 134: rec = new WriteProtectRecord(recordId, data1); break;
 				case 140: rec = new CountryRecord(recordId, data1); break;
@@ -320,7 +320,7 @@ namespace XlsRecords
 				case 353: rec = new afl(); break;
 				case 425: rec = new aft(recordId, data1); break;
 				case 426: rec = new SheetIdRecord(recordId, data1); break;
-				case 427: rec = new ank(recordId, data1); break;
+				case 427: rec = new EndBlockRecord(recordId, data1); break;
 				case 429: rec = new anc(recordId, data1); break;
 				case 430: rec = new ExternalBookRecord(recordId, data1); break;
 				case 431: rec = new ProtectionRevisionRecord(recordId, data1); break;
@@ -368,7 +368,7 @@ namespace XlsRecords
 				case 2194: rec = new wo(recordId, data1); break;
 				case 2196: rec = new TextPairRecord(recordId, data1); break;
 				case 2048: rec = bd.dnv(recordId, data1); break;
-				case 2204: rec = new akq(recordId, data1); break;
+				case 2204: rec = new HeaderFooterExRecord(recordId, data1); break;
 				case 2174: rec = new ani(recordId, data1); break;
 				case 2136: rec = new ChartTitleRecord(recordId, data1); break;
 				case 2137: rec = new ChartLegendRecord(recordId, data1); break;
@@ -395,7 +395,7 @@ namespace XlsRecords
 				case 2203: rec = new alv(recordId, data1); break;
 				case 2188: rec = new alw(recordId, data1); break;
 				case 2199: rec = new alx(recordId, data1); break;
-				case 2187: rec = new amk(recordId, data1); break;
+				case 2187: rec = new SelectionRecord(recordId, data1); break;
 				case 1048:
 				case 1084:
 					rec = new amm(recordId, data1); break;
@@ -407,7 +407,7 @@ namespace XlsRecords
 					rec = new anf(recordId, data1); break;
 				case 2161: rec = new ang(recordId, data1); break;
 				case 2167: rec = new anh(recordId, data1); break;
-				case 4197: rec = new anp(recordId, data1); break;
+				case 4197: rec = new SeriesIndexRecord(recordId, data1); break;
 
 				//Charts:
 				case 4147: rec = new SharedFormulaRecord2(recordId, data1); break;

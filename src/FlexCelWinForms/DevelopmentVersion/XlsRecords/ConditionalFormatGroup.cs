@@ -83,7 +83,7 @@ namespace XlsRecords
 			this.RecalculateBounds();
 			for (int i = 0; i < formatCount; i++)
 			{
-				BiffRecord nextRecord = reader.NextRecord(false);
+				BiffRecord nextRecord = reader.AddFormat(false);
 				if (!(nextRecord is ConditionalFormat))
 				{
 					ErrorHandler.ThrowException(XlsErr.ErrInvalidCF, new object[0]);

@@ -253,15 +253,15 @@ namespace XlsRecords
             ExternSheetEntry entry = link.GetPrimaryFormula().sheetEntries[sheetRef];
             if (link.GetPrimaryFormula().IsLocalBook(entry.BookIndex))
             {
-                if (entry.FirstSheet == link.FirstIndex && entry.LastSheet == link.FirstIndex) return AddSheet(link.dfh.SheetCount, link.SecondIndex);
+                if (entry.FirstSheet == link.FirstIndex && entry.LastSheet == link.FirstIndex) return AddSheet(link.dfh.get_SheetCount(), link.SecondIndex);
                 int first = Math.Min(entry.FirstSheet, entry.LastSheet);
                 int last = Math.Max(entry.FirstSheet, entry.LastSheet);
-                if (last >= link.dfg.SheetCount) return -1;
+                if (last >= link.dfg.get_SheetCount()) return -1;
 
                 String sname = link.dfg.GetSheetName(first);
 
                 int curPos = -1;
-                for (int i = 0; i < link.dfh.SheetCount; i++)
+                for (int i = 0; i < link.dfh.get_SheetCount(); i++)
                 {
                     if (link.dfh.GetSheetName(i) == sname)
                     {
@@ -274,11 +274,11 @@ namespace XlsRecords
                 int shift = curPos + 1;
                 for (int i = first + 1; i <= last; i++)
                 {
-                    if (shift >= link.dfh.SheetCount || i >= link.dfg.SheetCount || link.dfh.GetSheetName(shift) != link.dfg.GetSheetName(i)) return -1;
+                    if (shift >= link.dfh.get_SheetCount() || i >= link.dfg.get_SheetCount() || link.dfh.GetSheetName(shift) != link.dfg.GetSheetName(i)) return -1;
                     shift++;
                 }
 
-                return AddSheet(link.dfh.SheetCount, curPos, curPos + last - first);
+                return AddSheet(link.dfh.get_SheetCount(), curPos, curPos + last - first);
             }
 
             int bookIndex = ImportSupBook(link, entry);

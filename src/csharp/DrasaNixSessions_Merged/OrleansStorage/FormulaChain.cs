@@ -99,7 +99,7 @@ namespace XlsRecords
 			{
 				if (xls != null)
 				{
-					xls.__n5fdb1d6460f712e324df230b(new FlexCel.Core.TCellAddress(xls.GetSheetName(sheet), itm.Row + 1, itm.hdy + 1)); 
+					xls.SetRecalcCell(new FlexCel.Core.TCellAddress(xls.GetSheetName(sheet), itm.Row + 1, itm.hdy + 1, false, false)); 
 				}
 
                 Support.EvalOptions Circular = new Support.EvalOptions();

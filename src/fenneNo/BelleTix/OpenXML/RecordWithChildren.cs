@@ -442,7 +442,7 @@ namespace XlsRecords
 						if (fmla.Count == 0) return null;
 
 						Support.EvalContext cpos = new Support.EvalContext(xls, sheetIndex, 0, 0, 0, 0, 0, 0, true);
-						object ret = FormulaRecord.Evaluate(Support.EvalStack.DefaultExpression, fmla, cpos, false);
+						object ret = FormulaRecord.Evaluate(Support.ArgumentKinds.DefaultExpression, fmla, cpos, false);
 						object[,] multiRet = ret as object[,];
 						if (refIsText || IsMultidimensionalLink(multiRet))
 						{

@@ -9,6 +9,7 @@ namespace XlsRecords
 {
     internal partial class WrappedHeightCalculator : IDisposable
     {
+        private WorkbookModel workbook;
         private int[] lineHeightInWorkbook;
         private TFlxFont[] fontInWorkbook;
 
@@ -23,13 +24,13 @@ namespace XlsRecords
 
         private void CalcWorkbookFont()
         {
-            this.lineHeightInWorkbook = new int[workbook.CellStyleList.Count];
+            this.lineHeightInWorkbook = new int[workbook.GetCellFormats().Count];
             this.fontInWorkbook = new TFlxFont[lineHeightInWorkbook.Length];
             for (int i = 0; i < lineHeightInWorkbook.Length; i++)
             {
-                XfRecord xf = workbook.CellStyleList[i];
-                int fcIndex = xf.AdjustFontIndex(workbook.FontList);
-                FontEntry f = workbook.FontList[fcIndex];
+                XfRecord xf = workbook.GetCellFormats()[i];
+                int fcIndex = xf.AdjustFontIndex(workbook.GetFonts());
+                FontEntry f = workbook.GetFonts()[fcIndex];
                 fontInWorkbook[i] = f.ToFlxFont();
                 this.lineHeightInWorkbook[i] = ExcelMetrics.GetFontLineHeight(fontInWorkbook[i]);
             }
@@ -45,10 +46,10 @@ namespace XlsRecords
 
             if (text == null) return ret;
 
-			XfRecord xfText = workbook.CellStyleList[defaultTextCell];
+			XfRecord xfText = workbook.GetCellFormats()[defaultTextCell];
             bool vertical;
-			float textAngle = XlsUtils.RotationToAngle(xfText.Rotation, out vertical);
-            if (!xfText.WrapText && !vertical && textAngle == 0) return ret;
+			float textAngle = XlsUtils.RotationToAngle(xfText.get_Rotation(), out vertical);
+            if (!xfText.get_WrapText() && !vertical && textAngle == 0) return ret;
 
 			Font f = ca.fontCache.GetFont(fontInWorkbook[defaultTextCell], 1);
 			RectangleF r = new RectangleF();
@@ -75,8 +76,8 @@ namespace XlsRecords
             float textWidth = 0;
             for (int i = 0; i < lines.Count; i++)
             {
-                textHeight += lines[i].Height;
-                if (lines[i].Width > textWidth) textWidth = lines[i].Width;
+                textHeight += lines[i].TextHeight;
+                if (lines[i].TextWidth > textWidth) textWidth = lines[i].TextWidth;
             }
             
             if (textAngle != 0)
@@ -112,6 +113,7 @@ namespace XlsRecords
 
     internal partial class WrappedWidthCalculator : IDisposable
     {
+        private WorkbookModel workbook;
         private TFlxFont[] fontInWorkbook;
 
         private TextMeasurer ca;
@@ -125,12 +127,12 @@ namespace XlsRecords
 
         private void CalcWorkbookFont()
         {
-            this.fontInWorkbook = new TFlxFont[workbook.CellStyleList.Count];
+            this.fontInWorkbook = new TFlxFont[workbook.GetCellFormats().Count];
             for (int i = 0; i < fontInWorkbook.Length; i++)
             {
-                XfRecord xf = workbook.CellStyleList[i];
-                int fcIndex = xf.AdjustFontIndex(workbook.FontList);
-                FontEntry f = workbook.FontList[fcIndex];
+                XfRecord xf = workbook.GetCellFormats()[i];
+                int fcIndex = xf.AdjustFontIndex(workbook.GetFonts());
+                FontEntry f = workbook.GetFonts()[fcIndex];
                 fontInWorkbook[i] = f.ToFlxFont();
             }
         }
@@ -139,9 +141,9 @@ namespace XlsRecords
         {
             if (text == null || text.Value == null || text.Value.Length == 0) return 0;
 
-            XfRecord xfText = workbook.CellStyleList[defaultTextCell];
+            XfRecord xfText = workbook.GetCellFormats()[defaultTextCell];
             bool vertical;
-            float textAngle = XlsUtils.RotationToAngle(xfText.Rotation, out vertical);
+            float textAngle = XlsUtils.RotationToAngle(xfText.get_Rotation(), out vertical);
             Font f = ca.fontCache.GetFont(fontInWorkbook[defaultTextCell], 1);
             TXlsCellRange merged = xls.CellMergedBounds(row, textCol);
 
@@ -172,8 +174,8 @@ namespace XlsRecords
             float textWidth = 0;
             for (int i = 0; i < lines.Count; i++)
             {
-                textHeight += lines[i].Height;
-                if (lines[i].Width > textWidth) textWidth = lines[i].Width;
+                textHeight += lines[i].TextHeight;
+                if (lines[i].TextWidth > textWidth) textWidth = lines[i].TextWidth;
             }
             
             if (textAngle != 0)

@@ -91,7 +91,7 @@ namespace XlsRecords
 			{
 				if (!(val.Data.Length >= 12)) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid); 
 				res += val.Data.Length - 12;
-				val = val.Next;
+				val = val.NextRecord as RawRecord;
 			}
 			if (res == 0) return;
 
@@ -103,7 +103,7 @@ namespace XlsRecords
 			{
 				Array.Copy(val.Data, 12, newData, offset, val.Data.Length - 12);
 				offset += val.Data.Length - 12;
-				val = val.Next;
+				val = val.NextRecord as RawRecord;
 			}
 
 			RawData = newData;

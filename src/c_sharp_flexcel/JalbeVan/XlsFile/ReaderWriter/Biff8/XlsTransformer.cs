@@ -320,7 +320,7 @@ namespace XlsRecords
 			ReadBytes(stream, data, offset, data.Length - offset);
 			RecordCipher encoder = new RecordCipher();
 			encoder.Convert(data, offset, data.Length, context, _biffVersion, Encoding.GetEncoding(1252));
-			int size = encoder.Size;
+			int size = encoder.get_Size();
 
 			byte[] result = new byte[offset + size];
 			Array.Copy(data, 0, result, 0, offset);

@@ -652,12 +652,12 @@ internal partial class WorkbookModel : cm
       {
         ErrorHandler.ThrowException(XlsErr.ErrSectionNotLoaded);
       }
-      eet().WriteRecords(writer, context, 0);
+      eet().WriteTo(writer, context, 0);
       GetProtectionSet().WriteFirstBlock(writer, context);
 
       if (writer.GetEncryption().passwordStore != null)
       {
-        byte[] password = writer.GetEncryption().passwordStore.__n499c18e587f41d51d5050bd6();
+        byte[] password = writer.GetEncryption().passwordStore.BuildHeader();
         writer.WriteRaw(password, password.Length);
       }
 
@@ -736,12 +736,12 @@ internal partial class WorkbookModel : cm
       recordWriter.mjd(mfd);
       recordWriter.mjd(mfe);
       mdz.WriteRecords(writer, context, 0);
-      eev().WriteRecords(writer, context, 0);
+      eev().WriteTo(writer, context, 0);
     }
 
     private BiffRecord FilterMacroRecord(BiffRecord rec)
     {
-        if (mcu.__n999d94e9e19943fed03a7690())
+        if (mcu.IsMacroFreeFormat())
         {
             return null;
         }
@@ -764,7 +764,7 @@ internal partial class WorkbookModel : cm
       {
         ErrorHandler.ThrowException(XlsErr.ErrSectionNotLoaded);
       }
-      eet().SaveTo(writer, 0, helper);
+      eet().WriteBiff(writer, 0, helper);
       foreach (WindowRecord window in mel)
       {
         if (window != null) window.WriteBiff(writer, 0, helper);
@@ -774,7 +774,7 @@ internal partial class WorkbookModel : cm
       GetCellFormats().SaveTo(writer, 0, helper);
       mcx.mcg(writer, helper);
       mdp.SaveTo(writer, 0, helper);
-      eev().SaveTo(writer, 0, helper);
+      eev().WriteBiff(writer, 0, helper);
     }
 
     internal void InsertAndCopyRange(TXlsCellRange sourceRange, TFlxInsertMode insertMode, int rowCount, int colCount, int rowOffset, int colOffset, ObjectLinkInfo copyOptions)
