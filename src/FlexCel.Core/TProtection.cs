@@ -36,7 +36,7 @@ namespace FlexCel.Core
 		public ExcelFile Xls { get { return FXls; } }
 
 		/// <summary>Password used to open an encrypted file.</summary>
-		public string OpenPassword { get; set; }
+		public string OpenPassword { get; set; } = string.Empty;
 
 		/// <summary>Called when the file is encrypted and OpenPassword doesn't open it.</summary>
 		public event OnPasswordEventHandler OnPasswordEvent;

@@ -5,7 +5,7 @@ namespace XlsRecords
 	/// </summary>
 	internal enum ScopeKind
 	{
-		UnicodeNoCch = 0,
+		UnicodeNoCch = 2,
 		String8Bit = 1,
 		OneByte = 1,
 		ByteLength = 1,

@@ -118,7 +118,7 @@ public class XlsFileBiffTests
                 Rec(w, 0x205, 3, 1, 15, (byte)7, (byte)1);
                 Rec(w, 0x06, 3, 2, 15, (byte)0, (byte)0, (byte)0, (byte)0, (byte)0, (byte)0, 0xFFFF, 0, 0u, 3, new byte[] { 0x17, 0, 0 });
                 Rec(w, 0x207, Str("from formula", false, true));
-                Rec(w, 0x06, 4, 0, 15, 42.0, 0, 0u, 1, new byte[] { 0x1E });
+                Rec(w, 0x06, 4, 0, 15, 42.0, 0, 0u, 3, new byte[] { 0x1E, 42, 0 });
                 Rec(w, 0xE5, 1, 0, 1, 0, 0);
             }
             Rec(w, 0x0A);
