@@ -119,13 +119,16 @@ namespace FlexCel.XlsAdapter
 			TSheet sheet = FSheets[sheetIndex - 1];
 			FormulaRecord formula = null;
 			if (reader.writeState.Id != 0x809) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
-			int recordId;
+			int depth = 0;
 			do
 			{
-				recordId = reader.writeState.Id;
+				int recordId = reader.writeState.Id;
 				int row;
 				BiffRecord rec = reader.AddFormat(out row, true);
 				row++;
+				if (recordId == 0x809) depth++; //a chart inside the sheet goes from its own BOF to its EOF.
+				else if (recordId == 0x0A) depth--;
+				if (depth != 1) continue;
 				CellBlockReader block = rec as CellBlockReader;
 				ColumnInfoRecord colInfo = rec as ColumnInfoRecord;
 				RowRecord rowRecord = rec as RowRecord;
@@ -158,7 +161,7 @@ namespace FlexCel.XlsAdapter
 						sheet.MergedCells.Add(new TXlsCellRange(merged.GetWord(2 + k * 8) + 1, merged.GetWord(6 + k * 8) + 1, merged.GetWord(4 + k * 8) + 1, merged.GetWord(8 + k * 8) + 1));
 				}
 			}
-			while (recordId != 0x0A);
+			while (depth > 0);
 		}
 
 		/// <summary>

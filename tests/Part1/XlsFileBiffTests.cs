@@ -119,7 +119,12 @@ public class XlsFileBiffTests
                 Rec(w, 0x06, 3, 2, 15, (byte)0, (byte)0, (byte)0, (byte)0, (byte)0, (byte)0, 0xFFFF, 0, 0u, 3, new byte[] { 0x17, 0, 0 });
                 Rec(w, 0x207, Str("from formula", false, true));
                 Rec(w, 0x06, 4, 0, 15, 42.0, 0, 0u, 3, new byte[] { 0x1E, 42, 0 });
+                Rec(w, 0x809, 0x600, 0x20, 0x1234, 1997, new byte[8]);
+                Rec(w, 0x203, 0, 0, 15, 99.0);
+                Rec(w, 0x0A);
                 Rec(w, 0xE5, 1, 0, 1, 0, 0);
+                Rec(w, 0x204, 5, 1, 16, Str("label", true, true));
+                Rec(w, 0xBE, 5, 2, 17, 16, 3);
             }
             Rec(w, 0x0A);
         }
@@ -151,6 +156,9 @@ public class XlsFileBiffTests
         Assert.Equal(TFlxFormulaErrorValue.ErrDiv0, xls.GetCellValue(4, 2));
         Assert.Equal("from formula", xls.GetCellValue(4, 3));
         Assert.Equal(42.0, xls.GetCellValue(5, 1));
+        Assert.Equal("label", xls.GetCellValue(6, 2));
+        Assert.Equal(2, xls.GetCellFormat(6, 3));
+        Assert.Equal(1, xls.GetCellFormat(6, 4));
         Assert.Equal(new TXlsCellRange(1, 1, 2, 1), xls.CellMergedBounds(2, 1));
         Assert.Equal(5000, xls.GetColWidth(3));
         Assert.Equal(600, xls.GetRowHeight(3));
