@@ -58,40 +58,23 @@ namespace FlexCel.XlsAdapter
 				}
 				if (!cfb.OpenStream("Workbook", true)) cfb.OpenStream("Book");
 
-				CellFormatList styleXfs = new CellFormatList(), cellXfs = new CellFormatList();
-				SharedStringTable2 xfMap = new SharedStringTable2(styleXfs, cellXfs);
-				BorderList borders = new BorderList();
-				FillPatternList patterns = new FillPatternList();
-				FontList fonts = new FontList();
-				FormatList numFmts = new FormatList();
-				List<SheetInfo> sheets = new List<SheetInfo>();
-				BiffRecordReader reader = new BiffRecordReader(cfb, xfMap, new SharedStringTable(), this, borders, patterns, new PasswordHolder(Protection),
-					TXlsBiffVersion.Excel2007, null, null, new Support.FormulaOptions());
+				WorkbookModel globals = new WorkbookModel(this);
+				globals.CreateCharts();
+				BiffRecordReader reader = new BiffRecordReader(cfb, globals.Charts(), globals.GetSharedStrings(), this, globals.get_Borders(), globals.FillPatterns(),
+					new PasswordHolder(Protection), TXlsBiffVersion.Excel2007, globals.GetNames(), null, globals.mdh);
 				reader.FinishSheet();
-				int recordId;
-				do
-				{
-					recordId = reader.writeState.Id;
-					BiffRecord rec = reader.AddFormat(true);
-					if (rec is FontEntry) fonts.Add((FontEntry)rec);
-					else if (rec is FormatRecord) numFmts.Add((FormatRecord)rec);
-					else if (rec is XfRecord) xfMap.Add((XfRecord)rec);
-					else if (rec is SheetInfo) sheets.Add((SheetInfo)rec);
-					else if (rec is SstRecord) reader.config.Load((SstRecord)rec);
-					else if (rec is alk) FDates1904 = ((alk)rec).GetWord(0) == 1;
-				}
-				while (recordId != 0x0A);
+				globals.ReadRecords(reader, reader.AddFormat(true) as aez);
+				FDates1904 = globals.meo;
 
-				if (cellXfs.Count > 0)
+				CellFormatList cellXfs = globals.GetCellFormats();
+				FFormats = new List<TFlxFormat>();
+				FFonts.Clear();
+				for (int i = 0; i < cellXfs.Count; i++)
 				{
-					FFormats = new List<TFlxFormat>();
-					FFonts.Clear();
-					for (int i = 0; i < cellXfs.Count; i++)
-					{
-						FFormats.Add(cellXfs[i].ToFormat(new StyleNameList(), fonts, numFmts, borders, patterns));
-						AddFont(FFormats[i].Font);
-					}
+					FFormats.Add(cellXfs[i].ToFormat(globals.GetStyles(), globals.GetFonts(), globals.GetFormatTable(), globals.get_Borders(), globals.FillPatterns()));
+					AddFont(FFormats[i].Font);
 				}
+				SheetNameList sheets = globals.GetSheetStore().GetBoundSheets();
 				for (int i = 0; i < sheets.Count; i++)
 				{
 					TSheet sheet = NewSheet(i + 1);
@@ -100,7 +83,7 @@ namespace FlexCel.XlsAdapter
 				}
 				for (int i = 0; i < sheets.Count; i++)
 				{
-					cfb.Position = sheets[i].GetStreamPosition();
+					reader.SeekToSheetPart(i, globals);
 					reader.FinishSheet();
 					ReadXlsSheet(reader, i + 1);
 				}

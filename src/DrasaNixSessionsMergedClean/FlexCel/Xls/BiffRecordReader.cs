@@ -40,7 +40,7 @@ namespace XlsRecords
 		internal override void SeekToSheetPart(int sheetIndex, WorkbookModel workbook)
 		{
 			long sheetPos = workbook.mfm().mcd()[sheetIndex].GetStreamPosition();
-			stream.PadTo(sheetPos);
+			stream.Position = sheetPos;
 		}
 
 		public override Support.ProtectionKind RecordFormat
