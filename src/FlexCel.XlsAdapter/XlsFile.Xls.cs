@@ -9,8 +9,8 @@ using XlsRecords;
 namespace FlexCel.XlsAdapter
 {
 	/// <summary>
-	/// Reads the Workbook stream of an .xls file (BIFF8 in an OLE compound file, through CompoundFileStream): sheets, cell values
-	/// (formulas as their cached results), formats, fonts, merged cells, column widths and row heights.
+	/// Reads the Workbook stream of an .xls file (BIFF8 in an OLE compound file, through CompoundFileStream and BiffRecordReader; the globals
+	/// load in a WorkbookModel): sheets, cell values (formulas as their cached results), formats, fonts, merged cells, column widths and row heights.
 	/// </summary>
 	public partial class XlsFile
 	{
