@@ -61,7 +61,7 @@ namespace FlexCel.XlsAdapter
 				WorkbookModel globals = new WorkbookModel(this);
 				globals.CreateCharts();
 				BiffRecordReader reader = new BiffRecordReader(cfb, globals.Charts(), globals.GetSharedStrings(), this, globals.get_Borders(), globals.FillPatterns(),
-					new PasswordHolder(Protection), TXlsBiffVersion.Excel2007, globals.GetNames(), null, globals.mdh);
+					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), null, globals.mdh);
 				reader.FinishSheet();
 				globals.ReadRecords(reader, reader.AddFormat(true) as aez);
 				FDates1904 = globals.meo;

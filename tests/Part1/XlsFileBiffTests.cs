@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Text;
 using FlexCel.Core;
@@ -86,10 +87,23 @@ public class XlsFileBiffTests
         for (int i = 0; i < 4; i++) Rec(w, 0x31, Font("Arial", 200, 400, 0));
         Rec(w, 0x31, Font("Verdana", 240, 700, 2));
         Rec(w, 0x41E, 164, Str("0.000;[Red]-0.000", false, true));
-        for (int i = 0; i < 15; i++) Rec(w, 0xE0, Xf(0, 0, 0xFFF5, 0x20));
-        Rec(w, 0xE0, Xf(0, 0, 1, 0x20));
-        Rec(w, 0xE0, Xf(5, 164, 1, 0x2A));
-        Rec(w, 0xE0, Xf(0, 14, 1, 0x20));
+        List<byte[]> xfs = new List<byte[]>();
+        for (int i = 0; i < 15; i++) xfs.Add(Xf(0, 0, 0xFFF5, 0x20));
+        xfs.Add(Xf(0, 0, 1, 0x20)); xfs.Add(Xf(5, 164, 1, 0x2A)); xfs.Add(Xf(0, 14, 1, 0x20));
+        uint crc = 0;
+        foreach (byte[] xf in xfs)
+        {
+            Rec(w, 0xE0, xf);
+            foreach (byte c in xf) //the CRC of MS-OSHARED 2.4.3.2, by which Excel tells its XFEXT records still fit the XF records.
+            {
+                uint v = ((crc >> 24) ^ c) << 24;
+                for (int j = 0; j < 8; j++) v = (v & 0x80000000) != 0 ? (v << 1) ^ 0xAF : v << 1;
+                crc = (crc << 8) ^ (v & 0xFFFF);
+            }
+        }
+        Rec(w, 0x87C, 0x87C, new byte[12], xfs.Count, crc);
+        //XFEXT of the second cell format: its font in RGB 0x336699.
+        Rec(w, 0x87D, 0x87D, new byte[12], 16, 0, 1, 0x0D, 20, 2, 0, new byte[] { 0x33, 0x66, 0x99, 0xFF }, new byte[8]);
         long[] sheetPos = new long[2];
         long[] boundSheet = new long[2];
         for (int i = 0; i < 2; i++)
@@ -145,6 +159,7 @@ public class XlsFileBiffTests
         TFlxFormat f = xls.GetFormat(xls.GetCellFormat(2, 1));
         Assert.Equal("0.000;[Red]-0.000", f.Format);
         Assert.Equal("Verdana", f.Font.Name);
+        Assert.Equal(Color.FromArgb(0x33, 0x66, 0x99), f.Font.Color.ToColor(xls));
         Assert.Equal(TFlxFontStyles.Bold | TFlxFontStyles.Italic, f.Font.Style);
         Assert.Equal(THFlxAlignment.center, f.HAlignment);
         Assert.True(f.WrapText);
