@@ -138,6 +138,9 @@ public class XlsFileBiffTests
                 Rec(w, 0x0A);
                 Rec(w, 0xE5, 1, 0, 1, 0, 0);
                 Rec(w, 0x204, 5, 1, 16, Str("label", true, true));
+                Rec(w, 0x06, 6, 0, 15, 5.0, 8, 0u, 5, new byte[] { 0x01, 6, 0, 0, 0 });
+                Rec(w, 0x4BC, 6, 7, (byte)0, (byte)0, (byte)0, (byte)2, 3, new byte[] { 0x1E, 5, 0 });
+                Rec(w, 0x06, 7, 0, 15, 5.0, 8, 0u, 5, new byte[] { 0x01, 6, 0, 0, 0 });
                 Rec(w, 0xBE, 5, 2, 17, 16, 3);
             }
             Rec(w, 0x0A);
@@ -172,6 +175,7 @@ public class XlsFileBiffTests
         Assert.Equal("from formula", xls.GetCellValue(4, 3));
         Assert.Equal(42.0, xls.GetCellValue(5, 1));
         Assert.Equal("label", xls.GetCellValue(6, 2));
+        Assert.Equal(5.0, xls.GetCellValue(8, 1));
         Assert.Equal(2, xls.GetCellFormat(6, 3));
         Assert.Equal(1, xls.GetCellFormat(6, 4));
         Assert.Equal(new TXlsCellRange(1, 1, 2, 1), xls.CellMergedBounds(2, 1));
