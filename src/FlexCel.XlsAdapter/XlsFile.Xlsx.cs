@@ -6,6 +6,7 @@ using System.Text;
 using System.Xml;
 using FlexCel.Core;
 using Support;
+using XlsRecords;
 
 namespace FlexCel.XlsAdapter
 {
@@ -418,15 +419,15 @@ namespace FlexCel.XlsAdapter
 		private void OpenXlsx(Stream aStream)
 		{
 			using (PackageReader pr = new PackageReader(aStream))
+			using (WorkbookReader rd = new WorkbookReader(aStream, false, this, FActiveFileName, ErrorActions, false))
 			{
 				string wbPart = pr.GetRootTargetOfType(RelNs + "/officeDocument");
 				if (wbPart == null) FlxMessages.ThrowException(FlxErr.ErrInvalidXlsxFile);
-				List<string> sst = new List<string>();
-				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelSharedStrings))
-					using (XmlReader xr = OpenXml(pr, PackageUris.Combine(wbPart, r.FontName))) ReadSharedStrings(xr, sst);
 				NewFile(0);
 				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelStyles))
 					using (XmlReader xr = OpenXml(pr, PackageUris.Combine(wbPart, r.FontName))) ReadStyles(xr);
+				SharedStringTable sst = new SharedStringTable();
+				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelSharedStrings)) ReadSharedStrings(rd, PackageUris.Combine(wbPart, r.FontName), sst);
 
 				List<string[]> definedNames = new List<string[]>();
 				using (XmlReader xr = OpenXml(pr, wbPart))
@@ -447,7 +448,7 @@ namespace FlexCel.XlsAdapter
 						sheet.Name = xr.GetAttribute("name");
 						FSheets.Add(sheet);
 						string target = pr.GetRelationship(wbPart, xr.GetAttribute("id", RelNs)).FontName;
-						using (XmlReader sr = OpenXml(pr, PackageUris.Combine(wbPart, target))) ReadSheetXml(sr, sheet, sst);
+						ReadSheetXml(rd, PackageUris.Combine(wbPart, target), sheet, sst);
 						ReadDrawings(pr, PackageUris.Combine(wbPart, target), sheet);
 					}
 				}
@@ -477,26 +478,16 @@ namespace FlexCel.XlsAdapter
 			return Convert.ToDouble(v, CultureInfo.InvariantCulture);
 		}
 
-		/// <summary>The text of the t elements inside the current element (a si, or an is), rich text runs joined.</summary>
-		private static string ReadText(XmlReader xr)
+		/// <summary>The si of the shared strings part, each read by LabelData (rich text runs with their fonts).</summary>
+		private void ReadSharedStrings(WorkbookReader rd, string part, SharedStringTable sst)
 		{
-			StringBuilder Result = new StringBuilder();
-			if (xr.IsEmptyElement) return string.Empty;
-			int depth = xr.Depth;
-			xr.Read();
-			while (xr.Depth > depth)
+			rd.Open(part, MainNs, true);
+			while (rd.GetLocalName() != null)
 			{
-				if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "t") Result.Append(xr.ReadElementContentAsString());
-				else if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "rPh") xr.Skip();
-				else xr.Read();
+				if (rd.GetLocalName() == "si") sst.AddLabel(LabelData.Read(rd, this));
+				else if (!rd.NextTag()) break;
 			}
-			return Result.ToString();
-		}
-
-		private static void ReadSharedStrings(XmlReader xr, List<string> sst)
-		{
-			while (xr.Read())
-				if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "si") sst.Add(ReadText(xr));
+			rd.Close();
 		}
 
 		private void ReadStyles(XmlReader xr)
@@ -627,87 +618,61 @@ namespace FlexCel.XlsAdapter
 			return Result;
 		}
 
-		private void ReadSheetXml(XmlReader xr, TSheet sheet, List<string> sst)
+		/// <summary>The rows and cells of the sheet part go through RowReader into the cell records of a sheet, then into the sheet.</summary>
+		private void ReadSheetXml(WorkbookReader rd, string part, TSheet sheet, SharedStringTable sst)
 		{
-			int row = 0, col = 0;
-			while (xr.Read())
+			int sheetIndex = FSheets.IndexOf(sheet) + 1;
+			ChartBuildContext cells = new ChartBuildContext(InternalWorkbook(), null, sheetIndex);
+			Dictionary<int, SharedFormula> sharedFormulas = new Dictionary<int, SharedFormula>();
+			int row = -1;
+			bool anyNonContiguousCell = false;
+			rd.Open(part, MainNs, false);
+			rd.NextTag();
+			while (rd.GetLocalName() != null)
 			{
-				if (xr.NodeType != XmlNodeType.Element) continue;
-				switch (xr.LocalName)
+				switch (rd.GetLocalName())
 				{
-					case "col":
-						string width = xr.GetAttribute("width");
-						if (width == null || !XmlBool(xr.GetAttribute("customWidth")) && !XmlBool(xr.GetAttribute("hidden"))) break;
-						int w = XmlBool(xr.GetAttribute("hidden")) ? 0 : (int)Math.Round(XmlDouble(width) * 256);
-						int max = Convert.ToInt32(xr.GetAttribute("max"), CultureInfo.InvariantCulture);
-						for (int c = Convert.ToInt32(xr.GetAttribute("min"), CultureInfo.InvariantCulture); c <= Math.Min(max, FlxConsts.Max_Columns + 1); c++) sheet.ColWidths[c] = w;
-						break;
 					case "row":
-						string r = xr.GetAttribute("r");
-						row = r == null ? row + 1 : Convert.ToInt32(r, CultureInfo.InvariantCulture);
-						col = 0;
-						if (XmlBool(xr.GetAttribute("hidden"))) sheet.RowHeights[row] = 0;
-						else if (XmlBool(xr.GetAttribute("customHeight")) && xr.GetAttribute("ht") != null) sheet.RowHeights[row] = (int)Math.Round(XmlDouble(xr.GetAttribute("ht")) * 20);
-						break;
-					case "c":
-						string cr = xr.GetAttribute("r");
-						int cellRow = row;
-						if (cr != null) ParseCellRef(cr, out cellRow, out col);
-						else col++;
-						ReadCellXml(xr, FSheets.IndexOf(sheet) + 1, cellRow, col, sst);
+						RowReader.ReadRow(this, sst, null, rd, cells, sheetIndex, ref row, sharedFormulas, ref anyNonContiguousCell, FDates1904);
+						continue;
+					case "col":
+						double width = rd.GetAttributeAsDouble("width", -1);
+						bool hidden = rd.GetAttributeAsBool("hidden", false);
+						if (width < 0 || !rd.GetAttributeAsBool("customWidth", false) && !hidden) break;
+						int w = hidden ? 0 : (int)Math.Round(width * 256);
+						int max = rd.GetAttributeAsInt("max", 0);
+						for (int c = rd.GetAttributeAsInt("min", 0); c <= Math.Min(max, FlxConsts.Max_Columns + 1); c++) sheet.ColWidths[c] = w;
 						break;
 					case "mergeCell":
-						string[] refs = xr.GetAttribute("ref").Split(':');
-						int r1, c1, r2, c2;
-						ParseCellRef(refs[0], out r1, out c1);
-						ParseCellRef(refs[refs.Length - 1], out r2, out c2);
-						sheet.MergedCells.Add(new TXlsCellRange(r1, c1, r2, c2));
+						TXlsCellRange m = rd.jfb("ref", false);
+						sheet.MergedCells.Add(new TXlsCellRange(m.Top + 1, m.Left + 1, m.Bottom + 1, m.Right + 1));
 						break;
 				}
+				if (!rd.NextTag()) break;
 			}
-		}
+			rd.Close();
 
-		private static void ParseCellRef(string cellRef, out int row, out int col)
-		{
-			col = 0;
-			int i = 0;
-			for (; i < cellRef.Length && char.IsLetter(cellRef[i]); i++) col = col * 26 + char.ToUpperInvariant(cellRef[i]) - 'A' + 1;
-			row = Convert.ToInt32(cellRef.Substring(i), CultureInfo.InvariantCulture);
-		}
-
-		private void ReadCellXml(XmlReader xr, int sheet, int row, int col, List<string> sst)
-		{
-			string t = xr.GetAttribute("t");
-			int XF = Convert.ToInt32(xr.GetAttribute("s") ?? "0", CultureInfo.InvariantCulture);
-			string v = null, inline = null, f = null;
-			if (!xr.IsEmptyElement)
+			ChartFormatting access = new ChartFormatting(this, cells);
+			CellStore.RowList rows = cells.Cells.Rows();
+			for (int r = 0; r < rows.Count; r++)
 			{
-				int depth = xr.Depth;
-				xr.Read();
-				while (xr.Depth > depth)
+				if (!rows.HasRow(r)) continue;
+				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
+				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
+			}
+			for (int r = 0; r < cells.Cells.Count; r++)
+			{
+				CellRow<CellRecord> rowCells = cells.Cells[r];
+				for (int c = 0; c < rowCells.Count; c++)
 				{
-					if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "v") v = xr.ReadElementContentAsString();
-					else if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "f") f = xr.ReadElementContentAsString();
-					else
-					{
-						if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "is") inline = ReadText(xr);
-						xr.Read();
-					}
+					CellRecord cell = rowCells[c];
+					object value = cell.GetValue(access);
+					if (value is TRichString) value = value.ToString();
+					FormulaRecord f = cell as FormulaRecord;
+					if (f != null) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, cell.Column, access, access.GetGlobals(), FlxConsts.Max_FormulaStringConstant, false), f.Value);
+					SetCellValue(sheetIndex, r + 1, cell.Column + 1, value, cell.XF);
 				}
 			}
-			object value = null;
-			switch (t)
-			{
-				case "s": value = sst[Convert.ToInt32(v, CultureInfo.InvariantCulture)]; break;
-				case "inlineStr": value = inline ?? string.Empty; break;
-				case "str": value = v ?? string.Empty; break;
-				case "b": value = XmlBool(v); break;
-				case "e": value = TFormulaMessages.StringToErrorValue(v, true); break;
-				case "d": value = DateTime.Parse(v, CultureInfo.InvariantCulture); break;
-				default: if (!string.IsNullOrEmpty(v)) value = XmlDouble(v); break;
-			}
-			if (!string.IsNullOrEmpty(f)) value = new TFormula("=" + f, value);
-			SetCellValue(sheet, row, col, value, XF);
 		}
 		#endregion
 	}
