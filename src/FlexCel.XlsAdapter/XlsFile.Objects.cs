@@ -189,12 +189,12 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>The &lt;drawing&gt; of a sheet with pictures, at the end of the sheet part.</summary>
-		private void WriteDrawingRef(XmlWriter xw, TSheet sheet)
+		private void WriteDrawingRef(XlsRecords.ZipPackageWriter zw, TSheet sheet)
 		{
 			if (!HasPictures(sheet)) return;
-			xw.WriteStartElement("drawing");
-			xw.WriteAttributeString("r", "id", RelNs, "rIdDrawing1");
-			xw.WriteEndElement();
+			zw.WriteStartElement("drawing");
+			zw.WriteAttribute("r", "id", RelNs, "rIdDrawing1");
+			zw.WriteEndElement();
 		}
 
 		/// <summary>Writes the pictures of the sheet as a drawing part with its images.</summary>

@@ -7,6 +7,7 @@ using System.Xml;
 using FlexCel.Core;
 using Support;
 using XlsRecords;
+using ZipPackageWriter = XlsRecords.ZipPackageWriter;
 
 namespace FlexCel.XlsAdapter
 {
@@ -57,8 +58,9 @@ namespace FlexCel.XlsAdapter
 
 		private void SaveXlsx(Stream aStream)
 		{
-			using (PackageWriter pw = new PackageWriter(aStream))
+			using (ZipPackageWriter zw = new ZipPackageWriter(aStream, true))
 			{
+				PackageWriter pw = zw.Package;
 				pw.AddRelationship("/", "xl/workbook.xml", SheetVisibility.Internal, RelNs + "/officeDocument", "rId1");
 				using (XmlWriter xw = CreateXml(pw, "/xl/workbook.xml", "sheet.main+xml"))
 				{
@@ -83,15 +85,41 @@ namespace FlexCel.XlsAdapter
 					WriteDefinedNamesXml(xw);
 					xw.WriteEndDocument();
 				}
+				SharedStringTable sst = new SharedStringTable();
+				ChartBuildContext[] sheets = new ChartBuildContext[FSheets.Count];
+				for (int i = 0; i < FSheets.Count; i++) sheets[i] = CreateCells(i + 1, sst);
+				uint count;
+				IEnumerator<KeyValuePair<SharedString, SharedString>> strings;
+				SharedString[] keyOrder;
+				sst.PrepareForWrite(false, out count, out strings, out keyOrder);
 				for (int i = 0; i < FSheets.Count; i++)
 				{
 					string part = "/xl/worksheets/sheet" + Str(i + 1) + ".xml";
 					pw.AddRelationship("/xl/workbook.xml", "worksheets/sheet" + Str(i + 1) + ".xml", SheetVisibility.Internal, RelWorksheet, "rId" + Str(i + 1));
-					using (XmlWriter xw = CreateXml(pw, part, "worksheet+xml")) WriteSheetXml(xw, FSheets[i]);
+					zw.CreatePart(part, MimeMain + "worksheet+xml");
+					WriteSheetXml(zw, FSheets[i], sheets[i]);
+					zw.ClosePart();
 					WriteDrawings(pw, part, FSheets[i], i + 1);
 				}
 				pw.AddRelationship("/xl/workbook.xml", "styles.xml", SheetVisibility.Internal, RelStyles, "rId" + Str(FSheets.Count + 1));
 				using (XmlWriter xw = CreateXml(pw, "/xl/styles.xml", "styles+xml")) WriteStylesXml(xw);
+				if (sst.Count > 0)
+				{
+					pw.AddRelationship("/xl/workbook.xml", "sharedStrings.xml", SheetVisibility.Internal, RelSharedStrings, "rId" + Str(FSheets.Count + 2));
+					zw.CreatePart("/xl/sharedStrings.xml", MimeMain + "sharedStrings+xml");
+					zw.jge("sst", true);
+					zw.WriteAttribute("count", count);
+					zw.WriteAttribute("uniqueCount", sst.Count);
+					strings.Reset();
+					while (strings.MoveNext())
+					{
+						zw.WriteStartElement("si");
+						RichTextWriter.WriteCellText(zw, this, strings.Current.Key.Data);
+						zw.WriteEndElement();
+					}
+					zw.jgf();
+					zw.ClosePart();
+				}
 				if (FProperties.Count > 0)
 				{
 					pw.AddRelationship("/", "docProps/core.xml", SheetVisibility.Internal, RelCoreProperties, "rId2");
@@ -124,93 +152,82 @@ namespace FlexCel.XlsAdapter
 			return i.ToString(CultureInfo.InvariantCulture);
 		}
 
-		private void WriteSheetXml(XmlWriter xw, TSheet sheet)
+		/// <summary>The cells of a sheet as cell records, strings in the shared string table, for RowWriter.</summary>
+		private ChartBuildContext CreateCells(int sheetIndex, SharedStringTable sst)
 		{
-			xw.WriteStartElement("worksheet", MainNs);
-			if (sheet.ColWidths.Count > 0)
-			{
-				xw.WriteStartElement("cols");
-				foreach (int col in new SortedSet<int>(sheet.ColWidths.Keys))
-				{
-					xw.WriteStartElement("col");
-					xw.WriteAttributeString("min", Str(col));
-					xw.WriteAttributeString("max", Str(col));
-					xw.WriteAttributeString("width", (sheet.ColWidths[col] / 256.0).ToString(CultureInfo.InvariantCulture));
-					if (sheet.ColWidths[col] == 0) xw.WriteAttributeString("hidden", "1");
-					xw.WriteAttributeString("customWidth", "1");
-					xw.WriteEndElement();
-				}
-				xw.WriteEndElement();
-			}
-			xw.WriteStartElement("sheetData");
+			TSheet sheet = FSheets[sheetIndex - 1];
+			ChartBuildContext Result = new ChartBuildContext(InternalWorkbook(), null, sheetIndex);
 			SortedSet<int> rows = new SortedSet<int>(sheet.Rows.Keys);
 			rows.UnionWith(sheet.RowHeights.Keys);
 			foreach (int row in rows)
 			{
-				xw.WriteStartElement("row");
-				xw.WriteAttributeString("r", Str(row));
 				int h;
-				if (sheet.RowHeights.TryGetValue(row, out h))
-				{
-					xw.WriteAttributeString("ht", (h / 20.0).ToString(CultureInfo.InvariantCulture));
-					if (h == 0) xw.WriteAttributeString("hidden", "1");
-					xw.WriteAttributeString("customHeight", "1");
-				}
+				bool custom = sheet.RowHeights.TryGetValue(row, out h);
+				Result.Cells.AddRow(row - 1, new RowRecord(0, false, custom ? h : Result.GetDefaultRowHeight(), custom, false, custom && h == 0, 0, false, false, false));
 				SortedDictionary<int, TCell> cells;
-				if (sheet.Rows.TryGetValue(row, out cells))
-					foreach (KeyValuePair<int, TCell> c in cells) WriteCellXml(xw, row, c.Key, c.Value);
-				xw.WriteEndElement();
+				if (!sheet.Rows.TryGetValue(row, out cells)) continue;
+				foreach (KeyValuePair<int, TCell> c in cells)
+					Result.Cells.SetCell(CreateCell(sheetIndex, row, c.Key, c.Value, sst), row - 1, null);
 			}
-			xw.WriteEndElement();
-			if (sheet.MergedCells.Count > 0)
-			{
-				xw.WriteStartElement("mergeCells");
-				foreach (TXlsCellRange m in sheet.MergedCells)
-				{
-					xw.WriteStartElement("mergeCell");
-					xw.WriteAttributeString("ref", CellRef(m.Top, m.Left) + ":" + CellRef(m.Bottom, m.Right));
-					xw.WriteEndElement();
-				}
-				xw.WriteEndElement();
-			}
-			WriteDrawingRef(xw, sheet);
-			xw.WriteEndDocument();
+			return Result;
 		}
 
-		private static string CellRef(int row, int col)
+		private CellRecord CreateCell(int sheetIndex, int row, int col, TCell cell, SharedStringTable sst)
 		{
-			string letters = string.Empty;
-			for (int c = col; c > 0; c = (c - 1) / 26) letters = (char)('A' + (c - 1) % 26) + letters;
-			return letters + Str(row);
-		}
-
-		private void WriteCellXml(XmlWriter xw, int row, int col, TCell cell)
-		{
-			xw.WriteStartElement("c");
-			xw.WriteAttributeString("r", CellRef(row, col));
-			if (cell.XF > 0) xw.WriteAttributeString("s", Str(cell.XF));
 			object v = cell.Value;
 			TFormula fmla = v as TFormula;
-			if (fmla != null) v = fmla.Result;
-			if (v is TRichString) v = v.ToString();
-			if (v is DateTime) v = FlxDateTime.ToOADate((DateTime)v, FDates1904);
-			string t = v is string ? (fmla != null ? "str" : "inlineStr") : v is bool ? "b" : v is TFlxFormulaErrorValue ? "e" : null;
-			if (t != null) xw.WriteAttributeString("t", t);
-			if (fmla != null) xw.WriteElementString("f", fmla.Text.Substring(1));
-			if (v is string && fmla == null)
+			if (fmla != null)
 			{
-				xw.WriteStartElement("is");
-				xw.WriteStartElement("t");
-				xw.WriteAttributeString("xml", "space", null, "preserve");
-				xw.WriteString((string)v);
-				xw.WriteEndElement();
-				xw.WriteEndElement();
+				FormulaParser parser = new FormulaParser(this, sheetIndex, true, fmla.Text, true);
+				parser.Parse();
+				FormulaRecord Result = new FormulaRecord(6, row - 1, col - 1, null, cell.XF, parser.GetResult(), null, null, 0, false, 0, false);
+				Result.Value = fmla.Result is DateTime ? FlxDateTime.ToOADate((DateTime)fmla.Result, FDates1904) : fmla.Result;
+				return Result;
 			}
-			else if (v is string) xw.WriteElementString("v", (string)v);
-			else if (v is bool) xw.WriteElementString("v", (bool)v ? "1" : "0");
-			else if (v is TFlxFormulaErrorValue) xw.WriteElementString("v", TFormulaMessages.ErrString((TFlxFormulaErrorValue)v));
-			else if (v != null) xw.WriteElementString("v", Convert.ToDouble(v, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture));
-			xw.WriteEndElement();
+			if (v is DateTime) v = FlxDateTime.ToOADate((DateTime)v, FDates1904);
+			if (v == null) return new BlankCell(col - 1, cell.XF);
+			if (v is string || v is TRichString) return SharedStringCell.Create(col - 1, cell.XF, sst, this, v);
+			if (v is bool) return new BoolErrCell(col - 1, cell.XF, (bool)v);
+			if (v is TFlxFormulaErrorValue) return new BoolErrCell(col - 1, cell.XF, (TFlxFormulaErrorValue)v);
+			return new NumberCell(col - 1, cell.XF, Convert.ToDouble(v, CultureInfo.InvariantCulture));
+		}
+
+		private void WriteSheetXml(ZipPackageWriter zw, TSheet sheet, ChartBuildContext cells)
+		{
+			zw.jge("worksheet", true);
+			zw.WriteAttribute("xmlns", "r", null, RelNs);
+			if (sheet.ColWidths.Count > 0)
+			{
+				zw.WriteStartElement("cols");
+				foreach (int col in new SortedSet<int>(sheet.ColWidths.Keys))
+				{
+					zw.WriteStartElement("col");
+					zw.WriteAttribute("min", col);
+					zw.WriteAttribute("max", col);
+					zw.WriteAttribute("width", sheet.ColWidths[col] / 256.0);
+					zw.WriteAttribute("hidden", sheet.ColWidths[col] == 0, false);
+					zw.WriteAttribute("customWidth", true);
+					zw.WriteEndElement();
+				}
+				zw.WriteEndElement();
+			}
+			zw.WriteStartElement("sheetData");
+			SheetData data = new SheetData(this, cells);
+			for (int row = 0; row < data.GetCells().get_Count(); row++) RowWriter.WriteRow(zw, cells, data, row, false);
+			zw.WriteEndElement();
+			if (sheet.MergedCells.Count > 0)
+			{
+				zw.WriteStartElement("mergeCells");
+				foreach (TXlsCellRange m in sheet.MergedCells)
+				{
+					zw.WriteStartElement("mergeCell");
+					zw.jgu("ref", new TXlsCellRange(m.Top - 1, m.Left - 1, m.Bottom - 1, m.Right - 1), false);
+					zw.WriteEndElement();
+				}
+				zw.WriteEndElement();
+			}
+			WriteDrawingRef(zw, sheet);
+			zw.jgf();
 		}
 
 		private void WriteStylesXml(XmlWriter xw)

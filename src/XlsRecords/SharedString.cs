@@ -39,6 +39,11 @@ namespace XlsRecords
 			get { return data.Text; }
 		}
 
+		internal XlsString Data
+		{
+			get { return data; }
+		}
+
 		/// <summary>The formatting runs as the file keeps them: first character and font, 2 bytes each.</summary>
 		internal byte[] RichTextRuns
 		{

@@ -48,7 +48,14 @@ namespace XlsRecords
 			package.AddRelationship(sourcePart, target, SheetVisibility.Internal, type, id);
 		}
 
-		private void ClosePart()
+		/// <summary>The package the parts go to, for parts written with an XmlWriter of their own.</summary>
+		internal PackageWriter Package
+		{
+			get { return package; }
+		}
+
+		/// <summary>Finishes the part being written, so that another can be started in Package.</summary>
+		internal void ClosePart()
 		{
 			if (xml == null) return;
 			xml.Close();
