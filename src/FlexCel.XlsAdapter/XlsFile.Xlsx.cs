@@ -102,7 +102,9 @@ namespace FlexCel.XlsAdapter
 					WriteDrawings(pw, part, FSheets[i], i + 1);
 				}
 				pw.AddRelationship("/xl/workbook.xml", "styles.xml", SheetVisibility.Internal, RelStyles, "rId" + Str(FSheets.Count + 1));
-				using (XmlWriter xw = CreateXml(pw, "/xl/styles.xml", "styles+xml")) WriteStylesXml(xw);
+				zw.CreatePart("/xl/styles.xml", MimeMain + "styles+xml");
+				WriteStylesXml(zw);
+				zw.ClosePart();
 				if (sst.Count > 0)
 				{
 					pw.AddRelationship("/xl/workbook.xml", "sharedStrings.xml", SheetVisibility.Internal, RelSharedStrings, "rId" + Str(FSheets.Count + 2));
@@ -230,7 +232,7 @@ namespace FlexCel.XlsAdapter
 			zw.jgf();
 		}
 
-		private void WriteStylesXml(XmlWriter xw)
+		private void WriteStylesXml(ZipPackageWriter zw)
 		{
 			List<string> customFormats = new List<string>();
 			List<TFlxFont> fonts = new List<TFlxFont>();
@@ -264,55 +266,60 @@ namespace FlexCel.XlsAdapter
 				}
 			}
 
-			xw.WriteStartElement("styleSheet", MainNs);
+			zw.jge("styleSheet", true);
 			if (customFormats.Count > 0)
 			{
-				xw.WriteStartElement("numFmts");
-				xw.WriteAttributeString("count", Str(customFormats.Count));
+				zw.WriteStartElement("numFmts");
+				zw.WriteAttribute("count", Str(customFormats.Count));
 				for (int i = 0; i < customFormats.Count; i++)
 				{
-					xw.WriteStartElement("numFmt");
-					xw.WriteAttributeString("numFmtId", Str(164 + i));
-					xw.WriteAttributeString("formatCode", customFormats[i]);
-					xw.WriteEndElement();
+					zw.WriteStartElement("numFmt");
+					zw.WriteAttribute("numFmtId", Str(164 + i));
+					zw.WriteAttribute("formatCode", customFormats[i]);
+					zw.WriteEndElement();
 				}
-				xw.WriteEndElement();
+				zw.WriteEndElement();
 			}
-			xw.WriteStartElement("fonts");
-			xw.WriteAttributeString("count", Str(fonts.Count));
-			foreach (TFlxFont f in fonts) WriteFontXml(xw, f);
-			xw.WriteEndElement();
-			xw.WriteRaw("<fills count=\"" + Str(fills.Count) + "\">" + string.Concat(fills.ToArray()) + "</fills><borders count=\"" + Str(borders.Count) + "\">"
+			zw.WriteStartElement("fonts");
+			zw.WriteAttribute("count", Str(fonts.Count));
+			foreach (TFlxFont f in fonts)
+			{
+				zw.WriteStartElement("font");
+				FontWriter.WriteFont(zw, f, true);
+				zw.WriteEndElement();
+			}
+			zw.WriteEndElement();
+			zw.WriteRawXml("<fills count=\"" + Str(fills.Count) + "\">" + string.Concat(fills.ToArray()) + "</fills><borders count=\"" + Str(borders.Count) + "\">"
 				+ string.Concat(borders.ToArray()) + "</borders><cellStyleXfs count=\"1\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/></cellStyleXfs>");
-			xw.WriteStartElement("cellXfs");
-			xw.WriteAttributeString("count", Str(FFormats.Count));
+			zw.WriteStartElement("cellXfs");
+			zw.WriteAttribute("count", Str(FFormats.Count));
 			for (int i = 0; i < FFormats.Count; i++)
 			{
 				TFlxFormat fmt = FFormats[i];
-				xw.WriteStartElement("xf");
-				xw.WriteAttributeString("numFmtId", Str(numFmtIds[i]));
-				xw.WriteAttributeString("fontId", Str(fontIds[i]));
-				xw.WriteAttributeString("fillId", Str(fillIds[i]));
-				xw.WriteAttributeString("borderId", Str(borderIds[i]));
-				xw.WriteAttributeString("xfId", "0");
-				if (numFmtIds[i] > 0) xw.WriteAttributeString("applyNumberFormat", "1");
-				if (fontIds[i] > 0) xw.WriteAttributeString("applyFont", "1");
-				if (fillIds[i] > 0) xw.WriteAttributeString("applyFill", "1");
-				if (borderIds[i] > 0) xw.WriteAttributeString("applyBorder", "1");
+				zw.WriteStartElement("xf");
+				zw.WriteAttribute("numFmtId", Str(numFmtIds[i]));
+				zw.WriteAttribute("fontId", Str(fontIds[i]));
+				zw.WriteAttribute("fillId", Str(fillIds[i]));
+				zw.WriteAttribute("borderId", Str(borderIds[i]));
+				zw.WriteAttribute("xfId", "0");
+				if (numFmtIds[i] > 0) zw.WriteAttribute("applyNumberFormat", "1");
+				if (fontIds[i] > 0) zw.WriteAttribute("applyFont", "1");
+				if (fillIds[i] > 0) zw.WriteAttribute("applyFill", "1");
+				if (borderIds[i] > 0) zw.WriteAttribute("applyBorder", "1");
 				if (fmt.HAlignment != THFlxAlignment.general || fmt.VAlignment != TVFlxAlignment.bottom || fmt.WrapText)
 				{
-					xw.WriteAttributeString("applyAlignment", "1");
-					xw.WriteStartElement("alignment");
-					if (fmt.HAlignment != THFlxAlignment.general) xw.WriteAttributeString("horizontal", XmlName(fmt.HAlignment.ToString()));
-					if (fmt.VAlignment != TVFlxAlignment.bottom) xw.WriteAttributeString("vertical", XmlName(fmt.VAlignment.ToString()));
-					if (fmt.WrapText) xw.WriteAttributeString("wrapText", "1");
-					xw.WriteEndElement();
+					zw.WriteAttribute("applyAlignment", "1");
+					zw.WriteStartElement("alignment");
+					if (fmt.HAlignment != THFlxAlignment.general) zw.WriteAttribute("horizontal", XmlName(fmt.HAlignment.ToString()));
+					if (fmt.VAlignment != TVFlxAlignment.bottom) zw.WriteAttribute("vertical", XmlName(fmt.VAlignment.ToString()));
+					if (fmt.WrapText) zw.WriteAttribute("wrapText", "1");
+					zw.WriteEndElement();
 				}
-				xw.WriteEndElement();
+				zw.WriteEndElement();
 			}
-			xw.WriteEndElement();
-			xw.WriteRaw("<cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles>");
-			xw.WriteEndDocument();
+			zw.WriteEndElement();
+			zw.WriteRawXml("<cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles>");
+			zw.jgf();
 		}
 
 		private static string ColorXml(string element, TExcelColor c)
@@ -336,17 +343,6 @@ namespace FlexCel.XlsAdapter
 			return Result.Append("</border>").ToString();
 		}
 
-		private static TExcelColor ReadColor(XmlReader xr)
-		{
-			string rgb = xr.GetAttribute("rgb");
-			string theme = xr.GetAttribute("theme");
-			string indexed = xr.GetAttribute("indexed");
-			if (rgb != null) return TExcelColor.FromArgb(0xFF, Convert.ToInt32(rgb.Substring(rgb.Length - 6, 2), 16), Convert.ToInt32(rgb.Substring(rgb.Length - 4, 2), 16), Convert.ToInt32(rgb.Substring(rgb.Length - 2, 2), 16));
-			if (theme != null) return TExcelColor.FromTheme((TThemeColor)Convert.ToInt32(theme, CultureInfo.InvariantCulture));
-			if (indexed != null && Convert.ToInt32(indexed, CultureInfo.InvariantCulture) >= 8 && Convert.ToInt32(indexed, CultureInfo.InvariantCulture) < 64) return TExcelColor.FromBiff8ColorIndex(Convert.ToInt32(indexed, CultureInfo.InvariantCulture));
-			return TExcelColor.Automatic;
-		}
-
 		/// <summary>"center_across_selection" -> "centerContinuous" and the like: the xlsx names of the alignment enums.</summary>
 		private static string XmlName(string enumName)
 		{
@@ -354,38 +350,6 @@ namespace FlexCel.XlsAdapter
 			return enumName;
 		}
 
-		private static void WriteFontXml(XmlWriter xw, TFlxFont f)
-		{
-			xw.WriteStartElement("font");
-			if ((f.Style & TFlxFontStyles.Bold) != 0) xw.WriteElementString("b", null);
-			if ((f.Style & TFlxFontStyles.Italic) != 0) xw.WriteElementString("i", null);
-			if ((f.Style & TFlxFontStyles.StrikeOut) != 0) xw.WriteElementString("strike", null);
-			if (f.Underline != TFlxUnderline.None)
-			{
-				xw.WriteStartElement("u");
-				if (f.Underline == TFlxUnderline.Double) xw.WriteAttributeString("val", "double");
-				xw.WriteEndElement();
-			}
-			xw.WriteStartElement("sz");
-			xw.WriteAttributeString("val", (f.Size20 / 20.0).ToString(CultureInfo.InvariantCulture));
-			xw.WriteEndElement();
-			if (f.Color.ColorType == TColorType.RGB)
-			{
-				xw.WriteStartElement("color");
-				xw.WriteAttributeString("rgb", "FF" + (f.Color.RGB & 0xFFFFFF).ToString("X6", CultureInfo.InvariantCulture));
-				xw.WriteEndElement();
-			}
-			else if (f.Color.ColorType == TColorType.Theme)
-			{
-				xw.WriteStartElement("color");
-				xw.WriteAttributeString("theme", Str((int)f.Color.Theme));
-				xw.WriteEndElement();
-			}
-			xw.WriteStartElement("name");
-			xw.WriteAttributeString("val", f.Name);
-			xw.WriteEndElement();
-			xw.WriteEndElement();
-		}
 
 		private void WritePropertiesXml(XmlWriter xw)
 		{
@@ -441,8 +405,7 @@ namespace FlexCel.XlsAdapter
 				string wbPart = pr.GetRootTargetOfType(RelNs + "/officeDocument");
 				if (wbPart == null) FlxMessages.ThrowException(FlxErr.ErrInvalidXlsxFile);
 				NewFile(0);
-				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelStyles))
-					using (XmlReader xr = OpenXml(pr, PackageUris.Combine(wbPart, r.FontName))) ReadStyles(xr);
+				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelStyles)) ReadStyles(rd, PackageUris.Combine(wbPart, r.FontName));
 				SharedStringTable sst = new SharedStringTable();
 				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelSharedStrings)) ReadSharedStrings(rd, PackageUris.Combine(wbPart, r.FontName), sst);
 
@@ -490,11 +453,6 @@ namespace FlexCel.XlsAdapter
 			return v == "1" || v == "true";
 		}
 
-		private static double XmlDouble(string v)
-		{
-			return Convert.ToDouble(v, CultureInfo.InvariantCulture);
-		}
-
 		/// <summary>The si of the shared strings part, each read by LabelData (rich text runs with their fonts).</summary>
 		private void ReadSharedStrings(WorkbookReader rd, string part, SharedStringTable sst)
 		{
@@ -507,7 +465,7 @@ namespace FlexCel.XlsAdapter
 			rd.Close();
 		}
 
-		private void ReadStyles(XmlReader xr)
+		private void ReadStyles(WorkbookReader rd, string part)
 		{
 			Dictionary<int, string> numFmts = new Dictionary<int, string>();
 			List<TFlxFont> fonts = new List<TFlxFont>();
@@ -516,24 +474,26 @@ namespace FlexCel.XlsAdapter
 			List<TFlxBorders> borders = new List<TFlxBorders>();
 			string section = null, side = null;
 			TFlxFormat xf = null;
-			while (xr.Read())
+			rd.Open(part, MainNs, false);
+			rd.NextTag();
+			while (rd.GetLocalName() != null)
 			{
-				if (xr.NodeType != XmlNodeType.Element) continue;
-				switch (xr.LocalName)
+				if (rd.IsEndTag(rd.GetStartTag())) continue;
+				switch (rd.GetLocalName())
 				{
 					case "fonts": case "fills": case "borders": case "cellXfs": case "cellStyleXfs": case "dxfs":
-						section = xr.LocalName;
+						section = rd.GetLocalName();
 						break;
 					case "patternFill":
 						if (section != "fills") break;
 						TFlxFillPattern fill = TFlxFormat.CreateStandard2007().FillPattern;
-						fill.Pattern = xr.GetAttribute("patternType") == "none" || xr.GetAttribute("patternType") == null ? TFlxPatternStyle.None : TFlxPatternStyle.Solid;
+						fill.Pattern = rd.GetAttribute("patternType") == "none" || rd.GetAttribute("patternType") == null ? TFlxPatternStyle.None : TFlxPatternStyle.Solid;
 						fills.Add(fill);
 						break;
 					case "fgColor": case "bgColor":
 						if (section != "fills" || fills.Count == 0) break;
 						TFlxFillPattern last = fills[fills.Count - 1];
-						if (xr.LocalName == "fgColor") last.FgColor = ReadColor(xr); else last.BgColor = ReadColor(xr);
+						if (rd.GetLocalName() == "fgColor") last.FgColor = FontRecordReader.ReadColor(rd); else last.BgColor = FontRecordReader.ReadColor(rd);
 						fills[fills.Count - 1] = last;
 						break;
 					case "border":
@@ -541,46 +501,52 @@ namespace FlexCel.XlsAdapter
 						break;
 					case "left": case "right": case "top": case "bottom": case "diagonal":
 						if (section != "borders" || borders.Count == 0) break;
-						side = xr.LocalName;
-						string style = xr.GetAttribute("style");
+						side = rd.GetLocalName();
+						string style = rd.GetAttribute("style");
 						SetBorder(borders[borders.Count - 1], side, new TFlxOneBorder(style == null ? TFlxBorderStyle.None : style == "thin" || style == "hair" ? TFlxBorderStyle.Thin : TFlxBorderStyle.Medium, TExcelColor.Automatic));
 						break;
 					case "color":
 						if (section != "borders" || borders.Count == 0 || side == null) break;
 						TFlxOneBorder one = GetBorder(borders[borders.Count - 1], side);
-						SetBorder(borders[borders.Count - 1], side, new TFlxOneBorder(one.Style, ReadColor(xr)));
+						SetBorder(borders[borders.Count - 1], side, new TFlxOneBorder(one.Style, FontRecordReader.ReadColor(rd)));
 						break;
 					case "numFmt":
-						numFmts[Convert.ToInt32(xr.GetAttribute("numFmtId"), CultureInfo.InvariantCulture)] = xr.GetAttribute("formatCode");
+						numFmts[Convert.ToInt32(rd.GetAttribute("numFmtId"), CultureInfo.InvariantCulture)] = rd.GetAttribute("formatCode");
 						break;
 					case "font":
-						if (section == "fonts") fonts.Add(ReadFontXml(xr));
-						break;
+						if (section != "fonts") break;
+						TFlxFont font = (TFlxFont)TFlxFormat.CreateStandard2007().Font.Clone();
+						font.Color = TExcelColor.Automatic;
+						FontRecordReader.ReadFont(rd, font);
+						fonts.Add(font);
+						continue;
 					case "xf":
 						if (section != "cellXfs") break;
 						xf = TFlxFormat.CreateStandard2007();
-						int numFmtId = Convert.ToInt32(xr.GetAttribute("numFmtId") ?? "0", CultureInfo.InvariantCulture);
+						int numFmtId = Convert.ToInt32(rd.GetAttribute("numFmtId") ?? "0", CultureInfo.InvariantCulture);
 						string fmt;
 						if (numFmts.TryGetValue(numFmtId, out fmt)) xf.Format = fmt;
 						else if (numFmtId < BuiltInNumFmts.Length && BuiltInNumFmts[numFmtId] != null) xf.Format = BuiltInNumFmts[numFmtId];
-						int fontId = Convert.ToInt32(xr.GetAttribute("fontId") ?? "0", CultureInfo.InvariantCulture);
+						int fontId = Convert.ToInt32(rd.GetAttribute("fontId") ?? "0", CultureInfo.InvariantCulture);
 						if (fontId < fonts.Count) xf.Font = (TFlxFont)fonts[fontId].Clone();
-						int fillId = Convert.ToInt32(xr.GetAttribute("fillId") ?? "0", CultureInfo.InvariantCulture);
+						int fillId = Convert.ToInt32(rd.GetAttribute("fillId") ?? "0", CultureInfo.InvariantCulture);
 						if (fillId < fills.Count) xf.FillPattern = fills[fillId];
-						int borderId = Convert.ToInt32(xr.GetAttribute("borderId") ?? "0", CultureInfo.InvariantCulture);
+						int borderId = Convert.ToInt32(rd.GetAttribute("borderId") ?? "0", CultureInfo.InvariantCulture);
 						if (borderId < borders.Count) xf.Borders = (TFlxBorders)borders[borderId].Clone();
 						formats.Add(xf);
 						break;
 					case "alignment":
 						if (section != "cellXfs" || xf == null) break;
-						string h = xr.GetAttribute("horizontal");
+						string h = rd.GetAttribute("horizontal");
 						if (h != null) xf.HAlignment = h == "centerContinuous" ? THFlxAlignment.center_across_selection : (THFlxAlignment)Enum.Parse(typeof(THFlxAlignment), h);
-						string v = xr.GetAttribute("vertical");
+						string v = rd.GetAttribute("vertical");
 						if (v != null) xf.VAlignment = (TVFlxAlignment)Enum.Parse(typeof(TVFlxAlignment), v);
-						xf.WrapText = XmlBool(xr.GetAttribute("wrapText"));
+						xf.WrapText = XmlBool(rd.GetAttribute("wrapText"));
 						break;
 				}
+				rd.NextTag();
 			}
+			rd.Close();
 			if (formats.Count == 0) return;
 			FFormats = formats;
 			FFonts.Clear();
@@ -609,30 +575,6 @@ namespace FlexCel.XlsAdapter
 				case "bottom": b.Bottom = value; break;
 				default: b.Diagonal = value; break;
 			}
-		}
-
-		private static TFlxFont ReadFontXml(XmlReader xr)
-		{
-			TFlxFont Result = (TFlxFont)TFlxFormat.CreateStandard2007().Font.Clone();
-			Result.Color = TExcelColor.Automatic;
-			if (xr.IsEmptyElement) return Result;
-			int depth = xr.Depth;
-			while (xr.Read() && xr.Depth > depth)
-			{
-				if (xr.NodeType != XmlNodeType.Element) continue;
-				string val = xr.GetAttribute("val");
-				switch (xr.LocalName)
-				{
-					case "b": if (val == null || XmlBool(val)) Result.Style |= TFlxFontStyles.Bold; break;
-					case "i": if (val == null || XmlBool(val)) Result.Style |= TFlxFontStyles.Italic; break;
-					case "strike": if (val == null || XmlBool(val)) Result.Style |= TFlxFontStyles.StrikeOut; break;
-					case "u": Result.Underline = val == "double" ? TFlxUnderline.Double : val == "none" ? TFlxUnderline.None : TFlxUnderline.Single; break;
-					case "sz": Result.Size20 = (int)Math.Round(XmlDouble(val) * 20); break;
-					case "name": Result.Name = val; break;
-					case "color": Result.Color = ReadColor(xr); break;
-				}
-			}
-			return Result;
 		}
 
 		/// <summary>The rows and cells of the sheet part go through RowReader into the cell records of a sheet, then into the sheet.</summary>

@@ -54,7 +54,7 @@ namespace XlsRecords
 			if (reader.GetAttributeBool("val", true)) font.Style |= flag;
 		}
 
-		private static TExcelColor ReadColor(WorkbookReader reader)
+		internal static TExcelColor ReadColor(WorkbookReader reader)
 		{
 			string rgb = reader.GetAttribute("rgb");
 			if (rgb != null)
