@@ -400,7 +400,7 @@ namespace FlexCel.XlsAdapter
 		private void OpenXlsx(Stream aStream)
 		{
 			using (PackageReader pr = new PackageReader(aStream))
-			using (WorkbookReader rd = new WorkbookReader(aStream, false, this, FActiveFileName, ErrorActions, false))
+			using (WorkbookReader rd = new WorkbookReader(aStream, false, this, null, ErrorActions, false))
 			{
 				string wbPart = pr.GetRootTargetOfType(RelNs + "/officeDocument");
 				if (wbPart == null) FlxMessages.ThrowException(FlxErr.ErrInvalidXlsxFile);
@@ -410,6 +410,7 @@ namespace FlexCel.XlsAdapter
 				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelSharedStrings)) ReadSharedStrings(rd, PackageUris.Combine(wbPart, r.FontName), sst);
 
 				List<string[]> definedNames = new List<string[]>();
+				List<string> sheetParts = new List<string>();
 				using (XmlReader xr = OpenXml(pr, wbPart))
 				{
 					while (xr.Read())
@@ -427,9 +428,7 @@ namespace FlexCel.XlsAdapter
 						TSheet sheet = NewSheet(FSheets.Count + 1);
 						sheet.Name = xr.GetAttribute("name");
 						FSheets.Add(sheet);
-						string target = pr.GetRelationship(wbPart, xr.GetAttribute("id", RelNs)).FontName;
-						ReadSheetXml(rd, PackageUris.Combine(wbPart, target), sheet, sst);
-						ReadDrawings(pr, PackageUris.Combine(wbPart, target), sheet);
+						sheetParts.Add(PackageUris.Combine(wbPart, pr.GetRelationship(wbPart, xr.GetAttribute("id", RelNs)).FontName));
 					}
 				}
 				FActiveSheet = FSheets.Count > 0 ? 1 : 0;
@@ -437,6 +436,11 @@ namespace FlexCel.XlsAdapter
 				{
 					bool builtIn;
 					SetNamedRange(new TXlsNamedRange(TXlsNamedRange.ConvertBuiltInName(n[0], out builtIn), n[1] == null ? 0 : Convert.ToInt32(n[1], CultureInfo.InvariantCulture) + 1, 0, "=" + n[2]));
+				}
+				for (int i = 0; i < FSheets.Count; i++)
+				{
+					ReadSheetXml(rd, sheetParts[i], FSheets[i], sst);
+					ReadDrawings(pr, sheetParts[i], FSheets[i]);
 				}
 				FProperties.Clear();
 				foreach (string relType in new string[] { RelCoreProperties, RelExtendedProperties })

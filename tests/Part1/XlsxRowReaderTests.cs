@@ -44,4 +44,19 @@ public class XlsxRowReaderTests
         Assert.Equal("=A3*2", ((TFormula)back.GetCellValue(3, 2)).Text);
         Assert.Equal("in", back.GetCellValue(3, 1));
     }
+
+    /// <summary>A cell's formula may name a sheet that comes after its own, and a defined name.</summary>
+    [Fact]
+    public void FormulasReadAfterAllSheetsAndNames()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(2);
+        xls.SetNamedRange(new TXlsNamedRange("Price", 0, 1, 1, 1, 1, 1, 0));
+        xls.SetCellValue(5, 5, new TFormula("=Sheet2!A1+Price"));
+        MemoryStream saved = new MemoryStream();
+        xls.Save(saved, TFileFormats.Xlsx);
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(saved.ToArray()));
+        Assert.Equal("=Sheet2!A1+Price", ((TFormula)back.GetCellValue(5, 5)).Text);
+    }
 }
