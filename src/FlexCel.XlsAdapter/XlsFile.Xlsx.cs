@@ -6,6 +6,8 @@ using System.Text;
 using System.Xml;
 using FlexCel.Core;
 using Support;
+using XlsRecords;
+using ZipPackageWriter = XlsRecords.ZipPackageWriter;
 
 namespace FlexCel.XlsAdapter
 {
@@ -56,8 +58,9 @@ namespace FlexCel.XlsAdapter
 
 		private void SaveXlsx(Stream aStream)
 		{
-			using (PackageWriter pw = new PackageWriter(aStream))
+			using (ZipPackageWriter zw = new ZipPackageWriter(aStream, true))
 			{
+				PackageWriter pw = zw.Package;
 				pw.AddRelationship("/", "xl/workbook.xml", SheetVisibility.Internal, RelNs + "/officeDocument", "rId1");
 				using (XmlWriter xw = CreateXml(pw, "/xl/workbook.xml", "sheet.main+xml"))
 				{
@@ -82,15 +85,43 @@ namespace FlexCel.XlsAdapter
 					WriteDefinedNamesXml(xw);
 					xw.WriteEndDocument();
 				}
+				SharedStringTable sst = new SharedStringTable();
+				ChartBuildContext[] sheets = new ChartBuildContext[FSheets.Count];
+				for (int i = 0; i < FSheets.Count; i++) sheets[i] = CreateCells(i + 1, sst);
+				uint count;
+				IEnumerator<KeyValuePair<SharedString, SharedString>> strings;
+				SharedString[] keyOrder;
+				sst.PrepareForWrite(false, out count, out strings, out keyOrder);
 				for (int i = 0; i < FSheets.Count; i++)
 				{
 					string part = "/xl/worksheets/sheet" + Str(i + 1) + ".xml";
 					pw.AddRelationship("/xl/workbook.xml", "worksheets/sheet" + Str(i + 1) + ".xml", SheetVisibility.Internal, RelWorksheet, "rId" + Str(i + 1));
-					using (XmlWriter xw = CreateXml(pw, part, "worksheet+xml")) WriteSheetXml(xw, FSheets[i]);
+					zw.CreatePart(part, MimeMain + "worksheet+xml");
+					WriteSheetXml(zw, FSheets[i], sheets[i]);
+					zw.ClosePart();
 					WriteDrawings(pw, part, FSheets[i], i + 1);
 				}
 				pw.AddRelationship("/xl/workbook.xml", "styles.xml", SheetVisibility.Internal, RelStyles, "rId" + Str(FSheets.Count + 1));
-				using (XmlWriter xw = CreateXml(pw, "/xl/styles.xml", "styles+xml")) WriteStylesXml(xw);
+				zw.CreatePart("/xl/styles.xml", MimeMain + "styles+xml");
+				WriteStylesXml(zw);
+				zw.ClosePart();
+				if (sst.Count > 0)
+				{
+					pw.AddRelationship("/xl/workbook.xml", "sharedStrings.xml", SheetVisibility.Internal, RelSharedStrings, "rId" + Str(FSheets.Count + 2));
+					zw.CreatePart("/xl/sharedStrings.xml", MimeMain + "sharedStrings+xml");
+					zw.jge("sst", true);
+					zw.WriteAttribute("count", count);
+					zw.WriteAttribute("uniqueCount", sst.Count);
+					strings.Reset();
+					while (strings.MoveNext())
+					{
+						zw.WriteStartElement("si");
+						RichTextWriter.WriteCellText(zw, this, strings.Current.Key.Data);
+						zw.WriteEndElement();
+					}
+					zw.jgf();
+					zw.ClosePart();
+				}
 				if (FProperties.Count > 0)
 				{
 					pw.AddRelationship("/", "docProps/core.xml", SheetVisibility.Internal, RelCoreProperties, "rId2");
@@ -123,96 +154,85 @@ namespace FlexCel.XlsAdapter
 			return i.ToString(CultureInfo.InvariantCulture);
 		}
 
-		private void WriteSheetXml(XmlWriter xw, TSheet sheet)
+		/// <summary>The cells of a sheet as cell records, strings in the shared string table, for RowWriter.</summary>
+		private ChartBuildContext CreateCells(int sheetIndex, SharedStringTable sst)
 		{
-			xw.WriteStartElement("worksheet", MainNs);
-			if (sheet.ColWidths.Count > 0)
-			{
-				xw.WriteStartElement("cols");
-				foreach (int col in new SortedSet<int>(sheet.ColWidths.Keys))
-				{
-					xw.WriteStartElement("col");
-					xw.WriteAttributeString("min", Str(col));
-					xw.WriteAttributeString("max", Str(col));
-					xw.WriteAttributeString("width", (sheet.ColWidths[col] / 256.0).ToString(CultureInfo.InvariantCulture));
-					if (sheet.ColWidths[col] == 0) xw.WriteAttributeString("hidden", "1");
-					xw.WriteAttributeString("customWidth", "1");
-					xw.WriteEndElement();
-				}
-				xw.WriteEndElement();
-			}
-			xw.WriteStartElement("sheetData");
+			TSheet sheet = FSheets[sheetIndex - 1];
+			ChartBuildContext Result = new ChartBuildContext(InternalWorkbook(), null, sheetIndex);
 			SortedSet<int> rows = new SortedSet<int>(sheet.Rows.Keys);
 			rows.UnionWith(sheet.RowHeights.Keys);
 			foreach (int row in rows)
 			{
-				xw.WriteStartElement("row");
-				xw.WriteAttributeString("r", Str(row));
 				int h;
-				if (sheet.RowHeights.TryGetValue(row, out h))
-				{
-					xw.WriteAttributeString("ht", (h / 20.0).ToString(CultureInfo.InvariantCulture));
-					if (h == 0) xw.WriteAttributeString("hidden", "1");
-					xw.WriteAttributeString("customHeight", "1");
-				}
+				bool custom = sheet.RowHeights.TryGetValue(row, out h);
+				Result.Cells.AddRow(row - 1, new RowRecord(0, false, custom ? h : Result.GetDefaultRowHeight(), custom, false, custom && h == 0, 0, false, false, false));
 				SortedDictionary<int, TCell> cells;
-				if (sheet.Rows.TryGetValue(row, out cells))
-					foreach (KeyValuePair<int, TCell> c in cells) WriteCellXml(xw, row, c.Key, c.Value);
-				xw.WriteEndElement();
+				if (!sheet.Rows.TryGetValue(row, out cells)) continue;
+				foreach (KeyValuePair<int, TCell> c in cells)
+					Result.Cells.SetCell(CreateCell(sheetIndex, row, c.Key, c.Value, sst), row - 1, null);
 			}
-			xw.WriteEndElement();
-			if (sheet.MergedCells.Count > 0)
-			{
-				xw.WriteStartElement("mergeCells");
-				foreach (TXlsCellRange m in sheet.MergedCells)
-				{
-					xw.WriteStartElement("mergeCell");
-					xw.WriteAttributeString("ref", CellRef(m.Top, m.Left) + ":" + CellRef(m.Bottom, m.Right));
-					xw.WriteEndElement();
-				}
-				xw.WriteEndElement();
-			}
-			WriteDrawingRef(xw, sheet);
-			xw.WriteEndDocument();
+			return Result;
 		}
 
-		private static string CellRef(int row, int col)
+		private CellRecord CreateCell(int sheetIndex, int row, int col, TCell cell, SharedStringTable sst)
 		{
-			string letters = string.Empty;
-			for (int c = col; c > 0; c = (c - 1) / 26) letters = (char)('A' + (c - 1) % 26) + letters;
-			return letters + Str(row);
-		}
-
-		private void WriteCellXml(XmlWriter xw, int row, int col, TCell cell)
-		{
-			xw.WriteStartElement("c");
-			xw.WriteAttributeString("r", CellRef(row, col));
-			if (cell.XF > 0) xw.WriteAttributeString("s", Str(cell.XF));
 			object v = cell.Value;
 			TFormula fmla = v as TFormula;
-			if (fmla != null) v = fmla.Result;
-			if (v is TRichString) v = v.ToString();
-			if (v is DateTime) v = FlxDateTime.ToOADate((DateTime)v, FDates1904);
-			string t = v is string ? (fmla != null ? "str" : "inlineStr") : v is bool ? "b" : v is TFlxFormulaErrorValue ? "e" : null;
-			if (t != null) xw.WriteAttributeString("t", t);
-			if (fmla != null) xw.WriteElementString("f", fmla.Text.Substring(1));
-			if (v is string && fmla == null)
+			if (fmla != null)
 			{
-				xw.WriteStartElement("is");
-				xw.WriteStartElement("t");
-				xw.WriteAttributeString("xml", "space", null, "preserve");
-				xw.WriteString((string)v);
-				xw.WriteEndElement();
-				xw.WriteEndElement();
+				FormulaParser parser = new FormulaParser(this, sheetIndex, true, fmla.Text, true);
+				parser.Parse();
+				FormulaRecord Result = new FormulaRecord(6, row - 1, col - 1, null, cell.XF, parser.GetResult(), null, null, 0, false, 0, false);
+				Result.Value = fmla.Result is DateTime ? FlxDateTime.ToOADate((DateTime)fmla.Result, FDates1904) : fmla.Result;
+				return Result;
 			}
-			else if (v is string) xw.WriteElementString("v", (string)v);
-			else if (v is bool) xw.WriteElementString("v", (bool)v ? "1" : "0");
-			else if (v is TFlxFormulaErrorValue) xw.WriteElementString("v", TFormulaMessages.ErrString((TFlxFormulaErrorValue)v));
-			else if (v != null) xw.WriteElementString("v", Convert.ToDouble(v, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture));
-			xw.WriteEndElement();
+			if (v is DateTime) v = FlxDateTime.ToOADate((DateTime)v, FDates1904);
+			if (v == null) return new BlankCell(col - 1, cell.XF);
+			if (v is string || v is TRichString) return SharedStringCell.Create(col - 1, cell.XF, sst, this, v);
+			if (v is bool) return new BoolErrCell(col - 1, cell.XF, (bool)v);
+			if (v is TFlxFormulaErrorValue) return new BoolErrCell(col - 1, cell.XF, (TFlxFormulaErrorValue)v);
+			return new NumberCell(col - 1, cell.XF, Convert.ToDouble(v, CultureInfo.InvariantCulture));
 		}
 
-		private void WriteStylesXml(XmlWriter xw)
+		private void WriteSheetXml(ZipPackageWriter zw, TSheet sheet, ChartBuildContext cells)
+		{
+			zw.jge("worksheet", true);
+			zw.WriteAttribute("xmlns", "r", null, RelNs);
+			if (sheet.ColWidths.Count > 0)
+			{
+				zw.WriteStartElement("cols");
+				foreach (int col in new SortedSet<int>(sheet.ColWidths.Keys))
+				{
+					zw.WriteStartElement("col");
+					zw.WriteAttribute("min", col);
+					zw.WriteAttribute("max", col);
+					zw.WriteAttribute("width", sheet.ColWidths[col] / 256.0);
+					zw.WriteAttribute("hidden", sheet.ColWidths[col] == 0, false);
+					zw.WriteAttribute("customWidth", true);
+					zw.WriteEndElement();
+				}
+				zw.WriteEndElement();
+			}
+			zw.WriteStartElement("sheetData");
+			SheetData data = new SheetData(this, cells);
+			for (int row = 0; row < data.GetCells().get_Count(); row++) RowWriter.WriteRow(zw, cells, data, row, false);
+			zw.WriteEndElement();
+			if (sheet.MergedCells.Count > 0)
+			{
+				zw.WriteStartElement("mergeCells");
+				foreach (TXlsCellRange m in sheet.MergedCells)
+				{
+					zw.WriteStartElement("mergeCell");
+					zw.jgu("ref", new TXlsCellRange(m.Top - 1, m.Left - 1, m.Bottom - 1, m.Right - 1), false);
+					zw.WriteEndElement();
+				}
+				zw.WriteEndElement();
+			}
+			WriteDrawingRef(zw, sheet);
+			zw.jgf();
+		}
+
+		private void WriteStylesXml(ZipPackageWriter zw)
 		{
 			List<string> customFormats = new List<string>();
 			List<TFlxFont> fonts = new List<TFlxFont>();
@@ -246,55 +266,60 @@ namespace FlexCel.XlsAdapter
 				}
 			}
 
-			xw.WriteStartElement("styleSheet", MainNs);
+			zw.jge("styleSheet", true);
 			if (customFormats.Count > 0)
 			{
-				xw.WriteStartElement("numFmts");
-				xw.WriteAttributeString("count", Str(customFormats.Count));
+				zw.WriteStartElement("numFmts");
+				zw.WriteAttribute("count", Str(customFormats.Count));
 				for (int i = 0; i < customFormats.Count; i++)
 				{
-					xw.WriteStartElement("numFmt");
-					xw.WriteAttributeString("numFmtId", Str(164 + i));
-					xw.WriteAttributeString("formatCode", customFormats[i]);
-					xw.WriteEndElement();
+					zw.WriteStartElement("numFmt");
+					zw.WriteAttribute("numFmtId", Str(164 + i));
+					zw.WriteAttribute("formatCode", customFormats[i]);
+					zw.WriteEndElement();
 				}
-				xw.WriteEndElement();
+				zw.WriteEndElement();
 			}
-			xw.WriteStartElement("fonts");
-			xw.WriteAttributeString("count", Str(fonts.Count));
-			foreach (TFlxFont f in fonts) WriteFontXml(xw, f);
-			xw.WriteEndElement();
-			xw.WriteRaw("<fills count=\"" + Str(fills.Count) + "\">" + string.Concat(fills.ToArray()) + "</fills><borders count=\"" + Str(borders.Count) + "\">"
+			zw.WriteStartElement("fonts");
+			zw.WriteAttribute("count", Str(fonts.Count));
+			foreach (TFlxFont f in fonts)
+			{
+				zw.WriteStartElement("font");
+				FontWriter.WriteFont(zw, f, true);
+				zw.WriteEndElement();
+			}
+			zw.WriteEndElement();
+			zw.WriteRawXml("<fills count=\"" + Str(fills.Count) + "\">" + string.Concat(fills.ToArray()) + "</fills><borders count=\"" + Str(borders.Count) + "\">"
 				+ string.Concat(borders.ToArray()) + "</borders><cellStyleXfs count=\"1\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/></cellStyleXfs>");
-			xw.WriteStartElement("cellXfs");
-			xw.WriteAttributeString("count", Str(FFormats.Count));
+			zw.WriteStartElement("cellXfs");
+			zw.WriteAttribute("count", Str(FFormats.Count));
 			for (int i = 0; i < FFormats.Count; i++)
 			{
 				TFlxFormat fmt = FFormats[i];
-				xw.WriteStartElement("xf");
-				xw.WriteAttributeString("numFmtId", Str(numFmtIds[i]));
-				xw.WriteAttributeString("fontId", Str(fontIds[i]));
-				xw.WriteAttributeString("fillId", Str(fillIds[i]));
-				xw.WriteAttributeString("borderId", Str(borderIds[i]));
-				xw.WriteAttributeString("xfId", "0");
-				if (numFmtIds[i] > 0) xw.WriteAttributeString("applyNumberFormat", "1");
-				if (fontIds[i] > 0) xw.WriteAttributeString("applyFont", "1");
-				if (fillIds[i] > 0) xw.WriteAttributeString("applyFill", "1");
-				if (borderIds[i] > 0) xw.WriteAttributeString("applyBorder", "1");
+				zw.WriteStartElement("xf");
+				zw.WriteAttribute("numFmtId", Str(numFmtIds[i]));
+				zw.WriteAttribute("fontId", Str(fontIds[i]));
+				zw.WriteAttribute("fillId", Str(fillIds[i]));
+				zw.WriteAttribute("borderId", Str(borderIds[i]));
+				zw.WriteAttribute("xfId", "0");
+				if (numFmtIds[i] > 0) zw.WriteAttribute("applyNumberFormat", "1");
+				if (fontIds[i] > 0) zw.WriteAttribute("applyFont", "1");
+				if (fillIds[i] > 0) zw.WriteAttribute("applyFill", "1");
+				if (borderIds[i] > 0) zw.WriteAttribute("applyBorder", "1");
 				if (fmt.HAlignment != THFlxAlignment.general || fmt.VAlignment != TVFlxAlignment.bottom || fmt.WrapText)
 				{
-					xw.WriteAttributeString("applyAlignment", "1");
-					xw.WriteStartElement("alignment");
-					if (fmt.HAlignment != THFlxAlignment.general) xw.WriteAttributeString("horizontal", XmlName(fmt.HAlignment.ToString()));
-					if (fmt.VAlignment != TVFlxAlignment.bottom) xw.WriteAttributeString("vertical", XmlName(fmt.VAlignment.ToString()));
-					if (fmt.WrapText) xw.WriteAttributeString("wrapText", "1");
-					xw.WriteEndElement();
+					zw.WriteAttribute("applyAlignment", "1");
+					zw.WriteStartElement("alignment");
+					if (fmt.HAlignment != THFlxAlignment.general) zw.WriteAttribute("horizontal", XmlName(fmt.HAlignment.ToString()));
+					if (fmt.VAlignment != TVFlxAlignment.bottom) zw.WriteAttribute("vertical", XmlName(fmt.VAlignment.ToString()));
+					if (fmt.WrapText) zw.WriteAttribute("wrapText", "1");
+					zw.WriteEndElement();
 				}
-				xw.WriteEndElement();
+				zw.WriteEndElement();
 			}
-			xw.WriteEndElement();
-			xw.WriteRaw("<cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles>");
-			xw.WriteEndDocument();
+			zw.WriteEndElement();
+			zw.WriteRawXml("<cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles>");
+			zw.jgf();
 		}
 
 		private static string ColorXml(string element, TExcelColor c)
@@ -318,17 +343,6 @@ namespace FlexCel.XlsAdapter
 			return Result.Append("</border>").ToString();
 		}
 
-		private static TExcelColor ReadColor(XmlReader xr)
-		{
-			string rgb = xr.GetAttribute("rgb");
-			string theme = xr.GetAttribute("theme");
-			string indexed = xr.GetAttribute("indexed");
-			if (rgb != null) return TExcelColor.FromArgb(0xFF, Convert.ToInt32(rgb.Substring(rgb.Length - 6, 2), 16), Convert.ToInt32(rgb.Substring(rgb.Length - 4, 2), 16), Convert.ToInt32(rgb.Substring(rgb.Length - 2, 2), 16));
-			if (theme != null) return TExcelColor.FromTheme((TThemeColor)Convert.ToInt32(theme, CultureInfo.InvariantCulture));
-			if (indexed != null && Convert.ToInt32(indexed, CultureInfo.InvariantCulture) >= 8 && Convert.ToInt32(indexed, CultureInfo.InvariantCulture) < 64) return TExcelColor.FromBiff8ColorIndex(Convert.ToInt32(indexed, CultureInfo.InvariantCulture));
-			return TExcelColor.Automatic;
-		}
-
 		/// <summary>"center_across_selection" -> "centerContinuous" and the like: the xlsx names of the alignment enums.</summary>
 		private static string XmlName(string enumName)
 		{
@@ -336,38 +350,6 @@ namespace FlexCel.XlsAdapter
 			return enumName;
 		}
 
-		private static void WriteFontXml(XmlWriter xw, TFlxFont f)
-		{
-			xw.WriteStartElement("font");
-			if ((f.Style & TFlxFontStyles.Bold) != 0) xw.WriteElementString("b", null);
-			if ((f.Style & TFlxFontStyles.Italic) != 0) xw.WriteElementString("i", null);
-			if ((f.Style & TFlxFontStyles.StrikeOut) != 0) xw.WriteElementString("strike", null);
-			if (f.Underline != TFlxUnderline.None)
-			{
-				xw.WriteStartElement("u");
-				if (f.Underline == TFlxUnderline.Double) xw.WriteAttributeString("val", "double");
-				xw.WriteEndElement();
-			}
-			xw.WriteStartElement("sz");
-			xw.WriteAttributeString("val", (f.Size20 / 20.0).ToString(CultureInfo.InvariantCulture));
-			xw.WriteEndElement();
-			if (f.Color.ColorType == TColorType.RGB)
-			{
-				xw.WriteStartElement("color");
-				xw.WriteAttributeString("rgb", "FF" + (f.Color.RGB & 0xFFFFFF).ToString("X6", CultureInfo.InvariantCulture));
-				xw.WriteEndElement();
-			}
-			else if (f.Color.ColorType == TColorType.Theme)
-			{
-				xw.WriteStartElement("color");
-				xw.WriteAttributeString("theme", Str((int)f.Color.Theme));
-				xw.WriteEndElement();
-			}
-			xw.WriteStartElement("name");
-			xw.WriteAttributeString("val", f.Name);
-			xw.WriteEndElement();
-			xw.WriteEndElement();
-		}
 
 		private void WritePropertiesXml(XmlWriter xw)
 		{
@@ -418,17 +400,17 @@ namespace FlexCel.XlsAdapter
 		private void OpenXlsx(Stream aStream)
 		{
 			using (PackageReader pr = new PackageReader(aStream))
+			using (WorkbookReader rd = new WorkbookReader(aStream, false, this, null, ErrorActions, false))
 			{
 				string wbPart = pr.GetRootTargetOfType(RelNs + "/officeDocument");
 				if (wbPart == null) FlxMessages.ThrowException(FlxErr.ErrInvalidXlsxFile);
-				List<string> sst = new List<string>();
-				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelSharedStrings))
-					using (XmlReader xr = OpenXml(pr, PackageUris.Combine(wbPart, r.FontName))) ReadSharedStrings(xr, sst);
 				NewFile(0);
-				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelStyles))
-					using (XmlReader xr = OpenXml(pr, PackageUris.Combine(wbPart, r.FontName))) ReadStyles(xr);
+				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelStyles)) ReadStyles(rd, PackageUris.Combine(wbPart, r.FontName));
+				SharedStringTable sst = new SharedStringTable();
+				foreach (TextRun r in pr.GetRelationshipsOfType(wbPart, RelSharedStrings)) ReadSharedStrings(rd, PackageUris.Combine(wbPart, r.FontName), sst);
 
 				List<string[]> definedNames = new List<string[]>();
+				List<string> sheetParts = new List<string>();
 				using (XmlReader xr = OpenXml(pr, wbPart))
 				{
 					while (xr.Read())
@@ -446,9 +428,7 @@ namespace FlexCel.XlsAdapter
 						TSheet sheet = NewSheet(FSheets.Count + 1);
 						sheet.Name = xr.GetAttribute("name");
 						FSheets.Add(sheet);
-						string target = pr.GetRelationship(wbPart, xr.GetAttribute("id", RelNs)).FontName;
-						using (XmlReader sr = OpenXml(pr, PackageUris.Combine(wbPart, target))) ReadSheetXml(sr, sheet, sst);
-						ReadDrawings(pr, PackageUris.Combine(wbPart, target), sheet);
+						sheetParts.Add(PackageUris.Combine(wbPart, pr.GetRelationship(wbPart, xr.GetAttribute("id", RelNs)).FontName));
 					}
 				}
 				FActiveSheet = FSheets.Count > 0 ? 1 : 0;
@@ -456,6 +436,11 @@ namespace FlexCel.XlsAdapter
 				{
 					bool builtIn;
 					SetNamedRange(new TXlsNamedRange(TXlsNamedRange.ConvertBuiltInName(n[0], out builtIn), n[1] == null ? 0 : Convert.ToInt32(n[1], CultureInfo.InvariantCulture) + 1, 0, "=" + n[2]));
+				}
+				for (int i = 0; i < FSheets.Count; i++)
+				{
+					ReadSheetXml(rd, sheetParts[i], FSheets[i], sst);
+					ReadDrawings(pr, sheetParts[i], FSheets[i]);
 				}
 				FProperties.Clear();
 				foreach (string relType in new string[] { RelCoreProperties, RelExtendedProperties })
@@ -472,34 +457,19 @@ namespace FlexCel.XlsAdapter
 			return v == "1" || v == "true";
 		}
 
-		private static double XmlDouble(string v)
+		/// <summary>The si of the shared strings part, each read by LabelData (rich text runs with their fonts).</summary>
+		private void ReadSharedStrings(WorkbookReader rd, string part, SharedStringTable sst)
 		{
-			return Convert.ToDouble(v, CultureInfo.InvariantCulture);
-		}
-
-		/// <summary>The text of the t elements inside the current element (a si, or an is), rich text runs joined.</summary>
-		private static string ReadText(XmlReader xr)
-		{
-			StringBuilder Result = new StringBuilder();
-			if (xr.IsEmptyElement) return string.Empty;
-			int depth = xr.Depth;
-			xr.Read();
-			while (xr.Depth > depth)
+			rd.Open(part, MainNs, true);
+			while (rd.GetLocalName() != null)
 			{
-				if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "t") Result.Append(xr.ReadElementContentAsString());
-				else if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "rPh") xr.Skip();
-				else xr.Read();
+				if (rd.GetLocalName() == "si") sst.AddLabel(LabelData.Read(rd, this));
+				else if (!rd.NextTag()) break;
 			}
-			return Result.ToString();
+			rd.Close();
 		}
 
-		private static void ReadSharedStrings(XmlReader xr, List<string> sst)
-		{
-			while (xr.Read())
-				if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "si") sst.Add(ReadText(xr));
-		}
-
-		private void ReadStyles(XmlReader xr)
+		private void ReadStyles(WorkbookReader rd, string part)
 		{
 			Dictionary<int, string> numFmts = new Dictionary<int, string>();
 			List<TFlxFont> fonts = new List<TFlxFont>();
@@ -508,24 +478,26 @@ namespace FlexCel.XlsAdapter
 			List<TFlxBorders> borders = new List<TFlxBorders>();
 			string section = null, side = null;
 			TFlxFormat xf = null;
-			while (xr.Read())
+			rd.Open(part, MainNs, false);
+			rd.NextTag();
+			while (rd.GetLocalName() != null)
 			{
-				if (xr.NodeType != XmlNodeType.Element) continue;
-				switch (xr.LocalName)
+				if (rd.IsEndTag(rd.GetStartTag())) continue;
+				switch (rd.GetLocalName())
 				{
 					case "fonts": case "fills": case "borders": case "cellXfs": case "cellStyleXfs": case "dxfs":
-						section = xr.LocalName;
+						section = rd.GetLocalName();
 						break;
 					case "patternFill":
 						if (section != "fills") break;
 						TFlxFillPattern fill = TFlxFormat.CreateStandard2007().FillPattern;
-						fill.Pattern = xr.GetAttribute("patternType") == "none" || xr.GetAttribute("patternType") == null ? TFlxPatternStyle.None : TFlxPatternStyle.Solid;
+						fill.Pattern = rd.GetAttribute("patternType") == "none" || rd.GetAttribute("patternType") == null ? TFlxPatternStyle.None : TFlxPatternStyle.Solid;
 						fills.Add(fill);
 						break;
 					case "fgColor": case "bgColor":
 						if (section != "fills" || fills.Count == 0) break;
 						TFlxFillPattern last = fills[fills.Count - 1];
-						if (xr.LocalName == "fgColor") last.FgColor = ReadColor(xr); else last.BgColor = ReadColor(xr);
+						if (rd.GetLocalName() == "fgColor") last.FgColor = FontRecordReader.ReadColor(rd); else last.BgColor = FontRecordReader.ReadColor(rd);
 						fills[fills.Count - 1] = last;
 						break;
 					case "border":
@@ -533,46 +505,52 @@ namespace FlexCel.XlsAdapter
 						break;
 					case "left": case "right": case "top": case "bottom": case "diagonal":
 						if (section != "borders" || borders.Count == 0) break;
-						side = xr.LocalName;
-						string style = xr.GetAttribute("style");
+						side = rd.GetLocalName();
+						string style = rd.GetAttribute("style");
 						SetBorder(borders[borders.Count - 1], side, new TFlxOneBorder(style == null ? TFlxBorderStyle.None : style == "thin" || style == "hair" ? TFlxBorderStyle.Thin : TFlxBorderStyle.Medium, TExcelColor.Automatic));
 						break;
 					case "color":
 						if (section != "borders" || borders.Count == 0 || side == null) break;
 						TFlxOneBorder one = GetBorder(borders[borders.Count - 1], side);
-						SetBorder(borders[borders.Count - 1], side, new TFlxOneBorder(one.Style, ReadColor(xr)));
+						SetBorder(borders[borders.Count - 1], side, new TFlxOneBorder(one.Style, FontRecordReader.ReadColor(rd)));
 						break;
 					case "numFmt":
-						numFmts[Convert.ToInt32(xr.GetAttribute("numFmtId"), CultureInfo.InvariantCulture)] = xr.GetAttribute("formatCode");
+						numFmts[Convert.ToInt32(rd.GetAttribute("numFmtId"), CultureInfo.InvariantCulture)] = rd.GetAttribute("formatCode");
 						break;
 					case "font":
-						if (section == "fonts") fonts.Add(ReadFontXml(xr));
-						break;
+						if (section != "fonts") break;
+						TFlxFont font = (TFlxFont)TFlxFormat.CreateStandard2007().Font.Clone();
+						font.Color = TExcelColor.Automatic;
+						FontRecordReader.ReadFont(rd, font);
+						fonts.Add(font);
+						continue;
 					case "xf":
 						if (section != "cellXfs") break;
 						xf = TFlxFormat.CreateStandard2007();
-						int numFmtId = Convert.ToInt32(xr.GetAttribute("numFmtId") ?? "0", CultureInfo.InvariantCulture);
+						int numFmtId = Convert.ToInt32(rd.GetAttribute("numFmtId") ?? "0", CultureInfo.InvariantCulture);
 						string fmt;
 						if (numFmts.TryGetValue(numFmtId, out fmt)) xf.Format = fmt;
 						else if (numFmtId < BuiltInNumFmts.Length && BuiltInNumFmts[numFmtId] != null) xf.Format = BuiltInNumFmts[numFmtId];
-						int fontId = Convert.ToInt32(xr.GetAttribute("fontId") ?? "0", CultureInfo.InvariantCulture);
+						int fontId = Convert.ToInt32(rd.GetAttribute("fontId") ?? "0", CultureInfo.InvariantCulture);
 						if (fontId < fonts.Count) xf.Font = (TFlxFont)fonts[fontId].Clone();
-						int fillId = Convert.ToInt32(xr.GetAttribute("fillId") ?? "0", CultureInfo.InvariantCulture);
+						int fillId = Convert.ToInt32(rd.GetAttribute("fillId") ?? "0", CultureInfo.InvariantCulture);
 						if (fillId < fills.Count) xf.FillPattern = fills[fillId];
-						int borderId = Convert.ToInt32(xr.GetAttribute("borderId") ?? "0", CultureInfo.InvariantCulture);
+						int borderId = Convert.ToInt32(rd.GetAttribute("borderId") ?? "0", CultureInfo.InvariantCulture);
 						if (borderId < borders.Count) xf.Borders = (TFlxBorders)borders[borderId].Clone();
 						formats.Add(xf);
 						break;
 					case "alignment":
 						if (section != "cellXfs" || xf == null) break;
-						string h = xr.GetAttribute("horizontal");
+						string h = rd.GetAttribute("horizontal");
 						if (h != null) xf.HAlignment = h == "centerContinuous" ? THFlxAlignment.center_across_selection : (THFlxAlignment)Enum.Parse(typeof(THFlxAlignment), h);
-						string v = xr.GetAttribute("vertical");
+						string v = rd.GetAttribute("vertical");
 						if (v != null) xf.VAlignment = (TVFlxAlignment)Enum.Parse(typeof(TVFlxAlignment), v);
-						xf.WrapText = XmlBool(xr.GetAttribute("wrapText"));
+						xf.WrapText = XmlBool(rd.GetAttribute("wrapText"));
 						break;
 				}
+				rd.NextTag();
 			}
+			rd.Close();
 			if (formats.Count == 0) return;
 			FFormats = formats;
 			FFonts.Clear();
@@ -603,111 +581,61 @@ namespace FlexCel.XlsAdapter
 			}
 		}
 
-		private static TFlxFont ReadFontXml(XmlReader xr)
+		/// <summary>The rows and cells of the sheet part go through RowReader into the cell records of a sheet, then into the sheet.</summary>
+		private void ReadSheetXml(WorkbookReader rd, string part, TSheet sheet, SharedStringTable sst)
 		{
-			TFlxFont Result = (TFlxFont)TFlxFormat.CreateStandard2007().Font.Clone();
-			Result.Color = TExcelColor.Automatic;
-			if (xr.IsEmptyElement) return Result;
-			int depth = xr.Depth;
-			while (xr.Read() && xr.Depth > depth)
+			int sheetIndex = FSheets.IndexOf(sheet) + 1;
+			ChartBuildContext cells = new ChartBuildContext(InternalWorkbook(), null, sheetIndex);
+			Dictionary<int, SharedFormula> sharedFormulas = new Dictionary<int, SharedFormula>();
+			int row = -1;
+			bool anyNonContiguousCell = false;
+			rd.Open(part, MainNs, false);
+			rd.NextTag();
+			while (rd.GetLocalName() != null)
 			{
-				if (xr.NodeType != XmlNodeType.Element) continue;
-				string val = xr.GetAttribute("val");
-				switch (xr.LocalName)
+				switch (rd.GetLocalName())
 				{
-					case "b": if (val == null || XmlBool(val)) Result.Style |= TFlxFontStyles.Bold; break;
-					case "i": if (val == null || XmlBool(val)) Result.Style |= TFlxFontStyles.Italic; break;
-					case "strike": if (val == null || XmlBool(val)) Result.Style |= TFlxFontStyles.StrikeOut; break;
-					case "u": Result.Underline = val == "double" ? TFlxUnderline.Double : val == "none" ? TFlxUnderline.None : TFlxUnderline.Single; break;
-					case "sz": Result.Size20 = (int)Math.Round(XmlDouble(val) * 20); break;
-					case "name": Result.Name = val; break;
-					case "color": Result.Color = ReadColor(xr); break;
-				}
-			}
-			return Result;
-		}
-
-		private void ReadSheetXml(XmlReader xr, TSheet sheet, List<string> sst)
-		{
-			int row = 0, col = 0;
-			while (xr.Read())
-			{
-				if (xr.NodeType != XmlNodeType.Element) continue;
-				switch (xr.LocalName)
-				{
-					case "col":
-						string width = xr.GetAttribute("width");
-						if (width == null || !XmlBool(xr.GetAttribute("customWidth")) && !XmlBool(xr.GetAttribute("hidden"))) break;
-						int w = XmlBool(xr.GetAttribute("hidden")) ? 0 : (int)Math.Round(XmlDouble(width) * 256);
-						int max = Convert.ToInt32(xr.GetAttribute("max"), CultureInfo.InvariantCulture);
-						for (int c = Convert.ToInt32(xr.GetAttribute("min"), CultureInfo.InvariantCulture); c <= Math.Min(max, FlxConsts.Max_Columns + 1); c++) sheet.ColWidths[c] = w;
-						break;
 					case "row":
-						string r = xr.GetAttribute("r");
-						row = r == null ? row + 1 : Convert.ToInt32(r, CultureInfo.InvariantCulture);
-						col = 0;
-						if (XmlBool(xr.GetAttribute("hidden"))) sheet.RowHeights[row] = 0;
-						else if (XmlBool(xr.GetAttribute("customHeight")) && xr.GetAttribute("ht") != null) sheet.RowHeights[row] = (int)Math.Round(XmlDouble(xr.GetAttribute("ht")) * 20);
-						break;
-					case "c":
-						string cr = xr.GetAttribute("r");
-						int cellRow = row;
-						if (cr != null) ParseCellRef(cr, out cellRow, out col);
-						else col++;
-						ReadCellXml(xr, FSheets.IndexOf(sheet) + 1, cellRow, col, sst);
+						RowReader.ReadRow(this, sst, null, rd, cells, sheetIndex, ref row, sharedFormulas, ref anyNonContiguousCell, FDates1904);
+						continue;
+					case "col":
+						double width = rd.GetAttributeAsDouble("width", -1);
+						bool hidden = rd.GetAttributeAsBool("hidden", false);
+						if (width < 0 || !rd.GetAttributeAsBool("customWidth", false) && !hidden) break;
+						int w = hidden ? 0 : (int)Math.Round(width * 256);
+						int max = rd.GetAttributeAsInt("max", 0);
+						for (int c = rd.GetAttributeAsInt("min", 0); c <= Math.Min(max, FlxConsts.Max_Columns + 1); c++) sheet.ColWidths[c] = w;
 						break;
 					case "mergeCell":
-						string[] refs = xr.GetAttribute("ref").Split(':');
-						int r1, c1, r2, c2;
-						ParseCellRef(refs[0], out r1, out c1);
-						ParseCellRef(refs[refs.Length - 1], out r2, out c2);
-						sheet.MergedCells.Add(new TXlsCellRange(r1, c1, r2, c2));
+						TXlsCellRange m = rd.jfb("ref", false);
+						sheet.MergedCells.Add(new TXlsCellRange(m.Top + 1, m.Left + 1, m.Bottom + 1, m.Right + 1));
 						break;
 				}
+				if (!rd.NextTag()) break;
 			}
-		}
+			rd.Close();
 
-		private static void ParseCellRef(string cellRef, out int row, out int col)
-		{
-			col = 0;
-			int i = 0;
-			for (; i < cellRef.Length && char.IsLetter(cellRef[i]); i++) col = col * 26 + char.ToUpperInvariant(cellRef[i]) - 'A' + 1;
-			row = Convert.ToInt32(cellRef.Substring(i), CultureInfo.InvariantCulture);
-		}
-
-		private void ReadCellXml(XmlReader xr, int sheet, int row, int col, List<string> sst)
-		{
-			string t = xr.GetAttribute("t");
-			int XF = Convert.ToInt32(xr.GetAttribute("s") ?? "0", CultureInfo.InvariantCulture);
-			string v = null, inline = null, f = null;
-			if (!xr.IsEmptyElement)
+			ChartFormatting access = new ChartFormatting(this, cells);
+			CellStore.RowList rows = cells.Cells.Rows();
+			for (int r = 0; r < rows.Count; r++)
 			{
-				int depth = xr.Depth;
-				xr.Read();
-				while (xr.Depth > depth)
+				if (!rows.HasRow(r)) continue;
+				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
+				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
+			}
+			for (int r = 0; r < cells.Cells.Count; r++)
+			{
+				CellRow<CellRecord> rowCells = cells.Cells[r];
+				for (int c = 0; c < rowCells.Count; c++)
 				{
-					if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "v") v = xr.ReadElementContentAsString();
-					else if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "f") f = xr.ReadElementContentAsString();
-					else
-					{
-						if (xr.NodeType == XmlNodeType.Element && xr.LocalName == "is") inline = ReadText(xr);
-						xr.Read();
-					}
+					CellRecord cell = rowCells[c];
+					object value = cell.GetValue(access);
+					if (value is TRichString) value = value.ToString();
+					FormulaRecord f = cell as FormulaRecord;
+					if (f != null) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, cell.Column, access, access.GetGlobals(), FlxConsts.Max_FormulaStringConstant, false), f.Value);
+					SetCellValue(sheetIndex, r + 1, cell.Column + 1, value, cell.XF);
 				}
 			}
-			object value = null;
-			switch (t)
-			{
-				case "s": value = sst[Convert.ToInt32(v, CultureInfo.InvariantCulture)]; break;
-				case "inlineStr": value = inline ?? string.Empty; break;
-				case "str": value = v ?? string.Empty; break;
-				case "b": value = XmlBool(v); break;
-				case "e": value = TFormulaMessages.StringToErrorValue(v, true); break;
-				case "d": value = DateTime.Parse(v, CultureInfo.InvariantCulture); break;
-				default: if (!string.IsNullOrEmpty(v)) value = XmlDouble(v); break;
-			}
-			if (!string.IsNullOrEmpty(f)) value = new TFormula("=" + f, value);
-			SetCellValue(sheet, row, col, value, XF);
 		}
 		#endregion
 	}
