@@ -85,22 +85,21 @@ namespace FlexCel.XlsAdapter
 				{
 					reader.SeekToSheetPart(i, globals);
 					reader.FinishSheet();
-					ReadXlsSheet(reader, i + 1);
+					ReadXlsSheet(reader, globals, i + 1);
 				}
 			}
 			FActiveSheet = FSheets.Count > 0 ? 1 : 0;
 		}
 
-		/// <summary>Sets the value of a cell record (as it comes alone or out of a MULRK/MULBLANK record) in the sheet.</summary>
-		private void SetXlsCell(int sheetIndex, int row, CellRecord cell)
-		{
-			SetCellValue(sheetIndex, row, cell.Col + 1, cell.GetValue(null), Math.Max(0, cell.XF));
-		}
-
-		private void ReadXlsSheet(BiffRecordReader reader, int sheetIndex)
+		/// <summary>
+		/// Each record of the sheet's stream goes through its own Accept into the sheet's cells, rows, columns and merged cells;
+		/// the sheet takes its values (formulas as their last results), formats and sizes from there.
+		/// </summary>
+		private void ReadXlsSheet(BiffRecordReader reader, WorkbookModel globals, int sheetIndex)
 		{
 			TSheet sheet = FSheets[sheetIndex - 1];
-			FormulaRecord formula = null;
+			ChartBuildContext cells = new ChartBuildContext(globals, null, sheetIndex);
+			SheetEntry entry = new SheetEntry();
 			if (reader.writeState.Id != 0x809) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
 			int depth = 0;
 			do
@@ -108,43 +107,37 @@ namespace FlexCel.XlsAdapter
 				int recordId = reader.writeState.Id;
 				int row;
 				BiffRecord rec = reader.AddFormat(out row, true);
-				row++;
 				if (recordId == 0x809) depth++; //a chart inside the sheet goes from its own BOF to its EOF.
 				else if (recordId == 0x0A) depth--;
-				if (depth != 1) continue;
-				CellBlockReader block = rec as CellBlockReader;
-				ColumnInfoRecord colInfo = rec as ColumnInfoRecord;
-				RowRecord rowRecord = rec as RowRecord;
-				if (block != null) while (!block.Eof()) SetXlsCell(sheetIndex, row, block.ReadNextRecord());
-				else if (rec is FormulaRecord)
-				{
-					formula = (FormulaRecord)rec;
-					SetXlsCell(sheetIndex, row, formula);
-				}
-				else if (rec is StringRecord && formula != null)
-				{
-					formula.SetStringValue((StringRecord)rec);
-					SetXlsCell(sheetIndex, formula.Row + 1, formula);
-				}
-				else if (rec is CellRecord) SetXlsCell(sheetIndex, row, (CellRecord)rec);
-				else if (colInfo != null)
-				{
-					for (int c = colInfo.get_FirstColumn() + 1; c <= Math.Min(colInfo.get_LastColumn() + 1, FlxConsts.Max_Columns + 1); c++)
-						sheet.ColWidths[c] = (colInfo.get_Options() & 1) != 0 ? 0 : colInfo.get_Width();
-				}
-				else if (rowRecord != null)
-				{
-					if ((rowRecord.GetOptionWord() & 0x20) != 0) sheet.RowHeights[row] = 0;
-					else if ((rowRecord.GetOptionWord() & 0x40) != 0) sheet.RowHeights[row] = rowRecord.get_Height();
-				}
-				else if (rec is agb)
-				{
-					agb merged = (agb)rec;
-					for (int k = 0; k < merged.GetWord(0); k++)
-						sheet.MergedCells.Add(new TXlsCellRange(merged.GetWord(2 + k * 8) + 1, merged.GetWord(6 + k * 8) + 1, merged.GetWord(4 + k * 8) + 1, merged.GetWord(8 + k * 8) + 1));
-				}
+				if (depth == 1 && rec != null) rec.Accept(cells, row, reader, ref entry);
 			}
 			while (depth > 0);
+
+			for (int c = 0; c <= FlxConsts.Max_Columns; c++)
+				if (cells.Columns[c] != null) sheet.ColWidths[c + 1] = cells.GetColWidth(c, true);
+			for (int i = 0; i < cells.MergedCells.GetMergeCount(); i++)
+			{
+				TXlsCellRange m = cells.MergedCells.GetMergedRange(i);
+				sheet.MergedCells.Add(new TXlsCellRange(m.Top + 1, m.Left + 1, m.Bottom + 1, m.Right + 1));
+			}
+			ChartFormatting access = new ChartFormatting(this, cells);
+			CellStore.RowList rows = cells.Cells.Rows();
+			for (int r = 0; r < rows.Count; r++)
+			{
+				if (!rows.HasRow(r)) continue;
+				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
+				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
+			}
+			for (int r = 0; r < cells.Cells.Count; r++)
+			{
+				CellRow<CellRecord> rowCells = cells.Cells[r];
+				for (int c = 0; c < rowCells.Count; c++)
+				{
+					object value = rowCells[c].GetValue(access);
+					if (value is TRichString) value = value.ToString();
+					SetCellValue(sheetIndex, r + 1, rowCells[c].Column + 1, value, Math.Max(0, rowCells[c].XF));
+				}
+			}
 		}
 
 		/// <summary>

@@ -41,6 +41,11 @@ namespace XlsRecords
 			return null;
 		}
 
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		{
+			context.Cells.SetCell(this, row, reader.virtualReader);
+		}
+
 		internal void AddAttachment(FormatItem attachment)
 		{
 			ObjectList.Add(ref Attachments, attachment);

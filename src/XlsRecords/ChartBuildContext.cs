@@ -15,6 +15,7 @@ namespace XlsRecords
 		internal Worksheet Globals;
 		internal CommentShapesByRow Comments;
 		internal DimensionsRecord Dimensions;
+		internal MergeCellsRecord MergedCells;
 		internal SheetFormatRecord SheetFormat;
 		internal int DefaultRowHeight;
 		internal AxisRecordGroup efd;
@@ -32,6 +33,7 @@ namespace XlsRecords
 			Window = new SheetBlock();
 			Globals = new Worksheet(null);
 			Comments = new CommentShapesByRow();
+			MergedCells = new MergeCellsRecord();
 			DefaultRowHeight = 255;
 			efd = new AxisRecordGroup();
 			egc = new RecordContainerBase();

@@ -8,5 +8,10 @@ namespace XlsRecords
 		internal agb(int aId, byte[] aData) : base(aId, aData)
 		{
 		}
+
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
+		{
+			context.MergedCells.ReadRecord(reader, this);
+		}
 	}
 }

@@ -910,7 +910,6 @@ namespace XlsRecords
 
         internal override void ReadRecord(XlsWriterBase workbook, BiffRecord2 record)
         {
-            this.Clear();
             this.hig.ReadRecord(record, 0);
         }
 
