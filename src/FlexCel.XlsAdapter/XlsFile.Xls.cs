@@ -10,7 +10,7 @@ namespace FlexCel.XlsAdapter
 {
 	/// <summary>
 	/// Reads the Workbook stream of an .xls file (BIFF8 in an OLE compound file, through CompoundFileStream and BiffRecordReader; the globals
-	/// load in a WorkbookModel): sheets, cell values (formulas as their cached results), formats, fonts, merged cells, column widths and row heights.
+	/// load in a WorkbookModel, each sheet's records in a ChartBuildContext): sheets, cell values (formulas as their cached results), formats, fonts, merged cells, column widths and row heights.
 	/// </summary>
 	public partial class XlsFile
 	{
@@ -99,6 +99,8 @@ namespace FlexCel.XlsAdapter
 		{
 			TSheet sheet = FSheets[sheetIndex - 1];
 			ChartBuildContext cells = new ChartBuildContext(globals, null, sheetIndex);
+			ChartFormatting access = new ChartFormatting(this, cells);
+			cells.Cells.Sheet = access;
 			SheetEntry entry = new SheetEntry();
 			if (reader.writeState.Id != 0x809) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
 			int depth = 0;
@@ -120,7 +122,6 @@ namespace FlexCel.XlsAdapter
 				TXlsCellRange m = cells.MergedCells.GetMergedRange(i);
 				sheet.MergedCells.Add(new TXlsCellRange(m.Top + 1, m.Left + 1, m.Bottom + 1, m.Right + 1));
 			}
-			ChartFormatting access = new ChartFormatting(this, cells);
 			CellStore.RowList rows = cells.Cells.Rows();
 			for (int r = 0; r < rows.Count; r++)
 			{

@@ -143,6 +143,7 @@ public class XlsFileBiffTests
                 Rec(w, 0x06, 7, 0, 15, 5.0, 8, 0u, 5, new byte[] { 0x01, 6, 0, 0, 0 });
                 Rec(w, 0xBE, 5, 2, 17, 16, 3);
                 Rec(w, 0xE5, 1, 8, 9, 0, 1); //a sheet's merged cells may go on in another MERGECELLS record.
+                Rec(w, 0xD6, 8, 3, 15, Str("rich", false, true), 1, 1, 0);
             }
             Rec(w, 0x0A);
         }
@@ -181,6 +182,7 @@ public class XlsFileBiffTests
         Assert.Equal(1, xls.GetCellFormat(6, 4));
         Assert.Equal(new TXlsCellRange(1, 1, 2, 1), xls.CellMergedBounds(2, 1));
         Assert.Equal(new TXlsCellRange(9, 1, 10, 2), xls.CellMergedBounds(10, 2));
+        Assert.Equal("rich", xls.GetCellValue(9, 4));
         Assert.Equal(5000, xls.GetColWidth(3));
         Assert.Equal(600, xls.GetRowHeight(3));
         xls.ActiveSheet = 2;
