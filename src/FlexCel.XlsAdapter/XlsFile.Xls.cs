@@ -98,7 +98,8 @@ namespace FlexCel.XlsAdapter
 		private void ReadXlsSheet(BiffRecordReader reader, WorkbookModel globals, int sheetIndex)
 		{
 			TSheet sheet = FSheets[sheetIndex - 1];
-			ChartBuildContext cells = new ChartBuildContext(globals, null, sheetIndex);
+			bool chartSheet = globals.GetSheetStore().GetBoundSheets()[sheetIndex - 1].OptionFlags >> 8 == 2;
+			ChartBuildContext cells = chartSheet ? new ChartContextState(globals, null, sheetIndex) : new ChartBuildContext(globals, null, sheetIndex);
 			ChartFormatting access = new ChartFormatting(this, cells);
 			cells.Cells.Sheet = access;
 			SheetEntry entry = new SheetEntry();

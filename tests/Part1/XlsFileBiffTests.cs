@@ -104,22 +104,22 @@ public class XlsFileBiffTests
         Rec(w, 0x87C, 0x87C, new byte[12], xfs.Count, crc);
         //XFEXT of the second cell format: its font in RGB 0x336699.
         Rec(w, 0x87D, 0x87D, new byte[12], 16, 0, 1, 0x0D, 20, 2, 0, new byte[] { 0x33, 0x66, 0x99, 0xFF }, new byte[8]);
-        long[] sheetPos = new long[2];
-        long[] boundSheet = new long[2];
-        for (int i = 0; i < 2; i++)
+        long[] sheetPos = new long[3];
+        long[] boundSheet = new long[3];
+        for (int i = 0; i < 3; i++)
         {
             boundSheet[i] = ms.Position + 4;
-            Rec(w, 0x85, 0u, (byte)0, (byte)0, Str(i == 0 ? "Données" : "Empty", i == 0, false));
+            Rec(w, 0x85, 0u, (byte)0, (byte)(i == 2 ? 2 : 0), Str(i == 0 ? "Données" : i == 1 ? "Empty" : "Chart", i == 0, false));
         }
         //the shared strings, the second one going on in a CONTINUE record with its chars as UTF-16 there.
         byte[] sst1 = Str("Total", false, true);
         Rec(w, 0xFC, 3u, 3u, sst1, 3, (byte)0, Encoding.ASCII.GetBytes("ab"));
         Rec(w, 0x3C, (byte)1, Encoding.Unicode.GetBytes("ç"), Str("x", false, true));
         Rec(w, 0x0A);
-        for (int i = 0; i < 2; i++)
+        for (int i = 0; i < 3; i++)
         {
             sheetPos[i] = ms.Position;
-            Rec(w, 0x809, 0x600, 0x10, 0x1234, 1997, new byte[8]);
+            Rec(w, 0x809, 0x600, i == 2 ? 0x20 : 0x10, 0x1234, 1997, new byte[8]);
             if (i == 0)
             {
                 Rec(w, 0x7D, 1, 2, 5000, 15, 0, 0);
@@ -145,10 +145,11 @@ public class XlsFileBiffTests
                 Rec(w, 0xE5, 1, 8, 9, 0, 1); //a sheet's merged cells may go on in another MERGECELLS record.
                 Rec(w, 0xD6, 8, 3, 15, Str("rich", false, true), 1, 1, 0);
             }
+            if (i == 2) { Rec(w, 0x1002, new byte[16]); Rec(w, 0x1033); Rec(w, 0x1034); } //a chart sheet: its CHART record and what it holds.
             Rec(w, 0x0A);
         }
         byte[] stream = ms.ToArray();
-        for (int i = 0; i < 2; i++) BitConverter.GetBytes((uint)sheetPos[i]).CopyTo(stream, boundSheet[i]);
+        for (int i = 0; i < 3; i++) BitConverter.GetBytes((uint)sheetPos[i]).CopyTo(stream, boundSheet[i]);
 
         XlsFile xls = new XlsFile();
         DateTime created = new DateTime(2019, 5, 4, 3, 2, 1);
@@ -156,7 +157,7 @@ public class XlsFileBiffTests
         Assert.Equal("Budget", xls.GetStandardProperty(TPropertyId.Title));
         Assert.Equal("Ann", xls.GetStandardProperty(TPropertyId.Author));
         Assert.Equal(created, xls.GetStandardProperty(TPropertyId.CreateTimeDate));
-        Assert.Equal(2, xls.SheetCount);
+        Assert.Equal(3, xls.SheetCount);
         Assert.Equal("Données", xls.GetSheetName(1));
         Assert.Equal("Empty", xls.GetSheetName(2));
         Assert.Equal("abç", xls.GetCellValue(1, 1));
@@ -186,6 +187,8 @@ public class XlsFileBiffTests
         Assert.Equal(5000, xls.GetColWidth(3));
         Assert.Equal(600, xls.GetRowHeight(3));
         xls.ActiveSheet = 2;
+        Assert.Equal(0, xls.RowCount);
+        xls.ActiveSheet = 3;
         Assert.Equal(0, xls.RowCount);
     }
 
