@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using FlexCel.Core;
 using XlsRecords;
@@ -180,197 +179,95 @@ namespace FlexCel.XlsAdapter
 		}
 
 		#region Write
-		private static void WriteRecord(IBinaryWriter w, int id, MemoryStream body)
-		{
-			w.WriteKeyedPair((ushort)id, (ushort)body.Length);
-			w.Write(body.ToArray(), (int)body.Length);
-		}
-
-		private static BinaryWriter Body(out MemoryStream body)
-		{
-			body = new MemoryStream();
-			return new BinaryWriter(body, Encoding.Unicode);
-		}
-
-		/// <summary>An XLUnicodeString (or ShortXLUnicodeString), always in UTF-16.</summary>
-		private static void WriteBiffString(BinaryWriter b, string s, bool longLength)
-		{
-			if (longLength) b.Write((ushort)s.Length); else b.Write((byte)s.Length);
-			b.Write((byte)1);
-			b.Write(Encoding.Unicode.GetBytes(s));
-		}
-
-		private const int StyleXFs = 15;
-
 		/// <summary>
-		/// Writes the workbook as BIFF8 records (through RecordWriter) in the Workbook stream of a new compound file.
-		/// The cells' formats go after the 15 style formats Excel expects; formulas are saved as their last results.
+		/// Writes the workbook as BIFF8: the globals through WorkbookModel, each sheet through its records, into the Workbook stream of a
+		/// compound file that CompoundFileStream writes. The globals go twice: first to number the shared strings and the formats the
+		/// sheets use and to know where the sheets start, then with the sheets' positions.
 		/// </summary>
 		private void SaveXls(Stream aStream)
 		{
-			RecordWriter w = new RecordWriter();
-			MemoryStream body;
-			BinaryWriter b = Body(out body);
-			b.Write((ushort)0x600); b.Write((ushort)5); b.Write((ushort)0x0DBB); b.Write((ushort)0x07CC); b.Write(0); b.Write(6);
-			WriteRecord(w, 0x809, body);
+			SharedStringTable sst = new SharedStringTable();
+			ChartBuildContext[] cells = new ChartBuildContext[FSheets.Count];
+			for (int i = 0; i < FSheets.Count; i++) cells[i] = CreateCells(i + 1, sst);
 			Rc4Encryption rc4 = string.IsNullOrEmpty(Protection.OpenPassword) ? null : new Rc4Encryption(Protection.OpenPassword, false);
-			if (rc4 != null) w.Write(rc4.BuildHeader(), rc4.GetHeaderSize());
-			b = Body(out body); b.Write((ushort)1200); WriteRecord(w, 0x42, body);
-			b = Body(out body); b.Write(new ushort[] { 0, 0, 0x3000, 0x2000, 0x38, 0, 0, 1, 0x258 }.SelectMany(BitConverter.GetBytes).ToArray()); WriteRecord(w, 0x3D, body);
-			b = Body(out body); b.Write((ushort)(FDates1904 ? 1 : 0)); WriteRecord(w, 0x22, body);
-
-			List<TFlxFont> fonts = new List<TFlxFont>();
-			List<string> customFormats = new List<string>();
-			foreach (TFlxFormat f in FFormats)
-			{
-				if (fonts.FindIndex(x => x.Equals(f.Font)) < 0) fonts.Add(f.Font);
-				string fmt = f.Format ?? string.Empty;
-				if (Array.IndexOf(BuiltInNumFmts, fmt) < 0 && !customFormats.Contains(fmt)) customFormats.Add(fmt);
-			}
-			for (int i = 0; i < fonts.Count + 3; i++)
-			{
-				TFlxFont f = fonts[Math.Max(0, i - 3)];
-				b = Body(out body);
-				b.Write((ushort)f.Size20);
-				b.Write((ushort)(((f.Style & TFlxFontStyles.Italic) != 0 ? 2 : 0) | ((f.Style & TFlxFontStyles.StrikeOut) != 0 ? 8 : 0)));
-				b.Write((ushort)0x7FFF);
-				b.Write((ushort)((f.Style & TFlxFontStyles.Bold) != 0 ? 700 : 400));
-				b.Write((ushort)0);
-				b.Write((byte)(f.Underline == TFlxUnderline.Double ? 2 : f.Underline == TFlxUnderline.None ? 0 : 1));
-				b.Write(new byte[3]);
-				WriteBiffString(b, f.Name, false);
-				WriteRecord(w, 0x31, body);
-			}
-			for (int i = 0; i < customFormats.Count; i++)
-			{
-				b = Body(out body); b.Write((ushort)(164 + i)); WriteBiffString(b, customFormats[i], true); WriteRecord(w, 0x41E, body);
-			}
-			for (int i = 0; i < StyleXFs + FFormats.Count; i++)
-			{
-				TFlxFormat f = i < StyleXFs ? FFormats[0] : FFormats[i - StyleXFs];
-				int font = fonts.FindIndex(x => x.Equals(f.Font));
-				int numFmt = Array.IndexOf(BuiltInNumFmts, f.Format ?? string.Empty);
-				b = Body(out body);
-				b.Write((ushort)(font == 0 ? 0 : font + 4));
-				b.Write((ushort)(i < StyleXFs ? 0 : numFmt >= 0 ? numFmt : 164 + customFormats.IndexOf(f.Format)));
-				b.Write((ushort)(i < StyleXFs ? 0xFFF5 : (f.Locked ? 1 : 0) | (f.Hidden ? 2 : 0)));
-				b.Write((byte)(((int)f.HAlignment & 7) | (f.WrapText ? 8 : 0) | (((int)f.VAlignment & 7) << 4)));
-				b.Write(f.Rotation);
-				b.Write((byte)(f.Indent & 15));
-				b.Write((byte)(i < StyleXFs ? 0 : 0xFC));
-				b.Write(0); b.Write(0); b.Write((ushort)0x20C0);
-				WriteRecord(w, 0xE0, body);
-			}
-			b = Body(out body); b.Write((ushort)0x8000); b.Write((byte)0); b.Write((byte)0xFF); WriteRecord(w, 0x293, body);
-			long[] boundSheets = new long[FSheets.Count];
-			for (int i = 0; i < FSheets.Count; i++)
-			{
-				boundSheets[i] = w.Position + 4;
-				b = Body(out body); b.Write(0); b.Write((ushort)0); WriteBiffString(b, FSheets[i].Name, false); WriteRecord(w, 0x85, body);
-			}
-			WriteRecord(w, 0x0A, new MemoryStream());
-
 			long[] sheetPos = new long[FSheets.Count];
+			WorkbookModel model = XlsGlobals(sst, sheetPos);
+			RecordWriteContext context = new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None);
+			long pos = XlsGlobalsData(model, context, rc4).Length;
+			RecordWriter w = new RecordWriter();
 			for (int i = 0; i < FSheets.Count; i++)
 			{
-				sheetPos[i] = w.Position;
-				WriteXlsSheet(w, FSheets[i]);
+				sheetPos[i] = pos + w.Position;
+				WriteXlsSheet(w, context, FSheets[i], cells[i]);
 			}
-			byte[] data = w.ToByteArray();
-			for (int i = 0; i < FSheets.Count; i++) BitConverter.GetBytes((uint)sheetPos[i]).CopyTo(data, boundSheets[i]);
+			model = XlsGlobals(sst, sheetPos);
+			byte[] globals = XlsGlobalsData(model, new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None), rc4);
+			byte[] data = new byte[globals.Length + w.Position];
+			globals.CopyTo(data, 0);
+			w.ToByteArray().CopyTo(data, globals.Length);
 			if (rc4 != null) Rc4Records(data, 0, rc4);
-			if (data.Length < 4096) Array.Resize(ref data, 4096);
-			WriteCompoundFile(aStream, "Workbook", data);
+			using (CompoundFileStream cfb = new CompoundFileStream(new MemoryStream(EmptyCompoundFile("Workbook"))))
+			{
+				cfb.RemoveStreams(aStream, "Workbook", new string[0]);
+				cfb.WriteRaw(data, data.Length);
+			}
 		}
 
-		private void WriteXlsSheet(RecordWriter w, TSheet sheet)
+		/// <summary>The globals of the file: the cell formats with their fonts and number formats, the sheets at their positions, the shared strings.</summary>
+		private WorkbookModel XlsGlobals(SharedStringTable sst, long[] sheetPos)
 		{
-			MemoryStream body;
-			BinaryWriter b = Body(out body);
-			b.Write((ushort)0x600); b.Write((ushort)0x10); b.Write((ushort)0x0DBB); b.Write((ushort)0x07CC); b.Write(0); b.Write(6);
-			WriteRecord(w, 0x809, body);
-			int lastRow = 0, lastCol = 0;
-			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
-				foreach (int c in r.Value.Keys) { lastRow = Math.Max(lastRow, r.Key); lastCol = Math.Max(lastCol, c); }
-			b = Body(out body); b.Write(0); b.Write(lastRow); b.Write((ushort)0); b.Write((ushort)lastCol); b.Write((ushort)0); WriteRecord(w, 0x200, body);
-			foreach (int col in new SortedSet<int>(sheet.ColWidths.Keys))
+			WorkbookModel Result = new WorkbookModel(this);
+			Result.EnsureDefaultSections();
+			for (int i = 0; i < FFormats.Count; i++)
 			{
-				b = Body(out body);
-				b.Write((ushort)(col - 1)); b.Write((ushort)(col - 1)); b.Write((ushort)sheet.ColWidths[col]); b.Write((ushort)StyleXFs);
-				b.Write((ushort)(sheet.ColWidths[col] == 0 ? 1 : 0)); b.Write((ushort)0);
-				WriteRecord(w, 0x7D, body);
+				XfRecord xf = new XfRecord(FFormats[i], false, Result, false);
+				if (i < Result.CellFormats().Count) Result.CellFormats()[i] = xf; else Result.CellFormats().Add(xf);
 			}
-			foreach (KeyValuePair<int, int> h in sheet.RowHeights)
-			{
-				b = Body(out body);
-				b.Write((ushort)(h.Key - 1)); b.Write((ushort)0); b.Write((ushort)0); b.Write((ushort)h.Value); b.Write(0);
-				b.Write(0x100 | 0x40 | (h.Value == 0 ? 0x20 : 0) | (StyleXFs << 16));
-				WriteRecord(w, 0x208, body);
-			}
-			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
-				foreach (KeyValuePair<int, TCell> c in r.Value)
-				{
-					object v = c.Value.Value;
-					TFormula fmla = v as TFormula;
-					if (fmla != null) v = TExcelTypes.ConvertToAllowedObject(fmla.Result, FDates1904);
-					if (v is TRichString) v = v.ToString();
-					b = Body(out body);
-					b.Write((ushort)(r.Key - 1)); b.Write((ushort)(c.Key - 1)); b.Write((ushort)(StyleXFs + c.Value.XF));
-					int id = 0x201;
-					if (v is double) { id = 0x203; b.Write((double)v); }
-					else if (v is string) { id = 0x204; WriteBiffString(b, (string)v, true); }
-					else if (v is bool) { id = 0x205; b.Write((byte)((bool)v ? 1 : 0)); b.Write((byte)0); }
-					else if (v is TFlxFormulaErrorValue) { id = 0x205; b.Write((byte)(TFlxFormulaErrorValue)v); b.Write((byte)1); }
-					WriteRecord(w, id, body);
-				}
-			b = Body(out body); b.Write((ushort)0x6B6); b.Write(0); b.Write(64); b.Write(0); b.Write(0); WriteRecord(w, 0x23E, body);
-			if (sheet.MergedCells.Count > 0)
-			{
-				b = Body(out body);
-				b.Write((ushort)sheet.MergedCells.Count);
-				foreach (TXlsCellRange m in sheet.MergedCells)
-				{
-					b.Write((ushort)(m.Top - 1)); b.Write((ushort)(m.Bottom - 1)); b.Write((ushort)(m.Left - 1)); b.Write((ushort)(m.Right - 1));
-				}
-				WriteRecord(w, 0xE5, body);
-			}
-			WriteRecord(w, 0x0A, new MemoryStream());
+			Result.meo = FDates1904;
+			for (int i = 0; i < FSheets.Count; i++) Result.AddSheetRecord(i + 1, new SheetInfo(sheetPos[i], 0, FSheets[i].Name));
+			Result.mdt = sst;
+			return Result;
 		}
 
-		/// <summary>
-		/// A compound file with one stream of 4096 bytes or more (so in normal sectors): the stream's sectors, the directory, then the FAT.
-		/// </summary>
-		private static void WriteCompoundFile(Stream aStream, string streamName, byte[] data)
+		private static byte[] XlsGlobalsData(WorkbookModel model, RecordWriteContext context, Rc4Encryption rc4)
 		{
-			int dataSectors = (data.Length + 511) / 512;
-			int fatSectors = 1;
-			while ((dataSectors + 1 + fatSectors + 127) / 128 > fatSectors) fatSectors++;
-			if (fatSectors > 109) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
-			BinaryWriter b = new BinaryWriter(aStream, Encoding.Unicode);
+			RecordWriter w = new RecordWriter();
+			w.GetEncryption().passwordStore = rc4;
+			model.Write(w, context);
+			return w.ToByteArray();
+		}
+
+		private static void WriteXlsSheet(RecordWriter w, RecordWriteContext context, TSheet sheet, ChartBuildContext cells)
+		{
+			aez.koa((int)TSheetType.Worksheet).WriteTo(w, context, 0);
+			ColumnFormatCollection columns = new ColumnFormatCollection(context.Workbook, false);
+			foreach (KeyValuePair<int, int> c in sheet.ColWidths) columns[c.Key - 1] = new ColumnFormat(c.Value, 0, c.Value == 0 ? 1 : 0, true);
+			columns.WriteColumnsInRange(w, context, null);
+			for (int row = 0; row < cells.Cells.Rows().Count; row++)
+				if (cells.Cells.Rows().HasRow(row)) cells.Cells.Rows()[row].WriteTo(w, context, row);
+			cells.Cells.WriteRange(w, context, null);
+			new SheetWindowRecord(false).WriteTo(w, context, 0);
+			MergeCellsRecord merged = new MergeCellsRecord();
+			foreach (TXlsCellRange m in sheet.MergedCells) merged.MergeCells(m.Top - 1, m.Left - 1, m.Bottom - 1, m.Right - 1);
+			merged.WriteRecords(w, context);
+			new afa().WriteTo(w, context, 0);
+		}
+
+		/// <summary>A compound file with one empty stream, for CompoundFileStream to write the stream into: header, FAT in sector 0, directory in sector 1.</summary>
+		private static byte[] EmptyCompoundFile(string streamName)
+		{
+			byte[] Result = new byte[512 * 3];
+			BinaryWriter b = new BinaryWriter(new MemoryStream(Result), Encoding.Unicode);
 			b.Write(0xE11AB1A1E011CFD0UL); b.Write(new byte[16]); b.Write((ushort)0x3E); b.Write((ushort)3); b.Write((ushort)0xFFFE); b.Write((ushort)9); b.Write((ushort)6);
-			b.Write(new byte[6]); b.Write(0); b.Write(fatSectors); b.Write(dataSectors); b.Write(0); b.Write(4096); b.Write(-2); b.Write(0); b.Write(-2); b.Write(0);
-			for (int i = 0; i < 109; i++) b.Write(i < fatSectors ? dataSectors + 1 + i : -1);
-			b.Write(data);
-			b.Write(new byte[dataSectors * 512 - data.Length]);
-			WriteDirectoryEntry(b, "Root Entry", 5, 1, -2, 0);
-			WriteDirectoryEntry(b, streamName, 2, -1, 0, data.Length);
-			WriteDirectoryEntry(b, string.Empty, 0, -1, 0, 0);
-			WriteDirectoryEntry(b, string.Empty, 0, -1, 0, 0);
-			for (int i = 0; i < fatSectors * 128; i++)
+			b.Write(new byte[10]); b.Write(1); b.Write(1); b.Write(0); b.Write(4096); b.Write(-2); b.Write(0); b.Write(-2); b.Write(0);
+			for (int i = 0; i < 128 + 109; i++) b.Write(i == 0 ? 0 : i == 109 ? -3 : i == 110 ? -2 : -1);
+			foreach (string name in new string[] { "Root Entry", streamName })
 			{
-				if (i < dataSectors) b.Write(i == dataSectors - 1 ? -2 : i + 1);
-				else if (i == dataSectors) b.Write(-2);
-				else if (i <= dataSectors + fatSectors) b.Write(-3);
-				else b.Write(-1);
+				byte[] n = Encoding.Unicode.GetBytes(name);
+				b.Write(n); b.Write(new byte[64 - n.Length]); b.Write((ushort)(n.Length + 2)); b.Write((byte)(name == streamName ? 2 : 5)); b.Write((byte)1);
+				b.Write(-1); b.Write(-1); b.Write(name == streamName ? -1 : 1); b.Write(new byte[36]); b.Write(-2); b.Write(0); b.Write(0);
 			}
-			b.Flush();
-		}
-
-		private static void WriteDirectoryEntry(BinaryWriter b, string name, byte type, int child, int start, int size)
-		{
-			byte[] n = Encoding.Unicode.GetBytes(name);
-			b.Write(n); b.Write(new byte[64 - n.Length]); b.Write((ushort)(name.Length == 0 ? 0 : n.Length + 2)); b.Write(type); b.Write((byte)1);
-			b.Write(-1); b.Write(-1); b.Write(child); b.Write(new byte[36]); b.Write(start); b.Write(size); b.Write(0);
+			return Result;
 		}
 		#endregion
 	}

@@ -83,7 +83,7 @@ namespace XlsRecords
 			SstOffset = length;
 
 			ByteBufferHelper.WriteUInt16(buf, length, (ushort)data.Text.Length);
-			buf[length] = data.Flags;
+			buf[length + 2] = data.Flags;
 			length += 3;
 			if (data.HasRichText())
 			{
