@@ -243,6 +243,14 @@ namespace FlexCel.XlsAdapter
 			ColumnFormatCollection columns = new ColumnFormatCollection(context.Workbook, false);
 			foreach (KeyValuePair<int, int> c in sheet.ColWidths) columns[c.Key - 1] = new ColumnFormat(c.Value, 0, c.Value == 0 ? 1 : 0, true);
 			columns.WriteColumnsInRange(w, context, null);
+			byte[] dimensions = new byte[14];
+			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
+				foreach (int c in r.Value.Keys)
+				{
+					ByteBufferHelper.WriteUInt32(dimensions, 4, Math.Max(r.Key, ByteBufferHelper.ReadUInt32(dimensions, 4)));
+					ByteBufferHelper.WriteUInt16(dimensions, 10, Math.Max(c, ByteBufferHelper.ReadUInt16(dimensions, 10)));
+				}
+			new DimensionsRecord(0x200, dimensions).WriteTo(w, context, 0);
 			for (int row = 0; row < cells.Cells.Rows().Count; row++)
 				if (cells.Cells.Rows().HasRow(row)) cells.Cells.Rows()[row].WriteTo(w, context, row);
 			cells.Cells.WriteRange(w, context, null);

@@ -1,0 +1,27 @@
+using System.IO;
+using FlexCel.Core;
+using FlexCel.XlsAdapter;
+using Xunit;
+
+namespace Program.Tests.Part1;
+
+/// <summary>Saving .xls through the workbook globals and the cell records.</summary>
+public class XlsSaveTests
+{
+    [Fact]
+    public void SharedStringsGoOnInContinueRecords()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        string longText = new string('€', 5000) + "end";
+        xls.SetCellValue(1, 1, longText);
+        for (int r = 2; r <= 1500; r++) xls.SetCellValue(r, 1 + r % 3, (r % 2 == 0 ? "ünï " : "plain ") + r);
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(ms.ToArray()));
+        Assert.Equal(longText, back.GetCellValue(1, 1));
+        for (int r = 2; r <= 1500; r++) Assert.Equal((r % 2 == 0 ? "ünï " : "plain ") + r, back.GetCellValue(r, 1 + r % 3));
+    }
+}
