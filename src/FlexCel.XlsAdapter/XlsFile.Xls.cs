@@ -13,33 +13,6 @@ namespace FlexCel.XlsAdapter
 	/// </summary>
 	public partial class XlsFile
 	{
-		/// <summary>The records of a BIFF8 stream, one after the other.</summary>
-		private class TBiffStream
-		{
-			internal byte[] Data;
-			internal int Pos;
-			internal int Id;
-			internal int Start;
-			internal int Length;
-
-			internal bool Next()
-			{
-				if (Pos + 4 > Data.Length) return false;
-				Id = BitConverter.ToUInt16(Data, Pos);
-				Length = BitConverter.ToUInt16(Data, Pos + 2);
-				Start = Pos + 4;
-				Pos = Start + Length;
-				return Pos <= Data.Length;
-			}
-
-			internal byte[] Body()
-			{
-				byte[] Result = new byte[Length];
-				Array.Copy(Data, Start, Result, 0, Length);
-				return Result;
-			}
-		}
-
 		private void OpenXls(Stream aStream)
 		{
 			using (CompoundFileStream cfb = new CompoundFileStream(aStream))
@@ -160,29 +133,11 @@ namespace FlexCel.XlsAdapter
 			while (recordId != 0x0A);
 		}
 
-		/// <summary>
-		/// Encrypts or decrypts (RC4 does both) the bodies of the records from start on, as Excel does: BOF, FILEPASS and INTERFACEHDR stay
-		/// as they are, and so do the sheet positions of BOUNDSHEET records.
-		/// </summary>
-		private static void Rc4Records(byte[] data, int start, EncryptionProvider rc4)
-		{
-			TBiffStream rd = new TBiffStream();
-			rd.Data = data;
-			rd.Pos = start;
-			while (rd.Next())
-			{
-				if (rd.Id == 0x809 || rd.Id == 0x2F || rd.Id == 0xE1 || rd.Length == 0) continue;
-				byte[] converted = rc4.Decrypt(rd.Body(), rd.Start, 0, rd.Length, 0);
-				int keep = rd.Id == 0x85 ? 4 : 0;
-				Array.Copy(converted, keep, data, rd.Start + keep, rd.Length - keep);
-			}
-		}
-
 		#region Write
 		/// <summary>
 		/// Writes the workbook as BIFF8: the globals through WorkbookModel, each sheet through its records, into the Workbook stream of a
-		/// compound file that CompoundFileStream writes. The globals go twice: first to number the shared strings and the formats the
-		/// sheets use and to know where the sheets start, then with the sheets' positions.
+		/// compound file that CompoundFileStream writes (and encrypts). They go to a RecordWriter first, to number the shared strings and
+		/// the formats the sheets use and to know where the sheets start.
 		/// </summary>
 		private void SaveXls(Stream aStream)
 		{
@@ -193,23 +148,22 @@ namespace FlexCel.XlsAdapter
 			long[] sheetPos = new long[FSheets.Count];
 			WorkbookModel model = XlsGlobals(sst, sheetPos);
 			RecordWriteContext context = new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None);
-			long pos = XlsGlobalsData(model, context, rc4).Length;
 			RecordWriter w = new RecordWriter();
+			w.GetEncryption().passwordStore = rc4;
+			model.Write(w, context);
 			for (int i = 0; i < FSheets.Count; i++)
 			{
-				sheetPos[i] = pos + w.Position;
+				sheetPos[i] = w.Position;
 				WriteXlsSheet(w, context, FSheets[i], cells[i]);
 			}
 			model = XlsGlobals(sst, sheetPos);
-			byte[] globals = XlsGlobalsData(model, new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None), rc4);
-			byte[] data = new byte[globals.Length + w.Position];
-			globals.CopyTo(data, 0);
-			w.ToByteArray().CopyTo(data, globals.Length);
-			if (rc4 != null) Rc4Records(data, 0, rc4);
+			context = new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None);
 			using (CompoundFileStream cfb = new CompoundFileStream(new MemoryStream(EmptyCompoundFile("Workbook"))))
 			{
 				cfb.RemoveStreams(aStream, "Workbook", new string[0]);
-				cfb.WriteRaw(data, data.Length);
+				cfb.GetEncryption().passwordStore = rc4;
+				model.Write(cfb, context);
+				for (int i = 0; i < FSheets.Count; i++) WriteXlsSheet(cfb, context, FSheets[i], cells[i]);
 			}
 		}
 
@@ -229,15 +183,7 @@ namespace FlexCel.XlsAdapter
 			return Result;
 		}
 
-		private static byte[] XlsGlobalsData(WorkbookModel model, RecordWriteContext context, Rc4Encryption rc4)
-		{
-			RecordWriter w = new RecordWriter();
-			w.GetEncryption().passwordStore = rc4;
-			model.Write(w, context);
-			return w.ToByteArray();
-		}
-
-		private static void WriteXlsSheet(RecordWriter w, RecordWriteContext context, TSheet sheet, ChartBuildContext cells)
+		private static void WriteXlsSheet(IBinaryWriter w, RecordWriteContext context, TSheet sheet, ChartBuildContext cells)
 		{
 			aez.koa((int)TSheetType.Worksheet).WriteTo(w, context, 0);
 			ColumnFormatCollection columns = new ColumnFormatCollection(context.Workbook, false);

@@ -39,14 +39,15 @@ namespace XlsRecords
 			return 6 + new XlsString(ScopeKind.String8Bit, SheetName, null, false).GetByteCount();
 		}
 
-		/// <summary>Writes the record with the sheet's name as it is now.</summary>
+		/// <summary>Writes the record with the sheet's name as it is now; the sheet's position is never encrypted.</summary>
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
 			byte[] data = new byte[GetDataSize()];
 			System.Array.Copy(enc, data, 6);
 			new XlsString(ScopeKind.String8Bit, SheetName, null, false).WriteTo(data, 6);
 			writer.WriteKeyedPair((ushort)Id, (ushort)data.Length);
-			writer.Write(data, data.Length);
+			writer.WriteRaw(data, 4);
+			writer.Write(data, 4, data.Length - 4);
 		}
 
 		internal void kok(long value)

@@ -11,6 +11,13 @@ namespace XlsRecords
 		{
 		}
 
+		/// <summary>A BOF record is never encrypted.</summary>
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
+		{
+			writer.WriteKeyedPair((ushort)Id, (ushort)enl());
+			writer.WriteRaw(enc, enl());
+		}
+
 		/// <summary>A BIFF8 BOF for a section: 4 the workbook globals, else a TSheetType (worksheet or chart).</summary>
 		internal static aez koa(int kind)
 		{
