@@ -200,7 +200,9 @@ namespace FlexCel.XlsAdapter
 			for (int row = 0; row < cells.Cells.Rows().Count; row++)
 				if (cells.Cells.Rows().HasRow(row)) cells.Cells.Rows()[row].WriteTo(w, context, row);
 			cells.Cells.WriteRange(w, context, null);
-			new SheetWindowRecord(false).WriteTo(w, context, 0);
+			SheetBlock window = new SheetBlock();
+			window.EnsureSheetOptions(TSheetType.Worksheet);
+			window.WriteSheet(w, context, false);
 			MergeCellsRecord merged = new MergeCellsRecord();
 			foreach (TXlsCellRange m in sheet.MergedCells) merged.MergeCells(m.Top - 1, m.Left - 1, m.Bottom - 1, m.Right - 1);
 			merged.WriteRecords(w, context);
