@@ -871,11 +871,12 @@ namespace XlsRecords
 			{
 				ImageStreamUtil.WriteUInt32(aStream, fatTable[i]);
 			}
-			for (int i = 0; i < streamSectors; i++)
+			for (int i = 0; i < streamSectors - 1; i++)
 			{
 				ImageStreamUtil.WriteUInt32(aStream, (uint)(fatTable.Count + i + 1));
 			}
 			ImageStreamUtil.WriteUInt32(aStream, EndOfChainEntry);
+			ImageStreamUtil.WriteUInt32(aStream, (uint)FreeSector);
 
 			for (int i = 0; i < difatCount; i++)
 			{

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using FlexCel.Core;
 using FlexCel.XlsAdapter;
@@ -23,5 +24,20 @@ public class XlsSaveTests
         back.Open(new MemoryStream(ms.ToArray()));
         Assert.Equal(longText, back.GetCellValue(1, 1));
         for (int r = 2; r <= 1500; r++) Assert.Equal((r % 2 == 0 ? "ünï " : "plain ") + r, back.GetCellValue(r, 1 + r % 3));
+    }
+
+    [Fact]
+    public void WorkbookStreamHasAsManySectorsAsItsSize()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        for (int r = 1; r <= 2000; r++) xls.SetCellValue(r, 1, r * 1.5);
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+        byte[] f = ms.ToArray();
+        int fat = 512 + 512 * BitConverter.ToInt32(f, 76), entry = 512 + 512 * BitConverter.ToInt32(f, 48) + 128;
+        int sid = BitConverter.ToInt32(f, entry + 116), sectors = 1;
+        while ((sid = BitConverter.ToInt32(f, fat + 4 * sid)) >= 0) sectors++;
+        Assert.Equal((BitConverter.ToInt32(f, entry + 120) + 511) / 512, sectors);
     }
 }
