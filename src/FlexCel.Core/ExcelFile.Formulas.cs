@@ -212,6 +212,17 @@ namespace FlexCel.Core
 			return externSheets.Count - 1;
 		}
 
+		internal int ExternSheetCount()
+		{
+			return externSheets.Count;
+		}
+
+		/// <summary>The sheets of another workbook an extern sheet names, null for the sheets of this one.</summary>
+		internal string[] GetExternalSheetNames(int externSheet)
+		{
+			return externSheets[externSheet].ExternalSheets;
+		}
+
 		internal void GetXlsTokenReferenceParts(int externSheet, out int firstSheet, out int lastSheet, out bool isExternal, out string externalFile)
 		{
 			ExternSheet e = externSheets[externSheet];

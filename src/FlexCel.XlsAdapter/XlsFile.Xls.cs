@@ -167,7 +167,7 @@ namespace FlexCel.XlsAdapter
 			}
 		}
 
-		/// <summary>The globals of the file: the cell formats with their fonts and number formats, the sheets at their positions, the shared strings.</summary>
+		/// <summary>The globals of the file: the cell formats with their fonts and number formats, the sheets formulas point to, the sheets at their positions, the shared strings.</summary>
 		private WorkbookModel XlsGlobals(SharedStringTable sst, long[] sheetPos)
 		{
 			WorkbookModel Result = new WorkbookModel(this);
@@ -176,6 +176,16 @@ namespace FlexCel.XlsAdapter
 			{
 				XfRecord xf = new XfRecord(FFormats[i], false, Result, false);
 				if (i < Result.CellFormats().Count) Result.CellFormats()[i] = xf; else Result.CellFormats().Add(xf);
+			}
+			for (int i = 0; i < ExternSheetCount(); i++)
+			{
+				int first, last;
+				bool external;
+				string file;
+				GetXlsTokenReferenceParts(i, out first, out last, out external, out file);
+				string[] names = GetExternalSheetNames(i);
+				if (names != null) Result.GetExternSheets().GetOrAddExternalSheet(file, names[0], names[names.Length - 1]);
+				else Result.GetExternSheets().AddSheet(FSheets.Count, first, last);
 			}
 			Result.meo = FDates1904;
 			for (int i = 0; i < FSheets.Count; i++) Result.AddSheetRecord(i + 1, new SheetInfo(sheetPos[i], 0, FSheets[i].Name));
