@@ -167,7 +167,7 @@ namespace FlexCel.XlsAdapter
 			}
 		}
 
-		/// <summary>The globals of the file: the cell formats with their fonts and number formats, the sheets formulas point to, the sheets at their positions, the shared strings.</summary>
+		/// <summary>The globals of the file: the cell formats with their fonts and number formats, the names and the sheets formulas point to, the sheets at their positions, the shared strings.</summary>
 		private WorkbookModel XlsGlobals(SharedStringTable sst, long[] sheetPos)
 		{
 			WorkbookModel Result = new WorkbookModel(this);
@@ -176,6 +176,16 @@ namespace FlexCel.XlsAdapter
 			{
 				XfRecord xf = new XfRecord(FFormats[i], false, Result, false);
 				if (i < Result.CellFormats().Count) Result.CellFormats()[i] = xf; else Result.CellFormats().Add(xf);
+			}
+			Support.IIndexedItems definedNames = GetNamedRangeList();
+			for (int i = 0; i < definedNames.GetCount(); i++)
+			{
+				string function;
+				bool isFunction, isInvalid;
+				Support.ParsedTokens tokens = GetNameTokens(i + 1, out function, out isFunction, out isInvalid);
+				if (isFunction) Result.GetNamedRanges().Add(NameRecord.CreateNamedWithError(definedNames.GetNameAt(i), false));
+				else if (tokens == null) Result.GetNamedRanges().Add(NameRecord.CreateNamed(definedNames.GetNameAt(i), definedNames.GetItemAt(i)));
+				else Result.GetNamedRanges().Add(new NameRecord(0x18, tokens, 0, definedNames.GetNameAt(i), null, definedNames.GetItemAt(i), null, null, null, null, null));
 			}
 			for (int i = 0; i < ExternSheetCount(); i++)
 			{
