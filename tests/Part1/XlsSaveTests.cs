@@ -40,4 +40,20 @@ public class XlsSaveTests
         while ((sid = BitConverter.ToInt32(f, fat + 4 * sid)) >= 0) sectors++;
         Assert.Equal((BitConverter.ToInt32(f, entry + 120) + 511) / 512, sectors);
     }
+
+    [Fact]
+    public void FormulasWithNamesAndOtherSheetsSave()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(2);
+        xls.SetNamedRange(new TXlsNamedRange("Data", 0, 0, "=Sheet2!$A$1:$A$2"));
+        xls.SetCellValue(1, 1, new TFormula("=SUM(Data)+Sheet2!A1", 17.0));
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(ms.ToArray()));
+        object v = back.GetCellValue(1, 1);
+        Assert.Equal(17.0, v is TFormula ? ((TFormula)v).Result : v);
+    }
 }
