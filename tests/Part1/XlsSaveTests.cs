@@ -51,6 +51,7 @@ public class XlsSaveTests
         MemoryStream ms = new MemoryStream();
         xls.Save(ms, TFileFormats.Xls);
 
+        Assert.Contains("\u0018\0\u001e\0", System.Text.Encoding.GetEncoding(28591).GetString(ms.ToArray())); //the NAME record of Data
         XlsFile back = new XlsFile();
         back.Open(new MemoryStream(ms.ToArray()));
         object v = back.GetCellValue(1, 1);
