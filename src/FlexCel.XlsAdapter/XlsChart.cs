@@ -2,31 +2,48 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Xml;
 using FlexCel.Core;
+using XlsRecords;
+using ZipPackageWriter = XlsRecords.ZipPackageWriter;
 
 namespace FlexCel.XlsAdapter
 {
 	/// <summary>
-	/// A chart of an xlsx file: the c:chartSpace part as read (it is written back so), with its chart groups, series and legend.
+	/// A chart of an xlsx file: the c:chartSpace part as ChartSpaceReader keeps it (ChartSpaceWriter writes it back), with its chart groups, series and legend.
 	/// </summary>
 	internal class XlsChart : ExcelChart
 	{
-		internal readonly byte[] Data;
+		internal readonly DrawingObject Chart;
 		private List<TChartOptions> FOptions = new List<TChartOptions>();
 		private List<ChartSeries> FSeries = new List<ChartSeries>();
 		private TChartLegend FLegend;
 		private TFlxChartFont FFont = new TFlxChartFont();
 
-		internal XlsChart(byte[] data)
+		/// <summary>Reads the chart part chartPart of the package rd reads, for the sheet sheetIndex (1 based).</summary>
+		internal XlsChart(XlsFile xls, WorkbookReader rd, string chartPart, int sheetIndex)
 		{
-			Data = data;
+			Chart = new DrawingObject();
+			new ChartSpaceReader(rd, xls, new ThemeParser(rd, xls, null, null), null, sheetIndex - 1).ReadChartSpace(chartPart, Chart);
 			FFont.Font = new TFlxFont();
 			FFont.Font.Name = "Calibri";
 			FFont.Font.Size20 = 200;
+			MemoryStream ms = new MemoryStream();
+			XmlWriterSettings ws = new XmlWriterSettings();
+			ws.Encoding = new UTF8Encoding(false);
+			using (ZipPackageWriter zw = new ZipPackageWriter(XmlWriter.Create(ms, ws))) Write(zw, xls, sheetIndex);
+			ms.Position = 0;
 			XmlReaderSettings settings = new XmlReaderSettings();
 			settings.DtdProcessing = DtdProcessing.Prohibit;
-			using (XmlReader xr = XmlReader.Create(new MemoryStream(data), settings)) Read(xr);
+			using (XmlReader xr = XmlReader.Create(ms, settings)) Read(xr);
+		}
+
+		/// <summary>Writes the chartSpace to the part zw is at; the formulas of the series are written for the sheet sheetIndex (1 based).</summary>
+		internal void Write(ZipPackageWriter zw, XlsFile xls, int sheetIndex)
+		{
+			ChartFormatting sheet = new ChartFormatting(xls, new ChartBuildContext(xls.InternalWorkbook(), null, sheetIndex - 1));
+			new ChartSpaceWriter(zw, xls, new PrintSettingsWriter(zw), sheet).WriteChartSpace(Chart);
 		}
 
 		/// <summary>Reads the chart groups (barChart, lineChart, ...) and their series with the values cached in the part.</summary>

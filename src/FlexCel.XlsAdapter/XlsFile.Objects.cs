@@ -5,6 +5,8 @@ using System.IO;
 using System.Xml;
 using FlexCel.Core;
 using Support;
+using XlsRecords;
+using ZipPackageWriter = XlsRecords.ZipPackageWriter;
 
 namespace FlexCel.XlsAdapter
 {
@@ -101,18 +103,18 @@ namespace FlexCel.XlsAdapter
 			return Result;
 		}
 
-		private void ReadDrawings(PackageReader pr, string sheetPart, TSheet sheet)
+		private void ReadDrawings(PackageReader pr, WorkbookReader rd, string sheetPart, TSheet sheet)
 		{
 			foreach (TextRun r in pr.GetRelationshipsOfType(sheetPart, RelDrawing))
 			{
 				string drawingPart = PackageUris.Combine(sheetPart, r.FontName);
-				using (XmlReader xr = OpenXml(pr, drawingPart)) ReadDrawingXml(xr, sheet, pr, drawingPart);
+				using (XmlReader xr = OpenXml(pr, drawingPart)) ReadDrawingXml(xr, sheet, pr, rd, drawingPart);
 			}
 			ReadControls(pr, sheetPart, sheet);
 		}
 
 		/// <summary>Reads the cell anchored objects (twoCellAnchor) of a drawing part; offsets in EMUs become the 1/1024 of a column and 1/255 of a row of TClientAnchor.</summary>
-		private void ReadDrawingXml(XmlReader xr, TSheet sheet, PackageReader pr, string drawingPart)
+		private void ReadDrawingXml(XmlReader xr, TSheet sheet, PackageReader pr, WorkbookReader rd, string drawingPart)
 		{
 			TShapeProperties shape = null;
 			int[] pos = new int[8]; // col, colOff, row, rowOff of "from", then of "to".
@@ -150,12 +152,7 @@ namespace FlexCel.XlsAdapter
 						shape.ShapeType = TShapeType.HostControl; // as the Escher shape of a chart in an xls
 						string chartId = xr.GetAttribute("id", RelNs);
 						if (chartId == null) break;
-						using (Stream data = pr.GetPart(PackageUris.Combine(drawingPart, pr.GetRelationship(drawingPart, chartId).FontName)).GetStream())
-						using (MemoryStream ms = new MemoryStream())
-						{
-							data.CopyTo(ms);
-							FCharts[shape] = new XlsChart(ms.ToArray());
-						}
+						FCharts[shape] = new XlsChart(this, rd, PackageUris.Combine(drawingPart, pr.GetRelationship(drawingPart, chartId).FontName), FSheets.IndexOf(sheet) + 1);
 						break;
 					case "blip":
 						string embed = xr.GetAttribute("embed", RelNs);
@@ -198,8 +195,9 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>Writes the pictures of the sheet as a drawing part with its images.</summary>
-		private void WriteDrawings(PackageWriter pw, string sheetPart, TSheet sheet, int sheetNumber)
+		private void WriteDrawings(ZipPackageWriter zw, string sheetPart, TSheet sheet, int sheetNumber)
 		{
+			PackageWriter pw = zw.Package;
 			if (!HasPictures(sheet)) return;
 			const string XdrNs = "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing";
 			const string ANs = "http://schemas.openxmlformats.org/drawingml/2006/main";
@@ -278,7 +276,11 @@ namespace FlexCel.XlsAdapter
 				pw.CreatePart("/xl/media/" + image.Key, "image/" + ((string)image.Value[1]).Substring(1).Replace("jpg", "jpeg")).GetStream().Write(data, 0, data.Length);
 			}
 			foreach (KeyValuePair<string, XlsChart> chart in charts)
-				pw.CreatePart("/xl/charts/" + chart.Key, "application/vnd.openxmlformats-officedocument.drawingml.chart+xml").GetStream().Write(chart.Value.Data, 0, chart.Value.Data.Length);
+			{
+				zw.CreatePart("/xl/charts/" + chart.Key, "application/vnd.openxmlformats-officedocument.drawingml.chart+xml");
+				chart.Value.Write(zw, this, sheetNumber);
+				zw.ClosePart();
+			}
 		}
 
 		/// <summary>The graphic frame of a chart in a drawing part, pointing at its chart part by rId&lt;n&gt;.</summary>

@@ -99,7 +99,7 @@ namespace FlexCel.XlsAdapter
 					zw.CreatePart(part, MimeMain + "worksheet+xml");
 					WriteSheetXml(zw, FSheets[i], sheets[i]);
 					zw.ClosePart();
-					WriteDrawings(pw, part, FSheets[i], i + 1);
+					WriteDrawings(zw, part, FSheets[i], i + 1);
 				}
 				pw.AddRelationship("/xl/workbook.xml", "styles.xml", SheetVisibility.Internal, RelStyles, "rId" + Str(FSheets.Count + 1));
 				zw.CreatePart("/xl/styles.xml", MimeMain + "styles+xml");
@@ -429,7 +429,7 @@ namespace FlexCel.XlsAdapter
 						FSheets.Add(sheet);
 						string target = pr.GetRelationship(wbPart, xr.GetAttribute("id", RelNs)).FontName;
 						ReadSheetXml(rd, PackageUris.Combine(wbPart, target), sheet, sst);
-						ReadDrawings(pr, PackageUris.Combine(wbPart, target), sheet);
+						ReadDrawings(pr, rd, PackageUris.Combine(wbPart, target), sheet);
 					}
 				}
 				FActiveSheet = FSheets.Count > 0 ? 1 : 0;

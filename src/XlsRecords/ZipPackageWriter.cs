@@ -31,6 +31,12 @@ namespace XlsRecords
 			package = new PackageWriter(aStream);
 		}
 
+		/// <summary>Writes to xml alone, with no package: a part kept in memory.</summary>
+		internal ZipPackageWriter(XmlWriter aXml)
+		{
+			xml = aXml;
+		}
+
 		/// <summary>Starts the part partName; what is written next goes to it. The part before it is finished.</summary>
 		internal void CreatePart(string partName, string contentType)
 		{

@@ -21,9 +21,9 @@ using FlexCel.Core; using System.Collections; using System.Runtime.CompilerServi
                  WriteExtensionList(chartObject.Effects); 
             }            
             private void WriteDate1904(bool value)            {                 writer.WriteBoolElement("date1904",value,false); 
-             }            private void WriteLang(string value)            {                 writer.WriteStartElement("lang");  writer.WriteAttribute("val",value);  writer.WriteEndElement(); 
+             }            private void WriteLang(string value)            {                 if (value == null)return; writer.WriteStartElement("lang");  writer.WriteAttribute("val",value);  writer.WriteEndElement(); 
              }            private void WriteRoundedCorners(bool value)            {                 writer.WriteBoolElement("roundedCorners",value,false); 
-             }            private void WriteStyle(int value)            {                 writer.WriteStartElement("style");  writer.WriteAttribute("val",value,2);  writer.WriteEndElement(); 
+             }            private void WriteStyle(int value)            {                 writer.WriteStartElement("style");  writer.WriteAttribute("val",value);  writer.WriteEndElement(); 
              }            private void WriteColorMapOverride(ThemeColorSet colors)            {                if (colors == null)return;                 writer.WriteStartElement("clrMapOvr"); 
                  writer.WriteAttribute("bg1",ThemeWriter.GetSchemeName(colors.Dark1)); 
                  writer.WriteAttribute("tx1",ThemeWriter.GetSchemeName(colors.Light1)); 
