@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using FlexCel.Core;
+using XlsRecords;
 
 namespace FlexCel.XlsAdapter
 {
@@ -104,6 +105,19 @@ namespace FlexCel.XlsAdapter
 			}
 			FFonts.Add((TFlxFont)font.Clone());
 			return FFonts.Count - 1;
+		}
+
+		/// <summary>The cell formats as the XF records (with their fonts) of a workbook model, at the same indexes.</summary>
+		internal WorkbookModel FormatsModel()
+		{
+			WorkbookModel Result = new WorkbookModel(this);
+			Result.EnsureDefaultSections();
+			for (int i = 0; i < FFormats.Count; i++)
+			{
+				XfRecord xf = new XfRecord(FFormats[i], false, Result, false);
+				if (i < Result.CellFormats().Count) Result.CellFormats()[i] = xf; else Result.CellFormats().Add(xf);
+			}
+			return Result;
 		}
 
 		public override int FontCount { get { return FFonts.Count; } }

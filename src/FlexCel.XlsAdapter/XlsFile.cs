@@ -388,46 +388,47 @@ namespace FlexCel.XlsAdapter
 			return DefaultRowHeight;
 		}
 
+		/// <summary>Column width units for one point of text, the scale the wrapped width and height calculators take.</summary>
+		private float AutofitScale()
+		{
+			return ExcelMetrics.ColMult(this) * 96f / 72f;
+		}
+
 		/// <summary>
-		/// Measures the text of the cells with the Normal font. Widths are in 1/256 of the width of "0".
+		/// Measures the cells as shown (their format applied) with the font of their format, through WrappedWidthCalculator.
+		/// Widths are in 1/256 of the width of "0"; merged cells are left out.
 		/// </summary>
 		public override void AutofitCol(int col1, int col2, bool ignoreStrings, float adjustment)
 		{
-			float colMult = ExcelMetrics.ColMult(this);
-			using (Bitmap bmp = new Bitmap(1, 1))
-			using (Graphics g = Graphics.FromImage(bmp))
-			using (Font font = new Font(ExcelMetrics.NormalFontName, ExcelMetrics.NormalFontSize))
+			using (WrappedWidthCalculator calc = new WrappedWidthCalculator(FormatsModel()))
 			{
 				for (int col = col1; col <= col2; col++)
 				{
-					float max = 0;
+					int max = 0;
 					foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in Active.Rows)
 					{
 						TCell cell;
 						if (!r.Value.TryGetValue(col, out cell) || cell.Value == null) continue;
-						if (ignoreStrings && cell.Value is string) continue;
-						if (!CellMergedBounds(r.Key, col).IsOneCell) continue;
-						foreach (string line in Convert.ToString(cell.Value).Split('\n'))
-						{
-							max = Math.Max(max, g.MeasureString(line, font, int.MaxValue, StringFormat.GenericTypographic).Width);
-						}
+						if (ignoreStrings && (cell.Value is string || cell.Value is TRichString)) continue;
+						max = Math.Max(max, calc.GetWrappedWidth(r.Key, col, GetStringFromCell(r.Key, col), cell.XF, this, FlxConsts.RowMult, AutofitScale(), null));
 					}
-					if (max > 0) SetColWidth(col, (int)Math.Round((max + 5) * colMult * adjustment));
+					if (max > 0) SetColWidth(col, (int)Math.Round(max * adjustment));
 				}
 			}
 		}
 
+		/// <summary>The height of the highest cell of the row, through WrappedHeightCalculator: a line of its font, or its wrapped or rotated text.</summary>
 		public override void AutofitRow(int row, bool autofitNotAutofittingRows, float adjustment)
 		{
 			SortedDictionary<int, TCell> r = Row(FActiveSheet, row);
 			if (r == null) return;
-			int lines = 1;
-			foreach (TCell cell in r.Values)
+			int max = 0;
+			using (WrappedHeightCalculator calc = new WrappedHeightCalculator(FormatsModel()))
 			{
-				if (cell.Value == null) continue;
-				lines = Math.Max(lines, Convert.ToString(cell.Value).Split('\n').Length);
+				foreach (KeyValuePair<int, TCell> cell in r)
+					max = Math.Max(max, calc.GetWrappedHeight(row, cell.Key, cell.Value.Value == null ? null : GetStringFromCell(row, cell.Key), cell.Value.XF, this, FlxConsts.RowMult, AutofitScale(), null));
 			}
-			SetRowHeight(row, (int)Math.Round(lines * DefaultRowHeight * adjustment));
+			if (max > 0) SetRowHeight(row, (int)Math.Round(max * adjustment));
 		}
 		#endregion
 

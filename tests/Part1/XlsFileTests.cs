@@ -81,6 +81,23 @@ public class XlsFileTests
     }
 
     [Fact]
+    public void AutofitRowGrowsWithWrappedTextAndTheFontOfTheCells()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        TFlxFormat wrap = xls.GetDefaultFormat;
+        wrap.WrapText = true;
+        TFlxFormat big = xls.GetDefaultFormat;
+        big.Font.Size20 = 480;
+        xls.SetCellValue(1, 1, "one");
+        xls.SetCellValue(2, 1, "many words that can not stand on one line of a narrow column", xls.AddFormat(wrap));
+        xls.SetCellValue(3, 1, "one", xls.AddFormat(big));
+        for (int r = 1; r <= 3; r++) xls.AutofitRow(r, false, 1f);
+        Assert.True(xls.GetRowHeight(2) > 3 * xls.GetRowHeight(1));
+        Assert.True(xls.GetRowHeight(3) > 3 * xls.GetRowHeight(1) / 2);
+    }
+
+    [Fact]
     public void WrongSheetOrCellGivesFlexCelErrors()
     {
         XlsFile xls = new XlsFile(true);
