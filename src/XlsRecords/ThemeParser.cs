@@ -165,6 +165,7 @@ namespace XlsRecords
 		internal HeaderFooterBlock ReadPrintSettings()
 		{
 			HeaderFooterBlock result = new HeaderFooterBlock();
+			result.HeaderFooter.AlignMargins = true; // as a missing headerFooter has it
 			ReadChildren(null, t =>
 			{
 				switch (reader.GetLocalName())
