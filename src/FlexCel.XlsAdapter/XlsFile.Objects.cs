@@ -103,17 +103,27 @@ namespace FlexCel.XlsAdapter
 			return Result;
 		}
 
+		/// <summary>The anchors measure against the rows and columns of the sheet: it is the active one while its drawings are read.</summary>
 		private void ReadDrawings(PackageReader pr, WorkbookReader rd, string sheetPart, TSheet sheet)
 		{
-			foreach (TextRun r in pr.GetRelationshipsOfType(sheetPart, RelDrawing))
+			int active = FActiveSheet;
+			FActiveSheet = FSheets.IndexOf(sheet) + 1;
+			try
 			{
-				string drawingPart = PackageUris.Combine(sheetPart, r.FontName);
-				using (XmlReader xr = OpenXml(pr, drawingPart)) ReadDrawingXml(xr, sheet, pr, rd, drawingPart);
+				foreach (TextRun r in pr.GetRelationshipsOfType(sheetPart, RelDrawing))
+				{
+					string drawingPart = PackageUris.Combine(sheetPart, r.FontName);
+					using (XmlReader xr = OpenXml(pr, drawingPart)) ReadDrawingXml(xr, sheet, pr, rd, drawingPart);
+				}
+			}
+			finally
+			{
+				FActiveSheet = active;
 			}
 			ReadControls(pr, sheetPart, sheet);
 		}
 
-		/// <summary>Reads the cell anchored objects (twoCellAnchor) of a drawing part; offsets in EMUs become the 1/1024 of a column and 1/255 of a row of TClientAnchor.</summary>
+		/// <summary>Reads the cell anchored objects (twoCellAnchor) of a drawing part; TClientAnchor makes the offsets (in EMUs: whole pixels of a column, points of a row) the 1/1024 of a column and 1/255 of a row.</summary>
 		private void ReadDrawingXml(XmlReader xr, TSheet sheet, PackageReader pr, WorkbookReader rd, string drawingPart)
 		{
 			TShapeProperties shape = null;
@@ -124,8 +134,8 @@ namespace FlexCel.XlsAdapter
 			{
 				if (xr.NodeType == XmlNodeType.EndElement && xr.LocalName == "twoCellAnchor" && shape != null)
 				{
-					shape.Anchor = new TClientAnchor(at, pos[2] + 1, RowOffset(sheet, pos[2] + 1, pos[3]), pos[0] + 1, ColOffset(sheet, pos[0] + 1, pos[1]),
-						pos[6] + 1, RowOffset(sheet, pos[6] + 1, pos[7]), pos[4] + 1, ColOffset(sheet, pos[4] + 1, pos[5]));
+					shape.Anchor = new TClientAnchor(at, pos[2] + 1, FromEmus(pos[3], EmusPerPoint), pos[0] + 1, FromEmus(pos[1], EmusPerPixel),
+						pos[6] + 1, FromEmus(pos[7], EmusPerPoint), pos[4] + 1, FromEmus(pos[5], EmusPerPixel), this);
 					sheet.Objects.Add(shape);
 					shape = null;
 					continue;
@@ -197,6 +207,20 @@ namespace FlexCel.XlsAdapter
 		/// <summary>Writes the pictures of the sheet as a drawing part with its images.</summary>
 		private void WriteDrawings(ZipPackageWriter zw, string sheetPart, TSheet sheet, int sheetNumber)
 		{
+			int active = FActiveSheet;
+			FActiveSheet = sheetNumber; // the anchors measure against its rows and columns
+			try
+			{
+				WriteDrawingPart(zw, sheetPart, sheet, sheetNumber);
+			}
+			finally
+			{
+				FActiveSheet = active;
+			}
+		}
+
+		private void WriteDrawingPart(ZipPackageWriter zw, string sheetPart, TSheet sheet, int sheetNumber)
+		{
 			PackageWriter pw = zw.Package;
 			if (!HasPictures(sheet)) return;
 			const string XdrNs = "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing";
@@ -225,7 +249,7 @@ namespace FlexCel.XlsAdapter
 						string chartPart = "chart" + Str(sheetNumber) + "_" + Str(n) + ".xml";
 						pw.AddRelationship(drawingPart, "../charts/" + chartPart, SheetVisibility.Internal, RelNs + "/chart", "rId" + Str(n));
 						charts.Add(chartPart, chart);
-						WriteChartFrame(xw, XdrNs, ANs, sheet, o, n);
+						WriteChartFrame(xw, XdrNs, ANs, o, n);
 						continue;
 					}
 					if (!FImages.TryGetValue(o, out image) || o.Anchor == null) continue;
@@ -237,8 +261,8 @@ namespace FlexCel.XlsAdapter
 					TClientAnchor a = o.Anchor;
 					xw.WriteStartElement("twoCellAnchor", XdrNs);
 					if (a.AnchorType != TFlxAnchorType.MoveAndResize) xw.WriteAttributeString("editAs", a.AnchorType == TFlxAnchorType.MoveAndDontResize ? "oneCell" : "absolute");
-					WriteAnchorSide(xw, XdrNs, "from", sheet, a.Row1, a.Dy1, a.Col1, a.Dx1);
-					WriteAnchorSide(xw, XdrNs, "to", sheet, a.Row2, a.Dy2, a.Col2, a.Dx2);
+					WriteAnchorSide(xw, XdrNs, "from", a.Row1, a.Dy1Points(this), a.Col1, a.Dx1Points(this));
+					WriteAnchorSide(xw, XdrNs, "to", a.Row2, a.Dy2Points(this), a.Col2, a.Dx2Points(this));
 					xw.WriteStartElement("pic", XdrNs);
 					xw.WriteStartElement("nvPicPr", XdrNs);
 					xw.WriteStartElement("cNvPr", XdrNs);
@@ -284,14 +308,14 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>The graphic frame of a chart in a drawing part, pointing at its chart part by rId&lt;n&gt;.</summary>
-		private void WriteChartFrame(XmlWriter xw, string xdrNs, string aNs, TSheet sheet, TShapeProperties o, int n)
+		private void WriteChartFrame(XmlWriter xw, string xdrNs, string aNs, TShapeProperties o, int n)
 		{
 			const string CNs = "http://schemas.openxmlformats.org/drawingml/2006/chart";
 			TClientAnchor a = o.Anchor;
 			xw.WriteStartElement("twoCellAnchor", xdrNs);
 			if (a.AnchorType != TFlxAnchorType.MoveAndResize) xw.WriteAttributeString("editAs", a.AnchorType == TFlxAnchorType.MoveAndDontResize ? "oneCell" : "absolute");
-			WriteAnchorSide(xw, xdrNs, "from", sheet, a.Row1, a.Dy1, a.Col1, a.Dx1);
-			WriteAnchorSide(xw, xdrNs, "to", sheet, a.Row2, a.Dy2, a.Col2, a.Dx2);
+			WriteAnchorSide(xw, xdrNs, "from", a.Row1, a.Dy1Points(this), a.Col1, a.Dx1Points(this));
+			WriteAnchorSide(xw, xdrNs, "to", a.Row2, a.Dy2Points(this), a.Col2, a.Dx2Points(this));
 			xw.WriteStartElement("graphicFrame", xdrNs);
 			xw.WriteAttributeString("macro", string.Empty);
 			xw.WriteStartElement("nvGraphicFramePr", xdrNs);
@@ -321,16 +345,13 @@ namespace FlexCel.XlsAdapter
 			xw.WriteEndElement();
 		}
 
-		private void WriteAnchorSide(XmlWriter xw, string xdrNs, string side, TSheet sheet, int row, int dy, int col, int dx)
+		private static void WriteAnchorSide(XmlWriter xw, string xdrNs, string side, int row, float dyPoints, int col, float dxPoints)
 		{
-			int w, h;
-			if (!sheet.ColWidths.TryGetValue(col, out w)) w = DefaultColWidth;
-			if (!sheet.RowHeights.TryGetValue(row, out h)) h = DefaultRowHeight;
 			xw.WriteStartElement(side, xdrNs);
 			xw.WriteElementString("col", xdrNs, Str(col - 1));
-			xw.WriteElementString("colOff", xdrNs, ((long)Math.Round(dx / 1024.0 * (w / ExcelMetrics.ColMult(this)) * EmusPerPixel)).ToString(CultureInfo.InvariantCulture));
+			xw.WriteElementString("colOff", xdrNs, ((long)Math.Round(dxPoints * EmusPerPoint)).ToString(CultureInfo.InvariantCulture));
 			xw.WriteElementString("row", xdrNs, Str(row - 1));
-			xw.WriteElementString("rowOff", xdrNs, ((long)Math.Round(dy / 255.0 * h / 20.0 * EmusPerPoint)).ToString(CultureInfo.InvariantCulture));
+			xw.WriteElementString("rowOff", xdrNs, ((long)Math.Round(dyPoints * EmusPerPoint)).ToString(CultureInfo.InvariantCulture));
 			xw.WriteEndElement();
 		}
 
@@ -339,21 +360,9 @@ namespace FlexCel.XlsAdapter
 			return (int)Math.Min(int.MaxValue, Convert.ToInt64(xr.ReadString().Trim(), CultureInfo.InvariantCulture));
 		}
 
-		private int ColOffset(TSheet sheet, int col, long emus)
+		private static int FromEmus(long emus, long emusPerUnit)
 		{
-			int w;
-			if (!sheet.ColWidths.TryGetValue(col, out w)) w = DefaultColWidth;
-			if (w <= 0) return 0;
-			double px = w / ExcelMetrics.ColMult(this);
-			return (int)Math.Min(1024, Math.Round(emus / (double)EmusPerPixel / px * 1024));
-		}
-
-		private static int RowOffset(TSheet sheet, int row, long emus)
-		{
-			int h;
-			if (!sheet.RowHeights.TryGetValue(row, out h)) h = DefaultRowHeight;
-			if (h <= 0) return 0;
-			return (int)Math.Min(255, Math.Round(emus / (double)EmusPerPoint * 20 / h * 255));
+			return (int)Math.Round(emus / (double)emusPerUnit);
 		}
 
 		private const string RelCtrlProp = RelNs + "/ctrlProp";
