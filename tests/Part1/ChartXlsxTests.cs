@@ -24,7 +24,7 @@ public class ChartXlsxTests
         MemoryStream ms = new MemoryStream();
         xls.Save(ms, TFileFormats.Xlsx);
 
-        string chart = "<c:chartSpace xmlns:c=\"http://schemas.openxmlformats.org/drawingml/2006/chart\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><c:lang val=\"en-US\"/><c:protection><c:chartObject val=\"1\"/></c:protection><c:chart><c:plotArea><c:layout/>"
+        string chart = "<c:chartSpace xmlns:c=\"http://schemas.openxmlformats.org/drawingml/2006/chart\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><c:lang val=\"en-US\"/><c:roundedCorners val=\"0\"/><c:protection><c:chartObject val=\"1\"/></c:protection><c:chart><c:plotArea><c:layout/>"
             + "<c:barChart><c:barDir val=\"bar\"/><c:grouping val=\"stacked\"/><c:ser><c:idx val=\"0\"/><c:order val=\"0\"/>" + Cache("c:tx", "Sheet1!$B$1", "Sales")
             + Cache("c:cat", "Sheet1!$A$2:$A$3", "North", "South") + Cache("c:val", "Sheet1!$B$2:$B$3", "10", "2.5") + "</c:ser><c:axId val=\"1\"/><c:axId val=\"2\"/></c:barChart>"
             + "</c:plotArea><c:legend><c:legendPos val=\"b\"/></c:legend></c:chart></c:chartSpace>";
@@ -72,6 +72,9 @@ public class ChartXlsxTests
 
             MemoryStream saved = new MemoryStream();
             read.Save(saved, TFileFormats.Xlsx);
+            using (ZipArchive zip = new ZipArchive(new MemoryStream(saved.ToArray())))
+            using (StreamReader r = new StreamReader(zip.GetEntry("xl/charts/chart1_1.xml").Open()))
+                Assert.Matches("<c:lang val=\"en-US\" ?/><c:roundedCorners val=\"0\" ?/>.*<c:protection><c:chartObject val=\"1\" ?/>", r.ReadToEnd());
             saved.Position = 0;
             read = new XlsFile(true);
             read.Open(saved);

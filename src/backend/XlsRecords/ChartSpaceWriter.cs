@@ -22,7 +22,7 @@ using FlexCel.Core; using System.Collections; using System.Runtime.CompilerServi
             }            
             private void WriteDate1904(bool value)            {                 writer.WriteBoolElement("date1904",value,false); 
              }            private void WriteLang(string value)            {                 if (value == null)return; writer.WriteStartElement("lang");  writer.WriteAttribute("val",value);  writer.WriteEndElement(); 
-             }            private void WriteRoundedCorners(bool value)            {                 writer.WriteBoolElement("roundedCorners",value,false); 
+             }            private void WriteRoundedCorners(bool value)            {                 writer.WriteBoolElement("roundedCorners",value,true); 
              }            private void WriteStyle(int value)            {                 writer.WriteStartElement("style");  writer.WriteAttribute("val",value);  writer.WriteEndElement(); 
              }            private void WriteColorMapOverride(ThemeColorSet colors)            {                if (colors == null)return;                 writer.WriteStartElement("clrMapOvr"); 
                  writer.WriteAttribute("bg1",ThemeWriter.GetSchemeName(colors.Dark1)); 
@@ -43,10 +43,10 @@ using FlexCel.Core; using System.Collections; using System.Runtime.CompilerServi
                  writer.WriteStartElement("fmtId");  writer.WriteAttribute("val",fill.FormatId,0);  writer.WriteEndElement();
                  writer.WriteObjectList(fill.Color);                 writer.WriteEndElement();             }             
             private void WriteProtection(ShapeFlags flags)            {                if (flags == null)return;                 writer.WriteStartElement("protection"); 
-                 writer.WriteBoolElement("chartObject",flags.IsLocked,true); 
-                 writer.WriteBoolElement("data",flags.IsSelectable,true); 
-                 writer.WriteBoolElement("formatting",flags.IsPrintable,true); 
-                 writer.WriteBoolElement("selection",flags.IsAutoSized,true);
+                 writer.WriteBoolElement("chartObject",flags.IsLocked,false); 
+                 writer.WriteBoolElement("data",flags.IsSelectable,false); 
+                 writer.WriteBoolElement("formatting",flags.IsPrintable,false); 
+                 writer.WriteBoolElement("selection",flags.IsAutoSized,false);
                  writer.WriteEndElement();            }            private void WriteChart(ChartFormulaTree chart)            {                if (chart == null)return; if (chart.Root == null)return;                 chart.Write(writer,formatting); 
              }            private void WriteProperties(FlexCel.Core.TObjectProperties properties)            {            }             
             private void WriteTextProperties(string text)            {                if (text == null)return;                 writer.WriteRawXml(text);                 
