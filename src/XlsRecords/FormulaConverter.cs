@@ -52,7 +52,10 @@ namespace XlsRecords
 				SheetNamedReference n = (SheetNamedReference)token;
 				string fileName, externalName; int nameSheet; bool isFunction, isInvalid;
 				xls.GetNameTokens(n.SheetIndex, n.NameIndex, out fileName, out externalName, out nameSheet, out isFunction, out isInvalid);
-				return externalName;
+				if (externalName != null) return externalName;
+				string book = fileName == null ? SheetPrefix(n.SheetIndex, xls) // a name of a sheet, or of a workbook ("[0]!Name" in xlsx)
+					: TFormulaMessages.TokenString(TFormulaToken.fmWorkbookOpen) + fileName + TFormulaMessages.TokenString(TFormulaToken.fmWorkbookClose) + TFormulaMessages.TokenString(TFormulaToken.fmExternalRef);
+				return book + xls.GetNamedRangeList().GetNameAt(n.NameIndex - 1);
 			}
 			if (token is NamedReferenceBase) return xls.GetNamedRangeList().GetNameAt(((NamedReferenceBase)token).NameIndex - 1);
 			if (token is DependentFunction) return FunctionText((DependentFunction)token, stack, writingXlsx);

@@ -21,12 +21,13 @@ public class ChartXlsxTests
     {
         XlsFile xls = new XlsFile(true);
         xls.NewFile(1);
+        xls.SetNamedRange(new TXlsNamedRange("Sales", 0, 0, "=Sheet1!$B$2:$B$3"));
         MemoryStream ms = new MemoryStream();
         xls.Save(ms, TFileFormats.Xlsx);
 
         string chart = "<c:chartSpace xmlns:c=\"http://schemas.openxmlformats.org/drawingml/2006/chart\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><c:lang val=\"en-US\"/><c:roundedCorners val=\"0\"/><c:protection><c:chartObject val=\"1\"/></c:protection><c:chart><c:plotArea><c:layout/>"
             + "<c:barChart><c:barDir val=\"bar\"/><c:grouping val=\"stacked\"/><c:ser><c:idx val=\"0\"/><c:order val=\"0\"/>" + Cache("c:tx", "Sheet1!$B$1", "Sales")
-            + Cache("c:cat", "Sheet1!$A$2:$A$3", "North", "South") + Cache("c:val", "Sheet1!$B$2:$B$3", "10", "2.5") + "</c:ser><c:axId val=\"1\"/><c:axId val=\"2\"/></c:barChart>"
+            + Cache("c:cat", "Sheet1!$A$2:$A$3", "North", "South") + Cache("c:val", "[0]!Sales", "10", "2.5") + "</c:ser><c:axId val=\"1\"/><c:axId val=\"2\"/></c:barChart>"
             + "</c:plotArea><c:legend><c:legendPos val=\"b\"/></c:legend></c:chart></c:chartSpace>";
         string drawing = "<xdr:wsDr xmlns:xdr=\"http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><xdr:twoCellAnchor>"
             + "<xdr:from><xdr:col>3</xdr:col><xdr:colOff>0</xdr:colOff><xdr:row>1</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:from><xdr:to><xdr:col>9</xdr:col><xdr:colOff>0</xdr:colOff><xdr:row>15</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:to>"
@@ -65,7 +66,8 @@ public class ChartXlsxTests
             Assert.Equal(TStackedMode.Stacked, bar.StackedMode);
             ChartSeries s = c.GetSeries(1);
             Assert.Equal("Sales", s.TitleValue);
-            Assert.Equal("=Sheet1!$B$2:$B$3", s.DataDefinition);
+            Assert.Equal("=[0]!Sales", s.DataDefinition); // a name of the workbook
+            Assert.Equal("=Sheet1!$A$2:$A$3", s.CategoriesDefinition);
             Assert.Equal(new object[] { 10.0, 2.5 }, s.DataValues);
             Assert.Equal(new object[] { "North", "South" }, s.CategoriesValues);
             Assert.Equal(TChartLegendPos.Bottom, c.GetChartLegend().Placement);
