@@ -8,8 +8,8 @@ using XlsRecords;
 namespace FlexCel.XlsAdapter
 {
 	/// <summary>
-	/// Reads the Workbook stream of an .xls file (BIFF8 in an OLE compound file, through CompoundFileStream): sheets, cell values
-	/// (formulas as their cached results), formats, fonts, merged cells, column widths and row heights.
+	/// Reads the Workbook stream of an .xls file (BIFF8 in an OLE compound file, through CompoundFileStream and BiffRecordReader; the globals
+	/// load in a WorkbookModel): sheets, cell values (formulas as their cached results), formats, fonts, merged cells, column widths and row heights.
 	/// </summary>
 	public partial class XlsFile
 	{
@@ -30,40 +30,23 @@ namespace FlexCel.XlsAdapter
 				}
 				if (!cfb.OpenStream("Workbook", true)) cfb.OpenStream("Book");
 
-				CellFormatList styleXfs = new CellFormatList(), cellXfs = new CellFormatList();
-				SharedStringTable2 xfMap = new SharedStringTable2(styleXfs, cellXfs);
-				BorderList borders = new BorderList();
-				FillPatternList patterns = new FillPatternList();
-				FontList fonts = new FontList();
-				FormatList numFmts = new FormatList();
-				List<SheetInfo> sheets = new List<SheetInfo>();
-				BiffRecordReader reader = new BiffRecordReader(cfb, xfMap, new SharedStringTable(), this, borders, patterns, new PasswordHolder(Protection),
-					TXlsBiffVersion.Excel2007, null, null, new Support.FormulaOptions());
+				WorkbookModel globals = new WorkbookModel(this);
+				globals.CreateCharts();
+				BiffRecordReader reader = new BiffRecordReader(cfb, globals.Charts(), globals.GetSharedStrings(), this, globals.get_Borders(), globals.FillPatterns(),
+					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), null, globals.mdh);
 				reader.FinishSheet();
-				int recordId;
-				do
-				{
-					recordId = reader.writeState.Id;
-					BiffRecord rec = reader.AddFormat(true);
-					if (rec is FontEntry) fonts.Add((FontEntry)rec);
-					else if (rec is FormatRecord) numFmts.Add((FormatRecord)rec);
-					else if (rec is XfRecord) xfMap.Add((XfRecord)rec);
-					else if (rec is SheetInfo) sheets.Add((SheetInfo)rec);
-					else if (rec is SstRecord) reader.config.Load((SstRecord)rec);
-					else if (rec is alk) FDates1904 = ((alk)rec).GetWord(0) == 1;
-				}
-				while (recordId != 0x0A);
+				globals.ReadRecords(reader, reader.AddFormat(true) as aez);
+				FDates1904 = globals.meo;
 
-				if (cellXfs.Count > 0)
+				CellFormatList cellXfs = globals.GetCellFormats();
+				FFormats = new List<TFlxFormat>();
+				FFonts.Clear();
+				for (int i = 0; i < cellXfs.Count; i++)
 				{
-					FFormats = new List<TFlxFormat>();
-					FFonts.Clear();
-					for (int i = 0; i < cellXfs.Count; i++)
-					{
-						FFormats.Add(cellXfs[i].ToFormat(new StyleNameList(), fonts, numFmts, borders, patterns));
-						AddFont(FFormats[i].Font);
-					}
+					FFormats.Add(cellXfs[i].ToFormat(globals.GetStyles(), globals.GetFonts(), globals.GetFormatTable(), globals.get_Borders(), globals.FillPatterns()));
+					AddFont(FFormats[i].Font);
 				}
+				SheetNameList sheets = globals.GetSheetStore().GetBoundSheets();
 				for (int i = 0; i < sheets.Count; i++)
 				{
 					TSheet sheet = NewSheet(i + 1);
@@ -72,7 +55,7 @@ namespace FlexCel.XlsAdapter
 				}
 				for (int i = 0; i < sheets.Count; i++)
 				{
-					cfb.Position = sheets[i].GetStreamPosition();
+					reader.SeekToSheetPart(i, globals);
 					reader.FinishSheet();
 					ReadXlsSheet(reader, i + 1);
 				}
@@ -91,13 +74,16 @@ namespace FlexCel.XlsAdapter
 			TSheet sheet = FSheets[sheetIndex - 1];
 			FormulaRecord formula = null;
 			if (reader.writeState.Id != 0x809) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
-			int recordId;
+			int depth = 0;
 			do
 			{
-				recordId = reader.writeState.Id;
+				int recordId = reader.writeState.Id;
 				int row;
 				BiffRecord rec = reader.AddFormat(out row, true);
 				row++;
+				if (recordId == 0x809) depth++; //a chart inside the sheet goes from its own BOF to its EOF.
+				else if (recordId == 0x0A) depth--;
+				if (depth != 1) continue;
 				CellBlockReader block = rec as CellBlockReader;
 				ColumnInfoRecord colInfo = rec as ColumnInfoRecord;
 				RowRecord rowRecord = rec as RowRecord;
@@ -130,7 +116,7 @@ namespace FlexCel.XlsAdapter
 						sheet.MergedCells.Add(new TXlsCellRange(merged.GetWord(2 + k * 8) + 1, merged.GetWord(6 + k * 8) + 1, merged.GetWord(4 + k * 8) + 1, merged.GetWord(8 + k * 8) + 1));
 				}
 			}
-			while (recordId != 0x0A);
+			while (depth > 0);
 		}
 
 		#region Write

@@ -99,7 +99,7 @@ namespace FlexCel.XlsAdapter
 					zw.CreatePart(part, MimeMain + "worksheet+xml");
 					WriteSheetXml(zw, FSheets[i], sheets[i]);
 					zw.ClosePart();
-					WriteDrawings(pw, part, FSheets[i], i + 1);
+					WriteDrawings(zw, part, FSheets[i], i + 1);
 				}
 				pw.AddRelationship("/xl/workbook.xml", "styles.xml", SheetVisibility.Internal, RelStyles, "rId" + Str(FSheets.Count + 1));
 				zw.CreatePart("/xl/styles.xml", MimeMain + "styles+xml");
@@ -440,7 +440,7 @@ namespace FlexCel.XlsAdapter
 				for (int i = 0; i < FSheets.Count; i++)
 				{
 					ReadSheetXml(rd, sheetParts[i], FSheets[i], sst);
-					ReadDrawings(pr, sheetParts[i], FSheets[i]);
+					ReadDrawings(pr, rd, sheetParts[i], FSheets[i]);
 				}
 				FProperties.Clear();
 				foreach (string relType in new string[] { RelCoreProperties, RelExtendedProperties })

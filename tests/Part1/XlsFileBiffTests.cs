@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Text;
 using FlexCel.Core;
@@ -86,10 +87,23 @@ public class XlsFileBiffTests
         for (int i = 0; i < 4; i++) Rec(w, 0x31, Font("Arial", 200, 400, 0));
         Rec(w, 0x31, Font("Verdana", 240, 700, 2));
         Rec(w, 0x41E, 164, Str("0.000;[Red]-0.000", false, true));
-        for (int i = 0; i < 15; i++) Rec(w, 0xE0, Xf(0, 0, 0xFFF5, 0x20));
-        Rec(w, 0xE0, Xf(0, 0, 1, 0x20));
-        Rec(w, 0xE0, Xf(5, 164, 1, 0x2A));
-        Rec(w, 0xE0, Xf(0, 14, 1, 0x20));
+        List<byte[]> xfs = new List<byte[]>();
+        for (int i = 0; i < 15; i++) xfs.Add(Xf(0, 0, 0xFFF5, 0x20));
+        xfs.Add(Xf(0, 0, 1, 0x20)); xfs.Add(Xf(5, 164, 1, 0x2A)); xfs.Add(Xf(0, 14, 1, 0x20));
+        uint crc = 0;
+        foreach (byte[] xf in xfs)
+        {
+            Rec(w, 0xE0, xf);
+            foreach (byte c in xf) //the CRC of MS-OSHARED 2.4.3.2, by which Excel tells its XFEXT records still fit the XF records.
+            {
+                uint v = ((crc >> 24) ^ c) << 24;
+                for (int j = 0; j < 8; j++) v = (v & 0x80000000) != 0 ? (v << 1) ^ 0xAF : v << 1;
+                crc = (crc << 8) ^ (v & 0xFFFF);
+            }
+        }
+        Rec(w, 0x87C, 0x87C, new byte[12], xfs.Count, crc);
+        //XFEXT of the second cell format: its font in RGB 0x336699.
+        Rec(w, 0x87D, 0x87D, new byte[12], 16, 0, 1, 0x0D, 20, 2, 0, new byte[] { 0x33, 0x66, 0x99, 0xFF }, new byte[8]);
         long[] sheetPos = new long[2];
         long[] boundSheet = new long[2];
         for (int i = 0; i < 2; i++)
@@ -119,7 +133,15 @@ public class XlsFileBiffTests
                 Rec(w, 0x06, 3, 2, 15, (byte)0, (byte)0, (byte)0, (byte)0, (byte)0, (byte)0, 0xFFFF, 0, 0u, 3, new byte[] { 0x17, 0, 0 });
                 Rec(w, 0x207, Str("from formula", false, true));
                 Rec(w, 0x06, 4, 0, 15, 42.0, 0, 0u, 3, new byte[] { 0x1E, 42, 0 });
+                Rec(w, 0x809, 0x600, 0x20, 0x1234, 1997, new byte[8]);
+                Rec(w, 0x203, 0, 0, 15, 99.0);
+                Rec(w, 0x0A);
                 Rec(w, 0xE5, 1, 0, 1, 0, 0);
+                Rec(w, 0x204, 5, 1, 16, Str("label", true, true));
+                Rec(w, 0x06, 6, 0, 15, 5.0, 8, 0u, 5, new byte[] { 0x01, 6, 0, 0, 0 });
+                Rec(w, 0x4BC, 6, 7, (byte)0, (byte)0, (byte)0, (byte)2, 3, new byte[] { 0x1E, 5, 0 });
+                Rec(w, 0x06, 7, 0, 15, 5.0, 8, 0u, 5, new byte[] { 0x01, 6, 0, 0, 0 });
+                Rec(w, 0xBE, 5, 2, 17, 16, 3);
             }
             Rec(w, 0x0A);
         }
@@ -140,6 +162,7 @@ public class XlsFileBiffTests
         TFlxFormat f = xls.GetFormat(xls.GetCellFormat(2, 1));
         Assert.Equal("0.000;[Red]-0.000", f.Format);
         Assert.Equal("Verdana", f.Font.Name);
+        Assert.Equal(Color.FromArgb(0x33, 0x66, 0x99), f.Font.Color.ToColor(xls));
         Assert.Equal(TFlxFontStyles.Bold | TFlxFontStyles.Italic, f.Font.Style);
         Assert.Equal(THFlxAlignment.center, f.HAlignment);
         Assert.True(f.WrapText);
@@ -151,6 +174,10 @@ public class XlsFileBiffTests
         Assert.Equal(TFlxFormulaErrorValue.ErrDiv0, xls.GetCellValue(4, 2));
         Assert.Equal("from formula", xls.GetCellValue(4, 3));
         Assert.Equal(42.0, xls.GetCellValue(5, 1));
+        Assert.Equal("label", xls.GetCellValue(6, 2));
+        Assert.Equal(5.0, xls.GetCellValue(8, 1));
+        Assert.Equal(2, xls.GetCellFormat(6, 3));
+        Assert.Equal(1, xls.GetCellFormat(6, 4));
         Assert.Equal(new TXlsCellRange(1, 1, 2, 1), xls.CellMergedBounds(2, 1));
         Assert.Equal(5000, xls.GetColWidth(3));
         Assert.Equal(600, xls.GetRowHeight(3));
