@@ -223,11 +223,11 @@ namespace FlexCel.XlsAdapter
 			b.Write(0xE11AB1A1E011CFD0UL); b.Write(new byte[16]); b.Write((ushort)0x3E); b.Write((ushort)3); b.Write((ushort)0xFFFE); b.Write((ushort)9); b.Write((ushort)6);
 			b.Write(new byte[10]); b.Write(1); b.Write(1); b.Write(0); b.Write(4096); b.Write(-2); b.Write(0); b.Write(-2); b.Write(0);
 			for (int i = 0; i < 128 + 109; i++) b.Write(i == 0 ? 0 : i == 109 ? -3 : i == 110 ? -2 : -1);
-			foreach (string name in new string[] { "Root Entry", streamName })
+			foreach (string name in new string[] { "Root Entry", streamName, string.Empty, string.Empty })
 			{
 				byte[] n = Encoding.Unicode.GetBytes(name);
-				b.Write(n); b.Write(new byte[64 - n.Length]); b.Write((ushort)(n.Length + 2)); b.Write((byte)(name == streamName ? 2 : 5)); b.Write((byte)1);
-				b.Write(-1); b.Write(-1); b.Write(name == streamName ? -1 : 1); b.Write(new byte[36]); b.Write(-2); b.Write(0); b.Write(0);
+				b.Write(n); b.Write(new byte[64 - n.Length]); b.Write((ushort)(n.Length == 0 ? 0 : n.Length + 2)); b.Write((byte)(n.Length == 0 ? 0 : name == streamName ? 2 : 5));
+				b.Write((byte)1); b.Write(-1); b.Write(-1); b.Write(name == "Root Entry" ? 1 : -1); b.Write(new byte[36]); b.Write(n.Length == 0 ? 0 : -2); b.Write(0); b.Write(0);
 			}
 			return Result;
 		}
