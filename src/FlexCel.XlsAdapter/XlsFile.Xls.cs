@@ -156,13 +156,7 @@ namespace FlexCel.XlsAdapter
 		/// <summary>The globals of the file: the cell formats with their fonts and number formats, the names and the sheets formulas point to, the sheets at their positions, the shared strings.</summary>
 		private WorkbookModel XlsGlobals(SharedStringTable sst, long[] sheetPos)
 		{
-			WorkbookModel Result = new WorkbookModel(this);
-			Result.EnsureDefaultSections();
-			for (int i = 0; i < FFormats.Count; i++)
-			{
-				XfRecord xf = new XfRecord(FFormats[i], false, Result, false);
-				if (i < Result.CellFormats().Count) Result.CellFormats()[i] = xf; else Result.CellFormats().Add(xf);
-			}
+			WorkbookModel Result = FormatsModel();
 			Support.IIndexedItems definedNames = GetNamedRangeList();
 			for (int i = 0; i < definedNames.GetCount(); i++)
 			{
