@@ -9,7 +9,7 @@ namespace FlexCel.XlsAdapter
 {
 	/// <summary>
 	/// Reads the Workbook stream of an .xls file (BIFF8 in an OLE compound file, through CompoundFileStream and BiffRecordReader; the globals
-	/// load in a WorkbookModel, each sheet's records in a ChartBuildContext): sheets, cell values (formulas as their cached results), formats, fonts, merged cells, column widths and row heights.
+	/// load in a WorkbookModel, each sheet's records in a ChartBuildContext): sheets, names, cell values and formulas, formats, fonts, merged cells, column widths and row heights.
 	/// </summary>
 	public partial class XlsFile
 	{
@@ -53,6 +53,7 @@ namespace FlexCel.XlsAdapter
 					sheet.Name = sheets[i].SheetName;
 					FSheets.Add(sheet);
 				}
+				ReadXlsNames(globals);
 				for (int i = 0; i < sheets.Count; i++)
 				{
 					reader.SeekToSheetPart(i, globals);
@@ -64,8 +65,29 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>
+		/// The sheet lists (EXTERNSHEET) and the names (NAME) of the file, in the order the formulas' tokens number them; the names' formulas as text.
+		/// </summary>
+		private void ReadXlsNames(WorkbookModel globals)
+		{
+			ExternSheetTable refs = globals.GetExternSheets();
+			for (int i = 0; i < refs.Count; i++)
+			{
+				string sheets = refs.GetSheetName(i, globals, false);
+				GetAndCreateLocalSheet(sheets.Substring(1, sheets.Length - 3).Replace("''", "'"), true);
+			}
+			NamedRangeList names = globals.GetNamedRanges();
+			int index;
+			for (int i = 0; i < names.Count; i++)
+				if (names[i].get_IsProcedure()) AddFunctionName(names[i].get_Name(), false, out index); else AddUnknownName(names[i].get_Name(), names[i].SheetIndex + 1);
+			ChartFormatting access = new ChartFormatting(this, new ChartBuildContext(globals, null, 0));
+			for (int i = 0; i < names.Count; i++)
+				if (names[i].get_HasFormula() && !names[i].get_IsProcedure())
+					SetNamedRange(new TXlsNamedRange(names[i].get_Name(), names[i].SheetIndex + 1, 0, "=" + FormulaConverter.ToFormulaString(names[i].Formula, 0, 0, access, globals, FlxConsts.Max_FormulaStringConstant, false)));
+		}
+
+		/// <summary>
 		/// Each record of the sheet's stream goes through its own Accept into the sheet's cells, rows, columns and merged cells;
-		/// the sheet takes its values (formulas as their last results), formats and sizes from there.
+		/// the sheet takes its values (formulas as text and last result), formats and sizes from there.
 		/// </summary>
 		private void ReadXlsSheet(BiffRecordReader reader, WorkbookModel globals, int sheetIndex)
 		{
@@ -109,6 +131,8 @@ namespace FlexCel.XlsAdapter
 				{
 					object value = rowCells[c].GetValue(access);
 					if (value is TRichString) value = value.ToString();
+					FormulaRecord f = rowCells[c] as FormulaRecord;
+					if (f != null) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, f.Column, access, globals, FlxConsts.Max_FormulaStringConstant, false), f.Value);
 					SetCellValue(sheetIndex, r + 1, rowCells[c].Column + 1, value, Math.Max(0, rowCells[c].XF));
 				}
 			}

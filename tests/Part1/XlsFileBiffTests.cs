@@ -175,10 +175,11 @@ public class XlsFileBiffTests
         Assert.Equal(123.45, xls.GetCellValue(3, 2));
         Assert.Equal(true, xls.GetCellValue(4, 1));
         Assert.Equal(TFlxFormulaErrorValue.ErrDiv0, xls.GetCellValue(4, 2));
-        Assert.Equal("from formula", xls.GetCellValue(4, 3));
-        Assert.Equal(42.0, xls.GetCellValue(5, 1));
+        Assert.Equal("from formula", ((TFormula)xls.GetCellValue(4, 3)).Result);
+        Assert.Equal("=42", ((TFormula)xls.GetCellValue(5, 1)).Text);
+        Assert.Equal(42.0, ((TFormula)xls.GetCellValue(5, 1)).Result);
         Assert.Equal("label", xls.GetCellValue(6, 2));
-        Assert.Equal(5.0, xls.GetCellValue(8, 1));
+        Assert.Equal(5.0, ((TFormula)xls.GetCellValue(8, 1)).Result);
         Assert.Equal(2, xls.GetCellFormat(6, 3));
         Assert.Equal(1, xls.GetCellFormat(6, 4));
         Assert.Equal(new TXlsCellRange(1, 1, 2, 1), xls.CellMergedBounds(2, 1));
@@ -231,7 +232,8 @@ public class XlsFileBiffTests
         Assert.Equal("Calibri", back.GetFormat(back.GetCellFormat(1, 1)).Font.Name);
         Assert.Equal(false, back.GetCellValue(2, 2));
         Assert.Equal(TFlxFormulaErrorValue.ErrNA, back.GetCellValue(3, 3));
-        Assert.Equal(2469.0, back.GetCellValue(4, 1));
+        Assert.Equal("=A2*2", ((TFormula)back.GetCellValue(4, 1)).Text);
+        Assert.Equal(2469.0, ((TFormula)back.GetCellValue(4, 1)).Result);
         Assert.Equal(new TXlsCellRange(1, 1, 1, 2), back.CellMergedBounds(1, 2));
         Assert.Equal(4000, back.GetColWidth(3));
         Assert.Equal(500, back.GetRowHeight(2));

@@ -54,7 +54,32 @@ public class XlsSaveTests
         Assert.Contains("\u0018\0\u001e\0", System.Text.Encoding.GetEncoding(28591).GetString(ms.ToArray())); //the NAME record of Data
         XlsFile back = new XlsFile();
         back.Open(new MemoryStream(ms.ToArray()));
-        object v = back.GetCellValue(1, 1);
-        Assert.Equal(17.0, v is TFormula ? ((TFormula)v).Result : v);
+        Assert.Equal("=SUM(Data)+Sheet2!A1", ((TFormula)back.GetCellValue(1, 1)).Text);
+        Assert.Equal(17.0, ((TFormula)back.GetCellValue(1, 1)).Result);
+    }
+
+    /// <summary>The names of an .xls (of a sheet, built-in, one using another) and its formulas read back as text, through the file's NAME and EXTERNSHEET lists.</summary>
+    [Fact]
+    public void NamesAndFormulasSurviveXlsSaveAndOpen()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(2);
+        xls.ActiveSheet = 2;
+        xls.SheetName = "My sheet";
+        xls.SetNamedRange(new TXlsNamedRange("Rate", 2, 0, "=Base*2"));
+        xls.SetNamedRange(new TXlsNamedRange("Base", 0, 0, "='My sheet'!$B$1"));
+        xls.SetNamedRange(new TXlsNamedRange(TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), 2, 2, 1, 1, 3, 2, 32));
+        xls.SetCellValue(1, 2, 4.0);
+        xls.SetCellValue(2, 1, new TFormula("=Rate+SUM(Sheet1!A1:B2)", 8.0));
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(ms.ToArray()));
+        back.ActiveSheet = 2;
+        Assert.Equal("=Rate+SUM(Sheet1!A1:B2)", ((TFormula)back.GetCellValue(2, 1)).Text);
+        Assert.Equal(8.0, back.RecalcCell(2, 2, 1, true));
+        TXlsNamedRange area = back.GetNamedRange(2);
+        Assert.Equal(new object[] { TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), 2, 2, 1, 3 }, new object[] { area.Name, area.NameSheetIndex, area.SheetIndex, area.Top, area.Bottom });
     }
 }

@@ -23,6 +23,11 @@ namespace XlsRecords
             return size;
         }
 
+        internal int Count
+        {
+            get { return sheetEntries.Count; }
+        }
+
         internal ExternalBookList SupBooks()
         {
             return externalBooks;
