@@ -132,7 +132,8 @@ namespace FlexCel.XlsAdapter
 					object value = rowCells[c].GetValue(access);
 					if (value is TRichString) value = value.ToString();
 					FormulaRecord f = rowCells[c] as FormulaRecord;
-					if (f != null) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, f.Column, access, globals, FlxConsts.Max_FormulaStringConstant, false), f.Value);
+					ulong arrayKey;
+					if (f != null && !f.jrm(out arrayKey)) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, f.Column, access, globals, FlxConsts.Max_FormulaStringConstant, false), f.Value);
 					SetCellValue(sheetIndex, r + 1, rowCells[c].Column + 1, value, Math.Max(0, rowCells[c].XF));
 				}
 			}

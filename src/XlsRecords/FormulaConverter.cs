@@ -62,7 +62,7 @@ namespace XlsRecords
 
 			switch (token.GetTokenType())
 			{
-				case FontIndex.Attr: return null;
+				case FontIndex.Attr: case FontIndex.MemArea: case FontIndex.MemErr: case FontIndex.MemNoMem: case FontIndex.MemFunc: case FontIndex.MemAreaN: case FontIndex.MemNoMemN: return null;
 				case FontIndex.UnaryPlus: return TFormulaMessages.TokenString(TFormulaToken.fmPlus) + stack.Pop();
 				case FontIndex.UnaryMinus: return TFormulaMessages.TokenString(TFormulaToken.fmMinus) + stack.Pop();
 				case FontIndex.UnaryPercent: return stack.Pop() + TFormulaMessages.TokenString(TFormulaToken.fmPercent);
