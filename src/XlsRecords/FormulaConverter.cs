@@ -60,7 +60,7 @@ namespace XlsRecords
 			if (token is NamedReferenceBase) return xls.GetNamedRangeList().GetNameAt(((NamedReferenceBase)token).NameIndex - 1);
 			if (token is DependentFunction) return FunctionText((DependentFunction)token, stack, writingXlsx);
 
-			switch (token.GetTokenType())
+			switch (token.GetTokenClass())
 			{
 				case FontIndex.Attr: case FontIndex.MemArea: case FontIndex.MemErr: case FontIndex.MemNoMem: case FontIndex.MemFunc: case FontIndex.MemAreaN: case FontIndex.MemNoMemN: return null;
 				case FontIndex.UnaryPlus: return TFormulaMessages.TokenString(TFormulaToken.fmPlus) + stack.Pop();

@@ -321,6 +321,10 @@ namespace XlsRecords
 						break;
 					}
 
+				case (FontIndex)0x18: //the label of a natural language formula (ptgElf*, 6 bytes): it adds no token.
+					pos += 5;
+					break;
+
 				case FontIndex.ptgSheet:
 					return false;
 				case FontIndex.ptgEndSheet:

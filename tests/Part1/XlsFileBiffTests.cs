@@ -146,6 +146,7 @@ public class XlsFileBiffTests
                 Rec(w, 0xD6, 8, 3, 15, Str("rich", false, true), 1, 1, 0);
                 Rec(w, 0x06, 10, 0, 15, 3.0, 0, 0u, 5, new byte[] { 0x01, 10, 0, 0, 0 }); //an array formula: its cell points at the ARRAY record.
                 Rec(w, 0x221, 10, 10, (byte)0, (byte)0, 0, 0u, 3, new byte[] { 0x1E, 3, 0 });
+                Rec(w, 0x06, 11, 0, 15, 7.0, 0, 0u, 18, new byte[] { 0x49, 15, 0, 0x18, 0x0A, 0, 0, 1, 0x80, 0x25, 1, 0, 2, 0, 1, 0, 1, 0 }); //ptgMemFuncV, a natural language label (ptgElf), B2:B3
             }
             if (i == 2) { Rec(w, 0x1002, new byte[16]); Rec(w, 0x1033); Rec(w, 0x1034); } //a chart sheet: its CHART record and what it holds.
             Rec(w, 0x0A);
@@ -188,6 +189,7 @@ public class XlsFileBiffTests
         Assert.Equal(new TXlsCellRange(9, 1, 10, 2), xls.CellMergedBounds(10, 2));
         Assert.Equal("rich", xls.GetCellValue(9, 4));
         Assert.Equal(3.0, xls.GetCellValue(11, 1));
+        Assert.Equal("=$B$2:$B$3", ((TFormula)xls.GetCellValue(12, 1)).Text);
         Assert.Equal(5000, xls.GetColWidth(3));
         Assert.Equal(600, xls.GetRowHeight(3));
         xls.ActiveSheet = 2;
