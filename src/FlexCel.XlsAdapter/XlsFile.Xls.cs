@@ -73,7 +73,12 @@ namespace FlexCel.XlsAdapter
 			for (int i = 0; i < refs.Count; i++)
 			{
 				string sheets = refs.GetSheetName(i, globals, false);
-				GetAndCreateLocalSheet(sheets.Substring(1, sheets.Length - 3).Replace("''", "'"), true);
+				int first, last;
+				bool external, self;
+				string file;
+				refs.GetXtiInfo(i, out first, out last, out external, out file);
+				if (!external && first == 0xFFFE) GetAndCreateLocalSheet(string.Empty, true, true, out self, out first); //the names of the workbook, not of a sheet
+				else GetAndCreateLocalSheet(sheets.Substring(1, sheets.Length - 3).Replace("''", "'"), true);
 			}
 			NamedRangeList names = globals.GetNamedRanges();
 			int index;

@@ -53,7 +53,9 @@ namespace XlsRecords
 				string fileName, externalName; int nameSheet; bool isFunction, isInvalid;
 				xls.GetNameTokens(n.SheetIndex, n.NameIndex, out fileName, out externalName, out nameSheet, out isFunction, out isInvalid);
 				if (externalName != null) return externalName;
+				int scope = xls.GetNamedRangeList().GetItemAt(n.NameIndex - 1);
 				string book = fileName == null ? SheetPrefix(n.SheetIndex, xls) // a name of a sheet, or of a workbook ("[0]!Name" in xlsx)
+					: fileName.Length == 0 ? (scope < 0 ? string.Empty : SheetPrefix(xls.AddSheet(scope + 1), xls)) // a name through the book's own list of names, with the sheet it belongs to
 					: TFormulaMessages.TokenString(TFormulaToken.fmWorkbookOpen) + fileName + TFormulaMessages.TokenString(TFormulaToken.fmWorkbookClose) + TFormulaMessages.TokenString(TFormulaToken.fmExternalRef);
 				return book + xls.GetNamedRangeList().GetNameAt(n.NameIndex - 1);
 			}
