@@ -115,11 +115,10 @@ namespace XlsRecords
 			return Result;
 		}
 
-		/// <summary>The copies of the workbook the records are copied from, made on the first copy.</summary>
+		/// <summary>The copies of the workbook the records are copied from.</summary>
 		internal static LinkedStorage GetStorage(ObjectLinkInfo links)
 		{
 			if (links == null || links.dfg == null) return null;
-			if (links.GetLinkedStorage() == null) links.SetLinkedStorage(new LinkedStorage());
 			return links.GetLinkedStorage();
 		}
 

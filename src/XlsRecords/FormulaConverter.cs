@@ -15,11 +15,12 @@ namespace XlsRecords
 		/// <summary>
 		/// row and col (0 based) are the cell of the formula, for its relative tokens. Strings longer than maxStringConstant
 		/// can't be in a formula. writingXlsx writes the functions newer than Excel 2007 with the "_xlfn." prefix xlsx needs.
+		/// Without a sheet, references are written without their sheet and names as #NAME?.
 		/// </summary>
 		internal static string ToFormulaString(ParsedTokens tokens, int row, int col, ISheetAccess sheet, WorkbookModel globals, int maxStringConstant, bool writingXlsx)
 		{
 			if (tokens == null || tokens.Count == 0) return null;
-			ExcelFile xls = sheet.Workbook;
+			ExcelFile xls = sheet == null ? null : sheet.Workbook;
 			Stack<string> stack = new Stack<string>();
 			for (int i = 0; i < tokens.Count; i++)
 			{
@@ -47,6 +48,7 @@ namespace XlsRecords
 			if (token is MissingArgumentToken) return TFormulaMessages.TokenString(TFormulaToken.fmOpenParen) + stack.Pop() + TFormulaMessages.TokenString(TFormulaToken.fmCloseParen);
 			if (token is Support.CellReference) return CellText((Support.CellReference)token, xls, row, col);
 			if (token is AreaReference) return AreaText((AreaReference)token, xls, row, col);
+			if (token is NamedReferenceBase && xls == null) return TFormulaMessages.ErrString(TFlxFormulaErrorValue.ErrName);
 			if (token is SheetNamedReference)
 			{
 				SheetNamedReference n = (SheetNamedReference)token;
@@ -165,6 +167,7 @@ namespace XlsRecords
 		/// <summary>"Sheet1!", "'My sheet'!", "Sheet1:Sheet3!" for the sheet list externSheet of the workbook.</summary>
 		private static string SheetPrefix(int externSheet, ExcelFile xls)
 		{
+			if (xls == null) return string.Empty;
 			int firstSheet, lastSheet; bool isExternal; string externalFile;
 			xls.GetXlsTokenReferenceParts(externSheet, out firstSheet, out lastSheet, out isExternal, out externalFile);
 			string name;

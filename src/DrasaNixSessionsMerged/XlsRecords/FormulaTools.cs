@@ -155,7 +155,7 @@ namespace XlsRecords
 
         internal static int GetFormulaSize(ParsedTokens e, ChartKind biffVersion)
         {
-            if (e.offset > FlxConsts.Max_FormulaLen97_2003) FlxMessages.ThrowException(FlxErr.ErrFormulaTooLong, new object[] { FormulaPrinter.ToText(e, 0, 0, null) });
+            if (e.offset > FlxConsts.Max_FormulaLen97_2003) FlxMessages.ThrowException(FlxErr.ErrFormulaTooLong, new object[] { "=" + FormulaConverter.ToFormulaString(e, 0, 0, null, null, FlxConsts.Max_FormulaStringConstant, false) });
 
             int unusedLength;
             byte[] fmla = FormulaSerializer.Serialize(null, e, biffVersion, out unusedLength);
@@ -166,7 +166,7 @@ namespace XlsRecords
 
         internal static void WriteFormula(NamedRangeList workbook, IBinaryWriter io, ChartKind biffVersion, ParsedTokens e, bool writeParsedExpressionLength)
         {
-            if (e.offset > FlxConsts.Max_FormulaLen97_2003) FlxMessages.ThrowException(FlxErr.ErrFormulaTooLong, new object[] { FormulaPrinter.ToText(e, 0, 0, null) });
+            if (e.offset > FlxConsts.Max_FormulaLen97_2003) FlxMessages.ThrowException(FlxErr.ErrFormulaTooLong, new object[] { "=" + FormulaConverter.ToFormulaString(e, 0, 0, null, null, FlxConsts.Max_FormulaStringConstant, false) });
 
             int length;
             byte[] fmla = FormulaSerializer.Serialize(workbook, e, biffVersion, out length);

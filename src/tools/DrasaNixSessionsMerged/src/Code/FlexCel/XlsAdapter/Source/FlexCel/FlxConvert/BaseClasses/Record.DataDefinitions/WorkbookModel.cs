@@ -51,6 +51,7 @@ internal partial class WorkbookModel : cm
         
         mfg = new NamedGroupCollection();
         mdh = new Support.FormulaOptions();
+        mfj = new LinkedStorage();
 
         #endregion 
     }
