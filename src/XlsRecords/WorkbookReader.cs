@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Xml;
 using FlexCel.Core;
 using FlexCel.XlsAdapter;
@@ -17,7 +16,6 @@ namespace XlsRecords
 	internal class WorkbookReader : IDisposable
 	{
 		private const string RelationshipsNamespace = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-		private const string PackageRelationshipsNamespace = "http://schemas.openxmlformats.org/package/2006/relationships";
 
 		private class OpenPart
 		{
@@ -29,8 +27,7 @@ namespace XlsRecords
 
 		private Stream stream;
 		private bool closeStream;
-		private ZipArchive package;
-		private string fileName;
+		private PackageReader package;
 		private bool missingPartsAreEmpty;
 		private Stack<OpenPart> parts = new Stack<OpenPart>();
 		private OpenPart part;
@@ -43,17 +40,9 @@ namespace XlsRecords
 			stream = aStream;
 			closeStream = aCloseStream;
 			Workbook = aWorkbook;
-			fileName = aFileName;
 			ErrorActions = aErrorActions;
 			missingPartsAreEmpty = aMissingPartsAreEmpty;
-			try
-			{
-				package = new ZipArchive(aStream, ZipArchiveMode.Read, true);
-			}
-			catch (InvalidDataException ex)
-			{
-				throw new FlexCelException(ErrorHandler.GetString(XlsErr.ErrFileIsNotSupported, fileName), ex);
-			}
+			package = new PackageReader(aStream);
 		}
 
 		#region Parts
@@ -61,19 +50,19 @@ namespace XlsRecords
 		internal void Open(string partName, string mainNamespace, bool optional)
 		{
 			string name = partName.TrimStart('/');
-			ZipArchiveEntry entry = package.GetEntry(name);
-			if (entry == null && !optional && !missingPartsAreEmpty) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
+			bool exists = package.PartExists(name);
+			if (!exists && !optional && !missingPartsAreEmpty) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
 
 			if (part != null) parts.Push(part);
 			part = new OpenPart();
 			part.Name = name;
 			part.MainNamespace = mainNamespace;
-			part.Data = entry == null ? new MemoryStream() : entry.Open();
+			part.Data = exists ? package.GetPart("/" + name).GetStream() : new MemoryStream();
 			XmlReaderSettings settings = new XmlReaderSettings();
 			settings.IgnoreComments = true;
 			settings.IgnoreProcessingInstructions = true;
 			settings.CloseInput = true;
-			part.Xml = entry == null ? null : XmlReader.Create(part.Data, settings);
+			part.Xml = exists ? XmlReader.Create(part.Data, settings) : null;
 		}
 
 		/// <summary>Opens the part that the relationship relationId of the current part points to.</summary>
@@ -98,19 +87,9 @@ namespace XlsRecords
 		/// <summary>Target part of a relationship with id relationId (or with type relationType when relationId is null) of sourcePart, "" for the package.</summary>
 		internal string GetRelationshipTarget(string sourcePart, string relationId, string relationType = null)
 		{
-			ZipArchiveEntry rels = package.GetEntry(PackageUris.GetZipPath(PackageUris.GetRoot("/" + sourcePart)));
-			if (rels != null)
-			{
-				using (Stream s = rels.Open())
-				using (XmlReader xml = XmlReader.Create(s))
-				{
-					while (xml.ReadToFollowing("Relationship", PackageRelationshipsNamespace))
-					{
-						if (relationId != null ? xml.GetAttribute("Id") != relationId : xml.GetAttribute("Type") != relationType) continue;
-						return PackageUris.GetZipPath(PackageUris.Combine("/" + sourcePart, xml.GetAttribute("Target")));
-					}
-				}
-			}
+			string source = "/" + sourcePart;
+			if (relationId != null) return PackageUris.GetZipPath(PackageUris.Combine(source, package.GetRelationship(source, relationId).FontName));
+			foreach (TextRun r in package.GetRelationshipsOfType(source, relationType)) return PackageUris.GetZipPath(PackageUris.Combine(source, r.FontName));
 
 			ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
 			return null;

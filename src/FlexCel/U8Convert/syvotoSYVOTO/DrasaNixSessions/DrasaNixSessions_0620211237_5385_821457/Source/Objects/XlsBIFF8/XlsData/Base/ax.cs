@@ -775,7 +775,6 @@ namespace XlsRecords
 			private int Id;
 			internal bool isIndexed;
 			internal int fontIndex;
-			internal bool IsDirty { get { return isIndexed; } set { isIndexed = value; } }
 
 			private readonly string FontName;
 			private readonly int Height; 
