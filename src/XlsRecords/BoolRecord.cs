@@ -3,7 +3,7 @@ namespace XlsRecords
 	/// <summary>
 	/// A record whose data is one boolean in a word (1 for true).
 	/// </summary>
-	internal class BoolRecord : BiffRecord2
+	internal class BoolRecord : akr
 	{
 		internal BoolRecord(int aId, byte[] aData) : base(aId, aData)
 		{
@@ -11,13 +11,12 @@ namespace XlsRecords
 
 		internal static void Write(IBinaryWriter writer, int recordId, bool value)
 		{
-			writer.WriteKeyedPair((ushort)recordId, 2);
-			writer.WriteUInt16((ushort)(value ? 1 : 0));
+			WriteValue(writer, recordId, value ? 1 : 0);
 		}
 
 		internal static int GetSize()
 		{
-			return 4 + 2;
+			return mqf();
 		}
 	}
 }

@@ -16,8 +16,7 @@ namespace XlsRecords
 
 		internal static void Write(IBinaryWriter writer, bool fitToPage)
 		{
-			writer.WriteKeyedPair(RecordId, 2);
-			writer.WriteUInt16((ushort)(fitToPage ? DefaultOptions | FitToPageOption : DefaultOptions));
+			WriteValue(writer, RecordId, fitToPage ? DefaultOptions | FitToPageOption : DefaultOptions);
 		}
 	}
 }

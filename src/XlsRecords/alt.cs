@@ -1,7 +1,7 @@
 namespace XlsRecords
 {
 	/// <summary>
-	/// Number of the first printed page.
+	/// MTRSETTINGS record (0x089A): the multithreaded recalculation settings.
 	/// </summary>
 	internal class alt : akr
 	{

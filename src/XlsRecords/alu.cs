@@ -1,7 +1,7 @@
 namespace XlsRecords
 {
 	/// <summary>
-	/// Print the gridlines.
+	/// FORCEFULLCALCULATION record (0x08A3): every formula is calculated on each recalculation.
 	/// </summary>
 	internal class alu : akr
 	{

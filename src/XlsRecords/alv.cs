@@ -1,7 +1,7 @@
 namespace XlsRecords
 {
 	/// <summary>
-	/// Print the row and column headings.
+	/// COMPRESSPICTURES record (0x089B): pictures are compressed when the file is saved.
 	/// </summary>
 	internal class alv : akr
 	{

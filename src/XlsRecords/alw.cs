@@ -1,7 +1,7 @@
 namespace XlsRecords
 {
 	/// <summary>
-	/// Fit the printout to pages (no automatic page breaks when off).
+	/// COMPAT12 record (0x088C): the compatibility checker runs when the file is saved as xls.
 	/// </summary>
 	internal class alw : akr
 	{
