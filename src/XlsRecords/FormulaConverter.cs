@@ -32,7 +32,7 @@ namespace XlsRecords
 			return stack.Pop();
 		}
 
-		/// <summary>The text of a token with the arguments it takes from the stack; null for a token that adds no text (spaces, jumps).</summary>
+		/// <summary>The text of a token with the arguments it takes from the stack; null for a token that adds no text (spaces, jumps, mem tokens).</summary>
 		private static string ConvertToken(FormulaNode token, Stack<string> stack, ExcelFile xls, int row, int col, int maxStringConstant, bool writingXlsx)
 		{
 			if (token is IntegerNode) return ((IntegerNode)token).GetData().ToString(CultureInfo.InvariantCulture);
@@ -65,6 +65,13 @@ namespace XlsRecords
 				case FontIndex.UnaryPlus: return TFormulaMessages.TokenString(TFormulaToken.fmPlus) + stack.Pop();
 				case FontIndex.UnaryMinus: return TFormulaMessages.TokenString(TFormulaToken.fmMinus) + stack.Pop();
 				case FontIndex.UnaryPercent: return stack.Pop() + TFormulaMessages.TokenString(TFormulaToken.fmPercent);
+			}
+
+			switch (token.GetTokenClass())
+			{
+				case FontIndex.MemArea: case FontIndex.MemErr: case FontIndex.MemNoMem:
+				case FontIndex.MemFunc: case FontIndex.MemAreaN: case FontIndex.MemNoMemN: return null; //the mem tokens before a reference write no text
+				case FontIndex.Exp: case FontIndex.Tbl: return string.Empty;
 			}
 
 			string op = BinaryOperator(token.GetTokenType());
