@@ -5,8 +5,5 @@ namespace XlsRecords
 	/// </summary>
 	internal interface IRowAccess
 	{
-		PageBreakBase GetBreak(int index);
-		int CountItems();
-		void AddBreak(int index, int minIndex, int maxIndex, bool isPlaceholder);
 	}
 }
