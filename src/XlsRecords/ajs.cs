@@ -1,15 +1,12 @@
 namespace XlsRecords
 {
 	/// <summary>
-	/// Reads records into a workbook.
+	/// What WorkbookModel.CreateRecordReader hands out. Nothing calls it, so it holds nothing.
 	/// </summary>
 	internal class ajs
 	{
-		private WorkbookModel workbook;
-
 		internal ajs(WorkbookModel aWorkbook)
 		{
-			workbook = aWorkbook;
 		}
 	}
 }
