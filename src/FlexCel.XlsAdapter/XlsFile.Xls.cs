@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using FlexCel.Core;
 using XlsRecords;
@@ -10,37 +9,10 @@ namespace FlexCel.XlsAdapter
 {
 	/// <summary>
 	/// Reads the Workbook stream of an .xls file (BIFF8 in an OLE compound file, through CompoundFileStream and BiffRecordReader; the globals
-	/// load in a WorkbookModel): sheets, cell values (formulas as their cached results), formats, fonts, merged cells, column widths and row heights.
+	/// load in a WorkbookModel, each sheet's records in a ChartBuildContext): sheets, cell values (formulas as their cached results), formats, fonts, merged cells, column widths and row heights.
 	/// </summary>
 	public partial class XlsFile
 	{
-		/// <summary>The records of a BIFF8 stream, one after the other.</summary>
-		private class TBiffStream
-		{
-			internal byte[] Data;
-			internal int Pos;
-			internal int Id;
-			internal int Start;
-			internal int Length;
-
-			internal bool Next()
-			{
-				if (Pos + 4 > Data.Length) return false;
-				Id = BitConverter.ToUInt16(Data, Pos);
-				Length = BitConverter.ToUInt16(Data, Pos + 2);
-				Start = Pos + 4;
-				Pos = Start + Length;
-				return Pos <= Data.Length;
-			}
-
-			internal byte[] Body()
-			{
-				byte[] Result = new byte[Length];
-				Array.Copy(Data, Start, Result, 0, Length);
-				return Result;
-			}
-		}
-
 		private void OpenXls(Stream aStream)
 		{
 			using (CompoundFileStream cfb = new CompoundFileStream(aStream))
@@ -85,22 +57,24 @@ namespace FlexCel.XlsAdapter
 				{
 					reader.SeekToSheetPart(i, globals);
 					reader.FinishSheet();
-					ReadXlsSheet(reader, i + 1);
+					ReadXlsSheet(reader, globals, i + 1);
 				}
 			}
 			FActiveSheet = FSheets.Count > 0 ? 1 : 0;
 		}
 
-		/// <summary>Sets the value of a cell record (as it comes alone or out of a MULRK/MULBLANK record) in the sheet.</summary>
-		private void SetXlsCell(int sheetIndex, int row, CellRecord cell)
-		{
-			SetCellValue(sheetIndex, row, cell.Col + 1, cell.GetValue(null), Math.Max(0, cell.XF));
-		}
-
-		private void ReadXlsSheet(BiffRecordReader reader, int sheetIndex)
+		/// <summary>
+		/// Each record of the sheet's stream goes through its own Accept into the sheet's cells, rows, columns and merged cells;
+		/// the sheet takes its values (formulas as their last results), formats and sizes from there.
+		/// </summary>
+		private void ReadXlsSheet(BiffRecordReader reader, WorkbookModel globals, int sheetIndex)
 		{
 			TSheet sheet = FSheets[sheetIndex - 1];
-			FormulaRecord formula = null;
+			bool chartSheet = globals.GetSheetStore().GetBoundSheets()[sheetIndex - 1].OptionFlags >> 8 == 2;
+			ChartBuildContext cells = chartSheet ? new ChartContextState(globals, null, sheetIndex) : new ChartBuildContext(globals, null, sheetIndex);
+			ChartFormatting access = new ChartFormatting(this, cells);
+			cells.Cells.Sheet = access;
+			SheetEntry entry = new SheetEntry();
 			if (reader.writeState.Id != 0x809) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
 			int depth = 0;
 			do
@@ -108,255 +82,143 @@ namespace FlexCel.XlsAdapter
 				int recordId = reader.writeState.Id;
 				int row;
 				BiffRecord rec = reader.AddFormat(out row, true);
-				row++;
 				if (recordId == 0x809) depth++; //a chart inside the sheet goes from its own BOF to its EOF.
 				else if (recordId == 0x0A) depth--;
-				if (depth != 1) continue;
-				CellBlockReader block = rec as CellBlockReader;
-				ColumnInfoRecord colInfo = rec as ColumnInfoRecord;
-				RowRecord rowRecord = rec as RowRecord;
-				if (block != null) while (!block.Eof()) SetXlsCell(sheetIndex, row, block.ReadNextRecord());
-				else if (rec is FormulaRecord)
-				{
-					formula = (FormulaRecord)rec;
-					SetXlsCell(sheetIndex, row, formula);
-				}
-				else if (rec is StringRecord && formula != null)
-				{
-					formula.SetStringValue((StringRecord)rec);
-					SetXlsCell(sheetIndex, formula.Row + 1, formula);
-				}
-				else if (rec is CellRecord) SetXlsCell(sheetIndex, row, (CellRecord)rec);
-				else if (colInfo != null)
-				{
-					for (int c = colInfo.get_FirstColumn() + 1; c <= Math.Min(colInfo.get_LastColumn() + 1, FlxConsts.Max_Columns + 1); c++)
-						sheet.ColWidths[c] = (colInfo.get_Options() & 1) != 0 ? 0 : colInfo.get_Width();
-				}
-				else if (rowRecord != null)
-				{
-					if ((rowRecord.GetOptionWord() & 0x20) != 0) sheet.RowHeights[row] = 0;
-					else if ((rowRecord.GetOptionWord() & 0x40) != 0) sheet.RowHeights[row] = rowRecord.get_Height();
-				}
-				else if (rec is agb)
-				{
-					agb merged = (agb)rec;
-					for (int k = 0; k < merged.GetWord(0); k++)
-						sheet.MergedCells.Add(new TXlsCellRange(merged.GetWord(2 + k * 8) + 1, merged.GetWord(6 + k * 8) + 1, merged.GetWord(4 + k * 8) + 1, merged.GetWord(8 + k * 8) + 1));
-				}
+				if (depth == 1 && rec != null) rec.Accept(cells, row, reader, ref entry);
 			}
 			while (depth > 0);
-		}
 
-		/// <summary>
-		/// Encrypts or decrypts (RC4 does both) the bodies of the records from start on, as Excel does: BOF, FILEPASS and INTERFACEHDR stay
-		/// as they are, and so do the sheet positions of BOUNDSHEET records.
-		/// </summary>
-		private static void Rc4Records(byte[] data, int start, EncryptionProvider rc4)
-		{
-			TBiffStream rd = new TBiffStream();
-			rd.Data = data;
-			rd.Pos = start;
-			while (rd.Next())
+			for (int c = 0; c <= FlxConsts.Max_Columns; c++)
+				if (cells.Columns[c] != null) sheet.ColWidths[c + 1] = cells.GetColWidth(c, true);
+			for (int i = 0; i < cells.MergedCells.GetMergeCount(); i++)
 			{
-				if (rd.Id == 0x809 || rd.Id == 0x2F || rd.Id == 0xE1 || rd.Length == 0) continue;
-				byte[] converted = rc4.Decrypt(rd.Body(), rd.Start, 0, rd.Length, 0);
-				int keep = rd.Id == 0x85 ? 4 : 0;
-				Array.Copy(converted, keep, data, rd.Start + keep, rd.Length - keep);
+				TXlsCellRange m = cells.MergedCells.GetMergedRange(i);
+				sheet.MergedCells.Add(new TXlsCellRange(m.Top + 1, m.Left + 1, m.Bottom + 1, m.Right + 1));
+			}
+			CellStore.RowList rows = cells.Cells.Rows();
+			for (int r = 0; r < rows.Count; r++)
+			{
+				if (!rows.HasRow(r)) continue;
+				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
+				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
+			}
+			for (int r = 0; r < cells.Cells.Count; r++)
+			{
+				CellRow<CellRecord> rowCells = cells.Cells[r];
+				for (int c = 0; c < rowCells.Count; c++)
+				{
+					object value = rowCells[c].GetValue(access);
+					if (value is TRichString) value = value.ToString();
+					SetCellValue(sheetIndex, r + 1, rowCells[c].Column + 1, value, Math.Max(0, rowCells[c].XF));
+				}
 			}
 		}
 
 		#region Write
-		private static void WriteRecord(IBinaryWriter w, int id, MemoryStream body)
-		{
-			w.WriteKeyedPair((ushort)id, (ushort)body.Length);
-			w.Write(body.ToArray(), (int)body.Length);
-		}
-
-		private static BinaryWriter Body(out MemoryStream body)
-		{
-			body = new MemoryStream();
-			return new BinaryWriter(body, Encoding.Unicode);
-		}
-
-		/// <summary>An XLUnicodeString (or ShortXLUnicodeString), always in UTF-16.</summary>
-		private static void WriteBiffString(BinaryWriter b, string s, bool longLength)
-		{
-			if (longLength) b.Write((ushort)s.Length); else b.Write((byte)s.Length);
-			b.Write((byte)1);
-			b.Write(Encoding.Unicode.GetBytes(s));
-		}
-
-		private const int StyleXFs = 15;
-
 		/// <summary>
-		/// Writes the workbook as BIFF8 records (through RecordWriter) in the Workbook stream of a new compound file.
-		/// The cells' formats go after the 15 style formats Excel expects; formulas are saved as their last results.
+		/// Writes the workbook as BIFF8: the globals through WorkbookModel, each sheet through its records, into the Workbook stream of a
+		/// compound file that CompoundFileStream writes (and encrypts). They go to a RecordWriter first, to number the shared strings and
+		/// the formats the sheets use and to know where the sheets start.
 		/// </summary>
 		private void SaveXls(Stream aStream)
 		{
-			RecordWriter w = new RecordWriter();
-			MemoryStream body;
-			BinaryWriter b = Body(out body);
-			b.Write((ushort)0x600); b.Write((ushort)5); b.Write((ushort)0x0DBB); b.Write((ushort)0x07CC); b.Write(0); b.Write(6);
-			WriteRecord(w, 0x809, body);
+			SharedStringTable sst = new SharedStringTable();
+			ChartBuildContext[] cells = new ChartBuildContext[FSheets.Count];
+			for (int i = 0; i < FSheets.Count; i++) cells[i] = CreateCells(i + 1, sst);
 			Rc4Encryption rc4 = string.IsNullOrEmpty(Protection.OpenPassword) ? null : new Rc4Encryption(Protection.OpenPassword, false);
-			if (rc4 != null) w.Write(rc4.BuildHeader(), rc4.GetHeaderSize());
-			b = Body(out body); b.Write((ushort)1200); WriteRecord(w, 0x42, body);
-			b = Body(out body); b.Write(new ushort[] { 0, 0, 0x3000, 0x2000, 0x38, 0, 0, 1, 0x258 }.SelectMany(BitConverter.GetBytes).ToArray()); WriteRecord(w, 0x3D, body);
-			b = Body(out body); b.Write((ushort)(FDates1904 ? 1 : 0)); WriteRecord(w, 0x22, body);
-
-			List<TFlxFont> fonts = new List<TFlxFont>();
-			List<string> customFormats = new List<string>();
-			foreach (TFlxFormat f in FFormats)
-			{
-				if (fonts.FindIndex(x => x.Equals(f.Font)) < 0) fonts.Add(f.Font);
-				string fmt = f.Format ?? string.Empty;
-				if (Array.IndexOf(BuiltInNumFmts, fmt) < 0 && !customFormats.Contains(fmt)) customFormats.Add(fmt);
-			}
-			for (int i = 0; i < fonts.Count + 3; i++)
-			{
-				TFlxFont f = fonts[Math.Max(0, i - 3)];
-				b = Body(out body);
-				b.Write((ushort)f.Size20);
-				b.Write((ushort)(((f.Style & TFlxFontStyles.Italic) != 0 ? 2 : 0) | ((f.Style & TFlxFontStyles.StrikeOut) != 0 ? 8 : 0)));
-				b.Write((ushort)0x7FFF);
-				b.Write((ushort)((f.Style & TFlxFontStyles.Bold) != 0 ? 700 : 400));
-				b.Write((ushort)0);
-				b.Write((byte)(f.Underline == TFlxUnderline.Double ? 2 : f.Underline == TFlxUnderline.None ? 0 : 1));
-				b.Write(new byte[3]);
-				WriteBiffString(b, f.Name, false);
-				WriteRecord(w, 0x31, body);
-			}
-			for (int i = 0; i < customFormats.Count; i++)
-			{
-				b = Body(out body); b.Write((ushort)(164 + i)); WriteBiffString(b, customFormats[i], true); WriteRecord(w, 0x41E, body);
-			}
-			for (int i = 0; i < StyleXFs + FFormats.Count; i++)
-			{
-				TFlxFormat f = i < StyleXFs ? FFormats[0] : FFormats[i - StyleXFs];
-				int font = fonts.FindIndex(x => x.Equals(f.Font));
-				int numFmt = Array.IndexOf(BuiltInNumFmts, f.Format ?? string.Empty);
-				b = Body(out body);
-				b.Write((ushort)(font == 0 ? 0 : font + 4));
-				b.Write((ushort)(i < StyleXFs ? 0 : numFmt >= 0 ? numFmt : 164 + customFormats.IndexOf(f.Format)));
-				b.Write((ushort)(i < StyleXFs ? 0xFFF5 : (f.Locked ? 1 : 0) | (f.Hidden ? 2 : 0)));
-				b.Write((byte)(((int)f.HAlignment & 7) | (f.WrapText ? 8 : 0) | (((int)f.VAlignment & 7) << 4)));
-				b.Write(f.Rotation);
-				b.Write((byte)(f.Indent & 15));
-				b.Write((byte)(i < StyleXFs ? 0 : 0xFC));
-				b.Write(0); b.Write(0); b.Write((ushort)0x20C0);
-				WriteRecord(w, 0xE0, body);
-			}
-			b = Body(out body); b.Write((ushort)0x8000); b.Write((byte)0); b.Write((byte)0xFF); WriteRecord(w, 0x293, body);
-			long[] boundSheets = new long[FSheets.Count];
-			for (int i = 0; i < FSheets.Count; i++)
-			{
-				boundSheets[i] = w.Position + 4;
-				b = Body(out body); b.Write(0); b.Write((ushort)0); WriteBiffString(b, FSheets[i].Name, false); WriteRecord(w, 0x85, body);
-			}
-			WriteRecord(w, 0x0A, new MemoryStream());
-
 			long[] sheetPos = new long[FSheets.Count];
+			WorkbookModel model = XlsGlobals(sst, sheetPos);
+			RecordWriteContext context = new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None);
+			RecordWriter w = new RecordWriter();
+			w.GetEncryption().passwordStore = rc4;
+			model.Write(w, context);
 			for (int i = 0; i < FSheets.Count; i++)
 			{
 				sheetPos[i] = w.Position;
-				WriteXlsSheet(w, FSheets[i]);
+				WriteXlsSheet(w, context, FSheets[i], cells[i]);
 			}
-			byte[] data = w.ToByteArray();
-			for (int i = 0; i < FSheets.Count; i++) BitConverter.GetBytes((uint)sheetPos[i]).CopyTo(data, boundSheets[i]);
-			if (rc4 != null) Rc4Records(data, 0, rc4);
-			if (data.Length < 4096) Array.Resize(ref data, 4096);
-			WriteCompoundFile(aStream, "Workbook", data);
+			model = XlsGlobals(sst, sheetPos);
+			context = new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None);
+			using (CompoundFileStream cfb = new CompoundFileStream(new MemoryStream(EmptyCompoundFile("Workbook"))))
+			{
+				cfb.RemoveStreams(aStream, "Workbook", new string[0]);
+				cfb.GetEncryption().passwordStore = rc4;
+				model.Write(cfb, context);
+				for (int i = 0; i < FSheets.Count; i++) WriteXlsSheet(cfb, context, FSheets[i], cells[i]);
+			}
 		}
 
-		private void WriteXlsSheet(RecordWriter w, TSheet sheet)
+		/// <summary>The globals of the file: the cell formats with their fonts and number formats, the names and the sheets formulas point to, the sheets at their positions, the shared strings.</summary>
+		private WorkbookModel XlsGlobals(SharedStringTable sst, long[] sheetPos)
 		{
-			MemoryStream body;
-			BinaryWriter b = Body(out body);
-			b.Write((ushort)0x600); b.Write((ushort)0x10); b.Write((ushort)0x0DBB); b.Write((ushort)0x07CC); b.Write(0); b.Write(6);
-			WriteRecord(w, 0x809, body);
-			int lastRow = 0, lastCol = 0;
-			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
-				foreach (int c in r.Value.Keys) { lastRow = Math.Max(lastRow, r.Key); lastCol = Math.Max(lastCol, c); }
-			b = Body(out body); b.Write(0); b.Write(lastRow); b.Write((ushort)0); b.Write((ushort)lastCol); b.Write((ushort)0); WriteRecord(w, 0x200, body);
-			foreach (int col in new SortedSet<int>(sheet.ColWidths.Keys))
+			WorkbookModel Result = FormatsModel();
+			Support.IIndexedItems definedNames = GetNamedRangeList();
+			for (int i = 0; i < definedNames.GetCount(); i++)
 			{
-				b = Body(out body);
-				b.Write((ushort)(col - 1)); b.Write((ushort)(col - 1)); b.Write((ushort)sheet.ColWidths[col]); b.Write((ushort)StyleXFs);
-				b.Write((ushort)(sheet.ColWidths[col] == 0 ? 1 : 0)); b.Write((ushort)0);
-				WriteRecord(w, 0x7D, body);
+				string function;
+				bool isFunction, isInvalid;
+				Support.ParsedTokens tokens = GetNameTokens(i + 1, out function, out isFunction, out isInvalid);
+				if (isFunction) Result.GetNamedRanges().Add(NameRecord.CreateNamedWithError(definedNames.GetNameAt(i), false));
+				else if (tokens == null) Result.GetNamedRanges().Add(NameRecord.CreateNamed(definedNames.GetNameAt(i), definedNames.GetItemAt(i)));
+				else Result.GetNamedRanges().Add(new NameRecord(0x18, tokens, 0, definedNames.GetNameAt(i), null, definedNames.GetItemAt(i), null, null, null, null, null));
 			}
-			foreach (KeyValuePair<int, int> h in sheet.RowHeights)
+			for (int i = 0; i < ExternSheetCount(); i++)
 			{
-				b = Body(out body);
-				b.Write((ushort)(h.Key - 1)); b.Write((ushort)0); b.Write((ushort)0); b.Write((ushort)h.Value); b.Write(0);
-				b.Write(0x100 | 0x40 | (h.Value == 0 ? 0x20 : 0) | (StyleXFs << 16));
-				WriteRecord(w, 0x208, body);
+				int first, last;
+				bool external;
+				string file;
+				GetXlsTokenReferenceParts(i, out first, out last, out external, out file);
+				string[] names = GetExternalSheetNames(i);
+				if (names != null) Result.GetExternSheets().GetOrAddExternalSheet(file, names[0], names[names.Length - 1]);
+				else Result.GetExternSheets().AddSheet(FSheets.Count, first, last);
 			}
-			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
-				foreach (KeyValuePair<int, TCell> c in r.Value)
-				{
-					object v = c.Value.Value;
-					TFormula fmla = v as TFormula;
-					if (fmla != null) v = TExcelTypes.ConvertToAllowedObject(fmla.Result, FDates1904);
-					if (v is TRichString) v = v.ToString();
-					b = Body(out body);
-					b.Write((ushort)(r.Key - 1)); b.Write((ushort)(c.Key - 1)); b.Write((ushort)(StyleXFs + c.Value.XF));
-					int id = 0x201;
-					if (v is double) { id = 0x203; b.Write((double)v); }
-					else if (v is string) { id = 0x204; WriteBiffString(b, (string)v, true); }
-					else if (v is bool) { id = 0x205; b.Write((byte)((bool)v ? 1 : 0)); b.Write((byte)0); }
-					else if (v is TFlxFormulaErrorValue) { id = 0x205; b.Write((byte)(TFlxFormulaErrorValue)v); b.Write((byte)1); }
-					WriteRecord(w, id, body);
-				}
-			b = Body(out body); b.Write((ushort)0x6B6); b.Write(0); b.Write(64); b.Write(0); b.Write(0); WriteRecord(w, 0x23E, body);
-			if (sheet.MergedCells.Count > 0)
-			{
-				b = Body(out body);
-				b.Write((ushort)sheet.MergedCells.Count);
-				foreach (TXlsCellRange m in sheet.MergedCells)
-				{
-					b.Write((ushort)(m.Top - 1)); b.Write((ushort)(m.Bottom - 1)); b.Write((ushort)(m.Left - 1)); b.Write((ushort)(m.Right - 1));
-				}
-				WriteRecord(w, 0xE5, body);
-			}
-			WriteRecord(w, 0x0A, new MemoryStream());
+			Result.meo = FDates1904;
+			for (int i = 0; i < FSheets.Count; i++) Result.AddSheetRecord(i + 1, new SheetInfo(sheetPos[i], 0, FSheets[i].Name));
+			Result.mdt = sst;
+			return Result;
 		}
 
-		/// <summary>
-		/// A compound file with one stream of 4096 bytes or more (so in normal sectors): the stream's sectors, the directory, then the FAT.
-		/// </summary>
-		private static void WriteCompoundFile(Stream aStream, string streamName, byte[] data)
+		private static void WriteXlsSheet(IBinaryWriter w, RecordWriteContext context, TSheet sheet, ChartBuildContext cells)
 		{
-			int dataSectors = (data.Length + 511) / 512;
-			int fatSectors = 1;
-			while ((dataSectors + 1 + fatSectors + 127) / 128 > fatSectors) fatSectors++;
-			if (fatSectors > 109) ErrorHandler.ThrowException(XlsErr.ErrFileIsNotSupported);
-			BinaryWriter b = new BinaryWriter(aStream, Encoding.Unicode);
+			aez.koa((int)TSheetType.Worksheet).WriteTo(w, context, 0);
+			ColumnFormatCollection columns = new ColumnFormatCollection(context.Workbook, false);
+			foreach (KeyValuePair<int, int> c in sheet.ColWidths) columns[c.Key - 1] = new ColumnFormat(c.Value, 0, c.Value == 0 ? 1 : 0, true);
+			columns.WriteColumnsInRange(w, context, null);
+			byte[] dimensions = new byte[14];
+			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
+				foreach (int c in r.Value.Keys)
+				{
+					ByteBufferHelper.WriteUInt32(dimensions, 4, Math.Max(r.Key, ByteBufferHelper.ReadUInt32(dimensions, 4)));
+					ByteBufferHelper.WriteUInt16(dimensions, 10, Math.Max(c, ByteBufferHelper.ReadUInt16(dimensions, 10)));
+				}
+			new DimensionsRecord(0x200, dimensions).WriteTo(w, context, 0);
+			for (int row = 0; row < cells.Cells.Rows().Count; row++)
+				if (cells.Cells.Rows().HasRow(row)) cells.Cells.Rows()[row].WriteTo(w, context, row);
+			cells.Cells.WriteRange(w, context, null);
+			SheetBlock window = new SheetBlock();
+			window.EnsureSheetOptions(TSheetType.Worksheet);
+			window.WriteSheet(w, context, false);
+			MergeCellsRecord merged = new MergeCellsRecord();
+			foreach (TXlsCellRange m in sheet.MergedCells) merged.MergeCells(m.Top - 1, m.Left - 1, m.Bottom - 1, m.Right - 1);
+			merged.WriteRecords(w, context);
+			new afa().WriteTo(w, context, 0);
+		}
+
+		/// <summary>A compound file with one empty stream, for CompoundFileStream to write the stream into: header, FAT in sector 0, directory in sector 1.</summary>
+		private static byte[] EmptyCompoundFile(string streamName)
+		{
+			byte[] Result = new byte[512 * 3];
+			BinaryWriter b = new BinaryWriter(new MemoryStream(Result), Encoding.Unicode);
 			b.Write(0xE11AB1A1E011CFD0UL); b.Write(new byte[16]); b.Write((ushort)0x3E); b.Write((ushort)3); b.Write((ushort)0xFFFE); b.Write((ushort)9); b.Write((ushort)6);
-			b.Write(new byte[6]); b.Write(0); b.Write(fatSectors); b.Write(dataSectors); b.Write(0); b.Write(4096); b.Write(-2); b.Write(0); b.Write(-2); b.Write(0);
-			for (int i = 0; i < 109; i++) b.Write(i < fatSectors ? dataSectors + 1 + i : -1);
-			b.Write(data);
-			b.Write(new byte[dataSectors * 512 - data.Length]);
-			WriteDirectoryEntry(b, "Root Entry", 5, 1, -2, 0);
-			WriteDirectoryEntry(b, streamName, 2, -1, 0, data.Length);
-			WriteDirectoryEntry(b, string.Empty, 0, -1, 0, 0);
-			WriteDirectoryEntry(b, string.Empty, 0, -1, 0, 0);
-			for (int i = 0; i < fatSectors * 128; i++)
+			b.Write(new byte[10]); b.Write(1); b.Write(1); b.Write(0); b.Write(4096); b.Write(-2); b.Write(0); b.Write(-2); b.Write(0);
+			for (int i = 0; i < 128 + 109; i++) b.Write(i == 0 ? 0 : i == 109 ? -3 : i == 110 ? -2 : -1);
+			foreach (string name in new string[] { "Root Entry", streamName, string.Empty, string.Empty })
 			{
-				if (i < dataSectors) b.Write(i == dataSectors - 1 ? -2 : i + 1);
-				else if (i == dataSectors) b.Write(-2);
-				else if (i <= dataSectors + fatSectors) b.Write(-3);
-				else b.Write(-1);
+				byte[] n = Encoding.Unicode.GetBytes(name);
+				b.Write(n); b.Write(new byte[64 - n.Length]); b.Write((ushort)(n.Length == 0 ? 0 : n.Length + 2)); b.Write((byte)(n.Length == 0 ? 0 : name == streamName ? 2 : 5));
+				b.Write((byte)1); b.Write(-1); b.Write(-1); b.Write(name == "Root Entry" ? 1 : -1); b.Write(new byte[36]); b.Write(n.Length == 0 ? 0 : -2); b.Write(0); b.Write(0);
 			}
-			b.Flush();
-		}
-
-		private static void WriteDirectoryEntry(BinaryWriter b, string name, byte type, int child, int start, int size)
-		{
-			byte[] n = Encoding.Unicode.GetBytes(name);
-			b.Write(n); b.Write(new byte[64 - n.Length]); b.Write((ushort)(name.Length == 0 ? 0 : n.Length + 2)); b.Write(type); b.Write((byte)1);
-			b.Write(-1); b.Write(-1); b.Write(child); b.Write(new byte[36]); b.Write(start); b.Write(size); b.Write(0);
+			return Result;
 		}
 		#endregion
 	}

@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using FlexCel.Core;
+using FlexCel.XlsAdapter;
+using Xunit;
+
+namespace Program.Tests.Part1;
+
+/// <summary>Saving .xls through the workbook globals and the cell records.</summary>
+public class XlsSaveTests
+{
+    [Fact]
+    public void SharedStringsGoOnInContinueRecords()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        string longText = new string('€', 5000) + "end";
+        xls.SetCellValue(1, 1, longText);
+        for (int r = 2; r <= 1500; r++) xls.SetCellValue(r, 1 + r % 3, (r % 2 == 0 ? "ünï " : "plain ") + r);
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(ms.ToArray()));
+        Assert.Equal(longText, back.GetCellValue(1, 1));
+        for (int r = 2; r <= 1500; r++) Assert.Equal((r % 2 == 0 ? "ünï " : "plain ") + r, back.GetCellValue(r, 1 + r % 3));
+    }
+
+    [Fact]
+    public void WorkbookStreamHasAsManySectorsAsItsSize()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        for (int r = 1; r <= 2000; r++) xls.SetCellValue(r, 1, r * 1.5);
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+        byte[] f = ms.ToArray();
+        int fat = 512 + 512 * BitConverter.ToInt32(f, 76), entry = 512 + 512 * BitConverter.ToInt32(f, 48) + 128;
+        int sid = BitConverter.ToInt32(f, entry + 116), sectors = 1;
+        while ((sid = BitConverter.ToInt32(f, fat + 4 * sid)) >= 0) sectors++;
+        Assert.Equal((BitConverter.ToInt32(f, entry + 120) + 511) / 512, sectors);
+    }
+
+    [Fact]
+    public void FormulasWithNamesAndOtherSheetsSave()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(2);
+        xls.SetNamedRange(new TXlsNamedRange("Data", 0, 0, "=Sheet2!$A$1:$A$2"));
+        xls.SetCellValue(1, 1, new TFormula("=SUM(Data)+Sheet2!A1", 17.0));
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+
+        Assert.Contains("\u0018\0\u001e\0", System.Text.Encoding.GetEncoding(28591).GetString(ms.ToArray())); //the NAME record of Data
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(ms.ToArray()));
+        object v = back.GetCellValue(1, 1);
+        Assert.Equal(17.0, v is TFormula ? ((TFormula)v).Result : v);
+    }
+}
