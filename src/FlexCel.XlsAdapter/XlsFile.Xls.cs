@@ -33,7 +33,7 @@ namespace FlexCel.XlsAdapter
 				WorkbookModel globals = new WorkbookModel(this);
 				globals.CreateCharts();
 				BiffRecordReader reader = new BiffRecordReader(cfb, globals.Charts(), globals.GetSharedStrings(), this, globals.get_Borders(), globals.FillPatterns(),
-					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), null, globals.mdh);
+					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), VirtualMode ? new VirtualCellReader(this, new SheetHost(globals)) : null, globals.mdh);
 				reader.FinishSheet();
 				globals.ReadRecords(reader, reader.AddFormat(true) as aez);
 				FDates1904 = globals.meo;
@@ -54,11 +54,14 @@ namespace FlexCel.XlsAdapter
 					FSheets.Add(sheet);
 				}
 				ReadXlsNames(globals);
+				if (reader.virtualReader != null) reader.virtualReader.StartReading();
 				for (int i = 0; i < sheets.Count; i++)
 				{
+					if (SkipVirtualSheet(reader.virtualReader, i + 1)) continue;
 					reader.SeekToSheetPart(i, globals);
 					reader.FinishSheet();
 					ReadXlsSheet(reader, globals, i + 1);
+					EndVirtualSheet(reader.virtualReader, i + 1);
 				}
 			}
 			FActiveSheet = FSheets.Count > 0 ? 1 : 0;
@@ -113,7 +116,7 @@ namespace FlexCel.XlsAdapter
 				else if (recordId == 0x0A) depth--;
 				if (depth == 1 && rec != null) rec.Accept(cells, row, reader, ref entry);
 			}
-			while (depth > 0);
+			while (depth > 0 && (reader.virtualReader == null || !reader.virtualReader.get_ShouldSkipSheet()));
 
 			for (int c = 0; c <= FlxConsts.Max_Columns; c++)
 				if (cells.Columns[c] != null) sheet.ColWidths[c + 1] = cells.GetColWidth(c, true);

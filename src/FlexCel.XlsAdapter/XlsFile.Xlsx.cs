@@ -437,9 +437,13 @@ namespace FlexCel.XlsAdapter
 					bool builtIn;
 					SetNamedRange(new TXlsNamedRange(TXlsNamedRange.ConvertBuiltInName(n[0], out builtIn), n[1] == null ? 0 : Convert.ToInt32(n[1], CultureInfo.InvariantCulture) + 1, 0, "=" + n[2]));
 				}
+				VirtualCellReader virtualReader = VirtualMode ? new VirtualCellReader(this, new SheetHost(InternalWorkbook())) : null;
+				if (virtualReader != null) virtualReader.StartReading();
 				for (int i = 0; i < FSheets.Count; i++)
 				{
-					ReadSheetXml(rd, sheetParts[i], FSheets[i], sst);
+					if (SkipVirtualSheet(virtualReader, i + 1)) continue;
+					ReadSheetXml(rd, sheetParts[i], FSheets[i], sst, virtualReader);
+					EndVirtualSheet(virtualReader, i + 1);
 					ReadDrawings(pr, rd, sheetParts[i], FSheets[i]);
 				}
 				FProperties.Clear();
@@ -582,7 +586,7 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>The rows and cells of the sheet part go through RowReader into the cell records of a sheet, then into the sheet.</summary>
-		private void ReadSheetXml(WorkbookReader rd, string part, TSheet sheet, SharedStringTable sst)
+		private void ReadSheetXml(WorkbookReader rd, string part, TSheet sheet, SharedStringTable sst, VirtualCellReader virtualReader)
 		{
 			int sheetIndex = FSheets.IndexOf(sheet) + 1;
 			ChartBuildContext cells = new ChartBuildContext(InternalWorkbook(), null, sheetIndex);
@@ -591,12 +595,12 @@ namespace FlexCel.XlsAdapter
 			bool anyNonContiguousCell = false;
 			rd.Open(part, MainNs, false);
 			rd.NextTag();
-			while (rd.GetLocalName() != null)
+			while (rd.GetLocalName() != null && (virtualReader == null || !virtualReader.get_ShouldSkipSheet()))
 			{
 				switch (rd.GetLocalName())
 				{
 					case "row":
-						RowReader.ReadRow(this, sst, null, rd, cells, sheetIndex, ref row, sharedFormulas, ref anyNonContiguousCell, FDates1904);
+						RowReader.ReadRow(this, sst, virtualReader, rd, cells, sheetIndex, ref row, sharedFormulas, ref anyNonContiguousCell, FDates1904);
 						continue;
 					case "col":
 						double width = rd.GetAttributeAsDouble("width", -1);

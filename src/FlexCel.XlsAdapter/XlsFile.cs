@@ -43,6 +43,20 @@ namespace FlexCel.XlsAdapter
 
 		private WorkbookModel FWorkbookModel;
 
+		/// <summary>In virtual mode a sheet (1 based) is read only when the VirtualCellRead handlers name it next and have not asked to stop.</summary>
+		private bool SkipVirtualSheet(VirtualCellReader virtualReader, int sheet)
+		{
+			if (virtualReader == null) return false;
+			virtualReader.SheetChanged = false;
+			return virtualReader.StopRequested || virtualReader.NextSheet != FSheets[sheet - 1].Name;
+		}
+
+		/// <summary>Hands the last cell of a sheet read to the end to VirtualCellRead, with the sheet after it as the next one.</summary>
+		private static void EndVirtualSheet(VirtualCellReader virtualReader, int sheet)
+		{
+			if (virtualReader != null && !virtualReader.get_ShouldSkipSheet()) virtualReader.ReadSheet(sheet);
+		}
+
 		/// <summary>The BIFF8 globals of the file (fonts, formats, styles, names), made with their defaults when first asked for.</summary>
 		internal WorkbookModel InternalWorkbook()
 		{
