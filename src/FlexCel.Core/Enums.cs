@@ -234,8 +234,8 @@ namespace FlexCel.Core
 	public enum TFlxAnchorType
 	{
 		MoveAndResize = 0,
-		MoveAndDontResize = 1,
-		DontMoveAndDontResize = 2
+		MoveAndDontResize = 2,
+		DontMoveAndDontResize = 3
 	}
 }
 

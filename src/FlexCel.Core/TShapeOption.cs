@@ -6,6 +6,7 @@ namespace FlexCel.Core
 	public enum TShapeOption
 	{
 		Rotation = 0x0004,
+		pib = 0x0104,
 		dxTextLeft = 0x0081,
 		dyTextTop = 0x0082,
 		dxTextRight = 0x0083,

@@ -37,6 +37,10 @@ namespace FlexCel.XlsAdapter
 				reader.FinishSheet();
 				globals.ReadRecords(reader, reader.AddFormat(true) as aez);
 				FDates1904 = globals.meo;
+				DrawingParts drawings = new DrawingParts();
+				List<BiffRecord> drawingGroup = new List<BiffRecord>();
+				for (int i = 0; i < globals.GetRecordBlock11().Count; i++) if (globals.GetRecordBlock11()[i] is acc) drawingGroup.Add(globals.GetRecordBlock11()[i]);
+				ReadEscher(drawings, new WorksheetParts(), drawingGroup);
 
 				CellFormatList cellXfs = globals.GetCellFormats();
 				FFormats = new List<TFlxFormat>();
@@ -57,7 +61,7 @@ namespace FlexCel.XlsAdapter
 				{
 					reader.SeekToSheetPart(i, globals);
 					reader.FinishSheet();
-					ReadXlsSheet(reader, globals, i + 1);
+					ReadXlsSheet(reader, globals, i + 1, drawings);
 				}
 			}
 			FActiveSheet = FSheets.Count > 0 ? 1 : 0;
@@ -67,8 +71,9 @@ namespace FlexCel.XlsAdapter
 		/// Each record of the sheet's stream goes through its own Accept into the sheet's cells, rows, columns and merged cells;
 		/// the sheet takes its values (formulas as their last results), formats and sizes from there.
 		/// </summary>
-		private void ReadXlsSheet(BiffRecordReader reader, WorkbookModel globals, int sheetIndex)
+		private void ReadXlsSheet(BiffRecordReader reader, WorkbookModel globals, int sheetIndex, DrawingParts drawings)
 		{
+			List<BiffRecord> drawing = new List<BiffRecord>();
 			TSheet sheet = FSheets[sheetIndex - 1];
 			bool chartSheet = globals.GetSheetStore().GetBoundSheets()[sheetIndex - 1].OptionFlags >> 8 == 2;
 			ChartBuildContext cells = chartSheet ? new ChartContextState(globals, null, sheetIndex) : new ChartBuildContext(globals, null, sheetIndex);
@@ -85,6 +90,7 @@ namespace FlexCel.XlsAdapter
 				if (recordId == 0x809) depth++; //a chart inside the sheet goes from its own BOF to its EOF.
 				else if (recordId == 0x0A) depth--;
 				if (depth == 1 && rec != null) rec.Accept(cells, row, reader, ref entry);
+				if (depth == 1 && rec is ace) drawing.Add(rec);
 			}
 			while (depth > 0);
 
@@ -102,6 +108,7 @@ namespace FlexCel.XlsAdapter
 				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
 				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
 			}
+			ReadPictures(sheet, drawings, drawing);
 			for (int r = 0; r < cells.Cells.Count; r++)
 			{
 				CellRow<CellRecord> rowCells = cells.Cells[r];
@@ -111,6 +118,57 @@ namespace FlexCel.XlsAdapter
 					if (value is TRichString) value = value.ToString();
 					SetCellValue(sheetIndex, r + 1, rowCells[c].Column + 1, value, Math.Max(0, rowCells[c].XF));
 				}
+			}
+		}
+
+		/// <summary>
+		/// Reads the Escher records of the drawing group (MSODRAWINGGROUP) or of a sheet (MSODRAWING) into their containers; each record goes on
+		/// where the one before it left off. Returns the outermost container, or null when there are no records.
+		/// </summary>
+		private static ShapeContainer ReadEscher(DrawingParts drawings, WorksheetParts sheetParts, List<BiffRecord> records)
+		{
+			ShapeContainer Result = null;
+			foreach (BiffRecord r in records)
+			{
+				BiffRecord2 data = (BiffRecord2)r;
+				int pos = 0;
+				if (Result == null)
+				{
+					RecordHeader2 header = new RecordHeader2();
+					ByteBufferHelper.CopyRecordChain(ref data, ref pos, header.get_Data());
+					Result = new ShapeContainer(header, drawings, sheetParts, null);
+				}
+				Result.ReadRecord(ref data, ref pos, false, false);
+			}
+			return Result;
+		}
+
+		/// <summary>The pictures of a sheet's drawing: each shape that points (pib) at a picture of the BLIP store, at its client anchor.</summary>
+		private void ReadPictures(TSheet sheet, DrawingParts drawings, List<BiffRecord> records)
+		{
+			WorksheetParts sheetParts = new WorksheetParts(FSheets.IndexOf(sheet), null, null, null, new AnchoredObjectList(), new ShapeList(), new ControlList(), new TitleObjectList(), new RadioGroupManager(), new ShapeIndex());
+			if (ReadEscher(drawings, sheetParts, records) == null || sheetParts.formatInfo == null || drawings.chartDrawing == null) return;
+			ObjectList2 shapes = sheetParts.formatInfo.GetChildren();
+			for (int i = 0; i < shapes.Count; i++)
+			{
+				ShapeContainer shape = shapes[i] as ShapeContainer;
+				EscherReader options = shape == null ? null : shape.GetChild<EscherReader>();
+				ClientAnchorRecord2 anchor = shape == null ? null : shape.GetChild<ClientAnchorRecord2>();
+				if (options == null || anchor == null) continue;
+				long blip = options.ShapeOptions.AsLong(TShapeOption.pib, 0);
+				if (blip < 1 || blip > drawings.chartDrawing.get_Count()) continue;
+				TShapeProperties p = new TShapeProperties();
+				p.ShapeOptions = options.ShapeOptions;
+				p.ShapeName = options.ShapeName;
+				p.ObjectType = TObjectType.Picture;
+				p.ShapeType = TShapeType.PictureFrame;
+				TClientAnchor a = anchor.ToClientAnchor();
+				p.Anchor = new TClientAnchor(a.AnchorType, a.Row1 + 1, a.Dy1, a.Col1 + 1, a.Dx1, a.Row2 + 1, a.Dy2, a.Col2 + 1, a.Dx2);
+				MemoryStream image = new MemoryStream();
+				TXlsImgType imageType = TXlsImgType.Unknown;
+				((BlipRecord)drawings.chartDrawing.GetChildren()[(int)blip - 1]).WriteImage(image, ref imageType);
+				FImages[p] = new object[] { image.ToArray(), imageType == TXlsImgType.Jpeg ? ".jpg" : "." + imageType.ToString().ToLowerInvariant() };
+				sheet.Objects.Add(p);
 			}
 		}
 

@@ -259,4 +259,65 @@ public class XlsFileBiffTests
         wrong.Protection.OpenPassword = "secret";
         Assert.Equal("Invalid password", Assert.Throws<FlexCelException>(() => wrong.Open(new MemoryStream(ms.ToArray()))).Message);
     }
+
+    /// <summary>An Escher record: version and instance, type, size, then its data (or its children).</summary>
+    private static byte[] Esc(int verInst, int type, params byte[][] body)
+    {
+        MemoryStream m = new MemoryStream();
+        foreach (byte[] b in body) m.Write(b, 0, b.Length);
+        byte[] r = new byte[8 + m.Length];
+        BitConverter.GetBytes((ushort)verInst).CopyTo(r, 0); BitConverter.GetBytes((ushort)type).CopyTo(r, 2); BitConverter.GetBytes((uint)m.Length).CopyTo(r, 4);
+        m.ToArray().CopyTo(r, 8);
+        return r;
+    }
+
+    private static byte[] Words(params int[] words)
+    {
+        byte[] r = new byte[words.Length * 2];
+        for (int i = 0; i < words.Length; i++) BitConverter.GetBytes((ushort)words[i]).CopyTo(r, i * 2);
+        return r;
+    }
+
+    [Fact]
+    public void OpenXlsReadsThePicturesOfTheBlipStoreAtTheirAnchors()
+    {
+        byte[] png = { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
+        byte[] blip = Esc(0x6E0, 0xF01E, new byte[16], new byte[] { 0xFF }, png);
+        byte[] bse = Esc(0x62, 0xF007, new byte[] { 6, 6 }, new byte[16], Words(0xFF), BitConverter.GetBytes(blip.Length), BitConverter.GetBytes(1), new byte[8], blip);
+        byte[] group = Esc(0xF, 0xF000, Esc(0x1F, 0xF001, bse));
+        byte[] name = Encoding.Unicode.GetBytes("Logo\0");
+        byte[] picture = Esc(0xF, 0xF004, Esc(0x4B2, 0xF00A, BitConverter.GetBytes(1025), BitConverter.GetBytes(0xA00)),
+            Esc(0x23, 0xF00B, Words(0x4104), BitConverter.GetBytes(1), Words(0x8380), BitConverter.GetBytes(name.Length), name),
+            Esc(0, 0xF010, Words(2, 1, 512, 2, 0, 3, 0, 6, 0)), Esc(0, 0xF011));
+        byte[] patriarch = Esc(0xF, 0xF004, Esc(1, 0xF009, new byte[16]), Esc(2, 0xF00A, BitConverter.GetBytes(1024), BitConverter.GetBytes(5)));
+        byte[] drawing = Esc(0xF, 0xF002, Esc(0x10, 0xF008, BitConverter.GetBytes(2), BitConverter.GetBytes(1025)), Esc(0xF, 0xF003, patriarch, picture));
+
+        MemoryStream ms = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(ms);
+        Rec(w, 0x809, 0x600, 5, 0x1234, 1997, new byte[8]);
+        Rec(w, 0x85, 0u, (byte)0, (byte)0, Str("Pictures", false, false));
+        Rec(w, 0xEB, group);
+        Rec(w, 0x0A);
+        byte[] stream;
+        long sheetPos = ms.Position;
+        Rec(w, 0x809, 0x600, 0x10, 0x1234, 1997, new byte[8]);
+        Rec(w, 0xEC, drawing);
+        Rec(w, 0x5D, 0x15, 18, 8, 1, 0x6011, new byte[12], 0, 0);
+        Rec(w, 0x0A);
+        stream = ms.ToArray();
+        BitConverter.GetBytes((uint)sheetPos).CopyTo(stream, 24);
+
+        XlsFile xls = new XlsFile(true);
+        xls.Open(new MemoryStream(CompoundFileBuilder.Build(new[] { Tuple.Create("Workbook", stream) })));
+        Assert.Equal(1, xls.ObjectCount);
+        TShapeProperties p = xls.GetObjectProperties(1, true);
+        Assert.Equal("Logo", p.ShapeName);
+        Assert.Equal(TObjectType.Picture, p.ObjectType);
+        Assert.Equal(TFlxAnchorType.MoveAndDontResize, p.Anchor.AnchorType);
+        Assert.Equal(3, p.Anchor.Row1);
+        Assert.Equal(2, p.Anchor.Col1);
+        Assert.Equal(512, p.Anchor.Dx1);
+        Assert.Equal(7, p.Anchor.Row2);
+        Assert.Equal(png, xls.GetImage(1, null));
+    }
 }
