@@ -27,6 +27,20 @@ namespace FlexCel.XlsAdapter
 
 		public override int ObjectCount { get { return Active.Objects.Count; } }
 
+		/// <summary>The comment (note) of a cell of the active sheet, or null when it has none.</summary>
+		public TRichString GetComment(int row, int col)
+		{
+			SortedDictionary<int, TRichString> rowComments;
+			TRichString Result;
+			return Active.Comments.TryGetValue(row, out rowComments) && rowComments.TryGetValue(col, out Result) ? Result : null;
+		}
+
+		private static void SetComment(TSheet sheet, int row, int col, TRichString text)
+		{
+			if (!sheet.Comments.ContainsKey(row)) sheet.Comments[row] = new SortedDictionary<int, TRichString>();
+			sheet.Comments[row][col] = text;
+		}
+
 		public override TShapeProperties GetObjectProperties(int objectIndex, bool GetShapeOptions)
 		{
 			if (objectIndex < 1 || objectIndex > Active.Objects.Count) FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, objectIndex, Active.Objects.Count);

@@ -38,9 +38,9 @@ namespace FlexCel.XlsAdapter
 				globals.ReadRecords(reader, reader.AddFormat(true) as aez);
 				FDates1904 = globals.meo;
 				DrawingParts drawings = new DrawingParts();
-				List<BiffRecord> drawingGroup = new List<BiffRecord>();
-				for (int i = 0; i < globals.GetRecordBlock11().Count; i++) if (globals.GetRecordBlock11()[i] is acc) drawingGroup.Add(globals.GetRecordBlock11()[i]);
-				ReadEscher(drawings, new WorksheetParts(), drawingGroup);
+				ShapeContainer drawingGroup = null;
+				for (int i = 0; i < globals.GetRecordBlock11().Count; i++)
+					if (globals.GetRecordBlock11()[i] is acc) drawingGroup = ReadEscher(drawingGroup, drawings, new WorksheetParts(), (acc)globals.GetRecordBlock11()[i]);
 
 				CellFormatList cellXfs = globals.GetCellFormats();
 				FFormats = new List<TFlxFormat>();
@@ -73,7 +73,8 @@ namespace FlexCel.XlsAdapter
 		/// </summary>
 		private void ReadXlsSheet(BiffRecordReader reader, WorkbookModel globals, int sheetIndex, DrawingParts drawings)
 		{
-			List<BiffRecord> drawing = new List<BiffRecord>();
+			WorksheetParts sheetParts = new WorksheetParts(sheetIndex - 1, null, null, null, new AnchoredObjectList(), new ShapeList(), new ControlList(), new TitleObjectList(), new RadioGroupManager(), new ShapeIndex());
+			ShapeContainer drawing = null;
 			TSheet sheet = FSheets[sheetIndex - 1];
 			bool chartSheet = globals.GetSheetStore().GetBoundSheets()[sheetIndex - 1].OptionFlags >> 8 == 2;
 			ChartBuildContext cells = chartSheet ? new ChartContextState(globals, null, sheetIndex) : new ChartBuildContext(globals, null, sheetIndex);
@@ -90,7 +91,10 @@ namespace FlexCel.XlsAdapter
 				if (recordId == 0x809) depth++; //a chart inside the sheet goes from its own BOF to its EOF.
 				else if (recordId == 0x0A) depth--;
 				if (depth == 1 && rec != null) rec.Accept(cells, row, reader, ref entry);
-				if (depth == 1 && rec is ace) drawing.Add(rec);
+				if (depth == 1 && rec is ace) drawing = ReadEscher(drawing, drawings, sheetParts, (ace)rec);
+				WrapKind client = default(WrapKind);
+				if (depth == 1 && drawing != null && (rec is ObjectRecordList || rec is afe) && drawing.TryReadNext(ref client)) //the OBJ or TXO of the shape the drawing record ends with
+					drawing.ApplyProperties(rec is afe ? (ShapeProperties)rec : new DrawingObjectInfo((ObjectRecordList)rec), false);
 			}
 			while (depth > 0);
 
@@ -108,7 +112,11 @@ namespace FlexCel.XlsAdapter
 				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
 				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
 			}
-			ReadPictures(sheet, drawings, drawing);
+			if (drawing != null) ReadPictures(sheet, drawings, sheetParts);
+			cells.Comments.ReloadEverything(new DrawingManager(drawings, sheetParts), cells, true, null);
+			for (int r = 0; r < cells.Comments.Count; r++)
+				for (int c = 0; cells.Comments.HasShapes(r) && c < cells.Comments[r].Count; c++)
+					SetComment(sheet, r + 1, cells.Comments[r][c].Column + 1, cells.Comments[r][c].GetText());
 			for (int r = 0; r < cells.Cells.Count; r++)
 			{
 				CellRow<CellRecord> rowCells = cells.Cells[r];
@@ -122,32 +130,26 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>
-		/// Reads the Escher records of the drawing group (MSODRAWINGGROUP) or of a sheet (MSODRAWING) into their containers; each record goes on
-		/// where the one before it left off. Returns the outermost container, or null when there are no records.
+		/// Reads the Escher records of a drawing group (MSODRAWINGGROUP) or of a sheet's drawing (MSODRAWING) record into their containers; each record
+		/// goes on where the one before it left off. Returns the outermost container, made by the first record.
 		/// </summary>
-		private static ShapeContainer ReadEscher(DrawingParts drawings, WorksheetParts sheetParts, List<BiffRecord> records)
+		private static ShapeContainer ReadEscher(ShapeContainer root, DrawingParts drawings, WorksheetParts sheetParts, BiffRecord2 data)
 		{
-			ShapeContainer Result = null;
-			foreach (BiffRecord r in records)
+			int pos = 0;
+			if (root == null)
 			{
-				BiffRecord2 data = (BiffRecord2)r;
-				int pos = 0;
-				if (Result == null)
-				{
-					RecordHeader2 header = new RecordHeader2();
-					ByteBufferHelper.CopyRecordChain(ref data, ref pos, header.get_Data());
-					Result = new ShapeContainer(header, drawings, sheetParts, null);
-				}
-				Result.ReadRecord(ref data, ref pos, false, false);
+				RecordHeader2 header = new RecordHeader2();
+				ByteBufferHelper.CopyRecordChain(ref data, ref pos, header.get_Data());
+				root = new ShapeContainer(header, drawings, sheetParts, null);
 			}
-			return Result;
+			root.ReadRecord(ref data, ref pos, false, false);
+			return root;
 		}
 
 		/// <summary>The pictures of a sheet's drawing: each shape that points (pib) at a picture of the BLIP store, at its client anchor.</summary>
-		private void ReadPictures(TSheet sheet, DrawingParts drawings, List<BiffRecord> records)
+		private void ReadPictures(TSheet sheet, DrawingParts drawings, WorksheetParts sheetParts)
 		{
-			WorksheetParts sheetParts = new WorksheetParts(FSheets.IndexOf(sheet), null, null, null, new AnchoredObjectList(), new ShapeList(), new ControlList(), new TitleObjectList(), new RadioGroupManager(), new ShapeIndex());
-			if (ReadEscher(drawings, sheetParts, records) == null || sheetParts.formatInfo == null || drawings.chartDrawing == null) return;
+			if (sheetParts.formatInfo == null || drawings.chartDrawing == null) return;
 			ObjectList2 shapes = sheetParts.formatInfo.GetChildren();
 			for (int i = 0; i < shapes.Count; i++)
 			{

@@ -26,6 +26,7 @@ namespace FlexCel.XlsAdapter
 			internal Dictionary<int, int> ColWidths = new Dictionary<int, int>();
 			internal Dictionary<int, int> RowHeights = new Dictionary<int, int>();
 			internal List<TShapeProperties> Objects = new List<TShapeProperties>();
+			internal SortedDictionary<int, SortedDictionary<int, TRichString>> Comments = new SortedDictionary<int, SortedDictionary<int, TRichString>>();
 		}
 
 		internal const int DefaultColWidth = 2340;

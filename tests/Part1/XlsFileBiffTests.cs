@@ -279,7 +279,7 @@ public class XlsFileBiffTests
     }
 
     [Fact]
-    public void OpenXlsReadsThePicturesOfTheBlipStoreAtTheirAnchors()
+    public void OpenXlsReadsThePicturesAndCommentsOfTheDrawing()
     {
         byte[] png = { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
         byte[] blip = Esc(0x6E0, 0xF01E, new byte[16], new byte[] { 0xFF }, png);
@@ -290,7 +290,10 @@ public class XlsFileBiffTests
             Esc(0x23, 0xF00B, Words(0x4104), BitConverter.GetBytes(1), Words(0x8380), BitConverter.GetBytes(name.Length), name),
             Esc(0, 0xF010, Words(2, 1, 512, 2, 0, 3, 0, 6, 0)), Esc(0, 0xF011));
         byte[] patriarch = Esc(0xF, 0xF004, Esc(1, 0xF009, new byte[16]), Esc(2, 0xF00A, BitConverter.GetBytes(1024), BitConverter.GetBytes(5)));
-        byte[] drawing = Esc(0xF, 0xF002, Esc(0x10, 0xF008, BitConverter.GetBytes(2), BitConverter.GetBytes(1025)), Esc(0xF, 0xF003, patriarch, picture));
+        byte[] note = Esc(0xF, 0xF004, Esc(0xCA2, 0xF00A, BitConverter.GetBytes(1026), BitConverter.GetBytes(0xA00)), Esc(3, 0xF00B),
+            Esc(0, 0xF010, Words(3, 2, 0, 4, 0, 4, 0, 8, 0)), Esc(0, 0xF011), Esc(0, 0xF00D));
+        byte[] drawing = Esc(0xF, 0xF002, Esc(0x10, 0xF008, BitConverter.GetBytes(3), BitConverter.GetBytes(1026)), Esc(0xF, 0xF003, patriarch, picture, note));
+        int noteStart = drawing.Length - note.Length, textStart = drawing.Length - 8;
 
         MemoryStream ms = new MemoryStream();
         BinaryWriter w = new BinaryWriter(ms);
@@ -301,8 +304,15 @@ public class XlsFileBiffTests
         byte[] stream;
         long sheetPos = ms.Position;
         Rec(w, 0x809, 0x600, 0x10, 0x1234, 1997, new byte[8]);
-        Rec(w, 0xEC, drawing);
+        Rec(w, 0xEC, drawing.AsSpan(0, noteStart).ToArray()); //the drawing breaks after each client data, for its OBJ or TXO record.
         Rec(w, 0x5D, 0x15, 18, 8, 1, 0x6011, new byte[12], 0, 0);
+        Rec(w, 0xEC, drawing.AsSpan(noteStart, textStart - noteStart).ToArray());
+        Rec(w, 0x5D, 0x15, 18, 0x19, 2, 0x4011, new byte[12], 0x0D, 22, new byte[22], 0, 0);
+        Rec(w, 0xEC, drawing.AsSpan(textStart).ToArray());
+        Rec(w, 0x1B6, 0x212, 0, new byte[6], 5, 16, 0u);
+        Rec(w, 0x3C, (byte)0, Encoding.ASCII.GetBytes("Hello"));
+        Rec(w, 0x3C, new byte[8], 5, new byte[6]);
+        Rec(w, 0x1C, 3, 1, 0, 2, Str("Ann", false, true), (byte)0);
         Rec(w, 0x0A);
         stream = ms.ToArray();
         BitConverter.GetBytes((uint)sheetPos).CopyTo(stream, 24);
@@ -319,5 +329,7 @@ public class XlsFileBiffTests
         Assert.Equal(512, p.Anchor.Dx1);
         Assert.Equal(7, p.Anchor.Row2);
         Assert.Equal(png, xls.GetImage(1, null));
+        Assert.Equal("Hello", xls.GetComment(4, 2).ToString());
+        Assert.Null(xls.GetComment(4, 3));
     }
 }
