@@ -35,10 +35,17 @@ namespace FlexCel.XlsAdapter
 			return Active.Comments.TryGetValue(row, out rowComments) && rowComments.TryGetValue(col, out Result) ? Result : null;
 		}
 
+		/// <summary>Sets the comment of a cell of the active sheet; null or an empty text removes it.</summary>
+		public void SetComment(int row, int col, TRichString text)
+		{
+			SetComment(Active, row, col, text);
+		}
+
 		private static void SetComment(TSheet sheet, int row, int col, TRichString text)
 		{
 			if (!sheet.Comments.ContainsKey(row)) sheet.Comments[row] = new SortedDictionary<int, TRichString>();
-			sheet.Comments[row][col] = text;
+			if (text != null && text.Value.Length > 0) sheet.Comments[row][col] = text;
+			else if (sheet.Comments[row].Remove(col) && sheet.Comments[row].Count == 0) sheet.Comments.Remove(row);
 		}
 
 		public override TShapeProperties GetObjectProperties(int objectIndex, bool GetShapeOptions)

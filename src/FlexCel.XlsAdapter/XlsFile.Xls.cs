@@ -184,10 +184,19 @@ namespace FlexCel.XlsAdapter
 		{
 			SharedStringTable sst = new SharedStringTable();
 			ChartBuildContext[] cells = new ChartBuildContext[FSheets.Count];
-			for (int i = 0; i < FSheets.Count; i++) cells[i] = CreateCells(i + 1, sst);
+			DrawingParts drawings = new DrawingParts();
+			ShapeContainer drawingGroup = new ShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERDGGCONTAINER, 0), drawings, new WorksheetParts(), null);
+			drawingGroup.GetChildren().Add(new DrawingGroupIdTable(drawings, new WorksheetParts(), drawingGroup));
+			ShapeContainer[] sheetDrawings = new ShapeContainer[FSheets.Count];
+			for (int i = 0; i < FSheets.Count; i++)
+			{
+				cells[i] = CreateCells(i + 1, sst);
+				sheetDrawings[i] = CreateXlsDrawing(FSheets[i], cells[i], drawings);
+			}
 			Rc4Encryption rc4 = string.IsNullOrEmpty(Protection.OpenPassword) ? null : new Rc4Encryption(Protection.OpenPassword, false);
 			long[] sheetPos = new long[FSheets.Count];
 			WorkbookModel model = XlsGlobals(sst, sheetPos);
+			AddDrawingGroup(model, drawingGroup, Array.Exists(sheetDrawings, d => d != null));
 			RecordWriteContext context = new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None);
 			RecordWriter w = new RecordWriter();
 			w.GetEncryption().passwordStore = rc4;
@@ -195,16 +204,17 @@ namespace FlexCel.XlsAdapter
 			for (int i = 0; i < FSheets.Count; i++)
 			{
 				sheetPos[i] = w.Position;
-				WriteXlsSheet(w, context, FSheets[i], cells[i]);
+				WriteXlsSheet(w, context, FSheets[i], cells[i], sheetDrawings[i]);
 			}
 			model = XlsGlobals(sst, sheetPos);
+			AddDrawingGroup(model, drawingGroup, Array.Exists(sheetDrawings, d => d != null));
 			context = new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None);
 			using (CompoundFileStream cfb = new CompoundFileStream(new MemoryStream(EmptyCompoundFile("Workbook"))))
 			{
 				cfb.RemoveStreams(aStream, "Workbook", new string[0]);
 				cfb.GetEncryption().passwordStore = rc4;
 				model.Write(cfb, context);
-				for (int i = 0; i < FSheets.Count; i++) WriteXlsSheet(cfb, context, FSheets[i], cells[i]);
+				for (int i = 0; i < FSheets.Count; i++) WriteXlsSheet(cfb, context, FSheets[i], cells[i], sheetDrawings[i]);
 			}
 		}
 
@@ -238,7 +248,62 @@ namespace FlexCel.XlsAdapter
 			return Result;
 		}
 
-		private static void WriteXlsSheet(IBinaryWriter w, RecordWriteContext context, TSheet sheet, ChartBuildContext cells)
+		/// <summary>
+		/// The drawing of a sheet with comments: its patriarch group and, for each comment, the shape that CommentShape adds through the
+		/// DrawingManager (OBJ and TXO in its client data) with the NOTE record in the sheet's comment list. Null when the sheet has none.
+		/// </summary>
+		private ShapeContainer CreateXlsDrawing(TSheet sheet, ChartBuildContext cells, DrawingParts drawings)
+		{
+			if (sheet.Comments.Count == 0) return null;
+			WorksheetParts sheetParts = new WorksheetParts(FSheets.IndexOf(sheet), null, null, null, new AnchoredObjectList(), new ShapeList(), new ControlList(), new TitleObjectList(), new RadioGroupManager(), new ShapeIndex());
+			ShapeContainer Result = new ShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERDGCONTAINER, 0), drawings, sheetParts, null);
+			int drawingId;
+			long firstShapeId;
+			drawings.drawingLayout.AllocateId(out drawingId, out firstShapeId);
+			Result.GetChildren().Add(new DrawingGroupRecord(0, drawingId, firstShapeId, drawings, sheetParts, Result));
+			ActiveShapeHolder patriarch = new ActiveShapeHolder(new RecordHeader2(0xF, (int)ErrorCode.ESCHERSPGRCONTAINER, 0), drawings, sheetParts, Result);
+			Result.GetChildren().Add(patriarch);
+			RowShapeContainer group = new RowShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERSPCONTAINER, 0), drawings, sheetParts, patriarch);
+			patriarch.GetChildren().Add(group);
+			group.GetChildren().Add(new GenericShapeRecord(new RecordHeader2(1, (int)ErrorCode.ESCHERSPGR, 16), drawings, sheetParts, group));
+			group.GetChildren().Add(new DrawingShape(2, sheetParts.drawingInfo.AddImageReference(), drawings, sheetParts, group, false, false, true, false, false));
+			DrawingManager manager = new DrawingManager(drawings, sheetParts);
+			foreach (KeyValuePair<int, SortedDictionary<int, TRichString>> row in sheet.Comments)
+				foreach (KeyValuePair<int, TRichString> c in row.Value)
+				{
+					TImageProperties box = new TImageProperties();
+					box.Anchor = new TClientAnchor(TFlxAnchorType.DontMoveAndDontResize, Math.Max(0, row.Key - 2), 0, c.Key, 0, row.Key + 2, 0, c.Key + 2, 0);
+					cells.Comments.AddNewShape(row.Key - 1, c.Key - 1, c.Value, string.Empty, manager, box, this, cells, false);
+				}
+			return Result;
+		}
+
+		/// <summary>The drawing group goes in the globals' MSODRAWINGGROUP records when a sheet has a drawing.</summary>
+		private void AddDrawingGroup(WorkbookModel model, ShapeContainer drawingGroup, bool used)
+		{
+			if (!used) return;
+			RecordWriter w = new RecordWriter();
+			WriteEscher(w, new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None), drawingGroup, (int)TokenKind.MsoDrawingGroup);
+			byte[] records = w.ToByteArray();
+			for (int pos = 0; pos < records.Length; pos += 4 + ByteBufferHelper.ReadUInt16(records, pos + 2))
+			{
+				byte[] data = new byte[ByteBufferHelper.ReadUInt16(records, pos + 2)];
+				Array.Copy(records, pos + 4, data, 0, data.Length);
+				model.GetDrawingGroupRecord().iyj(null, new BiffRecord2(ByteBufferHelper.ReadUInt16(records, pos), data), false);
+			}
+		}
+
+		/// <summary>Writes the Escher records of a drawing in BIFF records of recordId (and CONTINUE) that break after each client data, for its OBJ or TXO.</summary>
+		private static void WriteEscher(IBinaryWriter w, RecordWriteContext context, ShapeContainer root, int recordId)
+		{
+			ShapeContext breaks = new ShapeContext(recordId, 0x3C, w.Position);
+			int recordPos = 0, streamPos = 0, clientRecords = 0;
+			root.ShiftPosition(ref recordPos, ref streamPos, ref clientRecords, breaks, 8224, 8224);
+			if (recordPos > 0) breaks.Add(recordPos, false);
+			root.WriteTo(w, context, breaks);
+		}
+
+		private static void WriteXlsSheet(IBinaryWriter w, RecordWriteContext context, TSheet sheet, ChartBuildContext cells, ShapeContainer drawing)
 		{
 			aez.koa((int)TSheetType.Worksheet).WriteTo(w, context, 0);
 			ColumnFormatCollection columns = new ColumnFormatCollection(context.Workbook, false);
@@ -255,6 +320,8 @@ namespace FlexCel.XlsAdapter
 			for (int row = 0; row < cells.Cells.Rows().Count; row++)
 				if (cells.Cells.Rows().HasRow(row)) cells.Cells.Rows()[row].WriteTo(w, context, row);
 			cells.Cells.WriteRange(w, context, null);
+			if (drawing != null) WriteEscher(w, context, drawing, 0xEC);
+			cells.Comments.WriteRange(w, context, null);
 			SheetBlock window = new SheetBlock();
 			window.EnsureSheetOptions(TSheetType.Worksheet);
 			window.WriteSheet(w, context, false);

@@ -27,6 +27,22 @@ namespace XlsRecords
 			comment = clientData;
 		}
 
+		/// <summary>The OBJ or TXO record follows the client data in a record of its own.</summary>
+		internal override void ShiftPosition(ref int recordPos, ref int streamPos, ref int clientRecords, ShapeContext breaks, int maxRecordSize, int maxContinueSize)
+		{
+			base.ShiftPosition(ref recordPos, ref streamPos, ref clientRecords, breaks, maxRecordSize, maxContinueSize);
+			breaks.Add(recordPos, false);
+			recordPos = 0;
+			clientRecords++;
+		}
+
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
+		{
+			base.WriteTo(writer, context, breaks);
+			BiffRecord record = comment as BiffRecord;
+			if (record != null) record.WriteTo(writer, context, 0);
+		}
+
 		protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
 		{
 			FormatBase Result = (FormatBase)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);

@@ -102,15 +102,6 @@ namespace XlsRecords
 			return Result;
 		}
 
-		/// <summary>The OBJ record follows the client data in a record of its own.</summary>
-		internal override void ShiftPosition(ref int recordPos, ref int streamPos, ref int clientRecords, ShapeContext breaks, int maxRecordSize, int maxContinueSize)
-		{
-			base.ShiftPosition(ref recordPos, ref streamPos, ref clientRecords, breaks, maxRecordSize, maxContinueSize);
-			breaks.Add(recordPos, false);
-			recordPos = 0;
-			clientRecords++;
-		}
-
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
 		{
 			base.WriteTo(writer, context, breaks);

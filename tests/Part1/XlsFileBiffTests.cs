@@ -332,4 +332,25 @@ public class XlsFileBiffTests
         Assert.Equal("Hello", xls.GetComment(4, 2).ToString());
         Assert.Null(xls.GetComment(4, 3));
     }
+
+    [Fact]
+    public void CommentsSurviveXlsSaveAndOpen()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "x");
+        xls.SetComment(2, 3, new TRichString("first note"));
+        xls.SetComment(5, 1, new TRichString("second"));
+        xls.SetComment(5, 2, new TRichString("removed"));
+        xls.SetComment(5, 2, null);
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(ms.ToArray()));
+        Assert.Equal("first note", back.GetComment(2, 3).ToString());
+        Assert.Equal("second", back.GetComment(5, 1).ToString());
+        Assert.Null(back.GetComment(5, 2));
+        Assert.Equal("x", back.GetCellValue(1, 1));
+    }
 }
