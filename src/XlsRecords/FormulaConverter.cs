@@ -15,11 +15,12 @@ namespace XlsRecords
 		/// <summary>
 		/// row and col (0 based) are the cell of the formula, for its relative tokens. Strings longer than maxStringConstant
 		/// can't be in a formula. writingXlsx writes the functions newer than Excel 2007 with the "_xlfn." prefix xlsx needs.
+		/// Without a sheet, references are written without their sheet and names as #NAME?.
 		/// </summary>
 		internal static string ToFormulaString(ParsedTokens tokens, int row, int col, ISheetAccess sheet, WorkbookModel globals, int maxStringConstant, bool writingXlsx)
 		{
 			if (tokens == null || tokens.Count == 0) return null;
-			ExcelFile xls = sheet.Workbook;
+			ExcelFile xls = sheet == null ? null : sheet.Workbook;
 			Stack<string> stack = new Stack<string>();
 			for (int i = 0; i < tokens.Count; i++)
 			{
@@ -31,7 +32,7 @@ namespace XlsRecords
 			return stack.Pop();
 		}
 
-		/// <summary>The text of a token with the arguments it takes from the stack; null for a token that adds no text (spaces, jumps).</summary>
+		/// <summary>The text of a token with the arguments it takes from the stack; null for a token that adds no text (spaces, jumps, mem tokens).</summary>
 		private static string ConvertToken(FormulaNode token, Stack<string> stack, ExcelFile xls, int row, int col, int maxStringConstant, bool writingXlsx)
 		{
 			if (token is IntegerNode) return ((IntegerNode)token).GetData().ToString(CultureInfo.InvariantCulture);
@@ -47,6 +48,7 @@ namespace XlsRecords
 			if (token is MissingArgumentToken) return TFormulaMessages.TokenString(TFormulaToken.fmOpenParen) + stack.Pop() + TFormulaMessages.TokenString(TFormulaToken.fmCloseParen);
 			if (token is Support.CellReference) return CellText((Support.CellReference)token, xls, row, col);
 			if (token is AreaReference) return AreaText((AreaReference)token, xls, row, col);
+			if (token is NamedReferenceBase && xls == null) return TFormulaMessages.ErrString(TFlxFormulaErrorValue.ErrName);
 			if (token is SheetNamedReference)
 			{
 				SheetNamedReference n = (SheetNamedReference)token;
@@ -66,6 +68,13 @@ namespace XlsRecords
 				case FontIndex.UnaryPlus: return TFormulaMessages.TokenString(TFormulaToken.fmPlus) + stack.Pop();
 				case FontIndex.UnaryMinus: return TFormulaMessages.TokenString(TFormulaToken.fmMinus) + stack.Pop();
 				case FontIndex.UnaryPercent: return stack.Pop() + TFormulaMessages.TokenString(TFormulaToken.fmPercent);
+			}
+
+			switch (token.GetTokenClass())
+			{
+				case FontIndex.MemArea: case FontIndex.MemErr: case FontIndex.MemNoMem:
+				case FontIndex.MemFunc: case FontIndex.MemAreaN: case FontIndex.MemNoMemN: return null; //the mem tokens before a reference write no text
+				case FontIndex.Exp: case FontIndex.Tbl: return string.Empty;
 			}
 
 			string op = BinaryOperator(token.GetTokenType());
@@ -168,6 +177,7 @@ namespace XlsRecords
 		/// <summary>"Sheet1!", "'My sheet'!", "Sheet1:Sheet3!" for the sheet list externSheet of the workbook.</summary>
 		private static string SheetPrefix(int externSheet, ExcelFile xls)
 		{
+			if (xls == null) return string.Empty;
 			int firstSheet, lastSheet; bool isExternal; string externalFile;
 			xls.GetXlsTokenReferenceParts(externSheet, out firstSheet, out lastSheet, out isExternal, out externalFile);
 			string name;
