@@ -254,7 +254,8 @@ namespace FlexCel.XlsAdapter
 		/// </summary>
 		private ShapeContainer CreateXlsDrawing(TSheet sheet, ChartBuildContext cells, DrawingParts drawings)
 		{
-			if (sheet.Comments.Count == 0) return null;
+			List<TShapeProperties> pictures = sheet.Objects.FindAll(o => o.Anchor != null && FImages.ContainsKey(o) && BlipType((string)FImages[o][1]) > 0);
+			if (sheet.Comments.Count == 0 && pictures.Count == 0) return null;
 			WorksheetParts sheetParts = new WorksheetParts(FSheets.IndexOf(sheet), null, null, null, new AnchoredObjectList(), new ShapeList(), new ControlList(), new TitleObjectList(), new RadioGroupManager(), new ShapeIndex());
 			ShapeContainer Result = new ShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERDGCONTAINER, 0), drawings, sheetParts, null);
 			int drawingId;
@@ -266,7 +267,8 @@ namespace FlexCel.XlsAdapter
 			RowShapeContainer group = new RowShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERSPCONTAINER, 0), drawings, sheetParts, patriarch);
 			patriarch.GetChildren().Add(group);
 			group.GetChildren().Add(new GenericShapeRecord(new RecordHeader2(1, (int)ErrorCode.ESCHERSPGR, 16), drawings, sheetParts, group));
-			group.GetChildren().Add(new DrawingShape(2, sheetParts.drawingInfo.AddImageReference(), drawings, sheetParts, group, false, false, true, false, false));
+			group.GetChildren().Add(new DrawingShape(2, sheetParts.drawingInfo.AddImageReference(), drawings, sheetParts, group, true, false, true, false, false));
+			for (int i = 0; i < pictures.Count; i++) AddXlsPicture(pictures[i], i + 1, drawings, sheetParts, patriarch, cells);
 			DrawingManager manager = new DrawingManager(drawings, sheetParts);
 			foreach (KeyValuePair<int, SortedDictionary<int, TRichString>> row in sheet.Comments)
 				foreach (KeyValuePair<int, TRichString> c in row.Value)
@@ -276,6 +278,64 @@ namespace FlexCel.XlsAdapter
 					cells.Comments.AddNewShape(row.Key - 1, c.Key - 1, c.Value, string.Empty, manager, box, this, cells, false);
 				}
 			return Result;
+		}
+
+		/// <summary>The BLIP type of a picture by its extension (the Escher record type is 0xF018 on), 0 for one the BLIP store does not take here.</summary>
+		private static int BlipType(string ext)
+		{
+			return ext == ".png" ? 6 : ext == ".jpg" || ext == ".jpeg" ? 5 : 0;
+		}
+
+		/// <summary>
+		/// A picture in the sheet's drawing: its image in a BlipRecord of the BLIP store (made with the drawing group's first picture), and a shape
+		/// (picture frame) whose properties point (pib) at it, with its client anchor and an OBJ record of a picture.
+		/// </summary>
+		private void AddXlsPicture(TShapeProperties picture, int objectId, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer patriarch, ChartBuildContext cells)
+		{
+			if (drawings.chartDrawing == null) drawings.drawingLayout.GetContainer().GetChildren().Add(new BlipStoreContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERBSTORECONTAINER, 0), drawings, new WorksheetParts(), drawings.drawingLayout.GetContainer()));
+			byte[] data = (byte[])FImages[picture][0];
+			int type = BlipType((string)FImages[picture][1]);
+			MemoryStream image = new MemoryStream();
+			image.Write(Guid.NewGuid().ToByteArray(), 0, 16);
+			image.WriteByte(0xFF);
+			image.Write(data, 0, data.Length);
+			image.Position = 0;
+			byte[] bse = new byte[36];
+			bse[0] = bse[1] = (byte)type;
+			Array.Copy(image.GetBuffer(), 0, bse, 2, 16);
+			ByteBufferHelper.WriteUInt16(bse, 18, 0xFF);
+			ByteBufferHelper.WriteUInt32(bse, 20, 8 + image.Length);
+			BlipRecord blip = new BlipRecord(new RecordHeader2((type << 4) | 2, (int)ErrorCode.ESCHERBSE, 36 + 8 + image.Length), drawings, new WorksheetParts(), drawings.chartDrawing);
+			blip.LoadImageData(bse, new RecordHeader2(type == 6 ? 0x6E0 : 0x46A, 0xF018 + type, image.Length), image);
+			blip.IncrementUsage();
+			drawings.chartDrawing.GetChildren().Add(blip);
+			drawings.chartDrawing.Instance = (drawings.chartDrawing.get_Count() << 4) | 0xF;
+
+			RowShapeContainer shape = new RowShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERSPCONTAINER, 0), drawings, sheetParts, patriarch);
+			patriarch.GetChildren().Add(shape);
+			shape.GetChildren().Add(new DrawingShape(((int)TShapeType.PictureFrame << 4) | 2, sheetParts.drawingInfo.AddImageReference(), drawings, sheetParts, shape, false, false, false, true, true));
+			byte[] name = Encoding.Unicode.GetBytes((picture.ShapeName ?? "Picture " + objectId) + "\0");
+			byte[] properties = new byte[12 + name.Length];
+			ByteBufferHelper.WriteUInt16(properties, 0, 0x4000 | (int)TShapeOption.pib);
+			ByteBufferHelper.WriteUInt32(properties, 2, drawings.chartDrawing.get_Count());
+			ByteBufferHelper.WriteUInt16(properties, 6, 0x8000 | (int)TShapeOption.wzName);
+			ByteBufferHelper.WriteUInt32(properties, 8, name.Length);
+			name.CopyTo(properties, 12);
+			EscherReader options = new EscherReader(new RecordHeader2((2 << 4) | 3, (int)ErrorCode.ESCHEROPT, properties.Length), drawings, sheetParts, shape);
+			options.Data = properties;
+			options.DataPosition = properties.Length;
+			shape.GetChildren().Add(options);
+			TClientAnchor a = picture.Anchor;
+			shape.GetChildren().Add(ClientAnchorRecord2.FromClientAnchor(new TClientAnchor(a.AnchorType, a.Row1 - 1, a.Dy1, a.Col1 - 1, a.Dx1, a.Row2 - 1, a.Dy2, a.Col2 - 1, a.Dx2), new RecordHeader2(0, (int)ErrorCode.ESCHERCLIENTANCHOR, 18), drawings, sheetParts, shape, cells));
+			ObjectRecord2 client = new ObjectRecord2(new RecordHeader2(0, (int)ErrorCode.ESCHERCLIENTDATA, 0), drawings, sheetParts, shape);
+			shape.GetChildren().Add(client);
+			byte[] obj = new byte[4 + 18 + 4];
+			ByteBufferHelper.WriteUInt16(obj, 0, (int)CellFormatKind.cmo_GLsName);
+			ByteBufferHelper.WriteUInt16(obj, 2, 18);
+			ByteBufferHelper.WriteUInt16(obj, 4, (int)TObjectType.Picture);
+			ByteBufferHelper.WriteUInt16(obj, 6, objectId);
+			ByteBufferHelper.WriteUInt16(obj, 8, 0x6011);
+			client.ApplyProperties(new DrawingObjectInfo(new ObjectRecordList(obj.Length, obj, null, null)), false);
 		}
 
 		/// <summary>The drawing group goes in the globals' MSODRAWINGGROUP records when a sheet has a drawing.</summary>

@@ -279,7 +279,7 @@ public class XlsFileBiffTests
     }
 
     [Fact]
-    public void OpenXlsReadsThePicturesAndCommentsOfTheDrawing()
+    public void PicturesAndCommentsOfAnXlsDrawingSurviveOpenAndSave()
     {
         byte[] png = { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
         byte[] blip = Esc(0x6E0, 0xF01E, new byte[16], new byte[] { 0xFF }, png);
@@ -331,6 +331,18 @@ public class XlsFileBiffTests
         Assert.Equal(png, xls.GetImage(1, null));
         Assert.Equal("Hello", xls.GetComment(4, 2).ToString());
         Assert.Null(xls.GetComment(4, 3));
+
+        MemoryStream saved = new MemoryStream(); //both are written back in the drawing of the sheet
+        xls.Save(saved, TFileFormats.Xls);
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(saved.ToArray()));
+        Assert.Equal(1, back.ObjectCount);
+        TShapeProperties q = back.GetObjectProperties(1, true);
+        Assert.Equal("Logo", q.ShapeName);
+        Assert.Equal(TFlxAnchorType.MoveAndDontResize, q.Anchor.AnchorType);
+        Assert.Equal(new[] { 3, 2, 512, 7 }, new[] { q.Anchor.Row1, q.Anchor.Col1, q.Anchor.Dx1, q.Anchor.Row2 });
+        Assert.Equal(png, back.GetImage(1, null));
+        Assert.Equal("Hello", back.GetComment(4, 2).ToString());
     }
 
     [Fact]
