@@ -53,7 +53,7 @@ namespace XlsRecords
 			patriarch.GetChildren().Add(shape);
 
 			long shapeId = SheetParts.drawingInfo.AddImageReference();
-			shape.GetChildren().Add(new DrawingShape(((int)TShapeType.TextBox << 4) | 2, shapeId, Drawings, SheetParts, shape, false, true, false, false, false));
+			shape.GetChildren().Add(new DrawingShape(((int)TShapeType.TextBox << 4) | 2, shapeId, Drawings, SheetParts, shape, false, false, false, true, true));
 
 			EscherReader options = new EscherReader(new RecordHeader2(0x3, (int)ErrorCode.ESCHEROPT, 0), Drawings, SheetParts, shape);
 			shape.GetChildren().Add(options);

@@ -299,7 +299,8 @@ public class XlsFileBiffTests
         BinaryWriter w = new BinaryWriter(ms);
         Rec(w, 0x809, 0x600, 5, 0x1234, 1997, new byte[8]);
         Rec(w, 0x85, 0u, (byte)0, (byte)0, Str("Pictures", false, false));
-        Rec(w, 0xEB, group);
+        Rec(w, 0xEB, group.AsSpan(0, 30).ToArray());
+        Rec(w, 0x3C, group.AsSpan(30).ToArray());
         Rec(w, 0x0A);
         byte[] stream;
         long sheetPos = ms.Position;
@@ -332,6 +333,10 @@ public class XlsFileBiffTests
         Assert.Equal("Hello", xls.GetComment(4, 2).ToString());
         Assert.Null(xls.GetComment(4, 3));
 
+        byte[] big = new byte[20000]; //more than a record holds: the drawing group goes on in CONTINUE records
+        png.CopyTo(big, 0);
+        big[19999] = 7;
+        xls.SetImage(1, big);
         MemoryStream saved = new MemoryStream(); //both are written back in the drawing of the sheet
         xls.Save(saved, TFileFormats.Xls);
         XlsFile back = new XlsFile();
@@ -341,7 +346,7 @@ public class XlsFileBiffTests
         Assert.Equal("Logo", q.ShapeName);
         Assert.Equal(TFlxAnchorType.MoveAndDontResize, q.Anchor.AnchorType);
         Assert.Equal(new[] { 3, 2, 512, 7 }, new[] { q.Anchor.Row1, q.Anchor.Col1, q.Anchor.Dx1, q.Anchor.Row2 });
-        Assert.Equal(png, back.GetImage(1, null));
+        Assert.Equal(big, back.GetImage(1, null));
         Assert.Equal("Hello", back.GetComment(4, 2).ToString());
     }
 
