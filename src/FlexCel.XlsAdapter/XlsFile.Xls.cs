@@ -9,7 +9,7 @@ namespace FlexCel.XlsAdapter
 {
 	/// <summary>
 	/// Reads the Workbook stream of an .xls file (BIFF8 in an OLE compound file, through CompoundFileStream and BiffRecordReader; the globals
-	/// load in a WorkbookModel, each sheet's records in a ChartBuildContext): sheets, cell values (formulas as their cached results), formats, fonts, merged cells, column widths and row heights.
+	/// load in a WorkbookModel, each sheet's records in a ChartBuildContext): sheets, cell values (formulas as their cached results), formats, fonts, merged cells, column widths and row heights, and the drawings (Escher records of MSODRAWINGGROUP and MSODRAWING) for the pictures and comments.
 	/// </summary>
 	public partial class XlsFile
 	{
