@@ -111,6 +111,10 @@ public class XlsFileBiffTests
             boundSheet[i] = ms.Position + 4;
             Rec(w, 0x85, 0u, (byte)0, (byte)(i == 2 ? 2 : 0), Str(i == 0 ? "Données" : i == 1 ? "Empty" : "Chart", i == 0, false));
         }
+        //a name of the first sheet; the workbook's own SUPBOOK with the sheet lists: the names of the workbook (0xFFFE), the first sheet.
+        Rec(w, 0x1AE, 3, 0x401);
+        Rec(w, 0x17, 2, 0, 0xFFFE, 0xFFFE, 0, 0, 0);
+        Rec(w, 0x18, 0, (byte)0, (byte)5, 7, 0, 1, 0u, (byte)0, Encoding.ASCII.GetBytes("Local"), new byte[] { 0x3A, 1, 0, 0, 0, 0, 0 });
         //the shared strings, the second one going on in a CONTINUE record with its chars as UTF-16 there.
         byte[] sst1 = Str("Total", false, true);
         Rec(w, 0xFC, 3u, 3u, sst1, 3, (byte)0, Encoding.ASCII.GetBytes("ab"));
@@ -144,6 +148,10 @@ public class XlsFileBiffTests
                 Rec(w, 0xBE, 5, 2, 17, 16, 3);
                 Rec(w, 0xE5, 1, 8, 9, 0, 1); //a sheet's merged cells may go on in another MERGECELLS record.
                 Rec(w, 0xD6, 8, 3, 15, Str("rich", false, true), 1, 1, 0);
+                Rec(w, 0x06, 10, 0, 15, 3.0, 0, 0u, 5, new byte[] { 0x01, 10, 0, 0, 0 }); //an array formula: its cell points at the ARRAY record.
+                Rec(w, 0x221, 10, 10, (byte)0, (byte)0, 0, 0u, 3, new byte[] { 0x1E, 3, 0 });
+                Rec(w, 0x06, 11, 0, 15, 7.0, 0, 0u, 18, new byte[] { 0x49, 15, 0, 0x18, 0x0A, 0, 0, 1, 0x80, 0x25, 1, 0, 2, 0, 1, 0, 1, 0 }); //ptgMemFuncV, a natural language label (ptgElf), B2:B3
+                Rec(w, 0x06, 12, 0, 15, 0.0, 0, 0u, 7, new byte[] { 0x39, 0, 0, 1, 0, 0, 0 }); //the name through the workbook's list of names (ptgNameX)
             }
             if (i == 2) { Rec(w, 0x1002, new byte[16]); Rec(w, 0x1033); Rec(w, 0x1034); } //a chart sheet: its CHART record and what it holds.
             Rec(w, 0x0A);
@@ -175,15 +183,20 @@ public class XlsFileBiffTests
         Assert.Equal(123.45, xls.GetCellValue(3, 2));
         Assert.Equal(true, xls.GetCellValue(4, 1));
         Assert.Equal(TFlxFormulaErrorValue.ErrDiv0, xls.GetCellValue(4, 2));
-        Assert.Equal("from formula", xls.GetCellValue(4, 3));
-        Assert.Equal(42.0, xls.GetCellValue(5, 1));
+        Assert.Equal("from formula", ((TFormula)xls.GetCellValue(4, 3)).Result);
+        Assert.Equal("=42", ((TFormula)xls.GetCellValue(5, 1)).Text);
+        Assert.Equal(42.0, ((TFormula)xls.GetCellValue(5, 1)).Result);
         Assert.Equal("label", xls.GetCellValue(6, 2));
-        Assert.Equal(5.0, xls.GetCellValue(8, 1));
+        Assert.Equal(5.0, ((TFormula)xls.GetCellValue(8, 1)).Result);
         Assert.Equal(2, xls.GetCellFormat(6, 3));
         Assert.Equal(1, xls.GetCellFormat(6, 4));
         Assert.Equal(new TXlsCellRange(1, 1, 2, 1), xls.CellMergedBounds(2, 1));
         Assert.Equal(new TXlsCellRange(9, 1, 10, 2), xls.CellMergedBounds(10, 2));
         Assert.Equal("rich", xls.GetCellValue(9, 4));
+        Assert.Equal(3.0, xls.GetCellValue(11, 1));
+        Assert.Equal("=$B$2:$B$3", ((TFormula)xls.GetCellValue(12, 1)).Text);
+        Assert.Equal("=Données!Local", ((TFormula)xls.GetCellValue(13, 1)).Text);
+        Assert.Equal("=Données!$A$1", xls.GetNamedRange(1).RangeFormula);
         Assert.Equal(5000, xls.GetColWidth(3));
         Assert.Equal(600, xls.GetRowHeight(3));
         xls.ActiveSheet = 2;
@@ -231,7 +244,8 @@ public class XlsFileBiffTests
         Assert.Equal("Calibri", back.GetFormat(back.GetCellFormat(1, 1)).Font.Name);
         Assert.Equal(false, back.GetCellValue(2, 2));
         Assert.Equal(TFlxFormulaErrorValue.ErrNA, back.GetCellValue(3, 3));
-        Assert.Equal(2469.0, back.GetCellValue(4, 1));
+        Assert.Equal("=A2*2", ((TFormula)back.GetCellValue(4, 1)).Text);
+        Assert.Equal(2469.0, ((TFormula)back.GetCellValue(4, 1)).Result);
         Assert.Equal(new TXlsCellRange(1, 1, 1, 2), back.CellMergedBounds(1, 2));
         Assert.Equal(4000, back.GetColWidth(3));
         Assert.Equal(500, back.GetRowHeight(2));
