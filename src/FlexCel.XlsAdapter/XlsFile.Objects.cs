@@ -28,7 +28,7 @@ namespace FlexCel.XlsAdapter
 		public override int ObjectCount { get { return Active.Objects.Count; } }
 
 		/// <summary>The comment (note) of a cell of the active sheet, or null when it has none.</summary>
-		public TRichString GetComment(int row, int col)
+		internal TRichString GetComment(int row, int col)
 		{
 			SortedDictionary<int, TRichString> rowComments;
 			TRichString Result;
@@ -36,7 +36,7 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>Sets the comment of a cell of the active sheet; null or an empty text removes it.</summary>
-		public void SetComment(int row, int col, TRichString text)
+		internal void SetComment(int row, int col, TRichString text)
 		{
 			SetComment(Active, row, col, text);
 		}

@@ -6,3 +6,4 @@ using System.Reflection;
 [assembly: AssemblyTitle("DrasaNixSessions")]
 [assembly: AssemblyVersion("1.0.0.0")]
 [assembly: AssemblyFileVersion("1.0.0.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Program.Tests")]
