@@ -124,23 +124,31 @@ namespace FlexCel.XlsAdapter
 			return Result;
 		}
 
-		/// <summary>The anchors measure against the rows and columns of the sheet: it is the active one while its drawings are read.</summary>
-		private void ReadDrawings(PackageReader pr, WorkbookReader rd, string sheetPart, TSheet sheet)
+		/// <summary>Runs action with sheet (1 based) as the active sheet: the anchors of its drawings measure against its rows and columns.</summary>
+		private void InSheet(int sheet, Action action)
 		{
 			int active = FActiveSheet;
-			FActiveSheet = FSheets.IndexOf(sheet) + 1;
+			FActiveSheet = sheet;
 			try
+			{
+				action();
+			}
+			finally
+			{
+				FActiveSheet = active;
+			}
+		}
+
+		private void ReadDrawings(PackageReader pr, WorkbookReader rd, string sheetPart, TSheet sheet)
+		{
+			InSheet(FSheets.IndexOf(sheet) + 1, () =>
 			{
 				foreach (TextRun r in pr.GetRelationshipsOfType(sheetPart, RelDrawing))
 				{
 					string drawingPart = PackageUris.Combine(sheetPart, r.FontName);
 					using (XmlReader xr = OpenXml(pr, drawingPart)) ReadDrawingXml(xr, sheet, pr, rd, drawingPart);
 				}
-			}
-			finally
-			{
-				FActiveSheet = active;
-			}
+			});
 			ReadControls(pr, sheetPart, sheet);
 		}
 
@@ -227,20 +235,6 @@ namespace FlexCel.XlsAdapter
 
 		/// <summary>Writes the pictures of the sheet as a drawing part with its images.</summary>
 		private void WriteDrawings(ZipPackageWriter zw, string sheetPart, TSheet sheet, int sheetNumber)
-		{
-			int active = FActiveSheet;
-			FActiveSheet = sheetNumber; // the anchors measure against its rows and columns
-			try
-			{
-				WriteDrawingPart(zw, sheetPart, sheet, sheetNumber);
-			}
-			finally
-			{
-				FActiveSheet = active;
-			}
-		}
-
-		private void WriteDrawingPart(ZipPackageWriter zw, string sheetPart, TSheet sheet, int sheetNumber)
 		{
 			PackageWriter pw = zw.Package;
 			if (!HasPictures(sheet)) return;

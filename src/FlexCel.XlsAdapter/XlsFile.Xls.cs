@@ -135,13 +135,7 @@ namespace FlexCel.XlsAdapter
 				TXlsCellRange m = cells.MergedCells.GetMergedRange(i);
 				sheet.MergedCells.Add(new TXlsCellRange(m.Top + 1, m.Left + 1, m.Bottom + 1, m.Right + 1));
 			}
-			CellStore.RowList rows = cells.Cells.Rows();
-			for (int r = 0; r < rows.Count; r++)
-			{
-				if (!rows.HasRow(r)) continue;
-				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
-				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
-			}
+			ReadRowHeights(sheet, cells);
 			if (drawing != null) ReadPictures(sheet, drawings, sheetParts);
 			cells.Comments.ReloadEverything(new DrawingManager(drawings, sheetParts), cells, true, null);
 			for (int r = 0; r < cells.Comments.Count; r++)
@@ -287,8 +281,8 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>
-		/// The drawing of a sheet with comments: its patriarch group and, for each comment, the shape that CommentShape adds through the
-		/// DrawingManager (OBJ and TXO in its client data) with the NOTE record in the sheet's comment list. Null when the sheet has none.
+		/// The drawing of a sheet with comments or pictures: its patriarch group, a shape for each picture (AddXlsPicture) and, for each comment, the shape
+		/// that CommentShape adds through the DrawingManager (OBJ and TXO in its client data) with the NOTE record in the sheet's comment list. Null when the sheet has neither.
 		/// </summary>
 		private ShapeContainer CreateXlsDrawing(TSheet sheet, ChartBuildContext cells, DrawingParts drawings)
 		{

@@ -99,7 +99,7 @@ namespace FlexCel.XlsAdapter
 					zw.CreatePart(part, MimeMain + "worksheet+xml");
 					WriteSheetXml(zw, FSheets[i], sheets[i]);
 					zw.ClosePart();
-					WriteDrawings(zw, part, FSheets[i], i + 1);
+					InSheet(i + 1, () => WriteDrawings(zw, part, FSheets[i], i + 1));
 				}
 				pw.AddRelationship("/xl/workbook.xml", "styles.xml", SheetVisibility.Internal, RelStyles, "rId" + Str(FSheets.Count + 1));
 				zw.CreatePart("/xl/styles.xml", MimeMain + "styles+xml");
@@ -620,13 +620,7 @@ namespace FlexCel.XlsAdapter
 			rd.Close();
 
 			ChartFormatting access = new ChartFormatting(this, cells);
-			CellStore.RowList rows = cells.Cells.Rows();
-			for (int r = 0; r < rows.Count; r++)
-			{
-				if (!rows.HasRow(r)) continue;
-				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
-				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
-			}
+			ReadRowHeights(sheet, cells);
 			for (int r = 0; r < cells.Cells.Count; r++)
 			{
 				CellRow<CellRecord> rowCells = cells.Cells[r];
@@ -639,6 +633,18 @@ namespace FlexCel.XlsAdapter
 					if (f != null) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, cell.Column, access, access.GetGlobals(), FlxConsts.Max_FormulaStringConstant, false), f.Value);
 					SetCellValue(sheetIndex, r + 1, cell.Column + 1, value, cell.XF);
 				}
+			}
+		}
+
+		/// <summary>The row heights of the sheet's row records (.xls and .xlsx): 0 for a hidden row, the height of one with its own height.</summary>
+		private static void ReadRowHeights(TSheet sheet, ChartBuildContext cells)
+		{
+			CellStore.RowList rows = cells.Cells.Rows();
+			for (int r = 0; r < rows.Count; r++)
+			{
+				if (!rows.HasRow(r)) continue;
+				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
+				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
 			}
 		}
 		#endregion

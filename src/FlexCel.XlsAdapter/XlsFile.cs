@@ -411,7 +411,7 @@ namespace FlexCel.XlsAdapter
 
 		/// <summary>
 		/// Measures the cells as shown (their format applied) with the font of their format, through WrappedWidthCalculator.
-		/// Widths are in 1/256 of the width of "0"; merged cells are left out.
+		/// Widths are in 1/256 of the width of "0".
 		/// </summary>
 		public override void AutofitCol(int col1, int col2, bool ignoreStrings, float adjustment)
 		{
