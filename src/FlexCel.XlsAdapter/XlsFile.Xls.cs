@@ -361,12 +361,7 @@ namespace FlexCel.XlsAdapter
 			shape.GetChildren().Add(ClientAnchorRecord2.FromClientAnchor(new TClientAnchor(a.AnchorType, a.Row1 - 1, a.Dy1, a.Col1 - 1, a.Dx1, a.Row2 - 1, a.Dy2, a.Col2 - 1, a.Dx2), new RecordHeader2(0, (int)ErrorCode.ESCHERCLIENTANCHOR, 18), drawings, sheetParts, shape, cells));
 			ObjectRecord2 client = new ObjectRecord2(new RecordHeader2(0, (int)ErrorCode.ESCHERCLIENTDATA, 0), drawings, sheetParts, shape);
 			shape.GetChildren().Add(client);
-			byte[] obj = new byte[4 + 18 + 4];
-			ByteBufferHelper.WriteUInt16(obj, 0, (int)CellFormatKind.cmo_GLsName);
-			ByteBufferHelper.WriteUInt16(obj, 2, 18);
-			ByteBufferHelper.WriteUInt16(obj, 4, (int)TObjectType.Picture);
-			ByteBufferHelper.WriteUInt16(obj, 6, objectId);
-			ByteBufferHelper.WriteUInt16(obj, 8, 0x6011);
+			byte[] obj = DrawingManager.CommonObj(4 + 18 + 4, TObjectType.Picture, objectId, 0x6011);
 			client.ApplyProperties(new DrawingObjectInfo(new ObjectRecordList(obj.Length, obj, null, null)), false);
 		}
 

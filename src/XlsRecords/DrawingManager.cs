@@ -71,15 +71,22 @@ namespace XlsRecords
 			return Result;
 		}
 
+		/// <summary>An OBJ record of size bytes that starts with the common object data of an object of objectType (its other parts are left zero).</summary>
+		internal static byte[] CommonObj(int size, TObjectType objectType, int objectId, int flags)
+		{
+			byte[] Result = new byte[size];
+			ByteBufferHelper.WriteUInt16(Result, 0, (int)CellFormatKind.cmo_GLsName);
+			ByteBufferHelper.WriteUInt16(Result, 2, 18);
+			ByteBufferHelper.WriteUInt16(Result, 4, (int)objectType);
+			ByteBufferHelper.WriteUInt16(Result, 6, objectId);
+			ByteBufferHelper.WriteUInt16(Result, 8, flags);
+			return Result;
+		}
+
 		/// <summary>OBJ record of a note: common object data, note data and end.</summary>
 		private static byte[] NoteObj(int objectId)
 		{
-			byte[] Result = new byte[4 + 18 + 4 + 22 + 4];
-			ByteBufferHelper.WriteUInt16(Result, 0, (int)CellFormatKind.cmo_GLsName);
-			ByteBufferHelper.WriteUInt16(Result, 2, 18);
-			ByteBufferHelper.WriteUInt16(Result, 4, (int)TObjectType.Comment);
-			ByteBufferHelper.WriteUInt16(Result, 6, objectId);
-			ByteBufferHelper.WriteUInt16(Result, 8, 0x4011);
+			byte[] Result = CommonObj(4 + 18 + 4 + 22 + 4, TObjectType.Comment, objectId, 0x4011);
 			ByteBufferHelper.WriteUInt16(Result, 22, (int)CellFormatKind.txO_XL5);
 			ByteBufferHelper.WriteUInt16(Result, 24, 22);
 			Guid.NewGuid().ToByteArray().CopyTo(Result, 26);
