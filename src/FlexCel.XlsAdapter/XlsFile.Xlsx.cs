@@ -154,7 +154,7 @@ namespace FlexCel.XlsAdapter
 			return i.ToString(CultureInfo.InvariantCulture);
 		}
 
-		/// <summary>The cells of a sheet as cell records, strings in the shared string table, for RowWriter.</summary>
+		/// <summary>The rows and cells of a sheet as row and cell records, strings in the shared string table, for RowWriter and the .xls writer.</summary>
 		private ChartBuildContext CreateCells(int sheetIndex, SharedStringTable sst)
 		{
 			TSheet sheet = FSheets[sheetIndex - 1];
