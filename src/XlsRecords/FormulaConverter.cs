@@ -183,7 +183,9 @@ namespace XlsRecords
 			int firstSheet, lastSheet; bool isExternal; string externalFile;
 			xls.GetXlsTokenReferenceParts(externSheet, out firstSheet, out lastSheet, out isExternal, out externalFile);
 			string name;
-			if (isExternal) name = externalFile;
+			string[] externalSheets = xls.GetExternalSheetNames(externSheet);
+			if (isExternal) name = externalSheets == null ? externalFile : TFormulaMessages.TokenString(TFormulaToken.fmWorkbookOpen) + externalFile + TFormulaMessages.TokenString(TFormulaToken.fmWorkbookClose)
+				+ string.Join(TFormulaMessages.TokenString(TFormulaToken.fmRangeSep), externalSheets);
 			else
 			{
 				name = xls.GetSheetName(firstSheet + 1);

@@ -71,6 +71,7 @@ public class XlsSaveTests
         xls.SetNamedRange(new TXlsNamedRange(TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), 2, 2, 1, 1, 3, 2, 32));
         xls.SetCellValue(1, 2, 4.0);
         xls.SetCellValue(2, 1, new TFormula("=Rate+SUM(Sheet1!A1:B2)", 8.0));
+        xls.SetCellValue(3, 1, new TFormula("='[prices.xls]Data'!A1"));
         MemoryStream ms = new MemoryStream();
         xls.Save(ms, TFileFormats.Xls);
 
@@ -79,6 +80,7 @@ public class XlsSaveTests
         back.ActiveSheet = 2;
         Assert.Equal("=Rate+SUM(Sheet1!A1:B2)", ((TFormula)back.GetCellValue(2, 1)).Text);
         Assert.Equal(8.0, back.RecalcCell(2, 2, 1, true));
+        Assert.Equal("='[prices.xls]Data'!A1", ((TFormula)back.GetCellValue(3, 1)).Text);
         TXlsNamedRange area = back.GetNamedRange(2);
         Assert.Equal(new object[] { TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), 2, 2, 1, 3 }, new object[] { area.Name, area.NameSheetIndex, area.SheetIndex, area.Top, area.Bottom });
     }
