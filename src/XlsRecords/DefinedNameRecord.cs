@@ -44,6 +44,12 @@ namespace XlsRecords
 			}
 		}
 
+		/// <summary>The name goes to the SUPBOOK it follows.</summary>
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.mgd().AddExternalName(this);
+		}
+
 		/// <summary>The sheet of the external book the name is local to, or -1 for a name of the whole book.</summary>
 		internal int ReadSheetIndex()
 		{

@@ -25,7 +25,7 @@ namespace XlsRecords
 			for (int i = 0; i < tokens.Count; i++)
 			{
 				FormulaNode token = tokens.ItemAt(i);
-				string text = ConvertToken(token, stack, xls, row, col, maxStringConstant, writingXlsx);
+				string text = ConvertToken(token, stack, xls, globals, row, col, maxStringConstant, writingXlsx);
 				if (text != null) stack.Push(text);
 			}
 			if (stack.Count != 1) FlxMessages.ThrowException(FlxErr.ErrInternal);
@@ -33,7 +33,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>The text of a token with the arguments it takes from the stack; null for a token that adds no text (spaces, jumps, mem tokens).</summary>
-		private static string ConvertToken(FormulaNode token, Stack<string> stack, ExcelFile xls, int row, int col, int maxStringConstant, bool writingXlsx)
+		private static string ConvertToken(FormulaNode token, Stack<string> stack, ExcelFile xls, WorkbookModel globals, int row, int col, int maxStringConstant, bool writingXlsx)
 		{
 			if (token is IntegerNode) return ((IntegerNode)token).GetData().ToString(CultureInfo.InvariantCulture);
 			if (token is NumberNode) return ((NumberNode)token).GetData().ToString("R", CultureInfo.InvariantCulture);
@@ -52,6 +52,9 @@ namespace XlsRecords
 			if (token is SheetNamedReference)
 			{
 				SheetNamedReference n = (SheetNamedReference)token;
+				ExternSheetTable refs = globals == null ? null : globals.GetExternSheets();
+				if (refs != null && n.SheetIndex < refs.Count && !refs.IsInternalSheet(n.SheetIndex) && n.NameIndex <= refs.SupBooks()[refs.GetSupBookIndex(n.SheetIndex)].ExternalNames.Count) //a name of an add-in or of another workbook, as the file's SUPBOOK keeps it
+					return refs.GetSheetName(refs.GetSupBookIndex(n.SheetIndex), string.Empty, globals, false) + refs.GetNameText(n.SheetIndex, n.NameIndex - 1, globals, false);
 				string fileName, externalName; int nameSheet; bool isFunction, isInvalid;
 				xls.GetNameTokens(n.SheetIndex, n.NameIndex, out fileName, out externalName, out nameSheet, out isFunction, out isInvalid);
 				if (externalName != null) return externalName;

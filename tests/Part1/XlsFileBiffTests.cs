@@ -113,7 +113,9 @@ public class XlsFileBiffTests
         }
         //a name of the first sheet; the workbook's own SUPBOOK with the sheet lists: the names of the workbook (0xFFFE), the first sheet.
         Rec(w, 0x1AE, 3, 0x401);
-        Rec(w, 0x17, 2, 0, 0xFFFE, 0xFFFE, 0, 0, 0);
+        Rec(w, 0x1AE, 1, 0x3A01); //an add-in and its function (EXTERNNAME)
+        Rec(w, 0x23, 0, 0u, Str("EDATE", false, false), new byte[] { 2, 0, 0x1C, 0x17 });
+        Rec(w, 0x17, 3, 0, 0xFFFE, 0xFFFE, 0, 0, 0, 1, 0xFFFE, 0xFFFE);
         Rec(w, 0x18, 0, (byte)0, (byte)5, 7, 0, 1, 0u, (byte)0, Encoding.ASCII.GetBytes("Local"), new byte[] { 0x3A, 1, 0, 0, 0, 0, 0 });
         //the shared strings, the second one going on in a CONTINUE record with its chars as UTF-16 there.
         byte[] sst1 = Str("Total", false, true);
@@ -152,6 +154,7 @@ public class XlsFileBiffTests
                 Rec(w, 0x221, 10, 10, (byte)0, (byte)0, 0, 0u, 3, new byte[] { 0x1E, 3, 0 });
                 Rec(w, 0x06, 11, 0, 15, 7.0, 0, 0u, 18, new byte[] { 0x49, 15, 0, 0x18, 0x0A, 0, 0, 1, 0x80, 0x25, 1, 0, 2, 0, 1, 0, 1, 0 }); //ptgMemFuncV, a natural language label (ptgElf), B2:B3
                 Rec(w, 0x06, 12, 0, 15, 0.0, 0, 0u, 7, new byte[] { 0x39, 0, 0, 1, 0, 0, 0 }); //the name through the workbook's list of names (ptgNameX)
+                Rec(w, 0x06, 13, 0, 15, 0.0, 0, 0u, 19, new byte[] { 0x39, 2, 0, 1, 0, 0, 0, 0x24, 0, 0, 0, 0, 0x1E, 1, 0, 0x42, 3, 0xFF, 0 }); //EDATE($A$1,1) of the add-in
             }
             if (i == 2) { Rec(w, 0x1002, new byte[16]); Rec(w, 0x1033); Rec(w, 0x1034); } //a chart sheet: its CHART record and what it holds.
             Rec(w, 0x0A);
@@ -196,6 +199,7 @@ public class XlsFileBiffTests
         Assert.Equal(3.0, xls.GetCellValue(11, 1));
         Assert.Equal("=$B$2:$B$3", ((TFormula)xls.GetCellValue(12, 1)).Text);
         Assert.Equal("=Données!Local", ((TFormula)xls.GetCellValue(13, 1)).Text);
+        Assert.Equal("=EDATE($A$1,1)", ((TFormula)xls.GetCellValue(14, 1)).Text);
         Assert.Equal("=Données!$A$1", xls.GetNamedRange(1).RangeFormula);
         Assert.Equal(5000, xls.GetColWidth(3));
         Assert.Equal(600, xls.GetRowHeight(3));
