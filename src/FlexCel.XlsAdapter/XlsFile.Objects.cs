@@ -27,6 +27,27 @@ namespace FlexCel.XlsAdapter
 
 		public override int ObjectCount { get { return Active.Objects.Count; } }
 
+		/// <summary>The comment (note) of a cell of the active sheet, or null when it has none.</summary>
+		internal TRichString GetComment(int row, int col)
+		{
+			SortedDictionary<int, TRichString> rowComments;
+			TRichString Result;
+			return Active.Comments.TryGetValue(row, out rowComments) && rowComments.TryGetValue(col, out Result) ? Result : null;
+		}
+
+		/// <summary>Sets the comment of a cell of the active sheet; null or an empty text removes it.</summary>
+		internal void SetComment(int row, int col, TRichString text)
+		{
+			SetComment(Active, row, col, text);
+		}
+
+		private static void SetComment(TSheet sheet, int row, int col, TRichString text)
+		{
+			if (!sheet.Comments.ContainsKey(row)) sheet.Comments[row] = new SortedDictionary<int, TRichString>();
+			if (text != null && text.Value.Length > 0) sheet.Comments[row][col] = text;
+			else if (sheet.Comments[row].Remove(col) && sheet.Comments[row].Count == 0) sheet.Comments.Remove(row);
+		}
+
 		public override TShapeProperties GetObjectProperties(int objectIndex, bool GetShapeOptions)
 		{
 			if (objectIndex < 1 || objectIndex > Active.Objects.Count) FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, objectIndex, Active.Objects.Count);

@@ -9,7 +9,7 @@ namespace FlexCel.XlsAdapter
 {
 	/// <summary>
 	/// Reads the Workbook stream of an .xls file (BIFF8 in an OLE compound file, through CompoundFileStream and BiffRecordReader; the globals
-	/// load in a WorkbookModel, each sheet's records in a ChartBuildContext): sheets, names, cell values and formulas, formats, fonts, merged cells, column widths and row heights.
+	/// load in a WorkbookModel, each sheet's records in a ChartBuildContext): sheets, names, cell values and formulas, formats, fonts, merged cells, column widths and row heights, and the drawings (Escher records of MSODRAWINGGROUP and MSODRAWING) for the pictures and comments.
 	/// </summary>
 	public partial class XlsFile
 	{
@@ -33,10 +33,14 @@ namespace FlexCel.XlsAdapter
 				WorkbookModel globals = new WorkbookModel(this);
 				globals.CreateCharts();
 				BiffRecordReader reader = new BiffRecordReader(cfb, globals.Charts(), globals.GetSharedStrings(), this, globals.get_Borders(), globals.FillPatterns(),
-					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), null, globals.mdh);
+					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), VirtualMode ? new VirtualCellReader(this, new SheetHost(globals)) : null, globals.mdh);
 				reader.FinishSheet();
 				globals.ReadRecords(reader, reader.AddFormat(true) as aez);
 				FDates1904 = globals.meo;
+				DrawingParts drawings = new DrawingParts();
+				ShapeContainer drawingGroup = null;
+				for (int i = 0; i < globals.GetRecordBlock11().Count; i++)
+					if (globals.GetRecordBlock11()[i] is acc) drawingGroup = ReadEscher(drawingGroup, drawings, new WorksheetParts(), (acc)globals.GetRecordBlock11()[i]);
 
 				CellFormatList cellXfs = globals.GetCellFormats();
 				FFormats = new List<TFlxFormat>();
@@ -54,11 +58,14 @@ namespace FlexCel.XlsAdapter
 					FSheets.Add(sheet);
 				}
 				ReadXlsNames(globals);
+				if (reader.virtualReader != null) reader.virtualReader.StartReading();
 				for (int i = 0; i < sheets.Count; i++)
 				{
+					if (SkipVirtualSheet(reader.virtualReader, i + 1)) continue;
 					reader.SeekToSheetPart(i, globals);
 					reader.FinishSheet();
-					ReadXlsSheet(reader, globals, i + 1);
+					ReadXlsSheet(reader, globals, i + 1, drawings);
+					EndVirtualSheet(reader.virtualReader, i + 1);
 				}
 			}
 			FActiveSheet = FSheets.Count > 0 ? 1 : 0;
@@ -94,8 +101,10 @@ namespace FlexCel.XlsAdapter
 		/// Each record of the sheet's stream goes through its own Accept into the sheet's cells, rows, columns and merged cells;
 		/// the sheet takes its values (formulas as text and last result), formats and sizes from there.
 		/// </summary>
-		private void ReadXlsSheet(BiffRecordReader reader, WorkbookModel globals, int sheetIndex)
+		private void ReadXlsSheet(BiffRecordReader reader, WorkbookModel globals, int sheetIndex, DrawingParts drawings)
 		{
+			WorksheetParts sheetParts = new WorksheetParts(sheetIndex - 1, null, null, null, new AnchoredObjectList(), new ShapeList(), new ControlList(), new TitleObjectList(), new RadioGroupManager(), new ShapeIndex());
+			ShapeContainer drawing = null;
 			TSheet sheet = FSheets[sheetIndex - 1];
 			bool chartSheet = globals.GetSheetStore().GetBoundSheets()[sheetIndex - 1].OptionFlags >> 8 == 2;
 			ChartBuildContext cells = chartSheet ? new ChartContextState(globals, null, sheetIndex) : new ChartBuildContext(globals, null, sheetIndex);
@@ -112,8 +121,12 @@ namespace FlexCel.XlsAdapter
 				if (recordId == 0x809) depth++; //a chart inside the sheet goes from its own BOF to its EOF.
 				else if (recordId == 0x0A) depth--;
 				if (depth == 1 && rec != null) rec.Accept(cells, row, reader, ref entry);
+				if (depth == 1 && rec is ace) drawing = ReadEscher(drawing, drawings, sheetParts, (ace)rec);
+				WrapKind client = default(WrapKind);
+				if (depth == 1 && drawing != null && (rec is ObjectRecordList || rec is afe) && drawing.TryReadNext(ref client)) //the OBJ or TXO of the shape the drawing record ends with
+					drawing.ApplyProperties(rec is afe ? (ShapeProperties)rec : new DrawingObjectInfo((ObjectRecordList)rec), false);
 			}
-			while (depth > 0);
+			while (depth > 0 && (reader.virtualReader == null || !reader.virtualReader.get_ShouldSkipSheet()));
 
 			for (int c = 0; c <= FlxConsts.Max_Columns; c++)
 				if (cells.Columns[c] != null) sheet.ColWidths[c + 1] = cells.GetColWidth(c, true);
@@ -129,6 +142,11 @@ namespace FlexCel.XlsAdapter
 				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
 				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
 			}
+			if (drawing != null) ReadPictures(sheet, drawings, sheetParts);
+			cells.Comments.ReloadEverything(new DrawingManager(drawings, sheetParts), cells, true, null);
+			for (int r = 0; r < cells.Comments.Count; r++)
+				for (int c = 0; cells.Comments.HasShapes(r) && c < cells.Comments[r].Count; c++)
+					SetComment(sheet, r + 1, cells.Comments[r][c].Column + 1, cells.Comments[r][c].GetText());
 			for (int r = 0; r < cells.Cells.Count; r++)
 			{
 				CellRow<CellRecord> rowCells = cells.Cells[r];
@@ -144,6 +162,56 @@ namespace FlexCel.XlsAdapter
 			}
 		}
 
+		/// <summary>
+		/// Reads the Escher records of a drawing group (MSODRAWINGGROUP) or of a sheet's drawing (MSODRAWING) record into their containers; each record
+		/// goes on where the one before it left off. Returns the outermost container, made by the first record.
+		/// </summary>
+		private static ShapeContainer ReadEscher(ShapeContainer root, DrawingParts drawings, WorksheetParts sheetParts, BiffRecord2 data)
+		{
+			int pos = 0;
+			if (root == null)
+			{
+				RecordHeader2 header = new RecordHeader2();
+				ByteBufferHelper.CopyRecordChain(ref data, ref pos, header.get_Data());
+				root = new ShapeContainer(header, drawings, sheetParts, null);
+			}
+			root.ReadRecord(ref data, ref pos, false, false);
+			for (data = data.ene; data != null; data = data.ene) //its CONTINUE records
+			{
+				pos = 0;
+				root.ReadRecord(ref data, ref pos, false, false);
+			}
+			return root;
+		}
+
+		/// <summary>The pictures of a sheet's drawing: each shape that points (pib) at a picture of the BLIP store, at its client anchor.</summary>
+		private void ReadPictures(TSheet sheet, DrawingParts drawings, WorksheetParts sheetParts)
+		{
+			if (sheetParts.formatInfo == null || drawings.chartDrawing == null) return;
+			ObjectList2 shapes = sheetParts.formatInfo.GetChildren();
+			for (int i = 0; i < shapes.Count; i++)
+			{
+				ShapeContainer shape = shapes[i] as ShapeContainer;
+				EscherReader options = shape == null ? null : shape.GetChild<EscherReader>();
+				ClientAnchorRecord2 anchor = shape == null ? null : shape.GetChild<ClientAnchorRecord2>();
+				if (options == null || anchor == null) continue;
+				long blip = options.ShapeOptions.AsLong(TShapeOption.pib, 0);
+				if (blip < 1 || blip > drawings.chartDrawing.get_Count()) continue;
+				TShapeProperties p = new TShapeProperties();
+				p.ShapeOptions = options.ShapeOptions;
+				p.ShapeName = options.ShapeName;
+				p.ObjectType = TObjectType.Picture;
+				p.ShapeType = TShapeType.PictureFrame;
+				TClientAnchor a = anchor.ToClientAnchor();
+				p.Anchor = new TClientAnchor(a.AnchorType, a.Row1 + 1, a.Dy1, a.Col1 + 1, a.Dx1, a.Row2 + 1, a.Dy2, a.Col2 + 1, a.Dx2);
+				MemoryStream image = new MemoryStream();
+				TXlsImgType imageType = TXlsImgType.Unknown;
+				((BlipRecord)drawings.chartDrawing.GetChildren()[(int)blip - 1]).WriteImage(image, ref imageType);
+				FImages[p] = new object[] { image.ToArray(), imageType == TXlsImgType.Jpeg ? ".jpg" : "." + imageType.ToString().ToLowerInvariant() };
+				sheet.Objects.Add(p);
+			}
+		}
+
 		#region Write
 		/// <summary>
 		/// Writes the workbook as BIFF8: the globals through WorkbookModel, each sheet through its records, into the Workbook stream of a
@@ -154,10 +222,19 @@ namespace FlexCel.XlsAdapter
 		{
 			SharedStringTable sst = new SharedStringTable();
 			ChartBuildContext[] cells = new ChartBuildContext[FSheets.Count];
-			for (int i = 0; i < FSheets.Count; i++) cells[i] = CreateCells(i + 1, sst);
+			DrawingParts drawings = new DrawingParts();
+			ShapeContainer drawingGroup = new ShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERDGGCONTAINER, 0), drawings, new WorksheetParts(), null);
+			drawingGroup.GetChildren().Add(new DrawingGroupIdTable(drawings, new WorksheetParts(), drawingGroup));
+			ShapeContainer[] sheetDrawings = new ShapeContainer[FSheets.Count];
+			for (int i = 0; i < FSheets.Count; i++)
+			{
+				cells[i] = CreateCells(i + 1, sst);
+				sheetDrawings[i] = CreateXlsDrawing(FSheets[i], cells[i], drawings);
+			}
 			Rc4Encryption rc4 = string.IsNullOrEmpty(Protection.OpenPassword) ? null : new Rc4Encryption(Protection.OpenPassword, false);
 			long[] sheetPos = new long[FSheets.Count];
 			WorkbookModel model = XlsGlobals(sst, sheetPos);
+			AddDrawingGroup(model, drawingGroup, Array.Exists(sheetDrawings, d => d != null));
 			RecordWriteContext context = new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None);
 			RecordWriter w = new RecordWriter();
 			w.GetEncryption().passwordStore = rc4;
@@ -165,16 +242,17 @@ namespace FlexCel.XlsAdapter
 			for (int i = 0; i < FSheets.Count; i++)
 			{
 				sheetPos[i] = w.Position;
-				WriteXlsSheet(w, context, FSheets[i], cells[i]);
+				WriteXlsSheet(w, context, FSheets[i], cells[i], sheetDrawings[i]);
 			}
 			model = XlsGlobals(sst, sheetPos);
+			AddDrawingGroup(model, drawingGroup, Array.Exists(sheetDrawings, d => d != null));
 			context = new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None);
 			using (CompoundFileStream cfb = new CompoundFileStream(new MemoryStream(EmptyCompoundFile("Workbook"))))
 			{
 				cfb.RemoveStreams(aStream, "Workbook", new string[0]);
 				cfb.GetEncryption().passwordStore = rc4;
 				model.Write(cfb, context);
-				for (int i = 0; i < FSheets.Count; i++) WriteXlsSheet(cfb, context, FSheets[i], cells[i]);
+				for (int i = 0; i < FSheets.Count; i++) WriteXlsSheet(cfb, context, FSheets[i], cells[i], sheetDrawings[i]);
 			}
 		}
 
@@ -208,7 +286,122 @@ namespace FlexCel.XlsAdapter
 			return Result;
 		}
 
-		private static void WriteXlsSheet(IBinaryWriter w, RecordWriteContext context, TSheet sheet, ChartBuildContext cells)
+		/// <summary>
+		/// The drawing of a sheet with comments: its patriarch group and, for each comment, the shape that CommentShape adds through the
+		/// DrawingManager (OBJ and TXO in its client data) with the NOTE record in the sheet's comment list. Null when the sheet has none.
+		/// </summary>
+		private ShapeContainer CreateXlsDrawing(TSheet sheet, ChartBuildContext cells, DrawingParts drawings)
+		{
+			List<TShapeProperties> pictures = sheet.Objects.FindAll(o => o.Anchor != null && FImages.ContainsKey(o) && BlipType((string)FImages[o][1]) > 0);
+			if (sheet.Comments.Count == 0 && pictures.Count == 0) return null;
+			WorksheetParts sheetParts = new WorksheetParts(FSheets.IndexOf(sheet), null, null, null, new AnchoredObjectList(), new ShapeList(), new ControlList(), new TitleObjectList(), new RadioGroupManager(), new ShapeIndex());
+			ShapeContainer Result = new ShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERDGCONTAINER, 0), drawings, sheetParts, null);
+			int drawingId;
+			long firstShapeId;
+			drawings.drawingLayout.AllocateId(out drawingId, out firstShapeId);
+			Result.GetChildren().Add(new DrawingGroupRecord(0, drawingId, firstShapeId, drawings, sheetParts, Result));
+			ActiveShapeHolder patriarch = new ActiveShapeHolder(new RecordHeader2(0xF, (int)ErrorCode.ESCHERSPGRCONTAINER, 0), drawings, sheetParts, Result);
+			Result.GetChildren().Add(patriarch);
+			RowShapeContainer group = new RowShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERSPCONTAINER, 0), drawings, sheetParts, patriarch);
+			patriarch.GetChildren().Add(group);
+			group.GetChildren().Add(new GenericShapeRecord(new RecordHeader2(1, (int)ErrorCode.ESCHERSPGR, 16), drawings, sheetParts, group));
+			group.GetChildren().Add(new DrawingShape(2, sheetParts.drawingInfo.AddImageReference(), drawings, sheetParts, group, true, false, true, false, false));
+			for (int i = 0; i < pictures.Count; i++) AddXlsPicture(pictures[i], i + 1, drawings, sheetParts, patriarch, cells);
+			DrawingManager manager = new DrawingManager(drawings, sheetParts);
+			foreach (KeyValuePair<int, SortedDictionary<int, TRichString>> row in sheet.Comments)
+				foreach (KeyValuePair<int, TRichString> c in row.Value)
+				{
+					TImageProperties box = new TImageProperties();
+					box.Anchor = new TClientAnchor(TFlxAnchorType.DontMoveAndDontResize, Math.Max(0, row.Key - 2), 0, c.Key, 0, row.Key + 2, 0, c.Key + 2, 0);
+					cells.Comments.AddNewShape(row.Key - 1, c.Key - 1, c.Value, string.Empty, manager, box, this, cells, false);
+				}
+			return Result;
+		}
+
+		/// <summary>The BLIP type of a picture by its extension (the Escher record type is 0xF018 on), 0 for one the BLIP store does not take here.</summary>
+		private static int BlipType(string ext)
+		{
+			return ext == ".png" ? 6 : ext == ".jpg" || ext == ".jpeg" ? 5 : 0;
+		}
+
+		/// <summary>
+		/// A picture in the sheet's drawing: its image in a BlipRecord of the BLIP store (made with the drawing group's first picture), and a shape
+		/// (picture frame) whose properties point (pib) at it, with its client anchor and an OBJ record of a picture.
+		/// </summary>
+		private void AddXlsPicture(TShapeProperties picture, int objectId, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer patriarch, ChartBuildContext cells)
+		{
+			if (drawings.chartDrawing == null) drawings.drawingLayout.GetContainer().GetChildren().Add(new BlipStoreContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERBSTORECONTAINER, 0), drawings, new WorksheetParts(), drawings.drawingLayout.GetContainer()));
+			byte[] data = (byte[])FImages[picture][0];
+			int type = BlipType((string)FImages[picture][1]);
+			MemoryStream image = new MemoryStream();
+			image.Write(Guid.NewGuid().ToByteArray(), 0, 16);
+			image.WriteByte(0xFF);
+			image.Write(data, 0, data.Length);
+			image.Position = 0;
+			byte[] bse = new byte[36];
+			bse[0] = bse[1] = (byte)type;
+			Array.Copy(image.GetBuffer(), 0, bse, 2, 16);
+			ByteBufferHelper.WriteUInt16(bse, 18, 0xFF);
+			ByteBufferHelper.WriteUInt32(bse, 20, 8 + image.Length);
+			BlipRecord blip = new BlipRecord(new RecordHeader2((type << 4) | 2, (int)ErrorCode.ESCHERBSE, 36 + 8 + image.Length), drawings, new WorksheetParts(), drawings.chartDrawing);
+			blip.LoadImageData(bse, new RecordHeader2(type == 6 ? 0x6E0 : 0x46A, 0xF018 + type, image.Length), image);
+			blip.IncrementUsage();
+			drawings.chartDrawing.GetChildren().Add(blip);
+			drawings.chartDrawing.Instance = (drawings.chartDrawing.get_Count() << 4) | 0xF;
+
+			RowShapeContainer shape = new RowShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERSPCONTAINER, 0), drawings, sheetParts, patriarch);
+			patriarch.GetChildren().Add(shape);
+			shape.GetChildren().Add(new DrawingShape(((int)TShapeType.PictureFrame << 4) | 2, sheetParts.drawingInfo.AddImageReference(), drawings, sheetParts, shape, false, false, false, true, true));
+			byte[] name = Encoding.Unicode.GetBytes((picture.ShapeName ?? "Picture " + objectId) + "\0");
+			byte[] properties = new byte[12 + name.Length];
+			ByteBufferHelper.WriteUInt16(properties, 0, 0x4000 | (int)TShapeOption.pib);
+			ByteBufferHelper.WriteUInt32(properties, 2, drawings.chartDrawing.get_Count());
+			ByteBufferHelper.WriteUInt16(properties, 6, 0x8000 | (int)TShapeOption.wzName);
+			ByteBufferHelper.WriteUInt32(properties, 8, name.Length);
+			name.CopyTo(properties, 12);
+			EscherReader options = new EscherReader(new RecordHeader2((2 << 4) | 3, (int)ErrorCode.ESCHEROPT, properties.Length), drawings, sheetParts, shape);
+			options.Data = properties;
+			options.DataPosition = properties.Length;
+			shape.GetChildren().Add(options);
+			TClientAnchor a = picture.Anchor;
+			shape.GetChildren().Add(ClientAnchorRecord2.FromClientAnchor(new TClientAnchor(a.AnchorType, a.Row1 - 1, a.Dy1, a.Col1 - 1, a.Dx1, a.Row2 - 1, a.Dy2, a.Col2 - 1, a.Dx2), new RecordHeader2(0, (int)ErrorCode.ESCHERCLIENTANCHOR, 18), drawings, sheetParts, shape, cells));
+			ObjectRecord2 client = new ObjectRecord2(new RecordHeader2(0, (int)ErrorCode.ESCHERCLIENTDATA, 0), drawings, sheetParts, shape);
+			shape.GetChildren().Add(client);
+			byte[] obj = new byte[4 + 18 + 4];
+			ByteBufferHelper.WriteUInt16(obj, 0, (int)CellFormatKind.cmo_GLsName);
+			ByteBufferHelper.WriteUInt16(obj, 2, 18);
+			ByteBufferHelper.WriteUInt16(obj, 4, (int)TObjectType.Picture);
+			ByteBufferHelper.WriteUInt16(obj, 6, objectId);
+			ByteBufferHelper.WriteUInt16(obj, 8, 0x6011);
+			client.ApplyProperties(new DrawingObjectInfo(new ObjectRecordList(obj.Length, obj, null, null)), false);
+		}
+
+		/// <summary>The drawing group goes in the globals' MSODRAWINGGROUP records when a sheet has a drawing.</summary>
+		private void AddDrawingGroup(WorkbookModel model, ShapeContainer drawingGroup, bool used)
+		{
+			if (!used) return;
+			RecordWriter w = new RecordWriter();
+			WriteEscher(w, new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None), drawingGroup, (int)TokenKind.MsoDrawingGroup);
+			byte[] records = w.ToByteArray();
+			for (int pos = 0; pos < records.Length; pos += 4 + ByteBufferHelper.ReadUInt16(records, pos + 2))
+			{
+				byte[] data = new byte[ByteBufferHelper.ReadUInt16(records, pos + 2)];
+				Array.Copy(records, pos + 4, data, 0, data.Length);
+				model.GetDrawingGroupRecord().iyj(null, new BiffRecord2(ByteBufferHelper.ReadUInt16(records, pos), data), false);
+			}
+		}
+
+		/// <summary>Writes the Escher records of a drawing in BIFF records of recordId (and CONTINUE) that break after each client data, for its OBJ or TXO.</summary>
+		private static void WriteEscher(IBinaryWriter w, RecordWriteContext context, ShapeContainer root, int recordId)
+		{
+			ShapeContext breaks = new ShapeContext(recordId, 0x3C, w.Position);
+			int recordPos = 0, streamPos = 0, clientRecords = 0;
+			root.ShiftPosition(ref recordPos, ref streamPos, ref clientRecords, breaks, 8224, 8224);
+			if (recordPos > 0) breaks.Add(recordPos, false);
+			root.WriteTo(w, context, breaks);
+		}
+
+		private static void WriteXlsSheet(IBinaryWriter w, RecordWriteContext context, TSheet sheet, ChartBuildContext cells, ShapeContainer drawing)
 		{
 			aez.koa((int)TSheetType.Worksheet).WriteTo(w, context, 0);
 			ColumnFormatCollection columns = new ColumnFormatCollection(context.Workbook, false);
@@ -225,6 +418,8 @@ namespace FlexCel.XlsAdapter
 			for (int row = 0; row < cells.Cells.Rows().Count; row++)
 				if (cells.Cells.Rows().HasRow(row)) cells.Cells.Rows()[row].WriteTo(w, context, row);
 			cells.Cells.WriteRange(w, context, null);
+			if (drawing != null) WriteEscher(w, context, drawing, 0xEC);
+			cells.Comments.WriteRange(w, context, null);
 			SheetBlock window = new SheetBlock();
 			window.EnsureSheetOptions(TSheetType.Worksheet);
 			window.WriteSheet(w, context, false);
