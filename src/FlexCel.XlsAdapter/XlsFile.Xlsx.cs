@@ -630,7 +630,8 @@ namespace FlexCel.XlsAdapter
 					object value = cell.GetValue(access);
 					if (value is TRichString) value = value.ToString();
 					FormulaRecord f = cell as FormulaRecord;
-					if (f != null) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, cell.Column, access, access.GetGlobals(), FlxConsts.Max_FormulaStringConstant, false), f.Value);
+					ulong arrayKey;
+					if (f != null && !f.jrm(out arrayKey)) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, cell.Column, access, access.GetGlobals(), FlxConsts.Max_FormulaStringConstant, false), f.Value);
 					SetCellValue(sheetIndex, r + 1, cell.Column + 1, value, cell.XF);
 				}
 			}

@@ -9,7 +9,7 @@ namespace Program.Tests.Part1;
 
 public class XlsxRowReaderTests
 {
-    /// <summary>Shared formulas take the offset of their cell; a hidden row and an inline string keep through a save.</summary>
+    /// <summary>Shared formulas take the offset of their cell, an array formula's cell its value; a hidden row and an inline string keep through a save.</summary>
     [Fact]
     public void SharedFormulasHiddenRowsAndInlineStrings()
     {
@@ -26,7 +26,7 @@ public class XlsxRowReaderTests
             Add("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + rel + "/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
             Add("xl/workbook.xml", "<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"" + rel + "\"><sheets><sheet name=\"S\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
             Add("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>"
-                + "<row r=\"1\"><c r=\"A1\"><v>1</v></c><c r=\"B1\"><f t=\"shared\" ref=\"B1:B3\" si=\"0\">A1*2</f><v>2</v></c></row>"
+                + "<row r=\"1\"><c r=\"A1\"><v>1</v></c><c r=\"B1\"><f t=\"shared\" ref=\"B1:B3\" si=\"0\">A1*2</f><v>2</v></c><c r=\"C1\"><f t=\"array\" ref=\"C1\">SUM(A1:B1*2)</f><v>6</v></c></row>"
                 + "<row r=\"2\" hidden=\"1\"><c r=\"B2\"><f t=\"shared\" si=\"0\"/><v>4</v></c></row>"
                 + "<row><c t=\"inlineStr\"><is><t>in</t></is></c><c r=\"B3\"><f t=\"shared\" si=\"0\"/><v>0</v></c></row></sheetData></worksheet>");
         }
@@ -35,6 +35,7 @@ public class XlsxRowReaderTests
         Assert.Equal("=A2*2", ((TFormula)xls.GetCellValue(2, 2)).Text);
         Assert.Equal(4.0, ((TFormula)xls.GetCellValue(2, 2)).Result);
         Assert.Equal("in", xls.GetCellValue(3, 1));
+        Assert.Equal(6.0, xls.GetCellValue(1, 3));
 
         MemoryStream saved = new MemoryStream();
         xls.Save(saved, TFileFormats.Xlsx);
