@@ -191,7 +191,9 @@ namespace FlexCel.XlsAdapter
 			if (v is string || v is TRichString) return SharedStringCell.Create(col - 1, cell.XF, sst, this, v);
 			if (v is bool) return new BoolErrCell(col - 1, cell.XF, (bool)v);
 			if (v is TFlxFormulaErrorValue) return new BoolErrCell(col - 1, cell.XF, (TFlxFormulaErrorValue)v);
-			return new NumberCell(col - 1, cell.XF, Convert.ToDouble(v, CultureInfo.InvariantCulture));
+			double d = Convert.ToDouble(v, CultureInfo.InvariantCulture);
+			if (RkCell.IsEncodable(d)) return new RkCell(col - 1, cell.XF, d);
+			return new NumberCell(col - 1, cell.XF, d);
 		}
 
 		private void WriteSheetXml(ZipPackageWriter zw, TSheet sheet, ChartBuildContext cells)

@@ -84,4 +84,31 @@ public class XlsSaveTests
         TXlsNamedRange area = back.GetNamedRange(2);
         Assert.Equal(new object[] { TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), 2, 2, 1, 3 }, new object[] { area.Name, area.NameSheetIndex, area.SheetIndex, area.Top, area.Bottom });
     }
+
+    /// <summary>Contiguous RK numbers and formatted blanks of a row go in one MULRK and one MULBLANK record, and read back with their formats.</summary>
+    [Fact]
+    public void ContiguousRkAndBlankCellsSaveAsMulRecords()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        TFlxFormat fmt = xls.GetDefaultFormat;
+        fmt.Format = "0.0%";
+        int XF = xls.AddFormat(fmt);
+        double[] numbers = { 1, 2.5, -7 };
+        for (int c = 1; c <= 3; c++) xls.SetCellValue(3, c, numbers[c - 1], c == 2 ? XF : 0);
+        for (int c = 4; c <= 6; c++) xls.SetCellValue(3, c, null, XF);
+        xls.SetCellValue(4, 1, 3533.5299999999997); //x100 is a whole number, but it reads back as 3533.53: not an RK
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+
+        string f = System.Text.Encoding.GetEncoding(28591).GetString(ms.ToArray());
+        Assert.Contains("\u00bd\0\u0018\0\u0002\0\0\0", f); //MULRK of row 3 from column A: 3 cells
+        Assert.Contains("\u00be\0\u000c\0\u0002\0\u0003\0", f); //MULBLANK of row 3 from column D: 3 cells
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(ms.ToArray()));
+        for (int c = 1; c <= 3; c++) Assert.Equal(numbers[c - 1], back.GetCellValue(3, c));
+        for (int c = 1; c <= 6; c++) Assert.Equal(c == 1 || c == 3 ? "" : "0.0%", back.GetFormat(back.GetCellFormat(3, c)).Format);
+        Assert.Null(back.GetCellValue(3, 6));
+        Assert.Equal(3533.5299999999997, back.GetCellValue(4, 1));
+    }
 }

@@ -137,21 +137,61 @@ namespace XlsRecords
                 if (item != null)
                 {
                     int col = item.Column;
-                    if (col >= range.Left && col <= range.Right) item.WriteTo(writer, context, row);
+                    if (col < range.Left || col > range.Right) continue;
+                    int last = RunEnd(k, range.Right);
+                    if (last == k) item.WriteTo(writer, context, row); else WriteRun(writer, context, row, k, last);
+                    k = last;
                 }
             }
+        }
+
+        /// <summary>The index of the last cell of the run of contiguous RK (or blank) cells that starts at index, for one MULRK (MULBLANK) record.</summary>
+        private int RunEnd(int index, int lastColumn)
+        {
+            while (index + 1 < Count && this[index] is CellRecord && ((CellRecord)(object)this[index]).IsContiguousWith(this[index + 1] as CellRecord, lastColumn)) index++;
+            return index;
+        }
+
+        private int RunSize(int first, int last)
+        {
+            return first == last ? this[first].GetRecordSize() : 8 + (last - first) * ((CellRecord)(object)this[first]).GetHeaderSize() + ((CellRecord)(object)this[last]).GetTrailerSize();
+        }
+
+        private void WriteRun(IBinaryWriter writer, RecordWriteContext context, int row, int first, int last)
+        {
+            CellRecord cell = (CellRecord)(object)this[first];
+            bool rk = cell is RkCell;
+            if (rk) cell.WriteMulRk(writer, context, row, RunSize(first, last)); else cell.WriteMulBlank(writer, context, row, RunSize(first, last));
+            for (int k = first + 1; k < last; k++)
+                if (rk) ((CellRecord)(object)this[k]).WriteRkBody(writer, context); else ((CellRecord)(object)this[k]).WriteColumnIndex(writer, context);
+            cell = (CellRecord)(object)this[last];
+            if (rk) cell.WriteTrailer(writer, context); else cell.WriteXfIndex(writer, context);
+        }
+
+        public override void WriteRecords(IBinaryWriter writer, RecordWriteContext context, int row)
+        {
+            WriteCells(writer, context, row, new TXlsCellRange(0, 0, FlxConsts.Max_Rows, FlxConsts.Max_Columns));
+        }
+
+        internal override long TotalRecordSize()
+        {
+            return GetSizeInRange(new TXlsCellRange(0, 0, FlxConsts.Max_Rows, FlxConsts.Max_Columns));
         }
 
         internal virtual long GetSizeInRange(TXlsCellRange range)
         {
             long res = 0;
+            if (!isSorted) Sort();
             for (int i = Count, k = 0; k < i; k++)
             {
                 T0 item = this[k];
                 if (item != null)
                 {
                     int col = item.Column;
-                    if (col >= range.Left && col <= range.Right) res += item.GetRecordSize();
+                    if (col < range.Left || col > range.Right) continue;
+                    int last = RunEnd(k, range.Right);
+                    res += RunSize(k, last);
+                    k = last;
                 }
             }
 

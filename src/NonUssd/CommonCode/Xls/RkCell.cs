@@ -53,7 +53,7 @@ namespace XlsRecords
             for (byte by = 0; by < 2; by++)
             {
                 double scaled = value * (1 + 99 * by);
-                if (Double.IsInfinity(scaled) || Double.IsNaN(scaled)) return false;
+                if (Double.IsInfinity(scaled) || Double.IsNaN(scaled) || scaled / (1 + 99 * by) != value) return false; //an RK keeps the scaled value: x100 must read back as the value
                 byte[] bytes = BitConverter.GetBytes(scaled);
                 if ((uint)ByteBufferHelper.ReadUInt32(bytes, 0) == 0 && (bytes[4] & 3) == 0)
                 {
