@@ -107,6 +107,16 @@ namespace FlexCel.XlsAdapter
 			return FFonts.Count - 1;
 		}
 
+		/// <summary>A rich string read from a file with its runs pointing at this file's fonts; one without runs as plain text.</summary>
+		private object OwnFonts(object value)
+		{
+			TRichString rs = value as TRichString;
+			if (rs == null || rs.RTFRunCount == 0) return rs == null ? value : rs.ToString();
+			TRTFRun[] runs = (TRTFRun[])rs.GetRuns().Clone();
+			for (int i = 0; i < runs.Length; i++) runs[i].FontIndex = AddFont(rs.GetFont(runs[i].FontIndex));
+			return new TRichString(rs.Value, runs, this);
+		}
+
 		/// <summary>The cell formats as the XF records (with their fonts) of a workbook model, at the same indexes.</summary>
 		internal WorkbookModel FormatsModel()
 		{
@@ -117,6 +127,7 @@ namespace FlexCel.XlsAdapter
 				XfRecord xf = new XfRecord(FFormats[i], false, Result, false);
 				if (i < Result.CellFormats().Count) Result.CellFormats()[i] = xf; else Result.CellFormats().Add(xf);
 			}
+			foreach (TFlxFont font in FFonts) Result.GetFonts().AddFont(font);
 			return Result;
 		}
 

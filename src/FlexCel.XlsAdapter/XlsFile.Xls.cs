@@ -32,7 +32,7 @@ namespace FlexCel.XlsAdapter
 
 				WorkbookModel globals = new WorkbookModel(this);
 				globals.CreateCharts();
-				BiffRecordReader reader = new BiffRecordReader(cfb, globals.Charts(), globals.GetSharedStrings(), this, globals.get_Borders(), globals.FillPatterns(),
+				BiffRecordReader reader = new BiffRecordReader(cfb, globals.Charts(), globals.GetSharedStrings(), globals.GetFonts(), globals.get_Borders(), globals.FillPatterns(),
 					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), VirtualMode ? new VirtualCellReader(this, new SheetHost(globals)) : null, globals.mdh);
 				reader.FinishSheet();
 				globals.ReadRecords(reader, reader.AddFormat(true) as aez);
@@ -147,7 +147,7 @@ namespace FlexCel.XlsAdapter
 				for (int c = 0; c < rowCells.Count; c++)
 				{
 					object value = rowCells[c].GetValue(access);
-					if (value is TRichString) value = value.ToString();
+					value = OwnFonts(value);
 					FormulaRecord f = rowCells[c] as FormulaRecord;
 					ulong arrayKey;
 					if (f != null && !f.jrm(out arrayKey)) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, f.Column, access, globals, FlxConsts.Max_FormulaStringConstant, false), f.Value);
@@ -220,9 +220,10 @@ namespace FlexCel.XlsAdapter
 			ShapeContainer drawingGroup = new ShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERDGGCONTAINER, 0), drawings, new WorksheetParts(), null);
 			drawingGroup.GetChildren().Add(new DrawingGroupIdTable(drawings, new WorksheetParts(), drawingGroup));
 			ShapeContainer[] sheetDrawings = new ShapeContainer[FSheets.Count];
+			FontList fonts = FormatsModel().GetFonts();
 			for (int i = 0; i < FSheets.Count; i++)
 			{
-				cells[i] = CreateCells(i + 1, sst);
+				cells[i] = CreateCells(i + 1, sst, fonts);
 				sheetDrawings[i] = CreateXlsDrawing(FSheets[i], cells[i], drawings);
 			}
 			Rc4Encryption rc4 = string.IsNullOrEmpty(Protection.OpenPassword) ? null : new Rc4Encryption(Protection.OpenPassword, false);

@@ -87,7 +87,7 @@ namespace FlexCel.XlsAdapter
 				}
 				SharedStringTable sst = new SharedStringTable();
 				ChartBuildContext[] sheets = new ChartBuildContext[FSheets.Count];
-				for (int i = 0; i < FSheets.Count; i++) sheets[i] = CreateCells(i + 1, sst);
+				for (int i = 0; i < FSheets.Count; i++) sheets[i] = CreateCells(i + 1, sst, this);
 				uint count;
 				IEnumerator<KeyValuePair<SharedString, SharedString>> strings;
 				SharedString[] keyOrder;
@@ -155,7 +155,7 @@ namespace FlexCel.XlsAdapter
 		}
 
 		/// <summary>The rows and cells of a sheet as row and cell records, strings in the shared string table, for RowWriter and the .xls writer.</summary>
-		private ChartBuildContext CreateCells(int sheetIndex, SharedStringTable sst)
+		private ChartBuildContext CreateCells(int sheetIndex, SharedStringTable sst, IFlexCelFontList fonts)
 		{
 			TSheet sheet = FSheets[sheetIndex - 1];
 			ChartBuildContext Result = new ChartBuildContext(InternalWorkbook(), null, sheetIndex);
@@ -169,12 +169,12 @@ namespace FlexCel.XlsAdapter
 				SortedDictionary<int, TCell> cells;
 				if (!sheet.Rows.TryGetValue(row, out cells)) continue;
 				foreach (KeyValuePair<int, TCell> c in cells)
-					Result.Cells.SetCell(CreateCell(sheetIndex, row, c.Key, c.Value, sst), row - 1, null);
+					Result.Cells.SetCell(CreateCell(sheetIndex, row, c.Key, c.Value, sst, fonts), row - 1, null);
 			}
 			return Result;
 		}
 
-		private CellRecord CreateCell(int sheetIndex, int row, int col, TCell cell, SharedStringTable sst)
+		private CellRecord CreateCell(int sheetIndex, int row, int col, TCell cell, SharedStringTable sst, IFlexCelFontList fonts)
 		{
 			object v = cell.Value;
 			TFormula fmla = v as TFormula;
@@ -188,7 +188,7 @@ namespace FlexCel.XlsAdapter
 			}
 			if (v is DateTime) v = FlxDateTime.ToOADate((DateTime)v, FDates1904);
 			if (v == null) return new BlankCell(col - 1, cell.XF);
-			if (v is string || v is TRichString) return SharedStringCell.Create(col - 1, cell.XF, sst, this, v);
+			if (v is string || v is TRichString) return SharedStringCell.Create(col - 1, cell.XF, sst, fonts, v);
 			if (v is bool) return new BoolErrCell(col - 1, cell.XF, (bool)v);
 			if (v is TFlxFormulaErrorValue) return new BoolErrCell(col - 1, cell.XF, (TFlxFormulaErrorValue)v);
 			double d = Convert.ToDouble(v, CultureInfo.InvariantCulture);
@@ -630,7 +630,7 @@ namespace FlexCel.XlsAdapter
 				{
 					CellRecord cell = rowCells[c];
 					object value = cell.GetValue(access);
-					if (value is TRichString) value = value.ToString();
+					value = OwnFonts(value);
 					FormulaRecord f = cell as FormulaRecord;
 					ulong arrayKey;
 					if (f != null && !f.jrm(out arrayKey)) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, cell.Column, access, access.GetGlobals(), FlxConsts.Max_FormulaStringConstant, false), f.Value);

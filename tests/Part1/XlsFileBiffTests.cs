@@ -195,7 +195,7 @@ public class XlsFileBiffTests
         Assert.Equal(1, xls.GetCellFormat(6, 4));
         Assert.Equal(new TXlsCellRange(1, 1, 2, 1), xls.CellMergedBounds(2, 1));
         Assert.Equal(new TXlsCellRange(9, 1, 10, 2), xls.CellMergedBounds(10, 2));
-        Assert.Equal("rich", xls.GetCellValue(9, 4));
+        Assert.Equal("rich", xls.GetCellValue(9, 4).ToString()); //a RSTRING with a run: a TRichString.
         Assert.Equal(3.0, xls.GetCellValue(11, 1));
         Assert.Equal("=$B$2:$B$3", ((TFormula)xls.GetCellValue(12, 1)).Text);
         Assert.Equal("=Données!Local", ((TFormula)xls.GetCellValue(13, 1)).Text);

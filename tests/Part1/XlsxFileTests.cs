@@ -107,7 +107,7 @@ public class XlsxFileTests
         Assert.Equal("Raw", xls.GetSheetName(2));
         xls.ActiveSheet = 1;
         Assert.Equal("Total", xls.GetCellValue(1, 1));
-        Assert.Equal("Big Sum", xls.GetCellValue(1, 3));
+        Assert.Equal("Big Sum", xls.GetCellValue(1, 3).ToString());
         Assert.Equal(1234.5, xls.GetCellValue(1, 2));
         TFlxFormat kg = xls.GetFormat(xls.GetCellFormat(1, 2));
         Assert.Equal("#,##0.0 \"kg\"", kg.Format);
@@ -142,6 +142,6 @@ public class XlsxFileTests
         Assert.Null(back.GetStandardProperty(TPropertyId.Subject));
         back.ActiveSheet = 1;
         Assert.Equal("=B1*2", ((TFormula)back.GetCellValue(3, 2)).Text);
-        Assert.Equal("Big Sum", back.GetCellValue(1, 3));
+        Assert.Equal("Big Sum", back.GetCellValue(1, 3).ToString());
     }
 }

@@ -1018,7 +1018,7 @@ namespace XlsRecords
 			}
 		}
 
-		internal class FontList: ItemList<FontEntry>
+		internal class FontList: ItemList<FontEntry>, FlexCel.Core.IFlexCelFontList
 		{
             private System.Collections.Generic.Dictionary<FontEntry, int> dict;
             
@@ -1038,7 +1038,7 @@ namespace XlsRecords
 			}
 
 
-			internal int AddFont(TFlxFont fon)
+			public int AddFont(TFlxFont fon)
 			{
 				FontEntry need = new FontEntry(fon);
 
