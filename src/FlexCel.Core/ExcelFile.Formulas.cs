@@ -374,7 +374,7 @@ namespace FlexCel.Core
 		}
 
 		/// <summary>
-		/// The parsed formula of the name at nameIndex (1 based). For a function name, externalName is the function.
+		/// The parsed formula of the name at nameIndex (1 based), its relative references as offsets from A1. For a function name, externalName is the function.
 		/// </summary>
 		internal ParsedTokens GetNameTokens(int nameIndex, out string externalName, out bool isFunction, out bool isInvalid)
 		{
@@ -390,7 +390,7 @@ namespace FlexCel.Core
 				return null;
 			}
 			if (n.Formula == null) return null;
-			FormulaParser parser = new FormulaParser(this, n.SheetIndex, false, n.Formula, true);
+			FormulaParser parser = new FormulaParser(this, n.SheetIndex, false, n.Formula, true, true);
 			parser.Parse();
 			return parser.GetResult();
 		}

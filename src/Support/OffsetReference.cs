@@ -122,7 +122,7 @@ namespace Support
             {
                 return base.OffsetColumn(offset, relative, offsetVariable, index, shift);
             }
-            return ReferenceBase.WrapColumn(offset + index + shift, ProtectionKind.Excel2007);
+            return ReferenceBase.WrapColumn(offset + index + shift, ProtectionKind.Xlsx);
         }
 
         internal override bool IsRange()
@@ -264,7 +264,7 @@ namespace Support
             {
                 return base.OffsetColumn(offset, relative, offsetVariable, index, shift);
             }
-            return ReferenceBase.WrapColumn(offset + index + shift, ProtectionKind.Excel2007);
+            return ReferenceBase.WrapColumn(offset + index + shift, ProtectionKind.Xlsx);
         }
 
         internal override bool IsRange()

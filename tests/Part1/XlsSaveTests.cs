@@ -84,4 +84,19 @@ public class XlsSaveTests
         TXlsNamedRange area = back.GetNamedRange(2);
         Assert.Equal(new object[] { TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), 2, 2, 1, 3 }, new object[] { area.Name, area.NameSheetIndex, area.SheetIndex, area.Top, area.Bottom });
     }
+
+    /// <summary>A name's relative references are offsets from A1: two rows above and one column left of A1 wrap into the sheet's last rows and column.</summary>
+    [Fact]
+    public void NameWithNegativeRelativeOffsetsSurvivesXlsSave()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.SetNamedRange(new TXlsNamedRange("AboveLeft", 0, 0, "=Sheet1!XFD1048575:B$2"));
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(ms.ToArray()));
+        Assert.Equal("=Sheet1!XFD1048575:B$2", back.GetNamedRange(1).RangeFormula);
+    }
 }
