@@ -110,6 +110,7 @@ namespace FlexCel.XlsAdapter
 			ChartBuildContext cells = chartSheet ? new ChartContextState(globals, null, sheetIndex) : new ChartBuildContext(globals, null, sheetIndex);
 			ChartFormatting access = new ChartFormatting(this, cells);
 			cells.Cells.Sheet = access;
+			if (chartSheet) sheet.Chart = (ChartContextState)cells;
 			SheetEntry entry = new SheetEntry();
 			if (reader.writeState.Id != 0x809) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
 			int depth = 0;
@@ -276,7 +277,7 @@ namespace FlexCel.XlsAdapter
 				else Result.GetExternSheets().AddSheet(FSheets.Count, first, last);
 			}
 			Result.meo = FDates1904;
-			for (int i = 0; i < FSheets.Count; i++) Result.AddSheetRecord(i + 1, new SheetInfo(sheetPos[i], 0, FSheets[i].Name));
+			for (int i = 0; i < FSheets.Count; i++) Result.AddSheetRecord(i + 1, new SheetInfo(sheetPos[i], FSheets[i].Chart != null ? 0x200 : 0, FSheets[i].Name));
 			Result.mdt = sst;
 			return Result;
 		}
@@ -393,6 +394,15 @@ namespace FlexCel.XlsAdapter
 
 		private static void WriteXlsSheet(IBinaryWriter w, RecordWriteContext context, TSheet sheet, ChartBuildContext cells, ShapeContainer drawing)
 		{
+			if (sheet.Chart != null)
+			{
+				aez.koa((int)TSheetType.Chart).WriteTo(w, context, 0);
+				sheet.Chart.Extension.WriteChildren(w, context);
+				sheet.Chart.Window.EnsureSheetOptions(TSheetType.Chart);
+				sheet.Chart.Window.WriteSheet(w, context, false);
+				new afa().WriteTo(w, context, 0);
+				return;
+			}
 			aez.koa((int)TSheetType.Worksheet).WriteTo(w, context, 0);
 			ColumnFormatCollection columns = new ColumnFormatCollection(context.Workbook, false);
 			foreach (KeyValuePair<int, int> c in sheet.ColWidths) columns[c.Key - 1] = new ColumnFormat(c.Value, 0, c.Value == 0 ? 1 : 0, true);

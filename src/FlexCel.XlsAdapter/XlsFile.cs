@@ -27,6 +27,8 @@ namespace FlexCel.XlsAdapter
 			internal Dictionary<int, int> RowHeights = new Dictionary<int, int>();
 			internal List<TShapeProperties> Objects = new List<TShapeProperties>();
 			internal SortedDictionary<int, SortedDictionary<int, TRichString>> Comments = new SortedDictionary<int, SortedDictionary<int, TRichString>>();
+			/// <summary>A chart sheet of an .xls: its records as read, written back as they are.</summary>
+			internal XlsRecords.ChartContextState Chart;
 		}
 
 		internal const int DefaultColWidth = 2340;

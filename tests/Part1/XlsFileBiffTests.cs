@@ -388,4 +388,60 @@ public class XlsFileBiffTests
         Assert.Null(back.GetComment(5, 2));
         Assert.Equal("x", back.GetCellValue(1, 1));
     }
+
+    /// <summary>A workbook stream with a worksheet and a chart sheet; the worksheet holds the given records.</summary>
+    private static byte[] ChartWorkbook(Action<BinaryWriter> worksheet, byte[] chart)
+    {
+        MemoryStream ms = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(ms);
+        Rec(w, 0x809, 0x600, 5, 0x1234, 1997, new byte[8]);
+        long[] boundSheet = new long[2], sheetPos = new long[2];
+        for (int i = 0; i < 2; i++) { boundSheet[i] = ms.Position + 4; Rec(w, 0x85, 0u, (byte)0, (byte)(i * 2), Str(i == 0 ? "Data" : "Chart1", false, false)); }
+        Rec(w, 0x0A);
+        for (int i = 0; i < 2; i++)
+        {
+            sheetPos[i] = ms.Position;
+            Rec(w, 0x809, 0x600, i == 0 ? 0x10 : 0x20, 0x1234, 1997, new byte[8]);
+            if (i == 0) worksheet(w); else w.Write(chart);
+            Rec(w, 0x0A);
+        }
+        byte[] stream = ms.ToArray();
+        for (int i = 0; i < 2; i++) BitConverter.GetBytes((uint)sheetPos[i]).CopyTo(stream, boundSheet[i]);
+        return CompoundFileBuilder.Build(new[] { Tuple.Create("Workbook", stream) });
+    }
+
+    private static byte[] ChartRecords()
+    {
+        MemoryStream ms = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(ms);
+        Rec(w, 0x1002, 0u, 0u, 0x1234u, 0x5678u); Rec(w, 0x1033); Rec(w, 0x1032, 2, 3); Rec(w, 0x1034);
+        return ms.ToArray();
+    }
+
+    private static byte[] SaveXls(XlsFile xls)
+    {
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+        return ms.ToArray();
+    }
+
+    private static bool Holds(byte[] file, byte[] part)
+    {
+        return file.AsSpan().IndexOf(part) >= 0;
+    }
+
+    [Fact]
+    public void ChartSheetOfAnXlsSurvivesOpenAndSave()
+    {
+        byte[] chart = ChartRecords();
+        XlsFile xls = new XlsFile();
+        xls.Open(new MemoryStream(ChartWorkbook(w => Rec(w, 0x203, 0, 0, 15, 1.5), chart)));
+        byte[] saved = SaveXls(xls);
+        Assert.True(Holds(saved, chart));
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(saved));
+        Assert.Equal("Chart1", back.GetSheetName(2));
+        Assert.Equal(1.5, back.GetCellValue(1, 1));
+        Assert.True(Holds(SaveXls(back), chart));
+    }
 }
