@@ -114,6 +114,7 @@ namespace FlexCel.XlsAdapter
 			SheetEntry entry = new SheetEntry();
 			if (reader.writeState.Id != 0x809) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
 			int depth = 0;
+			ChartContextState chart = null;
 			do
 			{
 				int recordId = reader.writeState.Id;
@@ -121,6 +122,8 @@ namespace FlexCel.XlsAdapter
 				BiffRecord rec = reader.AddFormat(out row, true);
 				if (recordId == 0x809) depth++; //a chart inside the sheet goes from its own BOF to its EOF.
 				else if (recordId == 0x0A) depth--;
+				if (depth == 2 && recordId == 0x809) chart = EmbeddedChart(drawing, sheet, globals, sheetIndex);
+				if (depth == 2 && rec != null && chart != null) rec.Accept(chart, row, reader, ref entry);
 				if (depth == 1 && rec != null) rec.Accept(cells, row, reader, ref entry);
 				if (depth == 1 && rec is ace) drawing = ReadEscher(drawing, drawings, sheetParts, (ace)rec);
 				WrapKind client = default(WrapKind);
@@ -155,6 +158,18 @@ namespace FlexCel.XlsAdapter
 					SetCellValue(sheetIndex, r + 1, rowCells[c].Column + 1, value, Math.Max(0, rowCells[c].XF));
 				}
 			}
+		}
+
+		/// <summary>The chart substream after the OBJ of a chart shape: read into a ChartContextState that the shape's client data writes back after its OBJ.</summary>
+		private static ChartContextState EmbeddedChart(ShapeContainer drawing, TSheet sheet, WorkbookModel globals, int sheetIndex)
+		{
+			EscherRecord last = drawing;
+			while (last is ShapeContainer && ((ShapeContainer)last).GetChildren().Count > 0) last = ((ShapeContainer)last).LastChild();
+			ObjectRecord2 client = last as ObjectRecord2;
+			if (client == null) return null;
+			client.Chart = new ChartContextState(globals, null, sheetIndex);
+			sheet.XlsCharts.Add(client.GetShapeRecord());
+			return client.Chart;
 		}
 
 		/// <summary>
@@ -289,7 +304,7 @@ namespace FlexCel.XlsAdapter
 		private ShapeContainer CreateXlsDrawing(TSheet sheet, ChartBuildContext cells, DrawingParts drawings)
 		{
 			List<TShapeProperties> pictures = sheet.Objects.FindAll(o => o.Anchor != null && FImages.ContainsKey(o) && BlipType((string)FImages[o][1]) > 0);
-			if (sheet.Comments.Count == 0 && pictures.Count == 0) return null;
+			if (sheet.Comments.Count == 0 && pictures.Count == 0 && sheet.XlsCharts.Count == 0) return null;
 			WorksheetParts sheetParts = new WorksheetParts(FSheets.IndexOf(sheet), null, null, null, new AnchoredObjectList(), new ShapeList(), new ControlList(), new TitleObjectList(), new RadioGroupManager(), new ShapeIndex());
 			ShapeContainer Result = new ShapeContainer(new RecordHeader2(0xF, (int)ErrorCode.ESCHERDGCONTAINER, 0), drawings, sheetParts, null);
 			int drawingId;
@@ -303,6 +318,11 @@ namespace FlexCel.XlsAdapter
 			group.GetChildren().Add(new GenericShapeRecord(new RecordHeader2(1, (int)ErrorCode.ESCHERSPGR, 16), drawings, sheetParts, group));
 			group.GetChildren().Add(new DrawingShape(2, sheetParts.drawingInfo.AddImageReference(), drawings, sheetParts, group, true, false, true, false, false));
 			for (int i = 0; i < pictures.Count; i++) AddXlsPicture(pictures[i], i + 1, drawings, sheetParts, patriarch, cells);
+			foreach (ShapeContainer chart in sheet.XlsCharts)
+			{
+				chart.GetChild<DrawingShape>().ShapeId = sheetParts.drawingInfo.AddImageReference();
+				patriarch.GetChildren().Add(chart);
+			}
 			DrawingManager manager = new DrawingManager(drawings, sheetParts);
 			foreach (KeyValuePair<int, SortedDictionary<int, TRichString>> row in sheet.Comments)
 				foreach (KeyValuePair<int, TRichString> c in row.Value)
@@ -396,11 +416,7 @@ namespace FlexCel.XlsAdapter
 		{
 			if (sheet.Chart != null)
 			{
-				aez.koa((int)TSheetType.Chart).WriteTo(w, context, 0);
-				sheet.Chart.Extension.WriteChildren(w, context);
-				sheet.Chart.Window.EnsureSheetOptions(TSheetType.Chart);
-				sheet.Chart.Window.WriteSheet(w, context, false);
-				new afa().WriteTo(w, context, 0);
+				sheet.Chart.WriteChart(w, context, true);
 				return;
 			}
 			aez.koa((int)TSheetType.Worksheet).WriteTo(w, context, 0);

@@ -28,7 +28,9 @@ namespace FlexCel.XlsAdapter
 			internal List<TShapeProperties> Objects = new List<TShapeProperties>();
 			internal SortedDictionary<int, SortedDictionary<int, TRichString>> Comments = new SortedDictionary<int, SortedDictionary<int, TRichString>>();
 			/// <summary>A chart sheet of an .xls: its records as read, written back as they are.</summary>
-			internal XlsRecords.ChartContextState Chart;
+			internal ChartContextState Chart;
+			/// <summary>The chart shapes of an .xls drawing, each with its OBJ and its chart substream in the client data.</summary>
+			internal List<ShapeContainer> XlsCharts = new List<ShapeContainer>();
 		}
 
 		internal const int DefaultColWidth = 2340;

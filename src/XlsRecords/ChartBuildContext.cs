@@ -209,5 +209,18 @@ namespace XlsRecords
 		{
 			return TSheetType.Chart;
 		}
+
+		/// <summary>Writes the chart's substream: its BOF, the records read into Extension, the window of a chart sheet, its EOF.</summary>
+		internal void WriteChart(IBinaryWriter writer, RecordWriteContext context, bool chartSheet)
+		{
+			aez.koa((int)TSheetType.Chart).WriteTo(writer, context, 0);
+			Extension.WriteChildren(writer, context);
+			if (chartSheet)
+			{
+				Window.EnsureSheetOptions(TSheetType.Chart);
+				Window.WriteSheet(writer, context, false);
+			}
+			new afa().WriteTo(writer, context, 0);
+		}
 	}
 }

@@ -14,6 +14,9 @@ namespace XlsRecords
 		{
 		}
 
+		/// <summary>The chart substream that follows the OBJ of a chart shape.</summary>
+		internal ChartContextState Chart;
+
 		internal ShapeProperties epi { get { return comment; } set { comment = value; } }
 		internal ShapeProperties ObjectData { get { return comment; } }
 
@@ -107,6 +110,7 @@ namespace XlsRecords
 			base.WriteTo(writer, context, breaks);
 			DrawingObjectInfo obj = comment as DrawingObjectInfo;
 			if (obj != null) obj.Obj.WriteTo(writer, context, 0);
+			if (Chart != null) Chart.WriteChart(writer, context, false);
 		}
 
 		/// <summary>

@@ -396,6 +396,7 @@ public class XlsFileBiffTests
         BinaryWriter w = new BinaryWriter(ms);
         Rec(w, 0x809, 0x600, 5, 0x1234, 1997, new byte[8]);
         long[] boundSheet = new long[2], sheetPos = new long[2];
+        Rec(w, 0xEB, Esc(0xF, 0xF000));
         for (int i = 0; i < 2; i++) { boundSheet[i] = ms.Position + 4; Rec(w, 0x85, 0u, (byte)0, (byte)(i * 2), Str(i == 0 ? "Data" : "Chart1", false, false)); }
         Rec(w, 0x0A);
         for (int i = 0; i < 2; i++)
@@ -410,11 +411,11 @@ public class XlsFileBiffTests
         return CompoundFileBuilder.Build(new[] { Tuple.Create("Workbook", stream) });
     }
 
-    private static byte[] ChartRecords()
+    private static byte[] ChartRecords(uint tag)
     {
         MemoryStream ms = new MemoryStream();
         BinaryWriter w = new BinaryWriter(ms);
-        Rec(w, 0x1002, 0u, 0u, 0x1234u, 0x5678u); Rec(w, 0x1033); Rec(w, 0x1032, 2, 3); Rec(w, 0x1034);
+        Rec(w, 0x1002, 0u, 0u, tag, 0x5678u); Rec(w, 0x1033); Rec(w, 0x1032, 2, 3); Rec(w, 0x1034);
         return ms.ToArray();
     }
 
@@ -433,7 +434,7 @@ public class XlsFileBiffTests
     [Fact]
     public void ChartSheetOfAnXlsSurvivesOpenAndSave()
     {
-        byte[] chart = ChartRecords();
+        byte[] chart = ChartRecords(0x1234);
         XlsFile xls = new XlsFile();
         xls.Open(new MemoryStream(ChartWorkbook(w => Rec(w, 0x203, 0, 0, 15, 1.5), chart)));
         byte[] saved = SaveXls(xls);
@@ -443,5 +444,28 @@ public class XlsFileBiffTests
         Assert.Equal("Chart1", back.GetSheetName(2));
         Assert.Equal(1.5, back.GetCellValue(1, 1));
         Assert.True(Holds(SaveXls(back), chart));
+    }
+
+    [Fact]
+    public void EmbeddedChartOfAnXlsDrawingSurvivesOpenAndSave()
+    {
+        byte[] patriarch = Esc(0xF, 0xF004, Esc(1, 0xF009, new byte[16]), Esc(2, 0xF00A, BitConverter.GetBytes(1024), BitConverter.GetBytes(5)));
+        byte[] shape = Esc(0xF, 0xF004, Esc(0xC92, 0xF00A, BitConverter.GetBytes(1025), BitConverter.GetBytes(0xA00)), Esc(0, 0xF010, Words(2, 1, 0, 2, 0, 6, 0, 10, 0)), Esc(0, 0xF011));
+        byte[] drawing = Esc(0xF, 0xF002, Esc(0x10, 0xF008, BitConverter.GetBytes(2), BitConverter.GetBytes(1025)), Esc(0xF, 0xF003, patriarch, shape));
+        MemoryStream ms = new MemoryStream();
+        BinaryWriter c = new BinaryWriter(ms); //the chart's OBJ, then its substream as written back.
+        Rec(c, 0x5D, 0x15, 18, 5, 1, 0x6011, new byte[12], 0, 0);
+        Rec(c, 0x809, 0x600, 0x20, 0x0DBB, 0x07CC, new byte[8]);
+        c.Write(ChartRecords(0x4321));
+        Rec(c, 0x0A);
+        byte[] embedded = ms.ToArray();
+        XlsFile xls = new XlsFile();
+        xls.Open(new MemoryStream(ChartWorkbook(w => { Rec(w, 0x203, 0, 0, 15, 1.5); Rec(w, 0xEC, drawing); w.Write(embedded); }, ChartRecords(0x1234))));
+        Assert.Equal(1.5, xls.GetCellValue(1, 1));
+        byte[] saved = SaveXls(xls);
+        Assert.True(Holds(saved, embedded));
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(saved));
+        Assert.True(Holds(SaveXls(back), embedded));
     }
 }
