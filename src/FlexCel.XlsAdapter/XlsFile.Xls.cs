@@ -318,9 +318,13 @@ namespace FlexCel.XlsAdapter
 			group.GetChildren().Add(new GenericShapeRecord(new RecordHeader2(1, (int)ErrorCode.ESCHERSPGR, 16), drawings, sheetParts, group));
 			group.GetChildren().Add(new DrawingShape(2, sheetParts.drawingInfo.AddImageReference(), drawings, sheetParts, group, true, false, true, false, false));
 			for (int i = 0; i < pictures.Count; i++) AddXlsPicture(pictures[i], i + 1, drawings, sheetParts, patriarch, cells);
+			int objectId = pictures.Count;
 			foreach (ShapeContainer chart in sheet.XlsCharts)
 			{
 				chart.GetChild<DrawingShape>().ShapeId = sheetParts.drawingInfo.AddImageReference();
+				ObjectRecord2 client = chart.GetChild<ObjectRecord2>();
+				((DrawingObjectInfo)client.ObjectData).Obj.SetObjectId(++objectId); //after the pictures' OBJ ids; the comments take theirs after these
+				sheetParts.plotInfo.Add(client);
 				patriarch.GetChildren().Add(chart);
 			}
 			DrawingManager manager = new DrawingManager(drawings, sheetParts);
