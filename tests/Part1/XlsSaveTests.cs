@@ -41,23 +41,6 @@ public class XlsSaveTests
         Assert.Equal((BitConverter.ToInt32(f, entry + 120) + 511) / 512, sectors);
     }
 
-    [Fact]
-    public void FormulasWithNamesAndOtherSheetsSave()
-    {
-        XlsFile xls = new XlsFile(true);
-        xls.NewFile(2);
-        xls.SetNamedRange(new TXlsNamedRange("Data", 0, 0, "=Sheet2!$A$1:$A$2"));
-        xls.SetCellValue(1, 1, new TFormula("=SUM(Data)+Sheet2!A1", 17.0));
-        MemoryStream ms = new MemoryStream();
-        xls.Save(ms, TFileFormats.Xls);
-
-        Assert.Contains("\u0018\0\u001e\0", System.Text.Encoding.GetEncoding(28591).GetString(ms.ToArray())); //the NAME record of Data
-        XlsFile back = new XlsFile();
-        back.Open(new MemoryStream(ms.ToArray()));
-        Assert.Equal("=SUM(Data)+Sheet2!A1", ((TFormula)back.GetCellValue(1, 1)).Text);
-        Assert.Equal(17.0, ((TFormula)back.GetCellValue(1, 1)).Result);
-    }
-
     /// <summary>The names of an .xls (of a sheet, built-in, one using another) and its formulas read back as text, through the file's NAME and EXTERNSHEET lists.</summary>
     [Fact]
     public void NamesAndFormulasSurviveXlsSaveAndOpen()
@@ -79,6 +62,7 @@ public class XlsSaveTests
         back.Open(new MemoryStream(ms.ToArray()));
         back.ActiveSheet = 2;
         Assert.Equal("=Rate+SUM(Sheet1!A1:B2)", ((TFormula)back.GetCellValue(2, 1)).Text);
+        Assert.Equal(8.0, ((TFormula)back.GetCellValue(2, 1)).Result);
         Assert.Equal(8.0, back.RecalcCell(2, 2, 1, true));
         Assert.Equal("='[prices.xls]Data'!A1", ((TFormula)back.GetCellValue(3, 1)).Text);
         TXlsNamedRange area = back.GetNamedRange(2);

@@ -11,7 +11,7 @@ namespace Program.Tests.Part3;
 public class PdfPngTests
 {
     [Fact]
-    public void PngInfoReadsTheHeaderOfAPngImage()
+    public void PngInfoReadsTheHeaderOfAPngImageAndIsNullForAnotherFormat()
     {
         using (var bmp = new Bitmap(7, 3, PixelFormat.Format32bppArgb))
         using (var ms = new MemoryStream())
@@ -22,11 +22,6 @@ public class PdfPngTests
             Assert.Equal(3, info.Height);
             Assert.Equal(8, info.BitDepth);
         }
-    }
-
-    [Fact]
-    public void PngInfoOfAnotherFormatIsNull()
-    {
         using (var ms = new MemoryStream(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0, 16, 0x4A, 0x46, 0x49, 0x46, 0, 1 }))
         {
             Assert.Null(TPdfPng.GetPngInfo(ms));

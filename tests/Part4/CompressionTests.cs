@@ -13,11 +13,6 @@ public class CompressionTests
         byte[] packed = Compression.Compress(text);
         Assert.True(packed.Length < text.Length);
         Assert.Equal(text, Encoding.Default.GetString(Compression.Decompress(packed)));
-    }
-
-    [Fact]
-    public void DecompressOfNothingGivesNull()
-    {
         Assert.Null(Compression.Decompress(new byte[0]));
     }
 }

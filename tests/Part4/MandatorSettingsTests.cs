@@ -87,19 +87,12 @@ public class MandatorSettingsTests
     }
 
     [Fact]
-    public void LogDeletionIsSkippedWhenTheMandatorKeepsLogsForever()
+    public void LogAndResignedUserDeletionIsSkippedWhenTheMandatorKeepsThemForever()
     {
-        Mandator mandator = DefaultMandatorWith("<add key='Jobs.Deletion.Logs.All.TimeFrame' value='0'/>", "");
+        Mandator mandator = DefaultMandatorWith("<add key='Jobs.Deletion.Logs.All.TimeFrame' value='0'/><add key='Jobs.Deletion.Users.Retired.TimeFrame' value='0'/>", "");
 
         Assert.Empty(BOLogDataMaintenance.DeleteLoginData(mandator));
         Assert.Empty(BOLogDataMaintenance.DeleteActionLogData(mandator));
-    }
-
-    [Fact]
-    public void ResignedUsersStayWhenTheMandatorKeepsThemForever()
-    {
-        Mandator mandator = DefaultMandatorWith("<add key='Jobs.Deletion.Users.Retired.TimeFrame' value='0'/>", "");
-
         Assert.Empty(BOResignedUsersMaintenance.DeleteResignedUsers(mandator));
     }
 }
