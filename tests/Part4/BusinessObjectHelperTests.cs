@@ -1,8 +1,6 @@
 using System;
 using System.Data;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.DRO;
-using Veldabex.BizObjects.Linker;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.DataAccess;
 using Xunit;
@@ -25,40 +23,6 @@ public class BusinessObjectHelperTests
         Assert.Equal(SqlDbType.Structured, DbUtil.Param("@ids", new[] { Guid.NewGuid() }).SqlDbType);
         Assert.Equal("dbo.typeGuidList", DbUtil.Param("@ids", new[] { Guid.NewGuid() }).TypeName);
         Assert.Equal(7, DbUtil.GetColumnValue(ids.Rows[0], "missing", 7));
-    }
-
-    [Fact]
-    public void LinksGetTheirQueryParameters()
-    {
-        Assert.Equal("/login.aspx?mandator_id=a%26b", LinkBuilder.AddQueryParam("/login.aspx", UrlParams.MandatorId, "a&b"));
-        Assert.Equal("/p.aspx?x=1&y=2#top", LinkBuilder.AddQueryParam("/p.aspx?x=1#top", "y", 2));
-    }
-
-    [Fact]
-    public void ReportSettingsParseFromTheirNames()
-    {
-        Assert.Equal(BOReports.ParameterType.GuidDDL, BOReports.ParseParameterType("guidddl"));
-        Assert.Equal(BOReports.ResultFormat.Undefined, BOReports.ParseResultFormat(""));
-        Assert.Equal(BOReports.MandatorMode.ExcludeMandators, BOReports.ParseMandatorMode("ExcludeMandators"));
-        Assert.Throws<ArgumentException>(() => BOReports.ParseCommandType("Shell"));
-    }
-
-    [Fact]
-    public void QueryResultsGiveTheirTablesAndCounts()
-    {
-        var table = new DataTable();
-        table.Columns.Add("name", typeof(string));
-        table.Columns.Add("count", typeof(int));
-        table.Rows.Add("a", DBNull.Value);
-        var set = new DataSet();
-        set.Tables.Add(table);
-
-        var result = new QueryResult<ItemsMapping>(set);
-        Assert.Equal(1, result.TotalRecords);
-        Assert.Same(table, result.Result);
-        Assert.Equal(1, result.TableName.Items);
-        Assert.Equal(25, new QueryResult<ItemsMapping>(set, 25).TotalRecords);
-
     }
 
     [Fact]

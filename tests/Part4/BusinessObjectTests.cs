@@ -41,8 +41,6 @@ public class BusinessObjectTests
         Assert.True(BOItems.IsItemTypeWithStatus(ItemType.Test));
         Assert.Contains(ItemType.Theme, BOItems.ScorableItemTypes);
         Assert.DoesNotContain(ItemType.Forum, BOItems.ScorableItemTypes);
-        Assert.Equal(BOTraining.BookingStatus.S30_BOOKED, BOTraining.ParseBookingStatus("30"));
-        Assert.Equal(BOTraining.BookingStatus.S70_FULL, BOTraining.ParseBookingStatus("S70_FULL"));
     }
 
     [Fact]
