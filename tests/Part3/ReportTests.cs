@@ -58,7 +58,7 @@ public class ReportTests
     }
 
     [Fact]
-    public void EmptyBandIsRemovedAndUnknownTagGivesTheReportError()
+    public void EmptyBandIsRemoved()
     {
         var xls = new XlsFile();
         xls.NewFile(1);
