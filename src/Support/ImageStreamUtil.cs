@@ -13,13 +13,7 @@ namespace Support
 		/// </summary>
 		internal static int ReadBytes(Stream stream, byte[] buffer, int offset, int count, bool allowLess)
 		{
-			int total = 0;
-			while (total < count)
-			{
-				int read = stream.Read(buffer, offset + total, count - total);
-				if (read <= 0) break;
-				total += read;
-			}
+			int total = global::Formatting.ImageStreamUtil.ReadAllBytes(stream, buffer, offset, count);
 			if (total < count && !allowLess) throw new EndOfStreamException();
 			return total;
 		}
