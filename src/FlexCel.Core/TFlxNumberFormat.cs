@@ -421,7 +421,7 @@ namespace FlexCel.Core
 			for (int i = 0; i < tokens.Count; i++)
 			{
 				TToken t = tokens[i];
-				if (t.Kind == TTokenKind.DecimalPoint && fracDigits > 0)
+				if (t.Kind == TTokenKind.DecimalPoint && fracDigits > 0 && i + 1 < tokens.Count && tokens[i + 1].Kind == TTokenKind.Digit)
 				{
 					double f = secondsTotal - Math.Floor(secondsTotal);
 					Result.Append(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + f.ToString("F" + fracDigits, CultureInfo.InvariantCulture).Substring(2));
@@ -430,7 +430,7 @@ namespace FlexCel.Core
 				}
 				if (t.Kind != TTokenKind.Date)
 				{
-					if (t.Kind == TTokenKind.Literal || t.Kind == TTokenKind.Slash || t.Kind == TTokenKind.Thousands) Result.Append(t.Text);
+					if (t.Kind == TTokenKind.Literal || t.Kind == TTokenKind.Slash || t.Kind == TTokenKind.Thousands || t.Kind == TTokenKind.DecimalPoint) Result.Append(t.Text);
 					continue;
 				}
 				string s = t.Text;
