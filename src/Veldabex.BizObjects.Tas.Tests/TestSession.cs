@@ -98,8 +98,8 @@ namespace Veldabex.BizObjects.Tas.Tests
       {
          Summary,
          BySubjectGroup,
-         ByTopic,
-         ByQuestion,
+         ByTopic = Summary,
+         ByQuestion = Summary,
          SimpleSum = Summary
       }
       public enum TestSessionMode
@@ -108,8 +108,8 @@ namespace Veldabex.BizObjects.Tas.Tests
          Exam,
          Poll,
          Feedback,
-         Test,
-         Training = Exercise,
+         Test = Exercise,
+         Training = Feedback,
          TrainingLevel1 = Poll
       }
       public enum TestSessionCreatedReason

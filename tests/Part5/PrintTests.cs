@@ -46,14 +46,15 @@ public class PrintTests : DataLayerFixture
     [Fact]
     public void ResultsRenderingShowsTheScoreOfTheSession()
     {
-        Test t = NewTest(3);
+        Test t = NewTest(5);
         _dataLayer.SaveTest(t, SerializeOptions.Default, null);
-        TestSession ts = AnsweredSession(t, 2);
+        TestSession ts = AnsweredSession(t, 4);
         ts.State = TestSession.TestSessionState.Finished;
         var w = new StringWriter();
         new TestResultsRendering(_dataLayer).RenderResults(ts, w, PrintOptions.AdminToolView, new RenderingTests.Learner(), true, false, false, false, false);
         string html = w.ToString();
         Assert.Contains("Prüfung", html);
-        Assert.Contains("50", html);
+        Assert.Contains("4 [TasWebPlayer.ResultOf] 6", html);
+        Assert.Contains("67 %", html);
     }
 }

@@ -113,6 +113,20 @@ public class TestSessionTests : DataLayerFixture
             Assert.Equal(_questionIds.Take(3), picked);
     }
 
+    [Theory]
+    [InlineData(Test.TestMode.Exercise)]
+    [InlineData(Test.TestMode.Exam)]
+    [InlineData(Test.TestMode.Poll)]
+    [InlineData(Test.TestMode.Feedback)]
+    public void EveryTestModeGetsASessionWithItsQuestions(Test.TestMode mode)
+    {
+        Test t = NewTest(3);
+        t.Mode = mode;
+        TestSession ts = TestSession.New(t, _dataLayer, false);
+        Assert.Equal((int)mode, (int)ts.Mode);
+        Assert.Equal(4, ts.GetQuestionCount());
+    }
+
     [Fact]
     public void SessionScoresGradesAndRoundTrips()
     {
