@@ -20,9 +20,9 @@ public class ParticipantListTests
     }
 
     [Fact]
-    public void ExcelListHasHeadlinesAndParticipants()
+    public void ExcelListHasHeadlinesThenParticipantsThenTheFooter()
     {
-        var handler = ParticipantListExportHelper.HandleExcelExport("First aid", "10.03.2024\r\nRoom 4", null, "participants", Participants());
+        var handler = ParticipantListExportHelper.HandleExcelExport("First aid", "10.03.2024\r\nRoom 4", "Unterschrift Trainer", "participants", Participants());
         Assert.Equal("participants.xlsx", handler.FileName);
 
         var xls = new XlsFile();
@@ -33,6 +33,9 @@ public class ParticipantListTests
         Assert.Null(xls.GetCellValue(4, 1));
         Assert.Equal("Name", xls.GetCellValue(5, 1));
         Assert.Equal("Welrodor", xls.GetCellValue(7, 2));
+        Assert.Null(xls.GetCellValue(8, 1));
+        Assert.Equal("Unterschrift Trainer", xls.GetCellValue(9, 1));
+        Assert.Equal(9, xls.RowCount);
     }
 
     [Fact]

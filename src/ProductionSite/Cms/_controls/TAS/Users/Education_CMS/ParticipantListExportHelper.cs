@@ -90,6 +90,13 @@ namespace Export.ParticipantList
                 }
             }
 
+            // insert header table first in dataset
+            excelDataSet.Tables.Add(headingTable);
+
+            SetNiceFormat(participants, true);
+            if (participants.DataSet != null) participants.DataSet.Tables.Remove(participants);
+            excelDataSet.Tables.Add(participants);
+
             if (!string.IsNullOrEmpty(footer))
             {
                 var footerTable = headingTable.Clone();
@@ -102,13 +109,6 @@ namespace Export.ParticipantList
                 }
                 excelDataSet.Tables.Add(footerTable);
             }
-
-            // insert header table first in dataset
-            excelDataSet.Tables.Add(headingTable);
-
-            SetNiceFormat(participants, true);
-            if (participants.DataSet != null) participants.DataSet.Tables.Remove(participants);
-            excelDataSet.Tables.Add(participants);
             return excelDataSet;
         }
 
