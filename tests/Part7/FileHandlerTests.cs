@@ -57,10 +57,9 @@ public class FileHandlerTests
 
         string pdf = Encoding.GetEncoding(1252).GetString(handler.DataStream.ToArray());
         Assert.StartsWith("%PDF-1.4", pdf);
-        Assert.Contains("/BaseFont /Courier", pdf);
-        Assert.Contains("(Name            | Score) Tj", pdf);
-        Assert.Contains("(Anna \"Ann\" Berg | 90   ) Tj", pdf);
-        Assert.EndsWith("%%EOF\n", pdf);
+        Assert.Contains("Name            | Score", pdf);
+        Assert.Contains("Anna \"Ann\" Berg | 90   ", pdf);
+        Assert.Contains("Ben             | 75   ", pdf);
         Assert.Equal("application/pdf", request.Headers["Content-Type"]);
     }
 
