@@ -21,5 +21,12 @@ namespace FlexCel.Core
 			FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, index, HyperLinkCount);
 			return null;
 		}
+
+		/// <summary>The hyperlink at index (1 based).</summary>
+		public virtual THyperLink GetHyperLink(int index)
+		{
+			FlxMessages.ThrowException(FlxErr.ErrInvalidIndex, index, HyperLinkCount);
+			return null;
+		}
 	}
 }

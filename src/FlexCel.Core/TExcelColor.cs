@@ -144,9 +144,12 @@ namespace FlexCel.Core
 			return Result;
 		}
 
+		/// <summary>
+		/// A color from the BIFF8 index a record keeps (conditional formats read so).
+		/// </summary>
 		public static TExcelColor FromColorIndex(long index)
 		{
-			return FromIndex(index);
+			return FromBiff8ColorIndex(index);
 		}
 
 		/// <summary>

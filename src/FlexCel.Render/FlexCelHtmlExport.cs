@@ -83,6 +83,7 @@ namespace FlexCel.Render
 					colCount = Math.Max(colCount, merged.Right);
 				}
 			}
+			context.Hyperlinks.IndexHyperlinks(workbook, new TXlsCellRange(1, 1, rowCount, colCount));
 			TFlxFormat[,] formats = new TFlxFormat[rowCount + 1, colCount + 1];
 			for (int r = 1; r <= rowCount; r++)
 			{
@@ -133,7 +134,11 @@ namespace FlexCel.Render
 					td.Append('>');
 					ImageInfo[,][] images;
 					if (context.Images.TryGetRegion(r, c, merged.RowCount, merged.ColCount, out images)) td.Append(ImagesHtml(images));
+					int link;
+					bool linked = context.Hyperlinks.TryGetValue(IntPairPacking.PackInts(r, c), out link);
+					if (linked) td.Append("<a href=\"").Append(WebUtility.HtmlEncode(LinkUrl(workbook.GetHyperLink(link)))).Append("\">");
 					td.Append(CellHtml(workbook.GetCellValue(r, c), formats[r, c]));
+					if (linked) td.Append("</a>");
 					td.Append("</td>");
 					html.WriteLine(td.ToString());
 				}
@@ -181,6 +186,12 @@ namespace FlexCel.Render
 				}
 			}
 			return result.Append("</div>").ToString();
+		}
+
+		/// <summary>The address a hyperlink opens: its url or file, then its place there (a cell of this workbook when it has no file).</summary>
+		private static string LinkUrl(THyperLink link)
+		{
+			return string.IsNullOrEmpty(link.TextMark) ? link.Text : link.Text + "#" + link.TextMark;
 		}
 
 		private static string Points(float value)

@@ -182,6 +182,7 @@ namespace FlexCel.Render
 						if (merged.Top != r || merged.Left != c) continue;
 						RectangleF cell = RectangleF.FromLTRB(left[c - col1], top[r - row1], left[Math.Min(merged.Right, col2) - col1 + 1], top[Math.Min(merged.Bottom, row2) - row1 + 1]);
 						TFlxFormat fmt = workbook.GetFormat(workbook.GetCellVisibleFormat(r, c));
+						fmt = workbook.ConditionallyModifyFormat(fmt, r, c) ?? fmt;
 						if (pass == 0) DrawFill(fmt, cell);
 						else if (pass == 1) DrawText(fmt, r, c, merged, cell, left, col1, col2, pageWidth);
 						else DrawBorders(fmt, cell);

@@ -64,10 +64,22 @@ namespace FlexCel.XlsAdapter
 			return XF < 0 ? DefaultFormatId : XF;
 		}
 
-		/// <summary>The workbook in memory keeps no conditional formats, so none applies.</summary>
+		/// <summary>
+		/// The format with the rules of the conditional formats (read from an .xls) that the cell meets applied, or null for a cell
+		/// that no conditional format covers.
+		/// </summary>
 		public override TFlxFormat ConditionallyModifyFormat(TFlxFormat format, int row, int col)
 		{
-			return null;
+			RuleSpan[] rules = Active.ConditionalFormats == null ? null : Active.ConditionalFormats.GetRowRules(row - 1);
+			if (rules == null) return null;
+			TFlxFormat Result = null;
+			foreach (RuleSpan rule in rules)
+			{
+				if (col - 1 < rule.FirstColumn || col - 1 > rule.LastColumn) continue;
+				if (Result == null) Result = (TFlxFormat)format.Clone();
+				rule.Format.ConditionallyModifyFormat(Result, this, FActiveSheet, row - 1, col - 1);
+			}
+			return Result;
 		}
 
 		public override void SetStyle(string name, TFlxFormat format)

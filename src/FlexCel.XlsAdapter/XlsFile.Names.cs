@@ -18,6 +18,20 @@ namespace FlexCel.XlsAdapter
 			return ranges[index - 1];
 		}
 
+		public override int HyperLinkCount { get { return Active.HyperLinks.Count; } }
+
+		/// <summary>The cells of the HLINK record: first and last row, then first and last column.</summary>
+		public override TXlsCellRange GetHyperLinkCellRange(int index)
+		{
+			XlsRecords.HyperLinkReader link = Active.HyperLinks[index - 1];
+			return new TXlsCellRange(link.GetWord(0) + 1, link.GetWord(4) + 1, link.GetWord(2) + 1, link.GetWord(6) + 1);
+		}
+
+		public override THyperLink GetHyperLink(int index)
+		{
+			return Active.HyperLinks[index - 1].GetHyperLink();
+		}
+
 		/// <summary>Names whose formula is a cell or a range of one sheet ("=Sheet1!$A$1:$B$2").</summary>
 		private List<TXlsNamedRange> DefinedRanges()
 		{

@@ -126,6 +126,14 @@ namespace FlexCel.XlsAdapter
 				if (depth == 2 && rec != null && chart != null) rec.Accept(chart, row, reader, ref entry);
 				if (depth == 1 && rec != null) rec.Accept(cells, row, reader, ref entry);
 				if (depth == 1 && rec is ace) drawing = ReadEscher(drawing, drawings, sheetParts, (ace)rec);
+				if (depth == 1 && rec is HyperLinkReader) sheet.HyperLinks.Add((HyperLinkReader)rec);
+				if (depth == 1 && rec is ajt) //the CONDFMT record and the CF records after it
+				{
+					ConditionalFormatGroup conditionalFormat = new ConditionalFormatGroup();
+					conditionalFormat.ReadRecord(reader, (ajt)rec);
+					conditionalFormat.AddRulesToRows(access);
+					sheet.ConditionalFormats = access;
+				}
 				WrapKind client = default(WrapKind);
 				if (depth == 1 && drawing != null && (rec is ObjectRecordList || rec is afe) && drawing.TryReadNext(ref client)) //the OBJ or TXO of the shape the drawing record ends with
 					drawing.ApplyProperties(rec is afe ? (ShapeProperties)rec : new DrawingObjectInfo((ObjectRecordList)rec), false);

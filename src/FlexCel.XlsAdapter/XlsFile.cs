@@ -31,6 +31,10 @@ namespace FlexCel.XlsAdapter
 			internal ChartContextState Chart;
 			/// <summary>The chart shapes of an .xls drawing, each with its OBJ and its chart substream in the client data.</summary>
 			internal List<ShapeContainer> XlsCharts = new List<ShapeContainer>();
+			/// <summary>The hyperlinks of an .xls sheet: its HLINK records as read.</summary>
+			internal List<HyperLinkReader> HyperLinks = new List<HyperLinkReader>();
+			/// <summary>The rows of an .xls sheet that has conditional formats: each row keeps the rules of its columns.</summary>
+			internal ChartFormatting ConditionalFormats;
 		}
 
 		internal const int DefaultColWidth = 2340;

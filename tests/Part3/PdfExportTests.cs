@@ -126,4 +126,31 @@ public class PdfExportTests
         Assert.StartsWith("<" + expected, text.Substring(len1));
         Assert.Contains("/SigFlags 3", text);
     }
+
+    [Fact]
+    public void HyperlinkAndConditionalFormatOfAnXlsReachTheHtmlAndPdf()
+    {
+        // made with LibreOffice: A1 "Example" links to https://example.com/page; B1 (150) and B2 (50) have the
+        // conditional format "cell value > 100": red solid fill, white bold text.
+        var xls = new XlsFile();
+        xls.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Part3", "LinkAndConditionalFormat.xls"));
+        Assert.Equal(1, xls.HyperLinkCount);
+
+        var html = new StringWriter();
+        new FlexCelHtmlExport(xls, true).Export(html, null);
+        string s = html.ToString();
+        Assert.Contains("<a href=\"https://example.com/page\">Example</a>", s);
+        string cls = Regex.Match(s, @"\.(flx\d+) \{\s*background-color:#FF0000;\s*color:#FFFFFF;").Groups[1].Value;
+        Assert.NotEqual("", cls);
+        Assert.Matches("<td class=\"" + cls + "\">[^\n]*>150<", s);
+        Assert.DoesNotMatch("<td class=\"" + cls + "\">[^\n]*>50<", s);
+
+        using (var ms = new MemoryStream())
+        {
+            using (var export = new FlexCelPdfExport(xls, true)) export.Export(ms);
+            string contents = Inflated(ms.ToArray());
+            Assert.Contains("1 0 0 rg", contents); // the red fill
+            Assert.Contains("1 1 1 rg", contents); // the white text
+        }
+    }
 }

@@ -593,6 +593,7 @@ static void ApplyPattern(TConditionalFormatDefStandard cf, ref TFlxFillPattern p
 if (cf.ApplyPatternStyle) p.Pattern= cf.PatternStyle;
 if (cf.ApplyPatternFg) p.FgColor= cf.PatternFgColor;
 if (cf.ApplyPatternBg) p.BgColor= cf.PatternBgColor;
+if (cf.ApplyPatternBg && p.Pattern == TFlxPatternStyle.Solid) p.FgColor= cf.PatternBgColor; //a conditional format keeps the color of a solid fill as its background.
 if (!cf.ApplyPatternStyle && (cf.ApplyPatternFg || cf.ApplyPatternBg)) p.Pattern = TFlxPatternStyle.Automatic;
 }
 #endregion
