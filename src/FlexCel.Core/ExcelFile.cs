@@ -19,6 +19,8 @@ namespace FlexCel.Core
 		public abstract int ActiveSheet { get; set; }
 		public abstract int SheetCount { get; }
 		public abstract string SheetName { get; set; }
+		/// <summary>Whether the active sheet shows, as the file has it.</summary>
+		public abstract TXlsSheetVisible SheetVisible { get; }
 
 		public string ActiveSheetByName
 		{

@@ -200,15 +200,12 @@ namespace FlexCel.Render
 		/// <summary>
 		/// The text of a value, encoded for HTML. Numbers and dates of a cell with General alignment align right.
 		/// </summary>
-		private static string CellHtml(object value, TFlxFormat format)
+		private string CellHtml(object value, TFlxFormat format)
 		{
 			if (value == null) return "&nbsp;";
-			string text;
-			bool isNumber = value is double || value is int || value is DateTime;
-			if (value is double) text = ((double)value).ToString("G10", CultureInfo.CurrentCulture);
-			else if (value is DateTime) text = ((DateTime)value).ToString("d", CultureInfo.CurrentCulture);
-			else if (value is bool) text = (bool)value ? "TRUE" : "FALSE";
-			else text = Convert.ToString(value, CultureInfo.CurrentCulture);
+			Color color = Color.Empty;
+			string text = TFlxNumberFormat.FormatValue(value, format.Format, ref color, workbook).ToString();
+			bool isNumber = TExcelTypes.ConvertToAllowedObject(value, workbook.OptionsDates1904) is double;
 			string encoded = WebUtility.HtmlEncode(text).Replace("\r\n", "<br>").Replace("\n", "<br>");
 			if (isNumber && format.HAlignment == THFlxAlignment.general) return "<div style=\"text-align:right\">" + encoded + "</div>";
 			return encoded;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Globalization;
 using System.IO;
 using FlexCel.Core;
 using FlexCel.Pdf;
@@ -24,6 +23,7 @@ namespace FlexCel.Render
 		private PdfWriter pdf;
 		private readonly FlexCelPdfExportProgress progress = new FlexCelPdfExportProgress();
 		private readonly Dictionary<string, Font> fonts = new Dictionary<string, Font>();
+		private float scale = 1;
 
 		public FlexCelPdfExport() : this(null, false)
 		{
@@ -86,6 +86,7 @@ namespace FlexCel.Render
 				for (int sheet = 1; sheet <= workbook.SheetCount; sheet++)
 				{
 					workbook.ActiveSheet = sheet;
+					if (workbook.SheetVisible != TXlsSheetVisible.Visible) continue;
 					ExportSheet();
 				}
 			}
@@ -104,10 +105,24 @@ namespace FlexCel.Render
 			float height = workbook.PrintLandscape ? PageWidth : PageHeight;
 			int rowCount = workbook.RowCount;
 			int colCount = workbook.ColCount;
+			for (int i = 1; i <= workbook.ObjectCount; i++)
+			{
+				TClientAnchor anchor = workbook.GetObjectProperties(i, false).Anchor;
+				rowCount = Math.Max(rowCount, anchor.Row2);
+				colCount = Math.Max(colCount, anchor.Col2);
+			}
 			if (rowCount <= 0 || colCount <= 0) return;
 
-			List<int> colBreaks = Breaks(colCount, width - 2 * MarginX, false);
-			List<int> rowBreaks = Breaks(rowCount, height - 2 * MarginY, true);
+			//fit to page: the largest whole percent (10% at least) at which the sheet takes no more pages than asked, 0 being any number.
+			List<int> colBreaks, rowBreaks;
+			for (int percent = 100; ; percent--)
+			{
+				scale = percent / 100f;
+				colBreaks = Breaks(colCount, width - 2 * MarginX, false);
+				rowBreaks = Breaks(rowCount, height - 2 * MarginY, true);
+				if (!workbook.PrintToFit || percent == 10 || ((workbook.PrintNumberOfHorizontalPages == 0 || colBreaks.Count - 1 <= workbook.PrintNumberOfHorizontalPages)
+					&& (workbook.PrintNumberOfVerticalPages == 0 || rowBreaks.Count - 1 <= workbook.PrintNumberOfVerticalPages))) break;
+			}
 			progress.SetTotalPage(progress.TotalPage + (colBreaks.Count - 1) * (rowBreaks.Count - 1));
 			for (int c = 0; c < colBreaks.Count - 1; c++)
 			{
@@ -122,12 +137,12 @@ namespace FlexCel.Render
 
 		private float ColWidth(int col)
 		{
-			return workbook.GetColWidth(col, true) / ExcelMetrics.ColMult(workbook) * 0.75f;
+			return workbook.GetColWidth(col, true) / ExcelMetrics.ColMult(workbook) * 0.75f * scale;
 		}
 
 		private float RowHeight(int row)
 		{
-			return workbook.GetRowHeight(row, true) / 20f;
+			return workbook.GetRowHeight(row, true) / 20f * scale;
 		}
 
 		/// <summary>
@@ -152,14 +167,11 @@ namespace FlexCel.Render
 			return result;
 		}
 
-		private static string CellText(object value, out bool isNumber)
+		private string CellText(object value, TFlxFormat fmt, out bool isNumber)
 		{
-			isNumber = value is double || value is int || value is DateTime;
-			if (value == null) return string.Empty;
-			if (value is double) return ((double)value).ToString("G10", CultureInfo.CurrentCulture);
-			if (value is DateTime) return ((DateTime)value).ToString("d", CultureInfo.CurrentCulture);
-			if (value is bool) return (bool)value ? "TRUE" : "FALSE";
-			return Convert.ToString(value, CultureInfo.CurrentCulture);
+			isNumber = TExcelTypes.ConvertToAllowedObject(value, workbook.OptionsDates1904) is double;
+			Color color = Color.Empty;
+			return TFlxNumberFormat.FormatValue(value, fmt.Format, ref color, workbook).ToString();
 		}
 
 		private void DrawPage(int row1, int row2, int col1, int col2, float pageWidth)
@@ -200,7 +212,7 @@ namespace FlexCel.Render
 			if (shapes.Count == 0) return;
 			using (Support.FontCache fontCache = new Support.FontCache())
 			{
-				App.Spreadsheets.ShapeRenderer renderer = new App.Spreadsheets.ShapeRenderer(workbook, pdf, fontCache, 1, App.Spreadsheets.THidePrintObjects.None, false, new App.Spreadsheets.TextStyle(workbook, 1));
+				App.Spreadsheets.ShapeRenderer renderer = new App.Spreadsheets.ShapeRenderer(workbook, pdf, fontCache, scale, App.Spreadsheets.THidePrintObjects.None, false, new App.Spreadsheets.TextStyle(workbook, scale));
 				renderer.DrawObjects(shapes, new TXlsCellRange(row1, col1, row2, col2), new RectangleF(MarginX, MarginY, left[left.Length - 1] - MarginX, top[top.Length - 1] - MarginY), false);
 			}
 		}
@@ -247,11 +259,11 @@ namespace FlexCel.Render
 			if ((f.Style & TFlxFontStyles.Italic) != 0) style |= FontStyle.Italic;
 			if ((f.Style & TFlxFontStyles.StrikeOut) != 0) style |= FontStyle.Strikeout;
 			if (f.Underline != TFlxUnderline.None) style |= FontStyle.Underline;
-			string key = f.Name + "|" + f.Size20 + "|" + (int)style;
+			string key = f.Name + "|" + f.Size20 * scale + "|" + (int)style;
 			Font result;
 			if (!fonts.TryGetValue(key, out result))
 			{
-				result = new Font(f.Name, Math.Max(f.Size20, 20) / 20f, style);
+				result = new Font(f.Name, Math.Max(f.Size20, 20) / 20f * scale, style);
 				fonts.Add(key, result);
 			}
 			return result;
@@ -284,7 +296,7 @@ namespace FlexCel.Render
 		private void DrawText(TFlxFormat fmt, int r, int c, TXlsCellRange merged, RectangleF cell, float[] left, int col1, int col2, float pageWidth)
 		{
 			bool isNumber;
-			string text = CellText(workbook.GetCellValue(r, c), out isNumber);
+			string text = CellText(workbook.GetCellValue(r, c), fmt, out isNumber);
 			if (text.Length == 0) return;
 			Font font = GetFont(fmt.Font);
 			THFlxAlignment h = fmt.HAlignment;

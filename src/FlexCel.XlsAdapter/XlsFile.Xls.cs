@@ -55,6 +55,7 @@ namespace FlexCel.XlsAdapter
 				{
 					TSheet sheet = NewSheet(i + 1);
 					sheet.Name = sheets[i].SheetName;
+					sheet.Visible = sheets.GetSheetVisibility(i);
 					FSheets.Add(sheet);
 				}
 				ReadXlsNames(globals);

@@ -429,6 +429,8 @@ namespace FlexCel.XlsAdapter
 						if (xr.LocalName != "sheet") continue;
 						TSheet sheet = NewSheet(FSheets.Count + 1);
 						sheet.Name = xr.GetAttribute("name");
+						string state = xr.GetAttribute("state");
+						sheet.Visible = state == "hidden" ? TXlsSheetVisible.Hidden : state == "veryHidden" ? TXlsSheetVisible.VeryHidden : TXlsSheetVisible.Visible;
 						FSheets.Add(sheet);
 						sheetParts.Add(PackageUris.Combine(wbPart, pr.GetRelationship(wbPart, xr.GetAttribute("id", RelNs)).FontName));
 					}

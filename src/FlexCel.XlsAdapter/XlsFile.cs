@@ -21,6 +21,7 @@ namespace FlexCel.XlsAdapter
 		private class TSheet
 		{
 			internal string Name;
+			internal TXlsSheetVisible Visible;
 			internal SortedDictionary<int, SortedDictionary<int, TCell>> Rows = new SortedDictionary<int, SortedDictionary<int, TCell>>();
 			internal List<TXlsCellRange> MergedCells = new List<TXlsCellRange>();
 			internal Dictionary<int, int> ColWidths = new Dictionary<int, int>();
@@ -113,6 +114,8 @@ namespace FlexCel.XlsAdapter
 			get { return Active.Name; }
 			set { Active.Name = value; }
 		}
+
+		public override TXlsSheetVisible SheetVisible { get { return Active.Visible; } }
 
 		public override string GetSheetName(int sheetIndex)
 		{

@@ -38,6 +38,26 @@ public class HtmlExportTests
     }
 
     [Fact]
+    public void CellsShowInTheirNumberFormatsAndNumbersOfFormulasAlignRight()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        TFlxFormat money = (TFlxFormat)xls.GetDefaultFormat.Clone();
+        money.Format = "#,##0.00";
+        xls.SetCellValue(1, 1, 1234.0);
+        xls.SetCellValue(2, 1, new TFormula("=A1+1"));
+        xls.SetCellValue(3, 1, 1234.5, xls.AddFormat(money));
+        xls.Recalc();
+
+        var html = new StringWriter();
+        new FlexCelHtmlExport(xls, true).Export(html, null);
+        string s = html.ToString();
+
+        Assert.Contains("<div style=\"text-align:right\">1235</div>", s);
+        Assert.Contains("<div style=\"text-align:right\">1,234.50</div>", s);
+    }
+
+    [Fact]
     public void AMergedRangePastTheUsedCellsWidensTheTable()
     {
         var xls = new XlsFile();

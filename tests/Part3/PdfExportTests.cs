@@ -21,7 +21,7 @@ public class PdfExportTests
     private static string Latin1(byte[] data) => Encoding.GetEncoding(28591).GetString(data);
 
     // The text of every FlateDecode stream of the file.
-    private static string Inflated(byte[] pdf)
+    internal static string Inflated(byte[] pdf)
     {
         var sb = new StringBuilder();
         string s = Latin1(pdf);
@@ -36,7 +36,7 @@ public class PdfExportTests
         return sb.ToString();
     }
 
-    private static string Hex(string s) => string.Concat(Encoding.ASCII.GetBytes(s).Select(b => b.ToString("X2")));
+    internal static string Hex(string s) => string.Concat(Encoding.ASCII.GetBytes(s).Select(b => b.ToString("X2")));
 
     [Fact]
     public void WorkbookExportsToPdfWithItsCellTextAndEmbeddedFont()
@@ -87,6 +87,89 @@ public class PdfExportTests
             export.EndExport();
             Assert.Matches(@"/Count [2-9]", Latin1(ms.ToArray()));
         }
+    }
+
+    private static byte[] ExportAllVisibleSheets(ExcelFile xls)
+    {
+        using (var ms = new MemoryStream())
+        using (var export = new FlexCelPdfExport(xls, true))
+        {
+            export.BeginExport(ms);
+            export.ExportAllVisibleSheets(false, null);
+            export.EndExport();
+            return ms.ToArray();
+        }
+    }
+
+    // The x where each text is drawn.
+    private static string X(string contents, string text) => Regex.Match(contents, @"1 0 0 -1 ([\d.]+) [\d.]+ Tm\s*<" + Hex(text) + "> Tj").Groups[1].Value;
+
+    [Fact]
+    public void CellsShowInTheirNumberFormatsAndNumbersOfFormulasAlignRight()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        TFlxFormat money = (TFlxFormat)xls.GetDefaultFormat.Clone();
+        money.Format = "#,##0.00";
+        xls.SetCellValue(1, 1, 1234.0);
+        xls.SetCellValue(2, 1, new TFormula("=A1+1"));
+        xls.SetCellValue(3, 1, 1234.5, xls.AddFormat(money));
+        xls.Recalc();
+        string contents = Inflated(ExportAllVisibleSheets(xls));
+        Assert.Contains("<" + Hex("1,234.50") + "> Tj", contents);
+        Assert.NotEqual("", X(contents, "1234"));
+        Assert.Equal(X(contents, "1234"), X(contents, "1235"));
+    }
+
+    [Fact]
+    public void APicturePastTheLastCellIsPrinted()
+    {
+        XlsFile xls = RenderShapeTests.WorkbookWithARedPicture(); // over B3:C8
+        xls.DeleteRange(new TXlsCellRange(10, 5, 10, 5), TFlxInsertMode.NoneDown); // its one cell, E10
+        xls.SetCellValue(1, 1, "a");
+        Assert.Contains("/Image", Latin1(ExportAllVisibleSheets(xls)));
+    }
+
+    [Fact]
+    public void PrintToFitScalesTheSheetToThePagesAsked()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        for (int r = 1; r <= 200; r++) for (int c = 1; c <= 30; c++) xls.SetCellValue(r, c, "c" + c);
+        // as Exporter.GetExportToPDFstream sets it: one page wide, as many tall as needed.
+        xls.PrintLandscape = true;
+        xls.PrintToFit = true;
+        xls.PrintNumberOfHorizontalPages = 1;
+        xls.PrintNumberOfVerticalPages = 0;
+        Assert.Contains("/Count 3", Latin1(ExportAllVisibleSheets(xls)));
+        xls.PrintNumberOfVerticalPages = 1;
+        Assert.Contains("/Count 1", Latin1(ExportAllVisibleSheets(xls)));
+    }
+
+    [Fact]
+    public void AHiddenSheetIsNotExported()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(2);
+        xls.SetCellValue(1, 1, "shown");
+        xls.ActiveSheet = 2;
+        xls.SetCellValue(1, 1, "hidden");
+        var ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xlsx);
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Update, true))
+        {
+            ZipArchiveEntry entry = zip.GetEntry("xl/workbook.xml");
+            string xml;
+            using (var r = new StreamReader(entry.Open())) xml = r.ReadToEnd();
+            entry.Delete();
+            using (var w = new StreamWriter(zip.CreateEntry("xl/workbook.xml").Open())) w.Write(xml.Replace("<sheet name=\"Sheet2\"", "<sheet state=\"hidden\" name=\"Sheet2\""));
+        }
+        ms.Position = 0;
+        var read = new XlsFile();
+        read.Open(ms);
+        string contents = Inflated(ExportAllVisibleSheets(read));
+        Assert.Contains("<" + Hex("shown") + "> Tj", contents);
+        Assert.DoesNotContain("<" + Hex("hidden") + "> Tj", contents);
     }
 
     private class HashSigner : TPdfSigner

@@ -65,6 +65,19 @@ public class FileHandlerTests
     }
 
     [Fact]
+    public void ExcelPdfHandlerShowsDatesInTheirFormat()
+    {
+        var table = new DataTable("Days");
+        table.Columns.Add("Day", typeof(System.DateTime));
+        table.Rows.Add(new System.DateTime(2025, 3, 14));
+        var handler = new ExcelPdfFileHandler(new MemoryStream());
+        handler.LoadData(table, handler.DataStream);
+
+        string contents = Part3.PdfExportTests.Inflated(handler.DataStream.ToArray());
+        Assert.Contains("<" + Part3.PdfExportTests.Hex("14.03.2025") + "> Tj", contents);
+    }
+
+    [Fact]
     public void ExcelHandlerWritesAWorkbookWithTheTableValues()
     {
         IFileHandler handler = FileHandlerFactory.GetObject(Helper.ExportFormat.EXCEL, Scores(), Encoding.UTF8);
