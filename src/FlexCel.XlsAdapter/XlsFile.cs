@@ -469,9 +469,74 @@ namespace FlexCel.XlsAdapter
 			}
 		}
 
+		/// <summary>The formula of a cell of sheet (1 based) as the formula engine parses it.</summary>
+		private Support.ParsedTokens FormulaTokens(int sheet, TFormula formula)
+		{
+			Support.FormulaParser parser = new Support.FormulaParser(this, sheet, true, formula.Text, true);
+			parser.Parse();
+			return parser.GetResult();
+		}
+
+		/// <summary>The formula written back from its tokens (their cell row, col 0 based), with the last result of formula.</summary>
+		private TFormula TokensFormula(Support.ParsedTokens tokens, int row, int col, ISheetAccess access, TFormula formula)
+		{
+			return new TFormula(TFormulaMessages.TokenString(TFormulaToken.fmStartFormula) + FormulaConverter.ToFormulaString(tokens, row, col, access, null, FlxConsts.Max_FormulaStringConstant, false), formula.Result);
+		}
+
+		/// <summary>
+		/// Moves the references of the formulas of every sheet and of the names when cells of the active sheet are inserted, deleted or moved:
+		/// arrange runs FormulaTools on the tokens of each with its cell (0 based; -1 for a name) and the link between the active sheet and the
+		/// formula's, whose sheet lists and names are the .xls globals, as FlexCel's formula and name records do; the formulas are written back.
+		/// </summary>
+		private void ArrangeFormulas(Action<Support.ParsedTokens, int, int, ObjectLinkInfo> arrange)
+		{
+			Dictionary<TCell, Support.ParsedTokens> tokens = new Dictionary<TCell, Support.ParsedTokens>();
+			for (int s = 1; s <= FSheets.Count; s++)
+				foreach (SortedDictionary<int, TCell> r in FSheets[s - 1].Rows.Values)
+					foreach (TCell c in r.Values) if (c.Value is TFormula) tokens.Add(c, FormulaTokens(s, (TFormula)c.Value));
+			WorkbookModel globals = XlsGlobals(null, new long[FSheets.Count]);
+			ChartFormatting access = new ChartFormatting(this, new ChartBuildContext(globals, null, 0));
+			for (int s = 1; s <= FSheets.Count; s++)
+			{
+				ObjectLinkInfo link = new ObjectLinkInfo(FActiveSheet - 1, s - 1, -1, globals, globals, (ChartBuildContext)null, (ChartBuildContext)null, false);
+				foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in FSheets[s - 1].Rows)
+					foreach (KeyValuePair<int, TCell> c in r.Value)
+					{
+						if (!(c.Value.Value is TFormula)) continue;
+						arrange(tokens[c.Value], r.Key - 1, c.Key - 1, link);
+						c.Value.Value = TokensFormula(tokens[c.Value], r.Key - 1, c.Key - 1, access, (TFormula)c.Value.Value);
+					}
+			}
+			NamedRangeList names = globals.GetNamedRanges();
+			for (int i = 0; i < names.Count; i++)
+				if (names[i].get_HasFormula() && !names[i].get_IsProcedure())
+				{
+					arrange(names[i].Formula, -1, -1, new ObjectLinkInfo(FActiveSheet - 1, names[i].SheetIndex, -1, globals, globals, (ChartBuildContext)null, (ChartBuildContext)null, false));
+					SetNamedRange(new TXlsNamedRange(names[i].get_Name(), names[i].SheetIndex + 1, 0, TokensFormula(names[i].Formula, 0, 0, access, new TFormula()).Text));
+				}
+		}
+
+		/// <summary>The merged cells of the sheet go through the MergeCellsRecord of the .xls writer, whose ranges (0 based) arrange moves.</summary>
+		private static void ArrangeMergedCells(TSheet sheet, Action<MergeCellsRecord> arrange)
+		{
+			MergeCellsRecord merged = new MergeCellsRecord();
+			foreach (TXlsCellRange m in sheet.MergedCells) merged.MergeCells(m.Top - 1, m.Left - 1, m.Bottom - 1, m.Right - 1);
+			arrange(merged);
+			sheet.MergedCells.Clear();
+			for (int i = 0; i < merged.GetMergeCount(); i++)
+			{
+				TXlsCellRange m = merged.GetMergedRange(i);
+				sheet.MergedCells.Add(new TXlsCellRange(m.Top + 1, m.Left + 1, m.Bottom + 1, m.Right + 1));
+			}
+		}
+
 		public override void InsertAndCopyRange(TXlsCellRange sourceRange, int destRow, int destCol, int destCount, TFlxInsertMode insertMode, TRangeCopyMode copyMode)
 		{
 			TSheet sheet = Active;
+			TXlsCellRange source = sourceRange.Offset(sourceRange.Top - 1, sourceRange.Left - 1);
+			int rowCopies = insertMode == TFlxInsertMode.ShiftRangeDown ? destCount : 0, colCopies = insertMode == TFlxInsertMode.ShiftRangeRight ? destCount : 0;
+			ArrangeFormulas((tokens, row, col, link) => FormulaTools.AdjustRangeForInsert(tokens, source.Offset(destRow - 1, destCol - 1), row, col, rowCopies, colCopies, 0, 0, link, true, null));
+			ArrangeMergedCells(sheet, merged => merged.InsertAndCopyRange(source, destRow - 1, destCol - 1, rowCopies, colCopies, copyMode, insertMode, ObjectLinkInfo.EmptyLink));
 			if (insertMode == TFlxInsertMode.ShiftRangeDown)
 			{
 				int rows = sourceRange.RowCount * destCount;
@@ -503,6 +568,12 @@ namespace FlexCel.XlsAdapter
 						object v = GetCellValueAndXF(FActiveSheet, srcTop + r, srcLeft + c, ref XF);
 						if (v == null && XF < 0) continue;
 						if (copyMode == TRangeCopyMode.Formats) SetCellFormat(dr + r, dc + c, XF < 0 ? DefaultFormatId : XF);
+						else if (v is TFormula)
+						{
+							Support.ParsedTokens tokens = FormulaTokens(FActiveSheet, (TFormula)v);
+							FormulaTools.AdjustRangeForInsert(tokens, new TXlsCellRange(0, 0, -1, -1), srcTop + r - 1, srcLeft + c - 1, 0, 0, dr - srcTop, dc - srcLeft, ObjectLinkInfo.EmptyLink, true, null);
+							SetCellValue(FActiveSheet, dr + r, dc + c, TokensFormula(tokens, dr + r - 1, dc + c - 1, new ChartFormatting(this, new ChartBuildContext(InternalWorkbook(), null, 0)), (TFormula)v), XF);
+						}
 						else SetCellValue(FActiveSheet, dr + r, dc + c, v, XF);
 					}
 			}
@@ -511,6 +582,10 @@ namespace FlexCel.XlsAdapter
 		public override void DeleteRange(TXlsCellRange cellRange, TFlxInsertMode insertMode)
 		{
 			TSheet sheet = Active;
+			TXlsCellRange deleted = cellRange.Offset(cellRange.Top - 1, cellRange.Left - 1);
+			int rowCount = insertMode == TFlxInsertMode.ShiftRangeDown ? 1 : 0, colCount = insertMode == TFlxInsertMode.ShiftRangeRight ? 1 : 0;
+			ArrangeFormulas((tokens, row, col, link) => FormulaTools.AdjustRangeForInsert(tokens, deleted, row, col, -rowCount, -colCount, 0, 0, link, true, null));
+			ArrangeMergedCells(sheet, merged => merged.DeleteRange(deleted, rowCount, colCount, ObjectLinkInfo.EmptyLink));
 			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
 			{
 				if (!cellRange.HasRow(r.Key)) continue;
@@ -531,6 +606,9 @@ namespace FlexCel.XlsAdapter
 		{
 			TSheet sheet = Active;
 			TXlsCellRange dest = cellRange.Offset(newRow, newCol);
+			TXlsCellRange moved = cellRange.Offset(cellRange.Top - 1, cellRange.Left - 1);
+			ArrangeFormulas((tokens, row, col, link) => FormulaTools.AdjustRangeForDelete(tokens, moved, row, col, newRow - 1, newCol - 1, link, null));
+			ArrangeMergedCells(sheet, merged => merged.MoveRange(moved, newRow - 1, newCol - 1, ObjectLinkInfo.EmptyLink));
 			foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in sheet.Rows)
 			{
 				if (!dest.HasRow(r.Key)) continue;

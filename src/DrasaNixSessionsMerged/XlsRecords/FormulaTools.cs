@@ -227,7 +227,7 @@ namespace XlsRecords
                         VisitArea(t as AreaReference, relative);
                         break;
 
-                    case FontIndex.Array:
+                    case FontIndex.MemArea:
                         VisitArrayFormula(e, t as ArrayOperand, relative);
                         break;
 
