@@ -477,10 +477,10 @@ namespace FlexCel.XlsAdapter
 			return parser.GetResult();
 		}
 
-		/// <summary>The formula written back from its tokens (their cell row, col 0 based), with the last result of formula.</summary>
-		private TFormula TokensFormula(Support.ParsedTokens tokens, int row, int col, ISheetAccess access, TFormula formula)
+		/// <summary>The text ("=...") of the tokens of a formula in the cell row, col (0 based).</summary>
+		private static string FormulaText(Support.ParsedTokens tokens, int row, int col, ISheetAccess access)
 		{
-			return new TFormula(TFormulaMessages.TokenString(TFormulaToken.fmStartFormula) + FormulaConverter.ToFormulaString(tokens, row, col, access, null, FlxConsts.Max_FormulaStringConstant, false), formula.Result);
+			return TFormulaMessages.TokenString(TFormulaToken.fmStartFormula) + FormulaConverter.ToFormulaString(tokens, row, col, access, null, FlxConsts.Max_FormulaStringConstant, false);
 		}
 
 		/// <summary>
@@ -504,7 +504,7 @@ namespace FlexCel.XlsAdapter
 					{
 						if (!(c.Value.Value is TFormula)) continue;
 						arrange(tokens[c.Value], r.Key - 1, c.Key - 1, link);
-						c.Value.Value = TokensFormula(tokens[c.Value], r.Key - 1, c.Key - 1, access, (TFormula)c.Value.Value);
+						c.Value.Value = new TFormula(FormulaText(tokens[c.Value], r.Key - 1, c.Key - 1, access), ((TFormula)c.Value.Value).Result);
 					}
 			}
 			NamedRangeList names = globals.GetNamedRanges();
@@ -512,7 +512,7 @@ namespace FlexCel.XlsAdapter
 				if (names[i].get_HasFormula() && !names[i].get_IsProcedure())
 				{
 					arrange(names[i].Formula, -1, -1, new ObjectLinkInfo(FActiveSheet - 1, names[i].SheetIndex, -1, globals, globals, (ChartBuildContext)null, (ChartBuildContext)null, false));
-					SetNamedRange(new TXlsNamedRange(names[i].get_Name(), names[i].SheetIndex + 1, 0, TokensFormula(names[i].Formula, 0, 0, access, new TFormula()).Text));
+					SetNamedRange(new TXlsNamedRange(names[i].get_Name(), names[i].SheetIndex + 1, 0, FormulaText(names[i].Formula, 0, 0, access)));
 				}
 		}
 
@@ -554,6 +554,7 @@ namespace FlexCel.XlsAdapter
 				int top = sourceRange.Top >= destRow ? sourceRange.Top + sourceRange.RowCount * destCount : sourceRange.Top;
 				CopyObjects(sheet, top, top + sourceRange.RowCount - 1, destRow, destCount);
 			}
+			ChartFormatting access = new ChartFormatting(this, new ChartBuildContext(InternalWorkbook(), null, 0));
 			for (int k = 0; k < destCount; k++)
 			{
 				int dr = insertMode == TFlxInsertMode.ShiftRangeRight ? destRow : destRow + k * sourceRange.RowCount;
@@ -572,7 +573,7 @@ namespace FlexCel.XlsAdapter
 						{
 							Support.ParsedTokens tokens = FormulaTokens(FActiveSheet, (TFormula)v);
 							FormulaTools.AdjustRangeForInsert(tokens, new TXlsCellRange(0, 0, -1, -1), srcTop + r - 1, srcLeft + c - 1, 0, 0, dr - srcTop, dc - srcLeft, ObjectLinkInfo.EmptyLink, true, null);
-							SetCellValue(FActiveSheet, dr + r, dc + c, TokensFormula(tokens, dr + r - 1, dc + c - 1, new ChartFormatting(this, new ChartBuildContext(InternalWorkbook(), null, 0)), (TFormula)v), XF);
+							SetCellValue(FActiveSheet, dr + r, dc + c, new TFormula(FormulaText(tokens, dr + r - 1, dc + c - 1, access), ((TFormula)v).Result), XF);
 						}
 						else SetCellValue(FActiveSheet, dr + r, dc + c, v, XF);
 					}
