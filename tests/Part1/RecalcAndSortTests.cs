@@ -67,4 +67,51 @@ public class RecalcAndSortTests
         Assert.Equal("a", xls.GetCellValue(1, 1));
         Assert.Null(xls.GetCellValue(4, 1));
     }
+
+    [Fact]
+    public void InsertDeleteAndSortMoveTheReferencesOfFormulasNamesAndMergedCells()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(2);
+        xls.SheetName = "Sales";
+        for (int r = 2; r <= 7; r++)
+        {
+            xls.SetCellValue(r, 2, (double)r);
+            xls.SetCellValue(r, 3, 2.0);
+            xls.SetCellValue(r, 4, new TFormula("=B" + r + "*C" + r));
+        }
+        xls.SetCellValue(8, 4, new TFormula("=SUM(D2:D7)"));
+        xls.MergeCells(10, 1, 10, 4);
+        xls.SetNamedRange(new TXlsNamedRange("Data", 0, 0, "=Sales!$B$2:$C$7"));
+        xls.SetCellValue(2, 1, 1, new TFormula("=Sales!D8"), -1);
+        xls.SetCellValue(2, 2, 1, new TFormula("=Sales!D4"), -1);
+        TFormula Formula(int sheet, int row, int col) { int xf = -1; return (TFormula)xls.GetCellValue(sheet, row, col, ref xf); }
+        string Text(int sheet, int row, int col) => Formula(sheet, row, col).Text;
+
+        xls.InsertAndCopyRange(new TXlsCellRange(4, 1, 5, 4), 4, 1, 1, TFlxInsertMode.ShiftRangeDown, TRangeCopyMode.None);
+        xls.Recalc();
+        Assert.Equal(new[] { "=B6*C6", "=SUM(D2:D9)", "=Sales!D10", "=Sales!D6" }, new[] { Text(1, 6, 4), Text(1, 10, 4), Text(2, 1, 1), Text(2, 2, 1) });
+        Assert.Equal(54.0, Formula(1, 10, 4).Result);
+        Assert.Equal(new TXlsCellRange(12, 1, 12, 4), xls.CellMergedBounds(12, 2));
+        Assert.Equal(9, xls.GetNamedRange(1).Bottom);
+
+        xls.DeleteRange(new TXlsCellRange(6, 1, 6, 4), TFlxInsertMode.ShiftRangeDown);
+        xls.Recalc();
+        Assert.Equal(new[] { "=SUM(D2:D8)", "=Sales!D9", "=Sales!#REF!" }, new[] { Text(1, 9, 4), Text(2, 1, 1), Text(2, 2, 1) });
+        Assert.Equal(46.0, Formula(2, 1, 1).Result);
+        Assert.Equal(new TXlsCellRange(11, 1, 11, 4), xls.CellMergedBounds(11, 1));
+        Assert.Equal(8, xls.GetNamedRange(1).Bottom);
+
+        XlsFile sorted = new XlsFile(true);
+        sorted.NewFile(1);
+        double[] keys = { 3, 1, 2 };
+        for (int r = 1; r <= 3; r++)
+        {
+            sorted.SetCellValue(r, 1, keys[r - 1]);
+            sorted.SetCellValue(r, 2, new TFormula("=A" + r + "*10"));
+        }
+        sorted.Sort(new TXlsCellRange(1, 1, 3, 2), true, new int[] { 1 }, null, null);
+        sorted.Recalc();
+        Assert.Equal(new object[] { "=A1*10", 10.0, "=A3*10", 30.0 }, new object[] { ((TFormula)sorted.GetCellValue(1, 2)).Text, ((TFormula)sorted.GetCellValue(1, 2)).Result, ((TFormula)sorted.GetCellValue(3, 2)).Text, ((TFormula)sorted.GetCellValue(3, 2)).Result });
+    }
 }

@@ -71,6 +71,38 @@ public class ReportTests
         Assert.Equal("end", xls.GetCellValue(1, 1));
     }
 
+    [Fact]
+    public void BandCopiesMoveTheFormulasTotalsAndMergedCellsBelowIt()
+    {
+        XlsFile Run(params double[] amounts)
+        {
+            var xls = new XlsFile();
+            xls.NewFile(1);
+            xls.SetCellValue(4, 1, "<#Orders.Name>");
+            xls.SetCellValue(4, 2, "<#Orders.Amount>");
+            xls.SetCellValue(4, 5, new TFormula("=B4*10"));
+            xls.SetCellValue(6, 2, new TFormula("=SUM(B4:B5)"));
+            xls.MergeCells(8, 1, 8, 3);
+            xls.SetNamedRange(new TXlsNamedRange("__Orders__", 0, 1, 4, 1, 4, 5, 0));
+            var orders = new DataTable("Orders") { Columns = { "Name", { "Amount", typeof(double) } } };
+            foreach (double a in amounts) orders.Rows.Add("o", a);
+            var report = new FlexCelReport();
+            report.AddTable("Orders", orders);
+            report.Run(xls);
+            xls.Recalc();
+            return xls;
+        }
+
+        var full = Run(50, 150, 120.5);
+        Assert.Equal(new[] { "=B4*10", "=B5*10", "=B6*10", "=SUM(B4:B7)" }, new[] { 4, 5, 6, 8 }.Select(r => ((TFormula)full.GetCellValue(r, r == 8 ? 2 : 5)).Text).ToArray());
+        Assert.Equal(320.5, ((TFormula)full.GetCellValue(8, 2)).Result);
+        Assert.Equal(new TXlsCellRange(10, 1, 10, 3), full.CellMergedBounds(10, 1));
+
+        var empty = Run();
+        Assert.Equal(0.0, ((TFormula)empty.GetCellValue(5, 2)).Result);
+        Assert.Equal(new TXlsCellRange(7, 1, 7, 3), empty.CellMergedBounds(7, 1));
+    }
+
     [Theory]
     [InlineData("<#NoSuchValue>", "NoSuchValue")]
     [InlineData("<#Items.NoColumn>", "NoColumn")]
