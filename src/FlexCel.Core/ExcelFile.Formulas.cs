@@ -62,6 +62,7 @@ namespace FlexCel.Core
 		{
 			if (!text.StartsWith(TFormulaMessages.TokenString(TFormulaToken.fmStartFormula))) text = TFormulaMessages.TokenString(TFormulaToken.fmStartFormula) + text;
 			FormulaParser parser = new FormulaParser(this, sheet, true, text, true);
+			if (!OptionsR1C1) parser.ResetState(); //as a formula read from a file: a function not registered now gives #NAME? and is reported (ResetState would read R1C1 text as A1)
 			parser.Parse();
 			object result = parser.GetResult().EvaluateFormula(new EvalContext(this, sheet, row - 1, col - 1), options, cell);
 			object[,] array = result as object[,];
@@ -184,7 +185,7 @@ namespace FlexCel.Core
 			for (int i = 0; i < externSheets.Count; i++)
 			{
 				ExternSheet e = externSheets[i];
-				if (e.FirstSheet == first && e.LastSheet == last && String.Equals(e.File, file, StringComparison.InvariantCultureIgnoreCase)) return i;
+				if (e.FirstSheet == first && e.LastSheet == last && String.Equals(e.File, file == null && first < 0 ? name : file, StringComparison.InvariantCultureIgnoreCase)) return i;
 			}
 			ExternSheet added = new ExternSheet();
 			added.FirstSheet = first;
@@ -296,7 +297,7 @@ namespace FlexCel.Core
 		private int AddName(string name, int sheetIndex, bool isFunction, int externSheet)
 		{
 			int index = FindNamedRange(name, sheetIndex);
-			if (index >= 0 && formulaNames[index].ExternSheet == externSheet) return index;
+			if (index >= 0 && (formulaNames[index].ExternSheet == externSheet || isFunction)) return index; //a function read from a file's names is the same one a formula calls
 			FormulaName n = new FormulaName();
 			n.Name = name;
 			n.SheetIndex = sheetIndex;
@@ -478,11 +479,7 @@ namespace FlexCel.Core
 		{
 			UdfRegistration udf = Udfs.GetValue(functionName);
 			if (udf == null) udf = FindUdf(functionName);
-			if (udf == null)
-			{
-				ReportUnsupportedFormula(TUnsupportedFormulaErrorType.MissingFunction, functionName);
-				return TFlxFormulaErrorValue.ErrName;
-			}
+			if (udf == null) return TFlxFormulaErrorValue.ErrName; //the function's name token has reported it missing and given an error for its name
 			return udf.Function.Evaluate(arguments, parameters);
 		}
 
