@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using FlexCel.Core;
 using FlexCel.XlsAdapter;
 using Xunit;
@@ -47,6 +48,29 @@ public class RecalcAndSortTests
         Assert.Equal(1, unsupported.Count);
         Assert.Equal(3, work.Count);
         Assert.Throws<FlexCelException>(() => work.Add("order.xlsx", new XlsFile()));
+    }
+
+    [Fact]
+    public void AFunctionNotRegisteredWhenOpenedGivesNameErrorAndIsReported()
+    {
+        foreach (TFileFormats format in new[] { TFileFormats.Xls, TFileFormats.Xlsx })
+        {
+            XlsFile xls = new XlsFile(true);
+            xls.NewFile(1);
+            xls.AddUserDefinedFunction(new Twice());
+            xls.SetCellValue(1, 1, 21.0);
+            xls.SetCellValue(1, 2, new TFormula("=TWICE(A1)"));
+            xls.Recalc();
+            MemoryStream ms = new MemoryStream();
+            xls.Save(ms, format);
+
+            XlsFile back = new XlsFile(true);
+            back.Open(new MemoryStream(ms.ToArray()));
+            TUnsupportedFormulaList unsupported = back.RecalcAndVerify();
+            Assert.Equal(TFlxFormulaErrorValue.ErrName, ((TFormula)back.GetCellValue(1, 2)).Result);
+            Assert.Equal(1, unsupported.Count);
+            Assert.Equal(new object[] { TUnsupportedFormulaErrorType.MissingFunction, "TWICE" }, new object[] { unsupported[0].ErrorType, unsupported[0].FunctionName });
+        }
     }
 
     [Fact]

@@ -69,6 +69,26 @@ public class XlsSaveTests
         Assert.Equal(new object[] { TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), 2, 2, 1, 3 }, new object[] { area.Name, area.NameSheetIndex, area.SheetIndex, area.Top, area.Bottom });
     }
 
+    /// <summary>An add-in function (EDATE) keeps one sheet entry and one name however often its formula is parsed: the .xls reopens after Recalc, and again after it is saved once more.</summary>
+    [Fact]
+    public void AddInFunctionSurvivesRecalcAndXlsSaves()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, new DateTime(2024, 1, 15));
+        xls.SetCellValue(1, 2, new TFormula("=EDATE(A1,1)"));
+        for (int i = 0; i < 2; i++)
+        {
+            xls.Recalc();
+            MemoryStream ms = new MemoryStream();
+            xls.Save(ms, TFileFormats.Xls);
+            xls = new XlsFile(true);
+            xls.Open(new MemoryStream(ms.ToArray()));
+            Assert.Equal("=EDATE(A1,1)", ((TFormula)xls.GetCellValue(1, 2)).Text);
+            Assert.Equal(45337.0, xls.RecalcCell(1, 1, 2, true));
+        }
+    }
+
     /// <summary>A name's relative references are offsets from A1: two rows above and one column left of A1 wrap into the sheet's last rows and column.</summary>
     [Fact]
     public void NameWithNegativeRelativeOffsetsSurvivesXlsSave()

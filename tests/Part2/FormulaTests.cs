@@ -32,7 +32,7 @@ public class FormulaTests
         XlsFile xls = Book();
         Assert.Equal(7.0, Calc(xls, "=1+2*3"));
         Assert.ThrowsAny<FlexCelException>(() => Calc(xls, "=SUM(1,"));
-        Assert.ThrowsAny<FlexCelException>(() => Calc(xls, "=NOSUCHFUNCTION(1)"));
+        Assert.Equal(TFlxFormulaErrorValue.ErrName, Calc(xls, "=NOSUCHFUNCTION(1)")); //an unknown function is #NAME?, as in Excel, not a parse error
     }
 
     [Theory]
