@@ -181,6 +181,7 @@ namespace FlexCel.XlsAdapter
 			if (fmla != null)
 			{
 				FormulaParser parser = new FormulaParser(this, sheetIndex, true, fmla.Text, true);
+				if (!OptionsR1C1) parser.ResetState(); //a function not registered now is kept by its name, as EvaluateFormula reads it
 				parser.Parse();
 				FormulaRecord Result = new FormulaRecord(6, row - 1, col - 1, null, cell.XF, parser.GetResult(), null, null, 0, false, 0, false);
 				Result.Value = fmla.Result is DateTime ? FlxDateTime.ToOADate((DateTime)fmla.Result, FDates1904) : fmla.Result;

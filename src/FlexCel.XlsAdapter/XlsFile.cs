@@ -480,6 +480,7 @@ namespace FlexCel.XlsAdapter
 		private Support.ParsedTokens FormulaTokens(int sheet, TFormula formula)
 		{
 			Support.FormulaParser parser = new Support.FormulaParser(this, sheet, true, formula.Text, true);
+			if (!OptionsR1C1) parser.ResetState(); //a function not registered now is kept by its name, as EvaluateFormula reads it
 			parser.Parse();
 			return parser.GetResult();
 		}

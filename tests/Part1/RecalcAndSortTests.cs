@@ -70,6 +70,9 @@ public class RecalcAndSortTests
             Assert.Equal(TFlxFormulaErrorValue.ErrName, ((TFormula)back.GetCellValue(1, 2)).Result);
             Assert.Equal(1, unsupported.Count);
             Assert.Equal(new object[] { TUnsupportedFormulaErrorType.MissingFunction, "TWICE" }, new object[] { unsupported[0].ErrorType, unsupported[0].FunctionName });
+            back.InsertAndCopyRange(new TXlsCellRange(1, 1, 1, 2), 1, 1, 1, TFlxInsertMode.ShiftRangeDown);
+            Assert.Equal("=TWICE(A2)", ((TFormula)back.GetCellValue(2, 2)).Text);
+            back.Save(new MemoryStream(), format);
         }
     }
 
