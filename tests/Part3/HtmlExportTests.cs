@@ -40,14 +40,7 @@ public class HtmlExportTests
     [Fact]
     public void CellsShowInTheirNumberFormatsAndNumbersOfFormulasAlignRight()
     {
-        var xls = new XlsFile();
-        xls.NewFile(1);
-        TFlxFormat money = (TFlxFormat)xls.GetDefaultFormat.Clone();
-        money.Format = "#,##0.00";
-        xls.SetCellValue(1, 1, 1234.0);
-        xls.SetCellValue(2, 1, new TFormula("=A1+1"));
-        xls.SetCellValue(3, 1, 1234.5, xls.AddFormat(money));
-        xls.Recalc();
+        XlsFile xls = PdfExportTests.NumbersInTheirFormats();
 
         var html = new StringWriter();
         new FlexCelHtmlExport(xls, true).Export(html, null);

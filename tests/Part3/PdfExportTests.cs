@@ -104,8 +104,8 @@ public class PdfExportTests
     // The x where each text is drawn.
     private static string X(string contents, string text) => Regex.Match(contents, @"1 0 0 -1 ([\d.]+) [\d.]+ Tm\s*<" + Hex(text) + "> Tj").Groups[1].Value;
 
-    [Fact]
-    public void CellsShowInTheirNumberFormatsAndNumbersOfFormulasAlignRight()
+    // 1234, =A1+1 and 1234.5 in #,##0.00 down column A.
+    internal static XlsFile NumbersInTheirFormats()
     {
         var xls = new XlsFile();
         xls.NewFile(1);
@@ -115,6 +115,13 @@ public class PdfExportTests
         xls.SetCellValue(2, 1, new TFormula("=A1+1"));
         xls.SetCellValue(3, 1, 1234.5, xls.AddFormat(money));
         xls.Recalc();
+        return xls;
+    }
+
+    [Fact]
+    public void CellsShowInTheirNumberFormatsAndNumbersOfFormulasAlignRight()
+    {
+        XlsFile xls = NumbersInTheirFormats();
         string contents = Inflated(ExportAllVisibleSheets(xls));
         Assert.Contains("<" + Hex("1,234.50") + "> Tj", contents);
         Assert.NotEqual("", X(contents, "1234"));
