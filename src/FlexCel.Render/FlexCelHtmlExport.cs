@@ -218,6 +218,7 @@ namespace FlexCel.Render
 			string text = TFlxNumberFormat.FormatValue(value, format.Format, ref color, workbook).ToString();
 			bool isNumber = TExcelTypes.ConvertToAllowedObject(value, workbook.OptionsDates1904) is double;
 			string encoded = WebUtility.HtmlEncode(text).Replace("\r\n", "<br>").Replace("\n", "<br>");
+			if (!color.IsEmpty) encoded = "<span style=\"color:" + HtmlHelpers.GetColor(workbook, color, Color.Black) + "\">" + encoded + "</span>"; //the color of the number format ([Red])
 			if (isNumber && format.HAlignment == THFlxAlignment.general) return "<div style=\"text-align:right\">" + encoded + "</div>";
 			return encoded;
 		}

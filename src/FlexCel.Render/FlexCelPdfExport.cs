@@ -167,10 +167,10 @@ namespace FlexCel.Render
 			return result;
 		}
 
-		private string CellText(object value, TFlxFormat fmt, out bool isNumber)
+		private string CellText(object value, TFlxFormat fmt, out bool isNumber, out Color color)
 		{
 			isNumber = TExcelTypes.ConvertToAllowedObject(value, workbook.OptionsDates1904) is double;
-			Color color = Color.Empty;
+			color = Color.Empty;
 			return TFlxNumberFormat.FormatValue(value, fmt.Format, ref color, workbook).ToString();
 		}
 
@@ -297,7 +297,8 @@ namespace FlexCel.Render
 		private void DrawText(TFlxFormat fmt, int r, int c, TXlsCellRange merged, RectangleF cell, float[] left, int col1, int col2, float pageWidth)
 		{
 			bool isNumber;
-			string text = CellText(workbook.GetCellValue(r, c), fmt, out isNumber);
+			Color color;
+			string text = CellText(workbook.GetCellValue(r, c), fmt, out isNumber, out color);
 			if (text.Length == 0) return;
 			Font font = GetFont(fmt.Font);
 			THFlxAlignment h = fmt.HAlignment;
@@ -326,7 +327,7 @@ namespace FlexCel.Render
 			else if (fmt.VAlignment == TVFlxAlignment.center) y = cell.Top + (cell.Height - textHeight) / 2 + lineHeight;
 			else y = cell.Bottom - CellPadding - textHeight + lineHeight;
 
-			using (Brush brush = new SolidBrush(ToColor(fmt.Font.Color, Color.Black)))
+			using (Brush brush = new SolidBrush(color.IsEmpty ? ToColor(fmt.Font.Color, Color.Black) : color)) //the color of the number format ([Red]) first
 			{
 				pdf.SaveState();
 				pdf.IntersectClip(RectangleF.FromLTRB(cell.Left, cell.Top, Math.Min(clipRight, pageWidth - MarginX / 2), cell.Bottom));

@@ -48,6 +48,7 @@ public class HtmlExportTests
 
         Assert.Contains("<div style=\"text-align:right\">1235</div>", s);
         Assert.Contains("<div style=\"text-align:right\">1,234.50</div>", s);
+        Assert.Contains("<div style=\"text-align:right\"><span style=\"color:#FF0000\">-1,234.50</span></div>", s);
     }
 
     [Fact]

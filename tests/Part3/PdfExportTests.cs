@@ -104,7 +104,7 @@ public class PdfExportTests
     // The x where each text is drawn.
     private static string X(string contents, string text) => Regex.Match(contents, @"1 0 0 -1 ([\d.]+) [\d.]+ Tm\s*<" + Hex(text) + "> Tj").Groups[1].Value;
 
-    // 1234, =A1+1 and 1234.5 in #,##0.00 down column A.
+    // 1234, =A1+1, 1234.5 in #,##0.00 and -1234.5 in #,##0.00;[Red]-#,##0.00 down column A.
     internal static XlsFile NumbersInTheirFormats()
     {
         var xls = new XlsFile();
@@ -114,6 +114,8 @@ public class PdfExportTests
         xls.SetCellValue(1, 1, 1234.0);
         xls.SetCellValue(2, 1, new TFormula("=A1+1"));
         xls.SetCellValue(3, 1, 1234.5, xls.AddFormat(money));
+        money.Format = "#,##0.00;[Red]-#,##0.00";
+        xls.SetCellValue(4, 1, -1234.5, xls.AddFormat(money));
         xls.Recalc();
         return xls;
     }
@@ -124,6 +126,7 @@ public class PdfExportTests
         XlsFile xls = NumbersInTheirFormats();
         string contents = Inflated(ExportAllVisibleSheets(xls));
         Assert.Contains("<" + Hex("1,234.50") + "> Tj", contents);
+        Assert.Matches(@"1 0 0 rg[^<]*<" + Hex("-1,234.50") + "> Tj", contents); // red, as its format says
         Assert.NotEqual("", X(contents, "1234"));
         Assert.Equal(X(contents, "1234"), X(contents, "1235"));
     }
