@@ -391,7 +391,7 @@ namespace FlexCel.Core
 				return null;
 			}
 			if (n.Formula == null) return null;
-			FormulaParser parser = new FormulaParser(this, n.SheetIndex, false, n.Formula, true, true);
+			FormulaParser parser = new FormulaParser(this, n.SheetIndex, true, n.Formula, true, true); //an add-in function the name calls gets its sheet entry and name, as in a cell
 			parser.Parse();
 			return parser.GetResult();
 		}

@@ -69,7 +69,7 @@ public class XlsSaveTests
         Assert.Equal(new object[] { TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), 2, 2, 1, 3 }, new object[] { area.Name, area.NameSheetIndex, area.SheetIndex, area.Top, area.Bottom });
     }
 
-    /// <summary>An add-in function (EDATE) keeps one sheet entry and one name however often its formula is parsed: the .xls reopens after Recalc, and again after it is saved once more.</summary>
+    /// <summary>An add-in function (EDATE) keeps one sheet entry and one name however often its formula is parsed: the .xls reopens after Recalc, and again after it is saved once more; a name calling it too.</summary>
     [Fact]
     public void AddInFunctionSurvivesRecalcAndXlsSaves()
     {
@@ -77,6 +77,8 @@ public class XlsSaveTests
         xls.NewFile(1);
         xls.SetCellValue(1, 1, new DateTime(2024, 1, 15));
         xls.SetCellValue(1, 2, new TFormula("=EDATE(A1,1)"));
+        xls.SetNamedRange(new TXlsNamedRange("NextMonth", 0, 0, "=EDATE(Sheet1!$A$1,1)"));
+        xls.SetCellValue(1, 3, new TFormula("=NextMonth"));
         for (int i = 0; i < 2; i++)
         {
             xls.Recalc();
@@ -86,6 +88,7 @@ public class XlsSaveTests
             xls.Open(new MemoryStream(ms.ToArray()));
             Assert.Equal("=EDATE(A1,1)", ((TFormula)xls.GetCellValue(1, 2)).Text);
             Assert.Equal(45337.0, xls.RecalcCell(1, 1, 2, true));
+            Assert.Equal(45337.0, xls.RecalcCell(1, 1, 3, true));
         }
     }
 
