@@ -415,7 +415,7 @@ namespace FlexCel.Core
 				if (tokens[i].Kind == TTokenKind.DecimalPoint)
 					for (int k = i + 1; k < tokens.Count && tokens[k].Kind == TTokenKind.Digit && tokens[k].Text == "0"; k++) fracDigits++;
 			double secondsTotal = Math.Round(d * 86400, fracDigits);
-			if (fracDigits == 0) dt = dt.AddMilliseconds(-dt.Millisecond).AddSeconds(dt.Millisecond >= 500 ? 1 : 0);
+			dt = dt.AddMilliseconds(-dt.Millisecond).AddSeconds(Math.Round(dt.Millisecond / 1000.0, fracDigits, MidpointRounding.AwayFromZero));
 
 			StringBuilder Result = new StringBuilder();
 			for (int i = 0; i < tokens.Count; i++)
@@ -423,8 +423,7 @@ namespace FlexCel.Core
 				TToken t = tokens[i];
 				if (t.Kind == TTokenKind.DecimalPoint && fracDigits > 0 && i + 1 < tokens.Count && tokens[i + 1].Kind == TTokenKind.Digit)
 				{
-					double f = secondsTotal - Math.Floor(secondsTotal);
-					Result.Append(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + f.ToString("F" + fracDigits, CultureInfo.InvariantCulture).Substring(2));
+					Result.Append(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + (dt.Millisecond / 1000.0).ToString("F" + fracDigits, CultureInfo.InvariantCulture).Substring(2));
 					i += fracDigits;
 					continue;
 				}

@@ -40,7 +40,8 @@ public class NumberFormatTests
             Assert.Equal("TRUE", Fmt(true, "0.00"));
             double date = new DateTime(2020, 2, 29, 15, 7, 9).ToOADate();
             Assert.Equal("29-Feb-20", Fmt(date, "d-mmm-yy"));
-            Assert.Equal("29.02.2020 15:07:09.0", Fmt(date, "dd.mm.yyyy hh:mm:ss.0"));
+            Assert.Equal("29.02.2020 15:07:10.0", Fmt(date + 0.96 / 86400, "dd.mm.yyyy hh:mm:ss.0"));
+            Assert.Equal("15:07:09.3", Fmt(date + 0.25 / 86400, "hh:mm:ss.0"));
             Assert.Equal("2020-02-29 03:07:09 PM", Fmt(date, "yyyy-mm-dd hh:mm:ss AM/PM"));
             Assert.Equal("Saturday, February 29", Fmt(date, "dddd, mmmm d"));
             Assert.Equal("36:30", Fmt(1.5 + 0.5 / 24, "[h]:mm"));
