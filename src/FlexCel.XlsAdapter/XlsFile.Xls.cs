@@ -302,6 +302,7 @@ namespace FlexCel.XlsAdapter
 			}
 			Result.meo = FDates1904;
 			for (int i = 0; i < FSheets.Count; i++) Result.AddSheetRecord(i + 1, new SheetInfo(sheetPos[i], FSheets[i].Chart != null ? 0x200 : 0, FSheets[i].Name));
+			for (int i = 0; i < FSheets.Count; i++) Result.SetSheetVisibility(i, FSheets[i].Visible);
 			Result.mdt = sst;
 			return Result;
 		}

@@ -78,6 +78,7 @@ namespace FlexCel.XlsAdapter
 						xw.WriteStartElement("sheet");
 						xw.WriteAttributeString("name", FSheets[i].Name);
 						xw.WriteAttributeString("sheetId", Str(i + 1));
+						if (FSheets[i].Visible != TXlsSheetVisible.Visible) xw.WriteAttributeString("state", FSheets[i].Visible == TXlsSheetVisible.Hidden ? "hidden" : "veryHidden");
 						xw.WriteAttributeString("id", RelNs, "rId" + Str(i + 1));
 						xw.WriteEndElement();
 					}

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using FlexCel.Core;
 using FlexCel.XlsAdapter;
 using Xunit;
@@ -132,5 +133,32 @@ public class XlsSaveTests
         for (int c = 1; c <= 6; c++) Assert.Equal(c == 1 || c == 3 ? "" : "0.0%", back.GetFormat(back.GetCellFormat(3, c)).Format);
         Assert.Null(back.GetCellValue(3, 6));
         Assert.Equal(3533.5299999999997, back.GetCellValue(4, 1));
+    }
+
+    /// <summary>A hidden sheet (state="hidden" of an .xlsx) stays hidden when saved as .xls (the BOUNDSHEET's visibility) and as .xlsx.</summary>
+    [Fact]
+    public void HiddenSheetStaysHiddenThroughSaves()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(2);
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xlsx);
+        using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Update, true))
+        {
+            ZipArchiveEntry workbook = zip.GetEntry("xl/workbook.xml");
+            string xml;
+            using (StreamReader r = new StreamReader(workbook.Open())) xml = r.ReadToEnd();
+            workbook.Delete();
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("xl/workbook.xml").Open())) w.Write(xml.Replace("sheetId=\"2\"", "sheetId=\"2\" state=\"hidden\""));
+        }
+        xls.Open(new MemoryStream(ms.ToArray()));
+        foreach (TFileFormats format in new[] { TFileFormats.Xls, TFileFormats.Xlsx })
+        {
+            ms = new MemoryStream();
+            xls.Save(ms, format);
+            xls.Open(new MemoryStream(ms.ToArray()));
+            xls.ActiveSheet = 2;
+            Assert.Equal(TXlsSheetVisible.Hidden, xls.SheetVisible);
+        }
     }
 }
