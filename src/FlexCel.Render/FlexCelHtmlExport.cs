@@ -72,8 +72,9 @@ namespace FlexCel.Render
 			RenderContext context = new RenderContext(css, null, htmlFont);
 			if (htmlFileName != null) SaveImages(context, htmlFileName);
 			context.MergedRanges = new MergedRangeMap();
-			int rowCount = workbook.RowCount;
-			int colCount = workbook.ColCount;
+			TXlsCellRange used = FlexCelPdfExport.UsedRange(workbook); //the objects' cells too, as the PDF prints them
+			int rowCount = used.Bottom;
+			int colCount = used.Right;
 			for (int r = workbook.RowCount; r >= 1; r--)
 			{
 				for (int c = workbook.ColCount; c >= 1; c--)

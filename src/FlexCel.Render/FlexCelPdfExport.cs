@@ -103,23 +103,17 @@ namespace FlexCel.Render
 		{
 			float width = workbook.PrintLandscape ? PageHeight : PageWidth;
 			float height = workbook.PrintLandscape ? PageWidth : PageHeight;
-			int rowCount = workbook.RowCount;
-			int colCount = workbook.ColCount;
-			for (int i = 1; i <= workbook.ObjectCount; i++)
-			{
-				TClientAnchor anchor = workbook.GetObjectProperties(i, false).Anchor;
-				rowCount = Math.Max(rowCount, anchor.Row2);
-				colCount = Math.Max(colCount, anchor.Col2);
-			}
-			if (rowCount <= 0 || colCount <= 0) return;
+			//the Print_Area of the sheet, else its cells and objects.
+			TXlsCellRange range = workbook.GetNamedRange(TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), -1, workbook.ActiveSheet) ?? UsedRange(workbook);
+			if (range.Bottom <= 0 || range.Right <= 0) return;
 
 			//fit to page: the largest whole percent (10% at least) at which the sheet takes no more pages than asked, 0 being any number.
 			List<int> colBreaks, rowBreaks;
 			for (int percent = 100; ; percent--)
 			{
 				scale = percent / 100f;
-				colBreaks = Breaks(colCount, width - 2 * MarginX, false);
-				rowBreaks = Breaks(rowCount, height - 2 * MarginY, true);
+				colBreaks = Breaks(range.Left, range.Right, width - 2 * MarginX, false);
+				rowBreaks = Breaks(range.Top, range.Bottom, height - 2 * MarginY, true);
 				if (!workbook.PrintToFit || percent == 10 || ((workbook.PrintNumberOfHorizontalPages == 0 || colBreaks.Count - 1 <= workbook.PrintNumberOfHorizontalPages)
 					&& (workbook.PrintNumberOfVerticalPages == 0 || rowBreaks.Count - 1 <= workbook.PrintNumberOfVerticalPages))) break;
 			}
@@ -135,6 +129,22 @@ namespace FlexCel.Render
 			}
 		}
 
+		/// <summary>
+		/// The cells from A1 to the last used row and column, widened to each object's anchor.
+		/// </summary>
+		internal static TXlsCellRange UsedRange(ExcelFile workbook)
+		{
+			int rowCount = workbook.RowCount;
+			int colCount = workbook.ColCount;
+			for (int i = 1; i <= workbook.ObjectCount; i++)
+			{
+				TClientAnchor anchor = workbook.GetObjectProperties(i, false).Anchor;
+				rowCount = Math.Max(rowCount, anchor.Row2);
+				colCount = Math.Max(colCount, anchor.Col2);
+			}
+			return new TXlsCellRange(1, 1, rowCount, colCount);
+		}
+
 		private float ColWidth(int col)
 		{
 			return workbook.GetColWidth(col, true) / ExcelMetrics.ColMult(workbook) * 0.75f * scale;
@@ -148,12 +158,12 @@ namespace FlexCel.Render
 		/// <summary>
 		/// The first row (column) of each page, and one past the last.
 		/// </summary>
-		private List<int> Breaks(int count, float room, bool rows)
+		private List<int> Breaks(int first, int count, float room, bool rows)
 		{
 			List<int> result = new List<int>();
-			result.Add(1);
+			result.Add(first);
 			float used = 0;
-			for (int i = 1; i <= count; i++)
+			for (int i = first; i <= count; i++)
 			{
 				float size = rows ? RowHeight(i) : ColWidth(i);
 				if (used + size > room && used > 0)

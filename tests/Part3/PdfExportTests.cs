@@ -141,6 +141,29 @@ public class PdfExportTests
     }
 
     [Fact]
+    public void ThePdfPrintsThePrintAreaAndTheHtmlShowsAPicturePastTheLastCell()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        for (int r = 1; r <= 10; r++) for (int c = 1; c <= 5; c++) xls.SetCellValue(r, c, "R" + r + "C" + c);
+        xls.SetNamedRange(new TXlsNamedRange(TXlsNamedRange.GetInternalName(InternalNameRange.Print_Area), 1, 1, 2, 2, 4, 3, 32)); // B2:C4
+        string[] printed = { "R2C2", "R2C3", "R3C2", "R3C3", "R4C2", "R4C3" };
+        Assert.Equal(printed.Select(t => "<" + Hex(t) + "> Tj"), Regex.Matches(Inflated(ExportAllVisibleSheets(xls)), "<[0-9A-F]+> Tj").Cast<Match>().Select(m => m.Value));
+
+        XlsFile picture = RenderShapeTests.WorkbookWithARedPicture(); // over B3:C8
+        picture.DeleteRange(new TXlsCellRange(10, 5, 10, 5), TFlxInsertMode.NoneDown); // its one cell, E10
+        picture.SetCellValue(1, 1, "a");
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            new FlexCelHtmlExport(picture, false).Export(Path.Combine(dir, "book.html"));
+            Assert.Contains("<img ", File.ReadAllText(Path.Combine(dir, "book.html")));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
     public void PrintToFitScalesTheSheetToThePagesAsked()
     {
         var xls = new XlsFile();
