@@ -85,7 +85,7 @@ namespace FlexCel.XlsAdapter
 				bool external, self;
 				string file;
 				refs.GetXtiInfo(i, out first, out last, out external, out file);
-				if (!external && first == 0xFFFE) GetAndCreateLocalSheet(string.Empty, true, true, out self, out first); //the names of the workbook, not of a sheet
+				if (!external && first == 0xFFFE || refs.IsAddInSheet(i)) GetAndCreateLocalSheet(string.Empty, true, true, out self, out first); //the names of the workbook, not of a sheet; the add-in's, as AddExternalFunctionName
 				else GetAndCreateLocalSheet(sheets.Substring(1, sheets.Length - 3).Replace("''", "'"), true);
 			}
 			NamedRangeList names = globals.GetNamedRanges();
@@ -254,6 +254,10 @@ namespace FlexCel.XlsAdapter
 			Rc4Encryption rc4 = string.IsNullOrEmpty(Protection.OpenPassword) ? null : new Rc4Encryption(Protection.OpenPassword, false);
 			long[] sheetPos = new long[FSheets.Count];
 			WorkbookModel model = XlsGlobals(sst, sheetPos);
+			for (int i = 0; i < FSheets.Count; i++) //the cells' tokens are parsed once: the second globals number the add-in names alike
+				for (int r = 0; r < cells[i].Cells.Count; r++)
+					for (int c = 0; c < cells[i].Cells[r].Count; c++)
+						if (cells[i].Cells[r][c] is FormulaRecord) PointAtAddInNames(((FormulaRecord)cells[i].Cells[r][c]).Formula, model.GetExternSheets());
 			AddDrawingGroup(model, drawingGroup, Array.Exists(sheetDrawings, d => d != null));
 			RecordWriteContext context = new RecordWriteContext(this, model.get_Borders(), model, TXlsBiffVersion.Excel2007, TExcelFileErrorActions.None);
 			RecordWriter w = new RecordWriter();
@@ -300,10 +304,40 @@ namespace FlexCel.XlsAdapter
 				if (names != null) Result.GetExternSheets().GetOrAddExternalSheet(file, names[0], names[names.Length - 1]);
 				else Result.GetExternSheets().AddSheet(FSheets.Count, first, last);
 			}
+			int sheetRef, nameIndex;
+			for (int i = 0; i < definedNames.GetCount(); i++) //the add-in functions in the order of the names, after the sheet lists the tokens number
+				if (Result.GetNamedRanges()[i].get_IsProcedure() && IsAddInFunction(definedNames.GetNameAt(i))) Result.GetExternSheets().FindOrAddNameRef(definedNames.GetNameAt(i), out sheetRef, out nameIndex);
+			for (int i = 0; i < definedNames.GetCount(); i++) PointAtAddInNames(Result.GetNamedRanges()[i].Formula, Result.GetExternSheets());
 			Result.meo = FDates1904;
 			for (int i = 0; i < FSheets.Count; i++) Result.AddSheetRecord(i + 1, new SheetInfo(sheetPos[i], FSheets[i].Chart != null ? 0x200 : 0, FSheets[i].Name));
 			Result.mdt = sst;
 			return Result;
+		}
+
+		/// <summary>An Analysis ToolPak function that XlsFile registers itself (EDATE...), not a function of the workbook.</summary>
+		private bool IsAddInFunction(string function)
+		{
+			Support.UdfRegistration udf = function == null ? null : FindUdf(function);
+			return udf != null && udf.Location == Support.TUserDefinedFunctionLocation.External;
+		}
+
+		/// <summary>
+		/// The tokens calling an add-in function point at its EXTERNNAME of the add-in SUPBOOK, through that book's EXTERNSHEET entry, as Excel writes
+		/// them: other readers take an internal function NAME for a macro. Other names, and functions of the workbook, keep their NAME.
+		/// </summary>
+		private void PointAtAddInNames(Support.ParsedTokens tokens, ExternSheetTable refs)
+		{
+			for (int i = 0; i < tokens.Count; i++)
+			{
+				Support.SheetNamedReference n = tokens.ItemAt(i) as Support.SheetNamedReference;
+				string function;
+				bool isFunction, isInvalid;
+				if (n == null) continue;
+				GetNameTokens(n.NameIndex, out function, out isFunction, out isInvalid);
+				if (!IsAddInFunction(function)) continue;
+				refs.FindOrAddNameRef(function, out n.SheetIndex, out n.NameIndex);
+				n.NameIndex++;
+			}
 		}
 
 		/// <summary>

@@ -92,6 +92,22 @@ public class XlsSaveTests
         }
     }
 
+    /// <summary>An add-in function goes to .xls as Excel writes it, which other readers calculate: an EXTERNNAME of the add-in SUPBOOK, that the formula's ptgNameX reaches through the add-in's EXTERNSHEET entry.</summary>
+    [Fact]
+    public void AddInFunctionIsWrittenThroughTheAddInBook()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, new TFormula("=EDATE(45366,1)"));
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xls);
+
+        string f = System.Text.Encoding.GetEncoding(28591).GetString(ms.ToArray());
+        Assert.Contains("\u00ae\u0001\u0004\0\u0001\0\u0001\u003a\u0023\0\u0011\0\0\0\0\0\0\0\u0005\0EDATE", f); //SUPBOOK of the add-in, its EXTERNNAME
+        Assert.Contains("\u0017\0\u000e\0\u0002\0\0\0\u00fe\u00ff\u00fe\u00ff\u0001\0\u00fe\u00ff\u00fe\u00ff", f); //EXTERNSHEET: the workbook's names, the add-in's
+        Assert.Contains("\u0039\u0001\0\u0001\0\0\0", f); //ptgNameX: the add-in's entry, its first name
+    }
+
     /// <summary>A name's relative references are offsets from A1: two rows above and one column left of A1 wrap into the sheet's last rows and column.</summary>
     [Fact]
     public void NameWithNegativeRelativeOffsetsSurvivesXlsSave()
