@@ -33,7 +33,7 @@ namespace FlexCel.Core
 
         public bool IsEmpty
         {
-            get { return _wildcardPos == 0 && (Separators == null || Separators.Length > 0); }
+            get { return _wildcardPos < 0 && (Separators == null || Separators.Length == 0); }
         }
 
         /// <summary>
