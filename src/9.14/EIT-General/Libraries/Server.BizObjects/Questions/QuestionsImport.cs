@@ -1189,7 +1189,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             if (parentNew == null)
                 parentNew = FindCategoryByCreationId(_qcNewQuestionTree, qc.CreationId);
             if (parentNew == null)
-                parentNew = StoreCategory(dl, qc, CloneCategory(qc.Parent), null);
+                parentNew = StoreCategory(dl, qc, CloneCategory(qc), null);
 
             // ignore import if no parent found
             if (parentNew == null)
