@@ -714,7 +714,7 @@ namespace XlsRecords
             if (DataPosition + restoreCount > DataSize) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher); 
 
             byte[] bytes = new byte[restoreCount];
-            ByteBufferHelper.CopyRecordChain(ref mem, ref pos, bytes, DataPosition, restoreCount);
+            ByteBufferHelper.CopyRecordChain(ref mem, ref pos, bytes, 0, restoreCount);
 
 
             ReadBoundedInt16(ref anchorFlags, bytes, 0, 65535, restoreCount);

@@ -72,7 +72,7 @@ namespace XlsRecords
             if (eoc - eod < length) length = eoc - eod;
             if (eod + length > eoc) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
             byte[] Data = new byte[length];
-            ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, Data, eod, length);
+            ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, Data, 0, length);
             ReadBoundedUInt32(ref anchorWidth, Data, 0, uint.MaxValue, length);
             ReadBoundedUInt32(ref anchorHeight, Data, 4, uint.MaxValue, length);
             eod += length;
