@@ -305,7 +305,7 @@ namespace FlexCel.AddinFunctions
 			upperl = Math.Truncate(upperl);
 			if (upperl < lowerl) return TFlxFormulaErrorValue.ErrNum;
 
-			return lowerl + RandomSource.NextDouble() * (upperl - lowerl);
+			return lowerl + Math.Floor(RandomSource.NextDouble() * (upperl - lowerl + 1));
 		}
 	}
 }
