@@ -67,12 +67,13 @@ namespace FlexCel.AddinFunctions
 				case 21:
 					dof = DayOfWeek.Monday;
 					cwr = System.Globalization.CalendarWeekRule.FirstFourDayWeek;
+					if (serialDate.DayOfWeek >= DayOfWeek.Monday && serialDate.DayOfWeek <= DayOfWeek.Wednesday) serialDate = serialDate.AddDays(3);
 					break;
 				default:
 					return TFlxFormulaErrorValue.ErrNum;
 			}
 
-			System.Globalization.Calendar calendar = System.Globalization.CultureInfo.CurrentCulture.Calendar;
+			System.Globalization.Calendar calendar = new System.Globalization.GregorianCalendar();
 			return calendar.GetWeekOfYear(serialDate, cwr, dof);
 		}
 	}
