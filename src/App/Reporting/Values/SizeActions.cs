@@ -67,8 +67,8 @@ namespace App.Reporting.Values
                     AutofitExtra = 0;
                 }
                 FitMode = PageOrder.Fit;
-                ParseLimit(ValueConverter.ToString(args[2]).Trim(), ref FitMode, out MinScale);
-                ParseLimit(ValueConverter.ToString(args[3]).Trim(), ref FitMode, out MaxScale);
+                ParseLimit(ValueConverter.ToString(args[3]).Trim(), ref FitMode, out MinScale);
+                ParseLimit(ValueConverter.ToString(args.Length > 4 ? args[4] : null).Trim(), ref FitMode, out MaxScale);
                 return;
             }
             if (RuntimeCompat.TryParseNumber(mode, CultureInfo.InvariantCulture, out value))
