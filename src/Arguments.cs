@@ -23,7 +23,7 @@ namespace WELRODOR.Utils {
             {
                 // Look for new parameters (-,/ or --) and a
                 // possible enclosed value (=,:)
-                string[] Parts = Spliter.Split(Txt, 3);
+                string[] Parts = Regex.IsMatch(Txt, "^(-{1,2}|/)") ? Spliter.Split(Txt, 3) : new string[] { Txt };
 
                 switch (Parts.Length)
                 {
