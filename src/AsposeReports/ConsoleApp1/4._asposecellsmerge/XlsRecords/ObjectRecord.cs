@@ -212,7 +212,7 @@ namespace XlsRecords
 
 		private void FixHeadSize(int nCmoSize)
 		{		
-			if (RecordId == CellFormatKind.picture_XL5) ByteBufferHelper.WriteUInt16(fHead, 0, fObj1.GetSize() + fTail.Length);
+			if (RecordId == CellFormatKind.picture_XL5) ByteBufferHelper.WriteUInt16(fHead, 0, fObj1.GetSize() + (fTail == null ? 0 : fTail.Length));
 			if (RecordId == CellFormatKind.combobox_xl5) ByteBufferHelper.WriteUInt16(fHead, 0, 8220 - nCmoSize);
 		}
 
