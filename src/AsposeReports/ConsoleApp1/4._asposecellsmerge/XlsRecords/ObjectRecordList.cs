@@ -372,7 +372,7 @@ namespace XlsRecords
 			if (b == CellFormatKind.terminator) return false;
 
 			int ia;
-			if (!fRecordOrder.TryGetValue(a, out ia)) return false;
+			if (!fRecordOrder.TryGetValue(a, out ia)) return true;
 
 			int ib;
 			if (!fRecordOrder.TryGetValue(b, out ib)) return true;
