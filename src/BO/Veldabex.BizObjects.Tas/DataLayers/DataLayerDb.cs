@@ -57,7 +57,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
         public override Guid GetSpecialQuestionCategoryId(Guid mandator_id, QuestionCategory.QuestionCategorySpecialPurpose specialPurpose, int userId)
         {
             QuestionCategory cat;
-            if (FindSpecialQuestionCategory(mandator_id, specialPurpose, out cat))
+            if (specialPurpose != QuestionCategory.QuestionCategorySpecialPurpose.None && FindSpecialQuestionCategory(mandator_id, specialPurpose, out cat))
             {
                 if (cat == null)
                 {
@@ -71,8 +71,11 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                     cat0.AddChild(this.CreateSpecialPurposeQuestionCategory(mandator_id, QuestionCategory.QuestionCategorySpecialPurpose.TopicGroups));
                     this.SaveQuestionCategory(cat0, new SerializeOptions(), userId);
 
-                    // return again
-                    return GetSpecialQuestionCategoryId(mandator_id, specialPurpose, userId);
+                    // look up again
+                    QuestionCategory created;
+                    if (FindSpecialQuestionCategory(mandator_id, specialPurpose, out created) && created != null)
+                        return created.Id;
+                    return Guid.Empty;
                 }
                 else
                 {
@@ -467,6 +470,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
             catch (Exception e)
             {
                 log.Error("DataLayerDb.GetQuestionCategoryFromDatabase(" + category_id.ToString() + ") ", e);
+                throw;
             }
             finally
             {
