@@ -647,7 +647,9 @@ namespace Veldabex.BizObjects
         new SqlParameter("@mandator_id", SqlDbType.UniqueIdentifier){Value=mandator_id},
         new SqlParameter("@user_id", SqlDbType.Int){Value=user_id},
         new SqlParameter("@search_string", SqlDbType.NVarChar, 512){Value=search_string},
-        new SqlParameter("@cursorPos", SqlDbType.Int){Value=cursor_pos}
+        new SqlParameter("@cursorPos", SqlDbType.Int){Value=cursor_pos},
+        (page_size == null || page_size == -1) ?
+          new SqlParameter("@recordsPerPage", SqlDbType.Int) : new SqlParameter("@recordsPerPage", SqlDbType.Int){Value=page_size}
       };
 
       if(area_id != Guid.Empty)
