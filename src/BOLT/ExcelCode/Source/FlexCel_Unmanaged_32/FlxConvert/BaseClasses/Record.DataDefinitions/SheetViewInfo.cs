@@ -28,7 +28,7 @@ internal partial class SheetViewInfo : EncodedRecord
 
     res.CopyFont(Workbook, workbook, destCopyOptions);
 
-    Workbook = workbook;
+    res.Workbook = workbook;
     return res;
   }
 
