@@ -313,7 +313,7 @@ namespace Veldabex.BizObjects
 				{
 					if (!string.IsNullOrEmpty(baseExternalUrl))
 					{
-						linkBaseUrl = new Uri(baseExternalUrl).AbsolutePath.TrimEnd('/');
+						linkBaseUrl = new Uri(getProtocolEnd > -1 ? baseExternalUrl : protocol + ProtocolSeparator + baseExternalUrl).AbsolutePath.TrimEnd('/');
 					}
 				}
 				else
