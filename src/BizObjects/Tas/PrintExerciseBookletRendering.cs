@@ -357,7 +357,7 @@ namespace Veldabex.BizObjects.Tas
             if (_parent != null && _parent.Mode == MODE_TEST_MANAGER)
                 tmpQuestion = _dataLayer.GetQuestion(q.Id, new SerializeOptions()); // Original-Frage laden damit die Antwort enthalten ist
             if (subQ > 0)
-                tmpQuestion = (Question)parent.QuestionElements[subQ - 1];
+                tmpQuestion = (Question)GetQuestionElement(parent, q.Id);
 
             foreach (QuestionElement element in q.QuestionElements)
             {
@@ -563,8 +563,8 @@ namespace Veldabex.BizObjects.Tas
                                 if (a != null)
                                 {
                                     givenAnswer = ((AnswerValueDate)a).LowerBound.ToString(Options.DateFormat);
-                                    result.Append(avd.LowerBound.ToString(Options.DateFormat));
                                 }
+                                result.Append(avd.LowerBound.ToString(Options.DateFormat));
                             }
                         }
                     }
