@@ -1274,6 +1274,9 @@ namespace Veldabex.BizObjects.Tas.Tests {
             }
             if (part != null) {
                 TestPart newPart = this.SplitTestPartAtQuestionBlock(part, block);
+                newPart.HasPause = part.HasPause;
+                newPart.PauseTimeLimit = part.PauseTimeLimit;
+                newPart.PauseIsSkipable = part.PauseIsSkipable;
                 this.TestParts.Insert(this.TestParts.IndexOf(part) + 1, newPart);
                 part.HasPause = true;
                 part.PauseTimeLimit = pauseTimeLimit;
@@ -2786,7 +2789,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                 writer.WriteAttributeString("CancellationPolicy", item.CancellationPolicy);
             }
             if (item.Costs != null) {
-                writer.WriteAttributeString("Costs", item.Costs.ToString());
+                writer.WriteAttributeString("Costs", item.Costs.Value.ToString((IFormatProvider)SerializeOptions.s_SerializeCulture));
             }
             if (item.ImageFileId != null) {
                 writer.WriteAttributeString("ImageFileId", item.ImageFileId.ToString());
