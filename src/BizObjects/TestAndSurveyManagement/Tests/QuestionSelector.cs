@@ -102,7 +102,8 @@ namespace Veldabex.BizObjects.Tas
                         if (objects[i] == skippedObject)
                         {
                             objects.RemoveAt(i);
-                            probabilities.Remove(i);
+                            if (i < probabilities.Count)
+                                probabilities.Remove(probabilities.Keys.OrderBy(k => k).ElementAt(i));
                             break;
                         }
                     }
