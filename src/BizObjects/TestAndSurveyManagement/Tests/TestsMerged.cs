@@ -185,6 +185,8 @@ namespace Veldabex.BizObjects.Tas
             this.WithoutContent = that.WithoutContent;
             this.WithoutQuestions = that.WithoutQuestions;
             this.WithoutCache = that.WithoutCache;
+            this.LoadTestFromCache = that.LoadTestFromCache;
+            this.StoreBinaryInXml = that.StoreBinaryInXml;
         }
 
         /// <summary>
@@ -402,7 +404,23 @@ namespace Veldabex.BizObjects.Tas
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + this.AddRandomlyAssignedQuestionIds.GetHashCode();
+                hash = hash * 31 + this.AllowEmptyName.GetHashCode();
+                hash = hash * 31 + this.AnswerOnly.GetHashCode();
+                hash = hash * 31 + this.BOLanguageId.GetHashCode();
+                hash = hash * 31 + this.CorrectnessInformation.GetHashCode();
+                hash = hash * 31 + this.Depth.GetHashCode();
+                hash = hash * 31 + this.LoadTestFromCache.GetHashCode();
+                hash = hash * 31 + this.Recursive.GetHashCode();
+                hash = hash * 31 + this.StoreBinaryInXml.GetHashCode();
+                hash = hash * 31 + this.WithoutContent.GetHashCode();
+                hash = hash * 31 + this.WithoutQuestions.GetHashCode();
+                hash = hash * 31 + this.WithoutCache.GetHashCode();
+                return hash;
+            }
         }
 
 
