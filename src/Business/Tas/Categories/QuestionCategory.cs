@@ -991,7 +991,8 @@ namespace Veldabex.BizObjects.Tas.Categories
                 tagsRead[XML_ATT_MODIFIED] = true;
             }
 
-            while (!(reader.Name == XML_TAG_ROOT && reader.NodeType == XmlNodeType.EndElement))
+            bool rootIsEmpty = reader.IsEmptyElement;
+            while (!rootIsEmpty && !(reader.Name == XML_TAG_ROOT && reader.NodeType == XmlNodeType.EndElement))
             {
                 // As non-mandatory fields, read will succeed if not available:
                 if (reader.Name == XML_TAG_NAME && reader.NodeType == XmlNodeType.Element)
