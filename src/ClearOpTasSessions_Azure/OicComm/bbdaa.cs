@@ -319,6 +319,7 @@ namespace Support
 			if (!object.Equals(this.Control1Y, l.Control1Y)) return false;
 			if (!object.Equals(this.Control2X, l.Control2X)) return false;
 			if (!object.Equals(this.Control2Y, l.Control2Y)) return false;
+			if (this.EndPoint != l.EndPoint) return false;
 			return true;
 		}
 
