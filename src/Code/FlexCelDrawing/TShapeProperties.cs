@@ -217,7 +217,7 @@ namespace FlexCel.Core
         static TClientAnchor GetNestedAnchor(TShapeProperties sp)
         {
             if (sp.Anchor != null) return sp.Anchor;
-            if (sp.ChildrenCount > 1 && sp.Children(1).ShapeType == TShapeType.Undefined) return sp.Children(1).Anchor;
+            if (sp.ChildrenCount > 0 && sp.Children(1).ShapeType == TShapeType.Undefined) return sp.Children(1).Anchor;
             return null;
         }
 
