@@ -103,7 +103,7 @@ namespace FlexCel.Core
 
                 case TColorTransformType.AlphaOff:
                     //Applies relative alpha modification. Increases or decreases the alpha percentage.
-                    return Color.FromArgb(Math.Min(255, (int)Math.Round((oldA / 255.0 + Value) * 255)), c);
+                    return Color.FromArgb(Math.Max(0, Math.Min(255, (int)Math.Round((oldA / 255.0 + Value) * 255))), c);
 
                 case TColorTransformType.AlphaMod:
                     //Applies relative alpha modification. Increases or decreases the opacity.
