@@ -252,8 +252,8 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 					{
 						Veldabex.BizObjects.Authorization.Authorization.SetInitialAuthorizationValues(test, AppUser.Get(current_user_id, false));
 					}
-					test.IsLinkGenerated = (bool?)dr["isLinkGenerated"] ?? false;
-					test.IsInfoLinkGenerated = (bool?)dr["isInfoLinkGenerated"] ?? false;
+					test.IsLinkGenerated = dr["isLinkGenerated"] as bool? ?? false;
+					test.IsInfoLinkGenerated = dr["isInfoLinkGenerated"] as bool? ?? false;
 				}
 			}
 			finally
@@ -323,7 +323,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 				if (newId is not null)
                 {
 					//es liegt ein zur gleichen Creation eine gelöschte Version vor: Diese Version wird in einem neuen Datensatz gezeigt.
-					orgTest = appUser is null ? GetTest(t.Id.Value, SerializeOptions.NoContent) : GetTestByUser(t.Id.Value, SerializeOptions.NoContent, appUser);
+					orgTest = appUser is null ? GetTest(newId.Value, SerializeOptions.NoContent) : GetTestByUser(newId.Value, SerializeOptions.NoContent, appUser);
 					t.Id = orgTest.Id;
 				}
 				else
@@ -425,8 +425,12 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 				if (ex.Message.Contains("FK_tblTasTests_tblUsers_author"))
 				{
 					t.CreatedByUserId = null;
-					parameters[2].Value = null;
+					parameters.Find(p => p.ParameterName == "@current_user_id").Value = null;
 					d.Execute("sp_SaveTasTest", parameters);
+				}
+				else
+				{
+					throw;
 				}
 			}
 			finally
