@@ -103,9 +103,11 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                 dt.TestID = (Guid) r[COLNAME_TEST_ID];
                 dt.ModuleID = !r.IsNull(COLNAME_MODULE_ID) ? (Guid?) r[COLNAME_MODULE_ID] : null;
                 dt.Mode = (Test.TestMode) (int) r[COLNAME_MODE];
-                if(r.Table.Columns.Contains(COLNAME_MAXIMUM_EXECUTIONS))
+                if (r.Table.Columns.Contains(COLNAME_ORDER) && !r.IsNull(COLNAME_ORDER))
+                    dt.Order = (string) r[COLNAME_ORDER];
+                if(r.Table.Columns.Contains(COLNAME_MAXIMUM_EXECUTIONS) && !r.IsNull(COLNAME_MAXIMUM_EXECUTIONS))
                     dt.MaximumExecutions = (int) r[COLNAME_MAXIMUM_EXECUTIONS];
-                if (r.Table.Columns.Contains(COLNAME_EXECUTION_COUNT))
+                if (r.Table.Columns.Contains(COLNAME_EXECUTION_COUNT) && !r.IsNull(COLNAME_EXECUTION_COUNT))
                     dt.ExecutionCount = (int)r[COLNAME_EXECUTION_COUNT];
                 dt.TitleForLearner = r[COLNAME_TITLE_FOR_LEARNER].ToString();
             }
@@ -124,6 +126,8 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                 TestID = (Guid) row[COLNAME_TEST_ID];
                 ModuleID = !row.IsNull(COLNAME_MODULE_ID) ? (Guid?) row[COLNAME_MODULE_ID] : null;
                 Mode = (Test.TestMode)(int) row[COLNAME_MODE];
+                if (row.Table.Columns.Contains(COLNAME_ORDER) && !row.IsNull(COLNAME_ORDER))
+                    Order = (string) row[COLNAME_ORDER];
                 if (row.Table.Columns.Contains(COLNAME_MAXIMUM_EXECUTIONS) && int.TryParse(row[COLNAME_MAXIMUM_EXECUTIONS].ToString(), out int me))
                     MaximumExecutions = me;
                 if (row.Table.Columns.Contains(COLNAME_EXECUTION_COUNT) && int.TryParse(row[COLNAME_EXECUTION_COUNT].ToString(), out int ec))
