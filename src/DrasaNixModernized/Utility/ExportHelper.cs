@@ -179,9 +179,9 @@ namespace Veldabex.Export
         public void RenderControlToExcel(Control ctrl)
         {
             _page.Response.Clear();
-            _page.Response.AddHeader("content-disposition", "attachment;filename=FileName.xlsx");
+            _page.Response.AddHeader("content-disposition", "attachment;filename=FileName.xls");
             _page.Response.Charset = "";
-            _page.Response.ContentType = "application/vnd.xlsx";
+            _page.Response.ContentType = "application/vnd.ms-excel";
             StringWriter swriter = new StringWriter();
             HtmlTextWriter hwriter = new HtmlTextWriter(swriter);
             ctrl.RenderControl(hwriter);
