@@ -283,7 +283,7 @@ namespace Veldabex.Export
                             for (int i = 0; i < dataTableData.Columns.Count; i++)
                             {
                                 Parameters.Add($"key_{i}", dataTableData.Columns[i].ColumnName);
-                                object value = row[i];
+                                object value = row != null ? row[i] : string.Empty;
                                 if (System.DBNull.Value.Equals(value))
                                 {
                                     value = string.Empty;
