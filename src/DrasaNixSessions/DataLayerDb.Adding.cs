@@ -38,6 +38,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
                         
                         if((ts.CurrentPartIndex != theCurrentPartIndex)){
+                            ts.CurrentPartIndex = theCurrentPartIndex;
                             ts.CurrentPart.CurrentQuestionIndex = (int)dataReader["questionIndex"];
                         }
                         ts.CurrentPartIndex = (int)dataReader["testPartIndex"];
