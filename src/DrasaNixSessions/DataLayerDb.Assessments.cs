@@ -135,14 +135,14 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                             if (row["entryName"].ToString() == "")
                             {
                                 row["entryName"] = theme["titleForLearners"].ToString();
-                                row["themeHeight"] = theme["themeWidth"];
-                                row["themeWidth"] = theme["themeHeight"];
+                                row["themeHeight"] = theme["themeHeight"];
+                                row["themeWidth"] = theme["themeWidth"];
                                 row["wbtGuid"] = wbtId.ToString();
                             }
                             else
                             {
-                                row["themeHeight"] = theme["themeWidth"];
-                                row["themeWidth"] = theme["themeHeight"];
+                                row["themeHeight"] = theme["themeHeight"];
+                                row["themeWidth"] = theme["themeWidth"];
                                 row["wbtGuid"] = wbtId.ToString();
                                 row["identifier"] = scoId;
                             }
