@@ -166,7 +166,7 @@ public class PrintTestRendering : PrintRendering
         }
         catch
         {
-            testSession = t.FrozenTestSession;
+            testSession = (Mode == 3) ? this.testSession : t.FrozenTestSession;
         }
 
         _exerciseBook.AppUser = AppUser;
