@@ -29,7 +29,7 @@ namespace XlsRecords
             }
 
             items[index] = value;
-            isSorted = (item != null);
+            isSorted = isSorted && item != null && value != null && item.Column == value.Column;
 
             if (value != null) OnItemAdded(value, index);
         }
