@@ -29,7 +29,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
         {
             var startTimespan = DateTime.Now;
 
-            OnProgress(this, false, 0, _appUser.ResourceString("AdminQuestionDeletingProgress.Preparing"), null);
+            if (OnProgress != null) OnProgress(this, false, 0, _appUser.ResourceString("AdminQuestionDeletingProgress.Preparing"), null);
 
             DataTable content = _dl.GetDeletedQuestions(_appUser.Mandator.Id);
 
@@ -52,7 +52,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
                         }
                     }
 
-                    OnProgress(this, false, progress, _appUser.ResourceStringFormat("AdminQuestionDeletingProgress.DeletingQuestion", count.ToString() + "/" + rowCount.ToString()), null);
+                    if (OnProgress != null) OnProgress(this, false, progress, _appUser.ResourceStringFormat("AdminQuestionDeletingProgress.DeletingQuestion", count.ToString() + "/" + rowCount.ToString()), null);
                     lastProgress = progress;
                     lastEventData = DateTime.Now;
                 }
