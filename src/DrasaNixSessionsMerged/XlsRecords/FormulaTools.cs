@@ -102,7 +102,7 @@ namespace XlsRecords
                 NamedReferenceBase name = t as NamedReferenceBase;
                 if (name != null)
                 {
-                    if (name.GetTokenClass() == FontIndex.NameX && !notice.qcd.IsInternalSheet(name.GetIndex())) break;
+                    if (name.GetTokenClass() == FontIndex.NameX && !notice.qcd.IsInternalSheet(name.GetIndex())) continue;
 
                     if (notice.qcg) OffsetNameIndex(name, notice);
                     else VisitDependentName(name, notice);
@@ -550,8 +550,8 @@ namespace XlsRecords
                     bool upperLeft = fromCol < dirtyRange.Left ? false : colArea;
                     bool upperRight = (toCol < dirtyRange.Left || toCol == FlxConsts.Max_Columns) ? false : colArea;
 
-                    fromCol = RangeShiftVisitor.AdjustRefIndex(expr, ref expr.firstColumn, fromCol, dirtyRange.Top, colShift * dirtyRange.ColCount, sourceLeft, fromColRel, upperLeft, right, FlxConsts.Max_Columns, true);
-                    toCol = RangeShiftVisitor.AdjustRefIndex(expr, ref expr.secondColumn, toCol, dirtyRange.Top, colShift * dirtyRange.ColCount, sourceLeft, toColRel, upperRight, right, FlxConsts.Max_Columns, true);
+                    fromCol = RangeShiftVisitor.AdjustRefIndex(expr, ref expr.firstColumn, fromCol, dirtyRange.Left, colShift * dirtyRange.ColCount, sourceLeft, fromColRel, upperLeft, right, FlxConsts.Max_Columns, true);
+                    toCol = RangeShiftVisitor.AdjustRefIndex(expr, ref expr.secondColumn, toCol, dirtyRange.Left, colShift * dirtyRange.ColCount, sourceLeft, toColRel, upperRight, right, FlxConsts.Max_Columns, true);
                 }
             }
 
