@@ -147,7 +147,7 @@ namespace XlsRecords
 				}
 			}
 
-			if (data1.Length > 2) firstWord = System.BitConverter.ToUInt16(data1, 0); else firstWord = 0;
+			if (data1.Length >= 2) firstWord = System.BitConverter.ToUInt16(data1, 0); else firstWord = 0;
 			BiffRecord rec = null;
 			switch (recordId)
 			{

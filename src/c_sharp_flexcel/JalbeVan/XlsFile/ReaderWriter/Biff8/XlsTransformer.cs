@@ -129,7 +129,7 @@ namespace XlsRecords
 				data = recordWriter.passwordStore.Decrypt(data, _stream.Position - data.Length, 0, data.Length, data.Length);
 			}
 
-			if (data.Length > 2)
+			if (data.Length >= 2)
 			{
 				firstWord = BitConverter.ToUInt16(data, 0);
 			}
