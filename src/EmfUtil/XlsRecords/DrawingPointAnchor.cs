@@ -50,7 +50,7 @@ namespace XlsRecords
         {
             DrawingPointAnchor result = (DrawingPointAnchor)base.CloneRecord(rStart, length, x, s, err);
             result.AttachToStore();
-            ((RowShapeContainer)result.ParentContainer).NoteRecord = result;
+            if (result.ParentContainer != null) ((RowShapeContainer)result.ParentContainer).NoteRecord = result;
             return result;
         }
 		#endregion
