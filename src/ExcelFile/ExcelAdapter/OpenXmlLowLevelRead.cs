@@ -185,7 +185,7 @@ namespace XlsRecords
 
 					case "d":
 						DateTime dt = Convert.ToDateTime(v, CultureInfo.InvariantCulture);
-						double d = FlxDateTime.ToOADate(dt.ToUniversalTime(), date1904);
+						double d = FlxDateTime.ToOADate(dt.Kind == DateTimeKind.Unspecified ? dt : dt.ToUniversalTime(), date1904);
 						if (RkCell.IsEncodable(d))
 							return new RkCell(col, xf, d);
 						return new NumberCell(col, xf, d);
