@@ -185,7 +185,8 @@ namespace FlexCel.Core
 			for (int i = 0; i < externSheets.Count; i++)
 			{
 				ExternSheet e = externSheets[i];
-				if (e.FirstSheet == first && e.LastSheet == last && String.Equals(e.File, file == null && first < 0 ? name : file, StringComparison.InvariantCultureIgnoreCase)) return i;
+				if (e.FirstSheet == first && e.LastSheet == last && String.Equals(e.File, file == null && first < 0 ? name : file, StringComparison.InvariantCultureIgnoreCase)
+					&& (file == null || (e.ExternalSheets != null && String.Equals(String.Join(TFormulaMessages.TokenString(TFormulaToken.fmRangeSep), e.ExternalSheets), name, StringComparison.InvariantCultureIgnoreCase)))) return i;
 			}
 			ExternSheet added = new ExternSheet();
 			added.FirstSheet = first;
@@ -294,9 +295,19 @@ namespace FlexCel.Core
 			return -1;
 		}
 
+		private int FindFunctionName(string name, int sheetIndex)
+		{
+			for (int i = 0; i < formulaNames.Count; i++)
+			{
+				if (formulaNames[i].IsFunction && formulaNames[i].SheetIndex == sheetIndex && String.Equals(formulaNames[i].Name, name, StringComparison.InvariantCultureIgnoreCase)) return i;
+			}
+			return -1;
+		}
+
 		private int AddName(string name, int sheetIndex, bool isFunction, int externSheet)
 		{
 			int index = FindNamedRange(name, sheetIndex);
+			if (index >= 0 && isFunction && !formulaNames[index].IsFunction) index = FindFunctionName(name, sheetIndex);
 			if (index >= 0 && (formulaNames[index].ExternSheet == externSheet || isFunction)) return index; //a function read from a file's names is the same one a formula calls
 			FormulaName n = new FormulaName();
 			n.Name = name;
