@@ -97,13 +97,13 @@ namespace FlexCel.Core
 
 		/// <summary>
 		/// Converts text as Excel does when it is typed in a cell: numbers, percentages, booleans and dates become values (XF gets a
-		/// date format for dates, a percent format for percentages), "=..." becomes a formula when allowedFormulaFunctions isn't null, the rest stays text.
+		/// date format for dates, a percent format for percentages), "=..." becomes a formula when allowedFormulaFunctions isn't null and holds every function it calls, the rest stays text.
 		/// </summary>
 		public object ConvertString(TRichString value, ref int XF, string[] allowedFormulaFunctions)
 		{
 			string s = value == null ? null : value.Value;
 			if (string.IsNullOrEmpty(s)) return null;
-			if (s.Length > 1 && s[0] == '=' && allowedFormulaFunctions != null) return new TFormula(s);
+			if (s.Length > 1 && s[0] == '=' && allowedFormulaFunctions != null && OnlyAllowedFunctions(s, allowedFormulaFunctions)) return new TFormula(s);
 			string t = s.Trim();
 			if (string.Equals(t, "TRUE", StringComparison.OrdinalIgnoreCase)) return true;
 			if (string.Equals(t, "FALSE", StringComparison.OrdinalIgnoreCase)) return false;
@@ -125,6 +125,28 @@ namespace FlexCel.Core
 				return FlxDateTime.ToOADate(dt, OptionsDates1904);
 			}
 			return s;
+		}
+
+		private static bool OnlyAllowedFunctions(string formula, string[] allowed)
+		{
+			char quote = '\0';
+			int start = -1;
+			for (int i = 1; i < formula.Length; i++)
+			{
+				char c = formula[i];
+				if (quote != '\0') { if (c == quote) quote = '\0'; continue; }
+				if (c == '"' || c == '\'') { quote = c; start = -1; continue; }
+				if (char.IsLetterOrDigit(c) || c == '_' || c == '.') { if (start < 0) start = i; continue; }
+				if (c == '(' && start >= 0)
+				{
+					string name = formula.Substring(start, i - start);
+					bool found = false;
+					foreach (string a in allowed) if (string.Equals(a, name, StringComparison.OrdinalIgnoreCase)) { found = true; break; }
+					if (!found) return false;
+				}
+				start = -1;
+			}
+			return true;
 		}
 
 		private int FormatWith(int XF, string format)
