@@ -70,8 +70,9 @@ namespace FlexCel.Core
 		{
 			if (string.IsNullOrEmpty(text)) return text;
 			StringBuilder sb = new StringBuilder(text.Length);
-			foreach (char c in text)
+			for (int i = 0; i < text.Length; i++)
 			{
+				char c = text[i];
 				switch (c)
 				{
 					case '&': sb.Append("&amp;"); continue;
@@ -83,7 +84,9 @@ namespace FlexCel.Core
 				}
 				if (c > 127 && aEncoding != null && !(aEncoding is UTF8Encoding) && !(aEncoding is UnicodeEncoding) && aEncoding.GetString(aEncoding.GetBytes(new char[] { c }))[0] != c)
 				{
-					sb.Append("&#").Append(((int)c).ToString(CultureInfo.InvariantCulture)).Append(';');
+					int code = c;
+					if (char.IsHighSurrogate(c) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1])) code = char.ConvertToUtf32(c, text[++i]);
+					sb.Append("&#").Append(code.ToString(CultureInfo.InvariantCulture)).Append(';');
 					continue;
 				}
 				sb.Append(c);
