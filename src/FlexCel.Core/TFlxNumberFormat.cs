@@ -45,6 +45,7 @@ namespace FlexCel.Core
 			string section;
 			bool addMinus;
 			ChooseSection(sections, d, out section, out addMinus);
+			if (section.Length == 0 && sections.Count > 1) return new TRichString();
 			string Result = FormatSection(section, Math.Abs(d), null, workbook, dates1904, ref color);
 			if (addMinus && (double)value < 0 && Result.IndexOfAny("123456789".ToCharArray()) >= 0) Result = "-" + Result;
 			return new TRichString(Result);
