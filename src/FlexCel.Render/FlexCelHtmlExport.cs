@@ -136,7 +136,7 @@ namespace FlexCel.Render
 					ImageInfo[,][] images;
 					if (context.Images.TryGetRegion(r, c, merged.RowCount, merged.ColCount, out images)) td.Append(ImagesHtml(images));
 					int link;
-					bool linked = context.Hyperlinks.TryGetValue(IntPairPacking.PackInts(r, c), out link);
+					bool linked = context.Hyperlinks.TryGetValue(IntPairPacking.PackInts(r, c), out link) && IsAllowedLink(LinkUrl(workbook.GetHyperLink(link)));
 					if (linked) td.Append("<a href=\"").Append(WebUtility.HtmlEncode(LinkUrl(workbook.GetHyperLink(link)))).Append("\">");
 					td.Append(CellHtml(workbook.GetCellValue(r, c), formats[r, c]));
 					if (linked) td.Append("</a>");
@@ -193,6 +193,19 @@ namespace FlexCel.Render
 		private static string LinkUrl(THyperLink link)
 		{
 			return string.IsNullOrEmpty(link.TextMark) ? link.Text : link.Text + "#" + link.TextMark;
+		}
+
+		/// <summary>Whether an address uses no script scheme (javascript, vbscript or data).</summary>
+		private static bool IsAllowedLink(string url)
+		{
+			if (url == null) return true;
+			StringBuilder sb = new StringBuilder();
+			foreach (char ch in url) if (ch > ' ') sb.Append(ch);
+			string t = sb.ToString();
+			int colon = t.IndexOf(':');
+			if (colon < 0 || t.IndexOfAny(new char[] { '/', '?', '#', '\\' }, 0, colon) >= 0) return true;
+			string scheme = t.Substring(0, colon).ToLowerInvariant();
+			return scheme != "javascript" && scheme != "vbscript" && scheme != "data";
 		}
 
 		private static string Points(float value)
