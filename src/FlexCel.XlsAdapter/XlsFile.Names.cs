@@ -44,8 +44,16 @@ namespace FlexCel.XlsAdapter
 				int sheet = GetSheetIndex(f.Substring(0, bang).Trim('\''), false);
 				string[] cells = f.Substring(bang + 1).Split(TFormulaMessages.TokenChar(TFormulaToken.fmRangeSep));
 				if (sheet < 1 || cells.Length > 2) continue;
-				TCellAddress first = new TCellAddress(cells[0]);
-				TCellAddress last = new TCellAddress(cells[cells.Length - 1]);
+				TCellAddress first, last;
+				try
+				{
+					first = new TCellAddress(cells[0]);
+					last = new TCellAddress(cells[cells.Length - 1]);
+				}
+				catch (Exception)
+				{
+					continue;
+				}
 				result.Add(new TXlsNamedRange(n.Item1, n.Item2, sheet, first.Row, first.Col, last.Row, last.Col, 0, n.Item3));
 			}
 			return result;
