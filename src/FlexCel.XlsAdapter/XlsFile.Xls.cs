@@ -122,7 +122,6 @@ namespace FlexCel.XlsAdapter
 				int row;
 				BiffRecord rec = reader.AddFormat(out row, true);
 				if (recordId == 0x809) depth++; //a chart inside the sheet goes from its own BOF to its EOF.
-				else if (recordId == 0x0A) depth--;
 				if (depth == 2 && recordId == 0x809) chart = EmbeddedChart(drawing, sheet, globals, sheetIndex);
 				if (depth == 2 && rec != null && chart != null) rec.Accept(chart, row, reader, ref entry);
 				if (depth == 1 && rec != null) rec.Accept(cells, row, reader, ref entry);
@@ -138,6 +137,7 @@ namespace FlexCel.XlsAdapter
 				WrapKind client = default(WrapKind);
 				if (depth == 1 && drawing != null && (rec is ObjectRecordList || rec is afe) && drawing.TryReadNext(ref client)) //the OBJ or TXO of the shape the drawing record ends with
 					drawing.ApplyProperties(rec is afe ? (ShapeProperties)rec : new DrawingObjectInfo((ObjectRecordList)rec), false);
+				if (recordId == 0x0A) depth--;
 			}
 			while (depth > 0 && (reader.virtualReader == null || !reader.virtualReader.get_ShouldSkipSheet()));
 
