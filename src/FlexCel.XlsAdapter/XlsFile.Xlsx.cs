@@ -365,7 +365,11 @@ namespace FlexCel.XlsAdapter
 				xw.WriteStartElement((string)p[0], (string)p[1]);
 				if (v is DateTime)
 				{
-					if ((string)p[1] == DcTermsNs) xw.WriteAttributeString("xsi", "type", "http://www.w3.org/2001/XMLSchema-instance", "dcterms:W3CDTF");
+					if ((string)p[1] == DcTermsNs)
+					{
+						xw.WriteAttributeString("xmlns", "dcterms", null, DcTermsNs);
+						xw.WriteAttributeString("xsi", "type", "http://www.w3.org/2001/XMLSchema-instance", "dcterms:W3CDTF");
+					}
 					xw.WriteString(((DateTime)v).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
 				}
 				else xw.WriteString(Convert.ToString(v, CultureInfo.InvariantCulture));
