@@ -358,11 +358,12 @@ namespace FlexCel.XlsAdapter
 			for (int i = merged.Count - 1; i >= 0; i--)
 			{
 				TXlsCellRange m = merged[i];
-				if (m.Top <= lastRow && m.Bottom >= firstRow && m.Left <= lastCol && m.Right >= firstCol)
+				if (m.Top <= range.Bottom && m.Bottom >= range.Top && m.Left <= range.Right && m.Right >= range.Left)
 				{
 					//the new range takes in the ranges it touches.
 					range = new TXlsCellRange(Math.Min(range.Top, m.Top), Math.Min(range.Left, m.Left), Math.Max(range.Bottom, m.Bottom), Math.Max(range.Right, m.Right));
 					merged.RemoveAt(i);
+					i = merged.Count;
 				}
 			}
 			if (!range.IsOneCell) merged.Add(range);
@@ -641,6 +642,11 @@ namespace FlexCel.XlsAdapter
 			sheet.MergedCells.Clear();
 			sheet.ColWidths.Clear();
 			sheet.RowHeights.Clear();
+			sheet.Objects.Clear();
+			sheet.Comments.Clear();
+			sheet.HyperLinks.Clear();
+			sheet.XlsCharts.Clear();
+			sheet.ConditionalFormats = null;
 		}
 
 		/// <summary>
@@ -652,7 +658,9 @@ namespace FlexCel.XlsAdapter
 			TSheet source = copyFrom > 0 ? Sheet(copyFrom) : null;
 			for (int i = 0; i < sheetCount; i++)
 			{
-				TSheet s = NewSheet(FSheets.Count + 1);
+				int n = FSheets.Count + 1;
+				while (GetSheetIndex("Sheet" + n.ToString(), false) > 0) n++;
+				TSheet s = NewSheet(n);
 				if (source != null)
 				{
 					foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in source.Rows)
