@@ -46,6 +46,8 @@ namespace FlexCel.Core
 		/// </remarks>
 		public void SetAllHeaders(string value)
 		{
+			fFirstHeader = value;
+			fEvenHeader = value;
 			fDefaultHeader = value;
 			fDiffEvenPages = false;
 			fDiffFirstPage = false;
@@ -60,6 +62,8 @@ namespace FlexCel.Core
 		/// </remarks>
 		public void SetAllFooters(string value)
 		{
+			fFirstFooter = value;
+			fEvenFooter = value;
 			fDefaultFooter = value;		
 			fDiffEvenPages = false;
 			fDiffFirstPage = false;
