@@ -165,7 +165,7 @@ namespace Support
                }
             }
          }
-         if (match_type != 0 && lookup_array.GetLength(index) > 1) return lookup_array.GetLength(index);
+         if (match_type != 0 && lookup_array.GetLength(index) > 0) return lookup_array.GetLength(index);
          return TFlxFormulaErrorValue.ErrNA;
       }
    }
