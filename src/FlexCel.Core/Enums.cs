@@ -119,6 +119,7 @@ namespace FlexCel.Core
 		Superscript = 8,
 		Subscript = 16,
 		Outline = 32,
+		Shadow = 64,
 		Condense = 128,
 		Extend = 256
 	}

@@ -140,7 +140,7 @@ namespace XlsRecords
 					{
 						T0 ce = CloneItem(src[i], a);
 						items.Add(ce);
-						OnItemAdded(ce, i);
+						OnItemAdded(ce, items.Count - 1);
 					}
 				}
 			}
@@ -728,7 +728,7 @@ namespace XlsRecords
 					if ((opt & 0x2) != 0) res |= TFlxFontStyles.Italic;
 					if ((opt & 0x8) != 0) res |= TFlxFontStyles.StrikeOut;
 					if ((opt & 0x10) != 0) res |= TFlxFontStyles.Outline;
-					if ((opt & 0x20) != 0) res |= TFlxFontStyles.Outline;
+					if ((opt & 0x20) != 0) res |= TFlxFontStyles.Shadow;
 					if ((opt & 0x40) != 0) res |= TFlxFontStyles.Condense;
 					if ((opt & 0x80) != 0) res |= TFlxFontStyles.Extend;
 
@@ -844,7 +844,7 @@ namespace XlsRecords
 				if ((Style & TFlxFontStyles.Italic) != 0)    st |= 0x2;            
 				if ((Style & TFlxFontStyles.StrikeOut) != 0) st |= 0x8;
                 if ((Style & TFlxFontStyles.Outline) != 0) st |= 0x10;
-                if ((Style & TFlxFontStyles.Outline) != 0) st |= 0x20;
+                if ((Style & TFlxFontStyles.Shadow) != 0) st |= 0x20;
                 if ((Style & TFlxFontStyles.Condense) != 0) st |= 0x40;
                 if ((Style & TFlxFontStyles.Extend) != 0) st |= 0x80;
 				if (Bit0Flag) st |= 0x1;
