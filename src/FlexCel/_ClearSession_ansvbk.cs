@@ -34,6 +34,10 @@ namespace XlsRecords
 			{
 				length--;
 			}
+			if (IsUnicode && length % 2 == 1 && length < Bytes.Length)
+			{
+				length++;
+			}
 			if (length == 0)
 			{
 				return string.Empty;
