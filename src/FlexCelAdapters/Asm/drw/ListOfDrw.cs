@@ -159,7 +159,8 @@ namespace XlsRecords
 
 			for (int i = 0; i < Count; i++)
 			{
-				Result += items[i].GetSize();
+				if (items[i] != null)
+					Result += items[i].GetSize();
 			}
 
 			return Result;
