@@ -98,7 +98,7 @@ namespace XlsRecords
 
 		private static uint ReadCappedUInt32(byte[] aBytes, int aStart, uint aMax)
 		{
-			long Result = (aBytes[aStart] + (aBytes[aStart + 1] << 8) + ((aBytes[aStart + 2]) << 16) + ((aBytes[aStart + 3] << 24)));
+			long Result = (aBytes[aStart] + (aBytes[aStart + 1] << 8) + ((aBytes[aStart + 2]) << 16) + (((long)aBytes[aStart + 3] << 24)));
 			if (Result > aMax) return aMax;
 			return (uint)Result;
 		}
@@ -114,7 +114,7 @@ namespace XlsRecords
 		protected void ReadBoundedUInt32(ref uint oResult, byte[] aBytes, int aOldPos, uint aStartOffset, int aMax)
 		{
 			if (aOldPos < eod) return;
-			if (aOldPos - eod + 2 > aMax) return;
+			if (aOldPos - eod + 4 > aMax) return;
 
 			oResult = ReadCappedUInt32(aBytes, aOldPos - eod, aStartOffset);
 		}
