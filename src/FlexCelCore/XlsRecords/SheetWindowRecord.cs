@@ -227,7 +227,7 @@ namespace XlsRecords
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
 			writer.WriteKeyedPair((ushort)this.RecordId, (ushort)this.DataLength);
-			writer.WriteUInt16((ushort)this.optionBits);
+			writer.WriteUInt16((ushort)this.get_OptionBits());
 			writer.WriteUInt16((ushort)this.TopRow);
 			writer.WriteUInt16((ushort)this.LeftColumn);
 			writer.WriteUInt16((ushort)this.gridColor.GetBiff8ColorIndexNoCache(context.Palette, Support.BorderStyle.GridLine));
