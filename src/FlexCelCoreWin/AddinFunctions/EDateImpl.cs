@@ -29,7 +29,7 @@ namespace FlexCel.AddinFunctions
             double Months;
             if (!TryGetDouble(arguments.Xls, parameters[1], out Months, out Err)) return Err;
 
-            DateTime ResultDate = StartDate.AddMonths(Convert.ToInt32(Months));
+            DateTime ResultDate = StartDate.AddMonths(Convert.ToInt32(Math.Truncate(Months)));
             double Result;
             if (!FlxDateTime.TryToOADate(ResultDate, arguments.Xls.OptionsDates1904, out Result)) return TFlxFormulaErrorValue.ErrValue;
             return Result;
