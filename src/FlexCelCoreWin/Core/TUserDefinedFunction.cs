@@ -205,7 +205,7 @@ namespace FlexCel.Core
                         }
                         else if (Value == null)
                         {
-                            if (!agg.Process(0, out Err)) return false;
+                            continue;
                         }
                         else
                         {
