@@ -493,6 +493,7 @@ namespace XlsRecords
                     return TokenClass == FontIndex.Tbl || TokenClass == FontIndex.Exp
                         || TokenClass == FontIndex.Isect || TokenClass == FontIndex.Union || TokenClass == FontIndex.Array
                         || TokenClass == FontIndex.Ref3d || TokenClass == FontIndex.RefErr3d
+                        || TokenClass == FontIndex.Area3d || TokenClass == FontIndex.AreaErr3d
                         || TokenClass == FontIndex.NameX || TokenClass == FontIndex.MemArea || TokenClass == FontIndex.MemNoMem;
 
                 case ChartKind.Chart:
