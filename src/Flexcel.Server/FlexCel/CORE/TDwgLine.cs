@@ -221,11 +221,11 @@ namespace FlexCel.Core
         #region IEnumerable Members
 
         /// <summary>
-        /// Returns an enumerator over the stored options and their values.
+        /// Returns an enumerator over the stored options.
         /// </summary>
         public System.Collections.IEnumerator GetEnumerator()
         {
-            return dict.GetEnumerator();
+            return dict.Keys.GetEnumerator();
         }
 
         #endregion
