@@ -162,7 +162,7 @@ namespace Support
                 if (ResolveSecondRow(destinationRow) >= FlxConsts.Max_Rows) return;
                 if (ResolveSecondRow(destinationRow) >= aRange.Top)
                 {
-                    AdjustSecondRow(aRange.Top, Math.Max(aRange.Top - ResolveSecondRow(secondRow) - 1, direction * aRange.RowCount), FlxConsts.Max_Rows, false);
+                    AdjustSecondRow(aRange.Top, Math.Max(aRange.Top - ResolveSecondRow(destinationRow) - 1, direction * aRange.RowCount), FlxConsts.Max_Rows, false);
                 }
             }
         }
