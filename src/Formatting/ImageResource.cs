@@ -8,7 +8,7 @@ using FlexCel.Pdf;
 namespace Formatting
 {
 	/// <summary>
-	/// An image XObject. JPEG data is kept as it is (DCTDecode) when the format is to be preserved; every other image is
+	/// An image XObject. RGB JPEG data is kept as it is (DCTDecode) when the format is to be preserved; every other image is
 	/// written as deflated RGB pixels with its alpha as a soft mask.
 	/// </summary>
 	internal class ImageResource : PdfResource, IComparable
@@ -24,7 +24,8 @@ namespace Formatting
 		{
 			width = image.Width;
 			height = image.Height;
-			if (preserveFormat && imageData != null && IsJpeg(imageData))
+			if (preserveFormat && imageData != null && IsJpeg(imageData)
+				&& (image.Flags & (int)(ImageFlags.ColorSpaceGray | ImageFlags.ColorSpaceCmyk | ImageFlags.ColorSpaceYcck)) == 0)
 			{
 				jpegData = new byte[dataLength > 0 ? dataLength : imageData.Length];
 				imageData.Position = 0;
