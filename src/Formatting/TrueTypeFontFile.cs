@@ -202,7 +202,7 @@ namespace Formatting
 
 		internal bool MustEmbed(TFontEmbed embed)
 		{
-			return symbolic && embed == TFontEmbed.OnlySymbolFonts;
+			return embed == TFontEmbed.Embed || (symbolic && embed == TFontEmbed.OnlySymbolFonts);
 		}
 		#endregion
 
