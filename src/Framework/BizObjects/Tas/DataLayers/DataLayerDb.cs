@@ -266,7 +266,8 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
 					pools.Add(p);
 					dic.Add(p.Id, p);
-					dicCat.Add(p.QuestionCategoryId, p);
+					if (!dicCat.ContainsKey(p.QuestionCategoryId))
+						dicCat.Add(p.QuestionCategoryId, p);
 				}
 
 				Dictionary<Guid, List<Guid>> dicQuestionAll = new Dictionary<Guid, List<Guid>>();
