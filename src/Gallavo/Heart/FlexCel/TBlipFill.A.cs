@@ -14,6 +14,22 @@ namespace FlexCel.Core
 		{
 			return 0;
 		}
+
+		/// <summary>
+		/// Compares two objects. See <see cref="IComparable"/> for details.
+		/// </summary>
+		public override bool Equals(object obj)
+		{
+			return obj is TBlipFillMode;
+		}
+
+		/// <summary>
+		/// Serves as a hash function for this type.
+		/// </summary>
+		public override int GetHashCode()
+		{
+			return 0;
+		}
 	}
 
 	/// <summary>
