@@ -299,9 +299,13 @@ namespace Support
 
             int resultIndex;
             TFlxFormulaErrorValue error;
-            if (!FormulaNode.TryConvertToInt(indexValue, out resultIndex, out error) || resultIndex < 1)
+            if (!FormulaNode.TryConvertToInt(indexValue, out resultIndex, out error))
             {
                 return error;
+            }
+            if (resultIndex < 1)
+            {
+                return TFlxFormulaErrorValue.ErrValue;
             }
 
             global::CellReference first = null;
@@ -477,6 +481,7 @@ namespace Support
 
         private object ApproximateMatch(object[,] table, int low, int high, object lookupValue, int resultIndex, out bool found)
         {
+            int start = low;
             while (low < high)
             {
                 int middle = (low + high) / 2;
@@ -488,7 +493,7 @@ namespace Support
                     {
                         return result;
                     }
-                    return ApproximateMatch(table, low, middle - 1, lookupValue, resultIndex, out found);
+                    return ApproximateMatch(table, low, middle, lookupValue, resultIndex, out found);
                 }
 
                 int order = (int)comparison;
@@ -508,7 +513,7 @@ namespace Support
             }
 
             low--;
-            found = low >= 0;
+            found = low >= start;
             if (found && FormulaNode.AreSameType(table[0, low], lookupValue))
             {
                 return GetResult(table, resultIndex, low);

@@ -104,6 +104,7 @@ namespace Support
       private object BinarySearchArray(object[,] lookup_array, int bottom, int top, object lookup_value, int lrow_step, out bool found)
       {
          //Binary search algorithm.  We might compare miss-typed objects while descending the tree, so we have to try both halves when that happens.
+         int start = bottom;
          while (bottom < top)
          {
             int mid = (bottom + top) / 2;
@@ -112,7 +113,7 @@ namespace Support
             {
 					object o = BinarySearchArray(lookup_array, mid + 1, top, lookup_value, lrow_step, out found);
 					if (found) return o;
-					return BinarySearchArray(lookup_array, bottom, mid - 1, lookup_value, lrow_step, out found);
+					return BinarySearchArray(lookup_array, bottom, mid, lookup_value, lrow_step, out found);
             }
 
             int i3 = (int)(o1);
@@ -125,7 +126,7 @@ namespace Support
 				else top = mid;
          }
          bottom--;
-         found = bottom >= 0;
+         found = bottom >= start;
          if (found && FormulaNode.AreSameType(lookup_array[bottom,0], lookup_value)) return GetResult(lookup_array, lrow_step, bottom);
          return TFlxFormulaErrorValue.ErrNA;
       }
