@@ -875,7 +875,7 @@ namespace XlsRecords
 			{
 				ImageStreamUtil.WriteUInt32(aStream, (uint)(fatTable.Count + i + 1));
 			}
-			ImageStreamUtil.WriteUInt32(aStream, EndOfChainEntry);
+			if (streamSectors > 0) ImageStreamUtil.WriteUInt32(aStream, EndOfChainEntry);
 			ImageStreamUtil.WriteUInt32(aStream, (uint)FreeSector);
 
 			for (int i = 0; i < difatCount; i++)
