@@ -285,6 +285,11 @@ namespace Export.EducationTimes
 
             var dt = BOQualifications.GetUserQualificationDetails(value.UserId, _qualification.Id, value.StartDate.Value, value.EndDate.Value);
 
+            foreach (var userValue in _userValues.Where(a => a.Id >= ExportKeyValuePair.Identifiers.EducationTimeActualValue))
+            {
+                userValue.Value = null;
+            }
+
             if (dt.Rows.Count > 0)
             {
                 int actualValue = _qualification.IncludeTransitionYear != null && _qualification.IncludeTransitionYear.Value ? CommonHelper.GetInt(dt.Rows[0]["actualTimeWithTransitionalYear"], 0) : CommonHelper.GetInt(dt.Rows[0]["actualTime"], 0);
