@@ -116,8 +116,8 @@ namespace Veldabex.BizObjects.Tas.Permissions
 				return true;
 
 			Mandator mandator = BOMandator.GetMandator(mandatorId);
-			int roleId = BORole.Select(userId, mandatorId).Select().Max(x => (int)x["id"]); // höchste RoleId
-			if (mandator.RoleFunctionGrid.GetRightByRoleIDAndFunctionShortcut(roleId, Function.FcnHasAccessToAllQuestionPools.ToString()) == true)
+			DataRow[] roleRows = BORole.Select(userId, mandatorId).Select();
+			if ((mandator != null) && (roleRows.Length > 0) && (mandator.RoleFunctionGrid.GetRightByRoleIDAndFunctionShortcut(roleRows.Max(x => (int)x["id"]) /* höchste RoleId */, Function.FcnHasAccessToAllQuestionPools.ToString()) == true))
 				return true;
 
 			// Prüfung der Kategorie-Ebene
