@@ -428,7 +428,7 @@ namespace Veldabex.Export
                             for (int i = 0; i < dataTableData.Columns.Count; i++)
                             {
                                 replacements.Add(string.Format("key_{0}", i), dataTableData.Columns[i].ColumnName);
-                                object value = row[i];
+                                object value = row != null ? row[i] : DBNull.Value;
                                 if (DBNull.Value.Equals(value))
                                     value = string.Empty;
                                 replacements.Add(string.Format("value_{0}", i), value);
