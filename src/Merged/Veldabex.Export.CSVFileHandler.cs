@@ -278,7 +278,7 @@ namespace Veldabex.Export
 		/// <param name="val">the 'value' in key/value</param>
 		public void WriteKeyValuePair(string key, string val)
 		{
-			WriteLine(EncloseWithDoubleQuotes(key) + CSV_SEPARATOR + EncloseWithDoubleQuotes(val));
+			Writer.WriteLine(EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(key)) + CSV_SEPARATOR + EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(val)));
 		}//method
 
 		/// <summary>
@@ -297,12 +297,12 @@ namespace Veldabex.Export
 			string csvRow = null;
 			foreach(string colval in columns)
 			{
-				sb.Append(EncloseWithDoubleQuotes(colval)).Append(CSV_SEPARATOR);
+				sb.Append(EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(colval))).Append(CSV_SEPARATOR);
 			}
 
 			csvRow = sb.ToString();
 			csvRow = csvRow.Substring(0,csvRow.Length-1);
-			WriteLine(csvRow);
+			Writer.WriteLine(csvRow);
 		}//method
 
 		
@@ -365,7 +365,7 @@ namespace Veldabex.Export
 						intendation = int.Parse(intendationString)/8;
 						sb.Append(' ',intendation);
 					}
-					sb.Append(EncloseWithDoubleQuotes(cell));
+					sb.Append(EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(cell)));
 					sb.Append(CSV_SEPARATOR);
 				} 
 				catch
@@ -380,7 +380,7 @@ namespace Veldabex.Export
 			{
 				csvRow = csvRow.Substring(0,csvRow.Length-1);
 			}
-			this.WriteLine(csvRow);
+			this.Writer.WriteLine(csvRow);
 		}//method
 
 		/// <summary>

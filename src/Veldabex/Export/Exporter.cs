@@ -299,7 +299,7 @@ namespace Veldabex.Export
 
         public void WriteKeyValuePair(string key, string val)
         {
-            WriteLine(EncloseWithDoubleQuotes(key) + CSV_SEPARATOR + EncloseWithDoubleQuotes(val));
+            Writer.WriteLine(EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(key)) + CSV_SEPARATOR + EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(val)));
         }
 
 
@@ -320,11 +320,11 @@ namespace Veldabex.Export
             foreach (string column in columns)
             {
                 // setting the separator between the columns
-                lineBuilder.Append(EncloseWithDoubleQuotes(column)).Append(CSV_SEPARATOR);
+                lineBuilder.Append(EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(column))).Append(CSV_SEPARATOR);
             }
             line = lineBuilder.ToString();
             line = line.Substring(0, line.Length - 1);
-            this.WriteLine(line);
+            this.Writer.WriteLine(line);
         }
         
         /// <summary>
@@ -384,7 +384,7 @@ namespace Veldabex.Export
                         lineBuilder.Append(' ', indent);
                     }
                     // setting the separator between the cells
-                    lineBuilder.Append(EncloseWithDoubleQuotes(text));
+                    lineBuilder.Append(EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(text)));
                     lineBuilder.Append(CSV_SEPARATOR);
                 }
                 catch
@@ -396,7 +396,7 @@ namespace Veldabex.Export
             {
                 line = line.Substring(0, line.Length - 1);
             }
-            this.WriteLine(line);
+            this.Writer.WriteLine(line);
         }
 
         
