@@ -194,7 +194,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
             }
             if(RatingLimit != null)
             {
-                points = (int)Math.Floor((double)(points * (int)RatingLimit / GetPointsMax()));
+                points = (int)Math.Floor((double)(points * (int)RatingLimit / (RatingAtomic ? 1 : GetPointsMax())));
             }
             return points * RatingCoefficient;
         }
