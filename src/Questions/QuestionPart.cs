@@ -246,7 +246,7 @@ namespace Veldabex.BizObjects.Tas.Questions
                     foreach (Answer answer in Answers)
                     {
                         // check if the answer was already matched
-                        if (!checkedAnswers.ContainsKey(answer))
+                        if (!checkedAnswers.ContainsKey(answer) && !checkedSpecifications.ContainsKey(answerSpecification))
                         {
                             if (answerSpecification.IsCorrectAnswer(answer))
                             {
@@ -391,6 +391,10 @@ namespace Veldabex.BizObjects.Tas.Questions
                         
 
                             AnswerSpecifications.Add(aspec);
+                        }
+                        else
+                        {
+                            reader.Read();
                         }
                     }
                     toLoad[XML_TAG_ANSWERS] = true;
