@@ -140,7 +140,7 @@ namespace Veldabex.BizObjects
 
         public static void ClearCaches()
         {
-            AppUsers.Clear();
+            lock (AppUsers) AppUsers.Clear();
         }
 
         private static readonly Hashtable AppUsers = new Hashtable();
@@ -182,7 +182,7 @@ namespace Veldabex.BizObjects
             var user = (AppUser)AppUsers[name];
             if (user != null && user._created.Add(UserTimeout) < Database.GetDatabaseTime())
             {
-                AppUsers.Remove(name);
+                lock (AppUsers) AppUsers.Remove(name);
                 user = null;
             }
             return user;
@@ -423,7 +423,7 @@ namespace Veldabex.BizObjects
 
             SqlFillUserData(type);
 
-            AppUsers[logonName] = this;
+            lock (AppUsers) AppUsers[logonName] = this;
         }
 
         public void Refresh()
@@ -564,7 +564,7 @@ namespace Veldabex.BizObjects
                 for (var idx = 0; idx < userRow.Table.Columns.Count; idx++)
                 {
                     var name = userRow.Table.Columns[idx].ColumnName;
-                    if (_propertiesExt.ContainsKey(name))
+                    if (Enum.IsDefined(typeof(ExtendedProperties), name))
                     {
                         this._propertiesExt[name] = userRow[idx] == DBNull.Value ? string.Empty : userRow[idx];
                     }
