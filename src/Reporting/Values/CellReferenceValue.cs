@@ -87,7 +87,7 @@ namespace App.Reporting.Values
                 dataColumn = cursor.GetColumn(ValueConverter.ToString(columnValue));
             }
 
-            if (dataRow < 0 || dataRow >= cursor.GetRecordCount() || dataColumn < 0 || dataColumn > cursor.ColumnCount)
+            if (dataRow < 0 || dataRow >= cursor.GetRecordCount() || dataColumn < 0 || dataColumn >= cursor.ColumnCount)
             {
                 if (defaultValue != null)
                 {
