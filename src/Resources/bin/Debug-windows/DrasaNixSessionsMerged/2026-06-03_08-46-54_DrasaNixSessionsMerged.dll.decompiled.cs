@@ -647,7 +647,11 @@ internal sealed class SubstituteFunction : DependentFunction
 		string text = ValueConverter.ToString(value);
 		if (argumentCount <= 3)
 		{
-			return text.Replace(oldText, newText);
+			return (oldText.Length == 0) ? text : text.Replace(oldText, newText);
+		}
+		if (oldText.Length == 0)
+		{
+			return text;
 		}
 		int position = -1;
 		for (int i = 0; i < instance; i++)
