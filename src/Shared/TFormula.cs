@@ -220,7 +220,7 @@ namespace FlexCel.Core
         internal TFormula(string aText, object aResult, Support.ParsedTokens aData, Support.ParsedTokens aSecondaryData, bool aEraseData, TFormulaSpan aSpan)
         {
             this.FSpan = aSpan;
-            if (!aEraseData && aText != null && aText.Length > 0) 
+            if (aEraseData && aText != null && aText.Length > 0) 
             {
                 this.Text = aText;
             }
@@ -484,6 +484,7 @@ namespace FlexCel.Core
 		/// </exception>
 		public object ToType(Type conversionType, IFormatProvider provider)
 		{
+			if (Result == null) return null;
             return ((IConvertible)Result).ToType(conversionType, provider);
 
 		}
