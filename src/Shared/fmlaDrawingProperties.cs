@@ -73,6 +73,8 @@ namespace FlexCel.Core
 		{
             FDefaultsToLockedAspectRatio = false;
             this.LockAspectRatio = false;
+            FTextProperties = new TObjectTextProperties();
+            children = new List<TObjectProperties>();
 			this.FAutoSize = false;
 			shapeFill = null;
 		}
