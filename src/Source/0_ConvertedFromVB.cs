@@ -463,7 +463,7 @@ namespace FlexCel.Core
 			if (Pattern == TFlxPatternStyle.None)  return Pattern.GetHashCode();
 			int GradientHash = 0;
 			if (Gradient != null) GradientHash = Gradient.GetHashCode();
-			return Support.HashCombiner.CombineHashes(new int[]{Pattern.GetHashCode(), FgColor.GetHashCode(), BgColor.GetHashCode(), GradientHash});
+			return Support.HashCombiner.CombineHashes(new int[]{Pattern.GetHashCode(), FgColor.GetHashCode(), Pattern == TFlxPatternStyle.Solid ? 0 : BgColor.GetHashCode(), GradientHash});
 		}
 
 		/// <summary>
