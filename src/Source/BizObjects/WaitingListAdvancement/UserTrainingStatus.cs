@@ -25,7 +25,7 @@ namespace Veldabex.BizObjects.WaitingListAdvancement
       return this.GetType()
         .GetProperties()
         .Where(p => ((ColumnNameAttribute)p.GetCustomAttribute(typeof(ColumnNameAttribute))).CustomName == columnName)
-        .Select(p => p.GetValue(this).ToString())
+        .Select(p => p.GetValue(this)?.ToString())
         .SingleOrDefault();
     }
   }
