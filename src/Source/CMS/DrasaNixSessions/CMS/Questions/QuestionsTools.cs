@@ -340,8 +340,8 @@ namespace Veldabex.BizObjects.Tas.Questions
 
             if (_clipboardActionCopy == false)
             {
-                // don't move a category into itself
-                if (qc_clip.Id == qcNewParent.Id)
+                // don't move a category into itself or one of its descendants
+                if (qc_clip.Id == qcNewParent.Id || ContainsCategory(qc_clip, qcNewParent.Id))
                 {
                     return id;
                 }
@@ -421,6 +421,18 @@ namespace Veldabex.BizObjects.Tas.Questions
             }
         }
 
+
+        private static bool ContainsCategory(QuestionCategory qc, Guid id)
+        {
+            foreach (QuestionCategory child in qc.Children)
+            {
+                if (child.Id == id || ContainsCategory(child, id))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
 
         public String PasteQuestionCategory(string field, string parent)
         {
