@@ -253,6 +253,10 @@ namespace Veldabex.BizObjects.Tas.Questions
                     LayoutableElements.Remove(element);
                     return;
                 }
+                else if (element is RichElement)
+                {
+                    (element as RichElement).RemoveBinary(b);
+                }
             }
         }
 
