@@ -222,7 +222,7 @@ namespace XlsRecords
 
 		protected override byte[] ComputeEncryptionKey(HashAlgorithm H, byte[] iBlock)
 		{
-			int targetKeySize = BlockSize;
+			int targetKeySize = KeyLength;
 			byte[] K1 = HashWithPadding(H, iBlock, 0x36);
 			byte[] K2 = HashWithPadding(H, iBlock, 0x5C);
 
