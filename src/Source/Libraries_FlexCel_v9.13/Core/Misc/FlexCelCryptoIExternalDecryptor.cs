@@ -209,7 +209,7 @@ namespace XlsRecords
 			StandardPasswordVerifier i = new StandardPasswordVerifier();
 			i.EncryptedVerifier = new byte[16];
 			Array.Copy(verifierArray, 20, i.EncryptedVerifier, 0, i.EncryptedVerifier.Length);
-			i.VerifierHashSize = (int)ByteBufferHelper.ReadUInt32(verifierArray, 36) / 8;
+			i.VerifierHashSize = (int)ByteBufferHelper.ReadUInt32(verifierArray, 36);
 			i.EncryptedVerifierHash = new byte[32];
 			Array.Copy(verifierArray, 40, i.EncryptedVerifierHash, 0, i.EncryptedVerifierHash.Length);
 			return i;
