@@ -67,7 +67,7 @@ namespace Veldabex.BizObjects.Tas.Tests
       if (leaveDirectlyAssignedQuestions && pool.GetQuestionIdsByMode(QuestionPool.AssignmentMode.Directly).Count > 0)
       {
         pool.Assigned = false;
-        foreach (QuestionPool childPool in pool.QuestionPools)
+        foreach (QuestionPool childPool in pool.QuestionPools.Cast<QuestionPool>().ToList())
           RemoveQuestionPool(childPool, leaveDirectlyAssignedQuestions);
       }
       else if (pool.Parent != null)
