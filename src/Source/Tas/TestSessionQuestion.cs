@@ -578,6 +578,7 @@ namespace Veldabex.BizObjects.Tas.Tests
 
 			// Write attributes
 			writer.WriteAttributeString(XML_ATT_ATTEMPTS, this.Attempts.ToString());
+			writer.WriteAttributeString(XML_ATT_POINTS, this._score.HasValue ? this._score.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
 			writer.WriteAttributeString(XML_ATT_ISCORRECTLYANSWERED, this.IsCorrectlyAnswered.ToString());
 			writer.WriteAttributeString(XML_ATT_MARKED, this.Marked.ToString());
 			writer.WriteAttributeString(XML_ATT_NOTES, this.Notes);
