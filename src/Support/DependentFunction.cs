@@ -89,13 +89,19 @@ namespace Support
 
         internal ParseContext Nested(bool inFunction)
         {
-            return new ParseContext(InArray, ArrayLevel + 1, inFunction);
+            var result = new ParseContext(InArray, ArrayLevel + 1, inFunction);
+            result.Cell = Cell;
+            result.Tracker = Tracker;
+            return result;
         }
 
         internal ParseContext ForArgument()
         {
             if (!IsArray) return this;
-            return new ParseContext(true, Math.Max(ArrayLevel, 1), InFunction);
+            var result = new ParseContext(true, Math.Max(ArrayLevel, 1), InFunction);
+            result.Cell = Cell;
+            result.Tracker = Tracker;
+            return result;
         }
     }
 }
