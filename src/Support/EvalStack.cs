@@ -279,7 +279,7 @@ namespace Support
 				{
 					object v = values[r, c];
 					if (v is TFlxFormulaErrorValue) return v;
-					if (v is double) AccumulateValue(result, (double)v);
+					AddValue(result, v);
 				}
 			}
 			return result;

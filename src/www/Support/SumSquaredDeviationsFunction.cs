@@ -94,9 +94,9 @@ namespace Support
             AggregateAccumulator ergeo = new AggregateAccumulator(0, 0);
             for (int r = 0; r < values.GetLength(0); r++)
                 for (int c = 0; c < values.GetLength(1); c++)
-                    if (values[r, c] is Double)
+                    if (values[r, c] is Double || (includeLogical && (values[r, c] is bool || values[r, c] is string)))
                     {
-                        double v = (double)values[r, c] - average;
+                        double v = (values[r, c] is Double ? (double)values[r, c] : values[r, c] is bool && (bool)values[r, c] ? 1.0 : 0.0) - average;
                         ergeo.Sum += v * v;
                         ergeo.Count++;
                     }
