@@ -467,6 +467,12 @@ namespace Support
 				AggregateAccumulator partial = value as AggregateAccumulator;
 				if (partial != null)
 				{
+					if (partial.IsDirty)
+					{
+						total.IsDirty = true;
+						total.Error = partial.Error;
+						return total;
+					}
 					total.Sum += partial.Sum;
 					total.Count += partial.Count;
 				}
@@ -662,7 +668,7 @@ namespace Support
 					}
 					else
 					{
-						if (deviations.Count <= 1L)
+						if (deviations.Count - (long)degreesOffset <= 0L)
 						{
 							result = FlexCel.Core.TFlxFormulaErrorValue.ErrDiv0;
 						}
