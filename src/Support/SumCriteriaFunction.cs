@@ -116,7 +116,11 @@ namespace Support
 			if (error != null) return error;
 
 			if (valueArea == null) valueArea = area;
-			else valueArea.Rows = area.Rows;
+			else
+			{
+				valueArea.Rows = area.Rows;
+				if (valueArea.values == null) valueArea.UsedRows = Math.Max(0, Math.Min(valueArea.Rows, valueArea.first.Workbook.GetRowCount(valueArea.first.Sheet) - valueArea.first.Row + 1));
+			}
 
 			double sum = 0;
 			long n = 0;
