@@ -111,7 +111,7 @@ namespace Veldabex.BizObjects.Tas.Questions
 				lLangID = lCurrentLanguage;
 			}
 
-			String strKeyWords = KeyWords != null ? KeyWords.GetText(lLangID) : String.Empty;
+			String strKeyWords = (KeyWords != null ? KeyWords.GetText(lLangID) : null) ?? String.Empty;
 			String strAnswerText = pmltAnswerText.GetText(lLangID);
 			String strSpecText   = spec.GetText(lLangID);
 
