@@ -111,6 +111,7 @@ namespace Veldabex.BizObjects.Tas.Questions
         protected AnswerPartMapping(AnswerPartMapping that)
             : base(that)
         {
+            this.Count = that.Count;
             this.OffsetLeft = that.OffsetLeft;
             this.OffsetTop = that.OffsetTop;
             this.Target = that.Target;
