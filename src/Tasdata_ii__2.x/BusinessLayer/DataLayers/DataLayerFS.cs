@@ -431,7 +431,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                     values[testId] = values[testId] + 1;
             }
 
-            Stream strm = File.Open(this.WritableXmlPath + DataLayerFs.PATH_CACHE + DataLayerFs.FILENAME_TEST_COUNTER, FileMode.Create);
+            Stream strm = File.Open(this.WritingXmlPath(DataLayerFs.PATH_CACHE) + DataLayerFs.FILENAME_TEST_COUNTER, FileMode.Create);
             BinaryFormatter binaryFormatter = new BinaryFormatter();
             binaryFormatter.Serialize(strm, values);
             strm.Close();
