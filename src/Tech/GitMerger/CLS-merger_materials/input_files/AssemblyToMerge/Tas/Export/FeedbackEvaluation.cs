@@ -263,7 +263,7 @@ namespace Veldabex.BizObjects.Tas.Export
                 }
             if (displayQuestionText)
             {
-                int firstCellSizePercent = (partText.Length * 100) / (labelLength + partText.Length);
+                int firstCellSizePercent = (partText.Length * 100) / Math.Max(1, labelLength + partText.Length);
                 partTextCell.Style.Add(HtmlTextWriterStyle.Width, firstCellSizePercent.ToString() + "%");
             }
             return colspan;
@@ -319,7 +319,6 @@ namespace Veldabex.BizObjects.Tas.Export
                             if (avd.LowerBound != avd.UpperBound)
                                 label += " - " + avd.UpperBound.ToShortDateString();
                             c.Controls.Add(CreateLabel(label, false, "10px", false));
-                            break;
                         }
                     }
             return 1;
