@@ -53,6 +53,8 @@ namespace Veldabex.BizObjects.Tas.TestExecution
       {
         Guid openTestSessionId = FindActiveTestSessionByUser(dl, _userId, _testId, _moduleId, _trainingId, _trainerId);
         testSession = dl.GetTestSession(openTestSessionId, SerializeOptions.NoQuestions);
+        if (testSession != null)
+          _testSessionId = testSession.Id;
       }
 
       if (feedback != null)
