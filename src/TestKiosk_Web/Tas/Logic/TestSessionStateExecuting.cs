@@ -92,7 +92,10 @@ namespace Veldabex.BizObjects.Tas.TestExecution
       {
         session.CurrentPartIndex++;
         if (session.CurrentPart != null)
+        {
           session.CurrentPart.CurrentQuestionIndex = 0;
+          session.CurrentPart.StartDate = DataLayer.DatabaseTime;
+        }
       }
 
       return true;
