@@ -706,7 +706,7 @@ namespace Veldabex.BizObjects.Tas.TestExecution
 
         public void SaveCurrentTestSession(TestSessionQuestion tsq, bool saveStatistics)
         {
-            SaveCurrentTestSession(tsq, _testSession.CurrentTestSession.Id, _testSession.CurrentPart.Id, saveStatistics, null);
+            SaveCurrentTestSession(tsq, _testSession.CurrentTestSession.Id, _testSession.CurrentPart != null ? _testSession.CurrentPart.Id : Guid.Empty, saveStatistics, null);
         }
 
         public void SaveCurrentTestSessionLight(TestSessionQuestion tsq,bool saveStatistics=false)
@@ -741,7 +741,8 @@ namespace Veldabex.BizObjects.Tas.TestExecution
             {
                 log.DebugFormat("TS finished UserId='{0}' TestSessionId:'{1}' TestId:'{2}' TestName:'{3}'", this.UserId, _testSession.Id, _testSession.TestId, _testSession.TestTitle);
 
-                (_dataLayer as DataLayerDb).SaveTestSessionStatistics(this.CompleteTestSession);
+                if (_dataLayer is DataLayerDb)
+                    (_dataLayer as DataLayerDb).SaveTestSessionStatistics(this.CompleteTestSession);
             }
         }
 
