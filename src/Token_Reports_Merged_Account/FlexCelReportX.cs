@@ -575,10 +575,10 @@ namespace XlsRecords {
             writer.Write( filler, 0, filler.Length );
             ushort flags = 0;
             if( locked ) {
-                flags |= 2;
+                flags |= 1;
             }
             if( hidden ) {
-                flags |= 4;
+                flags |= 2;
             }
             if( lotus123Prefix ) {
                 flags |= 8;
