@@ -444,6 +444,10 @@ namespace Veldabex.BizObjects
 				try
 				{
 					result.Load(conn.ExecuteReader(spName, p, commandType: CommandType.StoredProcedure, commandTimeout: Database.CommandTimeout));
+					if (result.Rows.Count == 0)
+					{
+						return Result.Fail<DataRow>($"No data returned when executing '{spName}'");
+					}
 					return Result.Ok(result.Rows[0]);
 				}
 				catch (SqlException ex)
