@@ -192,9 +192,9 @@ namespace WELRODOR.Utils
 		public static T ParseEnum<T>(object value, T defaultValue, bool ignoreCase = true) where T : struct
 		{
 			T parsedVal = defaultValue;
-			if (value != null)
-				TryParseEnum(value, ignoreCase, out parsedVal);
-			return parsedVal;
+			if (value != null && TryParseEnum(value, ignoreCase, out parsedVal))
+				return parsedVal;
+			return defaultValue;
 		}
 
 		/// <summary>
@@ -257,9 +257,9 @@ namespace WELRODOR.Utils
 		public static T ParseEnum<T>(string value, T defaultValue, bool ignoreCase = true) where T : struct
 		{
 			T parsedVal = defaultValue;
-			if (value != null)
-				TryParseEnum(value, ignoreCase, out parsedVal);
-			return parsedVal;
+			if (value != null && TryParseEnum(value, ignoreCase, out parsedVal))
+				return parsedVal;
+			return defaultValue;
 		}
 
 		/// <summary>
