@@ -229,7 +229,9 @@ namespace Veldabex.BizObjects
 
                 if (trainings.Columns.Contains(Columns.OvernightStartDate)
                     && trainings.Columns.Contains(Columns.OvernightEndDate)
-                    && trainings.Columns.Contains(Columns.OvernightRequired))
+                    && trainings.Columns.Contains(Columns.OvernightRequired)
+                    && curriculumInfoData.StartDate.HasValue
+                    && curriculumInfoData.EndDate.HasValue)
                 {
                     var overnightStartDate = CommonHelper.GetDate(trainingRow[Columns.OvernightStartDate]);
                     var overnightEndDate = CommonHelper.GetDate(trainingRow[Columns.OvernightEndDate]);
