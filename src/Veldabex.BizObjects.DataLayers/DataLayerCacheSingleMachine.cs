@@ -41,25 +41,25 @@ namespace Veldabex.BizObjects.Tas.DataLayers
         {
             if (_cachedCategories != null)
                 lock (_cachedCategories)
-                    _cachedCategories = new Dictionary<Guid, QuestionCategory>();
+                    _cachedCategories.Clear();
             if (_cachedCurrentQuestions != null)
                 lock (_cachedCurrentQuestions)
                 {
-                    _cachedCurrentQuestions = new Dictionary<Guid, Question>();
-                    _cachedCurrentQuestionOptions = new Dictionary<Guid, SerializeOptions>();
+                    _cachedCurrentQuestions.Clear();
+                    _cachedCurrentQuestionOptions.Clear();
                 }
             if (_cachedCurrentTests != null)
                 lock (_cachedCurrentTests)
                 {
-                    _cachedCurrentTests = new Dictionary<Guid, Test>();
-                    _cachedCurrentTestOptions = new Dictionary<Guid, SerializeOptions>();
+                    _cachedCurrentTests.Clear();
+                    _cachedCurrentTestOptions.Clear();
                 }
             if (_cachedTestSessions != null)
                 lock (_cachedTestSessions)
                 {
-                    _userTestSession = new Dictionary<int, Guid>();
-                    _cachedTestSessions = new Dictionary<Guid, TestSession>();
-                    _cachedTestSessionOptions = new Dictionary<Guid, SerializeOptions>();
+                    _userTestSession.Clear();
+                    _cachedTestSessions.Clear();
+                    _cachedTestSessionOptions.Clear();
                 }
         }
 
