@@ -52,7 +52,7 @@ namespace Veldabex.BizObjects.Tas.ReactRendering
                 {
                     html.Append(CreateGroupTestHtml(executionContext));
                 }
-                else if (executionContext.Test.EnableTestPartSelection)
+                else if (executionContext.Test == null || executionContext.Test.EnableTestPartSelection)
                 {
                     html.Append(CreateTopicSelectionHtml(executionContext));
                 }
