@@ -85,6 +85,7 @@ namespace Veldabex.BizObjects.Tas.Tests
             _sessionQuestionsCount = that._sessionQuestionsCount;
             _startDate = that._startDate;
             _timeLimit = that._timeLimit;
+            _sortQuestionsByState = that._sortQuestionsByState;
         }
 
         public static TestSessionPart New() { return new TestSessionPart(); }
