@@ -85,6 +85,7 @@ namespace Veldabex.BizObjects
                 {
                     return Result.Fail<Core.DTO.Item>(string.Format("Call to sp_CreateItemTempVersion failed with return value {0}", result));
                 }
+                item.Version = (int)version.Value;
                 return Result.Ok(item);
             }
             catch (SqlException ex)

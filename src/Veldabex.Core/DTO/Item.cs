@@ -9,6 +9,7 @@ namespace Veldabex.Core.DTO
     public class Item
     {
         public Guid Id { get; set; }
+        public int Version { get; set; }
         public int ItemTypeId { get; set; }
         public byte IsExternal { get; set; }
         public int? LearningTypeId { get; set; }
