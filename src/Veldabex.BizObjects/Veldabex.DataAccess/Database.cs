@@ -383,7 +383,7 @@ ORDER BY
         {
             if (dbOK)
                 return dbOK;
-            if (dbVersion != "0.0.0.0")
+            if (dbVersion != null && dbVersion != "0.0.0.0")
             {
                 string dbVersionDB = ReformatVersion(dbVersion);
                 foreach (string dbVersionBO in compatibleDBVersions)
