@@ -38,7 +38,7 @@ namespace Veldabex.BizObjects.DataAccess
 			for (int i = 0; i < reader.FieldCount; i++)
 			{				
 				string name = reader.GetName(i);
-				fields.Add(name, reader.GetOrdinal(name));
+				fields[name] = reader.GetOrdinal(name);
 			}
 		}
 
