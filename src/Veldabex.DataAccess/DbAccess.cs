@@ -23,6 +23,7 @@ namespace Veldabex.DataAccess
         private readonly SqlTransaction _transaction;
         private readonly bool _ownsConnection;
         private readonly Dictionary<string, object> _outParams = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        private SqlCommand _readerCommand;
 
         public int CommandTimeout { get; set; }
 
@@ -76,6 +77,7 @@ namespace Veldabex.DataAccess
         public SqlDataReader GetDataRows(string storedProcedure, List<SqlParameter> parameters)
         {
             SqlCommand cmd = CreateCommand(storedProcedure, parameters);
+            _readerCommand = cmd;
             return cmd.ExecuteReader();
         }
 
@@ -116,6 +118,7 @@ namespace Veldabex.DataAccess
         /// <returns>value of an output parameter of the last command</returns>
         public object GetOutParam(string parameterName)
         {
+            FinishReader();
             object value;
             return _outParams.TryGetValue(parameterName, out value) ? value : null;
         }
@@ -152,6 +155,7 @@ namespace Veldabex.DataAccess
 
         private SqlCommand CreateCommand(string storedProcedure, List<SqlParameter> parameters, SqlDbType returnType = SqlDbType.Int, CommandType commandType = CommandType.StoredProcedure)
         {
+            FinishReader();
             if (_connection.State != ConnectionState.Open)
             {
                 _connection.Open();
@@ -169,6 +173,17 @@ namespace Veldabex.DataAccess
             cmd.Parameters.Add(new SqlParameter(RETURNVALUE, returnType) { Direction = ParameterDirection.ReturnValue });
             log.Debug("execute " + storedProcedure);
             return cmd;
+        }
+
+        private void FinishReader()
+        {
+            if (_readerCommand != null)
+            {
+                SqlCommand cmd = _readerCommand;
+                _readerCommand = null;
+                Finish(cmd);
+                cmd.Dispose();
+            }
         }
 
         /// <summary>keeps the out parameters and frees the caller's parameters for the next command</summary>
