@@ -74,7 +74,8 @@ namespace Veldabex.Export
             }
             catch (Exception ex)
             {
-                log.ErrorFormat("Export to excel failed.", ex);
+                log.Error("Export to excel failed.", ex);
+                throw;
             }
         }
 
@@ -137,7 +138,7 @@ namespace Veldabex.Export
                 cellRow = nextEmptyCellsInColumns.Max();
             }
 
-            _xlsFile.SetCellValue(cellRow, 1, _cal.GetWeekOfYear(mondayDateForCurrentWeek, dfi.CalendarWeekRule, dfi.FirstDayOfWeek).ToString());
+            _xlsFile.SetCellValue(cellRow, 1, _cal.GetWeekOfYear(mondayDateForCurrentWeek, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday).ToString());
 
             //Add the first row of the current week
             for (int i = 0; i < 7; i++)
@@ -218,7 +219,7 @@ namespace Veldabex.Export
             start = start > _dateStart ? start : _dateStart;
             if (end.TimeOfDay == DateTime.Today.TimeOfDay)
                 end = end.AddDays(-1);
-            end = end < _dateStart.AddDays(7) ? end : _dateStart.AddDays(7);
+            end = end < _dateStart.AddDays(7) ? end : _dateStart.AddDays(7).AddTicks(-1);
 
             var format = PrepareFormat(eventData);
             var eventCells = CreateEventCells(eventData);
