@@ -73,6 +73,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
                 RatingCorrect = that.RatingCorrect;
                 RatingCorrectNotMade = that.RatingCorrectNotMade;
                 RatingIncorrect = that.RatingIncorrect;
+                _feedbacks = new List<Feedback>(that._feedbacks);
            
         }
         #endregion
