@@ -87,7 +87,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
         /// <returns><c>True</c> if the patient provided text equals the correct text</returns>
         public override bool IsCorrectAnswer(Answer answerUnspecified)
         {
-            if (answerUnspecified.GetType() != typeof(AnswerValueText))
+            if (answerUnspecified == null || answerUnspecified.GetType() != typeof(AnswerValueText))
                 return false;
 
             AnswerValueText patientText = (AnswerValueText)answerUnspecified;
