@@ -7,8 +7,12 @@ namespace Veldabex.Scorm
 	/// </summary>
 	public class ScormError : Exception
 	{
+		// Codice di errore SCORM 1.2
+		public int Code { get; private set; }
+
 		private ScormError(int iCode, string strMessage) : base(strMessage)
 		{
+			Code = iCode;
 		}
 
 		internal static ScormError MakeException(int iCode)
