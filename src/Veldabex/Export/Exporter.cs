@@ -540,7 +540,9 @@ namespace Veldabex.Export
 
         public int ExportDataTableToXLS(DataTable dataTable)
         {
-            return ExportDataTableToXLS(_row, _col, dataTable);
+            int rowsExported = ExportDataTableToXLS(_row, _col, dataTable);
+            _row += rowsExported;
+            return rowsExported;
         }
 
         public int ExportDataTableToXLS(int row, int col, DataTable dataTable)
