@@ -84,6 +84,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
             
             xmlWriter.WriteEndElement();
 
+            if (_questionPartChoice != null)
             foreach (AnswerPartChoice answerPartChoice in _questionPartChoice.AnswerParts)
             {
                 System.Guid guid = answerPartChoice.Id;
