@@ -315,10 +315,10 @@ namespace Veldabex.BizObjects.Tas.Questions
             this.NumberSuffix = that.NumberSuffix;
             this.PollOnly = that.PollOnly;
 
-            foreach (QuestionElement qe in that.QuestionElements)
+            foreach (LayoutableElement le in LayoutableElements)
             {
-                QuestionElement qe_new = qe.Clone() as QuestionElement;
-                qe_new.Question = this;
+                QuestionElement qe_new = le as QuestionElement;
+                if (qe_new == null) continue;
                 this.QuestionElements.Add(qe_new);
             }
 
