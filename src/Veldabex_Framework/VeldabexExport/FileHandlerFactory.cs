@@ -35,13 +35,16 @@ namespace Veldabex.Export
           {
             f = new CSVFileHandler();
             f.Encoding = encoding;
-            f.LoadData(dataSetSource, new MemoryStream());
             f.ResultFormat = resultFormat;
+            f.LoadData(dataSetSource, new MemoryStream());
             break;
           }
         case Helper.ExportFormat.PDF:
           {
-            f = new PDFFileHandler(dataSetSource);
+            f = new PDFFileHandler();
+            f.Encoding = encoding;
+            f.ResultFormat = resultFormat;
+            f.LoadData(dataSetSource, new MemoryStream());
             break;
           }
       }
