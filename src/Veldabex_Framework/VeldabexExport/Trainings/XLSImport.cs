@@ -131,10 +131,10 @@ namespace Veldabex.Export.Trainings
 
            try
             {
-                DateTime startDate = DateTime.ParseExact(xlsFile.GetCellValue(7, 2).ToString(), "dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
-                DateTime endDate = DateTime.ParseExact(xlsFile.GetCellValue(8, 2).ToString(), "dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
-                TrainingEventModel.StartDate = CommonHelper.GetDate(xlsFile.GetCellValue(7, 2));
-                TrainingEventModel.EndDate = CommonHelper.GetDate(xlsFile.GetCellValue(8, 2));
+                DateTime startDate = ParseCellDate(xlsFile.GetCellValue(7, 2));
+                DateTime endDate = ParseCellDate(xlsFile.GetCellValue(8, 2));
+                TrainingEventModel.StartDate = startDate;
+                TrainingEventModel.EndDate = endDate;
                 this.WriteLog(String.Format("{0} {1}", _user.ResourceStringWithSeparator("AdminTool.Inhalt.Trainings.AdminTrainingEventEdit.Label.StartDate"), TrainingEventModel.StartDate));
                 this.WriteLog(String.Format("{0} {1}", _user.ResourceStringWithSeparator("AdminTool.Inhalt.Trainings.AdminTrainingEventEdit.Label.EndDate"), TrainingEventModel.EndDate));
 
@@ -201,6 +201,13 @@ namespace Veldabex.Export.Trainings
             BOFiles.ApplyAttachment(TrainingEventModel.Id.Value, fileId);
 
             return true;
+        }
+
+        private static DateTime ParseCellDate(object value)
+        {
+            if (value is double)
+                return DateTime.FromOADate((double)value);
+            return DateTime.ParseExact(value.ToString(), "dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
