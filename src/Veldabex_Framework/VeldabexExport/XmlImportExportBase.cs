@@ -181,7 +181,7 @@ namespace Veldabex.Export
       {
         try
         {
-          result = reader.GetAttribute(XMLATTR_VELDABEX_APPVERSION_NAME);
+          result = reader.GetAttribute(XMLATTR_VELDABEX_APPVERSION_NAME) ?? XMLATTR_VELDABEX_DEFAUL_IMPORT_APPVERSION;
         }
         catch{ }
       }
