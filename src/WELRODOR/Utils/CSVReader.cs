@@ -141,6 +141,7 @@ namespace WELRODOR.Utils {
             if (!fieldNamesToFieldIndizes.Contains(fieldName)) {
                 // also report that we are looking for a field with that name! (this is critical information in case this is not our fault)
                 log.ErrorFormat("Trying to access field {0} in {1}, but this field does not exist. Existing fields: {2}", fieldName, _fileName, string.Join(", ", fieldNames));
+                return -1;
             }
             return (int)fieldNamesToFieldIndizes[fieldName];
         }
@@ -262,7 +263,8 @@ namespace WELRODOR.Utils {
         /// <exception cref="System.ArgumentNullException">Thrown when <paramref name="fieldName"/> is null or empty.</exception>
         private bool CheckFieldExists(string fieldName, int row) {
             var attributes = (string[])data[row];
-            if (GetFieldIndex(fieldName) >= attributes.Length) {
+            var fieldIndex = GetFieldIndex(fieldName);
+            if (fieldIndex < 0 || fieldIndex >= attributes.Length) {
                 return false;
             }
             return true;
