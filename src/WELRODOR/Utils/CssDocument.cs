@@ -237,7 +237,7 @@ namespace WELRODOR.Utils {
             {
                 foreach (string item in text.Split(';'))
                 {
-                    string[] attr = item.Trim().Split(':');
+                    string[] attr = item.Trim().Split(new char[] { ':' }, 2);
                     if (attr.Length >= 2)
                     {
                         foreach (CssClass cssClass in _currentClass)
