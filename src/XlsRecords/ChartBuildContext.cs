@@ -146,9 +146,10 @@ namespace XlsRecords
 		{
 			Columns.WriteColumnFormats(writer, helper);
 			CellStore.RowList rows = Cells.Rows();
-			for (int r = 0; r < Cells.Count; r++)
+			for (int r = 0; r < Cells.Count || r < rows.Count; r++)
 			{
 				if (rows.HasRow(r)) rows[r].WriteBiff(writer, r, helper);
+				if (r >= Cells.Count) continue;
 				CellRow<CellRecord> cells = Cells[r];
 				for (int c = 0; c < cells.Count; c++) cells[c].WriteBiff(writer, r, helper);
 			}
