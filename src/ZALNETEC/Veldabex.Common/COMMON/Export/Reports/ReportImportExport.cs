@@ -667,7 +667,8 @@ namespace Veldabex.Export.Reports
             {
                 BOReports.AssignParameterToParameterType(parameterTypeID.Value, param, null, isRequired);
 
-                ReportParameter.DisableParameterSetting? disableParameter = ReportParameter.ParseDisableParameterSetting(parameter.Attributes[XML_ATT_DISABLE_PARAMETER].Value);
+                string disableParameterValue = GetOptionalAttribute(parameter, XML_ATT_DISABLE_PARAMETER);
+                ReportParameter.DisableParameterSetting? disableParameter = disableParameterValue != null ? ReportParameter.ParseDisableParameterSetting(disableParameterValue) : (ReportParameter.DisableParameterSetting?)null;
                 BOReports.UpdateReportParameterForParameterType(paramId, param.MandatorId, param.IsSystemParameter, param.ParameterName, param.QueryParameterName, parameterTypeID.Value, isRequired, name, defaultValue, widthPixels, renderHint, disableParameter, allowMultiSelect);
             }
             else if (reportID.HasValue)
