@@ -162,6 +162,10 @@ namespace XlsRecords
             }
             writer.WriteUInt16(blockCount);
             int index = this.FindNextContained(range, -1);
+            for (int k = 0; k < block * blockSize; k++)
+            {
+                index = this.FindNextContained(range, index);
+            }
             for (int j = block * blockSize; j < block * blockSize + blockCount; j++)
             {
                 writer.Write(this[index].ToBytes(this.IsBiff8), CellRangeAddress.Length);
@@ -951,7 +955,7 @@ namespace XlsRecords
 
         internal override long GetRangeSize(TXlsCellRange range)
         {
-            if (this.hig.Count == 0)
+            if (this.hig.Count == 0 || this.hig.CountIntersecting(range) == 0)
             {
                 return 0L;
             }
