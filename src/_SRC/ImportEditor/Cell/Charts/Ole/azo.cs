@@ -23,7 +23,7 @@ namespace XlsRecords
 
         internal ushort ClampSheetIndex(int index)
         {
-            if (index < 0 || index > Model.GetCellFormats().Count) index = 0;
+            if (index < 0 || index >= Model.GetCellFormats().Count) index = 0;
             return (ushort)index;
         }
     }
