@@ -20,7 +20,7 @@ namespace Support {
             if (error != null) {
                 return error;
             }
-            if (sumSquaresY == 0.0) {
+            if (sumSquaresX == 0.0) {
                 return TFlxFormulaErrorValue.ErrDiv0;
             }
             if (count <= 2.0) {
