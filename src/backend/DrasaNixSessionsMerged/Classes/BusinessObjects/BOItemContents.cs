@@ -67,7 +67,8 @@ namespace Veldabex.BizObjects
                 {
                     // Insert as temp version
                     int newVersion;
-                    SaveContentVersion(mandator_id, item_id, name, contentTypeFolder, size, checksum, out newVersion, sqlTransaction);
+                    if (!SaveContentVersion(mandator_id, item_id, name, contentTypeFolder, size, checksum, out newVersion, sqlTransaction))
+                        return false;
                     string destinationFileFinal = destinationFolder + item_id.ToString() + newVersion.ToString().PadLeft(5, '0') + ".zip";
                     RenameFile(destinationFile, destinationFileFinal);
                     return true;
