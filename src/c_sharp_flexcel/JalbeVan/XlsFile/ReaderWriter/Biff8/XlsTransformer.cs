@@ -93,6 +93,7 @@ namespace XlsRecords
 				ReadBytes(_stream, writeState.Data, 0, 1);
 				writeState.Data[1] = 0;
 			}
+			writeState.Id = writeState.Data[0];
 
 			writeState.Size = GetRecordSize((KeyCode)writeState.Id, _biffVersion);
 			writeState.Id = (int)ToRecordCode((KeyCode)writeState.Id);
@@ -366,7 +367,7 @@ namespace XlsRecords
 			byte[] result = new byte[data.Length + fontName.GetByteCount() - 1];
 			Array.Copy(data, 0, result, 0, data.Length);
 			ByteBufferHelper.WriteUInt16(result, 4, GetColor(data[4]));
-			fontName.WriteTo(result, data.Length, false);
+			fontName.WriteTo(result, data.Length - 1, false);
 			return result;
 		}
 
@@ -432,8 +433,8 @@ namespace XlsRecords
 			result[12] = 192;
 			if ((data[4] & 1) != 0) result[12] |= 96;
 
-			ByteBufferHelper.WriteUInt16(result, 18, ReadXfIndex(data, 6));
 			Array.Copy(data, 6, result, 18, 2);
+			ByteBufferHelper.WriteUInt16(result, 18, ReadXfIndex(data, 6));
 			return result;
 		}
 
