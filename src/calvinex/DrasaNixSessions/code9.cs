@@ -157,6 +157,7 @@ namespace XlsRecords
             if (this.IsCalculating)
             {
                 this.SetErrorValue(FlexCel.Core.TFlxFormulaErrorValue.ErrRef);
+                return this.CachedValues;
             }
 
             this.IsCalculating = true;
