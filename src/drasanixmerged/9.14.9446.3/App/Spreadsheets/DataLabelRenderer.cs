@@ -57,7 +57,7 @@ namespace App.Spreadsheets
 		internal TRichString FormatLabelText(AxisSettings axis, TDataLabel label, int seriesIndex, int pointIndex, double percent)
 		{
 			Color color = ColorFactory.Empty;
-			switch (label.LabelOptions.DataType)
+			switch (label.LabelOptions?.DataType)
 			{
 			case TLabelDataValue.Manual:
 			{
@@ -100,7 +100,7 @@ namespace App.Spreadsheets
 					{
 						result += separator;
 					}
-					object title = LegendRenderer.GetSeriesTitle(series[seriesIndex].TitleValue, series[seriesIndex].SeriesNumber);
+					object title = (seriesIndex >= 0 && seriesIndex < series.Length) ? LegendRenderer.GetSeriesTitle(series[seriesIndex].TitleValue, series[seriesIndex].SeriesNumber) : null;
 					if (title != null)
 					{
 						string titleFormat = ChartStyleHelper.mzi(string.Empty, null, axis);
@@ -196,7 +196,7 @@ namespace App.Spreadsheets
 
 		private RectangleF GetTextRect(TDataLabel label, float width, float height)
 		{
-			_ = label.LabelOptions.Position;
+			_ = label.LabelOptions?.Position;
 			return new RectangleF(PlotBounds.Left + PlotBounds.Width * label.TextOptions.X / 4000f, PlotBounds.Top + PlotBounds.Height * label.TextOptions.Y / 4000f, width, height);
 		}
 
