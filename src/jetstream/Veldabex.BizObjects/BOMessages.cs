@@ -623,8 +623,9 @@ namespace Veldabex.BizObjects
             var storedProcedure = "sp_GetTargetGroupsForMessage";
             var parameters = new
             {
-                messageId,
-                usedId = 0
+                message_id = messageId,
+                intGetAllTargetGroups = 0,
+                user_id = (int?)null
             };
 
             using (var connection = Veldabex.DataAccess.Database.CreateConnection())
