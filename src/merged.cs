@@ -1106,7 +1106,7 @@ namespace FlexCel.Core
 
         public override int GetHashCode()
         {            
-            return base.GetHashCode();
+            return HashCombiner.HashObjects(new object[] { validationType, condition, errorIcon, imeMode, ignoreEmptyCells, inCellDropDown, explicitList, showErrorBox, showInputBox });
         }
     }
 }
