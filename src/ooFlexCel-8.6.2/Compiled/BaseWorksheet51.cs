@@ -128,6 +128,7 @@ namespace XlsRecords {
             MarginBottom = -1d;
             PaperSize = ShapeType.NotSet;
             HeaderFooter.ScaleWithDoc = true;
+            ScaleWithDoc = true;
             PageSetup = new PageSetupRecord();
         }
 
