@@ -339,7 +339,7 @@ namespace App.Spreadsheets
 							DrawShape(anchorNum, shape, shadow, clippingStyle, renderObjects, ref shapeRect, ref newPrevRect);
 						}
 
-						if (drawLWLinks && shadow.Mode == RenderPhase.Normal)
+						if (drawLWLinks && shadow.Mode == RenderPhase.Normal && shape.ShapeOptions != null)
 						{
 							THyperLink hl = shape.ShapeOptions.AsHyperLink(TShapeOption.pihlShape, null);
 							if (hl != null && hl.Text != null && hl.Text.Length > 0)
