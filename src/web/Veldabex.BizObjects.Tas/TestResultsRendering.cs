@@ -693,7 +693,13 @@ namespace Veldabex.BizObjects.Tas
 
                                         var topicNameString = string.Empty;
                                         if (topicId != Guid.Empty)
-                                            topicNameString = (_dataLayer.GetSingleQuestionCategory(topicId) as QuestionCategoryTopic).Name.GetText(NavigationLanguage);
+                                        {
+                                            var topic = _dataLayer.GetSingleQuestionCategory(topicId) as QuestionCategoryTopic;
+                                            if (topic != null)
+                                                topicNameString = topic.Name.GetText(NavigationLanguage);
+                                            else
+                                                topicNameString = ResourceString(NavigationLanguage, "AdminTool.Test.TopicDeleted");
+                                        }
 
                                         XmlElement cell = ValueColumn(xhtml, 0, ResultStyles.TopicColumnCSS, "padding-left: 10px;", topicNameString);
                                         cell.SetAttribute("nowrap", "true");
