@@ -61,4 +61,13 @@ public class NumberFormatTests
             Thread.CurrentThread.CurrentCulture = old;
         }
     }
+
+    /// <summary>An empty section of a format with several sections hides its numbers, as "0;-0;;@" hides zeros.</summary>
+    [Fact]
+    public void EmptySectionHidesItsNumbers()
+    {
+        Assert.Equal("", Fmt(0.0, "0;-0;;@"));
+        Assert.Equal("", Fmt(-3.0, "0;;0"));
+        Assert.Equal("5", Fmt(5.0, "0;-0;;@"));
+    }
 }
