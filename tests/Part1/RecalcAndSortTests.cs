@@ -50,6 +50,32 @@ public class RecalcAndSortTests
         Assert.Throws<FlexCelException>(() => work.Add("order.xlsx", new XlsFile()));
     }
 
+    /// <summary>References to two sheets of the same linked workbook each read their own sheet.</summary>
+    [Fact]
+    public void ReferencesToTwoSheetsOfALinkedWorkbookReadEachSheet()
+    {
+        XlsFile prices = new XlsFile(true);
+        prices.NewFile(2);
+        prices.ActiveSheet = 1;
+        prices.SheetName = "Prices";
+        prices.SetCellValue(1, 1, 21.0);
+        prices.ActiveSheet = 2;
+        prices.SheetName = "Costs";
+        prices.SetCellValue(1, 1, 5.0);
+        XlsFile order = new XlsFile(true);
+        order.NewFile(1);
+        order.SetCellValue(1, 1, new TFormula("=[prices.xlsx]Prices!A1"));
+        order.SetCellValue(2, 1, new TFormula("=[prices.xlsx]Costs!A1"));
+
+        TWorkspace work = new TWorkspace();
+        work.Add("order.xlsx", order);
+        work.Add("prices.xlsx", prices);
+        work.Recalc(true);
+
+        Assert.Equal(21.0, ((TFormula)order.GetCellValue(1, 1)).Result);
+        Assert.Equal(5.0, ((TFormula)order.GetCellValue(2, 1)).Result);
+    }
+
     [Fact]
     public void AFunctionNotRegisteredWhenOpenedGivesNameErrorAndIsReported()
     {
