@@ -70,6 +70,41 @@ public class XlsFileTests
     }
 
     [Fact]
+    public void NamedRangesLeaveOutNamesThatAreNotACellRange()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.SetNamedRange(new TXlsNamedRange("Items", 0, 0, "=Sheet1!$A$1:$B$2"));
+        xls.SetNamedRange(new TXlsNamedRange("Twice", 0, 0, "=Sheet1!$A$1*2"));
+        Assert.Equal(1, xls.NamedRangeCount);
+        Assert.Equal("Items", xls.GetNamedRange(1).Name);
+    }
+
+    [Fact]
+    public void MergeTakesInTheMergedCellsItsGrownRangeTouches()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        xls.MergeCells(2, 1, 4, 1);
+        xls.MergeCells(4, 2, 4, 3);
+        xls.MergeCells(1, 1, 2, 2);
+        Assert.Equal(new TXlsCellRange(1, 1, 4, 3), xls.CellMergedBounds(1, 1));
+        Assert.Equal(new TXlsCellRange(1, 1, 4, 3), xls.CellMergedBounds(4, 3));
+    }
+
+    [Fact]
+    public void InsertedSheetsGetANameNoOtherSheetHas()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(2);
+        xls.SheetName = "Sheet3";
+        xls.InsertAndCopySheets(0, 3, 1);
+        Assert.Equal(3, xls.SheetCount);
+        Assert.Equal(1, xls.GetSheetIndex("Sheet3"));
+        Assert.Equal(3, xls.GetSheetIndex(xls.GetSheetName(3)));
+    }
+
+    [Fact]
     public void AutofitMakesLongTextColumnsWider()
     {
         XlsFile xls = new XlsFile(true);
