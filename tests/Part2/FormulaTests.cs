@@ -57,6 +57,8 @@ public class FormulaTests
     [InlineData("=1/0", TFlxFormulaErrorValue.ErrDiv0)]
     [InlineData("=SUM(\"x\")", TFlxFormulaErrorValue.ErrValue)]
     [InlineData("=VLOOKUP(9,A1:B5,2,FALSE)", TFlxFormulaErrorValue.ErrNA)]
+    [InlineData("=VLOOKUP(2.5,{1,\"a\";#N/A,\"b\";3,\"c\";4,\"d\"},2,TRUE)", "a")]
+    [InlineData("=HLOOKUP(2.5,{1,#N/A,3,4;\"a\",\"b\",\"c\",\"d\"},2,TRUE)", "a")]
     public void FormulasEvaluate(string formula, object expected)
     {
         object result = Calc(Book(), formula);
