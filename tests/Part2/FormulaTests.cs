@@ -53,6 +53,7 @@ public class FormulaTests
     [InlineData("=DSUM(A1:B5,1,A1:A2)", 2.0)]
     [InlineData("=SUMIF(B1:B5,\"odd\",A1:A5)+COUNTIFS(B1:B5,\"even\",A1:A5,\">2\")", 10.0)]
     [InlineData("=SUM(Sheet1:Sheet2!A1)", 11.0)]
+    [InlineData("=SUMIF(A1:A5,\">2\",A1)", 12.0)]
     [InlineData("=IFERROR(VLOOKUP(9,A1:B5,2,FALSE),\"none\")", "none")]
     [InlineData("=1/0", TFlxFormulaErrorValue.ErrDiv0)]
     [InlineData("=SUM(\"x\")", TFlxFormulaErrorValue.ErrValue)]
