@@ -47,6 +47,7 @@ public class FormulaTests
     [InlineData("=LOOKUP(4,A1:A5,B1:B5)", "even")]
     [InlineData("=SUM(INDIRECT(ADDRESS(1,1)&\":A3\"))", 6.0)]
     [InlineData("=STDEV(A1:A5)+MEDIAN(A1:A5)", 4.58113883008419)]
+    [InlineData("=STDEVP(5)", 0.0)]
     [InlineData("=NPV(0.1,100,100)", 173.553719008264)]
     [InlineData("=RATE(10,-100,800)", 0.0427749780351114)]
     [InlineData("=PMT(0,10,10000)+DDB(1000,100,5,1)", -600.0)]
