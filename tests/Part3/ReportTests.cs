@@ -72,6 +72,18 @@ public class ReportTests
     }
 
     [Fact]
+    public void DbValueGivesTheDefaultForAColumnPastTheLast()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "<#dbvalue(Items;1;1;none)>");
+        xls.SetCellValue(1, 2, "<#dbvalue(Items;1;2;none)>");
+        NewReport().Run(xls);
+        Assert.Equal(3.0, xls.GetCellValue(1, 1));
+        Assert.Equal("none", System.Convert.ToString(xls.GetCellValue(1, 2)));
+    }
+
+    [Fact]
     public void BandCopiesMoveTheFormulasTotalsAndMergedCellsBelowIt()
     {
         XlsFile Run(params double[] amounts)
