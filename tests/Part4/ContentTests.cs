@@ -42,6 +42,12 @@ public class ContentTests
     }
 
     [Fact]
+    public void LinkBaseUrlTakesThePathOfAnExternalUrlWithoutScheme()
+    {
+        Assert.Equal("https://host.example/veldabex/", BOLinks.GetLinkBaseUrl("host.example", "https", "lms.example/veldabex", null, null));
+    }
+
+    [Fact]
     public void CopiesOfTrainingTitlesAndVideosCompareEqualOnlyWithTheSameContent()
     {
         var title = new TrainingTitleModel { Title = "Safety", Contents = "", Version = 1, MainFocusIds = { 1, 2 }, ModuleAssignments = { [Guid.NewGuid()] = 1 } };
