@@ -26,6 +26,17 @@ public class UtilsTests
     }
 
     [Fact]
+    public void CsvReaderGivesDefaultsForAFieldTheFileLacks()
+    {
+        var reader = new CSVReader(separator: ';');
+        reader.ReadFile(new MemoryStream(Encoding.ASCII.GetBytes("name;score\nMeier;7\n")));
+
+        Assert.Equal("", reader.GetStringValue("born", 0));
+        Assert.Equal(DateTime.MinValue, reader.GetDateValue("born", 0));
+        Assert.Equal(0, reader.GetIntValue("born", 0));
+    }
+
+    [Fact]
     public void CssDocumentParsesClassesAndCssToolsEditClassLists()
     {
         string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".css");
@@ -58,6 +69,16 @@ public class UtilsTests
         Assert.Equal("30", args["days"]);
         Assert.Equal("Max Muster", args["name"]);
         Assert.Null(args["missing"]);
+    }
+
+    [Fact]
+    public void ArgumentsKeepsASpaceSeparatedValueWithColonOrEquals()
+    {
+        var args = new Arguments(new[] { "-file", @"C:\data\users.csv", "--filter", "a=b", "/verbose" });
+
+        Assert.Equal(@"C:\data\users.csv", args["file"]);
+        Assert.Equal("a=b", args["filter"]);
+        Assert.Equal("true", args["verbose"]);
     }
 
     [Serializable]
