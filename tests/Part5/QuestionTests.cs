@@ -124,4 +124,20 @@ public class QuestionTests
         Assert.Equal(Xml(combined), Xml(back));
         Assert.Equal(3, back.GetPointsMax());
     }
+
+    [Fact]
+    public void AtomicPartWithALimitScoresTheLimitWhenAnsweredRight()
+    {
+        QuestionPartChoice part = Choice(3, 0, 2);
+        Question q = NewQuestion(Question.QuestionType.MultipleChoice, part);
+        part.RatingAtomic = true;
+        part.RatingThreshold = part.GetPointsMax();
+        part.RatingLimit = 4;
+
+        part.SetAnswers(new List<Answer> { AnswerChoice.New(part.AnswerParts[0].Id), AnswerChoice.New(part.AnswerParts[2].Id) });
+        Assert.Equal(4, part.GetScoringMax());
+        Assert.Equal(4, q.GetPoints());
+        part.SetAnswers(new List<Answer> { AnswerChoice.New(part.AnswerParts[0].Id) });
+        Assert.Equal(0, q.GetPoints());
+    }
 }
