@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Questions;
@@ -162,5 +164,48 @@ public class TestSessionTests : DataLayerFixture
         Assert.False(t.HasChanged);
         t.Grades[1].LowerThreshold = 60;
         Assert.True(t.HasChanged);
+    }
+
+    [Fact]
+    public void PauseInsertedBeforeAnotherPauseKeepsIt()
+    {
+        Test t = Test.New();
+        TestPart part = TestPart.New();
+        for (int i = 0; i < 3; i++)
+        {
+            QuestionBlock block = QuestionBlock.New();
+            block.BasePool = Pool(1);
+            part.QuestionBlocks.Add(block);
+        }
+        t.TestParts.Add(part);
+        t.InsertPause(part.QuestionBlocks[1], 5, false);
+        t.InsertPause(part.QuestionBlocks[0], 10, true);
+
+        Assert.Equal(3, t.TestParts.Count);
+        Assert.Equal(10, t.TestParts[0].PauseTimeLimit);
+        Assert.True(t.TestParts[0].PauseIsSkipable);
+        Assert.True(t.TestParts[1].HasPause);
+        Assert.Equal(5, t.TestParts[1].PauseTimeLimit);
+        Assert.False(t.TestParts[1].PauseIsSkipable);
+        Assert.False(t.TestParts[2].HasPause);
+    }
+
+    [Fact]
+    public void CostsRoundTripInAnEnglishCulture()
+    {
+        CultureInfo old = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+        try
+        {
+            Test t = NewTest(1);
+            t.Costs = 12.5m;
+            SerializeOptions options = SerializeOptions.SerializeTestWithRandomlyQuestions;
+            Test back = Test.NewFromXml(Reader(Xml(t, options)), options);
+            Assert.Equal(12.5m, back.Costs);
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = old;
+        }
     }
 }
