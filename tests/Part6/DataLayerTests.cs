@@ -42,6 +42,36 @@ public class DataLayerTests
     }
 
     [Fact]
+    public void DataLayerFsCountsTestExecutionsInAFolderWithoutCache()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "tas-" + Guid.NewGuid());
+        DataLayerFs dl = new DataLayerFs(dir);
+        Guid testId = Guid.NewGuid();
+
+        dl.UpdateTestCounter(testId);
+        dl.UpdateTestCounter(testId);
+        Assert.Equal(2, dl.GetTestCounter()[testId]);
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void TestsTableSelectKeepsOrderAndEmptyExecutionCounts()
+    {
+        DataTableTests tests = new DataTableTests();
+        tests.NewRow();
+        tests.TestID = Guid.NewGuid();
+        tests.Mode = Test.TestMode.Exam;
+        tests.Order = "b";
+        tests.TitleForLearner = "Chemie";
+
+        DataTableTests copy = (DataTableTests)tests.Select("", "");
+        Assert.True(copy.MoveFirst());
+        Assert.Equal("b", copy.Order);
+        Assert.Null(copy.MaximumExecutions);
+        Assert.Null(copy.ExecutionCount);
+    }
+
+    [Fact]
     public void TheSingleMachineCacheServesAQuestionForItsOptionsOrAnyWhenFullAndTheDisabledOneNever()
     {
         Question q = QuestionTests.NewQuestion(Question.QuestionType.SingleChoice, QuestionTests.Choice(2, 1));
