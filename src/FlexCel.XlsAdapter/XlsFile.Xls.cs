@@ -35,12 +35,12 @@ namespace FlexCel.XlsAdapter
 				BiffRecordReader reader = new BiffRecordReader(cfb, globals.Charts(), globals.GetSharedStrings(), globals.GetFonts(), globals.get_Borders(), globals.FillPatterns(),
 					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), VirtualMode ? new VirtualCellReader(this, new SheetHost(globals)) : null, globals.mdh);
 				reader.FinishSheet();
-				globals.ReadRecords(reader, reader.AddFormat(true) as aez);
+				globals.ReadRecords(reader, reader.AddFormat(true) as BofRecord);
 				FDates1904 = globals.meo;
 				DrawingParts drawings = new DrawingParts();
 				ShapeContainer drawingGroup = null;
 				for (int i = 0; i < globals.GetRecordBlock11().Count; i++)
-					if (globals.GetRecordBlock11()[i] is acc) drawingGroup = ReadEscher(drawingGroup, drawings, new WorksheetParts(), (acc)globals.GetRecordBlock11()[i]);
+					if (globals.GetRecordBlock11()[i] is MsoDrawingGroupRecord) drawingGroup = ReadEscher(drawingGroup, drawings, new WorksheetParts(), (MsoDrawingGroupRecord)globals.GetRecordBlock11()[i]);
 
 				CellFormatList cellXfs = globals.GetCellFormats();
 				FFormats = new List<TFlxFormat>();
@@ -125,18 +125,18 @@ namespace FlexCel.XlsAdapter
 				if (depth == 2 && recordId == 0x809) chart = EmbeddedChart(drawing, sheet, globals, sheetIndex);
 				if (depth == 2 && rec != null && chart != null) rec.Accept(chart, row, reader, ref entry);
 				if (depth == 1 && rec != null) rec.Accept(cells, row, reader, ref entry);
-				if (depth == 1 && rec is ace) drawing = ReadEscher(drawing, drawings, sheetParts, (ace)rec);
+				if (depth == 1 && rec is MsoDrawingRecord) drawing = ReadEscher(drawing, drawings, sheetParts, (MsoDrawingRecord)rec);
 				if (depth == 1 && rec is HyperLinkReader) sheet.HyperLinks.Add((HyperLinkReader)rec);
-				if (depth == 1 && rec is ajt) //the CONDFMT record and the CF records after it
+				if (depth == 1 && rec is CondFmtRecord) //the CONDFMT record and the CF records after it
 				{
 					ConditionalFormatGroup conditionalFormat = new ConditionalFormatGroup();
-					conditionalFormat.ReadRecord(reader, (ajt)rec);
+					conditionalFormat.ReadRecord(reader, (CondFmtRecord)rec);
 					conditionalFormat.AddRulesToRows(access);
 					sheet.ConditionalFormats = access;
 				}
 				WrapKind client = default(WrapKind);
-				if (depth == 1 && drawing != null && (rec is ObjectRecordList || rec is afe) && drawing.TryReadNext(ref client)) //the OBJ or TXO of the shape the drawing record ends with
-					drawing.ApplyProperties(rec is afe ? (ShapeProperties)rec : new DrawingObjectInfo((ObjectRecordList)rec), false);
+				if (depth == 1 && drawing != null && (rec is ObjectRecordList || rec is TxoRecord) && drawing.TryReadNext(ref client)) //the OBJ or TXO of the shape the drawing record ends with
+					drawing.ApplyProperties(rec is TxoRecord ? (ShapeProperties)rec : new DrawingObjectInfo((ObjectRecordList)rec), false);
 				if (recordId == 0x0A) depth--;
 			}
 			while (depth > 0 && (reader.virtualReader == null || !reader.virtualReader.get_ShouldSkipSheet()));
@@ -467,7 +467,7 @@ namespace FlexCel.XlsAdapter
 				sheet.Chart.WriteChart(w, context, true);
 				return;
 			}
-			aez.koa((int)TSheetType.Worksheet).WriteTo(w, context, 0);
+			BofRecord.koa((int)TSheetType.Worksheet).WriteTo(w, context, 0);
 			ColumnFormatCollection columns = new ColumnFormatCollection(context.Workbook, false);
 			foreach (KeyValuePair<int, int> c in sheet.ColWidths) columns[c.Key - 1] = new ColumnFormat(c.Value, 0, c.Value == 0 ? 1 : 0, true);
 			columns.WriteColumnsInRange(w, context, null);
@@ -490,7 +490,7 @@ namespace FlexCel.XlsAdapter
 			MergeCellsRecord merged = new MergeCellsRecord();
 			foreach (TXlsCellRange m in sheet.MergedCells) merged.MergeCells(m.Top - 1, m.Left - 1, m.Bottom - 1, m.Right - 1);
 			merged.WriteRecords(w, context);
-			new afa().WriteTo(w, context, 0);
+			new EofRecord().WriteTo(w, context, 0);
 		}
 
 		/// <summary>A compound file with one empty stream, for CompoundFileStream to write the stream into: header, FAT in sector 0, directory in sector 1.</summary>

@@ -109,8 +109,8 @@ namespace XlsRecords
 
 			switch (recordId)
 			{
-				case 10: res = new afa(recordId, data1); break;
-				case 2057/*biffBof*/: res = new aez(recordId, data1); break;
+				case 10: res = new EofRecord(recordId, data1); break;
+				case 2057/*biffBof*/: res = new BofRecord(recordId, data1); break;
 				default: res = new BiffRecord2(recordId, data1); break;
 			}
 
@@ -152,16 +152,16 @@ namespace XlsRecords
 			switch (recordId)
 			{
 				case 6: rec = FormulaRecord.Read(formats, recordId, data1, xfTable, sharedStrings); break;
-				case 10: rec = new afa(recordId, data1); break;
-				case 12: rec = new ame(recordId, data1); break;
-				case 13: rec = new amd(recordId, data1); break;
-				case 14: rec = new aln(recordId, data1); break;
-				case 15: rec = new amb(recordId, data1); break;
-				case 16: rec = new amf(recordId, data1); break;
-				case 17: rec = new amc(recordId, data1); break;
+				case 10: rec = new EofRecord(recordId, data1); break;
+				case 12: rec = new CalcCountRecord(recordId, data1); break;
+				case 13: rec = new CalcModeRecord(recordId, data1); break;
+				case 14: rec = new PrecisionRecord(recordId, data1); break;
+				case 15: rec = new RefModeRecord(recordId, data1); break;
+				case 16: rec = new DeltaRecord(recordId, data1); break;
+				case 17: rec = new IterationRecord(recordId, data1); break;
 				case 18: rec = new ProtectRecord(recordId, data1); break;
 				case 19: rec = new PasswordRecord(recordId, data1); break;
-				case 20: rec = new ako(recordId, data1); break;
+				case 20: rec = new HeaderRecord(recordId, data1); break;
 				case 21: rec = new FooterRecord(recordId, data1); break;
 				case 23: rec = new ExternSheetRecord(recordId, data1); break;
 				case 24: rec = NameRecord.FromBytes(formats, recordId, data1, sharedStrings); break;
@@ -173,7 +173,7 @@ namespace XlsRecords
 				case 33:
 				case 545/*biffArray*/:
 					rec = ArrayFormulaRecord.FromBytes(formats, recordId, data1, sharedStrings); break;
-				case 34: rec = new alk(recordId, data1); break;
+				case 34: rec = new Date1904Record(recordId, data1); break;
 				case 35:
 				case 547:
 					rec = new DefinedNameRecord(recordId, data1); break;
@@ -203,50 +203,50 @@ namespace XlsRecords
 				case 51: rec = new PaperSizeRecord(recordId, data1); break;
 				case 60/*biffContinue*/: rec = new RawRecord(recordId, data1); break;
 				case 61: rec = new WindowRecord(recordId, data1); break;
-				case 64: rec = new alm(recordId, data1); break;
+				case 64: rec = new BackupRecord(recordId, data1); break;
 				case 65: rec = new PaneRecord(recordId, data1); break;
 				case 66: rec = new CodePageRecord(recordId, data1); break;
 				case 77: rec = new PrintAreaRecord(recordId, data1); break;
-				case 80: rec = new amy(recordId, data1); break;
-				case 81: rec = new anb(recordId, data1); break;
-				case 82: rec = new amz(recordId, data1); break;
+				case 80: rec = new DConRecord(recordId, data1); break;
+				case 81: rec = new DConRefRecord(recordId, data1); break;
+				case 82: rec = new DConNameRecord(recordId, data1); break;
 				case 85: rec = new DefaultColumnWidthRecord(recordId, data1); break;
 				case 91: rec = new FileSharingRecord(recordId, data1); break;
 				case 92: rec = new SheetNameRecord(recordId, data1); break;
 				case 93: rec = new ObjectRecordList(recordId, data1, formats, sharedStrings); break;
-				case 95: rec = new amg(recordId, data1); break;
-				case 96: rec = new afb(recordId, data1); break;
+				case 95: rec = new SaveRecalcRecord(recordId, data1); break;
+				case 96: rec = new TemplateRecord(recordId, data1); break;
 				case 97: rec = new anq(recordId, data1); break;
 				case 99: rec = new ObjectProtectRecord(recordId, data1); break;
 				case 125: rec = new ColumnInfoRecord(recordId, data1, xfTable); break;
 				case 128: rec = new SheetFormatRecord(recordId, data1); break;
 				case 129: rec = new FitToPageRecord(recordId, data1); break;
-				case 130: rec = new amh(recordId, data1); break;
+				case 130: rec = new GridSetRecord(recordId, data1); break;
 				case 131: rec = new ScaleWithDocRecord(recordId, data1); break;
 				case 132: rec = new DifferentFirstPageRecord(recordId, data1); break;
 				case 133/*biffBoundSheet*/: rec = new SheetInfo(recordId, data1); break;
 				case 134: rec = new WriteProtectRecord(recordId, data1); break;
 				case 140: rec = new CountryRecord(recordId, data1); break;
-				case 141: rec = new ama(recordId, data1); break;
-				case 144: rec = new amq(recordId, data1); break;
-				case 146: rec = new dn(recordId, data1); break;
-				case 151: rec = new ami(recordId, data1); break;
-				case 152: rec = new amj(recordId, data1); break;
+				case 141: rec = new HideObjRecord(recordId, data1); break;
+				case 144: rec = new SortRecord(recordId, data1); break;
+				case 146: rec = new PaletteRecord(recordId, data1); break;
+				case 151: rec = new SyncRecord(recordId, data1); break;
+				case 152: rec = new LprRecord(recordId, data1); break;
 				case 153: rec = new DefaultRowHeightRecord(recordId, data1); break;
 				case 154:
 				case 156:
 				case 2200:
-					rec = new afq(recordId, data1); break;
-				case 155: rec = new amv(recordId, data1); break;
-				case 157: rec = new alg(recordId, data1); break;
-				case 158: rec = new alh(recordId, data1); break;
+					rec = new FunctionGroupRecord(recordId, data1); break;
+				case 155: rec = new FilterModeRecord(recordId, data1); break;
+				case 157: rec = new AutoFilterInfoRecord(recordId, data1); break;
+				case 158: rec = new AutoFilterRecord(recordId, data1); break;
 				case 160: rec = new ZoomRecord(recordId, data1); break;
 				case 161: rec = new PageSetupRecord(recordId, data1); break;
-				case 174: rec = new amn(recordId, data1); break;
-				case 175: rec = new amo(recordId, data1); break;
+				case 174: rec = new ScenManRecord(recordId, data1); break;
+				case 175: rec = new ScenarioRecord(recordId, data1); break;
 				case 176: rec = new ChartTextLinkRecord(recordId, data1); break;
-				case 184: rec = new afr(recordId, data1); break;
-				case 185: rec = new afs(recordId, data1); break;
+				case 184: rec = new DocRouteRecord(recordId, data1); break;
+				case 185: rec = new RecipNameRecord(recordId, data1); break;
 				case 189: rec = new RkCellBlockReader(recordId, data1, xfTable); break;
 				case 190: rec = new BlankCellBlockReader(recordId, data1, xfTable); break;
 				case 205:
@@ -284,23 +284,23 @@ namespace XlsRecords
 				case 2063:
 				case 2064:
 					rec = new ChartSeriesRecord2(recordId, data1); break;
-				case 211: rec = new afh(recordId, data1); break;
+				case 211: rec = new ObProjRecord(recordId, data1); break;
 				case 214: rec = new RichTextCell(recordId, data1, xfTable); break;
-				case 218: rec = new als(recordId, data1); break;
+				case 218: rec = new BookBoolRecord(recordId, data1); break;
 				case 221: rec = new ScenarioProtectRecord(recordId, data1); break;
-				case 222: rec = new afm(recordId, data1); break;
+				case 222: rec = new OleSizeRecord(recordId, data1); break;
 				case 224: 
 					rec = new XfRecord(recordId, data1, documentInfo, formatInfo, xfTable);
 					ChecksumRecord.UpdateCrc(data1, ref Position);
 					RecordSize++;
 					break;
-				case 225/*biffInterfaceHdr*/: rec = new afc(recordId, data1); break;
-				case 226: rec = new afd(recordId, data1); break;
-				case 229: rec = new agb(recordId, data1); break;
+				case 225/*biffInterfaceHdr*/: rec = new InterfaceHdrRecord(recordId, data1); break;
+				case 226: rec = new InterfaceEndRecord(recordId, data1); break;
+				case 229: rec = new MergeCellsRecord2(recordId, data1); break;
 				case 233: rec = new BackgroundRecord(recordId, data1); break;
-				case 235: rec = new acc(recordId, data1); break;
-				case 236: rec = new ace(recordId, data1); break;
-				case 239: rec = new amu(recordId, data1); break;
+				case 235: rec = new MsoDrawingGroupRecord(recordId, data1); break;
+				case 236: rec = new MsoDrawingRecord(recordId, data1); break;
+				case 239: rec = new PhoneticInfoRecord(recordId, data1); break;
 				case 252: rec = new SstRecord(recordId, data1); break;
 				case 253: rec = new SharedStringCell(recordId, data1, config, FontList, xfTable); break;
 				case 89:
@@ -313,31 +313,31 @@ namespace XlsRecords
 				case 4192:
 				case 4200:
 					rec = null; break;
-				case 317: rec = new afw(recordId, data1); break;
+				case 317: rec = new TabIdRecord(recordId, data1); break;
 				case 319: rec = new ams(recordId, data1); break;
-				case 351: rec = new amt(recordId, data1); break;
-				case 352: rec = new alp(recordId, data1); break;
-				case 353: rec = new afl(); break;
-				case 425: rec = new aft(recordId, data1); break;
+				case 351: rec = new LabelRangesRecord(recordId, data1); break;
+				case 352: rec = new UsesElfsRecord(recordId, data1); break;
+				case 353: rec = new DsfRecord(); break;
+				case 425: rec = new UserBViewRecord(recordId, data1); break;
 				case 426: rec = new SheetIdRecord(recordId, data1); break;
 				case 427: rec = new EndBlockRecord(recordId, data1); break;
-				case 429: rec = new anc(recordId, data1); break;
+				case 429: rec = new QsiRecord(recordId, data1); break;
 				case 430: rec = new ExternalBookRecord(recordId, data1); break;
 				case 431: rec = new ProtectionRevisionRecord(recordId, data1); break;
-				case 432: rec = new ajt(recordId, data1); break;
+				case 432: rec = new CondFmtRecord(recordId, data1); break;
 				case 433: rec = ConditionalFormat.Create(formats, recordId, data1, sharedStrings); break;
-				case 434: rec = new agc(recordId, data1); break;
-				case 437: rec = new ana(recordId, data1); break;
-				case 438: rec = new afe(recordId, data1); break;
-				case 439: rec = new alo(recordId, data1); break;
+				case 434: rec = new DValRecord(recordId, data1); break;
+				case 437: rec = new DConBinRecord(recordId, data1); break;
+				case 438: rec = new TxoRecord(recordId, data1); break;
+				case 439: rec = new RefreshAllRecord(recordId, data1); break;
 				case 440: rec = HyperLinkReader.Read(recordId, data1); break;
-				case 441: rec = new afp(recordId, data1); break;
-				case 442: rec = new afg(recordId, data1); break;
+				case 441: rec = new LelRecord(recordId, data1); break;
+				case 442: rec = new CodeNameRecord(recordId, data1); break;
 				case 444: rec = new PasswordRecordV2(recordId, data1); break;
-				case 445: rec = new afi(recordId, data1); break;
-				case 446: rec = new agd(recordId, data1); break;
-				case 448: rec = new afj(recordId, data1); break;
-				case 449: rec = new afn(recordId, data1); break;
+				case 445: rec = new ObNoMacrosRecord(recordId, data1); break;
+				case 446: rec = new DvRecord(recordId, data1); break;
+				case 448: rec = new Excel9FileRecord(recordId, data1); break;
+				case 449: rec = new RecalcIdRecord(recordId, data1); break;
 				case 512: rec = new DimensionsRecord(recordId, data1); break;
 				case 513: rec = new BlankCell(recordId, data1, xfTable); break;
 				case 515: rec = new NumberCell(recordId, data1, xfTable); break;
@@ -345,15 +345,15 @@ namespace XlsRecords
 				case 517: rec = new BoolErrCell(recordId, data1, xfTable); break;
 				case 519/*biffString*/: rec = new StringRecord(recordId, data1); break;
 				case 520: rec = new RowRecord(recordId, data1, xfTable); break;
-				case 549: rec = new akl(recordId, data1); break;
+				case 549: rec = new DefaultRowHeightRecord2(recordId, data1); break;
 				case 566/*biffTable*/: rec = RangeShiftRecord.FromBytes(recordId, data1); break;
 				case 574: rec = new SheetWindowRecord(recordId, data1); break;
 				case 638: rec = new RkCell(recordId, data1, xfTable); break;
-				case 2057/*biffBof*/: rec = new aez(recordId, data1); break;
+				case 2057/*biffBof*/: rec = new BofRecord(recordId, data1); break;
 				case 1030: rec = FormulaRecord.ReadFormula(formats, data1, xfTable, sharedStrings); break;
 				case 1212: rec = new SharedFormulaRecord(recordId, data1); break;
 				case 2150: rec = fix ? (BiffRecord)new ExternNameFormulaToken(recordId, data1) : (BiffRecord)new ChartReferenceToken(recordId, data1); break;
-				case 2146: rec = new age(recordId, data1); break;
+				case 2146: rec = new SheetExtRecord(recordId, data1); break;
 				case 2173: rec = new ExtendedFormatRecord(data1); break;
 				case 2172: rec = new ChecksumRecord(data1); break;
 				case 2198: rec = new ThemeRecord(data1); break;
@@ -362,26 +362,26 @@ namespace XlsRecords
 				case 2190: rec = new ShapeTextRecord(recordId, data1); break;
 				case 2192: rec = new ShapeDataRecord(recordId, data1); break;
 				case 1054: rec = new FormatRecord(recordId, data1); break;
-				case 4188: rec = new dq(recordId, data1); break;
-				case 2128: rec = new ann(recordId, data1); break;
-				case 659: rec = new wm(recordId, data1, xfTable, (System.Text.Encoding)null); break;
-				case 2194: rec = new wo(recordId, data1); break;
+				case 4188: rec = new ClrtClientRecord(recordId, data1); break;
+				case 2128: rec = new ChartFrtInfoRecord(recordId, data1); break;
+				case 659: rec = new StyleRecord(recordId, data1, xfTable, (System.Text.Encoding)null); break;
+				case 2194: rec = new StyleExtRecord(recordId, data1); break;
 				case 2196: rec = new TextPairRecord(recordId, data1); break;
-				case 2048: rec = bd.dnv(recordId, data1); break;
+				case 2048: rec = HLinkTooltipRecord.dnv(recordId, data1); break;
 				case 2204: rec = new HeaderFooterExRecord(recordId, data1); break;
-				case 2174: rec = new ani(recordId, data1); break;
+				case 2174: rec = new AutoFilter12Record(recordId, data1); break;
 				case 2136: rec = new ChartTitleRecord(recordId, data1); break;
 				case 2137: rec = new ChartLegendRecord(recordId, data1); break;
 				case 4168: rec = new ChartLabelRecord(recordId, data1); break;
-				case 4097: rec = new anl(recordId, data1); break;
-				case 2206: rec = new anm(recordId, data1); break;
+				case 4097: rec = new UnitsRecord(recordId, data1); break;
+				case 2206: rec = new CrtMlFrtRecord(recordId, data1); break;
 				case 2151: rec = ShapeRecord.Create(recordId, data1); break;
-				case 2202: rec = new alt(recordId, data1); break;
-				case 2211: rec = new alu(recordId, data1); break;
-				case 2049: rec = new afo(recordId, data1); break;
-				case 2059: rec = new afy(recordId, data1); break;
-				case 2147: rec = new afz(recordId, data1); break;
-				case 2149: rec = new aly(recordId, data1); break;
+				case 2202: rec = new MtrSettingsRecord(recordId, data1); break;
+				case 2211: rec = new ForceFullCalculationRecord(recordId, data1); break;
+				case 2049: rec = new WebPubRecord(recordId, data1); break;
+				case 2059: rec = new QsiSxTagRecord(recordId, data1); break;
+				case 2147: rec = new BookExtRecord(recordId, data1); break;
+				case 2149: rec = new CrErrRecord(recordId, data1); break;
 				case 2180:
 				case 2181:
 				case 2182:
@@ -389,24 +389,24 @@ namespace XlsRecords
 				case 2184:
 				case 2185:
 				case 2186:
-					rec = new afu(recordId, data1); break;
-				case 2067: rec = new afv(recordId, data1); break;
-				case 2166: rec = new afx(recordId, data1); break;
-				case 2203: rec = new alv(recordId, data1); break;
-				case 2188: rec = new alw(recordId, data1); break;
-				case 2199: rec = new alx(recordId, data1); break;
+					rec = new OlapMetadataRecord(recordId, data1); break;
+				case 2067: rec = new RealTimeDataRecord(recordId, data1); break;
+				case 2166: rec = new DConnRecord(recordId, data1); break;
+				case 2203: rec = new CompressPicturesRecord(recordId, data1); break;
+				case 2188: rec = new Compat12Record(recordId, data1); break;
+				case 2199: rec = new GuidTypeLibRecord(recordId, data1); break;
 				case 2187: rec = new SelectionRecord(recordId, data1); break;
 				case 1048:
 				case 1084:
-					rec = new amm(recordId, data1); break;
-				case 2197: rec = new amp(recordId, data1); break;
-				case 2164: rec = new amr(recordId, data1); break;
-				case 2152: rec = new ane(recordId, data1); break;
+					rec = new BigNameRecord(recordId, data1); break;
+				case 2197: rec = new SortDataRecord(recordId, data1); break;
+				case 2164: rec = new DropDownObjIdsRecord(recordId, data1); break;
+				case 2152: rec = new FeatRecord(recordId, data1); break;
 				case 2162:
 				case 2168:
-					rec = new anf(recordId, data1); break;
-				case 2161: rec = new ang(recordId, data1); break;
-				case 2167: rec = new anh(recordId, data1); break;
+					rec = new TableFeatureRecord(recordId, data1); break;
+				case 2161: rec = new FeatHdr11Record(recordId, data1); break;
+				case 2167: rec = new List12Record(recordId, data1); break;
 				case 4197: rec = new SeriesIndexRecord(recordId, data1); break;
 
 				//Charts:
@@ -509,7 +509,7 @@ namespace XlsRecords
 						HyperLinkReader web1 = rec as HyperLinkReader;
 						if (web1 != null)
 						{
-							web1.dmp = (bd)AddFormat(fix);
+							web1.dmp = (HLinkTooltipRecord)AddFormat(fix);
 						}
 						else ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid);
 

@@ -3,7 +3,7 @@ namespace XlsRecords
 	/// <summary>
 	/// A record whose data is one boolean in a word (1 for true).
 	/// </summary>
-	internal class BoolRecord : akr
+	internal class BoolRecord : WordValueRecord
 	{
 		internal BoolRecord(int aId, byte[] aData) : base(aId, aData)
 		{

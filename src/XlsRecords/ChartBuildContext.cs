@@ -20,7 +20,7 @@ namespace XlsRecords
 		internal int DefaultRowHeight;
 		internal AxisRecordGroup efd;
 		internal RecordContainerBase egc;
-		internal acf efk;
+		internal DrawingRecordParts efk;
 		internal ChartContextState Chart;
 
 		internal ChartBuildContext(WorkbookModel workbook, ISheetAccess sheet, int sheetIndex)
@@ -37,7 +37,7 @@ namespace XlsRecords
 			DefaultRowHeight = 255;
 			efd = new AxisRecordGroup();
 			egc = new RecordContainerBase();
-			efk = new acf(TokenKind.HFPicture, 14);
+			efk = new DrawingRecordParts(TokenKind.HFPicture, 14);
 		}
 
 		#region Parts under the names the records use
@@ -214,14 +214,14 @@ namespace XlsRecords
 		/// <summary>Writes the chart's substream: its BOF, the records read into Extension, the window of a chart sheet, its EOF.</summary>
 		internal void WriteChart(IBinaryWriter writer, RecordWriteContext context, bool chartSheet)
 		{
-			aez.koa((int)TSheetType.Chart).WriteTo(writer, context, 0);
+			BofRecord.koa((int)TSheetType.Chart).WriteTo(writer, context, 0);
 			Extension.WriteChildren(writer, context);
 			if (chartSheet)
 			{
 				Window.EnsureSheetOptions(TSheetType.Chart);
 				Window.WriteSheet(writer, context, false);
 			}
-			new afa().WriteTo(writer, context, 0);
+			new EofRecord().WriteTo(writer, context, 0);
 		}
 	}
 }

@@ -67,7 +67,7 @@ namespace XlsRecords
 			Result.ApplyProperties(new DrawingObjectInfo(new ObjectRecordList(obj.Length, obj, null, null)), loading);
 
 			shape.GetChildren().Add(new CellFormat(Drawings, SheetParts, shape));
-			shape.LastChild().ApplyProperties(new afe(), loading);
+			shape.LastChild().ApplyProperties(new TxoRecord(), loading);
 			return Result;
 		}
 

@@ -24,29 +24,29 @@ namespace XlsRecords
 
         internal TRichString GetValue()
         {
-            return ((afe)comment).String();
+            return ((TxoRecord)comment).String();
         }
 
         internal void SetValue(TRichString val)
         {
-            ((afe)comment).SetString(val);
+            ((TxoRecord)comment).SetString(val);
         }
 
         internal bool LockText
         {
             get
             {
-                return (((afe)comment).OptionFlags & 0x200) != 0;
+                return (((TxoRecord)comment).OptionFlags & 0x200) != 0;
             }
             set
             {
                 if (value)
                 {
-                    ((afe)comment).OptionFlags |= 0x200;
+                    ((TxoRecord)comment).OptionFlags |= 0x200;
                 }
                 else
                 {
-                    ((afe)comment).OptionFlags &= ~0x200;
+                    ((TxoRecord)comment).OptionFlags &= ~0x200;
                 }
             }
         }
@@ -55,7 +55,7 @@ namespace XlsRecords
         {
             get
             {
-                switch ((((afe)comment).OptionFlags >> 1) & 0x07)
+                switch ((((TxoRecord)comment).OptionFlags >> 1) & 0x07)
                 {
                     case 2:
                         return FlexCel.Core.THFlxAlignment.center;
@@ -70,23 +70,23 @@ namespace XlsRecords
             }
             set
             {
-                ((afe)comment).OptionFlags &= ~(0x07 << 1);
+                ((TxoRecord)comment).OptionFlags &= ~(0x07 << 1);
                 switch (value)
                 {
                     case FlexCel.Core.THFlxAlignment.center:
-                        ((afe)comment).OptionFlags |= 0x02 << 1;
+                        ((TxoRecord)comment).OptionFlags |= 0x02 << 1;
                         break;
                     case FlexCel.Core.THFlxAlignment.right:
-                        ((afe)comment).OptionFlags |= 0x03 << 1;
+                        ((TxoRecord)comment).OptionFlags |= 0x03 << 1;
                         break;
                     case FlexCel.Core.THFlxAlignment.justify:
-                        ((afe)comment).OptionFlags |= 0x04 << 1;
+                        ((TxoRecord)comment).OptionFlags |= 0x04 << 1;
                         break;
                     case FlexCel.Core.THFlxAlignment.distributed:
-                        ((afe)comment).OptionFlags |= 0x07 << 1;
+                        ((TxoRecord)comment).OptionFlags |= 0x07 << 1;
                         break;
                     default:
-                        ((afe)comment).OptionFlags |= 0x01 << 1;
+                        ((TxoRecord)comment).OptionFlags |= 0x01 << 1;
                         break;
                 }
             }
@@ -96,7 +96,7 @@ namespace XlsRecords
         {
             get
             {
-                switch ((((afe)comment).OptionFlags >> 4) & 0x07)
+                switch ((((TxoRecord)comment).OptionFlags >> 4) & 0x07)
                 {
                     case 2:
                         return FlexCel.Core.TVFlxAlignment.center;
@@ -111,23 +111,23 @@ namespace XlsRecords
             }
             set
             {
-                ((afe)comment).OptionFlags &= ~(0x07 << 4);
+                ((TxoRecord)comment).OptionFlags &= ~(0x07 << 4);
                 switch (value)
                 {
                     case FlexCel.Core.TVFlxAlignment.center:
-                        ((afe)comment).OptionFlags |= 0x02 << 4;
+                        ((TxoRecord)comment).OptionFlags |= 0x02 << 4;
                         break;
                     case FlexCel.Core.TVFlxAlignment.bottom:
-                        ((afe)comment).OptionFlags |= 0x03 << 4;
+                        ((TxoRecord)comment).OptionFlags |= 0x03 << 4;
                         break;
                     case FlexCel.Core.TVFlxAlignment.justify:
-                        ((afe)comment).OptionFlags |= 0x04 << 4;
+                        ((TxoRecord)comment).OptionFlags |= 0x04 << 4;
                         break;
                     case FlexCel.Core.TVFlxAlignment.distributed:
-                        ((afe)comment).OptionFlags |= 0x07 << 4;
+                        ((TxoRecord)comment).OptionFlags |= 0x07 << 4;
                         break;
                     default:
-                        ((afe)comment).OptionFlags |= 0x01 << 4;
+                        ((TxoRecord)comment).OptionFlags |= 0x01 << 4;
                         break;
                 }
             }
@@ -137,7 +137,7 @@ namespace XlsRecords
         {
             get
             {
-                switch (((afe)comment).Rotation)
+                switch (((TxoRecord)comment).Rotation)
                 {
                     case 1:
                         return FlexCel.Core.TTextRotation.Vertical;
@@ -153,16 +153,16 @@ namespace XlsRecords
                 switch (value)
                 {
                     case FlexCel.Core.TTextRotation.Normal:
-                        ((afe)comment).Rotation = 0;
+                        ((TxoRecord)comment).Rotation = 0;
                         break;
                     case FlexCel.Core.TTextRotation.Rotated90Degrees:
-                        ((afe)comment).Rotation = 2;
+                        ((TxoRecord)comment).Rotation = 2;
                         break;
                     case FlexCel.Core.TTextRotation.RotatedMinus90Degrees:
-                        ((afe)comment).Rotation = 3;
+                        ((TxoRecord)comment).Rotation = 3;
                         break;
                     case FlexCel.Core.TTextRotation.Vertical:
-                        ((afe)comment).Rotation = 1;
+                        ((TxoRecord)comment).Rotation = 1;
                         break;
                 }
             }

@@ -187,12 +187,12 @@ namespace XlsRecords
         private bool TryAddToGroupBox(ObjectRecord2 aPicture, bool aForceAdd, IRowColSize aSize)
         {
             EscherReader shape = aPicture.__nc93c93c4652c5bf1f32c30ab().GetChild<EscherReader>();
-            TClientAnchor b1 = acg.jad(shape, aSize);
+            TClientAnchor b1 = ShapeAnchors.jad(shape, aSize);
 
             for (int i = 1; i < groups.Count; i++)
             {
                 EscherReader n1 = groups[i].Leader.__nc93c93c4652c5bf1f32c30ab().GetChild<EscherReader>();
-                TClientAnchor box1 = acg.jad(n1, aSize);
+                TClientAnchor box1 = ShapeAnchors.jad(n1, aSize);
 
                 if (aForceAdd || groups[i].Members.Count == 0)
                 {

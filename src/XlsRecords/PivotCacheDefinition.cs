@@ -5,7 +5,7 @@ using FlexCel.Core;
 
 namespace XlsRecords
 {
-    abstract class PivotCacheCollection<TItem> where TItem : aho
+    abstract class PivotCacheCollection<TItem> where TItem : PivotElement
     {
         [global::System.Runtime.CompilerServices.SpecialName]
         internal abstract long CacheId();
@@ -62,7 +62,7 @@ namespace XlsRecords
             }
             foreach (TItem item in this.items)
             {
-                aho element = item;
+                PivotElement element = item;
                 element.WriteTo(writer);
             }
             writer.jgf();
@@ -105,7 +105,7 @@ namespace XlsRecords
         }
     }
 
-    internal class PivotCacheStore : ahn<CacheSourceItem, PivotCacheDefinition>
+    internal class PivotCacheStore : PivotCollectionList<CacheSourceItem, PivotCacheDefinition>
     {
         internal void AddCache(WorkbookReader reader)
         {
@@ -147,7 +147,7 @@ namespace XlsRecords
         }
     }
 
-    internal class CacheSourceItem : aho
+    internal class CacheSourceItem : PivotElement
     {
         internal CacheSourceItem(string xml) : base(xml)
         {
@@ -624,7 +624,7 @@ namespace XlsRecords
         private WorksheetSource source;
     }
 
-    internal class PivotTableCollection : ahn<PivotTableItem, PivotTable>
+    internal class PivotTableCollection : PivotCollectionList<PivotTableItem, PivotTable>
     {
         internal PivotTable Add()
         {
@@ -648,7 +648,7 @@ namespace XlsRecords
         }
     }
 
-    internal class PivotTableItem : aho
+    internal class PivotTableItem : PivotElement
     {
         internal PivotTableItem(string xml) : base(xml)
         {
@@ -829,11 +829,11 @@ namespace XlsRecords
         {
             if (this.legacyXor)
             {
-                return new bcu(this.enf(0), this.enf(2), password);
+                return new XorEncryption(this.enf(0), this.enf(2), password);
             }
             if (this.get_EncryptionType() == global::FlexCel.Core.TEncryptionType.Xor)
             {
-                return new bcu(this.enf(2), this.enf(4), password);
+                return new XorEncryption(this.enf(2), this.enf(4), password);
             }
             if (this.get_EncryptionType() == global::FlexCel.Core.TEncryptionType.Standard)
             {
@@ -965,7 +965,7 @@ namespace XlsRecords
                 this.enh(2, 0);
                 return;
             }
-            this.enh(2, bcu.qby(password));
+            this.enh(2, XorEncryption.qby(password));
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
@@ -1114,7 +1114,7 @@ namespace XlsRecords
                 this.enh(0, 0);
                 return;
             }
-            this.enh(0, bcu.qby(password));
+            this.enh(0, XorEncryption.qby(password));
         }
 
         internal int PasswordHash()
@@ -1257,7 +1257,7 @@ namespace XlsRecords
                 this.enh(0, 0);
                 return;
             }
-            this.enh(0, bcu.qby(password));
+            this.enh(0, XorEncryption.qby(password));
         }
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)

@@ -6,7 +6,7 @@ internal partial class WorkbookModel
     internal ExcelFile mcu;
     internal ObjectProtectionSet mcv;
     internal RecordContainerBase mcw, mcy, mdi, mdl, mdm, mdn, mdq, mdu, mdv, mdw, mdz;
-    internal ajm mcx;
+    internal SheetStore mcx;
     internal ChartSeriesGroup mcz;
     internal FontList mda;
     internal FormatList mdb;
@@ -19,7 +19,7 @@ internal partial class WorkbookModel
     internal string mdk;
     internal ExternSheetTable mdo;
     internal NamedRangeList mdp;
-    internal acf mdr, mds;
+    internal DrawingRecordParts mdr, mds;
     internal SharedStringTable mdt;
     internal BorderList mdx;
     internal FillPatternList mdy;
@@ -27,29 +27,29 @@ internal partial class WorkbookModel
     internal ajp meb;
     internal bool mec;
     internal BiffRecord med, mee, meg, mek, met, mex, mey, mez, mfa, mfe;
-    internal afh mef;
-    internal afg meh;
+    internal ObProjRecord mef;
+    internal CodeNameRecord meh;
     internal WindowRecord[] mel;
     internal bool mem, meo, mep, meq, meu;
     internal int men;
-    internal als mer;
-    internal dn mes;
-    internal alt mev;
-    internal alu mew;
+    internal BookBoolRecord mer;
+    internal PaletteRecord mes;
+    internal MtrSettingsRecord mev;
+    internal ForceFullCalculationRecord mew;
     internal ThemeRecord mfb;
-    internal alv mfc;
-    internal alw mfd;
+    internal CompressPicturesRecord mfc;
+    internal Compat12Record mfd;
     internal NamedGroupCollection mfg;
     internal SharedStringTable2 mfi;
     internal TCachedFontWidth CachedFont0;
     internal LinkedStorage mfj;
 
     internal ObjectProtectionSet mfk() { return mcv; }
-    internal ajm mfm() { return mcx; }
+    internal SheetStore mfm() { return mcx; }
     internal ChartSeriesGroup mfo() { return mcz; }
     internal ExternSheetTable mgd() { return mdo; }
     internal NamedRangeList mge() { return mdp; }
-    internal acf mgg() { return mdr; }
+    internal DrawingRecordParts mgg() { return mdr; }
     internal RecordContainerBase mgk() { return mdv; }
     internal FontList Fonts() { return mda; }
     internal FormatList Formats() { return mdb; }
@@ -59,7 +59,7 @@ internal partial class WorkbookModel
     internal CellFormatList CellFormats() { return mdd; }
     internal StyleNameList StyleNames() { return mdf; }
     internal NamedRangeList GetNames() { return mdp; }
-    internal ajm GetGlobals() { return mcx; }
+    internal SheetStore GetGlobals() { return mcx; }
     internal RecordContainerBase GetChartRecords() { return mdq; }
     internal RecordContainerBase GetFormulaRecords() { return mdu; }
     internal RecordContainerBase GetShapeRecords() { return mdw; }

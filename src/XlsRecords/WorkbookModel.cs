@@ -7,7 +7,7 @@ using FlexCel.XlsAdapter;
 using FlexCel.Render;
 
 namespace XlsRecords;
-internal partial class WorkbookModel : cm
+internal partial class WorkbookModel : BiffSection
 {
     internal WorkbookModel(ExcelFile xls)
     {
@@ -16,7 +16,7 @@ internal partial class WorkbookModel : cm
         mcu = xls;
         mcv = new ObjectProtectionSet();
         mcw = new RecordContainerBase();
-        mcx = new ajm();
+        mcx = new SheetStore();
         mcy = new RecordContainerBase();
         mcz = new ChartSeriesGroup();
         mda = new FontList();
@@ -35,8 +35,8 @@ internal partial class WorkbookModel : cm
         mdp = new NamedRangeList(this);
         mdq = new RecordContainerBase();
         mdo = new ExternSheetTable();
-        mdr = new acf(TokenKind.HFPicture, 14);
-        mds = new acf(TokenKind.MsoDrawingGroup, 0);
+        mdr = new DrawingRecordParts(TokenKind.HFPicture, 14);
+        mds = new DrawingRecordParts(TokenKind.MsoDrawingGroup, 0);
         mdt = new SharedStringTable();
         mdu = new RecordContainerBase();
         mdv = new RecordContainerBase();
@@ -73,7 +73,7 @@ internal partial class WorkbookModel : cm
       return mcw;
     }
 
-    internal ajm GetSheetStore()
+    internal SheetStore GetSheetStore()
     { 
       return mcx;
     }
@@ -172,12 +172,12 @@ internal partial class WorkbookModel : cm
       return mdq;
     }
 
-    internal acf GetPictureRecord()
+    internal DrawingRecordParts GetPictureRecord()
     {
       return mdr;
     }
 
-    internal acf GetDrawingGroupRecord()
+    internal DrawingRecordParts GetDrawingGroupRecord()
     {
       return mds;
     }
@@ -334,7 +334,7 @@ internal partial class WorkbookModel : cm
       }
       else if (value && !HasProtection())
       {
-        mef = new afh(211, new byte[0]);
+        mef = new ObProjRecord(211, new byte[0]);
       }
     }
 
@@ -351,7 +351,7 @@ internal partial class WorkbookModel : cm
         meh = null;
         return;
       }
-      meh = new afg(value);
+      meh = new CodeNameRecord(value);
     }
 
     internal bool IsPageSetupEmpty()
@@ -390,7 +390,7 @@ internal partial class WorkbookModel : cm
 
     private void EnsurePageSetup()
     {
-      if (mer == null) mer = new als();
+      if (mer == null) mer = new BookBoolRecord();
     }
 
     #endregion
@@ -421,7 +421,7 @@ internal partial class WorkbookModel : cm
       }
       else
       {
-        if (mev == null) mev = new alt();
+        if (mev == null) mev = new MtrSettingsRecord();
         mev.mtj(value);
       }
     }
@@ -440,7 +440,7 @@ internal partial class WorkbookModel : cm
       }
       else
       {
-        if (mew == null) mew = new alu();
+        if (mew == null) mew = new ForceFullCalculationRecord();
         mew.mtl(value);
       }
     }
@@ -459,7 +459,7 @@ internal partial class WorkbookModel : cm
       }
       else
       {
-        if (mfc == null) mfc = new alv();
+        if (mfc == null) mfc = new CompressPicturesRecord();
         mfc.mtn(value);
       }
     }
@@ -478,7 +478,7 @@ internal partial class WorkbookModel : cm
       }
       else
       {
-        if (mfd == null) mfd = new alw();
+        if (mfd == null) mfd = new Compat12Record();
         mfd.mtp(value);
       }
     }
@@ -487,32 +487,32 @@ internal partial class WorkbookModel : cm
 
     internal Color GetPaletteColor(int colorIndex)
     {
-      dn palette = mes == null? dn.eno: mes;
+      PaletteRecord palette = mes == null? PaletteRecord.eno: mes;
       return palette.ent(colorIndex);
     }
 
     internal long GetPaletteColorValue(int colorIndex, long defaultcolor)
     {
-      dn palette = mes == null? dn.eno: mes;
+      PaletteRecord palette = mes == null? PaletteRecord.eno: mes;
       if (colorIndex < 0 || colorIndex >= 56) return defaultcolor;
       return palette.GetColor(colorIndex);
     }
 
     internal TLabColor GetPaletteLabColor(int colorIndex)
     {
-      dn xlsPalette = mes == null? dn.eno: mes;
+      PaletteRecord xlsPalette = mes == null? PaletteRecord.eno: mes;
       return xlsPalette.enu(colorIndex);
     }
 
     internal void SetColorPalette(int index, Color value)
     {
-      if (mes == null) mes = dn.CreateStandard();
+      if (mes == null) mes = PaletteRecord.CreateStandard();
       mes.ens(index, value);
     }
 
 	  internal bool PaletteContainsColor(Color value)
 	  {
-		  dn palette = mes == null? dn.eno: mes;
+		  PaletteRecord palette = mes == null? PaletteRecord.eno: mes;
 		  return palette.env(value);
 	  }
 
@@ -533,7 +533,7 @@ internal partial class WorkbookModel : cm
         mfi = null;
     }
 
-    internal override void ReadRecords(XlsWriterBase biffReader, aez defaultRecords)
+    internal override void ReadRecords(XlsWriterBase biffReader, BofRecord defaultRecords)
     {
       ApplyContext idx = new ApplyContext(biffReader);
       BiffRecord defRec;
@@ -582,11 +582,11 @@ internal partial class WorkbookModel : cm
     {
       if (eet() == null)
       {
-        eeu(aez.koa(4));
+        eeu(BofRecord.koa(4));
       }
       if (eev() == null)
       {
-        eew(new afa());
+        eew(new EofRecord());
       }
 
       if (mel == null)
@@ -616,16 +616,16 @@ internal partial class WorkbookModel : cm
 
     internal long CalculateRecordSize(PasswordHolder passwords, bool repeatable, int sheet)
     {
-      long res = GetProtectionSet().GetTotalSize() + passwords.GetPasswordLength() + afb.kof(mec);
-      res += SizeOf(med) + mcw.TotalRecordSize() + afl.kom() + SizeOf(mee);
+      long res = GetProtectionSet().GetTotalSize() + passwords.GetPasswordLength() + TemplateRecord.kof(mec);
+      res += SizeOf(med) + mcw.TotalRecordSize() + DsfRecord.kom() + SizeOf(mee);
       if (sheet < 0) res += mcx.mcn();
       res += SizeOf(FilterMacroRecord(mef)) + SizeOf(FilterMacroRecord(meg)) + SizeOf(meh);
       res += mcy.TotalRecordSize() + SizeOf(mek) + mcz.GetSize() + SizeOf(mel);
-      res += akr.mqf() + ValueRecord.GetDataLength() + akr.mqf() + akr.mqf() + akr.mqf();
+      res += WordValueRecord.mqf() + ValueRecord.GetDataLength() + WordValueRecord.mqf() + WordValueRecord.mqf() + WordValueRecord.mqf();
       res += SizeOf(mer) + GetFonts().TotalRecordSize() + GetFormatTable().goh() + GetStyleFormats().CalculateSize(this, GetCellFormats());
       res += GetNoteHolder().TotalRecordSize() + GetStyles().TotalRecordSize() + GetEntryHolder().TotalRecordSize();
       res += SizeOf(mes) + SizeOf(met);
-      res += GetRecordBlock3().TotalRecordSize() + GetRecordBlock4().TotalRecordSize() + GetRecordBlock5().TotalRecordSize() + akr.mqf();
+      res += GetRecordBlock3().TotalRecordSize() + GetRecordBlock4().TotalRecordSize() + GetRecordBlock5().TotalRecordSize() + WordValueRecord.mqf();
       if (sheet < 0) res += mcx.mci() + GetRecordBlock6().TotalRecordSize();
       else res += mcx.mcj(sheet);
       res += SizeOf(mev) + SizeOf(mew) + SizeOf(mex);
@@ -664,14 +664,14 @@ internal partial class WorkbookModel : cm
 
       if (get_IsXltTemplate())
       {
-        afb.koe(writer);
+        TemplateRecord.koe(writer);
       }
 
       GetProtectionSet().WriteAllBlocks(writer, context);
-      ajr recordWriter = new ajr(writer, context);
+      GlobalsRecordWriter recordWriter = new GlobalsRecordWriter(writer, context);
       recordWriter.mjd(med);
       mcw.WriteRecords(writer, context, 0);
-      afl.kon(writer);
+      DsfRecord.kon(writer);
       recordWriter.mjd(mee);
       if (sheet < 0)
       {
@@ -687,11 +687,11 @@ internal partial class WorkbookModel : cm
       {
         recordWriter.mjd(window);
       }
-      alm.mso(writer, mem);
-      ama.mtt(writer, men);
-      alk.msn(writer, meo);
-      aln.msp(writer, mep);
-      alo.msq(writer, meq);
+      BackupRecord.mso(writer, mem);
+      HideObjRecord.mtt(writer, men);
+      Date1904Record.msn(writer, meo);
+      PrecisionRecord.msp(writer, mep);
+      RefreshAllRecord.msq(writer, meq);
       recordWriter.mjd(mer);
       GetFonts().WriteRecords(writer, context, 0);
       GetFormatTable().WriteRecords(writer, context, 0);
@@ -704,7 +704,7 @@ internal partial class WorkbookModel : cm
       GetRecordBlock3().WriteRecords(writer, context, 0);
       GetRecordBlock4().WriteRecords(writer, context, 0);
       GetRecordBlock5().WriteRecords(writer, context, 0);
-      alp.msr(writer, meu);
+      UsesElfsRecord.msr(writer, meu);
       if (sheet < 0)
       {
         mcx.mcf(writer, context);

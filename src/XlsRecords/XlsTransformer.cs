@@ -142,7 +142,7 @@ namespace XlsRecords
 			switch (recordId)
 			{
 				case 2057:
-					result = new aez(2057, ConvertBof(data));
+					result = new BofRecord(2057, ConvertBof(data));
 					if (_biffVersion == SheetKind.None)
 					{
 						switch (ByteBufferHelper.ReadUInt16(data, 0))
@@ -162,7 +162,7 @@ namespace XlsRecords
 					break;
 
 				case 10:
-					result = new afa(10, ConvertEof(data));
+					result = new EofRecord(10, ConvertEof(data));
 					break;
 
 				case 6:

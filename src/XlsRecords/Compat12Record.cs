@@ -1,0 +1,31 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// COMPAT12 record (0x088C): the compatibility checker runs when the file is saved as xls.
+	/// </summary>
+	internal class Compat12Record : WordValueRecord
+	{
+		internal Compat12Record(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+
+		internal Compat12Record() : base(2188, 0)
+		{
+		}
+
+		internal bool mto()
+		{
+			return GetFlag();
+		}
+
+		internal void mtp(bool value)
+		{
+			SetFlag(value);
+		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.mfd = this;
+		}
+	}
+}

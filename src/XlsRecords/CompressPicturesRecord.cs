@@ -1,0 +1,31 @@
+namespace XlsRecords
+{
+	/// <summary>
+	/// COMPRESSPICTURES record (0x089B): pictures are compressed when the file is saved.
+	/// </summary>
+	internal class CompressPicturesRecord : WordValueRecord
+	{
+		internal CompressPicturesRecord(int aId, byte[] aData) : base(aId, aData)
+		{
+		}
+
+		internal CompressPicturesRecord() : base(2203, 0)
+		{
+		}
+
+		internal bool mtm()
+		{
+			return GetFlag();
+		}
+
+		internal void mtn(bool value)
+		{
+			SetFlag(value);
+		}
+
+		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
+		{
+			workbook.mfc = this;
+		}
+	}
+}
