@@ -33,7 +33,7 @@ namespace FlexCel.XlsAdapter
 				WorkbookModel globals = new WorkbookModel(this);
 				globals.CreateCharts();
 				BiffRecordReader reader = new BiffRecordReader(cfb, globals.Charts(), globals.GetSharedStrings(), globals.GetFonts(), globals.get_Borders(), globals.FillPatterns(),
-					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), VirtualMode ? new VirtualCellReader(this, new SheetHost(globals)) : null, globals.mdh);
+					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), VirtualMode ? new VirtualCellReader(this, new SheetHost(globals)) : null, globals.FormulaOptions);
 				reader.FinishSheet();
 				globals.ReadRecords(reader, reader.AddFormat(true) as BofRecord);
 				FDates1904 = globals.meo;
@@ -311,7 +311,7 @@ namespace FlexCel.XlsAdapter
 			Result.meo = FDates1904;
 			for (int i = 0; i < FSheets.Count; i++) Result.AddSheetRecord(i + 1, new SheetInfo(sheetPos[i], FSheets[i].Chart != null ? 0x200 : 0, FSheets[i].Name));
 			for (int i = 0; i < FSheets.Count; i++) Result.SetSheetVisibility(i, FSheets[i].Visible);
-			Result.mdt = sst;
+			Result.SharedStrings = sst;
 			return Result;
 		}
 

@@ -621,7 +621,7 @@ namespace FlexCel.XlsAdapter
 						for (int c = rd.GetAttributeAsInt("min", 0); c <= Math.Min(max, FlxConsts.Max_Columns + 1); c++) sheet.ColWidths[c] = w;
 						break;
 					case "mergeCell":
-						TXlsCellRange m = rd.jfb("ref", false);
+						TXlsCellRange m = rd.GetAttributeRange("ref", false);
 						sheet.MergedCells.Add(new TXlsCellRange(m.Top + 1, m.Left + 1, m.Bottom + 1, m.Right + 1));
 						break;
 				}

@@ -46,7 +46,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.mer = this;
+			workbook.BookBool = this;
 		}
 	}
 }

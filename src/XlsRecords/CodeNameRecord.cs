@@ -30,7 +30,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.meh = this;
+			workbook.CodeName = this;
 		}
 	}
 }

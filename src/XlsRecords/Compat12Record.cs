@@ -25,7 +25,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.mfd = this;
+			workbook.Compat12 = this;
 		}
 	}
 }

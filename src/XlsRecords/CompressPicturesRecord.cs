@@ -25,7 +25,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.mfc = this;
+			workbook.CompressPictures = this;
 		}
 	}
 }

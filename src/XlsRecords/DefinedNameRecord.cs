@@ -47,7 +47,7 @@ namespace XlsRecords
 		/// <summary>The name goes to the SUPBOOK it follows.</summary>
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.mgd().AddExternalName(this);
+			workbook.GetReferences().AddExternalName(this);
 		}
 
 		/// <summary>The sheet of the external book the name is local to, or -1 for a name of the whole book.</summary>

@@ -15,7 +15,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.mgd().AddXtiEntry(this);
+			workbook.GetReferences().AddXtiEntry(this);
 		}
 
 		#endregion

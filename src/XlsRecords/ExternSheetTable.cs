@@ -345,8 +345,8 @@ namespace XlsRecords
 
             if (IsLocalBook(bookIndex))
             {
-                if (nameIndex < 0 || nameIndex >= workbook.mge().Count) ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidNamedRange, nameIndex, "NameIndex", 0, workbook.mge().Count - 1);
-                String name = workbook.mge()[nameIndex].get_Name();
+                if (nameIndex < 0 || nameIndex >= workbook.GetDefinedNames().Count) ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidNamedRange, nameIndex, "NameIndex", 0, workbook.GetDefinedNames().Count - 1);
+                String name = workbook.GetDefinedNames()[nameIndex].get_Name();
                 if (builtInText) name = TXlsNamedRange.ToBuiltInNameText(name);
                 return name;
             }
@@ -372,8 +372,8 @@ namespace XlsRecords
 
             if (IsLocalBook(bookIndex))
             {
-                if (nameIndex < 0 || nameIndex >= workbook.mge().Count) ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidNamedRange, nameIndex, "NameIndex", 0, workbook.mge().Count - 1);
-                int sheetIdx = workbook.mge()[nameIndex].SheetIndex;
+                if (nameIndex < 0 || nameIndex >= workbook.GetDefinedNames().Count) ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidNamedRange, nameIndex, "NameIndex", 0, workbook.GetDefinedNames().Count - 1);
+                int sheetIdx = workbook.GetDefinedNames()[nameIndex].SheetIndex;
                 if (sheetIdx < 0) return String.Empty;
                 return workbook.GetSheetName(sheetIdx);
             }

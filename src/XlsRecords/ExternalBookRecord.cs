@@ -435,7 +435,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.mgd().AddSupBook(this);
+			workbook.GetReferences().AddSupBook(this);
 		}
 
 		protected override BiffRecord Clone(ObjectLinkInfo info)

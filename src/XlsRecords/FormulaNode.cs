@@ -44,17 +44,17 @@ namespace XlsRecords
         static internal ObjectLinkInfo EmptyLink = new ObjectLinkInfo(-1, -1, -1, null, null, (ChartBuildContext)null, (ChartBuildContext)null, false);
         internal LinkedStorage GetLinkedStorage()
         {
-            return dfg.mfj;
+            return dfg.LinkedStorage;
         }
 
         internal void ResetLinkedStorage()
         {
-            dfg.mfj.mcs();
+            dfg.LinkedStorage.mcs();
         }
 
         internal void ClearLinkedStorage()
         {
-            dfg.mfj.mct();
+            dfg.LinkedStorage.mct();
         }
 
 
@@ -64,30 +64,30 @@ namespace XlsRecords
         internal ExternSheetTable GetPrimaryFormula()
         {
             if (dfg == null) return null;
-            return dfg.mgd();
+            return dfg.GetReferences();
         }
 
         internal ExternSheetTable GetSecondaryFormula()
         {
             if (dfh == null) return null;
-            return dfh.mgd();
+            return dfh.GetReferences();
         }
 
         internal NamedRangeList GetPrimaryRange()
         {
             if (dfg == null) return null;
-            return dfg.mge();
+            return dfg.GetDefinedNames();
         }
 
         internal NamedRangeList GetSecondaryRange()
         {
             if (dfh == null) return GetPrimaryRange();
-            return dfh.mge();
+            return dfh.GetDefinedNames();
         }
 
         internal void SetLinkedStorage(LinkedStorage node)
         {
-            dfg.mfj = node;
+            dfg.LinkedStorage = node;
         }
 
 

@@ -303,7 +303,7 @@ namespace XlsRecords
 			writer.Write(GetValueBytes(), 8);
 			writer.WriteUInt16((ushort)Flags);
 			writer.WriteUInt32(0);
-			FormulaTools.WriteFormula(context.mll.mge(), writer, ChartKind.Normal, Formula, true);
+			FormulaTools.WriteFormula(context.mll.GetDefinedNames(), writer, ChartKind.Normal, Formula, true);
 
 			if (arrayRecord != null) arrayRecord.WriteArrayRecord(writer, row, Column, context);
 			if (tableRecord != null) tableRecord.WriteTo(writer, context, row);

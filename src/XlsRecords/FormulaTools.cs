@@ -845,7 +845,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel workbook, ApplyContext context)
         {
-            workbook.mgg().iyj(context.mja, this, false);
+            workbook.GetHeaderFooterPictures().iyj(context.mja, this, false);
         }
 
 

@@ -16,7 +16,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.men = GetWord(0);
+			workbook.HideObj = GetWord(0);
 		}
 	}
 }

@@ -206,7 +206,7 @@ namespace XlsRecords
             base.WriteBiff(writer, position, helper);
             XlsRecords.RecordCipher encoder = new XlsRecords.RecordCipher();
             int formulaLength;
-            if (encoder.lur(XlsRecords.FormulaSerializer.Serialize(helper.ozf.mge(), this.Formula, XlsRecords.ChartKind.Stream, out formulaLength), 0, helper.ozf.mgd()) == null)
+            if (encoder.lur(XlsRecords.FormulaSerializer.Serialize(helper.ozf.GetDefinedNames(), this.Formula, XlsRecords.ChartKind.Stream, out formulaLength), 0, helper.ozf.GetReferences()) == null)
             {
                 byte[] nameBytes;
                 writer.WriteByteValue(0x18);
@@ -534,7 +534,7 @@ namespace XlsRecords
 
             writer.WriteUInt16((ushort)(shortcut + (((ushort)this.get_NameLength()) << 8)));
             int formulaLength;
-            byte[] formulaBytes = XlsRecords.FormulaSerializer.Serialize(context.mll.mge(), this.Formula, XlsRecords.ChartKind.Stream, out formulaLength);
+            byte[] formulaBytes = XlsRecords.FormulaSerializer.Serialize(context.mll.GetDefinedNames(), this.Formula, XlsRecords.ChartKind.Stream, out formulaLength);
             
             writer.WriteUInt16((ushort) formulaLength);
             writer.WriteUInt16(0);
@@ -578,7 +578,7 @@ namespace XlsRecords
 
         internal override void AddTo(XlsRecords.WorkbookModel model, XlsRecords.ApplyContext context)
         {
-            model.mge().Add(this);
+            model.GetDefinedNames().Add(this);
         }
     }
 

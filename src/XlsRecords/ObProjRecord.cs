@@ -11,7 +11,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.mef = this;
+			workbook.ObProj = this;
 		}
 	}
 }

@@ -17,7 +17,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.mes = this;
+			workbook.Palette = this;
 		}
 
 		internal static PaletteRecord CreateStandard()

@@ -24,7 +24,7 @@ namespace XlsRecords
             {
                 list.Add(new XmlAttributeData("", "invalid", "true", ""));
             }
-            foreach (XmlAttributeData attribute in reader.jen())
+            foreach (XmlAttributeData attribute in reader.GetAllAttributes())
             {
                 if (!(attribute.Name == "id" || attribute.Name == "invalid" || attribute.Name == "refreshOnLoad" || attribute.Name == "upgradeOnRefresh"))
                 {
@@ -165,44 +165,44 @@ namespace XlsRecords
         internal static PivotCacheDefinition ReadCache(WorkbookReader reader)
         {
             PivotCacheDefinition result = new PivotCacheDefinition();
-            result.cacheId = reader.jev("cacheId", -1);
-            result.ReadCacheDefinition(reader, reader.jep("id"));
-            reader.jdy();
+            result.cacheId = reader.GetAttributeLong("cacheId", -1);
+            result.ReadCacheDefinition(reader, reader.GetRelationshipAttribute("id"));
+            reader.SkipCurrentElement();
             return result;
         }
 
         internal void ReadCacheDefinition(WorkbookReader reader, string relationId)
         {
-            reader.jdh(relationId, "http://schemas.openxmlformats.org/spreadsheetml/2006/main", false);
-            while (reader.jdu())
+            reader.OpenRelatedPart(relationId, "http://schemas.openxmlformats.org/spreadsheetml/2006/main", false);
+            while (reader.MoveToNextTag())
             {
                 string localName;
-                if ((localName = reader.jea()) != null && localName == "pivotCacheDefinition")
+                if ((localName = reader.GetElementLocalName()) != null && localName == "pivotCacheDefinition")
                 {
                     this.ReadDefinitionBody(reader);
                 }
                 else
                 {
-                    reader.jdz();
+                    reader.ReadElementXml();
                 }
             }
-            reader.jdj();
+            reader.ClosePart();
         }
 
         private void ReadDefinitionBody(WorkbookReader reader)
         {
             this.CaptureAttributes(reader, true);
-            if (reader.jel())
+            if (reader.IsEmptyTag())
             {
-                reader.jdu();
+                reader.MoveToNextTag();
                 return;
             }
-            string endTag = reader.jeb();
-            if (reader.jdu()) {
+            string endTag = reader.GetQualifiedName();
+            if (reader.MoveToNextTag()) {
                 do
                 {
                     string localName;
-                    if ((localName = reader.jea()) != null)
+                    if ((localName = reader.GetElementLocalName()) != null)
                     {
                         if (RegistryTables.NameTables.rkg == null)
                         {
@@ -230,35 +230,35 @@ namespace XlsRecords
                             }
                         }
                     }
-                    this.items.Add(new CacheSourceItem(reader.jdz()));
-                } while (!reader.jej(endTag));
+                    this.items.Add(new CacheSourceItem(reader.ReadElementXml()));
+                } while (!reader.ReachedEndTag(endTag));
             }
         }
 
         private void ReadCacheSource(WorkbookReader reader)
         {
-            string sourceType = reader.jeo("type");
+            string sourceType = reader.GetAttributeValue("type");
             if (sourceType == "external")
             {
-                this.items.Add(new CacheSourceItem(reader.jdz()));
+                this.items.Add(new CacheSourceItem(reader.ReadElementXml()));
                 return;
             }
-            if (reader.jel())
+            if (reader.IsEmptyTag())
             {
-                reader.jdu();
+                reader.MoveToNextTag();
                 return;
             }
-            string endTag = reader.jeb();
-            if (!reader.jdu())
+            string endTag = reader.GetQualifiedName();
+            if (!reader.MoveToNextTag())
             {
                 return;
             }
-            CacheSource source = new CacheSource(sourceType, reader.jev("connectionId", -1));
+            CacheSource source = new CacheSource(sourceType, reader.GetAttributeLong("connectionId", -1));
             this.items.Add(source);
-            while (!reader.jej(endTag))
+            while (!reader.ReachedEndTag(endTag))
             {
                 string localName;
-                if ((localName = reader.jea()) != null)
+                if ((localName = reader.GetElementLocalName()) != null)
                 {
                     if (!(localName == "extLst"))
                     {
@@ -277,7 +277,7 @@ namespace XlsRecords
                         }
                     }
                 }
-                ObjectList.Add(ref source.extraElements, new FormatItem(reader.jdz()));
+                ObjectList.Add(ref source.extraElements, new FormatItem(reader.ReadElementXml()));
             }
         }
 
@@ -390,14 +390,14 @@ namespace XlsRecords
         internal void ReadSourceElement(WorkbookReader reader)
         {
             this.ReadSourceAttributes(reader);
-            reader.jdx();
+            reader.SkipTag();
         }
 
         internal void ReadSourceAttributes(WorkbookReader reader)
         {
-            this.range = reader.jfb("ref", true);
-            this.name = reader.jeo("name");
-            this.sheet = reader.jeo("sheet");
+            this.range = reader.GetAttributeRange("ref", true);
+            this.name = reader.GetAttributeValue("name");
+            this.sheet = reader.GetAttributeValue("sheet");
         }
 
         internal void ForwardCellInsertedToSheet(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
@@ -484,22 +484,22 @@ namespace XlsRecords
 
         internal void ReadConsolidationBody(WorkbookReader reader)
         {
-            this.autoPage = reader.jes("autoPage", false);
-            if (reader.jel())
+            this.autoPage = reader.GetBoolAttribute("autoPage", false);
+            if (reader.IsEmptyTag())
             {
-                reader.jdu();
+                reader.MoveToNextTag();
                 return;
             }
-            string endTag = reader.jeb();
-            if (reader.jdu()) {
+            string endTag = reader.GetQualifiedName();
+            if (reader.MoveToNextTag()) {
                 do
                 {
                     string localName;
-                    if ((localName = reader.jea()) != null)
+                    if ((localName = reader.GetElementLocalName()) != null)
                     {
                         if (localName == "pages")
                         {
-                            this.pages = reader.jdz();
+                            this.pages = reader.ReadElementXml();
                             continue;
                         }
                         if (localName == "rangeSets")
@@ -508,32 +508,32 @@ namespace XlsRecords
                             continue;
                         }
                     }
-                    reader.jdz();
-                } while (!reader.jej(endTag));
+                    reader.ReadElementXml();
+                } while (!reader.ReachedEndTag(endTag));
             }
         }
 
         private void ReadRangeSets(WorkbookReader reader)
         {
-            if (reader.jel())
+            if (reader.IsEmptyTag())
             {
-                reader.jdu();
+                reader.MoveToNextTag();
                 return;
             }
-            string endTag = reader.jeb();
-            if (reader.jdu()) {
+            string endTag = reader.GetQualifiedName();
+            if (reader.MoveToNextTag()) {
                 do
                 {
                     string localName;
-                    if ((localName = reader.jea()) != null && localName == "rangeSet")
+                    if ((localName = reader.GetElementLocalName()) != null && localName == "rangeSet")
                     {
                         this.rangeSets.Add(ConsolidationRangeSet.ReadRangeSet(reader));
                     }
                     else
                     {
-                        reader.jdz();
+                        reader.ReadElementXml();
                     }
-                } while (!reader.jej(endTag));
+                } while (!reader.ReachedEndTag(endTag));
             }
         }
 
@@ -593,11 +593,11 @@ namespace XlsRecords
             ConsolidationRangeSet rangeSet = new ConsolidationRangeSet();
             for (int i = 0; i < rangeSet.indexes.Length; i++)
             {
-                rangeSet.indexes[i] = reader.jeu("i" + (i + 1).ToString(CultureInfo.InvariantCulture), -1);
+                rangeSet.indexes[i] = reader.GetIntAttribute("i" + (i + 1).ToString(CultureInfo.InvariantCulture), -1);
             }
             rangeSet.source = new WorksheetSource();
             rangeSet.source.ReadSourceAttributes(reader);
-            reader.jdx();
+            reader.SkipTag();
             return rangeSet;
         }
 
@@ -676,22 +676,22 @@ namespace XlsRecords
         internal void ReadPivotTable(WorkbookReader reader, PivotCacheStore caches)
         {
             this.CaptureAttributes(reader, false);
-            long cacheId = reader.jev("cacheId", -1L);
+            long cacheId = reader.GetAttributeLong("cacheId", -1L);
             if (cacheId >= 0L)
             {
                 this.cache = caches.FindCache(cacheId);
             }
-            if (reader.jel())
+            if (reader.IsEmptyTag())
             {
-                reader.jdu();
+                reader.MoveToNextTag();
                 return;
             }
-            string endTag = reader.jeb();
-            if (reader.jdu()) {
+            string endTag = reader.GetQualifiedName();
+            if (reader.MoveToNextTag()) {
                 do
                 {
                     string localName;
-                    if ((localName = reader.jea()) != null)
+                    if ((localName = reader.GetElementLocalName()) != null)
                     {
                         if (RegistryTables.NameTables.rkh == null)
                         {
@@ -725,8 +725,8 @@ namespace XlsRecords
                             }
                         }
                     }
-                    this.items.Add(new PivotTableItem(reader.jdz()));
-                } while (!reader.jej(endTag));
+                    this.items.Add(new PivotTableItem(reader.ReadElementXml()));
+                } while (!reader.ReachedEndTag(endTag));
             }
         }
 
@@ -747,13 +747,13 @@ namespace XlsRecords
         internal static PivotLocation ReadLocationRecord(WorkbookReader reader)
         {
             PivotLocation location = new PivotLocation();
-            location.reference = reader.jfb("ref", true);
-            location.firstHeaderRow = reader.jeu("firstHeaderRow", 0);
-            location.firstDataRow = reader.jeu("firstDataRow", 0);
-            location.firstDataCol = reader.jeu("firstDataCol", 0);
-            location.rowPageCount = reader.jeu("rowPageCount", 0);
-            location.colPageCount = reader.jeu("colPageCount", 0);
-            reader.jdx();
+            location.reference = reader.GetAttributeRange("ref", true);
+            location.firstHeaderRow = reader.GetIntAttribute("firstHeaderRow", 0);
+            location.firstDataRow = reader.GetIntAttribute("firstDataRow", 0);
+            location.firstDataCol = reader.GetIntAttribute("firstDataCol", 0);
+            location.rowPageCount = reader.GetIntAttribute("rowPageCount", 0);
+            location.colPageCount = reader.GetIntAttribute("colPageCount", 0);
+            reader.SkipTag();
             return location;
         }
 
@@ -858,7 +858,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.mfk().ijb = this;
+            model.GetFileProtection().ijb = this;
         }
     }
 
@@ -904,7 +904,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.mfk().ijc = this;
+            model.GetFileProtection().ijc = this;
         }
     }
 
@@ -985,7 +985,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.mfk().ijd = this;
+            model.GetFileProtection().ijd = this;
         }
     }
 
@@ -1030,7 +1030,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.mfo().ijj = this;
+            model.GetWorkbookProtection().ijj = this;
         }
 
         internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
@@ -1072,7 +1072,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.mfo().iji = this;
+            model.GetWorkbookProtection().iji = this;
         }
     }
 
@@ -1124,7 +1124,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.mfo().ijk = this;
+            model.GetWorkbookProtection().ijk = this;
         }
 
         internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
@@ -1163,7 +1163,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.mgk().Add(this);
+            model.GetFeatureHeaders().Add(this);
         }
 
         internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
@@ -1236,7 +1236,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.mfo().ijl = this;
+            model.GetWorkbookProtection().ijl = this;
         }
     }
 
@@ -1262,7 +1262,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.mfo().ijm = this;
+            model.GetWorkbookProtection().ijm = this;
         }
     }
 
@@ -1448,7 +1448,7 @@ namespace XlsRecords
         internal void WriteFormula(IBinaryWriter writer, RecordWriteContext context)
         {
             int extraSize;
-            byte[] array = FormulaSerializer.Serialize(context.mll.mge(), this.GetFormula(), (ChartKind)0, out extraSize);
+            byte[] array = FormulaSerializer.Serialize(context.mll.GetDefinedNames(), this.GetFormula(), (ChartKind)0, out extraSize);
             int size = this.GetSize(array, false);
             writer.WriteUInt16((ushort)(size + size % 2));
             if (size <= 0) {

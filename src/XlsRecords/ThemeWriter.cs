@@ -45,7 +45,7 @@ namespace XlsRecords
 		/// <summary>The fonts and the fill, line and effect styles of the theme.</summary>
 		internal void WriteBaseTheme()
 		{
-			ThemeRecord record = host.GetWorkbookModel().mfb;
+			ThemeRecord record = host.GetWorkbookModel().ThemeRecord;
 			TThemeElements elements = record.Theme.Elements;
 			writer.WriteStartElement("themeElements", "a", false, DrawingNamespace);
 

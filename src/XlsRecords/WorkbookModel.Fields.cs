@@ -3,66 +3,66 @@ using FlexCel.Core;
 namespace XlsRecords;
 internal partial class WorkbookModel
 {
-    internal ExcelFile mcu;
-    internal ObjectProtectionSet mcv;
+    internal ExcelFile Workbook;
+    internal ObjectProtectionSet FileProtection;
     internal RecordContainerBase mcw, mcy, mdi, mdl, mdm, mdn, mdq, mdu, mdv, mdw, mdz;
-    internal SheetStore mcx;
-    internal ChartSeriesGroup mcz;
-    internal FontList mda;
-    internal FormatList mdb;
-    internal CellFormatList mdc, mdd;
-    internal NoteHolder mde;
-    internal StyleNameList mdf;
-    internal EntryHolder mdg;
-    internal Support.FormulaOptions mdh;
-    internal PivotCacheStore mdj;
-    internal string mdk;
-    internal ExternSheetTable mdo;
-    internal NamedRangeList mdp;
-    internal DrawingRecordParts mdr, mds;
-    internal SharedStringTable mdt;
-    internal BorderList mdx;
-    internal FillPatternList mdy;
-    internal ObjectList mea;
+    internal SheetStore Sheets;
+    internal ChartSeriesGroup WorkbookProtection;
+    internal FontList FontTable;
+    internal FormatList FormatTable;
+    internal CellFormatList mdc, CellXfs;
+    internal NoteHolder NoteHolder;
+    internal StyleNameList Styles;
+    internal EntryHolder EntryHolder;
+    internal Support.FormulaOptions FormulaOptions;
+    internal PivotCacheStore PivotCaches;
+    internal string Tag;
+    internal ExternSheetTable References;
+    internal NamedRangeList DefinedNames;
+    internal DrawingRecordParts mdr, DrawingGroup;
+    internal SharedStringTable SharedStrings;
+    internal BorderList Borders;
+    internal FillPatternList Fills;
+    internal ObjectList QueuedRecords;
     internal ajp meb;
-    internal bool mec;
+    internal bool IsXltTemplate;
     internal BiffRecord med, mee, meg, mek, met, mex, mey, mez, mfa, mfe;
-    internal ObProjRecord mef;
-    internal CodeNameRecord meh;
-    internal WindowRecord[] mel;
+    internal ObProjRecord ObProj;
+    internal CodeNameRecord CodeName;
+    internal WindowRecord[] Windows;
     internal bool mem, meo, mep, meq, meu;
-    internal int men;
-    internal BookBoolRecord mer;
-    internal PaletteRecord mes;
-    internal MtrSettingsRecord mev;
-    internal ForceFullCalculationRecord mew;
-    internal ThemeRecord mfb;
-    internal CompressPicturesRecord mfc;
-    internal Compat12Record mfd;
-    internal NamedGroupCollection mfg;
-    internal SharedStringTable2 mfi;
+    internal int HideObj;
+    internal BookBoolRecord BookBool;
+    internal PaletteRecord Palette;
+    internal MtrSettingsRecord MtrSettings;
+    internal ForceFullCalculationRecord ForceFullCalculation;
+    internal ThemeRecord ThemeRecord;
+    internal CompressPicturesRecord CompressPictures;
+    internal Compat12Record Compat12;
+    internal NamedGroupCollection NamedGroups;
+    internal SharedStringTable2 XfTable;
     internal TCachedFontWidth CachedFont0;
-    internal LinkedStorage mfj;
+    internal LinkedStorage LinkedStorage;
 
-    internal ObjectProtectionSet mfk() { return mcv; }
-    internal SheetStore mfm() { return mcx; }
-    internal ChartSeriesGroup mfo() { return mcz; }
-    internal ExternSheetTable mgd() { return mdo; }
-    internal NamedRangeList mge() { return mdp; }
-    internal DrawingRecordParts mgg() { return mdr; }
-    internal RecordContainerBase mgk() { return mdv; }
-    internal FontList Fonts() { return mda; }
-    internal FormatList Formats() { return mdb; }
-    internal FormatList GetFormats() { return mdb; }
-    internal FormatList NumberFormats() { return mdb; }
+    internal ObjectProtectionSet GetFileProtection() { return FileProtection; }
+    internal SheetStore GetSheets() { return Sheets; }
+    internal ChartSeriesGroup GetWorkbookProtection() { return WorkbookProtection; }
+    internal ExternSheetTable GetReferences() { return References; }
+    internal NamedRangeList GetDefinedNames() { return DefinedNames; }
+    internal DrawingRecordParts GetHeaderFooterPictures() { return mdr; }
+    internal RecordContainerBase GetFeatureHeaders() { return mdv; }
+    internal FontList Fonts() { return FontTable; }
+    internal FormatList Formats() { return FormatTable; }
+    internal FormatList GetFormats() { return FormatTable; }
+    internal FormatList NumberFormats() { return FormatTable; }
     internal CellFormatList StyleXfs() { return mdc; }
-    internal CellFormatList CellFormats() { return mdd; }
-    internal StyleNameList StyleNames() { return mdf; }
-    internal NamedRangeList GetNames() { return mdp; }
-    internal SheetStore GetGlobals() { return mcx; }
+    internal CellFormatList CellFormats() { return CellXfs; }
+    internal StyleNameList StyleNames() { return Styles; }
+    internal NamedRangeList GetNames() { return DefinedNames; }
+    internal SheetStore GetGlobals() { return Sheets; }
     internal RecordContainerBase GetChartRecords() { return mdq; }
     internal RecordContainerBase GetFormulaRecords() { return mdu; }
     internal RecordContainerBase GetShapeRecords() { return mdw; }
-    internal WindowRecord[] WindowRecords { get { return mel; } }
-    internal ThemeRecord Theme { set { mfb = value; } }
+    internal WindowRecord[] WindowRecords { get { return Windows; } }
+    internal ThemeRecord Theme { set { ThemeRecord = value; } }
 }

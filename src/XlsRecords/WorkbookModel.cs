@@ -13,45 +13,45 @@ internal partial class WorkbookModel : BiffSection
     {
         #region Inizialize variables
 
-        mcu = xls;
-        mcv = new ObjectProtectionSet();
+        Workbook = xls;
+        FileProtection = new ObjectProtectionSet();
         mcw = new RecordContainerBase();
-        mcx = new SheetStore();
+        Sheets = new SheetStore();
         mcy = new RecordContainerBase();
-        mcz = new ChartSeriesGroup();
-        mda = new FontList();
-        mdb = FormatList.gnz();
+        WorkbookProtection = new ChartSeriesGroup();
+        FontTable = new FontList();
+        FormatTable = FormatList.gnz();
         mdc = new CellFormatList();
-        mdd = new CellFormatList();
-        mde = new NoteHolder();
-        mdf = new StyleNameList();
-        mdg = new EntryHolder();
+        CellXfs = new CellFormatList();
+        NoteHolder = new NoteHolder();
+        Styles = new StyleNameList();
+        EntryHolder = new EntryHolder();
         mdi = new RecordContainerBase();
-        mdj = new PivotCacheStore();
-        mdk = null;
+        PivotCaches = new PivotCacheStore();
+        Tag = null;
         mdl = new RecordContainerBase();
         mdm = new RecordContainerBase();
         mdn = new RecordContainerBase();
-        mdp = new NamedRangeList(this);
+        DefinedNames = new NamedRangeList(this);
         mdq = new RecordContainerBase();
-        mdo = new ExternSheetTable();
+        References = new ExternSheetTable();
         mdr = new DrawingRecordParts(TokenKind.HFPicture, 14);
-        mds = new DrawingRecordParts(TokenKind.MsoDrawingGroup, 0);
-        mdt = new SharedStringTable();
+        DrawingGroup = new DrawingRecordParts(TokenKind.MsoDrawingGroup, 0);
+        SharedStrings = new SharedStringTable();
         mdu = new RecordContainerBase();
         mdv = new RecordContainerBase();
         mdw = new RecordContainerBase();
-        mdx = new BorderList();
-        mdy = new FillPatternList();
+        Borders = new BorderList();
+        Fills = new FillPatternList();
         mdz = new RecordContainerBase();
-        mea = null;
+        QueuedRecords = null;
 
         meb = new ajp();
-        mfb = new ThemeRecord();
+        ThemeRecord = new ThemeRecord();
         
-        mfg = new NamedGroupCollection();
-        mdh = new Support.FormulaOptions();
-        mfj = new LinkedStorage();
+        NamedGroups = new NamedGroupCollection();
+        FormulaOptions = new Support.FormulaOptions();
+        LinkedStorage = new LinkedStorage();
 
         #endregion 
     }
@@ -60,12 +60,12 @@ internal partial class WorkbookModel : BiffSection
 
     internal ExcelFile get_Workbook() 
     {
-      return mcu;
+      return Workbook;
     }
    
     internal ObjectProtectionSet GetProtectionSet()
     {
-      return mcv;
+      return FileProtection;
     }
 
     internal RecordContainerBase GetRecordBlock1()
@@ -75,7 +75,7 @@ internal partial class WorkbookModel : BiffSection
 
     internal SheetStore GetSheetStore()
     { 
-      return mcx;
+      return Sheets;
     }
 
     internal RecordContainerBase GetRecordBlock2()
@@ -85,17 +85,17 @@ internal partial class WorkbookModel : BiffSection
 
     internal ChartSeriesGroup GetChartSeriesGroup()
     {
-      return mcz;
+      return WorkbookProtection;
     }
 
     internal FontList GetFonts()
     {
-      return mda;            
+      return FontTable;            
     }
 
     internal FormatList GetFormatTable()
     {
-      return mdb;
+      return FormatTable;
     }
 
     internal CellFormatList GetStyleFormats()
@@ -105,22 +105,22 @@ internal partial class WorkbookModel : BiffSection
 
     internal CellFormatList GetCellFormats()
     {
-      return mdd;
+      return CellXfs;
     }
 
     internal NoteHolder GetNoteHolder()
     {
-      return mde;
+      return NoteHolder;
     }
 
     internal StyleNameList GetStyles()
     {
-      return mdf;
+      return Styles;
     }
 
     internal EntryHolder GetEntryHolder()
     {
-      return mdg;
+      return EntryHolder;
     }
 
     internal RecordContainerBase GetRecordBlock3()
@@ -130,17 +130,17 @@ internal partial class WorkbookModel : BiffSection
 
     internal PivotCacheStore GetPivotCacheStore()
     {
-      return mdj;
+      return PivotCaches;
     }
 
     internal string GetTag()
     {
-        return mdk;
+        return Tag;
     }
 
     internal void SetTag(string value)
     {
-        mdk = value;
+        Tag = value;
     }
 
     internal RecordContainerBase GetRecordBlock4()
@@ -160,12 +160,12 @@ internal partial class WorkbookModel : BiffSection
 
     internal ExternSheetTable GetExternSheets()
     {
-      return mdo;
+      return References;
     }
 
     internal NamedRangeList GetNamedRanges()
     {
-      return mdp;
+      return DefinedNames;
     }
     internal RecordContainerBase GetRecordBlock7()
     {
@@ -179,12 +179,12 @@ internal partial class WorkbookModel : BiffSection
 
     internal DrawingRecordParts GetDrawingGroupRecord()
     {
-      return mds;
+      return DrawingGroup;
     }
 
     internal SharedStringTable GetSharedStrings()
     {
-      return mdt;
+      return SharedStrings;
     }
 
     internal RecordContainerBase GetRecordBlock8()
@@ -204,12 +204,12 @@ internal partial class WorkbookModel : BiffSection
 
     internal BorderList get_Borders()
     {
-      return mdx;
+      return Borders;
     }
 
     internal FillPatternList FillPatterns()
     {
-      return mdy;
+      return Fills;
     }
 
     internal RecordContainerBase GetRecordBlock11()
@@ -219,21 +219,21 @@ internal partial class WorkbookModel : BiffSection
 
     internal TTheme GetTheme()
     {
-      return mfb.Theme;
+      return ThemeRecord.Theme;
     }
 
     public SharedStringTable2 Charts()
     {
-        return mfi;
+        return XfTable;
     }
     internal bool get_IsXltTemplate()
     {
-      return mec;
+      return IsXltTemplate;
     }
 
     internal void set_IsXltTemplate(bool value)
     {
-      mec = value;
+      IsXltTemplate = value;
     }
 
     #endregion
@@ -241,70 +241,70 @@ internal partial class WorkbookModel : BiffSection
 
     internal int get_ActiveSheet() 
     { 
-        return mel[0].get_ActiveSheet();
+        return Windows[0].get_ActiveSheet();
     }
 
     internal void set_ActiveSheet(int value)
     {
-        mel[0].set_ActiveSheet(value);
+        Windows[0].set_ActiveSheet(value);
     }
 
     internal string GetSheetName(int sheet)
     {
-        return mcx.mcd().GetSheetName(sheet);
+        return Sheets.mcd().GetSheetName(sheet);
     }
 
     internal void RenameSheet(int sheet, string name)
     {
         string sanitizedNewSheetName = SheetNameTable.SanitizeSheetName(name);
 
-        mcx.get_SheetNames().RenameSheet(mcx.mcd().GetSheetName(sheet), sanitizedNewSheetName);
-        mcx.mcd().SetSheetName(sheet, sanitizedNewSheetName);
+        Sheets.get_SheetNames().RenameSheet(Sheets.mcd().GetSheetName(sheet), sanitizedNewSheetName);
+        Sheets.mcd().SetSheetName(sheet, sanitizedNewSheetName);
     }
 
     internal void SetFirstSheetVisible(int sheet)
     {
-        mel[0].set_FirstSheetVisible(sheet);
+        Windows[0].set_FirstSheetVisible(sheet);
     }
 
     internal int GetFirstSheetVisible()
     {
-        return mel[0].get_FirstSheetVisible();
+        return Windows[0].get_FirstSheetVisible();
     }
 
     internal TXlsSheetVisible GetSheetVisibility(int sheet)
     {
-        return mcx.mcd().GetSheetVisibility(sheet);
+        return Sheets.mcd().GetSheetVisibility(sheet);
     }
 
     internal void SetSheetVisibility(int sheet, TXlsSheetVisible value)
     {
-        mcx.mcd().SetSheetVisibility(sheet, value);
+        Sheets.mcd().SetSheetVisibility(sheet, value);
     }
 
     internal int get_SheetCount()
     {
-        return mcx.mcd().Count;
+        return Sheets.mcd().Count;
     }
 
     internal int GetSheetOptionFlags(int sheet)
     {
-        return mcx.mcd()[sheet].OptionFlags;
+        return Sheets.mcd()[sheet].OptionFlags;
     }
 
     internal void SetSheetOptions(int sheet, long value)
     {
-        mcx.mcd()[sheet].kok(value);
+        Sheets.mcd()[sheet].kok(value);
     }
 
     internal string GetSheetCodeName(int sheet)
     {
-        return mcx.mcd()[sheet].kog;
+        return Sheets.mcd()[sheet].kog;
     }
 
     internal TSheetWindowOptions GetWindowOptions()
     {
-        return (TSheetWindowOptions)(mel[0].get_Options() & 0x3B);
+        return (TSheetWindowOptions)(Windows[0].get_Options() & 0x3B);
     }
 
     internal void SetWindowOptions(TSheetWindowOptions value)
@@ -313,8 +313,8 @@ internal partial class WorkbookModel : BiffSection
             | TSheetWindowOptions.ShowHorizontalScrollBar | TSheetWindowOptions.ShowVerticalScrollBar
             | TSheetWindowOptions.ShowSheetTabBar);
 
-        TSheetWindowOptions others = (TSheetWindowOptions)(mel[0].get_Options() & ~0x3B);
-        mel[0].set_Options((int)others | (int)val);
+        TSheetWindowOptions others = (TSheetWindowOptions)(Windows[0].get_Options() & ~0x3B);
+        Windows[0].set_Options((int)others | (int)val);
     }
 
     /// <summary>
@@ -322,84 +322,84 @@ internal partial class WorkbookModel : BiffSection
     /// </summary>
     internal bool HasProtection()
     {
-      return mef != null;
+      return ObProj != null;
     }
 
     internal void SetProtection(bool value)
     {
       if (!value && HasProtection())
       {
-        mef = null;
+        ObProj = null;
         meg = null;
       }
       else if (value && !HasProtection())
       {
-        mef = new ObProjRecord(211, new byte[0]);
+        ObProj = new ObProjRecord(211, new byte[0]);
       }
     }
 
     internal string GetDefaultSheetName()
     {
-      if (meh == null) return string.Empty;
-      return meh.get_SheetName();
+      if (CodeName == null) return string.Empty;
+      return CodeName.get_SheetName();
     }
 
     internal void SetDefaultSheetName(string value)
     {
       if (value == null || value.Length == 0)
       {
-        meh = null;
+        CodeName = null;
         return;
       }
-      meh = new CodeNameRecord(value);
+      CodeName = new CodeNameRecord(value);
     }
 
     internal bool IsPageSetupEmpty()
     {
-      return mer == null || mer.mtb();
+      return BookBool == null || BookBool.mtb();
     }
 
     internal void SetPageSetupFlag(bool value)
     {
       EnsurePageSetup();
-      mer.mtc(value);
+      BookBool.mtc(value);
     }
 
     internal bool HasPageSetupOption()
     {
-      return mer != null && mer.mtd(OptionFlags.RefMode3D);
+      return BookBool != null && BookBool.mtd(OptionFlags.RefMode3D);
     }
 
     internal void SetPageSetupOption(bool value)
     {
       EnsurePageSetup();
-      mer.mte(OptionFlags.RefMode3D, value);
+      BookBool.mte(OptionFlags.RefMode3D, value);
     }
 
     internal ValidationKind GetPageSetupMode()
     {
-      if (mer != null) return mer.mtf();
+      if (BookBool != null) return BookBool.mtf();
       return ValidationKind.StandardFormulas;
     }
 
     internal void SetPageSetupMode(ValidationKind value)
     {
       EnsurePageSetup();
-      mer.mth(value);
+      BookBool.mth(value);
     }
 
     private void EnsurePageSetup()
     {
-      if (mer == null) mer = new BookBoolRecord();
+      if (BookBool == null) BookBool = new BookBoolRecord();
     }
 
     #endregion
 
     internal void AddSheetRecord(int xf, SheetInfo value)
     {
-      mcx.mce(value);
+      Sheets.mce(value);
 
-      mcx.mcm((uint)xf);
+      Sheets.mcm((uint)xf);
     }
 
     internal void ClearHeaderFooter()
@@ -409,77 +409,77 @@ internal partial class WorkbookModel : BiffSection
 
     internal int GetFirstPageNumber()
     {
-      if (mev == null) return -1;
-      return mev.mti();
+      if (MtrSettings == null) return -1;
+      return MtrSettings.mti();
     }
 
     internal void SetFirstPageNumber(int value)
     {
       if (value < 0)
       {
-        mev = null;
+        MtrSettings = null;
       }
       else
       {
-        if (mev == null) mev = new MtrSettingsRecord();
-        mev.mtj(value);
+        if (MtrSettings == null) MtrSettings = new MtrSettingsRecord();
+        MtrSettings.mtj(value);
       }
     }
 
     internal bool HasPrintGridlines()
     {
-      if (mew == null) return false;
-      return mew.mtk();
+      if (ForceFullCalculation == null) return false;
+      return ForceFullCalculation.mtk();
     }
 
     internal void SetPrintGridlines(bool value)
     {
       if (!value)
       {
-        mew = null;
+        ForceFullCalculation = null;
       }
       else
       {
-        if (mew == null) mew = new ForceFullCalculationRecord();
-        mew.mtl(value);
+        if (ForceFullCalculation == null) ForceFullCalculation = new ForceFullCalculationRecord();
+        ForceFullCalculation.mtl(value);
       }
     }
 
     internal bool HasPrintHeadings()
     {
-      if (mfc == null) return false;
-      return mfc.mtm();
+      if (CompressPictures == null) return false;
+      return CompressPictures.mtm();
     }
 
     internal void SetPrintHeadings(bool value)
     {
       if (!value)
       {
-        mfc = null;
+        CompressPictures = null;
       }
       else
       {
-        if (mfc == null) mfc = new CompressPicturesRecord();
-        mfc.mtn(value);
+        if (CompressPictures == null) CompressPictures = new CompressPicturesRecord();
+        CompressPictures.mtn(value);
       }
     }
 
     internal bool IsAutoPageBreak()
     {
-      if (mfd == null) return true;
-      return mfd.mto();
+      if (Compat12 == null) return true;
+      return Compat12.mto();
     }
 
     internal void SetAutoPageBreak(bool value)
     {
       if (value)
       {
-        mfd = null;
+        Compat12 = null;
       }
       else
       {
-        if (mfd == null) mfd = new Compat12Record();
-        mfd.mtp(value);
+        if (Compat12 == null) Compat12 = new Compat12Record();
+        Compat12.mtp(value);
       }
     }
 
@@ -487,32 +487,32 @@ internal partial class WorkbookModel : BiffSection
 
     internal Color GetPaletteColor(int colorIndex)
     {
-      PaletteRecord palette = mes == null? PaletteRecord.eno: mes;
+      PaletteRecord palette = Palette == null? PaletteRecord.eno: Palette;
       return palette.ent(colorIndex);
     }
 
     internal long GetPaletteColorValue(int colorIndex, long defaultcolor)
     {
-      PaletteRecord palette = mes == null? PaletteRecord.eno: mes;
+      PaletteRecord palette = Palette == null? PaletteRecord.eno: Palette;
       if (colorIndex < 0 || colorIndex >= 56) return defaultcolor;
       return palette.GetColor(colorIndex);
     }
 
     internal TLabColor GetPaletteLabColor(int colorIndex)
     {
-      PaletteRecord xlsPalette = mes == null? PaletteRecord.eno: mes;
+      PaletteRecord xlsPalette = Palette == null? PaletteRecord.eno: Palette;
       return xlsPalette.enu(colorIndex);
     }
 
     internal void SetColorPalette(int index, Color value)
     {
-      if (mes == null) mes = PaletteRecord.CreateStandard();
-      mes.ens(index, value);
+      if (Palette == null) Palette = PaletteRecord.CreateStandard();
+      Palette.ens(index, value);
     }
 
 	  internal bool PaletteContainsColor(Color value)
 	  {
-		  PaletteRecord palette = mes == null? PaletteRecord.eno: mes;
+		  PaletteRecord palette = Palette == null? PaletteRecord.eno: Palette;
 		  return palette.env(value);
 	  }
 
@@ -525,12 +525,12 @@ internal partial class WorkbookModel : BiffSection
 
     internal void CreateCharts()
     {
-        mfi = new SharedStringTable2(GetStyleFormats(), GetCellFormats());
+        XfTable = new SharedStringTable2(GetStyleFormats(), GetCellFormats());
     }
 
     internal void ClearCharts()
     {
-        mfi = null;
+        XfTable = null;
     }
 
     internal override void ReadRecords(XlsWriterBase biffReader, BofRecord defaultRecords)
@@ -549,7 +549,7 @@ internal partial class WorkbookModel : BiffSection
       while (recId != 10);
 
       
-      mfb.LoadTheme();
+      ThemeRecord.LoadTheme();
 
       if (idx.XfChecksumCount == biffReader.RecordSize && idx.XfChecksum == biffReader.Position && idx.ExtendedFormats.Count > 0 && biffReader.BiffVersion != TXlsBiffVersion.Excel2003)
       {
@@ -557,7 +557,7 @@ internal partial class WorkbookModel : BiffSection
       }
 
       EnsureDefaultSections();
-      mdf.gnk();
+      Styles.gnk();
       if (defaultRecords != null)
       {
           eeu(defaultRecords);
@@ -566,15 +566,15 @@ internal partial class WorkbookModel : BiffSection
 
     public void AddSheet()
     {
-      if (mel == null)
+      if (Windows == null)
       {
-        mel = new WindowRecord[1];
+        Windows = new WindowRecord[1];
       }
       else
       {
-        WindowRecord[] itemsN = mel;
-        mel = new WindowRecord[itemsN.Length + 1];
-        Array.Copy(itemsN, 0, mel, 0, itemsN.Length);
+        WindowRecord[] itemsN = Windows;
+        Windows = new WindowRecord[itemsN.Length + 1];
+        Array.Copy(itemsN, 0, Windows, 0, itemsN.Length);
       }
     }
 
@@ -589,10 +589,10 @@ internal partial class WorkbookModel : BiffSection
         eew(new EofRecord());
       }
 
-      if (mel == null)
+      if (Windows == null)
       {
-          mel = new WindowRecord[1];
-          mel[0] = new WindowRecord();
+          Windows = new WindowRecord[1];
+          Windows[0] = new WindowRecord();
       }
       GetCellFormats().EnsureDefault(this);
       GetStyleFormats().EnsureNormalStyle(GetStyles(), this);
@@ -616,24 +616,24 @@ internal partial class WorkbookModel : BiffSection
 
     internal long CalculateRecordSize(PasswordHolder passwords, bool repeatable, int sheet)
     {
-      long res = GetProtectionSet().GetTotalSize() + passwords.GetPasswordLength() + TemplateRecord.kof(mec);
+      long res = GetProtectionSet().GetTotalSize() + passwords.GetPasswordLength() + TemplateRecord.kof(IsXltTemplate);
       res += SizeOf(med) + mcw.TotalRecordSize() + DsfRecord.kom() + SizeOf(mee);
-      if (sheet < 0) res += mcx.mcn();
-      res += SizeOf(FilterMacroRecord(mef)) + SizeOf(FilterMacroRecord(meg)) + SizeOf(meh);
-      res += mcy.TotalRecordSize() + SizeOf(mek) + mcz.GetSize() + SizeOf(mel);
+      if (sheet < 0) res += Sheets.mcn();
+      res += SizeOf(FilterMacroRecord(ObProj)) + SizeOf(FilterMacroRecord(meg)) + SizeOf(CodeName);
+      res += mcy.TotalRecordSize() + SizeOf(mek) + WorkbookProtection.GetSize() + SizeOf(Windows);
       res += WordValueRecord.mqf() + ValueRecord.GetDataLength() + WordValueRecord.mqf() + WordValueRecord.mqf() + WordValueRecord.mqf();
-      res += SizeOf(mer) + GetFonts().TotalRecordSize() + GetFormatTable().goh() + GetStyleFormats().CalculateSize(this, GetCellFormats());
+      res += SizeOf(BookBool) + GetFonts().TotalRecordSize() + GetFormatTable().goh() + GetStyleFormats().CalculateSize(this, GetCellFormats());
       res += GetNoteHolder().TotalRecordSize() + GetStyles().TotalRecordSize() + GetEntryHolder().TotalRecordSize();
-      res += SizeOf(mes) + SizeOf(met);
+      res += SizeOf(Palette) + SizeOf(met);
       res += GetRecordBlock3().TotalRecordSize() + GetRecordBlock4().TotalRecordSize() + GetRecordBlock5().TotalRecordSize() + WordValueRecord.mqf();
-      if (sheet < 0) res += mcx.mci() + GetRecordBlock6().TotalRecordSize();
-      else res += mcx.mcj(sheet);
-      res += SizeOf(mev) + SizeOf(mew) + SizeOf(mex);
-      res += mdo.GetSize() + mdp.TotalRecordSize() + GetRecordBlock7().TotalRecordSize() + SizeOf(mey);
-      if (sheet < 0) res += mdr.iym() + mds.iym();
-      res += mdt.GetTotalSize(repeatable) + GetRecordBlock8().TotalRecordSize() + SizeOf(mez) + SizeOf(mfa);
+      if (sheet < 0) res += Sheets.mci() + GetRecordBlock6().TotalRecordSize();
+      else res += Sheets.mcj(sheet);
+      res += SizeOf(MtrSettings) + SizeOf(ForceFullCalculation) + SizeOf(mex);
+      res += References.GetSize() + DefinedNames.TotalRecordSize() + GetRecordBlock7().TotalRecordSize() + SizeOf(mey);
+      if (sheet < 0) res += mdr.iym() + DrawingGroup.iym();
+      res += SharedStrings.GetTotalSize(repeatable) + GetRecordBlock8().TotalRecordSize() + SizeOf(mez) + SizeOf(mfa);
       res += GetRecordBlock9().TotalRecordSize() + GetRecordBlock10().TotalRecordSize();
-      res += SizeOf(mfb) + SizeOf(mfc) + SizeOf(mfd) + SizeOf(mfe) + mdz.TotalRecordSize();
+      res += SizeOf(ThemeRecord) + SizeOf(CompressPictures) + SizeOf(Compat12) + SizeOf(mfe) + mdz.TotalRecordSize();
       return res;
     }
 
@@ -675,31 +675,31 @@ internal partial class WorkbookModel : BiffSection
       recordWriter.mjd(mee);
       if (sheet < 0)
       {
-        mcx.mcp(writer);
+        Sheets.mcp(writer);
       }
-      recordWriter.mjd(FilterMacroRecord(mef));
+      recordWriter.mjd(FilterMacroRecord(ObProj));
       recordWriter.mjd(FilterMacroRecord(meg));
-      recordWriter.mjd(meh);
+      recordWriter.mjd(CodeName);
       mcy.WriteRecords(writer, context, 0);
       recordWriter.mjd(mek);
-      mcz.WriteAll(writer, context);
-      foreach (WindowRecord window in mel)
+      WorkbookProtection.WriteAll(writer, context);
+      foreach (WindowRecord window in Windows)
       {
         recordWriter.mjd(window);
       }
       BackupRecord.mso(writer, mem);
-      HideObjRecord.mtt(writer, men);
+      HideObjRecord.mtt(writer, HideObj);
       Date1904Record.msn(writer, meo);
       PrecisionRecord.msp(writer, mep);
       RefreshAllRecord.msq(writer, meq);
-      recordWriter.mjd(mer);
+      recordWriter.mjd(BookBool);
       GetFonts().WriteRecords(writer, context, 0);
       GetFormatTable().WriteRecords(writer, context, 0);
       GetStyleFormats().WriteStyles(writer, ref context, GetCellFormats());
       GetNoteHolder().WriteRecords(writer, context, 0);
       GetStyles().WriteRecords(writer, context, 0);
       GetEntryHolder().WriteRecords(writer, context, 0);
-      recordWriter.mjd(mes);
+      recordWriter.mjd(Palette);
       recordWriter.mjd(met);
       GetRecordBlock3().WriteRecords(writer, context, 0);
       GetRecordBlock4().WriteRecords(writer, context, 0);
@@ -707,34 +707,34 @@ internal partial class WorkbookModel : BiffSection
       UsesElfsRecord.msr(writer, meu);
       if (sheet < 0)
       {
-        mcx.mcf(writer, context);
+        Sheets.mcf(writer, context);
         GetRecordBlock6().WriteRecords(writer, context, 0);
       }
       else
       {
-        mcx.mch(writer, context, sheet);
+        Sheets.mch(writer, context, sheet);
       }
-      recordWriter.mjd(mev);
-      recordWriter.mjd(mew);
+      recordWriter.mjd(MtrSettings);
+      recordWriter.mjd(ForceFullCalculation);
       recordWriter.mjd(mex);
-      mdo.Write(writer, context);
-      mdp.WriteRecords(writer, context, 0);
+      References.Write(writer, context);
+      DefinedNames.WriteRecords(writer, context, 0);
       GetRecordBlock7().WriteRecords(writer, context, 0);
       recordWriter.mjd(mey);
       if (sheet < 0)
       {
         mdr.iyl(writer, context);
-        mds.iyl(writer, context);
+        DrawingGroup.iyl(writer, context);
       }
-      mdt.Save(writer, context);
+      SharedStrings.Save(writer, context);
       GetRecordBlock8().WriteRecords(writer, context, 0);
       recordWriter.mjd(mez);
       recordWriter.mjd(mfa);
       GetRecordBlock9().WriteRecords(writer, context, 0);
       GetRecordBlock10().WriteRecords(writer, context, 0);
-      mfb.WriteTo(writer, context, 0);
-      recordWriter.mjd(mfc);
-      recordWriter.mjd(mfd);
+      ThemeRecord.WriteTo(writer, context, 0);
+      recordWriter.mjd(CompressPictures);
+      recordWriter.mjd(Compat12);
       recordWriter.mjd(mfe);
       mdz.WriteRecords(writer, context, 0);
       eev().WriteTo(writer, context, 0);
@@ -742,7 +742,7 @@ internal partial class WorkbookModel : BiffSection
 
     private BiffRecord FilterMacroRecord(BiffRecord rec)
     {
-        if (mcu.IsMacroFreeFormat())
+        if (Workbook.IsMacroFreeFormat())
         {
             return null;
         }
@@ -766,34 +766,34 @@ internal partial class WorkbookModel : BiffSection
         ErrorHandler.ThrowException(XlsErr.ErrSectionNotLoaded);
       }
       eet().WriteBiff(writer, 0, helper);
-      foreach (WindowRecord window in mel)
+      foreach (WindowRecord window in Windows)
       {
         if (window != null) window.WriteBiff(writer, 0, helper);
       }
       GetFonts().SaveTo(writer, 0, helper);
       GetFormatTable().SaveTo(writer, 0, helper);
       GetCellFormats().SaveTo(writer, 0, helper);
-      mcx.mcg(writer, helper);
-      mdp.SaveTo(writer, 0, helper);
+      Sheets.mcg(writer, helper);
+      DefinedNames.SaveTo(writer, 0, helper);
       eev().WriteBiff(writer, 0, helper);
     }
 
     internal void InsertAndCopyRange(TXlsCellRange sourceRange, TFlxInsertMode insertMode, int rowCount, int colCount, int rowOffset, int colOffset, ObjectLinkInfo copyOptions)
     {
-      mdp.NotifyRangeMoved(sourceRange.imk(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
-      mdj.lhq(sourceRange.imk(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
+      DefinedNames.NotifyRangeMoved(sourceRange.imk(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
+      PivotCaches.lhq(sourceRange.imk(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
     }
 
     internal void DeleteRange(TXlsCellRange cellRange, int rowCount, int colCount, ObjectLinkInfo copyOptions)
     {
-      mdp.NotifyRangeMoved(cellRange, -rowCount, -colCount, copyOptions);
-      mdj.lhq(cellRange, -rowCount, -colCount, copyOptions);
+      DefinedNames.NotifyRangeMoved(cellRange, -rowCount, -colCount, copyOptions);
+      PivotCaches.lhq(cellRange, -rowCount, -colCount, copyOptions);
     }
 
     internal void MoveRange(TXlsCellRange cellRange, int rowOffset, int colOffset, ObjectLinkInfo copyOptions)
     {
-      mdp.NotifyRangeCopied(cellRange, rowOffset, colOffset, copyOptions);
-      mdj.lhr(cellRange, rowOffset, colOffset, copyOptions);
+      DefinedNames.NotifyRangeCopied(cellRange, rowOffset, colOffset, copyOptions);
+      PivotCaches.lhr(cellRange, rowOffset, colOffset, copyOptions);
     }
 
     internal void DeleteSheets(int sheet, int sheetCount, SheetHost host)
@@ -804,15 +804,15 @@ internal partial class WorkbookModel : BiffSection
       }
       for (int i = 0; i < sheetCount; i++)
       {
-        mcx.DeleteSheet(sheet);
+        Sheets.DeleteSheet(sheet);
       }
-      mdo.UpdateLastBookRange(sheet, -sheetCount);
-      mdp.RemoveRangeAndShift(sheet, sheetCount, host);
+      References.UpdateLastBookRange(sheet, -sheetCount);
+      DefinedNames.RemoveRangeAndShift(sheet, sheetCount, host);
     }
 
     internal void ShiftCellRange(int sheet, int count, ChangeNotice notice)
     {
-      mdp.ApplyShiftOutside(sheet, count, notice);
+      DefinedNames.ApplyShiftOutside(sheet, count, notice);
       GetPivotCacheStore().lhs(sheet, count, notice);
     }
 
@@ -820,21 +820,21 @@ internal partial class WorkbookModel : BiffSection
     {
       for (int i = 0; i < sheetCount; i++)
       {
-        mcx.mck(beforeSheet + i, optionFlags, name);
+        Sheets.mck(beforeSheet + i, optionFlags, name);
       }
-      mdo.UpdateLastBookRange(beforeSheet, sheetCount);
+      References.UpdateLastBookRange(beforeSheet, sheetCount);
     }
 
     internal void CopyFrom(WorkbookModel source)
     {
       eeu(source.eet());
-      mdt = source.mdt;
-      mdo = source.mdo;
-      mcx = source.mcx;
+      SharedStrings = source.SharedStrings;
+      References = source.References;
+      Sheets = source.Sheets;
       GetCellFormats().AppendFrom(source.GetCellFormats(), GetFonts().Count - 1, this, source);
-      mda.ReplaceWith(source.GetFonts());
-      mdp = source.mdp;
-      mel = source.mel;
+      FontTable.ReplaceWith(source.GetFonts());
+      DefinedNames = source.DefinedNames;
+      Windows = source.Windows;
       med = source.med;
       mex = source.mex;
     }
@@ -875,12 +875,12 @@ internal partial class WorkbookModel : BiffSection
 
     internal void QueueRecord(FormatItem record)
     {
-      ObjectList.Add(ref mea, record);
+      ObjectList.Add(ref QueuedRecords, record);
     }
 
     internal void ResetCaches()
     {
-      mds.iyp();
+      DrawingGroup.iyp();
       mdr.iyp();
     }
 

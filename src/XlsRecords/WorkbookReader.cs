@@ -66,7 +66,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>Opens the part that the relationship relationId of the current part points to.</summary>
-		internal void jdh(string relationId, string mainNamespace, bool optional)
+		internal void OpenRelatedPart(string relationId, string mainNamespace, bool optional)
 		{
 			Open(GetRelationshipTarget(part.Name, relationId), mainNamespace, optional);
 		}
@@ -79,7 +79,7 @@ namespace XlsRecords
 			part = parts.Count > 0 ? parts.Pop() : null;
 		}
 
-		internal void jdj()
+		internal void ClosePart()
 		{
 			Close();
 		}
@@ -135,7 +135,7 @@ namespace XlsRecords
 			return NextTag();
 		}
 
-		internal bool jdu()
+		internal bool MoveToNextTag()
 		{
 			return NextTag();
 		}
@@ -169,12 +169,12 @@ namespace XlsRecords
 			FinishTag();
 		}
 
-		internal void jdx()
+		internal void SkipTag()
 		{
 			FinishTag();
 		}
 
-		internal void jdy()
+		internal void SkipCurrentElement()
 		{
 			FinishTag();
 		}
@@ -193,7 +193,7 @@ namespace XlsRecords
 			return IsEndTag(startTag);
 		}
 
-		internal bool jej(string startTag)
+		internal bool ReachedEndTag(string startTag)
 		{
 			return IsEndTag(startTag);
 		}
@@ -214,7 +214,7 @@ namespace XlsRecords
 			return !Eof && Xml.IsEmptyElement;
 		}
 
-		internal bool jel()
+		internal bool IsEmptyTag()
 		{
 			return IsEmptyElement();
 		}
@@ -230,7 +230,7 @@ namespace XlsRecords
 			return GetStartTag();
 		}
 
-		internal string jeb()
+		internal string GetQualifiedName()
 		{
 			return GetStartTag();
 		}
@@ -245,7 +245,7 @@ namespace XlsRecords
 			return GetLocalName();
 		}
 
-		internal string jea()
+		internal string GetElementLocalName()
 		{
 			return GetLocalName();
 		}
@@ -274,7 +274,7 @@ namespace XlsRecords
 			return GetXml();
 		}
 
-		internal string jdz()
+		internal string ReadElementXml()
 		{
 			return GetXml();
 		}
@@ -305,13 +305,13 @@ namespace XlsRecords
 			return Eof ? null : Xml.GetAttribute(name);
 		}
 
-		internal string jeo(string name)
+		internal string GetAttributeValue(string name)
 		{
 			return GetAttribute(name);
 		}
 
 		/// <summary>An attribute in the relationships namespace (r:id).</summary>
-		internal string jep(string name)
+		internal string GetRelationshipAttribute(string name)
 		{
 			return Eof ? null : Xml.GetAttribute(name, RelationshipsNamespace);
 		}
@@ -328,7 +328,7 @@ namespace XlsRecords
 			return GetAttributeBool(name, defaultValue);
 		}
 
-		internal bool jes(string name, bool defaultValue)
+		internal bool GetBoolAttribute(string name, bool defaultValue)
 		{
 			return GetAttributeBool(name, defaultValue);
 		}
@@ -345,12 +345,12 @@ namespace XlsRecords
 			return GetAttributeInt(name, defaultValue);
 		}
 
-		internal int jeu(string name, int defaultValue)
+		internal int GetIntAttribute(string name, int defaultValue)
 		{
 			return GetAttributeInt(name, defaultValue);
 		}
 
-		internal long jev(string name, long defaultValue)
+		internal long GetAttributeLong(string name, long defaultValue)
 		{
 			string v = GetAttribute(name);
 			if (string.IsNullOrEmpty(v)) return defaultValue;
@@ -365,7 +365,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>A range attribute ("A1:C4" or "A1"), 0-based. A missing one is null when optional.</summary>
-		internal TXlsCellRange jfb(string name, bool optional)
+		internal TXlsCellRange GetAttributeRange(string name, bool optional)
 		{
 			string v = GetAttribute(name);
 			if (string.IsNullOrEmpty(v))
@@ -396,7 +396,7 @@ namespace XlsRecords
 			return result.ToArray();
 		}
 
-		internal XmlAttributeData[] jen()
+		internal XmlAttributeData[] GetAllAttributes()
 		{
 			return GetAttributes();
 		}
