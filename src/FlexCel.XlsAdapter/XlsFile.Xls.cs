@@ -195,7 +195,7 @@ namespace FlexCel.XlsAdapter
 				root = new ShapeContainer(header, drawings, sheetParts, null);
 			}
 			root.ReadRecord(ref data, ref pos, false, false);
-			for (data = data.ene; data != null; data = data.ene) //its CONTINUE records
+			for (data = data.fNextRecord; data != null; data = data.fNextRecord) //its CONTINUE records
 			{
 				pos = 0;
 				root.ReadRecord(ref data, ref pos, false, false);

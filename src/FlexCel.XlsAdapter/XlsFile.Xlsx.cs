@@ -110,7 +110,7 @@ namespace FlexCel.XlsAdapter
 				{
 					pw.AddRelationship("/xl/workbook.xml", "sharedStrings.xml", SheetVisibility.Internal, RelSharedStrings, "rId" + Str(FSheets.Count + 2));
 					zw.CreatePart("/xl/sharedStrings.xml", MimeMain + "sharedStrings+xml");
-					zw.jge("sst", true);
+					zw.WriteStartMainElement("sst", true);
 					zw.WriteAttribute("count", count);
 					zw.WriteAttribute("uniqueCount", sst.Count);
 					strings.Reset();
@@ -120,7 +120,7 @@ namespace FlexCel.XlsAdapter
 						RichTextWriter.WriteCellText(zw, this, strings.Current.Key.Data);
 						zw.WriteEndElement();
 					}
-					zw.jgf();
+					zw.EndRoot();
 					zw.ClosePart();
 				}
 				if (FProperties.Count > 0)
@@ -200,7 +200,7 @@ namespace FlexCel.XlsAdapter
 
 		private void WriteSheetXml(ZipPackageWriter zw, TSheet sheet, ChartBuildContext cells)
 		{
-			zw.jge("worksheet", true);
+			zw.WriteStartMainElement("worksheet", true);
 			zw.WriteAttribute("xmlns", "r", null, RelNs);
 			if (sheet.ColWidths.Count > 0)
 			{
@@ -227,13 +227,13 @@ namespace FlexCel.XlsAdapter
 				foreach (TXlsCellRange m in sheet.MergedCells)
 				{
 					zw.WriteStartElement("mergeCell");
-					zw.jgu("ref", new TXlsCellRange(m.Top - 1, m.Left - 1, m.Bottom - 1, m.Right - 1), false);
+					zw.WriteRangeAttribute("ref", new TXlsCellRange(m.Top - 1, m.Left - 1, m.Bottom - 1, m.Right - 1), false);
 					zw.WriteEndElement();
 				}
 				zw.WriteEndElement();
 			}
 			WriteDrawingRef(zw, sheet);
-			zw.jgf();
+			zw.EndRoot();
 		}
 
 		private void WriteStylesXml(ZipPackageWriter zw)
@@ -270,7 +270,7 @@ namespace FlexCel.XlsAdapter
 				}
 			}
 
-			zw.jge("styleSheet", true);
+			zw.WriteStartMainElement("styleSheet", true);
 			if (customFormats.Count > 0)
 			{
 				zw.WriteStartElement("numFmts");
@@ -323,7 +323,7 @@ namespace FlexCel.XlsAdapter
 			}
 			zw.WriteEndElement();
 			zw.WriteRawXml("<cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles>");
-			zw.jgf();
+			zw.EndRoot();
 		}
 
 		private static string ColorXml(string element, TExcelColor c)

@@ -12,19 +12,19 @@ namespace XlsRecords
 
         private void RegisterActive()
         {
-            if (eny.formatInfo == null) eny.formatInfo = this;
+            if (fSheetParts.formatInfo == null) fSheetParts.formatInfo = this;
         }
 
         internal override void Release()
         {
             base.Release();
-            if (eny.formatInfo == this) eny.formatInfo = null;
+            if (fSheetParts.formatInfo == this) fSheetParts.formatInfo = null;
         }
 
         protected override EscherRecord CloneRecord(int recPos, int recSize, WorksheetParts newOwner, DrawingParts newData, ObjectLinkInfo links)
         {
             ActiveShapeHolder Result = (ActiveShapeHolder)base.CloneRecord(recPos, recSize, newOwner, newData, links);
-            if (eny.formatInfo == this) Result.RegisterActive();
+            if (fSheetParts.formatInfo == this) Result.RegisterActive();
             return Result;
         }
     }

@@ -128,7 +128,7 @@ namespace XlsRecords
                 writer.Write(this.reserved, this.reserved.Length);
             }
 
-            XlsRecords.FormulaTools.WriteFormula(context.mll.GetDefinedNames(), writer, XlsRecords.ChartKind.Normal, this.Formula, true);
+            XlsRecords.FormulaTools.WriteFormula(context.fWorkbook.GetDefinedNames(), writer, XlsRecords.ChartKind.Normal, this.Formula, true);
         }
 
         protected override XlsRecords.BiffRecord Clone(XlsRecords.ObjectLinkInfo link)

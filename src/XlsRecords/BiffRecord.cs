@@ -86,32 +86,32 @@ namespace XlsRecords
 	{
 		internal int Id;
 		/// <summary>The data of the record, without the header.</summary>
-		internal byte[] enc;
+		internal byte[] fData;
 		/// <summary>The CONTINUE record after this one, or null.</summary>
-		internal BiffRecord2 ene;
+		internal BiffRecord2 fNextRecord;
 
 		internal BiffRecord2(int aId, byte[] aData)
 		{
 			Id = aId;
-			enc = aData;
+			fData = aData;
 		}
 
-		internal byte[] Data { get { return enc; } }
-		internal BiffRecord2 NextRecord { get { return ene; } }
+		internal byte[] Data { get { return fData; } }
+		internal BiffRecord2 NextRecord { get { return fNextRecord; } }
 
-		internal int enl()
+		internal int DataLength()
 		{
-			return enc == null ? 0 : enc.Length;
+			return fData == null ? 0 : fData.Length;
 		}
 
 		internal int RecordLength()
 		{
-			return enl();
+			return DataLength();
 		}
 
 		internal override void SetContinuation(RawRecord aContinuation)
 		{
-			ene = aContinuation;
+			fNextRecord = aContinuation;
 		}
 
 		internal override int GetRecordId()
@@ -121,71 +121,71 @@ namespace XlsRecords
 
 		internal override int GetDataSize()
 		{
-			return enl();
+			return DataLength();
 		}
 
 		/// <summary>Header and data of this record and of the CONTINUE records after it.</summary>
 		internal override int GetRecordSize()
 		{
-			return base.GetRecordSize() + (ene == null ? 0 : ene.GetRecordSize());
+			return base.GetRecordSize() + (fNextRecord == null ? 0 : fNextRecord.GetRecordSize());
 		}
 
 		protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
 		{
 			BiffRecord2 result = (BiffRecord2)base.Clone(linkInfo);
-			if (enc != null) result.enc = (byte[])enc.Clone();
-			result.ene = (BiffRecord2)BiffRecord.Clone(ene, linkInfo);
+			if (fData != null) result.fData = (byte[])fData.Clone();
+			result.fNextRecord = (BiffRecord2)BiffRecord.Clone(fNextRecord, linkInfo);
 			return result;
 		}
 
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
-			writer.WriteKeyedPair((ushort)Id, (ushort)enl());
-			if (enc != null) writer.Write(enc, enl());
-			if (ene != null) ene.WriteTo(writer, context, row);
+			writer.WriteKeyedPair((ushort)Id, (ushort)DataLength());
+			if (fData != null) writer.Write(fData, DataLength());
+			if (fNextRecord != null) fNextRecord.WriteTo(writer, context, row);
 		}
 
 		internal int GetWord(int pos)
 		{
-			return enc[pos] | (enc[pos + 1] << 8);
+			return fData[pos] | (fData[pos + 1] << 8);
 		}
 
 		internal void SetWord(int pos, int value)
 		{
-			enc[pos] = (byte)value;
-			enc[pos + 1] = (byte)(value >> 8);
+			fData[pos] = (byte)value;
+			fData[pos + 1] = (byte)(value >> 8);
 		}
 
 		internal long GetCardinal(int pos)
 		{
-			return (uint)(enc[pos] | (enc[pos + 1] << 8) | (enc[pos + 2] << 16) | (enc[pos + 3] << 24));
+			return (uint)(fData[pos] | (fData[pos + 1] << 8) | (fData[pos + 2] << 16) | (fData[pos + 3] << 24));
 		}
 
-		internal int enf(int pos)
+		internal int ReadWord(int pos)
 		{
 			return GetWord(pos);
 		}
 
-		internal void enh(int pos, int value)
+		internal void WriteWord(int pos, int value)
 		{
 			SetWord(pos, value);
 		}
 
-		internal long eni(int pos)
+		internal long ReadCardinal(int pos)
 		{
 			return GetCardinal(pos);
 		}
 
-		internal void enj(int pos, long value)
+		internal void WriteCardinal(int pos, long value)
 		{
-			ByteBufferHelper.WriteUInt32(enc, pos, (uint)value);
+			ByteBufferHelper.WriteUInt32(fData, pos, (uint)value);
 		}
 
 		/// <summary>A copy of count bytes of the data from pos.</summary>
-		internal byte[] enk(int pos, int count)
+		internal byte[] CopyData(int pos, int count)
 		{
 			byte[] result = new byte[count];
-			Array.Copy(enc, pos, result, 0, count);
+			Array.Copy(fData, pos, result, 0, count);
 			return result;
 		}
 	}

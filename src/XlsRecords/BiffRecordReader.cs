@@ -39,7 +39,7 @@ namespace XlsRecords
 
 		internal override void SeekToSheetPart(int sheetIndex, WorkbookModel workbook)
 		{
-			long sheetPos = workbook.GetSheets().mcd()[sheetIndex].GetStreamPosition();
+			long sheetPos = workbook.GetSheets().GetSheets()[sheetIndex].GetStreamPosition();
 			stream.Position = sheetPos;
 		}
 

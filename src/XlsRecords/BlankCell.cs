@@ -21,18 +21,18 @@ namespace XlsRecords
         {
 			writer.WriteKeyedPair(190, (UInt16)(totalSize - 4));
 			writer.WriteUInt32((UInt16)row + ((uint)(UInt16)this.hdy << 16));
-			writer.WriteUInt16(context.mlv(this.hgm));
+			writer.WriteUInt16(context.GetBiffXf(this.hgm));
         }
 
         internal override void WriteColumnIndex(IBinaryWriter writer, RecordWriteContext context)
         {
 			
-			writer.WriteUInt16(context.mlv(this.hgm));
+			writer.WriteUInt16(context.GetBiffXf(this.hgm));
         }
 
         internal override void WriteXfIndex(IBinaryWriter writer, RecordWriteContext context)
         {
-			writer.WriteUInt16(context.mlv(this.hgm));
+			writer.WriteUInt16(context.GetBiffXf(this.hgm));
 			writer.WriteUInt16((UInt16)this.hdy);
         }
 

@@ -8,12 +8,12 @@ namespace XlsRecords
 
         internal override bool Eof()
         {
-            return 4 + ((CellIndex + 1) * 2) >= enc.Length;
+            return 4 + ((CellIndex + 1) * 2) >= fData.Length;
         }
 
         internal override CellRecord ReadNextRecord()
         {
-            BlankCell cell = new BlankCell(enf(2) + CellIndex, Context.MapStandardIndex(enf(4 + CellIndex * 2)));
+            BlankCell cell = new BlankCell(ReadWord(2) + CellIndex, Context.MapStandardIndex(ReadWord(4 + CellIndex * 2)));
             CellIndex++;
             return cell;
         }

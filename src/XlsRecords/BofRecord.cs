@@ -14,8 +14,8 @@ namespace XlsRecords
 		/// <summary>A BOF record is never encrypted.</summary>
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
-			writer.WriteKeyedPair((ushort)Id, (ushort)enl());
-			writer.WriteRaw(enc, enl());
+			writer.WriteKeyedPair((ushort)Id, (ushort)DataLength());
+			writer.WriteRaw(fData, DataLength());
 		}
 
 		/// <summary>A BIFF8 BOF for a section: 4 the workbook globals, else a TSheetType (worksheet or chart).</summary>

@@ -93,13 +93,13 @@ namespace XlsRecords
         {
             if (this.ValueTypeCode == 0)//bool
             {
-                writer.jgn("t", "b");
-                writer.jgk("v", this.BoolOrErrorCode == 1);
+                writer.WriteAttr("t", "b");
+                writer.WriteElement("v", this.BoolOrErrorCode == 1);
             }
             else
             {
-                writer.jgn("t", "e");
-                writer.jgk("v", TFormulaMessages.ErrString(ToErrorValue(this.BoolOrErrorCode)));
+                writer.WriteAttr("t", "e");
+                writer.WriteElement("v", TFormulaMessages.ErrString(ToErrorValue(this.BoolOrErrorCode)));
             }
         }
     }

@@ -79,19 +79,19 @@ namespace XlsRecords
             int restOfRec = 0;
             do
             {
-                restOfRec = node.enl() - recPos;
+                restOfRec = node.DataLength() - recPos;
                 if (restOfRec < 0) ErrorHandler.ThrowException(XlsErr.ErrReadingRecord);
                 if (restOfRec == 0 && count > 0)
                 {
                     recPos = 0;
-                    node = node.ene;
+                    node = node.fNextRecord;
                     if (node == null) ErrorHandler.ThrowException(XlsErr.ErrReadingRecord);
                 }
-                restOfRec = node.enl() - recPos;
+                restOfRec = node.DataLength() - recPos;
 
                 int toRead = Math.Min(count, restOfRec);
 
-                if (buffer != null) Array.Copy(node.enc, recPos, buffer, buffOff, toRead);
+                if (buffer != null) Array.Copy(node.fData, recPos, buffer, buffOff, toRead);
 
                 recPos += toRead;
                 buffOff += toRead;

@@ -40,7 +40,7 @@ namespace XlsRecords
 
 			WorkbookModel sourceFormats = sci.sourceFormatList; WorkbookModel destFormats = sci.destFormatList;
 
-			RecordWithChildren.AdjustRecordRanges(2, 4, sourceFormats, destFormats, mData, ref Result.enc);
+			RecordWithChildren.AdjustRecordRanges(2, 4, sourceFormats, destFormats, mData, ref Result.fData);
 
 			return Result;
 		}

@@ -15,7 +15,7 @@ namespace XlsRecords
             ByteBufferHelper.WriteUInt32(eoq, 4, topLeft.Y.Emu);
             ByteBufferHelper.WriteUInt32(eoq, 8, topLeft.X.Emu + width);
             ByteBufferHelper.WriteUInt32(eoq, 12, topLeft.Y.Emu + height);
-            eod = eoc;
+            eod = fDataSize;
         }
 
         internal int[] GetBounds()

@@ -708,7 +708,7 @@ namespace XlsRecords
         {
             if (DataSize == 0) return;
 
-            int restoreCount = mem.enl() - pos;
+            int restoreCount = mem.DataLength() - pos;
             if (restoreCount <= 0) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher); //avoid infinite loop in case of bad format;
             if (DataSize - DataPosition < restoreCount) restoreCount = (int)(DataSize - DataPosition);
             if (DataPosition + restoreCount > DataSize) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher); 

@@ -39,7 +39,7 @@ namespace XlsRecords
 			{
 				string result = String.Empty;
 				long bytesRead = 0;
-				XlsStringCodec.ReadXlsString(false, enc, 6, false, 0, ref result, ref bytesRead);
+				XlsStringCodec.ReadXlsString(false, fData, 6, false, 0, ref result, ref bytesRead);
 				return result;
 			}
 		}

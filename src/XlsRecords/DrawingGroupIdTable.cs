@@ -13,7 +13,7 @@ namespace XlsRecords
 
 		private void Register()
 		{
-            if (enz.drawingLayout == null) enz.drawingLayout = this;
+            if (fDrawings.drawingLayout == null) fDrawings.drawingLayout = this;
             else ErrorHandler.ThrowException(XlsErr.ErrDggDuplicated);
 		}
 
@@ -30,7 +30,7 @@ namespace XlsRecords
         internal override void Release()
         {
             base.Release();
-            enz.drawingLayout = null;
+            fDrawings.drawingLayout = null;
 		}
 
         protected override EscherRecord CloneRecord(int intRow, int lp, WorksheetParts iptWB, DrawingParts iptWS, ObjectLinkInfo r)
@@ -78,7 +78,7 @@ namespace XlsRecords
                 Array.Copy(eoq, 0, newImages, 0, eoq.Length);
                 freeSlot = eoq.Length;
                 eoq = newImages;
-                eoc += 8;
+                fDataSize += 8;
                 eod += 8;
                 ByteBufferHelper.AddLongAt(eoq, 4, 1);
             }

@@ -25,7 +25,7 @@ namespace XlsRecords
 			if (objects == null) return null;
 			for (int i = 0; i < objects.Count; i++)
 			{
-				if (objects[i].epm() == objectId) return objects[i];
+				if (objects[i].ReadObjectId() == objectId) return objects[i];
 			}
 			return null;
 		}
@@ -36,7 +36,7 @@ namespace XlsRecords
 			ControlList objects = SheetParts.plotInfo;
 			for (int i = 0; objects != null && i < objects.Count; i++)
 			{
-				if (objects[i].epm() >= Result) Result = objects[i].epm() + 1;
+				if (objects[i].ReadObjectId() >= Result) Result = objects[i].ReadObjectId() + 1;
 			}
 			return Result;
 		}

@@ -25,7 +25,7 @@ namespace XlsRecords
 		internal void iyj(XlsWriterBase reader, BiffRecord2 record, bool replace)
 		{
 			if (replace) parts.Clear();
-			if (record.enl() > headerSize) parts.Add(record.Data);
+			if (record.DataLength() > headerSize) parts.Add(record.Data);
 			cachedSize = -1;
 		}
 

@@ -25,7 +25,7 @@ namespace XlsRecords
 		internal void FinishParse()
 		{
 			shapeOptions = new TShapeOptionList();
-			int count = eoa >> 4;
+			int count = VersionAndInstance >> 4;
 			int complexPos = count * 6;
 			for (int i = 0; i < count && i * 6 + 6 <= eoq.Length; i++)
 			{
@@ -66,7 +66,7 @@ namespace XlsRecords
 		/// <summary>Id of the shape these properties are for, or -1 if the shape has none yet.</summary>
 		internal long ShapeId()
 		{
-			DrawingShape sp = enx == null ? null : enx.GetChild<DrawingShape>();
+			DrawingShape sp = fParentContainer == null ? null : fParentContainer.GetChild<DrawingShape>();
 			if (sp == null) return -1;
 			return sp.ShapeId;
 		}
@@ -75,7 +75,7 @@ namespace XlsRecords
 		{
 			get
 			{
-				RowShapeContainer c = enx as RowShapeContainer;
+				RowShapeContainer c = fParentContainer as RowShapeContainer;
 				if (c == null) return 0;
 				return c.Row;
 			}
@@ -84,13 +84,13 @@ namespace XlsRecords
 		/// <summary>Adds the shape to the index of shapes of the sheet.</summary>
 		internal void hsz()
 		{
-			if (eny != null && eny.seriesInfo != null) eny.seriesInfo.AddById(this);
+			if (fSheetParts != null && fSheetParts.seriesInfo != null) fSheetParts.seriesInfo.AddById(this);
 		}
 
 		internal override void __ne0f4237f1517f9a453c89047()
 		{
 			FinishParse();
-			if (eny != null && eny.seriesInfo != null) eny.seriesInfo.AddByName(this);
+			if (fSheetParts != null && fSheetParts.seriesInfo != null) fSheetParts.seriesInfo.AddByName(this);
 		}
 
 		protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
@@ -105,7 +105,7 @@ namespace XlsRecords
 		internal override void Release()
 		{
 			base.Release();
-			if (eny != null && eny.seriesInfo != null) eny.seriesInfo.RemoveByName(this);
+			if (fSheetParts != null && fSheetParts.seriesInfo != null) fSheetParts.seriesInfo.RemoveByName(this);
 		}
 	}
 }

@@ -13,49 +13,49 @@ namespace XlsRecords
 		internal const int HeaderSize = 8;
 
 		protected RecordHeader2 Header;
-		internal DrawingParts enz;
-		internal WorksheetParts eny;
-		internal ShapeContainer enx;
+		internal DrawingParts fDrawings;
+		internal WorksheetParts fSheetParts;
+		internal ShapeContainer fParentContainer;
 
 		/// <summary>Size of the data after the header.</summary>
-		internal int eoc;
+		internal int fDataSize;
 		/// <summary>How much of the data is already loaded.</summary>
 		internal int eod;
 
 		internal EscherRecord(RecordHeader2 id, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer parent)
 		{
 			if (id != null) Header = new RecordHeader2((byte[])id.get_Data().Clone());
-			enz = drawings;
-			eny = sheetParts;
-			enx = parent;
-			if (Header != null) eoc = (int)Header.get_Size();
+			fDrawings = drawings;
+			fSheetParts = sheetParts;
+			fParentContainer = parent;
+			if (Header != null) fDataSize = (int)Header.get_Size();
 			eod = 0;
 		}
 
 		#region Aliases
-		internal DrawingParts Drawings { get { return enz; } set { enz = value; } }
-		internal WorksheetParts SheetParts { get { return eny; } set { eny = value; } }
-		internal ShapeContainer ParentContainer { get { return enx; } set { enx = value; } }
-		internal int DataSize { get { return eoc; } }
+		internal DrawingParts Drawings { get { return fDrawings; } set { fDrawings = value; } }
+		internal WorksheetParts SheetParts { get { return fSheetParts; } set { fSheetParts = value; } }
+		internal ShapeContainer ParentContainer { get { return fParentContainer; } set { fParentContainer = value; } }
+		internal int DataSize { get { return fDataSize; } }
 		internal int DataPosition { get { return eod; } set { eod = value; } }
 
 		/// <summary>Version and instance of the record, the first word of the header.</summary>
-		internal int eoa { get { return Header.GetRecordType(); } set { Header.SetRecordType(value); } }
-		internal int Instance { get { return eoa; } set { eoa = value; } }
+		internal int VersionAndInstance { get { return Header.GetRecordType(); } set { Header.SetRecordType(value); } }
+		internal int Instance { get { return VersionAndInstance; } set { VersionAndInstance = value; } }
 
 		internal ShapeContainer GetContainer()
 		{
-			return enx;
+			return fParentContainer;
 		}
 
 		internal ShapeContainer __nc93c93c4652c5bf1f32c30ab()
 		{
-			return enx;
+			return fParentContainer;
 		}
 		#endregion
 
 		#region Loading
-		internal static bool eom(int recordType)
+		internal static bool IsContainer(int recordType)
 		{
 			return (recordType & 0xF) == 0xF;
 		}
@@ -63,7 +63,7 @@ namespace XlsRecords
 		/// <summary>True when all the data of the record is read.</summary>
 		internal bool __nf1d00deb86a6c196226321f6()
 		{
-			return eod == eoc;
+			return eod == fDataSize;
 		}
 
 		/// <summary>Called by the container once the record is fully read.</summary>
@@ -103,14 +103,14 @@ namespace XlsRecords
 		{
 			EscherRecord Result = (EscherRecord)MemberwiseClone();
 			if (Header != null) Result.Header = new RecordHeader2((byte[])Header.get_Data().Clone());
-			Result.eny = newSheetParts;
-			Result.enz = newDrawings;
+			Result.fSheetParts = newSheetParts;
+			Result.fDrawings = newDrawings;
 			LinkedStorage storage = GetStorage(links);
 			if (storage != null)
 			{
 				storage.Add(this, Result);
-				EscherRecord newParent = storage.Find(enx);
-				if (newParent != null) Result.enx = (ShapeContainer)newParent;
+				EscherRecord newParent = storage.Find(fParentContainer);
+				if (newParent != null) Result.fParentContainer = (ShapeContainer)newParent;
 			}
 			return Result;
 		}
@@ -148,7 +148,7 @@ namespace XlsRecords
 		internal virtual void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
 		{
 			Header.SetSize(GetDataSize() - HeaderSize);
-			eoj(writer, context, breaks);
+			CheckRecordBreak(writer, context, breaks);
 			writer.Write(Header.get_Data(), HeaderSize);
 		}
 
@@ -169,7 +169,7 @@ namespace XlsRecords
 		/// <summary>
 		/// Adds data that can be split over several BIFF records.
 		/// </summary>
-		internal static void eoi(ref int recordPos, int dataSize, ref int streamPos, ShapeContext breaks, int maxRecordSize, int maxContinueSize)
+		internal static void AddSplitData(ref int recordPos, int dataSize, ref int streamPos, ShapeContext breaks, int maxRecordSize, int maxContinueSize)
 		{
 			int max = breaks.MaxSize(maxRecordSize, maxContinueSize);
 			while (recordPos + dataSize > max)
@@ -188,7 +188,7 @@ namespace XlsRecords
 		/// <summary>
 		/// Starts the next BIFF record when the writer is at the end of the current one.
 		/// </summary>
-		internal static void eoj(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
+		internal static void CheckRecordBreak(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
 		{
 			if (writer.Position >= breaks.hve()) breaks.WriteNextHeader(writer);
 		}
@@ -199,11 +199,11 @@ namespace XlsRecords
 			while (remaining > breaks.hve() - writer.Position)
 			{
 				int c = (int)(breaks.hve() - writer.Position);
-				eoj(writer, context, breaks);
+				CheckRecordBreak(writer, context, breaks);
 				writer.Write(data, count - remaining, c);
 				remaining -= c;
 			}
-			eoj(writer, context, breaks);
+			CheckRecordBreak(writer, context, breaks);
 			writer.Write(data, count - remaining, remaining);
 		}
 		#endregion
@@ -233,20 +233,20 @@ namespace XlsRecords
 		/// <summary>
 		/// The shape container right below the patriarch that holds this record.
 		/// </summary>
-		internal EscherRecord eon()
+		internal EscherRecord GetTopContainer()
 		{
 			EscherRecord Result = this;
-			while (Result.enx != null && Result.enx != eny.formatInfo) Result = Result.enx;
+			while (Result.fParentContainer != null && Result.fParentContainer != fSheetParts.formatInfo) Result = Result.fParentContainer;
 			return Result;
 		}
 
 		internal virtual int CompareTo(EscherRecord record)
 		{
-			int Result = eoa.CompareTo(record.eoa);
+			int Result = VersionAndInstance.CompareTo(record.VersionAndInstance);
 			if (Result != 0) return Result;
 			Result = Header.get_Id().CompareTo(record.Header.get_Id());
 			if (Result != 0) return Result;
-			return eoc.CompareTo(record.eoc);
+			return fDataSize.CompareTo(record.fDataSize);
 		}
 
 		public int CompareTo(object obj)

@@ -41,7 +41,7 @@ namespace XlsRecords
 
 		internal void ReadEntries(ExternSheetRecord record)
 		{
-			int counter = ByteBufferHelper.ReadUInt16(record.enc, 0);
+			int counter = ByteBufferHelper.ReadUInt16(record.fData, 0);
 			int pos = 2;
 			BiffRecord2 current = record;
 			byte[] bookIndex = new byte[2];

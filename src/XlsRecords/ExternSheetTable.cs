@@ -205,7 +205,7 @@ namespace XlsRecords
             DefinedNameCollection names = externalBooks[bookIndex].ExternalNames;
             for (int i = 0; i < names.Count; i++)
             {
-                if (ByteBufferHelper.BytesEqual(names[i].enc, name.enc)) return i;
+                if (ByteBufferHelper.BytesEqual(names[i].fData, name.fData)) return i;
             }
 
             return -1;
@@ -300,7 +300,7 @@ namespace XlsRecords
             ExternalBookRecord sourceBook = link.GetPrimaryFormula().externalBooks[entry.BookIndex];
             for (int i = 0; i < externalBooks.Count; i++)
             {
-                if (ByteBufferHelper.BytesEqual(externalBooks[i].enc, sourceBook.enc))
+                if (ByteBufferHelper.BytesEqual(externalBooks[i].fData, sourceBook.fData))
                 {
                     bookIndex = i;
                     break;

@@ -38,7 +38,7 @@ namespace XlsRecords
 									    b[1],
 										1,
 										0X04};
-			enc = buf;
+			fData = buf;
 		}
 
 		internal static ExternalBookRecord CreateSelfReference()
@@ -90,29 +90,29 @@ namespace XlsRecords
 
 		internal bool IsSelfReference()
 		{
-			return enc.Length == 4 && enf(2) == SelfReferenceMarker;
+			return fData.Length == 4 && ReadWord(2) == SelfReferenceMarker;
 		}
 
 		internal bool IsAddIn()
 		{
-			return enc.Length == 4 && enf(2) == AddInMarker;
+			return fData.Length == 4 && ReadWord(2) == AddInMarker;
 		}
 
 		internal string GetBookAndSheetName()
 		{
-			int nameLength = enf(2);
+			int nameLength = ReadWord(2);
 			if (nameLength < 1 || nameLength > MaxNameLength)
 			{
 				return null;
 			}
-			if (enf(0) != 0)
+			if (ReadWord(0) != 0)
 			{
 				return null;
 			}
 
 			string name = null;
 			long bytesRead = 0L;
-			XlsStringCodec.ReadXlsString(true, enc, 4, true, nameLength, ref name, ref bytesRead);
+			XlsStringCodec.ReadXlsString(true, fData, 4, true, nameLength, ref name, ref bytesRead);
 			if (name == null || name.Length < 1 || name[0] < 3)
 			{
 				return null;
@@ -152,7 +152,7 @@ namespace XlsRecords
 			{
 				ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid, new object[0]);
 			}
-			ByteBufferHelper.AddWordChecked(enc, 0, sheetCount, MaxSheetCount, XlsErr.ErrTooManySheets);
+			ByteBufferHelper.AddWordChecked(fData, 0, sheetCount, MaxSheetCount, XlsErr.ErrTooManySheets);
 		}
 
 		internal string GetFirstName()
@@ -194,47 +194,47 @@ namespace XlsRecords
 			target = EncodePath(target);
 			if (target.Length > MaxNameLength)
 			{
-				ErrorHandler.ThrowException((XlsErr)59, new object[] { enc, MaxNameLength });
+				ErrorHandler.ThrowException((XlsErr)59, new object[] { fData, MaxNameLength });
 			}
 
 			if (IsSelfReference() || IsAddIn())
 			{
 				return;
 			}
-			if (enc.Length <= 4)
+			if (fData.Length <= 4)
 			{
 				return;
 			}
 
-			int oldLength = enf(2);
+			int oldLength = ReadWord(2);
 			if (oldLength < 1 || oldLength > MaxNameLength)
 			{
 				return;
 			}
 
-			int oldByteCount = (int)XlsStringCodec.ReadVariableNumber(true, enc, 2, false, 0L);
+			int oldByteCount = (int)XlsStringCodec.ReadVariableNumber(true, fData, 2, false, 0L);
 			XlsString newName = new XlsString(ScopeKind.Is16Bits, target, (TRTFRun[])null, false);
 			int newByteCount = newName.GetByteCount();
-			byte[] data = new byte[enc.Length - oldByteCount + newByteCount];
-			Array.Copy(enc, 0, data, 0, 2);
+			byte[] data = new byte[fData.Length - oldByteCount + newByteCount];
+			Array.Copy(fData, 0, data, 0, 2);
 			newName.WriteTo(data, 2);
-			Array.Copy(enc, 2 + oldByteCount, data, 2 + newByteCount, enc.Length - oldByteCount - 2);
-			enc = data;
+			Array.Copy(fData, 2 + oldByteCount, data, 2 + newByteCount, fData.Length - oldByteCount - 2);
+			fData = data;
 		}
 
 		internal int GetSheetCount()
 		{
-			return enf(0);
+			return ReadWord(0);
 		}
 
 		internal string GetNameAt(int index, WorkbookModel workbook)
 		{
-			int sheetCount = enf(0);
+			int sheetCount = ReadWord(0);
 			if (index < 0 || index >= sheetCount)
 			{
 				return TFormulaMessages.ErrString(TFlxFormulaErrorValue.ErrRef);
 			}
-			if (enf(2) == SelfReferenceMarker)
+			if (ReadWord(2) == SelfReferenceMarker)
 			{
 				return workbook.GetSheetName(index);
 			}
@@ -280,16 +280,16 @@ namespace XlsRecords
 				addedLength += names[i].GetByteCount();
 			}
 
-			byte[] data = new byte[enc.Length + addedLength];
-			Array.Copy(enc, 0, data, 0, enc.Length);
+			byte[] data = new byte[fData.Length + addedLength];
+			Array.Copy(fData, 0, data, 0, fData.Length);
 			ByteBufferHelper.AddWordChecked(data, 0, sheetNames.Count, MaxSheetCount, XlsErr.ErrTooManySheets);
-			int pos = enc.Length;
+			int pos = fData.Length;
 			foreach (XlsString name in names)
 			{
 				name.WriteTo(data, pos);
 				pos += name.GetByteCount();
 			}
-			enc = data;
+			fData = data;
 		}
 
 		internal int FindOrAddSheetName(string sheetName)
@@ -300,7 +300,7 @@ namespace XlsRecords
 			}
 
 			sheetName = SheetNameTable.SanitizeSheetName(sheetName);
-			int sheetCount = enf(0);
+			int sheetCount = ReadWord(0);
 			BiffRecord2 record = this;
 			int pos = 2;
 			for (int i = 0; i <= sheetCount; i++)
@@ -313,11 +313,11 @@ namespace XlsRecords
 			}
 
 			XlsString newName = new XlsString(ScopeKind.Is16Bits, sheetName, (TRTFRun[])null, false);
-			byte[] data = new byte[enc.Length + newName.GetByteCount()];
-			Array.Copy(enc, 0, data, 0, enc.Length);
-			newName.WriteTo(data, enc.Length);
-			enc = data;
-			ByteBufferHelper.AddWordChecked(enc, 0, 1, int.MaxValue, XlsErr.ErrTooManyEntries);
+			byte[] data = new byte[fData.Length + newName.GetByteCount()];
+			Array.Copy(fData, 0, data, 0, fData.Length);
+			newName.WriteTo(data, fData.Length);
+			fData = data;
+			ByteBufferHelper.AddWordChecked(fData, 0, 1, int.MaxValue, XlsErr.ErrTooManyEntries);
 			return sheetCount;
 		}
 

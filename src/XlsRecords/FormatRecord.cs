@@ -15,9 +15,9 @@ namespace XlsRecords
 		internal FormatRecord(string format, int formatIndex) : base((int)TokenKind.Format, null)
 		{
 			XlsString text = new XlsString(ScopeKind.TwoByte, format, null, false);
-			enc = new byte[2 + text.GetByteCount()];
+			fData = new byte[2 + text.GetByteCount()];
 			SetWord(0, formatIndex);
-			text.WriteTo(enc, 2, true);
+			text.WriteTo(fData, 2, true);
 		}
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)

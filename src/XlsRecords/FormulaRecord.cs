@@ -303,7 +303,7 @@ namespace XlsRecords
 			writer.Write(GetValueBytes(), 8);
 			writer.WriteUInt16((ushort)Flags);
 			writer.WriteUInt32(0);
-			FormulaTools.WriteFormula(context.mll.GetDefinedNames(), writer, ChartKind.Normal, Formula, true);
+			FormulaTools.WriteFormula(context.fWorkbook.GetDefinedNames(), writer, ChartKind.Normal, Formula, true);
 
 			if (arrayRecord != null) arrayRecord.WriteArrayRecord(writer, row, Column, context);
 			if (tableRecord != null) tableRecord.WriteTo(writer, context, row);
@@ -340,13 +340,13 @@ namespace XlsRecords
 
 			if (!onlyValues)
 			{
-				writer.jgk("f", FormulaConverter.ToFormulaString(Formula, row, Column, formatting, formatting.GetGlobals(), FlxConsts.Max_FormulaStringConstant, true));
+				writer.WriteElement("f", FormulaConverter.ToFormulaString(Formula, row, Column, formatting, formatting.GetGlobals(), FlxConsts.Max_FormulaStringConstant, true));
 			}
 
-			if (Value is double) writer.jgk("v", (double)Value);
-			else if (Value is bool) writer.jgk("v", (bool)Value);
-			else if (Value is TFlxFormulaErrorValue) writer.jgk("v", TFormulaMessages.ErrString((TFlxFormulaErrorValue)Value));
-			else if (Value is string) writer.jgk("v", (string)Value);
+			if (Value is double) writer.WriteElement("v", (double)Value);
+			else if (Value is bool) writer.WriteElement("v", (bool)Value);
+			else if (Value is TFlxFormulaErrorValue) writer.WriteElement("v", TFormulaMessages.ErrString((TFlxFormulaErrorValue)Value));
+			else if (Value is string) writer.WriteElement("v", (string)Value);
 		}
 		#endregion
 	}

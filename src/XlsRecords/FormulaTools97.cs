@@ -150,7 +150,7 @@ namespace XlsRecords
         {
 
             byte fHighByte = defVal;
-            int avail = node.enl() - recPos;
+            int avail = node.DataLength() - recPos;
             if (avail < 0)
             {
                 ErrorHandler.ThrowException(XlsErr.ErrReadingRecord);
@@ -159,12 +159,12 @@ namespace XlsRecords
             if (avail == 0 && cch > 0)
             {
                 recPos = 1; //Skip grbit byte
-                if (node.ene == null)
+                if (node.fNextRecord == null)
                 {
                     ErrorHandler.ThrowException(XlsErr.ErrReadingRecord);
                 }
-                node = node.ene;
-                fHighByte = node.enc[0];
+                node = node.fNextRecord;
+                fHighByte = node.fData[0];
 
                 if ((fHighByte & 1) == 1 && (fromRead & 1) == 0)
                 {
@@ -174,7 +174,7 @@ namespace XlsRecords
 
                 
             }
-            avail = node.enl() - recPos;
+            avail = node.DataLength() - recPos;
             int bytesNeeded = 0;
 
             if ((fHighByte & 1) == 0) bytesNeeded = 1;
@@ -189,11 +189,11 @@ namespace XlsRecords
 
             if ((fHighByte & 1) == 0)
             {
-                sb.Append(ReadAnsiString(node.enc, recPos, bytesOnNode));
+                sb.Append(ReadAnsiString(node.fData, recPos, bytesOnNode));
             }
             else
             {
-                sb.Append(Encoding.Unicode.GetString(node.enc, recPos, bytesOnNode));
+                sb.Append(Encoding.Unicode.GetString(node.fData, recPos, bytesOnNode));
             }
 
             recPos = recPos + bytesOnNode;

@@ -14,18 +14,18 @@ namespace XlsRecords
 		internal GenericShapeRecord(RecordHeader2 id, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer parent)
 			: base(id, drawings, sheetParts, parent)
 		{
-			eoq = new byte[eoc];
+			eoq = new byte[fDataSize];
 		}
 
 		internal byte[] Data { get { return eoq; } set { eoq = value; } }
 
 		internal override void ReadRecord(ref BiffRecord2 stm, ref int filepos, bool copy, bool isFirstRecord)
 		{
-			if (eoc == 0) return;
+			if (fDataSize == 0) return;
 
-			int length = stm.enl() - filepos;
+			int length = stm.DataLength() - filepos;
 			if (length <= 0) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
-			if (eoc - eod < length) length = eoc - eod;
+			if (fDataSize - eod < length) length = fDataSize - eod;
 			ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, eoq, eod, length);
 			eod += length;
 		}
@@ -39,19 +39,19 @@ namespace XlsRecords
 
 		internal override long GetDataSize()
 		{
-			return base.GetDataSize() + eoc;
+			return base.GetDataSize() + fDataSize;
 		}
 
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
 		{
 			base.WriteTo(writer, context, breaks);
-			if (eoc > 0) WriteSplit(writer, context, breaks, eoq, eoc);
+			if (fDataSize > 0) WriteSplit(writer, context, breaks, eoq, fDataSize);
 		}
 
 		internal override void ShiftPosition(ref int recordPos, ref int streamPos, ref int clientRecords, ShapeContext breaks, int maxRecordSize, int maxContinueSize)
 		{
 			base.ShiftPosition(ref recordPos, ref streamPos, ref clientRecords, breaks, maxRecordSize, maxContinueSize);
-			eoi(ref recordPos, eoc, ref streamPos, breaks, maxRecordSize, maxContinueSize);
+			AddSplitData(ref recordPos, fDataSize, ref streamPos, breaks, maxRecordSize, maxContinueSize);
 		}
 	}
 }

@@ -42,7 +42,7 @@ namespace XlsRecords
 
         internal void Remove(ObjectRecord2 aValue)
         {
-            DrawingObjectInfo md = aValue.epi as DrawingObjectInfo;
+            DrawingObjectInfo md = aValue.ClientData as DrawingObjectInfo;
             if (md == null) return;
 
             TObjectType t = md.lox();
@@ -55,7 +55,7 @@ namespace XlsRecords
                         {
                             for (int j = 0; j < groups[i].Members.Count; j++)
                             {
-                                groupsById.Remove(groups[i].Members[j].epm());
+                                groupsById.Remove(groups[i].Members[j].ReadObjectId());
                                 deferredButtons.Add(groups[i].Members[j]);
                             }
                             groups.RemoveAt(i);
@@ -83,9 +83,9 @@ namespace XlsRecords
                     }
 
                     RadioGroup b0;
-                    if (groupsById.TryGetValue(aValue.epm(), out b0))
+                    if (groupsById.TryGetValue(aValue.ReadObjectId(), out b0))
                     {
-                        groupsById.Remove(aValue.epm());
+                        groupsById.Remove(aValue.ReadObjectId());
 
                         for (int i = b0.Members.Count - 1; i >= 0; i--)
                         {
@@ -104,7 +104,7 @@ namespace XlsRecords
 
         internal void Add(ObjectRecord2 aValue, bool aDefer)
         {
-            TObjectType t = (aValue.epi as DrawingObjectInfo).lox();
+            TObjectType t = (aValue.ClientData as DrawingObjectInfo).lox();
             switch (t)
             {
                   case TObjectType.GroupBox:
@@ -152,14 +152,14 @@ namespace XlsRecords
             {
                 ObjectRecord2 b = pendingButtons[i];
 
-                if (b.epn())
+                if (b.IsFirstButton())
                 {
                     if (TryAddToGroupBox(b, false, aSize))
                         pendingButtons.RemoveAt(i);
                 }
                 else
                 {
-                    object2Nxt.Add(b.epm(), b);
+                    object2Nxt.Add(b.ReadObjectId(), b);
                 }
             }
 
@@ -171,7 +171,7 @@ namespace XlsRecords
                     ObjectRecord2 c = groups[i].Members[0];
                     while (true)
                     {
-                        int next = c.epp();
+                        int next = c.GetNextButtonId();
                         if (next == 0 || !object2Nxt.TryGetValue(next, out c)) break;
 
                         object2Nxt.Remove(next);
@@ -216,17 +216,17 @@ namespace XlsRecords
 
         private void AddRadioButton(ObjectRecord2 aPicture, int aGroupBox)
         {
-            aPicture.epo(groups[aGroupBox].Members.Count == 0);
+            aPicture.SetFirstButton(groups[aGroupBox].Members.Count == 0);
             if (groups[aGroupBox].Members.Count > 0)
             {
-                (groups[aGroupBox].Members[groups[aGroupBox].Members.Count - 1]).epq(aPicture.epm());
-                (aPicture.epi as DrawingObjectInfo).lqj(CellFormatKind.ftRbo, groups[aGroupBox].Members[0].epi as DrawingObjectInfo);
+                (groups[aGroupBox].Members[groups[aGroupBox].Members.Count - 1]).SetNextButtonId(aPicture.ReadObjectId());
+                (aPicture.ClientData as DrawingObjectInfo).lqj(CellFormatKind.ftRbo, groups[aGroupBox].Members[0].ClientData as DrawingObjectInfo);
             }
 
             groups[aGroupBox].Members.Add(aPicture);
 
-            aPicture.epq(groups[aGroupBox].Members[0].epm());
-            groupsById[aPicture.epm()] = groups[aGroupBox];
+            aPicture.SetNextButtonId(groups[aGroupBox].Members[0].ReadObjectId());
+            groupsById[aPicture.ReadObjectId()] = groups[aGroupBox];
         }
 
 		/// <summary>
@@ -244,7 +244,7 @@ namespace XlsRecords
 			RegroupAll(aSize);
 
 			RadioGroup gb;
-		    if (!groupsById.TryGetValue(Picture.epm(), out gb)) return false;
+		    if (!groupsById.TryGetValue(Picture.ReadObjectId(), out gb)) return false;
 
 			oOptButtonList = gb.Members;
 
@@ -258,7 +258,7 @@ namespace XlsRecords
 			{
 				if (groups[i].Members.Count > 0)
 				{
-					DrawingObjectInfo md = groups[i].Members[0].epi as DrawingObjectInfo;
+					DrawingObjectInfo md = groups[i].Members[0].ClientData as DrawingObjectInfo;
 					if (md == null) continue;
 
 					TCellAddress cl1 = md.lpy(aWorkbook);
@@ -312,7 +312,7 @@ namespace XlsRecords
 		{
 			for (int j = 0; j < groups[aGroupBox].Members.Count; ++j)
 			{
-				(groups[aGroupBox].Members[j].epi as DrawingObjectInfo).lpi(j + 1 == aSelIndex? TCheckboxState.Checked: TCheckboxState.Unchecked);
+				(groups[aGroupBox].Members[j].ClientData as DrawingObjectInfo).lpi(j + 1 == aSelIndex? TCheckboxState.Checked: TCheckboxState.Unchecked);
 			}
 
 		}
@@ -328,13 +328,13 @@ namespace XlsRecords
             }
 
 			RadioGroup gb;
-		    if (!groupsById.TryGetValue(aObject.epm(), out gb))
+		    if (!groupsById.TryGetValue(aObject.ReadObjectId(), out gb))
 		    {
-                (aObject.epi as DrawingObjectInfo).lqe(aWorkbook, aLinkedCell, aFormula);
+                (aObject.ClientData as DrawingObjectInfo).lqe(aWorkbook, aLinkedCell, aFormula);
                 return;
             }
 
-            (gb.Members[0].epi as DrawingObjectInfo).lqe(aWorkbook, aLinkedCell, aFormula);
+            (gb.Members[0].ClientData as DrawingObjectInfo).lqe(aWorkbook, aLinkedCell, aFormula);
 		}
 	}
 }

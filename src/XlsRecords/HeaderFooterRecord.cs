@@ -16,7 +16,7 @@ namespace XlsRecords
         {
             anchorWidth = (uint)sz.Width;
             anchorHeight = (uint)sz.Height;
-            eod = eoc;
+            eod = fDataSize;
         }
 
         internal THeaderOrFooterAnchor GetAnchor()
@@ -28,7 +28,7 @@ namespace XlsRecords
         {
             HeaderFooterRecord Result = (HeaderFooterRecord)base.CloneRecord(recPos, recSize, newOwner, newData, links);
             Result.RegisterAnchored();
-            ((RowShapeContainer)Result.enx).RowRecord = Result;
+            ((RowShapeContainer)Result.fParentContainer).RowRecord = Result;
             return Result;
         }
 
@@ -65,12 +65,12 @@ namespace XlsRecords
 
         internal override void ReadRecord(ref BiffRecord2 stm, ref int filepos, bool copy, bool isFirstRecord)
         {
-            if (eoc == 0) return;
+            if (fDataSize == 0) return;
 
-            int length = stm.enl() - filepos;
+            int length = stm.DataLength() - filepos;
             if (length <= 0) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
-            if (eoc - eod < length) length = eoc - eod;
-            if (eod + length > eoc) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
+            if (fDataSize - eod < length) length = fDataSize - eod;
+            if (eod + length > fDataSize) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
             byte[] Data = new byte[length];
             ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, Data, 0, length);
             ReadBoundedUInt32(ref anchorWidth, Data, 0, uint.MaxValue, length);

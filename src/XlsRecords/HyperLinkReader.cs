@@ -57,13 +57,13 @@ namespace XlsRecords
 		private string ReadString(ref int pos)
 		{
 			int chars = (int)GetCardinal(pos); pos += 4;
-			string s = Encoding.Unicode.GetString(enc, pos, chars * 2); pos += chars * 2;
+			string s = Encoding.Unicode.GetString(fData, pos, chars * 2); pos += chars * 2;
 			return s.TrimEnd('\0');
 		}
 
 		private bool IsId(int pos, byte[] id)
 		{
-			for (int i = 0; i < id.Length; i++) if (enc[pos + i] != id[i]) return false;
+			for (int i = 0; i < id.Length; i++) if (fData[pos + i] != id[i]) return false;
 			return true;
 		}
 
@@ -73,7 +73,7 @@ namespace XlsRecords
 			if (IsId(idPos, UrlMonikerId))
 			{
 				int bytes = (int)GetCardinal(pos); pos += 4;
-				link.Text = Encoding.Unicode.GetString(enc, pos, bytes).Split('\0')[0]; pos += bytes;
+				link.Text = Encoding.Unicode.GetString(fData, pos, bytes).Split('\0')[0]; pos += bytes;
 				link.LinkType = THyperLinkType.URL;
 				return;
 			}
@@ -81,13 +81,13 @@ namespace XlsRecords
 
 			int upLevels = GetWord(pos); pos += 2;
 			int ansiLen = (int)GetCardinal(pos); pos += 4;
-			string path = Encoding.Default.GetString(enc, pos, ansiLen).TrimEnd('\0'); pos += ansiLen;
+			string path = Encoding.Default.GetString(fData, pos, ansiLen).TrimEnd('\0'); pos += ansiLen;
 			pos += 2 + 2 + 16 + 4; //end server, version, reserved.
 			int unicodeSize = (int)GetCardinal(pos); pos += 4;
 			if (unicodeSize > 0)
 			{
 				int unicodeBytes = (int)GetCardinal(pos); pos += 4 + 2;
-				path = Encoding.Unicode.GetString(enc, pos, unicodeBytes); pos += unicodeBytes;
+				path = Encoding.Unicode.GetString(fData, pos, unicodeBytes); pos += unicodeBytes;
 			}
 			for (int i = 0; i < upLevels; i++) path = @"..\" + path;
 			link.Text = path;

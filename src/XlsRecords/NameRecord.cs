@@ -534,7 +534,7 @@ namespace XlsRecords
 
             writer.WriteUInt16((ushort)(shortcut + (((ushort)this.get_NameLength()) << 8)));
             int formulaLength;
-            byte[] formulaBytes = XlsRecords.FormulaSerializer.Serialize(context.mll.GetDefinedNames(), this.Formula, XlsRecords.ChartKind.Stream, out formulaLength);
+            byte[] formulaBytes = XlsRecords.FormulaSerializer.Serialize(context.fWorkbook.GetDefinedNames(), this.Formula, XlsRecords.ChartKind.Stream, out formulaLength);
             
             writer.WriteUInt16((ushort) formulaLength);
             writer.WriteUInt16(0);

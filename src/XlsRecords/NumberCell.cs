@@ -50,7 +50,7 @@ namespace XlsRecords
 
         internal override void WriteXml(ZipPackageWriter writer, int row, ChartFormatting formatting, bool extra)
         {
-            writer.jgk("v", cellValue);
+            writer.WriteElement("v", cellValue);
         }
     }
 }

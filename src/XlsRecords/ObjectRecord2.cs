@@ -17,7 +17,7 @@ namespace XlsRecords
 		/// <summary>The chart substream that follows the OBJ of a chart shape.</summary>
 		internal ChartContextState Chart;
 
-		internal ShapeProperties epi { get { return comment; } set { comment = value; } }
+		internal ShapeProperties ClientData { get { return comment; } set { comment = value; } }
 		internal ShapeProperties ObjectData { get { return comment; } }
 
 		private FormulaPayload RadioData()
@@ -28,7 +28,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>Object id of the OBJ record.</summary>
-		internal int epm()
+		internal int ReadObjectId()
 		{
 			DrawingObjectInfo obj = comment as DrawingObjectInfo;
 			if (obj == null) return -1;
@@ -37,31 +37,31 @@ namespace XlsRecords
 
 		internal int GetObjectId()
 		{
-			return epm();
+			return ReadObjectId();
 		}
 
 		/// <summary>True if this option button is the first of its group.</summary>
-		internal bool epn()
+		internal bool IsFirstButton()
 		{
 			FormulaPayload rbo = RadioData();
 			return rbo != null && rbo.ReadInt16(6) != 0;
 		}
 
-		internal void epo(bool value)
+		internal void SetFirstButton(bool value)
 		{
 			FormulaPayload rbo = RadioData();
 			if (rbo != null) rbo.WriteInt16(6, value ? 1 : 0);
 		}
 
 		/// <summary>Object id of the next option button in the group, 0 for none.</summary>
-		internal int epp()
+		internal int GetNextButtonId()
 		{
 			FormulaPayload rbo = RadioData();
 			if (rbo == null) return 0;
 			return rbo.ReadInt16(4);
 		}
 
-		internal void epq(int value)
+		internal void SetNextButtonId(int value)
 		{
 			FormulaPayload rbo = RadioData();
 			if (rbo != null) rbo.WriteInt16(4, value);
@@ -70,30 +70,30 @@ namespace XlsRecords
 		/// <summary>The shape container this client data belongs to.</summary>
 		internal ShapeContainer GetShapeRecord()
 		{
-			return enx;
+			return fParentContainer;
 		}
 
 		/// <summary>The container that holds the shape.</summary>
 		internal new ShapeContainer GetContainer()
 		{
-			if (enx == null) return null;
-			return enx.GetContainer();
+			if (fParentContainer == null) return null;
+			return fParentContainer.GetContainer();
 		}
 
 		internal override void ApplyProperties(ShapeProperties clientData, bool copied)
 		{
 			comment = clientData;
-			if (eny == null || !(comment is DrawingObjectInfo)) return;
-			if (eny.plotInfo != null) eny.plotInfo.Add(this);
-			if (eny.gridInfo != null) eny.gridInfo.Add(this, copied);
+			if (fSheetParts == null || !(comment is DrawingObjectInfo)) return;
+			if (fSheetParts.plotInfo != null) fSheetParts.plotInfo.Add(this);
+			if (fSheetParts.gridInfo != null) fSheetParts.gridInfo.Add(this, copied);
 		}
 
 		internal override void Release()
 		{
 			base.Release();
-			if (eny == null || !(comment is DrawingObjectInfo)) return;
-			if (eny.plotInfo != null) eny.plotInfo.Remove(this);
-			if (eny.gridInfo != null) eny.gridInfo.Remove(this);
+			if (fSheetParts == null || !(comment is DrawingObjectInfo)) return;
+			if (fSheetParts.plotInfo != null) fSheetParts.plotInfo.Remove(this);
+			if (fSheetParts.gridInfo != null) fSheetParts.gridInfo.Remove(this);
 		}
 
 		protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
@@ -122,7 +122,7 @@ namespace XlsRecords
 			ShapeContainer holder = GetContainer();
 			if (shape == null || holder == null) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
 
-			ShapeContainer copy = (ShapeContainer)EscherRecord.Clone(shape, rowOffset, colOffset, eny, enz, links);
+			ShapeContainer copy = (ShapeContainer)EscherRecord.Clone(shape, rowOffset, colOffset, fSheetParts, fDrawings, links);
 			holder.GetChildren().Add(copy);
 			return copy.GetChild<ObjectRecord2>();
 		}

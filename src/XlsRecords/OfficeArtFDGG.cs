@@ -31,8 +31,8 @@ namespace XlsRecords
 
 		private void RegisterShape()
 		{
-			if (eny.legendInfo != null) eny.legendInfo.Add(this);
-			if (enx != null) ((RowShapeContainer)enx).CellRecord = this;
+			if (fSheetParts.legendInfo != null) fSheetParts.legendInfo.Add(this);
+			if (fParentContainer != null) ((RowShapeContainer)fParentContainer).CellRecord = this;
 		}
 
 		/// <summary>
@@ -68,26 +68,26 @@ namespace XlsRecords
 
 			int i = -1;
 
-			if (eny.drawingInfo != null) eny.drawingInfo.ReleaseImageReference();
+			if (fSheetParts.drawingInfo != null) fSheetParts.drawingInfo.ReleaseImageReference();
 
-			if (eny.colorInfo != null) eny.colorInfo.RemoveMatching(this);
+			if (fSheetParts.colorInfo != null) fSheetParts.colorInfo.RemoveMatching(this);
 
-			if (eny.legendInfo != null && eny.legendInfo.Find(ShapeId, ref i))
+			if (fSheetParts.legendInfo != null && fSheetParts.legendInfo.Find(ShapeId, ref i))
 			{
-				eny.legendInfo.RemoveAt(i);
+				fSheetParts.legendInfo.RemoveAt(i);
 			}
 
-			if (enx != null) ((RowShapeContainer)enx).CellRecord = null;
+			if (fParentContainer != null) ((RowShapeContainer)fParentContainer).CellRecord = null;
 
-			if (eny.seriesInfo != null)
-				eny.seriesInfo.RemoveById(ShapeId);
+			if (fSheetParts.seriesInfo != null)
+				fSheetParts.seriesInfo.RemoveById(ShapeId);
 		}
 
 		protected override EscherRecord CloneRecord(int anExtraCol, int anExtraRow, WorksheetParts anOldRowCol, DrawingParts aNewRowCol, ObjectLinkInfo aFormulaRecalc)
 		{
 			DrawingShape r = (DrawingShape)base.CloneRecord(anExtraCol, anExtraRow, anOldRowCol, aNewRowCol, aFormulaRecalc);
 			r.RegisterShape();
-			r.ShapeId = r.eny.drawingInfo.AddImageReference();
+			r.ShapeId = r.fSheetParts.drawingInfo.AddImageReference();
 
 			return r;
 		}	
@@ -129,13 +129,13 @@ namespace XlsRecords
 		{
 			get
 			{
-				return (TShapeType)(eoa >> 4);
+				return (TShapeType)(VersionAndInstance >> 4);
 			}
 		}
 
 		internal override void WriteTo(IBinaryWriter aWriter, RecordWriteContext aContext, ShapeContext aSaveData)
 		{
-			int OldOptValue = eoa;
+			int OldOptValue = VersionAndInstance;
 			long OldFlags = Flags;
 
 			try
@@ -144,7 +144,7 @@ namespace XlsRecords
 				{
 					if (ShapeType == TShapeType.Trapezoid2007)
 					{
-						eoa = (eoa & 0xf) | 0x80;
+						VersionAndInstance = (VersionAndInstance & 0xf) | 0x80;
 
 						if ((Flags & (0x80)) == 0)
                             Flags = Flags | 0x80;
@@ -153,7 +153,7 @@ namespace XlsRecords
                     }
 					else //this is forward compatibility for future options or bigger types.
 					{
-						eoa &= 0xf;
+						VersionAndInstance &= 0xf;
 					}
 				}
 
@@ -161,7 +161,7 @@ namespace XlsRecords
 			}
 			finally
 			{
-				eoa = OldOptValue;
+				VersionAndInstance = OldOptValue;
                 Flags = OldFlags;
 			}
 		}

@@ -56,16 +56,16 @@ namespace XlsRecords
 
 		protected void RegisterAnchored()
 		{
-			if (eny.axisInfo != null) eny.axisInfo.Add(this);
-			if (enx != null) ((RowShapeContainer)enx).RowRecord = this;
+			if (fSheetParts.axisInfo != null) fSheetParts.axisInfo.Add(this);
+			if (fParentContainer != null) ((RowShapeContainer)fParentContainer).RowRecord = this;
 		}
 
 		internal override void Release()
 		{
 			base.Release();
 			
-			if (eny.axisInfo != null) eny.axisInfo.Remove(this);
-			if (enx != null) ((RowShapeContainer)enx).RowRecord = null;
+			if (fSheetParts.axisInfo != null) fSheetParts.axisInfo.Remove(this);
+			if (fParentContainer != null) ((RowShapeContainer)fParentContainer).RowRecord = null;
 		}
 
 		internal virtual bool FixCellReference(bool aUpdateAlways, int aOldRow, int aOldCol, int aNewRow, int aNewCol, out bool oDeleted)
@@ -123,39 +123,39 @@ namespace XlsRecords
 		{
 			base.WriteTo(aWriter, aContext, aSaveData);
 
-			byte[] b = GetPayload(aContext.mlj);
+			byte[] b = GetPayload(aContext.fCurrentComponent);
 
 			//The data is written in chunks: every time we cross the limit between two blocks, a new header is written.
 
-			if (eoc > 0)
+			if (fDataSize > 0)
 			{
-				int remaining = eoc;
+				int remaining = fDataSize;
 
 				while (remaining > aSaveData.hve() - aWriter.Position)
 				{
 					int c = (int)(aSaveData.hve() - aWriter.Position);
-					EscherRecord.eoj(aWriter, aContext, aSaveData);
+					EscherRecord.CheckRecordBreak(aWriter, aContext, aSaveData);
 
-					aWriter.Write(b, eoc - remaining, c);
+					aWriter.Write(b, fDataSize - remaining, c);
 					remaining -= c;
 				}
 
-				EscherRecord.eoj(aWriter, aContext, aSaveData);
+				EscherRecord.CheckRecordBreak(aWriter, aContext, aSaveData);
 
-				aWriter.Write(b, eoc - remaining, remaining);
+				aWriter.Write(b, fDataSize - remaining, remaining);
 			}
 		}
 
 		internal override long GetDataSize()
 		{
-			return base.GetDataSize() +  eoc;
+			return base.GetDataSize() +  fDataSize;
 		}
 
 		internal override void ShiftPosition(ref int aLastFiltPos, ref int aPos, ref int aRecordContinuedPos, ShapeContext aSer, int aMaxRecordSize, int aMaxContinueSize)
 		{
 			base.ShiftPosition(ref aLastFiltPos, ref aPos, ref aRecordContinuedPos, aSer, aMaxRecordSize, aMaxContinueSize);
 			
-			EscherRecord.eoi(ref aLastFiltPos, eoc, ref aPos, aSer, aMaxRecordSize, aMaxContinueSize);
+			EscherRecord.AddSplitData(ref aLastFiltPos, fDataSize, ref aPos, aSer, aMaxRecordSize, aMaxContinueSize);
 
 		}
 		#endregion

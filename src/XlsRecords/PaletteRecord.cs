@@ -43,7 +43,7 @@ namespace XlsRecords
 		internal Color ent(int index)
 		{
 			int pos = 2 + index * 4;
-			return Color.FromArgb(0xFF, enc[pos], enc[pos + 1], enc[pos + 2]);
+			return Color.FromArgb(0xFF, fData[pos], fData[pos + 1], fData[pos + 2]);
 		}
 
 		internal TLabColor enu(int index)
@@ -54,10 +54,10 @@ namespace XlsRecords
 		internal void ens(int index, Color value)
 		{
 			int pos = 2 + index * 4;
-			enc[pos] = value.R;
-			enc[pos + 1] = value.G;
-			enc[pos + 2] = value.B;
-			enc[pos + 3] = 0;
+			fData[pos] = value.R;
+			fData[pos + 1] = value.G;
+			fData[pos + 2] = value.B;
+			fData[pos + 3] = 0;
 		}
 
 		/// <summary>True if one of the colors is value (alpha left aside).</summary>

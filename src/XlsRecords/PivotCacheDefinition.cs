@@ -40,32 +40,32 @@ namespace XlsRecords
             {
                 return;
             }
-            writer.jge(elementName, true);
+            writer.WriteStartMainElement(elementName, true);
             foreach (XmlAttributeData attribute in this.attributes)
             {
                 if (!(attribute.NamespaceUri == "http://www.w3.org/2000/xmlns/"))
                 {
                     if (attribute.Name == "cacheId")
                     {
-                        writer.jgn("cacheId", this.CacheId());
+                        writer.WriteAttr("cacheId", this.CacheId());
                     }
                     else
                     {
-                        writer.jgo(attribute.Prefix, attribute.NamespaceUri, attribute.Name, attribute.Value);
+                        writer.WritePrefixedAttribute(attribute.Prefix, attribute.NamespaceUri, attribute.Name, attribute.Value);
                     }
                 }
             }
             if (refreshOnLoad)
             {
-                writer.jgn("refreshOnLoad", true);
-                writer.jgn("upgradeOnRefresh", true);
+                writer.WriteAttr("refreshOnLoad", true);
+                writer.WriteAttr("upgradeOnRefresh", true);
             }
             foreach (TItem item in this.items)
             {
                 PivotElement element = item;
                 element.WriteTo(writer);
             }
-            writer.jgf();
+            writer.EndRoot();
         }
 
         internal void ForwardCellInserted(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
@@ -310,11 +310,11 @@ namespace XlsRecords
 
         internal override void WriteTo(ZipPackageWriter writer)
         {
-            writer.jgg("cacheSource");
-            writer.jgn("type", this.sourceType);
+            writer.OpenElement("cacheSource");
+            writer.WriteAttr("type", this.sourceType);
             if (this.connectionId > 0L)
             {
-                writer.jgn("connectionId", this.connectionId, 0L);
+                writer.WriteAttr("connectionId", this.connectionId, 0L);
             }
             if (this.worksheetSource != null)
             {
@@ -324,8 +324,8 @@ namespace XlsRecords
             {
                 this.consolidation.WriteConsolidation(writer);
             }
-            writer.jhb(this.extraElements);
-            writer.jgi();
+            writer.WriteExtraElements(this.extraElements);
+            writer.CloseElement();
         }
 
         internal override void ForwardCellChange(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
@@ -375,16 +375,16 @@ namespace XlsRecords
     {
         internal void WriteSourceElement(ZipPackageWriter writer)
         {
-            writer.jgg("worksheetSource");
+            writer.OpenElement("worksheetSource");
             this.WriteSourceAttributes(writer);
-            writer.jgi();
+            writer.CloseElement();
         }
 
         internal void WriteSourceAttributes(ZipPackageWriter writer)
         {
-            writer.jgu("ref", this.range, true);
-            writer.jgn("name", this.name);
-            writer.jgn("sheet", this.sheet);
+            writer.WriteRangeAttribute("ref", this.range, true);
+            writer.WriteAttr("name", this.name);
+            writer.WriteAttr("sheet", this.sheet);
         }
 
         internal void ReadSourceElement(WorkbookReader reader)
@@ -463,23 +463,23 @@ namespace XlsRecords
 
         internal void WriteConsolidation(ZipPackageWriter writer)
         {
-            writer.jgg("consolidation");
-            writer.jgn("autoPage", this.autoPage);
+            writer.OpenElement("consolidation");
+            writer.WriteAttr("autoPage", this.autoPage);
             if (!string.IsNullOrEmpty(this.pages))
             {
-                writer.jha(this.pages);
+                writer.WriteRaw(this.pages);
             }
             if (this.rangeSets.Count > 0)
             {
-                writer.jgg("rangeSets");
-                writer.jgn("count", this.rangeSets.Count);
+                writer.OpenElement("rangeSets");
+                writer.WriteAttr("count", this.rangeSets.Count);
                 foreach (ConsolidationRangeSet rangeSet in this.rangeSets)
                 {
                     rangeSet.WriteRangeSet(writer);
                 }
-                writer.jgi();
+                writer.CloseElement();
             }
-            writer.jgi();
+            writer.CloseElement();
         }
 
         internal void ReadConsolidationBody(WorkbookReader reader)
@@ -573,19 +573,19 @@ namespace XlsRecords
 
         internal void WriteRangeSet(ZipPackageWriter writer)
         {
-            writer.jgg("rangeSet");
+            writer.OpenElement("rangeSet");
             for (int i = 0; i < this.indexes.Length; i++)
             {
                 if (this.indexes[i] >= 0)
                 {
-                    writer.jgn("i" + (i + 1).ToString(CultureInfo.InvariantCulture), this.indexes[i]);
+                    writer.WriteAttr("i" + (i + 1).ToString(CultureInfo.InvariantCulture), this.indexes[i]);
                 }
             }
             if (this.source != null)
             {
                 this.source.WriteSourceAttributes(writer);
             }
-            writer.jgi();
+            writer.CloseElement();
         }
 
         internal static ConsolidationRangeSet ReadRangeSet(WorkbookReader reader)
@@ -759,14 +759,14 @@ namespace XlsRecords
 
         internal override void WriteTo(ZipPackageWriter writer)
         {
-            writer.jgg("location");
-            writer.jgu("ref", this.reference, true);
-            writer.jgn("firstHeaderRow", this.firstHeaderRow);
-            writer.jgn("firstDataRow", this.firstDataRow);
-            writer.jgn("firstDataCol", this.firstDataCol);
-            writer.jgn("rowPageCount", this.rowPageCount, 0);
-            writer.jgn("colPageCount", this.colPageCount, 0);
-            writer.jgi();
+            writer.OpenElement("location");
+            writer.WriteRangeAttribute("ref", this.reference, true);
+            writer.WriteAttr("firstHeaderRow", this.firstHeaderRow);
+            writer.WriteAttr("firstDataRow", this.firstDataRow);
+            writer.WriteAttr("firstDataCol", this.firstDataCol);
+            writer.WriteAttr("rowPageCount", this.rowPageCount, 0);
+            writer.WriteAttr("colPageCount", this.colPageCount, 0);
+            writer.CloseElement();
         }
 
         internal override void ForwardCellChange(global::FlexCel.Core.TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
@@ -814,11 +814,11 @@ namespace XlsRecords
             {
                 return global::FlexCel.Core.TEncryptionType.Xor;
             }
-            if (this.enf(0) == 0)
+            if (this.ReadWord(0) == 0)
             {
                 return global::FlexCel.Core.TEncryptionType.Xor;
             }
-            if (this.enf(4) == 2)
+            if (this.ReadWord(4) == 2)
             {
                 return global::FlexCel.Core.TEncryptionType.Strong;
             }
@@ -829,15 +829,15 @@ namespace XlsRecords
         {
             if (this.legacyXor)
             {
-                return new XorEncryption(this.enf(0), this.enf(2), password);
+                return new XorEncryption(this.ReadWord(0), this.ReadWord(2), password);
             }
             if (this.get_EncryptionType() == global::FlexCel.Core.TEncryptionType.Xor)
             {
-                return new XorEncryption(this.enf(2), this.enf(4), password);
+                return new XorEncryption(this.ReadWord(2), this.ReadWord(4), password);
             }
             if (this.get_EncryptionType() == global::FlexCel.Core.TEncryptionType.Standard)
             {
-                return new Rc4Encryption(this.enk(6, 16), this.enk(22, 16), this.enk(38, 16));
+                return new Rc4Encryption(this.CopyData(6, 16), this.CopyData(22, 16), this.CopyData(38, 16));
             }
             ErrorHandler.ThrowException(global::FlexCel.XlsAdapter.XlsErr.ErrNotSupportedEncryption, new object[0]);
             return null;
@@ -873,7 +873,7 @@ namespace XlsRecords
         {
             string result = string.Empty;
             long length = 0L;
-            XlsStringCodec.ReadXlsString(true, this.enc, 0, false, 0L, ref result, ref length);
+            XlsStringCodec.ReadXlsString(true, this.fData, 0, false, 0L, ref result, ref length);
             return result;
         }
 
@@ -886,16 +886,16 @@ namespace XlsRecords
                 text = text.Substring(0, 31);
             }
             XlsString xlsString = new XlsString((ScopeKind)2, text, null, false);
-            xlsString.WriteTo(this.enc, 0);
-            for (int i = xlsString.GetByteCount(); i < this.enc.Length; i++)
+            xlsString.WriteTo(this.fData, 0);
+            for (int i = xlsString.GetByteCount(); i < this.fData.Length; i++)
             {
-                this.enc[i] = 32;
+                this.fData[i] = 32;
             }
         }
 
         internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int index)
         {
-            if ((context.mln & global::FlexCel.Core.TExcludedRecords.WriteAccess) != 0)
+            if ((context.fExcludedRecords & global::FlexCel.Core.TExcludedRecords.WriteAccess) != 0)
             {
                 return;
             }
@@ -921,30 +921,30 @@ namespace XlsRecords
                 userName = string.Empty;
             }
             XlsString xlsString = new XlsString((ScopeKind)2, userName, null, false);
-            this.enc = new byte[4 + xlsString.GetByteCount()];
+            this.fData = new byte[4 + xlsString.GetByteCount()];
             this.set_RecommendReadOnly(recommendReadOnly);
             if (passwordIsHash)
             {
                 if (password == null || password.Length == 0)
                 {
-                    this.enh(2, 0);
+                    this.WriteWord(2, 0);
                 }
                 else if (password.Length <= 4)
                 {
-                    this.enh(2, RuntimeCompat.ParseHexInt(password));
+                    this.WriteWord(2, RuntimeCompat.ParseHexInt(password));
                 }
             }
             else
             {
                 this.SetUserPassword(password);
             }
-            xlsString.WriteTo(this.enc, 4);
+            xlsString.WriteTo(this.fData, 4);
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
         internal bool get_RecommendReadOnly()
         {
-            return this.enf(0) == 1;
+            return this.ReadWord(0) == 1;
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
@@ -952,26 +952,26 @@ namespace XlsRecords
         {
             if (value)
             {
-                this.enh(0, 1);
+                this.WriteWord(0, 1);
                 return;
             }
-            this.enh(0, 0);
+            this.WriteWord(0, 0);
         }
 
         internal void SetUserPassword(string password)
         {
             if (password == null || password.Length == 0)
             {
-                this.enh(2, 0);
+                this.WriteWord(2, 0);
                 return;
             }
-            this.enh(2, XorEncryption.qby(password));
+            this.WriteWord(2, XorEncryption.qby(password));
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
         internal int PasswordHash()
         {
-            return this.enf(2);
+            return this.ReadWord(2);
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
@@ -979,7 +979,7 @@ namespace XlsRecords
         {
             string result = null;
             long length = 0L;
-            XlsStringCodec.ReadXlsString(true, this.enc, 4, false, 0L, ref result, ref length);
+            XlsStringCodec.ReadXlsString(true, this.fData, 4, false, 0L, ref result, ref length);
             return result;
         }
 
@@ -998,7 +998,7 @@ namespace XlsRecords
         [global::System.Runtime.CompilerServices.SpecialName]
         internal bool GetFlag()
         {
-            return this.enf(0) == 1;
+            return this.ReadWord(0) == 1;
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
@@ -1006,10 +1006,10 @@ namespace XlsRecords
         {
             if (value)
             {
-                this.enh(0, 1);
+                this.WriteWord(0, 1);
                 return;
             }
-            this.enh(0, 0);
+            this.WriteWord(0, 0);
         }
     }
 
@@ -1104,22 +1104,22 @@ namespace XlsRecords
 
         internal PasswordRecord(int passwordHash) : this()
         {
-            this.enh(0, passwordHash);
+            this.WriteWord(0, passwordHash);
         }
 
         internal void SetPassword(string password)
         {
             if (password == null || password.Length == 0)
             {
-                this.enh(0, 0);
+                this.WriteWord(0, 0);
                 return;
             }
-            this.enh(0, XorEncryption.qby(password));
+            this.WriteWord(0, XorEncryption.qby(password));
         }
 
         internal int PasswordHash()
         {
-            return this.enf(0);
+            return this.ReadWord(0);
         }
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
@@ -1176,41 +1176,41 @@ namespace XlsRecords
     {
         internal ShapeRecordTyped(int recordId, byte[] data) : base(recordId, data)
         {
-            if (this.enc.Length < 23)
+            if (this.fData.Length < 23)
             {
-                this.enc = new byte[23];
-                this.enc[19] = 68;
-                Array.Copy(data, 0, this.enc, 0, data.Length);
+                this.fData = new byte[23];
+                this.fData[19] = 68;
+                Array.Copy(data, 0, this.fData, 0, data.Length);
                 this.InitDefaults();
             }
         }
 
         internal void InitDefaults()
         {
-            this.enh(0, 2151);
-            this.enj(11, 16777728L);
-            this.enj(15, 4294967295L);
+            this.WriteWord(0, 2151);
+            this.WriteCardinal(11, 16777728L);
+            this.WriteCardinal(15, 4294967295L);
         }
 
         internal ShapeRecordTyped() : base(2151, new byte[23])
         {
             this.InitDefaults();
-            this.enc[19] = 68;
+            this.fData[19] = 68;
         }
 
         internal bool GetOption(int bit)
         {
-            return (this.enf(19) & 1 << bit) != 0;
+            return (this.ReadWord(19) & 1 << bit) != 0;
         }
 
         internal void SetOption(int bit, bool value)
         {
             if (value)
             {
-                this.enh(19, this.enf(19) | 1 << bit);
+                this.WriteWord(19, this.ReadWord(19) | 1 << bit);
                 return;
             }
-            this.enh(19, this.enf(19) & ~(1 << bit));
+            this.WriteWord(19, this.ReadWord(19) & ~(1 << bit));
         }
 
         internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
@@ -1254,10 +1254,10 @@ namespace XlsRecords
         {
             if (password == null || password.Length == 0)
             {
-                this.enh(0, 0);
+                this.WriteWord(0, 0);
                 return;
             }
-            this.enh(0, XorEncryption.qby(password));
+            this.WriteWord(0, XorEncryption.qby(password));
         }
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
@@ -1338,7 +1338,7 @@ namespace XlsRecords
 
         internal void WriteContent(IBinaryWriter writer, RecordWriteContext context, int index)
         {
-            this.UpdateTotals(context.mlq, context.mlr);
+            this.UpdateTotals(context.ScrollBarWidth, context.ApplyScrollBarWidth);
             writer.Write(this.data, this.data.Length);
         }
 
@@ -1448,7 +1448,7 @@ namespace XlsRecords
         internal void WriteFormula(IBinaryWriter writer, RecordWriteContext context)
         {
             int extraSize;
-            byte[] array = FormulaSerializer.Serialize(context.mll.GetDefinedNames(), this.GetFormula(), (ChartKind)0, out extraSize);
+            byte[] array = FormulaSerializer.Serialize(context.fWorkbook.GetDefinedNames(), this.GetFormula(), (ChartKind)0, out extraSize);
             int size = this.GetSize(array, false);
             writer.WriteUInt16((ushort)(size + size % 2));
             if (size <= 0) {

@@ -17,7 +17,7 @@ namespace XlsRecords
 
 		internal virtual void WriteTo(ZipPackageWriter writer)
 		{
-			writer.jha(xml);
+			writer.WriteRaw(xml);
 		}
 
 		internal virtual void ForwardCellChange(TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)

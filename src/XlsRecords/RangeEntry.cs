@@ -33,7 +33,7 @@ namespace XlsRecords
 				if (index == seriesIndex) continue;
 				series.Add(index > seriesIndex ? index - 1 : index);
 			}
-			enc = new byte[2 + series.Count * 2];
+			fData = new byte[2 + series.Count * 2];
 			SetWord(0, series.Count);
 			for (int i = 0; i < series.Count; i++)
 			{

@@ -119,13 +119,13 @@ namespace XlsRecords
 		internal EncodedRecord(int id, byte[] buff)
 			: base(id)
 		{
-			this.enc = buff;
+			this.fData = buff;
 		}
 
 		/// <summary>The data of the record, as the chart records read it, with its signed 32 and 16 bit values.</summary>
-		internal byte[] mData { get { return enc; } }
-		internal int GetLong(int pos) { return BitConverter.ToInt32(enc, pos); }
-		internal short GetShort(int pos) { return BitConverter.ToInt16(enc, pos); }
+		internal byte[] mData { get { return fData; } }
+		internal int GetLong(int pos) { return BitConverter.ToInt32(fData, pos); }
+		internal short GetShort(int pos) { return BitConverter.ToInt16(fData, pos); }
 		internal int GetUInt16(int pos) { return GetWord(pos); }
 	}
 

@@ -9,31 +9,31 @@ internal partial struct RecordWriteContext
 {
   internal RecordWriteContext(IFlexCelPalette aPalette, BorderList aBord, WorkbookModel abook, TXlsBiffVersion aVersion, TExcelFileErrorActions errorActions)
   {
-    mli = aPalette;
-    mlk = aBord;
-    mll = abook;
-    mln = TExcludedRecords.None;
-    mlm = false;
-    mlo = aVersion;
-    mlp = errorActions;
-    mls = null;
-    mlt = new int[1];
-    mlq = 0;
-    mlr = false;
-    mlj = null;
+    fPalette = aPalette;
+    fBorders = aBord;
+    fWorkbook = abook;
+    fExcludedRecords = TExcludedRecords.None;
+    CopyDataValidation = false;
+    BiffVersion = aVersion;
+    ErrorActions = errorActions;
+    fCellXfMap = null;
+    fSkippedXfCount = new int[1];
+    ScrollBarWidth = 0;
+    ApplyScrollBarWidth = false;
+    fCurrentComponent = null;
   }
 
   internal RecordWriteContext(IFlexCelPalette aPalette, BorderList aBord, WorkbookModel abook, TXlsBiffVersion aVersion, 
     TExcelFileErrorActions errorActions, TExcludedRecords exRecords, bool copyDataValidation)
     : this(aPalette, aBord, abook, aVersion, errorActions)
   {
-    mln = exRecords;
-    mlm = copyDataValidation;
+    fExcludedRecords = exRecords;
+    CopyDataValidation = copyDataValidation;
   }
 
   internal bool ThrowOnTooManyPageBreaks()
   {
-    return (mlp & TExcelFileErrorActions.ErrorOnTooManyPageBreaks) != 0;
+    return (ErrorActions & TExcelFileErrorActions.ErrorOnTooManyPageBreaks) != 0;
   }
 
   internal ushort GetBiffXfIndex(int xFormatItem)
@@ -41,6 +41,6 @@ internal partial struct RecordWriteContext
     if (xFormatItem < 0) return 0;
     if (xFormatItem == 0) return 0xF;
 
-    return (ushort)(xFormatItem + mll.GetStyleFormats().Count + mlt[0]);
+    return (ushort)(xFormatItem + fWorkbook.GetStyleFormats().Count + fSkippedXfCount[0]);
   }
 }

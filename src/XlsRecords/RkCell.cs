@@ -118,19 +118,19 @@ namespace XlsRecords
         {
             writer.WriteKeyedPair(0xbd, (UInt16)(totalSize - 4));
             writer.WriteUInt32((UInt16)row + ((uint)(UInt16)this.hdy << 16));
-            writer.WriteUInt16(context.mlv(this.hgm));
+            writer.WriteUInt16(context.GetBiffXf(this.hgm));
             writer.WriteUInt32(RkValue);
         }
 
         internal override void WriteRkBody(IBinaryWriter writer, RecordWriteContext context)
         {
-            writer.WriteUInt16(context.mlv(this.hgm));
+            writer.WriteUInt16(context.GetBiffXf(this.hgm));
             writer.WriteUInt32(RkValue);
         }
 
         internal override void WriteTrailer(IBinaryWriter writer, RecordWriteContext context)
         {
-            writer.WriteUInt16(context.mlv(this.hgm));
+            writer.WriteUInt16(context.GetBiffXf(this.hgm));
             writer.Write(System.BitConverter.GetBytes(RkValue), 4);
             writer.WriteUInt16((UInt16)this.hdy);
         }
@@ -152,7 +152,7 @@ namespace XlsRecords
 
         internal override void WriteXml(ZipPackageWriter writer, int row, ChartFormatting formatting, bool extra)
         {
-            writer.jgk("v", (double)GetValue());
+            writer.WriteElement("v", (double)GetValue());
         }
     }
 }

@@ -16,8 +16,8 @@ namespace XlsRecords
         private bool IsSkipped()
         {
             ObjectRecord2 Client = this.GetChild<ObjectRecord2>();
-            if (Client == null || Client.epi == null) return false;
-            return Client.epi.__n10b29f592d32eab5867f30fe();
+            if (Client == null || Client.ClientData == null) return false;
+            return Client.ClientData.__n10b29f592d32eab5867f30fe();
         }
 
         internal override void WriteTo(IBinaryWriter syncInfo, RecordWriteContext sstFile, ShapeContext formulaDumper)

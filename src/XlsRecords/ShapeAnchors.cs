@@ -13,7 +13,7 @@ namespace XlsRecords
 		internal static TClientAnchor jad(EscherReader shape, IRowColSize size)
 		{
 			if (shape == null) return new TClientAnchor();
-			ShapeContainer root = shape.eon() as ShapeContainer;
+			ShapeContainer root = shape.GetTopContainer() as ShapeContainer;
 			ClientAnchorRecord2 anchor = root == null ? null : root.GetChild<ClientAnchorRecord2>();
 			if (anchor == null && root is ActiveShapeHolder && root.GetChildren().Count > 0)
 			{

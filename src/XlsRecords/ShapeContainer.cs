@@ -39,37 +39,37 @@ namespace XlsRecords
 
         internal override void ReadRecord(ref BiffRecord2 stm, ref int filepos, bool copy, bool isFirstRecord)
         {
-            int StreamSize = stm.enl();
+            int StreamSize = stm.DataLength();
             RecordHeader2 tmp = new RecordHeader2();
 
            if (filepos > StreamSize) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
 
             while (!__nf1d00deb86a6c196226321f6() && filepos < StreamSize)
             {
-                if (stm.ene == null && filepos == stm.enc.Length)
+                if (stm.fNextRecord == null && filepos == stm.fData.Length)
                     return; // must allow empty continue blocks.
 
                 if (Children.Count == 0 || LastChild().__nf1d00deb86a6c196226321f6())
                 {
                     ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, tmp.get_Data());
-                    if (EscherRecord.eom(tmp.GetRecordType()))
+                    if (EscherRecord.IsContainer(tmp.GetRecordType()))
                     {
                         switch ((ErrorCode)tmp.get_Id())
                         {
                             case ErrorCode.ESCHERBSTORECONTAINER:
-                                Children.Add(new BlipStoreContainer(tmp, enz, eny, this));
+                                Children.Add(new BlipStoreContainer(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERSPGRCONTAINER:
-                                Children.Add(new ActiveShapeHolder(tmp, enz, eny, this));
+                                Children.Add(new ActiveShapeHolder(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERSPCONTAINER:
-                                Children.Add(new RowShapeContainer(tmp, enz, eny, this));
+                                Children.Add(new RowShapeContainer(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERSOLVERCONTAINER:
-                                Children.Add(new SolverContainer(tmp, enz, eny, this));
+                                Children.Add(new SolverContainer(tmp, fDrawings, fSheetParts, this));
                                 break;
                             default:
-                                Children.Add(new ShapeContainer(tmp, enz, eny, this));
+                                Children.Add(new ShapeContainer(tmp, fDrawings, fSheetParts, this));
                                 break;
                         }
                     }
@@ -78,61 +78,61 @@ namespace XlsRecords
                         switch ((ErrorCode)tmp.get_Id())
                         {
                             case ErrorCode.ESCHERCLIENTDATA:
-                                Children.Add(new ObjectRecord2(tmp, enz, eny, this));
+                                Children.Add(new ObjectRecord2(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERCLIENTTEXTBOX:
-                                Children.Add(new CellFormat(tmp, enz, eny, this));
+                                Children.Add(new CellFormat(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERCLIENTANCHOR:
                                 if (copy)
-                                    Children.Add(new HeaderFooterRecord(tmp, enz, eny, this));
+                                    Children.Add(new HeaderFooterRecord(tmp, fDrawings, fSheetParts, this));
                                 else
-                                    Children.Add(new ClientAnchorRecord2(tmp, enz, eny, this));
+                                    Children.Add(new ClientAnchorRecord2(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERCHILDANCHOR:
-                                Children.Add(new DrawingPointAnchor(tmp, enz, eny, this));
+                                Children.Add(new DrawingPointAnchor(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERBSE:
-                                Children.Add(new BlipRecord(tmp, enz, eny, this));
+                                Children.Add(new BlipRecord(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERDG:
-                                Children.Add(new DrawingGroupRecord(tmp, enz, eny, this));
+                                Children.Add(new DrawingGroupRecord(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERDGG:
-                                Children.Add(new DrawingGroupIdTable(tmp, enz, eny, this));
+                                Children.Add(new DrawingGroupIdTable(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERSP:
-                                Children.Add(new DrawingShape(tmp, enz, eny, this));
+                                Children.Add(new DrawingShape(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERSPGR:
-                                Children.Add(new ClientAnchorRecord(tmp, enz, eny, this));
+                                Children.Add(new ClientAnchorRecord(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHEROPT:
-                                EscherReader SpgrContainer = new EscherReader(tmp, enz, eny, this);
+                                EscherReader SpgrContainer = new EscherReader(tmp, fDrawings, fSheetParts, this);
                                 Children.Add(SpgrContainer);
                                 SpgrContainer.hsz();
                                 break;
                             case ErrorCode.ESCHERSPLITMENUCOLORS:
-                                Children.Add(new DefaultShapeRecord(tmp, enz, eny, this));
+                                Children.Add(new DefaultShapeRecord(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERCONNECTORRULE:
-                                Children.Add(new ShapeRecordDx(tmp, enz, eny, this));
+                                Children.Add(new ShapeRecordDx(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERALIGNRULE:
-                                Children.Add(new ShapeRecordDy(tmp, enz, eny, this));
+                                Children.Add(new ShapeRecordDy(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERARCRULE:
-                                Children.Add(new ShapeRecordDz(tmp, enz, eny, this));
+                                Children.Add(new ShapeRecordDz(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERCALLOUTRULE:
-                                Children.Add(new ShapeRecordEa(tmp, enz, eny, this));
+                                Children.Add(new ShapeRecordEa(tmp, fDrawings, fSheetParts, this));
                                 break;
                             case ErrorCode.ESCHERTEXTBOX:
                             case ErrorCode.ESCHERANCHOR:
                             case ErrorCode.ESCHERCLIENTRULE:
                             case ErrorCode.ESCHERCLSID:
                             default:
-                                Children.Add(new GenericShapeRecord(tmp, enz, eny, this));
+                                Children.Add(new GenericShapeRecord(tmp, fDrawings, fSheetParts, this));
                                 break;
                         }
                     }
@@ -242,7 +242,7 @@ namespace XlsRecords
             }
 
             if (pageIndex < 0 || pageIndex >= dg.axisInfo.Count) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, error);
-            ShapeContainer sheetRoot = dg.axisInfo.GetItem(pageIndex).eon() as ShapeContainer;
+            ShapeContainer sheetRoot = dg.axisInfo.GetItem(pageIndex).GetTopContainer() as ShapeContainer;
             if (sheetRoot == null) return null;
 
             return sheetRoot.ResolvePath(objPath) as ShapeContainer;

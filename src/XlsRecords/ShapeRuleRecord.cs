@@ -32,7 +32,7 @@ namespace XlsRecords
 		public void __n282be458bde079b4136e6d28()
 		{
 			shapes = new DrawingShape[shapeIdOffsets.Length];
-			ShapeList list = eny == null ? null : eny.legendInfo;
+			ShapeList list = fSheetParts == null ? null : fSheetParts.legendInfo;
 			if (list == null) return;
 			for (int k = 0; k < shapeIdOffsets.Length; k++)
 			{

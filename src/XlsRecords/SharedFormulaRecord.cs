@@ -17,7 +17,7 @@ namespace XlsRecords
             {
                 XlsRecords.ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid, new object[0]);
             }
-            XlsRecords.FormulaCacheEntry entry = new XlsRecords.FormulaCacheEntry(writer.formats, key, this.enc, 10, this.GetWord(8), context.eey.FormulaOptions);
+            XlsRecords.FormulaCacheEntry entry = new XlsRecords.FormulaCacheEntry(writer.formats, key, this.fData, 10, this.GetWord(8), context.eey.FormulaOptions);
             sheet.GetSettings().Add(entry);
             sheet.Layout.jrl(entry.Formula, row, writer.RecordFormat);
         }

@@ -18,7 +18,7 @@ namespace XlsRecords
 
 		internal SheetInfo(long offset, int optionFlags, string name) : base(0x85, new byte[6])
 		{
-			ByteBufferHelper.WriteUInt32(enc, 0, offset);
+			ByteBufferHelper.WriteUInt32(fData, 0, offset);
 			SetWord(4, optionFlags);
 			SheetName = name;
 		}
@@ -43,7 +43,7 @@ namespace XlsRecords
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
 			byte[] data = new byte[GetDataSize()];
-			System.Array.Copy(enc, data, 6);
+			System.Array.Copy(fData, data, 6);
 			new XlsString(ScopeKind.String8Bit, SheetName, null, false).WriteTo(data, 6);
 			writer.WriteKeyedPair((ushort)Id, (ushort)data.Length);
 			writer.WriteRaw(data, 4);
@@ -57,17 +57,17 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.GetSheetStore().mce(this);
+			workbook.GetSheetStore().AddSheet(this);
 		}
 
 		internal byte GetOptionByte()
 		{
-			return enc[4];
+			return fData[4];
 		}
 
 		internal void SetOptionByte(byte value)
 		{
-			enc[4] = value;
+			fData[4] = value;
 		}
 	}
 }

@@ -18,7 +18,7 @@ namespace XlsRecords
 			tabIds = new List<uint>();
 		}
 
-		internal SheetNameList mcd()
+		internal SheetNameList GetSheets()
 		{
 			return sheets;
 		}
@@ -33,19 +33,19 @@ namespace XlsRecords
 			return sheetNames;
 		}
 
-		internal void mce(SheetInfo sheet)
+		internal void AddSheet(SheetInfo sheet)
 		{
 			sheetNames.Add(sheets, sheets.Count, sheet.SheetName, sheets.Count);
 			sheets.Add(sheet);
 		}
 
-		internal void mcm(uint tabId)
+		internal void AddTabId(uint tabId)
 		{
 			tabIds.Add(tabId);
 		}
 
 		/// <summary>Inserts a new sheet, with the next free id.</summary>
-		internal void mck(int index, int optionFlags, string name)
+		internal void InsertSheet(int index, int optionFlags, string name)
 		{
 			SheetInfo sheet = new SheetInfo(0, optionFlags, name);
 			sheetNames.Add(sheets, index, name, index);
@@ -63,40 +63,40 @@ namespace XlsRecords
 		}
 
 		/// <summary>Size of the TABID record.</summary>
-		internal long mcn()
+		internal long GetTabIdSize()
 		{
 			if (tabIds.Count == 0) return 0;
 			return 4 + 2 * tabIds.Count;
 		}
 
-		internal void mcp(IBinaryWriter writer)
+		internal void WriteTabId(IBinaryWriter writer)
 		{
 			if (tabIds.Count == 0) return;
 			writer.WriteKeyedPair(0x13D, (ushort)(2 * tabIds.Count));
 			foreach (uint id in tabIds) writer.WriteUInt16((ushort)id);
 		}
 
-		internal long mci()
+		internal long GetSheetsSize()
 		{
 			return sheets.TotalRecordSize();
 		}
 
-		internal long mcj(int sheet)
+		internal long GetSheetSize(int sheet)
 		{
 			return sheets[sheet].GetRecordSize();
 		}
 
-		internal void mcf(IBinaryWriter writer, RecordWriteContext context)
+		internal void WriteSheets(IBinaryWriter writer, RecordWriteContext context)
 		{
 			sheets.WriteRecords(writer, context, 0);
 		}
 
-		internal void mch(IBinaryWriter writer, RecordWriteContext context, int sheet)
+		internal void WriteSheet(IBinaryWriter writer, RecordWriteContext context, int sheet)
 		{
 			sheets[sheet].WriteTo(writer, context, 0);
 		}
 
-		internal void mcg(BiffWriter writer, WorkbookHelper helper)
+		internal void SaveSheets(BiffWriter writer, WorkbookHelper helper)
 		{
 			sheets.SaveTo(writer, 0, helper);
 		}

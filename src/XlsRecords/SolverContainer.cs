@@ -13,13 +13,13 @@ namespace XlsRecords
 
 		private void Register()
 		{
-            if (eny.colorInfo == null) eny.colorInfo = this;
+            if (fSheetParts.colorInfo == null) fSheetParts.colorInfo = this;
             else ErrorHandler.ThrowException(XlsErr.ErrSolverDuplicated);
 		}
 
         internal override void Release()
         {
-            eny.colorInfo = null;
+            fSheetParts.colorInfo = null;
             base.Release();
         }
 
@@ -32,7 +32,7 @@ namespace XlsRecords
 
         internal override void WriteTo(IBinaryWriter iptFile, RecordWriteContext iptData, ShapeContext r)
         {
-            eoa = 0xF | ((Children.Count & 0xFFF) << 4);
+            VersionAndInstance = 0xF | ((Children.Count & 0xFFF) << 4);
             base.WriteTo(iptFile, iptData, r);
         }
 

@@ -10,7 +10,7 @@ namespace XlsRecords
 		internal StringRecord(string text) : base(519, null)
 		{
 			XlsString xlsString = new XlsString(ScopeKind.TwoByte, text, null, false);
-			this.enc = new byte[xlsString.GetByteCount()];
+			this.fData = new byte[xlsString.GetByteCount()];
 			xlsString.WriteTo(this.Data, 0, true);
 		}
 		/// <summary>Writes a record whose data is a string (HEADER, FOOTER); an empty string writes a record with no data.</summary>

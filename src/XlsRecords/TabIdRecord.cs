@@ -11,7 +11,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			for (int i = 0; i + 1 < enl(); i += 2) workbook.GetSheetStore().mcm((uint)GetWord(i));
+			for (int i = 0; i + 1 < DataLength(); i += 2) workbook.GetSheetStore().AddTabId((uint)GetWord(i));
 		}
 	}
 }

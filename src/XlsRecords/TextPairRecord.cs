@@ -19,7 +19,7 @@ namespace XlsRecords
 			{
 				string result = String.Empty;
 				long bytesRead = 0;
-				XlsStringCodec.ReadXlsString(false, enc, 16, true, GetWord(12), ref result, ref bytesRead);
+				XlsStringCodec.ReadXlsString(false, fData, 16, true, GetWord(12), ref result, ref bytesRead);
 				return result;
 			}
 		}
@@ -31,10 +31,10 @@ namespace XlsRecords
 			{
 				string name = String.Empty;
 				long nameLen = 0;
-				XlsStringCodec.ReadXlsString(false, enc, 16, true, GetWord(12), ref name, ref nameLen);
+				XlsStringCodec.ReadXlsString(false, fData, 16, true, GetWord(12), ref name, ref nameLen);
 				string result = String.Empty;
 				long bytesRead = 0;
-				XlsStringCodec.ReadXlsString(false, enc, 16 + (int)nameLen, true, GetWord(14), ref result, ref bytesRead);
+				XlsStringCodec.ReadXlsString(false, fData, 16 + (int)nameLen, true, GetWord(14), ref result, ref bytesRead);
 				return result;
 			}
 		}

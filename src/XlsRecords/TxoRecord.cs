@@ -40,9 +40,9 @@ namespace XlsRecords
 		internal TRichString String()
 		{
 			int cch = GetWord(10);
-			if (cch == 0 || ene == null) return new TRichString();
+			if (cch == 0 || fNextRecord == null) return new TRichString();
 			BiffRecord2 node = this;
-			int pos = enl();
+			int pos = DataLength();
 			byte flags = 0;
 			StringBuilder sb = new StringBuilder(cch);
 			XlsStringCodec.ReadContinuedString(ref node, ref pos, sb, 0, ref flags, cch);
@@ -57,7 +57,7 @@ namespace XlsRecords
 			string text = value == null ? string.Empty : value.Value;
 			SetWord(10, text.Length);
 			SetWord(12, text.Length == 0 ? 0 : 16);
-			ene = null;
+			fNextRecord = null;
 			if (text.Length == 0) return;
 
 			bool wide = false;
@@ -77,13 +77,13 @@ namespace XlsRecords
 					data[1 + i * charSize] = (byte)c;
 					if (wide) data[2 + i * charSize] = (byte)(c >> 8);
 				}
-				last.ene = new BiffRecord2(60, data);
-				last = last.ene;
+				last.fNextRecord = new BiffRecord2(60, data);
+				last = last.fNextRecord;
 			}
 
 			byte[] runs = new byte[16];
 			ByteBufferHelper.WriteUInt16(runs, 8, text.Length);
-			last.ene = new BiffRecord2(60, runs);
+			last.fNextRecord = new BiffRecord2(60, runs);
 		}
 
 		bool ShapeProperties.__n10b29f592d32eab5867f30fe()

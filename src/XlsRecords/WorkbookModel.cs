@@ -251,15 +251,15 @@ internal partial class WorkbookModel : BiffSection
 
     internal string GetSheetName(int sheet)
     {
-        return Sheets.mcd().GetSheetName(sheet);
+        return Sheets.GetSheets().GetSheetName(sheet);
     }
 
     internal void RenameSheet(int sheet, string name)
     {
         string sanitizedNewSheetName = SheetNameTable.SanitizeSheetName(name);
 
-        Sheets.get_SheetNames().RenameSheet(Sheets.mcd().GetSheetName(sheet), sanitizedNewSheetName);
-        Sheets.mcd().SetSheetName(sheet, sanitizedNewSheetName);
+        Sheets.get_SheetNames().RenameSheet(Sheets.GetSheets().GetSheetName(sheet), sanitizedNewSheetName);
+        Sheets.GetSheets().SetSheetName(sheet, sanitizedNewSheetName);
     }
 
     internal void SetFirstSheetVisible(int sheet)
@@ -274,32 +274,32 @@ internal partial class WorkbookModel : BiffSection
 
     internal TXlsSheetVisible GetSheetVisibility(int sheet)
     {
-        return Sheets.mcd().GetSheetVisibility(sheet);
+        return Sheets.GetSheets().GetSheetVisibility(sheet);
     }
 
     internal void SetSheetVisibility(int sheet, TXlsSheetVisible value)
     {
-        Sheets.mcd().SetSheetVisibility(sheet, value);
+        Sheets.GetSheets().SetSheetVisibility(sheet, value);
     }
 
     internal int get_SheetCount()
     {
-        return Sheets.mcd().Count;
+        return Sheets.GetSheets().Count;
     }
 
     internal int GetSheetOptionFlags(int sheet)
     {
-        return Sheets.mcd()[sheet].OptionFlags;
+        return Sheets.GetSheets()[sheet].OptionFlags;
     }
 
     internal void SetSheetOptions(int sheet, long value)
     {
-        Sheets.mcd()[sheet].kok(value);
+        Sheets.GetSheets()[sheet].kok(value);
     }
 
     internal string GetSheetCodeName(int sheet)
     {
-        return Sheets.mcd()[sheet].kog;
+        return Sheets.GetSheets()[sheet].kog;
     }
 
     internal TSheetWindowOptions GetWindowOptions()
@@ -397,9 +397,9 @@ internal partial class WorkbookModel : BiffSection
 
     internal void AddSheetRecord(int xf, SheetInfo value)
     {
-      Sheets.mce(value);
+      Sheets.AddSheet(value);
 
-      Sheets.mcm((uint)xf);
+      Sheets.AddTabId((uint)xf);
     }
 
     internal void ClearHeaderFooter()
@@ -618,7 +618,7 @@ internal partial class WorkbookModel : BiffSection
     {
       long res = GetProtectionSet().GetTotalSize() + passwords.GetPasswordLength() + TemplateRecord.kof(IsXltTemplate);
       res += SizeOf(med) + mcw.TotalRecordSize() + DsfRecord.kom() + SizeOf(mee);
-      if (sheet < 0) res += Sheets.mcn();
+      if (sheet < 0) res += Sheets.GetTabIdSize();
       res += SizeOf(FilterMacroRecord(ObProj)) + SizeOf(FilterMacroRecord(meg)) + SizeOf(CodeName);
       res += mcy.TotalRecordSize() + SizeOf(mek) + WorkbookProtection.GetSize() + SizeOf(Windows);
       res += WordValueRecord.mqf() + ValueRecord.GetDataLength() + WordValueRecord.mqf() + WordValueRecord.mqf() + WordValueRecord.mqf();
@@ -626,8 +626,8 @@ internal partial class WorkbookModel : BiffSection
       res += GetNoteHolder().TotalRecordSize() + GetStyles().TotalRecordSize() + GetEntryHolder().TotalRecordSize();
       res += SizeOf(Palette) + SizeOf(met);
       res += GetRecordBlock3().TotalRecordSize() + GetRecordBlock4().TotalRecordSize() + GetRecordBlock5().TotalRecordSize() + WordValueRecord.mqf();
-      if (sheet < 0) res += Sheets.mci() + GetRecordBlock6().TotalRecordSize();
-      else res += Sheets.mcj(sheet);
+      if (sheet < 0) res += Sheets.GetSheetsSize() + GetRecordBlock6().TotalRecordSize();
+      else res += Sheets.GetSheetSize(sheet);
       res += SizeOf(MtrSettings) + SizeOf(ForceFullCalculation) + SizeOf(mex);
       res += References.GetSize() + DefinedNames.TotalRecordSize() + GetRecordBlock7().TotalRecordSize() + SizeOf(mey);
       if (sheet < 0) res += mdr.iym() + DrawingGroup.iym();
@@ -675,7 +675,7 @@ internal partial class WorkbookModel : BiffSection
       recordWriter.mjd(mee);
       if (sheet < 0)
       {
-        Sheets.mcp(writer);
+        Sheets.WriteTabId(writer);
       }
       recordWriter.mjd(FilterMacroRecord(ObProj));
       recordWriter.mjd(FilterMacroRecord(meg));
@@ -707,12 +707,12 @@ internal partial class WorkbookModel : BiffSection
       UsesElfsRecord.msr(writer, meu);
       if (sheet < 0)
       {
-        Sheets.mcf(writer, context);
+        Sheets.WriteSheets(writer, context);
         GetRecordBlock6().WriteRecords(writer, context, 0);
       }
       else
       {
-        Sheets.mch(writer, context, sheet);
+        Sheets.WriteSheet(writer, context, sheet);
       }
       recordWriter.mjd(MtrSettings);
       recordWriter.mjd(ForceFullCalculation);
@@ -773,7 +773,7 @@ internal partial class WorkbookModel : BiffSection
       GetFonts().SaveTo(writer, 0, helper);
       GetFormatTable().SaveTo(writer, 0, helper);
       GetCellFormats().SaveTo(writer, 0, helper);
-      Sheets.mcg(writer, helper);
+      Sheets.SaveSheets(writer, helper);
       DefinedNames.SaveTo(writer, 0, helper);
       eev().WriteBiff(writer, 0, helper);
     }
@@ -820,7 +820,7 @@ internal partial class WorkbookModel : BiffSection
     {
       for (int i = 0; i < sheetCount; i++)
       {
-        Sheets.mck(beforeSheet + i, optionFlags, name);
+        Sheets.InsertSheet(beforeSheet + i, optionFlags, name);
       }
       References.UpdateLastBookRange(beforeSheet, sheetCount);
     }

@@ -76,7 +76,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>Starts an element of the main spreadsheet namespace; isRoot starts the part with it.</summary>
-		internal void jge(string localName, bool isRoot)
+		internal void WriteStartMainElement(string localName, bool isRoot)
 		{
 			WriteStartElement(localName, string.Empty, isRoot, MainNamespace);
 		}
@@ -99,7 +99,7 @@ namespace XlsRecords
 			WriteStartElement(localName);
 		}
 
-		internal void jgg(string localName)
+		internal void OpenElement(string localName)
 		{
 			WriteStartElement(localName);
 		}
@@ -115,7 +115,7 @@ namespace XlsRecords
 			WriteEndElement();
 		}
 
-		internal void jgi()
+		internal void CloseElement()
 		{
 			WriteEndElement();
 		}
@@ -127,7 +127,7 @@ namespace XlsRecords
 			if (depth == 0) xml.WriteEndDocument();
 		}
 
-		internal void jgf()
+		internal void EndRoot()
 		{
 			WriteEndRoot();
 		}
@@ -158,17 +158,17 @@ namespace XlsRecords
 			WriteTextElement(localName, Convert.ToString(value, CultureInfo.InvariantCulture), false);
 		}
 
-		internal void jgk(string localName, string text)
+		internal void WriteElement(string localName, string text)
 		{
 			WriteElementString(localName, text);
 		}
 
-		internal void jgk(string localName, double value)
+		internal void WriteElement(string localName, double value)
 		{
 			WriteTextElement(localName, value.ToString("R", CultureInfo.InvariantCulture), false);
 		}
 
-		internal void jgk(string localName, bool value)
+		internal void WriteElement(string localName, bool value)
 		{
 			WriteTextElement(localName, value ? "1" : "0", false);
 		}
@@ -207,7 +207,7 @@ namespace XlsRecords
 			WriteObjectList(items);
 		}
 
-		internal void jhb(ObjectList items)
+		internal void WriteExtraElements(ObjectList items)
 		{
 			WriteObjectList(items);
 		}
@@ -217,7 +217,7 @@ namespace XlsRecords
 			if (data != null) xml.WriteRaw(data);
 		}
 
-		internal void jha(string data)
+		internal void WriteRaw(string data)
 		{
 			WriteRawXml(data);
 		}
@@ -239,7 +239,7 @@ namespace XlsRecords
 			WriteAttribute(prefix, localName, ns, value);
 		}
 
-		internal void jgo(string prefix, string ns, string localName, string value)
+		internal void WritePrefixedAttribute(string prefix, string ns, string localName, string value)
 		{
 			WriteAttribute(prefix, localName, ns, value);
 		}
@@ -275,28 +275,28 @@ namespace XlsRecords
 			if (value != defaultValue) WriteAttribute(name, value);
 		}
 
-		internal void jgn(string name, string value)
+		internal void WriteAttr(string name, string value)
 		{
 			WriteAttribute(name, value);
 		}
 
-		internal void jgn(string name, long value)
+		internal void WriteAttr(string name, long value)
 		{
 			WriteAttribute(name, value);
 		}
 
-		internal void jgn(string name, bool value)
+		internal void WriteAttr(string name, bool value)
 		{
 			WriteAttribute(name, value);
 		}
 
-		internal void jgn(string name, long value, long defaultValue)
+		internal void WriteAttr(string name, long value, long defaultValue)
 		{
 			WriteAttribute(name, value, defaultValue);
 		}
 
 		/// <summary>A range attribute ("A1:C4", "A1"), from a 0-based range. A null range is left out when optional.</summary>
-		internal void jgu(string name, TXlsCellRange range, bool optional)
+		internal void WriteRangeAttribute(string name, TXlsCellRange range, bool optional)
 		{
 			if (range == null)
 			{
