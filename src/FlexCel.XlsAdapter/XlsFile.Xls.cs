@@ -163,7 +163,7 @@ namespace FlexCel.XlsAdapter
 					value = OwnFonts(value);
 					FormulaRecord f = rowCells[c] as FormulaRecord;
 					ulong arrayKey;
-					if (f != null && !f.jrm(out arrayKey)) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, f.Column, access, globals, FlxConsts.Max_FormulaStringConstant, false), f.Value);
+					if (f != null && !f.TryGetSharedFormulaKey(out arrayKey)) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, f.Column, access, globals, FlxConsts.Max_FormulaStringConstant, false), f.Value);
 					SetCellValue(sheetIndex, r + 1, rowCells[c].Column + 1, value, Math.Max(0, rowCells[c].XF));
 				}
 			}
@@ -446,7 +446,7 @@ namespace FlexCel.XlsAdapter
 			{
 				byte[] data = new byte[ByteBufferHelper.ReadUInt16(records, pos + 2)];
 				Array.Copy(records, pos + 4, data, 0, data.Length);
-				model.GetDrawingGroupRecord().iyj(null, new BiffRecord2(ByteBufferHelper.ReadUInt16(records, pos), data), false);
+				model.GetDrawingGroupRecord().AddRecord(null, new BiffRecord2(ByteBufferHelper.ReadUInt16(records, pos), data), false);
 			}
 		}
 
@@ -467,7 +467,7 @@ namespace FlexCel.XlsAdapter
 				sheet.Chart.WriteChart(w, context, true);
 				return;
 			}
-			BofRecord.koa((int)TSheetType.Worksheet).WriteTo(w, context, 0);
+			BofRecord.CreateBiff8((int)TSheetType.Worksheet).WriteTo(w, context, 0);
 			ColumnFormatCollection columns = new ColumnFormatCollection(context.Workbook, false);
 			foreach (KeyValuePair<int, int> c in sheet.ColWidths) columns[c.Key - 1] = new ColumnFormat(c.Value, 0, c.Value == 0 ? 1 : 0, true);
 			columns.WriteColumnsInRange(w, context, null);

@@ -641,7 +641,7 @@ namespace FlexCel.XlsAdapter
 					value = OwnFonts(value);
 					FormulaRecord f = cell as FormulaRecord;
 					ulong arrayKey;
-					if (f != null && !f.jrm(out arrayKey)) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, cell.Column, access, access.GetGlobals(), FlxConsts.Max_FormulaStringConstant, false), f.Value);
+					if (f != null && !f.TryGetSharedFormulaKey(out arrayKey)) value = new TFormula("=" + FormulaConverter.ToFormulaString(f.Formula, r, cell.Column, access, access.GetGlobals(), FlxConsts.Max_FormulaStringConstant, false), f.Value);
 					SetCellValue(sheetIndex, r + 1, cell.Column + 1, value, cell.XF);
 				}
 			}

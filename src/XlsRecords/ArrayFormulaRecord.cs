@@ -104,7 +104,7 @@ namespace XlsRecords
             {
                 XlsRecords.ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid, new object[0]);
             }
-            sheet.Layout.jqt(this);
+            sheet.Layout.SetArrayFormula(this);
         }
 
         internal override void WriteTo(XlsRecords.IBinaryWriter writer, XlsRecords.RecordWriteContext context, int position)

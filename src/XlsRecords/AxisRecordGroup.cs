@@ -11,11 +11,11 @@ internal class AxisRecordGroup
     internal ShapeRecordTyped legendRecord;
 
     // the names the records hand themselves to the sheet protection with
-    internal ProtectRecord ijp { get { return titleRecord; } set { titleRecord = value; } }
-    internal ScenarioProtectRecord ijq { get { return seriesRecord; } set { seriesRecord = value; } }
-    internal ObjectProtectRecord ijr { get { return gridRecord; } set { gridRecord = value; } }
-    internal PasswordRecord ijs { get { return formatRecord; } set { formatRecord = value; } }
-    internal ShapeRecordTyped ijt { get { return legendRecord; } set { legendRecord = value; } }
+    internal ProtectRecord Protect { get { return titleRecord; } set { titleRecord = value; } }
+    internal ScenarioProtectRecord ScenarioProtect { get { return seriesRecord; } set { seriesRecord = value; } }
+    internal ObjectProtectRecord ObjectProtect { get { return gridRecord; } set { gridRecord = value; } }
+    internal PasswordRecord Password { get { return formatRecord; } set { formatRecord = value; } }
+    internal ShapeRecordTyped FeatHeader { get { return legendRecord; } set { legendRecord = value; } }
 
     internal static AxisRecordGroup Clone(AxisRecordGroup old, ObjectLinkInfo book)
     {

@@ -9,7 +9,7 @@ namespace XlsRecords
 		{
 		}
 
-		internal static void mso(IBinaryWriter writer, bool value)
+		internal static void Write(IBinaryWriter writer, bool value)
 		{
 			WriteValue(writer, 64, value ? 1 : 0);
 		}

@@ -367,7 +367,7 @@ namespace XlsRecords
 				case 659: rec = new StyleRecord(recordId, data1, xfTable, (System.Text.Encoding)null); break;
 				case 2194: rec = new StyleExtRecord(recordId, data1); break;
 				case 2196: rec = new TextPairRecord(recordId, data1); break;
-				case 2048: rec = HLinkTooltipRecord.dnv(recordId, data1); break;
+				case 2048: rec = HLinkTooltipRecord.Read(recordId, data1); break;
 				case 2204: rec = new HeaderFooterExRecord(recordId, data1); break;
 				case 2174: rec = new AutoFilter12Record(recordId, data1); break;
 				case 2136: rec = new ChartTitleRecord(recordId, data1); break;
@@ -509,7 +509,7 @@ namespace XlsRecords
 						HyperLinkReader web1 = rec as HyperLinkReader;
 						if (web1 != null)
 						{
-							web1.dmp = (HLinkTooltipRecord)AddFormat(fix);
+							web1.Tooltip = (HLinkTooltipRecord)AddFormat(fix);
 						}
 						else ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid);
 

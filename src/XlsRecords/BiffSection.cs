@@ -10,22 +10,22 @@ namespace XlsRecords
 		private BofRecord bof;
 		private EofRecord eof;
 
-		internal BofRecord eet()
+		internal BofRecord GetBof()
 		{
 			return bof;
 		}
 
-		internal void eeu(BofRecord value)
+		internal void SetBof(BofRecord value)
 		{
 			bof = value;
 		}
 
-		internal EofRecord eev()
+		internal EofRecord GetEof()
 		{
 			return eof;
 		}
 
-		internal void eew(EofRecord value)
+		internal void SetEof(EofRecord value)
 		{
 			eof = value;
 		}

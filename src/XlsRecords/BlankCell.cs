@@ -14,26 +14,26 @@ namespace XlsRecords
 
         internal override bool IsContiguousWith(CellRecord other, int lastColumn)
         {
-			BlankCell next = other as BlankCell; return next != null && next.hdy == this.hdy + 1 && (next.hdy <= lastColumn);
+			BlankCell next = other as BlankCell; return next != null && next.ColumnIndex == this.ColumnIndex + 1 && (next.ColumnIndex <= lastColumn);
         }
 
         internal override void WriteMulBlank(IBinaryWriter writer, RecordWriteContext context, int row, int totalSize)
         {
 			writer.WriteKeyedPair(190, (UInt16)(totalSize - 4));
-			writer.WriteUInt32((UInt16)row + ((uint)(UInt16)this.hdy << 16));
-			writer.WriteUInt16(context.GetBiffXf(this.hgm));
+			writer.WriteUInt32((UInt16)row + ((uint)(UInt16)this.ColumnIndex << 16));
+			writer.WriteUInt16(context.GetBiffXf(this.XfIndex));
         }
 
         internal override void WriteColumnIndex(IBinaryWriter writer, RecordWriteContext context)
         {
 			
-			writer.WriteUInt16(context.GetBiffXf(this.hgm));
+			writer.WriteUInt16(context.GetBiffXf(this.XfIndex));
         }
 
         internal override void WriteXfIndex(IBinaryWriter writer, RecordWriteContext context)
         {
-			writer.WriteUInt16(context.GetBiffXf(this.hgm));
-			writer.WriteUInt16((UInt16)this.hdy);
+			writer.WriteUInt16(context.GetBiffXf(this.XfIndex));
+			writer.WriteUInt16((UInt16)this.ColumnIndex);
         }
 
         internal override int __na5d94a76290fcec4451d19c6()
@@ -58,8 +58,8 @@ namespace XlsRecords
 
             writer.WriteByteValue(0x1);
 			writer.WriteUInt16((UInt16)row);
-			writer.WriteByteValue((Byte)this.hdy);
-			writer.WriteUInt16(workbook.ClampSheetIndex(this.hgm));
+			writer.WriteByteValue((Byte)this.ColumnIndex);
+			writer.WriteUInt16(workbook.ClampSheetIndex(this.XfIndex));
         }
 
         internal override void WriteXml(ZipPackageWriter writer, int row, ChartFormatting formatting, bool extra)

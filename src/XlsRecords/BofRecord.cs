@@ -19,7 +19,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>A BIFF8 BOF for a section: 4 the workbook globals, else a TSheetType (worksheet or chart).</summary>
-		internal static BofRecord koa(int kind)
+		internal static BofRecord CreateBiff8(int kind)
 		{
 			byte[] data = new byte[16];
 			ByteBufferHelper.WriteUInt16(data, 0, 0x0600);

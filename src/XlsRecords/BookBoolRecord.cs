@@ -14,32 +14,32 @@ namespace XlsRecords
 		}
 
 		/// <summary>True while no option is set.</summary>
-		internal bool mtb()
+		internal bool IsEmpty()
 		{
 			return GetWord(0) == 0;
 		}
 
-		internal void mtc(bool value)
+		internal void SetNoSaveSupportingData(bool value)
 		{
-			mte(OptionFlags.NoSaveSupportingData, value);
+			SetOption(OptionFlags.NoSaveSupportingData, value);
 		}
 
-		internal bool mtd(OptionFlags flag)
+		internal bool GetOption(OptionFlags flag)
 		{
 			return (GetWord(0) & (int)flag) != 0;
 		}
 
-		internal void mte(OptionFlags flag, bool value)
+		internal void SetOption(OptionFlags flag, bool value)
 		{
 			SetWord(0, value ? GetWord(0) | (int)flag : GetWord(0) & ~(int)flag);
 		}
 
-		internal ValidationKind mtf()
+		internal ValidationKind GetUpdateLinks()
 		{
 			return (ValidationKind)((GetWord(0) >> 5) & 3);
 		}
 
-		internal void mth(ValidationKind value)
+		internal void SetUpdateLinks(ValidationKind value)
 		{
 			SetWord(0, (GetWord(0) & ~0x60) | (((int)value & 3) << 5));
 		}

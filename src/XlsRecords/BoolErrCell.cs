@@ -75,8 +75,8 @@ namespace XlsRecords
 
             writer.WriteByteValue(0x5);
             writer.WriteUInt16((UInt16)row);
-            writer.WriteByteValue((byte)this.hdy);
-            writer.WriteUInt16(workbook.ClampSheetIndex(this.hgm));
+            writer.WriteByteValue((byte)this.ColumnIndex);
+            writer.WriteUInt16(workbook.ClampSheetIndex(this.XfIndex));
 
             byte[] data = new byte[2];
             data[0] = BoolOrErrorCode;

@@ -16,7 +16,7 @@ namespace XlsRecords
 
 		internal static int GetSize()
 		{
-			return mqf();
+			return GetFixedSize();
 		}
 	}
 }

@@ -17,7 +17,7 @@ namespace XlsRecords
 
         internal override void Accept(ChartBuildContext visitor, int index, XlsWriterBase reader, ref SheetEntry entry)
         {
-            visitor.efi.hhs(this, index, reader.virtualReader);
+            visitor.SheetCells.SetCells(this, index, reader.virtualReader);
         }
     }
 

@@ -25,8 +25,8 @@ namespace XlsRecords
 
 		#region The column, format and id under the names the cells use
 		internal int Col { get { return Column; } set { Column = value; } }
-		internal int hdy { get { return Column; } set { Column = value; } }
-		internal int hgm { get { return XF; } set { XF = value; } }
+		internal int ColumnIndex { get { return Column; } set { Column = value; } }
+		internal int XfIndex { get { return XF; } set { XF = value; } }
 		internal int ActualXfInCells { get { return XF; } set { XF = value; } }
 		internal int RecordId { get { return FormatIndex; } }
 		#endregion

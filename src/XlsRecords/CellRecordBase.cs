@@ -8,15 +8,15 @@ namespace XlsRecords
 	/// </summary>
 	internal abstract class CellRecordBase
 	{
-		protected MergedCellList hig;
+		protected MergedCellList ranges;
 
-		protected MergedCellList Ranges { get { return hig; } set { hig = value; } }
+		protected MergedCellList Ranges { get { return ranges; } set { ranges = value; } }
 
 		protected virtual CellRecordBase Duplicate(ObjectLinkInfo linkInfo)
 		{
 			CellRecordBase result = (CellRecordBase)MemberwiseClone();
-			result.hig = new MergedCellList(hig.BlockSize, hig.IndexSize, hig.MergeOverlaps, hig.IsBiff8);
-			result.hig.Append(hig);
+			result.ranges = new MergedCellList(ranges.BlockSize, ranges.IndexSize, ranges.MergeOverlaps, ranges.IsBiff8);
+			result.ranges.Append(ranges);
 			return result;
 		}
 
@@ -44,13 +44,13 @@ namespace XlsRecords
 		/// <summary>Moves the ranges after the inserted (rowCount, colCount &gt; 0) or deleted (&lt; 0) cells.</summary>
 		internal virtual void ShiftRange(TXlsCellRange range, int rowCount, int colCount, ObjectLinkInfo links)
 		{
-			hig.AdjustForShift(range, rowCount, colCount, links);
+			ranges.AdjustForShift(range, rowCount, colCount, links);
 		}
 
 		/// <summary>Moves the ranges inside range to (destRow, destCol); the ones they cover there go.</summary>
 		internal virtual void ShiftDelete(TXlsCellRange range, int destRow, int destCol, ObjectLinkInfo links)
 		{
-			hig.InsertCells(range, destRow, destCol, links);
+			ranges.InsertCells(range, destRow, destCol, links);
 		}
 
 		internal virtual void Accept(ChangeNotice notice)

@@ -22,7 +22,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>Puts the cells of a MULBLANK or MULRK record in their row.</summary>
-		internal void hhs(CellBlockReader block, int row, VirtualCellReader reader)
+		internal void SetCells(CellBlockReader block, int row, VirtualCellReader reader)
 		{
 			while (!block.Eof()) SetCell(block.ReadNextRecord(), row, reader);
 		}

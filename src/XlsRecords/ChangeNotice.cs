@@ -9,18 +9,18 @@ namespace XlsRecords
 		private bool[] referenced;
 		private bool[] deleted;
 		/// <summary>The external sheet references of the workbook.</summary>
-		internal ExternSheetTable qcd;
+		internal ExternSheetTable ExternSheets;
 		/// <summary>The defined names of the workbook.</summary>
-		internal NamedRangeList qce;
+		internal NamedRangeList Names;
 		/// <summary>True once the names are deleted: the formulas then move their name indexes.</summary>
-		internal bool qcg;
+		internal bool NamesDeleted;
 
 		internal ChangeNotice(int nameCount, ExternSheetTable references, NamedRangeList names)
 		{
 			referenced = new bool[nameCount];
 			deleted = new bool[nameCount];
-			qcd = references;
-			qce = names;
+			ExternSheets = references;
+			Names = names;
 		}
 
 		internal int get_Count()
@@ -28,19 +28,19 @@ namespace XlsRecords
 			return referenced.Length;
 		}
 
-		internal bool qch(int index)
+		internal bool GetReferenced(int index)
 		{
 			return referenced[index];
 		}
 
-		internal void qci(int index)
+		internal void MarkReferenced(int index)
 		{
 			referenced[index] = true;
 		}
 
 		internal bool IsReferenced(int index)
 		{
-			return qch(index);
+			return GetReferenced(index);
 		}
 
 		internal void MarkDeleted(int index)

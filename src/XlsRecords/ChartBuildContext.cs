@@ -18,9 +18,9 @@ namespace XlsRecords
 		internal MergeCellsRecord MergedCells;
 		internal SheetFormatRecord SheetFormat;
 		internal int DefaultRowHeight;
-		internal AxisRecordGroup efd;
-		internal RecordContainerBase egc;
-		internal DrawingRecordParts efk;
+		internal AxisRecordGroup SheetProtection;
+		internal RecordContainerBase FeatHeaders;
+		internal DrawingRecordParts HeaderFooterPictures;
 		internal ChartContextState Chart;
 
 		internal ChartBuildContext(WorkbookModel workbook, ISheetAccess sheet, int sheetIndex)
@@ -35,9 +35,9 @@ namespace XlsRecords
 			Comments = new CommentShapesByRow();
 			MergedCells = new MergeCellsRecord();
 			DefaultRowHeight = 255;
-			efd = new AxisRecordGroup();
-			egc = new RecordContainerBase();
-			efk = new DrawingRecordParts(TokenKind.HFPicture, 14);
+			SheetProtection = new AxisRecordGroup();
+			FeatHeaders = new RecordContainerBase();
+			HeaderFooterPictures = new DrawingRecordParts(TokenKind.HFPicture, 14);
 		}
 
 		#region Parts under the names the records use
@@ -47,8 +47,8 @@ namespace XlsRecords
 		internal ColumnFormatCollection ColumnFormats { get { return Columns; } }
 		internal CellStore CellData { get { return Cells; } }
 		internal CellStore.RowList Rows { get { return Cells.Rows(); } }
-		internal CellStore efi { get { return Cells; } }
-		internal WorkbookModel eey { get { return Workbook; } }
+		internal CellStore SheetCells { get { return Cells; } }
+		internal WorkbookModel OwnerWorkbook { get { return Workbook; } }
 
 		internal int DefaultColumnWidth
 		{
@@ -138,7 +138,7 @@ namespace XlsRecords
 			Comments.WriteRange(writer, context, null);
 			Window.EnsureSheetOptions(get_SheetType());
 			Window.WriteSheet(writer, context, false);
-			efk.iyl(writer, context);
+			HeaderFooterPictures.WriteRecords(writer, context);
 		}
 
 		/// <summary>Writes the sheet to a pxl stream.</summary>
@@ -214,7 +214,7 @@ namespace XlsRecords
 		/// <summary>Writes the chart's substream: its BOF, the records read into Extension, the window of a chart sheet, its EOF.</summary>
 		internal void WriteChart(IBinaryWriter writer, RecordWriteContext context, bool chartSheet)
 		{
-			BofRecord.koa((int)TSheetType.Chart).WriteTo(writer, context, 0);
+			BofRecord.CreateBiff8((int)TSheetType.Chart).WriteTo(writer, context, 0);
 			Extension.WriteChildren(writer, context);
 			if (chartSheet)
 			{

@@ -11,11 +11,11 @@ internal class ChartSeriesGroup
     internal PasswordRecordV2 shapeRecord;
 
     // the names the records hand themselves to the workbook protection with
-    internal WindowProtectRecord iji { get { return seriesRecord; } set { seriesRecord = value; } }
-    internal ProtectRecord ijj { get { return titleRecord; } set { titleRecord = value; } }
-    internal PasswordRecord ijk { get { return formatRecord; } set { formatRecord = value; } }
-    internal ProtectionRevisionRecord ijl { get { return layoutRecord; } set { layoutRecord = value; } }
-    internal PasswordRecordV2 ijm { get { return shapeRecord; } set { shapeRecord = value; } }
+    internal WindowProtectRecord WindowProtect { get { return seriesRecord; } set { seriesRecord = value; } }
+    internal ProtectRecord Protect { get { return titleRecord; } set { titleRecord = value; } }
+    internal PasswordRecord Password { get { return formatRecord; } set { formatRecord = value; } }
+    internal ProtectionRevisionRecord ProtectionRevision { get { return layoutRecord; } set { layoutRecord = value; } }
+    internal PasswordRecordV2 ProtectionRevisionPassword { get { return shapeRecord; } set { shapeRecord = value; } }
 
     internal int GetSize()
     {

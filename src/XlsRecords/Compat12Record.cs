@@ -13,12 +13,12 @@ namespace XlsRecords
 		{
 		}
 
-		internal bool mto()
+		internal bool GetCheckCompatibility()
 		{
 			return GetFlag();
 		}
 
-		internal void mtp(bool value)
+		internal void SetCheckCompatibility(bool value)
 		{
 			SetFlag(value);
 		}

@@ -13,12 +13,12 @@ namespace XlsRecords
 		{
 		}
 
-		internal bool mtm()
+		internal bool GetCompressPictures()
 		{
 			return GetFlag();
 		}
 
-		internal void mtn(bool value)
+		internal void SetCompressPictures(bool value)
 		{
 			SetFlag(value);
 		}

@@ -9,7 +9,7 @@ namespace XlsRecords
 		{
 		}
 
-		internal static void msn(IBinaryWriter writer, bool value)
+		internal static void Write(IBinaryWriter writer, bool value)
 		{
 			WriteValue(writer, 34, value ? 1 : 0);
 		}

@@ -7,41 +7,41 @@ namespace XlsRecords
 {
     internal class BlockCache
     {
-        private byte[] hlg;
-        private bool hlh = false;
+        private byte[] buffer;
+        private bool modified = false;
 
-        private long hli = -1L;
-        private SectorHeader hlj;
-        private Stream hlk;
+        private long cachedIndex = -1L;
+        private SectorHeader header;
+        private Stream stream;
 
         internal BlockCache(SectorHeader pwStorage, Stream sParent)
         {
-            hlj = pwStorage;
-            hlk = sParent;
-            hlg = new byte[hlj.hiv];
-            hlh = false;
-            hli = -1L;
+            header = pwStorage;
+            stream = sParent;
+            buffer = new byte[header.BlockSize];
+            modified = false;
+            cachedIndex = -1L;
         }
 
         internal void LoadBlock(long iIndex)
         {
-            if (hlh) Save();
+            if (modified) Save();
 
-            if (iIndex == hli) return; // Already cached
+            if (iIndex == cachedIndex) return; // Already cached
 
-            hlk.Seek(hlj.hiz(iIndex), SeekOrigin.Begin);
-            hli = -1L; // Block reading errors in i/o functions
-            Support.ImageStreamUtil.ReadBytes(hlk, hlg, 0, hlg.Length, false);
-            hli = iIndex;
+            stream.Seek(header.BlockOffset(iIndex), SeekOrigin.Begin);
+            cachedIndex = -1L; // Block reading errors in i/o functions
+            Support.ImageStreamUtil.ReadBytes(stream, buffer, 0, buffer.Length, false);
+            cachedIndex = iIndex;
         }
 
         internal void Save()
         {
-            if (hlh == false) return;
+            if (modified == false) return;
 
-            hlk.Seek(hlj.hiz(hli), SeekOrigin.Begin);
-            Support.ImageStreamUtil.Write(hlk, hlg, 0, hlg.Length);
-            hlh = false;
+            stream.Seek(header.BlockOffset(cachedIndex), SeekOrigin.Begin);
+            Support.ImageStreamUtil.Write(stream, buffer, 0, buffer.Length);
+            modified = false;
         }
 
         internal void CopyFromBuffer(byte[] vBuf, long lDataOffset, ref long lWrite,
@@ -51,7 +51,7 @@ namespace XlsRecords
             else lWrite = lCurDataLeft;
 
             if (vBuf != null)
-                Array.Copy(hlg, (int)lOffset, vBuf, (int)lDataOffset, (int)lWrite);
+                Array.Copy(buffer, (int)lOffset, vBuf, (int)lDataOffset, (int)lWrite);
         }
     }
 }

@@ -20,10 +20,10 @@ namespace XlsRecords
 		internal DrawingGroupIdTable(DrawingParts aXlsFile, WorksheetParts aWB, ShapeContainer iptParentRec) : base(new RecordHeader2(0, 0xF006, 16), aXlsFile, aWB, iptParentRec)
 		{
 			Register();
-			ByteBufferHelper.WriteUInt32(eoq, 0, 2);	//Max shape id
-			ByteBufferHelper.WriteUInt32(eoq, 4, 1);	//Num of clusters.
-			ByteBufferHelper.WriteUInt32(eoq, 8, 0);	//Number of shapes saved.
-			ByteBufferHelper.WriteUInt32(eoq, 12, 0);	//Number of drawings saved
+			ByteBufferHelper.WriteUInt32(data, 0, 2);	//Max shape id
+			ByteBufferHelper.WriteUInt32(data, 4, 1);	//Num of clusters.
+			ByteBufferHelper.WriteUInt32(data, 8, 0);	//Number of shapes saved.
+			ByteBufferHelper.WriteUInt32(data, 12, 0);	//Number of drawings saved
 			eod = 16;
 		}
 
@@ -42,8 +42,8 @@ namespace XlsRecords
 
         private long DrawingsSaved
         {
-            get { return ByteBufferHelper.ReadUInt32(eoq, 12); }
-            set { ByteBufferHelper.WriteUInt32(eoq, 12, value); }
+            get { return ByteBufferHelper.ReadUInt32(data, 12); }
+            set { ByteBufferHelper.WriteUInt32(data, 12, value); }
         }
 
         private void FindOrAddSlot(ref int pid, bool findPID, long refId, out long offset)
@@ -53,9 +53,9 @@ namespace XlsRecords
             {
                 //Ids are handed sequentially when there is no deletion
                 pid = 1;
-                for (int i = 16; i + 8 <= eoq.Length; i += 8)
+                for (int i = 16; i + 8 <= data.Length; i += 8)
                 {
-                    long borrar = ByteBufferHelper.ReadUInt32(eoq, i);
+                    long borrar = ByteBufferHelper.ReadUInt32(data, i);
                     if (freeSlot < 0 && borrar == 0)
                         freeSlot = i;
                     if (borrar >= pid) pid = (int)borrar + 1;
@@ -63,9 +63,9 @@ namespace XlsRecords
             }
             else
             {
-                for (int i = eoq.Length - 8; i >= 16; i -= 8)
+                for (int i = data.Length - 8; i >= 16; i -= 8)
                 {
-                    long borrar = ByteBufferHelper.ReadUInt32(eoq, i);
+                    long borrar = ByteBufferHelper.ReadUInt32(data, i);
                     if (freeSlot < 0 && borrar == 0)
                         freeSlot = i;
                     if (borrar == pid) break;
@@ -74,17 +74,17 @@ namespace XlsRecords
 
             if (freeSlot < 0) //No free slots
             {
-                byte[] newImages = new byte[eoq.Length + 8];
-                Array.Copy(eoq, 0, newImages, 0, eoq.Length);
-                freeSlot = eoq.Length;
-                eoq = newImages;
+                byte[] newImages = new byte[data.Length + 8];
+                Array.Copy(data, 0, newImages, 0, data.Length);
+                freeSlot = data.Length;
+                data = newImages;
                 fDataSize += 8;
                 eod += 8;
-                ByteBufferHelper.AddLongAt(eoq, 4, 1);
+                ByteBufferHelper.AddLongAt(data, 4, 1);
             }
 
-            ByteBufferHelper.WriteUInt32(eoq, freeSlot, pid);
-            ByteBufferHelper.WriteUInt32(eoq, freeSlot + 4, refId);	//Reference count
+            ByteBufferHelper.WriteUInt32(data, freeSlot, pid);
+            ByteBufferHelper.WriteUInt32(data, freeSlot + 4, refId);	//Reference count
             offset = (((freeSlot - 16) / 8) + 1) * 1024;
         }
 
@@ -102,10 +102,10 @@ namespace XlsRecords
 
         internal void RemoveId(int pid)
         {
-            for (int i = 16; i + 8 <= eoq.Length; i += 8)
+            for (int i = 16; i + 8 <= data.Length; i += 8)
             {
-                if (ByteBufferHelper.ReadUInt32(eoq, i) == pid)
-                    ByteBufferHelper.WriteUInt32(eoq, i, 0);
+                if (ByteBufferHelper.ReadUInt32(data, i) == pid)
+                    ByteBufferHelper.WriteUInt32(data, i, 0);
             }
             DrawingsSaved = DrawingsSaved - 1;
         }
@@ -117,16 +117,16 @@ namespace XlsRecords
 			int refSlot = ((int)(refId / 1024)) - 1;
 			int refinfo = 16 + (refSlot) * 8;
 
-			if (refinfo >= 16 && refinfo <= eoq.Length - 8)
+			if (refinfo >= 16 && refinfo <= data.Length - 8)
 			{
-				long borrar = ByteBufferHelper.ReadUInt32(eoq, refinfo);
+				long borrar = ByteBufferHelper.ReadUInt32(data, refinfo);
 				if(borrar == p)
 				{
-					long refs = ByteBufferHelper.ReadUInt32(eoq, refinfo + 4);
+					long refs = ByteBufferHelper.ReadUInt32(data, refinfo + 4);
 					if (refs < 1024)
 					{
-						Result = ((refSlot + 1) * 1024) + ByteBufferHelper.ReadUInt32(eoq, refinfo + 4);
-						ByteBufferHelper.AddLongAt(eoq, refinfo + 4, 1);
+						Result = ((refSlot + 1) * 1024) + ByteBufferHelper.ReadUInt32(data, refinfo + 4);
+						ByteBufferHelper.AddLongAt(data, refinfo + 4, 1);
 					}
 				}
 			}
@@ -135,19 +135,19 @@ namespace XlsRecords
 				AddToCluster(p, 1, out Result);
 
 			//Header component
-			ByteBufferHelper.AddLongAt(eoq, 8, 1);
+			ByteBufferHelper.AddLongAt(data, 8, 1);
 
-			long p2 = ByteBufferHelper.ReadUInt32(eoq, 0);
+			long p2 = ByteBufferHelper.ReadUInt32(data, 0);
 
 			if (Result + 1 > p2)
-				ByteBufferHelper.WriteUInt32(eoq, 0, Result + 1);
+				ByteBufferHelper.WriteUInt32(data, 0, Result + 1);
 
 			return Result;
 		}
 
 		internal void DecrementImageRefs(int p)
 		{
-			ByteBufferHelper.AddLongAt(eoq, 8, -1);
+			ByteBufferHelper.AddLongAt(data, 8, -1);
 		}
 
         internal bool IsEmpty()

@@ -57,7 +57,7 @@ namespace XlsRecords
 
 			EscherReader options = new EscherReader(new RecordHeader2(0x3, (int)ErrorCode.ESCHEROPT, 0), Drawings, SheetParts, shape);
 			shape.GetChildren().Add(options);
-			options.hsz();
+			options.AddToShapeIndex();
 
 			shape.GetChildren().Add(ClientAnchorRecord2.FromClientAnchor(properties.Anchor, new RecordHeader2(0, (int)ErrorCode.ESCHERCLIENTANCHOR, 18), Drawings, SheetParts, shape, context));
 

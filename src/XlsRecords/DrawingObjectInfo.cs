@@ -26,13 +26,13 @@ namespace XlsRecords
 			return Obj.GetObjectType();
 		}
 
-		internal TObjectType lox()
+		internal TObjectType GetObjType()
 		{
 			return GetObjectType();
 		}
 
 		/// <summary>Takes the formula of the given kind from another object.</summary>
-		internal void lqj(CellFormatKind kind, DrawingObjectInfo source)
+		internal void CopyFormulaFrom(CellFormatKind kind, DrawingObjectInfo source)
 		{
 			if (source == null) return;
 			ObjectRecord rec = source.Obj.GetObjectRecord(kind);
@@ -40,20 +40,20 @@ namespace XlsRecords
 		}
 
 		/// <summary>The cell linked to the checkbox or option button, or null.</summary>
-		internal TCellAddress lpy(ExcelFile xls)
+		internal TCellAddress GetLinkedCell(ExcelFile xls)
 		{
 			ObjectRecord rec = Obj.GetObjectRecord(CellFormatKind.groupObj_XL5);
 			if (rec == null) return null;
 			return rec.GetTopLeftAddress(xls);
 		}
 
-		internal void lpi(TCheckboxState state)
+		internal void SetCheckboxState(TCheckboxState state)
 		{
 			Obj.SetCheckboxState(state);
 		}
 
 		/// <summary>Links the checkbox or option button to a cell, or unlinks it when linkedCell is null.</summary>
-		internal void lqe(ExcelFile xls, TCellAddress linkedCell, ParsedTokens formula)
+		internal void SetLinkedCell(ExcelFile xls, TCellAddress linkedCell, ParsedTokens formula)
 		{
 			if (linkedCell == null || formula == null)
 			{

@@ -22,7 +22,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>Keeps the data of a record of the group; one with no more than its header holds no drawing and is dropped.</summary>
-		internal void iyj(XlsWriterBase reader, BiffRecord2 record, bool replace)
+		internal void AddRecord(XlsWriterBase reader, BiffRecord2 record, bool replace)
 		{
 			if (replace) parts.Clear();
 			if (record.DataLength() > headerSize) parts.Add(record.Data);
@@ -30,12 +30,12 @@ namespace XlsRecords
 		}
 
 		/// <summary>Keeps a header and footer picture record of a sheet or chart sheet.</summary>
-		internal void iza(XlsWriterBase reader, WorkbookModel workbook, BiffRecord2 record, bool isChart)
+		internal void AddHeaderFooterPicture(XlsWriterBase reader, WorkbookModel workbook, BiffRecord2 record, bool isChart)
 		{
-			iyj(reader, record, false);
+			AddRecord(reader, record, false);
 		}
 
-		internal long iym()
+		internal long GetTotalSize()
 		{
 			if (cachedSize < 0)
 			{
@@ -45,7 +45,7 @@ namespace XlsRecords
 			return cachedSize;
 		}
 
-		internal void iyl(IBinaryWriter writer, RecordWriteContext context)
+		internal void WriteRecords(IBinaryWriter writer, RecordWriteContext context)
 		{
 			foreach (byte[] part in parts)
 			{
@@ -54,7 +54,7 @@ namespace XlsRecords
 			}
 		}
 
-		internal void iyp()
+		internal void ResetCache()
 		{
 			cachedSize = -1;
 		}

@@ -5,12 +5,12 @@ namespace XlsRecords
 	/// </summary>
 	internal class DsfRecord : SimpleRecord
 	{
-		internal static int kom()
+		internal static int GetSize()
 		{
 			return 6;
 		}
 
-		internal static void kon(IBinaryWriter writer)
+		internal static void Write(IBinaryWriter writer)
 		{
 			writer.WriteKeyedPair(353, 2);
 			writer.WriteUInt16(0);

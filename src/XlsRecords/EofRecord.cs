@@ -15,7 +15,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.eew(this);
+			workbook.SetEof(this);
 		}
 	}
 }

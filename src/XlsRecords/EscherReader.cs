@@ -27,10 +27,10 @@ namespace XlsRecords
 			shapeOptions = new TShapeOptionList();
 			int count = VersionAndInstance >> 4;
 			int complexPos = count * 6;
-			for (int i = 0; i < count && i * 6 + 6 <= eoq.Length; i++)
+			for (int i = 0; i < count && i * 6 + 6 <= data.Length; i++)
 			{
-				int pid = ByteBufferHelper.ReadUInt16(eoq, i * 6);
-				long op = ByteBufferHelper.ReadUInt32(eoq, i * 6 + 2);
+				int pid = ByteBufferHelper.ReadUInt16(data, i * 6);
+				long op = ByteBufferHelper.ReadUInt32(data, i * 6 + 2);
 				TShapeOption key = (TShapeOption)(pid & 0x3FFF);
 				if ((pid & 0x8000) == 0)
 				{
@@ -38,9 +38,9 @@ namespace XlsRecords
 					continue;
 				}
 
-				int len = (int)Math.Min(op, Math.Max(0, eoq.Length - complexPos));
+				int len = (int)Math.Min(op, Math.Max(0, data.Length - complexPos));
 				byte[] value = new byte[len];
-				Array.Copy(eoq, complexPos, value, 0, len);
+				Array.Copy(data, complexPos, value, 0, len);
 				complexPos += len;
 				shapeOptions.Add(key, value);
 			}
@@ -82,7 +82,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>Adds the shape to the index of shapes of the sheet.</summary>
-		internal void hsz()
+		internal void AddToShapeIndex()
 		{
 			if (fSheetParts != null && fSheetParts.seriesInfo != null) fSheetParts.seriesInfo.AddById(this);
 		}
@@ -97,7 +97,7 @@ namespace XlsRecords
 		{
 			EscherReader Result = (EscherReader)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
 			Result.shapeOptions = null;
-			Result.hsz();
+			Result.AddToShapeIndex();
 			Result.__ne0f4237f1517f9a453c89047();
 			return Result;
 		}

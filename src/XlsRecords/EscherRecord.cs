@@ -118,7 +118,7 @@ namespace XlsRecords
 		/// <summary>The copies of the workbook the records are copied from.</summary>
 		internal static LinkedStorage GetStorage(ObjectLinkInfo links)
 		{
-			if (links == null || links.dfg == null) return null;
+			if (links == null || links.SourceWorkbook == null) return null;
 			return links.GetLinkedStorage();
 		}
 
@@ -190,15 +190,15 @@ namespace XlsRecords
 		/// </summary>
 		internal static void CheckRecordBreak(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
 		{
-			if (writer.Position >= breaks.hve()) breaks.WriteNextHeader(writer);
+			if (writer.Position >= breaks.GetRecordEnd()) breaks.WriteNextHeader(writer);
 		}
 
 		protected static void WriteSplit(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks, byte[] data, int count)
 		{
 			int remaining = count;
-			while (remaining > breaks.hve() - writer.Position)
+			while (remaining > breaks.GetRecordEnd() - writer.Position)
 			{
-				int c = (int)(breaks.hve() - writer.Position);
+				int c = (int)(breaks.GetRecordEnd() - writer.Position);
 				CheckRecordBreak(writer, context, breaks);
 				writer.Write(data, count - remaining, c);
 				remaining -= c;

@@ -258,17 +258,17 @@ namespace XlsRecords
             ExternSheetEntry entry = link.GetPrimaryFormula().sheetEntries[sheetRef];
             if (link.GetPrimaryFormula().IsLocalBook(entry.BookIndex))
             {
-                if (entry.FirstSheet == link.FirstIndex && entry.LastSheet == link.FirstIndex) return AddSheet(link.dfh.get_SheetCount(), link.SecondIndex);
+                if (entry.FirstSheet == link.FirstIndex && entry.LastSheet == link.FirstIndex) return AddSheet(link.DestinationWorkbook.get_SheetCount(), link.SecondIndex);
                 int first = Math.Min(entry.FirstSheet, entry.LastSheet);
                 int last = Math.Max(entry.FirstSheet, entry.LastSheet);
-                if (last >= link.dfg.get_SheetCount()) return -1;
+                if (last >= link.SourceWorkbook.get_SheetCount()) return -1;
 
-                String sname = link.dfg.GetSheetName(first);
+                String sname = link.SourceWorkbook.GetSheetName(first);
 
                 int curPos = -1;
-                for (int i = 0; i < link.dfh.get_SheetCount(); i++)
+                for (int i = 0; i < link.DestinationWorkbook.get_SheetCount(); i++)
                 {
-                    if (link.dfh.GetSheetName(i) == sname)
+                    if (link.DestinationWorkbook.GetSheetName(i) == sname)
                     {
                         curPos = i;
                         break;
@@ -279,11 +279,11 @@ namespace XlsRecords
                 int shift = curPos + 1;
                 for (int i = first + 1; i <= last; i++)
                 {
-                    if (shift >= link.dfh.get_SheetCount() || i >= link.dfg.get_SheetCount() || link.dfh.GetSheetName(shift) != link.dfg.GetSheetName(i)) return -1;
+                    if (shift >= link.DestinationWorkbook.get_SheetCount() || i >= link.SourceWorkbook.get_SheetCount() || link.DestinationWorkbook.GetSheetName(shift) != link.SourceWorkbook.GetSheetName(i)) return -1;
                     shift++;
                 }
 
-                return AddSheet(link.dfh.get_SheetCount(), curPos, curPos + last - first);
+                return AddSheet(link.DestinationWorkbook.get_SheetCount(), curPos, curPos + last - first);
             }
 
             int bookIndex = ImportSupBook(link, entry);

@@ -13,12 +13,12 @@ namespace XlsRecords
 		{
 		}
 
-		internal bool mtk()
+		internal bool GetForceFullCalculation()
 		{
 			return GetFlag();
 		}
 
-		internal void mtl(bool value)
+		internal void SetForceFullCalculation(bool value)
 		{
 			SetFlag(value);
 		}

@@ -13,7 +13,7 @@ namespace XlsRecords
 		private const int FirstCustomFormat = 164;
 		private Dictionary<int, string> formats = new Dictionary<int, string>();
 
-		internal static FormatList gnz()
+		internal static FormatList Create()
 		{
 			return new FormatList();
 		}
@@ -68,7 +68,7 @@ namespace XlsRecords
 			return result;
 		}
 
-		internal long goh()
+		internal long GetTotalSize()
 		{
 			return TotalRecordSize();
 		}

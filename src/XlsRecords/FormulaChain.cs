@@ -51,7 +51,7 @@ namespace XlsRecords
             while (itm != null)
             {
                 if (itm.DataTable() != null)
-                    names.Add(new FlexCel.Core.TCellAddress(itm.Row + 1, itm.hdy + 1));
+                    names.Add(new FlexCel.Core.TCellAddress(itm.Row + 1, itm.ColumnIndex + 1));
                 itm = itm.Prev;
             }
             return names.ToArray();
@@ -99,7 +99,7 @@ namespace XlsRecords
 			{
 				if (xls != null)
 				{
-					xls.SetRecalcCell(new FlexCel.Core.TCellAddress(xls.GetSheetName(sheet), itm.Row + 1, itm.hdy + 1, false, false)); 
+					xls.SetRecalcCell(new FlexCel.Core.TCellAddress(xls.GetSheetName(sheet), itm.Row + 1, itm.ColumnIndex + 1, false, false)); 
 				}
 
                 Support.EvalOptions Circular = new Support.EvalOptions();

@@ -10,13 +10,13 @@ namespace XlsRecords
         internal int FirstIndex;
         internal ChartBuildContext SecondLink;
         internal int SecondIndex;
-        internal WorkbookModel dfg;
-        internal WorkbookModel dfh;
-        internal WorkbookModel SourceXtraInfo { get { return dfg; } }
-        internal WorkbookModel sourceFormatList { get { return dfg; } }
-        internal WorkbookModel DestinationXtraInfo { get { return dfh; } }
-        internal WorkbookModel destFormatList { get { return dfh; } }
-        internal WorkbookModel Workbook { get { return dfh; } }
+        internal WorkbookModel SourceWorkbook;
+        internal WorkbookModel DestinationWorkbook;
+        internal WorkbookModel SourceXtraInfo { get { return SourceWorkbook; } }
+        internal WorkbookModel sourceFormatList { get { return SourceWorkbook; } }
+        internal WorkbookModel DestinationXtraInfo { get { return DestinationWorkbook; } }
+        internal WorkbookModel destFormatList { get { return DestinationWorkbook; } }
+        internal WorkbookModel Workbook { get { return DestinationWorkbook; } }
 
         internal ObjectLinkInfo(int rowIndexRelativeTo, int rowIndex, int colIndexIRelativeTo,
             WorkbookModel pointerToNodeI, WorkbookModel pointerToNodeJ, ChartBuildContext rToI, ChartBuildContext cToJ, bool allNamesAreAllocated)
@@ -24,8 +24,8 @@ namespace XlsRecords
             ObjectId = rowIndexRelativeTo;
             this.FirstIndex = rowIndex;
             this.SecondIndex = colIndexIRelativeTo;
-            dfg = pointerToNodeI;
-            dfh = pointerToNodeJ;
+            SourceWorkbook = pointerToNodeI;
+            DestinationWorkbook = pointerToNodeJ;
             FirstLink = rToI;
             SecondLink = cToJ;
             IsLinked = allNamesAreAllocated;
@@ -44,17 +44,17 @@ namespace XlsRecords
         static internal ObjectLinkInfo EmptyLink = new ObjectLinkInfo(-1, -1, -1, null, null, (ChartBuildContext)null, (ChartBuildContext)null, false);
         internal LinkedStorage GetLinkedStorage()
         {
-            return dfg.LinkedStorage;
+            return SourceWorkbook.LinkedStorage;
         }
 
         internal void ResetLinkedStorage()
         {
-            dfg.LinkedStorage.mcs();
+            SourceWorkbook.LinkedStorage.Reset();
         }
 
         internal void ClearLinkedStorage()
         {
-            dfg.LinkedStorage.mct();
+            SourceWorkbook.LinkedStorage.Clear();
         }
 
 
@@ -63,31 +63,31 @@ namespace XlsRecords
 
         internal ExternSheetTable GetPrimaryFormula()
         {
-            if (dfg == null) return null;
-            return dfg.GetReferences();
+            if (SourceWorkbook == null) return null;
+            return SourceWorkbook.GetReferences();
         }
 
         internal ExternSheetTable GetSecondaryFormula()
         {
-            if (dfh == null) return null;
-            return dfh.GetReferences();
+            if (DestinationWorkbook == null) return null;
+            return DestinationWorkbook.GetReferences();
         }
 
         internal NamedRangeList GetPrimaryRange()
         {
-            if (dfg == null) return null;
-            return dfg.GetDefinedNames();
+            if (SourceWorkbook == null) return null;
+            return SourceWorkbook.GetDefinedNames();
         }
 
         internal NamedRangeList GetSecondaryRange()
         {
-            if (dfh == null) return GetPrimaryRange();
-            return dfh.GetDefinedNames();
+            if (DestinationWorkbook == null) return GetPrimaryRange();
+            return DestinationWorkbook.GetDefinedNames();
         }
 
         internal void SetLinkedStorage(LinkedStorage node)
         {
-            dfg.LinkedStorage = node;
+            SourceWorkbook.LinkedStorage = node;
         }
 
 

@@ -82,13 +82,13 @@ namespace XlsRecords
 			Row = row;
 			ulong key;
 			FormulaCacheEntry shared;
-			if (jrm(out key) && entry.GetSettings().TryGetEntry(key, out shared)) SetFormula(shared.Formula, row, Column, reader.RecordFormat);
+			if (TryGetSharedFormulaKey(out key) && entry.GetSettings().TryGetEntry(key, out shared)) SetFormula(shared.Formula, row, Column, reader.RecordFormat);
 			entry.Layout = this;
 			context.Cells.SetCell(this, row, reader.virtualReader);
 		}
 
 		/// <summary>The key of the shared formula or array formula a formula that is only a reference to its first cell (tExp) points at.</summary>
-		internal bool jrm(out ulong key)
+		internal bool TryGetSharedFormulaKey(out ulong key)
 		{
 			key = 0;
 			if (Formula == null || Formula.Count != 1) return false;
@@ -100,12 +100,12 @@ namespace XlsRecords
 		}
 
 		/// <summary>Takes the tokens of the shared formula (SHRFMLA) the formula points at.</summary>
-		internal void jrl(ParsedTokens shared, int row, ProtectionKind kind)
+		internal void SetSharedFormula(ParsedTokens shared, int row, ProtectionKind kind)
 		{
 			SetFormula(shared, row, Column, kind);
 		}
 
-		internal void jqt(ArrayFormulaRecord array)
+		internal void SetArrayFormula(ArrayFormulaRecord array)
 		{
 			ArrayFormula(array);
 		}

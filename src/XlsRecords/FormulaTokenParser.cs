@@ -32,9 +32,9 @@ namespace XlsRecords
 
 			if (!Evaluate(result, xls, data, cellExtraFlags, cellExtraFlags+tokenArraySize, ref containsNewFunctions, ref ExtraClosingBraces))
 			{
-				if (xls.qcl.get_Workbook().RecoveryMode)
+				if (xls.Workbook.get_Workbook().RecoveryMode)
 				{
-					if (FlexCelTrace.Enabled) FlexCelTrace.Write(new TRecoveryInvalidFormulaTokens(ErrorHandler.GetString(XlsErr.RecoveryInvalidFmla), xls.qcl.get_Workbook().ActiveFileName));
+					if (FlexCelTrace.Enabled) FlexCelTrace.Write(new TRecoveryInvalidFormulaTokens(ErrorHandler.GetString(XlsErr.RecoveryInvalidFmla), xls.Workbook.get_Workbook().ActiveFileName));
 
 					return new ParsedTokens(new FormulaNode[0]);
 				}

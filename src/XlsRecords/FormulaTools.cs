@@ -93,8 +93,8 @@ namespace XlsRecords
                 {
                     if (dependent.GetLocation().needsXlfnPrefix)
                     {
-                        int index = notice.qce.IndexOfNameInSheet(-1, dependent.GetLocation().GetXlfnName());
-                        if (index >= 0) notice.qci(index);
+                        int index = notice.Names.IndexOfNameInSheet(-1, dependent.GetLocation().GetXlfnName());
+                        if (index >= 0) notice.MarkReferenced(index);
                     }
                     continue;
                 }
@@ -102,9 +102,9 @@ namespace XlsRecords
                 NamedReferenceBase name = t as NamedReferenceBase;
                 if (name != null)
                 {
-                    if (name.GetTokenClass() == FontIndex.NameX && !notice.qcd.IsInternalSheet(name.GetIndex())) continue;
+                    if (name.GetTokenClass() == FontIndex.NameX && !notice.ExternSheets.IsInternalSheet(name.GetIndex())) continue;
 
-                    if (notice.qcg) OffsetNameIndex(name, notice);
+                    if (notice.NamesDeleted) OffsetNameIndex(name, notice);
                     else VisitDependentName(name, notice);
                 }
             }
@@ -127,11 +127,11 @@ namespace XlsRecords
             int index = expr.NameIndex - 1;
             if (index < 0 || index >= notice.get_Count()) return;
 
-            if (notice.qch(index)) return;
+            if (notice.GetReferenced(index)) return;
 
-            notice.qci(index);
+            notice.MarkReferenced(index);
 
-            NameRecord ds = notice.qce[index];
+            NameRecord ds = notice.Names[index];
             ds.ApplyFormulaVisitor(notice);
         }
 
@@ -344,7 +344,7 @@ namespace XlsRecords
                     int xpIndex = linkInfo.GetSecondaryFormula().ImportXti(expr.GetIndex(), linkInfo);
                     if (xpIndex < 0)
                     {
-                        int externalBookIndex = linkInfo.GetSecondaryFormula().AddSheet(linkInfo.dfh.get_SheetCount(), ushort.MaxValue);
+                        int externalBookIndex = linkInfo.GetSecondaryFormula().AddSheet(linkInfo.DestinationWorkbook.get_SheetCount(), ushort.MaxValue);
                         expr.SetIndex(externalBookIndex);
                         return;
                     }
@@ -358,7 +358,7 @@ namespace XlsRecords
                         expr.SetIndex(xpIndex);
                         if (listener != null)
                         {
-                            listener.jvz(linkInfo.GetSecondaryFormula().GetSheetRange(xpIndex));
+                            listener.AddSheets(linkInfo.GetSecondaryFormula().GetSheetRange(xpIndex));
                         }
                     }
                 }
@@ -370,12 +370,12 @@ namespace XlsRecords
                     done = index == linkInfo.ObjectId;
                     if (insertingSheet && index == linkInfo.FirstIndex)
                     {
-                        expr.SetIndex(linkInfo.GetPrimaryFormula().AddSheet(linkInfo.dfg.get_SheetCount(), linkInfo.ObjectId));
+                        expr.SetIndex(linkInfo.GetPrimaryFormula().AddSheet(linkInfo.SourceWorkbook.get_SheetCount(), linkInfo.ObjectId));
                     }
 
                     if (listener != null)
                     {
-                        listener.jvz(linkInfo.GetSecondaryFormula().GetSheetRange(expr.GetIndex()));
+                        listener.AddSheets(linkInfo.GetSecondaryFormula().GetSheetRange(expr.GetIndex()));
                     }
                 }
             }
@@ -494,8 +494,8 @@ namespace XlsRecords
             AdjustAbsoluteIndex(expr, ref expr.column, colOffset, FlxConsts.Max_Columns, expr.columnRelative, sheetRel);
             if (listener != null)
             {
-                listener.jwa(expr.row);
-                listener.jwb(expr.column);
+                listener.AddRow(expr.row);
+                listener.AddCol(expr.column);
             }
         }
 
@@ -564,11 +564,11 @@ namespace XlsRecords
             AdjustAbsoluteIndex(expr, ref expr.secondColumn, colOffset, FlxConsts.Max_Columns, expr.secondColumnRelative, toSheetRel);
             if (listener != null)
             {
-                listener.jwa(expr.firstRow);
-                listener.jwa(expr.secondRow);
+                listener.AddRow(expr.firstRow);
+                listener.AddRow(expr.secondRow);
 
-                listener.jwb(expr.firstColumn);
-                listener.jwb(expr.secondColumn);
+                listener.AddCol(expr.firstColumn);
+                listener.AddCol(expr.secondColumn);
 
             }
         }
@@ -595,7 +595,7 @@ namespace XlsRecords
 
         private void AdjustTableRef(ref int firstRow, ref int firstCol)
         {
-            if (listener != null) listener.jvt = -2;
+            if (listener != null) listener.LastRow = -2;
 
             if (linkInfo.FirstIndex != linkInfo.ObjectId || insertingSheet) return;
 
@@ -644,7 +644,7 @@ namespace XlsRecords
 
                 if (listener != null)
                 {
-                    listener.jvz(linkInfo.GetPrimaryFormula().GetSheetRange(expr.GetIndex()));
+                    listener.AddSheets(linkInfo.GetPrimaryFormula().GetSheetRange(expr.GetIndex()));
                 }
             }
         }
@@ -693,8 +693,8 @@ namespace XlsRecords
 
             if (listener != null)
             {
-                listener.jwa(row);
-                listener.jwb(col);
+                listener.AddRow(row);
+                listener.AddCol(col);
             }
         }
 
@@ -735,10 +735,10 @@ namespace XlsRecords
 
             if (listener != null)
             {
-                listener.jwa(fromRow);
-                listener.jwa(toRow);
-                listener.jwb(fromCol);
-                listener.jwb(toCol);
+                listener.AddRow(fromRow);
+                listener.AddRow(toRow);
+                listener.AddCol(fromCol);
+                listener.AddCol(toCol);
             }
         }
 
@@ -761,7 +761,7 @@ namespace XlsRecords
 
         private void AdjustTableRef(ref int firstRow, ref int firstCol)
         {
-            if (listener != null) listener.jvt = -2;
+            if (listener != null) listener.LastRow = -2;
 
             if (linkInfo.FirstIndex != linkInfo.ObjectId) return;
 
@@ -845,7 +845,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel workbook, ApplyContext context)
         {
-            workbook.GetHeaderFooterPictures().iyj(context.mja, this, false);
+            workbook.GetHeaderFooterPictures().AddRecord(context.mja, this, false);
         }
 
 
@@ -859,7 +859,7 @@ namespace XlsRecords
 
         internal override void Accept(ChartBuildContext context, int dataSize, XlsWriterBase writer, ref SheetEntry entry)
         {
-            context.efk.iza(writer, context.eey, this, context.get_SheetType() == TSheetType.Chart);
+            context.HeaderFooterPictures.AddHeaderFooterPicture(writer, context.OwnerWorkbook, this, context.get_SheetType() == TSheetType.Chart);
         }
     }
 

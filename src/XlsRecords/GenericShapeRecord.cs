@@ -9,15 +9,15 @@ namespace XlsRecords
 	/// </summary>
 	internal class GenericShapeRecord : EscherRecord
 	{
-		internal byte[] eoq;
+		internal byte[] data;
 
 		internal GenericShapeRecord(RecordHeader2 id, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer parent)
 			: base(id, drawings, sheetParts, parent)
 		{
-			eoq = new byte[fDataSize];
+			data = new byte[fDataSize];
 		}
 
-		internal byte[] Data { get { return eoq; } set { eoq = value; } }
+		internal byte[] Data { get { return data; } set { data = value; } }
 
 		internal override void ReadRecord(ref BiffRecord2 stm, ref int filepos, bool copy, bool isFirstRecord)
 		{
@@ -26,14 +26,14 @@ namespace XlsRecords
 			int length = stm.DataLength() - filepos;
 			if (length <= 0) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
 			if (fDataSize - eod < length) length = fDataSize - eod;
-			ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, eoq, eod, length);
+			ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, data, eod, length);
 			eod += length;
 		}
 
 		protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
 		{
 			GenericShapeRecord Result = (GenericShapeRecord)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
-			if (eoq != null) Result.eoq = (byte[])eoq.Clone();
+			if (data != null) Result.data = (byte[])data.Clone();
 			return Result;
 		}
 
@@ -45,7 +45,7 @@ namespace XlsRecords
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
 		{
 			base.WriteTo(writer, context, breaks);
-			if (fDataSize > 0) WriteSplit(writer, context, breaks, eoq, fDataSize);
+			if (fDataSize > 0) WriteSplit(writer, context, breaks, data, fDataSize);
 		}
 
 		internal override void ShiftPosition(ref int recordPos, ref int streamPos, ref int clientRecords, ShapeContext breaks, int maxRecordSize, int maxContinueSize)

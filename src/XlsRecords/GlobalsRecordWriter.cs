@@ -14,7 +14,7 @@ namespace XlsRecords
 			context = aContext;
 		}
 
-		internal void mjd(BiffRecord record)
+		internal void WriteRecord(BiffRecord record)
 		{
 			if (record != null) record.WriteTo(writer, context, 0);
 		}

@@ -45,7 +45,7 @@ namespace XlsRecords
             DrawingObjectInfo md = aValue.ClientData as DrawingObjectInfo;
             if (md == null) return;
 
-            TObjectType t = md.lox();
+            TObjectType t = md.GetObjType();
             switch (t)
             {
                 case TObjectType.GroupBox:
@@ -104,7 +104,7 @@ namespace XlsRecords
 
         internal void Add(ObjectRecord2 aValue, bool aDefer)
         {
-            TObjectType t = (aValue.ClientData as DrawingObjectInfo).lox();
+            TObjectType t = (aValue.ClientData as DrawingObjectInfo).GetObjType();
             switch (t)
             {
                   case TObjectType.GroupBox:
@@ -187,12 +187,12 @@ namespace XlsRecords
         private bool TryAddToGroupBox(ObjectRecord2 aPicture, bool aForceAdd, IRowColSize aSize)
         {
             EscherReader shape = aPicture.__nc93c93c4652c5bf1f32c30ab().GetChild<EscherReader>();
-            TClientAnchor b1 = ShapeAnchors.jad(shape, aSize);
+            TClientAnchor b1 = ShapeAnchors.GetAnchor(shape, aSize);
 
             for (int i = 1; i < groups.Count; i++)
             {
                 EscherReader n1 = groups[i].Leader.__nc93c93c4652c5bf1f32c30ab().GetChild<EscherReader>();
-                TClientAnchor box1 = ShapeAnchors.jad(n1, aSize);
+                TClientAnchor box1 = ShapeAnchors.GetAnchor(n1, aSize);
 
                 if (aForceAdd || groups[i].Members.Count == 0)
                 {
@@ -220,7 +220,7 @@ namespace XlsRecords
             if (groups[aGroupBox].Members.Count > 0)
             {
                 (groups[aGroupBox].Members[groups[aGroupBox].Members.Count - 1]).SetNextButtonId(aPicture.ReadObjectId());
-                (aPicture.ClientData as DrawingObjectInfo).lqj(CellFormatKind.ftRbo, groups[aGroupBox].Members[0].ClientData as DrawingObjectInfo);
+                (aPicture.ClientData as DrawingObjectInfo).CopyFormulaFrom(CellFormatKind.ftRbo, groups[aGroupBox].Members[0].ClientData as DrawingObjectInfo);
             }
 
             groups[aGroupBox].Members.Add(aPicture);
@@ -261,7 +261,7 @@ namespace XlsRecords
 					DrawingObjectInfo md = groups[i].Members[0].ClientData as DrawingObjectInfo;
 					if (md == null) continue;
 
-					TCellAddress cl1 = md.lpy(aWorkbook);
+					TCellAddress cl1 = md.GetLinkedCell(aWorkbook);
 					if (cl1 == null) continue;
 
 					UpdateGroupValue(aWorkbook, aSourceSheetIndex, i, cl1);
@@ -312,7 +312,7 @@ namespace XlsRecords
 		{
 			for (int j = 0; j < groups[aGroupBox].Members.Count; ++j)
 			{
-				(groups[aGroupBox].Members[j].ClientData as DrawingObjectInfo).lpi(j + 1 == aSelIndex? TCheckboxState.Checked: TCheckboxState.Unchecked);
+				(groups[aGroupBox].Members[j].ClientData as DrawingObjectInfo).SetCheckboxState(j + 1 == aSelIndex? TCheckboxState.Checked: TCheckboxState.Unchecked);
 			}
 
 		}
@@ -330,11 +330,11 @@ namespace XlsRecords
 			RadioGroup gb;
 		    if (!groupsById.TryGetValue(aObject.ReadObjectId(), out gb))
 		    {
-                (aObject.ClientData as DrawingObjectInfo).lqe(aWorkbook, aLinkedCell, aFormula);
+                (aObject.ClientData as DrawingObjectInfo).SetLinkedCell(aWorkbook, aLinkedCell, aFormula);
                 return;
             }
 
-            (gb.Members[0].ClientData as DrawingObjectInfo).lqe(aWorkbook, aLinkedCell, aFormula);
+            (gb.Members[0].ClientData as DrawingObjectInfo).SetLinkedCell(aWorkbook, aLinkedCell, aFormula);
 		}
 	}
 }

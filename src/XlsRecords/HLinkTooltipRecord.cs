@@ -9,7 +9,7 @@ namespace XlsRecords
 		{
 		}
 
-		internal static BiffRecord dnv(int aId, byte[] aData)
+		internal static BiffRecord Read(int aId, byte[] aData)
 		{
 			return new HLinkTooltipRecord(aId, aData);
 		}

@@ -9,7 +9,7 @@ namespace XlsRecords
 		{
 		}
 
-		internal static void mtt(IBinaryWriter writer, int value)
+		internal static void Write(IBinaryWriter writer, int value)
 		{
 			WriteValue(writer, 141, value);
 		}

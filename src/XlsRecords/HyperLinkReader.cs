@@ -20,7 +20,7 @@ namespace XlsRecords
 		private static readonly byte[] FileMonikerId = { 0x03, 0x03, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0xC0, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x46 };
 
 		/// <summary>The HLINKTOOLTIP record after this one, or null.</summary>
-		internal HLinkTooltipRecord dmp;
+		internal HLinkTooltipRecord Tooltip;
 
 		internal HyperLinkReader(int aId, byte[] aData) : base(aId, aData)
 		{

@@ -11,13 +11,13 @@ namespace XlsRecords
 		private Dictionary<EscherRecord, EscherRecord> copies = new Dictionary<EscherRecord, EscherRecord>();
 
 		/// <summary>Starts a new copy.</summary>
-		internal void mcs()
+		internal void Reset()
 		{
 			copies.Clear();
 		}
 
 		/// <summary>Forgets the copies once they are linked.</summary>
-		internal void mct()
+		internal void Clear()
 		{
 			copies = new Dictionary<EscherRecord, EscherRecord>();
 		}

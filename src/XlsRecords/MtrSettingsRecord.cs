@@ -13,12 +13,12 @@ namespace XlsRecords
 		{
 		}
 
-		internal int mti()
+		internal int GetSettings()
 		{
 			return GetWord(0);
 		}
 
-		internal void mtj(int value)
+		internal void SetSettings(int value)
 		{
 			SetWord(0, value);
 		}

@@ -206,7 +206,7 @@ namespace XlsRecords
             base.WriteBiff(writer, position, helper);
             XlsRecords.RecordCipher encoder = new XlsRecords.RecordCipher();
             int formulaLength;
-            if (encoder.lur(XlsRecords.FormulaSerializer.Serialize(helper.ozf.GetDefinedNames(), this.Formula, XlsRecords.ChartKind.Stream, out formulaLength), 0, helper.ozf.GetReferences()) == null)
+            if (encoder.ConvertToPxl(XlsRecords.FormulaSerializer.Serialize(helper.Workbook.GetDefinedNames(), this.Formula, XlsRecords.ChartKind.Stream, out formulaLength), 0, helper.Workbook.GetReferences()) == null)
             {
                 byte[] nameBytes;
                 writer.WriteByteValue(0x18);
@@ -223,7 +223,7 @@ namespace XlsRecords
                 writer.WriteUInt16(sheet);
                 writer.Write(nameBytes, 0, nameBytes.Length);
                 byte[] encoded = new byte[size];
-                encoder.lus(encoded, 0);
+                encoder.CopyTo(encoded, 0);
                 writer.Write(encoded, 0, size);
             }
         }

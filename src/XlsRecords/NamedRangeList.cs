@@ -9,7 +9,7 @@ namespace XlsRecords
 		private const int BuiltInNameOption = 32;
 		private WorkbookModel sheetContext;
 		/// <summary>The workbook the names belong to.</summary>
-		internal WorkbookModel qcl { get { return sheetContext; } }
+		internal WorkbookModel Workbook { get { return sheetContext; } }
 
 		public NamedRangeList(WorkbookModel globals) :base()
 		{

@@ -38,8 +38,8 @@ namespace XlsRecords
             if (!__n8288f45fb9841b4543a8ab9f(row)) return;
             writer.WriteByteValue(0x3);
             writer.WriteUInt16((ushort)row);
-            writer.WriteByteValue((byte)hdy);
-            writer.WriteUInt16(workbook.ClampSheetIndex(this.hgm));
+            writer.WriteByteValue((byte)ColumnIndex);
+            writer.WriteUInt16(workbook.ClampSheetIndex(this.XfIndex));
             writer.Write(System.BitConverter.GetBytes(cellValue), 0, 8);
         }
 

@@ -11,9 +11,9 @@ internal class ObjectProtectionSet
     internal RecordContainerBase viewRecords;
 
     // the names the records hand themselves to the workbook with
-    internal WriteProtectRecord ijb { get { return firstBlock; } set { firstBlock = value; } }
-    internal SheetNameRecord ijc { get { return secondBlock; } set { secondBlock = value; } }
-    internal FileSharingRecord ijd { get { return thirdBlock; } set { thirdBlock = value; } }
+    internal WriteProtectRecord WriteProtect { get { return firstBlock; } set { firstBlock = value; } }
+    internal SheetNameRecord WriteAccess { get { return secondBlock; } set { secondBlock = value; } }
+    internal FileSharingRecord FileSharing { get { return thirdBlock; } set { thirdBlock = value; } }
 
     internal ObjectProtectionSet()
     {

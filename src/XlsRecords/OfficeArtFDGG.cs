@@ -41,7 +41,7 @@ namespace XlsRecords
 		internal DrawingShape(long aSPID)
            : base(null, null, null, null)
 		{
-            eoq = new byte[4];
+            data = new byte[4];
 			ShapeId = aSPID;
 		}
 
@@ -57,7 +57,7 @@ namespace XlsRecords
 			if (aMergeCrossCells) defaultBits |= 0x200;
 			if (aFlip) defaultBits |= 0x800;
 
-			ByteBufferHelper.WriteUInt32(eoq, 4, defaultBits);
+			ByteBufferHelper.WriteUInt32(data, 4, defaultBits);
 
 			eod = 8;
 		}
@@ -99,11 +99,11 @@ namespace XlsRecords
 		{
 			get
 			{
-				return ByteBufferHelper.ReadUInt32(eoq, 0);
+				return ByteBufferHelper.ReadUInt32(data, 0);
 			}
 			set
 			{
-				ByteBufferHelper.WriteUInt32(eoq, 0, value);
+				ByteBufferHelper.WriteUInt32(data, 0, value);
 			}
 		}
 
@@ -114,11 +114,11 @@ namespace XlsRecords
 		{
 			get
 			{
-				return ByteBufferHelper.ReadUInt32(eoq, 4);
+				return ByteBufferHelper.ReadUInt32(data, 4);
 			}
 			set
 			{
-				ByteBufferHelper.WriteUInt32(eoq, 4, value);
+				ByteBufferHelper.WriteUInt32(data, 4, value);
 			}
 		}
 

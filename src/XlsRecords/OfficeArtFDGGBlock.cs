@@ -131,9 +131,9 @@ namespace XlsRecords
 			{
 				int remaining = fDataSize;
 
-				while (remaining > aSaveData.hve() - aWriter.Position)
+				while (remaining > aSaveData.GetRecordEnd() - aWriter.Position)
 				{
-					int c = (int)(aSaveData.hve() - aWriter.Position);
+					int c = (int)(aSaveData.GetRecordEnd() - aWriter.Position);
 					EscherRecord.CheckRecordBreak(aWriter, aContext, aSaveData);
 
 					aWriter.Write(b, fDataSize - remaining, c);

@@ -9,7 +9,7 @@ namespace XlsRecords
 	internal class PaletteRecord : BiffRecord2
 	{
 		/// <summary>The palette Excel uses when the file has none.</summary>
-		internal static readonly PaletteRecord eno = CreateStandard();
+		internal static readonly PaletteRecord Standard = CreateStandard();
 
 		internal PaletteRecord(int aId, byte[] aData) : base(aId, aData)
 		{
@@ -40,18 +40,18 @@ namespace XlsRecords
 			return GetCardinal(2 + index * 4) & 0xFFFFFF;
 		}
 
-		internal Color ent(int index)
+		internal Color GetSystemColor(int index)
 		{
 			int pos = 2 + index * 4;
 			return Color.FromArgb(0xFF, fData[pos], fData[pos + 1], fData[pos + 2]);
 		}
 
-		internal TLabColor enu(int index)
+		internal TLabColor GetLabColor(int index)
 		{
-			return TLabColor.FromColor(ent(index));
+			return TLabColor.FromColor(GetSystemColor(index));
 		}
 
-		internal void ens(int index, Color value)
+		internal void SetColor(int index, Color value)
 		{
 			int pos = 2 + index * 4;
 			fData[pos] = value.R;
@@ -61,12 +61,12 @@ namespace XlsRecords
 		}
 
 		/// <summary>True if one of the colors is value (alpha left aside).</summary>
-		internal bool env(Color value)
+		internal bool ContainsColor(Color value)
 		{
 			int count = GetWord(0);
 			for (int i = 0; i < count; i++)
 			{
-				Color c = ent(i);
+				Color c = GetSystemColor(i);
 				if (c.R == value.R && c.G == value.G && c.B == value.B) return true;
 			}
 			return false;

@@ -406,7 +406,7 @@ namespace XlsRecords
             {
                 return;
             }
-            if (!string.Equals(link.dfg.GetSheetName(link.ObjectId), this.sheet, StringComparison.InvariantCultureIgnoreCase))
+            if (!string.Equals(link.SourceWorkbook.GetSheetName(link.ObjectId), this.sheet, StringComparison.InvariantCultureIgnoreCase))
             {
                 return;
             }
@@ -419,7 +419,7 @@ namespace XlsRecords
             {
                 return;
             }
-            if (!string.Equals(link.dfg.GetSheetName(link.ObjectId), this.sheet, StringComparison.InvariantCultureIgnoreCase))
+            if (!string.Equals(link.SourceWorkbook.GetSheetName(link.ObjectId), this.sheet, StringComparison.InvariantCultureIgnoreCase))
             {
                 return;
             }
@@ -433,17 +433,17 @@ namespace XlsRecords
                 return;
             }
             int sheetIndex = -1;
-            int nameIndex = notice.qce.IndexOfNameInSheet(sheetIndex, this.name);
+            int nameIndex = notice.Names.IndexOfNameInSheet(sheetIndex, this.name);
             if (nameIndex < 0)
             {
                 return;
             }
-            if (notice.qcg)
+            if (notice.NamesDeleted)
             {
                 return;
             }
-            NameRecord nameRecord = notice.qce[nameIndex];
-            notice.qci(nameIndex);
+            NameRecord nameRecord = notice.Names[nameIndex];
+            notice.MarkReferenced(nameIndex);
             nameRecord.ApplyFormulaVisitor(notice);
         }
 
@@ -858,7 +858,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.GetFileProtection().ijb = this;
+            model.GetFileProtection().WriteProtect = this;
         }
     }
 
@@ -904,7 +904,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.GetFileProtection().ijc = this;
+            model.GetFileProtection().WriteAccess = this;
         }
     }
 
@@ -965,7 +965,7 @@ namespace XlsRecords
                 this.WriteWord(2, 0);
                 return;
             }
-            this.WriteWord(2, XorEncryption.qby(password));
+            this.WriteWord(2, XorEncryption.GetPasswordHash(password));
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
@@ -985,7 +985,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.GetFileProtection().ijd = this;
+            model.GetFileProtection().FileSharing = this;
         }
     }
 
@@ -1030,12 +1030,12 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.GetWorkbookProtection().ijj = this;
+            model.GetWorkbookProtection().Protect = this;
         }
 
         internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
-            context.efd.ijp = this;
+            context.SheetProtection.Protect = this;
         }
     }
 
@@ -1051,7 +1051,7 @@ namespace XlsRecords
 
         internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
-            context.efd.ijr = this;
+            context.SheetProtection.ObjectProtect = this;
         }
     }
 
@@ -1072,7 +1072,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.GetWorkbookProtection().iji = this;
+            model.GetWorkbookProtection().WindowProtect = this;
         }
     }
 
@@ -1088,7 +1088,7 @@ namespace XlsRecords
 
         internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
-            context.efd.ijq = this;
+            context.SheetProtection.ScenarioProtect = this;
         }
     }
 
@@ -1114,7 +1114,7 @@ namespace XlsRecords
                 this.WriteWord(0, 0);
                 return;
             }
-            this.WriteWord(0, XorEncryption.qby(password));
+            this.WriteWord(0, XorEncryption.GetPasswordHash(password));
         }
 
         internal int PasswordHash()
@@ -1124,12 +1124,12 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.GetWorkbookProtection().ijk = this;
+            model.GetWorkbookProtection().Password = this;
         }
 
         internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
-            context.efd.ijs = this;
+            context.SheetProtection.Password = this;
         }
     }
 
@@ -1168,7 +1168,7 @@ namespace XlsRecords
 
         internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
-            context.egc.Add(this);
+            context.FeatHeaders.Add(this);
         }
     }
 
@@ -1215,7 +1215,7 @@ namespace XlsRecords
 
         internal override void Accept(ChartBuildContext context, int index, XlsWriterBase writer, ref SheetEntry entry)
         {
-            context.efd.ijt = this;
+            context.SheetProtection.FeatHeader = this;
         }
     }
 
@@ -1236,7 +1236,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.GetWorkbookProtection().ijl = this;
+            model.GetWorkbookProtection().ProtectionRevision = this;
         }
     }
 
@@ -1257,12 +1257,12 @@ namespace XlsRecords
                 this.WriteWord(0, 0);
                 return;
             }
-            this.WriteWord(0, XorEncryption.qby(password));
+            this.WriteWord(0, XorEncryption.GetPasswordHash(password));
         }
 
         internal override void AddTo(WorkbookModel model, ApplyContext context)
         {
-            model.GetWorkbookProtection().ijm = this;
+            model.GetWorkbookProtection().ProtectionRevisionPassword = this;
         }
     }
 

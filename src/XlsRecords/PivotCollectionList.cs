@@ -16,12 +16,12 @@ namespace XlsRecords
 			return list;
 		}
 
-		internal void lhq(TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+		internal void ForwardCellInserted(TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
 		{
 			foreach (TCollection item in list) item.ForwardCellInserted(cellRange, rowCount, columnCount, link);
 		}
 
-		internal void lhr(TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
+		internal void ForwardCellDeleted(TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
 		{
 			foreach (TCollection item in list) item.ForwardCellDeleted(cellRange, rowCount, columnCount, link);
 		}

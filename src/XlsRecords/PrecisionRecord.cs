@@ -9,7 +9,7 @@ namespace XlsRecords
 		{
 		}
 
-		internal static void msp(IBinaryWriter writer, bool value)
+		internal static void Write(IBinaryWriter writer, bool value)
 		{
 			WriteValue(writer, 14, value ? 0 : 1);
 		}

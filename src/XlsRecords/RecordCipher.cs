@@ -41,7 +41,7 @@ namespace XlsRecords
 		/// Converts BIFF8 tokens from start into Pocket Excel tokens. Returns null when all of them have a Pocket Excel
 		/// form, or what has none.
 		/// </summary>
-		internal string lur(byte[] data, int start, ExternSheetTable externSheets)
+		internal string ConvertToPxl(byte[] data, int start, ExternSheetTable externSheets)
 		{
 			return Run(data, start, data.Length, false, SheetKind.Pxl2, null);
 		}
@@ -51,7 +51,7 @@ namespace XlsRecords
 			tokens.CopyTo(target, offset);
 		}
 
-		internal void lus(byte[] target, int offset)
+		internal void CopyTo(byte[] target, int offset)
 		{
 			WriteTo(target, offset);
 		}

@@ -98,8 +98,8 @@ namespace XlsRecords
 
             writer.WriteByteValue(0x3);
             writer.WriteUInt16((UInt16)row);
-            writer.WriteByteValue((Byte)this.hdy);
-            writer.WriteUInt16(workbook.ClampSheetIndex(this.hgm));
+            writer.WriteByteValue((Byte)this.ColumnIndex);
+            writer.WriteUInt16(workbook.ClampSheetIndex(this.XfIndex));
             double num = (double)GetValue();
             writer.Write(System.BitConverter.GetBytes(num), 0, 8);
         }
@@ -111,28 +111,28 @@ namespace XlsRecords
 
         internal override bool IsContiguousWith(CellRecord other, int lastColumn)
         {
-            RkCell next = other as RkCell; return next != null && next.hdy == this.hdy + 1 && (next.hdy <= lastColumn);
+            RkCell next = other as RkCell; return next != null && next.ColumnIndex == this.ColumnIndex + 1 && (next.ColumnIndex <= lastColumn);
         }
 
         internal override void WriteMulRk(IBinaryWriter writer, RecordWriteContext context, int row, int totalSize)
         {
             writer.WriteKeyedPair(0xbd, (UInt16)(totalSize - 4));
-            writer.WriteUInt32((UInt16)row + ((uint)(UInt16)this.hdy << 16));
-            writer.WriteUInt16(context.GetBiffXf(this.hgm));
+            writer.WriteUInt32((UInt16)row + ((uint)(UInt16)this.ColumnIndex << 16));
+            writer.WriteUInt16(context.GetBiffXf(this.XfIndex));
             writer.WriteUInt32(RkValue);
         }
 
         internal override void WriteRkBody(IBinaryWriter writer, RecordWriteContext context)
         {
-            writer.WriteUInt16(context.GetBiffXf(this.hgm));
+            writer.WriteUInt16(context.GetBiffXf(this.XfIndex));
             writer.WriteUInt32(RkValue);
         }
 
         internal override void WriteTrailer(IBinaryWriter writer, RecordWriteContext context)
         {
-            writer.WriteUInt16(context.GetBiffXf(this.hgm));
+            writer.WriteUInt16(context.GetBiffXf(this.XfIndex));
             writer.Write(System.BitConverter.GetBytes(RkValue), 4);
-            writer.WriteUInt16((UInt16)this.hdy);
+            writer.WriteUInt16((UInt16)this.ColumnIndex);
         }
 
         internal override int __na5d94a76290fcec4451d19c6()

@@ -41,7 +41,7 @@ namespace XlsRecords
 
 		internal int SectorShift { get { return ByteBufferHelper.ReadUInt16(Data, 30); } }
 		internal uint SectorSize { get { return 1u << SectorShift; } }
-		internal uint hiv { get { return SectorSize; } }
+		internal uint BlockSize { get { return SectorSize; } }
 		internal int MiniSectorShift() { return ByteBufferHelper.ReadUInt16(Data, 32); }
 		internal int MiniSectorSize() { return 1 << MiniSectorShift(); }
 		internal uint MiniStreamCutoff { get { return (uint)ByteBufferHelper.ReadUInt32(Data, 56); } }
@@ -72,7 +72,7 @@ namespace XlsRecords
 			return headerOffset + ((sid + 1) << SectorShift);
 		}
 
-		internal long hiz(long sid)
+		internal long BlockOffset(long sid)
 		{
 			return SectorOffset(sid);
 		}

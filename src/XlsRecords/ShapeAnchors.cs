@@ -10,7 +10,7 @@ namespace XlsRecords
 		/// <summary>
 		/// The anchor of the sheet shape that holds the given shape properties (the group's for a shape in a group).
 		/// </summary>
-		internal static TClientAnchor jad(EscherReader shape, IRowColSize size)
+		internal static TClientAnchor GetAnchor(EscherReader shape, IRowColSize size)
 		{
 			if (shape == null) return new TClientAnchor();
 			ShapeContainer root = shape.GetTopContainer() as ShapeContainer;

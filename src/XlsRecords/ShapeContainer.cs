@@ -110,7 +110,7 @@ namespace XlsRecords
                             case ErrorCode.ESCHEROPT:
                                 EscherReader SpgrContainer = new EscherReader(tmp, fDrawings, fSheetParts, this);
                                 Children.Add(SpgrContainer);
-                                SpgrContainer.hsz();
+                                SpgrContainer.AddToShapeIndex();
                                 break;
                             case ErrorCode.ESCHERSPLITMENUCOLORS:
                                 Children.Add(new DefaultShapeRecord(tmp, fDrawings, fSheetParts, this));

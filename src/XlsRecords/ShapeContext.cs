@@ -38,7 +38,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>Stream position where the current BIFF record ends.</summary>
-		internal long hve()
+		internal long GetRecordEnd()
 		{
 			return recordEnd;
 		}

@@ -16,8 +16,8 @@ namespace XlsRecords
 
 		private long ShapeIdAt(int offset)
 		{
-			if (offset + 4 > eoq.Length) return -1;
-			return ByteBufferHelper.ReadUInt32(eoq, offset);
+			if (offset + 4 > data.Length) return -1;
+			return ByteBufferHelper.ReadUInt32(data, offset);
 		}
 
 		public bool __nfabce3991b88aaf2af9bd089(DrawingShape shape)
@@ -51,7 +51,7 @@ namespace XlsRecords
 				DrawingShape copy = storage.Find(shapes[k]) as DrawingShape;
 				if (copy == null) continue;
 				shapes[k] = copy;
-				ByteBufferHelper.WriteUInt32(eoq, shapeIdOffsets[k], copy.ShapeId);
+				ByteBufferHelper.WriteUInt32(data, shapeIdOffsets[k], copy.ShapeId);
 			}
 		}
 	}

@@ -13,13 +13,13 @@ namespace XlsRecords
                 XlsRecords.ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid, new object[0]);
             }
             ulong key;
-            if (!sheet.Layout.jrm(out key))
+            if (!sheet.Layout.TryGetSharedFormulaKey(out key))
             {
                 XlsRecords.ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrExcelInvalid, new object[0]);
             }
-            XlsRecords.FormulaCacheEntry entry = new XlsRecords.FormulaCacheEntry(writer.formats, key, this.fData, 10, this.GetWord(8), context.eey.FormulaOptions);
+            XlsRecords.FormulaCacheEntry entry = new XlsRecords.FormulaCacheEntry(writer.formats, key, this.fData, 10, this.GetWord(8), context.OwnerWorkbook.FormulaOptions);
             sheet.GetSettings().Add(entry);
-            sheet.Layout.jrl(entry.Formula, row, writer.RecordFormat);
+            sheet.Layout.SetSharedFormula(entry.Formula, row, writer.RecordFormat);
         }
     }
 

@@ -28,7 +28,7 @@ namespace XlsRecords
 
 		internal void ApplyNameDeletion(int firstSheet, int sheetCount, ChangeNotice notice)
 		{
-			notice.qcg = true;
+			notice.NamesDeleted = true;
 			workbook.ShiftCellRange(firstSheet, sheetCount, notice);
 		}
 	}

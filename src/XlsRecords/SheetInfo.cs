@@ -7,7 +7,7 @@ namespace XlsRecords
 	{
 		internal string SheetName;
 		/// <summary>The name the VBA code knows the sheet by.</summary>
-		internal string kog;
+		internal string CodeName;
 
 		internal SheetInfo(int aId, byte[] aData) : base(aId, aData)
 		{
@@ -50,7 +50,7 @@ namespace XlsRecords
 			writer.Write(data, 4, data.Length - 4);
 		}
 
-		internal void kok(long value)
+		internal void SetOptionFlags(long value)
 		{
 			SetWord(4, (int)value);
 		}

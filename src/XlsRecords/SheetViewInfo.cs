@@ -22,7 +22,7 @@ internal partial class SheetViewInfo : EncodedRecord
   {
     SheetViewInfo res = (SheetViewInfo)base.CopyTo(destFile, destCopyOptions);
 
-    WorkbookModel workbook = destCopyOptions.dfh;
+    WorkbookModel workbook = destCopyOptions.DestinationWorkbook;
     if (workbook == null)
       workbook = Workbook;
 

@@ -74,7 +74,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>Drops the STYLE records whose name stands again later in the list: the last one is the style.</summary>
-		internal void gnk()
+		internal void RemoveDuplicates()
 		{
 			HashSet<string> seen = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
 			for (int i = Count - 1; i >= 0; i--)

@@ -9,12 +9,12 @@ namespace XlsRecords
 		{
 		}
 
-		internal static long kof(bool isTemplate)
+		internal static long GetSize(bool isTemplate)
 		{
 			return isTemplate ? 4 : 0;
 		}
 
-		internal static void koe(IBinaryWriter writer)
+		internal static void Write(IBinaryWriter writer)
 		{
 			writer.WriteKeyedPair(96, 0);
 		}

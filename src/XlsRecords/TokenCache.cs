@@ -7,7 +7,7 @@ namespace XlsRecords
 	internal class TokenCache
 	{
 		/// <summary>Last row referenced; -2 when the formula has references that must always be adjusted.</summary>
-		internal int jvt;
+		internal int LastRow;
 		internal int LastCol;
 		internal int FirstSheet;
 		internal int LastSheet;
@@ -19,27 +19,27 @@ namespace XlsRecords
 
 		internal void Clear()
 		{
-			jvt = -1;
+			LastRow = -1;
 			LastCol = -1;
 			FirstSheet = int.MaxValue;
 			LastSheet = -1;
 		}
 
 		/// <summary>Adds the sheets of a 3D reference.</summary>
-		internal void jvz(IndexPair sheets)
+		internal void AddSheets(IndexPair sheets)
 		{
 			if (sheets.First < FirstSheet) FirstSheet = sheets.First;
 			if (sheets.Last > LastSheet) LastSheet = sheets.Last;
 		}
 
 		/// <summary>Adds a referenced row.</summary>
-		internal void jwa(int row)
+		internal void AddRow(int row)
 		{
-			if (jvt >= -1 && row > jvt) jvt = row;
+			if (LastRow >= -1 && row > LastRow) LastRow = row;
 		}
 
 		/// <summary>Adds a referenced column.</summary>
-		internal void jwb(int col)
+		internal void AddCol(int col)
 		{
 			if (col > LastCol) LastCol = col;
 		}
@@ -50,8 +50,8 @@ namespace XlsRecords
 		/// </summary>
 		internal bool IsUnchanged(FlexCel.Core.TXlsCellRange range, ObjectLinkInfo links, int rowCount, int colCount)
 		{
-			if (jvt < -1) return false;
-			if (rowCount != 0 && jvt >= range.Top) return false;
+			if (LastRow < -1) return false;
+			if (rowCount != 0 && LastRow >= range.Top) return false;
 			if (colCount != 0 && LastCol >= range.Left) return false;
 			return true;
 		}

@@ -9,7 +9,7 @@ namespace XlsRecords
 		{
 		}
 
-		internal static void msr(IBinaryWriter writer, bool value)
+		internal static void Write(IBinaryWriter writer, bool value)
 		{
 			WriteValue(writer, 352, value ? 1 : 0);
 		}

@@ -15,7 +15,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>Size of such a record as written: header and the value.</summary>
-		internal static int mqf()
+		internal static int GetFixedSize()
 		{
 			return 6;
 		}

@@ -7,7 +7,7 @@ namespace XlsRecords
     internal partial class WorkbookHelper
     {
         internal WorkbookModel Model;
-        internal WorkbookModel ozf { get { return Model; } }
+        internal WorkbookModel Workbook { get { return Model; } }
 
         #region Workbook Flat palette
         internal FlexCel.Core.IFlexCelPalette Palette()

@@ -20,7 +20,7 @@ internal partial class WorkbookModel : BiffSection
         mcy = new RecordContainerBase();
         WorkbookProtection = new ChartSeriesGroup();
         FontTable = new FontList();
-        FormatTable = FormatList.gnz();
+        FormatTable = FormatList.Create();
         mdc = new CellFormatList();
         CellXfs = new CellFormatList();
         NoteHolder = new NoteHolder();
@@ -294,12 +294,12 @@ internal partial class WorkbookModel : BiffSection
 
     internal void SetSheetOptions(int sheet, long value)
     {
-        Sheets.GetSheets()[sheet].kok(value);
+        Sheets.GetSheets()[sheet].SetOptionFlags(value);
     }
 
     internal string GetSheetCodeName(int sheet)
     {
-        return Sheets.GetSheets()[sheet].kog;
+        return Sheets.GetSheets()[sheet].CodeName;
     }
 
     internal TSheetWindowOptions GetWindowOptions()
@@ -356,36 +356,36 @@ internal partial class WorkbookModel : BiffSection
 
     internal bool IsPageSetupEmpty()
     {
-      return BookBool == null || BookBool.mtb();
+      return BookBool == null || BookBool.IsEmpty();
     }
 
     internal void SetPageSetupFlag(bool value)
     {
       EnsurePageSetup();
-      BookBool.mtc(value);
+      BookBool.SetNoSaveSupportingData(value);
     }
 
     internal bool HasPageSetupOption()
     {
-      return BookBool != null && BookBool.mtd(OptionFlags.RefMode3D);
+      return BookBool != null && BookBool.GetOption(OptionFlags.RefMode3D);
     }
 
     internal void SetPageSetupOption(bool value)
     {
       EnsurePageSetup();
-      BookBool.mte(OptionFlags.RefMode3D, value);
+      BookBool.SetOption(OptionFlags.RefMode3D, value);
     }
 
     internal ValidationKind GetPageSetupMode()
     {
-      if (BookBool != null) return BookBool.mtf();
+      if (BookBool != null) return BookBool.GetUpdateLinks();
       return ValidationKind.StandardFormulas;
     }
 
     internal void SetPageSetupMode(ValidationKind value)
     {
       EnsurePageSetup();
-      BookBool.mth(value);
+      BookBool.SetUpdateLinks(value);
     }
 
     private void EnsurePageSetup()
@@ -410,7 +410,7 @@ internal partial class WorkbookModel : BiffSection
     internal int GetFirstPageNumber()
     {
       if (MtrSettings == null) return -1;
-      return MtrSettings.mti();
+      return MtrSettings.GetSettings();
     }
 
     internal void SetFirstPageNumber(int value)
@@ -422,14 +422,14 @@ internal partial class WorkbookModel : BiffSection
       else
       {
         if (MtrSettings == null) MtrSettings = new MtrSettingsRecord();
-        MtrSettings.mtj(value);
+        MtrSettings.SetSettings(value);
       }
     }
 
     internal bool HasPrintGridlines()
     {
       if (ForceFullCalculation == null) return false;
-      return ForceFullCalculation.mtk();
+      return ForceFullCalculation.GetForceFullCalculation();
     }
 
     internal void SetPrintGridlines(bool value)
@@ -441,14 +441,14 @@ internal partial class WorkbookModel : BiffSection
       else
       {
         if (ForceFullCalculation == null) ForceFullCalculation = new ForceFullCalculationRecord();
-        ForceFullCalculation.mtl(value);
+        ForceFullCalculation.SetForceFullCalculation(value);
       }
     }
 
     internal bool HasPrintHeadings()
     {
       if (CompressPictures == null) return false;
-      return CompressPictures.mtm();
+      return CompressPictures.GetCompressPictures();
     }
 
     internal void SetPrintHeadings(bool value)
@@ -460,14 +460,14 @@ internal partial class WorkbookModel : BiffSection
       else
       {
         if (CompressPictures == null) CompressPictures = new CompressPicturesRecord();
-        CompressPictures.mtn(value);
+        CompressPictures.SetCompressPictures(value);
       }
     }
 
     internal bool IsAutoPageBreak()
     {
       if (Compat12 == null) return true;
-      return Compat12.mto();
+      return Compat12.GetCheckCompatibility();
     }
 
     internal void SetAutoPageBreak(bool value)
@@ -479,7 +479,7 @@ internal partial class WorkbookModel : BiffSection
       else
       {
         if (Compat12 == null) Compat12 = new Compat12Record();
-        Compat12.mtp(value);
+        Compat12.SetCheckCompatibility(value);
       }
     }
 
@@ -487,33 +487,33 @@ internal partial class WorkbookModel : BiffSection
 
     internal Color GetPaletteColor(int colorIndex)
     {
-      PaletteRecord palette = Palette == null? PaletteRecord.eno: Palette;
-      return palette.ent(colorIndex);
+      PaletteRecord palette = Palette == null? PaletteRecord.Standard: Palette;
+      return palette.GetSystemColor(colorIndex);
     }
 
     internal long GetPaletteColorValue(int colorIndex, long defaultcolor)
     {
-      PaletteRecord palette = Palette == null? PaletteRecord.eno: Palette;
+      PaletteRecord palette = Palette == null? PaletteRecord.Standard: Palette;
       if (colorIndex < 0 || colorIndex >= 56) return defaultcolor;
       return palette.GetColor(colorIndex);
     }
 
     internal TLabColor GetPaletteLabColor(int colorIndex)
     {
-      PaletteRecord xlsPalette = Palette == null? PaletteRecord.eno: Palette;
-      return xlsPalette.enu(colorIndex);
+      PaletteRecord xlsPalette = Palette == null? PaletteRecord.Standard: Palette;
+      return xlsPalette.GetLabColor(colorIndex);
     }
 
     internal void SetColorPalette(int index, Color value)
     {
       if (Palette == null) Palette = PaletteRecord.CreateStandard();
-      Palette.ens(index, value);
+      Palette.SetColor(index, value);
     }
 
 	  internal bool PaletteContainsColor(Color value)
 	  {
-		  PaletteRecord palette = Palette == null? PaletteRecord.eno: Palette;
-		  return palette.env(value);
+		  PaletteRecord palette = Palette == null? PaletteRecord.Standard: Palette;
+		  return palette.ContainsColor(value);
 	  }
 
     #endregion
@@ -557,10 +557,10 @@ internal partial class WorkbookModel : BiffSection
       }
 
       EnsureDefaultSections();
-      Styles.gnk();
+      Styles.RemoveDuplicates();
       if (defaultRecords != null)
       {
-          eeu(defaultRecords);
+          SetBof(defaultRecords);
       }
     }
 
@@ -580,13 +580,13 @@ internal partial class WorkbookModel : BiffSection
 
     public void EnsureDefaultSections()
     {
-      if (eet() == null)
+      if (GetBof() == null)
       {
-        eeu(BofRecord.koa(4));
+        SetBof(BofRecord.CreateBiff8(4));
       }
-      if (eev() == null)
+      if (GetEof() == null)
       {
-        eew(new EofRecord());
+        SetEof(new EofRecord());
       }
 
       if (Windows == null)
@@ -616,21 +616,21 @@ internal partial class WorkbookModel : BiffSection
 
     internal long CalculateRecordSize(PasswordHolder passwords, bool repeatable, int sheet)
     {
-      long res = GetProtectionSet().GetTotalSize() + passwords.GetPasswordLength() + TemplateRecord.kof(IsXltTemplate);
-      res += SizeOf(med) + mcw.TotalRecordSize() + DsfRecord.kom() + SizeOf(mee);
+      long res = GetProtectionSet().GetTotalSize() + passwords.GetPasswordLength() + TemplateRecord.GetSize(IsXltTemplate);
+      res += SizeOf(med) + mcw.TotalRecordSize() + DsfRecord.GetSize() + SizeOf(mee);
       if (sheet < 0) res += Sheets.GetTabIdSize();
       res += SizeOf(FilterMacroRecord(ObProj)) + SizeOf(FilterMacroRecord(meg)) + SizeOf(CodeName);
       res += mcy.TotalRecordSize() + SizeOf(mek) + WorkbookProtection.GetSize() + SizeOf(Windows);
-      res += WordValueRecord.mqf() + ValueRecord.GetDataLength() + WordValueRecord.mqf() + WordValueRecord.mqf() + WordValueRecord.mqf();
-      res += SizeOf(BookBool) + GetFonts().TotalRecordSize() + GetFormatTable().goh() + GetStyleFormats().CalculateSize(this, GetCellFormats());
+      res += WordValueRecord.GetFixedSize() + ValueRecord.GetDataLength() + WordValueRecord.GetFixedSize() + WordValueRecord.GetFixedSize() + WordValueRecord.GetFixedSize();
+      res += SizeOf(BookBool) + GetFonts().TotalRecordSize() + GetFormatTable().GetTotalSize() + GetStyleFormats().CalculateSize(this, GetCellFormats());
       res += GetNoteHolder().TotalRecordSize() + GetStyles().TotalRecordSize() + GetEntryHolder().TotalRecordSize();
       res += SizeOf(Palette) + SizeOf(met);
-      res += GetRecordBlock3().TotalRecordSize() + GetRecordBlock4().TotalRecordSize() + GetRecordBlock5().TotalRecordSize() + WordValueRecord.mqf();
+      res += GetRecordBlock3().TotalRecordSize() + GetRecordBlock4().TotalRecordSize() + GetRecordBlock5().TotalRecordSize() + WordValueRecord.GetFixedSize();
       if (sheet < 0) res += Sheets.GetSheetsSize() + GetRecordBlock6().TotalRecordSize();
       else res += Sheets.GetSheetSize(sheet);
       res += SizeOf(MtrSettings) + SizeOf(ForceFullCalculation) + SizeOf(mex);
       res += References.GetSize() + DefinedNames.TotalRecordSize() + GetRecordBlock7().TotalRecordSize() + SizeOf(mey);
-      if (sheet < 0) res += mdr.iym() + DrawingGroup.iym();
+      if (sheet < 0) res += mdr.GetTotalSize() + DrawingGroup.GetTotalSize();
       res += SharedStrings.GetTotalSize(repeatable) + GetRecordBlock8().TotalRecordSize() + SizeOf(mez) + SizeOf(mfa);
       res += GetRecordBlock9().TotalRecordSize() + GetRecordBlock10().TotalRecordSize();
       res += SizeOf(ThemeRecord) + SizeOf(CompressPictures) + SizeOf(Compat12) + SizeOf(mfe) + mdz.TotalRecordSize();
@@ -649,11 +649,11 @@ internal partial class WorkbookModel : BiffSection
 
     private void Write(IBinaryWriter writer, RecordWriteContext context, int sheet)
     {
-      if (eet() == null || eev() == null)
+      if (GetBof() == null || GetEof() == null)
       {
         ErrorHandler.ThrowException(XlsErr.ErrSectionNotLoaded);
       }
-      eet().WriteTo(writer, context, 0);
+      GetBof().WriteTo(writer, context, 0);
       GetProtectionSet().WriteFirstBlock(writer, context);
 
       if (writer.GetEncryption().passwordStore != null)
@@ -664,47 +664,47 @@ internal partial class WorkbookModel : BiffSection
 
       if (get_IsXltTemplate())
       {
-        TemplateRecord.koe(writer);
+        TemplateRecord.Write(writer);
       }
 
       GetProtectionSet().WriteAllBlocks(writer, context);
       GlobalsRecordWriter recordWriter = new GlobalsRecordWriter(writer, context);
-      recordWriter.mjd(med);
+      recordWriter.WriteRecord(med);
       mcw.WriteRecords(writer, context, 0);
-      DsfRecord.kon(writer);
-      recordWriter.mjd(mee);
+      DsfRecord.Write(writer);
+      recordWriter.WriteRecord(mee);
       if (sheet < 0)
       {
         Sheets.WriteTabId(writer);
       }
-      recordWriter.mjd(FilterMacroRecord(ObProj));
-      recordWriter.mjd(FilterMacroRecord(meg));
-      recordWriter.mjd(CodeName);
+      recordWriter.WriteRecord(FilterMacroRecord(ObProj));
+      recordWriter.WriteRecord(FilterMacroRecord(meg));
+      recordWriter.WriteRecord(CodeName);
       mcy.WriteRecords(writer, context, 0);
-      recordWriter.mjd(mek);
+      recordWriter.WriteRecord(mek);
       WorkbookProtection.WriteAll(writer, context);
       foreach (WindowRecord window in Windows)
       {
-        recordWriter.mjd(window);
+        recordWriter.WriteRecord(window);
       }
-      BackupRecord.mso(writer, mem);
-      HideObjRecord.mtt(writer, HideObj);
-      Date1904Record.msn(writer, meo);
-      PrecisionRecord.msp(writer, mep);
-      RefreshAllRecord.msq(writer, meq);
-      recordWriter.mjd(BookBool);
+      BackupRecord.Write(writer, mem);
+      HideObjRecord.Write(writer, HideObj);
+      Date1904Record.Write(writer, meo);
+      PrecisionRecord.Write(writer, mep);
+      RefreshAllRecord.Write(writer, meq);
+      recordWriter.WriteRecord(BookBool);
       GetFonts().WriteRecords(writer, context, 0);
       GetFormatTable().WriteRecords(writer, context, 0);
       GetStyleFormats().WriteStyles(writer, ref context, GetCellFormats());
       GetNoteHolder().WriteRecords(writer, context, 0);
       GetStyles().WriteRecords(writer, context, 0);
       GetEntryHolder().WriteRecords(writer, context, 0);
-      recordWriter.mjd(Palette);
-      recordWriter.mjd(met);
+      recordWriter.WriteRecord(Palette);
+      recordWriter.WriteRecord(met);
       GetRecordBlock3().WriteRecords(writer, context, 0);
       GetRecordBlock4().WriteRecords(writer, context, 0);
       GetRecordBlock5().WriteRecords(writer, context, 0);
-      UsesElfsRecord.msr(writer, meu);
+      UsesElfsRecord.Write(writer, meu);
       if (sheet < 0)
       {
         Sheets.WriteSheets(writer, context);
@@ -714,30 +714,30 @@ internal partial class WorkbookModel : BiffSection
       {
         Sheets.WriteSheet(writer, context, sheet);
       }
-      recordWriter.mjd(MtrSettings);
-      recordWriter.mjd(ForceFullCalculation);
-      recordWriter.mjd(mex);
+      recordWriter.WriteRecord(MtrSettings);
+      recordWriter.WriteRecord(ForceFullCalculation);
+      recordWriter.WriteRecord(mex);
       References.Write(writer, context);
       DefinedNames.WriteRecords(writer, context, 0);
       GetRecordBlock7().WriteRecords(writer, context, 0);
-      recordWriter.mjd(mey);
+      recordWriter.WriteRecord(mey);
       if (sheet < 0)
       {
-        mdr.iyl(writer, context);
-        DrawingGroup.iyl(writer, context);
+        mdr.WriteRecords(writer, context);
+        DrawingGroup.WriteRecords(writer, context);
       }
       SharedStrings.Save(writer, context);
       GetRecordBlock8().WriteRecords(writer, context, 0);
-      recordWriter.mjd(mez);
-      recordWriter.mjd(mfa);
+      recordWriter.WriteRecord(mez);
+      recordWriter.WriteRecord(mfa);
       GetRecordBlock9().WriteRecords(writer, context, 0);
       GetRecordBlock10().WriteRecords(writer, context, 0);
       ThemeRecord.WriteTo(writer, context, 0);
-      recordWriter.mjd(CompressPictures);
-      recordWriter.mjd(Compat12);
-      recordWriter.mjd(mfe);
+      recordWriter.WriteRecord(CompressPictures);
+      recordWriter.WriteRecord(Compat12);
+      recordWriter.WriteRecord(mfe);
       mdz.WriteRecords(writer, context, 0);
-      eev().WriteTo(writer, context, 0);
+      GetEof().WriteTo(writer, context, 0);
     }
 
     private BiffRecord FilterMacroRecord(BiffRecord rec)
@@ -761,11 +761,11 @@ internal partial class WorkbookModel : BiffSection
 
     internal override void WriteFormats(BiffWriter writer, WorkbookHelper helper)
     {
-      if (eet() == null || eev() == null)
+      if (GetBof() == null || GetEof() == null)
       {
         ErrorHandler.ThrowException(XlsErr.ErrSectionNotLoaded);
       }
-      eet().WriteBiff(writer, 0, helper);
+      GetBof().WriteBiff(writer, 0, helper);
       foreach (WindowRecord window in Windows)
       {
         if (window != null) window.WriteBiff(writer, 0, helper);
@@ -775,25 +775,25 @@ internal partial class WorkbookModel : BiffSection
       GetCellFormats().SaveTo(writer, 0, helper);
       Sheets.SaveSheets(writer, helper);
       DefinedNames.SaveTo(writer, 0, helper);
-      eev().WriteBiff(writer, 0, helper);
+      GetEof().WriteBiff(writer, 0, helper);
     }
 
     internal void InsertAndCopyRange(TXlsCellRange sourceRange, TFlxInsertMode insertMode, int rowCount, int colCount, int rowOffset, int colOffset, ObjectLinkInfo copyOptions)
     {
       DefinedNames.NotifyRangeMoved(sourceRange.imk(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
-      PivotCaches.lhq(sourceRange.imk(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
+      PivotCaches.ForwardCellInserted(sourceRange.imk(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
     }
 
     internal void DeleteRange(TXlsCellRange cellRange, int rowCount, int colCount, ObjectLinkInfo copyOptions)
     {
       DefinedNames.NotifyRangeMoved(cellRange, -rowCount, -colCount, copyOptions);
-      PivotCaches.lhq(cellRange, -rowCount, -colCount, copyOptions);
+      PivotCaches.ForwardCellInserted(cellRange, -rowCount, -colCount, copyOptions);
     }
 
     internal void MoveRange(TXlsCellRange cellRange, int rowOffset, int colOffset, ObjectLinkInfo copyOptions)
     {
       DefinedNames.NotifyRangeCopied(cellRange, rowOffset, colOffset, copyOptions);
-      PivotCaches.lhr(cellRange, rowOffset, colOffset, copyOptions);
+      PivotCaches.ForwardCellDeleted(cellRange, rowOffset, colOffset, copyOptions);
     }
 
     internal void DeleteSheets(int sheet, int sheetCount, SheetHost host)
@@ -827,7 +827,7 @@ internal partial class WorkbookModel : BiffSection
 
     internal void CopyFrom(WorkbookModel source)
     {
-      eeu(source.eet());
+      SetBof(source.GetBof());
       SharedStrings = source.SharedStrings;
       References = source.References;
       Sheets = source.Sheets;
@@ -880,8 +880,8 @@ internal partial class WorkbookModel : BiffSection
 
     internal void ResetCaches()
     {
-      DrawingGroup.iyp();
-      mdr.iyp();
+      DrawingGroup.ResetCache();
+      mdr.ResetCache();
     }
 
   }

@@ -901,65 +901,65 @@ namespace XlsRecords
     {
         internal MergeCellsRecord()
         {
-            this.hig = new MergedCellList(513, 0, false, false);
+            this.ranges = new MergedCellList(513, 0, false, false);
         }
 
         internal void Clear()
         {
-            if (this.hig != null)
+            if (this.ranges != null)
             {
-                this.hig.Clear();
+                this.ranges.Clear();
             }
         }
 
         internal override void ReadRecord(XlsWriterBase workbook, BiffRecord2 record)
         {
-            this.hig.ReadRecord(record, 0);
+            this.ranges.ReadRecord(record, 0);
         }
 
         internal override void WriteRecords(IBinaryWriter writer, RecordWriteContext context)
         {
-            if (this.hig.Count == 0)
+            if (this.ranges.Count == 0)
             {
                 return;
             }
-            for (int blockCount = this.hig.GetBlockCount(this.hig.Count), block = 0; block < blockCount; block++)
+            for (int blockCount = this.ranges.GetBlockCount(this.ranges.Count), block = 0; block < blockCount; block++)
             {
-                writer.WriteKeyedPair(229, (ushort)this.hig.GetBlockRecordSize(block, this.hig.Count));
-                this.hig.WriteBlock(writer, context, block);
+                writer.WriteKeyedPair(229, (ushort)this.ranges.GetBlockRecordSize(block, this.ranges.Count));
+                this.ranges.WriteBlock(writer, context, block);
             }
         }
 
         internal override void WriteRangeRecords(IBinaryWriter writer, RecordWriteContext context, TXlsCellRange range)
         {
-            int mergeCount = this.hig.CountIntersecting(range);
+            int mergeCount = this.ranges.CountIntersecting(range);
             if (mergeCount == 0)
             {
                 return;
             }
-            for (int blockCount = this.hig.GetBlockCount(mergeCount), block = 0; block < blockCount; block++)
+            for (int blockCount = this.ranges.GetBlockCount(mergeCount), block = 0; block < blockCount; block++)
             {
-                writer.WriteKeyedPair(229, (ushort)this.hig.GetBlockRecordSize(block, mergeCount));
-                this.hig.WriteBlockRange(writer, context, block, mergeCount, range);
+                writer.WriteKeyedPair(229, (ushort)this.ranges.GetBlockRecordSize(block, mergeCount));
+                this.ranges.WriteBlockRange(writer, context, block, mergeCount, range);
             }
         }
 
         internal override long GetRecordSize()
         {
-            if (this.hig.Count == 0)
+            if (this.ranges.Count == 0)
             {
                 return 0L;
             }
-            return this.hig.GetRecordSize(this.hig.Count);
+            return this.ranges.GetRecordSize(this.ranges.Count);
         }
 
         internal override long GetRangeSize(TXlsCellRange range)
         {
-            if (this.hig.Count == 0 || this.hig.CountIntersecting(range) == 0)
+            if (this.ranges.Count == 0 || this.ranges.CountIntersecting(range) == 0)
             {
                 return 0L;
             }
-            return this.hig.GetRecordSize(this.hig.CountIntersecting(range));
+            return this.ranges.GetRecordSize(this.ranges.CountIntersecting(range));
         }
 
         internal override void InsertAndCopyRange(TXlsCellRange range, int destRow, int destCol, int rowCopies, int colCopies, TRangeCopyMode copyMode, TFlxInsertMode insertMode, ObjectLinkInfo links)
@@ -967,7 +967,7 @@ namespace XlsRecords
             base.InsertAndCopyRange(range, destRow, destCol, rowCopies, colCopies, copyMode, insertMode, links);
             if (copyMode != TRangeCopyMode.None)
             {
-                this.hig.CopyRange(range, destRow, destCol, rowCopies, colCopies);
+                this.ranges.CopyRange(range, destRow, destCol, rowCopies, colCopies);
             }
         }
 
@@ -988,10 +988,10 @@ namespace XlsRecords
 
         internal bool TryGetMergedCell(int row, int col, TXlsCellRange result)
         {
-            int count = this.hig.Count;
+            int count = this.ranges.Count;
             for (int i = 0; i < count; i++)
             {
-                CellRangeAddress cell = this.hig[i];
+                CellRangeAddress cell = this.ranges[i];
                 if (cell.FirstRow <= row && cell.LastRow >= row && cell.FirstCol <= col && cell.LastCol >= col)
                 {
                     result.Left = cell.FirstCol;
@@ -1006,31 +1006,31 @@ namespace XlsRecords
 
         internal int GetMergeCount()
         {
-            return this.hig.Count;
+            return this.ranges.Count;
         }
 
         internal TXlsCellRange GetMergedRange(int index)
         {
-            return new TXlsCellRange(this.hig[index].FirstRow, this.hig[index].FirstCol, this.hig[index].LastRow, this.hig[index].LastCol);
+            return new TXlsCellRange(this.ranges[index].FirstRow, this.ranges[index].FirstCol, this.ranges[index].LastRow, this.ranges[index].LastCol);
         }
 
         internal void ExpandMergedArea(ref int firstRow, ref int firstCol, ref int lastRow, ref int lastCol)
         {
-            this.hig.AbsorbOverlapping(ref firstRow, ref firstCol, ref lastRow, ref lastCol);
+            this.ranges.AbsorbOverlapping(ref firstRow, ref firstCol, ref lastRow, ref lastCol);
         }
 
         internal void MergeCells(int firstRow, int firstCol, int lastRow, int lastCol)
         {
-            this.hig.AddRectangle(firstRow, firstCol, lastRow, lastCol);
+            this.ranges.AddRectangle(firstRow, firstCol, lastRow, lastCol);
         }
 
         internal void UnMergeCells(int firstRow, int firstCol, int lastRow, int lastCol)
         {
-            for (int i = this.hig.Count - 1; i >= 0; i--)
+            for (int i = this.ranges.Count - 1; i >= 0; i--)
             {
-                if (this.hig[i].FirstRow == firstRow && this.hig[i].LastRow == lastRow && this.hig[i].FirstCol == firstCol && this.hig[i].LastCol == lastCol)
+                if (this.ranges[i].FirstRow == firstRow && this.ranges[i].LastRow == lastRow && this.ranges[i].FirstCol == firstCol && this.ranges[i].LastCol == lastCol)
                 {
-                    this.hig.RemoveAt(i);
+                    this.ranges.RemoveAt(i);
                 }
             }
         }

@@ -82,7 +82,7 @@ namespace XlsRecords
 		/// <summary>
 		/// The 16 bit hash Excel keeps for a password (sheet and workbook protection, FILEPASS verifier).
 		/// </summary>
-		internal static int qby(string password)
+		internal static int GetPasswordHash(string password)
 		{
 			return GetHash(PasswordBytes(password));
 		}
