@@ -100,23 +100,23 @@ namespace App.Reporting.Values
 
 		internal bool EvaluateBoolean(int row, int col, int row2, int col2, CellContext dataCol, int maxLevels)
 		{
-			reportRef.ezw = row;
-			reportRef.ezx = col;
-			reportRef.faa = row2;
-			reportRef.fab = col2;
-			reportRef.fae = dataCol;
-			reportRef.faf = maxLevels;
+			reportRef.ReportRow = row;
+			reportRef.ReportCol = col;
+			reportRef.ReportRowOffset = row2;
+			reportRef.ReportColOffset = col2;
+			reportRef.ReportCellContext = dataCol;
+			reportRef.ReportDataColumnOffset = maxLevels;
 			return Convert.ToBoolean(ancestorRef.EvaluateFormula(reportRef, new EvalOptions(), default(CellInfo)), CultureInfo.CurrentCulture);
 		}
 
 		internal object Evaluate(int row, int col, int row2, int col2, CellContext dataCol, int maxLevels)
 		{
-			reportRef.ezw = row;
-			reportRef.ezx = col;
-			reportRef.faa = row2;
-			reportRef.fab = col2;
-			reportRef.faf = maxLevels;
-			reportRef.fae = dataCol;
+			reportRef.ReportRow = row;
+			reportRef.ReportCol = col;
+			reportRef.ReportRowOffset = row2;
+			reportRef.ReportColOffset = col2;
+			reportRef.ReportDataColumnOffset = maxLevels;
+			reportRef.ReportCellContext = dataCol;
 
 			return ancestorRef.EvaluateFormula(reportRef, new EvalOptions(), default(CellInfo));
 		}
@@ -139,13 +139,13 @@ namespace App.Reporting.Values
 		internal override object Evaluate(ParsedTokens wb, EvalContext sheet, EvalStack ptgarr, EvalOptions eei, CellInfo oot)
 		{
 			EvaluationContext o = new EvaluationContext();
-			o.oap = sheet.faf;
-			o.obb = sheet.ezu;
-			o.oay = sheet.fae;
+			o.CurrentColumnOffset = sheet.ReportDataColumnOffset;
+			o.CurrentWorkbook = sheet.ReportWorkbook;
+			o.CurrentContext = sheet.ReportCellContext;
 
-			oneCellValue.Evaluate(sheet.ezw, sheet.ezx, sheet.faa, sheet.fab, o);
+			oneCellValue.Evaluate(sheet.ReportRow, sheet.ReportCol, sheet.ReportRowOffset, sheet.ReportColOffset, o);
 
-			return FormulaNode.ConvertToAllowedObject(o.oan);
+			return FormulaNode.ConvertToAllowedObject(o.CurrentValue);
 		}
 
 		internal override bool IsEquivalentTo(FormulaNode nt)
@@ -282,7 +282,7 @@ namespace App.Reporting.Values
 		internal int GetRecordCount()
 		{
 			if (GetRecordSource() == null) return 1;
-			return GetRecordSource().itn();
+			return GetRecordSource().GetRowCount();
 		}
 
 		internal int GetActiveRowCount()
@@ -318,7 +318,7 @@ namespace App.Reporting.Values
 		{
 			if (GetRecordSource() != null)
 			{
-				GetRecordSource().ito();
+				GetRecordSource().MoveFirst();
 			}
 
 			if (direct == SelectionKind.Down) return;
@@ -339,7 +339,7 @@ namespace App.Reporting.Values
 		internal void MoveNext(SelectionKind direct)
 		{
 			if (GetRecordSource() == null) return;
-			GetRecordSource().itp();
+			GetRecordSource().MoveNext();
 
 			if (direct == SelectionKind.Down) return;
 

@@ -104,13 +104,13 @@ namespace App.Reporting.Values
 		}
 
 		internal int GetRecordCount() { return rows.Count; }
-		internal int itn() { return GetRecordCount(); }
+		internal int GetRowCount() { return GetRecordCount(); }
 
 		internal void First() { position = 0; }
-		internal void ito() { First(); }
+		internal void MoveFirst() { First(); }
 
 		internal void Next() { position++; }
-		internal void itp() { Next(); }
+		internal void MoveNext() { Next(); }
 
 		internal bool Eof() { return position >= rows.Count; }
 

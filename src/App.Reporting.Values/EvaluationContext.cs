@@ -60,10 +60,10 @@ namespace App.Reporting.Values
 		internal int RecordOffset { get { return ColumnOffset; } }
 		internal ExcelFile DefaultSheet { get { return Workbook; } }
 
-		internal object oan { get { return Value; } set { Value = value; } }
-		internal int oap { get { return ColumnOffset; } set { ColumnOffset = value; } }
-		internal CellContext oay { get { return Context; } set { Context = value; } }
-		internal ExcelFile obb { get { return Workbook; } set { Workbook = value; } }
+		internal object CurrentValue { get { return Value; } set { Value = value; } }
+		internal int CurrentColumnOffset { get { return ColumnOffset; } set { ColumnOffset = value; } }
+		internal CellContext CurrentContext { get { return Context; } set { Context = value; } }
+		internal ExcelFile CurrentWorkbook { get { return Workbook; } set { Workbook = value; } }
 	}
 
 	/// <summary>

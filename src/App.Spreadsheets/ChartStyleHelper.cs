@@ -76,14 +76,14 @@ namespace App.Spreadsheets
 		}
 
 		/// <summary>Brush of a series (or of a point of it), as the point, the series and the chart group set it.</summary>
-		internal static Brush myt(ExcelFile xls, RectangleF bounds, TChartOptions options, ChartSeriesOptions groupOptions, ChartSeriesOptions seriesOptions, ChartSeriesOptions pointOptions, int seriesNumber)
+		internal static Brush CreateSeriesBrush(ExcelFile xls, RectangleF bounds, TChartOptions options, ChartSeriesOptions groupOptions, ChartSeriesOptions seriesOptions, ChartSeriesOptions pointOptions, int seriesNumber)
 		{
 			ChartFillOptions fill = First(pointOptions == null ? null : pointOptions.FillOptions, seriesOptions == null ? null : seriesOptions.FillOptions, groupOptions == null ? null : groupOptions.FillOptions);
 			return CreateBrush(fill, AutoFillColor(xls, seriesNumber));
 		}
 
 		/// <summary>Pen of a series: its line, or the border of its box when drawn as a marker.</summary>
-		internal static Pen myx(ExcelFile xls, TChartOptions options, ChartSeriesOptions groupOptions, ChartSeriesOptions seriesOptions, ChartSeriesOptions pointOptions, int seriesNumber, bool forMarker)
+		internal static Pen CreateSeriesPen(ExcelFile xls, TChartOptions options, ChartSeriesOptions groupOptions, ChartSeriesOptions seriesOptions, ChartSeriesOptions pointOptions, int seriesNumber, bool forMarker)
 		{
 			ChartLineOptions line = First(pointOptions == null ? null : pointOptions.LineOptions, seriesOptions == null ? null : seriesOptions.LineOptions, groupOptions == null ? null : groupOptions.LineOptions);
 			if (line != null && !line.LineColor.IsEmpty) return CreatePen(line, line.LineColor);
@@ -92,13 +92,13 @@ namespace App.Spreadsheets
 		}
 
 		/// <summary>Brush of a frame; automatic gives defaultColor (none when it is empty).</summary>
-		internal static Brush myu(ExcelFile xls, RectangleF bounds, TChartFrameOptions frame, Color defaultColor)
+		internal static Brush CreateFrameBrush(ExcelFile xls, RectangleF bounds, TChartFrameOptions frame, Color defaultColor)
 		{
 			return CreateBrush(frame == null ? null : frame.FillOptions, defaultColor);
 		}
 
 		/// <summary>Pen of a frame; automatic gives defaultColor (none when it is empty).</summary>
-		internal static Pen myz(ExcelFile xls, TChartFrameOptions frame, Color defaultColor)
+		internal static Pen CreateFramePen(ExcelFile xls, TChartFrameOptions frame, Color defaultColor)
 		{
 			ChartLineOptions line = frame == null ? null : frame.LineOptions;
 			Color color = line == null || line.LineColor.IsEmpty ? defaultColor : line.LineColor;
@@ -107,14 +107,14 @@ namespace App.Spreadsheets
 		}
 
 		/// <summary>Pen of a line, or of defaultLine when it has none; black hairline when neither is set.</summary>
-		internal static Pen myv(ExcelFile xls, ChartLineOptions line, ChartLineOptions defaultLine)
+		internal static Pen CreateLinePen(ExcelFile xls, ChartLineOptions line, ChartLineOptions defaultLine)
 		{
 			line = line ?? defaultLine;
 			return CreatePen(line, line == null || line.LineColor.IsEmpty ? Color.Black : line.LineColor);
 		}
 
 		/// <summary>The number format of a label: its own, else the one of its source cell, else the axis one.</summary>
-		internal static string mzi(string labelFormat, string sourceFormat, AxisSettings axis)
+		internal static string GetLabelFormat(string labelFormat, string sourceFormat, AxisSettings axis)
 		{
 			if (!string.IsNullOrEmpty(labelFormat)) return labelFormat;
 			if (!string.IsNullOrEmpty(sourceFormat)) return sourceFormat;
@@ -123,7 +123,7 @@ namespace App.Spreadsheets
 		}
 
 		/// <summary>The category of a point of a series with no categories: the axis value, else its number (1, 2, ...).</summary>
-		internal static void mzx(ExcelFile xls, AxisSettings axis, int pointIndex, double step, out Color color, out string categoryText)
+		internal static void GetAutoCategoryText(ExcelFile xls, AxisSettings axis, int pointIndex, double step, out Color color, out string categoryText)
 		{
 			color = ColorFactory.Empty;
 			object value = axis != null && axis.Values != null && pointIndex >= 0 && pointIndex < axis.Values.Length ? axis.Values[pointIndex] : (object)(pointIndex * step + 1);
@@ -131,7 +131,7 @@ namespace App.Spreadsheets
 		}
 
 		/// <summary>The automatic marker of a series: its shape and colors by series number.</summary>
-		internal static void nbd(ExcelFile xls, ChartSeries series, ChartSeriesOptions groupOptions, out Pen markerPen, out Brush markerBrush, out float markerSize, out MarkerType markerType, out LegendMarker marker, float fontScale)
+		internal static void GetAutoMarker(ExcelFile xls, ChartSeries series, ChartSeriesOptions groupOptions, out Pen markerPen, out Brush markerBrush, out float markerSize, out MarkerType markerType, out LegendMarker marker, float fontScale)
 		{
 			Color color = AutoLineColor(xls, series.SeriesNumber);
 			markerPen = new Pen(color, 0);
@@ -142,7 +142,7 @@ namespace App.Spreadsheets
 		}
 
 		/// <summary>Draws a marker of size20 (points * 20) centered at center: the marker's picture, else its shape.</summary>
-		internal static void nba(MirrorGraphics g, TPointF center, float size20, LegendMarker marker, MarkerType markerType, Pen pen, Brush brush, AxisSettings primaryAxis, AxisSettings secondaryAxis)
+		internal static void DrawMarker(MirrorGraphics g, TPointF center, float size20, LegendMarker marker, MarkerType markerType, Pen pen, Brush brush, AxisSettings primaryAxis, AxisSettings secondaryAxis)
 		{
 			float h = size20 / 40f;
 			float x = center.X;
@@ -260,8 +260,8 @@ namespace App.Spreadsheets
 					float across = slot * j + (slot - thickness * (stacked ? 1 : group.Length)) / 2f + (stacked ? 0 : thickness * i);
 					if (stacked) bases[j] += v;
 					RectangleF box = bar.Horizontal ? new RectangleF(plot.Left + from, plot.Top + across, size, thickness) : new RectangleF(plot.Left + across, plot.Bottom - from - size, thickness, size);
-					using (Pen pen = myx(xls, bar, bar.SeriesOptions, group[i].Options[-1], group[i].Options[j], group[i].SeriesNumber, true))
-					using (Brush brush = myt(xls, box, bar, bar.SeriesOptions, group[i].Options[-1], group[i].Options[j], group[i].SeriesNumber))
+					using (Pen pen = CreateSeriesPen(xls, bar, bar.SeriesOptions, group[i].Options[-1], group[i].Options[j], group[i].SeriesNumber, true))
+					using (Brush brush = CreateSeriesBrush(xls, box, bar, bar.SeriesOptions, group[i].Options[-1], group[i].Options[j], group[i].SeriesNumber))
 						g.DrawAndFillRectangle(pen, brush, box.X, box.Y, box.Width, box.Height);
 					PlaceLabel(labels, group[i], j, plot, box, bar.Horizontal);
 				}

@@ -103,7 +103,7 @@ namespace App.Spreadsheets
 					object title = (seriesIndex >= 0 && seriesIndex < series.Length) ? LegendRenderer.GetSeriesTitle(series[seriesIndex].TitleValue, series[seriesIndex].SeriesNumber) : null;
 					if (title != null)
 					{
-						string titleFormat = ChartStyleHelper.mzi(string.Empty, null, axis);
+						string titleFormat = ChartStyleHelper.GetLabelFormat(string.Empty, null, axis);
 						result += TFlxNumberFormat.FormatValue(title, titleFormat, ref color, Workbook);
 					}
 				}
@@ -123,7 +123,7 @@ namespace App.Spreadsheets
 						object category = null;
 						if (categoriesValues == null)
 						{
-							ChartStyleHelper.mzx(Workbook, axis, pointIndex, 1.0, out color, out var categoryText);
+							ChartStyleHelper.GetAutoCategoryText(Workbook, axis, pointIndex, 1.0, out color, out var categoryText);
 							category = categoryText;
 						}
 						else if (pointIndex >= 0 && pointIndex < categoriesValues.Length)
@@ -141,7 +141,7 @@ namespace App.Spreadsheets
 							string categoryExcelFormat = null;
 							if (!label.LabelOptions.ShowPercents)
 							{
-								categoryExcelFormat = ChartStyleHelper.mzi(label.NumberFormat, categoryFormat, axis);
+								categoryExcelFormat = ChartStyleHelper.GetLabelFormat(label.NumberFormat, categoryFormat, axis);
 							}
 							result += TFlxNumberFormat.FormatValue(category, categoryExcelFormat, ref color, Workbook);
 						}
@@ -171,7 +171,7 @@ namespace App.Spreadsheets
 							string valueExcelFormat = null;
 							if (!label.LabelOptions.ShowPercents)
 							{
-								valueExcelFormat = ChartStyleHelper.mzi(label.NumberFormat, valueFormat, axis);
+								valueExcelFormat = ChartStyleHelper.GetLabelFormat(label.NumberFormat, valueFormat, axis);
 							}
 							result += TFlxNumberFormat.FormatValue(dataValues[pointIndex], valueExcelFormat, ref color, Workbook);
 						}
@@ -180,7 +180,7 @@ namespace App.Spreadsheets
 				if (label.LabelOptions.ShowPercents)
 				{
 					result = ((result == null) ? new TRichString() : ((!label.LabelOptions.ShowCategories || label.LabelOptions.ShowValues) ? (result + separator) : (result + new TRichString("\n"))));
-					string percentFormat = ChartStyleHelper.mzi(label.NumberFormat, null, axis);
+					string percentFormat = ChartStyleHelper.GetLabelFormat(label.NumberFormat, null, axis);
 					if (percentFormat == null || percentFormat.Length == 0)
 					{
 						percentFormat = "0%";
@@ -296,13 +296,13 @@ namespace App.Spreadsheets
 				return;
 			}
 			bool useTopLeftLabels;
-			float angle = RectangleHelper.kzc(rotation, out useTopLeftLabels);
+			float angle = RectangleHelper.GetTextAngle(rotation, out useTopLeftLabels);
 			float sinAngle = (float)Math.Sin(angle * Math.PI / 180.0);
 			float cosAngle = (float)Math.Cos(angle * Math.PI / 180.0);
 			HorizontalAlign horizontalAlign = HorizontalAlign.TA_DEFAULT;
 			CalcMode calcMode = CalcMode.Default;
-			RectangleHelper.kzj(halign, ref horizontalAlign, out var alignFlag);
-			RectangleHelper.kzi(valign, angle, ref calcMode);
+			RectangleHelper.GetHorizontalAlign(halign, ref horizontalAlign, out var alignFlag);
+			RectangleHelper.GetVerticalAlign(valign, angle, ref calcMode);
 			TextLayoutHelper.LayoutText(Graphics, FontProvider, FontScale, bounds, 0f, true, angle, useTopLeftLabels, text, font, null, out var size, out var lines, out var lineOffsets);
 			if (lines.Count <= 0)
 			{
@@ -365,9 +365,9 @@ namespace App.Spreadsheets
 
 		private void DrawLabelFrame(RectangleF bounds, TDataLabel label)
 		{
-			using (Brush brush = ChartStyleHelper.myu(Workbook, bounds, label.Frame, ColorFactory.Empty))
+			using (Brush brush = ChartStyleHelper.CreateFrameBrush(Workbook, bounds, label.Frame, ColorFactory.Empty))
 			{
-				using (Pen pen = ChartStyleHelper.myz(Workbook, label.Frame, ColorFactory.Empty))
+				using (Pen pen = ChartStyleHelper.CreateFramePen(Workbook, label.Frame, ColorFactory.Empty))
 				{
 					Graphics.DrawAndFillRectangle(pen, brush, bounds.X, bounds.Y, bounds.Width, bounds.Height);
 				}
@@ -401,7 +401,7 @@ namespace App.Spreadsheets
 				endPoint = candidate;
 				elbowPoint = new TPointF(endPoint.X, endPoint.Y + 5f);
 			}
-			using (Pen pen = ChartStyleHelper.myv(Workbook, placement.LeaderLine, null))
+			using (Pen pen = ChartStyleHelper.CreateLinePen(Workbook, placement.LeaderLine, null))
 			{
 				Graphics.DrawLines(pen, new TPointF[3] { placement.AnchorPoint, elbowPoint, endPoint });
 			}

@@ -189,9 +189,9 @@ namespace App.Spreadsheets
 
 		internal void DrawFrame()
 		{
-			using (Pen pen = ChartStyleHelper.myz(Workbook, legend.Frame, Color.Black))
+			using (Pen pen = ChartStyleHelper.CreateFramePen(Workbook, legend.Frame, Color.Black))
 			{
-				using (Brush brush = ChartStyleHelper.myu(Workbook, legendBounds, legend.Frame, Color.White))
+				using (Brush brush = ChartStyleHelper.CreateFrameBrush(Workbook, legendBounds, legend.Frame, Color.White))
 				{
 					Graphics.DrawAndFillRectangle(pen, brush, legendBounds.X, legendBounds.Y, legendBounds.Width, legendBounds.Height);
 				}
@@ -321,7 +321,7 @@ namespace App.Spreadsheets
 			{
 				seriesNumber = series[seriesIndex].SeriesNumber;
 			}
-			return ChartStyleHelper.myx(Workbook, options, options.SeriesOptions, series[seriesIndex].Options[-1], pointOptions, seriesNumber, forMarker);
+			return ChartStyleHelper.CreateSeriesPen(Workbook, options, options.SeriesOptions, series[seriesIndex].Options[-1], pointOptions, seriesNumber, forMarker);
 		}
 
 		private Brush CreateSeriesBrush(int index, TChartOptions options, RectangleF bounds)
@@ -338,7 +338,7 @@ namespace App.Spreadsheets
 			{
 				seriesNumber = series[seriesIndex].SeriesNumber;
 			}
-			return ChartStyleHelper.myt(Workbook, bounds, options, options.SeriesOptions, series[seriesIndex].Options[-1], pointOptions, seriesNumber);
+			return ChartStyleHelper.CreateSeriesBrush(Workbook, bounds, options, options.SeriesOptions, series[seriesIndex].Options[-1], pointOptions, seriesNumber);
 		}
 
 		private static Brush CreateTextBrush(Color defaultColor, TLegendEntryOptions entryOptions)
@@ -379,13 +379,13 @@ namespace App.Spreadsheets
 				float offset = ((!hasLineEntries) ? 1f : 2f);
 				try
 				{
-					ChartStyleHelper.nbd(Workbook, series[index], options.SeriesOptions, out markerPen, out markerBrush, out var _, out var markerType, out marker, FontScale);
+					ChartStyleHelper.GetAutoMarker(Workbook, series[index], options.SeriesOptions, out markerPen, out markerBrush, out var _, out var markerType, out marker, FontScale);
 					if (marker != null)
 					{
 						marker.MarkerHeight = size;
 						marker.MarkerWidth = size;
 					}
-					ChartStyleHelper.nba(new MirrorGraphics(Graphics, RectangleF.Empty, PlotBounds), new TPointF(x + size * offset, y + size / 2f), size * 20f, marker, markerType, markerPen, markerBrush, null, null);
+					ChartStyleHelper.DrawMarker(new MirrorGraphics(Graphics, RectangleF.Empty, PlotBounds), new TPointF(x + size * offset, y + size / 2f), size * 20f, marker, markerType, markerPen, markerBrush, null, null);
 				}
 				finally
 				{

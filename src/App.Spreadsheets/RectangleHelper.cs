@@ -10,7 +10,7 @@ namespace App.Spreadsheets
 		/// <summary>
 		/// The angle of an Excel text rotation: 0..90 counterclockwise, 91..180 clockwise (90 - rotation), 255 vertical.
 		/// </summary>
-		internal static float kzc(int rotation, out bool vertical)
+		internal static float GetTextAngle(int rotation, out bool vertical)
 		{
 			vertical = rotation == 255;
 			if (vertical || rotation < 0 || rotation > 180) return 0;
@@ -21,7 +21,7 @@ namespace App.Spreadsheets
 		/// <summary>
 		/// The horizontal mode of an alignment; general alignment leaves it to the value.
 		/// </summary>
-		internal static void kzj(THFlxAlignment hAlign, ref HorizontalAlign align, out bool generalAlign)
+		internal static void GetHorizontalAlign(THFlxAlignment hAlign, ref HorizontalAlign align, out bool generalAlign)
 		{
 			generalAlign = hAlign == THFlxAlignment.general;
 			switch (hAlign)
@@ -44,7 +44,7 @@ namespace App.Spreadsheets
 		/// <summary>
 		/// The vertical mode of an alignment; justified and distributed texts start at the top.
 		/// </summary>
-		internal static void kzi(TVFlxAlignment vAlign, float angle, ref CalcMode mode)
+		internal static void GetVerticalAlign(TVFlxAlignment vAlign, float angle, ref CalcMode mode)
 		{
 			switch (vAlign)
 			{

@@ -106,7 +106,7 @@ namespace FlexCel.Core
 			return Enabled && OnError != null;
 		}
 
-		internal static bool qau()
+		internal static bool IsTracingEnabled()
 		{
 			return IsTracing();
 		}

@@ -12,12 +12,12 @@ namespace FlexCel.Core
 		/// </summary>
 		public static TExcelVersion ExcelVersion = TExcelVersion.v2007;
 		public static TExcelVersion CurrentExcelVersion { get { return ExcelVersion; } }
-		public static TExcelVersion qbs { get { return ExcelVersion; } }
+		public static TExcelVersion ActiveExcelVersion { get { return ExcelVersion; } }
 
 		/// <summary>
 		/// When true, whole rows/columns of Excel 97 (65535 / 255) are kept as they are instead of growing to the current limits.
 		/// </summary>
-		public static bool qbt = false;
+		public static bool KeepExcel97MaxRowsAndColumns = false;
 
 		public const int Max_Rows97_2003 = 65535;
 		public const int Max_Columns97_2003 = 255;

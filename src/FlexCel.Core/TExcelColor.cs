@@ -251,7 +251,7 @@ namespace FlexCel.Core
 		/// <summary>
 		/// The same color in the destination palette: indexed colors keep their rgb value.
 		/// </summary>
-		internal static TExcelColor kcv(TExcelColor color, IFlexCelPalette imported, IFlexCelPalette destination)
+		internal static TExcelColor RemapColor(TExcelColor color, IFlexCelPalette imported, IFlexCelPalette destination)
 		{
 			if (color.ColorType != TColorType.Indexed || imported == null) return color;
 			return FromColor(color.ToColor(imported));

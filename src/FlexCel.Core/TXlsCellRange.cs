@@ -63,7 +63,7 @@ namespace FlexCel.Core
 		/// <summary>
 		/// The cells count copies of this range take when they are inserted at it: its rows times rowCount, or its columns times colCount when the cells shift right.
 		/// </summary>
-		internal TXlsCellRange imk(int rowCount, int colCount, TFlxInsertMode insertMode)
+		internal TXlsCellRange GetInsertedRange(int rowCount, int colCount, TFlxInsertMode insertMode)
 		{
 			if (insertMode == TFlxInsertMode.ShiftRangeRight) return new TXlsCellRange(fTop, fLeft, fBottom, fLeft + ColCount * colCount - 1);
 			return new TXlsCellRange(fTop, fLeft, fTop + RowCount * rowCount - 1, fRight);

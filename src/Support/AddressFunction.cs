@@ -20,7 +20,7 @@ namespace Support
 
       private static object FormatAddress(EvalContext parsedExpression, int row, int column, int abs, bool a1, string tableName)
       {
-         if (FlxConsts.qbs == TExcelVersion.v97_2003)
+         if (FlxConsts.ActiveExcelVersion == TExcelVersion.v97_2003)
          {
             if (abs <= 0 || abs > 8) return TFlxFormulaErrorValue.ErrValue;
          }

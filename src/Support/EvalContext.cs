@@ -54,13 +54,13 @@ namespace Support
 		internal bool ArrayEvaluation { get { return IsArrayFormula; } }
 
 		//The cell a report tag formula is evaluated for, and the values of the report cell it stands in.
-		internal int ezw { get { return CellRow; } set { CellRow = value; } }
-		internal int ezx { get { return CellCol; } set { CellCol = value; } }
-		internal int faa { get { return RowOffset; } set { RowOffset = value; } }
-		internal int fab { get { return ColOffset; } set { ColOffset = value; } }
-		internal ExcelFile ezu { get { return Workbook; } }
-		internal App.Reporting.Values.CellContext fae;
-		internal int faf;
+		internal int ReportRow { get { return CellRow; } set { CellRow = value; } }
+		internal int ReportCol { get { return CellCol; } set { CellCol = value; } }
+		internal int ReportRowOffset { get { return RowOffset; } set { RowOffset = value; } }
+		internal int ReportColOffset { get { return ColOffset; } set { ColOffset = value; } }
+		internal ExcelFile ReportWorkbook { get { return Workbook; } }
+		internal App.Reporting.Values.CellContext ReportCellContext;
+		internal int ReportDataColumnOffset;
 
 		//Relative references (shared formulas, conditional formats) are resolved against the cell and moved by the offset.
 		internal int DestinationRow { get { return CellRow; } }
@@ -112,7 +112,7 @@ namespace Support
 		internal bool onlyOneRowOrCol;
 		internal bool Aborted;
 		//A formula met itself while it calculated: a circular reference.
-		internal bool fbv;
+		internal bool HasCircularReference;
 
 		internal int WhatIfSheet;
 		internal int WhatIfRow;

@@ -605,16 +605,16 @@ namespace FlexCel.Core
 
 		internal void RemapColors(IFlexCelPalette imported, IFlexCelPalette destination)
 		{
-			Font.Color = TExcelColor.kcv(Font.Color, imported, destination);
+			Font.Color = TExcelColor.RemapColor(Font.Color, imported, destination);
 
-			FillPattern.FgColor = TExcelColor.kcv(FillPattern.FgColor, imported, destination);
-			FillPattern.BgColor = TExcelColor.kcv(FillPattern.BgColor, imported, destination);
+			FillPattern.FgColor = TExcelColor.RemapColor(FillPattern.FgColor, imported, destination);
+			FillPattern.BgColor = TExcelColor.RemapColor(FillPattern.BgColor, imported, destination);
 
-			Borders.Left.Color = TExcelColor.kcv(Borders.Left.Color, imported, destination);
-			Borders.Top.Color = TExcelColor.kcv(Borders.Top.Color, imported, destination);
-			Borders.Right.Color = TExcelColor.kcv(Borders.Right.Color, imported, destination);
-			Borders.Bottom.Color = TExcelColor.kcv(Borders.Bottom.Color, imported, destination);
-			Borders.Diagonal.Color = TExcelColor.kcv(Borders.Diagonal.Color, imported, destination);
+			Borders.Left.Color = TExcelColor.RemapColor(Borders.Left.Color, imported, destination);
+			Borders.Top.Color = TExcelColor.RemapColor(Borders.Top.Color, imported, destination);
+			Borders.Right.Color = TExcelColor.RemapColor(Borders.Right.Color, imported, destination);
+			Borders.Bottom.Color = TExcelColor.RemapColor(Borders.Bottom.Color, imported, destination);
+			Borders.Diagonal.Color = TExcelColor.RemapColor(Borders.Diagonal.Color, imported, destination);
 		}
 
 	

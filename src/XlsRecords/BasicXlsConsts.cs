@@ -19,7 +19,7 @@ namespace XlsRecords
 
 		public static int MaxRowsForVersion()
 		{
-			if (FlxConsts.qbs != TExcelVersion.v97_2003) return 65535;
+			if (FlxConsts.ActiveExcelVersion != TExcelVersion.v97_2003) return 65535;
 			return 4000;
 		}
 	}

@@ -256,7 +256,7 @@ namespace XlsRecords
 				{
 					throw;
 				}
-				if (FlexCelTrace.qau())
+				if (FlexCelTrace.IsTracingEnabled())
 				{
 					FlexCelTrace.Write(new TRecoveryInvalidNameError(ErrorHandler.GetString(XlsErr.RecoveryInvalidName, new object[0]), workbook.get_Workbook().ActiveFileName, index + 1, ex.Message));
 				}

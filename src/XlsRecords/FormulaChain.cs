@@ -106,7 +106,7 @@ namespace XlsRecords
 				FormulaRecord next = itm.Next;
 				itm.Recalc(config, xls, sheet, Circular, new Support.CellInfo());
 
-                if (Circular.fbv && circularRefences != null)
+                if (Circular.HasCircularReference && circularRefences != null)
 					circularRefences.Add(itm);
 					
 				if (next == null)

@@ -228,7 +228,7 @@ namespace XlsRecords
 			if (calculated) return;
 			if (calculating)
 			{
-				options.fbv = true;
+				options.HasCircularReference = true;
 				return;
 			}
 

@@ -780,8 +780,8 @@ internal partial class WorkbookModel : BiffSection
 
     internal void InsertAndCopyRange(TXlsCellRange sourceRange, TFlxInsertMode insertMode, int rowCount, int colCount, int rowOffset, int colOffset, ObjectLinkInfo copyOptions)
     {
-      DefinedNames.NotifyRangeMoved(sourceRange.imk(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
-      PivotCaches.ForwardCellInserted(sourceRange.imk(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
+      DefinedNames.NotifyRangeMoved(sourceRange.GetInsertedRange(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
+      PivotCaches.ForwardCellInserted(sourceRange.GetInsertedRange(rowCount, colCount, insertMode), rowOffset, colOffset, copyOptions);
     }
 
     internal void DeleteRange(TXlsCellRange cellRange, int rowCount, int colCount, ObjectLinkInfo copyOptions)

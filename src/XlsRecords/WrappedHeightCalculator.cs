@@ -48,7 +48,7 @@ namespace XlsRecords
 
 			XfRecord xfText = workbook.GetCellFormats()[defaultTextCell];
             bool vertical;
-			float textAngle = App.Spreadsheets.RectangleHelper.kzc(xfText.get_Rotation(), out vertical);
+			float textAngle = App.Spreadsheets.RectangleHelper.GetTextAngle(xfText.get_Rotation(), out vertical);
             if (!xfText.get_WrapText() && !vertical && textAngle == 0) return ret;
 
 			Font f = ca.fontCache.GetFont(fontInWorkbook[defaultTextCell], 1);
@@ -143,7 +143,7 @@ namespace XlsRecords
 
             XfRecord xfText = workbook.GetCellFormats()[defaultTextCell];
             bool vertical;
-            float textAngle = App.Spreadsheets.RectangleHelper.kzc(xfText.get_Rotation(), out vertical);
+            float textAngle = App.Spreadsheets.RectangleHelper.GetTextAngle(xfText.get_Rotation(), out vertical);
             Font f = ca.fontCache.GetFont(fontInWorkbook[defaultTextCell], 1);
             TXlsCellRange merged = xls.CellMergedBounds(row, textCol);
 

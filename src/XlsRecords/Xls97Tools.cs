@@ -7,13 +7,13 @@ namespace XlsRecords
 	{
 		internal static int GetMaxRowIndex(int rowCount)
 		{
-			if (rowCount == 65535 && !FlxConsts.qbt) return FlxConsts.Max_Rows;
+			if (rowCount == 65535 && !FlxConsts.KeepExcel97MaxRowsAndColumns) return FlxConsts.Max_Rows;
 			return rowCount;
 		}
 
 		internal static int GetMaxColIndex(int colCount)
 		{
-			if (colCount == 255 && !FlxConsts.qbt) return FlxConsts.Max_Columns;
+			if (colCount == 255 && !FlxConsts.KeepExcel97MaxRowsAndColumns) return FlxConsts.Max_Columns;
 			return colCount;
 		}
 
@@ -41,14 +41,14 @@ namespace XlsRecords
 
 		internal static int NormalizeRowIndex(int coord)
 		{
-			if (coord == 0xFFFFF && !FlxConsts.qbt) return 0xFFFF;
+			if (coord == 0xFFFFF && !FlxConsts.KeepExcel97MaxRowsAndColumns) return 0xFFFF;
 			CheckRowIndex(coord);
 			return coord;
 		}
 
 		internal static int NormalizeColIndex(int coord)
 		{
-			if (coord == 0x3FFF && !FlxConsts.qbt) return 0xFF;
+			if (coord == 0x3FFF && !FlxConsts.KeepExcel97MaxRowsAndColumns) return 0xFF;
 			CheckColIndex(coord);
 			return coord;
 		}
