@@ -30,7 +30,7 @@ internal class CellReference
 	internal ExcelFile Xls { get { return Workbook; } }
 	internal ExcelFile File { get { return Workbook; } }
 	internal ExcelFile DataSource { get { return Workbook; } }
-	internal string SheetName { get { return WorkbookName; } }
+	internal string BookName { get { return WorkbookName; } }
 	internal int SheetIndex { get { return Sheet; } }
 	internal int Column { get { return Col; } }
 	internal int Sheet1 { get { return Sheet; } }

@@ -654,8 +654,8 @@ namespace FlexCel.XlsAdapter
 			for (int r = 0; r < rows.Count; r++)
 			{
 				if (!rows.HasRow(r)) continue;
-				if (rows[r].IsExpanded()) sheet.RowHeights[r + 1] = 0;
-				else if (!rows[r].IsVisible()) sheet.RowHeights[r + 1] = rows[r].get_Height();
+				if (rows[r].IsHidden()) sheet.RowHeights[r + 1] = 0;
+				else if (!rows[r].HasAutoHeight()) sheet.RowHeights[r + 1] = rows[r].get_Height();
 			}
 		}
 		#endregion

@@ -97,16 +97,16 @@ namespace Support
             if (area1[0].Sheet != area1[1].Sheet) return null;
             if (area2[0].Sheet != area1[1].Sheet) return null;
             if (area1[0].Sheet != area2[0].Sheet) return null;
-            if (area1[0].SheetName != area1[1].SheetName) return null;
-            if (area2[0].SheetName != area1[1].SheetName) return null;
-            if (area1[0].SheetName != area2[0].SheetName) return null;
+            if (area1[0].BookName != area1[1].BookName) return null;
+            if (area2[0].BookName != area1[1].BookName) return null;
+            if (area1[0].BookName != area2[0].BookName) return null;
 
             var result = new global::CellReference[2];
-            result[0] = new global::CellReference(area1[0].Xls, area1[0].SheetName, area1[0].Sheet,
+            result[0] = new global::CellReference(area1[0].Xls, area1[0].BookName, area1[0].Sheet,
                 Math.Max(Math.Min(area1[0].Row, area1[1].Row), Math.Min(area2[0].Row, area2[1].Row)),
                 Math.Max(Math.Min(area1[0].Col, area1[1].Col), Math.Min(area2[0].Col, area2[1].Col)));
 
-            result[1] = new global::CellReference(area1[0].Xls, area1[0].SheetName, area1[0].Sheet,
+            result[1] = new global::CellReference(area1[0].Xls, area1[0].BookName, area1[0].Sheet,
                 Math.Min(Math.Max(area1[0].Row, area1[1].Row), Math.Max(area2[0].Row, area2[1].Row)),
                 Math.Min(Math.Max(area1[0].Col, area1[1].Col), Math.Max(area2[0].Col, area2[1].Col)));
 
@@ -154,16 +154,16 @@ namespace Support
             if (area1[0].Sheet != area1[1].Sheet) return null;
             if (area2[0].Sheet != area1[1].Sheet) return null;
             if (area1[0].Sheet != area2[0].Sheet) return null;
-            if (area1[0].SheetName != area1[1].SheetName) return null;
-            if (area2[0].SheetName != area1[1].SheetName) return null;
-            if (area1[0].SheetName != area2[0].SheetName) return null;
+            if (area1[0].BookName != area1[1].BookName) return null;
+            if (area2[0].BookName != area1[1].BookName) return null;
+            if (area1[0].BookName != area2[0].BookName) return null;
 
             var result = new global::CellReference[2];
-            result[0] = new global::CellReference(area1[0].Xls, area1[0].SheetName, area1[0].Sheet,
+            result[0] = new global::CellReference(area1[0].Xls, area1[0].BookName, area1[0].Sheet,
                 Math.Min(Math.Min(area1[0].Row, area1[1].Row), Math.Min(area2[0].Row, area2[1].Row)),
                 Math.Min(Math.Min(area1[0].Col, area1[1].Col), Math.Min(area2[0].Col, area2[1].Col)));
 
-            result[1] = new global::CellReference(area1[0].Xls, area1[0].SheetName, area1[0].Sheet,
+            result[1] = new global::CellReference(area1[0].Xls, area1[0].BookName, area1[0].Sheet,
                 Math.Max(Math.Max(area1[0].Row, area1[1].Row), Math.Max(area2[0].Row, area2[1].Row)),
                 Math.Max(Math.Max(area1[0].Col, area1[1].Col), Math.Max(area2[0].Col, area2[1].Col)));
 

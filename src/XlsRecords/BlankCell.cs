@@ -24,13 +24,13 @@ namespace XlsRecords
 			writer.WriteUInt16(context.GetBiffXf(this.XfIndex));
         }
 
-        internal override void WriteColumnIndex(IBinaryWriter writer, RecordWriteContext context)
+        internal override void WriteBlankBody(IBinaryWriter writer, RecordWriteContext context)
         {
 			
 			writer.WriteUInt16(context.GetBiffXf(this.XfIndex));
         }
 
-        internal override void WriteXfIndex(IBinaryWriter writer, RecordWriteContext context)
+        internal override void WriteBlankTrailer(IBinaryWriter writer, RecordWriteContext context)
         {
 			writer.WriteUInt16(context.GetBiffXf(this.XfIndex));
 			writer.WriteUInt16((UInt16)this.ColumnIndex);

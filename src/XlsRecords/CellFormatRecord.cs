@@ -101,12 +101,12 @@ namespace XlsRecords
 		}
 
 
-		internal bool get_WrapText()
+		internal bool get_IsStyle()
 		{
 			return (get_Attributes() & 0x4) != 0;
 		}
 	
-		internal int get_TextRotation()
+		internal int get_ParentStyleIndex()
 		{
 			return (get_Attributes() >> 4) & 0xFFF;
 		}

@@ -105,12 +105,12 @@ namespace XlsRecords
 			FlxMessages.ThrowException(FlxErr.ErrInternal);
 		}
 
-		internal virtual void WriteColumnIndex(IBinaryWriter writer, RecordWriteContext context)
+		internal virtual void WriteBlankBody(IBinaryWriter writer, RecordWriteContext context)
 		{
 			FlxMessages.ThrowException(FlxErr.ErrInternal);
 		}
 
-		internal virtual void WriteXfIndex(IBinaryWriter writer, RecordWriteContext context)
+		internal virtual void WriteBlankTrailer(IBinaryWriter writer, RecordWriteContext context)
 		{
 			FlxMessages.ThrowException(FlxErr.ErrInternal);
 		}

@@ -163,9 +163,9 @@ namespace XlsRecords
             bool rk = cell is RkCell;
             if (rk) cell.WriteMulRk(writer, context, row, RunSize(first, last)); else cell.WriteMulBlank(writer, context, row, RunSize(first, last));
             for (int k = first + 1; k < last; k++)
-                if (rk) ((CellRecord)(object)this[k]).WriteRkBody(writer, context); else ((CellRecord)(object)this[k]).WriteColumnIndex(writer, context);
+                if (rk) ((CellRecord)(object)this[k]).WriteRkBody(writer, context); else ((CellRecord)(object)this[k]).WriteBlankBody(writer, context);
             cell = (CellRecord)(object)this[last];
-            if (rk) cell.WriteTrailer(writer, context); else cell.WriteXfIndex(writer, context);
+            if (rk) cell.WriteTrailer(writer, context); else cell.WriteBlankTrailer(writer, context);
         }
 
         public override void WriteRecords(IBinaryWriter writer, RecordWriteContext context, int row)

@@ -78,7 +78,7 @@ namespace XlsRecords
 		{
 			if (!Cells.Rows().HasRow(row)) return GetDefaultRowHeight();
 			RowRecord r = Cells.Rows()[row];
-			if (hiddenIsZero && !r.IsVisible()) return 0;
+			if (hiddenIsZero && !r.HasAutoHeight()) return 0;
 			return r.get_Height();
 		}
 

@@ -137,7 +137,7 @@ namespace XlsRecords
             {
                 if (IsAddInBook(i)) return i;
             }
-            AddSupBook(ExternalBookRecord.CreateSelfReference());
+            AddSupBook(ExternalBookRecord.CreateAddInBook());
             return externalBooks.Count - 1;
         }
 

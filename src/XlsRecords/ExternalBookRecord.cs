@@ -41,7 +41,7 @@ namespace XlsRecords
 			fData = buf;
 		}
 
-		internal static ExternalBookRecord CreateSelfReference()
+		internal static ExternalBookRecord CreateAddInBook()
 		{
 			return new ExternalBookRecord(SupBookRecordId, new byte[] { 1, 0, 1, 0x3A });
 		}

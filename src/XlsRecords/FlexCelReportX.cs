@@ -460,8 +460,8 @@ namespace XlsRecords {
             textDirection = ( byte )( ( record.get_BorderBits() & 192 ) >> 6 );
             rotation = data[ 7 ];
             indent = ( byte )( record.get_BorderBits() & 15 );
-            isStyle = record.get_WrapText();
-            parentStyleIndex = styleMap == null || isStyle ? record.get_TextRotation() : styleMap.MapExtendedIndex( record.get_TextRotation() );
+            isStyle = record.get_IsStyle();
+            parentStyleIndex = styleMap == null || isStyle ? record.get_ParentStyleIndex() : styleMap.MapExtendedIndex( record.get_ParentStyleIndex() );
             int bits = record.get_BorderBits();
             linkedStyle = new FlexCel.Core.TLinkedStyle();
             linkedStyle.AutomaticChoose = false;
@@ -495,8 +495,8 @@ namespace XlsRecords {
             formatIndex = record.get_Format();
             locked = ( record.get_Attributes() & 1 ) == 1;
             hidden = ( record.get_Attributes() & 2 ) == 2;
-            isStyle = record.get_WrapText();
-            parentStyleIndex = styleMap == null || isStyle ? record.get_TextRotation() : styleMap.MapExtendedIndex( record.get_TextRotation() );
+            isStyle = record.get_IsStyle();
+            parentStyleIndex = styleMap == null || isStyle ? record.get_ParentStyleIndex() : styleMap.MapExtendedIndex( record.get_ParentStyleIndex() );
             hAlignment = record.get_HAlign();
             vAlignment = record.get_VAlign();
             wrapText = ( record.get_AlignmentBits() & 8 ) == 8;

@@ -450,9 +450,9 @@ namespace XlsRecords
 				if (pts > 8192) pts = 8192;
 				wr.WriteAttribute("ht", pts / 20d);
 			}
-			wr.WriteAttribute("customHeight", !ri.IsVisible(), false);
+			wr.WriteAttribute("customHeight", !ri.HasAutoHeight(), false);
 			wr.WriteAttribute("collapsed", ri.IsCollapsed(), false);
-			wr.WriteAttribute("hidden", ri.IsExpanded(), false);
+			wr.WriteAttribute("hidden", ri.IsHidden(), false);
 			int outlineLevel = ri.GetRowOutlineLevel();
 			if (outlineLevel > 0) wr.WriteAttribute("outlineLevel", outlineLevel);
 			wr.WriteAttribute("ph", ri.GhostFlag, false);

@@ -119,11 +119,11 @@ namespace XlsRecords
 			}
 			this.Height = value;
 		}
-		internal void Hide()
+		internal void SetCustomHeightFlag()
 		{
 			this.optionsLow |= 64;
 		}
-		internal void Show()
+		internal void ClearCustomHeightFlag()
 		{
 			this.optionsLow = (byte)((int)this.optionsLow & -65);
 		}
@@ -163,7 +163,7 @@ namespace XlsRecords
 				return;
 			}
 		}
-		internal void SetExpanded(bool value)
+		internal void SetHidden(bool value)
 		{
 			if (value)
 			{
@@ -172,7 +172,7 @@ namespace XlsRecords
 			}
 			this.optionsLow = (byte)((int)this.optionsLow & -33);
 		}
-		internal bool IsVisible()
+		internal bool HasAutoHeight()
 		{
 			return (int)(this.optionsLow & 64) != 64;
 		}
@@ -180,7 +180,7 @@ namespace XlsRecords
 		{
 			return ((int)this.optionsLow & 16) == 16;
 		}
-		internal bool IsExpanded()
+		internal bool IsHidden()
 		{
 			return ((int)this.optionsLow & 32) == 32;
 		}
@@ -280,7 +280,7 @@ namespace XlsRecords
 			}
 			writer.WriteUInt16(height);
 			ushort flags = 0;
-			if (this.HasXf() && this.IsExpanded())
+			if (this.HasXf() && this.IsHidden())
 			{
 				flags |= 1;
 			}
