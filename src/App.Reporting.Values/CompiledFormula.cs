@@ -136,19 +136,19 @@ namespace App.Reporting.Values
 			return FontIndex.ptgCustom;
 		}
 
-		internal override object Evaluate(ParsedTokens wb, EvalContext sheet, EvalStack ptgarr, EvalOptions eei, CellInfo oot)
+		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			EvaluationContext o = new EvaluationContext();
-			o.CurrentColumnOffset = sheet.ReportDataColumnOffset;
-			o.CurrentWorkbook = sheet.ReportWorkbook;
-			o.CurrentContext = sheet.ReportCellContext;
+			o.CurrentColumnOffset = context.ReportDataColumnOffset;
+			o.CurrentWorkbook = context.ReportWorkbook;
+			o.CurrentContext = context.ReportCellContext;
 
-			oneCellValue.Evaluate(sheet.ReportRow, sheet.ReportCol, sheet.ReportRowOffset, sheet.ReportColOffset, o);
+			oneCellValue.Evaluate(context.ReportRow, context.ReportCol, context.ReportRowOffset, context.ReportColOffset, o);
 
 			return FormulaNode.ConvertToAllowedObject(o.CurrentValue);
 		}
 
-		internal override bool IsEquivalentTo(FormulaNode nt)
+		internal override bool IsEquivalentTo(FormulaNode other)
 		{
 			return false;
 		}

@@ -6,9 +6,9 @@ namespace Support
 {
 	internal class AbsFormula: OneOperandFormula
 	{
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			return Math.Abs(FirstOperand.Evaluate(statement, vt, id));
+			return Math.Abs(FirstOperand.Evaluate(n, area, id));
 		}
 
 		// Gets the real name used in this formula.
@@ -17,9 +17,9 @@ namespace Support
 			return "abs";
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
-			return CopyOperandsTo(new AbsFormula(), formulasAndFunctions);
+			return CopyOperandsTo(new AbsFormula(), cloneOf);
 		}
 	}
 }

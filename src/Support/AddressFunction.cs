@@ -6,16 +6,16 @@ namespace Support
    {
       internal AddressFunction(int id, FontIndex name, ParseContext group): base(id, name, group){}
 
-      internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
+      internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
       {
          object[] parameters = new object[5] {0, 0, 1, true, string.Empty};
          ShapeKind[] sameContexts = new ShapeKind[5] {ShapeKind.Number, ShapeKind.Number, ShapeKind.Number, ShapeKind.Boolean, ShapeKind.String};
-		  return EvaluateElementwise(stack, exp, ctx, opCache, argumentCount, ref parameters, sameContexts, false);
+		  return EvaluateElementwise(tokens, context, options, cell, argumentCount, ref parameters, sameContexts, false);
       }
 
-      protected override object CalcArguments(EvalContext parsedExpression, object[] parameters)
+      protected override object CalcArguments(EvalContext context, object[] parameters)
       {
-         return FormatAddress(parsedExpression, (int)(parameters[0]), (int)(parameters[1]), (int)(parameters[2]), (bool)(parameters[3]), (string)(parameters[4]));
+         return FormatAddress(context, (int)(parameters[0]), (int)(parameters[1]), (int)(parameters[2]), (bool)(parameters[3]), (string)(parameters[4]));
       }
 
       private static object FormatAddress(EvalContext parsedExpression, int row, int column, int abs, bool a1, string tableName)

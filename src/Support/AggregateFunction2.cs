@@ -6,22 +6,22 @@ namespace Support
    {
       internal AggregateFunction2(int id, FontIndex name, ParseContext group): base(id, name, group, 1, false, false){}
 
-      internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
+      internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
       {
-         int pos = stack.GetPosition();
+         int pos = tokens.GetPosition();
          for (int i = StartIndex; i < argumentCount; i++)
          {
-            stack.ExecuteLast();
+            tokens.ExecuteLast();
          }
 
          //Discover the value we want
-         object tmpVal = stack.EvaluateValue(exp, ctx, opCache);
+         object tmpVal = tokens.EvaluateValue(context, options, cell);
          if (tmpVal is FlexCel.Core.TFlxFormulaErrorValue) return tmpVal;
          if (!FormulaNode.TryConvertToNonNegativeInt(tmpVal, out int val, out TFlxFormulaErrorValue RetApplyFun)) return RetApplyFun;
 
          //Discover the input values
-         stack.SetPosition(pos);
-         EvalOptions grouping = ctx.Clone();
+         tokens.SetPosition(pos);
+         EvalOptions grouping = options.Clone();
          grouping.IgnoreSubtotals = true;
          grouping.ignoreHidden = false;
          
@@ -32,7 +32,7 @@ namespace Support
          }
 
          if (val > 11) return TFlxFormulaErrorValue.ErrValue;
-         return DispatchAggregate(stack, exp, ctx, ref opCache, val, grouping);
+         return DispatchAggregate(tokens, context, options, ref cell, val, grouping);
       }
    }
 }

@@ -35,48 +35,48 @@ namespace Support
             secondColumnRelative = aIsLastAbsoluteColumn;
         }
 
-        internal override object Evaluate(ParsedTokens stack, EvalContext sheetInfo, EvalStack ccnd, EvalOptions messages, CellInfo eef)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             if (IsErrorReference())
             {
                 return TFlxFormulaErrorValue.ErrRef;
             }
 
-            int NewFirstRow = OffsetRow(firstRow, firstRowRelative, firstRowRelative, sheetInfo);
-            int NewFirstCol = OffsetColumn(firstColumn, firstColumnRelative, firstColumnRelative, sheetInfo);
+            int NewFirstRow = OffsetRow(firstRow, firstRowRelative, firstRowRelative, context);
+            int NewFirstCol = OffsetColumn(firstColumn, firstColumnRelative, firstColumnRelative, context);
 
-            int NewLastRow = OffsetRow(secondRow, secondRowRelative, secondRowRelative, sheetInfo);
-            int NewLastCol = OffsetColumn(secondColumn, secondColumnRelative, secondColumnRelative, sheetInfo);
+            int NewLastRow = OffsetRow(secondRow, secondRowRelative, secondRowRelative, context);
+            int NewLastCol = OffsetColumn(secondColumn, secondColumnRelative, secondColumnRelative, context);
 
-            if (!IsValidReference(sheetInfo, sheetInfo.CurrentSheet, NewFirstRow, NewFirstCol) || !IsValidReference(sheetInfo, sheetInfo.CurrentSheet, NewLastRow, NewLastCol))
+            if (!IsValidReference(context, context.CurrentSheet, NewFirstRow, NewFirstCol) || !IsValidReference(context, context.CurrentSheet, NewLastRow, NewLastCol))
             {
                 return TFlxFormulaErrorValue.ErrRef;
             }
 
-            return ccnd.EvaluateRange(sheetInfo, sheetInfo.CurrentSheet, sheetInfo.CurrentSheet, NewFirstRow + 1, NewFirstCol + 1, NewLastRow + 1, NewLastCol + 1, messages, eef);
+            return stack.EvaluateRange(context, context.CurrentSheet, context.CurrentSheet, NewFirstRow + 1, NewFirstCol + 1, NewLastRow + 1, NewLastCol + 1, options, cell);
         }
 
-        internal override object EvaluateErrorCheck(ParsedTokens stack, EvalContext sheetInfo, EvalOptions messages, CellInfo eef)
+        internal override object EvaluateErrorCheck(ParsedTokens tokens, EvalContext context, EvalOptions options, CellInfo cell)
         {
             if (IsErrorReference())
             {
                 return TFlxFormulaErrorValue.ErrRef;
             }
 
-            int NewFirstRow = OffsetRow(firstRow, firstRowRelative, firstRowRelative, sheetInfo);
-            int NewFirstCol = OffsetColumn(firstColumn, firstColumnRelative, firstColumnRelative, sheetInfo);
+            int NewFirstRow = OffsetRow(firstRow, firstRowRelative, firstRowRelative, context);
+            int NewFirstCol = OffsetColumn(firstColumn, firstColumnRelative, firstColumnRelative, context);
 
-            int NewLastRow = OffsetRow(secondRow, secondRowRelative, secondRowRelative, sheetInfo);
-            int NewLastCol = OffsetColumn(secondColumn, secondColumnRelative, secondColumnRelative, sheetInfo);
+            int NewLastRow = OffsetRow(secondRow, secondRowRelative, secondRowRelative, context);
+            int NewLastCol = OffsetColumn(secondColumn, secondColumnRelative, secondColumnRelative, context);
 
-            if (!IsValidReference(sheetInfo, sheetInfo.CurrentSheet, NewFirstRow, NewFirstCol) || !IsValidReference(sheetInfo, sheetInfo.CurrentSheet, NewLastRow, NewLastCol))
+            if (!IsValidReference(context, context.CurrentSheet, NewFirstRow, NewFirstCol) || !IsValidReference(context, context.CurrentSheet, NewLastRow, NewLastCol))
             {
                 return TFlxFormulaErrorValue.ErrRef;
             }
 
             global::CellReference[] Corners = new global::CellReference[2];
-            Corners[0] = new global::CellReference(sheetInfo.ExcelFile, sheetInfo.CurrentSheet, NewFirstRow + 1, NewFirstCol + 1);
-            Corners[1] = new global::CellReference(sheetInfo.ExcelFile, sheetInfo.CurrentSheet, NewLastRow + 1, NewLastCol + 1);
+            Corners[0] = new global::CellReference(context.ExcelFile, context.CurrentSheet, NewFirstRow + 1, NewFirstCol + 1);
+            Corners[1] = new global::CellReference(context.ExcelFile, context.CurrentSheet, NewLastRow + 1, NewLastCol + 1);
             return Corners;
         }
 

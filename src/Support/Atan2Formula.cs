@@ -6,10 +6,10 @@ namespace Support
 {
 	internal class Atan2Formula: TwoOperandFormula
 	{
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			double frac = SecondOperand.Evaluate(statement, vt, id);
-			double integ = FirstOperand.Evaluate(statement, vt, id);
+			double frac = SecondOperand.Evaluate(n, area, id);
+			double integ = FirstOperand.Evaluate(n, area, id);
 
 
 			return ToOoxmlAngle(Math.Atan2(frac, integ)); //flexcel will always work on degrees.
@@ -21,9 +21,9 @@ namespace Support
 			return "at2";
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
-			return CopyTwoOperandsTo(new Atan2Formula(), formulasAndFunctions);
+			return CopyTwoOperandsTo(new Atan2Formula(), cloneOf);
 		}
 
 	}

@@ -6,11 +6,11 @@ namespace Support
 {
 	internal class Cat2Formula: ThreeOperandFormula
 	{
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			double num = FirstOperand.Evaluate(statement, vt, id);
-			double z = SecondOperand.Evaluate(statement, vt, id);
-			double y = ThirdOperand.Evaluate(statement, vt, id);
+			double num = FirstOperand.Evaluate(n, area, id);
+			double z = SecondOperand.Evaluate(n, area, id);
+			double y = ThirdOperand.Evaluate(n, area, id);
 			
 			return num * Math.Cos(Math.Atan2(y, z));
 		}
@@ -21,9 +21,9 @@ namespace Support
 			return "cat2";
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
-			return CopyThreeOperandsTo(new Cat2Formula(), formulasAndFunctions);
+			return CopyThreeOperandsTo(new Cat2Formula(), cloneOf);
 		}
 
 	}

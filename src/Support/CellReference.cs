@@ -24,39 +24,39 @@ namespace Support
             columnRelative = aIsAbsoluteColumn;
         }
 
-        internal override object Evaluate(ParsedTokens stack, EvalContext sheetInfo, EvalStack ccnd, EvalOptions messages, CellInfo eef)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             if (IsErrorReference())
             {
                 return TFlxFormulaErrorValue.ErrRef;
             }
 
-            int NewRow = OffsetRow(row, rowRelative, rowRelative, sheetInfo);
-            int NewCol = OffsetColumn(column, columnRelative, columnRelative, sheetInfo);
-            if (!IsValidReference(sheetInfo, sheetInfo.CurrentSheet, NewRow, NewCol))
+            int NewRow = OffsetRow(row, rowRelative, rowRelative, context);
+            int NewCol = OffsetColumn(column, columnRelative, columnRelative, context);
+            if (!IsValidReference(context, context.CurrentSheet, NewRow, NewCol))
             {
                 return TFlxFormulaErrorValue.ErrRef;
             }
 
-            return ccnd.EvaluateRange(sheetInfo, sheetInfo.CurrentSheet, sheetInfo.CurrentSheet, NewRow + 1, NewCol + 1, NewRow + 1, NewCol + 1, messages, eef);
+            return stack.EvaluateRange(context, context.CurrentSheet, context.CurrentSheet, NewRow + 1, NewCol + 1, NewRow + 1, NewCol + 1, options, cell);
 
         }
 
-        internal override object EvaluateErrorCheck(ParsedTokens stack, EvalContext sheetInfo, EvalOptions messages, CellInfo eef)
+        internal override object EvaluateErrorCheck(ParsedTokens tokens, EvalContext context, EvalOptions options, CellInfo cell)
         {
             if (IsErrorReference())
             {
                 return TFlxFormulaErrorValue.ErrRef;
             }
 
-            int NewRow = OffsetRow(row, rowRelative, rowRelative, sheetInfo);
-            int NewCol = OffsetColumn(column, columnRelative, columnRelative, sheetInfo);
-            if (!IsValidReference(sheetInfo, sheetInfo.CurrentSheet, NewRow, NewCol))
+            int NewRow = OffsetRow(row, rowRelative, rowRelative, context);
+            int NewCol = OffsetColumn(column, columnRelative, columnRelative, context);
+            if (!IsValidReference(context, context.CurrentSheet, NewRow, NewCol))
             {
                 return TFlxFormulaErrorValue.ErrRef;
             }
 
-            return new global::CellReference(sheetInfo.ExcelFile, sheetInfo.CurrentSheet, NewRow + 1, NewCol + 1);
+            return new global::CellReference(context.ExcelFile, context.CurrentSheet, NewRow + 1, NewCol + 1);
         }
 
 

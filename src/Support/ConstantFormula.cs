@@ -14,7 +14,7 @@ namespace Support
 			this.val = val;
 		}
 
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
 			return val;
 		}
@@ -56,7 +56,7 @@ namespace Support
 			return HashCombiner.HashObjects(objs);
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
 			return new ConstantFormula(val);
 		}

@@ -6,9 +6,9 @@ namespace Support
 {
 	internal class CosFormula: TwoOperandFormula
 	{
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			return FirstOperand.Evaluate(statement, vt, id) * Math.Cos(FromOoxmlAngle(SecondOperand.Evaluate(statement, vt, id))); //flexcel will always work on degrees.
+			return FirstOperand.Evaluate(n, area, id) * Math.Cos(FromOoxmlAngle(SecondOperand.Evaluate(n, area, id))); //flexcel will always work on degrees.
 		}
 
 		// Gets the real name used in this formula.
@@ -17,9 +17,9 @@ namespace Support
 			return "cos";
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
-			return CopyTwoOperandsTo(new CosFormula(), formulasAndFunctions);
+			return CopyTwoOperandsTo(new CosFormula(), cloneOf);
 		}
 	}
 }

@@ -12,9 +12,9 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
-			return CriteriaArea.AggregateMany(argumentCount, ptgs, pi, sheet, arguments, true, false);
+			return CriteriaArea.AggregateMany(argumentCount, ptgs, context, options, cell, true, false);
 		}
 	}
 }

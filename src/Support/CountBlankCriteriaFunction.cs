@@ -12,9 +12,9 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
-			return CriteriaArea.Aggregate(ptgs, pi, sheet, arguments, false, true, false);
+			return CriteriaArea.Aggregate(ptgs, context, options, cell, false, true, false);
 		}
 	}
 }

@@ -8,24 +8,24 @@ namespace Support
 
       internal CountIfFunction(int id, FontIndex name, ParseContext group): base(id, name, group){}
 
-      internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
+      internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
       {
          int k = 0;
          if (argumentCount > 2)
          {
-            object tmpk = stack.EvaluateValue(exp, ctx, opCache);
+            object tmpk = tokens.EvaluateValue(context, options, cell);
             if (tmpk is FlexCel.Core.TFlxFormulaErrorValue) return tmpk;
             if (!FormulaNode.TryConvertToInt(tmpk, out k, out TFlxFormulaErrorValue RetApplyFun)) return RetApplyFun;
          }
 
          AreaCollection al;
          object[,] arrValue;
-         TFlxFormulaErrorValue Result = FormulaNode.EvaluateReference(stack, exp, ctx, opCache, out al, out arrValue, TFlxFormulaErrorValue.ErrNA, false);
+         TFlxFormulaErrorValue Result = FormulaNode.EvaluateReference(tokens, context, options, cell, out al, out arrValue, TFlxFormulaErrorValue.ErrNA, false);
          if (Result != Correct) return Result;
 
          if (al == null) return TFlxFormulaErrorValue.ErrRef;
 
-         object objValue = stack.EvaluateValue(exp, ctx, opCache);
+         object objValue = tokens.EvaluateValue(context, options, cell);
          if (objValue is FlexCel.Core.TFlxFormulaErrorValue) return objValue;
 
          if (!FormulaNode.TryParseDouble(objValue, out double value)) return TFlxFormulaErrorValue.ErrValue;
@@ -38,7 +38,7 @@ namespace Support
             if (f.Length == 2)
             {
                if (!ReferenceEquals(f[0].Workbook, f[1].Workbook)) return TFlxFormulaErrorValue.ErrRef; //3d reference.
-               CountMatchingCells(f[0].Workbook, f[0].Sheet, f[1].Sheet, f[0].Row, f[0].Col, f[1].Row, f[1].Col, value, k, ctx, opCache, ref found, ref pos);
+               CountMatchingCells(f[0].Workbook, f[0].Sheet, f[1].Sheet, f[0].Row, f[0].Col, f[1].Row, f[1].Col, value, k, options, cell, ref found, ref pos);
             }
          }
          if (found) return pos;

@@ -6,22 +6,22 @@ namespace Support
    {
       internal CriteriaFunction(int id, FontIndex name, ParseContext group): base(id, name, group){}
 
-      internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
+      internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
       {
          int order = 3;
          if (argumentCount > 2)
          {
-            object tmpOrder = stack.EvaluateValue(exp, ctx, opCache);
+            object tmpOrder = tokens.EvaluateValue(context, options, cell);
             if (tmpOrder is FlexCel.Core.TFlxFormulaErrorValue) return tmpOrder;
             if (!FormulaNode.TryConvertToInt(tmpOrder, out order, out TFlxFormulaErrorValue RetApplyFun)) return RetApplyFun;
             if (order < 1) return TFlxFormulaErrorValue.ErrNum;
          }
 
-         object tmpdc = stack.EvaluateValue(exp, ctx, opCache);
+         object tmpdc = tokens.EvaluateValue(context, options, cell);
          if (tmpdc is FlexCel.Core.TFlxFormulaErrorValue) return tmpdc;
          if (!FormulaNode.TryParseDouble(tmpdc, out double dc)) return TFlxFormulaErrorValue.ErrValue;
 
-         return ComputeRank(dc, order, stack, exp, new PercentRankFunction(dc), ctx, opCache);
+         return ComputeRank(dc, order, tokens, context, new PercentRankFunction(dc), options, cell);
       }
 
       private object ComputeRank(double dc, double order, ParsedTokens stack, EvalContext exp, PercentRankFunction rankFunction, EvalOptions ctx, CellInfo opCache)

@@ -18,16 +18,16 @@ namespace Support
             return tokenType;
         }
 
-        internal override FormulaNode WithTokenType(FontIndex localfun, FormulaOptions names)
+        internal override FormulaNode WithTokenType(FontIndex aTokenType, FormulaOptions options)
         {
-            if (localfun == tokenType) return this;
+            if (aTokenType == tokenType) return this;
             DependentFunction f;
 
-            if (names.TryGet(Location.Index, localfun, argumentCount, out f)) return f;
+            if (options.TryGet(Location.Index, aTokenType, argumentCount, out f)) return f;
 
             f = (DependentFunction)MemberwiseClone();
-            f.tokenType = localfun;
-            names.Add(Location.Index, localfun, argumentCount, f);
+            f.tokenType = aTokenType;
+            options.Add(Location.Index, aTokenType, argumentCount, f);
 
             return f;
         }

@@ -23,7 +23,7 @@ namespace Support
             this.pow = pow;
         }
 
-        internal override object EvaluateRange(EvalContext xls, int firstSheet, int lastSheet, int firstRow, int firstCol, int lastRow, int lastCol, EvalOptions parseContext, CellInfo cellparseInfo)
+        internal override object EvaluateRange(EvalContext context, int firstSheet, int lastSheet, int firstRow, int firstCol, int lastRow, int lastCol, EvalOptions options, CellInfo cellInfo)
         {
             EvalStack.GetRange(ref firstSheet, ref lastSheet, ref firstRow, ref firstCol, ref lastRow, ref lastCol);
 
@@ -32,22 +32,22 @@ namespace Support
 
             for (int s = firstSheet; s <= lastSheet; s++)
             {
-                int maxRow = xls.Workbook.GetRowCount(s);
+                int maxRow = context.Workbook.GetRowCount(s);
                 for (int r = firstRow; r <= lastRow; r++)
                 {
                     if (r > maxRow) break;
-                    if (parseContext.ignoreHidden && xls.Workbook.GetRowHidden(s, r)) continue;
-                    for (int i = xls.Workbook.ColToIndex(s, r, lastCol); i > 0; i--)
+                    if (options.ignoreHidden && context.Workbook.GetRowHidden(s, r)) continue;
+                    for (int i = context.Workbook.ColToIndex(s, r, lastCol); i > 0; i--)
                     {
-                        int c = xls.Workbook.ColFromIndex(s, r, i);
+                        int c = context.Workbook.ColFromIndex(s, r, i);
                         if (c > lastCol) continue;
                         if (c == 0) continue;
                         if (c < firstCol) break;
 
-                        object arg = EvalStack.ConvertToAllowedObject(xls.Workbook.EvaluateCell(s, r, c, parseContext, cellparseInfo), xls.Workbook.OptionsDates1904);
+                        object arg = EvalStack.ConvertToAllowedObject(context.Workbook.EvaluateCell(s, r, c, options, cellInfo), context.Workbook.OptionsDates1904);
                         if (arg is TFlxFormulaErrorValue)
                         {
-                            if (!parseContext.collapseErrorRanges) return arg;
+                            if (!options.collapseErrorRanges) return arg;
                             continue;
                         }
 

@@ -60,10 +60,10 @@ namespace Support
             return Res;
         }
 
-        internal override object Evaluate(ParsedTokens stack, EvalContext sheetInfo, EvalStack ccnd, EvalOptions messages, CellInfo eef)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object Value1 = stack.EvaluateValue(sheetInfo, messages, eef);
-            object Value2 = argumentCount < 2 ? Value1 : stack.EvaluateValue(sheetInfo, messages, eef);
+            object Value1 = tokens.EvaluateValue(context, options, cell);
+            object Value2 = argumentCount < 2 ? Value1 : tokens.EvaluateValue(context, options, cell);
             if (Value2 is TFlxFormulaErrorValue) return Value2;
             if (Value1 is TFlxFormulaErrorValue) return Value1;
 
@@ -171,14 +171,14 @@ namespace Support
             return FontIndex.UnaryPlus;
         }
 
-        internal override object Evaluate(ParsedTokens stack, EvalContext sheetInfo, EvalStack ccnd, EvalOptions messages, CellInfo eef)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            return stack.EvaluateValue(sheetInfo, ccnd, messages, eef);
+            return tokens.EvaluateValue(context, stack, options, cell);
         }
 
-        internal override object EvaluateErrorCheck(ParsedTokens stack, EvalContext sheetInfo, EvalOptions messages, CellInfo eef)
+        internal override object EvaluateErrorCheck(ParsedTokens tokens, EvalContext context, EvalOptions options, CellInfo cell)
         {
-            return stack.EvaluateTop(sheetInfo, messages, eef);
+            return tokens.EvaluateTop(context, options, cell);
         }
 
         internal static readonly RangeOperator Instance = new RangeOperator();
@@ -277,13 +277,13 @@ namespace Support
             return FontIndex.Concat;
         }
 
-        internal override object Evaluate(ParsedTokens stack, EvalContext sheetInfo, EvalStack ccnd, EvalOptions messages, CellInfo eef)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             object[] vals = new object[] { string.Empty, string.Empty };
-            return EvaluateElementwise(stack, sheetInfo, messages, eef, 2, ref vals, new ShapeKind[] { ShapeKind.Text, ShapeKind.Text }, false);
+            return EvaluateElementwise(tokens, context, options, cell, 2, ref vals, new ShapeKind[] { ShapeKind.Text, ShapeKind.Text }, false);
         }
 
-        protected override object CalcArguments(EvalContext sheetInfo, object[] vals)
+        protected override object CalcArguments(EvalContext context, object[] vals)
         {
             return ValueConverter.ToString(vals[0]) + ValueConverter.ToString(vals[1]);
         }
@@ -357,13 +357,13 @@ namespace Support
             return Res;
         }
 
-        internal override object Evaluate(ParsedTokens stack, EvalContext sheetInfo, EvalStack ccnd, EvalOptions messages, CellInfo eef)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            EvalStack singleInd = ccnd.IsArrayFormula() ? ccnd : ArgumentKinds.LetImplicitIntersection;
-            if (sheetInfo.IsArrayConstant) singleInd = EvaluatorHelpers.ArrayConstant;
-            object Left = stack.EvaluateValue(sheetInfo, singleInd, messages, eef);
+            EvalStack singleInd = stack.IsArrayFormula() ? stack : ArgumentKinds.LetImplicitIntersection;
+            if (context.IsArrayConstant) singleInd = EvaluatorHelpers.ArrayConstant;
+            object Left = tokens.EvaluateValue(context, singleInd, options, cell);
             if (Left is TFlxFormulaErrorValue) return Left;
-            object Right = stack.EvaluateValue(sheetInfo, singleInd, messages, eef);
+            object Right = tokens.EvaluateValue(context, singleInd, options, cell);
             if (Right is TFlxFormulaErrorValue) return Right;
 
             object Res = EvaluateComparison(Left, Right);

@@ -93,7 +93,7 @@ namespace Support
             return kind;
         }
 
-        internal override FormulaNode WithTokenType(FontIndex aKind, FormulaOptions aXlsBiffVersion)
+        internal override FormulaNode WithTokenType(FontIndex aKind, FormulaOptions options)
         {
             kind = aKind;
             return this;

@@ -12,9 +12,9 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
-			object value = EvaluateAggregate(ptgs, pi, GeometricMeanFunction.Instance, sheet, arguments, false, true);
+			object value = EvaluateAggregate(ptgs, context, GeometricMeanFunction.Instance, options, cell, false, true);
 			if (value is TFlxFormulaErrorValue) return value;
 			AggregateAccumulator product = value as AggregateAccumulator;
 			if (product == null || product.Count == 0) return TFlxFormulaErrorValue.ErrNum;

@@ -12,9 +12,9 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
-			AggregateAccumulator reciprocals = PairedArrayStatistics.SumArguments(argumentCount, ptgs, pi, HarmonicMeanFunction.Instance, sheet, arguments, false);
+			AggregateAccumulator reciprocals = PairedArrayStatistics.SumArguments(argumentCount, ptgs, context, HarmonicMeanFunction.Instance, options, cell, false);
 			if (reciprocals.IsDirty) return reciprocals.Error;
 			if (reciprocals.Count == 0 || reciprocals.Sum <= 0 || double.IsInfinity(reciprocals.Sum)) return TFlxFormulaErrorValue.ErrNum;
 			return reciprocals.Count / reciprocals.Sum;

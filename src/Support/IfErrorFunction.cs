@@ -12,17 +12,17 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			int errorValuePosition = ptgs.GetPosition();
 			ptgs.ExecuteLast();
-			object value = ptgs.EvaluateValue(pi, workbook, sheet, arguments);
+			object value = ptgs.EvaluateValue(context, stack, options, cell);
 			int endPosition = ptgs.GetPosition();
 			if (value is MissingArgument) value = 0.0;
 			if (!(value is TFlxFormulaErrorValue)) return value;
 
 			ptgs.SetPosition(errorValuePosition);
-			object result = ptgs.EvaluateValue(pi, workbook, sheet, arguments);
+			object result = ptgs.EvaluateValue(context, stack, options, cell);
 			ptgs.SetPosition(endPosition);
 			if (result is MissingArgument) return 0.0;
 			return result;

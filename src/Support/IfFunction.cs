@@ -12,14 +12,14 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			int elsePosition = ptgs.GetPosition();
 			if (argumentCount > 2) ptgs.ExecuteLast();
 			int thenPosition = ptgs.GetPosition();
 			if (argumentCount > 1) ptgs.ExecuteLast();
 
-			object condition = ptgs.EvaluateValue(pi, sheet, arguments);
+			object condition = ptgs.EvaluateValue(context, options, cell);
 			int endPosition = ptgs.GetPosition();
 			if (condition is TFlxFormulaErrorValue) return condition;
 
@@ -27,13 +27,13 @@ namespace Support
 			object[,] conditions = condition as object[,];
 			if (conditions != null)
 			{
-				result = ChooseEach(conditions, ptgs, pi, workbook, sheet, arguments, thenPosition, elsePosition);
+				result = ChooseEach(conditions, ptgs, context, stack, options, cell, thenPosition, elsePosition);
 			}
 			else
 			{
 				bool isTrue;
 				if (!TryConvertToBoolean(condition, out isTrue) || condition is string) return TFlxFormulaErrorValue.ErrValue;
-				result = Choose(isTrue, ptgs, pi, workbook, sheet, arguments, thenPosition, elsePosition);
+				result = Choose(isTrue, ptgs, context, stack, options, cell, thenPosition, elsePosition);
 			}
 
 			ptgs.SetPosition(endPosition);

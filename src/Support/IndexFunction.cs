@@ -9,7 +9,7 @@ namespace Support
 
       internal IndexFunction(int id, FontIndex name, ParseContext group): base(id, name, group){}
 
-      internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
+      internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
       {
          global::CellReference f1 = null;
          global::CellReference f2 = null;
@@ -17,7 +17,7 @@ namespace Support
          TFlxFormulaErrorValue Result;
          if (argumentCount > 2)
          {
-            Result = FormulaNode.EvaluateReference(stack, exp, ctx, opCache, out f1, out f2, out arrValue, TFlxFormulaErrorValue.ErrNA, true);
+            Result = FormulaNode.EvaluateReference(tokens, context, options, cell, out f1, out f2, out arrValue, TFlxFormulaErrorValue.ErrNA, true);
             if (Result != Correct) return Result;
 
             if (f1 != null)
@@ -29,7 +29,7 @@ namespace Support
          global::CellReference f1h = null;
          global::CellReference f2h = null;
          object[,] arrh = null;
-         Result = FormulaNode.EvaluateReference(stack, exp, ctx, opCache, out f1h, out f2h, out arrh, TFlxFormulaErrorValue.ErrNA, true);
+         Result = FormulaNode.EvaluateReference(tokens, context, options, cell, out f1h, out f2h, out arrh, TFlxFormulaErrorValue.ErrNA, true);
          if (Result != Correct) return Result;
 
          if (f1h != null)
@@ -43,7 +43,7 @@ namespace Support
             SplitLookupRange(ref f1h, ref f2h, ref f1, ref f2);
          }
 
-         object what = stack.EvaluateValue(exp, ctx, opCache);
+         object what = tokens.EvaluateValue(context, options, cell);
          if (what is FlexCel.Core.TFlxFormulaErrorValue) return what;
 
          object huge = null;
@@ -53,7 +53,7 @@ namespace Support
          }
          else
          {
-            huge = MatchFunction.FindPosition(f1h.Workbook, f1h.Sheet, f1h.Row, f1h.Col, f2h.Row, f2h.Col, what, 1, ctx, opCache, true);
+            huge = MatchFunction.FindPosition(f1h.Workbook, f1h.Sheet, f1h.Row, f1h.Col, f2h.Row, f2h.Col, what, 1, options, cell, true);
          }
 
          if (huge is FlexCel.Core.TFlxFormulaErrorValue) return huge;
@@ -82,7 +82,7 @@ namespace Support
 			  int top = f1.Row;
 			  int left = f1.Col;
 			  if (f1.Row == f2.Row) left += row; else if (f1.Col == f2.Col) top += row; else return TFlxFormulaErrorValue.ErrNA;
-			  return f1.Workbook.EvaluateCell(f1.Sheet, top, left, ctx, opCache);
+			  return f1.Workbook.EvaluateCell(f1.Sheet, top, left, options, cell);
          }
       }
 

@@ -11,11 +11,11 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens e, EvalContext a, EvalStack stack, EvalOptions c, CellInfo l)
+		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			double rate, nper, pmt, fv;
 			int type;
-			object ret = ReadBondInputs(e, a, c, l, false, out rate, out _, out nper, out pmt, out fv, out type);
+			object ret = ReadBondInputs(tokens, context, options, cell, false, out rate, out _, out nper, out pmt, out fv, out type);
 			if (ret != null) return ret;
 
 			return ComputePresentValue(rate, nper, pmt, fv, type);
@@ -43,11 +43,11 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens e, EvalContext a, EvalStack stack, EvalOptions c, CellInfo l)
+		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			double rate, nper, pmt, pv;
 			int type;
-			object ret = ReadBondInputs(e, a, c, l, false, out rate, out _, out nper, out pmt, out pv, out type);
+			object ret = ReadBondInputs(tokens, context, options, cell, false, out rate, out _, out nper, out pmt, out pv, out type);
 			if (ret != null) return ret;
 
 			return ComputeFutureValue(rate, nper, pmt, pv, type);
@@ -75,23 +75,23 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens e, EvalContext a, EvalStack stack, EvalOptions c, CellInfo l)
+		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			var vals = new object[argumentCount - 1];
 			int i;
 			for (i = argumentCount - 1; i > 0; i--)
 			{
-				vals[i - 1] = GetValues(e, a, c, l);
+				vals[i - 1] = GetValues(tokens, context, options, cell);
 				if (vals[i - 1] is TFlxFormulaErrorValue) return vals[i - 1];
 			}
 
-			object oRate = e.EvaluateValue(a, c, l);
+			object oRate = tokens.EvaluateValue(context, options, cell);
 			if (oRate is TFlxFormulaErrorValue) return oRate;
 
 			double rate;
 			if (!FormulaNode.TryConvertToDouble(oRate, out rate)) return TFlxFormulaErrorValue.ErrValue;
 
-		    return ComputeNetPresentValue(a.Workbook, rate, vals, c, l, SortOrder.Npv, out _);
+		    return ComputeNetPresentValue(context.Workbook, rate, vals, options, cell, SortOrder.Npv, out _);
 		}
 
 		internal static object GetValues(ParsedTokens e, EvalContext a, EvalOptions cp, CellInfo l)
@@ -201,13 +201,13 @@ namespace Support
         {
         }
 
-        internal override object Evaluate(ParsedTokens e, EvalContext a, EvalStack stack, EvalOptions c, CellInfo l)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             double guess = 0.1;
 
             if (argumentCount > 1)
             {
-                object o = e.EvaluateValue(a, c, l);
+                object o = tokens.EvaluateValue(context, options, cell);
                 if (o is TFlxFormulaErrorValue) return o;
 
                 if (!FormulaNode.TryConvertToDouble(o, out guess)) return TFlxFormulaErrorValue.ErrValue;
@@ -216,12 +216,12 @@ namespace Support
             if (guess <= -1) return TFlxFormulaErrorValue.ErrValue;
 
             double[] val;
-            object ret = GetValues(e, a, out val, c, l);
+            object ret = GetValues(tokens, context, out val, options, cell);
             if (ret != null) return ret;
 
             if (val == null || val.Length < 2) return TFlxFormulaErrorValue.ErrNum;
 
-            return SolveInternalRate(guess, val, c, l);
+            return SolveInternalRate(guess, val, options, cell);
         }
 
         private static object GetValues(ParsedTokens e, EvalContext a, out double[] val, EvalOptions cp, CellInfo l)
@@ -394,25 +394,25 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens e, EvalContext a, EvalStack stack, EvalOptions c, CellInfo l)
+		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
-			object oReinvestRate = e.EvaluateValue(a, c, l);
+			object oReinvestRate = tokens.EvaluateValue(context, options, cell);
 			if (oReinvestRate is TFlxFormulaErrorValue) return oReinvestRate;
 
 			double reinvestRate;
 			if (!FormulaNode.TryConvertToDouble(oReinvestRate, out reinvestRate)) return TFlxFormulaErrorValue.ErrValue;
 
-			object oFinanceRate = e.EvaluateValue(a, c, l);
+			object oFinanceRate = tokens.EvaluateValue(context, options, cell);
 			if (oFinanceRate is TFlxFormulaErrorValue) return oFinanceRate;
 
 			double financeRate;
 			if (!FormulaNode.TryConvertToDouble(oFinanceRate, out financeRate)) return TFlxFormulaErrorValue.ErrValue;
 
 			var vals = new object[1];
-            vals[0] = NetPresentValueFunction.GetValues(e, a, c, l); 
+            vals[0] = NetPresentValueFunction.GetValues(tokens, context, options, cell); 
 			if (vals[0] is TFlxFormulaErrorValue) return vals[0];
 
-		    return ComputeModifiedRate(a.Workbook, financeRate, reinvestRate, vals, c, l);
+		    return ComputeModifiedRate(context.Workbook, financeRate, reinvestRate, vals, options, cell);
 		}
 
 
@@ -453,11 +453,11 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens e, EvalContext a, EvalStack stack, EvalOptions c, CellInfo l)
+		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			double rate, nper, pmt, fv;
 			int type;
-			object ret = ReadBondInputs(e, a, c, l, false, out rate, out _, out nper, out pmt, out fv, out type);
+			object ret = ReadBondInputs(tokens, context, options, cell, false, out rate, out _, out nper, out pmt, out fv, out type);
 			if (ret != null) return ret;
 			if (rate <= -1) return TFlxFormulaErrorValue.ErrNum;
 
@@ -495,11 +495,11 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens e, EvalContext a, EvalStack stack, EvalOptions c, CellInfo l)
+		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			double rate, nper, pv, fv;
 			int type;
-			object ret = ReadBondInputs(e, a, c, l, false, out rate, out _, out nper, out pv, out fv, out type);
+			object ret = ReadBondInputs(tokens, context, options, cell, false, out rate, out _, out nper, out pv, out fv, out type);
 			if (ret != null) return ret;
 			if (nper == 0) return TFlxFormulaErrorValue.ErrDiv0;
             
@@ -528,11 +528,11 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens e, EvalContext a, EvalStack stack, EvalOptions c, CellInfo l)
+		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			double rate, per, nper, pv, fv;
 			int type;
-			object ret = ReadBondInputs(e, a, c, l, true, out rate, out per, out nper, out pv, out fv, out type);
+			object ret = ReadBondInputs(tokens, context, options, cell, true, out rate, out per, out nper, out pv, out fv, out type);
 			if (ret != null) return ret;
 
 		    return ComputeInterestPayment(rate, per, nper, pv, fv, type);
@@ -564,12 +564,12 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens e, EvalContext a, EvalStack stack, EvalOptions c, CellInfo l)
+		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			double rate, per, nper, pv, fv;
 			int type;
 
-			object oRet = ReadBondInputs(e, a, c, l, true, out rate, out per, out nper, out pv, out fv, out type);
+			object oRet = ReadBondInputs(tokens, context, options, cell, true, out rate, out per, out nper, out pv, out fv, out type);
 			if (oRet != null) return oRet;
 
 		    return ComputePrincipalPayment(rate, per, nper, pv, fv, type);

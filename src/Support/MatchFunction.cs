@@ -14,7 +14,7 @@ namespace Support
          return value;
       }
 
-      internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
+      internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
       {
          int huge = 1;
          object[,] howhuge = null;
@@ -24,7 +24,7 @@ namespace Support
 
          if (argumentCount > 2)
          {
-            object tmphowhuge = stack.EvaluateValue(exp, ctx, opCache);
+            object tmphowhuge = tokens.EvaluateValue(context, options, cell);
             if (tmphowhuge is FlexCel.Core.TFlxFormulaErrorValue) return MapValueError(tmphowhuge);
 
             foundIsArray = FormulaNode.TryGetArray(tmphowhuge, out howhuge);
@@ -37,7 +37,7 @@ namespace Support
          global::CellReference f1 = null;
          global::CellReference f2 = null;
          object[,] arrValue = null;
-         TFlxFormulaErrorValue Result = FormulaNode.EvaluateReference(stack, exp, ctx, opCache, out f1, out f2, out arrValue, TFlxFormulaErrorValue.ErrNA, true);
+         TFlxFormulaErrorValue Result = FormulaNode.EvaluateReference(tokens, context, options, cell, out f1, out f2, out arrValue, TFlxFormulaErrorValue.ErrNA, true);
          if (Result != Correct) return Result;
 
          if (f1 != null)
@@ -45,7 +45,7 @@ namespace Support
             if (!ReferenceEquals(f1.Workbook, f2.Workbook) || f1.Sheet != f2.Sheet) return TFlxFormulaErrorValue.ErrRef; //3d reference.
          }
 
-         object what = stack.EvaluateValue(exp, ctx, opCache);
+         object what = tokens.EvaluateValue(context, options, cell);
          if (what is FlexCel.Core.TFlxFormulaErrorValue) return what;
 
          object foundValue;
@@ -88,7 +88,7 @@ namespace Support
                      if (tmpHuge is FlexCel.Core.TFlxFormulaErrorValue) {result[r,c] = tmpHuge; continue;}
                      if (!FormulaNode.TryConvertToInt(tmpHuge, out huge, out TFlxFormulaErrorValue RetApplyFun)) {result[r,c] = RetApplyFun; continue; }
 
-                     result[r, c] = FormulaNode.ConvertToAllowedObject(FindPosition(f1.Workbook, f1.Sheet, f1.Row, f1.Col, f2.Row, f2.Col, foundValue, huge, ctx, opCache, false));
+                     result[r, c] = FormulaNode.ConvertToAllowedObject(FindPosition(f1.Workbook, f1.Sheet, f1.Row, f1.Col, f2.Row, f2.Col, foundValue, huge, options, cell, false));
                   }
                }
             }
@@ -99,7 +99,7 @@ namespace Support
          {
             return FindPositionArray(arrValue, what, huge);
          }
-         return FindPosition(f1.Workbook, f1.Sheet, f1.Row, f1.Col, f2.Row, f2.Col, what, huge, ctx, opCache, false);
+         return FindPosition(f1.Workbook, f1.Sheet, f1.Row, f1.Col, f2.Row, f2.Col, what, huge, options, cell, false);
       }
 
 

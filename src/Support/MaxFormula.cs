@@ -6,9 +6,9 @@ namespace Support
 {
 	internal class MaxFormula: TwoOperandFormula
 	{
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			return Math.Max(FirstOperand.Evaluate(statement, vt, id), SecondOperand.Evaluate(statement, vt, id));
+			return Math.Max(FirstOperand.Evaluate(n, area, id), SecondOperand.Evaluate(n, area, id));
 		}
 
 		// Gets the real name used in this formula.
@@ -17,9 +17,9 @@ namespace Support
 			return "max";
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
-			return CopyTwoOperandsTo(new MaxFormula(), formulasAndFunctions);
+			return CopyTwoOperandsTo(new MaxFormula(), cloneOf);
 		}
 	}
 }

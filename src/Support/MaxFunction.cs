@@ -12,9 +12,9 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
-			return base.Evaluate(ptgs, pi, MaximumFunction.Instance, sheet, arguments);
+			return base.Evaluate(ptgs, context, MaximumFunction.Instance, options, cell);
 		}
 	}
 }

@@ -6,9 +6,9 @@ namespace Support
 {
 	internal class ModFormula: ThreeOperandFormula
 	{
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			return Math.Sqrt(Math.Pow(FirstOperand.Evaluate(statement, vt, id), 2.0) + Math.Pow(SecondOperand.Evaluate(statement, vt, id), 2.0) + Math.Pow(ThirdOperand.Evaluate(statement, vt, id), 2.0));
+			return Math.Sqrt(Math.Pow(FirstOperand.Evaluate(n, area, id), 2.0) + Math.Pow(SecondOperand.Evaluate(n, area, id), 2.0) + Math.Pow(ThirdOperand.Evaluate(n, area, id), 2.0));
 		}
 
 		// Gets the real name used in this formula.
@@ -17,9 +17,9 @@ namespace Support
 			return "mod";
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
-			return CopyThreeOperandsTo(new ModFormula(), formulasAndFunctions);
+			return CopyThreeOperandsTo(new ModFormula(), cloneOf);
 		}
 	}
 }

@@ -16,14 +16,14 @@ namespace Support
         {
         }
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             var xArgs = new double[argumentCount];
             var xArrays = new object[argumentCount][,];
             bool isArray = false;
             for (int i = 0; i < argumentCount; i++)
             {
-                object error = EvaluateDouble(ptgs, pi, sheet, arguments, ref xArgs[i], out xArrays[i]);
+                object error = EvaluateDouble(ptgs, context, options, cell, ref xArgs[i], out xArrays[i]);
                 if (error != null) return error;
                 if (xArrays[i] != null) isArray = true;
             }
@@ -91,11 +91,11 @@ namespace Support
         {
         }
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             string xArg = string.Empty;
             object[,] xArray;
-            object error = EvaluateString(ptgs, pi, sheet, arguments, ref xArg, out xArray);
+            object error = EvaluateString(ptgs, context, options, cell, ref xArg, out xArray);
             if (error != null) return error;
             if (xArray != null)
             {
@@ -149,11 +149,11 @@ namespace Support
         {
         }
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             string fname = Location.Name != null? Location.Name: "Unknown Function";
             
-            pi.AddUnsupported(TUnsupportedFormulaErrorType.MissingFunction, fname);
+            context.AddUnsupported(TUnsupportedFormulaErrorType.MissingFunction, fname);
             return TFlxFormulaErrorValue.ErrNA;             
         }
     }
@@ -170,17 +170,17 @@ namespace Support
             IgnoreLogicals = treatBoolsAsNumbers;
         }
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             bool first = true;
             double result = 0;
 
             for (int i = StartIndex; i < argumentCount; i++)
             {
-                object o = ptgs.EvaluateValue(pi, workbook, sheet, arguments);
+                object o = ptgs.EvaluateValue(context, stack, options, cell);
                 object[,] esArray = o as object[,];
                 if (esArray != null) 
-                    o = workbook.ExtractArrayOfObjects(esArray);
+                    o = stack.ExtractArrayOfObjects(esArray);
 
                 if (o is TFlxFormulaErrorValue) return o;
 
@@ -190,7 +190,7 @@ namespace Support
 
                 double dValue;
                 if (!TryConvertToDouble(o, out dValue)) return TFlxFormulaErrorValue.ErrValue;
-                CalcOneParam(dValue, ref result, first, workbook);
+                CalcOneParam(dValue, ref result, first, stack);
                 first = false;
             }
             return result;
@@ -360,9 +360,9 @@ namespace Support
 		{
 		}
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            return EvaluateMeanOrCount(ptgs, pi, CountAKind.Numbers, sheet, arguments, false);
+            return EvaluateMeanOrCount(ptgs, context, CountAKind.Numbers, options, cell, false);
         }
 	}
 
@@ -372,9 +372,9 @@ namespace Support
         {
         }
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            return EvaluateMeanOrCount(ptgs, pi, CountAKind.Values, sheet, arguments, false);
+            return EvaluateMeanOrCount(ptgs, context, CountAKind.Values, options, cell, false);
         }
     }
 

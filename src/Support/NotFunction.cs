@@ -12,10 +12,10 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			object[] values = new object[] { false };
-			return EvaluateElementwise(ptgs, pi, sheet, arguments, argumentCount, ref values, new ShapeKind[] { ShapeKind.Boolean }, false);
+			return EvaluateElementwise(ptgs, context, options, cell, argumentCount, ref values, new ShapeKind[] { ShapeKind.Boolean }, false);
 		}
 
 		protected override object CalcArguments(EvalContext context, object[] values)

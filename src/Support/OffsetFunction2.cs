@@ -8,14 +8,14 @@ namespace Support
 
       internal OffsetFunction2(int id, FontIndex name, ParseContext group): base(id, name, group){}
 
-      internal override object Evaluate(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, CellInfo opCache)
+      internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
       {
-         return EvaluateArea(stack, exp, curContext, ctx, ref opCache, false);
+         return EvaluateArea(tokens, context, stack, options, ref cell, false);
       }
 
-      internal override object EvaluateErrorCheck(ParsedTokens stack, EvalContext exp, EvalOptions ctx, CellInfo opCache)
+      internal override object EvaluateErrorCheck(ParsedTokens tokens, EvalContext context, EvalOptions options, CellInfo cell)
       {
-         return EvaluateArea(stack, exp, ArgumentKinds.Reference, ctx, ref opCache, true);
+         return EvaluateArea(tokens, context, ArgumentKinds.Reference, options, ref cell, true);
       }
 
       private object EvaluateArea(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, ref CellInfo opCache, bool getad)

@@ -9,21 +9,21 @@ namespace Support
             ArgumentIndex = rOffset;
         }
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             if (IsErrorReference()) return TFlxFormulaErrorValue.ErrRef;
 
             string sheetName;
             int sheet1, sheet2;
-            var error = ResolveExternal(pi.Xls, out sheetName, out sheet1, out sheet2);
+            var error = ResolveExternal(context.Xls, out sheetName, out sheet1, out sheet2);
             if ((int)error != 255) return error;
 
-            int startRow = OffsetRow(row, rowRelative, rowRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
-            int startCol = OffsetColumn(column, columnRelative, columnRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
-            EvalContext RPI = sheetName == null ? pi : pi.Clone();
+            int startRow = OffsetRow(row, rowRelative, rowRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
+            int startCol = OffsetColumn(column, columnRelative, columnRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
+            EvalContext RPI = sheetName == null ? context : context.Clone();
             if (sheetName != null)
             {
-                RPI.Xls = pi.Xls.GetExternalFile(sheetName);
+                RPI.Xls = context.Xls.GetExternalFile(sheetName);
                 if (RPI.Xls == null) return TFlxFormulaErrorValue.ErrRef;
             }
 
@@ -31,24 +31,24 @@ namespace Support
             if (!ReferenceBase.IsValidReference(RPI, sheet1, startRow, startCol)) return TFlxFormulaErrorValue.ErrRef;
             if (!ReferenceBase.IsValidReference(RPI, sheet2, startRow, startCol)) return TFlxFormulaErrorValue.ErrRef;
             
-            return workbook.DereferenceReference(RPI, sheet1, sheet2, startRow + 1, startCol + 1, startRow + 1, startCol + 1, sheet, arguments);
+            return stack.DereferenceReference(RPI, sheet1, sheet2, startRow + 1, startCol + 1, startRow + 1, startCol + 1, options, cell);
         }
 
-        internal override object EvaluateErrorCheck(ParsedTokens ptgs, EvalContext pi, EvalOptions sheet, CellInfo arguments)
+        internal override object EvaluateErrorCheck(ParsedTokens ptgs, EvalContext context, EvalOptions options, CellInfo cell)
         {
             if (IsErrorReference()) return TFlxFormulaErrorValue.ErrRef;
 
             string sheetName;
             int sheet1, sheet2;
-            var error = ResolveExternal(pi.Xls, out sheetName, out sheet1, out sheet2);
+            var error = ResolveExternal(context.Xls, out sheetName, out sheet1, out sheet2);
             if ((int)error != 255) return error;
 
-            int startRow = OffsetRow(row, rowRelative, rowRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
-            int startCol = OffsetColumn(column, columnRelative, columnRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
-            EvalContext RPI = sheetName == null ? pi : pi.Clone();
+            int startRow = OffsetRow(row, rowRelative, rowRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
+            int startCol = OffsetColumn(column, columnRelative, columnRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
+            EvalContext RPI = sheetName == null ? context : context.Clone();
             if (sheetName != null)
             {
-                RPI.Xls = pi.Xls.GetExternalFile(sheetName);
+                RPI.Xls = context.Xls.GetExternalFile(sheetName);
                 if (RPI.Xls == null) return TFlxFormulaErrorValue.ErrRef;
             }
 
@@ -146,51 +146,51 @@ namespace Support
             SecondArgumentIndex = rOffset;
         }
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             if (IsErrorReference()) return TFlxFormulaErrorValue.ErrRef;
 
             string sheetName;
             int sheet1, sheet2;
-            var error = ResolveExternal(pi.Xls, out sheetName, out sheet1, out sheet2);
+            var error = ResolveExternal(context.Xls, out sheetName, out sheet1, out sheet2);
             if ((int)error != 255) return error;
 
-            int startRow = OffsetRow(firstRow, firstRowRelative, firstRowRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
-            int startCol = OffsetColumn(firstColumn, firstColumnRelative, firstColumnRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
-            int endRow = OffsetRow(secondRow, secondRowRelative, secondRowRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
-            int endCol = OffsetColumn(secondColumn, secondColumnRelative, secondColumnRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
+            int startRow = OffsetRow(firstRow, firstRowRelative, firstRowRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
+            int startCol = OffsetColumn(firstColumn, firstColumnRelative, firstColumnRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
+            int endRow = OffsetRow(secondRow, secondRowRelative, secondRowRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
+            int endCol = OffsetColumn(secondColumn, secondColumnRelative, secondColumnRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
 
-            EvalContext RPI = sheetName == null ? pi : pi.Clone();
+            EvalContext RPI = sheetName == null ? context : context.Clone();
             if (sheetName != null)
             {
-                RPI.Xls = pi.Xls.GetExternalFile(sheetName);
+                RPI.Xls = context.Xls.GetExternalFile(sheetName);
                 if (RPI.Xls == null) return TFlxFormulaErrorValue.ErrRef;
             }
 
             //We need to reintroduce reference checking here, since the rOffset can take a relative cell out of bounds, and we need to know.
             if (!ReferenceBase.IsValidReference(RPI, sheet1, startRow, startCol)) return TFlxFormulaErrorValue.ErrRef;
             if (!ReferenceBase.IsValidReference(RPI, sheet2, endRow, endCol)) return TFlxFormulaErrorValue.ErrRef;
-            return workbook.DereferenceReference(RPI, sheet1, sheet2, startRow + 1, startCol + 1, endRow + 1, endCol + 1, sheet, arguments);
+            return stack.DereferenceReference(RPI, sheet1, sheet2, startRow + 1, startCol + 1, endRow + 1, endCol + 1, options, cell);
         }
 
-        internal override object EvaluateErrorCheck(ParsedTokens ptgs, EvalContext pi, EvalOptions sheet, CellInfo arguments)
+        internal override object EvaluateErrorCheck(ParsedTokens ptgs, EvalContext context, EvalOptions options, CellInfo cell)
         {
             if (IsErrorReference()) return TFlxFormulaErrorValue.ErrRef;
 
             string sheetName;
             int sheet1, sheet2;
-            var error = ResolveExternal(pi.Xls, out sheetName, out sheet1, out sheet2);
+            var error = ResolveExternal(context.Xls, out sheetName, out sheet1, out sheet2);
             if ((int)error != 255) return error;
 
-            int startRow = OffsetRow(firstRow, firstRowRelative, firstRowRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
-            int startCol = OffsetColumn(firstColumn, firstColumnRelative, firstColumnRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
-            int endRow = OffsetRow(secondRow, secondRowRelative, secondRowRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
-            int endCol = OffsetColumn(secondColumn, secondColumnRelative, secondColumnRelative || pi.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, pi);
+            int startRow = OffsetRow(firstRow, firstRowRelative, firstRowRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
+            int startCol = OffsetColumn(firstColumn, firstColumnRelative, firstColumnRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
+            int endRow = OffsetRow(secondRow, secondRowRelative, secondRowRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
+            int endCol = OffsetColumn(secondColumn, secondColumnRelative, secondColumnRelative || context.SheetIndex != sheet1 || sheet1 != sheet2 || sheetName != null, context);
 
-            EvalContext RPI = sheetName == null ? pi : pi.Clone();
+            EvalContext RPI = sheetName == null ? context : context.Clone();
             if (sheetName != null)
             {
-                RPI.Xls = pi.Xls.GetExternalFile(sheetName);
+                RPI.Xls = context.Xls.GetExternalFile(sheetName);
                 if (RPI.Xls == null) return TFlxFormulaErrorValue.ErrRef;
             }
 

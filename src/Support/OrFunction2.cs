@@ -12,9 +12,9 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
-			return LogicalFunction.Combine(argumentCount, OrFunction.Instance, ptgs, pi, sheet, arguments);
+			return LogicalFunction.Combine(argumentCount, OrFunction.Instance, ptgs, context, options, cell);
 		}
 	}
 }

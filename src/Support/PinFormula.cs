@@ -6,11 +6,11 @@ namespace Support
 {
 	internal class PinFormula: ThreeOperandFormula
 	{
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			double min = FirstOperand.Evaluate(statement, vt, id);
-			double val = SecondOperand.Evaluate(statement, vt, id);
-			double max = ThirdOperand.Evaluate(statement, vt, id);
+			double min = FirstOperand.Evaluate(n, area, id);
+			double val = SecondOperand.Evaluate(n, area, id);
+			double max = ThirdOperand.Evaluate(n, area, id);
 
 			if (val < min) return min;
 			if (val > max) return max;
@@ -23,9 +23,9 @@ namespace Support
 			return "pin";
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
-			return CopyThreeOperandsTo(new PinFormula(), formulasAndFunctions);
+			return CopyThreeOperandsTo(new PinFormula(), cloneOf);
 		}
 	}
 }

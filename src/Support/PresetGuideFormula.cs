@@ -18,10 +18,10 @@ namespace Support
 			this.magnY = magnY;
 		}
 
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			double width = vt.Right - vt.Left;
-			double height = vt.Bottom - vt.Top;
+			double width = area.Right - area.Left;
+			double height = area.Bottom - area.Top;
 			switch (Guide)
 			{
 				case TShapePresetGuideType.Pr_cd:
@@ -100,7 +100,7 @@ namespace Support
 			return HashCombiner.HashObjects(objs);
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
 			return new PresetGuideFormula(Guide, magnX, magnY);
 		}

@@ -12,9 +12,9 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
-			object value = ptgs.EvaluateValue(pi, CountCellsFunction.BlankInstance, sheet, arguments);
+			object value = ptgs.EvaluateValue(context, CountCellsFunction.BlankInstance, options, cell);
 			if (value is TFlxFormulaErrorValue) return value;
 			AggregateAccumulator count = value as AggregateAccumulator;
 			if (count == null) return TFlxFormulaErrorValue.ErrValue;

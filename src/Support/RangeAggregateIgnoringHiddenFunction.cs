@@ -12,9 +12,9 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
-			return EvaluateMeanOrCount(ptgs, pi, CountCellsFunction.Instance, sheet, arguments, true);
+			return EvaluateMeanOrCount(ptgs, context, CountCellsFunction.Instance, options, cell, true);
 		}
 	}
 }

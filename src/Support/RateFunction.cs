@@ -10,12 +10,12 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens e, EvalContext a, EvalStack stack, EvalOptions c, CellInfo l)
+		internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
 			double guess = 0.1;
 			if (argumentCount >= 6)
 			{
-				object oGuess = e.EvaluateValue(a, c, l);
+				object oGuess = tokens.EvaluateValue(context, options, cell);
 				if (oGuess is TFlxFormulaErrorValue) return oGuess;
 				if (!FormulaNode.TryParseDouble(oGuess, out guess)) return TFlxFormulaErrorValue.ErrValue;
 			}
@@ -23,7 +23,7 @@ namespace Support
 			int type = 0;
 			if (argumentCount >= 5)
 			{
-				object oType = e.EvaluateValue(a, c, l);
+				object oType = tokens.EvaluateValue(context, options, cell);
 				if (oType is TFlxFormulaErrorValue) return oType;
 
 				if (!FormulaNode.TryParseDouble(oType, out var t)) return TFlxFormulaErrorValue.ErrValue;
@@ -33,23 +33,23 @@ namespace Support
 			double fv = 0;
 			if (argumentCount >= 4)
 			{
-				object oFv = e.EvaluateValue(a, c, l);
+				object oFv = tokens.EvaluateValue(context, options, cell);
 				if (oFv is TFlxFormulaErrorValue) return oFv;
 
 				if (!FormulaNode.TryConvertToDouble(oFv, out fv)) return TFlxFormulaErrorValue.ErrValue;
 			}
 
-			object oPv = e.EvaluateValue(a, c, l);
+			object oPv = tokens.EvaluateValue(context, options, cell);
 			if (oPv is TFlxFormulaErrorValue) return oPv;
 
 			if (!FormulaNode.TryConvertToDouble(oPv, out var pv)) return TFlxFormulaErrorValue.ErrValue;
 
-			object oPmt = e.EvaluateValue(a, c, l);
+			object oPmt = tokens.EvaluateValue(context, options, cell);
 			if (oPmt is TFlxFormulaErrorValue) return oPmt;
 
 			if (!FormulaNode.TryConvertToDouble(oPmt, out var pmt)) return TFlxFormulaErrorValue.ErrValue;
 
-			object oNper = e.EvaluateValue(a, c, l);
+			object oNper = tokens.EvaluateValue(context, options, cell);
 			if (oNper is TFlxFormulaErrorValue) return oNper;
 
 			if (!FormulaNode.TryConvertToDouble(oNper, out var nper)) return TFlxFormulaErrorValue.ErrValue;

@@ -14,16 +14,16 @@ namespace Support
         {
         }
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object reference = EvaluateErrorCheck(ptgs, pi, sheet, arguments);
+            object reference = EvaluateErrorCheck(ptgs, context, options, cell);
             if (reference is TFlxFormulaErrorValue) return reference;
 
             global::CellReference[] range = reference as global::CellReference[];
             if (range != null)
             {
-                if (pi.Xls != range[0].Xls || range[0].Xls != range[1].Xls) return TFlxFormulaErrorValue.ErrRef;
-                return workbook.DereferenceReference(pi, range[0].Sheet, range[0].Sheet, range[0].Row, range[0].Col, range[1].Row, range[1].Col, sheet, arguments);
+                if (context.Xls != range[0].Xls || range[0].Xls != range[1].Xls) return TFlxFormulaErrorValue.ErrRef;
+                return stack.DereferenceReference(context, range[0].Sheet, range[0].Sheet, range[0].Row, range[0].Col, range[1].Row, range[1].Col, options, cell);
             }
 
             AreaCollection areas = reference as AreaCollection;
@@ -34,8 +34,8 @@ namespace Support
                 {
                     if (result is TFlxFormulaErrorValue) return result;
                     range = areas[i];
-                    if (pi.Xls != range[0].Xls || range[0].Xls != range[1].Xls) return TFlxFormulaErrorValue.ErrRef;
-                    result = workbook.CombineValues(result, workbook.DereferenceReference(pi, range[0].Sheet, range[1].Sheet, range[0].Row, range[0].Col, range[1].Row, range[1].Col, sheet, arguments));
+                    if (context.Xls != range[0].Xls || range[0].Xls != range[1].Xls) return TFlxFormulaErrorValue.ErrRef;
+                    result = stack.CombineValues(result, stack.DereferenceReference(context, range[0].Sheet, range[1].Sheet, range[0].Row, range[0].Col, range[1].Row, range[1].Col, options, cell));
                 }
                 return result;
             }
@@ -43,15 +43,15 @@ namespace Support
             return TFlxFormulaErrorValue.ErrRef;
         }
 
-        internal override object EvaluateErrorCheck(ParsedTokens ptgs, EvalContext pi, EvalOptions sheet, CellInfo arguments)
+        internal override object EvaluateErrorCheck(ParsedTokens ptgs, EvalContext context, EvalOptions options, CellInfo cell)
         {
             AreaCollection arg1 = null;
             object[,] dummy = null;
-            var ferr = EvaluateReference(ptgs, pi, sheet, arguments, out arg1, out dummy, false);
+            var ferr = EvaluateReference(ptgs, context, options, cell, out arg1, out dummy, false);
             if ((int)ferr != 255) return ferr;
 
             AreaCollection arg2 = null;
-            ferr = EvaluateReference(ptgs, pi, sheet, arguments, out arg2, out dummy, false);
+            ferr = EvaluateReference(ptgs, context, options, cell, out arg2, out dummy, false);
             if ((int)ferr != 255) return ferr;
 
             return CombineReferenceLists(arg1, arg2);

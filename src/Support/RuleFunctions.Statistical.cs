@@ -11,20 +11,20 @@ namespace Support
         internal NormalInverseFunction(FontIndex font, ParseContext parseContext) : base(3, font, parseContext)
         {
         }
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object stdDevValue = ctx.EvaluateValue(loc, info, ip);
+            object stdDevValue = tokens.EvaluateValue(context, options, cell);
             if (stdDevValue is TFlxFormulaErrorValue) return stdDevValue;
             double stdDev;
             if (!FormulaNode.TryConvertToDouble(stdDevValue,out stdDev)) return TFlxFormulaErrorValue.ErrValue;
             if (stdDev<=0)return TFlxFormulaErrorValue.ErrNum;
 
-            object meanValue = ctx.EvaluateValue(loc, info, ip);
+            object meanValue = tokens.EvaluateValue(context, options, cell);
             if (meanValue is TFlxFormulaErrorValue) return meanValue;
             double mean;
             if (!FormulaNode.TryConvertToDouble(meanValue, out mean)) return TFlxFormulaErrorValue.ErrValue;
 
-            object probabilityValue = ctx.EvaluateValue(loc, info,ip);
+            object probabilityValue = tokens.EvaluateValue(context, options,cell);
             if(probabilityValue is TFlxFormulaErrorValue) return probabilityValue;
             double probability;
             if(!FormulaNode.TryConvertToDouble(probabilityValue,out probability)) return TFlxFormulaErrorValue.ErrValue;
@@ -60,20 +60,20 @@ namespace Support
        internal LogNormalCdfFunction(int argCount, FontIndex font, ParseContext parseContext) : base(argCount, font, parseContext)
         {
         }
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object stdDevValue = ctx.EvaluateValue(loc, info, ip);
+            object stdDevValue = tokens.EvaluateValue(context, options, cell);
             if (stdDevValue is TFlxFormulaErrorValue) return stdDevValue;
             double stdDev;
             if (!FormulaNode.TryConvertToDouble(stdDevValue, out stdDev)) return TFlxFormulaErrorValue.ErrValue;
             if (stdDev <= 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object meanValue = ctx.EvaluateValue(loc, info, ip);
+            object meanValue = tokens.EvaluateValue(context, options, cell);
             if (meanValue is TFlxFormulaErrorValue) return meanValue;
             double mean;
             if (!FormulaNode.TryConvertToDouble(meanValue, out mean)) return TFlxFormulaErrorValue.ErrValue;
 
-            object xValue = ctx.EvaluateValue(loc, info, ip);
+            object xValue = tokens.EvaluateValue(context, options, cell);
             if (xValue is TFlxFormulaErrorValue) return xValue;
             double x;
             if (!FormulaNode.TryConvertToDouble(xValue, out x)) return TFlxFormulaErrorValue.ErrValue;
@@ -90,20 +90,20 @@ namespace Support
         internal LogNormalInverseFunction(FontIndex font, ParseContext parseContext) : base(3, font, parseContext)
         {
         }
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object stdDevValue = ctx.EvaluateValue(loc, info, ip);
+            object stdDevValue = tokens.EvaluateValue(context, options, cell);
             if (stdDevValue is TFlxFormulaErrorValue) return stdDevValue;
             double stdDev;
             if (!FormulaNode.TryConvertToDouble(stdDevValue, out stdDev)) return TFlxFormulaErrorValue.ErrValue;
             if (stdDev <= 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object meanValue = ctx.EvaluateValue(loc, info, ip);
+            object meanValue = tokens.EvaluateValue(context, options, cell);
             if (meanValue is TFlxFormulaErrorValue) return meanValue;
             double mean;
             if (!FormulaNode.TryConvertToDouble(meanValue, out mean)) return TFlxFormulaErrorValue.ErrValue;
 
-            object probabilityValue = ctx.EvaluateValue(loc, info, ip);
+            object probabilityValue = tokens.EvaluateValue(context, options, cell);
             if (probabilityValue is TFlxFormulaErrorValue) return probabilityValue;
             double probability;
             if (!FormulaNode.TryConvertToDouble(probabilityValue, out probability)) return TFlxFormulaErrorValue.ErrValue;
@@ -119,27 +119,27 @@ namespace Support
         internal ZTestFunction(int argCount, FontIndex font, ParseContext parseContext) : base(argCount, font, parseContext)
         {
         }
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             double sigma = -1;
 
             object sigmaValue;
             if (argumentCount > 2)
             {
-                sigmaValue = ctx.EvaluateValue(loc, info, ip);
+                sigmaValue = tokens.EvaluateValue(context, options, cell);
                 if (sigmaValue is TFlxFormulaErrorValue) return sigmaValue;
                 if (!FormulaNode.TryConvertToDouble(sigmaValue, out sigma)) return TFlxFormulaErrorValue.ErrValue;
                 if (sigma <= 0) return TFlxFormulaErrorValue.ErrNum;
             }
 
-            object xValue = ctx.EvaluateValue(loc, info, ip);
+            object xValue = tokens.EvaluateValue(context, options, cell);
             if (xValue is TFlxFormulaErrorValue) return xValue;
 
             double x;
             if (!FormulaNode.TryConvertToDouble(xValue, out x)) return TFlxFormulaErrorValue.ErrValue;
 
-            int position = ctx.GetPosition();
-            object countValue = ctx.EvaluateValue(loc, CountAKind.Instance, info, ip);
+            int position = tokens.GetPosition();
+            object countValue = tokens.EvaluateValue(context, CountAKind.Instance, options, cell);
             if (countValue is TFlxFormulaErrorValue) return countValue;
             AggregateAccumulator values = countValue as AggregateAccumulator;
             if (values == null) return TFlxFormulaErrorValue.ErrValue;
@@ -150,8 +150,8 @@ namespace Support
 
             if (sigma < 0)
             {
-                ctx.SetPosition(position);
-                object deviationsValue = ctx.EvaluateValue(loc, new SumSquaredDeviationsFunction(mean, false), info, ip);
+                tokens.SetPosition(position);
+                object deviationsValue = tokens.EvaluateValue(context, new SumSquaredDeviationsFunction(mean, false), options, cell);
                 if (deviationsValue is TFlxFormulaErrorValue) return deviationsValue;
 
                 AggregateAccumulator deviations = deviationsValue as AggregateAccumulator;
@@ -175,20 +175,20 @@ namespace Support
         {
         }
 
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object cumulativeValue = ctx.EvaluateValue(loc, info, ip);
+            object cumulativeValue = tokens.EvaluateValue(context, options, cell);
             if (cumulativeValue is TFlxFormulaErrorValue) return cumulativeValue;
             bool cumulative;
             if (!FormulaNode.TryConvertToBoolean(cumulativeValue, out cumulative)) return TFlxFormulaErrorValue.ErrValue;
 
-            object lambdaValue = ctx.EvaluateValue(loc, info, ip);
+            object lambdaValue = tokens.EvaluateValue(context, options, cell);
             if (lambdaValue is TFlxFormulaErrorValue) return lambdaValue;
             double lambda;
             if (!FormulaNode.TryConvertToDouble(lambdaValue, out lambda)) return TFlxFormulaErrorValue.ErrValue;
             if (lambda <= 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object xValue = ctx.EvaluateValue(loc, info, ip);
+            object xValue = tokens.EvaluateValue(context, options, cell);
             if (xValue is TFlxFormulaErrorValue) return xValue;
             double x;
             if (!FormulaNode.TryConvertToDouble(xValue, out x)) return TFlxFormulaErrorValue.ErrValue;
@@ -205,26 +205,26 @@ namespace Support
     {
         internal WeibullFunction(FontIndex font, ParseContext parseContext) : base(4, font, parseContext) { }
 
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object cumulativeValue = ctx.EvaluateValue(loc, info, ip);
+            object cumulativeValue = tokens.EvaluateValue(context, options, cell);
             if (cumulativeValue is TFlxFormulaErrorValue) return cumulativeValue;
             bool cumulative;
             if (!FormulaNode.TryConvertToBoolean(cumulativeValue, out cumulative)) return TFlxFormulaErrorValue.ErrValue;
 
-            object scaleValue = ctx.EvaluateValue(loc, info, ip);
+            object scaleValue = tokens.EvaluateValue(context, options, cell);
             if (scaleValue is TFlxFormulaErrorValue) return scaleValue;
             double scale;
             if (!FormulaNode.TryConvertToDouble(scaleValue, out scale)) return TFlxFormulaErrorValue.ErrValue;
             if (scale <= 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object shapeValue = ctx.EvaluateValue(loc, info, ip);
+            object shapeValue = tokens.EvaluateValue(context, options, cell);
             if (shapeValue is TFlxFormulaErrorValue) return shapeValue;
             double shape;
             if (!FormulaNode.TryConvertToDouble(shapeValue, out shape)) return TFlxFormulaErrorValue.ErrValue;
             if (shape <= 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object xValue = ctx.EvaluateValue(loc, info, ip);
+            object xValue = tokens.EvaluateValue(context, options, cell);
             if (xValue is TFlxFormulaErrorValue) return xValue;
             double x;
             if (!FormulaNode.TryConvertToDouble(xValue, out x)) return TFlxFormulaErrorValue.ErrValue;
@@ -280,20 +280,20 @@ namespace Support
         {
             return Math.Exp(-mean) * Math.Pow(mean, x) / factorial;
         }
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object cumulativeValue = ctx.EvaluateValue(loc, info, ip);
+            object cumulativeValue = tokens.EvaluateValue(context, options, cell);
             if (cumulativeValue is TFlxFormulaErrorValue) return cumulativeValue;
             bool cumulative;
             if (!FormulaNode.TryConvertToBoolean(cumulativeValue, out cumulative)) return TFlxFormulaErrorValue.ErrValue;
 
-            object meanValue = ctx.EvaluateValue(loc, info, ip);
+            object meanValue = tokens.EvaluateValue(context, options, cell);
             if (meanValue is TFlxFormulaErrorValue) return meanValue;
             double mean;
             if (!FormulaNode.TryConvertToDouble(meanValue, out mean)) return TFlxFormulaErrorValue.ErrValue;
             if (mean < 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object xValue = ctx.EvaluateValue(loc, info, ip);
+            object xValue = tokens.EvaluateValue(context, options, cell);
             if (xValue is TFlxFormulaErrorValue) return xValue;
             int x;
             TFlxFormulaErrorValue error;
@@ -362,27 +362,27 @@ namespace Support
         {
             return Combin.CombinationValue(trials, successes)* Math.Pow(probability, successes) * Math.Pow(1 - probability, trials - successes);
         }
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object cumulativeValue = ctx.EvaluateValue(loc, info, ip);
+            object cumulativeValue = tokens.EvaluateValue(context, options, cell);
             if (cumulativeValue is TFlxFormulaErrorValue) return cumulativeValue;
             bool cumulative;
             if (!FormulaNode.TryConvertToBoolean(cumulativeValue, out cumulative)) return TFlxFormulaErrorValue.ErrValue;
 
-            object probabilityValue = ctx.EvaluateValue(loc, info, ip);
+            object probabilityValue = tokens.EvaluateValue(context, options, cell);
             if (probabilityValue is TFlxFormulaErrorValue) return probabilityValue;
             double probability;
             if (!FormulaNode.TryConvertToDouble(probabilityValue, out probability)) return TFlxFormulaErrorValue.ErrValue;
             if (probability < 0 || probability > 1) return TFlxFormulaErrorValue.ErrNum;
 
-            object trialsValue = ctx.EvaluateValue(loc, info, ip);
+            object trialsValue = tokens.EvaluateValue(context, options, cell);
             if (trialsValue is TFlxFormulaErrorValue) return trialsValue;
             int trials;
             TFlxFormulaErrorValue error;
             if (!FormulaNode.TryConvertToInt(trialsValue, out trials, out error)) return error;
             if (trials < 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object successesValue = ctx.EvaluateValue(loc, info, ip);
+            object successesValue = tokens.EvaluateValue(context, options, cell);
             if (successesValue is TFlxFormulaErrorValue) return successesValue;
             int successes;
             if (!FormulaNode.TryConvertToInt(successesValue, out successes, out error)) return error;
@@ -412,22 +412,22 @@ namespace Support
         {
             return Combin.CombinationValue(failures + successes - 1, successes - 1) * Math.Pow(probability, successes) * Math.Pow(1 - probability, failures);
         }
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object probabilityValue = ctx.EvaluateValue(loc, info, ip);
+            object probabilityValue = tokens.EvaluateValue(context, options, cell);
             if (probabilityValue is TFlxFormulaErrorValue) return probabilityValue;
             double probability;
             if (!FormulaNode.TryConvertToDouble(probabilityValue, out probability)) return TFlxFormulaErrorValue.ErrValue;
             if (probability < 0 || probability > 1) return TFlxFormulaErrorValue.ErrNum;
 
-            object successesValue = ctx.EvaluateValue(loc, info, ip);
+            object successesValue = tokens.EvaluateValue(context, options, cell);
             if (successesValue is TFlxFormulaErrorValue) return successesValue;
             int successes;
             TFlxFormulaErrorValue error;
             if (!FormulaNode.TryConvertToInt(successesValue, out successes, out error)) return error;
             if (successes < 1) return TFlxFormulaErrorValue.ErrNum;
 
-            object failuresValue = ctx.EvaluateValue(loc, info, ip);
+            object failuresValue = tokens.EvaluateValue(context, options, cell);
             if (failuresValue is TFlxFormulaErrorValue) return failuresValue;
             int failures;
             if (!FormulaNode.TryConvertToInt(failuresValue, out failures, out error)) return error;
@@ -480,28 +480,28 @@ namespace Support
         {
             return Combin.CombinationValue(populationSuccesses, sampleSuccesses) * Combin.CombinationValue(populationSize - populationSuccesses, sampleSize - sampleSuccesses) / Combin.CombinationValue(populationSize, sampleSize);
         }
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object populationSizeValue = ctx.EvaluateValue(loc, info, ip);
+            object populationSizeValue = tokens.EvaluateValue(context, options, cell);
             if (populationSizeValue is TFlxFormulaErrorValue) return populationSizeValue;
             int populationSize;
             TFlxFormulaErrorValue error;
             if (!FormulaNode.TryConvertToInt(populationSizeValue, out populationSize, out error)) return error;
             if (populationSize < 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object populationSuccessesValue = ctx.EvaluateValue(loc, info, ip);
+            object populationSuccessesValue = tokens.EvaluateValue(context, options, cell);
             if (populationSuccessesValue is TFlxFormulaErrorValue) return populationSuccessesValue;
             int populationSuccesses;
             if (!FormulaNode.TryConvertToInt(populationSuccessesValue, out populationSuccesses, out error)) return error;
             if (populationSuccesses < 0 || populationSuccesses > populationSize) return TFlxFormulaErrorValue.ErrNum;
 
-            object sampleSizeValue = ctx.EvaluateValue(loc, info, ip);
+            object sampleSizeValue = tokens.EvaluateValue(context, options, cell);
             if (sampleSizeValue is TFlxFormulaErrorValue) return sampleSizeValue;
             int sampleSize;
             if (!FormulaNode.TryConvertToInt(sampleSizeValue, out sampleSize, out error)) return error;
             if (sampleSize < 0 || sampleSize > populationSize) return TFlxFormulaErrorValue.ErrNum;
 
-            object sampleSuccessesValue = ctx.EvaluateValue(loc, info, ip);
+            object sampleSuccessesValue = tokens.EvaluateValue(context, options, cell);
             if (sampleSuccessesValue is TFlxFormulaErrorValue) return sampleSuccessesValue;
             int sampleSuccesses;
             if (!FormulaNode.TryConvertToInt(sampleSuccessesValue, out sampleSuccesses, out error)) return error;
@@ -764,26 +764,26 @@ namespace Support
             return result;
         }
 
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object cumulativeValue = ctx.EvaluateValue(loc, info, ip);
+            object cumulativeValue = tokens.EvaluateValue(context, options, cell);
             if (cumulativeValue is TFlxFormulaErrorValue) return cumulativeValue;
             bool cumulative;
             if (!FormulaNode.TryConvertToBoolean(cumulativeValue, out cumulative)) return TFlxFormulaErrorValue.ErrValue;
 
-            object betaValue= ctx.EvaluateValue(loc, info, ip);
+            object betaValue= tokens.EvaluateValue(context, options, cell);
             if (betaValue is TFlxFormulaErrorValue) return betaValue;
             double beta;
             if (!FormulaNode.TryConvertToDouble(betaValue, out beta)) return TFlxFormulaErrorValue.ErrValue;
             if (beta <= 0)return TFlxFormulaErrorValue.ErrNum;
 
-            object alphaValue = ctx.EvaluateValue(loc, info, ip);
+            object alphaValue = tokens.EvaluateValue(context, options, cell);
             if (alphaValue is TFlxFormulaErrorValue) return alphaValue;
             double alpha;
             if (!FormulaNode.TryConvertToDouble(alphaValue, out alpha)) return TFlxFormulaErrorValue.ErrValue;
             if (alpha <= 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object xValue = ctx.EvaluateValue(loc, info, ip);
+            object xValue = tokens.EvaluateValue(context, options, cell);
             if (xValue is TFlxFormulaErrorValue) return xValue;
             double x;
             if (!FormulaNode.TryConvertToDouble(xValue, out x)) return TFlxFormulaErrorValue.ErrValue;
@@ -878,21 +878,21 @@ namespace Support
             }
             return double.NaN;
         }
-        internal override object Evaluate(ParsedTokens ctx, EvalContext loc, EvalStack incells, EvalOptions info, CellInfo ip)
+        internal override object Evaluate(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            object betaValue = ctx.EvaluateValue(loc, info, ip);
+            object betaValue = tokens.EvaluateValue(context, options, cell);
             if (betaValue is TFlxFormulaErrorValue) return betaValue;
             double beta;
             if (!FormulaNode.TryConvertToDouble(betaValue, out beta)) return TFlxFormulaErrorValue.ErrValue;
             if (beta <= 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object alphaValue = ctx.EvaluateValue(loc, info, ip);
+            object alphaValue = tokens.EvaluateValue(context, options, cell);
             if (alphaValue is TFlxFormulaErrorValue) return alphaValue;
             double alpha;
             if (!FormulaNode.TryConvertToDouble(alphaValue, out alpha)) return TFlxFormulaErrorValue.ErrValue;
             if (alpha <= 0) return TFlxFormulaErrorValue.ErrNum;
 
-            object probabilityValue = ctx.EvaluateValue(loc, info, ip);
+            object probabilityValue = tokens.EvaluateValue(context, options, cell);
             if (probabilityValue is TFlxFormulaErrorValue) return probabilityValue;
             double probability;
             if (!FormulaNode.TryConvertToDouble(probabilityValue, out probability)) return TFlxFormulaErrorValue.ErrValue;

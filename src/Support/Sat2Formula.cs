@@ -6,9 +6,9 @@ namespace Support
 {
 	internal class Sat2Formula: ThreeOperandFormula
 	{
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			return FirstOperand.Evaluate(statement, vt, id) * Math.Sin(Math.Atan2(ThirdOperand.Evaluate(statement, vt, id), SecondOperand.Evaluate(statement, vt, id)));
+			return FirstOperand.Evaluate(n, area, id) * Math.Sin(Math.Atan2(ThirdOperand.Evaluate(n, area, id), SecondOperand.Evaluate(n, area, id)));
 		}
 
 		// Gets the real name used in this formula.
@@ -17,9 +17,9 @@ namespace Support
 			return "sat2";
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
-			return CopyThreeOperandsTo(new Sat2Formula(), formulasAndFunctions);
+			return CopyThreeOperandsTo(new Sat2Formula(), cloneOf);
 		}
 
 	}

@@ -6,9 +6,9 @@ namespace Support
 {
 	internal class SinFormula: TwoOperandFormula
 	{
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			return FirstOperand.Evaluate(statement, vt, id) * Math.Sin(FromOoxmlAngle(SecondOperand.Evaluate(statement, vt, id)));
+			return FirstOperand.Evaluate(n, area, id) * Math.Sin(FromOoxmlAngle(SecondOperand.Evaluate(n, area, id)));
 		}
 
 		// Gets the real name used in this formula.
@@ -17,9 +17,9 @@ namespace Support
 			return "sin";
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
-			return CopyTwoOperandsTo(new SinFormula(), formulasAndFunctions);
+			return CopyTwoOperandsTo(new SinFormula(), cloneOf);
 		}
 	}
 }

@@ -13,11 +13,11 @@ namespace Support
 		{
 		}
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
             double xArg = 0;
             object[,] xArray;
-            object error = EvaluateDouble(ptgs, pi, sheet, arguments, ref xArg, out xArray);
+            object error = EvaluateDouble(ptgs, context, options, cell, ref xArg, out xArray);
             if (error != null) return error;
             if (xArray != null)
             {

@@ -6,9 +6,9 @@ namespace Support
 {
 	internal class SqrtFormula: OneOperandFormula
 	{
-		protected override double ComputeValue(int statement, TDrawingRelativeRect vt, Guid id)
+		protected override double ComputeValue(int n, TDrawingRelativeRect area, Guid id)
 		{
-			return Math.Sqrt(FirstOperand.Evaluate(statement, vt, id));
+			return Math.Sqrt(FirstOperand.Evaluate(n, area, id));
 		}
 
 
@@ -18,9 +18,9 @@ namespace Support
 			return "sqrt";
 		}
 
-		public override Formula2 Clone(ShapeDefinition formulasAndFunctions)
+		public override Formula2 Clone(ShapeDefinition cloneOf)
 		{
-			return CopyOperandsTo(new SqrtFormula(), formulasAndFunctions);
+			return CopyOperandsTo(new SqrtFormula(), cloneOf);
 		}
 	}
 }

@@ -12,9 +12,9 @@ namespace Support
 		{
 		}
 
-		internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+		internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
 		{
-			AggregateAccumulator squares = PairedArrayStatistics.SumArguments(argumentCount, ptgs, pi, new SumSquaredDeviationsFunction(0, false), sheet, arguments, false);
+			AggregateAccumulator squares = PairedArrayStatistics.SumArguments(argumentCount, ptgs, context, new SumSquaredDeviationsFunction(0, false), options, cell, false);
 			if (squares.IsDirty) return squares.Error;
 			return squares.Sum;
 		}

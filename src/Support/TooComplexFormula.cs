@@ -16,15 +16,15 @@ namespace Support
             return tokenType;
         }
 
-        internal override FormulaNode WithTokenType(FontIndex localfun, FormulaOptions names)
+        internal override FormulaNode WithTokenType(FontIndex aTokenType, FormulaOptions options)
         {
-            tokenType = localfun;
+            tokenType = aTokenType;
             return this;
         }
 
-        internal override object Evaluate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments)
+        internal override object Evaluate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cell)
         {
-            pi.AddUnsupported(TUnsupportedFormulaErrorType.FormulaTooComplex, string.Empty);
+            context.AddUnsupported(TUnsupportedFormulaErrorType.FormulaTooComplex, string.Empty);
             return TFlxFormulaErrorValue.ErrNA;
         }
 

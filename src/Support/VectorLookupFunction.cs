@@ -19,7 +19,7 @@ namespace Support
          return lookup_array[row, retcol - 1];
       }
 
-      protected override object ExactMatch(ExcelFile xls, int sheet, int r1, int c1, int r2, int c2, object value, int retcol, EvalOptions ctx, CellInfo opCache)
+      protected override object ExactMatch(ExcelFile xls, int sheet, int r1, int c1, int r2, int c2, object value, int retcol, EvalOptions options, CellInfo cell)
       {
          int tmp1 = 0;
          int tmp2 = 0;
@@ -27,12 +27,12 @@ namespace Support
          int lastRow = Math.Min(r2, xls.GetRowCount(sheet));
          for (int i = r1; i <= lastRow; i++)
          {
-            object o1 = xls.EvaluateCell(sheet, i, c1, ctx, opCache);
+            object o1 = xls.EvaluateCell(sheet, i, c1, options, cell);
             object c = FormulaNode.CompareValues(o1, value);
             if (c is int)
             {
                int r = (int)(c);
-               if (r == 0) return GetResult(xls, sheet, c1, c2, retcol, ctx, opCache, i);
+               if (r == 0) return GetResult(xls, sheet, c1, c2, retcol, options, cell, i);
             }
          }
          return TFlxFormulaErrorValue.ErrNA;
@@ -52,13 +52,13 @@ namespace Support
          return TFlxFormulaErrorValue.ErrNA;
       }
 
-      protected override object ApproximateMatch(ExcelFile xls, int indexSheet, int r1, int c1, int r2, int c2, object lookup_value, int step, EvalOptions ctx, CellInfo opCache)
+      protected override object ApproximateMatch(ExcelFile xls, int indexSheet, int r1, int c1, int r2, int c2, object lookup_value, int step, EvalOptions options, CellInfo cell)
       {
          int tmp1 = 0;
          int tmp2 = 0;
          FormulaNode.NormalizeRanges(ref tmp1, ref tmp2, ref r1, ref c1, ref r2, ref c2);
 			bool found;
-         return BinarySearch(xls, indexSheet, r1, c1, r2, c2, lookup_value, step, ctx, opCache, out found);
+         return BinarySearch(xls, indexSheet, r1, c1, r2, c2, lookup_value, step, options, cell, out found);
       }
 
       private object BinarySearch(ExcelFile xls, int indexSheet, int r1, int c1, int r2, int c2, object lookup_value, int lrow_step, EvalOptions ctx , CellInfo opCache, out bool found)

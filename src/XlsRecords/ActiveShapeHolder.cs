@@ -21,9 +21,9 @@ namespace XlsRecords
             if (fSheetParts.formatInfo == this) fSheetParts.formatInfo = null;
         }
 
-        protected override EscherRecord CloneRecord(int recPos, int recSize, WorksheetParts newOwner, DrawingParts newData, ObjectLinkInfo links)
+        protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
         {
-            ActiveShapeHolder Result = (ActiveShapeHolder)base.CloneRecord(recPos, recSize, newOwner, newData, links);
+            ActiveShapeHolder Result = (ActiveShapeHolder)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
             if (fSheetParts.formatInfo == this) Result.RegisterActive();
             return Result;
         }

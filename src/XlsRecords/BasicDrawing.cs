@@ -38,35 +38,35 @@ namespace XlsRecords
 
 		#region IBinaryWriter Members
 
-        public void WriteKeyedPair(ushort aCol, ushort aRow)
+        public void WriteKeyedPair(ushort id, ushort length)
         {
             byte[] temp = new byte[4];
-            temp[0] = (byte)(aCol & 0xFF);
-            temp[1] = (byte)((aCol >> 8) & 0xFF);
-            temp[2] = (byte)(aRow & 0xFF);
-            temp[3] = (byte)((aRow >> 8) & 0xFF);
+            temp[0] = (byte)(id & 0xFF);
+            temp[1] = (byte)((id >> 8) & 0xFF);
+            temp[2] = (byte)(length & 0xFF);
+            temp[3] = (byte)((length >> 8) & 0xFF);
 
             WriteRaw(temp, temp.Length); //Col1Ref - Row1Ref
         }
 
-        public void WriteInt16(int aRow)
+        public void WriteInt16(int value)
         {
-            IndexLimits.CheckRowIndex(aRow);
-            WriteUInt16((ushort)aRow);
+            IndexLimits.CheckRowIndex(value);
+            WriteUInt16((ushort)value);
         }
 
-        public void WriteInt16Checked(int aCol)
+        public void WriteInt16Checked(int value)
         {
-            IndexLimits.CheckColIndex(aCol);
-            WriteUInt16((ushort)aCol);
+            IndexLimits.CheckColIndex(value);
+            WriteUInt16((ushort)value);
         }
 
-        public void WriteByte(int aCols)
+        public void WriteByte(int value)
         {
-            IndexLimits.CheckColIndex(aCols);
+            IndexLimits.CheckColIndex(value);
 
             byte[] v = new byte[1];
-            v[0] = (byte)aCols;
+            v[0] = (byte)value;
             Write(v, 1);
         }
 

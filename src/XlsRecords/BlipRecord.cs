@@ -35,9 +35,9 @@ namespace XlsRecords
 
         #region Overrides
 
-        protected override EscherRecord CloneRecord(int rStart, int length, WorksheetParts x, DrawingParts s, ObjectLinkInfo err)
+        protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
         {
-            BlipRecord result = (BlipRecord)base.CloneRecord(rStart, length, x, s, err);
+            BlipRecord result = (BlipRecord)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
             ByteBufferHelper.WriteUInt32(result.Data, 24, 0);
             return result;
         }

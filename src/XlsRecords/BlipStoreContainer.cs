@@ -24,9 +24,9 @@ namespace XlsRecords
         #endregion
 
         #region Overrides
-        protected override EscherRecord CloneRecord(int rStart, int length, WorksheetParts x, DrawingParts s, ObjectLinkInfo err)
+        protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
         {
-            BlipStoreContainer result = (BlipStoreContainer)base.CloneRecord(rStart, length, x, s, err);
+            BlipStoreContainer result = (BlipStoreContainer)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
             result.RegisterStore();
             return result;
         }
@@ -47,9 +47,9 @@ namespace XlsRecords
             }
         }
 
-        internal override void WriteTo(IBinaryWriter mem, RecordWriteContext err, ShapeContext context)
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
         {
-            base.WriteTo(mem, err, context);
+            base.WriteTo(writer, context, breaks);
         }
 
         #region Properties

@@ -513,7 +513,7 @@ namespace XlsRecords
 				return entry;
 			}
 
-			internal override void AddTo(WorkbookModel ct, ApplyContext ctx)
+			internal override void AddTo(WorkbookModel workbook, ApplyContext ctx)
 			{
 				ctx.ExtendedFormats.Add(this);
             }
@@ -578,13 +578,13 @@ namespace XlsRecords
 				return table;
 			}
 
-			internal override void AddTo(WorkbookModel ct, ApplyContext ctx)
+			internal override void AddTo(WorkbookModel workbook, ApplyContext ctx)
 			{
 				ctx.XfChecksum = checksum;
                 ctx.XfChecksumCount = xfCount;
 			}
 
-			protected override BiffRecord Clone(ObjectLinkInfo a)
+			protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
 			{
 				FlxMessages.ThrowException(FlxErr.ErrInternal);
                 return null;
@@ -915,7 +915,7 @@ namespace XlsRecords
 			}
 
 
-			protected override BiffRecord Clone(ObjectLinkInfo a)
+			protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
 			{
 				FontEntry obj = (FontEntry)this.MemberwiseClone();
 				obj.SetId(Id);
@@ -1000,21 +1000,21 @@ namespace XlsRecords
 				return FontDataView.HeaderSize() + name.GetByteCount();
 			}
 
-			internal override void WriteBiff(BiffWriter stream, int count, WorkbookHelper ctx)
+			internal override void WriteBiff(BiffWriter stream, int count, WorkbookHelper helper)
 			{
-				base.WriteBiff(stream, count, ctx);
+				base.WriteBiff(stream, count, helper);
 				stream.WriteByteValue(0x31);
-				byte[] data = GetData(ctx.Palette());
+				byte[] data = GetData(helper.Palette());
 
-				ByteBufferHelper.WriteUInt16(data, 4, Color.GetBiff8ColorIndexNoCache(ctx.Palette(), BorderStyle.Font));
+				ByteBufferHelper.WriteUInt16(data, 4, Color.GetBiff8ColorIndexNoCache(helper.Palette(), BorderStyle.Font));
 
                 stream.Write(data, 0, FontDataView.HeaderSize());
 				stream.WriteShortString(Name);
 			}
             
-			internal override void AddTo(WorkbookModel ct, ApplyContext ctx)
+			internal override void AddTo(WorkbookModel workbook, ApplyContext ctx)
 			{
-				ct.GetFonts().Add(this);
+				workbook.GetFonts().Add(this);
 			}
 		}
 

@@ -14,9 +14,9 @@ namespace XlsRecords
 		#endregion
 
 		#region BIFF methods
-		internal override void Accept(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
-			fc.Chart.TextRecords.Add(this);
+			context.Chart.TextRecords.Add(this);
 		}
 		#endregion
 	}
@@ -81,16 +81,16 @@ namespace XlsRecords
 		#endregion
 		#region Methods
 
-		internal override void Accept(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
-			var cc = fc as ChartContextState;
+			var cc = context as ChartContextState;
 			if (cc != null)
 			{
 				cc.Title = this;
 				return;
 			}
 
-			base.Accept(fc, row, defXFmask, ref sci);
+			base.Accept(context, row, reader, ref entry);
 		}
 		#endregion
 	}
@@ -105,16 +105,16 @@ namespace XlsRecords
 		#endregion
 
 		#region Methods
-		internal override void Accept(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
-			var cc = fc as ChartContextState;
+			var cc = context as ChartContextState;
 			if (cc != null)
 			{
 				cc.Legend = this;
 				return;
 			}
 
-			base.Accept(fc, row, defXFmask, ref sci);
+			base.Accept(context, row, reader, ref entry);
 		}
 		#endregion
 	}
@@ -129,16 +129,16 @@ namespace XlsRecords
 		#endregion
 
 		#region Methods
-		internal override void Accept(ChartBuildContext fc, int row, XlsWriterBase defXFmask, ref SheetEntry sci)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
-			var cc = fc as ChartContextState;
+			var cc = context as ChartContextState;
 			if (cc != null)
 			{
 				cc.Label = this;
 				return;
 			}
 
-			base.Accept(fc, row, defXFmask, ref sci);
+			base.Accept(context, row, reader, ref entry);
 		}
 		#endregion
 	}

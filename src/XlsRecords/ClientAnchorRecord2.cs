@@ -45,29 +45,29 @@ namespace XlsRecords
 		#endregion
 
         #region Overrides
-        protected override EscherRecord CloneRecord(int rStart, int length, WorksheetParts x, DrawingParts s, ObjectLinkInfo err)
+        protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
         {
-            ClientAnchorRecord2 result = (ClientAnchorRecord2)base.CloneRecord(rStart, length, x, s, err);
+            ClientAnchorRecord2 result = (ClientAnchorRecord2)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
             result.RegisterAnchored();
             ((RowShapeContainer)result.ParentContainer).RowRecord = result;
             if (!chartCoords)
             {
-                result.FirstRow += rStart;
-                result.FirstCol += length;
-                result.lastRow += rStart;
-                result.lastCol += length;
+                result.FirstRow += rowOfs;
+                result.FirstCol += colOfs;
+                result.lastRow += rowOfs;
+                result.lastCol += colOfs;
             }
             if (absoluteBounds != null)
             {
                 result.absoluteBounds = (Support.AnchorBounds)absoluteBounds.Clone();
             }
-            result.WriteData(err.SecondLink);
+            result.WriteData(links.SecondLink);
 
             return result;
         }
 
 
-        internal override byte[] GetPayload(ChartBuildContext workbook)
+        internal override byte[] GetPayload(ChartBuildContext aContext)
         {
             byte[] bytes = new byte[18];
 
@@ -97,7 +97,7 @@ namespace XlsRecords
                 if (col1plus == 256) col1plus--;
                 IndexLimits.CheckColIndex(col1plus);
 
-                FitInBiff8Range(workbook, ref row1, ref row2, ref col1, ref col2, ref dx1, ref dy1, ref dx2, ref dy2);
+                FitInBiff8Range(aContext, ref row1, ref row2, ref col1, ref col2, ref dx1, ref dy1, ref dx2, ref dy2);
 
                 IndexLimits.CheckRowIndex(row2);
                 IndexLimits.CheckColIndex(col2);
@@ -343,11 +343,11 @@ namespace XlsRecords
 
         }
 
-        internal override void ReadData(ChartBuildContext workbook)
+        internal override void ReadData(ChartBuildContext aContext)
         {
             if (chartCoords) return; //this is already in absolute position.
-            if (workbook == null) return;
-            base.ReadData(workbook);
+            if (aContext == null) return;
+            base.ReadData(aContext);
             TFlxAnchorType anType = get_AnchorType();
             switch (anType)
             {
@@ -357,10 +357,10 @@ namespace XlsRecords
                     long w2 = 0;
                     long h1 = 0;
                     long h2 = 0;
-                    GetColPosition(workbook, FirstCol, FirstCol, colOffset1, out w1);
-                    GetColPosition(workbook, FirstCol, lastCol, colOffset2, out w2);
-                    GetRowPosition(workbook, FirstRow, FirstRow, rowOffset1, out h1);
-                    GetRowPosition(workbook, FirstRow, lastRow, rowOffset2, out h2);
+                    GetColPosition(aContext, FirstCol, FirstCol, colOffset1, out w1);
+                    GetColPosition(aContext, FirstCol, lastCol, colOffset2, out w2);
+                    GetRowPosition(aContext, FirstRow, FirstRow, rowOffset1, out h1);
+                    GetRowPosition(aContext, FirstRow, lastRow, rowOffset2, out h2);
 
                     absoluteBounds = new Support.AnchorBounds(get_AnchorType(), w1, h1, w2, h2);
 
@@ -374,17 +374,17 @@ namespace XlsRecords
                     long h21 = 0;
                     long h22 = 0;
 
-                    GetColPosition(workbook, 0, FirstCol, colOffset1, out w21);
-                    GetRowPosition(workbook, 0, FirstRow, rowOffset1, out h21);
+                    GetColPosition(aContext, 0, FirstCol, colOffset1, out w21);
+                    GetRowPosition(aContext, 0, FirstRow, rowOffset1, out h21);
 
                     long w23, h23;
-                    GetColPosition(workbook, FirstCol, FirstCol, colOffset1, out w23);
-                    GetRowPosition(workbook, FirstRow, FirstRow, rowOffset1, out h23);
+                    GetColPosition(aContext, FirstCol, FirstCol, colOffset1, out w23);
+                    GetRowPosition(aContext, FirstRow, FirstRow, rowOffset1, out h23);
 
-                    GetColPosition(workbook, FirstCol, lastCol, colOffset2, out w22);
+                    GetColPosition(aContext, FirstCol, lastCol, colOffset2, out w22);
                     w22 = w22 + w21 - w23;
 
-                    GetRowPosition(workbook, FirstRow, lastRow, rowOffset2, out h22);
+                    GetRowPosition(aContext, FirstRow, lastRow, rowOffset2, out h22);
                     h22 = h22 + h21 - h23;
 
                     absoluteBounds = new Support.AnchorBounds(get_AnchorType(), w21, h21, w22, h22);
@@ -394,10 +394,10 @@ namespace XlsRecords
         }
 
 
-		internal override void WriteData(ChartBuildContext workbook)
+		internal override void WriteData(ChartBuildContext aContext)
         {
             if (chartCoords) return; //this is already in absolute position.
-            if (workbook == null) return;
+            if (aContext == null) return;
 
             TFlxAnchorType anType = get_AnchorType();
             switch (anType)
@@ -410,34 +410,34 @@ namespace XlsRecords
                     int row1;
                     long poffset;
 
-                    if (workbook.GetColWidth(FirstCol, true) != 0)
+                    if (aContext.GetColWidth(FirstCol, true) != 0)
                     {
-                        FindColAndDx(workbook, FirstCol, true, absoluteBounds.GetLeft(), out col1, out row1, out poffset);
+                        FindColAndDx(aContext, FirstCol, true, absoluteBounds.GetLeft(), out col1, out row1, out poffset);
                         FirstCol = col1;
                         colOffset1 = row1;
                     }
 
-                    if (workbook.GetRowHeight(FirstRow, true) != 0)
+                    if (aContext.GetRowHeight(FirstRow, true) != 0)
                     {
-                        FindRowAndDy(workbook, FirstRow, true, absoluteBounds.GetTop(), out col1, out row1, out poffset);
+                        FindRowAndDy(aContext, FirstRow, true, absoluteBounds.GetTop(), out col1, out row1, out poffset);
                         FirstRow = col1;
                         rowOffset1 = row1;
                     }
 
                     long ws, hs;
 
-                    GetColPosition(workbook, FirstCol, FirstCol, colOffset1, out ws);
-                    GetRowPosition(workbook, FirstRow, FirstRow, rowOffset1, out hs);
+                    GetColPosition(aContext, FirstCol, FirstCol, colOffset1, out ws);
+                    GetRowPosition(aContext, FirstRow, FirstRow, rowOffset1, out hs);
 
-                    FindColAndDx(workbook, FirstCol, false, currentWidth + ws, out col1, out row1, out poffset);
+                    FindColAndDx(aContext, FirstCol, false, currentWidth + ws, out col1, out row1, out poffset);
                     lastCol = col1;
                     colOffset2 = row1;
 
-                    FindRowAndDy(workbook, FirstRow, false, currentHeight + hs, out col1, out row1, out poffset);
+                    FindRowAndDy(aContext, FirstRow, false, currentHeight + hs, out col1, out row1, out poffset);
                     lastRow = col1;
                     rowOffset2 = row1;
 
-                    ReadData(workbook);
+                    ReadData(aContext);
 
                     break;
 
@@ -446,13 +446,13 @@ namespace XlsRecords
                     int ds;
                     long ws2;
 
-                    FindColAndDx(workbook, 0, false, absoluteBounds.GetLeft(), out cs, out ds, out ws2);
+                    FindColAndDx(aContext, 0, false, absoluteBounds.GetLeft(), out cs, out ds, out ws2);
 
                     FirstCol = cs;
                     colOffset1 = ds;
 
                     long ignore;
-                    FindColAndDx(workbook, cs, false, absoluteBounds.GetRight() - ws2, out cs, out ds, out ignore);
+                    FindColAndDx(aContext, cs, false, absoluteBounds.GetRight() - ws2, out cs, out ds, out ignore);
 
                     lastCol = cs;
                     colOffset2 = ds;
@@ -461,12 +461,12 @@ namespace XlsRecords
                     int es;
                     long hs2;
 
-                    FindRowAndDy(workbook, 0, false, absoluteBounds.GetTop(), out rs, out es, out hs2);
+                    FindRowAndDy(aContext, 0, false, absoluteBounds.GetTop(), out rs, out es, out hs2);
 
                     FirstRow = rs;
                     rowOffset1 = es;
 
-                    FindRowAndDy(workbook, rs, false, absoluteBounds.GetBottom() - hs2, out rs, out es, out ignore);
+                    FindRowAndDy(aContext, rs, false, absoluteBounds.GetBottom() - hs2, out rs, out es, out ignore);
 
                     lastRow = rs;
                     rowOffset2 = es;
@@ -545,16 +545,16 @@ namespace XlsRecords
 
         }
 
-		internal override void ApplyRange(TXlsCellRange range, int rowCount, int colCount, ObjectLinkInfo err, bool isheFormat)
+		internal override void ApplyRange(TXlsCellRange range, int rowCount, int colCount, ObjectLinkInfo links, bool forced)
         {
             if (chartCoords) return; //Absolute anchors do not move.
             if (lastRow < range.Top || lastCol < range.Left) return;
-            base.ApplyRange(range, rowCount, colCount, err, isheFormat);
+            base.ApplyRange(range, rowCount, colCount, links, forced);
 
-            if (err.FirstIndex != err.ObjectId) return;
+            if (links.FirstIndex != links.ObjectId) return;
 
             int anchorType = anchorFlags;
-            if (isheFormat) anchorType = 2;
+            if (forced) anchorType = 2;
             int anType = anchorType & 3;
             switch (anType)
             {
@@ -596,7 +596,7 @@ namespace XlsRecords
                 case 2:  //MoveAndDontResize
                     {
                         int o;
-                        if (FirstRow >= range.Top && FirstCol >= range.Left && FirstCol <= range.Right || isheFormat)
+                        if (FirstRow >= range.Top && FirstCol >= range.Left && FirstCol <= range.Right || forced)
                         {
                             o = FirstRow; 
                             FirstRow = ByteBufferHelper.ClampOffset(FirstRow, rowCount * range.RowCount, FlxConsts.Max_Rows, range.Top);
@@ -604,7 +604,7 @@ namespace XlsRecords
                         }
 
                         int q;
-                        if (FirstCol >= range.Left && FirstRow >= range.Top && FirstRow <= range.Bottom || isheFormat)
+                        if (FirstCol >= range.Left && FirstRow >= range.Top && FirstRow <= range.Bottom || forced)
                         {
                             q = FirstCol;
                             FirstCol = ByteBufferHelper.ClampOffset(FirstCol, colCount * range.ColCount, FlxConsts.Max_Columns, range.Left);
@@ -629,12 +629,12 @@ namespace XlsRecords
                             return; //Not affected.
                         }
 
-                        WriteData(err.SecondLink); //re-compute the dxs and dys.
+                        WriteData(links.SecondLink); //re-compute the dxs and dys.
                     }
                     break;
 
                 case 3:
-                    WriteData(err.SecondLink);
+                    WriteData(links.SecondLink);
                     break;
             }
         }
@@ -704,7 +704,7 @@ namespace XlsRecords
             return 0;
 		}
 
-		internal override void ReadRecord(ref BiffRecord2 mem, ref int pos, bool convertRecordsTo97, bool chartCoords)
+		internal override void ReadRecord(ref BiffRecord2 mem, ref int pos, bool copy, bool isFirstRecord)
         {
             if (DataSize == 0) return;
 
@@ -730,7 +730,7 @@ namespace XlsRecords
             ReadBoundedInt16(ref lastRow, bytes, 14, 65535, restoreCount);
             ReadBoundedInt16(ref rowOffset2, bytes, 16, 255, restoreCount);
 
-            this.chartCoords = chartCoords;
+            this.chartCoords = isFirstRecord;
 
             DataPosition += restoreCount;
         }

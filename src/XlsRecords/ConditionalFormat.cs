@@ -414,7 +414,7 @@ return l;
 }
 internal override int GetRecordSize(){return GetDataSize()+4;}
 
-protected override BiffRecord Clone(ObjectLinkInfo tse)
+protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
 {
 ConditionalFormat nb=(ConditionalFormat) this.MemberwiseClone();
 if (formula1 !=null) nb.formula1= formula1.Clone();

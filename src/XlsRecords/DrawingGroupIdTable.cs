@@ -33,9 +33,9 @@ namespace XlsRecords
             fDrawings.drawingLayout = null;
 		}
 
-        protected override EscherRecord CloneRecord(int intRow, int lp, WorksheetParts iptWB, DrawingParts iptWS, ObjectLinkInfo r)
+        protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
         {
-            DrawingGroupIdTable Result = (DrawingGroupIdTable)base.CloneRecord(intRow, lp, iptWB, iptWS, r);
+            DrawingGroupIdTable Result = (DrawingGroupIdTable)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
             Result.Register();
             return Result;
         }

@@ -45,9 +45,9 @@ namespace XlsRecords
             this.SheetParts.drawingInfo = null;
         }
 
-        protected override EscherRecord CloneRecord(int rStart, int length, WorksheetParts x, DrawingParts s, ObjectLinkInfo err)
+        protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
         {
-            DrawingGroupRecord result = (DrawingGroupRecord)base.CloneRecord(rStart, length, x, s, err);
+            DrawingGroupRecord result = (DrawingGroupRecord)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
             result.RegisterGroup();
             ByteBufferHelper.WriteUInt32(result.Data, 0, 0);
             int drawingId;

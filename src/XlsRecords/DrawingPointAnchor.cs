@@ -46,9 +46,9 @@ namespace XlsRecords
         }
 
 
-        protected override EscherRecord CloneRecord(int rStart, int length, WorksheetParts x, DrawingParts s, ObjectLinkInfo err)
+        protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
         {
-            DrawingPointAnchor result = (DrawingPointAnchor)base.CloneRecord(rStart, length, x, s, err);
+            DrawingPointAnchor result = (DrawingPointAnchor)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
             result.AttachToStore();
             if (result.ParentContainer != null) ((RowShapeContainer)result.ParentContainer).NoteRecord = result;
             return result;

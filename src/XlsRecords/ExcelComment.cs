@@ -168,10 +168,10 @@ namespace XlsRecords
             }
         }
 
-        internal override bool TryReadNext(ref WrapKind state)
+        internal override bool TryReadNext(ref WrapKind clientType)
         {
-            bool retVal = base.TryReadNext(ref state);
-            state = WrapKind.Wrapped;
+            bool retVal = base.TryReadNext(ref clientType);
+            clientType = WrapKind.Wrapped;
             return retVal;
         }
     }

@@ -857,7 +857,7 @@ namespace XlsRecords
             : base(sheet, fmla)
         { }
 
-        internal override void Accept(ChartBuildContext context, int dataSize, XlsWriterBase writer, ref SheetEntry entry)
+        internal override void Accept(ChartBuildContext context, int row, XlsWriterBase writer, ref SheetEntry entry)
         {
             context.HeaderFooterPictures.AddHeaderFooterPicture(writer, context.OwnerWorkbook, this, context.get_SheetType() == TSheetType.Chart);
         }

@@ -24,9 +24,9 @@ namespace XlsRecords
             return new THeaderOrFooterAnchor(anchorWidth, anchorHeight);
         }
 
-        protected override EscherRecord CloneRecord(int recPos, int recSize, WorksheetParts newOwner, DrawingParts newData, ObjectLinkInfo links)
+        protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
         {
-            HeaderFooterRecord Result = (HeaderFooterRecord)base.CloneRecord(recPos, recSize, newOwner, newData, links);
+            HeaderFooterRecord Result = (HeaderFooterRecord)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
             Result.RegisterAnchored();
             ((RowShapeContainer)Result.fParentContainer).RowRecord = Result;
             return Result;

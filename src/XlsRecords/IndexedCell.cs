@@ -66,7 +66,7 @@ namespace XlsRecords
 
 
 
-        protected override BiffRecord Clone(ObjectLinkInfo cs)
+        protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
         {
             IndexedCell cxz = (IndexedCell)this.MemberwiseClone();
             return cxz;

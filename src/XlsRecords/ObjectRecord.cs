@@ -26,13 +26,13 @@ namespace XlsRecords
 
 		#region IRecord Implementation
 
-		internal override void WriteTo(IBinaryWriter stream, RecordWriteContext h, int position)
+		internal override void WriteTo(IBinaryWriter stream, RecordWriteContext context, int position)
 		{
 			stream.WriteUInt16((ushort)RecordId);
 
 			FixHeadSize(position);
 			if (fHead != null) stream.Write(fHead, fHead.Length);
-			fObj1.WriteFormula(stream, h);
+			fObj1.WriteFormula(stream, context);
 			if (fTail != null) stream.Write(fTail, fTail.Length);
 
 		}
@@ -104,19 +104,19 @@ namespace XlsRecords
 			FormulaTools.AdjustRangeForInsert(GetParsedFormula(), new TXlsCellRange(0, 0, -1, -1), -1, -1, 0, 0, FirstRow, Offset, LinkInfo, true, null);
 		}
 
-		internal override void ApplyToRange(TXlsCellRange FirstRange, int FirstColumn, int Offset, ObjectLinkInfo LinkInfo)
+		internal override void ApplyToRange(TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
 		{
-			FormulaTools.AdjustRangeForInsert(GetParsedFormula(), FirstRange, -1, -1, FirstColumn, Offset, 0, 0, LinkInfo, true, null);
+			FormulaTools.AdjustRangeForInsert(GetParsedFormula(), cellRange, -1, -1, rowCount, columnCount, 0, 0, link, true, null);
 		}
 
-		internal override void ApplyToRangeCells(TXlsCellRange FirstRange, int LastColumn, int FirstRow, ObjectLinkInfo LinkInfo)
+		internal override void ApplyToRangeCells(TXlsCellRange cellRange, int rowCount, int columnCount, ObjectLinkInfo link)
 		{
-			FormulaTools.AdjustRangeForDelete(GetParsedFormula(), FirstRange, -1, -1, LastColumn, FirstRow, LinkInfo, null);
+			FormulaTools.AdjustRangeForDelete(GetParsedFormula(), cellRange, -1, -1, rowCount, columnCount, link, null);
 		}
 
-		internal override void ApplyToAll(ObjectLinkInfo LinkInfo)
+		internal override void ApplyToAll(ObjectLinkInfo link)
 		{
-			FormulaTools.AdjustAllFormulasForSheet(GetParsedFormula(), LinkInfo);
+			FormulaTools.AdjustAllFormulasForSheet(GetParsedFormula(), link);
 		}
 
 		internal override void ApplyNotice(ChangeNotice notice)

@@ -135,14 +135,14 @@ namespace XlsRecords
 
 		#endregion
 
-		internal override void WriteTo(IBinaryWriter stream, RecordWriteContext h, int position)
+		internal override void WriteTo(IBinaryWriter stream, RecordWriteContext context, int position)
 		{
 			stream.WriteKeyedPair(93, (ushort)GetDataSize());
 			long p1 =stream.Position;
 
 			foreach (RecordPayload rec in fRecords)
 			{
-				rec.WriteTo(stream, h, (int)(stream.Position - p1));
+				rec.WriteTo(stream, context, (int)(stream.Position - p1));
 			}
 		}
 
@@ -211,13 +211,13 @@ namespace XlsRecords
 			return 93;
 		}
 		
-		internal override void SetContinuation(RawRecord c)
+		internal override void SetContinuation(RawRecord aContinuation)
 		{
 			if (Continuation != null) ErrorHandler.ThrowException(XlsErr.ErrInvalidContinue);
-			Continuation = c;
+			Continuation = aContinuation;
 		}
 
-		protected override BiffRecord Clone(ObjectLinkInfo aFile)
+		protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
 		{
 			ObjectRecordList ret = new ObjectRecordList();
 			ret.fRecords = new List<RecordPayload>();

@@ -83,9 +83,9 @@ namespace XlsRecords
 				fSheetParts.seriesInfo.RemoveById(ShapeId);
 		}
 
-		protected override EscherRecord CloneRecord(int anExtraCol, int anExtraRow, WorksheetParts anOldRowCol, DrawingParts aNewRowCol, ObjectLinkInfo aFormulaRecalc)
+		protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
 		{
-			DrawingShape r = (DrawingShape)base.CloneRecord(anExtraCol, anExtraRow, anOldRowCol, aNewRowCol, aFormulaRecalc);
+			DrawingShape r = (DrawingShape)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
 			r.RegisterShape();
 			r.ShapeId = r.fSheetParts.drawingInfo.AddImageReference();
 
@@ -133,7 +133,7 @@ namespace XlsRecords
 			}
 		}
 
-		internal override void WriteTo(IBinaryWriter aWriter, RecordWriteContext aContext, ShapeContext aSaveData)
+		internal override void WriteTo(IBinaryWriter aWriter, RecordWriteContext aContext, ShapeContext breaks)
 		{
 			int OldOptValue = VersionAndInstance;
 			long OldFlags = Flags;
@@ -157,7 +157,7 @@ namespace XlsRecords
 					}
 				}
 
-				base.WriteTo(aWriter, aContext, aSaveData);
+				base.WriteTo(aWriter, aContext, breaks);
 			}
 			finally
 			{

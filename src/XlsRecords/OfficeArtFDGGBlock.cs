@@ -119,9 +119,9 @@ namespace XlsRecords
 			oResult = ReadCappedUInt32(aBytes, aOldPos - eod, aStartOffset);
 		}
 
-		internal override void WriteTo(IBinaryWriter aWriter, RecordWriteContext aContext, ShapeContext aSaveData)
+		internal override void WriteTo(IBinaryWriter aWriter, RecordWriteContext aContext, ShapeContext breaks)
 		{
-			base.WriteTo(aWriter, aContext, aSaveData);
+			base.WriteTo(aWriter, aContext, breaks);
 
 			byte[] b = GetPayload(aContext.fCurrentComponent);
 
@@ -131,16 +131,16 @@ namespace XlsRecords
 			{
 				int remaining = fDataSize;
 
-				while (remaining > aSaveData.GetRecordEnd() - aWriter.Position)
+				while (remaining > breaks.GetRecordEnd() - aWriter.Position)
 				{
-					int c = (int)(aSaveData.GetRecordEnd() - aWriter.Position);
-					EscherRecord.CheckRecordBreak(aWriter, aContext, aSaveData);
+					int c = (int)(breaks.GetRecordEnd() - aWriter.Position);
+					EscherRecord.CheckRecordBreak(aWriter, aContext, breaks);
 
 					aWriter.Write(b, fDataSize - remaining, c);
 					remaining -= c;
 				}
 
-				EscherRecord.CheckRecordBreak(aWriter, aContext, aSaveData);
+				EscherRecord.CheckRecordBreak(aWriter, aContext, breaks);
 
 				aWriter.Write(b, fDataSize - remaining, remaining);
 			}
@@ -151,11 +151,11 @@ namespace XlsRecords
 			return base.GetDataSize() +  fDataSize;
 		}
 
-		internal override void ShiftPosition(ref int aLastFiltPos, ref int aPos, ref int aRecordContinuedPos, ShapeContext aSer, int aMaxRecordSize, int aMaxContinueSize)
+		internal override void ShiftPosition(ref int recordPos, ref int streamPos, ref int clientRecords, ShapeContext breaks, int aMaxRecordSize, int aMaxContinueSize)
 		{
-			base.ShiftPosition(ref aLastFiltPos, ref aPos, ref aRecordContinuedPos, aSer, aMaxRecordSize, aMaxContinueSize);
+			base.ShiftPosition(ref recordPos, ref streamPos, ref clientRecords, breaks, aMaxRecordSize, aMaxContinueSize);
 			
-			EscherRecord.AddSplitData(ref aLastFiltPos, fDataSize, ref aPos, aSer, aMaxRecordSize, aMaxContinueSize);
+			EscherRecord.AddSplitData(ref recordPos, fDataSize, ref streamPos, breaks, aMaxRecordSize, aMaxContinueSize);
 
 		}
 		#endregion

@@ -33,7 +33,7 @@ internal class PaneRecord2: BiffRecord2
     }
 
 
-    internal override void Accept(ChartBuildContext context, int vpc, XlsWriterBase writer, ref SheetEntry sheet)
+    internal override void Accept(ChartBuildContext context, int row, XlsWriterBase writer, ref SheetEntry sheet)
     {
         if (sheet.Worksheet != null)
         {

@@ -61,10 +61,10 @@ namespace XlsRecords
 			cryptVerifierHash = encryptedVerifierHash;
 		}
 
-		internal override bool ValidatePassword(string a)
+		internal override bool ValidatePassword(string password)
 		{
-			if (a.Length == 0) a = "VelvetSweatshop"; //Excel will get this password fine.
-			return VerifyPassword(a, cryptSalt, cryptVerifier, cryptVerifierHash);
+			if (password.Length == 0) password = "VelvetSweatshop"; //Excel will get this password fine.
+			return VerifyPassword(password, cryptSalt, cryptVerifier, cryptVerifierHash);
 		}
 
 		/// <summary>

@@ -31,15 +31,15 @@ namespace XlsRecords
 			childRecords = new ChildRecordList(shapeFile);
 		}
 
-		internal override void WriteTo(IBinaryWriter ir, RecordWriteContext wb, int top)
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int top)
 		{
-			base.WriteTo(ir, wb, top);
+			base.WriteTo(writer, context, top);
 			if (childRecords != null)
 			{
 				int count = childRecords.Count;
 				for (int i = 0; i < count; i++)
 				{
-					childRecords[i].WriteTo(ir, wb, top);
+					childRecords[i].WriteTo(writer, context, top);
 				}
 			}
 		}
@@ -235,21 +235,21 @@ namespace XlsRecords
 
 
 
-		internal override void WriteTo(IBinaryWriter ir, RecordWriteContext wb, int top)
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int top)
 		{
 			int recordFmlaLength;
-			byte[] rgce = FormulaSerializer.Serialize(wb.Records.GetNames(), fmla, ChartKind.A, out recordFmlaLength);
+			byte[] rgce = FormulaSerializer.Serialize(context.Records.GetNames(), fmla, ChartKind.A, out recordFmlaLength);
 
-			ir.WriteKeyedPair((ushort)Id, (ushort)(rgce.Length + 8));
+			writer.WriteKeyedPair((ushort)Id, (ushort)(rgce.Length + 8));
 
-			ir.WriteUInt16((ushort)(options + (resultType << 8)));
-			ir.WriteUInt16((ushort)xfIndex);
-			ir.WriteUInt16((ushort)formatIndex);
-			ir.WriteUInt16((ushort)recordFmlaLength);
+			writer.WriteUInt16((ushort)(options + (resultType << 8)));
+			writer.WriteUInt16((ushort)xfIndex);
+			writer.WriteUInt16((ushort)formatIndex);
+			writer.WriteUInt16((ushort)recordFmlaLength);
 
-			ir.Write(rgce, rgce.Length);
+			writer.Write(rgce, rgce.Length);
 
-			if (childRecords != null) childRecords.WriteRecords(ir, wb, top);
+			if (childRecords != null) childRecords.WriteRecords(writer, context, top);
 
 		}
 
@@ -815,12 +815,12 @@ namespace XlsRecords
 		{
 
 		}
-		internal override void Accept(ChartBuildContext xls, int nsheet, XlsWriterBase fxg, ref SheetEntry mover)
+		internal override void Accept(ChartBuildContext context, int row, XlsWriterBase reader, ref SheetEntry entry)
 		{
-			ChartContextState r = xls as ChartContextState;
+			ChartContextState r = context as ChartContextState;
 			if (r == null) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
 
-			r.Extension.FixSharedReferences(fxg, this);
+			r.Extension.FixSharedReferences(reader, this);
 		}
 	}
 

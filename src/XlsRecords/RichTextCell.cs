@@ -12,7 +12,7 @@ namespace XlsRecords
 			buf = data;
 		}
 
-		internal override object GetValue(ISheetAccess a)
+		internal override object GetValue(ISheetAccess sheet)
 		{
 			BiffRecord2 reader = new BiffRecord2(RecordId, buf);
 			int offset = 6;
@@ -29,7 +29,7 @@ namespace XlsRecords
 				ByteBufferHelper.CopyRecordChain(ref reader, ref offset, data);
 				runs[i].FontIndex = ByteBufferHelper.ReadUInt16(data, 0);
 			}
-			return new TRichString(s.Text, runs, a.Workbook);
+			return new TRichString(s.Text, runs, sheet.Workbook);
 		}
 
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
@@ -49,17 +49,17 @@ namespace XlsRecords
 			context.Cells.SetCell(cell, row, writer.virtualReader);
 		}
 
-		internal override void WriteXml(ZipPackageWriter cto, int row, ChartFormatting formatting, bool isSparse)
+		internal override void WriteXml(ZipPackageWriter writer, int row, ChartFormatting formatting, bool isSparse)
 		{
             BiffRecord2 reader = new BiffRecord2(RecordId, buf);
             int offset = 6;
             XlsString s = new XlsString(ScopeKind.UnicodeNoCch, ref reader, ref offset);
 
-			cto.WriteAttributeString("t", "inlineStr");
+			writer.WriteAttributeString("t", "inlineStr");
 
-			cto.StartElement("is");
-			cto.WriteString(s, (IFlexCelFontList)formatting.Workbook);
-			cto.EndElement();
+			writer.StartElement("is");
+			writer.WriteString(s, (IFlexCelFontList)formatting.Workbook);
+			writer.EndElement();
 		}
 	}
 

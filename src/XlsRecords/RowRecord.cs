@@ -47,7 +47,7 @@ namespace XlsRecords
 			}
 			this.xfIndex = 0;
 		}
-		internal RowRecord(int xf, bool hasXf, int height, bool hidden, bool collapsed, bool expanded, int outlineLevel, bool ghost, bool extraAscent, bool extraDescent) : base(520, 0)
+		internal RowRecord(int xf, bool hasXf, int height, bool customHeight, bool collapsed, bool hidden, int outlineLevel, bool ghost, bool extraAscent, bool extraDescent) : base(520, 0)
 		{
 			if (xf < 0 || xf > VbaStorageNames.MaxRowsForVersion() || !hasXf)
 			{
@@ -69,7 +69,7 @@ namespace XlsRecords
 			{
 				this.set_Height((ushort)height);
 			}
-			this.optionsLow = (byte)(((!collapsed) ? 0 : 16) | ((!expanded) ? 0 : 32) | ((!hidden) ? 0 : 64) | ((!hasXf) ? 0 : 128));
+			this.optionsLow = (byte)(((!collapsed) ? 0 : 16) | ((!hidden) ? 0 : 32) | ((!customHeight) ? 0 : 64) | ((!hasXf) ? 0 : 128));
 			this.SetRowOutlineLevel(outlineLevel);
 			this.optionsHigh = 1;
 			this.ExtraAscentFlag = extraAscent;

@@ -20,16 +20,16 @@ namespace XlsRecords
             return Client.ClientData.__n10b29f592d32eab5867f30fe();
         }
 
-        internal override void WriteTo(IBinaryWriter syncInfo, RecordWriteContext sstFile, ShapeContext formulaDumper)
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
         {
             if (IsSkipped()) return;
-            base.WriteTo(syncInfo, sstFile, formulaDumper);
+            base.WriteTo(writer, context, breaks);
         }
 
-        internal override void ShiftPosition(ref int index, ref int maxUsed, ref int numObjects, ShapeContext dumper, int picIndex, int oldPicIndex)
+        internal override void ShiftPosition(ref int recordPos, ref int streamPos, ref int clientRecords, ShapeContext breaks, int maxRecordSize, int maxContinueSize)
         {
             if (IsSkipped()) return;
-            base.ShiftPosition(ref index, ref maxUsed, ref numObjects, dumper, picIndex, oldPicIndex);
+            base.ShiftPosition(ref recordPos, ref streamPos, ref clientRecords, breaks, maxRecordSize, maxContinueSize);
         }
 
         internal override long GetDataSize()

@@ -24,11 +24,11 @@ namespace XlsRecords
             Children.DisposeAll();
         }
 
-        protected override EscherRecord CloneRecord(int recPos, int recSize, WorksheetParts newOwner, DrawingParts newData, ObjectLinkInfo links)
+        protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
         {
-            ShapeContainer Result = (ShapeContainer)base.CloneRecord(recPos, recSize, newOwner, newData, links);
+            ShapeContainer Result = (ShapeContainer)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
             Result.InitChildren();
-            Result.Children.CopyFrom(recPos, recSize, Children, newOwner, newData, links);
+            Result.Children.CopyFrom(rowOfs, colOfs, Children, newSheetParts, newDrawings, links);
             return Result;
         }
 
@@ -147,11 +147,11 @@ namespace XlsRecords
             }
         }
 
-        internal override void WriteTo(IBinaryWriter syncInfo, RecordWriteContext sstFile, ShapeContext formulaDumper)
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
         {
-            base.WriteTo(syncInfo, sstFile, formulaDumper);
+            base.WriteTo(writer, context, breaks);
 
-            Children.WriteAll(syncInfo, sstFile, formulaDumper);
+            Children.WriteAll(writer, context, breaks);
         }
 
         internal override long GetDataSize()
@@ -159,16 +159,16 @@ namespace XlsRecords
             return base.GetDataSize() + Children.GetTotalSize();
         }
 
-        internal override bool TryReadNext(ref WrapKind drawingCanvas)
+        internal override bool TryReadNext(ref WrapKind clientType)
         {
             if (Children.Count == 0)
                 return false;
-            return LastChild().TryReadNext(ref drawingCanvas);
+            return LastChild().TryReadNext(ref clientType);
         }
 
-        internal override void ApplyProperties(ShapeProperties retDir, bool printSheet)
+        internal override void ApplyProperties(ShapeProperties clientData, bool copied)
         {
-            LastChild().ApplyProperties(retDir, printSheet);
+            LastChild().ApplyProperties(clientData, copied);
         }
 
         internal EscherRecord LastChild()
@@ -179,30 +179,30 @@ namespace XlsRecords
             return Children[Children.Count - 1];
         }
 
-        internal override void ShiftPosition(ref int index, ref int maxUsed, ref int numObjects, ShapeContext dumper, int picIndex, int oldPicIndex)
+        internal override void ShiftPosition(ref int recordPos, ref int streamPos, ref int clientRecords, ShapeContext breaks, int maxRecordSize, int maxContinueSize)
         {
-            base.ShiftPosition(ref index, ref maxUsed, ref numObjects, dumper, picIndex, oldPicIndex);
+            base.ShiftPosition(ref recordPos, ref streamPos, ref clientRecords, breaks, maxRecordSize, maxContinueSize);
             for (int i = 0; i < Children.Count; i++)
             {
-                Children[i].ShiftPosition(ref index, ref maxUsed, ref numObjects, dumper, picIndex, oldPicIndex);
+                Children[i].ShiftPosition(ref recordPos, ref streamPos, ref clientRecords, breaks, maxRecordSize, maxContinueSize);
             }
         }
 
-        internal override void ApplyRange(TXlsCellRange rangeToMove, int rowMove, int colMove, ObjectLinkInfo fmla, bool delete)
+        internal override void ApplyRange(TXlsCellRange rangeToMove, int rowMove, int colMove, ObjectLinkInfo links, bool forced)
         {
-            base.ApplyRange(rangeToMove, rowMove, colMove, fmla, delete);
+            base.ApplyRange(rangeToMove, rowMove, colMove, links, forced);
             for (int i = 0; i < Children.Count; i++)
             {
-                Children[i].ApplyRange(rangeToMove, rowMove, colMove, fmla, delete);
+                Children[i].ApplyRange(rangeToMove, rowMove, colMove, links, forced);
             }
         }
 
-        internal override void ClearRange(TXlsCellRange rangeToMove, int rowMove, int colMove, ObjectLinkInfo fmla)
+        internal override void ClearRange(TXlsCellRange rangeToMove, int rowMove, int colMove, ObjectLinkInfo links)
         {
-            base.ClearRange(rangeToMove, rowMove, colMove, fmla);
+            base.ClearRange(rangeToMove, rowMove, colMove, links);
             for (int i = 0; i < Children.Count; i++)
             {
-                Children[i].ClearRange(rangeToMove, rowMove, colMove, fmla);
+                Children[i].ClearRange(rangeToMove, rowMove, colMove, links);
             }
         }
 

@@ -11,7 +11,7 @@ namespace XlsRecords
         private SharedStringTable table;
         private IFlexCelFontList fontList;
 
-        internal override object GetValue(ISheetAccess a)
+        internal override object GetValue(ISheetAccess sheet)
         {
             if (sharedString != null && sharedString.RichTextRuns != null && sharedString.RichTextRuns.Length > 0)
             {

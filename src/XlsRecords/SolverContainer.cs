@@ -23,17 +23,17 @@ namespace XlsRecords
             base.Release();
         }
 
-        protected override EscherRecord CloneRecord(int intRow, int lp, WorksheetParts iptWB, DrawingParts iptWS, ObjectLinkInfo r)
+        protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)
         {
-            SolverContainer Result = (SolverContainer)base.CloneRecord(intRow, lp, iptWB, iptWS, r);
+            SolverContainer Result = (SolverContainer)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
             Result.Register();	
             return Result;
         }
 
-        internal override void WriteTo(IBinaryWriter iptFile, RecordWriteContext iptData, ShapeContext r)
+        internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)
         {
             VersionAndInstance = 0xF | ((Children.Count & 0xFFF) << 4);
-            base.WriteTo(iptFile, iptData, r);
+            base.WriteTo(writer, context, breaks);
         }
 
 

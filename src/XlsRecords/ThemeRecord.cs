@@ -124,24 +124,24 @@ namespace XlsRecords
 			return (len - 1) / (2041 + 6170) + 1;
 		}
 
-		internal override void WriteTo(IBinaryWriter xbw, RecordWriteContext context, int row)
+		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
 			if (RawData == null) return;
 
 			ushort toWrite = (ushort)Math.Min(RawData.Length, 8223);
-			xbw.WriteKeyedPair(0x0896, toWrite);
-			xbw.Write(RawData, toWrite);
+			writer.WriteKeyedPair(0x0896, toWrite);
+			writer.Write(RawData, toWrite);
 			int remaining = RawData.Length - 8223;
 			int offset = toWrite;
 			while (remaining > 0)
 			{
 				toWrite = (ushort)Math.Min(remaining, 2041 + 6170);
-				xbw.WriteKeyedPair(0x087F, (ushort)(toWrite + 12));
-				xbw.WriteUInt16(0x087F);
+				writer.WriteKeyedPair(0x087F, (ushort)(toWrite + 12));
+				writer.WriteUInt16(0x087F);
 
-				xbw.Write(new byte[10], 10);
+				writer.Write(new byte[10], 10);
 
-				xbw.Write(RawData, offset, toWrite);
+				writer.Write(RawData, offset, toWrite);
 				remaining -= toWrite;
 				offset += toWrite;
 			}
