@@ -32,11 +32,11 @@ namespace FlexCel.XlsAdapter
 
 				WorkbookModel globals = new WorkbookModel(this);
 				globals.CreateCharts();
-				BiffRecordReader reader = new BiffRecordReader(cfb, globals.Charts(), globals.GetSharedStrings(), globals.GetFonts(), globals.get_Borders(), globals.FillPatterns(),
+				BiffRecordReader reader = new BiffRecordReader(cfb, globals.GetXfTable(), globals.GetSharedStrings(), globals.GetFonts(), globals.get_Borders(), globals.FillPatterns(),
 					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), VirtualMode ? new VirtualCellReader(this, new SheetHost(globals)) : null, globals.FormulaOptions);
 				reader.FinishSheet();
 				globals.ReadRecords(reader, reader.AddFormat(true) as BofRecord);
-				FDates1904 = globals.meo;
+				FDates1904 = globals.Date1904;
 				DrawingParts drawings = new DrawingParts();
 				ShapeContainer drawingGroup = null;
 				for (int i = 0; i < globals.GetRecordBlock11().Count; i++)
@@ -308,7 +308,7 @@ namespace FlexCel.XlsAdapter
 			for (int i = 0; i < definedNames.GetCount(); i++) //the add-in functions in the order of the names, after the sheet lists the tokens number
 				if (Result.GetNamedRanges()[i].get_IsProcedure() && IsAddInFunction(definedNames.GetNameAt(i))) Result.GetExternSheets().FindOrAddNameRef(definedNames.GetNameAt(i), out sheetRef, out nameIndex);
 			for (int i = 0; i < definedNames.GetCount(); i++) PointAtAddInNames(Result.GetNamedRanges()[i].Formula, Result.GetExternSheets());
-			Result.meo = FDates1904;
+			Result.Date1904 = FDates1904;
 			for (int i = 0; i < FSheets.Count; i++) Result.AddSheetRecord(i + 1, new SheetInfo(sheetPos[i], FSheets[i].Chart != null ? 0x200 : 0, FSheets[i].Name));
 			for (int i = 0; i < FSheets.Count; i++) Result.SetSheetVisibility(i, FSheets[i].Visible);
 			Result.SharedStrings = sst;

@@ -36,17 +36,17 @@ namespace Support
 		/// <summary>
 		/// The hash of one 64 byte block, starting from a new state.
 		/// </summary>
-		internal byte[] __n8711b90ab977dc9bd33cc56f(byte[] block)
+		internal byte[] HashBlock(byte[] block)
 		{
 			Reset();
-			__n8069a0e42c0e09605aca86b4(block, 0, 64);
-			return __n0a7a5d3b2e79d7090502a8a9();
+			AddBlocks(block, 0, 64);
+			return GetHash();
 		}
 
 		/// <summary>
 		/// Adds count bytes (a multiple of 64) of data, from offset, to the hash.
 		/// </summary>
-		internal void __n8069a0e42c0e09605aca86b4(byte[] data, int offset, int count)
+		internal void AddBlocks(byte[] data, int offset, int count)
 		{
 			uint[] m = new uint[16];
 			for (int block = offset; block + 64 <= offset + count; block += 64)
@@ -78,7 +78,7 @@ namespace Support
 		/// <summary>
 		/// The 16 bytes of the hash of the data added.
 		/// </summary>
-		internal byte[] __n0a7a5d3b2e79d7090502a8a9()
+		internal byte[] GetHash()
 		{
 			byte[] result = new byte[16];
 			Array.Copy(BitConverter.GetBytes(a0), 0, result, 0, 4);

@@ -75,7 +75,7 @@ namespace XlsRecords
 			return false;
 		}
 
-		internal virtual int __na5d94a76290fcec4451d19c6()
+		internal virtual int GetStandaloneRecordSize()
 		{
 			return GetRecordSize();
 		}
@@ -122,7 +122,7 @@ namespace XlsRecords
 		#endregion
 
 		#region Pxl
-		internal bool __n8288f45fb9841b4543a8ab9f(int row)
+		internal bool CanWriteBiff(int row)
 		{
 			return CanUseShortRecord(row);
 		}

@@ -15,7 +15,7 @@ namespace XlsRecords
             ByteBufferHelper.WriteUInt32(data, 4, topLeft.Y.Emu);
             ByteBufferHelper.WriteUInt32(data, 8, topLeft.X.Emu + width);
             ByteBufferHelper.WriteUInt32(data, 12, topLeft.Y.Emu + height);
-            eod = fDataSize;
+            fDataPosition = fDataSize;
         }
 
         internal int[] GetBounds()

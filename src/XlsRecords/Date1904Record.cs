@@ -16,7 +16,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.meo = GetFlag();
+			workbook.Date1904 = GetFlag();
 		}
 	}
 }

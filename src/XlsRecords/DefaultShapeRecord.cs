@@ -12,7 +12,7 @@ namespace XlsRecords
         {
             byte[] Rec = { 13, 0, 0, 0x8, 12, 0, 0, 0x8, 23, 0, 0, 0x8, 247, 0, 0, 16 };
             data = Rec;
-            eod = fDataSize;
+            fDataPosition = fDataSize;
         }
     }
 }

@@ -5,7 +5,7 @@ namespace XlsRecords
 	/// </summary>
 	internal class DefinedNameCollection : ItemList<DefinedNameRecord>
 	{
-		internal void __n174fdedc8a8f32dfc69b4a9d(DefinedNameCollection source, ObjectLinkInfo info)
+		internal void CopyNamesFrom(DefinedNameCollection source, ObjectLinkInfo info)
 		{
 			CopyFrom(source, info);
 		}

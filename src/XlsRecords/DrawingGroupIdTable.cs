@@ -24,7 +24,7 @@ namespace XlsRecords
 			ByteBufferHelper.WriteUInt32(data, 4, 1);	//Num of clusters.
 			ByteBufferHelper.WriteUInt32(data, 8, 0);	//Number of shapes saved.
 			ByteBufferHelper.WriteUInt32(data, 12, 0);	//Number of drawings saved
-			eod = 16;
+			fDataPosition = 16;
 		}
 
         internal override void Release()
@@ -79,7 +79,7 @@ namespace XlsRecords
                 freeSlot = data.Length;
                 data = newImages;
                 fDataSize += 8;
-                eod += 8;
+                fDataPosition += 8;
                 ByteBufferHelper.AddLongAt(data, 4, 1);
             }
 

@@ -63,17 +63,17 @@ namespace XlsRecords
 			Obj.SetFormula(CellFormatKind.groupObj_XL5, formula);
 		}
 
-		public bool __n10b29f592d32eab5867f30fe()
+		public bool IsNotSaved()
 		{
 			return Obj.GetRawRecord(CellFormatKind.cmo_GLsName) == null;
 		}
 
-		public void __nf796e952159d479d44839300(ObjectLinkInfo links)
+		public void MoveFormulasToCopiedSheet(ObjectLinkInfo links)
 		{
 			Obj.ApplyToFormatRecords(links);
 		}
 
-		public void __n83a4c74fc40b2df11980046d(ChangeNotice notice)
+		public void UpdateFormulas(ChangeNotice notice)
 		{
 			Obj.NotifyRecords(notice);
 		}

@@ -15,7 +15,7 @@ namespace XlsRecords
 		{
 		}
 
-		internal bool EndParse { get { return __nf1d00deb86a6c196226321f6(); } }
+		internal bool EndParse { get { return IsFullyRead(); } }
 
 		internal void ProcessRecord(ref BiffRecord2 stm, ref int filepos, bool copy, bool isFirstRecord)
 		{
@@ -87,7 +87,7 @@ namespace XlsRecords
 			if (fSheetParts != null && fSheetParts.seriesInfo != null) fSheetParts.seriesInfo.AddById(this);
 		}
 
-		internal override void __ne0f4237f1517f9a453c89047()
+		internal override void OnFullyRead()
 		{
 			FinishParse();
 			if (fSheetParts != null && fSheetParts.seriesInfo != null) fSheetParts.seriesInfo.AddByName(this);
@@ -98,7 +98,7 @@ namespace XlsRecords
 			EscherReader Result = (EscherReader)base.CloneRecord(rowOfs, colOfs, newSheetParts, newDrawings, links);
 			Result.shapeOptions = null;
 			Result.AddToShapeIndex();
-			Result.__ne0f4237f1517f9a453c89047();
+			Result.OnFullyRead();
 			return Result;
 		}
 

@@ -20,7 +20,7 @@ namespace XlsRecords
 		/// <summary>Size of the data after the header.</summary>
 		internal int fDataSize;
 		/// <summary>How much of the data is already loaded.</summary>
-		internal int eod;
+		internal int fDataPosition;
 
 		internal EscherRecord(RecordHeader2 id, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer parent)
 		{
@@ -29,7 +29,7 @@ namespace XlsRecords
 			fSheetParts = sheetParts;
 			fParentContainer = parent;
 			if (Header != null) fDataSize = (int)Header.get_Size();
-			eod = 0;
+			fDataPosition = 0;
 		}
 
 		#region Aliases
@@ -37,7 +37,7 @@ namespace XlsRecords
 		internal WorksheetParts SheetParts { get { return fSheetParts; } set { fSheetParts = value; } }
 		internal ShapeContainer ParentContainer { get { return fParentContainer; } set { fParentContainer = value; } }
 		internal int DataSize { get { return fDataSize; } }
-		internal int DataPosition { get { return eod; } set { eod = value; } }
+		internal int DataPosition { get { return fDataPosition; } set { fDataPosition = value; } }
 
 		/// <summary>Version and instance of the record, the first word of the header.</summary>
 		internal int VersionAndInstance { get { return Header.GetRecordType(); } set { Header.SetRecordType(value); } }
@@ -48,7 +48,7 @@ namespace XlsRecords
 			return fParentContainer;
 		}
 
-		internal ShapeContainer __nc93c93c4652c5bf1f32c30ab()
+		internal ShapeContainer GetParentContainer()
 		{
 			return fParentContainer;
 		}
@@ -61,13 +61,13 @@ namespace XlsRecords
 		}
 
 		/// <summary>True when all the data of the record is read.</summary>
-		internal bool __nf1d00deb86a6c196226321f6()
+		internal bool IsFullyRead()
 		{
-			return eod == fDataSize;
+			return fDataPosition == fDataSize;
 		}
 
 		/// <summary>Called by the container once the record is fully read.</summary>
-		internal virtual void __ne0f4237f1517f9a453c89047()
+		internal virtual void OnFullyRead()
 		{
 		}
 

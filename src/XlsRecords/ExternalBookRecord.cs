@@ -442,7 +442,7 @@ namespace XlsRecords
 		{
 			ExternalBookRecord result = (ExternalBookRecord)base.Clone(info);
 			result.ExternalNames = new DefinedNameCollection();
-			result.ExternalNames.__n174fdedc8a8f32dfc69b4a9d(ExternalNames, info);
+			result.ExternalNames.CopyNamesFrom(ExternalNames, info);
 			return result;
 		}
 

@@ -1084,7 +1084,7 @@ namespace XlsRecords {
         }
 
         internal override void AddTo( WorkbookModel model, ApplyContext context ) {
-            model.Charts().Add( this );
+            model.GetXfTable().Add( this );
         }
         internal void AddExtensionData( FormatItem item ) {
             ObjectList.Add( ref extensions, item );

@@ -25,9 +25,9 @@ namespace XlsRecords
 
 			int length = stm.DataLength() - filepos;
 			if (length <= 0) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
-			if (fDataSize - eod < length) length = fDataSize - eod;
-			ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, data, eod, length);
-			eod += length;
+			if (fDataSize - fDataPosition < length) length = fDataSize - fDataPosition;
+			ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, data, fDataPosition, length);
+			fDataPosition += length;
 		}
 
 		protected override EscherRecord CloneRecord(int rowOfs, int colOfs, WorksheetParts newSheetParts, DrawingParts newDrawings, ObjectLinkInfo links)

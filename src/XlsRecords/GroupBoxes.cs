@@ -186,12 +186,12 @@ namespace XlsRecords
         }
         private bool TryAddToGroupBox(ObjectRecord2 aPicture, bool aForceAdd, IRowColSize aSize)
         {
-            EscherReader shape = aPicture.__nc93c93c4652c5bf1f32c30ab().GetChild<EscherReader>();
+            EscherReader shape = aPicture.GetParentContainer().GetChild<EscherReader>();
             TClientAnchor b1 = ShapeAnchors.GetAnchor(shape, aSize);
 
             for (int i = 1; i < groups.Count; i++)
             {
-                EscherReader n1 = groups[i].Leader.__nc93c93c4652c5bf1f32c30ab().GetChild<EscherReader>();
+                EscherReader n1 = groups[i].Leader.GetParentContainer().GetChild<EscherReader>();
                 TClientAnchor box1 = ShapeAnchors.GetAnchor(n1, aSize);
 
                 if (aForceAdd || groups[i].Members.Count == 0)

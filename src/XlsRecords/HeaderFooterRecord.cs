@@ -16,7 +16,7 @@ namespace XlsRecords
         {
             anchorWidth = (uint)sz.Width;
             anchorHeight = (uint)sz.Height;
-            eod = fDataSize;
+            fDataPosition = fDataSize;
         }
 
         internal THeaderOrFooterAnchor GetAnchor()
@@ -69,13 +69,13 @@ namespace XlsRecords
 
             int length = stm.DataLength() - filepos;
             if (length <= 0) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
-            if (fDataSize - eod < length) length = fDataSize - eod;
-            if (eod + length > fDataSize) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
+            if (fDataSize - fDataPosition < length) length = fDataSize - fDataPosition;
+            if (fDataPosition + length > fDataSize) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher);
             byte[] Data = new byte[length];
             ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, Data, 0, length);
             ReadBoundedUInt32(ref anchorWidth, Data, 0, uint.MaxValue, length);
             ReadBoundedUInt32(ref anchorHeight, Data, 4, uint.MaxValue, length);
-            eod += length;
+            fDataPosition += length;
         }
     }
 

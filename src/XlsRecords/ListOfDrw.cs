@@ -309,7 +309,7 @@ namespace XlsRecords
         {
             for (int i = 0; i < Count; i++)
             {
-                items[i].ClientData.__nf796e952159d479d44839300(aRecalc);
+                items[i].ClientData.MoveFormulasToCopiedSheet(aRecalc);
             }
         }
 
@@ -317,7 +317,7 @@ namespace XlsRecords
         {
             for (int i = 0; i < Count; i++)
             {
-                items[i].ClientData.__n83a4c74fc40b2df11980046d(aContainer);
+                items[i].ClientData.UpdateFormulas(aContainer);
             }
         }
 

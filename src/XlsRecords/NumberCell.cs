@@ -35,7 +35,7 @@ namespace XlsRecords
         internal override void WriteBiff(BiffWriter writer, int row, WorkbookHelper workbook)
         {
             base.WriteBiff(writer, row, workbook);
-            if (!__n8288f45fb9841b4543a8ab9f(row)) return;
+            if (!CanWriteBiff(row)) return;
             writer.WriteByteValue(0x3);
             writer.WriteUInt16((ushort)row);
             writer.WriteByteValue((byte)ColumnIndex);

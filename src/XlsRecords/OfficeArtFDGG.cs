@@ -59,7 +59,7 @@ namespace XlsRecords
 
 			ByteBufferHelper.WriteUInt32(data, 4, defaultBits);
 
-			eod = 8;
+			fDataPosition = 8;
 		}
 
 		internal override void Release()

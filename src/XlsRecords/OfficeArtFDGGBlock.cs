@@ -105,18 +105,18 @@ namespace XlsRecords
 
 		protected void ReadBoundedInt16(ref int oResult, byte[] aBytes, int aOldPos, int aStartOffset, int aMax)
 		{
-			if (aOldPos < eod) return;
-			if (aOldPos - eod + 2 > aMax) return;
+			if (aOldPos < fDataPosition) return;
+			if (aOldPos - fDataPosition + 2 > aMax) return;
 
-			oResult = ReadCappedInt16(aBytes, aOldPos - eod, aStartOffset);
+			oResult = ReadCappedInt16(aBytes, aOldPos - fDataPosition, aStartOffset);
 		}
 
 		protected void ReadBoundedUInt32(ref uint oResult, byte[] aBytes, int aOldPos, uint aStartOffset, int aMax)
 		{
-			if (aOldPos < eod) return;
-			if (aOldPos - eod + 4 > aMax) return;
+			if (aOldPos < fDataPosition) return;
+			if (aOldPos - fDataPosition + 4 > aMax) return;
 
-			oResult = ReadCappedUInt32(aBytes, aOldPos - eod, aStartOffset);
+			oResult = ReadCappedUInt32(aBytes, aOldPos - fDataPosition, aStartOffset);
 		}
 
 		internal override void WriteTo(IBinaryWriter aWriter, RecordWriteContext aContext, ShapeContext breaks)

@@ -204,7 +204,7 @@ namespace XlsRecords
                     string localName;
                     if ((localName = reader.GetElementLocalName()) != null)
                     {
-                        if (RegistryTables.NameTables.rkg == null)
+                        if (RegistryTables.NameTables.PivotCacheDefinitionElements == null)
                         {
                             Dictionary<string, int> dictionary = new Dictionary<string, int>(11);
                             dictionary.Add("cacheSource", 0);
@@ -218,10 +218,10 @@ namespace XlsRecords
                             dictionary.Add("measureGroups", 8);
                             dictionary.Add("maps", 9);
                             dictionary.Add("extLst", 10);
-                            RegistryTables.NameTables.rkg = dictionary;
+                            RegistryTables.NameTables.PivotCacheDefinitionElements = dictionary;
                         }
                         int elementKind;
-                        if (RegistryTables.NameTables.rkg.TryGetValue(localName, out elementKind))
+                        if (RegistryTables.NameTables.PivotCacheDefinitionElements.TryGetValue(localName, out elementKind))
                         {
                             if (elementKind == 0)
                             {
@@ -693,7 +693,7 @@ namespace XlsRecords
                     string localName;
                     if ((localName = reader.GetElementLocalName()) != null)
                     {
-                        if (RegistryTables.NameTables.rkh == null)
+                        if (RegistryTables.NameTables.PivotTableDefinitionElements == null)
                         {
                             Dictionary<string, int> dictionary = new Dictionary<string, int>(17);
                             dictionary.Add("location", 0);
@@ -713,10 +713,10 @@ namespace XlsRecords
                             dictionary.Add("rowHierarchiesUsage", 14);
                             dictionary.Add("colHierarchiesUsage", 15);
                             dictionary.Add("extLst", 16);
-                            RegistryTables.NameTables.rkh = dictionary;
+                            RegistryTables.NameTables.PivotTableDefinitionElements = dictionary;
                         }
                         int elementKind;
-                        if (RegistryTables.NameTables.rkh.TryGetValue(localName, out elementKind))
+                        if (RegistryTables.NameTables.PivotTableDefinitionElements.TryGetValue(localName, out elementKind))
                         {
                             if (elementKind == 0)
                             {

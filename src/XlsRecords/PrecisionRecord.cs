@@ -16,7 +16,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.mep = GetWord(0) == 0;
+			workbook.PrecisionAsDisplayed = GetWord(0) == 0;
 		}
 	}
 }

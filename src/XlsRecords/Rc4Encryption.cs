@@ -213,7 +213,7 @@ namespace XlsRecords
 
 			using (Support.BlockHasher sha = new Support.BlockHasher())
 			{
-				byte[] newKey = sha.__n8711b90ab977dc9bd33cc56f(Key);
+				byte[] newKey = sha.HashBlock(Key);
 				InitRC4(newKey);
 			}
 		}
@@ -233,7 +233,7 @@ namespace XlsRecords
 
 			using (Support.BlockHasher sha = new Support.BlockHasher())
 			{
-				innerHash = sha.__n8711b90ab977dc9bd33cc56f(Key); //Iteration 0
+				innerHash = sha.HashBlock(Key); //Iteration 0
 			}
 			//Step 3
 			int iter = 0;
@@ -248,7 +248,7 @@ namespace XlsRecords
 					iter += toCopy;
 					if (iter == 64)
 					{
-						sha.__n8069a0e42c0e09605aca86b4(Key, 0, 64);
+						sha.AddBlocks(Key, 0, 64);
 						hashPos = toCopy;
 						toCopy = 5 - toCopy;
 						iter = 0;
@@ -265,8 +265,8 @@ namespace XlsRecords
 				for (int i = 17; i < 64; i++) Key[i] = 0;
 				Key[56] = 128;
 				Key[57] = 10;
-				sha.__n8069a0e42c0e09605aca86b4(Key, 0, 64);
-				keyHash = sha.__n0a7a5d3b2e79d7090502a8a9(); //Final hash.
+				sha.AddBlocks(Key, 0, 64);
+				keyHash = sha.GetHash(); //Final hash.
 			}
 		}
 
@@ -294,7 +294,7 @@ namespace XlsRecords
 
 			using (Support.BlockHasher sha = new Support.BlockHasher())
 			{
-				byte[] hash = sha.__n8711b90ab977dc9bd33cc56f(key);
+				byte[] hash = sha.HashBlock(key);
 				for (int i = 0; i < 16; i++)
 				{
 					if (hash[i] != verifierHash[i]) return false;
@@ -317,7 +317,7 @@ namespace XlsRecords
 			Key[56] = 128;
 			using (Support.BlockHasher sha = new Support.BlockHasher())
 			{
-				byte[] newHash = sha.__n8711b90ab977dc9bd33cc56f(Key);
+				byte[] newHash = sha.HashBlock(Key);
 
 				CryptBytes(newHash, 0, 16);
 				return newHash;

@@ -9,8 +9,8 @@ namespace XlsRecords
 	{
 		internal static class NameTables
 		{
-			internal static Dictionary<string, int> rkg;
-			internal static Dictionary<string, int> rkh;
+			internal static Dictionary<string, int> PivotCacheDefinitionElements;
+			internal static Dictionary<string, int> PivotTableDefinitionElements;
 		}
 	}
 }

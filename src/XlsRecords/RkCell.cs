@@ -94,7 +94,7 @@ namespace XlsRecords
         internal override void WriteBiff(BiffWriter writer, int row, WorkbookHelper workbook)
         {
             base.WriteBiff(writer, row, workbook);
-            if (!__n8288f45fb9841b4543a8ab9f(row)) return;
+            if (!CanWriteBiff(row)) return;
 
             writer.WriteByteValue(0x3);
             writer.WriteUInt16((UInt16)row);
@@ -135,7 +135,7 @@ namespace XlsRecords
             writer.WriteUInt16((UInt16)this.ColumnIndex);
         }
 
-        internal override int __na5d94a76290fcec4451d19c6()
+        internal override int GetStandaloneRecordSize()
         {
             return GetRecordSize();
         }

@@ -17,7 +17,7 @@ namespace XlsRecords
         {
             ObjectRecord2 Client = this.GetChild<ObjectRecord2>();
             if (Client == null || Client.ClientData == null) return false;
-            return Client.ClientData.__n10b29f592d32eab5867f30fe();
+            return Client.ClientData.IsNotSaved();
         }
 
         internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, ShapeContext breaks)

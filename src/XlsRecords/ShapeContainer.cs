@@ -44,12 +44,12 @@ namespace XlsRecords
 
            if (filepos > StreamSize) ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid);
 
-            while (!__nf1d00deb86a6c196226321f6() && filepos < StreamSize)
+            while (!IsFullyRead() && filepos < StreamSize)
             {
                 if (stm.fNextRecord == null && filepos == stm.fData.Length)
                     return; // must allow empty continue blocks.
 
-                if (Children.Count == 0 || LastChild().__nf1d00deb86a6c196226321f6())
+                if (Children.Count == 0 || LastChild().IsFullyRead())
                 {
                     ByteBufferHelper.CopyRecordChain(ref stm, ref filepos, tmp.get_Data());
                     if (EscherRecord.IsContainer(tmp.GetRecordType()))
@@ -139,10 +139,10 @@ namespace XlsRecords
                 }
 
                 LastChild().ReadRecord(ref stm, ref filepos, copy, isFirstRecord);
-                if (LastChild().__nf1d00deb86a6c196226321f6())
+                if (LastChild().IsFullyRead())
                 {
-                    eod += (int)LastChild().GetDataSize();
-                    LastChild().__ne0f4237f1517f9a453c89047();
+                    fDataPosition += (int)LastChild().GetDataSize();
+                    LastChild().OnFullyRead();
                 }
             }
         }
@@ -231,13 +231,13 @@ namespace XlsRecords
                 {
                     EscherReader Result = dg.seriesInfo.GetByName(objPath.Substring(1));
                     if (Result == null) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, error);
-                    return Result.__nc93c93c4652c5bf1f32c30ab();
+                    return Result.GetParentContainer();
                 }
                 else if (objPath.StartsWith("|", StringComparison.InvariantCulture))
                 {
                     EscherReader Result = dg.seriesInfo.GetById(objPath.Substring(1));
                     if (Result == null) ErrorHandler.ThrowException(XlsErr.ErrInvalidPath, error);
-                    return Result.__nc93c93c4652c5bf1f32c30ab();
+                    return Result.GetParentContainer();
                 }
             }
 

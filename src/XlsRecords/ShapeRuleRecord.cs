@@ -20,7 +20,7 @@ namespace XlsRecords
 			return ByteBufferHelper.ReadUInt32(data, offset);
 		}
 
-		public bool __nfabce3991b88aaf2af9bd089(DrawingShape shape)
+		public bool NamesShape(DrawingShape shape)
 		{
 			foreach (int offset in shapeIdOffsets)
 			{
@@ -29,7 +29,7 @@ namespace XlsRecords
 			return false;
 		}
 
-		public void __n282be458bde079b4136e6d28()
+		public void FindShapes()
 		{
 			shapes = new DrawingShape[shapeIdOffsets.Length];
 			ShapeList list = fSheetParts == null ? null : fSheetParts.legendInfo;
@@ -41,9 +41,9 @@ namespace XlsRecords
 			}
 		}
 
-		public void __na9e00b3b9f9aa7eec5946d2a(int row, int count, ObjectLinkInfo links)
+		public void PointAtCopiedShapes(int row, int count, ObjectLinkInfo links)
 		{
-			if (shapes == null) __n282be458bde079b4136e6d28();
+			if (shapes == null) FindShapes();
 			LinkedStorage storage = GetStorage(links);
 			if (storage == null) return;
 			for (int k = 0; k < shapeIdOffsets.Length; k++)

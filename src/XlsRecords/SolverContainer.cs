@@ -52,7 +52,7 @@ namespace XlsRecords
         {
             for(int i = Children.Count - 1; i >= 0; i--)
             {
-                if (((IFormulaItem)Children[i]).__nfabce3991b88aaf2af9bd089(F)) Children.RemoveAtAndDispose(i);
+                if (((IFormulaItem)Children[i]).NamesShape(F)) Children.RemoveAtAndDispose(i);
             }
         }
 
@@ -60,7 +60,7 @@ namespace XlsRecords
         {
             for (int i = 0; i < Children.Count; i++)
             {
-                ((IFormulaItem)Children[i]).__n282be458bde079b4136e6d28();
+                ((IFormulaItem)Children[i]).FindShapes();
             }
         }
 
@@ -68,7 +68,7 @@ namespace XlsRecords
         {
             for (int i = 0; i < Children.Count; i++)
             {
-                ((IFormulaItem)Children[i]).__na9e00b3b9f9aa7eec5946d2a(row, count, r);
+                ((IFormulaItem)Children[i]).PointAtCopiedShapes(row, count, r);
             }
         }
     }

@@ -86,16 +86,16 @@ namespace XlsRecords
 			last.fNextRecord = new BiffRecord2(60, runs);
 		}
 
-		bool ShapeProperties.__n10b29f592d32eab5867f30fe()
+		bool ShapeProperties.IsNotSaved()
 		{
 			return false;
 		}
 
-		void ShapeProperties.__nf796e952159d479d44839300(ObjectLinkInfo links)
+		void ShapeProperties.MoveFormulasToCopiedSheet(ObjectLinkInfo links)
 		{
 		}
 
-		void ShapeProperties.__n83a4c74fc40b2df11980046d(ChangeNotice notice)
+		void ShapeProperties.UpdateFormulas(ChangeNotice notice)
 		{
 		}
 	}

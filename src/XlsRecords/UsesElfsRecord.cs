@@ -16,7 +16,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.meu = GetFlag();
+			workbook.UsesElfs = GetFlag();
 		}
 	}
 }

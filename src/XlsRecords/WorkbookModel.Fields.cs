@@ -5,12 +5,12 @@ internal partial class WorkbookModel
 {
     internal ExcelFile Workbook;
     internal ObjectProtectionSet FileProtection;
-    internal RecordContainerBase mcw, mcy, mdi, mdl, mdm, mdn, mdq, mdu, mdv, mdw, mdz;
+    internal RecordContainerBase mcw, mcy, mdi, mdl, mdm, mdn, PivotRecords, DifferentialFormats, FeatureHeaders, TableStyles, OtherRecords;
     internal SheetStore Sheets;
     internal ChartSeriesGroup WorkbookProtection;
     internal FontList FontTable;
     internal FormatList FormatTable;
-    internal CellFormatList mdc, CellXfs;
+    internal CellFormatList CellStyleXfs, CellXfs;
     internal NoteHolder NoteHolder;
     internal StyleNameList Styles;
     internal EntryHolder EntryHolder;
@@ -19,18 +19,18 @@ internal partial class WorkbookModel
     internal string Tag;
     internal ExternSheetTable References;
     internal NamedRangeList DefinedNames;
-    internal DrawingRecordParts mdr, DrawingGroup;
+    internal DrawingRecordParts HeaderFooterPictures, DrawingGroup;
     internal SharedStringTable SharedStrings;
     internal BorderList Borders;
     internal FillPatternList Fills;
     internal ObjectList QueuedRecords;
     internal ajp meb;
     internal bool IsXltTemplate;
-    internal BiffRecord med, mee, meg, mek, met, mex, mey, mez, mfa, mfe;
+    internal BiffRecord med, mee, ObNoMacros, mek, met, mex, mey, mez, mfa, mfe;
     internal ObProjRecord ObProj;
     internal CodeNameRecord CodeName;
     internal WindowRecord[] Windows;
-    internal bool mem, meo, mep, meq, meu;
+    internal bool Backup, Date1904, PrecisionAsDisplayed, RefreshAll, UsesElfs;
     internal int HideObj;
     internal BookBoolRecord BookBool;
     internal PaletteRecord Palette;
@@ -49,20 +49,20 @@ internal partial class WorkbookModel
     internal ChartSeriesGroup GetWorkbookProtection() { return WorkbookProtection; }
     internal ExternSheetTable GetReferences() { return References; }
     internal NamedRangeList GetDefinedNames() { return DefinedNames; }
-    internal DrawingRecordParts GetHeaderFooterPictures() { return mdr; }
-    internal RecordContainerBase GetFeatureHeaders() { return mdv; }
+    internal DrawingRecordParts GetHeaderFooterPictures() { return HeaderFooterPictures; }
+    internal RecordContainerBase GetFeatureHeaders() { return FeatureHeaders; }
     internal FontList Fonts() { return FontTable; }
     internal FormatList Formats() { return FormatTable; }
     internal FormatList GetFormats() { return FormatTable; }
     internal FormatList NumberFormats() { return FormatTable; }
-    internal CellFormatList StyleXfs() { return mdc; }
+    internal CellFormatList StyleXfs() { return CellStyleXfs; }
     internal CellFormatList CellFormats() { return CellXfs; }
     internal StyleNameList StyleNames() { return Styles; }
     internal NamedRangeList GetNames() { return DefinedNames; }
     internal SheetStore GetGlobals() { return Sheets; }
-    internal RecordContainerBase GetChartRecords() { return mdq; }
-    internal RecordContainerBase GetFormulaRecords() { return mdu; }
-    internal RecordContainerBase GetShapeRecords() { return mdw; }
+    internal RecordContainerBase GetChartRecords() { return PivotRecords; }
+    internal RecordContainerBase GetFormulaRecords() { return DifferentialFormats; }
+    internal RecordContainerBase GetTableStyles() { return TableStyles; }
     internal WindowRecord[] WindowRecords { get { return Windows; } }
     internal ThemeRecord Theme { set { ThemeRecord = value; } }
 }

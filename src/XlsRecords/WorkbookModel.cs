@@ -21,7 +21,7 @@ internal partial class WorkbookModel : BiffSection
         WorkbookProtection = new ChartSeriesGroup();
         FontTable = new FontList();
         FormatTable = FormatList.Create();
-        mdc = new CellFormatList();
+        CellStyleXfs = new CellFormatList();
         CellXfs = new CellFormatList();
         NoteHolder = new NoteHolder();
         Styles = new StyleNameList();
@@ -33,17 +33,17 @@ internal partial class WorkbookModel : BiffSection
         mdm = new RecordContainerBase();
         mdn = new RecordContainerBase();
         DefinedNames = new NamedRangeList(this);
-        mdq = new RecordContainerBase();
+        PivotRecords = new RecordContainerBase();
         References = new ExternSheetTable();
-        mdr = new DrawingRecordParts(TokenKind.HFPicture, 14);
+        HeaderFooterPictures = new DrawingRecordParts(TokenKind.HFPicture, 14);
         DrawingGroup = new DrawingRecordParts(TokenKind.MsoDrawingGroup, 0);
         SharedStrings = new SharedStringTable();
-        mdu = new RecordContainerBase();
-        mdv = new RecordContainerBase();
-        mdw = new RecordContainerBase();
+        DifferentialFormats = new RecordContainerBase();
+        FeatureHeaders = new RecordContainerBase();
+        TableStyles = new RecordContainerBase();
         Borders = new BorderList();
         Fills = new FillPatternList();
-        mdz = new RecordContainerBase();
+        OtherRecords = new RecordContainerBase();
         QueuedRecords = null;
 
         meb = new ajp();
@@ -83,7 +83,7 @@ internal partial class WorkbookModel : BiffSection
       return mcy;
     }
 
-    internal ChartSeriesGroup GetChartSeriesGroup()
+    internal ChartSeriesGroup GetWorkbookProtectionRecords()
     {
       return WorkbookProtection;
     }
@@ -100,7 +100,7 @@ internal partial class WorkbookModel : BiffSection
 
     internal CellFormatList GetStyleFormats()
     {  
-      return mdc;
+      return CellStyleXfs;
     }
 
     internal CellFormatList GetCellFormats()
@@ -169,12 +169,12 @@ internal partial class WorkbookModel : BiffSection
     }
     internal RecordContainerBase GetRecordBlock7()
     {
-      return mdq;
+      return PivotRecords;
     }
 
     internal DrawingRecordParts GetPictureRecord()
     {
-      return mdr;
+      return HeaderFooterPictures;
     }
 
     internal DrawingRecordParts GetDrawingGroupRecord()
@@ -189,17 +189,17 @@ internal partial class WorkbookModel : BiffSection
 
     internal RecordContainerBase GetRecordBlock8()
     {
-      return mdu;
+      return DifferentialFormats;
     }
 
     internal RecordContainerBase GetRecordBlock9()
     {
-      return mdv;
+      return FeatureHeaders;
     }
 
     internal RecordContainerBase GetRecordBlock10()
     {
-      return mdw;
+      return TableStyles;
     }
 
     internal BorderList get_Borders()
@@ -214,7 +214,7 @@ internal partial class WorkbookModel : BiffSection
 
     internal RecordContainerBase GetRecordBlock11()
     {
-      return mdz;
+      return OtherRecords;
     }
 
     internal TTheme GetTheme()
@@ -222,7 +222,7 @@ internal partial class WorkbookModel : BiffSection
       return ThemeRecord.Theme;
     }
 
-    public SharedStringTable2 Charts()
+    public SharedStringTable2 GetXfTable()
     {
         return XfTable;
     }
@@ -320,19 +320,19 @@ internal partial class WorkbookModel : BiffSection
     /// <summary>
     /// True if the workbook has VBA Macros.
     /// </summary>
-    internal bool HasProtection()
+    internal bool HasMacros()
     {
       return ObProj != null;
     }
 
-    internal void SetProtection(bool value)
+    internal void SetHasMacros(bool value)
     {
-      if (!value && HasProtection())
+      if (!value && HasMacros())
       {
         ObProj = null;
-        meg = null;
+        ObNoMacros = null;
       }
-      else if (value && !HasProtection())
+      else if (value && !HasMacros())
       {
         ObProj = new ObProjRecord(211, new byte[0]);
       }
@@ -376,13 +376,13 @@ internal partial class WorkbookModel : BiffSection
       BookBool.SetOption(OptionFlags.RefMode3D, value);
     }
 
-    internal ValidationKind GetPageSetupMode()
+    internal ValidationKind GetUpdateLinks()
     {
       if (BookBool != null) return BookBool.GetUpdateLinks();
       return ValidationKind.StandardFormulas;
     }
 
-    internal void SetPageSetupMode(ValidationKind value)
+    internal void SetUpdateLinks(ValidationKind value)
     {
       EnsurePageSetup();
       BookBool.SetUpdateLinks(value);
@@ -407,13 +407,13 @@ internal partial class WorkbookModel : BiffSection
         mex = null;
     }
 
-    internal int GetFirstPageNumber()
+    internal int GetMtrSettings()
     {
       if (MtrSettings == null) return -1;
       return MtrSettings.GetSettings();
     }
 
-    internal void SetFirstPageNumber(int value)
+    internal void SetMtrSettings(int value)
     {
       if (value < 0)
       {
@@ -426,13 +426,13 @@ internal partial class WorkbookModel : BiffSection
       }
     }
 
-    internal bool HasPrintGridlines()
+    internal bool GetForceFullCalculation()
     {
       if (ForceFullCalculation == null) return false;
       return ForceFullCalculation.GetForceFullCalculation();
     }
 
-    internal void SetPrintGridlines(bool value)
+    internal void SetForceFullCalculation(bool value)
     {
       if (!value)
       {
@@ -553,7 +553,7 @@ internal partial class WorkbookModel : BiffSection
 
       if (idx.XfChecksumCount == biffReader.RecordSize && idx.XfChecksum == biffReader.Position && idx.ExtendedFormats.Count > 0 && biffReader.BiffVersion != TXlsBiffVersion.Excel2003)
       {
-        Charts().ApplyRecords(idx.ExtendedFormats, this);
+        GetXfTable().ApplyRecords(idx.ExtendedFormats, this);
       }
 
       EnsureDefaultSections();
@@ -619,7 +619,7 @@ internal partial class WorkbookModel : BiffSection
       long res = GetProtectionSet().GetTotalSize() + passwords.GetPasswordLength() + TemplateRecord.GetSize(IsXltTemplate);
       res += SizeOf(med) + mcw.TotalRecordSize() + DsfRecord.GetSize() + SizeOf(mee);
       if (sheet < 0) res += Sheets.GetTabIdSize();
-      res += SizeOf(FilterMacroRecord(ObProj)) + SizeOf(FilterMacroRecord(meg)) + SizeOf(CodeName);
+      res += SizeOf(FilterMacroRecord(ObProj)) + SizeOf(FilterMacroRecord(ObNoMacros)) + SizeOf(CodeName);
       res += mcy.TotalRecordSize() + SizeOf(mek) + WorkbookProtection.GetSize() + SizeOf(Windows);
       res += WordValueRecord.GetFixedSize() + ValueRecord.GetDataLength() + WordValueRecord.GetFixedSize() + WordValueRecord.GetFixedSize() + WordValueRecord.GetFixedSize();
       res += SizeOf(BookBool) + GetFonts().TotalRecordSize() + GetFormatTable().GetTotalSize() + GetStyleFormats().CalculateSize(this, GetCellFormats());
@@ -630,10 +630,10 @@ internal partial class WorkbookModel : BiffSection
       else res += Sheets.GetSheetSize(sheet);
       res += SizeOf(MtrSettings) + SizeOf(ForceFullCalculation) + SizeOf(mex);
       res += References.GetSize() + DefinedNames.TotalRecordSize() + GetRecordBlock7().TotalRecordSize() + SizeOf(mey);
-      if (sheet < 0) res += mdr.GetTotalSize() + DrawingGroup.GetTotalSize();
+      if (sheet < 0) res += HeaderFooterPictures.GetTotalSize() + DrawingGroup.GetTotalSize();
       res += SharedStrings.GetTotalSize(repeatable) + GetRecordBlock8().TotalRecordSize() + SizeOf(mez) + SizeOf(mfa);
       res += GetRecordBlock9().TotalRecordSize() + GetRecordBlock10().TotalRecordSize();
-      res += SizeOf(ThemeRecord) + SizeOf(CompressPictures) + SizeOf(Compat12) + SizeOf(mfe) + mdz.TotalRecordSize();
+      res += SizeOf(ThemeRecord) + SizeOf(CompressPictures) + SizeOf(Compat12) + SizeOf(mfe) + OtherRecords.TotalRecordSize();
       return res;
     }
 
@@ -678,7 +678,7 @@ internal partial class WorkbookModel : BiffSection
         Sheets.WriteTabId(writer);
       }
       recordWriter.WriteRecord(FilterMacroRecord(ObProj));
-      recordWriter.WriteRecord(FilterMacroRecord(meg));
+      recordWriter.WriteRecord(FilterMacroRecord(ObNoMacros));
       recordWriter.WriteRecord(CodeName);
       mcy.WriteRecords(writer, context, 0);
       recordWriter.WriteRecord(mek);
@@ -687,11 +687,11 @@ internal partial class WorkbookModel : BiffSection
       {
         recordWriter.WriteRecord(window);
       }
-      BackupRecord.Write(writer, mem);
+      BackupRecord.Write(writer, Backup);
       HideObjRecord.Write(writer, HideObj);
-      Date1904Record.Write(writer, meo);
-      PrecisionRecord.Write(writer, mep);
-      RefreshAllRecord.Write(writer, meq);
+      Date1904Record.Write(writer, Date1904);
+      PrecisionRecord.Write(writer, PrecisionAsDisplayed);
+      RefreshAllRecord.Write(writer, RefreshAll);
       recordWriter.WriteRecord(BookBool);
       GetFonts().WriteRecords(writer, context, 0);
       GetFormatTable().WriteRecords(writer, context, 0);
@@ -704,7 +704,7 @@ internal partial class WorkbookModel : BiffSection
       GetRecordBlock3().WriteRecords(writer, context, 0);
       GetRecordBlock4().WriteRecords(writer, context, 0);
       GetRecordBlock5().WriteRecords(writer, context, 0);
-      UsesElfsRecord.Write(writer, meu);
+      UsesElfsRecord.Write(writer, UsesElfs);
       if (sheet < 0)
       {
         Sheets.WriteSheets(writer, context);
@@ -723,7 +723,7 @@ internal partial class WorkbookModel : BiffSection
       recordWriter.WriteRecord(mey);
       if (sheet < 0)
       {
-        mdr.WriteRecords(writer, context);
+        HeaderFooterPictures.WriteRecords(writer, context);
         DrawingGroup.WriteRecords(writer, context);
       }
       SharedStrings.Save(writer, context);
@@ -736,7 +736,7 @@ internal partial class WorkbookModel : BiffSection
       recordWriter.WriteRecord(CompressPictures);
       recordWriter.WriteRecord(Compat12);
       recordWriter.WriteRecord(mfe);
-      mdz.WriteRecords(writer, context, 0);
+      OtherRecords.WriteRecords(writer, context, 0);
       GetEof().WriteTo(writer, context, 0);
     }
 
@@ -798,7 +798,7 @@ internal partial class WorkbookModel : BiffSection
 
     internal void DeleteSheets(int sheet, int sheetCount, SheetHost host)
     {
-      if (HasProtection())
+      if (HasMacros())
       {
         ErrorHandler.ThrowException(XlsErr.ErrCantDeleteSheetWithMacros);
       }
@@ -881,7 +881,7 @@ internal partial class WorkbookModel : BiffSection
     internal void ResetCaches()
     {
       DrawingGroup.ResetCache();
-      mdr.ResetCache();
+      HeaderFooterPictures.ResetCache();
     }
 
   }
