@@ -31,7 +31,7 @@ namespace FlexCel.XlsAdapter
 				if (!cfb.OpenStream("Workbook", true)) cfb.OpenStream("Book");
 
 				WorkbookModel globals = new WorkbookModel(this);
-				globals.CreateCharts();
+				globals.CreateXfTable();
 				BiffRecordReader reader = new BiffRecordReader(cfb, globals.GetXfTable(), globals.GetSharedStrings(), globals.GetFonts(), globals.get_Borders(), globals.FillPatterns(),
 					new PasswordHolder(Protection), XlsBiffVersion, globals.GetNames(), VirtualMode ? new VirtualCellReader(this, new SheetHost(globals)) : null, globals.FormulaOptions);
 				reader.FinishSheet();
@@ -39,8 +39,8 @@ namespace FlexCel.XlsAdapter
 				FDates1904 = globals.Date1904;
 				DrawingParts drawings = new DrawingParts();
 				ShapeContainer drawingGroup = null;
-				for (int i = 0; i < globals.GetRecordBlock11().Count; i++)
-					if (globals.GetRecordBlock11()[i] is MsoDrawingGroupRecord) drawingGroup = ReadEscher(drawingGroup, drawings, new WorksheetParts(), (MsoDrawingGroupRecord)globals.GetRecordBlock11()[i]);
+				for (int i = 0; i < globals.GetOtherRecords().Count; i++)
+					if (globals.GetOtherRecords()[i] is MsoDrawingGroupRecord) drawingGroup = ReadEscher(drawingGroup, drawings, new WorksheetParts(), (MsoDrawingGroupRecord)globals.GetOtherRecords()[i]);
 
 				CellFormatList cellXfs = globals.GetCellFormats();
 				FFormats = new List<TFlxFormat>();

@@ -47,7 +47,7 @@ namespace XlsRecords
 		/// <summary>Hands a record of the globals to the workbook; one the workbook has no place for is kept with the other records before EOF.</summary>
 		internal virtual void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.GetRecordBlock11().Add(this);
+			workbook.GetOtherRecords().Add(this);
 		}
 
 		/// <summary>Hands the loaded record to the sheet it belongs to; a record the sheet does not keep is skipped.</summary>

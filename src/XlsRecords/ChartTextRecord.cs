@@ -46,7 +46,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.GetChartRecords().Add(this); 
+			workbook.GetPivotRecords().Add(this); 
 		}
 
 		#endregion
@@ -65,7 +65,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.GetChartRecords().Add(this); 
+			workbook.GetPivotRecords().Add(this); 
 		}
 
 		#endregion

@@ -10,7 +10,7 @@ namespace XlsRecords
 
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.GetFormulaRecords().Add(this);
+			workbook.GetDifferentialFormats().Add(this);
 		}
 
 	}

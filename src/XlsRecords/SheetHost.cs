@@ -22,14 +22,14 @@ namespace XlsRecords
 		{
 			NamedRangeList names = workbook.GetNamedRanges();
 			ChangeNotice notice = new ChangeNotice(names.Count, workbook.GetExternSheets(), names);
-			workbook.ShiftCellRange(firstSheet, sheetCount, notice);
+			workbook.UpdateForDeletedNames(firstSheet, sheetCount, notice);
 			return notice;
 		}
 
 		internal void ApplyNameDeletion(int firstSheet, int sheetCount, ChangeNotice notice)
 		{
 			notice.NamesDeleted = true;
-			workbook.ShiftCellRange(firstSheet, sheetCount, notice);
+			workbook.UpdateForDeletedNames(firstSheet, sheetCount, notice);
 		}
 	}
 }

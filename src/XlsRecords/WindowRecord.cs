@@ -142,7 +142,7 @@ namespace XlsRecords
 		}
 		internal override void AddTo(WorkbookModel workbook, ApplyContext context)
 		{
-			workbook.AddSheet();
+			workbook.AddWindow();
 			workbook.WindowRecords[workbook.WindowRecords.Length - 1] = this;
 		}
 		internal void AddAttachment(FormatItem attachment)

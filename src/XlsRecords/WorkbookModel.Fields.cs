@@ -59,9 +59,9 @@ internal partial class WorkbookModel
     internal CellFormatList CellFormats() { return CellXfs; }
     internal StyleNameList StyleNames() { return Styles; }
     internal NamedRangeList GetNames() { return DefinedNames; }
-    internal SheetStore GetGlobals() { return Sheets; }
-    internal RecordContainerBase GetChartRecords() { return PivotRecords; }
-    internal RecordContainerBase GetFormulaRecords() { return DifferentialFormats; }
+    internal SheetStore GetBoundSheetStore() { return Sheets; }
+    internal RecordContainerBase GetPivotRecords() { return PivotRecords; }
+    internal RecordContainerBase GetDifferentialFormats() { return DifferentialFormats; }
     internal RecordContainerBase GetTableStyles() { return TableStyles; }
     internal WindowRecord[] WindowRecords { get { return Windows; } }
     internal ThemeRecord Theme { set { ThemeRecord = value; } }

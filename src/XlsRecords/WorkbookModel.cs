@@ -167,7 +167,7 @@ internal partial class WorkbookModel : BiffSection
     {
       return DefinedNames;
     }
-    internal RecordContainerBase GetRecordBlock7()
+    internal RecordContainerBase GetPivotRecordBlock()
     {
       return PivotRecords;
     }
@@ -187,17 +187,17 @@ internal partial class WorkbookModel : BiffSection
       return SharedStrings;
     }
 
-    internal RecordContainerBase GetRecordBlock8()
+    internal RecordContainerBase GetDifferentialFormatBlock()
     {
       return DifferentialFormats;
     }
 
-    internal RecordContainerBase GetRecordBlock9()
+    internal RecordContainerBase GetFeatureHeaderBlock()
     {
       return FeatureHeaders;
     }
 
-    internal RecordContainerBase GetRecordBlock10()
+    internal RecordContainerBase GetTableStyleBlock()
     {
       return TableStyles;
     }
@@ -212,7 +212,7 @@ internal partial class WorkbookModel : BiffSection
       return Fills;
     }
 
-    internal RecordContainerBase GetRecordBlock11()
+    internal RecordContainerBase GetOtherRecords()
     {
       return OtherRecords;
     }
@@ -292,7 +292,7 @@ internal partial class WorkbookModel : BiffSection
         return Sheets.GetSheets()[sheet].OptionFlags;
     }
 
-    internal void SetSheetOptions(int sheet, long value)
+    internal void SetSheetOptionFlags(int sheet, long value)
     {
         Sheets.GetSheets()[sheet].SetOptionFlags(value);
     }
@@ -338,13 +338,13 @@ internal partial class WorkbookModel : BiffSection
       }
     }
 
-    internal string GetDefaultSheetName()
+    internal string GetWorkbookCodeName()
     {
       if (CodeName == null) return string.Empty;
       return CodeName.get_SheetName();
     }
 
-    internal void SetDefaultSheetName(string value)
+    internal void SetWorkbookCodeName(string value)
     {
       if (value == null || value.Length == 0)
       {
@@ -354,25 +354,25 @@ internal partial class WorkbookModel : BiffSection
       CodeName = new CodeNameRecord(value);
     }
 
-    internal bool IsPageSetupEmpty()
+    internal bool IsBookBoolEmpty()
     {
       return BookBool == null || BookBool.IsEmpty();
     }
 
-    internal void SetPageSetupFlag(bool value)
+    internal void SetNoSaveSupportingData(bool value)
     {
-      EnsurePageSetup();
+      EnsureBookBool();
       BookBool.SetNoSaveSupportingData(value);
     }
 
-    internal bool HasPageSetupOption()
+    internal bool GetHideBorderUnselLists()
     {
       return BookBool != null && BookBool.GetOption(OptionFlags.RefMode3D);
     }
 
-    internal void SetPageSetupOption(bool value)
+    internal void SetHideBorderUnselLists(bool value)
     {
-      EnsurePageSetup();
+      EnsureBookBool();
       BookBool.SetOption(OptionFlags.RefMode3D, value);
     }
 
@@ -384,11 +384,11 @@ internal partial class WorkbookModel : BiffSection
 
     internal void SetUpdateLinks(ValidationKind value)
     {
-      EnsurePageSetup();
+      EnsureBookBool();
       BookBool.SetUpdateLinks(value);
     }
 
-    private void EnsurePageSetup()
+    private void EnsureBookBool()
     {
       if (BookBool == null) BookBool = new BookBoolRecord();
     }
@@ -445,13 +445,13 @@ internal partial class WorkbookModel : BiffSection
       }
     }
 
-    internal bool HasPrintHeadings()
+    internal bool GetCompressPictures()
     {
       if (CompressPictures == null) return false;
       return CompressPictures.GetCompressPictures();
     }
 
-    internal void SetPrintHeadings(bool value)
+    internal void SetCompressPictures(bool value)
     {
       if (!value)
       {
@@ -464,13 +464,13 @@ internal partial class WorkbookModel : BiffSection
       }
     }
 
-    internal bool IsAutoPageBreak()
+    internal bool GetCheckCompatibility()
     {
       if (Compat12 == null) return true;
       return Compat12.GetCheckCompatibility();
     }
 
-    internal void SetAutoPageBreak(bool value)
+    internal void SetCheckCompatibility(bool value)
     {
       if (value)
       {
@@ -523,12 +523,12 @@ internal partial class WorkbookModel : BiffSection
         return new ajs(this);
     }
 
-    internal void CreateCharts()
+    internal void CreateXfTable()
     {
         XfTable = new SharedStringTable2(GetStyleFormats(), GetCellFormats());
     }
 
-    internal void ClearCharts()
+    internal void ClearXfTable()
     {
         XfTable = null;
     }
@@ -564,7 +564,7 @@ internal partial class WorkbookModel : BiffSection
       }
     }
 
-    public void AddSheet()
+    public void AddWindow()
     {
       if (Windows == null)
       {
@@ -629,10 +629,10 @@ internal partial class WorkbookModel : BiffSection
       if (sheet < 0) res += Sheets.GetSheetsSize() + GetRecordBlock6().TotalRecordSize();
       else res += Sheets.GetSheetSize(sheet);
       res += SizeOf(MtrSettings) + SizeOf(ForceFullCalculation) + SizeOf(mex);
-      res += References.GetSize() + DefinedNames.TotalRecordSize() + GetRecordBlock7().TotalRecordSize() + SizeOf(mey);
+      res += References.GetSize() + DefinedNames.TotalRecordSize() + GetPivotRecordBlock().TotalRecordSize() + SizeOf(mey);
       if (sheet < 0) res += HeaderFooterPictures.GetTotalSize() + DrawingGroup.GetTotalSize();
-      res += SharedStrings.GetTotalSize(repeatable) + GetRecordBlock8().TotalRecordSize() + SizeOf(mez) + SizeOf(mfa);
-      res += GetRecordBlock9().TotalRecordSize() + GetRecordBlock10().TotalRecordSize();
+      res += SharedStrings.GetTotalSize(repeatable) + GetDifferentialFormatBlock().TotalRecordSize() + SizeOf(mez) + SizeOf(mfa);
+      res += GetFeatureHeaderBlock().TotalRecordSize() + GetTableStyleBlock().TotalRecordSize();
       res += SizeOf(ThemeRecord) + SizeOf(CompressPictures) + SizeOf(Compat12) + SizeOf(mfe) + OtherRecords.TotalRecordSize();
       return res;
     }
@@ -719,7 +719,7 @@ internal partial class WorkbookModel : BiffSection
       recordWriter.WriteRecord(mex);
       References.Write(writer, context);
       DefinedNames.WriteRecords(writer, context, 0);
-      GetRecordBlock7().WriteRecords(writer, context, 0);
+      GetPivotRecordBlock().WriteRecords(writer, context, 0);
       recordWriter.WriteRecord(mey);
       if (sheet < 0)
       {
@@ -727,11 +727,11 @@ internal partial class WorkbookModel : BiffSection
         DrawingGroup.WriteRecords(writer, context);
       }
       SharedStrings.Save(writer, context);
-      GetRecordBlock8().WriteRecords(writer, context, 0);
+      GetDifferentialFormatBlock().WriteRecords(writer, context, 0);
       recordWriter.WriteRecord(mez);
       recordWriter.WriteRecord(mfa);
-      GetRecordBlock9().WriteRecords(writer, context, 0);
-      GetRecordBlock10().WriteRecords(writer, context, 0);
+      GetFeatureHeaderBlock().WriteRecords(writer, context, 0);
+      GetTableStyleBlock().WriteRecords(writer, context, 0);
       ThemeRecord.WriteTo(writer, context, 0);
       recordWriter.WriteRecord(CompressPictures);
       recordWriter.WriteRecord(Compat12);
@@ -810,7 +810,7 @@ internal partial class WorkbookModel : BiffSection
       DefinedNames.RemoveRangeAndShift(sheet, sheetCount, host);
     }
 
-    internal void ShiftCellRange(int sheet, int count, ChangeNotice notice)
+    internal void UpdateForDeletedNames(int sheet, int count, ChangeNotice notice)
     {
       DefinedNames.ApplyShiftOutside(sheet, count, notice);
       GetPivotCacheStore().lhs(sheet, count, notice);
@@ -861,7 +861,7 @@ internal partial class WorkbookModel : BiffSection
       return GetStyleFormats().Count - 1;
     }
 
-    internal TFlxFormat GetRowFormat(int xf)
+    internal TFlxFormat GetStyleFormat(int xf)
     {
       if (xf < 0 || xf >= GetStyleFormats().Count) xf = 0;
       return GetStyleFormats()[xf].ToFormat(GetStyles(), GetFonts(), GetFormatTable(), get_Borders(), FillPatterns());

@@ -41,7 +41,7 @@ namespace XlsRecords
 
 		internal override void SeekToSheetPart(int sheetIndex, WorkbookModel workbook)
 		{
-			long offset = workbook.GetGlobals().GetBoundSheets()[sheetIndex].GetStreamPosition();
+			long offset = workbook.GetBoundSheetStore().GetBoundSheets()[sheetIndex].GetStreamPosition();
 			_stream.Seek(offset, SeekOrigin.Begin);
 		}
 
