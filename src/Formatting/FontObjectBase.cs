@@ -110,11 +110,11 @@ namespace Formatting
 
 		#endregion
 
-		public override EmbeddableFont GetFontForChar(char c, int currentFont)
+		public override EmbeddableFont GetFontForChar(char c, int level)
 		{
 			if (fontFile.HasGlyph(c)) return this;
-			EmbeddableFont nextFont = GetFallbackFont(currentFont);
-			if (nextFont != null) return nextFont.GetFontForChar(c, currentFont + 1);
+			EmbeddableFont nextFont = GetFallbackFont(level);
+			if (nextFont != null) return nextFont.GetFontForChar(c, level + 1);
 			return null;
 		}
 	}

@@ -920,7 +920,7 @@ namespace Formatting
 
         public abstract void AddUsedText(string text);
 
-        public abstract bool IsGlyphInRange(int low, int high);
+        public abstract bool IsGlyphInRange(int character, int level);
 
         public string FontName
         {

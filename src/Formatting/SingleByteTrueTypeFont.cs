@@ -137,16 +137,16 @@ namespace Formatting
 		#endregion
 		#region FontCollector
 
-		public override bool IsGlyphInRange(int c, int currentFont)
+		public override bool IsGlyphInRange(int c, int level)
 		{
 			bool knonwnGlyph = fontFile.HasGlyph(c);
 			if (!knonwnGlyph)
 			{
-				EmbeddableFont font = GetFallbackFont(currentFont);
-				if (font != null && font.IsGlyphInRange(c, currentFont + 1))
+				EmbeddableFont font = GetFallbackFont(level);
+				if (font != null && font.IsGlyphInRange(c, level + 1))
 					return true;
 			}
-			if (knonwnGlyph || currentFont == 0)
+			if (knonwnGlyph || level == 0)
 			{
 				byte code = Support.Windows1252Codec.ToCp1252Byte(c);
 				if (firstChar < 0 || code < firstChar) firstChar = code;

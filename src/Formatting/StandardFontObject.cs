@@ -112,11 +112,11 @@ namespace Formatting
 			return PdfNames.GetString(TPdfToken.WinAnsiEncodingName);
 		}
 
-		public override EmbeddableFont GetFontForChar(char c, int currentFont)
+		public override EmbeddableFont GetFontForChar(char c, int level)
 		{
 			if (Support.Windows1252Codec.IsCp1252Char(c)) return this;
-			EmbeddableFont nextFont = GetFallbackFont(currentFont);
-			if (nextFont != null) return nextFont.GetFontForChar(c, currentFont + 1);
+			EmbeddableFont nextFont = GetFallbackFont(level);
+			if (nextFont != null) return nextFont.GetFontForChar(c, level + 1);
 			return null;
 		}
 
@@ -181,7 +181,7 @@ namespace Formatting
 			ObjectMarkers.EndObject(stream);
 		}
 
-		public override bool IsGlyphInRange(int c, int currentFont)
+		public override bool IsGlyphInRange(int c, int level)
 		{
 			return false;
 		}

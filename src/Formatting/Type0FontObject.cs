@@ -184,17 +184,17 @@ namespace Formatting
 
 		#region FontCollector
 
-		public override bool IsGlyphInRange(int c, int currentFont)
+		public override bool IsGlyphInRange(int c, int level)
 		{
 			bool knownGlyph = fontFile.HasGlyph(c);
 
 			if (!knownGlyph)
 			{
-				EmbeddableFont font = GetFallbackFont(currentFont);
-				if (font != null && font.IsGlyphInRange(c, currentFont + 1))
+				EmbeddableFont font = GetFallbackFont(level);
+				if (font != null && font.IsGlyphInRange(c, level + 1))
 					return true;
 			}
-			if (knownGlyph || currentFont == 0)
+			if (knownGlyph || level == 0)
 			{
 				int originalGlyphIndex = fontFile.GetGlyphIndex(c, true);
 				int metricsGlyphIndex = fontResource.MapGlyphId(originalGlyphIndex);

@@ -6,11 +6,11 @@ namespace Support
    {
       internal AggregateFunctionBase(int id, FontIndex name, ParseContext group,int nParam,bool needref, bool hrefs): base(id, name, group, nParam, needref, hrefs){}
 
-      protected object DispatchAggregate(ParsedTokens stack, EvalContext exp, EvalOptions ctx, ref CellInfo opCache, int cond, EvalOptions er)
+      protected object DispatchAggregate(ParsedTokens stack, EvalContext exp, EvalOptions ctx, ref CellInfo opCache, int functionNumber, EvalOptions er)
       {
          object o = null;
 
-         switch (cond)
+         switch (functionNumber)
          {
             case 1:
                o = EvaluateMeanOrCount(stack, exp, CountAKind.Numbers, er, opCache, false);
@@ -127,27 +127,27 @@ namespace Support
 		 }
       }
 
-      internal override void CalcOneParam(double value, ref double maxmin, bool primera, EvalStack kind)
+      internal override void CalcOneParam(double value, ref double result, bool first, EvalStack kind)
       {
          if (ReferenceEquals(kind, MaximumFunction.Instance))
          {
-            if (primera || value > maxmin) maxmin = value;
+            if (first || value > result) result = value;
             return;
          }
          if (ReferenceEquals(kind, MinimumFunction.Instance))
          {
-            if (primera || value < maxmin) maxmin = value;
+            if (first || value < result) result = value;
             return;
          }
          if (ReferenceEquals(kind, SumFunction.Instance))
          {
-            maxmin = maxmin + value;
+            result = result + value;
             return;
          }
          if (ReferenceEquals(kind, ProductFunction.Instance))
          {
-            if (primera) {maxmin = value; return;}
-            maxmin = maxmin * value;
+            if (first) {result = value; return;}
+            result = result * value;
             return;
          }
       }

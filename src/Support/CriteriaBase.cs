@@ -25,18 +25,18 @@ namespace Support
 
 		internal abstract bool MatchesExactly(object a);
 
-		internal static CriteriaBase CreateFromValue(object critC, int cols, bool useWildcards)
+		internal static CriteriaBase CreateFromValue(object criterion, int cols, bool useWildcards)
 		{
 			DataKind crit = DataKind.Equal;
 
-			string critS = critC as string;
+			string critS = criterion as string;
 			if (critS != null)
 			{
 				ParseOperatorPrefix(ref critS, out crit);
-				critC = critS;
+				criterion = critS;
 			}
 
-			return CreateCriteria(crit, cols, critC, useWildcards);
+			return CreateCriteria(crit, cols, criterion, useWildcards);
 		}
 
 		internal override bool Evaluate(ExcelFile excelFile, EvalOptions cp, CellInfo l, int sheet, int row)
@@ -45,22 +45,22 @@ namespace Support
 			return Test(a);
 		}
 
-		internal static CriteriaBase CreateCriteria(DataKind crit, int cols, object critC, bool useWildcards)
+		internal static CriteriaBase CreateCriteria(DataKind crit, int cols, object criterion, bool useWildcards)
 		{
-		    if (critC == null)
+		    if (criterion == null)
 			{
 				return new EmptyCriteria(crit, cols);
 			}
 
-		    string s = ValueConverter.ToString(critC);
+		    string s = ValueConverter.ToString(criterion);
 		    double v;
 
-		    if (critC is double d) return new NumberCriteria(crit, cols, d);
+		    if (criterion is double d) return new NumberCriteria(crit, cols, d);
 
 		    if (RuntimeCompat.TryParseNumber(s.Trim(), CultureInfo.CurrentCulture, out v))
 		        return new NumberCriteria(crit, cols, v);
 
-		    if (critC is bool b) return new BoolCriteria(crit, cols, b);
+		    if (criterion is bool b) return new BoolCriteria(crit, cols, b);
 
 		    if (string.Equals(s, TFormulaMessages.TokenString(TFormulaToken.fmTrue), StringComparison.CurrentCultureIgnoreCase))
 		    {

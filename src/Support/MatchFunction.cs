@@ -103,7 +103,7 @@ namespace Support
       }
 
 
-      internal static object FindPosition(ExcelFile xls, int indexSheet, int r1, int c1, int r2, int c2, object value, int tipo, EvalOptions ctx, CellInfo opCache, bool exact)
+      internal static object FindPosition(ExcelFile xls, int indexSheet, int r1, int c1, int r2, int c2, object value, int matchType, EvalOptions ctx, CellInfo opCache, bool exact)
       {
          int tmp1 = 0;
          int tmp2 = 0;
@@ -124,12 +124,12 @@ namespace Support
          for (int i = begin; i <= end; i++)
          {
             object o1 = vertical ? xls.EvaluateCell(indexSheet, i, c1, ctx, opCache) : xls.EvaluateCell(indexSheet, r1, i, ctx, opCache); if (o1 == null) continue;
-            object c = FormulaNode.CompareValuesOptionalCase(o1, value, tipo == 0);
+            object c = FormulaNode.CompareValuesOptionalCase(o1, value, matchType == 0);
             if (c is int)
             {
                int r = (int)(c);
-               if (r == 0 && tipo == 0) return i - begin + 1;
-               if ((tipo > 0 && r > 0) || (tipo < 0 && r < 0))
+               if (r == 0 && matchType == 0) return i - begin + 1;
+               if ((matchType > 0 && r > 0) || (matchType < 0 && r < 0))
                {
                   if (retVal > 0) return retVal;
                   return TFlxFormulaErrorValue.ErrNA;
@@ -137,7 +137,7 @@ namespace Support
                retVal = i - begin + 1;
             }
          }
-         if (retVal > 0 && tipo != 0)
+         if (retVal > 0 && matchType != 0)
          {
             object o1 = vertical ? xls.EvaluateCell(indexSheet, r1 + retVal - 1, c1, ctx, opCache) : xls.EvaluateCell(indexSheet, r1, c1 + retVal - 1, ctx, opCache);
             bool match = FormulaNode.AreSameType(o1, value);

@@ -300,7 +300,7 @@ namespace Support
             return new AggregateAccumulator(dValue, count);
         }
 
-        internal virtual void CalcOneParam(double dValue, ref double result, bool first, EvalStack workbook)
+        internal virtual void CalcOneParam(double value, ref double result, bool first, EvalStack kind)
         {
         }
         protected int StartIndex;

@@ -18,7 +18,7 @@ namespace Support
          return EvaluateArea(tokens, context, ArgumentKinds.Reference, options, ref cell, true);
       }
 
-      private object EvaluateArea(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, ref CellInfo opCache, bool getad)
+      private object EvaluateArea(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, ref CellInfo opCache, bool asReference)
       {
          int area = 1;
          if (argumentCount > 3)
@@ -51,7 +51,7 @@ namespace Support
 
          if (arrValue != null)
          {
-            if (area != 1 || getad) return TFlxFormulaErrorValue.ErrRef;
+            if (area != 1 || asReference) return TFlxFormulaErrorValue.ErrRef;
             if (offsetColumn <= 0)
             {
                if (offsetRow <= 0) offsetColumn = 1;
@@ -92,7 +92,7 @@ namespace Support
          {
             int newTop = f1.Row + offsetRow - 1;
             int newLeft = f1.Col + offsetColumn - 1;
-            if (getad) return new global::CellReference(f1.Workbook, f1.Sheet, newTop, newLeft);
+            if (asReference) return new global::CellReference(f1.Workbook, f1.Sheet, newTop, newLeft);
             return f1.Workbook.EvaluateCell(f1.Sheet, newTop, newLeft, ctx, opCache);
          }
 
@@ -108,7 +108,7 @@ namespace Support
             f1.Col = newLeft;
             f2.Col = newLeft;
          }
-         if (getad) return new global::CellReference[2] { f1, f2 };
+         if (asReference) return new global::CellReference[2] { f1, f2 };
 
          return curContext.EvaluateRange(exp, f1.Sheet, f2.Sheet, f1.Row, f1.Col, f2.Row, f2.Col, ctx, opCache);
       }

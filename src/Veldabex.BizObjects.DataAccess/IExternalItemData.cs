@@ -17,9 +17,9 @@ namespace Veldabex.BizObjects.DataAccess
         /// <summary>
         /// Creates temp versions from given external item and returns a modified item including the new version's data.<br/>
         /// </summary>
-        /// <param name="link">The original item to copy into a temporary version.</param>
-        /// <returns>The modified <paramref name="link"/>.</returns>
-        Result<Core.DTO.ExternalItem> CreateTempVersion(Core.DTO.ExternalItem link);
+        /// <param name="item">The original item to copy into a temporary version.</param>
+        /// <returns>The modified <paramref name="item"/>.</returns>
+        Result<Core.DTO.ExternalItem> CreateTempVersion(Core.DTO.ExternalItem item);
 
         /// <summary>
         /// Remove entry for external item with the specified id and version

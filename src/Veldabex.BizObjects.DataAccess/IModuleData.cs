@@ -17,7 +17,7 @@ namespace Veldabex.BizObjects.DataAccess
 
         Result<Core.DTO.Module> CreateTempVersion(Core.DTO.Module module);
 
-        Result<ModuleItem> CreateAssignedItemsTempVersion(ModuleItem moduleItems);
+        Result<ModuleItem> CreateAssignedItemsTempVersion(ModuleItem moduleItem);
 
         bool RemoveAssignedItemsTempVersion(Guid id, int version);
 

@@ -97,22 +97,22 @@ namespace Veldabex.BizObjects.Tas
 
 		#region Public Methods
 
-		public override void RenderObjectToWriter(string field, int languageId, PrintOptions options,
+		public override void RenderObjectToWriter(string id, int languageId, PrintOptions options,
 			TextWriter w, LongTermOperationFeedbackDelegate feedback)
 		{
 			this.LanguageId = languageId;
 			this.Options = options;
 			this.RenderingTitle = this.ResourceString("PrintEvaluationPattern.Title");
-			int pos = field.IndexOf(',');
+			int pos = id.IndexOf(',');
 			string fieldName;
 			if (pos >= 0)
 			{
-				fieldName = field.Substring(0, pos);
-				this.Mode = Convert.ToInt16(field.Substring(pos + 1));
+				fieldName = id.Substring(0, pos);
+				this.Mode = Convert.ToInt16(id.Substring(pos + 1));
 			}
 			else
 			{
-				fieldName = field;
+				fieldName = id;
 			}
 			if (!String.IsNullOrEmpty(fieldName) && fieldName != Guid.Empty.ToString())
 			{

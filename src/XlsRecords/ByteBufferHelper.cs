@@ -128,11 +128,11 @@ namespace XlsRecords
             return true;
         }
 
-        internal static bool BytesEqualAt(byte[] x, byte[] y, int offy)
+        internal static bool BytesEqualAt(byte[] x, byte[] y, int offset)
         {
             for (int i = 0; i < x.Length; i++)
             {
-                if (x[i] != y[i + offy]) return false;
+                if (x[i] != y[i + offset]) return false;
             }
 
             return true;

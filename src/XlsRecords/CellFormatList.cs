@@ -8,15 +8,15 @@ namespace XlsRecords
 {
 	internal class CellFormatIndex: System.Collections.Generic.Dictionary<XfRecord, int>
 	{
-		internal void RemoveAndReindex(XfRecord cf, CellFormatList cfx)
+		internal void RemoveAndReindex(XfRecord cf, CellFormatList formatList)
 		{
 			int key = this[cf];
 			this.Remove(cf);
-			for(int i = 0; i< cfx.Count; i++)
+			for(int i = 0; i< formatList.Count; i++)
 			{
-				if (key != i && cfx[i].Equals(cf))
+				if (key != i && formatList[i].Equals(cf))
 				{
-					this[cfx[i]] = i;
+					this[formatList[i]] = i;
 					return;
 				}
 			}
@@ -699,9 +699,9 @@ namespace XlsRecords
                 return FontRecord[13];
 			}
 
-			internal void SetScheme(byte pre)
+			internal void SetScheme(byte scheme)
 			{
-                FontRecord[13] = pre;
+                FontRecord[13] = scheme;
 			}
 
 			internal static int HeaderSize()
@@ -1038,9 +1038,9 @@ namespace XlsRecords
 			}
 
 
-			public int AddFont(TFlxFont fon)
+			public int AddFont(TFlxFont font)
 			{
-				FontEntry need = new FontEntry(fon);
+				FontEntry need = new FontEntry(font);
 
 				if (dict == null)
 					RebuildIndex();

@@ -18,11 +18,11 @@ namespace XlsRecords
         {
         }
 
-        internal CellRangeAddress(int row, int colFirst, int rowTo, int colLast)
+        internal CellRangeAddress(int rowFirst, int colFirst, int rowLast, int colLast)
         {
-            FirstRow = row;
+            FirstRow = rowFirst;
             FirstCol = colFirst;
-            LastRow = rowTo;
+            LastRow = rowLast;
             LastCol = colLast;
         }
 

@@ -20,7 +20,7 @@ namespace XlsRecords
 			return result;
 		}
 
-		internal abstract void ReadRecord(XlsWriterBase workbook, BiffRecord2 record);
+		internal abstract void ReadRecord(XlsWriterBase reader, BiffRecord2 record);
 		internal abstract void WriteRecords(IBinaryWriter writer, RecordWriteContext context);
 		internal abstract void WriteRangeRecords(IBinaryWriter writer, RecordWriteContext context, TXlsCellRange range);
 		internal abstract long GetRecordSize();

@@ -111,7 +111,7 @@ namespace XlsRecords
             return BinarySearch(col, ref index);
         }
 
-        internal void AdjustCellsFrom(int onRow, TXlsCellRange range, int colShift, ObjectLinkInfo fcs)
+        internal void AdjustCellsFrom(int row, TXlsCellRange range, int colShift, ObjectLinkInfo linkInfo)
         {
             int prevCol = range.Left;
             for (int i = Count - 1; i >= 0; i--)
@@ -121,7 +121,7 @@ namespace XlsRecords
                 if (item != null && item.Column < prevCol) return;
 
                 if (item != null)
-                    item.AdjustCellReference(onRow, range, 0, colShift, fcs, true);
+                    item.AdjustCellReference(row, range, 0, colShift, linkInfo, true);
             }
 		}
 
@@ -198,7 +198,7 @@ namespace XlsRecords
             return res;
         }
 
-        internal virtual void CopyFrom(CellRow<T0> vcellOld, ObjectLinkInfo fcs, bool copyOnly)
+        internal virtual void CopyFrom(CellRow<T0> vcellOld, ObjectLinkInfo linkInfo, bool copyOnly)
 		{
 		}
 

@@ -34,11 +34,11 @@ namespace XlsRecords
 		}
 
 		#region Copy
-		internal override BiffRecord CopyTo(RecordContext APatternWBGlobals, ObjectLinkInfo sci)
+		internal override BiffRecord CopyTo(RecordContext context, ObjectLinkInfo cloneOptions)
 		{
-			RichTextRunsRecord Result = (RichTextRunsRecord)base.CopyTo(APatternWBGlobals, sci);
+			RichTextRunsRecord Result = (RichTextRunsRecord)base.CopyTo(context, cloneOptions);
 
-			WorkbookModel sourceFormats = sci.sourceFormatList; WorkbookModel destFormats = sci.destFormatList;
+			WorkbookModel sourceFormats = cloneOptions.sourceFormatList; WorkbookModel destFormats = cloneOptions.destFormatList;
 
 			RecordWithChildren.AdjustRecordRanges(2, 4, sourceFormats, destFormats, mData, ref Result.fData);
 
@@ -219,7 +219,7 @@ namespace XlsRecords
 			return Result;
 		}
 
-		internal TDataLabel BuildDataLabel(XlsFile workbook, ChartFormatting ser, int pointIndex, bool getLabelDefinition, bool getLabelValue, double themeFactor)
+		internal TDataLabel BuildDataLabel(XlsFile workbook, ChartFormatting formatting, int pointIndex, bool getLabelDefinition, bool getLabelValue, double themeFactor)
 		{
 			TDataLabel Result = new TDataLabel();
 
@@ -246,7 +246,7 @@ namespace XlsRecords
 						if (ai != null && ai.options == 0)
 						{
 							if (getLabelDefinition)
-								Result.LabelDefinition = ai.GetDisplayText(ser);
+								Result.LabelDefinition = ai.GetDisplayText(formatting);
 
 							if (getLabelValue && Result.LabelOptions.DataType == TLabelDataValue.Manual)
 							{
@@ -411,10 +411,10 @@ namespace XlsRecords
 
 		#endregion
 
-		internal override BiffRecord CopyTo(RecordContext APatternWBGlobals, ObjectLinkInfo sci)
+		internal override BiffRecord CopyTo(RecordContext context, ObjectLinkInfo cloneOptions)
 		{
-			FontRecord Result = (FontRecord)base.CopyTo(APatternWBGlobals, sci);
-			WorkbookModel SourceFormats = sci.sourceFormatList; WorkbookModel DestFormats = sci.destFormatList;
+			FontRecord Result = (FontRecord)base.CopyTo(context, cloneOptions);
+			WorkbookModel SourceFormats = cloneOptions.sourceFormatList; WorkbookModel DestFormats = cloneOptions.destFormatList;
 			ChartFormatting.CopyFonts(0, SourceFormats, DestFormats, mData, Result.mData);
 			return Result;
 		}
@@ -438,10 +438,10 @@ namespace XlsRecords
 		}
 		#endregion
 
-		internal override BiffRecord CopyTo(RecordContext APatternWBGlobals, ObjectLinkInfo sci)
+		internal override BiffRecord CopyTo(RecordContext context, ObjectLinkInfo cloneOptions)
 		{
-			NumberFormatRecord Result = (NumberFormatRecord)base.CopyTo(APatternWBGlobals, sci);
-			WorkbookModel SourceFormats = sci.sourceFormatList; WorkbookModel DestFormats = sci.destFormatList;
+			NumberFormatRecord Result = (NumberFormatRecord)base.CopyTo(context, cloneOptions);
+			WorkbookModel SourceFormats = cloneOptions.sourceFormatList; WorkbookModel DestFormats = cloneOptions.destFormatList;
 			if (!ReferenceEquals(SourceFormats, DestFormats) && SourceFormats != null && DestFormats != null)
 			{
 				string format = SourceFormats.NumberFormats().GetFormat(GetWord(0));

@@ -735,7 +735,7 @@ namespace XlsRecords
             DataPosition += restoreCount;
         }
 
-        internal override bool CanAutofitInRange(bool useInVmlDrawing, int toprow, int bottomrow, int leftcol, int rightcol, out bool visibleInRange)
+        internal override bool CanAutofitInRange(bool useInVmlDrawing, int topRow, int bottomRow, int leftCol, int rightCol, out bool visibleInRange)
         {
             if (chartCoords)
             {
@@ -743,7 +743,7 @@ namespace XlsRecords
                 return false;
             }
 
-            visibleInRange = this.FirstRow >= toprow && this.lastRow <= bottomrow && this.FirstCol >= leftcol && this.lastCol <= rightcol;
+            visibleInRange = this.FirstRow >= topRow && this.lastRow <= bottomRow && this.FirstCol >= leftCol && this.lastCol <= rightCol;
 
             if (useInVmlDrawing)
             {
@@ -768,11 +768,11 @@ namespace XlsRecords
             return visibleInRange;
         }
 
-        internal override bool TryContainsCell(int toprow, int bottomrow, int leftcol, int rightcol)
+        internal override bool TryContainsCell(int topRow, int bottomRow, int leftCol, int rightCol)
         {
             if (chartCoords) return false;
             return this.get_AnchorType() != TFlxAnchorType.DontMoveAndDontResize
-                && FirstRow >= toprow && lastRow <= bottomrow && FirstCol >= leftcol && lastCol <= rightcol;
+                && FirstRow >= topRow && lastRow <= bottomRow && FirstCol >= leftCol && lastCol <= rightCol;
         }
 
         #endregion

@@ -581,7 +581,7 @@ namespace XlsRecords
 		/// <summary>
 		/// Writes col info records to outstream.
 		/// </summary>
-		internal void WriteColumnFormats(BiffWriter OutStream, WorkbookHelper conv)
+		internal void WriteColumnFormats(BiffWriter OutStream, WorkbookHelper helper)
 		{
 			DefaultColumnWidthRecord.WriteDefaultWidthBiff(OutStream, StandardWidth);
 
@@ -595,12 +595,12 @@ namespace XlsRecords
 				lasti = i + 1;
 				while (lasti <= Right && (IsSameColumn(this[lasti], this[i]))) lasti++;
 
-				if (OutStream != null) WriteColumnInfoBiff(i, lasti - 1, OutStream, conv);
+				if (OutStream != null) WriteColumnInfoBiff(i, lasti - 1, OutStream, helper);
 
 				i = lasti;
 			}
 
-			if (i < Right && OutStream != null) WriteColumnInfoBiff(i, 255, OutStream, conv);
+			if (i < Right && OutStream != null) WriteColumnInfoBiff(i, 255, OutStream, helper);
 		}
 
 		internal long GetColumnInfoSize(TXlsCellRange Range)
@@ -838,15 +838,15 @@ namespace XlsRecords
 		}
 
 
-		internal void RenameSheet(string old, string neu)
+		internal void RenameSheet(string oldName, string newName)
 		{
-			if (old == neu) return;
+			if (oldName == newName) return;
 
-			int val = SheetIndexMap[old];
-			if (SheetIndexMap.ContainsKey(neu)) ErrorHandler.ThrowException(XlsErr.ErrSameName, neu);
-			SheetIndexMap.Remove(old);
+			int val = SheetIndexMap[oldName];
+			if (SheetIndexMap.ContainsKey(newName)) ErrorHandler.ThrowException(XlsErr.ErrSameName, newName);
+			SheetIndexMap.Remove(oldName);
 
-			Add(null, 0, neu, val);
+			Add(null, 0, newName, val);
 		}
 
 		internal int GetSheetIndex(string name)

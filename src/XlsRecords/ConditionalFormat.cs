@@ -422,34 +422,34 @@ if (formula2 !=null) nb.formula2= formula2.Clone();
 return nb;
 }
 
-static void ShiftFormula(Support.ParsedTokens formula, TXlsCellRange fromRange, int cr1, int cc1, int cr2, int cc2, int rowDelta, int colDelta, ObjectLinkInfo tse)
+static void ShiftFormula(Support.ParsedTokens formula, TXlsCellRange fromRange, int sourceTop, int sourceLeft, int rowShift, int colShift, int rowDelta, int colDelta, ObjectLinkInfo linkInfo)
 {
 try
 {
-FormulaTools.AdjustRangeForInsert(formula, fromRange,  cr1,  cc1,  cr2, cc2, rowDelta, colDelta, tse, true, null);
+FormulaTools.AdjustRangeForInsert(formula, fromRange,  sourceTop,  sourceLeft,  rowShift, colShift, rowDelta, colDelta, linkInfo, true, null);
 }
 catch (FlexCel.XlsAdapter.ETokenException ex){ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidExpression, ex.Token);}
 }
 
-internal void ShiftFormulas(TXlsCellRange fromRange, int cr1, int cc1, int cr2, int cc2, ObjectLinkInfo tse) 
+internal void ShiftFormulas(TXlsCellRange fromRange, int sourceTop, int sourceLeft, int rowShift, int colShift, ObjectLinkInfo linkInfo) 
 {
-if (formula1 != null) ShiftFormula(formula1, fromRange,  cr1,  cc1,  cr2, cc2, 0, 0, tse);
-if (formula2 != null) ShiftFormula(formula2, fromRange,  cr1,  cc1,  cr2, cc2, 0, 0, tse);
+if (formula1 != null) ShiftFormula(formula1, fromRange,  sourceTop,  sourceLeft,  rowShift, colShift, 0, 0, linkInfo);
+if (formula2 != null) ShiftFormula(formula2, fromRange,  sourceTop,  sourceLeft,  rowShift, colShift, 0, 0, linkInfo);
 }
 
-static void TranslateFormula(Support.ParsedTokens formula, TXlsCellRange fromRange, int cr1, int cc1, int cr2, int cc2, ObjectLinkInfo tse)
+static void TranslateFormula(Support.ParsedTokens formula, TXlsCellRange fromRange, int sourceTop, int sourceLeft, int destTop, int destLeft, ObjectLinkInfo linkInfo)
 {
 try
 {
-FormulaTools.AdjustRangeForDelete(formula, fromRange,  cr1,  cc1,  cr2, cc2, tse, null);
+FormulaTools.AdjustRangeForDelete(formula, fromRange,  sourceTop,  sourceLeft,  destTop, destLeft, linkInfo, null);
 }
 catch (FlexCel.XlsAdapter.ETokenException ex){ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidExpression, ex.Token);}
 }
 
-internal void TranslateFormulas(TXlsCellRange fromRange, int cr1, int cc1, int cr2, int cc2, ObjectLinkInfo tse) 
+internal void TranslateFormulas(TXlsCellRange fromRange, int sourceTop, int sourceLeft, int destTop, int destLeft, ObjectLinkInfo linkInfo) 
 {
-if (formula1 != null) TranslateFormula(formula1, fromRange,  cr1,  cc1,  cr2, cc2, tse);
-if (formula2 != null) TranslateFormula(formula2, fromRange,  cr1,  cc1,  cr2, cc2, tse);
+if (formula1 != null) TranslateFormula(formula1, fromRange,  sourceTop,  sourceLeft,  destTop, destLeft, linkInfo);
+if (formula2 != null) TranslateFormula(formula2, fromRange,  sourceTop,  sourceLeft,  destTop, destLeft, linkInfo);
 }
 
 
@@ -598,34 +598,34 @@ if (!cf.ApplyPatternStyle && (cf.ApplyPatternFg || cf.ApplyPatternBg)) p.Pattern
 }
 #endregion
 
-internal void UpdateReferences(ChangeNotice xfw)
+internal void UpdateReferences(ChangeNotice notice)
 {
-if (formula1 != null) FormulaTools.ShiftFormulaRows(formula1, xfw);
-if (formula2 != null) FormulaTools.ShiftFormulaRows(formula2, xfw);
+if (formula1 != null) FormulaTools.ShiftFormulaRows(formula1, notice);
+if (formula2 != null) FormulaTools.ShiftFormulaRows(formula2, notice);
 }
 }
 internal class ConditionalFormatCollection: ItemList<ConditionalFormat>{
-internal void ShiftCells(TXlsCellRange fromRange, int cr1, int cc1, int cr2, int cc2, ObjectLinkInfo tse)
+internal void ShiftCells(TXlsCellRange fromRange, int sourceTop, int sourceLeft, int rowShift, int colShift, ObjectLinkInfo linkInfo)
 {
 for (int i = 0; i<Count; i++)
 {
-this[i].ShiftFormulas(fromRange,  cr1,  cc1,  cr2, cc2, tse);
+this[i].ShiftFormulas(fromRange,  sourceTop,  sourceLeft,  rowShift, colShift, linkInfo);
 }
 }
 
-internal void TranslateCells(TXlsCellRange fromRange, int cr1, int cc1, int cr2, int cc2, ObjectLinkInfo tse)
+internal void TranslateCells(TXlsCellRange fromRange, int sourceTop, int sourceLeft, int destTop, int destLeft, ObjectLinkInfo linkInfo)
 {
 for (int i = 0; i<Count; i++)
 {
-this[i].TranslateFormulas(fromRange,  cr1,  cc1,  cr2, cc2, tse);
+this[i].TranslateFormulas(fromRange,  sourceTop,  sourceLeft,  destTop, destLeft, linkInfo);
 }
 }
 
-internal void UpdateAllReferences(ChangeNotice xfw)
+internal void UpdateAllReferences(ChangeNotice notice)
 {
 for (int i = 0; i<Count; i++)
 {
-this[i].UpdateReferences(xfw);
+this[i].UpdateReferences(notice);
 }
 }
 internal void ConditionallyModifyFormat(TFlxFormat fmt, ExcelFile xls, int sheet, int cell, int col)

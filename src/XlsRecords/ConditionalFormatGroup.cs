@@ -145,34 +145,34 @@ namespace XlsRecords
 			}
 			return this.Ranges.GetRecordSize(rangeCount) + this.formats.TotalRecordSize() * (long)this.Ranges.GetBlockCount(rangeCount);
 		}
-		internal override void ShiftRange(TXlsCellRange range, int rowCount, int colCount, ObjectLinkInfo linkInfo)
+		internal override void ShiftRange(TXlsCellRange range, int rowCount, int colCount, ObjectLinkInfo links)
 		{
-			base.ShiftRange(range, rowCount, colCount, linkInfo);
-			this.formats.ShiftCells(range, this.bounds.FirstRow, this.bounds.FirstCol, rowCount, colCount, linkInfo);
+			base.ShiftRange(range, rowCount, colCount, links);
+			this.formats.ShiftCells(range, this.bounds.FirstRow, this.bounds.FirstCol, rowCount, colCount, links);
 			this.RecalculateBounds();
 			this.AfterRangeChanged();
 		}
-		internal override void InsertAndCopyRange(TXlsCellRange parentRange, int rowOffset, int colOffset, int sheetRowCount, int sheetColCount, TRangeCopyMode copyMode, TFlxInsertMode insertMode, ObjectLinkInfo xfRet)
+		internal override void InsertAndCopyRange(TXlsCellRange range, int destRow, int destCol, int rowCopies, int colCopies, TRangeCopyMode copyMode, TFlxInsertMode insertMode, ObjectLinkInfo links)
 		{
-			bool flag = this.bounds.FirstRow <= parentRange.Bottom && this.bounds.LastRow >= parentRange.Top && this.bounds.FirstCol <= parentRange.Right && this.bounds.LastCol >= parentRange.Left;
-			base.InsertAndCopyRange(parentRange, rowOffset, colOffset, sheetRowCount, sheetColCount, copyMode, insertMode, xfRet);
+			bool flag = this.bounds.FirstRow <= range.Bottom && this.bounds.LastRow >= range.Top && this.bounds.FirstCol <= range.Right && this.bounds.LastCol >= range.Left;
+			base.InsertAndCopyRange(range, destRow, destCol, rowCopies, colCopies, copyMode, insertMode, links);
 			if (flag && copyMode != TRangeCopyMode.None)
 			{
-				this.Ranges.AdjustForMove(parentRange, rowOffset, colOffset, sheetRowCount, sheetColCount, ref this.bounds.FirstRow, ref this.bounds.LastRow, ref this.bounds.FirstCol, ref this.bounds.LastCol);
+				this.Ranges.AdjustForMove(range, destRow, destCol, rowCopies, colCopies, ref this.bounds.FirstRow, ref this.bounds.LastRow, ref this.bounds.FirstCol, ref this.bounds.LastCol);
 			}
 		}
-		internal override void DeleteRange(TXlsCellRange parentRange, int rowOffset, int colOffset, ObjectLinkInfo xfRet)
+		internal override void DeleteRange(TXlsCellRange range, int rowCount, int colCount, ObjectLinkInfo links)
 		{
-			base.DeleteRange(parentRange, rowOffset, colOffset, xfRet);
+			base.DeleteRange(range, rowCount, colCount, links);
 		}
-		internal override void MoveRange(TXlsCellRange parentRange, int rowOffset, int colOffset, ObjectLinkInfo xfRet)
+		internal override void MoveRange(TXlsCellRange range, int destRow, int destCol, ObjectLinkInfo links)
 		{
-			base.MoveRange(parentRange, rowOffset, colOffset, xfRet);
+			base.MoveRange(range, destRow, destCol, links);
 		}
-		internal override void ShiftDelete(TXlsCellRange range, int rowCount, int colCount, ObjectLinkInfo linkInfo)
+		internal override void ShiftDelete(TXlsCellRange range, int destRow, int destCol, ObjectLinkInfo links)
 		{
-			base.ShiftDelete(range, rowCount, colCount, linkInfo);
-			this.formats.TranslateCells(range, this.bounds.FirstRow, this.bounds.FirstCol, rowCount, colCount, linkInfo);
+			base.ShiftDelete(range, destRow, destCol, links);
+			this.formats.TranslateCells(range, this.bounds.FirstRow, this.bounds.FirstCol, destRow, destCol, links);
 			this.RecalculateBounds();
 			this.AfterRangeChanged();
 		}

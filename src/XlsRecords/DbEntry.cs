@@ -47,11 +47,11 @@ namespace XlsRecords
             return (lID & 0xFFFFFFFFL);
         }
 
-        internal static void SetDataSize(byte[] pb, int cbOfs, long lID)
+        internal static void SetDataSize(byte[] pb, int cbOfs, long lSize)
         {
             int cb = 116 + cbOfs;
-            pb[cb] = (byte)lID; pb[cb + 1] = (byte)(lID >> 8);
-            pb[cb + 2] = (byte)(lID >> 16); pb[cb + 3] = (byte)(lID >> 24);
+            pb[cb] = (byte)lSize; pb[cb + 1] = (byte)(lSize >> 8);
+            pb[cb + 2] = (byte)(lSize >> 16); pb[cb + 3] = (byte)(lSize >> 24);
         }
 
         internal static long GetLink(byte[] pb, int cbOfs)

@@ -6,7 +6,7 @@ namespace XlsRecords
 
 	internal class DrawingGroupIdTable : GenericShapeRecord
 	{
-		internal DrawingGroupIdTable(RecordHeader2 iptRow, DrawingParts iptWS, WorksheetParts iptWB, ShapeContainer iptParentRec) : base(iptRow, iptWS, iptWB, iptParentRec)
+		internal DrawingGroupIdTable(RecordHeader2 id, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer parent) : base(id, drawings, sheetParts, parent)
 		{
 			Register();
 		}
@@ -17,7 +17,7 @@ namespace XlsRecords
             else ErrorHandler.ThrowException(XlsErr.ErrDggDuplicated);
 		}
 
-		internal DrawingGroupIdTable(DrawingParts aXlsFile, WorksheetParts aWB, ShapeContainer iptParentRec) : base(new RecordHeader2(0, 0xF006, 16), aXlsFile, aWB, iptParentRec)
+		internal DrawingGroupIdTable(DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer parent) : base(new RecordHeader2(0, 0xF006, 16), drawings, sheetParts, parent)
 		{
 			Register();
 			ByteBufferHelper.WriteUInt32(data, 0, 2);	//Max shape id

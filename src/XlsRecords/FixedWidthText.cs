@@ -246,12 +246,12 @@ namespace XlsRecords
             return spaces;
         }
 
-        public static THFlxAlignment GetCellAlignment(TCellType tpe, TFlxFormat fmt)
+        public static THFlxAlignment GetCellAlignment(TCellType cellType, TFlxFormat fmt)
         {
             switch (fmt.HAlignment)
             {
                 case THFlxAlignment.general:
-                    return GetGeneralAlignment(tpe);
+                    return GetGeneralAlignment(cellType);
 
                 case THFlxAlignment.center:
                 case THFlxAlignment.center_across_selection:
@@ -265,9 +265,9 @@ namespace XlsRecords
             }
         }
 
-        private static THFlxAlignment GetGeneralAlignment(TCellType tpe)
+        private static THFlxAlignment GetGeneralAlignment(TCellType cellType)
         {
-            switch (tpe)
+            switch (cellType)
             {
                 case TCellType.Bool:
                 case TCellType.Error:

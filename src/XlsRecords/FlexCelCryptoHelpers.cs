@@ -11,19 +11,19 @@ namespace XlsRecords
 	internal static class CryptoHelper
 	{
 		#region Interface
-		public static AesManaged CreateAes(EncryptionSettings paras)
+		public static AesManaged CreateAes(EncryptionSettings settings)
 		{
 			AesManaged aes = new AesManaged();
-			aes.KeySize = GetAESKeySize(paras);
-			aes.Padding = paras.Padding;
-			aes.Mode = paras.Mode;
+			aes.KeySize = GetAESKeySize(settings);
+			aes.Padding = settings.Padding;
+			aes.Mode = settings.Mode;
 			return aes;
 		}
 		#endregion
 
-		private static int GetAESKeySize(EncryptionSettings paras)
+		private static int GetAESKeySize(EncryptionSettings settings)
 		{
-			switch (paras.Algorithm)
+			switch (settings.Algorithm)
 			{
 				case TEncryptionAlgorithm.AES_128:
 					return 128;

@@ -98,7 +98,7 @@ namespace XlsRecords
 			return DecryptExcelFile(openFile, dataParams, infoData);
 		}
 
-		private static void ReadKeyData(XmlReader reader, EncryptionSettings paras, KeyDerivation dataInfo)
+		private static void ReadKeyData(XmlReader reader, EncryptionSettings settings, KeyDerivation dataInfo)
 		{
 			int saltSize = Convert.ToInt32(reader.GetAttribute("saltSize"), CultureInfo.InvariantCulture);
 			int blockSize = Convert.ToInt32(reader.GetAttribute("blockSize"), CultureInfo.InvariantCulture);
@@ -113,13 +113,13 @@ namespace XlsRecords
 			switch (keyBits)
 			{
 				case 128:
-					paras.Algorithm = TEncryptionAlgorithm.AES_128;
+					settings.Algorithm = TEncryptionAlgorithm.AES_128;
 					break;
 				case 192:
-					paras.Algorithm = TEncryptionAlgorithm.AES_192;
+					settings.Algorithm = TEncryptionAlgorithm.AES_192;
 					break;
 				case 256:
-					paras.Algorithm = TEncryptionAlgorithm.AES_256;
+					settings.Algorithm = TEncryptionAlgorithm.AES_256;
 					break;
 				default:
 					ErrorHandler.ThrowException(XlsErr.ErrNotSupportedEncryption);
@@ -135,10 +135,10 @@ namespace XlsRecords
 			switch (cipherChaining)
 			{
 				case "ChainingModeCBC":
-					paras.Mode = CipherMode.CBC;
+					settings.Mode = CipherMode.CBC;
 					break;
 				case "ChainingModeCFB":
-					paras.Mode = CipherMode.CFB;
+					settings.Mode = CipherMode.CFB;
 					break;
 				default:
 					ErrorHandler.ThrowException(XlsErr.ErrNotSupportedEncryption);
@@ -218,9 +218,9 @@ namespace XlsRecords
 		#endregion
 		#region Shared Helpers
 
-		private static void AskOnPassword(PasswordHolder passwordHolder, PasswordVerifier verifier, EncryptionSettings paras, KeyDerivation info)
+		private static void AskOnPassword(PasswordHolder passwordHolder, PasswordVerifier verifier, EncryptionSettings settings, KeyDerivation info)
 		{			
-			if (verifier.VerifyPassword("VelvetSweatshop", paras, info)) return;
+			if (verifier.VerifyPassword("VelvetSweatshop", settings, info)) return;
 			string password = passwordHolder.password;
 			if (passwordHolder.AssignedOnPassword())
 			{
@@ -229,14 +229,14 @@ namespace XlsRecords
 				passwordHolder.password = args.Password; //The event could have changed the password
 				password = args.Password;
 			}
-			if (!verifier.VerifyPassword(password, paras, info))
+			if (!verifier.VerifyPassword(password, settings, info))
 			{
 				ErrorHandler.ThrowException(XlsErr.ErrInvalidPassword);
 			}
 			
 		}
 
-		private static Stream DecryptExcelFile(CompoundFileStream openFile, EncryptionSettings paras, KeyDerivation info)
+		private static Stream DecryptExcelFile(CompoundFileStream openFile, EncryptionSettings settings, KeyDerivation info)
 		{
 			openFile.OpenStream("EncryptedPackage");
 			byte[] arLen = new byte[8];
@@ -246,7 +246,7 @@ namespace XlsRecords
 			ICryptoTransform enc = null;
 			try
 			{
-				symAlg = CryptoHelper.CreateAes(paras);
+				symAlg = CryptoHelper.CreateAes(settings);
 				if (!info.IsAgile)
 				{	
 					enc = symAlg.CreateDecryptor(info.Key, info.IV);

@@ -12,7 +12,7 @@ namespace XlsRecords
 		{
 		}
 
-		internal virtual bool VerifyPassword(string password, EncryptionSettings paras, KeyDerivation info)
+		internal virtual bool VerifyPassword(string password, EncryptionSettings settings, KeyDerivation info)
 		{
 			if (password == null)
 			{
@@ -69,14 +69,14 @@ namespace XlsRecords
 		public int VerifierHashSize;
 		public byte[] EncryptedVerifierHash;
 
-		internal override bool VerifyPassword(string password, EncryptionSettings paras, KeyDerivation info)
+		internal override bool VerifyPassword(string password, EncryptionSettings settings, KeyDerivation info)
 		{
-			if (!base.VerifyPassword(password, paras, info)) return false;
+			if (!base.VerifyPassword(password, settings, info)) return false;
 
 			info.DeriveKeys(StandardKeyDerivation.ZeroBlockIndex, null);
 			byte[] verifier;
 			byte[] verifierHash;
-			using (AesManaged aes = CryptoHelper.CreateAes(paras))
+			using (AesManaged aes = CryptoHelper.CreateAes(settings))
 			{
 				using (ICryptoTransform hKeyEnc = aes.CreateDecryptor(info.Key, info.IV))
 				{
@@ -103,11 +103,11 @@ namespace XlsRecords
 		public byte[] EncryptedVerifierHashInput;
 		public byte[] EncryptedKeyValue;
 
-		internal override bool VerifyPassword(string password, EncryptionSettings paras, KeyDerivation info)
+		internal override bool VerifyPassword(string password, EncryptionSettings settings, KeyDerivation info)
 		{
-			if (!base.VerifyPassword(password, paras, info)) return false;
+			if (!base.VerifyPassword(password, settings, info)) return false;
 
-			using (AesManaged aes = CryptoHelper.CreateAes(paras))
+			using (AesManaged aes = CryptoHelper.CreateAes(settings))
 			{
 				byte[] hashInput;
 				info.DeriveKeys(AgileKeyDerivation.VerifierInputBlock, null);

@@ -174,12 +174,12 @@ namespace XlsRecords
 			}
 		}
 
-        internal void NotifyFormatChange(ChangeNotice ss)
+        internal void NotifyFormatChange(ChangeNotice notice)
         {
             FormulaRecord itm = first;
             while (itm != null)
             {
-                itm.UpdateTokenRefs(ss);
+                itm.UpdateTokenRefs(notice);
                 itm = itm.Prev;
             }
         }

@@ -18,27 +18,27 @@ namespace XlsRecords
         internal WorkbookModel destFormatList { get { return DestinationWorkbook; } }
         internal WorkbookModel Workbook { get { return DestinationWorkbook; } }
 
-        internal ObjectLinkInfo(int rowIndexRelativeTo, int rowIndex, int colIndexIRelativeTo,
-            WorkbookModel pointerToNodeI, WorkbookModel pointerToNodeJ, ChartBuildContext rToI, ChartBuildContext cToJ, bool allNamesAreAllocated)
+        internal ObjectLinkInfo(int objectId, int firstIndex, int secondIndex,
+            WorkbookModel sourceWorkbook, WorkbookModel destinationWorkbook, ChartBuildContext firstLink, ChartBuildContext secondLink, bool allNamesAreAllocated)
         {
-            ObjectId = rowIndexRelativeTo;
-            this.FirstIndex = rowIndex;
-            this.SecondIndex = colIndexIRelativeTo;
-            SourceWorkbook = pointerToNodeI;
-            DestinationWorkbook = pointerToNodeJ;
-            FirstLink = rToI;
-            SecondLink = cToJ;
+            ObjectId = objectId;
+            this.FirstIndex = firstIndex;
+            this.SecondIndex = secondIndex;
+            SourceWorkbook = sourceWorkbook;
+            DestinationWorkbook = destinationWorkbook;
+            FirstLink = firstLink;
+            SecondLink = secondLink;
             IsLinked = allNamesAreAllocated;
             ObjectList = null;
         }
 
 
-        internal ObjectLinkInfo(int rowIndexRelativeTo, int rowIndex, int colIndexIRelativeTo, WorkbookModel pointerToNodeI, WorkbookModel pointerToNodeJ,
+        internal ObjectLinkInfo(int objectId, int firstIndex, int secondIndex, WorkbookModel sourceWorkbook, WorkbookModel destinationWorkbook,
             ComponentList rgceRt, ComponentList rgceCol, bool allNamesAreAllocated)
-            : this(rowIndexRelativeTo, rowIndex, colIndexIRelativeTo, pointerToNodeI, pointerToNodeJ, (ChartBuildContext)null, (ChartBuildContext)null, allNamesAreAllocated)
+            : this(objectId, firstIndex, secondIndex, sourceWorkbook, destinationWorkbook, (ChartBuildContext)null, (ChartBuildContext)null, allNamesAreAllocated)
         {
-            if ((rgceRt != null) && (rowIndex >= 0)) FirstLink = rgceRt[rowIndex];
-            if ((rgceCol != null) && (colIndexIRelativeTo >= 0)) SecondLink = rgceCol[colIndexIRelativeTo];
+            if ((rgceRt != null) && (firstIndex >= 0)) FirstLink = rgceRt[firstIndex];
+            if ((rgceCol != null) && (secondIndex >= 0)) SecondLink = rgceCol[secondIndex];
         }
 
         static internal ObjectLinkInfo EmptyLink = new ObjectLinkInfo(-1, -1, -1, null, null, (ChartBuildContext)null, (ChartBuildContext)null, false);

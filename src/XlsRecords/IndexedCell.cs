@@ -41,9 +41,9 @@ namespace XlsRecords
             return false;
         }
 
-        internal virtual void AdjustCellReference(int row, TXlsCellRange range, int deleteRows, int deleteColumns, ObjectLinkInfo fcs, bool copyOnly)
+        internal virtual void AdjustCellReference(int row, TXlsCellRange range, int deleteRows, int deleteColumns, ObjectLinkInfo linkInfo, bool copyOnly)
         {
-            if (fcs.ObjectId < 0 || fcs.FirstIndex != fcs.ObjectId)
+            if (linkInfo.ObjectId < 0 || linkInfo.FirstIndex != linkInfo.ObjectId)
                 return;
 
 
@@ -59,7 +59,7 @@ namespace XlsRecords
 
         }
 
-        internal virtual void OffsetColumn(TXlsCellRange range, int orow, int rowShift, int columnShift, ObjectLinkInfo fcs)
+        internal virtual void OffsetColumn(TXlsCellRange range, int sourceRow, int rowShift, int columnShift, ObjectLinkInfo linkInfo)
         {
             Column += columnShift;
         }

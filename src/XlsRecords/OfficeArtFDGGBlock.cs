@@ -74,7 +74,7 @@ namespace XlsRecords
 			return false;
 		}
 
-		internal virtual bool TryContainsCell(int aRow1, int aCol1, int aRow2, int aCol2)
+		internal virtual bool TryContainsCell(int topRow, int bottomRow, int leftCol, int rightCol)
 		{
 			return false;
 		}

@@ -11,7 +11,7 @@ internal class PaneRecord2: BiffRecord2
     /// <summary>
     /// Creates a new pane selection record.
     /// </summary>
-    internal PaneRecord2(int vpc, byte[] data) : base(vpc, data) { }
+    internal PaneRecord2(int id, byte[] data) : base(id, data) { }
 
     internal FlexCel.Core.TPanePosition PanePosition() => (TPanePosition)Data[0];
 

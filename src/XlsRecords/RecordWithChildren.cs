@@ -50,12 +50,12 @@ namespace XlsRecords
 			return base.Clone(cloneOptions);
 		}
 
-		internal virtual BiffRecord CopyTo(RecordContext sc, ObjectLinkInfo cloneOptions)
+		internal virtual BiffRecord CopyTo(RecordContext context, ObjectLinkInfo cloneOptions)
 		{
 			RecordWithChildren ret = (RecordWithChildren)base.Clone(cloneOptions);
 			if (childRecords != null)
 			{
-				ret.childRecords = new ChildRecordList(sc);
+				ret.childRecords = new ChildRecordList(context);
 				ret.childRecords.CopyFrom(childRecords, cloneOptions);
 			}
 			return ret;
@@ -177,11 +177,11 @@ namespace XlsRecords
 			return new FormulaRecord2(eventData, sh, buff, sheetID);
 		}
 
-		internal static FormulaRecord2 Create(FlexCel.Core.ExcelFile xls, byte iftab, string textValue, RecordContext shapeFile)
+		internal static FormulaRecord2 Create(FlexCel.Core.ExcelFile xls, byte options, string textValue, RecordContext shapeFile)
 		{
 			FormulaRecord2 ret = new FormulaRecord2(4177);
 			ret.fmla = new Support.ParsedTokens(new Support.FormulaNode[0]);
-			ret.options = iftab;
+			ret.options = options;
 			ret.SetFormula(xls, textValue, shapeFile);
 			return ret;
 		}
@@ -212,9 +212,9 @@ namespace XlsRecords
 			childRecords.Add(ChartStringRecord.CreateText(textValue));
 		}
 
-		internal override BiffRecord CopyTo(RecordContext sc, ObjectLinkInfo cloneOptions)
+		internal override BiffRecord CopyTo(RecordContext context, ObjectLinkInfo cloneOptions)
 		{
-			FormulaRecord2 ret = (FormulaRecord2)base.CopyTo(sc, cloneOptions);
+			FormulaRecord2 ret = (FormulaRecord2)base.CopyTo(context, cloneOptions);
 			if (fmla != null)
 			{
 				ret.fmla = fmla.Clone();
@@ -421,17 +421,17 @@ namespace XlsRecords
 			return Support.ValueConverter.ToString(TFlxNumberFormat.FormatValue(value, format, ref formatColor, xls));
         }
 
-		internal object[] GetValues(int iftab, FlexCel.XlsAdapter.XlsFile xls, int sheetIndex, ChildRecordList shapeCollection, bool refIsText, out string[] formattedValues)
+		internal object[] GetValues(int resultType, FlexCel.XlsAdapter.XlsFile xls, int sheetIndex, ChildRecordList shapeCollection, bool refIsText, out string[] formattedValues)
 		{
 			bool offsetIsA1 = true;
-			return GetValues(iftab, xls, sheetIndex, shapeCollection, refIsText, out formattedValues, false, ref offsetIsA1);
+			return GetValues(resultType, xls, sheetIndex, shapeCollection, refIsText, out formattedValues, false, ref offsetIsA1);
 
 		}
 
-		internal object[] GetValues(int iftab, FlexCel.XlsAdapter.XlsFile xls, int sheetIndex, ChildRecordList shapeCollection, bool refIsText, out string[] formattedValues, bool headerInRow, ref bool importColsOrRows)
+		internal object[] GetValues(int resultType, FlexCel.XlsAdapter.XlsFile xls, int sheetIndex, ChildRecordList shapeCollection, bool refIsText, out string[] formattedValues, bool headerInRow, ref bool importColsOrRows)
 		{
 			formattedValues = null;
-			switch (iftab)
+			switch (resultType)
 			{
 				case 1: //Text
 					ChartStringRecord txt;

@@ -7,11 +7,11 @@ using FlexCel.Render;
 namespace XlsRecords;
 internal partial struct RecordWriteContext
 {
-  internal RecordWriteContext(IFlexCelPalette aPalette, BorderList aBord, WorkbookModel abook, TXlsBiffVersion aVersion, TExcelFileErrorActions errorActions)
+  internal RecordWriteContext(IFlexCelPalette aPalette, BorderList aBorders, WorkbookModel aWorkbook, TXlsBiffVersion aVersion, TExcelFileErrorActions errorActions)
   {
     fPalette = aPalette;
-    fBorders = aBord;
-    fWorkbook = abook;
+    fBorders = aBorders;
+    fWorkbook = aWorkbook;
     fExcludedRecords = TExcludedRecords.None;
     CopyDataValidation = false;
     BiffVersion = aVersion;
@@ -23,9 +23,9 @@ internal partial struct RecordWriteContext
     fCurrentComponent = null;
   }
 
-  internal RecordWriteContext(IFlexCelPalette aPalette, BorderList aBord, WorkbookModel abook, TXlsBiffVersion aVersion, 
+  internal RecordWriteContext(IFlexCelPalette aPalette, BorderList aBorders, WorkbookModel aWorkbook, TXlsBiffVersion aVersion, 
     TExcelFileErrorActions errorActions, TExcludedRecords exRecords, bool copyDataValidation)
-    : this(aPalette, aBord, abook, aVersion, errorActions)
+    : this(aPalette, aBorders, aWorkbook, aVersion, errorActions)
   {
     fExcludedRecords = exRecords;
     CopyDataValidation = copyDataValidation;

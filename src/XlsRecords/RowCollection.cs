@@ -79,7 +79,7 @@ namespace XlsRecords
             Rows.Add(newRow);
         }
 
-        internal void CopyRowsFrom(RowCollection<T0, T1> source, ObjectLinkInfo fcs)
+        internal void CopyRowsFrom(RowCollection<T0, T1> source, ObjectLinkInfo linkInfo)
         {
             if ((object)source.Rows == (object)Rows)
                 ErrorHandler.ThrowException(XlsErr.ErrInternal);
@@ -87,7 +87,7 @@ namespace XlsRecords
             for (int i = 0; i < source.Count; i++)
             {
                 T1 newRow = CreateRow();
-                newRow.CopyFrom(source[i], fcs);
+                newRow.CopyFrom(source[i], linkInfo);
                 Rows.Add(newRow);
             }
 
@@ -229,10 +229,10 @@ namespace XlsRecords
             }
         }
 
-        internal virtual void InsertAndCopyRange(TXlsCellRange range, TFlxInsertMode shiftMode, int destRow, int destCol, int rows, int cols, TRangeCopyMode copyMode, ObjectLinkInfo fcs)
+        internal virtual void InsertAndCopyRange(TXlsCellRange range, TFlxInsertMode shiftMode, int destRow, int destCol, int rows, int cols, TRangeCopyMode copyMode, ObjectLinkInfo linkInfo)
         {
             TXlsCellRange destRange = range.GetMovedRange(destRow, destCol, shiftMode);
-            AdjustReferences(destRange, rows, cols, fcs);
+            AdjustReferences(destRange, rows, cols, linkInfo);
 
             if (rows > 0)
             {
@@ -256,7 +256,7 @@ namespace XlsRecords
                         if (r + srcShift < Count && copyMode != TRangeCopyMode.None)
                         {
                             T1 ls = this[r + srcShift];
-                            newRecords.CopyFrom(ls, fcs, wholeRow);
+                            newRecords.CopyFrom(ls, linkInfo, wholeRow);
 
                             for (int i = 0; i < ls.Count; i++)
                             {
@@ -271,14 +271,14 @@ namespace XlsRecords
                                         cell = (T0)(object)new BlankCell(xf.Column, xf.ActualXfInCells);
                                     }
                                     else
-                                        cell = (T0)BiffRecord.Clone(ls[i], fcs);
+                                        cell = (T0)BiffRecord.Clone(ls[i], linkInfo);
 
                                     int nrows = 0;
                                     if (range.Top >= destRow && destRange.HasCol(cell.Column))
                                     {
                                         nrows = rows * range.RowCount;
                                     }
-                                    cell.OffsetColumn(range, r + srcShift, destShift - (r + nrows), destCol - range.Left, fcs);
+                                    cell.OffsetColumn(range, r + srcShift, destShift - (r + nrows), destCol - range.Left, linkInfo);
                                     newRecords.Add(cell);
                                 }
                             }
@@ -346,9 +346,9 @@ namespace XlsRecords
                                         cell = (T0)(object)new BlankCell(xf.Column, xf.ActualXfInCells);
                                     }
                                     else
-                                        cell = (T0)BiffRecord.Clone(ls[idx], fcs);
+                                        cell = (T0)BiffRecord.Clone(ls[idx], linkInfo);
 
-                                    cell.OffsetColumn(range, r, destRow - range.Top, destCol - (c + shiftRight), fcs);
+                                    cell.OffsetColumn(range, r, destRow - range.Top, destCol - (c + shiftRight), linkInfo);
 
                                     int newIdx = 0;
                                     if (r + destRow - range.Top >= Count) for (int k = Count; k <= r + destRow - range.Top; k++) Rows.Add(CreateRow());
@@ -363,7 +363,7 @@ namespace XlsRecords
             }
         }
 
-        internal void DeleteRange(TXlsCellRange range, int deleteRows, int deleteCols, ObjectLinkInfo fcs)
+        internal void DeleteRange(TXlsCellRange range, int deleteRows, int deleteCols, ObjectLinkInfo linkInfo)
         {
             if (deleteRows > 0)
             {
@@ -416,7 +416,7 @@ namespace XlsRecords
                 }
             }
 
-            AdjustReferences(range, -deleteRows, -deleteCols, fcs);
+            AdjustReferences(range, -deleteRows, -deleteCols, linkInfo);
             if (deleteRows > 0)
             {
                 if (range.Left > 0 || range.Right < FlxConsts.Max_Columns) ShiftDeletedRows(range.Top, range.Left, range.Right, deleteRows * range.RowCount);
@@ -465,7 +465,7 @@ namespace XlsRecords
             }
         }
 
-        internal void MoveRange(TXlsCellRange range, int destRow, int destCol, ObjectLinkInfo fcs)
+        internal void MoveRange(TXlsCellRange range, int destRow, int destCol, ObjectLinkInfo linkInfo)
         {
             bool towardEnd = destRow > range.Top; //Moving to the bottom.
             int first = (towardEnd ? range.Bottom : range.Top);
@@ -566,18 +566,18 @@ namespace XlsRecords
             }
 
 
-            OnRangeMoved(range, destRow, destCol, fcs);
+            OnRangeMoved(range, destRow, destCol, linkInfo);
 
 
         }
 
-        internal virtual void OnRangeMoved(TXlsCellRange range, int destRow, int destCol, ObjectLinkInfo fcs)
+        internal virtual void OnRangeMoved(TXlsCellRange range, int destRow, int destCol, ObjectLinkInfo linkInfo)
         {
         }
 
-        internal virtual void AdjustReferences(TXlsCellRange range, int deleteRows, int deleteCols, ObjectLinkInfo fcs)
+        internal virtual void AdjustReferences(TXlsCellRange range, int deleteRows, int deleteCols, ObjectLinkInfo linkInfo)
         {
-            if (fcs.ObjectId < 0 || fcs.FirstIndex != fcs.ObjectId)
+            if (linkInfo.ObjectId < 0 || linkInfo.FirstIndex != linkInfo.ObjectId)
                 return;
 
 
@@ -587,7 +587,7 @@ namespace XlsRecords
                 for (int i = Math.Min(Count - 1, range.Bottom), h = range.Top; h <= i; h++)
                 {
                     T1 vvcell = this[h];
-                    vvcell.AdjustCellsFrom(h, range, deleteCols, fcs);
+                    vvcell.AdjustCellsFrom(h, range, deleteCols, linkInfo);
                 }
             }
 

@@ -18,15 +18,15 @@ internal partial class SheetViewInfo : EncodedRecord
 
   #endregion
 
-  internal override BiffRecord CopyTo(RecordContext destFile, ObjectLinkInfo destCopyOptions)
+  internal override BiffRecord CopyTo(RecordContext context, ObjectLinkInfo cloneOptions)
   {
-    SheetViewInfo res = (SheetViewInfo)base.CopyTo(destFile, destCopyOptions);
+    SheetViewInfo res = (SheetViewInfo)base.CopyTo(context, cloneOptions);
 
-    WorkbookModel workbook = destCopyOptions.DestinationWorkbook;
+    WorkbookModel workbook = cloneOptions.DestinationWorkbook;
     if (workbook == null)
       workbook = Workbook;
 
-    res.CopyFont(Workbook, workbook, destCopyOptions);
+    res.CopyFont(Workbook, workbook, cloneOptions);
 
     res.Workbook = workbook;
     return res;

@@ -6,7 +6,7 @@ namespace XlsRecords
 	{
 		internal long ShapeIdCounter;
 
-		internal SolverContainer(RecordHeader2 iptRow, DrawingParts iptWS, WorksheetParts iptWB, ShapeContainer iptParentRec) : base(iptRow, iptWS, iptWB, iptParentRec)
+		internal SolverContainer(RecordHeader2 id, DrawingParts drawings, WorksheetParts sheetParts, ShapeContainer parent) : base(id, drawings, sheetParts, parent)
 		{
 			Register();
 		}

@@ -912,7 +912,7 @@ namespace XlsRecords
             }
         }
 
-        internal override void ReadRecord(XlsWriterBase workbook, BiffRecord2 record)
+        internal override void ReadRecord(XlsWriterBase reader, BiffRecord2 record)
         {
             this.ranges.ReadRecord(record, 0);
         }
