@@ -18,7 +18,7 @@ namespace Support
          return FormatAddress(context, (int)(parameters[0]), (int)(parameters[1]), (int)(parameters[2]), (bool)(parameters[3]), (string)(parameters[4]));
       }
 
-      private static object FormatAddress(EvalContext parsedExpression, int row, int column, int abs, bool a1, string tableName)
+      private static object FormatAddress(EvalContext context, int row, int column, int abs, bool a1, string tableName)
       {
          if (FlxConsts.ActiveExcelVersion == TExcelVersion.v97_2003)
          {

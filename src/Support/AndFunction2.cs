@@ -23,12 +23,12 @@ namespace Support
 		/// <summary>
 		/// Evaluates each argument with the AND or OR aggregator and combines the results with it.
 		/// </summary>
-		internal static object Combine(int argumentCount, EvalStack aggregator, ParsedTokens ptgs, EvalContext pi, EvalOptions sheet, CellInfo arguments)
+		internal static object Combine(int argumentCount, EvalStack aggregator, ParsedTokens ptgs, EvalContext context, EvalOptions options, CellInfo cellInfo)
 		{
 			object result = null;
 			for (int i = 0; i < argumentCount; i++)
 			{
-				object value = ptgs.EvaluateValue(pi, aggregator, sheet, arguments);
+				object value = ptgs.EvaluateValue(context, aggregator, options, cellInfo);
 				object[,] array = value as object[,];
 				if (array != null) value = aggregator.EvaluateArray(array);
 				if (value is MissingArgument) value = false;

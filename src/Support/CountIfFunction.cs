@@ -45,7 +45,7 @@ namespace Support
          return TFlxFormulaErrorValue.ErrNA;
       }
 
-      internal static void CountMatchingCells(ExcelFile sheet, int x1, int x2, int r1, int c1, int r2, int c2, double value, int direction, EvalOptions ctx, CellInfo opCache, ref bool found, ref int pos)
+      internal static void CountMatchingCells(ExcelFile sheet, int x1, int x2, int r1, int c1, int r2, int c2, double value, int direction, EvalOptions options, CellInfo cellInfo, ref bool found, ref int pos)
       {
          FormulaNode.NormalizeRanges(ref x1, ref x2, ref r1, ref c1, ref r2, ref c2);
 
@@ -61,7 +61,7 @@ namespace Support
                   if (c_i > c2 || c_i == 0) continue;
                   if (c_i < c1) break;
 
-                  object o1 = FormulaNode.ConvertToAllowedObject(sheet.EvaluateCell(i, r, c_i, ctx, opCache));
+                  object o1 = FormulaNode.ConvertToAllowedObject(sheet.EvaluateCell(i, r, c_i, options, cellInfo));
                   if (!(o1 is double)) continue;
 
                   double d1 = (double)(o1);

@@ -6,7 +6,7 @@ namespace Support
 {
 	internal abstract class CriteriaMatcher
 	{
-		internal abstract bool Evaluate(ExcelFile excelFile, EvalOptions cp, CellInfo l, int sheet, int row);
+		internal abstract bool Evaluate(ExcelFile excelFile, EvalOptions options, CellInfo cellInfo, int sheet, int row);
 	}
 
 	internal abstract class CriteriaBase : CriteriaMatcher
@@ -39,9 +39,9 @@ namespace Support
 			return CreateCriteria(crit, cols, criterion, useWildcards);
 		}
 
-		internal override bool Evaluate(ExcelFile excelFile, EvalOptions cp, CellInfo l, int sheet, int row)
+		internal override bool Evaluate(ExcelFile excelFile, EvalOptions options, CellInfo cellInfo, int sheet, int row)
 		{
-			object a = TExcelTypes.ConvertToAllowedObject(excelFile.EvaluateCell(sheet, row, column, cp, l), excelFile.OptionsDates1904);
+			object a = TExcelTypes.ConvertToAllowedObject(excelFile.EvaluateCell(sheet, row, column, options, cellInfo), excelFile.OptionsDates1904);
 			return Test(a);
 		}
 

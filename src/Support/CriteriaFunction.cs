@@ -24,9 +24,9 @@ namespace Support
          return ComputeRank(dc, order, tokens, context, new PercentRankFunction(dc), options, cell);
       }
 
-      private object ComputeRank(double dc, double order, ParsedTokens stack, EvalContext exp, PercentRankFunction rankFunction, EvalOptions ctx, CellInfo opCache)
+      private object ComputeRank(double dc, double order, ParsedTokens tokens, EvalContext context, PercentRankFunction rankFunction, EvalOptions options, CellInfo cellInfo)
       {
-         object oForLimitValues = stack.EvaluateValue(exp, rankFunction, ctx, opCache);
+         object oForLimitValues = tokens.EvaluateValue(context, rankFunction, options, cellInfo);
          object[,] forlimit = oForLimitValues as object[,];
          if (forlimit != null) oForLimitValues = rankFunction.EvaluateArray(forlimit);
          if (oForLimitValues is FlexCel.Core.TFlxFormulaErrorValue) return oForLimitValues;

@@ -4,7 +4,7 @@ namespace Support
 {
 	internal class NeverMatchCriteria : CriteriaMatcher
 	{
-		internal override bool Evaluate(ExcelFile excelFile, EvalOptions cp, CellInfo l, int sheet, int row)
+		internal override bool Evaluate(ExcelFile excelFile, EvalOptions options, CellInfo cellInfo, int sheet, int row)
 		{
 			return false;
 		}
@@ -16,17 +16,17 @@ namespace Support
 		private EvalContext context;
 		private int firstDataRow;
 
-		internal FormulaCriteria(ParsedTokens implicitIntersectionOp, ExcelFile xls, int sheet, IntBounds range, int firstRow)
+		internal FormulaCriteria(ParsedTokens conditionFormula, ExcelFile xls, int sheet, IntBounds range, int firstRow)
 		{
-			condition = implicitIntersectionOp;
+			condition = conditionFormula;
 			context = new EvalContext(xls, sheet, range.first, range.third, range.second, range.fourth, 0, 0, false);
 			firstDataRow = firstRow + 1;
 		}
 
-		internal override bool Evaluate(ExcelFile excelFile, EvalOptions cp, CellInfo l, int sheet, int row)
+		internal override bool Evaluate(ExcelFile excelFile, EvalOptions options, CellInfo cellInfo, int sheet, int row)
 		{
 			context.RowOffset = row - firstDataRow;
-			object oAccepted = condition.EvaluateFormula(context, cp, l);
+			object oAccepted = condition.EvaluateFormula(context, options, cellInfo);
 
 		    return FormulaNode.TryConvertToBoolean(oAccepted, out var ret) && ret;
 		}

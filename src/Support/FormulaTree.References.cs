@@ -80,9 +80,9 @@ namespace Support
             return aValue;
         }
 
-        internal static bool IsValidReference(EvalContext sheetInfo, int aSheet, int aRow, int aCol)
+        internal static bool IsValidReference(EvalContext context, int aSheet, int aRow, int aCol)
         {
-            if (aSheet < 1 || aSheet > sheetInfo.ExcelFile.SheetCount) return false;
+            if (aSheet < 1 || aSheet > context.ExcelFile.SheetCount) return false;
             if (aRow < 0 || aRow > FlxConsts.Max_Rows || aCol < 0 || aCol > FlxConsts.Max_Columns) return false;
 
             return true;
@@ -153,14 +153,14 @@ namespace Support
             return aRowCol;
         }
 
-        internal int OffsetRow(int aRowCol, bool isAbsoluteRelativeColumn, bool absoluteRelativeColumn, EvalContext sheetInfo)
+        internal int OffsetRow(int aRowCol, bool isAbsoluteRelativeColumn, bool absoluteRelativeColumn, EvalContext context)
         {
-            return OffsetRow(aRowCol, isAbsoluteRelativeColumn, absoluteRelativeColumn, sheetInfo.DestinationRow, sheetInfo.DeltaRows);
+            return OffsetRow(aRowCol, isAbsoluteRelativeColumn, absoluteRelativeColumn, context.DestinationRow, context.DeltaRows);
         }
 
-        internal int OffsetColumn(int aRowCol, bool isAbsoluteRelativeRow, bool absoluteRelativeRow, EvalContext sheetInfo)
+        internal int OffsetColumn(int aRowCol, bool isAbsoluteRelativeRow, bool absoluteRelativeRow, EvalContext context)
         {
-            return OffsetColumn(aRowCol, isAbsoluteRelativeRow, absoluteRelativeRow, sheetInfo.DestinationCol, sheetInfo.DeltaCols);
+            return OffsetColumn(aRowCol, isAbsoluteRelativeRow, absoluteRelativeRow, context.DestinationCol, context.DeltaCols);
         }
 
         internal virtual bool IsRange()

@@ -40,7 +40,7 @@ namespace Support
 			return result;
 		}
 
-		private object Choose(bool isTrue, ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments, int thenPosition, int elsePosition)
+		private object Choose(bool isTrue, ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo, int thenPosition, int elsePosition)
 		{
 			if (isTrue)
 			{
@@ -52,16 +52,16 @@ namespace Support
 				if (argumentCount < 3) return false;
 				ptgs.SetPosition(elsePosition);
 			}
-			object result = ptgs.EvaluateValue(pi, workbook, sheet, arguments);
+			object result = ptgs.EvaluateValue(context, stack, options, cellInfo);
 			if (result is MissingArgument) return 0.0;
 			return result;
 		}
 
 		//An array condition, as in an array formula: each element chooses between the elements of the results.
-		private object ChooseEach(object[,] conditions, ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments, int thenPosition, int elsePosition)
+		private object ChooseEach(object[,] conditions, ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo, int thenPosition, int elsePosition)
 		{
-			object thenValue = Choose(true, ptgs, pi, workbook, sheet, arguments, thenPosition, elsePosition);
-			object elseValue = Choose(false, ptgs, pi, workbook, sheet, arguments, thenPosition, elsePosition);
+			object thenValue = Choose(true, ptgs, context, stack, options, cellInfo, thenPosition, elsePosition);
+			object elseValue = Choose(false, ptgs, context, stack, options, cellInfo, thenPosition, elsePosition);
 			object[,] result = new object[conditions.GetLength(0), conditions.GetLength(1)];
 			for (int r = 0; r < result.GetLength(0); r++)
 			{

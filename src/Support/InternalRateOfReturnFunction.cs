@@ -94,18 +94,18 @@ namespace Support
 		    return ComputeNetPresentValue(context.Workbook, rate, vals, options, cell, SortOrder.Npv, out _);
 		}
 
-		internal static object GetValues(ParsedTokens e, EvalContext a, EvalOptions cp, CellInfo l)
+		internal static object GetValues(ParsedTokens tokens, EvalContext context, EvalOptions options, CellInfo cellInfo)
 		{
 			AreaCollection ret;
 			object[,] arrRet;
-			TFlxFormulaErrorValue err = FormulaNode.EvaluateReference(e, a, cp, l, out ret, out arrRet, TFlxFormulaErrorValue.ErrValue, true);
+			TFlxFormulaErrorValue err = FormulaNode.EvaluateReference(tokens, context, options, cellInfo, out ret, out arrRet, TFlxFormulaErrorValue.ErrValue, true);
 			if (err != TFlxFormulaErrorValue.fecignore) return err;
 
 			if (arrRet != null) return arrRet;
 		    return ret.IsInvalid() ? TFlxFormulaErrorValue.ErrValue : (object) ret;
 		}
 
-        internal static object ComputeNetPresentValue(ExcelFile xls, double rate, object[] data, EvalOptions cp, CellInfo l, SortOrder npvMode, out long count)
+        internal static object ComputeNetPresentValue(ExcelFile xls, double rate, object[] data, EvalOptions options, CellInfo cellInfo, SortOrder npvMode, out long count)
 		{
 			count = 0;
 
@@ -116,7 +116,7 @@ namespace Support
 
 			for (int i = 0; i < data.Length; i++)
 			{
-				object ret = AccumulateValue(xls, data[i], rate, ref acum, ref ptype, ref count, cp, l, npvMode);
+				object ret = AccumulateValue(xls, data[i], rate, ref acum, ref ptype, ref count, options, cellInfo, npvMode);
 				if (ret != null) return ret;
 			}
 
@@ -125,7 +125,7 @@ namespace Support
 			return acum;
 		}
 
-		private static object AccumulateValue(ExcelFile xls, object value, double rate, ref double acum, ref double ptype, ref long count, EvalOptions cp, CellInfo l, SortOrder npvMode)
+		private static object AccumulateValue(ExcelFile xls, object value, double rate, ref double acum, ref double ptype, ref long count, EvalOptions options, CellInfo cellInfo, SortOrder npvMode)
 		{
 			object[,] arrVal = value as object[,];
 			if (arrVal != null)
@@ -146,7 +146,7 @@ namespace Support
 				{
 					for (int i = refVal.Count - 1; i >= 0; i--)
 					{
-						object ret = AccumulateAreas(xls, refVal[i], rate, ref acum, ref ptype, ref count, cp, l, npvMode);
+						object ret = AccumulateAreas(xls, refVal[i], rate, ref acum, ref ptype, ref count, options, cellInfo, npvMode);
 						if (ret != null) return ret;
 					}
 				}
@@ -160,7 +160,7 @@ namespace Support
 			return null;
 		}
 
-		private static object AccumulateAreas(ExcelFile xls, global::CellReference[] areas, double rate, ref double acum, ref double ptype, ref long count, EvalOptions cp, CellInfo l, SortOrder npvMode)
+		private static object AccumulateAreas(ExcelFile xls, global::CellReference[] areas, double rate, ref double acum, ref double ptype, ref long count, EvalOptions options, CellInfo cellInfo, SortOrder npvMode)
 		{
 			if (areas.Length < 1 || areas.Length > 2) return TFlxFormulaErrorValue.ErrValue;
 			global::CellReference area1 = areas[0];
@@ -177,7 +177,7 @@ namespace Support
 			for (int row = minRow; row <= maxRow; row++)
 				for (int col = minCol; col <= maxCol; col++)
 				{
-					object value = FormulaNode.ConvertToAllowedObject(area1.Workbook.EvaluateCell(area1.Sheet, row, col, cp, l));
+					object value = FormulaNode.ConvertToAllowedObject(area1.Workbook.EvaluateCell(area1.Sheet, row, col, options, cellInfo));
 					if (value is TFlxFormulaErrorValue) return value;
 					if (value is double) AddCashFlow((double)value, rate, ref acum, ref ptype, ref count, npvMode);
 				}
@@ -224,12 +224,12 @@ namespace Support
             return SolveInternalRate(guess, val, options, cell);
         }
 
-        private static object GetValues(ParsedTokens e, EvalContext a, out double[] val, EvalOptions cp, CellInfo l)
+        private static object GetValues(ParsedTokens tokens, EvalContext context, out double[] val, EvalOptions options, CellInfo cellInfo)
         {
             val = null;
             AreaCollection arrRef;
             object[,] arrVal;
-            TFlxFormulaErrorValue err = FormulaNode.EvaluateReference(e, a, cp, l, out arrRef, out arrVal, TFlxFormulaErrorValue.ErrValue, true);
+            TFlxFormulaErrorValue err = FormulaNode.EvaluateReference(tokens, context, options, cellInfo, out arrRef, out arrVal, TFlxFormulaErrorValue.ErrValue, true);
             if (err != TFlxFormulaErrorValue.fecignore) return err;
 
             if (arrVal != null)
@@ -242,14 +242,14 @@ namespace Support
             if (arrRef.IsInvalid()) return TFlxFormulaErrorValue.ErrValue;
 
             double[] v;
-            object ret = CollectValues(a.Workbook, arrRef, out v, cp, l);
+            object ret = CollectValues(context.Workbook, arrRef, out v, options, cellInfo);
             if (ret != null) return ret;
             val = v;
 
             return null;
         }
 
-        internal static object SolveInternalRate(double guess, double[] values, EvalOptions cp, CellInfo l)
+        internal static object SolveInternalRate(double guess, double[] values, EvalOptions options, CellInfo cellInfo)
         {
             const int maxIterations = 150;
     	    const double tol1 = 0.000000001;
@@ -348,20 +348,20 @@ namespace Support
             return null;
         }
 
-        private static object CollectValues(ExcelFile xls, AreaCollection areas, out double[] values, EvalOptions cp, CellInfo l)
+        private static object CollectValues(ExcelFile xls, AreaCollection areas, out double[] values, EvalOptions options, CellInfo cellInfo)
         {
             values = null;
             var acum = new DoubleList();
             for (int i = areas.Count - 1; i >= 0; i--)
             {
-                object ret = CollectAreaValues(xls, areas[i], acum, cp, l);
+                object ret = CollectAreaValues(xls, areas[i], acum, options, cellInfo);
                 if (ret != null) return ret;
             }
             values = acum.ToArray();
             return null;
         }
 
-        private static object CollectAreaValues(ExcelFile xls, global::CellReference[] areas, DoubleList acum, EvalOptions cp, CellInfo l)
+        private static object CollectAreaValues(ExcelFile xls, global::CellReference[] areas, DoubleList acum, EvalOptions options, CellInfo cellInfo)
         {
             if (areas.Length < 1 || areas.Length > 2) return TFlxFormulaErrorValue.ErrValue;
             global::CellReference area1 = areas[0];
@@ -378,7 +378,7 @@ namespace Support
             for (int row = minRow; row <= maxRow; row++)
                 for (int col = minCol; col <= maxCol; col++)
                 {
-                    object value = FormulaNode.ConvertToAllowedObject(area1.Workbook.EvaluateCell(area1.Sheet, row, col, cp, l));
+                    object value = FormulaNode.ConvertToAllowedObject(area1.Workbook.EvaluateCell(area1.Sheet, row, col, options, cellInfo));
                     if (value is TFlxFormulaErrorValue) return value;
                     if (value is double) acum.Add((double)value);
                 }
@@ -416,10 +416,10 @@ namespace Support
 		}
 
 
-        internal static object ComputeModifiedRate(ExcelFile xls, double financeRate, double reinvestRate, object[] data, EvalOptions cp, CellInfo l)
+        internal static object ComputeModifiedRate(ExcelFile xls, double financeRate, double reinvestRate, object[] data, EvalOptions options, CellInfo cellInfo)
 		{
 		    long npository;
-		    object ret1 = NetPresentValueFunction.ComputeNetPresentValue(xls, financeRate, data, cp, l, SortOrder.NpvNoZeros, out npository);
+		    object ret1 = NetPresentValueFunction.ComputeNetPresentValue(xls, financeRate, data, options, cellInfo, SortOrder.NpvNoZeros, out npository);
 			if (ret1 is TFlxFormulaErrorValue) return ret1;
 
 			if (!(ret1 is double)) return TFlxFormulaErrorValue.ErrNum;
@@ -427,7 +427,7 @@ namespace Support
 			double npv = (double)ret1;
 
 			long npvz;
-		    object retz = NetPresentValueFunction.ComputeNetPresentValue(xls, reinvestRate, data, cp, l, SortOrder.NpvNoPositiveNumbers, out npvz);
+		    object retz = NetPresentValueFunction.ComputeNetPresentValue(xls, reinvestRate, data, options, cellInfo, SortOrder.NpvNoPositiveNumbers, out npvz);
 
 		    if (npvz == 0 || npository == 0) return TFlxFormulaErrorValue.ErrDiv0;
 			if (npvz != npository) return TFlxFormulaErrorValue.ErrNA;

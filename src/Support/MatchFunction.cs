@@ -103,7 +103,7 @@ namespace Support
       }
 
 
-      internal static object FindPosition(ExcelFile xls, int indexSheet, int r1, int c1, int r2, int c2, object value, int matchType, EvalOptions ctx, CellInfo opCache, bool exact)
+      internal static object FindPosition(ExcelFile xls, int indexSheet, int r1, int c1, int r2, int c2, object value, int matchType, EvalOptions options, CellInfo cellInfo, bool exact)
       {
          int tmp1 = 0;
          int tmp2 = 0;
@@ -123,7 +123,7 @@ namespace Support
          int retVal = 0;
          for (int i = begin; i <= end; i++)
          {
-            object o1 = vertical ? xls.EvaluateCell(indexSheet, i, c1, ctx, opCache) : xls.EvaluateCell(indexSheet, r1, i, ctx, opCache); if (o1 == null) continue;
+            object o1 = vertical ? xls.EvaluateCell(indexSheet, i, c1, options, cellInfo) : xls.EvaluateCell(indexSheet, r1, i, options, cellInfo); if (o1 == null) continue;
             object c = FormulaNode.CompareValuesOptionalCase(o1, value, matchType == 0);
             if (c is int)
             {
@@ -139,7 +139,7 @@ namespace Support
          }
          if (retVal > 0 && matchType != 0)
          {
-            object o1 = vertical ? xls.EvaluateCell(indexSheet, r1 + retVal - 1, c1, ctx, opCache) : xls.EvaluateCell(indexSheet, r1, c1 + retVal - 1, ctx, opCache);
+            object o1 = vertical ? xls.EvaluateCell(indexSheet, r1 + retVal - 1, c1, options, cellInfo) : xls.EvaluateCell(indexSheet, r1, c1 + retVal - 1, options, cellInfo);
             bool match = FormulaNode.AreSameType(o1, value);
             if (match) return retVal;
          }

@@ -196,9 +196,9 @@ namespace Support
             return result;
         }
 
-        internal object EvaluateMeanOrCount(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments, bool CalcAverage)
+        internal object EvaluateMeanOrCount(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo, bool CalcAverage)
         {
-            object value = EvaluateAggregate(ptgs, pi, workbook, sheet, arguments, CalcAverage, false);
+            object value = EvaluateAggregate(ptgs, context, stack, options, cellInfo, CalcAverage, false);
             if (value is TFlxFormulaErrorValue) return value;
 
             AggregateAccumulator arg = value as AggregateAccumulator;
@@ -211,27 +211,27 @@ namespace Support
             return arg.Sum/arg.Count;
         }
 
-        internal object EvaluateAggregate(ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments, bool CalcAverage, bool UseProduct)
+        internal object EvaluateAggregate(ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo, bool CalcAverage, bool UseProduct)
         {
-            return AggregateValues(argumentCount, StartIndex, IgnoreLogicals, BoolsAsNumbers, ptgs, pi, workbook, sheet, arguments, CalcAverage, UseProduct);
+            return AggregateValues(argumentCount, StartIndex, IgnoreLogicals, BoolsAsNumbers, ptgs, context, stack, options, cellInfo, CalcAverage, UseProduct);
         }
 
         //Arg has to be double or convertible to double.
-        internal static object AggregateValues(int args, int firstArg, bool treatBoolsAsNumbers, bool treatStringsAsNums, ParsedTokens ptgs, EvalContext pi, EvalStack workbook, EvalOptions sheet, CellInfo arguments, bool CalcAverage, bool UseProduct)
+        internal static object AggregateValues(int args, int firstArg, bool treatBoolsAsNumbers, bool treatStringsAsNums, ParsedTokens ptgs, EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo, bool CalcAverage, bool UseProduct)
         {
             long count = 0;
             double dValue = 0;
 
             for (int i = firstArg; i < args; i++)
             {
-                object o = ptgs.EvaluateValue(pi, workbook, sheet, arguments);
+                object o = ptgs.EvaluateValue(context, stack, options, cellInfo);
 
                 if (!CalcAverage)
                     if (o is TFlxFormulaErrorValue) return o;
 
                 object[,] esArray = o as object[,];
                 if (esArray != null)
-                    o = workbook.ExtractArrayOfObjects(esArray);
+                    o = stack.ExtractArrayOfObjects(esArray);
                 
                 AggregateAccumulator accumulator = o as AggregateAccumulator;
                 if (accumulator != null)

@@ -18,12 +18,12 @@ namespace Support
          return EvaluateArea(tokens, context, ArgumentKinds.Reference, options, ref cell, true);
       }
 
-      private object EvaluateArea(ParsedTokens stack, EvalContext exp, EvalStack curContext, EvalOptions ctx, ref CellInfo opCache, bool asReference)
+      private object EvaluateArea(ParsedTokens tokens, EvalContext context, EvalStack stack, EvalOptions options, ref CellInfo cellInfo, bool asReference)
       {
          int area = 1;
          if (argumentCount > 3)
          {
-            object tmpArea = stack.EvaluateValue(exp, ctx, opCache);
+            object tmpArea = tokens.EvaluateValue(context, options, cellInfo);
             if (tmpArea is FlexCel.Core.TFlxFormulaErrorValue) return tmpArea;
             if (!FormulaNode.TryConvertToNonNegativeInt(tmpArea, out area, out TFlxFormulaErrorValue RetApplyFun)) return RetApplyFun;
          }
@@ -31,14 +31,14 @@ namespace Support
          int offsetColumn = -1;
          if (argumentCount > 2)
          {
-            object tmpOfsC = stack.EvaluateValue(exp, ctx, opCache);
+            object tmpOfsC = tokens.EvaluateValue(context, options, cellInfo);
             if (tmpOfsC is FlexCel.Core.TFlxFormulaErrorValue) return tmpOfsC;
             if (!FormulaNode.TryConvertToNonNegativeInt(tmpOfsC, out offsetColumn, out TFlxFormulaErrorValue RetApplyFun)) return RetApplyFun;
          }
 
          int offsetRow = -1;
          {
-            object tmpOfsR = stack.EvaluateValue(exp, ctx, opCache);
+            object tmpOfsR = tokens.EvaluateValue(context, options, cellInfo);
             if (tmpOfsR is FlexCel.Core.TFlxFormulaErrorValue) return tmpOfsR;
             if (!(tmpOfsR is MissingArgument))
                if (!FormulaNode.TryConvertToNonNegativeInt(tmpOfsR, out offsetRow, out TFlxFormulaErrorValue RetApplyFun)) return RetApplyFun;
@@ -46,7 +46,7 @@ namespace Support
 
          AreaCollection al;
          object[,] arrValue;
-         TFlxFormulaErrorValue Result = FormulaNode.EvaluateReference(stack, exp, ctx, opCache, out al, out arrValue, TFlxFormulaErrorValue.ErrRef, true);
+         TFlxFormulaErrorValue Result = FormulaNode.EvaluateReference(tokens, context, options, cellInfo, out al, out arrValue, TFlxFormulaErrorValue.ErrRef, true);
          if (Result != Correct) return Result;
 
          if (arrValue != null)
@@ -93,7 +93,7 @@ namespace Support
             int newTop = f1.Row + offsetRow - 1;
             int newLeft = f1.Col + offsetColumn - 1;
             if (asReference) return new global::CellReference(f1.Workbook, f1.Sheet, newTop, newLeft);
-            return f1.Workbook.EvaluateCell(f1.Sheet, newTop, newLeft, ctx, opCache);
+            return f1.Workbook.EvaluateCell(f1.Sheet, newTop, newLeft, options, cellInfo);
          }
 
          if (offsetRow > 0)
@@ -110,7 +110,7 @@ namespace Support
          }
          if (asReference) return new global::CellReference[2] { f1, f2 };
 
-         return curContext.EvaluateRange(exp, f1.Sheet, f2.Sheet, f1.Row, f1.Col, f2.Row, f2.Col, ctx, opCache);
+         return stack.EvaluateRange(context, f1.Sheet, f2.Sheet, f1.Row, f1.Col, f2.Row, f2.Col, options, cellInfo);
       }
 
       private object GetRow(object[,] arrValue, int offsetRow)

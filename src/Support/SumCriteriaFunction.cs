@@ -33,11 +33,11 @@ namespace Support
 		/// <summary>
 		/// Reads the next argument as a range. Returns the error, or null.
 		/// </summary>
-		internal static object Read(ParsedTokens ptgs, EvalContext pi, EvalOptions sheet, CellInfo arguments, out CriteriaArea area)
+		internal static object Read(ParsedTokens ptgs, EvalContext context, EvalOptions options, CellInfo cellInfo, out CriteriaArea area)
 		{
 			area = new CriteriaArea();
 			global::CellReference last;
-			TFlxFormulaErrorValue error = FormulaNode.EvaluateReference(ptgs, pi, sheet, arguments, out area.first, out last, out area.values, TFlxFormulaErrorValue.ErrValue, true);
+			TFlxFormulaErrorValue error = FormulaNode.EvaluateReference(ptgs, context, options, cellInfo, out area.first, out last, out area.values, TFlxFormulaErrorValue.ErrValue, true);
 			if ((int)error != 255) return error;
 			if (area.values != null)
 			{
@@ -59,9 +59,9 @@ namespace Support
 		/// <summary>
 		/// Reads the next argument as the criteria for this area. Returns the error, or null.
 		/// </summary>
-		internal object ReadCriteria(ParsedTokens ptgs, EvalContext pi, EvalOptions sheet, CellInfo arguments)
+		internal object ReadCriteria(ParsedTokens ptgs, EvalContext context, EvalOptions options, CellInfo cellInfo)
 		{
-			object criteria = ptgs.EvaluateValue(pi, sheet, arguments);
+			object criteria = ptgs.EvaluateValue(context, options, cellInfo);
 			object[,] criteriaArray = criteria as object[,];
 			if (criteriaArray != null) criteria = criteriaArray[0, 0];
 			criteria = FormulaNode.ConvertToAllowedObject(criteria);
@@ -71,15 +71,15 @@ namespace Support
 			return null;
 		}
 
-		internal object GetValue(int r, int c, EvalOptions sheet, CellInfo arguments)
+		internal object GetValue(int r, int c, EvalOptions options, CellInfo cellInfo)
 		{
 			if (values != null) return values[r, c];
-			return FormulaNode.ConvertToAllowedObject(first.Workbook.EvaluateCell(first.Sheet, first.Row + r, first.Col + c, sheet, arguments), first.Workbook.OptionsDates1904);
+			return FormulaNode.ConvertToAllowedObject(first.Workbook.EvaluateCell(first.Sheet, first.Row + r, first.Col + c, options, cellInfo), first.Workbook.OptionsDates1904);
 		}
 
-		internal bool Matches(int r, int c, EvalOptions sheet, CellInfo arguments)
+		internal bool Matches(int r, int c, EvalOptions options, CellInfo cellInfo)
 		{
-			return Criteria.Test(GetValue(r, c, sheet, arguments));
+			return Criteria.Test(GetValue(r, c, options, cellInfo));
 		}
 
 		/// <summary>
@@ -93,13 +93,13 @@ namespace Support
 		/// <summary>
 		/// The single criteria functions: SUMIF, AVERAGEIF (range, criteria, [values]) and COUNTIF (range, criteria).
 		/// </summary>
-		internal static object Aggregate(ParsedTokens ptgs, EvalContext pi, EvalOptions sheet, CellInfo arguments, bool hasValueRange, bool count, bool average)
+		internal static object Aggregate(ParsedTokens ptgs, EvalContext context, EvalOptions options, CellInfo cellInfo, bool hasValueRange, bool count, bool average)
 		{
 			CriteriaArea valueArea = null;
 			object error;
 			if (hasValueRange)
 			{
-				error = Read(ptgs, pi, sheet, arguments, out valueArea);
+				error = Read(ptgs, context, options, cellInfo, out valueArea);
 				if (error != null) return error;
 			}
 
@@ -107,11 +107,11 @@ namespace Support
 			object[] criteria = new object[] { null };
 			int criteriaPosition = ptgs.GetPosition();
 			ptgs.ExecuteLast();
-			error = Read(ptgs, pi, sheet, arguments, out area);
+			error = Read(ptgs, context, options, cellInfo, out area);
 			if (error != null) return error;
 			int endPosition = ptgs.GetPosition();
 			ptgs.SetPosition(criteriaPosition);
-			error = area.ReadCriteria(ptgs, pi, sheet, arguments);
+			error = area.ReadCriteria(ptgs, context, options, cellInfo);
 			ptgs.SetPosition(endPosition);
 			if (error != null) return error;
 
@@ -128,7 +128,7 @@ namespace Support
 			{
 				for (int c = 0; c < area.Cols; c++)
 				{
-					if (!area.Matches(r, c, sheet, arguments)) continue;
+					if (!area.Matches(r, c, options, cellInfo)) continue;
 					if (count)
 					{
 						n++;
@@ -136,7 +136,7 @@ namespace Support
 					}
 					if (r >= valueArea.UsedRows && valueArea.values == null) continue;
 					if (valueArea.values != null && (r >= valueArea.Rows || c >= valueArea.Cols)) continue;
-					object value = valueArea.GetValue(r, c, sheet, arguments);
+					object value = valueArea.GetValue(r, c, options, cellInfo);
 					if (value is TFlxFormulaErrorValue) return value;
 					if (value is double)
 					{
@@ -159,7 +159,7 @@ namespace Support
 		/// <summary>
 		/// The functions with many criteria: SUMIFS, AVERAGEIFS (values, range1, criteria1, ...) and COUNTIFS (range1, criteria1, ...).
 		/// </summary>
-		internal static object AggregateMany(int argumentCount, ParsedTokens ptgs, EvalContext pi, EvalOptions sheet, CellInfo arguments, bool count, bool average)
+		internal static object AggregateMany(int argumentCount, ParsedTokens ptgs, EvalContext context, EvalOptions options, CellInfo cellInfo, bool count, bool average)
 		{
 			int pairs = count ? argumentCount / 2 : (argumentCount - 1) / 2;
 			CriteriaArea[] areas = new CriteriaArea[pairs];
@@ -167,11 +167,11 @@ namespace Support
 			{
 				int criteriaPosition = ptgs.GetPosition();
 				ptgs.ExecuteLast();
-				object error = Read(ptgs, pi, sheet, arguments, out areas[i]);
+				object error = Read(ptgs, context, options, cellInfo, out areas[i]);
 				if (error != null) return error;
 				int next = ptgs.GetPosition();
 				ptgs.SetPosition(criteriaPosition);
-				error = areas[i].ReadCriteria(ptgs, pi, sheet, arguments);
+				error = areas[i].ReadCriteria(ptgs, context, options, cellInfo);
 				ptgs.SetPosition(next);
 				if (error != null) return error;
 			}
@@ -179,7 +179,7 @@ namespace Support
 			CriteriaArea valueArea = null;
 			if (!count)
 			{
-				object error = Read(ptgs, pi, sheet, arguments, out valueArea);
+				object error = Read(ptgs, context, options, cellInfo, out valueArea);
 				if (error != null) return error;
 			}
 			if (pairs == 0) return TFlxFormulaErrorValue.ErrValue;
@@ -205,7 +205,7 @@ namespace Support
 					bool matches = true;
 					foreach (CriteriaArea area in areas)
 					{
-						if (!area.Matches(r, c, sheet, arguments)) { matches = false; break; }
+						if (!area.Matches(r, c, options, cellInfo)) { matches = false; break; }
 					}
 					if (!matches) continue;
 					if (count)
@@ -213,7 +213,7 @@ namespace Support
 						n++;
 						continue;
 					}
-					object value = valueArea.GetValue(r, c, sheet, arguments);
+					object value = valueArea.GetValue(r, c, options, cellInfo);
 					if (value is TFlxFormulaErrorValue) return value;
 					if (value is double)
 					{

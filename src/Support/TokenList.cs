@@ -827,37 +827,37 @@ namespace Support
 		#region Calculations
 		#region Evaluate
 
-		internal object EvaluateFormula(EvalContext ctx, EvalOptions workbookGlobals, CellInfo mathInfo)
+		internal object EvaluateFormula(EvalContext context, EvalOptions options, CellInfo cellInfo)
 		{
 			RewindToEnd();
-			return EvaluateValue(ctx, workbookGlobals, mathInfo);
+			return EvaluateValue(context, options, cellInfo);
 		}
 
-		internal object EvaluateFormula(EvalContext ctx, EvalStack rg, EvalOptions workbookGlobals, CellInfo mathInfo)
+		internal object EvaluateFormula(EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo)
 		{
 			RewindToEnd();
-			return EvaluateValue(ctx, rg, workbookGlobals, mathInfo);
+			return EvaluateValue(context, stack, options, cellInfo);
 		}
 
-		internal object EvaluateFormulaStack(EvalContext ctx, EvalOptions workbookGlobals, CellInfo mathInfo)
+		internal object EvaluateFormulaStack(EvalContext context, EvalOptions options, CellInfo cellInfo)
 		{
 			RewindToEnd();
-			return EvaluateTop(ctx, workbookGlobals, mathInfo);
+			return EvaluateTop(context, options, cellInfo);
 		}
 
-		internal object EvaluateValue(EvalContext ctx, EvalOptions workbookGlobals, CellInfo mathInfo)
+		internal object EvaluateValue(EvalContext context, EvalOptions options, CellInfo cellInfo)
 		{
-			if (ctx.PreserveRelativeReferences || ctx.ResolveRelativeReferenceDepth > 0) return EvaluateValue(ctx, EvaluatorHelpers.RelativeExpression, workbookGlobals, mathInfo);
-			return EvaluateValue(ctx, ArgumentKinds.DefaultExpression, workbookGlobals, mathInfo);
+			if (context.PreserveRelativeReferences || context.ResolveRelativeReferenceDepth > 0) return EvaluateValue(context, EvaluatorHelpers.RelativeExpression, options, cellInfo);
+			return EvaluateValue(context, ArgumentKinds.DefaultExpression, options, cellInfo);
 		}
 
-		internal object EvaluateValue(EvalContext ctx, EvalStack rg, EvalOptions workbookGlobals, CellInfo mathInfo)
+		internal object EvaluateValue(EvalContext context, EvalStack stack, EvalOptions options, CellInfo cellInfo)
 		{
-			if (rg == null) return EvaluateValue(ctx, workbookGlobals, mathInfo);
+			if (stack == null) return EvaluateValue(context, options, cellInfo);
 			try
 			{
 			if (currentIndex <= 0) return TFlxFormulaErrorValue.ErrNA;
-			return MovePrevious().Evaluate(this, ctx, rg, workbookGlobals, mathInfo);
+			return MovePrevious().Evaluate(this, context, stack, options, cellInfo);
 			}
 			catch (FlexCel.Core.FlexCelException)
 			{
@@ -887,10 +887,10 @@ namespace Support
 
 
 
-		internal object EvaluateTop(EvalContext ctx, EvalOptions workbookGlobals, CellInfo mathInfo)
+		internal object EvaluateTop(EvalContext context, EvalOptions options, CellInfo cellInfo)
 		{
 			if (currentIndex <= 0) return TFlxFormulaErrorValue.ErrNA;
-			return MovePrevious().EvaluateErrorCheck(this, ctx, workbookGlobals, mathInfo);
+			return MovePrevious().EvaluateErrorCheck(this, context, options, cellInfo);
 		}
 
 		#endregion
@@ -913,13 +913,13 @@ namespace Support
 			return new ParsedTokens(t);
 		}
 
-		internal bool IsEquivalentTo(ParsedTokens f)
+		internal bool IsEquivalentTo(ParsedTokens other)
 		{
-			if (f.Count != this.Count) return false;
+			if (other.Count != this.Count) return false;
 			for (int i = this.Count - 1; i >= 0; i--)
 			{
-				if (!object.ReferenceEquals(Items[i], f.Items[i]) &&
-					!Items[i].IsEquivalentTo(f.Items[i])) return false;
+				if (!object.ReferenceEquals(Items[i], other.Items[i]) &&
+					!Items[i].IsEquivalentTo(other.Items[i])) return false;
 			}
 			return true;
 		}

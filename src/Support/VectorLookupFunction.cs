@@ -7,10 +7,10 @@ namespace Support
    {
       internal VectorLookupFunction(int id, FontIndex name, ParseContext group):base(id, name, group){}
 
-      private static object GetResult(ExcelFile xls, int sheet, int c1, int c2, int row, EvalOptions ctx, CellInfo opCache, int index)
+      private static object GetResult(ExcelFile xls, int sheet, int c1, int c2, int row, EvalOptions options, CellInfo cellInfo, int index)
       {
          if (c1 + row - 1 > c2) return TFlxFormulaErrorValue.ErrRef;
-         return xls.EvaluateCell(sheet, index, c1 + row - 1, ctx, opCache);
+         return xls.EvaluateCell(sheet, index, c1 + row - 1, options, cellInfo);
       }
 
       private static object GetResult(object[,] lookup_array, int retcol, int row)
@@ -61,7 +61,7 @@ namespace Support
          return BinarySearch(xls, indexSheet, r1, c1, r2, c2, lookup_value, step, options, cell, out found);
       }
 
-      private object BinarySearch(ExcelFile xls, int indexSheet, int r1, int c1, int r2, int c2, object lookup_value, int lrow_step, EvalOptions ctx , CellInfo opCache, out bool found)
+      private object BinarySearch(ExcelFile xls, int indexSheet, int r1, int c1, int r2, int c2, object lookup_value, int lrow_step, EvalOptions options , CellInfo cellInfo, out bool found)
       {
          //Binary search algorithm.
          //We might compare miss-typed objects while descending the tree, so we have to try both halves when that happens.
@@ -71,13 +71,13 @@ namespace Support
          while (bottom < top)
          {
             int mid = (bottom + top) / 2; 
-            object o1 = xls.EvaluateCell(indexSheet, r1 + mid, c1, ctx, opCache);
+            object o1 = xls.EvaluateCell(indexSheet, r1 + mid, c1, options, cellInfo);
             object c = o1 == null ? null : FormulaNode.CompareValues(o1, lookup_value);
             if (!(c is int))
             {
-					object o = BinarySearch(xls, indexSheet, r1 + mid + 1, c1, r2, c2, lookup_value, lrow_step, ctx, opCache, out found);
+					object o = BinarySearch(xls, indexSheet, r1 + mid + 1, c1, r2, c2, lookup_value, lrow_step, options, cellInfo, out found);
 					if (found) return o;
-					return BinarySearch(xls, indexSheet, r1, c1, r1 + mid - 1, c2, lookup_value, lrow_step, ctx, opCache, out found);
+					return BinarySearch(xls, indexSheet, r1, c1, r1 + mid - 1, c2, lookup_value, lrow_step, options, cellInfo, out found);
             }
 
             int r = (int)(c);
@@ -85,13 +85,13 @@ namespace Support
 				else if (r == 0)
 				{
 					found = true;
-					return GetResult(xls, indexSheet, c1, c2, lrow_step, ctx, opCache, r1 + mid);
+					return GetResult(xls, indexSheet, c1, c2, lrow_step, options, cellInfo, r1 + mid);
 				}
 				else top = mid;
          }
          bottom--;
          found = bottom >= 0;
-         if (found && FormulaNode.AreSameType(xls.EvaluateCell(indexSheet, r1 + bottom, c1, ctx, opCache), lookup_value)) return GetResult(xls, indexSheet, c1, c2, lrow_step, ctx, opCache, r1 + bottom);
+         if (found && FormulaNode.AreSameType(xls.EvaluateCell(indexSheet, r1 + bottom, c1, options, cellInfo), lookup_value)) return GetResult(xls, indexSheet, c1, c2, lrow_step, options, cellInfo, r1 + bottom);
          return TFlxFormulaErrorValue.ErrNA;
       }
 

@@ -223,7 +223,7 @@ namespace XlsRecords
 		}
 
 		/// <summary>Calculates the value once a round; a formula met again while it calculates is circular.</summary>
-		internal void Recalc(ChartFormatting cells, ExcelFile xls, int sheet, EvalOptions options, CellInfo info)
+		internal void Recalc(ChartFormatting cells, ExcelFile xls, int sheet, EvalOptions options, CellInfo cellInfo)
 		{
 			if (calculated) return;
 			if (calculating)
@@ -236,8 +236,8 @@ namespace XlsRecords
 			try
 			{
 				EvalContext context = new EvalContext(xls, sheet, Row, Column);
-				if (arrayRecord != null) Value = arrayRecord.GetValues(context, options, info)[0, 0];
-				else Value = Formula.EvaluateFormula(context, options, info);
+				if (arrayRecord != null) Value = arrayRecord.GetValues(context, options, cellInfo)[0, 0];
+				else Value = Formula.EvaluateFormula(context, options, cellInfo);
 			}
 			finally
 			{

@@ -22,12 +22,12 @@ namespace XlsRecords
             return new FormulaTokenParser().Parse(workbook, xti, parsedExpressionIndex, buff, offset, length, compressContinue, out hasSharedFormula, out hasTable, true, sourceFile);
         }
 
-        internal static bool ContainsExternalRefs(ParsedTokens e, bool unicode8)
+        internal static bool ContainsExternalRefs(ParsedTokens tokens, bool unicode8)
         {
-            e.RewindToEnd();
-            while (!e.AtStart())
+            tokens.RewindToEnd();
+            while (!tokens.AtStart())
             {
-                FormulaNode t = e.MovePrevious();
+                FormulaNode t = tokens.MovePrevious();
                 switch (t.GetTokenClass())
                 {
                     case FontIndex.Area3D:
@@ -41,12 +41,12 @@ namespace XlsRecords
             return false;
         }
 
-        internal static bool HasRefsToSheets(ParsedTokens e, ExternSheetTable externSheets)
+        internal static bool HasRefsToSheets(ParsedTokens tokens, ExternSheetTable externSheets)
         {
-            e.RewindToEnd();
-            while (!e.AtStart())
+            tokens.RewindToEnd();
+            while (!tokens.AtStart())
             {
-                FormulaNode t = e.MovePrevious();
+                FormulaNode t = tokens.MovePrevious();
                 switch (t.GetTokenClass())
                 {
                     case FontIndex.Area3D:
@@ -64,28 +64,28 @@ namespace XlsRecords
             return false;
         }
 
-        internal static void AdjustRangeForInsert(ParsedTokens e, TXlsCellRange dirtyRange, int sourceTop, int sourceLeft, int rowShift, int colShift, int rowOffset, int colOffset, ObjectLinkInfo linkInfo, bool moveRel, TokenCache listener)
+        internal static void AdjustRangeForInsert(ParsedTokens tokens, TXlsCellRange dirtyRange, int sourceTop, int sourceLeft, int rowShift, int colShift, int rowOffset, int colOffset, ObjectLinkInfo linkInfo, bool moveRel, TokenCache listener)
         {
-            new MoveRangeAdjuster(dirtyRange, rowShift, colShift, rowOffset, colOffset, linkInfo, false, moveRel, sourceTop, sourceLeft, listener).VisitTokens(e, linkInfo.FirstIndex == linkInfo.ObjectId);
+            new MoveRangeAdjuster(dirtyRange, rowShift, colShift, rowOffset, colOffset, linkInfo, false, moveRel, sourceTop, sourceLeft, listener).VisitTokens(tokens, linkInfo.FirstIndex == linkInfo.ObjectId);
         }
 
-        internal static void AdjustRangeForDelete(ParsedTokens e, TXlsCellRange dirtyRange, int sourceTop, int sourceLeft, int destTop, int destLeft, ObjectLinkInfo linkInfo, TokenCache listener)
+        internal static void AdjustRangeForDelete(ParsedTokens tokens, TXlsCellRange dirtyRange, int sourceTop, int sourceLeft, int destTop, int destLeft, ObjectLinkInfo linkInfo, TokenCache listener)
         {
-            new DeleteRangeAdjuster(dirtyRange, sourceTop, sourceLeft, destTop, destLeft, linkInfo, listener).VisitTokens(e, linkInfo.FirstIndex == linkInfo.ObjectId);
+            new DeleteRangeAdjuster(dirtyRange, sourceTop, sourceLeft, destTop, destLeft, linkInfo, listener).VisitTokens(tokens, linkInfo.FirstIndex == linkInfo.ObjectId);
         }
 
-        internal static void AdjustAllFormulasForSheet(ParsedTokens e, ObjectLinkInfo linkInfo)
+        internal static void AdjustAllFormulasForSheet(ParsedTokens tokens, ObjectLinkInfo linkInfo)
         {
-            new MoveRangeAdjuster(new TXlsCellRange(0, 0, -1, -1), 0, 0, 0, 0, linkInfo, true, true, 0, 0, null).VisitTokens(e, linkInfo.FirstIndex == linkInfo.ObjectId);
+            new MoveRangeAdjuster(new TXlsCellRange(0, 0, -1, -1), 0, 0, 0, 0, linkInfo, true, true, 0, 0, null).VisitTokens(tokens, linkInfo.FirstIndex == linkInfo.ObjectId);
         }
 
 
-        internal static void ShiftFormulaRows(ParsedTokens e, ChangeNotice notice)
+        internal static void ShiftFormulaRows(ParsedTokens tokens, ChangeNotice notice)
         {
-            e.RewindToEnd();
-            while (!e.AtStart())
+            tokens.RewindToEnd();
+            while (!tokens.AtStart())
             {
-                FormulaNode t = e.MovePrevious();
+                FormulaNode t = tokens.MovePrevious();
 
 
                 DependentFunction dependent = t as DependentFunction;
@@ -136,40 +136,40 @@ namespace XlsRecords
         }
 
 
-        internal static void RewriteSheetRefs(ParsedTokens e, int left, int top, ProtectionKind shift)
+        internal static void RewriteSheetRefs(ParsedTokens tokens, int left, int top, ProtectionKind shift)
         {
-            e.RewindToEnd();
-            while (!e.AtStart())
+            tokens.RewindToEnd();
+            while (!tokens.AtStart())
             {
-                FormulaNode t = e.MovePrevious();
+                FormulaNode t = tokens.MovePrevious();
 
                 switch (t.GetTokenClass())
                 {
                     case FontIndex.RefRelative:
                     case FontIndex.AreaRelative:
-                        e.ApplyReference(left, top, shift);
+                        tokens.ApplyReference(left, top, shift);
                         continue;
                 }
             }
         }
 
-        internal static int GetFormulaSize(ParsedTokens e, ChartKind biffVersion)
+        internal static int GetFormulaSize(ParsedTokens tokens, ChartKind biffVersion)
         {
-            if (e.offset > FlxConsts.Max_FormulaLen97_2003) FlxMessages.ThrowException(FlxErr.ErrFormulaTooLong, new object[] { "=" + FormulaConverter.ToFormulaString(e, 0, 0, null, null, FlxConsts.Max_FormulaStringConstant, false) });
+            if (tokens.offset > FlxConsts.Max_FormulaLen97_2003) FlxMessages.ThrowException(FlxErr.ErrFormulaTooLong, new object[] { "=" + FormulaConverter.ToFormulaString(tokens, 0, 0, null, null, FlxConsts.Max_FormulaStringConstant, false) });
 
             int unusedLength;
-            byte[] fmla = FormulaSerializer.Serialize(null, e, biffVersion, out unusedLength);
+            byte[] fmla = FormulaSerializer.Serialize(null, tokens, biffVersion, out unusedLength);
             return fmla.Length;
         }
 
 
 
-        internal static void WriteFormula(NamedRangeList workbook, IBinaryWriter io, ChartKind biffVersion, ParsedTokens e, bool writeParsedExpressionLength)
+        internal static void WriteFormula(NamedRangeList workbook, IBinaryWriter io, ChartKind biffVersion, ParsedTokens tokens, bool writeParsedExpressionLength)
         {
-            if (e.offset > FlxConsts.Max_FormulaLen97_2003) FlxMessages.ThrowException(FlxErr.ErrFormulaTooLong, new object[] { "=" + FormulaConverter.ToFormulaString(e, 0, 0, null, null, FlxConsts.Max_FormulaStringConstant, false) });
+            if (tokens.offset > FlxConsts.Max_FormulaLen97_2003) FlxMessages.ThrowException(FlxErr.ErrFormulaTooLong, new object[] { "=" + FormulaConverter.ToFormulaString(tokens, 0, 0, null, null, FlxConsts.Max_FormulaStringConstant, false) });
 
             int length;
-            byte[] fmla = FormulaSerializer.Serialize(workbook, e, biffVersion, out length);
+            byte[] fmla = FormulaSerializer.Serialize(workbook, tokens, biffVersion, out length);
             if (writeParsedExpressionLength) io.WriteUInt16((ushort)length);
             io.Write(fmla, fmla.Length);
         }
@@ -194,12 +194,12 @@ namespace XlsRecords
         /// <summary>
         /// Executes EACH expression on a RPN string and calls the protected abstracts acordingly.
         /// </summary>
-        internal void VisitTokens(ParsedTokens e, bool relative)
+        internal void VisitTokens(ParsedTokens tokens, bool relative)
         {
-            e.SeekBeforeStart();
-            while (!e.Eof())
+            tokens.SeekBeforeStart();
+            while (!tokens.Eof())
             {
-                FormulaNode t = e.MoveNext();
+                FormulaNode t = tokens.MoveNext();
                 switch (t.GetTokenClass())
                 {
                     case FontIndex.ExpRef:
@@ -228,7 +228,7 @@ namespace XlsRecords
                         break;
 
                     case FontIndex.MemArea:
-                        VisitArrayFormula(e, t as ArrayOperand, relative);
+                        VisitArrayFormula(tokens, t as ArrayOperand, relative);
                         break;
 
                     case FontIndex.NameX:

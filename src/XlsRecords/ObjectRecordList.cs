@@ -394,16 +394,16 @@ namespace XlsRecords
 			}
 		}
 
-		internal void SetFormula(CellFormatKind type, ParsedTokens obj)
+		internal void SetFormula(CellFormatKind type, ParsedTokens tokens)
 		{
 			ObjectRecord rec = GetObjectRecord(type);
 			if (rec == null)
 			{
-				Add(new ObjectRecord(type, new FormulaTokens(obj), HeaderDef(type), TailDef(type)));
+				Add(new ObjectRecord(type, new FormulaTokens(tokens), HeaderDef(type), TailDef(type)));
 			}
 			else
 			{
-				rec.SetParsedFormula(obj);
+				rec.SetParsedFormula(tokens);
 			}
 		}
 
