@@ -118,8 +118,8 @@ namespace Support
 		{
 			float fontSize = (float)(font.Size20 / 20f * z);
 			if (fontSize < 1) fontSize = 1;
-			FontStyle stl = ExcelFont.ConvertFontStyle(font);
-			FontKey key = new FontKey(fontSize, font.Name, stl);
+			FontStyle fontStyle = ExcelFont.ConvertFontStyle(font);
+			FontKey key = new FontKey(fontSize, font.Name, fontStyle);
 
 			CachedFont cFont = null;
 			if (pen.TryGetValue(key, out cFont)) 
@@ -128,7 +128,7 @@ namespace Support
 				return cFont.Font;
 			}
 
-			Font res = ExcelFont.CreateFont(font.Name, fontSize, stl);
+			Font res = ExcelFont.CreateFont(font.Name, fontSize, fontStyle);
 			pen[key] = new CachedFont(res);
 
 			return res;

@@ -469,10 +469,10 @@ namespace Support
 		private static ZipFileEntry ReadCentralEntry(Stream stream, long cdEndPositionLen)
 		{
 			//Read the center directory header
-			ZipCentralSignature entr = ZipCentralSignature.Create();
+			ZipCentralSignature centralHeader = ZipCentralSignature.Create();
 			if (stream.Position + ZipCentralSignature.HeaderLength > cdEndPositionLen) return null;
-			stream.Read(entr.bytes, 0, ZipCentralSignature.HeaderLength);
-			if (entr.GetSignature() != 0x02014b50) return null;
+			stream.Read(centralHeader.bytes, 0, ZipCentralSignature.HeaderLength);
+			if (centralHeader.GetSignature() != 0x02014b50) return null;
 
 			//Read the local header structure
 			ZipCentralFileHeader LocalHead = ZipCentralFileHeader.Create();

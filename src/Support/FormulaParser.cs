@@ -395,9 +395,9 @@ namespace Support
 		protected override void PushFunctionCall(FunctionInfo functionData, byte externalFunction)
 		{
 			FontIndex ptg = functionData.MinArgCount == functionData.MaxArgCount && !functionData.needsXlfnPrefix ? AdjustTokenClass(FontIndex.Func, functionData.GetReturnType()) : AdjustTokenClass(FontIndex.FuncVar, functionData.GetReturnType());
-			FormulaNode prf = TokenList.CreateToken(ptg, functionData, externalFunction, context);
+			FormulaNode token = TokenList.CreateToken(ptg, functionData, externalFunction, context);
 
-			AddToken(prf);
+			AddToken(token);
 		}
 
 		protected void AddToken(FormulaNode pv)

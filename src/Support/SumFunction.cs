@@ -131,27 +131,27 @@ namespace Support
             if (left is FlexCel.Core.TFlxFormulaErrorValue) return left;
             if (right is FlexCel.Core.TFlxFormulaErrorValue) return right;
 
-            AggregateAccumulator ergeo = left as AggregateAccumulator;
-            AggregateAccumulator ergeo1 = right as AggregateAccumulator;
+            AggregateAccumulator leftAccumulator = left as AggregateAccumulator;
+            AggregateAccumulator rightAccumulator = right as AggregateAccumulator;
 
-            if (ergeo == null) 
+            if (leftAccumulator == null) 
             {
-                if (left == null) return ergeo1;
+                if (left == null) return rightAccumulator;
                 return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
             }
-            if (ergeo1 == null)
+            if (rightAccumulator == null)
             {
-                if (right == null) return ergeo;
+                if (right == null) return leftAccumulator;
                 return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
             }
 
-            return ergeo.Multiply(ergeo1);
+            return leftAccumulator.Multiply(rightAccumulator);
         }
 
       #region Array Formulas
         internal override object EvaluateArray(object[,] values)
         {
-            AggregateAccumulator ergeo = new AggregateAccumulator(0, 0);
+            AggregateAccumulator accumulator = new AggregateAccumulator(0, 0);
             for (int r = 0; r < values.GetLength(0); r++)
                 for (int c = 0; c < values.GetLength(1); c++)
                     if (values[r, c] is Double)
@@ -160,18 +160,18 @@ namespace Support
                         {
                             return FlexCel.Core.TFlxFormulaErrorValue.ErrNum;
                         }
-                        if (ergeo.Count == 0)
+                        if (accumulator.Count == 0)
                         {
-                            ergeo.Sum = (Double)values[r, c];
+                            accumulator.Sum = (Double)values[r, c];
                         }
                         else
                         {
-                            ergeo.Sum *= (Double)values[r, c];
+                            accumulator.Sum *= (Double)values[r, c];
                         }
-                        ergeo.Count++;
+                        accumulator.Count++;
                     }
 
-            return ergeo;
+            return accumulator;
         }
 
         internal override void AccumulateValue(AggregateAccumulator acc, double value)
@@ -245,27 +245,27 @@ namespace Support
             if (left is FlexCel.Core.TFlxFormulaErrorValue) return left;
             if (right is FlexCel.Core.TFlxFormulaErrorValue) return right;
 
-            AggregateAccumulator ergeo = left as AggregateAccumulator;
-            AggregateAccumulator ergeo1 = right as AggregateAccumulator;
+            AggregateAccumulator leftAccumulator = left as AggregateAccumulator;
+            AggregateAccumulator rightAccumulator = right as AggregateAccumulator;
 
-            if (ergeo == null) 
+            if (leftAccumulator == null) 
             {
-                if (left == null) return ergeo1;
+                if (left == null) return rightAccumulator;
                 return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
             }
-            if (ergeo1 == null)
+            if (rightAccumulator == null)
             {
-                if (right == null) return ergeo;
+                if (right == null) return leftAccumulator;
                 return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
             }
 
-            return ergeo.Add(ergeo1);
+            return leftAccumulator.Add(rightAccumulator);
         }
 
       #region Array Formulas
         internal override object EvaluateArray(object[,] values)
         {
-            AggregateAccumulator ergeo = new AggregateAccumulator(0, 0);
+            AggregateAccumulator accumulator = new AggregateAccumulator(0, 0);
             for (int r = 0; r < values.GetLength(0); r++)
                 for (int c = 0; c < values.GetLength(1); c++)
                     if (values[r, c] is Double)
@@ -275,12 +275,12 @@ namespace Support
                                 return FlexCel.Core.TFlxFormulaErrorValue.ErrNum;
                             }
 
-                            ergeo.Sum += 1 / (Double)values[r, c];
-                            ergeo.Count++;
+                            accumulator.Sum += 1 / (Double)values[r, c];
+                            accumulator.Count++;
                     }
                         
 
-            return ergeo;
+            return accumulator;
         }
         internal override void AccumulateValue(AggregateAccumulator acc, double value)
         {
@@ -483,35 +483,35 @@ namespace Support
             if (left is FlexCel.Core.TFlxFormulaErrorValue) return left;
             if (right is FlexCel.Core.TFlxFormulaErrorValue) return right;
 
-            AggregateAccumulator ergeo = left as AggregateAccumulator;
-            AggregateAccumulator ergeo1 = right as AggregateAccumulator;
+            AggregateAccumulator leftAccumulator = left as AggregateAccumulator;
+            AggregateAccumulator rightAccumulator = right as AggregateAccumulator;
 
-            if (ergeo == null)
+            if (leftAccumulator == null)
             {
-                if (left == null) return ergeo1;
+                if (left == null) return rightAccumulator;
                 return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
             }
-            if (ergeo1 == null)
+            if (rightAccumulator == null)
             {
-                if (right == null) return ergeo;
+                if (right == null) return leftAccumulator;
                 return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
             }
 
-            return ergeo.Add(ergeo1);
+            return leftAccumulator.Add(rightAccumulator);
         }
 
         #region Array Formulas
         internal override object EvaluateArray(object[,] values)
         {
-            AggregateAccumulator ergeo = new AggregateAccumulator(0, 0);
+            AggregateAccumulator accumulator = new AggregateAccumulator(0, 0);
             for (int r = 0; r < values.GetLength(0); r++)
                 for (int c = 0; c < values.GetLength(1); c++)
                     if (values[r, c] is double)
                     {
-                        ergeo.Count++;
+                        accumulator.Count++;
                     }
 
-            return ergeo;
+            return accumulator;
         }
         #endregion
     }
@@ -568,33 +568,33 @@ namespace Support
             if (left is FlexCel.Core.TFlxFormulaErrorValue) return left;
             if (right is FlexCel.Core.TFlxFormulaErrorValue) return right;
 
-            AggregateAccumulator ergeo = left as AggregateAccumulator;
-            AggregateAccumulator ergeo1 = right as AggregateAccumulator;
+            AggregateAccumulator leftAccumulator = left as AggregateAccumulator;
+            AggregateAccumulator rightAccumulator = right as AggregateAccumulator;
 
-            if (ergeo == null) 
+            if (leftAccumulator == null) 
             {
-                if (left == null) return ergeo1;
+                if (left == null) return rightAccumulator;
                 return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
             }
-            if (ergeo1 == null)
+            if (rightAccumulator == null)
             {
-                if (right == null) return ergeo;
+                if (right == null) return leftAccumulator;
                 return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
             }
 
-            return ergeo.Add(ergeo1);
+            return leftAccumulator.Add(rightAccumulator);
         }
 
       #region Array Formulas
         internal override object EvaluateArray(object[,] values)
         {
-            AggregateAccumulator ergeo = new AggregateAccumulator(0, 0);
+            AggregateAccumulator accumulator = new AggregateAccumulator(0, 0);
             for (int r = 0; r < values.GetLength(0); r++)
                 for (int c = 0; c < values.GetLength(1); c++)
                     if ((countBlanks ? values[r, c] == null : values[r, c] != null) || (countBlanks && values[r, c] is string && ((string)values[r, c]).Length == 0))
-                        ergeo.Count++;
+                        accumulator.Count++;
 
-            return ergeo;
+            return accumulator;
         }
         #endregion
     }

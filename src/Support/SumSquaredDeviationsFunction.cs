@@ -71,37 +71,37 @@ namespace Support
             if (left is FlexCel.Core.TFlxFormulaErrorValue) return left;
             if (right is FlexCel.Core.TFlxFormulaErrorValue) return right;
 
-            AggregateAccumulator ergeo = left as AggregateAccumulator;
-            AggregateAccumulator ergeo1 = right as AggregateAccumulator;
+            AggregateAccumulator leftAccumulator = left as AggregateAccumulator;
+            AggregateAccumulator rightAccumulator = right as AggregateAccumulator;
 
-            if (ergeo == null) 
+            if (leftAccumulator == null) 
             {
-                if (left == null) return ergeo1;
+                if (left == null) return rightAccumulator;
                 return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
             }
-            if (ergeo1 == null)
+            if (rightAccumulator == null)
             {
-                if (right == null) return ergeo;
+                if (right == null) return leftAccumulator;
                 return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;
             }
 
-            return ergeo.AddWeighted(ergeo1, average);
+            return leftAccumulator.AddWeighted(rightAccumulator, average);
         }
 
         #region Array Formulas
         internal override object EvaluateArray(object[,] values)
         {
-            AggregateAccumulator ergeo = new AggregateAccumulator(0, 0);
+            AggregateAccumulator accumulator = new AggregateAccumulator(0, 0);
             for (int r = 0; r < values.GetLength(0); r++)
                 for (int c = 0; c < values.GetLength(1); c++)
                     if (values[r, c] is Double || (includeLogical && (values[r, c] is bool || values[r, c] is string)))
                     {
                         double v = (values[r, c] is Double ? (double)values[r, c] : values[r, c] is bool && (bool)values[r, c] ? 1.0 : 0.0) - average;
-                        ergeo.Sum += v * v;
-                        ergeo.Count++;
+                        accumulator.Sum += v * v;
+                        accumulator.Count++;
                     }
 
-            return ergeo;
+            return accumulator;
         }
 
         internal override void AccumulateValue(AggregateAccumulator acc, double value)

@@ -794,11 +794,11 @@ namespace Support
 				return;
 			}
 
-			IntegerArrayConstant rlt = t as IntegerArrayConstant;
-			if (rlt != null)
+			IntegerArrayConstant integerArray = t as IntegerArrayConstant;
+			if (integerArray != null)
 			{
-				for (int i = 0; i < rlt.Values.Length; i++)
-				if (rlt.Values[i] > sheetNumber) rlt.Values[i] --;
+				for (int i = 0; i < integerArray.Values.Length; i++)
+				if (integerArray.Values[i] > sheetNumber) integerArray.Values[i] --;
 				return;
 			}
 

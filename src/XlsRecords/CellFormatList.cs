@@ -138,9 +138,9 @@ namespace XlsRecords
 					items.Capacity += src.Count;
 					for (int i = 0; i < src.Count; i++)
 					{
-						T0 ce = CloneItem(src[i], a);
-						items.Add(ce);
-						OnItemAdded(ce, items.Count - 1);
+						T0 clone = CloneItem(src[i], a);
+						items.Add(clone);
+						OnItemAdded(clone, items.Count - 1);
 					}
 				}
 			}
@@ -150,9 +150,9 @@ namespace XlsRecords
 					int tmp = 0;
 					for (int i = Count - 1; i >= 0; i--)
 					{
-						T0 ce = items[i];
-						if (ce != null)
-							tmp += ce.GetRecordSize();
+						T0 item = items[i];
+						if (item != null)
+							tmp += item.GetRecordSize();
 					}
 					return tmp;
 			}
@@ -162,9 +162,9 @@ namespace XlsRecords
 					int tmp = 0;
 					for (int i = Count - 1; i >= 0; i--)
 					{
-						T0 ce = items[i];
-						if (ce != null)
-							tmp += ce.GetDataSize();
+						T0 item = items[i];
+						if (item != null)
+							tmp += item.GetDataSize();
 					}
 					return tmp;
 			}
@@ -174,9 +174,9 @@ namespace XlsRecords
 				int cnt = items.Count; 
 				for (int i = 0; i < cnt; i++)
 				{
-					T0 ce = items[i];
-					if (ce != null)
-						ce.WriteTo(stream, ctx, extraCount);
+					T0 item = items[i];
+					if (item != null)
+						item.WriteTo(stream, ctx, extraCount);
 				}
 			}
 
@@ -186,9 +186,9 @@ namespace XlsRecords
                 int cnt = items.Count; 
 				for (int i = 0; i < cnt; i++)
 				{
-					T0 ce = items[i];
-					if (ce != null)
-						ce.WriteBiff(stream, count, ctx);
+					T0 item = items[i];
+					if (item != null)
+						item.WriteBiff(stream, count, ctx);
 				}
 			}
 		}
@@ -470,9 +470,9 @@ namespace XlsRecords
 
 		internal void EnsureNormalStyle(StyleNameList sourceStyles, WorkbookModel destctx)
 		{
-			string sts = BuiltInStyleNames.GetName(0, 0);
-			if (!destctx.GetStyles().HasStyle(sts))
-				destctx.GetStyles().SetStyle(sts, 0);
+			string styleName = BuiltInStyleNames.GetName(0, 0);
+			if (!destctx.GetStyles().HasStyle(styleName))
+				destctx.GetStyles().SetStyle(styleName, 0);
 		}
 	}
 

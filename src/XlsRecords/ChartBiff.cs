@@ -273,14 +273,14 @@ namespace XlsRecords
 						break;
 
 					case (int)TokenKind.DATALABEXTCONTENTS:
-						DataLabelFlagsRecord ol = subrec as DataLabelFlagsRecord;
+						DataLabelFlagsRecord labelFlags = subrec as DataLabelFlagsRecord;
 
-						Result.LabelOptions.ShowValues = ol.ShowValues;
-						Result.LabelOptions.ShowSeriesName = ol.ShowSeriesName;
-						Result.LabelOptions.ShowCategories = ol.ShowCategories;
-						Result.LabelOptions.ShowPercents = ol.ShowPercents;
-						Result.LabelOptions.ShowBubbles = ol.ShowBubbles;
-						Result.LabelOptions.Separator = ol.Separator;
+						Result.LabelOptions.ShowValues = labelFlags.ShowValues;
+						Result.LabelOptions.ShowSeriesName = labelFlags.ShowSeriesName;
+						Result.LabelOptions.ShowCategories = labelFlags.ShowCategories;
+						Result.LabelOptions.ShowPercents = labelFlags.ShowPercents;
+						Result.LabelOptions.ShowBubbles = labelFlags.ShowBubbles;
+						Result.LabelOptions.Separator = labelFlags.Separator;
 						break;
 
 					case (int)TokenKind.ALRUNS:
@@ -325,9 +325,9 @@ namespace XlsRecords
 
 		internal int GetLinkedSeriesIndex()
 		{
-			SeriesLinkRecord obl = FindChild<SeriesLinkRecord>();
-			if (obl == null) return -1;
-			return obl.SeriesIndex;
+			SeriesLinkRecord seriesLink = FindChild<SeriesLinkRecord>();
+			if (seriesLink == null) return -1;
+			return seriesLink.SeriesIndex;
 		}
 
 

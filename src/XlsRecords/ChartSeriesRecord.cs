@@ -166,8 +166,8 @@ namespace XlsRecords
                         if (options.ExtraOptions == null)
                         {
                             //Don't read more than one extrarecord, even if two are provided.
-                            ShapeOptionsRecord ctle = b as ShapeOptionsRecord;
-                            options.ExtraOptions = ctle.BuildShapeOptions(record.ChildRecords, i + 1);
+                            ShapeOptionsRecord shapeOptions = b as ShapeOptionsRecord;
+                            options.ExtraOptions = shapeOptions.BuildShapeOptions(record.ChildRecords, i + 1);
                         }
                         continue;
 

@@ -1032,12 +1032,12 @@ namespace XlsRecords
 			{
 				GetSheetNames();
 				string NextSheetName = (aNextSheet >= SheetNames.Length? null: SheetNames[aNextSheet]);
-				VirtualCellReadEventArgs cre = new VirtualCellReadEventArgs(
+				VirtualCellReadEventArgs eventArgs = new VirtualCellReadEventArgs(
 					new CellValue(CurrentSheet, CurrentRow, CurrentCol, NextCell.GetValue(FormulaStore), NextCell.XF), 
 					NextSheetName, SheetNames);
 
-				Workbook.OnVirtualCellRead(Workbook, cre);
-				NextSheet = cre.NextSheet;
+				Workbook.OnVirtualCellRead(Workbook, eventArgs);
+				NextSheet = eventArgs.NextSheet;
 				if (NextSheet != NextSheetName) SheetChanged = true;
 				if (SheetChanged && string.IsNullOrEmpty(NextSheet)) StopRequested = true;
 				NextCell = null;
@@ -1076,10 +1076,10 @@ namespace XlsRecords
 
 		internal void StartReading()
 		{
-			VirtualCellStartReadingEventArgs ce = new VirtualCellStartReadingEventArgs(Workbook);
-			Workbook.OnVirtualCellStartReading(Workbook, ce);
-			StopRequested = string.IsNullOrEmpty(ce.NextSheet);
-			this.NextSheet = ce.NextSheet;
+			VirtualCellStartReadingEventArgs eventArgs = new VirtualCellStartReadingEventArgs(Workbook);
+			Workbook.OnVirtualCellStartReading(Workbook, eventArgs);
+			StopRequested = string.IsNullOrEmpty(eventArgs.NextSheet);
+			this.NextSheet = eventArgs.NextSheet;
 		}
 
 		public bool get_ShouldSkipSheet()

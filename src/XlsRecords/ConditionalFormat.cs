@@ -503,44 +503,44 @@ return IsTrue(value);
 else //Conditional format relative to cell
 {
 
-object cta = xls.RecalcCellValue(sheet,cell+1, col+1, new Support.EvalOptions(), default(Support.CellInfo));
-if (cta is TFlxFormulaErrorValue) return false;
+object cellValue = xls.RecalcCellValue(sheet,cell+1, col+1, new Support.EvalOptions(), default(Support.CellInfo));
+if (cellValue is TFlxFormulaErrorValue) return false;
 int t1;
 int t2;
 switch (conditionType)
 {
 case TConditionType.Between:
-if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cta, out t1)) return false;
-if (!TryCompare(EvaluateFormula2(xls, sheet, cell, col), cta, out t2)) return false;
+if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cellValue, out t1)) return false;
+if (!TryCompare(EvaluateFormula2(xls, sheet, cell, col), cellValue, out t2)) return false;
 return (t1*t2 <= 0);
 
 case TConditionType.NotBetween:
-if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cta, out t1)) return false;
-if (!TryCompare(EvaluateFormula2(xls, sheet, cell, col), cta, out t2)) return false;
+if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cellValue, out t1)) return false;
+if (!TryCompare(EvaluateFormula2(xls, sheet, cell, col), cellValue, out t2)) return false;
 return (t1*t2 > 0);
 
 case TConditionType.Equal:
-if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cta, out t1)) return false;
+if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cellValue, out t1)) return false;
 return t1 == 0;
 
 case TConditionType.NotEqual:
-if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cta, out t1)) return false;
+if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cellValue, out t1)) return false;
 return t1 != 0;
 
 case TConditionType.GreaterThan:
-if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cta, out t1)) return false;
+if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cellValue, out t1)) return false;
 return t1 < 0;
 
 case TConditionType.LessThan:
-if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cta, out t1)) return false;
+if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cellValue, out t1)) return false;
 return t1 > 0;
 
 case TConditionType.GreaterOrEqual:
-if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cta, out t1)) return false;
+if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cellValue, out t1)) return false;
 return t1 <= 0;
 
 case TConditionType.LessOrEqual:
-if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cta, out t1)) return false;
+if (!TryCompare(EvaluateFormula1(xls, sheet, cell, col), cellValue, out t1)) return false;
 return t1 >= 0;
 
 }

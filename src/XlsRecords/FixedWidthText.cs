@@ -130,19 +130,19 @@ namespace XlsRecords
                     {
                         THFlxAlignment halign = THFlxAlignment.left;
 
-                        TCellType tpe = TCellType.Unknown;
+                        TCellType cellType = TCellType.Unknown;
                         if (isMerged)
                         {
                             halign = mergedAlign;
-                            tpe = mergedType;
+                            cellType = mergedType;
                         } else
                         {
                             object o = xls.GetCellValue(r, c);
                             TFormula f = o as TFormula;
                             if (f != null) o = f.Result;
-                            tpe = TExcelTypes.ObjectToCellType(o);
+                            cellType = TExcelTypes.ObjectToCellType(o);
 
-                            if (formatted && fmt != null && extra.Length == 0) halign = FixedWidthText.GetCellAlignment(tpe, fmt);
+                            if (formatted && fmt != null && extra.Length == 0) halign = FixedWidthText.GetCellAlignment(cellType, fmt);
                         }
 
                         if (halign == THFlxAlignment.left)
@@ -160,7 +160,7 @@ namespace XlsRecords
                                 if (c != merged.Left) continue;
                                 extra = s;
                                 mergedAlign = halign;
-                                mergedType = tpe;
+                                mergedType = cellType;
                                 continue;
                             }
                             else if (merged.Right > merged.Left)
@@ -180,7 +180,7 @@ namespace XlsRecords
                         {
                             if (formatted && halign == THFlxAlignment.right)
                             {
-                                if (tpe == TCellType.Number)
+                                if (cellType == TCellType.Number)
                                 {
                                     writer.Write(new string('#', lenCell));
                                 }

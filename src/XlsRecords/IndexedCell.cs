@@ -68,8 +68,8 @@ namespace XlsRecords
 
         protected override BiffRecord Clone(ObjectLinkInfo linkInfo)
         {
-            IndexedCell cxz = (IndexedCell)this.MemberwiseClone();
-            return cxz;
+            IndexedCell clone = (IndexedCell)this.MemberwiseClone();
+            return clone;
         }
 
         internal override int GetRecordSize()

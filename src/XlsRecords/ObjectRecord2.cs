@@ -43,28 +43,28 @@ namespace XlsRecords
 		/// <summary>True if this option button is the first of its group.</summary>
 		internal bool IsFirstButton()
 		{
-			FormulaPayload rbo = RadioData();
-			return rbo != null && rbo.ReadInt16(6) != 0;
+			FormulaPayload radioData = RadioData();
+			return radioData != null && radioData.ReadInt16(6) != 0;
 		}
 
 		internal void SetFirstButton(bool value)
 		{
-			FormulaPayload rbo = RadioData();
-			if (rbo != null) rbo.WriteInt16(6, value ? 1 : 0);
+			FormulaPayload radioData = RadioData();
+			if (radioData != null) radioData.WriteInt16(6, value ? 1 : 0);
 		}
 
 		/// <summary>Object id of the next option button in the group, 0 for none.</summary>
 		internal int GetNextButtonId()
 		{
-			FormulaPayload rbo = RadioData();
-			if (rbo == null) return 0;
-			return rbo.ReadInt16(4);
+			FormulaPayload radioData = RadioData();
+			if (radioData == null) return 0;
+			return radioData.ReadInt16(4);
 		}
 
 		internal void SetNextButtonId(int value)
 		{
-			FormulaPayload rbo = RadioData();
-			if (rbo != null) rbo.WriteInt16(4, value);
+			FormulaPayload radioData = RadioData();
+			if (radioData != null) radioData.WriteInt16(4, value);
 		}
 
 		/// <summary>The shape container this client data belongs to.</summary>

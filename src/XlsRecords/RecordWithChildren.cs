@@ -221,12 +221,12 @@ namespace XlsRecords
 				
 			}
 			
-			WorkbookModel srce = cloneOptions.SourceXtraInfo;
-			WorkbookModel dste = cloneOptions.DestinationXtraInfo;
-			if (!ReferenceEquals(srce, dste) && srce != null && dste != null)
+			WorkbookModel sourceModel = cloneOptions.SourceXtraInfo;
+			WorkbookModel destinationModel = cloneOptions.DestinationXtraInfo;
+			if (!ReferenceEquals(sourceModel, destinationModel) && sourceModel != null && destinationModel != null)
 			{
-				string numFormat = srce.GetFormats().Format(formatIndex);
-				ret.formatIndex = dste.GetFormats().AddFormat(numFormat);
+				string numFormat = sourceModel.GetFormats().Format(formatIndex);
+				ret.formatIndex = destinationModel.GetFormats().AddFormat(numFormat);
 			}
 			ret.preCalcDependentCells = null;
 			return ret;
@@ -515,9 +515,9 @@ namespace XlsRecords
 
 		internal void ParseFormula(FlexCel.Core.ExcelFile xls, string formulaText)
 		{
-			Support.FormulaParser fae = new Support.FormulaParser(xls, xls.ActiveSheet, true, formulaText, true, false, true, xls.SheetName, FlexCel.Core.TFmReturnType.Ref, true);
-			fae.Parse();
-			fmla = fae.GetResult();
+			Support.FormulaParser parser = new Support.FormulaParser(xls, xls.ActiveSheet, true, formulaText, true, false, true, xls.SheetName, FlexCel.Core.TFmReturnType.Ref, true);
+			parser.Parse();
+			fmla = parser.GetResult();
 		}
 
 

@@ -32,16 +32,16 @@ namespace XlsRecords
 		
 			while (rec.NextRecord != null || pos < rec.RecordLength())
 			{
-				SharedString se = new SharedString(ref rec, ref pos);
+				SharedString sharedString = new SharedString(ref rec, ref pos);
 
-				if (!stringSet.ContainsKey(se))
+				if (!stringSet.ContainsKey(sharedString))
 				{
-					stringSet.Add(se,se);
-					Strings.Add(se);
+					stringSet.Add(sharedString,sharedString);
+					Strings.Add(sharedString);
 				}
 				else
 				{
-					Strings.Add(stringSet[se]);
+					Strings.Add(stringSet[sharedString]);
 				}
 			}
 
@@ -50,15 +50,15 @@ namespace XlsRecords
 		internal void AddLabel(LabelData a)
 		{
 			if (Strings == null) Strings = new List<SharedString>();
-			SharedString se = new SharedString(a.Text, a.Runs, false);
-			if (stringSet.ContainsKey(se))
+			SharedString sharedString = new SharedString(a.Text, a.Runs, false);
+			if (stringSet.ContainsKey(sharedString))
 			{
-				Strings.Add(stringSet[se]);
+				Strings.Add(stringSet[sharedString]);
 			}
 			else
 			{
-				Strings.Add(se);
-				stringSet.Add(se,se);
+				Strings.Add(sharedString);
+				stringSet.Add(sharedString,sharedString);
 			}
 		}
 
@@ -87,11 +87,11 @@ namespace XlsRecords
 
 			if (thisIsTheOriginalFile)
 			{
-				SharedString se;
+				SharedString sharedString;
 				for (int i = 0; i < keyOrder.Length; i++)
 				{
-					se = keyOrder[i];
-					se.WriteToSst(s, buf, ref length, ref fp, ref pos);
+					sharedString = keyOrder[i];
+					sharedString.WriteToSst(s, buf, ref length, ref fp, ref pos);
 				}
 			}
 			else
@@ -99,8 +99,8 @@ namespace XlsRecords
 				enumerator.Reset();
 				while(enumerator.MoveNext())
 				{
-					SharedString se = enumerator.Current.Key;
-					se.WriteToSst(s, buf, ref length, ref fp, ref pos);
+					SharedString sharedString = enumerator.Current.Key;
+					sharedString.WriteToSst(s, buf, ref length, ref fp, ref pos);
 				}
 			}
 
@@ -122,10 +122,10 @@ namespace XlsRecords
 				keyOrder = new SharedString[stringSet.Count];
 				stringSet.Keys.CopyTo(keyOrder, 0);
 				Array.Sort(keyOrder);
-				foreach (SharedString se in keyOrder)
+				foreach (SharedString sharedString in keyOrder)
 				{
-					se.Index = pos;
-					unCount += (uint)se.RefCount();
+					sharedString.Index = pos;
+					unCount += (uint)sharedString.RefCount();
 					pos++;
 				}
 			}
@@ -135,9 +135,9 @@ namespace XlsRecords
 				while (enumerator.MoveNext())
 				{
 					KeyValuePair<SharedString, SharedString> kv = enumerator.Current;
-					SharedString se = kv.Key;
-					se.Index = pos;
-					unCount += (uint)se.RefCount();
+					SharedString sharedString = kv.Key;
+					sharedString.Index = pos;
+					unCount += (uint)sharedString.RefCount();
 					pos++;
 				}	
 			}			
@@ -167,9 +167,9 @@ namespace XlsRecords
 				
 				for(int i = 0; i < keyOrder.Length; i += nStrings)
 				{
-					SharedString se = keyOrder[i];
-					s.WriteUInt32((uint)se.AbsolutePosition); //Absolute position.
-					s.WriteUInt32((int)se.SstOffset); //Offset within SST.
+					SharedString sharedString = keyOrder[i];
+					s.WriteUInt32((uint)sharedString.AbsolutePosition); //Absolute position.
+					s.WriteUInt32((int)sharedString.SstOffset); //Offset within SST.
 				}
 			}
 			else
@@ -178,9 +178,9 @@ namespace XlsRecords
 				while (numerator.MoveNext())
 				{
 					KeyValuePair<SharedString, SharedString> kv = (KeyValuePair<SharedString, SharedString>)numerator.Current;
-					SharedString se =  kv.Key;
-					s.WriteUInt32((uint)se.AbsolutePosition); //Absolute position.
-					s.WriteUInt32((int)se.SstOffset); //Offset within SST.
+					SharedString sharedString =  kv.Key;
+					s.WriteUInt32((uint)sharedString.AbsolutePosition); //Absolute position.
+					s.WriteUInt32((int)sharedString.SstOffset); //Offset within SST.
 
 					for (int j = 0; j < nStrings - 1; j++)
 					{
@@ -218,8 +218,8 @@ namespace XlsRecords
             List<SharedString> list = new List<SharedString>();
             foreach (KeyValuePair<SharedString, SharedString> kv in stringSet)
             {
-                SharedString se = kv.Key;
-                if (se.RefCount() <= 0) list.Add(se);
+                SharedString sharedString = kv.Key;
+                if (sharedString.RefCount() <= 0) list.Add(sharedString);
             }
 
             for (int i = 0; i < list.Count; i++)
@@ -254,9 +254,9 @@ namespace XlsRecords
                 keyOrder = new SharedString[stringSet.Count];
                 stringSet.Keys.CopyTo(keyOrder, 0);
                 Array.Sort(keyOrder);
-                foreach (SharedString se in keyOrder)
+                foreach (SharedString sharedString in keyOrder)
                 {
-                    se.WriteToSst(null, buf, ref length, ref pos, ref nPos);
+                    sharedString.WriteToSst(null, buf, ref length, ref pos, ref nPos);
                 }
 
             }
