@@ -68,7 +68,7 @@ namespace App.Reporting.Values
             DataTableCursor cursor = range.GetRecordSource();
 
             object rowValue = rowExpression == null
-                ? (object)(double)range.GetRecordSource().Position
+                ? (double)range.GetRecordSource().Position
                 : rowExpression.Evaluate(row, col, rowOffset, colOffset, evaluation.Context, evaluation.ColumnOffset);
             if (!(rowValue is double))
             {

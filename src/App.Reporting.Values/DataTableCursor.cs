@@ -77,7 +77,7 @@ namespace App.Reporting.Values
 		{
 			foreach (TableRelationCollection list in relationLists)
 			{
-				foreach (TableRelationInfo rel in (IEnumerable<TableRelationInfo>)list)
+				foreach (TableRelationInfo rel in list)
 				{
 					if (!string.Equals(rel.ChildTable, name, StringComparison.CurrentCultureIgnoreCase)) continue;
 					DataTableCursor master = FindMaster(rel.ParentTable);

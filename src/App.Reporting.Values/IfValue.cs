@@ -67,7 +67,7 @@ namespace App.Reporting.Values
             TOneCellValue selected = ResolveValue(row, col, rowOffset, colOffset, evaluation.Context, evaluation.ColumnOffset);
             if (evaluation.Context != null)
             {
-                evaluation.Context.Add(conditionText, (object)ReferenceEquals(selected, trueValue));
+                evaluation.Context.Add(conditionText, ReferenceEquals(selected, trueValue));
             }
             selected.Evaluate(row, col, rowOffset, colOffset, evaluation);
         }

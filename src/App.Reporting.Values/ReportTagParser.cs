@@ -220,7 +220,7 @@ namespace App.Reporting.Values
 
 				for (int i = 0; i < aParamValue.Names.Length; i++)
 				{
-					result.Add(aParamValue.Names[i].Trim(), (object)GetCellValue(ParseArgument(aWorkbook, items[i], ref row), aWorkbook, aContext, row, aSection, aReport));
+					result.Add(aParamValue.Names[i].Trim(), GetCellValue(ParseArgument(aWorkbook, items[i], ref row), aWorkbook, aContext, row, aSection, aReport));
 				}
 			}
 			else

@@ -126,7 +126,7 @@ namespace App.Spreadsheets
 		internal static void GetAutoCategoryText(ExcelFile xls, AxisSettings axis, int pointIndex, double step, out Color color, out string categoryText)
 		{
 			color = ColorFactory.Empty;
-			object value = axis != null && axis.Values != null && pointIndex >= 0 && pointIndex < axis.Values.Length ? axis.Values[pointIndex] : (object)(pointIndex * step + 1);
+			object value = axis != null && axis.Values != null && pointIndex >= 0 && pointIndex < axis.Values.Length ? axis.Values[pointIndex] : pointIndex * step + 1;
 			categoryText = TFlxNumberFormat.FormatValue(value, axis == null ? null : axis.Format, ref color, xls).ToString();
 		}
 

@@ -13,7 +13,7 @@ namespace App.Spreadsheets
 	{
 		internal static string GetColor(ExcelFile xls, TExcelColor color, Color automatic)
 		{
-			Color c = color.ToColor(xls as IFlexCelPalette, automatic);
+			Color c = color.ToColor(xls, automatic);
 			return "#" + c.R.ToString("X2", CultureInfo.InvariantCulture) + c.G.ToString("X2", CultureInfo.InvariantCulture) + c.B.ToString("X2", CultureInfo.InvariantCulture);
 		}
 

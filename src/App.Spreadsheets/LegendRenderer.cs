@@ -214,9 +214,9 @@ namespace App.Spreadsheets
 			{
 				color = legend.TextOptions.TextColor.FgColor;
 			}
-			float columnWidth = legendBounds.Width / (float)columnCount;
+			float columnWidth = legendBounds.Width / columnCount;
 			int rowCount = (items.Count - 1) / columnCount + 1;
-			float rowHeight = legendBounds.Height / (float)rowCount;
+			float rowHeight = legendBounds.Height / rowCount;
 			int row = 0;
 			int column = 0;
 			float markerSpace = hasLineEntries ? (charSize.Width * 4.5f) : (charSize.Width * 2.5f);

@@ -22,7 +22,7 @@ namespace App.Spreadsheets
 
 		private static Color GetColor(ExcelFile xls, TExcelColor exColor)
 		{
-			return exColor.ToColor((IFlexCelPalette)xls, Color.Black);
+			return exColor.ToColor(xls, Color.Black);
 		}
 
 

@@ -195,8 +195,8 @@ namespace FlexCel.Core
 		/// <returns>A string with the alphabetical form of the index.</returns>
 		public static string EncodeColumn(int C)
 		{
-			if (C <= 26) return ((char)(((int)'A') + (C - 1))).ToString();
-			else return EncodeColumn((C - 1) / 26) + ((char)(((int)'A') + ((C - 1) % 26))).ToString();
+			if (C <= 26) return ((char)('A' + (C - 1))).ToString();
+			else return EncodeColumn((C - 1) / 26) + ((char)('A' + ((C - 1) % 26))).ToString();
 		}
 
 		/// <summary>
@@ -589,11 +589,11 @@ namespace FlexCel.Core
 			for (; i < value.Length; i++)
 			{
 				char c = value[i];
-				if (c >= 'a' && c <= 'z') c = (char)((int)c - 0x20);
+				if (c >= 'a' && c <= 'z') c = (char)(c - 0x20);
 				if (c < 'A' || c > 'Z') break;
 				if ((i - idxCol) > FlxConsts.Max_LettersInColumnName) return -1;
 				rowCol *= 26;
-				rowCol += (((int)c) - (int)'A' + 1);
+				rowCol += (c - 'A' + 1);
 			}
 			if (rowCol < 1 || rowCol > FlxConsts.Max_Columns + 1) return -1;
 			return i;
@@ -608,7 +608,7 @@ namespace FlexCel.Core
 				char c = value[i];
 				if (c < '0' || c > '9') return -1;
 				rowCol *= 10;
-				rowCol += (((int)c) - (int)'0');
+				rowCol += (c - '0');
 				if (rowCol > FlxConsts.Max_Rows + 1) return -1;
 			}
 			if (rowCol < 1 || rowCol > FlxConsts.Max_Rows + 1) return -1;

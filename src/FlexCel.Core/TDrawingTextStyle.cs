@@ -202,13 +202,13 @@ namespace FlexCel.Core
                 return ret;
             }
 
-            ret = SystemUtils.CompareObjects((IComparable)fRightToLeft, (IComparable)op.fRightToLeft);
+            ret = SystemUtils.CompareObjects(fRightToLeft, op.fRightToLeft);
             if (ret != 0)
             {
                 return ret;
             }
 
-            ret = SystemUtils.CompareObjects((IComparable)fAttributes, (IComparable)op.fAttributes);
+            ret = SystemUtils.CompareObjects(fAttributes, op.fAttributes);
             if (ret != 0)
             {
                 return ret;
@@ -477,13 +477,13 @@ namespace FlexCel.Core
                 return ret;
             }
 
-            ret = ((IComparable)fUnderline).CompareTo(op.fUnderline);
+            ret = fUnderline.CompareTo(op.fUnderline);
             if (ret != 0)
             {
                 return ret;
             }
 
-            ret = ((IComparable)fStrike).CompareTo(op.fStrike);
+            ret = fStrike.CompareTo(op.fStrike);
             if (ret != 0)
             {
                 return ret;
@@ -495,7 +495,7 @@ namespace FlexCel.Core
                 return ret;
             }
 
-            ret = ((IComparable)fCapitalization).CompareTo(op.fCapitalization);
+            ret = fCapitalization.CompareTo(op.fCapitalization);
             if (ret != 0)
             {
                 return ret;

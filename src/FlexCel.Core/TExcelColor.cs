@@ -272,7 +272,7 @@ namespace FlexCel.Core
 					if (palette != null) return palette.GetColorPalette(fIndex);
 					return Color.FromArgb(0xFF, Color.FromArgb(DefaultPalette[fIndex - 1]));
 				case TColorType.Theme:
-					Color tc = TDrawingColor.FromTheme(fTheme).ToColor(palette as IFlexCelPalette);
+					Color tc = TDrawingColor.FromTheme(fTheme).ToColor(palette);
 					return ApplyTint(tc, fTint);
 			}
 			return automaticColor;

@@ -89,7 +89,7 @@ namespace FlexCel.Core
 			if (this.GradientDef != null)
 			{
  #pragma warning disable 612,618
-				GradientDef = (TDrawingGradientDef)this.GradientDef.Clone();
+				GradientDef = this.GradientDef.Clone();
  #pragma warning restore 612,618
 			}
 

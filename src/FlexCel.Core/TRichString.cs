@@ -815,7 +815,7 @@ namespace FlexCel.Core
 		
 		public String ToHtml(ExcelFile aWorkbook, TFlxFormat aCellFormat, THtmlVersion htmlVersion, THtmlStyle htmlStyle, Encoding aEncoding)
 		{
-			return ToHtml(aWorkbook, aCellFormat, htmlVersion, htmlStyle, aEncoding, (IHtmlFontEvent)null);
+			return ToHtml(aWorkbook, aCellFormat, htmlVersion, htmlStyle, aEncoding, null);
 		}
 
 		/// <summary>

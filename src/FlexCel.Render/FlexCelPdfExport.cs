@@ -230,7 +230,7 @@ namespace FlexCel.Render
 
 		private Color ToColor(TExcelColor color, Color automatic)
 		{
-			return color.ToColor(workbook as IFlexCelPalette, automatic);
+			return color.ToColor(workbook, automatic);
 		}
 
 		private void DrawFill(TFlxFormat fmt, RectangleF cell)

@@ -507,7 +507,7 @@ namespace FlexCel.XlsAdapter
 			ChartFormatting access = new ChartFormatting(this, new ChartBuildContext(globals, null, 0));
 			for (int s = 1; s <= FSheets.Count; s++)
 			{
-				ObjectLinkInfo link = new ObjectLinkInfo(FActiveSheet - 1, s - 1, -1, globals, globals, (ChartBuildContext)null, (ChartBuildContext)null, false);
+				ObjectLinkInfo link = new ObjectLinkInfo(FActiveSheet - 1, s - 1, -1, globals, globals, null, (ChartBuildContext)null, false);
 				foreach (KeyValuePair<int, SortedDictionary<int, TCell>> r in FSheets[s - 1].Rows)
 					foreach (KeyValuePair<int, TCell> c in r.Value)
 					{
@@ -520,7 +520,7 @@ namespace FlexCel.XlsAdapter
 			for (int i = 0; i < names.Count; i++)
 				if (names[i].get_HasFormula() && !names[i].get_IsProcedure())
 				{
-					arrange(names[i].Formula, -1, -1, new ObjectLinkInfo(FActiveSheet - 1, names[i].SheetIndex, -1, globals, globals, (ChartBuildContext)null, (ChartBuildContext)null, false));
+					arrange(names[i].Formula, -1, -1, new ObjectLinkInfo(FActiveSheet - 1, names[i].SheetIndex, -1, globals, globals, null, (ChartBuildContext)null, false));
 					SetNamedRange(new TXlsNamedRange(names[i].get_Name(), names[i].SheetIndex + 1, 0, FormulaText(names[i].Formula, 0, 0, access)));
 				}
 		}

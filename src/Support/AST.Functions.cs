@@ -23,7 +23,7 @@ namespace Support
 			}
 			EvalContext rangeContext = context.Clone();
 			rangeContext.Workbook = first.Workbook;
-			if ((object)first.Workbook != (object)last.Workbook)
+			if (first.Workbook != last.Workbook)
 			{
 				return FlexCel.Core.TFlxFormulaErrorValue.ErrRef;
 			}
@@ -90,7 +90,7 @@ namespace Support
 				return null;
 			}
 			FlexCel.Core.TXlsNamedRange namedRange = workbook.GetNamedRange(localName, -1, sheetIndex);
-			if (namedRange == (FlexCel.Core.TXlsNamedRange)null && !hasSheet)
+			if (namedRange == null && !hasSheet)
 			{
 				namedRange = workbook.GetNamedRange(rangeName, -1, 0);
 			}
@@ -152,7 +152,7 @@ namespace Support
 				}
 
 				EvalContext targetContext = context;
-				if ((object)context.Workbook != (object)workbook)
+				if (context.Workbook != workbook)
 				{
 					targetContext = context.Clone();
 					targetContext.Workbook = workbook;
@@ -336,7 +336,7 @@ namespace Support
 
 			if (first != null)
 			{
-				if ((object)first.Workbook != (object)last.Workbook || first.Sheet != last.Sheet)
+				if (first.Workbook != last.Workbook || first.Sheet != last.Sheet)
 				{
 					return FlexCel.Core.TFlxFormulaErrorValue.ErrRef;
 				}
@@ -375,7 +375,7 @@ namespace Support
 
 			if (first != null)
 			{
-				if ((object)first.Workbook != (object)last.Workbook || first.Sheet != last.Sheet)
+				if (first.Workbook != last.Workbook || first.Sheet != last.Sheet)
 				{
 					return FlexCel.Core.TFlxFormulaErrorValue.ErrRef;
 				}
@@ -414,7 +414,7 @@ namespace Support
 
 			if (first != null)
 			{
-				if ((object)first.Workbook != (object)last.Workbook || first.Sheet != last.Sheet)
+				if (first.Workbook != last.Workbook || first.Sheet != last.Sheet)
 				{
 					return FlexCel.Core.TFlxFormulaErrorValue.ErrRef;
 				}
@@ -466,7 +466,7 @@ namespace Support
 
 		protected override object Calc(double[] values)
 		{
-			return (double)(values[1] % values[0]);
+			return values[1] % values[0];
 		}
 	}
 

@@ -18,7 +18,7 @@ namespace Support {
             if (totals.Count <= 0) {
                 return TFlxFormulaErrorValue.ErrNum;
             }
-            double mean = totals.Sum / ((double) totals.Count);
+            double mean = totals.Sum / totals.Count;
             tokens.SetPosition(position);
             AggregateAccumulator deviations = PairedArrayStatistics.SumArguments(base.argumentCount, tokens, context, new AbsoluteDeviationSum(mean, false), options, cell, false);
             if (deviations.IsDirty) {
@@ -27,7 +27,7 @@ namespace Support {
             if (deviations.Count <= 0) {
                 return TFlxFormulaErrorValue.ErrDiv0;
             }
-            return (deviations.Sum / ((double) deviations.Count));
+            return (deviations.Sum / deviations.Count);
         }
     }
 }

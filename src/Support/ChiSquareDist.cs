@@ -28,7 +28,7 @@ namespace Support {
                     if (x < 0.0) {
                         return TFlxFormulaErrorValue.ErrNum;
                     }
-                    double result = GammaDistributionFunction.GammaUpperRegularized(((double) degrees) / 2.0, x / 2.0);
+                    double result = GammaDistributionFunction.GammaUpperRegularized(degrees / 2.0, x / 2.0);
                     if (double.IsInfinity(result) || double.IsNaN(result)) {
                         return TFlxFormulaErrorValue.ErrNum;
                     }

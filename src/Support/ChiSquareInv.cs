@@ -28,7 +28,7 @@ namespace Support {
                     if ((probability <= 0.0) || (probability > 1.0)) {
                         return TFlxFormulaErrorValue.ErrNum;
                     }
-                    double result = GammaInverseFunction.GammaQuantile(((double) degrees) / 2.0, 1.0 - probability, 2.0);
+                    double result = GammaInverseFunction.GammaQuantile(degrees / 2.0, 1.0 - probability, 2.0);
                     if (double.IsInfinity(result) || double.IsNaN(result)) {
                         return TFlxFormulaErrorValue.ErrNum;
                     }

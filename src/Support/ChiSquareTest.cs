@@ -37,7 +37,7 @@ namespace Support {
                 return TFlxFormulaErrorValue.ErrDiv0;
             }
             if (total == 0.0) {
-                return (rows > 1 || columns > 1) ? (object)1.0 : TFlxFormulaErrorValue.ErrNA;
+                return (rows > 1 || columns > 1) ? 1.0 : TFlxFormulaErrorValue.ErrNA;
             }
             double degrees = (rows - 1) * (columns - 1);
             if (rows <= 1) {

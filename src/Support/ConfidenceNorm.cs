@@ -38,7 +38,7 @@ namespace Support {
                         if ((alpha <= 0.0) || (alpha >= 1.0)) {
                             return TFlxFormulaErrorValue.ErrNum;
                         }
-                        return ((-NormalDistributionBase.ComputeInverseStandardNormal(alpha / 2.0) * deviation) / Math.Sqrt((double) size));
+                        return ((-NormalDistributionBase.ComputeInverseStandardNormal(alpha / 2.0) * deviation) / Math.Sqrt(size));
                     }
                     return alphaValue;
                 }

@@ -72,7 +72,7 @@ namespace Support
 		        return new BoolCriteria(crit, cols, false);
 		    }
 
-		    return useWildcards ? (CriteriaBase)new WildcardCriteria(crit, cols, s) : new TextCriteria(crit, cols, s);
+		    return useWildcards ? new WildcardCriteria(crit, cols, s) : new TextCriteria(crit, cols, s);
 		}
 
 		internal static void ParseOperatorPrefix(ref string s, out DataKind criteria)

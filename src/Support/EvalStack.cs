@@ -265,8 +265,8 @@ namespace Support
 			if (right is TFlxFormulaErrorValue) return right;
 			AggregateAccumulator a = left as AggregateAccumulator;
 			AggregateAccumulator b = right as AggregateAccumulator;
-			if (a == null) return left == null ? (object)b : TFlxFormulaErrorValue.ErrValue;
-			if (b == null) return right == null ? (object)a : TFlxFormulaErrorValue.ErrValue;
+			if (a == null) return left == null ? b : TFlxFormulaErrorValue.ErrValue;
+			if (b == null) return right == null ? a : TFlxFormulaErrorValue.ErrValue;
 			return a.Add(b);
 		}
 

@@ -102,7 +102,7 @@ namespace Support
 			if (err != TFlxFormulaErrorValue.fecignore) return err;
 
 			if (arrRet != null) return arrRet;
-		    return ret.IsInvalid() ? TFlxFormulaErrorValue.ErrValue : (object) ret;
+		    return ret.IsInvalid() ? TFlxFormulaErrorValue.ErrValue : ret;
 		}
 
         internal static object ComputeNetPresentValue(ExcelFile xls, double rate, object[] data, EvalOptions options, CellInfo cellInfo, SortOrder npvMode, out long count)
@@ -437,7 +437,7 @@ namespace Support
 
 			double npvz1 = (double)retz;
 
-		    double top = -npvz1*Math.Pow(1 + reinvestRate, (double) npository);
+		    double top = -npvz1*Math.Pow(1 + reinvestRate, npository);
 			double bottom = npv*(1+financeRate);
 
 			if (bottom == 0) return TFlxFormulaErrorValue.ErrDiv0;

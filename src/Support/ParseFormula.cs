@@ -469,7 +469,7 @@ namespace Support
 
             if (a[0] == TokenChar(TFormulaToken.fmErrStart))
             {
-                return (TFlxFormulaErrorValue)TFormulaMessages.StringToErrorValue(a, true);
+                return TFormulaMessages.StringToErrorValue(a, true);
             }
 
             return TFormulaMessages.StringToFloat(a);
@@ -485,7 +485,7 @@ namespace Support
             if (Math.Floor(num) == num && num <= UInt16.MaxValue && num >= 0)
             {
                 ushort res = Convert.ToUInt16(num);
-                PushValue((double)res);
+                PushValue(res);
             }
             else
             {

@@ -24,13 +24,13 @@ namespace Support
             if (this.CountBelow == 0 && this.Total == 1) return 1;
             if (this.Total < 2) return TFlxFormulaErrorValue.ErrNA;
 
-            double p = (double)this.CountBelow / (double)(this.Total - 1);
+            double p = CountBelow / (double)(this.Total - 1);
 
             double result = p;
             double p1;
             if (this.HasAbove && this.MinAbove > this.MaxBelow)
             {
-                p1 = (double)(this.CountBelow - 1) / (double)(this.Total - 1);
+                p1 = (this.CountBelow - 1) / (double)(this.Total - 1);
                 result -= ((this.MinAbove - dp) / (this.MinAbove - this.MaxBelow)) * (p - p1);
             }
 

@@ -92,10 +92,10 @@ namespace Support {
             }
             double rank;
             if (isExclusive) {
-                if (position < (1.0 / ((double) (values.Count + 1)))) {
+                if (position < (1.0 / (values.Count + 1))) {
                     return TFlxFormulaErrorValue.ErrNum;
                 }
-                if (position > ((1.0 * values.Count) / ((double) (values.Count + 1)))) {
+                if (position > ((1.0 * values.Count) / (values.Count + 1))) {
                     return TFlxFormulaErrorValue.ErrNum;
                 }
                 rank = ((values.Count + 1) * position) - 1.0;

@@ -15,7 +15,7 @@ abstract class RangeAggregateFunction2 : DependentFunction {
 		FlexCel.Core.TFlxFormulaErrorValue error=FormulaNode.ExtractReferencePair(criteriaValue, out criteriaStart,out criteriaEnd,FlexCel.Core.TFlxFormulaErrorValue.ErrValue); if (error!=((FlexCel.Core.TFlxFormulaErrorValue)255)) {return error;}
 		if (!object.ReferenceEquals(criteriaStart.File,criteriaEnd.File)||criteriaStart.Sheet!=criteriaEnd.Sheet) {return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;}
 		if (criteriaStart.Row>=criteriaEnd.Row) {return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;}
-		object field=tokens.EvaluateValue(context,(EvalStack)EvaluatorHelpers.ValueOnly,options,cell); if (field is FlexCel.Core.TFlxFormulaErrorValue) {return field;}
+		object field=tokens.EvaluateValue(context, EvaluatorHelpers.ValueOnly, options,cell); if (field is FlexCel.Core.TFlxFormulaErrorValue) {return field;}
 		object databaseValue=tokens.EvaluateTop(context,options,cell); if (databaseValue is FlexCel.Core.TFlxFormulaErrorValue) {return FlexCel.Core.TFlxFormulaErrorValue.ErrValue;}
 		global::CellReference databaseStart=null,databaseEnd=null;
 		error=FormulaNode.ExtractReferencePair(databaseValue, out databaseStart,out databaseEnd,FlexCel.Core.TFlxFormulaErrorValue.ErrValue); if (error!=((FlexCel.Core.TFlxFormulaErrorValue)255)) {return error;}
@@ -320,7 +320,7 @@ sealed class UserDefinedFunctionCall:DependentFunction {
 		object[] arguments=new object[argumentCount-1];
 		int i;
 		for (i=argumentCount-2; i>=0; i--) {
-			arguments[i]=FormulaNode.NormalizeValue(tokens.EvaluateValue(context,(EvalStack)MissingArgument2.AnyValue,options,cell));
+			arguments[i]=FormulaNode.NormalizeValue(tokens.EvaluateValue(context, MissingArgument2.AnyValue, options,cell));
 		}
 		string functionName=ValueConverter.ToString(tokens.EvaluateValue(context,options,cell));
 		int activeSheet=context.Workbook.ActiveSheet;

@@ -18,8 +18,8 @@ namespace Support {
             if (totals.Count <= 2) {
                 return TFlxFormulaErrorValue.ErrDiv0;
             }
-            double mean = totals.Sum / ((double) totals.Count);
-            double n = (long) totals.Count;
+            double mean = totals.Sum / totals.Count;
+            double n = totals.Count;
             tokens.SetPosition(position);
             AggregateAccumulator squares = PairedArrayStatistics.SumArguments(base.argumentCount, tokens, context, new SumSquaredDeviationsFunction(mean, false), options, cell, false);
             if (squares.IsDirty) {
@@ -31,7 +31,7 @@ namespace Support {
             if (squares.Sum == 0.0) {
                 return TFlxFormulaErrorValue.ErrDiv0;
             }
-            double deviation = Math.Sqrt(squares.Sum / ((double) (squares.Count - 1)));
+            double deviation = Math.Sqrt(squares.Sum / (squares.Count - 1));
             tokens.SetPosition(position);
             AggregateAccumulator cubes = PairedArrayStatistics.SumArguments(base.argumentCount, tokens, context, new DeviationPowerSum(mean, false, 3), options, cell, false);
             if (cubes.IsDirty) {

@@ -659,7 +659,7 @@ namespace Support
 				}
 				else
 				{
-					double mean = totals.Sum / (double)totals.Count;
+					double mean = totals.Sum / totals.Count;
 					tokens.SetPosition(position);
 					AggregateAccumulator deviations = PairedArrayStatistics.SumArguments(argCount, tokens, context, new SumSquaredDeviationsFunction(mean, ignoreText), options, cell, ignoreText);
 					if (deviations.IsDirty)
@@ -668,13 +668,13 @@ namespace Support
 					}
 					else
 					{
-						if (deviations.Count - (long)degreesOffset <= 0L)
+						if (deviations.Count - degreesOffset <= 0L)
 						{
 							result = FlexCel.Core.TFlxFormulaErrorValue.ErrDiv0;
 						}
 						else
 						{
-							result = System.Math.Sqrt(deviations.Sum / (double)(deviations.Count - (long)degreesOffset));
+							result = System.Math.Sqrt(deviations.Sum / (deviations.Count - degreesOffset));
 						}
 					}
 				}
@@ -920,7 +920,7 @@ namespace Support
 					else
 					{
 						tokens.SetPosition(position);
-						double mean = totals.Sum / (double)totals.Count;
+						double mean = totals.Sum / totals.Count;
 						SumSquaredDeviationsFunction deviations = new SumSquaredDeviationsFunction(mean, boolsAsNumbers);
 						double sum = 0.0;
 						long count = 0L;
@@ -955,13 +955,13 @@ namespace Support
 								count += partial.Count;
 							}
 						}
-						if (count - (long)degreesOffset <= 0L)
+						if (count - degreesOffset <= 0L)
 						{
 							result = FlexCel.Core.TFlxFormulaErrorValue.ErrDiv0;
 						}
 						else
 						{
-							result = sum / (double)(count - (long)degreesOffset);
+							result = sum / (count - degreesOffset);
 						}
 					}
 				}

@@ -18,7 +18,7 @@ namespace Support {
             if (totals.Count <= 0) {
                 return TFlxFormulaErrorValue.ErrNum;
             }
-            double mean = totals.Sum / ((double) totals.Count);
+            double mean = totals.Sum / totals.Count;
             tokens.SetPosition(position);
             AggregateAccumulator squares = PairedArrayStatistics.SumArguments(base.argumentCount, tokens, context, new SumSquaredDeviationsFunction(mean, false), options, cell, false);
             if (squares.IsDirty) {

@@ -558,7 +558,7 @@ namespace Support
 					}
 				}
 			}
-			if (countBlanks) count += ((long)sheet2 - (long)sheet1 + 1) * (long)(row2 - row1 + 1) * (long)(col2 - col1 + 1) - total;
+			if (countBlanks) count += (sheet2 - (long)sheet1 + 1) * (row2 - row1 + 1) * (col2 - col1 + 1) - total;
 
 			return new AggregateAccumulator(0, count);
 		}

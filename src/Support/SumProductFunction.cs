@@ -1083,7 +1083,7 @@ internal sealed class TextFormatFunction : DependentFunction
 			return "";
 		}
 		Color color = Color.Black;
-		return TFlxNumberFormat.FormatValue(value, format, ref color, (ExcelFile)null).ToString();
+		return TFlxNumberFormat.FormatValue(value, format, ref color, null).ToString();
 	}
 }
 internal sealed class TextArgumentFunction : DependentFunction

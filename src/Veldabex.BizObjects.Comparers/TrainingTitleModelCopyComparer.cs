@@ -43,7 +43,7 @@ namespace Veldabex.BizObjects.Comparers
                 && x.InvitationMailTemplateId == y.InvitationMailTemplateId
                 && AreNullableGuidsEqual(x.ProtocolTypeId, y.ProtocolTypeId)
                 && AreStringsEqual(x.Department, y.Department)
-                && AreNullableIntsEqual((int?) x.TypeId, (int?) y.TypeId)
+                && AreNullableIntsEqual(x.TypeId, y.TypeId)
                 && x.CanRescore == y.CanRescore
                 && AreListsEqual(x.MainFocusIds, y.MainFocusIds)
                 && BOAnnotations.ViewComparer.Equals(x, y)

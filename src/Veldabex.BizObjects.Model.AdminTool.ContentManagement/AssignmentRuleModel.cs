@@ -74,7 +74,7 @@ namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement
             DataRow rule = ds.Tables[0].Rows[0];
             Id = CommonHelper.GetGuid(rule["id"]);
             Title = rule["title"].ToString();
-            TargetGroupId = rule["targetGroup_id"] == DBNull.Value ? (int?)null : Convert.ToInt32(rule["targetGroup_id"]);
+            TargetGroupId = rule["targetGroup_id"] == DBNull.Value ? null : Convert.ToInt32(rule["targetGroup_id"]);
 
             var queries = new Dictionary<string, QueryTree>();
             foreach (DataRow row in ds.Tables[1].Rows)

@@ -162,7 +162,7 @@ namespace Veldabex.BizObjects.Tas.Categories
             if (weighting == "")
               Weighting = null;
             else
-              Weighting = (int?)(short.Parse(weighting, SerializeOptions.s_SerializeCulture));
+              Weighting = short.Parse(weighting, SerializeOptions.s_SerializeCulture);
           }
           catch
           {

@@ -130,7 +130,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
         public override QuestionCategory GetSpecialQuestionCategory(Guid mandator_id, QuestionCategory.QuestionCategorySpecialPurpose specialPurpose, int userId)
         {
-            return this.GetSpecialQuestionCategory(mandator_id, specialPurpose, (LongTermOperationFeedbackDelegate)null, userId);
+            return this.GetSpecialQuestionCategory(mandator_id, specialPurpose, null, userId);
         }
 
         /// <summary>
@@ -766,7 +766,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
         public DataTable GetStatsTestSessions()
         {
-            return this.GetStatsTestSessions((Guid?)null);
+            return this.GetStatsTestSessions(null);
         }
 
 

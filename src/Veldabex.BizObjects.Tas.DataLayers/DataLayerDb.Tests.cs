@@ -470,13 +470,13 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 						parameters.Add(new SqlParameter("@lowerThreshold", tg.LowerThreshold));
 						parameters.Add(new SqlParameter("@upperThreshold", tg.UpperThreshold));
 						parameters.Add(new SqlParameter("@name_resource_id", gradeNamingResourceId));
-						SqlParameter versionParamGrade = new SqlParameter("@version", (int)3);
+						SqlParameter versionParamGrade = new SqlParameter("@version", 3);
 						versionParamGrade.Direction = ParameterDirection.Output;
 						parameters.Add(versionParamGrade);
 						if (iGrades <= 1)
 						{
 							//@updateVersion of sp_SaveTasTestGrade is 1 by default => Only the last grade triggers the setting of the new test version
-							parameters.Add(new SqlParameter("@updateVersion", (int)1));
+							parameters.Add(new SqlParameter("@updateVersion", 1));
 						}
 						try
 						{

@@ -771,7 +771,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
         {
             var test = Test.New();
             test.Id = test_id;
-            test.Version = version >= 0 ? version : (int?)null;
+            test.Version = version >= 0 ? version : null;
             test.XmlSerializeOptions = options;
 
             test.InitPageData(currentUser, true);

@@ -32,7 +32,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
         public Guid? ModuleID
         {
             get => _currentRow[COLNAME_MODULE_ID] != DBNull.Value ? (Guid?) _currentRow[COLNAME_MODULE_ID] : null;
-            set => _currentRow[COLNAME_MODULE_ID] = value == null ? (object) DBNull.Value : value;
+            set => _currentRow[COLNAME_MODULE_ID] = value == null ? DBNull.Value : value;
         }
 
         public Test.TestMode Mode
@@ -49,7 +49,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
         
         public int? MaximumExecutions
         {
-            get => _currentRow[COLNAME_MAXIMUM_EXECUTIONS] != DBNull.Value ? (int) _currentRow[COLNAME_MAXIMUM_EXECUTIONS] : (int?) null;
+            get => _currentRow[COLNAME_MAXIMUM_EXECUTIONS] != DBNull.Value ? (int) _currentRow[COLNAME_MAXIMUM_EXECUTIONS] : null;
             set
             {
                 if (value != null)
@@ -59,7 +59,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
         public int? ExecutionCount
         {
-            get => _currentRow[COLNAME_EXECUTION_COUNT] != DBNull.Value ? (int) _currentRow[COLNAME_EXECUTION_COUNT] : (int?) null;
+            get => _currentRow[COLNAME_EXECUTION_COUNT] != DBNull.Value ? (int) _currentRow[COLNAME_EXECUTION_COUNT] : null;
             set
             {
                 if (value != null)

@@ -13,7 +13,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
         /// </summary>
         protected AnswerValue(){}
 
-        protected AnswerValue(AnswerValue that) : base((Answer)that)
+        protected AnswerValue(AnswerValue that) : base(that)
         {
 
         }

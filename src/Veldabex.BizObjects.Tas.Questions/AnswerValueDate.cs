@@ -54,7 +54,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
         /// </summary>
         protected AnswerValueDate() { }
 
-        protected AnswerValueDate(AnswerValueDate that):base((AnswerValue)that) {
+        protected AnswerValueDate(AnswerValueDate that):base(that) {
             WhithoutYear = that.WhithoutYear;
             LowerBound = that.LowerBound;
             UpperBound = that.UpperBound;

@@ -19,7 +19,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
             RatingIncorrect = 0;
         }
 
-        protected AnswerValueDateSpecification(AnswerValueDateSpecification that):base((AnswerValueSpecification)that)
+        protected AnswerValueDateSpecification(AnswerValueDateSpecification that):base(that)
         {
 
         }
@@ -114,7 +114,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
 
         #region part of ICloneable Interface
         public override object Clone(){
-            return (object) new AnswerValueDateSpecification(this);
+            return new AnswerValueDateSpecification(this);
         }
         #endregion
     }

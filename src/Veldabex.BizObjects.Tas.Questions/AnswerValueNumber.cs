@@ -63,7 +63,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
         /// </summary>
         protected AnswerValueNumber() { }
 
-        protected AnswerValueNumber(AnswerValueNumber that):base((AnswerValue)that) {
+        protected AnswerValueNumber(AnswerValueNumber that):base(that) {
             LowerBound = that.LowerBound;
             UpperBound = that.UpperBound;
             IntOnly = that.IntOnly;

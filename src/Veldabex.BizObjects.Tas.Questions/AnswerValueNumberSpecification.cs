@@ -22,7 +22,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
             RatingIncorrect = 0;
         }
 
-        protected AnswerValueNumberSpecification(AnswerValueNumberSpecification that):base((AnswerValueSpecification)that)
+        protected AnswerValueNumberSpecification(AnswerValueNumberSpecification that):base(that)
         {
 
         }

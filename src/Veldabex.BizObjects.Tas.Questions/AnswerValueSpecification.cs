@@ -13,7 +13,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
         protected AnswerValueSpecification() { 
         }
 
-        protected AnswerValueSpecification(AnswerValueSpecification that):base((AnswerSpecification)that)
+        protected AnswerValueSpecification(AnswerValueSpecification that):base(that)
         {
 
         }

@@ -22,7 +22,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
         /// </summary>
         protected AnswerValueText(){}
 
-        protected AnswerValueText(AnswerValueText that):base((AnswerValue)that)
+        protected AnswerValueText(AnswerValueText that):base(that)
         {
             SetPlainMultilingualText(that.GetText().Clone() as PlainMultilingualText);
         }

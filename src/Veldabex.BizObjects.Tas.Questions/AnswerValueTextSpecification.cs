@@ -47,7 +47,7 @@ namespace Veldabex.BizObjects.Tas.Questions {
             RatingCorrectNotMade = 0;
         }
 
-        protected AnswerValueTextSpecification(AnswerValueTextSpecification that):base((AnswerValueSpecification)that)
+        protected AnswerValueTextSpecification(AnswerValueTextSpecification that):base(that)
         {
             FuzzyValue = that.FuzzyValue;
             IgnoreCase = that.IgnoreCase;

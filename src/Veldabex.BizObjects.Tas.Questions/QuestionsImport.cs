@@ -694,7 +694,7 @@ namespace Veldabex.BizObjects.Tas.Questions
                         QuestionCategorySeminar seminar = (QuestionCategorySeminar)qc;
                         if (seminars != string.Empty)
                             seminars += ", ";
-                        seminars += seminar.Name.GetText((int)_languageId, true);
+                        seminars += seminar.Name.GetText(_languageId, true);
                     }
                     else if (reader.Name == "QuestionCategoryTopic")
                         qc = QuestionCategoryTopic.NewFromXml(reader, new SerializeOptions());
@@ -1387,7 +1387,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             PlainMultilingualText newName = PlainMultilingualText.New("", _languageId);
             foreach (int lang in oldName.GetLanguages())
             {
-                newName.AddText(_importPrefix + "_" + oldName.GetText(lang, true), (int)lang);
+                newName.AddText(_importPrefix + "_" + oldName.GetText(lang, true), lang);
             }
             return newName;
         }

@@ -168,7 +168,7 @@ namespace Veldabex.BizObjects.Tas.Questions
 			{
 				AppendSeparator(ref sb);
 				sb.Append(_appUser.ResourceStringWithSeparator("AdminQuestionsSearch.LastModifier"));
-				DataRow modifierRow = BOUser.SelectByID((int)LastModifierID);
+				DataRow modifierRow = BOUser.SelectByID(LastModifierID);
 				if( modifierRow != null ) { sb.Append(modifierRow["lastname"].ToString()); }
 			}
 			if( LastModificationBegin != null )
@@ -199,10 +199,10 @@ namespace Veldabex.BizObjects.Tas.Questions
 														  _appUser.LanguageId,
 														  QuestionName == null || QuestionName == "" ? null : QuestionName,
 														  QuestionNumber != null && QuestionNumber != "" ? CommonHelper.GetInt(QuestionNumber.Replace(" ", "")) : null,
-														  Locked != -1 ? (bool?)( Locked == 0 ? false : true ) : null,
+														  Locked != -1 ? Locked == 0 ? false : true : null,
 														  Difficulty != -1 ? (Question.QuestionDifficulty?)Difficulty : null,
 														  QuestionType != -1 ? (Question.QuestionType?)QuestionType : null,
-														  LastModifierID != -1 ? (int?)LastModifierID : null,
+														  LastModifierID != -1 ? LastModifierID : null,
 														  LastModificationBegin,
 														  LastModificationEnd,
 														  PollOnly);

@@ -1343,7 +1343,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
             attVal = reader.GetAttribute(Test.XML_ATT_TIMELIMIT);
             if (attVal != null && attVal != "") {
                 try {
-                    this.TimeLimit = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                    this.TimeLimit = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid time limit value (" + attVal + ")");
                 }
@@ -1377,7 +1377,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == "") {
                         this.CreatedByUserId = null;
                     } else {
-                        this.CreatedByUserId = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.CreatedByUserId = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid author value (no int?): (" + attVal + ")");
@@ -1401,7 +1401,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == string.Empty) {
                         this._createdByUserId = null;
                     } else {
-                        this._createdByUserId = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this._createdByUserId = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid createdBy_user_id value (no int?): (" + attVal + ")");
@@ -1415,7 +1415,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == string.Empty) {
                         this.Created = null;
                     } else {
-                        this.Created = DateTime.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.Created = DateTime.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid created value (no datetime): (" + attVal + ")");
@@ -1429,7 +1429,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == string.Empty) {
                         this.Modified = null;
                     } else {
-                        this.Modified = DateTime.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.Modified = DateTime.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid updated value (no datetime): (" + attVal + ")");
@@ -1443,7 +1443,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == string.Empty) {
                         _modified = null;
                     } else {
-                        this._modified = DateTime.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this._modified = DateTime.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid modified value (no datetime): (" + attVal + ")");
@@ -1457,7 +1457,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == string.Empty) {
                         this.ModifiedByUserId = null;
                     } else {
-                        this.ModifiedByUserId = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.ModifiedByUserId = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid updatedByUser value (no int?): (" + attVal + ")");
@@ -1481,7 +1481,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == string.Empty) {
                         this._modifiedByUserId = null;
                     } else {
-                        this._modifiedByUserId = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this._modifiedByUserId = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid modifiedBy_user_id value (no int?): (" + attVal + ")");
@@ -1495,7 +1495,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == string.Empty) {
                         this.Deleted = null;
                     } else {
-                        this.Deleted = DateTime.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.Deleted = DateTime.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid deleted value (no datetime): (" + attVal + ")");
@@ -1519,7 +1519,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == string.Empty) {
                         this._deletedByUserId = null;
                     } else {
-                        this._deletedByUserId = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this._deletedByUserId = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid deletedBy_user_id value (no int?): (" + attVal + ")");
@@ -1556,7 +1556,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == string.Empty) {
                         this.Costs = null;
                     } else {
-                        this.Costs = decimal.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.Costs = decimal.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid Costs value (no decimal?): (" + attVal + ")");
@@ -1672,7 +1672,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == "") {
                         this.LanguageId = null;
                     } else {
-                        this.LanguageId = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.LanguageId = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid LanguageId value (no int?): (" + attVal + ")");
@@ -1700,7 +1700,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == "") {
                         this.LearningTypeId = null;
                     } else {
-                        this.LearningTypeId = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.LearningTypeId = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid LearningTypeId value (no int?): (" + attVal + ")");
@@ -1713,7 +1713,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == "") {
                         this.MaximumParticipants = null;
                     } else {
-                        this.MaximumParticipants = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.MaximumParticipants = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid MaximumParticipants value (no int?): (" + attVal + ")");
@@ -1727,7 +1727,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == "") {
                         this.RequalificationPeriodType = null;
                     } else {
-                        this.RequalificationPeriodType = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.RequalificationPeriodType = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid RequalificationPeriodType value (no int?): (" + attVal + ")");
@@ -1741,7 +1741,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == "") {
                         this.RequalificationSpanMonths = null;
                     } else {
-                        this.RequalificationSpanMonths = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.RequalificationSpanMonths = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid RequalificationSpanMonths value (no int?): (" + attVal + ")");
@@ -1764,7 +1764,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == "") {
                         this.StatusOverrideAlertSpanMonths = null;
                     } else {
-                        this.StatusOverrideAlertSpanMonths = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.StatusOverrideAlertSpanMonths = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid StatusOverrideAlertSpanMonths value (no int?): (" + attVal + ")");
@@ -1778,7 +1778,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == "") {
                         this.StatusOverride2ndAlertSpanWeeks = null;
                     } else {
-                        this.StatusOverride2ndAlertSpanWeeks = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.StatusOverride2ndAlertSpanWeeks = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid StatusOverride2ndAlertSpanWeeks value (no int?): (" + attVal + ")");
@@ -1792,7 +1792,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == "") {
                         this.StatusOverrideInitialSpanMonths = null;
                     } else {
-                        this.StatusOverrideInitialSpanMonths = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.StatusOverrideInitialSpanMonths = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid StatusOverrideInitialSpanMonths value (no int?): (" + attVal + ")");
@@ -1806,7 +1806,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     if (attVal == "") {
                         this.StatusOverrideSpanMonths = null;
                     } else {
-                        this.StatusOverrideSpanMonths = int.Parse(attVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.StatusOverrideSpanMonths = int.Parse(attVal, SerializeOptions.s_SerializeCulture);
                     }
                 } catch {
                     throw new ArgumentException("Test.FromXml: Invalid StatusOverrideSpanMonths value (no int?): (" + attVal + ")");
@@ -2228,7 +2228,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     String msgtVal = reader.ReadString();
                     try {
                         if (msgtVal != null && msgtVal != "") {
-                            this.MainSubjectGroupThreshold = int.Parse(msgtVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                            this.MainSubjectGroupThreshold = int.Parse(msgtVal, SerializeOptions.s_SerializeCulture);
                         } else {
                             this.MainSubjectGroupThreshold = null;
                         }
@@ -2241,7 +2241,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     String tempVal = reader.ReadString();
                     try {
                         if (tempVal != null && tempVal != "") {
-                            this.MaximumAnswerAttempts = int.Parse(tempVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                            this.MaximumAnswerAttempts = int.Parse(tempVal, SerializeOptions.s_SerializeCulture);
                         } else {
                             this.MaximumAnswerAttempts = null;
                         }
@@ -2254,7 +2254,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     String meVal = reader.ReadString();
                     try {
                         if (meVal != null && meVal != "") {
-                            this.MaximumExecutions = int.Parse(meVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                            this.MaximumExecutions = int.Parse(meVal, SerializeOptions.s_SerializeCulture);
                         } else {
                             this.MaximumExecutions = null;
                         }
@@ -2284,7 +2284,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                 if (reader.Name == XML_TAG_TESTMODE && reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement) {
                     String moVal = reader.ReadString();
                     try {
-                        this.Mode = (TestMode)int.Parse(moVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.Mode = (TestMode)int.Parse(moVal, SerializeOptions.s_SerializeCulture);
                     } catch {
                         throw new ArgumentException("Test.FromXml: Invalid mode (" + moVal + ")");
                     }
@@ -2319,7 +2319,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     String osgtVal = reader.ReadString();
                     try {
                         if (!string.IsNullOrEmpty(osgtVal)) {
-                            this.OtherSubjectGroupsThreshold = int.Parse(osgtVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                            this.OtherSubjectGroupsThreshold = int.Parse(osgtVal, SerializeOptions.s_SerializeCulture);
                         } else {
                             this.OtherSubjectGroupsThreshold = null;
                         }
@@ -2363,7 +2363,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                 if (reader.Name == XML_TAG_RESULTCALCULATIONMODE && reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement) {
                     String rcmVal = reader.ReadString();
                     try {
-                        this.ResultCalculationMode = (TestResultCalulcationMode)int.Parse(rcmVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.ResultCalculationMode = (TestResultCalulcationMode)int.Parse(rcmVal, SerializeOptions.s_SerializeCulture);
                     } catch {
                         throw new ArgumentException("Test.FromXml: Invalid ResultCalculationMode value (" + rcmVal + ")");
                     }
@@ -2426,7 +2426,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                 if (reader.Name == XML_TAG_SUMMARYPASSINGTHRESHOLD && reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement) {
                     String ptVal = reader.ReadString();
                     try {
-                        this.SummaryPassingThreshold = int.Parse(ptVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.SummaryPassingThreshold = int.Parse(ptVal, SerializeOptions.s_SerializeCulture);
                     } catch {
                         throw new ArgumentException("Test.FromXml: Invalid value for PassThreshold (" + ptVal + ")");
                     }
@@ -2465,7 +2465,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                 if (reader.Name == XML_TAG_NAVIGATIONLANGUAGEID && reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement) {
                     String nlidVal = reader.ReadString();
                     try {
-                        this.NavigationLanguageId = int.Parse(nlidVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                        this.NavigationLanguageId = int.Parse(nlidVal, SerializeOptions.s_SerializeCulture);
                     } catch {
                         throw new ArgumentException("Test.FromXml: Invalid navigation-languageId value (" + nlidVal + ")");
                     }
@@ -2519,7 +2519,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     String clbeVal = reader.ReadString();
                     try {
                         if (!string.IsNullOrEmpty(clbeVal)) {
-                            this.CheckLRbeforeExecution = int.Parse(clbeVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                            this.CheckLRbeforeExecution = int.Parse(clbeVal, SerializeOptions.s_SerializeCulture);
                         } else {
                             this.CheckLRbeforeExecution = 0;
                         }
@@ -2532,7 +2532,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     String soimVal = reader.ReadString();
                     try {
                         if (!string.IsNullOrEmpty(soimVal)) {
-                            this.StatusOverrideInitialSpanMonths = int.Parse(soimVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                            this.StatusOverrideInitialSpanMonths = int.Parse(soimVal, SerializeOptions.s_SerializeCulture);
                         } else {
                             this.StatusOverrideInitialSpanMonths = 0;
                         }
@@ -2550,7 +2550,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     String eVal = reader.ReadString();
                     try {
                         if (!string.IsNullOrEmpty(eVal)) {
-                            this.StatusOverrideSpanMonths = int.Parse(eVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                            this.StatusOverrideSpanMonths = int.Parse(eVal, SerializeOptions.s_SerializeCulture);
                         } else {
                             this.StatusOverrideSpanMonths = 0;
                         }
@@ -2567,7 +2567,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                     String eaVal = reader.ReadString();
                     try {
                         if (!string.IsNullOrEmpty(eaVal)) {
-                            this.StatusOverrideAlertSpanMonths = int.Parse(eaVal, (IFormatProvider)SerializeOptions.s_SerializeCulture);
+                            this.StatusOverrideAlertSpanMonths = int.Parse(eaVal, SerializeOptions.s_SerializeCulture);
                         } else {
                             this.StatusOverrideAlertSpanMonths = 0;
                         }
@@ -2619,19 +2619,19 @@ namespace Veldabex.BizObjects.Tas.Tests {
             writer.WriteAttributeString(XML_ATT_MANDATORID, this.MandatorId.ToString());
             #region CreatedAndModified
             writer.WriteAttributeString(Test.XML_ATT_CREATED, this.Created.HasValue ?
-                this.Created.Value.ToString((IFormatProvider)SerializeOptions.s_SerializeCulture) : "");
+                this.Created.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
             writer.WriteAttributeString(Test.XML_ATT_CREATEDBY, this.CreatedBy);
             writer.WriteAttributeString(XML_ATT_AUTHOR, this.CreatedByUserId.ToString());
             writer.WriteAttributeString(Test.XML_ATT_CREATEDBYUSERID, this.CreatedByUserId.ToString());
             writer.WriteAttributeString(Test.XML_ATT_UPDATED, this.Modified.HasValue ?
-                this.Modified.Value.ToString((IFormatProvider)SerializeOptions.s_SerializeCulture) : "");
+                this.Modified.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
             writer.WriteAttributeString(Test.XML_ATT_MODIFIED, this.Modified.HasValue ?
-                this.Modified.Value.ToString((IFormatProvider)SerializeOptions.s_SerializeCulture) : "");
+                this.Modified.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
             writer.WriteAttributeString(Test.XML_ATT_MODIFIEDBY, this.ModifiedBy);
             writer.WriteAttributeString(Test.XML_ATT_UPDATEDBYUSER, this.ModifiedByUserId.ToString());
             writer.WriteAttributeString(Test.XML_ATT_MODIFIEDBYUSERID, this.ModifiedByUserId.ToString());
             writer.WriteAttributeString(Test.XML_ATT_DELETED, this.Deleted.HasValue ?
-                this.Deleted.Value.ToString((IFormatProvider)SerializeOptions.s_SerializeCulture) : "");
+                this.Deleted.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
             writer.WriteAttributeString(Test.XML_ATT_DELETEDBY, this.DeletedBy);
             writer.WriteAttributeString(Test.XML_ATT_DELETEDBYUSERID, this.DeletedByUserId.ToString());
             #endregion CreatedAndModified
@@ -2658,7 +2658,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
             writer.WriteString(this.ShowWrongQuestions.ToString());
             writer.WriteEndElement(); //Test.XML_TAG_SHOWWRONGQUESTIONS
             writer.WriteStartElement(Test.XML_TAG_COLUMNSPERPRINTPAGE);
-            writer.WriteString(this.ColumnsPerPrintPage.ToString((IFormatProvider)SerializeOptions.s_SerializeCulture));
+            writer.WriteString(this.ColumnsPerPrintPage.ToString(SerializeOptions.s_SerializeCulture));
             writer.WriteEndElement(); //Test.XML_TAG_COLUMNSPERPRINTPAGE
             writer.WriteStartElement(Test.XML_TAG_CONSIDEREXCLUDINGQUESTIONS);
             writer.WriteString(this.ConsiderExcludingQuestions.ToString());
@@ -2702,7 +2702,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
             writer.WriteString(this.ManualOrdering.ToString());
             writer.WriteEndElement(); //Test.XML_TAG_MANUALORDERING
             writer.WriteStartElement(Test.XML_TAG_TESTMODE);
-            writer.WriteString(((int)this.Mode).ToString((IFormatProvider)SerializeOptions.s_SerializeCulture));
+            writer.WriteString(((int)this.Mode).ToString(SerializeOptions.s_SerializeCulture));
             writer.WriteEndElement(); //Test.XML_TAG_TESTMODE
             writer.WriteStartElement(Test.XML_TAG_OTHERSUBJECTGROUPSTHRESHOLD);
             writer.WriteString(this.OtherSubjectGroupsThreshold.ToString());
@@ -2717,7 +2717,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
             writer.WriteString(((int)this.PrintResultDetails).ToString());
             writer.WriteEndElement();   //Test.XML_TAG_PRINTRESULTDETAILS
             writer.WriteStartElement(Test.XML_TAG_RESULTCALCULATIONMODE);
-            writer.WriteString(((int)this.ResultCalculationMode).ToString((IFormatProvider)SerializeOptions.s_SerializeCulture));
+            writer.WriteString(((int)this.ResultCalculationMode).ToString(SerializeOptions.s_SerializeCulture));
             writer.WriteEndElement(); //Test.XML_TAG_RESULTCALCULATIONMODE
             writer.WriteStartElement(Test.XML_TAG_SAVESTATISTICALINFORMATIONS);
             writer.WriteString(this.SaveStatisticalInformations.ToString());
@@ -2789,7 +2789,7 @@ namespace Veldabex.BizObjects.Tas.Tests {
                 writer.WriteAttributeString("CancellationPolicy", item.CancellationPolicy);
             }
             if (item.Costs != null) {
-                writer.WriteAttributeString("Costs", item.Costs.Value.ToString((IFormatProvider)SerializeOptions.s_SerializeCulture));
+                writer.WriteAttributeString("Costs", item.Costs.Value.ToString(SerializeOptions.s_SerializeCulture));
             }
             if (item.ImageFileId != null) {
                 writer.WriteAttributeString("ImageFileId", item.ImageFileId.ToString());

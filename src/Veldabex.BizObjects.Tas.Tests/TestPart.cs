@@ -216,9 +216,9 @@ namespace Veldabex.BizObjects.Tas.Tests
                 }
             }
             att = reader.GetAttribute(XML_ATT_TIMELIMIT);
-            TimeLimit = string.IsNullOrEmpty(att) ? (int?)null : Int32.Parse(att, SerializeOptions.s_SerializeCulture);
+            TimeLimit = string.IsNullOrEmpty(att) ? null : Int32.Parse(att, SerializeOptions.s_SerializeCulture);
             att = reader.GetAttribute(XML_ATT_PAUSETIMELIMIT);
-            PauseTimeLimit = string.IsNullOrEmpty(att) ? (int?)null : Int32.Parse(att, SerializeOptions.s_SerializeCulture);
+            PauseTimeLimit = string.IsNullOrEmpty(att) ? null : Int32.Parse(att, SerializeOptions.s_SerializeCulture);
             HasPause = false;
             if (reader.IsEmptyElement)
                 return;

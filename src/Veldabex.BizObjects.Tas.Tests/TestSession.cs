@@ -230,12 +230,12 @@ namespace Veldabex.BizObjects.Tas.Tests
             TestSessionPart tsp = TestSessionPart.New();
             returnTestSession.Parts.Add(tsp);
             tsp.Id = tp.Id;
-            tsp.TimeLimit = tp.TimeLimit == null ? null : (double?) ((int) tp.TimeLimit);
+            tsp.TimeLimit = tp.TimeLimit == null ? null : (int)tp.TimeLimit;
             tsp.HasPause = tp.HasPause;
             tsp.PauseIsSkipable = tp.PauseIsSkipable;
             tsp.PauseTimeLimit = tp.PauseTimeLimit == null
                                           ? null
-                                          : (double?) ((int) tp.PauseTimeLimit);
+                                          : (int)tp.PauseTimeLimit;
             tsp.SessionQuestions = tp.GetSessionQuestions(questionIdExcludingList, dataLayer, 
                questionsWithoutContent, test.MandatorId, returnTestSession.Mode, test.QuestionOrdering);
 
@@ -252,7 +252,7 @@ namespace Veldabex.BizObjects.Tas.Tests
          {
             TestSessionPart part = returnTestSession.Parts[0];
 
-            part.TimeLimit = test.TimeLimit == null ? null : (double?)((int)test.TimeLimit);
+            part.TimeLimit = test.TimeLimit == null ? null : (int)test.TimeLimit;
          }
 
          return returnTestSession;
@@ -391,7 +391,7 @@ namespace Veldabex.BizObjects.Tas.Tests
             if (i < test.TestParts.Count)
             {
                part.TimeLimit = test.TestParts[i].TimeLimit == null ? null 
-                                             : (double?)((int)test.TestParts[i].TimeLimit);
+                                             : (int)test.TestParts[i].TimeLimit;
             }
          }
 
@@ -399,7 +399,7 @@ namespace Veldabex.BizObjects.Tas.Tests
          {
             TestSessionPart part = returnTestSession.Parts[0];
 
-            part.TimeLimit = test.TimeLimit == null ? null : (double?)((int)test.TimeLimit);
+            part.TimeLimit = test.TimeLimit == null ? null : (int)test.TimeLimit;
          }
 
          return returnTestSession;
@@ -956,7 +956,7 @@ namespace Veldabex.BizObjects.Tas.Tests
          this.UseGrading = test.UseGrading;
          this.SaveStatisticalInformations = test.SaveStatisticalInformations;
          this.NavigationLanguageId = test.NavigationLanguageId;
-         this.TimeLimit = test.TimeLimit == null ? null : (double?)((int)test.TimeLimit);
+         this.TimeLimit = test.TimeLimit == null ? null : (int)test.TimeLimit;
       }
 
       /// <summary>

@@ -72,7 +72,7 @@ namespace Veldabex.BizObjects.Tas.ViewModelManager
                         }
                     }
 
-                    props.TimeLimit.SetValue(test.TimeLimit.HasValue ? ((int?)(test.TimeLimit / 60)) : null);
+                    props.TimeLimit.SetValue(test.TimeLimit.HasValue ? test.TimeLimit / 60 : null);
                     props.TestType.SetValue(test.Mode.ToString());
                 }
                 props.MaxNumExecutions.SetValue(test.MaximumExecutions);

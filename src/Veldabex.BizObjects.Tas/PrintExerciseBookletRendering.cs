@@ -288,7 +288,7 @@ namespace Veldabex.BizObjects.Tas
             if (renderTopic)
                 height += Metrics.MeasureHtmlTextHeight("Topic", _renderWidth) * 2 + _renderCellPadding + _renderCellPadding;
             height += Metrics.MeasureHtmlTextHeight("1 2", _renderWidth) + _renderCellPadding + _renderCellPadding;
-            height += MeasureLayoutableElements(q.LayoutableElements, LanguageId, (float)_renderWidth);
+            height += MeasureLayoutableElements(q.LayoutableElements, LanguageId, _renderWidth);
             height += MeasureSubQuestion(q);
 
             return height;
@@ -299,7 +299,7 @@ namespace Veldabex.BizObjects.Tas
             float height = 0;
             foreach (QuestionElement element in q.QuestionElements)
             {
-                height += MeasureLayoutableElements(element.LayoutableElements, LanguageId, (float)(_renderWidth));
+                height += MeasureLayoutableElements(element.LayoutableElements, LanguageId, _renderWidth);
 
                 if (element is Question)
                     height += MeasureSubQuestion((Question)element);

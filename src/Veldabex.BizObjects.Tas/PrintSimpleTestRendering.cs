@@ -484,7 +484,7 @@ namespace Veldabex.BizObjects.Tas
                 TableRow qtr = partOfQuestionTable.AddRow("center");
                 qc = qtr.AddColumn("left", null);
                 qc.CssClass = "ExerciseBookletAnswerNr";
-                qpcChar = "" + (char)((singleChoice) ? ((char)'a' + partCount - 1) : ((char)'1' + partCount - 1));
+                qpcChar = "" + (char)((singleChoice) ? ('a' + partCount - 1) : ('1' + partCount - 1));
 
                 if (correct)
                 {

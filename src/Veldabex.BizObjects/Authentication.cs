@@ -65,7 +65,7 @@ namespace Veldabex.BizObjects
             }
             catch (Exception ex)
             {
-                Authentication.log.Error((object)"Authentication problem", ex);
+                Authentication.log.Error("Authentication problem", ex);
                 authenticationResult.State = AuthenticateStates.APPLICATION_ERROR;
             }
             return authenticationResult;
@@ -74,7 +74,7 @@ namespace Veldabex.BizObjects
         public static AuthenticationResult AuthenticateUserIdentity(IIdentity identity, out AppUser user)
         {
             AuthenticationResult authenticationResult = new AuthenticationResult(AuthenticateStates.APPLICATION_ERROR);
-            user = (AppUser)null;
+            user = null;
             try
             {
                 string mandatorName = Authentication.GetLogonNameFromIdentity(identity);
@@ -83,7 +83,7 @@ namespace Veldabex.BizObjects
             }
             catch (Exception ex)
             {
-                Authentication.log.Error((object)"User identity authentication problem", ex);
+                Authentication.log.Error("User identity authentication problem", ex);
             }
             return authenticationResult;
         }
@@ -251,12 +251,12 @@ namespace Veldabex.BizObjects
                 return BOMandator.DefaultMandator.DefaultMandator;
             int num = 0;
             string str;
-            while ((str = ConfigAccessor.GetValue(string.Format("{0}{1}", ConfigAccessor.UserFirstLetters, num), (string)null)) != null)
+            while ((str = ConfigAccessor.GetValue(string.Format("{0}{1}", ConfigAccessor.UserFirstLetters, num), null)) != null)
             {
                 str = str.Trim().ToLower();
                 if (!str.Equals(string.Empty) && str.IndexOf(loginName[0]) >= 0)
                 {
-                    string strMandatorName = ConfigAccessor.GetValue(string.Format("{0}{1}", ConfigAccessor.UserOrganisationname, num), (string)null);
+                    string strMandatorName = ConfigAccessor.GetValue(string.Format("{0}{1}", ConfigAccessor.UserOrganisationname, num), null);
                     if (strMandatorName != null && !strMandatorName.Equals(string.Empty))
                     {
                         Guid mandatorId = BOMandator.MandantId(strMandatorName);
@@ -305,7 +305,7 @@ namespace Veldabex.BizObjects
             }
             catch (Exception ex)
             {
-                Authentication.log.Error((object)"Authentication- user check problem", ex);
+                Authentication.log.Error("Authentication- user check problem", ex);
                 authenticationResult.State = AuthenticateStates.APPLICATION_ERROR;
             }
             return authenticationResult;
@@ -318,7 +318,7 @@ namespace Veldabex.BizObjects
 
         private static bool IsPasswordStillValid(Mandator mandator, string password)
         {
-            return new Veldabex.BizObjects.User.PasswordChecker(new Veldabex.BizObjects.User.PasswordSettings(mandator.PasswordMinimumLength, 0, mandator.PasswordRequiredChars)).CheckPassword(password, (string)null) == Veldabex.Core.Enums.PasswordCheck.PASSWORD_ACCEPTED;
+            return new Veldabex.BizObjects.User.PasswordChecker(new Veldabex.BizObjects.User.PasswordSettings(mandator.PasswordMinimumLength, 0, mandator.PasswordRequiredChars)).CheckPassword(password, null) == Veldabex.Core.Enums.PasswordCheck.PASSWORD_ACCEPTED;
         }
 
         public static string AuthenticateStateText(Veldabex.Core.Enums.AuthenticateStates authenticateState, int languageId, Func<int, string, string> resource)

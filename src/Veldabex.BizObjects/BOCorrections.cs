@@ -91,7 +91,7 @@ namespace Veldabex.BizObjects
 
             List<SqlParameter> paramList = new List<SqlParameter>()
             {
-                new SqlParameter("@current_user_id", SqlDbType.Int) { Value = currentUser == null ? (object)DBNull.Value : currentUser.UserId },
+                new SqlParameter("@current_user_id", SqlDbType.Int) { Value = currentUser == null ? DBNull.Value : currentUser.UserId },
                 new SqlParameter("@mandator_id", mandator_id),
                 new SqlParameter("@item_id", item_id),
                 new SqlParameter("@pattern1",SqlDbType.NVarChar) { Value = searchPattern.Item1 },
@@ -100,7 +100,7 @@ namespace Veldabex.BizObjects
                 DbUtil.Param("@targetGroup_ids", targetGroupIds ?? new List<int>()),
                 new SqlParameter("@startdate",start),
                 new SqlParameter("@enddate",end),
-                new SqlParameter("@tgm_user_id",SqlDbType.Int) { Value = currentUser == null || currentUser.HasFunction(Function.FcnIsAuthorizedForAllTGs) ? (object)DBNull.Value : currentUser.UserId}
+                new SqlParameter("@tgm_user_id",SqlDbType.Int) { Value = currentUser == null || currentUser.HasFunction(Function.FcnIsAuthorizedForAllTGs) ? DBNull.Value : currentUser.UserId}
             };
 
             if(status_id.HasValue)

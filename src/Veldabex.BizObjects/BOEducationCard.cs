@@ -263,7 +263,7 @@ namespace Veldabex.BizObjects
 
                     if (row["type"] != DBNull.Value && itemCount > 0)
                     {
-                        switch ((ItemType)BOItems.ParseItemType(row["type"].ToString()))
+                        switch (BOItems.ParseItemType(row["type"].ToString()))
                         {
                             case (ItemType.Poll):
                                 break;

@@ -451,7 +451,7 @@ namespace Veldabex.BizObjects
             }
 
             // Pre V3 "classic" certificate related stuffs
-            if ((int)item.CertificationType != 0) // 0 - no certificate
+            if (item.CertificationType != 0) // 0 - no certificate
             {
                 parameters.Add(new SqlParameter("@certificationType", (int)item.CertificationType));
             }

@@ -156,7 +156,7 @@ namespace Veldabex.BizObjects
             try
             {
                 object mandatorId = dbAccess.ExecuteScalar("sp_GetItemMandatorId", new List<SqlParameter> { new SqlParameter("@item_id", itemId) });
-                return mandatorId == null || mandatorId == DBNull.Value ? (Guid?)null : (Guid)mandatorId;
+                return mandatorId == null || mandatorId == DBNull.Value ? null : (Guid)mandatorId;
             }
             finally
             {

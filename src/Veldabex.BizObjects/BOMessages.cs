@@ -149,7 +149,7 @@ namespace Veldabex.BizObjects
             colParams.Add(paraRecordsInDatabase);
 
             colParams.Add(language_id != 0 ? new SqlParameter("@language_id", language_id) : new SqlParameter("@language_id", SqlDbType.Int));
-            colParams.Add(new SqlParameter("@returnBody", returnBody ? (int)1 : (int)0));
+            colParams.Add(new SqlParameter("@returnBody", returnBody ? 1 : 0));
             colParams.Add(sortByValidFrom ? new SqlParameter("@sortByValidFrom", (byte)1) : new SqlParameter("@sortByValidFrom", SqlDbType.TinyInt));
             colParams.Add(getOnlyFrom.HasValue ? new SqlParameter("@getOnlyFrom", getOnlyFrom) : new SqlParameter("@getOnlyFrom", SqlDbType.DateTime));
 

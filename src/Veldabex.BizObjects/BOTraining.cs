@@ -155,7 +155,7 @@ namespace Veldabex.BizObjects
                 GuidParam("@trainingEvent_id", trainingEventId),
                 GuidParam("@trainingTitle_id", trainingTitleId),
                 GuidParam("@trainer_id", trainerId),
-                new SqlParameter("@department", SqlDbType.NVarChar) { Value = string.IsNullOrEmpty(department) ? DBNull.Value : (object)department },
+                new SqlParameter("@department", SqlDbType.NVarChar) { Value = string.IsNullOrEmpty(department) ? DBNull.Value : department },
                 new SqlParameter("@fromDate", SqlDbType.DateTime) { Value = (object)fromDate ?? DBNull.Value },
                 new SqlParameter("@toDate", SqlDbType.DateTime) { Value = (object)toDate ?? DBNull.Value }
             };
@@ -190,7 +190,7 @@ namespace Veldabex.BizObjects
                 option = overnightEndDate.Value.Date > startDate.Date ? OvernightOption.NightBeforeAndEventNights : OvernightOption.NightBefore;
             else
                 option = OvernightOption.EventNights;
-            return overnightOptions == null || overnightOptions.Contains(option) ? option : (OvernightOption?)null;
+            return overnightOptions == null || overnightOptions.Contains(option) ? option : null;
         }
 
         /// <summary>creates the training (sp_CreateTraining) and saves its item</summary>

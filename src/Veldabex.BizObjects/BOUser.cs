@@ -212,7 +212,7 @@ namespace Veldabex.BizObjects
         public static DateTime? GetUserPasswordChanged(Guid mandatorId, string userName)
         {
             DataRow row = GetPasswordData(mandatorId, userName);
-            return row == null || row["passwordChanged"] == DBNull.Value ? (DateTime?)null : (DateTime)row["passwordChanged"];
+            return row == null || row["passwordChanged"] == DBNull.Value ? null : (DateTime)row["passwordChanged"];
         }
 
         /// <summary>the password is older than the mandator's PasswordExpiryDays (0: never expires) at the date (now when null)</summary>

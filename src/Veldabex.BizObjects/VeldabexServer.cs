@@ -101,9 +101,9 @@ namespace Veldabex.BizObjects {
       if (unc == null || location.Equals(String.Empty)) {
         switch (type) {
           case ServerType.APPLICATION: _unc = System.Web.HttpRuntime.AppDomainAppPath;    break;
-          case ServerType.LIBRARY:     _unc = ((PathElement)VeldabexConfiguration.ContentFolders.Library).FilePath;     break;
-          case ServerType.DOCUMENTS:   _unc = ((PathElement)VeldabexConfiguration.ContentFolders.Documents).FilePath;   break;
-          case ServerType.THEMES:      _unc = ((PathElement)VeldabexConfiguration.ContentFolders.Themes).FilePath;     break;
+          case ServerType.LIBRARY:     _unc = VeldabexConfiguration.ContentFolders.Library.FilePath;     break;
+          case ServerType.DOCUMENTS:   _unc = VeldabexConfiguration.ContentFolders.Documents.FilePath;   break;
+          case ServerType.THEMES:      _unc = VeldabexConfiguration.ContentFolders.Themes.FilePath;     break;
         }
 
         if (_unc != null && !_unc.EndsWith("\\"))

@@ -668,7 +668,7 @@ namespace Veldabex.Export.Reports
                 BOReports.AssignParameterToParameterType(parameterTypeID.Value, param, null, isRequired);
 
                 string disableParameterValue = GetOptionalAttribute(parameter, XML_ATT_DISABLE_PARAMETER);
-                ReportParameter.DisableParameterSetting? disableParameter = disableParameterValue != null ? ReportParameter.ParseDisableParameterSetting(disableParameterValue) : (ReportParameter.DisableParameterSetting?)null;
+                ReportParameter.DisableParameterSetting? disableParameter = disableParameterValue != null ? ReportParameter.ParseDisableParameterSetting(disableParameterValue) : null;
                 BOReports.UpdateReportParameterForParameterType(paramId, param.MandatorId, param.IsSystemParameter, param.ParameterName, param.QueryParameterName, parameterTypeID.Value, isRequired, name, defaultValue, widthPixels, renderHint, disableParameter, allowMultiSelect);
             }
             else if (reportID.HasValue)

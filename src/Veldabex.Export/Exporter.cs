@@ -628,7 +628,7 @@ namespace Veldabex.Export
             {
                 if(_excelFileHandler.XlsFile.SheetCount > 0)
                 {
-                    SetPrintArea(1, 1, (int)_excelFileHandler.XlsFile.RowCount, (int)_excelFileHandler.XlsFile.ColCount);
+                    SetPrintArea(1, 1, _excelFileHandler.XlsFile.RowCount, _excelFileHandler.XlsFile.ColCount);
                 }
             }
         }

@@ -199,7 +199,7 @@ namespace XlsRecords
 						ErrorHandler.ThrowException(FlexCel.XlsAdapter.XlsErr.ErrInvalidPassword);
 					}
 					break;
-				case 49: rec = new FontEntry(recordId, data1, (System.Text.Encoding)null); break;
+				case 49: rec = new FontEntry(recordId, data1, null); break;
 				case 51: rec = new PaperSizeRecord(recordId, data1); break;
 				case 60/*biffContinue*/: rec = new RawRecord(recordId, data1); break;
 				case 61: rec = new WindowRecord(recordId, data1); break;
@@ -352,7 +352,7 @@ namespace XlsRecords
 				case 2057/*biffBof*/: rec = new BofRecord(recordId, data1); break;
 				case 1030: rec = FormulaRecord.ReadFormula(formats, data1, xfTable, sharedStrings); break;
 				case 1212: rec = new SharedFormulaRecord(recordId, data1); break;
-				case 2150: rec = fix ? (BiffRecord)new ExternNameFormulaToken(recordId, data1) : (BiffRecord)new ChartReferenceToken(recordId, data1); break;
+				case 2150: rec = fix ? new ExternNameFormulaToken(recordId, data1) : new ChartReferenceToken(recordId, data1); break;
 				case 2146: rec = new SheetExtRecord(recordId, data1); break;
 				case 2173: rec = new ExtendedFormatRecord(data1); break;
 				case 2172: rec = new ChecksumRecord(data1); break;
@@ -364,7 +364,7 @@ namespace XlsRecords
 				case 1054: rec = new FormatRecord(recordId, data1); break;
 				case 4188: rec = new ClrtClientRecord(recordId, data1); break;
 				case 2128: rec = new ChartFrtInfoRecord(recordId, data1); break;
-				case 659: rec = new StyleRecord(recordId, data1, xfTable, (System.Text.Encoding)null); break;
+				case 659: rec = new StyleRecord(recordId, data1, xfTable, null); break;
 				case 2194: rec = new StyleExtRecord(recordId, data1); break;
 				case 2196: rec = new TextPairRecord(recordId, data1); break;
 				case 2048: rec = HLinkTooltipRecord.Read(recordId, data1); break;

@@ -30,7 +30,7 @@ namespace XlsRecords
 
         internal static int ReadUInt16(byte[] data, int i)
         {
-            return (int)data[i] + (int)(data[i + 1] << 8);
+            return data[i] + (data[i + 1] << 8);
         }
 
         internal static void WriteUInt16(byte[] data, int i, int val)
@@ -42,13 +42,13 @@ namespace XlsRecords
 
         internal static long ReadUInt32(byte[] data, int i)
         {
-            return (data[i] + (data[i + 1] << 8) + (data[i + 2] << 16) + (data[i + 3] << 24)) & (long)0xFFFFFFFF;
+            return (data[i] + (data[i + 1] << 8) + (data[i + 2] << 16) + (data[i + 3] << 24)) & 0xFFFFFFFF;
         }
 
 
         internal static int ReadInt32(byte[] data, int i)
         {
-            return (int)data[i] + (int)(data[i + 1] << 8) + (int)(data[i + 2] << 16) + (int)(data[i + 3] << 24);
+            return data[i] + (data[i + 1] << 8) + (data[i + 2] << 16) + (data[i + 3] << 24);
         }
 
         internal static void WriteUInt32(byte[] data, int i, long val)

@@ -572,7 +572,7 @@ namespace XlsRecords
 						else
 							crc = crc << 1;
 					}
-					table[i] = (uint)(crc & 0x0000FFFF); 
+					table[i] = crc & 0x0000FFFF; 
 				}
 
 				return table;

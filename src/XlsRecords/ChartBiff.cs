@@ -167,7 +167,7 @@ namespace XlsRecords
 			Result.BackgoundMode = (TBackgroundMode)mData[2];
 
 			TChartPatternStyle ps = TChartPatternStyle.Automatic;
-			Result.TextColor = new ChartFillOptions(RecordWithChildren.FromBgr((int)GetLong(4)), ColorFactory.Empty, ps);
+			Result.TextColor = new ChartFillOptions(RecordWithChildren.FromBgr(GetLong(4)), ColorFactory.Empty, ps);
 
 			LabelPositionRecord tinner = FindChild<LabelPositionRecord>();
 			if (tinner != null)
@@ -177,11 +177,11 @@ namespace XlsRecords
 			}
 
 
-			Result.X = (int)GetLong(8);
+			Result.X = GetLong(8);
 			if (Result.X < 0) Result.X = 0;
 			if (Result.X > 4000) Result.X = 4000;
 
-			Result.Y = (int)GetLong(12);
+			Result.Y = GetLong(12);
 			if (Result.Y < 0) Result.Y = 0;
 			if (Result.Y > 4000) Result.Y = 4000;
 
@@ -344,23 +344,23 @@ namespace XlsRecords
 		#region Properties
 		internal bool ShowSeriesName
 		{
-			get { return mData.Length > 12 && (mData[12] & (byte)0x1) != 0; }
+			get { return mData.Length > 12 && (mData[12] & 0x1) != 0; }
 		}
 		internal bool ShowCategories
 		{
-			get { return mData.Length > 12 && (mData[12] & (byte)0x2) != 0; }
+			get { return mData.Length > 12 && (mData[12] & 0x2) != 0; }
 		}
 		internal bool ShowValues
 		{
-			get { return mData.Length > 12 && (mData[12] & (byte)0x4) != 0; }
+			get { return mData.Length > 12 && (mData[12] & 0x4) != 0; }
 		}
 		internal bool ShowPercents
 		{
-			get { return mData.Length > 12 && (mData[12] & (byte)0x8) != 0; }
+			get { return mData.Length > 12 && (mData[12] & 0x8) != 0; }
 		}
 		internal bool ShowBubbles
 		{
-			get { return mData.Length > 12 && (mData[12] & (byte)0x10) != 0; }
+			get { return mData.Length > 12 && (mData[12] & 0x10) != 0; }
 		}
 
 		/// <summary>
@@ -681,7 +681,7 @@ namespace XlsRecords
 		{
 			get
 			{
-				return new Rectangle((int)GetLong(2), (int)GetLong(6), (int)GetLong(10), (int)GetLong(14));
+				return new Rectangle(GetLong(2), GetLong(6), GetLong(10), GetLong(14));
 			}
 		}
 		#endregion
@@ -850,14 +850,14 @@ namespace XlsRecords
 		{
 			get
 			{
-				return (int)GetLong(0);
+				return GetLong(0);
 			}
 		}
 		internal int BackColor
 		{
 			get
 			{
-				return (int)GetLong(4);
+				return GetLong(4);
 			}
 		}
 		internal int Pattern
@@ -890,7 +890,7 @@ namespace XlsRecords
 		{
 			get
 			{
-				return (int)GetLong(0);
+				return GetLong(0);
 			}
 		}
 
@@ -1065,14 +1065,14 @@ namespace XlsRecords
 		{
 			get
 			{
-				return (int)(GetLong(0) & 0xFFFFFF);
+				return GetLong(0) & 0xFFFFFF;
 			}
 		}
 		internal int FillColor
 		{
 			get
 			{
-				return (int)(GetLong(4) & 0xFFFFFF);
+				return GetLong(4) & 0xFFFFFF;
 			}
 		}
 		internal int MarkerType

@@ -818,14 +818,14 @@ namespace XlsRecords {
                             switch ((FlexCel.Core.TAxisType)axisRecord.Flags) {
                                 case FlexCel.Core.TAxisType.Category:
                                     if (scale != null) {
-                                        categoryAxis = new FlexCel.Core.TCategoryAxis(scale.Min, scale.Max, scale.MajorValue, scale.MajorTickType, scale.MinorValue, scale.MinorTickType, scale.CrossType, tickMarks, (FlexCel.Core.TCategoryAxisOptions)scale.AxisOptions, font, numberFormat, lineOptions, tickOptions, rangeOptions, (FlexCel.Core.TDataLabel)null);
+                                        categoryAxis = new FlexCel.Core.TCategoryAxis(scale.Min, scale.Max, scale.MajorValue, scale.MajorTickType, scale.MinorValue, scale.MinorTickType, scale.CrossType, tickMarks, (FlexCel.Core.TCategoryAxisOptions)scale.AxisOptions, font, numberFormat, lineOptions, tickOptions, rangeOptions, null);
                                     } else if (values != null) {
-                                        categoryAxis = new FlexCel.Core.TValueAxis(values.Min, values.Max, values.Major, values.Minor, values.CrossValue, (FlexCel.Core.TValueAxisOptions)values.AxisOptions, font, numberFormat, lineOptions, tickOptions, rangeOptions, (FlexCel.Core.TDataLabel)null);
+                                        categoryAxis = new FlexCel.Core.TValueAxis(values.Min, values.Max, values.Major, values.Minor, values.CrossValue, (FlexCel.Core.TValueAxisOptions)values.AxisOptions, font, numberFormat, lineOptions, tickOptions, rangeOptions, null);
                                     }
                                     break;
                                 case FlexCel.Core.TAxisType.Value:
                                     if (values != null) {
-                                        valueAxis = new FlexCel.Core.TValueAxis(values.Min, values.Max, values.Major, values.Minor, values.CrossValue, (FlexCel.Core.TValueAxisOptions)values.AxisOptions, font, numberFormat, lineOptions, tickOptions, rangeOptions, (FlexCel.Core.TDataLabel)null);
+                                        valueAxis = new FlexCel.Core.TValueAxis(values.Min, values.Max, values.Major, values.Minor, values.CrossValue, (FlexCel.Core.TValueAxisOptions)values.AxisOptions, font, numberFormat, lineOptions, tickOptions, rangeOptions, null);
                                     }
                                     break;
                             }

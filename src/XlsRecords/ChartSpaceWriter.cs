@@ -2,8 +2,8 @@ using System;
 using FlexCel.Core; using System.Collections; using System.Runtime.CompilerServices;namespace XlsRecords{        internal class ChartSpaceWriter      {            private ZipPackageWriter writer;            private PrintSettingsWriter printSettingsWriter;            private ChartFormatting formatting;            internal ChartSpaceWriter (ZipPackageWriter aWriter,FlexCel.Core.ExcelFile aExcelFile,PrintSettingsWriter aPrintSettingsWriter,ChartFormatting aFormatting)            {                writer  =  aWriter;                 printSettingsWriter  =  aPrintSettingsWriter;                 formatting  =  aFormatting;            }
             #region SaveCS
             internal void WriteChartSpace(DrawingObject chartObject)            {                writer.WriteStartRoot("chartSpace","c","http://schemas.openxmlformats.org/drawingml/2006/chart");                 
-                writer.WriteAttribute("xmlns","r",(string)null,@"http://schemas.openxmlformats.org/officeDocument/2006/relationships");                 
-                writer.WriteAttribute("xmlns","a",(string)null,@"http://schemas.openxmlformats.org/drawingml/2006/main");                 string oldPrefix = writer.DefaultPrefix;                 writer.DefaultPrefix  =  @"c"; try{
+                writer.WriteAttribute("xmlns","r", null, @"http://schemas.openxmlformats.org/officeDocument/2006/relationships");                 
+                writer.WriteAttribute("xmlns","a", null, @"http://schemas.openxmlformats.org/drawingml/2006/main");                 string oldPrefix = writer.DefaultPrefix;                 writer.DefaultPrefix  =  @"c"; try{
                  WriteChildren(chartObject); 
                  }finally{ writer.DefaultPrefix  =  oldPrefix;}                 writer.WriteEndRoot();            }             
             private void WriteChildren(DrawingObject chartObject)            {                 WriteDate1904(chartObject.IsVisible); 

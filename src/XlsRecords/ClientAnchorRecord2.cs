@@ -37,7 +37,7 @@ namespace XlsRecords
             ClientAnchorRecord2 shapeAnchor = new ClientAnchorRecord2(id, parser, xf, parent);
             shapeAnchor.LoadFromClientAnchor(anchor, null);
             shapeAnchor.sizeMode = anchor.sizeMode;
-            shapeAnchor.DataPosition = (int)shapeAnchor.DataSize;
+            shapeAnchor.DataPosition = shapeAnchor.DataSize;
             shapeAnchor.ReadData(workbook);
             return shapeAnchor;
         }
@@ -710,7 +710,7 @@ namespace XlsRecords
 
             int restoreCount = mem.DataLength() - pos;
             if (restoreCount <= 0) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher); //avoid infinite loop in case of bad format;
-            if (DataSize - DataPosition < restoreCount) restoreCount = (int)(DataSize - DataPosition);
+            if (DataSize - DataPosition < restoreCount) restoreCount = DataSize - DataPosition;
             if (DataPosition + restoreCount > DataSize) ErrorHandler.ThrowException(XlsErr.ErrLoadingEscher); 
 
             byte[] bytes = new byte[restoreCount];

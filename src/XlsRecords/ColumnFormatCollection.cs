@@ -561,8 +561,8 @@ namespace XlsRecords
 
 		internal void WriteColumnsInRange(IBinaryWriter OutStream, RecordWriteContext context, TXlsCellRange Range)
 		{
-			int Left = Range == (TXlsCellRange)null? 0: Range.Left;
-			int Right = Range == (TXlsCellRange)null? 256: Range.Right;
+			int Left = Range == null ? 0: Range.Left;
+			int Right = Range == null ? 256: Range.Right;
 			WriteColumns(OutStream, context, Left, Right);
 		}
 
@@ -605,8 +605,8 @@ namespace XlsRecords
 
 		internal long GetColumnInfoSize(TXlsCellRange Range)
 		{
-			int Left = Range == (TXlsCellRange)null? 0: Range.Left;
-			int Right = Range == (TXlsCellRange)null? 256: Range.Right;
+			int Left = Range == null ? 0: Range.Left;
+			int Right = Range == null ? 256: Range.Right;
 			return WriteColumns(null, default(RecordWriteContext), Left, Right);
 		}
 
@@ -1068,7 +1068,7 @@ namespace XlsRecords
 			FormulaRecord Source = CellMap.GetSharedFormula(Row, Col);
 			if (Source == null) return null;
 
-			FormulaRecord Tmp = new FormulaRecord(Source.Id, Row, Col, (TXlsCellRange)null, Source.XF, Source.GetTokensCopy(), (ParsedTokens)null, null, Source.Flags, false, 0, Source.ShouldAssign);
+			FormulaRecord Tmp = new FormulaRecord(Source.Id, Row, Col, null, Source.XF, Source.GetTokensCopy(), null, null, Source.Flags, false, 0, Source.ShouldAssign);
 
 
 			return Tmp;

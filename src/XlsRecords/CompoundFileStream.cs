@@ -134,7 +134,7 @@ namespace XlsRecords
 			{
 				csvStream.Seek(header.SectorOffset(SID), SeekOrigin.Begin);
 				ImageStreamUtil.ReadBytes(csvStream, piece, 0, piece.Length, false);
-				for (SysInt off = 0; off < (long)header.SectorSize; off += 128)
+				for (SysInt off = 0; off < header.SectorSize; off += 128)
 				{
 					if (string.Equals(NodeRecord.GetName(piece, off), name, StringComparison.InvariantCultureIgnoreCase))
 					{
@@ -1036,7 +1036,7 @@ namespace XlsRecords
 			}
 
 			hdr.SetMiniFatSectorCount(1u + (uint)(byteCount - 1) / hdr.SectorSize);
-			long miniFatSectors = 1 + (byteCount - 1) / (long)hdr.SectorSize;
+			long miniFatSectors = 1 + (byteCount - 1) / hdr.SectorSize;
 			AddChain(newFat, miniFatSectors);
 		}
 

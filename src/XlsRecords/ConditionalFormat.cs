@@ -398,7 +398,7 @@ throw new FormatException("Invalid conditional format record.");
 
 internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row){
 int l;
-byte[]by= GetData((NamedRangeList) context.Workbook.GetNamedRanges(), context.Palette, false, out l);
+byte[]by= GetData(context.Workbook.GetNamedRanges(), context.Palette, false, out l);
 if (by == null) return; //Like remove CF.
 writer.WriteKeyedPair((ushort)recordId, (ushort)by.Length); 
 writer.Write(by, by.Length);

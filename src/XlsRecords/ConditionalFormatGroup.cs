@@ -134,7 +134,7 @@ namespace XlsRecords
 			{
 				return 0L;
 			}
-			return this.Ranges.GetRecordSize(this.Ranges.Count) + this.formats.TotalRecordSize() * (long)this.Ranges.GetBlockCount(this.Ranges.Count);
+			return this.Ranges.GetRecordSize(this.Ranges.Count) + this.formats.TotalRecordSize() * this.Ranges.GetBlockCount(this.Ranges.Count);
 		}
 		internal override long GetRangeSize(TXlsCellRange range)
 		{
@@ -143,7 +143,7 @@ namespace XlsRecords
 			{
 				return 0L;
 			}
-			return this.Ranges.GetRecordSize(rangeCount) + this.formats.TotalRecordSize() * (long)this.Ranges.GetBlockCount(rangeCount);
+			return this.Ranges.GetRecordSize(rangeCount) + this.formats.TotalRecordSize() * this.Ranges.GetBlockCount(rangeCount);
 		}
 		internal override void ShiftRange(TXlsCellRange range, int rowCount, int colCount, ObjectLinkInfo links)
 		{

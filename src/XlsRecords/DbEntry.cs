@@ -24,7 +24,7 @@ namespace XlsRecords
 
         internal static int GetNameLength(byte[] pb, int cbOfs)
         {
-            int iSize = (int)pb[64 + cbOfs];
+            int iSize = pb[64 + cbOfs];
             if ((iSize < 2) || (iSize > 64)) return 0;
             return (iSize - 2);
         }
@@ -42,8 +42,8 @@ namespace XlsRecords
 
         internal static long GetDataSize(byte[] pb, int cbOfs)
         {
-            long lID = (long)(pb[116 + cbOfs] + (pb[117 + cbOfs] << 8) +
-                (pb[118 + cbOfs] << 16) + (pb[119 + cbOfs] << 24));
+            long lID = pb[116 + cbOfs] + (pb[117 + cbOfs] << 8) +
+                (pb[118 + cbOfs] << 16) + (pb[119 + cbOfs] << 24);
             return (lID & 0xFFFFFFFFL);
         }
 
@@ -56,8 +56,8 @@ namespace XlsRecords
 
         internal static long GetLink(byte[] pb, int cbOfs)
         {
-            long lID = (long)(pb[120 + cbOfs] + (pb[121 + cbOfs] << 8) +
-                (pb[122 + cbOfs] << 16) + (pb[123 + cbOfs] << 24));
+            long lID = pb[120 + cbOfs] + (pb[121 + cbOfs] << 8) +
+                (pb[122 + cbOfs] << 16) + (pb[123 + cbOfs] << 24);
             return (lID & 0xFFFFFFFFL);
         }
 

@@ -34,7 +34,7 @@ namespace XlsRecords
             RegisterGroup();
             ByteBufferHelper.WriteUInt32(Data, 0, dg);
             ByteBufferHelper.WriteUInt32(Data, 4, shapeIndex + 1);
-            this.DataPosition = (int)this.DataSize;
+            this.DataPosition = DataSize;
         }
 
 

@@ -19,7 +19,7 @@ namespace XlsRecords
             drawingObject.set_Dy1((int)pos.Y.Emu);
             drawingObject.set_Dx2((int)pos.X.Emu + width);
             drawingObject.set_Dy2((int)pos.Y.Emu + height);
-		    drawingObject.DataPosition = (int)drawingObject.DataSize;
+		    drawingObject.DataPosition = drawingObject.DataSize;
 
     		return drawingObject;
         }

@@ -48,14 +48,14 @@ namespace XlsRecords
 
 		internal static ExternalBookRecord CreateWorkbookLink(string fileName, string sheetName)
 		{
-			XlsString bookName = new XlsString(ScopeKind.Is16Bits, EncodePath(fileName), (TRTFRun[])null, false);
+			XlsString bookName = new XlsString(ScopeKind.Is16Bits, EncodePath(fileName), null, false);
 			bool noSheet = sheetName == null || sheetName.Length == 0;
 			XlsString tabName = null;
 			int tabLength = 0;
 			if (!noSheet)
 			{
 				sheetName = SheetNameTable.SanitizeSheetName(sheetName);
-				tabName = new XlsString(ScopeKind.Is16Bits, sheetName, (TRTFRun[])null, false);
+				tabName = new XlsString(ScopeKind.Is16Bits, sheetName, null, false);
 				tabLength = tabName.GetByteCount();
 			}
 
@@ -78,7 +78,7 @@ namespace XlsRecords
 
 		internal static ExternalBookRecord CreateAddInFunction(string functionName, string fileName)
 		{
-			XlsString name = new XlsString(ScopeKind.Is16Bits, functionName + '\u0003' + EncodePath(fileName), (TRTFRun[])null, false);
+			XlsString name = new XlsString(ScopeKind.Is16Bits, functionName + '\u0003' + EncodePath(fileName), null, false);
 			byte[] data = new byte[2 + name.GetByteCount()];
 			name.WriteTo(data, 2);
 			return new ExternalBookRecord(SupBookRecordId, data);
@@ -213,7 +213,7 @@ namespace XlsRecords
 			}
 
 			int oldByteCount = (int)XlsStringCodec.ReadVariableNumber(true, fData, 2, false, 0L);
-			XlsString newName = new XlsString(ScopeKind.Is16Bits, target, (TRTFRun[])null, false);
+			XlsString newName = new XlsString(ScopeKind.Is16Bits, target, null, false);
 			int newByteCount = newName.GetByteCount();
 			byte[] data = new byte[fData.Length - oldByteCount + newByteCount];
 			Array.Copy(fData, 0, data, 0, 2);
@@ -276,7 +276,7 @@ namespace XlsRecords
 			for (int i = 0; i < sheetNames.Count; i++)
 			{
 				string sheetName = SheetNameTable.SanitizeSheetName(sheetNames[i]);
-				names[i] = new XlsString(ScopeKind.Is16Bits, sheetName, (TRTFRun[])null, false);
+				names[i] = new XlsString(ScopeKind.Is16Bits, sheetName, null, false);
 				addedLength += names[i].GetByteCount();
 			}
 
@@ -312,7 +312,7 @@ namespace XlsRecords
 				}
 			}
 
-			XlsString newName = new XlsString(ScopeKind.Is16Bits, sheetName, (TRTFRun[])null, false);
+			XlsString newName = new XlsString(ScopeKind.Is16Bits, sheetName, null, false);
 			byte[] data = new byte[fData.Length + newName.GetByteCount()];
 			Array.Copy(fData, 0, data, 0, fData.Length);
 			newName.WriteTo(data, fData.Length);

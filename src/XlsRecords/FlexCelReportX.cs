@@ -334,7 +334,7 @@ namespace XlsRecords {
         }
         private static void MarkBorderColor( bool[] usedColors, FlexCel.Core.TFlxOneBorder border, FlagSet flags, FlexCel.Core.IFlexCelPalette palette )
         {
-            if( ( int )border.Style != 0 ) {
+            if(border.Style != 0 ) {
                 MarkColor( usedColors, border.Color, flags, palette );
             }
         }
@@ -388,19 +388,19 @@ namespace XlsRecords {
             int bottomIndex = bottomColor.GetCachedPaletteIndex( context.Palette, Support.BorderStyle.Foreground, ref bottomColorCache ) & 127;
             FlexCel.Core.TExcelColor diagonalColor = borders.Diagonal.Color;
             int diagonalIndex = diagonalColor.GetCachedPaletteIndex( context.Palette, Support.BorderStyle.Foreground, ref diagonalColorCache ) & 127;
-            if( ( int )borders.Left.Style != 0 && leftIndex == 0 ) {
+            if(borders.Left.Style != 0 && leftIndex == 0 ) {
                 leftIndex = 64;
             }
-            if( ( int )borders.Top.Style != 0 && topIndex == 0 ) {
+            if(borders.Top.Style != 0 && topIndex == 0 ) {
                 topIndex = 64;
             }
-            if( ( int )borders.Bottom.Style != 0 && bottomIndex == 0 ) {
+            if(borders.Bottom.Style != 0 && bottomIndex == 0 ) {
                 bottomIndex = 64;
             }
-            if( ( int )borders.Right.Style != 0 && rightIndex == 0 ) {
+            if(borders.Right.Style != 0 && rightIndex == 0 ) {
                 rightIndex = 64;
             }
-            if( ( int )borders.Diagonal.Style != 0 && diagonalIndex == 0 ) {
+            if(borders.Diagonal.Style != 0 && diagonalIndex == 0 ) {
                 diagonalIndex = 64;
             }
             record.set_DiagonalBits( leftIndex + ( rightIndex << 7 ) + ( ( int )borders.DiagonalStyle << 14 ) );
@@ -588,22 +588,22 @@ namespace XlsRecords {
             byte vertical = ( byte )( ( ( int )vAlignment & 3 ) + 1 );
             FlexCel.Core.TFlxBorders borders = helper.Model.get_Borders()[ borderIndex ];
             byte borderMask = 0;
-            if( ( int )borders.Left.Style != 0 ) {
+            if(borders.Left.Style != 0 ) {
                 borderMask |= 2;
             }
-            if( ( int )borders.Right.Style != 0 ) {
+            if(borders.Right.Style != 0 ) {
                 borderMask |= 8;
             }
-            if( ( int )borders.Top.Style != 0 ) {
+            if(borders.Top.Style != 0 ) {
                 borderMask |= 1;
             }
-            if( ( int )borders.Bottom.Style != 0 ) {
+            if(borders.Bottom.Style != 0 ) {
                 borderMask |= 4;
             }
             writer.WriteUInt16( ( ushort )( alignment | ( vertical << 4 ) | ( borderMask << 8 ) ) );
             writer.WriteUInt16( 255 );
             FlexCel.Core.TFlxFillPattern pattern = helper.Model.FillPatterns()[ fillIndex ];
-            if( pattern.Pattern != FlexCel.Core.TFlxPatternStyle.None && ( int )pattern.Pattern != 0 ) {
+            if( pattern.Pattern != FlexCel.Core.TFlxPatternStyle.None && pattern.Pattern != 0 ) {
                 writer.WriteUInt16( pattern.FgColor.GetPaletteIndex( helper.Palette(), Support.BorderStyle.Foreground ) );
             } else {
                 writer.WriteUInt16( 255 );
@@ -698,13 +698,13 @@ namespace XlsRecords {
             if( fillIndex != other.fillIndex ) {
                 return false;
             }
-            if( !linkedStyle.Equals( ( object )other.linkedStyle ) ) {
+            if( !linkedStyle.Equals(other.linkedStyle) ) {
                 return false;
             }
             if( borderIndex != other.borderIndex ) {
                 return false;
             }
-            if( !object.Equals( ( object )extensions, ( object )other.extensions ) ) {
+            if( !object.Equals(extensions, other.extensions) ) {
                 return false;
             }
             return true;
@@ -714,7 +714,7 @@ namespace XlsRecords {
                 return hashCode;
             }
             XfRecord self = this;
-            int[] values = new int[] { self.fontIndex.GetHashCode(), self.borderIndex.GetHashCode(), self.formatIndex.GetHashCode(), ( ( object )self.hAlignment ).GetHashCode(), ( ( object )self.vAlignment ).GetHashCode(), self.locked.GetHashCode(), self.hidden.GetHashCode(), self.wrapText.GetHashCode(), self.shrinkToFit.GetHashCode(), self.lotus123Prefix.GetHashCode(), self.rotation.GetHashCode(), self.justifyLast.GetHashCode(), self.textDirection.GetHashCode(), self.mergeCell.GetHashCode(), self.indent.GetHashCode(), self.extendedFlag.GetHashCode(), self.fillIndex.GetHashCode(), self.linkedStyle.GetHashCode(), self.isStyle.GetHashCode(), self.parentStyleIndex.GetHashCode() } ;
+            int[] values = new int[] { self.fontIndex.GetHashCode(), self.borderIndex.GetHashCode(), self.formatIndex.GetHashCode(), self.hAlignment.GetHashCode(), self.vAlignment.GetHashCode(), self.locked.GetHashCode(), self.hidden.GetHashCode(), self.wrapText.GetHashCode(), self.shrinkToFit.GetHashCode(), self.lotus123Prefix.GetHashCode(), self.rotation.GetHashCode(), self.justifyLast.GetHashCode(), self.textDirection.GetHashCode(), self.mergeCell.GetHashCode(), self.indent.GetHashCode(), self.extendedFlag.GetHashCode(), self.fillIndex.GetHashCode(), self.linkedStyle.GetHashCode(), self.isStyle.GetHashCode(), self.parentStyleIndex.GetHashCode() } ;
             self.hashCode = Support.HashCombiner.CombineHashes( values );
             return hashCode;
         }
@@ -726,7 +726,7 @@ namespace XlsRecords {
         private static void CacheIndexedColor( FlexCel.Core.TExcelColor oldColor, WorkbookModel model, ref Support.ColorCache cache, FlexCel.Core.TExcelColor newColor ) {
             if( oldColor.ColorType == FlexCel.Core.TColorType.Indexed ) {
                 cache.ExtendedColor = newColor;
-                cache.Argb = oldColor.ToColor( ( FlexCel.Core.IFlexCelPalette )model.get_Workbook() ).ToArgb();
+                cache.Argb = oldColor.ToColor(model.get_Workbook()).ToArgb();
                 cache.RawIndex = oldColor.GetRawIndex();
                 if( newColor.ColorType == FlexCel.Core.TColorType.Theme ) {
                     cache.ThemeColor = model.get_Workbook().GetColorTheme( newColor.Theme );
@@ -817,7 +817,7 @@ namespace XlsRecords {
             return gradient;
         }
         private bool NeedsExtendedColor( FlexCel.Core.TExcelColor color, FlexCel.Core.IFlexCelPalette palette ) {
-            if( ( int )color.ColorType == 0 || color.ColorType == FlexCel.Core.TColorType.Indexed ) {
+            if(color.ColorType == 0 || color.ColorType == FlexCel.Core.TColorType.Indexed ) {
                 return false;
             }
             return true;
@@ -853,7 +853,7 @@ namespace XlsRecords {
             if( NeedsExtendedColor( model.Fonts()[ AdjustFontIndex( model.Fonts() ) ].Color, model.get_Workbook() ) ) {
                 return true;
             }
-            if( ( int )model.Fonts()[ AdjustFontIndex( model.Fonts() ) ].Scheme != 0 ) {
+            if(model.Fonts()[AdjustFontIndex(model.Fonts())].Scheme != 0 ) {
                 return true;
             }
             if( indent > 15 ) {
@@ -1006,12 +1006,12 @@ namespace XlsRecords {
             writer.WriteUInt16(6);
             ushort value = indent;
             if (value > 250)
-                value = (ushort)250;
+                value = 250;
             writer.WriteUInt16(value);
         }
 
         private void WriteFontScheme( IBinaryWriter writer, FlexCel.Core.TFontScheme scheme ) {
-            if( ( int )scheme != 0 ) {
+            if(scheme != 0 ) {
                 writer.WriteUInt16( 14 );
                 writer.WriteUInt16( 5 );
                 FlexCel.Core.TFontScheme value = scheme;
@@ -1075,11 +1075,11 @@ namespace XlsRecords {
         private static void WriteTint(IBinaryWriter writer, FlexCel.Core.TExcelColor color) {
             short tint;
             if (color.Tint > 1.0)
-                tint = (short)32767;
+                tint = 32767;
             else if (color.Tint < -1.0)
-                tint = (short)-32767;
+                tint = -32767;
             else
-                tint = (short)System.Math.Round(color.Tint * (double)short.MaxValue);
+                tint = (short)System.Math.Round(color.Tint * short.MaxValue);
             writer.WriteUInt16((ushort)tint);
         }
 

@@ -35,13 +35,13 @@ namespace XlsRecords
 
         internal ObjectLinkInfo(int objectId, int firstIndex, int secondIndex, WorkbookModel sourceWorkbook, WorkbookModel destinationWorkbook,
             ComponentList rgceRt, ComponentList rgceCol, bool allNamesAreAllocated)
-            : this(objectId, firstIndex, secondIndex, sourceWorkbook, destinationWorkbook, (ChartBuildContext)null, (ChartBuildContext)null, allNamesAreAllocated)
+            : this(objectId, firstIndex, secondIndex, sourceWorkbook, destinationWorkbook, null, (ChartBuildContext)null, allNamesAreAllocated)
         {
             if ((rgceRt != null) && (firstIndex >= 0)) FirstLink = rgceRt[firstIndex];
             if ((rgceCol != null) && (secondIndex >= 0)) SecondLink = rgceCol[secondIndex];
         }
 
-        static internal ObjectLinkInfo EmptyLink = new ObjectLinkInfo(-1, -1, -1, null, null, (ChartBuildContext)null, (ChartBuildContext)null, false);
+        static internal ObjectLinkInfo EmptyLink = new ObjectLinkInfo(-1, -1, -1, null, null, null, (ChartBuildContext)null, false);
         internal LinkedStorage GetLinkedStorage()
         {
             return SourceWorkbook.LinkedStorage;

@@ -38,7 +38,7 @@ namespace XlsRecords
 
 					return new ParsedTokens(new FormulaNode[0]);
 				}
-				ErrorHandler.ThrowException(XlsErr.ErrInvalidFormula, row + 1, col + 1, (int)0);
+				ErrorHandler.ThrowException(XlsErr.ErrInvalidFormula, row + 1, col + 1, 0);
 			}
 
 			return result.ToTokenStream();

@@ -28,7 +28,7 @@ namespace XlsRecords
 			this.chunks[0] = new byte[8223];
 			ByteBufferHelper.WriteUInt16(this.chunks[0], 0, 519);
 			ByteBufferHelper.WriteUInt16(this.chunks[0], 2, this.chunks[0].Length - 4);
-			System.Array.Copy(buffer, 4, this.chunks[0], 4, (int)(8223 - 4));
+			System.Array.Copy(buffer, 4, this.chunks[0], 4, 8223 - 4);
 			position = 8223;
 			int chunkIndex = 1;
 			while (position < buffer.Length)

@@ -68,7 +68,7 @@ namespace XlsRecords
 
 		private bool IsNameForSheet(int sheetIndex, ObjectLinkInfo ifmtFilePos, int i)
 		{
-			return (ifmtFilePos.GetPrimaryRange()[i].SheetIndex == sheetIndex || ifmtFilePos.GetPrimaryRange()[i].SheetIndex == -1 && ifmtFilePos.GetPrimaryRange()[i].MapSingleRefIndex(ifmtFilePos.GetPrimaryFormula()) == (int)ifmtFilePos.FirstIndex && !ExistsNameInSheet(ifmtFilePos.SecondIndex, ifmtFilePos.GetPrimaryRange()[i].get_Name()));
+			return (ifmtFilePos.GetPrimaryRange()[i].SheetIndex == sheetIndex || ifmtFilePos.GetPrimaryRange()[i].SheetIndex == -1 && ifmtFilePos.GetPrimaryRange()[i].MapSingleRefIndex(ifmtFilePos.GetPrimaryFormula()) == ifmtFilePos.FirstIndex && !ExistsNameInSheet(ifmtFilePos.SecondIndex, ifmtFilePos.GetPrimaryRange()[i].get_Name()));
 		}
 
 		private bool ExistsGlobalNameExcept(int index, string name)

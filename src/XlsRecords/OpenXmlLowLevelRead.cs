@@ -99,7 +99,7 @@ namespace XlsRecords
 				{
 					if (i == range.Top && j == range.Left) continue;
 
-					FormulaRecord bf = new FormulaRecord((int)f.FormatIndex, i, j, null, f.XF, f.GetTokensCopy(), null, null, (int)f.Flags, false, 0, f.ShouldAssign);
+					FormulaRecord bf = new FormulaRecord(f.FormatIndex, i, j, null, f.XF, f.GetTokensCopy(), null, null, f.Flags, false, 0, f.ShouldAssign);
 					xlsx.CellData.SetCell(bf, i, rows);
 				}
 		}
@@ -171,7 +171,7 @@ namespace XlsRecords
 						return new BoolErrCell(col, xf, ValueConverter.ParseBoolean(v));
 
 					case "e":
-						return new BoolErrCell(col, xf, (TFlxFormulaErrorValue)TFormulaMessages.StringToErrorValue(v, true));
+						return new BoolErrCell(col, xf, TFormulaMessages.StringToErrorValue(v, true));
 
 					case "inlineStr":
 						if (rt == null) rt = new TRichString();
@@ -216,7 +216,7 @@ namespace XlsRecords
 					formula.Value = ValueConverter.ParseBoolean(v);
 					return;
 				case "e":
-					formula.Value = (TFlxFormulaErrorValue)TFormulaMessages.StringToErrorValue(v, true);
+					formula.Value = TFormulaMessages.StringToErrorValue(v, true);
 					return;
 				case "inlineStr":
 				case "s":

@@ -1448,7 +1448,7 @@ namespace XlsRecords
         internal void WriteFormula(IBinaryWriter writer, RecordWriteContext context)
         {
             int extraSize;
-            byte[] array = FormulaSerializer.Serialize(context.fWorkbook.GetDefinedNames(), this.GetFormula(), (ChartKind)0, out extraSize);
+            byte[] array = FormulaSerializer.Serialize(context.fWorkbook.GetDefinedNames(), this.GetFormula(), 0, out extraSize);
             int size = this.GetSize(array, false);
             writer.WriteUInt16((ushort)(size + size % 2));
             if (size <= 0) {
@@ -1470,7 +1470,7 @@ namespace XlsRecords
         internal int GetSize()
         {
             int extraSize;
-            byte[] array = FormulaSerializer.Serialize(null, this.GetFormula(), (ChartKind)0, out extraSize);
+            byte[] array = FormulaSerializer.Serialize(null, this.GetFormula(), 0, out extraSize);
             return this.GetSize(array, true) + 2;
         }
 

@@ -14,19 +14,19 @@ namespace XlsRecords
 		}
 		internal int Id
 		{
-			get { return (int)(this.data[0] + (this.data[1] << 8)); }
+			get { return this.data[0] + (this.data[1] << 8); }
 			set { ByteBufferHelper.WriteUInt16(this.data, 0, value); }
 		}
 		internal long Size
 		{
 			get
 			{
-				int size = (int)(this.data[2] + (this.data[3] << 8));
+				int size = this.data[2] + (this.data[3] << 8);
 				if (size > 8233)
 				{
 					ErrorHandler.ThrowException(XlsErr.ErrExcelInvalid, new object[0]);
 				}
-				return (long)size;
+				return size;
 			}
 			set { ByteBufferHelper.WriteUInt16(this.data, 2, (int)value); }
 		}

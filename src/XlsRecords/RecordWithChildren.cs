@@ -507,7 +507,7 @@ namespace XlsRecords
 					if (childRecords != null && childRecords.TryFindLast<ChartStringRecord>(out txt)) return txt.Text;
 					return null;
 				case 2:
-					return "=" + FormulaConverter.ToFormulaString(fmla, 0, 0, (ISheetAccess)eventData, null, FlxConsts.Max_FormulaStringConstant, false);
+					return "=" + FormulaConverter.ToFormulaString(fmla, 0, 0, eventData, null, FlxConsts.Max_FormulaStringConstant, false);
 				default:
 					return null;
 			}

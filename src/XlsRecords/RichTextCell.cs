@@ -58,7 +58,7 @@ namespace XlsRecords
 			writer.WriteAttributeString("t", "inlineStr");
 
 			writer.StartElement("is");
-			writer.WriteString(s, (IFlexCelFontList)formatting.Workbook);
+			writer.WriteString(s, formatting.Workbook);
 			writer.EndElement();
 		}
 	}

@@ -81,7 +81,7 @@ namespace XlsRecords
 
         internal void CopyRowsFrom(RowCollection<T0, T1> source, ObjectLinkInfo linkInfo)
         {
-            if ((object)source.Rows == (object)Rows)
+            if (source.Rows == Rows)
                 ErrorHandler.ThrowException(XlsErr.ErrInternal);
 
             for (int i = 0; i < source.Count; i++)

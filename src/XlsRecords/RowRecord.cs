@@ -27,11 +27,11 @@ namespace XlsRecords
 		{
 			this.FirstColumn = System.BitConverter.ToUInt16(data, 2);
 			this.LastColumn = System.BitConverter.ToUInt16(data, 4);
-			this.set_Height((ushort)((int)System.BitConverter.ToUInt16(data, 6) & 16383));
+			this.set_Height((ushort)(System.BitConverter.ToUInt16(data, 6) & 16383));
 			this.Reserved = System.BitConverter.ToUInt16(data, 10);
 			this.optionsLow = data[12];
 			this.optionsHigh = data[13];
-			int flags = (int)System.BitConverter.ToUInt16(data, 14);
+			int flags = System.BitConverter.ToUInt16(data, 14);
 			this.ExtraAscentFlag = ((flags & 4096) != 0);
 			this.ExtraDescentFlag = ((flags & 8192) != 0);
 			this.GhostFlag = ((flags & 16384) != 0);
@@ -125,7 +125,7 @@ namespace XlsRecords
 		}
 		internal void ClearCustomHeightFlag()
 		{
-			this.optionsLow = (byte)((int)this.optionsLow & -65);
+			this.optionsLow = (byte)(optionsLow & -65);
 		}
 		internal void ApplyCollapse(int level, TCollapseChildrenMode mode, bool isParent)
 		{
@@ -142,7 +142,7 @@ namespace XlsRecords
 					this.optionsLow = (byte)(this.optionsLow & 223 | 16);
 					return;
 				}
-				this.optionsLow = (byte)((int)this.optionsLow & -33 & -17);
+				this.optionsLow = (byte)(optionsLow & -33 & -17);
 				return;
 			}
 			else
@@ -156,7 +156,7 @@ namespace XlsRecords
 					}
 					if (mode == TCollapseChildrenMode.Expanded)
 					{
-						this.optionsLow = (byte)((int)this.optionsLow & -17);
+						this.optionsLow = (byte)(optionsLow & -17);
 						return;
 					}
 				}
@@ -170,34 +170,34 @@ namespace XlsRecords
 				this.optionsLow |= 32;
 				return;
 			}
-			this.optionsLow = (byte)((int)this.optionsLow & -33);
+			this.optionsLow = (byte)(optionsLow & -33);
 		}
 		internal bool HasAutoHeight()
 		{
-			return (int)(this.optionsLow & 64) != 64;
+			return (this.optionsLow & 64) != 64;
 		}
 		internal bool IsCollapsed()
 		{
-			return ((int)this.optionsLow & 16) == 16;
+			return (optionsLow & 16) == 16;
 		}
 		internal bool IsHidden()
 		{
-			return ((int)this.optionsLow & 32) == 32;
+			return (optionsLow & 32) == 32;
 		}
 		internal bool HasXf()
 		{
-			return ((int)this.optionsLow & 128) == 128;
+			return (optionsLow & 128) == 128;
 		}
 		internal bool IsDifferent(int defaultHeight, bool defaultExpanded)
 		{
-			bool expanded = ((int)this.optionsLow & 32) != 0;
+			bool expanded = (optionsLow & 32) != 0;
 			bool expandedDiffers = defaultExpanded ^ expanded;
-			bool optionsDiffer = ((int)this.optionsLow & -33) != 0 || expandedDiffers || this.optionsHigh != 1;
-			return optionsDiffer || (int)this.get_Height() != defaultHeight;
+			bool optionsDiffer = (optionsLow & -33) != 0 || expandedDiffers || this.optionsHigh != 1;
+			return optionsDiffer || this.get_Height() != defaultHeight;
 		}
 		internal int GetOptionWord()
 		{
-			return (int)(this.optionsLow + (this.optionsHigh << 8));
+			return this.optionsLow + (this.optionsHigh << 8);
 		}
 		internal void SetOptionWord(int value)
 		{
@@ -206,23 +206,23 @@ namespace XlsRecords
 		}
 		internal void SetRowOutlineLevel(int level)
 		{
-			this.optionsLow = (byte)((int)this.optionsLow & -8 | (level & 7));
+			this.optionsLow = (byte)(optionsLow & -8 | (level & 7));
 		}
 		internal int GetRowOutlineLevel()
 		{
-			return (int)this.optionsLow & 7;
+			return optionsLow & 7;
 		}
 		internal void WriteClamped(IBinaryWriter writer, RecordWriteContext context, int minColumn, int maxColumn, int row)
 		{
-			int savedFirst = (int)this.FirstColumn;
-			int savedLast = (int)this.LastColumn;
+			int savedFirst = FirstColumn;
+			int savedLast = LastColumn;
 			try
 			{
-				if ((int)this.FirstColumn < minColumn)
+				if (FirstColumn < minColumn)
 				{
 					this.FirstColumn = (ushort)minColumn;
 				}
-				if ((int)this.LastColumn > maxColumn + 1)
+				if (LastColumn > maxColumn + 1)
 				{
 					this.LastColumn = (ushort)(maxColumn + 1);
 				}
@@ -244,7 +244,7 @@ namespace XlsRecords
 		}
 		internal override void WriteTo(IBinaryWriter writer, RecordWriteContext context, int row)
 		{
-			this.Column = (int)this.FirstColumn;
+			this.Column = FirstColumn;
 			base.WriteTo(writer, context, row);
 			writer.WriteUInt16(this.LastColumn);
 			ushort height = this.get_Height();

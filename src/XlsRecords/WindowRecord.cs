@@ -33,7 +33,7 @@ namespace XlsRecords
 		[System.Runtime.CompilerServices.SpecialName]
 		internal int get_WindowX()
 		{
-			return (int)((short)this.GetWord(0));
+			return (short)this.GetWord(0);
 		}
 		[System.Runtime.CompilerServices.SpecialName]
 		internal void set_WindowX(int value)
@@ -43,7 +43,7 @@ namespace XlsRecords
 		[System.Runtime.CompilerServices.SpecialName]
 		internal int get_WindowY()
 		{
-			return (int)((short)this.GetWord(2));
+			return (short)this.GetWord(2);
 		}
 		[System.Runtime.CompilerServices.SpecialName]
 		internal void set_WindowY(int value)

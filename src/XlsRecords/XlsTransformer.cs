@@ -182,7 +182,7 @@ namespace XlsRecords
 					break;
 
 				case 49:
-					result = new FontEntry(49, ConvertFont(data), (Encoding)null);
+					result = new FontEntry(49, ConvertFont(data), null);
 					break;
 
 				case 61:
@@ -229,7 +229,7 @@ namespace XlsRecords
 					break;
 
 				case 224:
-					result = new XfRecord(224, ConvertXf(data), _fontList, _styleList, (SharedStringTable2)null);
+					result = new XfRecord(224, ConvertXf(data), _fontList, _styleList, null);
 					RecordSize++;
 					break;
 
@@ -244,7 +244,7 @@ namespace XlsRecords
 					break;
 
 				case 520:
-					result = new RowRecord(520, ConvertRow(data), (SharedStringTable2)null);
+					result = new RowRecord(520, ConvertRow(data), null);
 					break;
 
 				case 574:
@@ -363,7 +363,7 @@ namespace XlsRecords
 		private byte[] ConvertFont(byte[] data)
 		{
 			string name = ReadString(data[data.Length - 1]);
-			XlsString fontName = new XlsString(ScopeKind.ByteLength, name, (TRTFRun[])null, true);
+			XlsString fontName = new XlsString(ScopeKind.ByteLength, name, null, true);
 			byte[] result = new byte[data.Length + fontName.GetByteCount() - 1];
 			Array.Copy(data, 0, result, 0, data.Length);
 			ByteBufferHelper.WriteUInt16(result, 4, GetColor(data[4]));
@@ -423,7 +423,7 @@ namespace XlsRecords
 			Array.Copy(data, 0, result, 0, 2);
 			if (_biffVersion == SheetKind.Pxl1)
 			{
-				ByteBufferHelper.WriteUInt16(result, 6, (int)(ByteBufferHelper.ReadUInt16(data, 2) * FlxConsts.RowMult));
+				ByteBufferHelper.WriteUInt16(result, 6, ByteBufferHelper.ReadUInt16(data, 2) * FlxConsts.RowMult);
 			}
 			else
 			{
