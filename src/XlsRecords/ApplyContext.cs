@@ -14,7 +14,7 @@ namespace XlsRecords
 		/// <summary>Count of the cell formats the extended formats were written for.</summary>
 		internal int XfChecksumCount;
 
-		internal XlsWriterBase mja
+		internal XlsWriterBase Reader
 		{
 			get { return Globals; }
 		}

@@ -845,7 +845,7 @@ namespace XlsRecords
 
         internal override void AddTo(WorkbookModel workbook, ApplyContext context)
         {
-            workbook.GetHeaderFooterPictures().AddRecord(context.mja, this, false);
+            workbook.GetHeaderFooterPictures().AddRecord(context.Reader, this, false);
         }
 
 
