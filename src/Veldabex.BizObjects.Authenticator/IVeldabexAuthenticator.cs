@@ -434,6 +434,11 @@ namespace Veldabex.BizObjects.Authenticator
             log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
+        /// cookie that keeps the state of the request for the code, to be checked when the code comes back
+        /// </summary>
+        private const string StateCookieName = "CodeFlowState";
+
+        /// <summary>
         /// Standard constructor
         /// </summary>
         /// <param name="mandator">current mandator</param>
@@ -508,16 +513,26 @@ namespace Veldabex.BizObjects.Authenticator
         private bool AuthorizationCodeFlow(string code)
         {
             var settings = new VeldabexSettings(Mandator.GetSetting).Authentications;
+            HttpCookie stateCookie = HttpContext.Current.Request.Cookies[StateCookieName];
 
             if (string.IsNullOrEmpty(code))
             {
+                // a random state, kept in a cookie of this browser: the code is taken only with the same state
+                var stateBytes = new byte[16];
+                using (var random = System.Security.Cryptography.RandomNumberGenerator.Create())
+                {
+                    random.GetBytes(stateBytes);
+                }
+                string state = HttpServerUtility.UrlTokenEncode(stateBytes);
+                HttpContext.Current.Response.Cookies.Add(new HttpCookie(StateCookieName, state) { HttpOnly = true });
+
                 // (AAD) v2.0 authorization request in form_post
-                var requestUrl = string.Format("{0}?client_id={1}&response_type=code&scope=openid&response_mode=form_post&state=ddabd4024&redirect_uri={2}",
-                    settings.AuthorizationEndpoint, settings.ClientId, settings.RedirectUri);
+                var requestUrl = string.Format("{0}?client_id={1}&response_type=code&scope=openid&response_mode=form_post&state={3}&redirect_uri={2}",
+                    settings.AuthorizationEndpoint, settings.ClientId, settings.RedirectUri, state);
                 log.DebugFormat("request for the code = {0}", requestUrl);
                 HttpContext.Current.Response.Redirect(requestUrl, true);
             }
-            else
+            else if (stateCookie != null && stateCookie.Value == HttpContext.Current.Request.Form["state"])
             {
                 try
                 {

@@ -1,5 +1,9 @@
 using System.Data;
+using System.IO;
+using System.Web;
+using System.Web.Hosting;
 using Veldabex.BizObjects;
+using Veldabex.BizObjects.Authenticator;
 using Xunit;
 
 namespace Program.Tests.Part4;
@@ -20,6 +24,32 @@ public class AuthorizationTests
         Assert.False(Cryptor.VerifyPassword(hash, "S3cret!"));
         Assert.False(Cryptor.VerifyPassword(null, "s3cret!"));
         Assert.NotEqual(hash, Cryptor.OneWayEncription("s3cret!"));
+    }
+
+    [Fact]
+    public void CodeFlowAsksForTheCodeWithARandomStateKeptInACookie()
+    {
+        var authenticator = new CodeFlowVeldabexAuthenticator(new Mandator());
+        System.AppDomain.CurrentDomain.SetData(".appVPath", "/"); // a web application, where new cookies read their defaults
+        System.AppDomain.CurrentDomain.SetData(".appPath", Path.GetTempPath());
+        try
+        {
+            var states = new string[2];
+            for (int i = 0; i < states.Length; i++)
+            {
+                HttpContext.Current = new HttpContext(new SimpleWorkerRequest("login.aspx", "", new StringWriter())) { ApplicationInstance = new HttpApplication() };
+                authenticator.LogIn();
+                states[i] = HttpContext.Current.Response.Cookies["CodeFlowState"].Value;
+            }
+            Assert.NotEmpty(states[0]);
+            Assert.NotEqual(states[0], states[1]);
+        }
+        finally
+        {
+            HttpContext.Current = null;
+            System.AppDomain.CurrentDomain.SetData(".appVPath", null);
+            System.AppDomain.CurrentDomain.SetData(".appPath", null);
+        }
     }
 
     [Fact]
