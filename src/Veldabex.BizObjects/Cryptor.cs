@@ -9,7 +9,8 @@ namespace Veldabex.BizObjects {
   public sealed class Cryptor {
     static Rijndael _rijndael = Rijndael.Create();
     static string _key = "<ENCRYPTION_KEY>";
-    static byte[] _IV = {1, 2, 3, 4, 5, 6, 7, 8, 9, 16, 17, 18, 19, 20, 21, 22};
+    static byte[] _IV = {1, 2, 3, 4, 5, 6, 7, 8, 9, 16, 17, 18, 19, 20, 21, 22}; // of strings crypted before each got a random IV
+    static RandomNumberGenerator _random = RandomNumberGenerator.Create();
     static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1"); // one char a byte, also where the default encoding is UTF-8 (Mono)
 
     #region Private
@@ -19,19 +20,29 @@ namespace Veldabex.BizObjects {
     /// <param name="cryptString">String to crypt</param>
     /// <param name="encrypt">True if we're encrypting; false: decrypting</param>
     /// <param name="key">Key value</param>
-    /// <returns>The crypted string</returns>
+    /// <returns>The crypted string (encrypted: the byte 1 and a random IV ahead of the ciphertext)</returns>
     static string Crypt(string cryptString, bool encrypt, string key) {
       byte[] cryptData = null;
       byte[] inData = Latin1.GetBytes(cryptString);
       byte[] keyData = Latin1.GetBytes(key);
+      byte[] iv = new byte[_IV.Length];
+      int start = 0;
 
       ICryptoTransform trans;
-      if (encrypt)
-        trans = _rijndael.CreateEncryptor(keyData, _IV);
-      else
-        trans = _rijndael.CreateDecryptor(keyData, _IV);
+      if (encrypt) {
+        _random.GetBytes(iv);
+        trans = _rijndael.CreateEncryptor(keyData, iv);
+      } else if (inData.Length % iv.Length == 1) {
+        // the byte 1 and the IV ahead of the ciphertext, as encrypting writes them
+        start = 1 + iv.Length;
+        Buffer.BlockCopy(inData, 1, iv, 0, iv.Length);
+        trans = _rijndael.CreateDecryptor(keyData, iv);
+      } else
+        trans = _rijndael.CreateDecryptor(keyData, _IV); // whole blocks of ciphertext alone, crypted with the fixed IV
 
-      cryptData = trans.TransformFinalBlock(inData, 0, inData.Length);
+      cryptData = trans.TransformFinalBlock(inData, start, inData.Length - start);
+      if (encrypt)
+        cryptData = new byte[] { 1 }.Concat(iv).Concat(cryptData).ToArray();
       return Latin1.GetString(cryptData);
     }
 

@@ -27,6 +27,14 @@ public class AuthorizationTests
     }
 
     [Fact]
+    public void CryptorGivesEachEncryptionARandomIVAndStillDecryptsTheFormerForm()
+    {
+        Assert.NotEqual(Cryptor.Encrypt("geheim"), Cryptor.Encrypt("geheim"));
+        Assert.Equal("geheim", Cryptor.Decrypt(Cryptor.Encrypt("geheim")));
+        Assert.Equal("geheim", Cryptor.Decrypt("LnlkAjr8ORJoiyony6LwZg==")); // crypted with the fixed IV
+    }
+
+    [Fact]
     public void CodeFlowAsksForTheCodeWithARandomStateKeptInACookie()
     {
         var authenticator = new CodeFlowVeldabexAuthenticator(new Mandator());
