@@ -110,7 +110,8 @@ namespace Veldabex.BizObjects {
 
     private const int SALT_BYTE_SIZE = 16;
     private const int HASH_BYTE_SIZE = 32;
-    private const int HASH_ITERATIONS_COUNT = 1000;
+    private const int HASH_ITERATIONS_COUNT = 100000; // of hashes that begin with the byte 1
+    private const int FORMER_HASH_ITERATIONS_COUNT = 1000; // of hashes that begin with the byte 0
 
     /// <summary>
     /// Convinient One-Way password (PBKDF2) encryption function with Salt.
@@ -127,6 +128,7 @@ namespace Veldabex.BizObjects {
         hash = pbkdf2.GetBytes(HASH_BYTE_SIZE);
       }
       byte[] hashBytes = new byte[SALT_BYTE_SIZE + HASH_BYTE_SIZE + 1];
+      hashBytes[0] = 0x01;
       Buffer.BlockCopy(salt, 0, hashBytes, 1, SALT_BYTE_SIZE);
       Buffer.BlockCopy(hash, 0, hashBytes, SALT_BYTE_SIZE + 1, HASH_BYTE_SIZE);
 
@@ -151,7 +153,7 @@ namespace Veldabex.BizObjects {
 
       hashBytes = Convert.FromBase64String(hashedPassword);
 
-      if (hashBytes.Length != (HASH_BYTE_SIZE + SALT_BYTE_SIZE + 1) || hashBytes[0] != 0x00)
+      if (hashBytes.Length != (HASH_BYTE_SIZE + SALT_BYTE_SIZE + 1) || hashBytes[0] > 0x01)
         return false;
 
       storedHash = new byte[HASH_BYTE_SIZE];
@@ -164,7 +166,7 @@ namespace Veldabex.BizObjects {
         toCheckHash = new byte[HASH_BYTE_SIZE];
         Buffer.BlockCopy(Convert.FromBase64String(passwordToCheck), SALT_BYTE_SIZE + 1, toCheckHash, 0, HASH_BYTE_SIZE);
       } else {
-        using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(passwordToCheck, salt, HASH_ITERATIONS_COUNT)) {
+        using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(passwordToCheck, salt, hashBytes[0] == 0x00 ? FORMER_HASH_ITERATIONS_COUNT : HASH_ITERATIONS_COUNT)) {
           toCheckHash = pbkdf2.GetBytes(HASH_BYTE_SIZE);
         }
       }

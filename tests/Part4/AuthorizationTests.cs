@@ -1,5 +1,6 @@
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Web;
 using System.Web.Hosting;
 using Veldabex.BizObjects;
@@ -24,6 +25,15 @@ public class AuthorizationTests
         Assert.False(Cryptor.VerifyPassword(hash, "S3cret!"));
         Assert.False(Cryptor.VerifyPassword(null, "s3cret!"));
         Assert.NotEqual(hash, Cryptor.OneWayEncription("s3cret!"));
+    }
+
+    [Fact]
+    public void OneWayPasswordsTakeManyIterationsAndTheFormerOnesStillVerify()
+    {
+        byte[] hash = System.Convert.FromBase64String(Cryptor.OneWayEncription("s3cret!"));
+        using (var former = new System.Security.Cryptography.Rfc2898DeriveBytes("s3cret!", hash.Skip(1).Take(16).ToArray(), 1000))
+            Assert.NotEqual(former.GetBytes(32), hash.Skip(17));
+        Assert.True(Cryptor.VerifyPassword("AFh063QlahHZpM+WC057PfL4akO7U/0kXKgdkXvJEAHW47UMMEkXnG8vLZP7AU5G3Q==", "s3cret!")); // 1000 iterations
     }
 
     [Fact]
