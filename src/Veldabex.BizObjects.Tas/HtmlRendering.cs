@@ -18,6 +18,7 @@ namespace Veldabex.BizObjects.Tas
     public class HtmlRendering
     {
         #region static functions
+        [ThreadStatic]
         private static Guid _question_id = Guid.Empty;
 
         private static string _binaryStreamPage = "/TasWebPlayers/TasWebPlayerBinary.aspx";
@@ -27,6 +28,7 @@ namespace Veldabex.BizObjects.Tas
             set { _binaryStreamPage = value; }
         }
 
+        [ThreadStatic]
         private static IAppUser _appUser;
         private static readonly Mandator Mandator = new Mandator();
 

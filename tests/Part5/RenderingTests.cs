@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.Core.Enums;
@@ -26,6 +27,24 @@ public class RenderingTests
         public bool HasFunction(Function function) => false;
     }
 
+    // a learner whose first resource string waits for another request rendering on another thread
+    internal class LearnerWhileAnotherRenders : Learner, IAppUser
+    {
+        private bool _waited;
+        public new string ResourceString(string key)
+        {
+            if (!_waited)
+            {
+                _waited = true;
+                var other = new Thread(() => HtmlRendering.RenderToWriter(NewQuestion(Question.QuestionType.SingleChoice, Choice(2, 0)),
+                    new LanguagePrefs(), new RenderOptions { OfflineMode = true }, new StringWriter(), "q2", new Learner()));
+                other.Start();
+                other.Join();
+            }
+            return "(" + key + ")";
+        }
+    }
+
     [Fact]
     public void HtmlRenderingWritesTheQuestionTextAndItsChoices()
     {
@@ -41,5 +60,22 @@ public class RenderingTests
         Assert.Contains("Frage", s);
         Assert.Contains("Antwort 0", s);
         Assert.Contains("Antwort 1", s);
+    }
+
+    [Fact]
+    public void HtmlRenderingKeepsItsQuestionAndUserWhileAnotherThreadRenders()
+    {
+        Question q = NewQuestion(Question.QuestionType.SingleChoice, Choice(2, 0));
+        q.Solution = RichElement.New();
+        q.Solution.AddMultilingualText(MultilingualText.New("Lösung", 1031));
+        var langPrefs = new LanguagePrefs();
+        langPrefs.AddPreferredLanguage(1031);
+        var html = new StringWriter();
+
+        HtmlRendering.RenderToWriter(q, langPrefs, new RenderOptions { OfflineMode = true, Feedback = true, ShowSolution = true }, html, "q1", new LearnerWhileAnotherRenders());
+
+        string s = html.ToString();
+        Assert.Contains("getElementById('q1_" + q.Id + "')", s);
+        Assert.Contains("(HtmlRendering.Solution)", s);
     }
 }
