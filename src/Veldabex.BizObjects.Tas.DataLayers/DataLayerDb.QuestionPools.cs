@@ -621,7 +621,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 					{
 						test.RemoveQuestionCategory(category_id);
 
-						foreach (TestPart tp in test.TestParts)
+						foreach (TestPart tp in test.TestParts.ToArray())
 						{
 							foreach (QuestionBlock qb in tp.QuestionBlocks)
 							{
