@@ -532,8 +532,15 @@ namespace Support
 		protected override object Calc(double[] values)
 		{
 			double sig = 1;
+			double mode = 0;
 			double value;
-			if (values.Length > 1)
+			if (values.Length > 2)
+			{
+				value = values[2];
+				sig = values[1];
+				mode = values[0];
+			}
+			else if (values.Length > 1)
 			{
 				value = values[1];
 				sig = values[0];
@@ -553,7 +560,11 @@ namespace Support
 				return 0;
 			}
 			sig = System.Math.Abs(sig);
-			return System.Math.Floor(value / -sig) * -sig;
+			if (mode != 0 && value < 0)
+			{
+				sig = -sig;
+			}
+			return System.Math.Floor(value / sig) * sig;
 		}
 	}
 
@@ -593,8 +604,15 @@ namespace Support
 		protected override object Calc(double[] values)
 		{
 			double sig = 1;
+			double mode = 0;
 			double value;
-			if (values.Length > 1)
+			if (values.Length > 2)
+			{
+				value = values[2];
+				sig = values[1];
+				mode = values[0];
+			}
+			else if (values.Length > 1)
 			{
 				value = values[1];
 				sig = values[0];
@@ -614,7 +632,11 @@ namespace Support
 				return 0;
 			}
 			sig = System.Math.Abs(sig);
-			return System.Math.Floor(value / sig) * sig;
+			if (mode != 0 && value < 0)
+			{
+				sig = -sig;
+			}
+			return System.Math.Floor(value / -sig) * -sig;
 		}
 	}
 

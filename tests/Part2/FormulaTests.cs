@@ -39,6 +39,7 @@ public class FormulaTests
     [InlineData("=2^3&\"x\"", "8x")]
     [InlineData("=A2>A1", true)]
     [InlineData("=ROUND(2.675,2)", 2.68)]
+    [InlineData("=FLOOR.MATH(2.5)+FLOOR.MATH(-2.5,1,1)*10+CEILING.MATH(2.5)*100", 282.0)]
     [InlineData("=MID(UPPER(\"abcdef\"),2,3)", "BCD")]
     [InlineData("=YEAR(DATE(2020,5,6))", 2020.0)]
     [InlineData("=IF(AND(A1=1,NOT(FALSE)),\"y\",1/0)", "y")]
