@@ -627,7 +627,7 @@ namespace FlexCel.Core
 		internal static string BuildR1C1Component(int aRow, int cellRow, bool rowIsAbsolute)
 		{
 			if (rowIsAbsolute) return aRow.ToString();
-			int delta = aRow - 1 - cellRow;
+			int delta = aRow - cellRow;
 			if (delta == 0) return string.Empty;
 			return FormulaParserBase.TokenString(TFormulaToken.fmR1C1RelativeRefStart) + delta.ToString() + FormulaParserBase.TokenString(TFormulaToken.fmR1C1RelativeRefEnd);
 		}

@@ -36,7 +36,7 @@ namespace Support
 
          TCellAddress ca = new TCellAddress(tableName, row, column, abs <= 2, (abs & 1) != 0);
          if (a1) return ca.CellRef;
-         return ca.CellRefR1C1(-1, -1);
+         return ca.CellRefR1C1(0, 0);
       }
    }
 }

@@ -47,6 +47,7 @@ public class FormulaTests
     [InlineData("=INDEX(B1:B5,MATCH(4,A1:A5,0))", "even")]
     [InlineData("=LOOKUP(4,A1:A5,B1:B5)", "even")]
     [InlineData("=SUM(INDIRECT(ADDRESS(1,1)&\":A3\"))", 6.0)]
+    [InlineData("=ADDRESS(2,3,4,FALSE)", "R[2]C[3]")]
     [InlineData("=STDEV(A1:A5)+MEDIAN(A1:A5)", 4.58113883008419)]
     [InlineData("=STDEVP(5)", 0.0)]
     [InlineData("=NPV(0.1,100,100)", 173.553719008264)]
@@ -79,6 +80,16 @@ public class FormulaTests
     public void AnalysisToolPakFunctionsAreFoundByName(string formula, double expected)
     {
         Assert.Equal(expected, (double)Calc(Book(), formula), 9);
+    }
+
+    [Fact]
+    public void AnR1C1ReferenceReadsBackAgainstTheSameBaseCell()
+    {
+        string r1c1 = new TCellAddress(7, 3, false, false).CellRefR1C1(5, 3);
+        TCellAddress back = new TCellAddress();
+        Assert.True(back.TrySetCellRef(r1c1, TReferenceStyle.R1C1, 5, 3));
+        Assert.Equal("R[2]C", r1c1);
+        Assert.Equal("C7", back.CellRef);
     }
 
     [Fact]
