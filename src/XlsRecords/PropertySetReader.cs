@@ -247,8 +247,8 @@ namespace XlsRecords
 						return string.Empty;
 					}
 					byte[] chars = new byte[(length - 1) * 2];
-					stream.PadTo(stream.Position + 2);
 					stream.WriteStreamData(chars, chars.Length);
+					stream.PadTo(stream.Position + 2);
 					return new RawString(chars, true);
 				}
 

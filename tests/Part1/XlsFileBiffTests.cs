@@ -52,8 +52,8 @@ public class XlsFileBiffTests
         return r;
     }
 
-    /// <summary>The \u0005SummaryInformation property set: code page, title, author and creation time.</summary>
-    private static byte[] SummaryInformation(string title, string author, DateTime created)
+    /// <summary>The \u0005SummaryInformation property set: code page, title, author (narrow strings, or wide ones) and creation time.</summary>
+    private static byte[] SummaryInformation(string title, string author, DateTime created, bool wide = false)
     {
         MemoryStream props = new MemoryStream();
         BinaryWriter p = new BinaryWriter(props);
@@ -62,8 +62,8 @@ public class XlsFileBiffTests
         foreach (string text in new[] { title, author })
         {
             offsets.Add(40 + (int)props.Length);
-            byte[] chars = Encoding.ASCII.GetBytes(text + "\0");
-            p.Write(0x1E); p.Write(chars.Length); p.Write(chars); p.Write(new byte[(4 - chars.Length % 4) % 4]);
+            byte[] chars = (wide ? Encoding.Unicode : Encoding.ASCII).GetBytes(text + "\0");
+            p.Write(wide ? 0x1F : 0x1E); p.Write(text.Length + 1); p.Write(chars); p.Write(new byte[(4 - chars.Length % 4) % 4]);
         }
         offsets.Add(40 + (int)props.Length); p.Write(0x40); p.Write(created.ToFileTime());
         MemoryStream ms = new MemoryStream();
@@ -207,6 +207,29 @@ public class XlsFileBiffTests
         Assert.Equal(0, xls.RowCount);
         xls.ActiveSheet = 3;
         Assert.Equal(0, xls.RowCount);
+    }
+
+    /// <summary>Title and author as wide strings (VT_LPWSTR), their length counted in chars with the terminator, read back whole.</summary>
+    [Fact]
+    public void WideStringPropertiesReadBackWhole()
+    {
+        MemoryStream ms = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(ms);
+        Rec(w, 0x809, 0x600, 5, 0x1234, 1997, new byte[8]);
+        Rec(w, 0x85, 0u, (byte)0, (byte)0, Str("Sheet1", false, false));
+        Rec(w, 0x0A);
+        long sheetPos = ms.Position;
+        Rec(w, 0x809, 0x600, 0x10, 0x1234, 1997, new byte[8]);
+        Rec(w, 0x0A);
+        byte[] stream = ms.ToArray();
+        BitConverter.GetBytes((uint)sheetPos).CopyTo(stream, 24);
+        DateTime created = new DateTime(2019, 5, 4, 3, 2, 1);
+
+        XlsFile xls = new XlsFile();
+        xls.Open(new MemoryStream(CompoundFileBuilder.Build(new[] { Tuple.Create("Workbook", stream), Tuple.Create("\u0005SummaryInformation", SummaryInformation("Budget", "Ann", created, true)) })));
+        Assert.Equal("Budget", xls.GetStandardProperty(TPropertyId.Title));
+        Assert.Equal("Ann", xls.GetStandardProperty(TPropertyId.Author));
+        Assert.Equal(created, xls.GetStandardProperty(TPropertyId.CreateTimeDate));
     }
 
     [Fact]
