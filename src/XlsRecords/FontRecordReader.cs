@@ -34,6 +34,7 @@ namespace XlsRecords
 					case "i": SetFlag(reader, font, TFlxFontStyles.Italic); break;
 					case "strike": SetFlag(reader, font, TFlxFontStyles.StrikeOut); break;
 					case "outline": SetFlag(reader, font, TFlxFontStyles.Outline); break;
+					case "shadow": SetFlag(reader, font, TFlxFontStyles.Shadow); break;
 					case "condense": SetFlag(reader, font, TFlxFontStyles.Condense); break;
 					case "extend": SetFlag(reader, font, TFlxFontStyles.Extend); break;
 					case "color": font.Color = ReadColor(reader); break;

@@ -20,6 +20,7 @@ namespace XlsRecords
 			WriteFlag(wr, "i", font.Style, TFlxFontStyles.Italic);
 			WriteFlag(wr, "strike", font.Style, TFlxFontStyles.StrikeOut);
 			WriteFlag(wr, "outline", font.Style, TFlxFontStyles.Outline);
+			WriteFlag(wr, "shadow", font.Style, TFlxFontStyles.Shadow);
 			WriteFlag(wr, "condense", font.Style, TFlxFontStyles.Condense);
 			WriteFlag(wr, "extend", font.Style, TFlxFontStyles.Extend);
 			WriteColor(wr, font.Color);

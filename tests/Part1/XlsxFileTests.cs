@@ -71,6 +71,26 @@ public class XlsxFileTests
         }
     }
 
+    /// <summary>A font's shadow and its outline stay apart through an .xlsx save (the font's shadow and outline elements).</summary>
+    [Fact]
+    public void FontShadowAndOutlineSurviveXlsxSave()
+    {
+        XlsFile xls = new XlsFile(true);
+        xls.NewFile(1);
+        TFlxFormat shadow = xls.GetDefaultFormat;
+        shadow.Font.Style = TFlxFontStyles.Shadow;
+        xls.SetCellValue(1, 1, "shadow", xls.AddFormat(shadow));
+        TFlxFormat outline = xls.GetDefaultFormat;
+        outline.Font.Style = TFlxFontStyles.Outline;
+        xls.SetCellValue(1, 2, "outline", xls.AddFormat(outline));
+        MemoryStream ms = new MemoryStream();
+        xls.Save(ms, TFileFormats.Xlsx);
+        XlsFile back = new XlsFile();
+        back.Open(new MemoryStream(ms.ToArray()));
+        Assert.Equal(TFlxFontStyles.Shadow, back.GetFormat(back.GetCellFormat(1, 1)).Font.Style);
+        Assert.Equal(TFlxFontStyles.Outline, back.GetFormat(back.GetCellFormat(1, 2)).Font.Style);
+    }
+
     /// <summary>The layout Excel writes: shared strings (one with rich text runs), styles with built-in and custom number formats, a formula with its cached result, an error.</summary>
     [Fact]
     public void OpensAnXlsxInExcelsLayout()
