@@ -34,7 +34,7 @@ namespace XlsRecords
 			{
 				length--;
 			}
-			if (IsUnicode && length % 2 == 1 && length < Bytes.Length)
+			if ((IsUnicode || encoding.CodePage == 1200) && length % 2 == 1 && length < Bytes.Length)
 			{
 				length++;
 			}

@@ -52,18 +52,18 @@ public class XlsFileBiffTests
         return r;
     }
 
-    /// <summary>The \u0005SummaryInformation property set: code page, title, author (narrow strings, or wide ones) and creation time.</summary>
-    private static byte[] SummaryInformation(string title, string author, DateTime created, bool wide = false)
+    /// <summary>The \u0005SummaryInformation property set: code page, title, author (VT_LPSTR, or VT_LPWSTR) and creation time.</summary>
+    private static byte[] SummaryInformation(string title, string author, DateTime created, int type = 0x1E, int codePage = 1252)
     {
         MemoryStream props = new MemoryStream();
         BinaryWriter p = new BinaryWriter(props);
         List<int> offsets = new List<int>();
-        offsets.Add(40); p.Write(2); p.Write((ushort)1252); p.Write((ushort)0);
+        offsets.Add(40); p.Write(2); p.Write((ushort)codePage); p.Write((ushort)0);
         foreach (string text in new[] { title, author })
         {
             offsets.Add(40 + (int)props.Length);
-            byte[] chars = (wide ? Encoding.Unicode : Encoding.ASCII).GetBytes(text + "\0");
-            p.Write(wide ? 0x1F : 0x1E); p.Write(text.Length + 1); p.Write(chars); p.Write(new byte[(4 - chars.Length % 4) % 4]);
+            byte[] chars = (type == 0x1F || codePage == 1200 ? Encoding.Unicode : Encoding.ASCII).GetBytes(text + "\0");
+            p.Write(type); p.Write(type == 0x1F ? text.Length + 1 : chars.Length); p.Write(chars); p.Write(new byte[(4 - chars.Length % 4) % 4]);
         }
         offsets.Add(40 + (int)props.Length); p.Write(0x40); p.Write(created.ToFileTime());
         MemoryStream ms = new MemoryStream();
@@ -209,9 +209,11 @@ public class XlsFileBiffTests
         Assert.Equal(0, xls.RowCount);
     }
 
-    /// <summary>Title and author as wide strings (VT_LPWSTR), their length counted in chars with the terminator, read back whole.</summary>
-    [Fact]
-    public void WideStringPropertiesReadBackWhole()
+    /// <summary>Title and author as wide strings, read back whole: VT_LPWSTR (its length counted in chars with the terminator), VT_LPSTR in the UTF-16 code page (in bytes).</summary>
+    [Theory]
+    [InlineData(0x1F, 1252)]
+    [InlineData(0x1E, 1200)]
+    public void WideStringPropertiesReadBackWhole(int type, int codePage)
     {
         MemoryStream ms = new MemoryStream();
         BinaryWriter w = new BinaryWriter(ms);
@@ -226,7 +228,7 @@ public class XlsFileBiffTests
         DateTime created = new DateTime(2019, 5, 4, 3, 2, 1);
 
         XlsFile xls = new XlsFile();
-        xls.Open(new MemoryStream(CompoundFileBuilder.Build(new[] { Tuple.Create("Workbook", stream), Tuple.Create("\u0005SummaryInformation", SummaryInformation("Budget", "Ann", created, true)) })));
+        xls.Open(new MemoryStream(CompoundFileBuilder.Build(new[] { Tuple.Create("Workbook", stream), Tuple.Create("\u0005SummaryInformation", SummaryInformation("Budget", "Ann", created, type, codePage)) })));
         Assert.Equal("Budget", xls.GetStandardProperty(TPropertyId.Title));
         Assert.Equal("Ann", xls.GetStandardProperty(TPropertyId.Author));
         Assert.Equal(created, xls.GetStandardProperty(TPropertyId.CreateTimeDate));
