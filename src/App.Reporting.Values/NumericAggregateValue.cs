@@ -106,12 +106,13 @@ namespace App.Reporting.Values
                         continue;
                     }
 
-                    count++;
                     object value = GetValue(cursor, row, col, rowOffset, colOffset, evaluation);
-                    if (Convert.IsDBNull(value))
+                    if (Convert.IsDBNull(value) || value == null)
                     {
                         continue;
                     }
+
+                    count++;
 
                     double number;
                     if (!FormulaNode.TryConvertToDouble(value, out number))

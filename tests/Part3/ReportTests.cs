@@ -58,6 +58,23 @@ public class ReportTests
     }
 
     [Fact]
+    public void AggregatesSkipTheRecordsWithANullValue()
+    {
+        var xls = new XlsFile();
+        xls.NewFile(1);
+        xls.SetCellValue(1, 1, "<#aggregate(average;Items.Qty)>");
+        xls.SetCellValue(1, 2, "<#aggregate(min;Items.Qty)>");
+        var items = new DataTable("Items") { Columns = { { "Qty", typeof(double) } } };
+        items.Rows.Add(2.0);
+        items.Rows.Add(System.DBNull.Value);
+        items.Rows.Add(4.0);
+        var report = new FlexCelReport();
+        report.AddTable("Items", items);
+        report.Run(xls);
+        Assert.Equal(new object[] { 3.0, 2.0 }, new[] { xls.GetCellValue(1, 1), xls.GetCellValue(1, 2) });
+    }
+
+    [Fact]
     public void EmptyBandIsRemoved()
     {
         var xls = new XlsFile();
