@@ -9,9 +9,9 @@ namespace App.Reporting.Values
 		None,
 		/// <summary>They are the same range.</summary>
 		Same,
-		/// <summary>The first range holds the second.</summary>
+		/// <summary>The first range lies inside the second.</summary>
 		Range1InRange2,
-		/// <summary>The second range holds the first.</summary>
+		/// <summary>The second range lies inside the first.</summary>
 		Range2InRange1,
 		/// <summary>They intersect, and neither holds the other.</summary>
 		Overlap

@@ -75,6 +75,15 @@ public class ReportTests
     }
 
     [Fact]
+    public void RangeComparerNamesWhichRangeLiesInsideTheOther()
+    {
+        var big = new TXlsCellRange(1, 1, 10, 10);
+        var small = new TXlsCellRange(2, 2, 3, 3);
+        Assert.Equal(App.Reporting.Values.AnchorKind.Range2InRange1, App.Reporting.Values.RangeComparer.CompareRanges(big, small));
+        Assert.Equal(App.Reporting.Values.AnchorKind.Range1InRange2, App.Reporting.Values.RangeComparer.CompareRanges(small, big));
+    }
+
+    [Fact]
     public void EmptyBandIsRemoved()
     {
         var xls = new XlsFile();
