@@ -89,6 +89,7 @@ namespace Veldabex.BizObjects.Tas.Rendering
         if (_renderContextGraphics == null)
         {
           _renderContextGraphics = Graphics.FromImage(RenderContextBitmap);
+          _renderContextGraphics.PageUnit = _measureUnit;
         }
         return _renderContextGraphics; 
       }

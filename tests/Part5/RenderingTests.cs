@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Threading;
 using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.Questions;
+using Veldabex.BizObjects.Tas.Rendering;
 using Veldabex.Core.Enums;
 using Veldabex.Core.Interfaces;
 using Xunit;
@@ -77,5 +79,20 @@ public class RenderingTests
         string s = html.ToString();
         Assert.Contains("getElementById('q1_" + q.Id + "')", s);
         Assert.Contains("(HtmlRendering.Solution)", s);
+    }
+
+    private class Metrics : RenderMetrics
+    {
+        public Metrics() : base(true) { }
+        public GraphicsUnit PageUnit => RenderContextGraphics.PageUnit;
+    }
+
+    [Fact]
+    public void PrinterMetricsKeepMillimetresAfterTheWidthChanges()
+    {
+        var metrics = new Metrics();
+        metrics.RenderContextWidth = 400;
+        Assert.Equal(400, metrics.RenderContextBitmap.Width);
+        Assert.Equal(GraphicsUnit.Millimeter, metrics.PageUnit);
     }
 }
