@@ -204,6 +204,8 @@ namespace Veldabex.BizObjects.Tas
 					RenderAnswerPatternTitlePage(partNr);
 					break;
 				case MODE_EVALUATION_PATTERN:
+				case MODE_TEST_RESULTS:
+				case MODE_TEST_RESULT_DETAILS:
 					this.RenderingTitle = ResourceString("PrintEvaluationPattern.Title");
 					RenderEvaluationPatternTitlePage(partNr);
 					break;

@@ -57,4 +57,18 @@ public class PrintTests : DataLayerFixture
         Assert.Contains("4 [TasWebPlayer.ResultOf] 6", html);
         Assert.Contains("67 %", html);
     }
+
+    [Fact]
+    public void AnswerPatternRendersTheResultModes()
+    {
+        Test t = NewTest(3);
+        TestSession ts = AnsweredSession(t, 2);
+        foreach (int mode in new[] { PrintAnswerPatternRendering.MODE_TEST_RESULTS, PrintAnswerPatternRendering.MODE_TEST_RESULT_DETAILS })
+        {
+            var print = new PrintAnswerPatternRendering(_dataLayer) { AppUser = new RenderingTests.Learner(), Options = PrintOptions.AdminToolView, Mode = mode };
+            print.RenderTestSession(ts, t, null, false);
+            Assert.NotEmpty(print.Pages);
+        }
+    }
 }
+
