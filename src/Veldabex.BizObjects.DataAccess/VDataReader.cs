@@ -173,7 +173,7 @@ namespace Veldabex.BizObjects.DataAccess
 				return defaultValue;
 
 			String dataTypeName = reader.GetDataTypeName(field);
-			if (dataTypeName.ToUpper().Equals("BOOL"))
+			if (dataTypeName.ToUpper().Equals("BOOL") || dataTypeName.ToUpper().Equals("BIT"))
 			{				
 				return this.GetBoolean(field);
 			}
