@@ -141,6 +141,9 @@ namespace Veldabex.BizObjects
                         strLogname = unique_name.Value;
                     }
 
+                    if (strLogname == null)
+                        strLogname = BOMandator.DefaultMandator.DefaultMandator + @"\Anonymous";
+
                     if (claimsIdentity.FindFirst("http://schemas.microsoft.com/accesscontrolservice/2010/07/claims/identityprovider") == null)
                     {
                         Claim claim = new Claim("http://schemas.microsoft.com/accesscontrolservice/2010/07/claims/identityprovider", strLogname);
@@ -152,9 +155,6 @@ namespace Veldabex.BizObjects
                         Claim claim = new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier", strLogname);
                         claimsIdentity.AddClaim(claim);
                     }
-
-                    if (strLogname == null)
-                        strLogname = BOMandator.DefaultMandator.DefaultMandator + @"\Anonymous";
 
                     if (mandatorId != null && !string.IsNullOrEmpty(mandatorId.Value))
                     {

@@ -22,6 +22,22 @@ public class BusinessObjectTests
     }
 
     [Fact]
+    public void AnIdentityWithoutNameSignsInAsAnonymous()
+    {
+        var anonymous = BOMandator.DefaultMandator.DefaultMandator + @"\Anonymous";
+        var identity = new System.Security.Claims.ClaimsIdentity("Cookies");
+        System.AppDomain.CurrentDomain.SetData(".appVPath", "/"); // a web application, whose settings can be read
+        System.AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.GetTempPath());
+        System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("login.aspx", "", new System.IO.StringWriter()));
+        Record.Exception(() => Authentication.GetLogonNameFromIdentity(identity)); // no database here: it stops after the claims
+        System.Web.HttpContext.Current = null;
+        System.AppDomain.CurrentDomain.SetData(".appVPath", null);
+        System.AppDomain.CurrentDomain.SetData(".appPath", null);
+
+        Assert.Equal(anonymous, identity.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier).Value);
+    }
+
+    [Fact]
     public void FilesGetSafeNamesSizesAndUrls()
     {
         Assert.Equal("a-b-c.pdf", BOFiles.RemoveNotAllowedChars("a*b:c.pdf"));
