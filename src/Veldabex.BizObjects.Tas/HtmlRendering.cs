@@ -1355,7 +1355,7 @@ namespace Veldabex.BizObjects.Tas
                 else
                 {
                     tclass.Value = "TasAnswerElementOpenInCorrect";
-                    span.InnerXml = ResourceString(langPrefs, "HtmlRendering.CorrectAnswerIs", options) + ": " + tfslot + "";
+                    span.InnerXml = ResourceString(langPrefs, "HtmlRendering.CorrectAnswerIs", options) + ": " + System.Security.SecurityElement.Escape(tfslot) + "";
                 }
                 tclass.Value += " TitleSpanParent";
 
@@ -1718,7 +1718,7 @@ namespace Veldabex.BizObjects.Tas
                         {
                             csslClass.Value = "TasDropDownValueInCorrect";
                         }
-                        title.Value = ResourceString(langPrefs, "HtmlRendering.CorrectAnswerIs", options) + ": " + tfslot + "";
+                        title.Value = ResourceString(langPrefs, "HtmlRendering.CorrectAnswerIs", options) + ": " + System.Security.SecurityElement.Escape(tfslot) + "";
                     }
                     csslClass.Value += " TitleSpanParent";
                     XmlNode span = xhtml.CreateElement("span");

@@ -81,6 +81,28 @@ public class RenderingTests
         Assert.Contains("(HtmlRendering.Solution)", s);
     }
 
+    [Fact]
+    public void HtmlRenderingShowsAnExpectedTextWithAnAmpersandOrLessThanAsFeedback()
+    {
+        QuestionPartOpen open = QuestionPartOpen.New();
+        open.AnswerElement = AnswerElementOpen.New();
+        open.AnswerSpecifications.Add(AnswerOpenSpecification.New(AnswerValueText.New("Salz & Pfeffer", 1031)));
+        QuestionPartValue gap = QuestionPartValue.New();
+        gap.SubType = QuestionPartValue.ValueSubType.Text;
+        gap.AnswerElement = AnswerElementValue.New();
+        gap.AnswerSpecifications.Add(AnswerValueTextSpecification.New(AnswerValueText.New("1 < 2", 1031)));
+        var langPrefs = new LanguagePrefs();
+        langPrefs.AddPreferredLanguage(1031);
+
+        var html = new StringWriter();
+        HtmlRendering.RenderToWriter(NewQuestion(Question.QuestionType.Open, open), langPrefs, new RenderOptions { OfflineMode = true, Feedback = true }, html, "q1", new Learner());
+        Assert.Contains("[HtmlRendering.CorrectAnswerIs]: Salz &amp; Pfeffer", html.ToString());
+
+        html = new StringWriter();
+        HtmlRendering.RenderToWriter(NewQuestion(Question.QuestionType.Cloze, gap), langPrefs, new RenderOptions { OfflineMode = true, Feedback = true }, html, "q1", new Learner());
+        Assert.Contains("[HtmlRendering.CorrectAnswerIs]: 1 &lt; 2", html.ToString());
+    }
+
     private class Metrics : RenderMetrics
     {
         public Metrics() : base(true) { }
