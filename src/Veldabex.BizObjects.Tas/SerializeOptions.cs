@@ -187,6 +187,7 @@ namespace Veldabex.BizObjects.Tas
             this.WithoutCache = that.WithoutCache;
             this.LoadTestFromCache = that.LoadTestFromCache;
             this.StoreBinaryInXml = that.StoreBinaryInXml;
+            this.OnProgress = that.OnProgress;
         }
 
         /// <summary>
